@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+
+namespace Alrato.UI.CAD.Linetypes;
+
+public interface BraraTiaLinetypeSnapshotProvider
+{
+    /// <summary>
+    /// This takes no document token, unlike the layer provider.
+    /// </summary>
+    IReadOnlyList<CadLinetypeItem> GetLinetypes();
+}

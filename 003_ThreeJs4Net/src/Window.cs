@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+
+namespace ThreeJs4Net
+{
+    public static class window 
+    {
+        /// <summary>
+        /// Ids start high and only increase, so a handle is never reused during a run.
+        /// </summary>
+        private static int timerId = 10000000;
+        private static Dictionary<int, System.Timers.Timer> timers = new ();
+
+        public static int innerWidth;
+        public static int innerHeight;
+        public static double devicePixelRatio = 1;
+
+        public static int setTimeout(Action callback, int interval = 0)
+        {
+            // System.Timers.Timer needs a positive interval, so zero and negative delays become 1
+            // ms.
+            if (interval <= 0) interval = 1;
+
+            var timer = new System.Timers.Timer(interval);
+            // The callback runs on a thread pool thread, not the thread that called setTimeout, so
+            // GL calls inside it have no current context.
+            timer.Elapsed += (object a, System.Timers.ElapsedEventArgs b) =>
+            {
+                timer.Stop();
+                timer.Dispose();
+                callback();
+            };
+
+            timer.Start();
+            var id = timerId++;
+            // Entries stay in the dictionary after firing or clearing; clearing an expired handle
+            // stops an already disposed timer.
+            timers.Add(id, timer);
+            return id;
+        }
+        public static void clearTimeout(int handle)
+        {
+            if (timers.ContainsKey(handle))
+            {
+                var timer = timers[handle];
+                timer.Stop();
+                timer.Dispose();
+            }
+        }
+        public static int setInterval(Action callback, int interval = 0)
+        {
+            // Unlike setTimeout there is no guard, so an interval of 0 or less makes the Timer
+            // constructor throw.
+            var timer = new System.Timers.Timer(interval);
+            timer.Elapsed += (object a, System.Timers.ElapsedEventArgs b) =>
+            {
+                callback();
+            };
+
+            timer.Start();
+            var id = timerId++;
+            timers.Add(id, timer);
+            return id;
+        }
+
+        public static void clearInterval(int handle)
+        {
+            if (timers.ContainsKey(handle))
+            {
+                var timer = timers[handle];
+                timer.Stop();
+                timer.Dispose();
+            }
+        }
+
+        public static void requestAnimationFrame(object control)
+        {
+            setTimeout(() =>
+            {
+            }, 1);
+        }
+    }
+}

@@ -1,0 +1,170 @@
+using System;
+using System.Linq;
+using AlbeDor.Core;
+using AlbeDor.Core.Elements;
+using AlbeDor.Drawing.Actions;
+using AlbeDor.Drawing.PropertyEditor;
+using AlbeDor.MathLib;
+using AlbeDor.MathLib.OCC;
+using AlbeDor.Runtime;
+using AlbeDor.Three;
+using ThreeJs4Net;
+
+namespace AlbeDor.Drawing
+{
+    /// <summary>
+    /// Pastes clipboard elements at a picked point. While picking, the cached preview is shifted so
+    /// the minimum corner of its bounding box follows the pointer.
+    /// </summary>
+    public class PasteAction : ViewPortRtAction, ITransformDrawer
+    {
+        PointInputer PointInputer;
+        Vector2 basepoint = new Vector2();
+        public bool NeedUpdateCache { get; set; }
+
+        public PasteAction(IDocumentEditor documentEditor) : base(documentEditor)
+        {
+        }
+
+        public override void StartAction()
+        {
+            base.StartAction();
+            vportRt.SetStatus(ViewportStatus.Pasting);
+        }
+
+        public async void Excute(string[] args)
+        {
+            currExcuteName = "Paste";
+            StartAction();
+            // The clipboard is loaded before the point prompt so that PastingElements is filled
+            // when the preview cache is drawn.
+            await docRt.Action.Paste();
+            NeedUpdateCache = true;
+
+            PointInputer = new PointInputer(docEditor);
+            PointInputer.InputSystem.DynamicInput.SetInputCoordinate();
+            var result = await PointInputer.Execute("指定插入点：", false);
+            // Both a cancel and an empty result end the action without inserting anything.
+            if (PointInputer.isCancelled)
+            {
+                EndAction();
+                return;
+            }
+            else if (result == null)
+            {
+                EndAction();
+                return;
+            }
+            else
+            {
+                if (result.ValueX != null)
+                {
+                    try
+                    {
+                        Paste((Vector2)result.ValueX);
+                        EndAction();
+                    }
+                    catch (System.Exception err)
+                    {
+                        // RollBack reverts the recorded changes and then calls EndAction itself.
+                        RollBack();
+                    }
+                }
+            }
+        }
+
+        private void Paste(Vector2 vector2)
+        {
+            var vportRt = this.vportRt;
+            var basePt = vector2.Clone();
+            BatchProcessElesManager.OnBatchProcessBefore(docRt.Action.PastingElements, docRt.Document,
+                    BatchType.Paste);
+
+            using (var t = docRt.Document.StartTransaction())
+            {
+                try
+                {
+                    foreach (var ele in docRt.Action.PastingElements)
+                    {
+                        // The picked point is added to each element's coordinates. An element at
+                        // (2,3) pasted at (100,50) lands at (102,53).
+                        ele.Translate(basePt.X, basePt.Y);
+                        vportRt.ActiveElementSet.InsertElement(ele);
+                    }
+                    foreach (var item in docRt.Action.PastingElements)
+                    {
+                        _ = t.GetObject<LcElement>(item.Id, OpenMode.ForWrite);
+                    }
+
+                    t.Commit();
+                    // The duplicate sync runs only after a successful commit, using the id map
+                    // produced by Paste().
+                    docRt.Document.SyncDriveGraphDuplicatedElements(docRt.Action.PastingElementIdMap);
+                }
+                catch (Exception err)
+                {
+                    // On failure, the batch state started by OnBatchProcessBefore is cleared.
+                    BatchProcessElesManager.Clear(docRt.Document);
+                    t.Dispose();
+                }
+            }
+
+            foreach (var item in docRt.Action.PastingElements)
+            {
+                item.OnBatchInsertAfter();
+            }
+
+            foreach (var set in docRt.Action.PastingContainers)
+            {
+                foreach (var element in set.Elements)
+                {
+                    element.DirtyType = DirtyType.New;
+                }
+            }
+        }
+
+        public override void EndAction()
+        {
+            if (CheckStatus(ViewportStatus.Pasting))
+            {
+                vportRt.RemoveStatus(ViewportStatus.Pasting);
+            }
+
+            base.EndAction();
+        }
+
+        /// <summary>
+        /// Outside the pasting status this returns an identity matrix. Otherwise it translates by
+        /// pointer minus basepoint. A basepoint of (2,3) with the pointer at (10,10) gives (8,7).
+        /// </summary>
+        public Matrix3 DrawTrans(LcCanvas2d canvas)
+        {
+            if (!vportRt.CheckStatus(ViewportStatus.Pasting))
+            {
+                return new Matrix3();
+            }
+            return new Matrix3().Translate(
+                PointerMovedWorldPosition.X - this.basepoint.X, 
+                PointerMovedWorldPosition.Y - this.basepoint.Y);
+        }
+
+        public void DrawCache(LcCanvas2d canvas)
+        {
+            // A zero offset is used here because the movement comes from DrawTrans.
+            Vector2 offset = new Vector2();
+            Box2 box2 = new Box2(null, null);
+
+            foreach (var item in docRt.Action.PastingElements)
+            {
+                var action = item.RtAction as ElementAction;
+                action.SetViewport(vportRt);
+                action.Draw(canvas, item, offset);
+                box2.Union(item.BoundingBox);
+            }
+
+            // basepoint is taken from the union of the bounding boxes of the elements just drawn.
+            // DrawTrans uses that value.
+            this.basepoint.Copy(box2.Min);
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace AlbeDor.MathLib.Hatch
+{
+    /// <summary>
+    /// Declares no members.
+    /// </summary>
+    internal class RegionCurvePairComputing
+    {
+    }
+}

@@ -1,0 +1,2337 @@
+using System;
+using System.Linq;
+using AlbeDor.MathLib;
+
+namespace AlbeDor.MathLib.Hatch {
+    /// <summary>
+    /// Elliptical arc in the plane: point(t) = center + majorRadius*cos(t)*majorAxis +
+    /// minorRadius*sin(t)*minorAxis, with t limited to m_Interval. Both axes are stored as unit
+    /// vectors; the radii carry the scale.
+    /// </summary>
+    internal class RegionEllipArc : RegionCurve {
+        private RegionPoint2D m_Center = new RegionPoint2D();
+
+        private RegionVector2D m_MajorAxis = RegionVector2D.kXAxis();
+
+        private RegionVector2D m_MinorAxis = RegionVector2D.kYAxis();
+
+        private double m_MajorRadius = 1;
+
+        private double m_MinorRadius = 1;
+
+        public RegionEllipArc() {
+            setInterval();
+        }
+
+        public RegionEllipArc(RegionEllipArc source) {
+            SelfCopyOperator(source);
+        }
+
+        public RegionEllipArc(RegionCircArc sourceCircArc) {
+            set(sourceCircArc);
+        }
+
+        public RegionEllipArc(RegionPoint2D center, RegionVector2D majorAxis, RegionVector2D minorAxis, double majorRadius,
+            double minorRadius) {
+            m_Center = new RegionPoint2D(center);
+            m_MajorAxis = majorAxis.normal();
+            m_MinorAxis = minorAxis.normal();
+            m_MajorRadius = majorRadius;
+            m_MinorRadius = minorRadius;
+            setInterval();
+        }
+
+        public RegionEllipArc(RegionPoint2D center, RegionVector2D majorAxis, RegionVector2D minorAxis, double majorRadius,
+            double minorRadius, double startAngle, double endAngle) {
+            m_Center = new RegionPoint2D(center);
+            m_MajorAxis = majorAxis.normal();
+            m_MinorAxis = minorAxis.normal();
+            m_MajorRadius = majorRadius;
+            m_MinorRadius = minorRadius;
+            setAngles(startAngle, endAngle);
+        }
+
+        /// <summary>
+        /// Fits a conic through five points and takes its center, orientation and radii. Throws
+        /// ArgumentException when the fit is degenerate or is not an ellipse. The interval is reset
+        /// to its default before fitting, so the result spans whatever range setInterval() sets.
+        /// </summary>
+        public RegionEllipArc(RegionPoint2D point1, RegionPoint2D point2, RegionPoint2D point3, RegionPoint2D point4,
+            RegionPoint2D point5) {
+            setInterval();
+            double num = point1.x * point1.x;
+            double num2 = point1.x * point1.y;
+            double num3 = point1.y * point1.y;
+            double num4 = point2.x * point2.x;
+            double num5 = point2.x * point2.y;
+            double num6 = point2.y * point2.y;
+            double num7 = point3.x * point3.x;
+            double num8 = point3.x * point3.y;
+            double num9 = point3.y * point3.y;
+            double num10 = point4.x * point4.x;
+            double num11 = point4.x * point4.y;
+            double num12 = point4.y * point4.y;
+            double num13 = point5.x * point5.x;
+            double num14 = point5.x * point5.y;
+            double num15 = point5.y * point5.y;
+            double num16 = num2 * num6 * point3.x * point4.y - point2.y * point3.x * num12 * num14;
+            double num17 = num6 * point2.x * point3.y * num13 - point3.y * point4.x * num15 * num;
+            double num18 = point1.x * point2.y * num10 * num14 - point4.y * point5.x * num2 * num4;
+            double num19 = point1.y * num7 * num11 * point5.y - point5.y * num3 * num5 * num7;
+            double num20 = num4 * num8 * num12 * point5.x - point1.x * num6 * num8 * num10;
+            double num21 = num * num5 * num9 * point4.x * point5.y - point1.y * point2.x * num9 * num11 * num13;
+            // The discriminant of the fitted conic. It is zero for a parabola or a degenerate set
+            // of points, and the center division below would then blow up.
+            double num22 = num17 * num17 - 4.0 * num16 * num18;
+            if (CommonTol.isZero(num22)) {
+                throw new ArgumentException();
+            }
+
+            m_Center.x = (2.0 * num18 * num19 - num17 * num20) / num22;
+            m_Center.y = (2.0 * num16 * num20 - num17 * num19) / num22;
+            // Half the rotation angle that removes the xy term. Atan2 keeps the quadrant, so the
+            // result lies in (-pi/2, pi/2].
+            double num23 = Math.Atan2(num17, num16 - num18) / 2.0;
+            double num24 = Math.Cos(num23);
+            double num25 = Math.Sin(num23);
+            double num26 = num16 * num24 * num24 + num17 * num25 * num24 + num18 * num25 * num25;
+            double num27 = num16 * num25 * num25 - num17 * num24 * num25 + num18 * num24 * num24;
+            double num28 =
+                -(m_Center.x * (2.0 * num16 * m_Center.x + num17 * m_Center.y + num19) +
+                 m_Center.y * (num17 * m_Center.x + 2.0 * num18 * m_Center.y + num20) +
+                 (num19 * m_Center.x + num20 * m_Center.y + 2.0 * num21)) / 2.0;
+            // All three must be positive for a real ellipse. A sign mix means a hyperbola or an
+            // empty conic, and the square roots below would be NaN.
+            if (num26 <= 0.0 || num27 <= 0.0 || num28 <= 0.0) {
+                throw new ArgumentException();
+            }
+
+            m_MajorRadius = Math.Sqrt(num28 / num26);
+            m_MinorRadius = Math.Sqrt(num28 / num27);
+            // Builds the axes from the fitted rotation. The minor axis is always the CCW
+            // perpendicular, so a fitted arc is never clockwise.
+            m_MajorAxis = RegionVector2D.kXAxis();
+            m_MajorAxis.rotateBy(num23);
+            m_MajorAxis.normalize();
+            m_MinorAxis = m_MajorAxis.perpVector();
+        }
+
+        /// <summary>
+        /// Copies the base state first, then the geometry. Axes and interval are taken as new
+        /// objects so the two arcs do not share them. Self-assignment returns early.
+        /// </summary>
+        public void SelfCopyOperator(RegionEllipArc source) {
+            if (source == this) {
+                return;
+            }
+
+            base.SelfCopyOperator(source);
+            m_Center = new RegionPoint2D(source.center());
+            m_MajorAxis = source.majorAxis().normal();
+            m_MinorAxis = source.minorAxis().normal();
+            m_MajorRadius = source.majorRadius();
+            m_MinorRadius = source.minorRadius();
+            m_Interval = new RegionInterval(source.m_Interval);
+        }
+
+        public RegionEllipArc CopyOperator(RegionEllipArc source) {
+            SelfCopyOperator(source);
+            return this;
+        }
+
+        // Solves the equation A*cos(x) + B*sin(x) + C = 0
+        private static bool icrbSolveTrigEquation(double a, double b, double c, ref int numOfRoots, ref double root1,
+            ref double root2) {
+            numOfRoots = 0;
+            // If a and b are both zero, the equation reduces to c = 0 and has no usable angle, so
+            // false is returned as a failure rather than as "no roots".
+            double num = AlbeDor.Compatibility.FrameworkCompatibility.Hypot(a, b);
+            if (CommonTol.isZero(num)) {
+                return false;
+            }
+
+            // Rewrites the equation as hypot*cos(x - phi) = -c with phi = atan2(b, a), so the
+            // roots are phi +/- acos(-c/hypot).
+            root1 = Math.Atan2(b, a); // root1 belongs to -pi...pi
+            num = -c / num;
+            // The 1e-9 band around +/-1 treats near-tangency as a single root instead of losing it
+            // to rounding. For example, a ratio of 1.0000000005 still yields one root at phi.
+            if (Math.Abs(num) > 1.000000001) {
+                return true; // no roots
+            }
+
+            numOfRoots = 1;
+            if (num > 0.999999999) {
+                return true;
+            }
+
+            if (num < -0.999999999) {
+                // A ratio of -1 means cos(x - phi) = -1, so the double root sits half a turn from
+                // phi.
+                root1 = root1 + Math.PI;
+                return true;
+            }
+
+            numOfRoots = 2;
+            // The roots are phi - acos and phi + acos. They are not normalized and can fall
+            // outside [-pi, pi].
+            num = RegionUtil.icrbArcCos(num); // in radians
+            root2 = root1 + num;
+            root1 = root1 - num;
+
+            return true;
+        }
+
+        public override bool isKindOf(RegionEntity.Type entityType) {
+            return entityType == RegionEntity.Type.kEllipArc || base.isKindOf(entityType);
+        }
+
+        public override RegionEntity.Type type() {
+            return RegionEntity.Type.kEllipArc;
+        }
+
+        public override RegionEntity Copy() {
+            return new RegionEllipArc(this);
+        }
+
+        public override void CopyFrom(RegionEntity pEntity) {
+            RegionEllipArc regionEllipArc = pEntity as RegionEllipArc;
+            if (regionEllipArc == null) {
+                throw new InvalidCastException();
+            }
+
+            SelfCopyOperator(regionEllipArc);
+        }
+
+        public override bool setInterval(RegionInterval interval) {
+            if (m_Interval == interval) {
+                return true;
+            }
+
+            // The interval must have positive length beyond its own tolerance. A zero-length or
+            // reversed interval trips the assert.
+            RegionUtil.miniAssert(interval.upperBound() > interval.lowerBound() + interval.tolerance());
+            m_Interval = new RegionInterval(interval);
+            // The interval may be shifted by whole turns. After this call the stored bounds can
+            // differ from the ones passed in while covering the same points.
+            normalizeIntervalIfRequired();
+            return true;
+        }
+
+        public override void getNaturalDomain(ref RegionInterval interval) {
+            interval.set(0.0, 2.0 * Math.PI);
+        }
+
+        public override RegionBoundBlock orthoBoundBlock(RegionInterval interval) {
+            // With both radii zero the arc is a single point, so its box collapses to the center.
+            if (CommonTol.isZero(m_MajorRadius)
+                && CommonTol.isZero(m_MinorRadius)) {
+                return new RegionBoundBlock(m_Center, m_Center);
+            }
+
+            // The cached extents are reused only for the arc's own interval. Any other interval is
+            // computed fresh.
+            if (m_pOrthoExtents != null && m_pOrthoExtents.isValid() && interval == m_Interval) {
+                return new RegionBoundBlock(m_pOrthoExtents.minPoint(), m_pOrthoExtents.maxPoint());
+            }
+
+            bool flag = true;
+            RegionInterval regionInterval = new RegionInterval(interval);
+
+            //If requested interval is different from entity' interval,
+            //pull specified interval inside entity' interval.
+            //If PullInDomain was failed then use direct interval intersection
+            if (regionInterval != m_Interval && !CommonTol.EqualDouble(m_Interval.length(), 2.0 * Math.PI, m_Interval.tolerance())) {
+                regionInterval = pullInDomain(regionInterval, m_Interval);
+                flag = regionInterval.intersectWith(m_Interval, ref regionInterval);
+            }
+
+            RegionExtents regionExtents = new RegionExtents();
+            if (flag) {
+                RegionVector2D regionVector2D = m_MajorRadius * m_MajorAxis;
+                RegionVector2D regionVector2D2 = m_MinorRadius * m_MinorAxis;
+                // For a full ellipse the half-width along x is sqrt(ax^2 + bx^2) from the two
+                // scaled axes. For example, axes (3,0) and (0,2) give xBulge 3 and yBulge 2.
+                if (CommonTol.EqualDouble(regionInterval.length(), 2.0 * Math.PI, 1e-10)) {
+                    double xBulge = Math.Sqrt(regionVector2D.x * regionVector2D.x + regionVector2D2.x * regionVector2D2.x);
+                    double yBulge = Math.Sqrt(regionVector2D.y * regionVector2D.y + regionVector2D2.y * regionVector2D2.y);
+                    double minx = m_Center.x - xBulge;
+                    double maxx = m_Center.x + xBulge;
+                    double miny = m_Center.y - yBulge;
+                    double maxy = m_Center.y + yBulge;
+                    regionExtents.set(new RegionPoint2D(minx, miny), new RegionPoint2D(maxx, maxy));
+                }
+                else {
+                    // Moves a negative start up by one turn so that the candidate angles, which
+                    // come back from Atan in roughly [-pi/2, 3pi/2], can be tested against it.
+                    if (regionInterval.lowerBound() < -regionInterval.tolerance()) {
+                        regionInterval.set(regionInterval.lowerBound() + 2.0 * Math.PI, regionInterval.upperBound() + 2.0 * Math.PI);
+                    }
+
+                    RegionPoint2D extremePoint;
+                    bool flag2 = false;
+                    // dx/dt = 0 where tan t = b.x/a.x. That gives the two x-extreme angles, t and
+                    // t + pi. When a.x is near zero the extreme is at pi/2.
+                    double num = ((!CommonTol.isZero(regionVector2D.x, 1e-10)) ? Math.Atan(regionVector2D2.x / regionVector2D.x) : (Math.PI / 2.0));
+                    if (regionInterval.contains(pullInDomain(num, regionInterval))) {
+                        extremePoint = evalPoint(num);
+                        regionExtents.extend(extremePoint);
+                    }
+                    else {
+                        // If any extreme angle falls outside the arc, the box must also include
+                        // both end points. Otherwise the box could miss the span between the last
+                        // extreme and an end.
+                        flag2 = true;
+                    }
+
+                    num += Math.PI;
+                    if (regionInterval.contains(pullInDomain(num, regionInterval))) {
+                        extremePoint = evalPoint(num);
+                        regionExtents.extend(extremePoint);
+                    }
+                    else {
+                        flag2 = true;
+                    }
+
+                    // Same as above for y: tan t = b.y/a.y gives the y-extreme angles.
+                    num = ((!CommonTol.isZero(regionVector2D.y, 1e-10)) ? Math.Atan(regionVector2D2.y / regionVector2D.y) : (Math.PI / 2.0));
+                    if (regionInterval.contains(pullInDomain(num, regionInterval))) {
+                        extremePoint = evalPoint(num);
+                        regionExtents.extend(extremePoint);
+                    }
+                    else {
+                        flag2 = true;
+                    }
+
+                    num += Math.PI;
+                    if (regionInterval.contains(pullInDomain(num, regionInterval))) {
+                        extremePoint = evalPoint(num);
+                        regionExtents.extend(extremePoint);
+                    }
+                    else {
+                        flag2 = true;
+                    }
+
+                    if (flag2) {
+                        RegionPoint2D point = evalPoint(regionInterval.lowerBound());
+                        regionExtents.extend(point);
+                        RegionPoint2D point2 = evalPoint(regionInterval.upperBound());
+                        regionExtents.extend(point2);
+                    }
+                }
+
+                // Only a box for the arc's own interval is cached. Here the new object is copied,
+                // while the existing cache is replaced by reference.
+                if (interval == m_Interval) {
+                    if (m_pOrthoExtents == null) {
+                        m_pOrthoExtents = new RegionExtents(regionExtents);
+                    }
+                    else {
+                        m_pOrthoExtents = regionExtents;
+                    }
+                }
+            }
+
+            return new RegionBoundBlock(regionExtents);
+        }
+
+        public override void getSplitCurves(double param, ref RegionCurve pCurve1, ref RegionCurve pCurve2) {
+            pCurve2 = null;
+            pCurve1 = null;
+            RegionInterval regionInterval = new RegionInterval();
+            getInterval(ref regionInterval);
+            // The split parameter is first shifted by whole turns into the arc's range. Splitting
+            // at an end gives one copy and leaves the other piece null, and a parameter outside
+            // the arc leaves both null.
+            param = pullInDomain(param, null);
+            if (regionInterval.contains(param)) {
+                if (CommonTol.EqualDouble(startAng(), param)) {
+                    pCurve2 = Copy() as RegionCurve;
+                }
+                else if (CommonTol.EqualDouble(endAng(), param)) {
+                    pCurve1 = Copy() as RegionCurve;
+                }
+                else {
+                    pCurve1 = new RegionEllipArc(m_Center, m_MajorAxis, m_MinorAxis, m_MajorRadius, m_MinorRadius, startAng(),
+                        param);
+                    pCurve2 = new RegionEllipArc(m_Center, m_MajorAxis, m_MinorAxis, m_MajorRadius, m_MinorRadius, param,
+                        endAng());
+                }
+            }
+        }
+
+        public override bool getSelfIntersections(ref CommonArray<double> paramArray, CommonTol tol = null) {
+            if (tol == null) {
+                tol = CommonTol.GTol;
+            }
+
+            // Only an interval longer than one turn overlaps itself. The four values mark the
+            // start and end of the doubled-over span, one turn apart.
+            if (m_Interval.length() > 2.0 * Math.PI + tol.equalReal()) {
+                paramArray.append(m_Interval.lowerBound());
+                paramArray.append(m_Interval.upperBound() - 2.0 * Math.PI);
+                paramArray.append(m_Interval.lowerBound() + 2.0 * Math.PI);
+                paramArray.append(m_Interval.upperBound());
+                return true;
+            }
+
+            return false;
+        }
+
+        public override bool explode(ref CommonArray<object> explodedCurves, ref CommonArray<int> newExplodedCurves,
+            RegionInterval pInterval = null) {
+            RegionEllipArc regionEllipArc = Copy() as RegionEllipArc;
+            if (regionEllipArc == null) {
+                throw new InvalidCastException();
+            }
+
+            if (pInterval != null) {
+                regionEllipArc.setInterval(pInterval);
+            }
+
+            explodedCurves.append(regionEllipArc);
+            newExplodedCurves.append(1);
+            return true;
+        }
+
+        public override bool extend(double disToStart, double disFromEnd, CommonTol tol = null) {
+            if (tol == null) {
+                tol = CommonTol.GTol;
+            }
+
+            // Extension works on the whole ellipse. The interval is widened to a full turn so that
+            // paramAtLength can step past the old ends, and the result is capped at one turn.
+            if (!isClosed() && (disToStart > 0.0 || disFromEnd > 0.0)) {
+                double lowerBound = m_Interval.lowerBound();
+                double upperBound = m_Interval.upperBound();
+                m_Interval.set(0.0, 2.0 * Math.PI);
+                if (disToStart > 0.0) {
+                    lowerBound = paramAtLength(lowerBound, disToStart, false, tol.equalPoint());
+                }
+
+                if (disFromEnd > 0.0) {
+                    upperBound = paramAtLength(upperBound, disFromEnd, true, tol.equalPoint());
+                }
+
+                if (upperBound - lowerBound > 2.0 * Math.PI) {
+                    lowerBound = 0.0;
+                    upperBound = 2.0 * Math.PI;
+                }
+
+                m_Interval.set(lowerBound, upperBound);
+                return true;
+            }
+
+            return false;
+        }
+
+        public override void getLocalClosestPoint(RegionPoint2D point, ref RegionPointOnCurve approxPoint,
+            RegionInterval pInterval = null, CommonTol tol = null) {
+            if (tol == null) {
+                tol = CommonTol.GTol;
+            }
+
+            if (approxPoint.curve() == null) {
+                throw new NullReferenceException();
+            }
+
+            if (pInterval != null && !isInBound(pInterval)) {
+                throw new ArgumentException();
+            }
+
+            double param = getClosestPointTo(point, tol);
+            if (pInterval != null) {
+                param = pullInDomain(param, pInterval);
+                if (!pInterval.contains(param)) {
+                    RegionPoint2D point2 = evalPoint(param);
+                    RegionPoint2D point3 = evalPoint(pInterval.lowerBound());
+                    RegionPoint2D point4 = evalPoint(pInterval.upperBound());
+                    // If the unbounded closest point lies outside the requested interval, the
+                    // nearer of the two interval ends is used instead.
+                    param = ((point3.distanceTo(point2) < point4.distanceTo(point2))
+                        ? pInterval.lowerBound()
+                        : pInterval.upperBound());
+                }
+            }
+
+            approxPoint.setParameter(param);
+        }
+
+        public override void reverseParam() {
+            // Reflects the parameter range through pi/2 and flips the major axis. cos(pi - t)*(-A)
+            // = cos(t)*A and sin(pi - t) = sin(t), so each point is kept while the direction of
+            // travel reverses.
+            m_Interval.set(Math.PI - m_Interval.upperBound(), Math.PI - m_Interval.lowerBound());
+            m_MajorAxis = -m_MajorAxis;
+        }
+
+        public override void transformBy(RegionMatrix2D matrix) {
+            // Transforms the two axis end points rather than the axis vectors, so scaling and
+            // shear reach the radii. normalize() also changes the stored axes in place.
+            RegionPoint2D point = m_Center + m_MajorAxis.normalize() * m_MajorRadius;
+            RegionPoint2D point2 = m_Center + m_MinorAxis.normalize() * m_MinorRadius;
+            m_Center.transformBy(matrix);
+            point.transformBy(matrix);
+            point2.transformBy(matrix);
+            RegionVector2D regionVector2D = point - m_Center;
+            RegionVector2D regionVector2D2 = point2 - m_Center;
+            m_MajorRadius = regionVector2D.length();
+            m_MinorRadius = regionVector2D2.length();
+            m_MajorAxis = regionVector2D.normal();
+            m_MinorAxis = regionVector2D2.normal();
+            // After a non-uniform scale the minor radius can exceed the major one. The axes are
+            // swapped and one is negated to keep the handedness.
+            if (m_MinorRadius > m_MajorRadius + 1e-09) {
+                RegionUtil.SWAP(ref m_MajorAxis, ref m_MinorAxis);
+                RegionUtil.SWAP(ref m_MajorRadius, ref m_MinorRadius);
+                m_MinorAxis = -1.0 * m_MinorAxis;
+                // Moves the lower bound back by a turn and then forward again if it turns
+                // negative. Only the lower bound moves.
+                m_Interval.setLower(m_Interval.lowerBound() - 2.0 * Math.PI);
+                if (m_Interval.lowerBound() < 0.0) {
+                    m_Interval.setLower(m_Interval.lowerBound() + 2.0 * (Math.PI));
+                }
+            }
+
+            // Shear leaves the axes skewed. recomputeAxes makes them perpendicular again and moves
+            // the interval by the same angle, so the same points stay on the arc.
+            if (!m_MajorAxis.isPerpendicularTo(m_MinorAxis)) {
+                double shiftAngle = 0.0;
+                if (recomputeAxes(ref shiftAngle)) {
+                    m_Interval.set(m_Interval.lowerBound() - shiftAngle, m_Interval.upperBound() - shiftAngle);
+                }
+            }
+        }
+
+        public override bool getNormalPoint(RegionPoint2D point, ref RegionPointOnCurve pointOnCurve,
+            CommonTol tol = null) {
+            if (tol == null) {
+                tol = CommonTol.GTol;
+            }
+
+            RegionUtil.miniAssert(pointOnCurve.curve() != null);
+            if (!isValid()) {
+                return false;
+            }
+
+            bool usePointOnCurve = true;
+            return getNormalPointEx(point, ref pointOnCurve, tol, usePointOnCurve);
+        }
+
+        public override bool getTangentPoint(RegionPoint2D point, ref RegionPointOnCurve pointOnCurve,
+            CommonTol tol = null) {
+            if (tol == null) {
+                tol = CommonTol.GTol;
+            }
+
+            RegionUtil.miniAssert(pointOnCurve.curve() != null);
+            // Builds a*cos t + b*sin t + c = 0 from the condition that (point - P(t)) is parallel
+            // to the tangent P'(t). The 2D cross products are taken as the z component via the
+            // axis normal.
+            RegionVector3D regionVector3D = new RegionVector3D(point - center());
+            RegionVector3D regionVector3D2 = new RegionVector3D(majorAxis());
+            RegionVector3D regionVector3D3 = new RegionVector3D(minorAxis());
+            RegionVector3D regionVector3D4 = regionVector3D2.crossProduct(regionVector3D3);
+            RegionVector3D regionVector3D5 = regionVector3D2 * majorRadius();
+            regionVector3D3 = regionVector3D3 * minorRadius();
+            double num = regionVector3D.crossProduct(regionVector3D3).dotProduct(regionVector3D4);
+            double num2 = regionVector3D5.crossProduct(regionVector3D).dotProduct(regionVector3D4);
+            double num3 = regionVector3D5.crossProduct(regionVector3D3).dotProduct(regionVector3D4);
+            int numOfRoots = 0;
+            double root = 0.0;
+            double root2 = 0.0;
+            if (!icrbSolveTrigEquation(num, num2, num3, ref numOfRoots, ref root, ref root2)) {
+                return false;
+            }
+
+            double num4 = pointOnCurve.parameter();
+            RegionUtil.miniAssert(numOfRoots == 0 || numOfRoots == 1 || numOfRoots == 2);
+            // When the point on curve already holds a nonzero parameter, each root is moved to the
+            // copy nearest that hint, and the nearer root is tried first.
+            if (numOfRoots > 0 && num4 != 0.0) {
+                root = RegionUtil.icrbGetClosestArcParam(root, num4);
+            }
+
+            if (numOfRoots == 2 && num4 != 0.0) {
+                root2 = RegionUtil.icrbGetClosestArcParam(root2, num4);
+                if (Math.Abs(root2 - num4) < Math.Abs(root - num4)) {
+                    RegionUtil.SWAP(ref root, ref root2);
+                }
+            }
+
+            double param = root;
+            // A root is dropped if it lies outside the arc. isInBound may also snap it onto an
+            // end.
+            if (!isInBound(ref param)) {
+                numOfRoots--;
+                if (numOfRoots != 0) {
+                    param = root2;
+                    if (!isInBound(ref param)) {
+                        numOfRoots--;
+                    }
+                }
+            }
+
+            if (numOfRoots != 0) {
+                pointOnCurve.setParameter(param);
+                return true;
+            }
+
+            return false;
+        }
+
+        public override double paramOf(RegionPoint2D point, CommonTol tol = null) {
+            if (tol == null) {
+                tol = CommonTol.GTol;
+            }
+
+            // A point at the center has no defined angle, so 0 is returned by convention.
+            if (m_Center.isEqualTo(point, tol)) {
+                return 0.0;
+            }
+
+            double param = 0.0;
+            // If the point is not on the arc, isOn leaves param unchanged and 0 is returned.
+            isOn(point, ref param, tol);
+            return param;
+        }
+
+        public override bool isOn(RegionPoint2D point, ref double param, CommonTol tol = null) {
+            if (tol == null) {
+                tol = CommonTol.GlobalTol();
+            }
+
+            RegionMatrix2D regionMatrix2D = new RegionMatrix2D(m_Center, m_MajorAxis, m_MinorAxis);
+            regionMatrix2D.invert();
+            RegionPoint2D regionPoint2D = new RegionPoint2D(point);
+            regionPoint2D.transformBy(regionMatrix2D);
+            double num = m_MajorRadius * m_MajorRadius;
+            double num2 = m_MinorRadius * m_MinorRadius;
+            // The test uses the implicit equation x^2/a^2 + y^2/b^2 - 1 in the ellipse frame,
+            // which has no units, compared against the point tolerance. The effective distance
+            // tolerance therefore scales with the radii.
+            if (CommonTol.isZero(regionPoint2D.x * regionPoint2D.x / num + regionPoint2D.y * regionPoint2D.y / num2 - 1.0,
+                    tol.equalPoint())) {
+                // Gives the eccentric angle rather than the polar angle. Dividing by the radii
+                // first maps the point onto the unit circle.
+                param = Math.Atan2(regionPoint2D.y / m_MinorRadius, regionPoint2D.x / m_MajorRadius);
+                if (param < 0.0) {
+                    param += 2.0 * Math.PI;
+                }
+
+                if (isInBound(ref param)) {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
+        public override bool isDegenerate(ref RegionEntity.Type degenerateType, CommonTol tol = null) {
+            if (tol == null) {
+                tol = CommonTol.GTol;
+            }
+
+            // Uses the interval's own tolerance for length, while the sibling overload below uses
+            // equalReal. The two can disagree on very short arcs.
+            if (CommonTol.isZero(m_Interval.length(), m_Interval.tolerance())
+                || (CommonTol.isZero(m_MajorRadius, tol.equalReal()) && CommonTol.isZero(m_MinorRadius, tol.equalReal()))) {
+                degenerateType = RegionEntity.Type.kPointEnt;
+                return true;
+            }
+
+            if ((CommonTol.isZero(m_MajorRadius, tol.equalReal()) && !CommonTol.isZero(m_MinorRadius, tol.equalReal()))
+                || (!CommonTol.isZero(m_MajorRadius, tol.equalReal()) && CommonTol.isZero(m_MinorRadius, tol.equalReal()))) {
+                degenerateType = RegionEntity.Type.kLineSeg;
+                return true;
+            }
+
+            degenerateType = RegionEntity.Type.kEllipArc;
+            return false;
+        }
+
+        public override bool isDegenerate(ref RegionEntity pConvertedEntity, CommonTol tol = null) {
+            if (tol == null) {
+                tol = CommonTol.GTol;
+            }
+
+            if (CommonTol.isZero(m_Interval.length(), tol.equalReal()) || (CommonTol.isZero(m_MajorRadius, tol.equalReal())
+                                                                           && CommonTol.isZero(m_MinorRadius,
+                                                                               tol.equalReal()))) {
+                // A collapsed arc with a positive major radius becomes its start point. Otherwise
+                // it becomes the center.
+                pConvertedEntity = new RegionPosition((m_MajorRadius > 0.0) ? startPoint() : m_Center);
+                return true;
+            }
+
+            if ((CommonTol.isZero(m_MajorRadius, tol.equalReal()) && !CommonTol.isZero(m_MinorRadius, tol.equalReal()))
+                || (!CommonTol.isZero(m_MajorRadius, tol.equalReal()) && CommonTol.isZero(m_MinorRadius, tol.equalReal()))) {
+                RegionPoint2D point;
+                RegionPoint2D point2;
+                // Returns the span across the center along whichever axis vector is nonzero. Both
+                // end points use the major radius or both use the minor radius.
+                if (!CommonTol.isZero(m_MajorAxis.length(), tol.equalReal())) {
+                    point = m_Center + m_MajorRadius * m_MajorAxis;
+                    point2 = m_Center - m_MajorRadius * m_MajorAxis;
+                }
+                else {
+                    point = m_Center + m_MinorRadius * m_MinorAxis;
+                    point2 = m_Center - m_MinorRadius * m_MinorAxis;
+                }
+
+                pConvertedEntity = new RegionLineSeg(point, point2);
+                return true;
+            }
+
+
+            pConvertedEntity = null;
+            return false;
+        }
+
+        public override bool isInside(RegionPoint2D point, CommonTol tol = null) {
+            if (tol == null) {
+                tol = CommonTol.GTol;
+            }
+
+            RegionMatrix2D regionMatrix2D = new RegionMatrix2D(m_Center, m_MajorAxis, m_MinorAxis);
+            regionMatrix2D.invert();
+            RegionPoint2D regionPoint2D = new RegionPoint2D(point);
+            regionPoint2D.transformBy(regionMatrix2D);
+            // Quick rejection using the bounding box in the ellipse frame, before the implicit
+            // test.
+            if (Math.Abs(regionPoint2D.y) > m_MinorRadius || Math.Abs(regionPoint2D.x) > m_MajorRadius) {
+                return false;
+            }
+
+            // Strictly inside by at least equalReal in the implicit measure, so points on the
+            // boundary count as outside.
+            return regionPoint2D.x * regionPoint2D.x / (m_MajorRadius * m_MajorRadius)
+                + regionPoint2D.y * regionPoint2D.y / (m_MinorRadius * m_MinorRadius) - 1.0 < 0.0 - tol.equalReal();
+        }
+
+        public override bool isClosed(CommonTol tol = null) {
+            if (tol == null) {
+                tol = CommonTol.GTol;
+            }
+
+            // An arc counts as closed once it spans a full turn within tolerance, including any
+            // interval longer than one turn.
+            return m_Interval.length() > 2.0 * Math.PI - tol.equalReal();
+        }
+
+        public override bool isLinear(ref RegionLine line, CommonTol tol = null) {
+            return false;
+        }
+
+        public override bool isOverlapWith(RegionCurve curve, ref RegionInterval overlapDomain1,
+            ref RegionInterval overlapDomain2, CommonTol tol = null) {
+            if (tol == null) {
+                tol = CommonTol.GTol;
+            }
+
+            RegionBoundBlock regionBoundBlock = orthoBoundBlock();
+            RegionBoundBlock regionBoundBlock2 = curve.orthoBoundBlock();
+            // The bounding boxes are tested first as a cheap early exit before any parametric
+            // work.
+            if (regionBoundBlock.isDisjoint(regionBoundBlock2, tol)) {
+                return false;
+            }
+
+            if (type() == curve.type()) {
+                RegionEllipArc regionEllipArc = curve as RegionEllipArc;
+                if (regionEllipArc == null) {
+                    throw new InvalidCastException();
+                }
+
+                // The axes only need to be parallel, not equal, so arcs running in opposite
+                // directions still match. That is why parameters are swapped below when the
+                // directions differ.
+                if (m_Center.isEqualTo(regionEllipArc.center(), tol) && m_MajorAxis.isParallelTo(regionEllipArc.m_MajorAxis, tol)
+                    && m_MinorAxis.isParallelTo(regionEllipArc.m_MinorAxis, tol)
+                    && CommonTol.EqualDouble(m_MajorRadius, regionEllipArc.m_MajorRadius, tol.equalPoint())
+                    && CommonTol.EqualDouble(m_MinorRadius, regionEllipArc.m_MinorRadius, tol.equalPoint())) {
+                    if (isClosed() && regionEllipArc.isClosed()) {
+                        return true;
+                    }
+
+                    if (isClosed() && !regionEllipArc.isClosed()) {
+                        regionEllipArc.getInterval(ref overlapDomain2);
+                        RegionPoint2D point = regionEllipArc.evalPoint(overlapDomain2.lowerBound());
+                        RegionPoint2D point2 = regionEllipArc.evalPoint(overlapDomain2.upperBound());
+                        double num = paramOf(point, tol);
+                        double num2 = paramOf(point2, tol);
+                        if (isClockWise() != regionEllipArc.isClockWise()) {
+                            RegionUtil.SWAP(ref num, ref num2);
+                        }
+
+                        // Unwraps the range so the overlap interval always increases. For example,
+                        // (5.5, 0.5) becomes (5.5, 6.78).
+                        if (num2 < num) {
+                            num2 += 2.0 * Math.PI;
+                        }
+
+                        overlapDomain1.set(num, num2);
+                        return true;
+                    }
+
+                    if (!isClosed() && regionEllipArc.isClosed()) {
+                        getInterval(ref overlapDomain1);
+                        RegionPoint2D point3 = evalPoint(overlapDomain1.lowerBound());
+                        RegionPoint2D point4 = evalPoint(overlapDomain1.upperBound());
+                        double num3 = regionEllipArc.paramOf(point3, tol);
+                        double num4 = regionEllipArc.paramOf(point4, tol);
+                        if (isClockWise() != regionEllipArc.isClockWise()) {
+                            RegionUtil.SWAP(ref num3, ref num4);
+                        }
+
+                        if (num4 < num3) {
+                            num4 += 2.0 * Math.PI;
+                        }
+
+                        overlapDomain2.set(num3, num4);
+                        return true;
+                    }
+
+                    getInterval(ref overlapDomain1);
+                    regionEllipArc.getInterval(ref overlapDomain2);
+                    RegionPoint2D point5 = evalPoint(overlapDomain1.lowerBound());
+                    RegionPoint2D point6 = evalPoint(overlapDomain1.upperBound());
+                    RegionPoint2D point7 = regionEllipArc.evalPoint(overlapDomain2.lowerBound());
+                    RegionPoint2D point8 = regionEllipArc.evalPoint(overlapDomain2.upperBound());
+                    // Matching end points in either order are taken as a full overlap.
+                    if ((point5.isEqualTo(point7, tol) && point6.isEqualTo(point8, tol)) ||
+                        (point5.isEqualTo(point8, tol) && point6.isEqualTo(point7, tol))) {
+                        return true; //just check vertices equality
+                    }
+
+                    // Parameters are measured on the full ellipse so that end points of the other
+                    // arc that fall outside this arc still get angles.
+                    RegionEllipArc regionEllipArc2 = new RegionEllipArc(m_Center, m_MajorAxis, m_MinorAxis, m_MajorRadius, m_MinorRadius);
+                    double num5 = regionEllipArc2.paramOf(point7, tol);
+                    double num6 = regionEllipArc2.paramOf(point8, tol);
+                    if (isClockWise() != regionEllipArc.isClockWise()) {
+                        RegionUtil.SWAP(ref num5, ref num6);
+                    }
+
+                    if (num6 < num5) {
+                        num6 += 2.0 * Math.PI;
+                    }
+
+                    overlapDomain2.set(num5, num6);
+                    // The first intersection gives the overlap on this arc. Its end points are
+                    // then mapped back onto the other arc to get overlapDomain2.
+                    if (overlapDomain1.intersectWith(overlapDomain2, ref overlapDomain1)) {
+                        point5 = evalPoint(overlapDomain1.lowerBound());
+                        point6 = evalPoint(overlapDomain1.upperBound());
+                        num5 = regionEllipArc.paramOf(point5, tol);
+                        num6 = regionEllipArc.paramOf(point6, tol);
+                        if (isClockWise() != regionEllipArc.isClockWise()) {
+                            RegionUtil.SWAP(ref num5, ref num6);
+                        }
+
+                        if (num6 < num5) {
+                            num6 += 2.0 * Math.PI;
+                        }
+
+                        overlapDomain2.set(num5, num6);
+                        return true;
+                    }
+
+                    return false;
+                }
+
+                return false;
+            }
+
+            if (curve.type() == RegionEntity.Type.kCompositeCurve) {
+                RegionCompositeCurve regionCompositeCurve = curve as RegionCompositeCurve;
+                if (regionCompositeCurve == null) {
+                    throw new InvalidCastException();
+                }
+
+                // Composite curves handle the overlap themselves, so the domain arguments are
+                // passed in swapped order to match their roles.
+                return regionCompositeCurve.isOverlapWith(this, ref overlapDomain2, ref overlapDomain1, tol);
+            }
+
+            if (curve.type() == RegionEntity.Type.kNurbCurve) {
+                return base.isOverlapWith(curve, ref overlapDomain1, ref overlapDomain2, tol);
+            }
+
+            return false;
+        }
+
+        public override bool isFullOverlapWith(RegionCurve curve, CommonTol tol = null) {
+            if (this == curve) {
+                return true;
+            }
+
+            if (tol == null) {
+                tol = CommonTol.GTol;
+            }
+
+            //NurbCurve
+            if (curve.type() == RegionEntity.Type.kNurbCurve) {
+                return base.isFullOverlapWith(curve, tol);
+            }
+
+            //other curve types
+            if (type() != curve.type() || isClosed() != curve.isClosed()) {
+                return false;
+            }
+
+            RegionEllipArc regionEllipArc = curve as RegionEllipArc;
+            if (regionEllipArc == null) {
+                throw new InvalidCastException();
+            }
+
+            if (!CommonTol.EqualDouble(regionEllipArc.m_MajorRadius, m_MajorRadius, tol.equalReal())
+                || !CommonTol.EqualDouble(regionEllipArc.m_MinorRadius, m_MinorRadius, tol.equalReal())
+                || !regionEllipArc.m_Center.isEqualTo(m_Center, tol) ||
+                !regionEllipArc.m_MajorAxis.isParallelTo(m_MajorAxis, tol)
+                || !regionEllipArc.m_MinorAxis.isParallelTo(m_MinorAxis, tol)) {
+                return false;
+            }
+
+            if (!isClosed()) {
+                //Paranoidal fuzzy test. Sometimes check start-end points equality is not enough.
+                RegionPoint2D point = evalPoint((m_Interval.lowerBound() + m_Interval.upperBound()) / 2.0);
+                RegionPoint2D point2 = curve.evalPoint((regionEllipArc.m_Interval.lowerBound() + regionEllipArc.m_Interval.upperBound()) / 2.0);
+                if (!point.isEqualTo(point2, tol)) {
+                    return false;
+                }
+
+                //If start-end points of two arcs not coincide then arcs are not equal
+                RegionPoint2D point3 = new RegionPoint2D();
+                RegionPoint2D point4 = new RegionPoint2D();
+                RegionPoint2D point5 = new RegionPoint2D();
+                RegionPoint2D point6 = new RegionPoint2D();
+                hasStartPoint(ref point3);
+                hasEndPoint(ref point4);
+                curve.hasStartPoint(ref point5);
+                curve.hasEndPoint(ref point6);
+                if ((point3.isEqualTo(point5, tol) && point4.isEqualTo(point6, tol)) ||
+                    (point3.isEqualTo(point6, tol) && point4.isEqualTo(point5, tol))) {
+                    return true;
+                }
+
+                return false;
+            }
+
+            return true;
+        }
+
+        public override bool isFullyOverlappedBy(RegionCurve curve, CommonTol tol = null) {
+            if (!curve.isKindOf(RegionEntity.Type.kEllipArc) && curve.type() != RegionEntity.Type.kCompositeCurve) {
+                return false;
+            }
+
+            if (tol == null) {
+                tol = CommonTol.GTol;
+            }
+
+            RegionExtents regionExtents = curve.getOrthoExtents();
+            RegionExtents regionExtents2 = getOrthoExtents();
+            // A closed arc is never reported as fully overlapped by another curve, so this returns
+            // false for it.
+            if (isClosed() || !regionExtents.contains(regionExtents2, tol.equalPoint())) {
+                return false;
+            }
+
+            try {
+                if (curve.isKindOf(RegionEntity.Type.kEllipArc)) {
+                    RegionEllipArc regionEllipArc = curve as RegionEllipArc;
+                    if (regionEllipArc == null) {
+                        throw new InvalidCastException();
+                    }
+
+                    if (!CommonTol.EqualDouble(m_MajorRadius, regionEllipArc.m_MajorRadius, tol.equalPoint())
+                        || !CommonTol.EqualDouble(m_MinorRadius, regionEllipArc.m_MinorRadius, tol.equalPoint()) ||
+                        !m_Center.isEqualTo(regionEllipArc.m_Center, tol) || !m_MajorAxis.isParallelTo(regionEllipArc.m_MajorAxis, tol)
+                        || !m_MinorAxis.isParallelTo(regionEllipArc.m_MinorAxis, tol)) {
+                        return false;
+                    }
+
+                    if (curve.isClosed()) {
+                        return true;
+                    }
+
+                    RegionInterval regionInterval = new RegionInterval();
+                    RegionInterval regionInterval2 = new RegionInterval();
+                    getInterval(ref regionInterval);
+                    regionEllipArc.getInterval(ref regionInterval2);
+                    double param = (regionInterval.lowerBound() + regionInterval.upperBound()) / 2.0;
+                    // The midpoint and both end points of this arc must all map inside the other
+                    // arc's interval.
+                    double num = regionEllipArc.paramOf(evalPoint(param), tol);
+                    if (!regionInterval2.contains(num)) {
+                        return false;
+                    }
+
+                    num = regionEllipArc.paramOf(startPoint(), tol);
+                    if (!regionInterval2.contains(num)) {
+                        return false;
+                    }
+
+                    num = regionEllipArc.paramOf(endPoint(), tol);
+                    if (!regionInterval2.contains(num)) {
+                        return false;
+                    }
+
+                    return true;
+                }
+
+                RegionCompositeCurve regionCompositeCurve = curve as RegionCompositeCurve;
+                if (regionCompositeCurve == null) {
+                    throw new InvalidCastException();
+                }
+
+                CommonArray<object> curveList = new CommonArray<object>();
+                regionCompositeCurve.getCurveList(ref curveList);
+                for (int i = 0; i < curveList.size(); i++) {
+                    RegionCurve regionCurve = curveList[i] as RegionCurve;
+                    if (regionCurve == null) {
+                        throw new NullReferenceException();
+                    }
+
+                    if (isFullOverlapWith(regionCurve, tol)) {
+                        return true;
+                    }
+                }
+
+                return false;
+            }
+            catch {
+                throw new InvalidOperationException();
+            }
+        }
+
+        public override bool isPeriodic(ref double period) {
+            period = 2.0 * Math.PI;
+            return true;
+        }
+
+        public override bool isEqualTo(RegionEntity entity, CommonTol tol = null) {
+            if (this == entity) {
+                return true;
+            }
+
+            if (tol == null) {
+                tol = CommonTol.GTol;
+            }
+
+            if (type() != entity.type()) {
+                return false;
+            }
+
+            RegionEllipArc regionEllipArc = entity as RegionEllipArc;
+            if (regionEllipArc == null) {
+                throw new InvalidCastException();
+            }
+
+            if (regionEllipArc.m_Center.isEqualTo(m_Center, tol) && regionEllipArc.m_MajorAxis.isEqualTo(m_MajorAxis, tol) &&
+                regionEllipArc.m_MinorAxis.isEqualTo(m_MinorAxis, tol)
+                && CommonTol.EqualDouble(regionEllipArc.m_MajorRadius, m_MajorRadius, tol.equalReal()) &&
+                CommonTol.EqualDouble(regionEllipArc.m_MinorRadius, m_MinorRadius, tol.equalReal())
+                && CommonTol.EqualDouble(m_Interval.lowerBound(), regionEllipArc.m_Interval.lowerBound(), tol.equalReal()) &&
+                CommonTol.EqualDouble(m_Interval.upperBound(), regionEllipArc.m_Interval.upperBound(), tol.equalReal())) {
+                return true;
+            }
+
+            return false;
+        }
+
+        public override double getClosestPointTo(RegionPoint2D point, CommonTol tol = null) {
+            RegionCurve regionCurve = Copy() as RegionCurve;
+            if (regionCurve == null) {
+                throw new InvalidCastException();
+            }
+
+            double result;
+            RegionPointOnCurve closePoint = new RegionPointOnCurve(regionCurve);
+            if (tol == null) {
+                tol = CommonTol.GTol;
+            }
+
+            // The normal-point search can fail for an open arc when no foot of the perpendicular
+            // lies on it. Then the nearer end is used.
+            if (!getNormalPointEx(point, ref closePoint, tol, false)) {
+                RegionUtil.miniAssert(!isClosed());
+                RegionInterval regionInterval = new RegionInterval();
+                RegionPoint2D remotePoint = new RegionPoint2D();
+                RegionPoint2D remotePoint2 = new RegionPoint2D();
+                getInterval(regionInterval, ref remotePoint, ref remotePoint2);
+                result = ((remotePoint.distanceTo(point) < remotePoint2.distanceTo(point))
+                    ? regionInterval.lowerBound()
+                    : regionInterval.upperBound());
+            }
+            else if (!isClosed()) {
+                result = closePoint.parameter();
+                double num = point.distanceTo(closePoint.point());
+                RegionInterval regionInterval2 = new RegionInterval();
+                RegionPoint2D remotePoint3 = new RegionPoint2D();
+                RegionPoint2D remotePoint4 = new RegionPoint2D();
+                getInterval(regionInterval2, ref remotePoint3, ref remotePoint4);
+                // For an open arc an end point can be closer than the foot of the perpendicular,
+                // so both ends are checked.
+                if (remotePoint3.distanceTo(point) < num) {
+                    result = regionInterval2.lowerBound();
+                    num = remotePoint3.distanceTo(point);
+                }
+
+                if (remotePoint4.distanceTo(point) < num) {
+                    result = regionInterval2.upperBound();
+                }
+            }
+            else {
+                result = closePoint.parameter();
+            }
+
+            return result;
+        }
+
+        public override RegionPoint2D evalPoint(double param) {
+            return m_Center + m_MajorRadius * Math.Cos(param) * m_MajorAxis +
+                m_MinorRadius * Math.Sin(param) * m_MinorAxis;
+        }
+
+        public override RegionPoint2D evalPoint(double param, int numDeriv, ref CommonArray<RegionVector2D> derivArray) {
+            if (derivArray != null) {
+                derivArray.clear();
+            }
+
+            RegionPoint2D result = evalPoint(param);
+            RegionVector2D regionVector2D = m_MajorRadius * m_MajorAxis;
+            RegionVector2D regionVector2D2 = m_MinorRadius * m_MinorAxis;
+            double num = Math.Cos(param);
+            double num2 = Math.Sin(param);
+            // The null check comes after derivArray would already have been used, so a null
+            // argument fails here with NullReferenceException.
+            if (derivArray == null) {
+                throw new NullReferenceException();
+            }
+
+            if (numDeriv > 0) {
+                // The first derivative is -sin*A + cos*B. The second is -P(t) + center.
+                RegionVector2D item = (0.0 - num2) * regionVector2D + num * regionVector2D2;
+                derivArray.append(item);
+            }
+
+            if (numDeriv > 1) {
+                RegionVector2D item2 = (0.0 - num) * regionVector2D - num2 * regionVector2D2;
+                derivArray.append(item2);
+            }
+
+            return result;
+        }
+
+        private static void getEllipticArcPoints(RegionPoint2D center, RegionVector2D majorAxis, RegionVector2D minorAxis,
+            double startParam, double paramDetla, int num, ref CommonArray<RegionPoint2D> pointArray) {
+            // Appends num points after any already present. cos and sin are advanced by the
+            // angle-addition formulas, so each step costs a few multiplies and no trigonometric
+            // calls, at the price of rounding that builds up over many steps.
+            int num2 = pointArray.size();
+            pointArray.resize(num2 + num, new RegionPoint2D());
+            pointArray.at(num2);
+            int num3 = num2;
+            double num4 = startParam;
+            double num5 = Math.Cos(paramDetla);
+            double num6 = Math.Sin(paramDetla);
+            double num7 = Math.Cos(num4);
+            double num8 = Math.Sin(num4);
+            while (num-- != 0) {
+                pointArray[num3] = center + majorAxis * num7 + minorAxis * num8;
+                num3++;
+                double num9 = num7;
+                num7 = num7 * num5 - num8 * num6;
+                num8 = num9 * num6 + num8 * num5;
+            }
+        }
+
+        private static void getEllipticArcPoints(RegionPoint2D center, RegionVector2D majorAxis, RegionVector2D minorAxis,
+            double startParam, double paramDetla, int num, ref CommonArray<RegionPoint2D> pointArray,
+            ref CommonArray<double> paramArray) {
+            int num2 = pointArray.size();
+            pointArray.resize(num2 + num, new RegionPoint2D());
+            pointArray.at(num2);
+            int num3 = num2;
+            paramArray.reserve(0);
+            double num4 = startParam;
+            double num5 = Math.Cos(paramDetla);
+            double num6 = Math.Sin(paramDetla);
+            double num7 = Math.Cos(num4);
+            double num8 = Math.Sin(num4);
+            while (num-- != 0) {
+                pointArray[num3] = center + majorAxis * num7 + minorAxis * num8;
+                num3++;
+                double num9 = num7;
+                num7 = num7 * num5 - num8 * num6;
+                num8 = num9 * num6 + num8 * num5;
+                paramArray.append(num4);
+                num4 += paramDetla;
+            }
+        }
+
+        private static void getEllipticArcPoints(RegionPoint2D center, RegionVector2D majorAxis, RegionVector2D minorAxis,
+            int iThread, int numThreads, double startParam, double paramDetla, int num, ref CommonArray<RegionPoint2D> pointArray,
+            ref CommonArray<double> paramArray) {
+            // Splits num points into equal chunks per thread. The last thread takes the remainder.
+            // For example, 10 points over 4 threads gives chunks of 3, 3, 3 and 1.
+            int num2 = (int)Math.Ceiling((double)num / (double)numThreads);
+            int num3 = iThread * num2;
+            if (iThread == numThreads - 1 && num2 * numThreads < num) {
+                num2 = num - num3;
+            }
+
+            // The chunk start ignores startParam and begins at num3*paramDetla.
+            double startParam2 = (double)num3 * paramDetla;
+            getEllipticArcPoints(center, majorAxis, minorAxis, startParam2, paramDetla, num2, ref pointArray, ref paramArray);
+        }
+
+        private static void getEllipticArcPoints(RegionPoint2D center, RegionVector2D majorAxis, RegionVector2D minorAxis,
+            int iThread, int numThreads, double startParam, double paramDetla, int num, ref CommonArray<RegionPoint2D> pointArray) {
+            int num2 = (int)Math.Ceiling((double)num / (double)numThreads);
+            int num3 = iThread * num2;
+            if (iThread == numThreads - 1 && num2 * numThreads < num) {
+                num2 = num - num3;
+            }
+
+            double startParam2 = (double)num3 * paramDetla;
+            getEllipticArcPoints(center, majorAxis, minorAxis, startParam2, paramDetla, num2, ref pointArray);
+        }
+
+        public override double length(double fromParam, double toParam, double tol = 1E-06) {
+            // Reversed bounds are swapped only for a closed arc. On an open arc they pass through
+            // unchanged.
+            if (toParam < fromParam && isClosed()) {
+                RegionUtil.SWAP(ref fromParam, ref toParam);
+            }
+
+            double num = 0.0;
+            if (isCircular()) {
+                // Circular case: length = angle * radius.
+                num = (toParam - fromParam) * m_MinorRadius;
+            }
+            else {
+                CommonArray<RegionPoint2D> pointArray = new CommonArray<RegionPoint2D>();
+                CommonArray<double> paramArray = new CommonArray<double>();
+                getSamplePoints(fromParam, toParam, tol, ref pointArray, ref paramArray);
+                for (int i = 0; i < pointArray.size() - 1; i++) {
+                    double num2 = paramArray[i + 1] - paramArray[i];
+                    // Treats each chord as a circular arc. chord * d/(2 sin(d/2)) gives that arc's
+                    // length, which is closer to the true length than the chord alone.
+                    num += pointArray[i].distanceTo(pointArray[i + 1]) * num2 / (2.0 * Math.Sin(num2 / 2.0));
+                }
+            }
+
+            return num;
+        }
+
+        public override double paramAtLength(double datumParam, double length, bool bPositiveParamDir, double tol) {
+            if (CommonTol.isZero(length, 1e-10)) {
+                return datumParam;
+            }
+
+            // Walks along the curve in fixed angular steps until the requested distance is used
+            // up. The final correction adds the leftover distance, in length units, to the
+            // parameter, so it is only approximate.
+            double num = maxArcStepAngle(tol);
+            double num2;
+            double num3 = length;
+            double num4 = datumParam;
+            RegionPoint2D remotePoint = evalPoint(datumParam);
+            if (bPositiveParamDir) {
+                do {
+                    num4 += num;
+                    RegionPoint2D point = evalPoint(num4);
+                    num2 = point.distanceTo(remotePoint);
+                    remotePoint = point;
+                    num3 -= num2;
+                } while (num3 > 0.0);
+                if (num3 < 0.0) {
+                    num4 -= num3;
+                }
+            }
+            else {
+                do {
+                    num4 -= num;
+                    RegionPoint2D point2 = evalPoint(num4);
+                    num2 = point2.distanceTo(remotePoint);
+                    remotePoint = point2;
+                    num3 -= num2;
+                } while (num3 > 0.0);
+                if (num3 < 0.0) {
+                    num4 += num3;
+                }
+            }
+
+            return num4;
+        }
+
+        public override void getSamplePoints(double fromParam, double toParam, double approxEps,
+            ref CommonArray<RegionPoint2D> pointArray) {
+            CommonArray<double> paramArray = null;
+            getSamplePoints(fromParam, toParam, approxEps, ref pointArray, ref paramArray);
+        }
+
+        public override void getSamplePoints(double fromParam, double toParam, double approxEps,
+            ref CommonArray<RegionPoint2D> pointArray, ref CommonArray<double> paramArray) {
+            double num = toParam - fromParam;
+            bool flag = CommonTol.isZero(num);
+            if (flag) {
+                if (isInBound(ref fromParam)) {
+                    pointArray.append(evalPoint(fromParam));
+                    if (paramArray != null) {
+                        paramArray.append(fromParam);
+                    }
+                }
+
+                return;
+            }
+
+            if (isInBound(ref fromParam) && isInBound(ref toParam)) {
+                //arc CCW direction
+                if ((!flag && CommonTol.EqualDouble(fromParam, toParam)) || toParam < fromParam) {
+                    double num2 = 0.0;
+                    if (isPeriodic(ref num2)) {
+                        toParam += num2;
+                    }
+                }
+
+                if (toParam < fromParam + 1e-9) {
+                    toParam += 2.0 * Math.PI;
+                }
+
+                // Steps are taken from the original span num, not from the wrapped toParam, so a
+                // reversed request samples a negative span.
+                double num3 = num;
+                double num4 = maxArcStepAngle(approxEps);
+                // Number of steps is ceil(span/maxStep). For example, a span of pi with a pi/16
+                // step gives 16 steps and 17 points.
+                int num5 = (int)Math.Ceiling(Math.Abs(num3) / num4);
+                if (num5 != 0) {
+                    num3 /= (double)num5;
+                }
+
+                num5++;
+                RegionVector2D majorAxis = m_MajorRadius * m_MajorAxis;
+                RegionVector2D minorAxis = m_MinorRadius * m_MinorAxis;
+                if (paramArray != null) {
+                    getEllipticArcPoints(
+                        m_Center,
+                        majorAxis,
+                        minorAxis,
+                        fromParam,
+                        num3,
+                        num5,
+                        ref pointArray,
+                        ref paramArray);
+                }
+                else {
+                    getEllipticArcPoints(
+                        m_Center,
+                        majorAxis,
+                        minorAxis,
+                        fromParam,
+                        num3,
+                        num5,
+                        ref pointArray);
+                }
+
+                // For a full turn the last point is forced to equal the first exactly, so the
+                // polyline closes despite rounding. The param array repeats its last value.
+                if (CommonTol.EqualDouble(num, 2.0 * Math.PI) && !pointArray.First().isEqualTo(pointArray.Last())) {
+                    pointArray.append(pointArray.First());
+                    if (paramArray != null) {
+                        paramArray.append(paramArray.Last());
+                    }
+                }
+            }
+        }
+
+        public override void getSamplePoints(int numSamplePoints, ref CommonArray<RegionPoint2D> pointArray) {
+            if (numSamplePoints < 1) {
+                pointArray.resize(0, new RegionPoint2D());
+                return;
+            }
+
+            pointArray.clear();
+            // The start point is appended, and then getEllipticArcPoints appends num points
+            // beginning at the same start. The sequence therefore begins with a duplicate and ends
+            // one step short of the end.
+            pointArray.append(startPoint());
+            if (numSamplePoints > 1) {
+                int num = numSamplePoints - 1;
+                double paramDetla = m_Interval.length() / (double)num;
+                RegionVector2D majorAxis = m_MajorRadius * m_MajorAxis;
+                RegionVector2D minorAxis = m_MinorRadius * m_MinorAxis;
+                getEllipticArcPoints(m_Center, majorAxis, minorAxis, m_Interval.lowerBound(), paramDetla, num, ref pointArray);
+                if (isClosed() && !pointArray.First().isEqualTo(pointArray.Last())) {
+                    pointArray.append(pointArray.First());
+                }
+            }
+        }
+
+        //This method was implemented for approximation of an ellipse with circles
+        public bool approxWithArcs(int numOfArcs, ref CommonArray<RegionCircArc> arcs) {
+            CommonArray<RegionPoint2D> commonArray = new CommonArray<RegionPoint2D>();
+            if (isCircular()) {
+                getSamplePoints(numOfArcs, ref commonArray);
+            }
+            else {
+                RegionLineSeg regionLineSeg = new RegionLineSeg();
+                RegionLineSeg regionLineSeg2 = new RegionLineSeg();
+                RegionLine regionLine = new RegionLine();
+                RegionLine regionLine2 = new RegionLine();
+                RegionPoint2D point = new RegionPoint2D();
+                RegionPoint2D remotePoint = new RegionPoint2D();
+                RegionPoint2D regionPoint2D = new RegionPoint2D();
+                RegionPoint2D point2 = new RegionPoint2D();
+                // Builds a quarter of the ellipse from numOfArcs/4 circular arcs. At least two per
+                // quadrant are needed, so numOfArcs below 8 returns false.
+                int num = numOfArcs / 4;
+                if (num < 2) {
+                    return false;
+                }
+
+                // The rest of this construction works in the ellipse's own frame, where the center
+                // is at the origin. The final transform maps it back, and passing a point where a
+                // direction is expected relies on that.
+                point = center() + m_MinorAxis * m_MinorRadius;
+                remotePoint = center() - m_MinorAxis * m_MinorRadius;
+                regionLineSeg.set(startPoint(), center());
+                regionLineSeg2.set(startPoint(), m_MinorAxis * m_MinorRadius);
+                double num2 = regionLineSeg2.length() / (double)num;
+                double num3 = regionLineSeg.length() / (double)num;
+                commonArray.append(startPoint());
+                for (int i = 1; i < num; i++) {
+                    // Classic construction: rays from the opposite end of the minor axis meet rays
+                    // through the divided side. The intersections give points on the quarter
+                    // ellipse.
+                    regionLine.set(regionLineSeg.evalPoint(num3 * (double)i), remotePoint);
+                    regionLine2.set(regionLineSeg2.evalPoint(num2 * (double)i), point);
+                    if (!regionLine2.intersectWith(regionLine, ref regionPoint2D)) {
+                        return false;
+                    }
+
+                    commonArray.append(regionPoint2D);
+                }
+
+                commonArray.append(point);
+                numOfArcs = (commonArray.size() - 1) * 4;
+                arcs.resize(numOfArcs, new RegionCircArc());
+                RegionLineSeg regionLineSeg3 = new RegionLineSeg();
+                RegionPoint2D lineMid = new RegionPoint2D();
+                RegionLine regionLine3 = new RegionLine();
+                RegionLine regionLine4 = new RegionLine();
+                double rad = 0.0;
+                double num4 = 0.0;
+                RegionVector2D refVec = new RegionVector2D();
+                // Each arc's center lies on the perpendicular bisector of its chord and on the
+                // line through the previous center. This keeps neighbouring arcs tangent.
+                regionLineSeg3.set(commonArray[num], commonArray[num - 1]);
+                lineMid = regionLineSeg3.midPoint();
+                regionLine4.set(lineMid, regionLineSeg3.direction().perpVector());
+                regionLine3.set(point, m_MinorAxis);
+                if (!regionLine4.intersectWith(regionLine3, ref point2)) {
+                    return false;
+                }
+
+                rad = point2.distanceTo(commonArray[num - 1]);
+                num4 = m_MinorAxis.angleTo(commonArray[num - 1] - point2);
+                refVec = commonArray[num - 1] - point2;
+                arcs[num - 1] = new RegionCircArc(point2, rad, 0.0, num4, refVec);
+                arcs[num - 1].endPoint();
+                arcs[num - 1].startPoint();
+                for (int j = num - 1; j > 1; j--) {
+                    regionLineSeg3.set(commonArray[j], commonArray[j - 1]);
+                    lineMid = regionLineSeg3.midPoint();
+                    regionLine4.set(lineMid, regionLineSeg3.direction().perpVector());
+                    regionLine3.set(commonArray[j], arcs[j].center());
+                    if (!regionLine4.intersectWith(regionLine3, ref point2)) {
+                        return false;
+                    }
+
+                    rad = point2.distanceTo(commonArray[j - 1]);
+                    num4 = (commonArray[j - 1] - point2).angleTo(commonArray[j] - point2);
+                    refVec = commonArray[j - 1] - point2;
+                    arcs[j - 1] = new RegionCircArc(point2, rad, 0.0, num4, refVec);
+                    arcs[j - 1].endPoint();
+                    arcs[j - 1].startPoint();
+                }
+
+                regionLine4.set(commonArray[0], m_MajorAxis);
+                regionLine3.set(commonArray[1], arcs[1].center());
+                if (!regionLine4.intersectWith(regionLine3, ref point2)) {
+                    return false;
+                }
+
+                rad = point2.distanceTo(commonArray[1]);
+                num4 = m_MajorAxis.angleTo(commonArray[1] - point2);
+                refVec = new RegionVector2D(m_MajorAxis);
+                arcs[0] = new RegionCircArc(point2, rad, 0.0, num4, refVec);
+                arcs[0].endPoint();
+                arcs[0].startPoint();
+                double radius = arcs[0].radius();
+                arcs[2].radius();
+                double angle = arcs[2].refVec().angleTo(m_MajorAxis);
+                RegionLine regionLine5 = new RegionLine(arcs[2].center(), arcs[2].refVec());
+                RegionLine second = new RegionLine(center(), m_MajorAxis);
+                RegionPoint2D point3 = new RegionPoint2D();
+                RegionPoint2D point4 = arcs[0].center();
+                if (!regionLine5.intersectWith(second, ref point3)) {
+                    return false;
+                }
+
+                double num5 = arcs[2].startPoint().distanceTo(point3);
+                double num6 = point3.distanceTo(point4);
+                if (CommonTol.isZero(num6)) {
+                    return false;
+                }
+
+                // Sets up a quartic in the cotangent of an angle, then counts roots in (0, pi/2).
+                // The count and angle2 are not used afterwards.
+                double num7 = (radius - num5) / num6 + Math.Cos(angle);
+                double num8 = Math.Sin(angle);
+                double num9 = Math.Sin(Math.PI - angle);
+                double v = num7 * num7 - num9 * num9;
+                double num10 = num8 * num8 + num9 * num9;
+                double num11 = 2.0 * num8 * num9;
+                RegionPolynomial polynomial = new RegionPolynomial(num10 * num10 - num11 * num11, 0.0, -(num11 * num11 + 2.0 * v * num10),
+                    0.0, v * v);
+                CommonArray<double> commonArray2 = new CommonArray<double>();
+                if (!polynomial.getRoots(ref commonArray2)) {
+                    return false;
+                }
+
+                double angle2 = 0.0;
+                int num12 = 0;
+                for (int k = 0; k < commonArray2.size(); k++) {
+                    if (commonArray2[k] != 0.0) {
+                        angle2 = Math.Atan(1.0 / commonArray2[k]);
+                        if (angle2 > 0.0 && angle2 < 1.5707963267949) {
+                            num12++;
+                        }
+                    }
+                }
+
+                RegionCircArc regionCircArc = new RegionCircArc();
+                RegionLine symLine = new RegionLine(center(), m_MinorAxis);
+                RegionVector2D regionVector2D = new RegionVector2D();
+                // Mirrors the first quadrant across the minor axis to fill the second quadrant,
+                // then mirrors the half across the major axis. The target index reverses the order
+                // so the arcs stay in sequence.
+                for (int l = numOfArcs / 4 - 1; l >= 0; l--) {
+                    point2 = arcs[l].center().mirror(symLine);
+                    regionVector2D = arcs[l].endPoint().mirror(symLine) - point2;
+                    int num13 = 2 * (numOfArcs / 4) - l - 1;
+                    regionCircArc.set(point2, arcs[l].radius(), 0.0, arcs[l].endAng() - arcs[l].startAng(), regionVector2D);
+                    // Stores the same regionCircArc object in every slot. Each later set() also
+                    // changes the arcs already stored.
+                    arcs[num13] = regionCircArc;
+                }
+
+                symLine.set(center(), m_MajorAxis);
+                for (int m = numOfArcs / 2 - 1; m >= 0; m--) {
+                    point2 = arcs[m].center().mirror(symLine);
+                    regionVector2D = arcs[m].endPoint().mirror(symLine) - point2;
+                    int num13 = 2 * (numOfArcs / 2) - m - 1;
+                    regionCircArc.set(point2, arcs[m].radius(), 0.0, arcs[m].endAng() - arcs[m].startAng(), regionVector2D);
+                    arcs[num13] = regionCircArc;
+                }
+            }
+
+            // Maps the arcs from the ellipse frame to world space. Circular input never enters
+            // this step and is returned with arcs untouched.
+            if (!isCircular()) {
+                RegionMatrix2D regionMatrix2D = new RegionMatrix2D(m_Center, m_MajorAxis, m_MinorAxis);
+                if (!regionMatrix2D.isIdentity()) {
+                    for (int n = 0; n < numOfArcs; n++) {
+                        arcs[n].transformBy(regionMatrix2D);
+                    }
+                }
+            }
+
+            return true;
+        }
+
+        public bool intersectWith(RegionLinearEnt linearCurve, ref int intNum, ref RegionPoint2D point1,
+            ref RegionPoint2D point2, CommonTol tol = null) {
+            RegionMatrix2D regionMatrix2D = new RegionMatrix2D(m_Center, m_MajorAxis, m_MinorAxis);
+            RegionMatrix2D regionMatrix2D2 = new RegionMatrix2D(regionMatrix2D);
+            regionMatrix2D2.invert();
+            RegionLinearEnt regionLinearEnt = linearCurve.Copy() as RegionLinearEnt;
+            if (regionLinearEnt == null) {
+                throw new InvalidCastException();
+            }
+
+            if (tol == null) {
+                tol = CommonTol.GTol;
+            }
+
+            // Works in the ellipse frame, where the curve is x^2/a^2 + y^2/b^2 = 1. Every hit
+            // found there is mapped back and checked against both the segment and the arc range.
+            regionLinearEnt.transformBy(regionMatrix2D2);
+            intNum = 0;
+            double num = m_MajorRadius * m_MajorRadius;
+            double num2 = m_MinorRadius * m_MinorRadius;
+            double param = 0.0;
+            // A vertical line cannot use the slope form. It meets the ellipse at x = const, where
+            // y = +/- b*sqrt(1 - x^2/a^2).
+            if (regionLinearEnt.direction().isParallelTo(RegionVector2D.kYAxis())) {
+                point1.x = (point2.x = regionLinearEnt.pointOnLine().x);
+                if (CommonTol.EqualDouble(Math.Abs(point1.x), m_MajorRadius)) {
+                    point1.y = (point2.y = 0.0);
+                    point1.transformBy(regionMatrix2D);
+                    if (linearCurve.isOn(point1) && isOn(point1, ref param)) {
+                        intNum++;
+                    }
+                }
+                else if (Math.Abs(point1.x) < m_MajorRadius) {
+                    double num3 = Math.Sqrt(num2 - num2 * point1.x * point1.x / num);
+                    point1.y = num3;
+                    point1.transformBy(regionMatrix2D);
+                    if (linearCurve.isOn(point1) && isOn(point1, ref param)) {
+                        intNum++;
+                    }
+
+                    point2.y = 0.0 - num3;
+                    point2.transformBy(regionMatrix2D);
+                    if (linearCurve.isOn(point2) && isOn(point2, ref param)) {
+                        intNum++;
+                        // If only the second candidate survives, it is moved into point1 so that
+                        // point1 always holds the first valid hit.
+                        if (intNum == 1) {
+                            point1 = new RegionPoint2D(point2);
+                        }
+                    }
+                }
+            }
+            else {
+                double num4 = regionLinearEnt.direction().y / regionLinearEnt.direction().x;
+                double num5 = regionLinearEnt.pointOnLine().y - regionLinearEnt.pointOnLine().x * num4;
+                double num6 = num5 * num5;
+                double num7 = num4 * num4;
+                // Substitutes y = kx + m into the ellipse equation, which gives (b^2 + a^2k^2)x^2
+                // + 2a^2km x + a^2(m^2 - b^2) = 0.
+                double num8 = num2 + num * num7;
+                double num9 = 2.0 * num4 * num5 * num;
+                double num10 = num * (num6 - num2);
+                double num11 = num9 * num9 - 4.0 * num8 * num10;
+                if (CommonTol.isZero(num11)) {
+                    point1.x = (0.0 - num9) / (2.0 * num8);
+                    point1.y = regionLinearEnt.pointOnLine().y + num4 * (point1.x - regionLinearEnt.pointOnLine().x);
+                    point1.transformBy(regionMatrix2D);
+                    if (linearCurve.isOn(point1) && isOn(point1, ref param)) {
+                        intNum++;
+                    }
+                }
+                else if (num11 > 0.0) {
+                    point1.x = (0.0 - num9 + Math.Sqrt(num11)) / (2.0 * num8);
+                    point1.y = regionLinearEnt.pointOnLine().y + num4 * (point1.x - regionLinearEnt.pointOnLine().x);
+                    point1.transformBy(regionMatrix2D);
+                    if (linearCurve.isOn(point1) && isOn(point1, ref param)) {
+                        intNum++;
+                    }
+
+                    point2.x = (0.0 - num9 - Math.Sqrt(num11)) / (2.0 * num8);
+                    point2.y = regionLinearEnt.pointOnLine().y + num4 * (point2.x - regionLinearEnt.pointOnLine().x);
+                    point2.transformBy(regionMatrix2D);
+                    if (linearCurve.isOn(point2) && isOn(point2, ref param)) {
+                        intNum++;
+                        if (intNum == 1) {
+                            point1 = new RegionPoint2D(point2);
+                        }
+                    }
+                }
+                else {
+                    // A negative discriminant means the line misses the ellipse. No intersection
+                    // is possible.
+                    regionLinearEnt = null;
+                    return false;
+                }
+            }
+
+            regionLinearEnt = null;
+            return intNum > 0;
+        }
+
+        public bool getTangentPointTo(RegionPoint2D remotePoint, ref int tangentNum, ref RegionPoint2D point1,
+            ref RegionPoint2D point2, CommonTol tol = null) {
+            if (tol == null) {
+                tol = CommonTol.GTol;
+            }
+
+            RegionEllipArc regionEllipArc = new RegionEllipArc(m_Center, m_MajorAxis, m_MinorAxis, m_MajorRadius, m_MinorRadius);
+            if (regionEllipArc.isOn(remotePoint)) {
+                tangentNum = 1;
+                point1 = remotePoint;
+                return true;
+            }
+
+            if (regionEllipArc.isInside(remotePoint)) {
+                tangentNum = 0;
+                return false;
+            }
+
+            double num = m_MajorRadius;
+            double num2 = m_MinorRadius;
+            // The focal distance, sqrt(a^2 - b^2). For example, a = 5 and b = 3 give c = 4.
+            double num3 = Math.Sqrt(num * num - num2 * num2);
+            if (CommonTol.EqualDouble(num, num2)) {
+                num3 = 0.0;
+            }
+
+            RegionPoint2D remotePoint2;
+            RegionPoint2D remotePoint3;
+            if (remotePoint.distanceTo(m_Center - num3 * m_MajorAxis) < remotePoint.distanceTo(m_Center + num3 * m_MajorAxis)) {
+                remotePoint2 = m_Center + num3 * m_MajorAxis;
+                remotePoint3 = m_Center - num3 * m_MajorAxis;
+            }
+            else {
+                remotePoint2 = m_Center - num3 * m_MajorAxis;
+                remotePoint3 = m_Center + num3 * m_MajorAxis;
+            }
+
+            // Focal construction: the circle about the outside point through one focus meets the
+            // circle of radius 2a about the other focus at two points. Each tangent point lies on
+            // the line from that second focus to one of those points.
+            RegionCircArc regionCircArc = new RegionCircArc(remotePoint, remotePoint.distanceTo(remotePoint3));
+            RegionCircArc regionCircArc2 = new RegionCircArc(remotePoint2, 2.0 * num);
+            RegionPoint2D point = new RegionPoint2D();
+            RegionPoint2D point2 = new RegionPoint2D();
+            // Exactly two tangent points are expected from an outside point. Any that fail the
+            // ellipse test reduce the count, and only a count of two returns true.
+            if (regionCircArc.intersectWith(regionCircArc2, ref tangentNum, ref point, ref point2, tol) && tangentNum == 2) {
+                RegionPoint2D remotePoint4 = remotePoint3 + (point - remotePoint3) * 0.5;
+                RegionLine regionLine = new RegionLine(remotePoint4, remotePoint);
+                if (!regionLine.intersectWith(new RegionLine(remotePoint2, point), ref point1, tol) || !regionEllipArc.isOn(point1, tol)) {
+                    tangentNum--;
+                }
+
+                remotePoint4 = remotePoint3 + (point2 - remotePoint3) * 0.5;
+                regionLine.set(remotePoint4, remotePoint);
+                if (!regionLine.intersectWith(new RegionLine(remotePoint2, point2), ref point2, tol) || !regionEllipArc.isOn(point2, tol)) {
+                    tangentNum--;
+                }
+            }
+
+            return tangentNum == 2;
+        }
+
+        public void setCenter(RegionPoint2D center) {
+            m_Center = new RegionPoint2D(center);
+        }
+
+        public void setMinorRadius(double radius) {
+            m_MinorRadius = radius;
+        }
+
+        public void setMajorRadius(double radius) {
+            m_MajorRadius = radius;
+        }
+
+        public void setAxes(RegionVector2D majorAxis, RegionVector2D minorAxis) {
+            m_MajorAxis = majorAxis.normal();
+            m_MinorAxis = minorAxis.normal();
+        }
+
+        public void setAngles(double startAngle, double endAngle) {
+            m_Interval.set(startAngle, endAngle);
+            normalizeIntervalIfRequired();
+        }
+
+        public void set(RegionPoint2D center, RegionVector2D majorAxis, RegionVector2D minorAxis, double majorRadius, double minorRadius) {
+            setInterval();
+            m_Center = new RegionPoint2D(center);
+            m_MajorAxis = majorAxis.normal();
+            m_MinorAxis = minorAxis.normal();
+            m_MajorRadius = majorRadius;
+            m_MinorRadius = minorRadius;
+        }
+
+        public void set(RegionPoint2D center, RegionVector2D majorAxis, RegionVector2D minorAxis, double majorRadius, double minorRadius, double startAngle, double endAngle) {
+            m_Center = new RegionPoint2D(center);
+            m_MajorAxis = majorAxis.normal();
+            m_MinorAxis = minorAxis.normal();
+            m_MajorRadius = majorRadius;
+            m_MinorRadius = minorRadius;
+            m_Interval.set(startAngle, endAngle);
+            normalizeIntervalIfRequired();
+        }
+
+        public void set(RegionCircArc sourceCircArc) {
+            m_MajorRadius = (m_MinorRadius = sourceCircArc.radius());
+            m_Center = new RegionPoint2D(sourceCircArc.center());
+            m_Interval.set(sourceCircArc.startAng(), sourceCircArc.endAng());
+            normalizeIntervalIfRequired();
+            m_MajorAxis = sourceCircArc.refVec().normal();
+            // A clockwise circle gets a negated minor axis, so that increasing parameters follow
+            // its direction.
+            m_MinorAxis = (sourceCircArc.isClockWise() ? (-m_MajorAxis.perpVector()) : m_MajorAxis.perpVector());
+        }
+
+        public bool isCircular(CommonTol tol = null) {
+            if (tol == null) {
+                tol = CommonTol.GTol;
+            }
+
+            return CommonTol.EqualDouble(m_MajorRadius, m_MinorRadius, tol.equalReal());
+        }
+
+        public bool isClockWise() {
+            // The arc is clockwise when the minor axis points against the CCW perpendicular of the
+            // major axis.
+            return m_MinorAxis.dotProduct(m_MajorAxis.perpVector()) < 0.0;
+        }
+
+        public RegionPoint2D center() {
+            return m_Center;
+        }
+
+        public double majorRadius() {
+            return m_MajorRadius;
+        }
+
+        public double minorRadius() {
+            return m_MinorRadius;
+        }
+
+        public RegionVector2D majorAxis() {
+            return m_MajorAxis;
+        }
+
+        public RegionVector2D minorAxis() {
+            return m_MinorAxis;
+        }
+
+        public double startAng() {
+            return m_Interval.lowerBound();
+        }
+
+        public double endAng() {
+            return m_Interval.upperBound();
+        }
+
+        public RegionPoint2D startPoint() {
+            return evalPoint(m_Interval.lowerBound());
+        }
+
+        public RegionPoint2D endPoint() {
+            return evalPoint(m_Interval.upperBound());
+        }
+
+        public bool isValid() {
+            return !CommonTol.isZero(m_MajorRadius)
+                && !CommonTol.isZero(m_MinorRadius);
+        }
+
+        public override int continuityAt(double param) {
+            if (!m_Interval.contains(param)) {
+                return -1;
+            }
+
+            return 2;
+        }
+
+        public override bool isInBound(ref double param, CommonTol tol = null) {
+            if (tol == null) {
+                tol = CommonTol.GTol;
+            }
+
+            RegionInterval regionInterval = new RegionInterval();
+            getInterval(ref regionInterval);
+            if (CommonTol.isZero(regionInterval.length(), tol.equalReal())) {
+                return CommonTol.EqualDouble(regionInterval.lowerBound(), param, tol.equalReal());
+            }
+
+            double lowerBound = regionInterval.lowerBound();
+            double upperBound = regionInterval.upperBound();
+            double num = param;
+            CommonTol commonTol = tol;
+            // Changes the point tolerance on the passed tolerance object itself, which may be the
+            // shared global GTol.
+            commonTol.setEqualPoint(0.00001);
+            // End points are matched by position first. This catches parameters that differ from
+            // an end by whole turns or by rounding, and snaps them onto the exact bound.
+            if (startPoint().isEqualTo(evalPoint(param), commonTol)) {
+                param = lowerBound;
+                return true;
+            }
+
+            if (endPoint().isEqualTo(evalPoint(param), commonTol)) {
+                param = upperBound;
+                return true;
+            }
+
+            if (!(num < lowerBound - tol.equalReal()) && !(num > upperBound + tol.equalReal())) {
+                if (num < lowerBound + tol.equalReal()) {
+                    param = lowerBound;
+                }
+                else if (num > upperBound - tol.equalReal()) {
+                    param = upperBound;
+                }
+
+                return true;
+            }
+
+            // Unwraps by whole turns, at most 30 of them. Anything farther away throws
+            // ArgumentException instead of looping.
+            int num2 = 30;
+            int num3 = 0;
+            while (num > upperBound + tol.equalReal()) {
+                num -= 2.0 * Math.PI;
+                num3++;
+                if (num3 == num2) {
+                    throw new ArgumentException();
+                }
+            }
+
+            num3 = 0;
+            while (num < lowerBound - tol.equalReal()) {
+                num += 2.0 * Math.PI;
+                num3++;
+                if (num3 == num2) {
+                    throw new ArgumentException();
+                }
+            }
+
+            if (num < lowerBound - tol.equalReal() || num > upperBound + tol.equalReal()) {
+                return false;
+            }
+
+            if (num < lowerBound + tol.equalReal()) {
+                param = lowerBound;
+            }
+            else if (num > upperBound - tol.equalReal()) {
+                param = upperBound;
+            }
+            else {
+                param = num;
+            }
+
+            return true;
+        }
+
+        protected override double pullInDomain(double param, RegionInterval refDomain = null) {
+            double period = 0.0;
+            double num = param;
+            RegionInterval regionInterval = ((refDomain != null) ? refDomain : m_Interval);
+            if (!regionInterval.contains(num) && isPeriodic(ref period)) {
+                int num2 = 0;
+                int num3 = 50;
+                double num4 = regionInterval.upperBound() - regionInterval.tolerance();
+                // Shifts only toward domains that extend outside [0, 2pi]. A domain inside that
+                // range leaves the value as it is. The loop stops after 50 periods.
+                while (num > num4 && regionInterval.lowerBound() < 0.0 - regionInterval.tolerance()) {
+                    num -= period;
+                    if (num2 == num3) {
+                        throw new ArgumentException();
+                    }
+
+                    num2++;
+                }
+
+                num2 = 0;
+                double num5 = regionInterval.lowerBound() + regionInterval.tolerance();
+                while (num < num5 && regionInterval.upperBound() > period + regionInterval.tolerance()) {
+                    num += period;
+                    if (num2 == num3) {
+                        throw new ArgumentException();
+                    }
+
+                    num2++;
+                }
+            }
+
+            return num;
+        }
+
+        protected override RegionInterval pullInDomain(RegionInterval interval, RegionInterval refDomain = null) {
+            // The interval passed in is changed in place and also returned.
+            RegionInterval regionInterval = interval;
+            RegionInterval regionInterval2 = ((refDomain != null) ? refDomain : m_Interval);
+            double period = 0.0;
+            if (!regionInterval2.contains(regionInterval) && isPeriodic(ref period)) {
+                // A reversed interval is read as one that wraps past the period, so its upper
+                // bound is moved up one turn.
+                if (regionInterval.lowerBound() > regionInterval.upperBound()) {
+                    regionInterval.setUpper(regionInterval.upperBound() + period);
+                }
+
+                int num = 0;
+                int num2 = 50;
+                double num3 = regionInterval2.upperBound() - regionInterval2.tolerance();
+                while (regionInterval.lowerBound() > num3) {
+                    regionInterval.set(regionInterval.lowerBound() - period, regionInterval.upperBound() - period);
+                    if (num == num2) {
+                        throw new ArgumentException();
+                    }
+
+                    num++;
+                }
+
+                num = 0;
+                double num4 = regionInterval2.lowerBound() + regionInterval2.tolerance();
+                while (regionInterval.upperBound() < num4) {
+                    regionInterval.set(regionInterval.lowerBound() + period, regionInterval.upperBound() + period);
+                    if (num == num2) {
+                        throw new ArgumentException();
+                    }
+
+                    num++;
+                }
+            }
+
+            return regionInterval;
+        }
+
+        private bool recomputeAxes(ref double shiftAngle, CommonTol tol = null) {
+            if (tol == null) {
+                tol = CommonTol.GlobalTol();
+            }
+
+            double num = m_MajorAxis.dotProduct(m_MinorAxis);
+            if (!CommonTol.isZero(num, tol.equalReal())) {
+                RegionVector2D regionVector2D = m_MajorRadius * m_MajorAxis;
+                RegionVector2D regionVector2D2 = m_MinorRadius * m_MinorAxis;
+                double num2 = m_MajorRadius * m_MajorRadius - m_MinorRadius * m_MinorRadius;
+                // Rotating the skewed conjugate axes by s with tan 2s = 2(A·B)/(|A|^2 - |B|^2)
+                // makes them orthogonal. This is the standard conjugate-diameter formula, valid
+                // when both stored axes are unit length.
+                shiftAngle = Math.Atan2(2.0 * num, num2) / 2.0;
+                if (shiftAngle < 0.0) {
+                    shiftAngle += 2.0 * Math.PI;
+                }
+
+                // Records the handedness before rotating, so a mirrored frame keeps its
+                // orientation afterwards.
+                bool flag = m_MajorAxis.x * m_MinorAxis.y - m_MajorAxis.y * m_MinorAxis.x < 0.0;
+                num = Math.Sin(shiftAngle);
+                num2 = Math.Cos(shiftAngle);
+                RegionVector2D regionVector2D3 = num2 * regionVector2D + num * regionVector2D2;
+                RegionVector2D regionVector2D4 = -num * regionVector2D + num2 * regionVector2D2;
+                m_MajorRadius = regionVector2D3.length();
+                m_MinorRadius = regionVector2D4.length();
+                m_MajorAxis = regionVector2D3.normal();
+                m_MinorAxis = regionVector2D4.normal();
+                if (flag) {
+                    m_MinorAxis = -m_MinorAxis;
+                }
+
+                return true;
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// The step angle follows from the sagitta. A chord over angle 2*acos(1 - eps/R) deviates
+        /// by eps from a circle of radius R. For example, eps/R = 0.01 gives about 0.28 rad. The
+        /// result is capped at pi/4 and limited to pi/500 for very small ratios.
+        /// </summary>
+        private double maxArcStepAngle(double approxEps) {
+            double num = Math.Max(m_MajorRadius, m_MinorRadius);
+            double num2 = approxEps / num;
+            if (num2 <= 0.0) {
+                return Math.PI / 16.0;
+            }
+
+            if (num2 < 0.000005) {
+                return Math.PI / 500.0;
+            }
+
+            double d = 1.0 - num2;
+            // Tolerances larger than twice the radius would give acos of a value below -1, so pi/2
+            // is returned instead.
+            if (d <= -1.0) {
+                return 1.5707963267949;
+            }
+
+            double num3 = RegionUtil.icrbArcCos(d) * 2.0;
+            if (num3 > 0.7853981633974483) {
+                return 0.7853981633974483;
+            }
+
+            return num3;
+        }
+
+        private void normalizeIntervalIfRequired() {
+            double num = m_Interval.lowerBound();
+            double num2 = m_Interval.upperBound();
+            // Makes upper >= lower and then moves both bounds by whole turns, so the start lies in
+            // [0, 2pi] or the end is not negative.
+            while (num2 < num) {
+                num2 += 2.0 * Math.PI;
+            }
+
+            if (num > 2.0 * Math.PI) {
+                do {
+                    num -= 2.0 * Math.PI;
+                    num2 -= 2.0 * Math.PI;
+                } while (num > 2.0 * Math.PI);
+            }
+            else if (num2 < 0.0) {
+                do {
+                    num2 += 2.0 * Math.PI;
+                    num += 2.0 * Math.PI;
+                } while (num2 < 0.0);
+            }
+
+            // Snaps a start that is almost zero to exactly 0, so that comparisons with the 0/2pi
+            // seam do not fail by rounding.
+            if (CommonTol.isZero(num)) {
+                num = 0.0;
+            }
+
+            m_Interval.set(num, num2);
+        }
+
+        private bool getNormalPointEx(RegionPoint2D point, ref RegionPointOnCurve pointOnCurve, CommonTol tol = null,
+            bool bUsePointOnCurve = true) {
+            if (tol == null) {
+                tol = CommonTol.GTol;
+            }
+
+            RegionMatrix2D regionMatrix2D = new RegionMatrix2D(new RegionMatrix2D(m_Center, m_MajorAxis, m_MinorAxis));
+            regionMatrix2D.invert();
+            // This aliases the caller's point, so transformBy changes the caller's object.
+            RegionPoint2D regionPoint2D = point;
+            regionPoint2D.transformBy(regionMatrix2D);
+            RegionPoint2D regionPoint2D2 = new RegionPoint2D();
+            if (pointOnCurve == null) {
+                throw new NullReferenceException();
+            }
+
+            if (pointOnCurve.curve() == null) {
+                throw new NullReferenceException();
+            }
+
+            if (pointOnCurve.curve().type() == RegionEntity.Type.kEllipArc) {
+                if (bUsePointOnCurve) {
+                    // The hint point is read before the transform and stays in world space. Later
+                    // distance checks compare it with evalPoint, which is also in world space.
+                    regionPoint2D2 = pointOnCurve.point();
+                }
+                else {
+                    regionPoint2D2 = point;
+                }
+            }
+
+            RegionVector2D regionVector2D = new RegionVector2D(regionPoint2D.x, regionPoint2D.y);
+            if (CommonTol.isZero(regionVector2D.length(), 1e-06)) {
+                pointOnCurve.setParameter(0.0);
+                return true;
+            }
+
+            double num = Math.Atan2(regionPoint2D.y / m_MinorRadius, regionPoint2D.x / m_MajorRadius);
+            if (num < 0.0) {
+                num += 2.0 * Math.PI;
+            }
+
+            isInBound(ref num);
+            double num2 = 0.0;
+            double param = 0.0;
+            bool flag = false;
+            bool flag2 = false;
+            double num3;
+            double num4;
+            // A point on an axis of the ellipse makes the quartic degenerate. The foot is then
+            // taken at the nearer axis vertex.
+            if (regionVector2D.isParallelTo(RegionVector2D.kYAxis(), tol)) {
+                if (num >= 1.5707963267949 && num <= 4.7123889803847) {
+                    num3 = num - 1.5707963267949;
+                    num4 = 4.7123889803847 - num;
+                }
+                else if (num <= 1.5707963267949) {
+                    num3 = 1.5707963267949 - num;
+                    num4 = 1.5707963267949 + num;
+                }
+                else {
+                    num3 = 2.0 * Math.PI - num + 1.5707963267949;
+                    num4 = num - 4.7123889803847;
+                }
+
+                if (pointOnCurve.curve() == null) {
+                    throw new NullReferenceException();
+                }
+
+                if (pointOnCurve.curve().type() == RegionEntity.Type.kEllipArc) {
+                    double num5 = 1.5707963267949;
+                    double param2 = 4.7123889803847;
+                    if (isInBound(ref num5) && isInBound(ref param2)) {
+                        if (regionPoint2D2.distanceTo(evalPoint(num5)) < regionPoint2D2.distanceTo(evalPoint(param2))) {
+                            param = num5;
+                        }
+                        else {
+                            param = param2;
+                        }
+                    }
+                    else if (isInBound(ref num5) && !isInBound(ref param2)) {
+                        param = num5;
+                    }
+                    else if (!isInBound(ref num5) && isInBound(ref param2)) {
+                        param = param2;
+                    }
+
+                    flag2 = true;
+                }
+                else {
+                    if (num3 < num4) {
+                        num2 = 1.5707963267949;
+                        if (isInBound(ref num2)) {
+                            param = num2;
+                        }
+                    }
+                    else {
+                        num2 = 4.7123889803847;
+                        if (isInBound(ref num2)) {
+                            param = num2;
+                        }
+                    }
+
+                    flag2 = true;
+                }
+
+                flag = true;
+            }
+
+            if (regionVector2D.isParallelTo(RegionVector2D.kXAxis(), tol)) {
+                if (num < Math.PI + tol.equalReal()) {
+                    num3 = num;
+                    num4 = Math.PI - num;
+                }
+                else {
+                    num3 = 2.0 * Math.PI - num;
+                    num4 = num - Math.PI;
+                }
+
+                if (pointOnCurve.curve() == null) {
+                    throw new NullReferenceException();
+                }
+
+                if (pointOnCurve.curve().type() == RegionEntity.Type.kEllipArc) {
+                    double num6 = 0.0;
+                    double num7 = Math.PI;
+                    if (isInBound(ref num6) && isInBound(ref num7)) {
+                        if (regionPoint2D2.distanceTo(evalPoint(num6)) < regionPoint2D2.distanceTo(evalPoint(num7))) {
+                            param = num6;
+                        }
+                        else {
+                            param = num7;
+                        }
+                    }
+                    else if (isInBound(ref num6) && !isInBound(ref num7)) {
+                        param = 0.0;
+                    }
+                    else if (!isInBound(ref num6) && isInBound(ref num7)) {
+                        param = num7;
+                    }
+
+                    flag2 = true;
+                }
+                else {
+                    if (num3 < num4) {
+                        num2 = 0.0;
+                        if (isInBound(ref num2)) {
+                            param = num2;
+                        }
+                    }
+                    else {
+                        num2 = Math.PI;
+                        if (isInBound(ref num2)) {
+                            param = num2;
+                        }
+                    }
+
+                    flag2 = true;
+                }
+
+                flag = true;
+            }
+
+            if (!flag) {
+                double num8 = m_MajorRadius * m_MajorRadius;
+                double num9 = m_MinorRadius * m_MinorRadius;
+                double num10 = num8 - num9;
+                double num11 = num10 * num10;
+                double b = (-2.0) * num8 * regionPoint2D.x * num10;
+                // Quartic in x for the feet of the perpendicular from (px, py), derived from the
+                // normal condition with y eliminated. Only real roots inside [-a, a] that lie on
+                // the ellipse within 3e-4 are kept.
+                double b2 = num8 * (num8 * regionPoint2D.x * regionPoint2D.x + num9 * regionPoint2D.y * regionPoint2D.y - num11);
+                double num12 = 2.0 * num8 * num8 * regionPoint2D.x * num10;
+                RegionPolynomial polynomial = new RegionPolynomial((-1.0) * num8 * num8 * num8 * regionPoint2D.x * regionPoint2D.x,
+                    num12, b2, b, num11);
+                CommonArray<double> commonArray = new CommonArray<double>();
+                if (polynomial.getRoots(ref commonArray)) //Polynomial solving
+                {
+                    CommonArray<double> commonArray2 = new CommonArray<double>();
+                    RegionPoint2D regionPoint2D3 = new RegionPoint2D();
+                    for (int i = 0; i < commonArray.size(); i++) {
+                        regionPoint2D3.x = commonArray[i];
+                        if (regionPoint2D3.x < 0.0 - m_MajorRadius || regionPoint2D3.x > m_MajorRadius) {
+                            continue;
+                        }
+
+                        // Recovers y from the normal condition, y = -b^2*py*x / ((a^2 - b^2)x -
+                        // a^2*px), so each x gives exactly one foot.
+                        regionPoint2D3.y = (0.0 - num9) * regionPoint2D.y * regionPoint2D3.x / (num10 * regionPoint2D3.x - num8 * regionPoint2D.x);
+                        if (!CommonTol.isZero(regionPoint2D3.x * regionPoint2D3.x / num8 + regionPoint2D3.y * regionPoint2D3.y / num9 - 1.0,
+                                0.0003)) {
+                            continue;
+                        }
+
+                        num2 = Math.Atan2(regionPoint2D3.y / m_MinorRadius, regionPoint2D3.x / m_MajorRadius);
+                        if (num2 < 0.0) {
+                            num2 += 2.0 * Math.PI;
+                        }
+
+                        if (isInBound(ref num2)) {
+                            commonArray2.append(num2);
+                        }
+                    }
+
+                    double num13 = 1E+25;
+                    if (pointOnCurve.curve() == null) {
+                        throw new NullReferenceException();
+                    }
+
+                    // Without a reference point, the foot whose angle is nearest the point's own
+                    // angle is chosen. With one, the foot nearest that reference is chosen.
+                    if (pointOnCurve.curve().type() != RegionEntity.Type.kEllipArc) {
+                        for (int j = 0; j < commonArray2.size(); j++) {
+                            if (Math.Abs(commonArray2.at(j) - num) < num13) {
+                                num13 = Math.Abs(commonArray2.at(j) - num);
+                                param = commonArray2.at(j);
+                                flag2 = true;
+                            }
+                        }
+                    }
+                    else {
+                        for (int k = 0; k < commonArray2.size(); k++) {
+                            double num14 = evalPoint(commonArray2.at(k)).distanceTo(regionPoint2D2);
+                            if (num14 < num13) {
+                                num13 = num14;
+                                param = commonArray2.at(k);
+                                flag2 = true;
+                            }
+                        }
+                    }
+                }
+                else {
+                    // Failure of the quartic solver is treated as an error and thrown, not
+                    // returned as false.
+                    throw new InvalidOperationException();
+                }
+            }
+
+            if (flag2) {
+                pointOnCurve.setParameter(param);
+                return true;
+            }
+
+            return false;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace AlbeDor.MathLib.Hatch
+{
+    /// <summary>
+    /// Adds nothing to its base class.
+    /// </summary>
+    class RegionPolylineCompositeCurveInt : RegionCurveCurveIntImpl
+    {
+    }
+}

@@ -1,0 +1,836 @@
+using System;
+
+namespace AlbeDor.MathLib.Hatch
+{
+    /// <summary>
+    /// Polynomial stored as coefficients in ascending order: index i holds the coefficient of x^i,
+    /// so the degree is always the coefficient count minus one.
+    /// </summary>
+    internal class RegionPolynomial
+    {
+      private const double POLYNOMIAL_ESILON = 1e-9;
+      private const double POLYNOMIAL_ACCURACY = 9.0;
+      private double[] m_pCoefficients;
+      private int m_Num;
+
+      /// <summary>
+      /// Builds an all-zero polynomial with degree + 1 coefficients; degree -1 gives a count of
+      /// zero and no coefficient array.
+      /// </summary>
+      public RegionPolynomial(int degree = 2)
+      {
+        this.m_Num = degree + 1;
+        if (this.m_Num != 0)
+        {
+          this.m_pCoefficients = new double[m_Num];
+          for (int index = degree; index >= 0; --index)
+            this.m_pCoefficients[index] = 0.0;
+        }
+        else
+          this.m_pCoefficients = (double[]) null;
+      }
+
+      /// <summary>
+      /// These overloads take coefficients from the constant term upward, so coef0 is the value at
+      /// x = 0.
+      /// </summary>
+      public RegionPolynomial(double coef0, double coef1)
+      {
+        m_Num = 2;
+        this.m_pCoefficients = new double[2];
+        this.m_pCoefficients[0] = coef0;
+        this.m_pCoefficients[1] = coef1;
+      }
+
+      public RegionPolynomial(double coef0, double coef1, double coef2)
+      {
+        m_Num = 3;
+        this.m_pCoefficients = new double[3];
+        this.m_pCoefficients[0] = coef0;
+        this.m_pCoefficients[1] = coef1;
+        this.m_pCoefficients[2] = coef2;
+      }
+
+      public RegionPolynomial(double coef0, double coef1, double coef2, double coef3)
+      {
+        m_Num = 4;
+        this.m_pCoefficients = new double[4];
+        this.m_pCoefficients[0] = coef0;
+        this.m_pCoefficients[1] = coef1;
+        this.m_pCoefficients[2] = coef2;
+        this.m_pCoefficients[3] = coef3;
+      }
+
+      public RegionPolynomial(double coef0, double coef1, double coef2, double coef3, double coef4)
+      {
+        m_Num = 5;
+        this.m_pCoefficients = new double[5];
+        this.m_pCoefficients[0] = coef0;
+        this.m_pCoefficients[1] = coef1;
+        this.m_pCoefficients[2] = coef2;
+        this.m_pCoefficients[3] = coef3;
+        this.m_pCoefficients[4] = coef4;
+      }
+
+      public RegionPolynomial(double coef0, double coef1, double coef2, double coef3, double coef4, double coef5)
+      {
+        m_Num = 6;
+        this.m_pCoefficients = new double[6];
+        this.m_pCoefficients[0] = coef0;
+        this.m_pCoefficients[1] = coef1;
+        this.m_pCoefficients[2] = coef2;
+        this.m_pCoefficients[3] = coef3;
+        this.m_pCoefficients[4] = coef4;
+        this.m_pCoefficients[5] = coef5;
+      }
+
+      /// <summary>
+      /// The count is read before anything assigns it, so it is still zero here and this
+      /// constructor leaves the coefficient array null.
+      /// </summary>
+      public RegionPolynomial(ref CommonArray<double> coefficients)
+      {
+        if (this.m_Num != 0)
+        {
+          m_pCoefficients = new double[m_Num];
+          for (int index = 0; index < m_Num; ++index)
+            this.m_pCoefficients[index] = coefficients[index];
+        }
+        else
+          this.m_pCoefficients = null;
+      }
+
+      public RegionPolynomial(RegionPolynomial polynomial)
+      {
+        this.SelfCopyOperator(polynomial);
+      }
+
+      /// <summary>
+      /// Returns early when both sides already have the same coefficient count, so in that case no
+      /// values are copied.
+      /// </summary>
+      public void SelfCopyOperator(RegionPolynomial polynomial)
+      {
+        int numOfCoefficients = polynomial.getNumOfCoefficients();
+        if (numOfCoefficients == this.getNumOfCoefficients())
+          return;
+        if (this.m_pCoefficients != null)
+          this.m_pCoefficients = (double[]) null;
+        if (numOfCoefficients == 0)
+          return;
+        if (polynomial.m_pCoefficients == null)
+          throw new NullReferenceException();
+        this.m_pCoefficients = new double[numOfCoefficients];
+        for (int index = numOfCoefficients - 1; index >= 0; --index)
+          this.m_pCoefficients[index] = polynomial.m_pCoefficients[index];
+      }
+
+      public RegionPolynomial CopyOperator(RegionPolynomial polynomial)
+      {
+        this.SelfCopyOperator(polynomial);
+        return this;
+      }
+
+      public void setCoefficient(int index, double coefficient)
+      {
+        RegionUtil.miniAssert(index >= 0 && index < m_Num);
+        if (this.m_pCoefficients == null)
+          throw new NullReferenceException();
+        this.m_pCoefficients[index] = coefficient;
+      }
+
+      public double getCoefficient(int index)
+      {
+        RegionUtil.miniAssert(index >= 0 && index < m_Num);
+        if (this.m_pCoefficients == null)
+          throw new NullReferenceException();
+        return this.m_pCoefficients[index];
+      }
+
+      public int getNumOfCoefficients()
+      {
+        return this.m_Num;
+      }
+
+      /// <summary>
+      /// Horner evaluation from the highest degree down; for 1 + 2x + 3x^2 at x = 2 it computes
+      /// ((3)*2 + 2)*2 + 1 = 17.
+      /// </summary>
+      public virtual double evaluate(double x)
+      {
+        if (this.m_pCoefficients == null)
+          throw new NullReferenceException();
+        double num = 0.0;
+        for (int degree = this.getDegree(); degree >= 0; --degree)
+          num = num * x + this.m_pCoefficients[degree];
+        return num;
+      }
+
+      /// <summary>
+      /// Lowering the degree zeroes the dropped high coefficients but keeps the array length;
+      /// raising it reallocates and zero-fills the new slots.
+      /// </summary>
+      public virtual void setDegree(int degree)
+      {
+        RegionUtil.miniAssert(degree > 0);
+        double[] numArray;
+        if (this.m_pCoefficients == null)
+          throw new NullReferenceException();
+        int num1 = degree + 1;
+        if (degree < this.getDegree())
+        {
+          for (int degree1 = this.getDegree(); degree1 > degree; --degree1)
+            this.m_pCoefficients[degree1] = 0.0;
+        }
+        else if (num1 > m_Num)
+        {
+          numArray = new double[num1];
+          degree = this.getDegree();
+          for (int index = 0; index < num1 - 1; ++index)
+          {
+            if (index <= degree)
+              numArray[index] = this.m_pCoefficients[index];
+            else
+              numArray[index] = 0.0;
+          }
+          this.m_pCoefficients = numArray;
+        }
+        this.m_Num = num1;
+      }
+
+      public virtual int getDegree()
+      {
+        return this.getNumOfCoefficients() - 1;
+      }
+
+      /// <summary>
+      /// Each coefficient i becomes i * c[i] at index i - 1; for 1 + 2x + 3x^2 the result is 2 +
+      /// 6x.
+      /// </summary>
+      public virtual RegionPolynomial getDerivative()
+      {
+        RegionPolynomial polynomial = new RegionPolynomial(this.getDegree() - 1);
+        if (polynomial.m_pCoefficients == null || this.m_pCoefficients == null)
+          throw new NullReferenceException();
+        for (int index = 1; index < m_Num; ++index)
+          polynomial.m_pCoefficients[index - 1] = (double) index * this.m_pCoefficients[index];
+        return polynomial;
+      }
+
+      /// <summary>
+      /// Trims near-zero leading coefficients first, so the effective degree decides which
+      /// closed-form solver runs. Degrees above four and constants yield no roots.
+      /// </summary>
+      public virtual bool getRoots(ref CommonArray<double> roots)
+      {
+        roots.clear();
+        // simplify shrinks the stored count, so this call changes the polynomial's reported degree
+        // for every later caller.
+        this.simplify();
+        switch (this.getDegree())
+        {
+          case 0:
+            return false;
+          case 1:
+            double root = 0.0;
+            if (!this.getLinearRoot(ref root))
+              return false;
+            roots.append(root);
+            return true;
+          case 2:
+            return this.getQuadraticRoots(ref roots);
+          case 3:
+            return this.getCubicRoots(ref roots);
+          case 4:
+            return this.getQuarticRoots(ref roots);
+          default:
+            return false;
+        }
+      }
+
+      /// <summary>
+      /// Finds real roots numerically by recursion over derivatives. Level k holds the monic,
+      /// scaled k-th order polynomial. The roots at each level bracket the sign changes at the next
+      /// level up.
+      /// </summary>
+      public bool getPolynomRealRoots(ref CommonArray<double> roots)
+      {
+        double num1 = 1.0;
+        int degree = this.getDegree();
+        if (degree < 1)
+        {
+          RegionUtil.miniAssert(degree > 0);
+          return false;
+        }
+        if (this.m_pCoefficients == null)
+          throw new NullReferenceException();
+        int[] numArray1 = new int[degree + 1];
+        double[][] numArray2 = new double[degree + 1][];
+        double[][] numArray3 = new double[degree + 1][];
+        for (int index = 1; index <= degree; ++index)
+        {
+          numArray2[index] = new double[index];
+          numArray3[index] = new double[index];
+        }
+        // A leading coefficient within tolerance of zero is not divided out, which avoids dividing
+        // by it.
+        if (!CommonTol.isZero(this.m_pCoefficients[degree], POLYNOMIAL_ESILON))
+          num1 = this.m_pCoefficients[degree];
+        for (int index = 0; index < degree; ++index)
+          numArray2[degree][index] = this.m_pCoefficients[index] / num1;
+        int num2 = degree;
+        // Builds each lower level from the one above: coefficient j of level k is (j+1) * a[j+1] /
+        // (k+1). That is the derivative divided by its degree, so it stays monic.
+        for (int index1 = degree - 1; index1 > 0; --index1)
+        {
+          int index2 = index1;
+          for (int index3 = index1 - 1; index3 >= 0; --index3)
+          {
+            numArray2[index1][index3] = (double) index2 * numArray2[num2][index2] / (double) num2;
+            index2 = index3;
+          }
+          num2 = index1;
+        }
+        // The level-1 polynomial x + a0 has its single root at -a0, which seeds the recursion.
+        numArray1[1] = 1;
+        numArray3[1][0] = -numArray2[1][0];
+        for (int level = 2; level <= degree; ++level)
+          stepUp(level, numArray2, numArray3, numArray1);
+        int num3 = numArray1[degree];
+        for (int index = 0; index < num3; ++index)
+          roots.append(numArray3[degree][index]);
+        return roots.size() > 0;
+      }
+
+      /// <summary>
+      /// Roots of the derivative split [min, max] into monotone pieces, and each piece is bisected
+      /// once. This gives at most one root per piece.
+      /// </summary>
+      public virtual bool getRootsInInterval(ref CommonArray<double> roots, double min, double max)
+      {
+        double root = 0.0;
+        if (this.getDegree() == 1)
+        {
+          if (this.bisection(ref root, min, max))
+          {
+            roots.append(root);
+            return true;
+          }
+          return false;
+        }
+        CommonArray<double> roots1 = new CommonArray<double>();
+        // The recursion on the derivative always returns true once it reaches degree 1, so this
+        // branch assumes roots1 is non-empty.
+        if (this.getDerivative().getRootsInInterval(ref roots1, min, max))
+        {
+          if (this.bisection(ref root, min, roots1[0]))
+            roots.append(root);
+          for (int index = 0; index <= roots1.size() - 2; ++index)
+          {
+            if (this.bisection(ref root, roots1[index], roots1[index + 1]))
+              roots.append(root);
+          }
+          if (this.bisection(ref root, roots1[roots1.size() - 1], max))
+            roots.append(root);
+        }
+        else if (this.bisection(ref root, min, max))
+          roots.append(root);
+        // Reports true even when no root was appended.
+        return true;
+      }
+
+      /// <summary>
+      /// Compares coefficient counts first, then every value exactly, with no tolerance.
+      /// </summary>
+      public static bool operator ==(RegionPolynomial self, RegionPolynomial polynomial)
+      {
+        if ((object) self == null)
+          return (object) polynomial == null;
+        if ((object) polynomial == null)
+          return (object) self == null;
+        if ((object) self == (object) polynomial)
+          return true;
+        int numOfCoefficients = self.getNumOfCoefficients();
+        if (numOfCoefficients == polynomial.getNumOfCoefficients())
+        {
+          if (self.m_pCoefficients == null || polynomial.m_pCoefficients == null)
+            throw new NullReferenceException();
+          for (int index = numOfCoefficients - 1; index >= 0; --index)
+          {
+            if (self.m_pCoefficients[index] != polynomial.m_pCoefficients[index])
+              return false;
+          }
+          return true;
+        }
+        return false;
+      }
+
+      public static bool operator !=(RegionPolynomial self, RegionPolynomial polynomial)
+      {
+        return !(self == polynomial);
+      }
+
+      /// <summary>
+      /// Modifies and returns the left operand instead of creating a new polynomial.
+      /// </summary>
+      public static RegionPolynomial operator *(RegionPolynomial self, RegionPolynomial polynomial)
+      {
+        double[] numArray = (double[]) null;
+        if (self.getNumOfCoefficients() == 0 || polynomial.getNumOfCoefficients() == 0)
+        {
+          int degree1 = self.getDegree();
+          int degree2 = polynomial.getDegree();
+          int length = (degree1 + 1) * (degree2 + 1);
+          if (length != 0)
+          {
+            numArray = new double[length];
+            if (numArray != null)
+            {
+              for (int index = 0; index < length; ++index)
+                numArray[index] = 0.0;
+              if (self.m_pCoefficients == null || polynomial.m_pCoefficients == null)
+                throw new NullReferenceException();
+              for (int index1 = 0; index1 <= degree1; ++index1)
+              {
+                for (int index2 = 0; index2 <= degree2; ++index2)
+                  numArray[index1 + index2] += self.m_pCoefficients[index1] * polynomial.m_pCoefficients[index2];
+              }
+            }
+          }
+        }
+        if (self.m_pCoefficients != null)
+          self.m_pCoefficients = (double[]) null;
+        self.m_pCoefficients = numArray;
+        return self;
+      }
+
+      /// <summary>
+      /// Scales the left operand in place and returns it.
+      /// </summary>
+      public static RegionPolynomial operator *(RegionPolynomial self, double scale)
+      {
+        if (self.m_pCoefficients != null)
+        {
+          for (int index = self.getNumOfCoefficients() - 1; index >= 0; --index)
+            self.m_pCoefficients[index] *= scale;
+        }
+        return self;
+      }
+
+      private void init()
+      {
+        if (this.m_pCoefficients == null)
+          throw new NullReferenceException();
+        for (int index = m_Num - 1; index >= 0; --index)
+          this.m_pCoefficients[index] = 0.0;
+      }
+
+      /// <summary>
+      /// Reduces only the coefficient count, never the array, so trailing slots keep their old
+      /// values.
+      /// </summary>
+      private void simplify()
+      {
+        if (this.m_pCoefficients == null)
+          throw new NullReferenceException();
+        for (int degree = this.getDegree(); degree >= 0; --degree)
+        {
+          if (Math.Abs(this.m_pCoefficients[degree]) <= POLYNOMIAL_ESILON)
+            --m_Num;
+          else
+            break;
+        }
+      }
+
+      private bool getLinearRoot(ref double root)
+      {
+        if (this.m_pCoefficients == null)
+          throw new NullReferenceException();
+        if (Math.Abs(this.m_pCoefficients[1]) > POLYNOMIAL_ESILON)
+          root = this.m_pCoefficients[0] / this.m_pCoefficients[1];
+        return false;
+      }
+
+      private bool getQuadraticRoots(ref CommonArray<double> roots)
+      {
+        if (this.m_pCoefficients == null)
+          throw new NullReferenceException();
+        if (this.getDegree() == 2)
+        {
+          double coefficient1 = this.m_pCoefficients[2];
+          double coefficient2 = this.m_pCoefficients[1];
+          double coefficient3 = this.m_pCoefficients[0];
+          if (CommonTol.isZero(coefficient1, POLYNOMIAL_ESILON))
+          {
+            if (!CommonTol.isZero(coefficient2, POLYNOMIAL_ESILON))
+              roots.append(coefficient3 / coefficient2);
+          }
+          else
+          {
+            // The discriminant is snapped to zero within tolerance, so a near double root is
+            // reported once instead of as two close roots or none.
+            double num1 = coefficient2 * coefficient2 - 4.0 * coefficient1 * coefficient3;
+            if (Math.Abs(num1) < POLYNOMIAL_ESILON)
+              num1 = 0.0;
+            double num2 = coefficient1 * 2.0;
+            if (num1 > 0.0)
+            {
+              double num3 = Math.Sqrt(num1);
+              roots.append((-coefficient2 + num3) / num2);
+              roots.append((-coefficient2 - num3) / num2);
+            }
+            else if (CommonTol.isZero(num1, POLYNOMIAL_ESILON))
+              roots.append(-coefficient2 / num2);
+          }
+        }
+        return roots.size() > 0;
+      }
+
+      private bool getCubicRoots(ref CommonArray<double> roots)
+      {
+        if (this.m_pCoefficients == null)
+          throw new NullReferenceException();
+        if (this.getDegree() == 3)
+        {
+          double y = this.m_pCoefficients[0];
+          double y1 = this.m_pCoefficients[1];
+          double y2 = this.m_pCoefficients[2];
+          double num1 = this.m_pCoefficients[3];
+          // A zero constant term means x = 0 is a root. The quadratic factor is solved and 0 is
+          // appended unless it is already among those roots.
+          if (CommonTol.isZero(y, POLYNOMIAL_ESILON))
+          {
+            double num2 = 0.0;
+            if (!new RegionPolynomial(y1, y2, num1).getQuadraticRoots(ref roots))
+              return false;
+            bool flag = false;
+            for (int index = 0; index < roots.size(); ++index)
+            {
+              if (CommonTol.isZero(roots[index], POLYNOMIAL_ESILON))
+              {
+                flag = true;
+                break;
+              }
+            }
+            if (!flag)
+              roots.append(num2);
+          }
+          else
+          {
+            // Normalises to a monic cubic, then substitutes x = t - a2/3 to get the depressed form
+            // t^3 + p t + q. For x^3 - 6x^2 + 11x - 6, p = -1, q = 0 and the shift is 2.
+            if (!CommonTol.isZero(num1, POLYNOMIAL_ESILON))
+            {
+              y2 /= num1;
+              y1 /= num1;
+              y /= num1;
+            }
+            double x = (3.0 * y1 - y2 * y2) / 3.0;
+            double num3 = (2.0 * y2 * y2 * y2 - 9.0 * y1 * y2 + 27.0 * y) / 27.0;
+            double num4 = y2 / 3.0;
+            double num5 = (num3 * num3) / 4.0 + x * x * x / 27.0;
+            double num6 = num3 / 2.0;
+            if (Math.Abs(num5) <= POLYNOMIAL_ESILON)
+              num5 = 0.0;
+            // A positive discriminant means one real root (Cardano). A negative one means three
+            // real roots (trigonometric form). Zero means a repeated root.
+            if (num5 > 0.0)
+            {
+              double num7 = Math.Sqrt(num5);
+              double num8 = -num6 + num7;
+              // A signed cube root is taken because Math.Pow returns NaN for a negative base with
+              // a fractional exponent.
+              double num9 = num8 >= 0.0 ? Math.Pow(num8, 1.0 / 3.0) : -Math.Pow(-num8, 1.0 / 3.0);
+              double num10 = -num6 - num7;
+              double num11 = num10 >= 0.0 ? Math.Pow(num10, 1.0 / 3.0) : -Math.Pow(-num10, 1.0 / 3.0);
+              roots.append(num9 + num11 - num4);
+            }
+            else if (num5 < 0.0)
+            {
+              double num7 = Math.Sqrt(-x / 3.0);
+              double num12 = Math.Atan2(Math.Sqrt(-num5), -num6) / 3.0;
+              double num13 = Math.Cos(num12);
+              double num14 = Math.Sin(num12);
+              double num15 = Math.Sqrt(3.0);
+              roots.append(2.0 * num7 * num13 - num4);
+              roots.append(-num7 * (num13 + num15 * num14) - num4);
+              roots.append(-num7 * (num13 - num15 * num14) - num4);
+            }
+            else
+            {
+              double num7 = num6 >= 0.0 ? -Math.Pow(num6, 1.0 / 3.0) : Math.Pow(-num6, 1.0 / 3.0);
+              roots.append(2.0 * num7 - num4);
+              roots.append(-num7 - num4);
+            }
+          }
+        }
+        return roots.size() > 0;
+      }
+
+      private bool getQuarticRoots(ref CommonArray<double> roots)
+      {
+        if (this.m_pCoefficients == null)
+          throw new NullReferenceException();
+        if (this.getDegree() == 4)
+        {
+          double y = this.m_pCoefficients[0];
+          double y1 = this.m_pCoefficients[1];
+          double y2 = this.m_pCoefficients[2];
+          double y3 = this.m_pCoefficients[3];
+          double y4 = this.m_pCoefficients[4];
+          // A zero constant term factors out x: the remaining cubic is solved, then 0 is appended
+          // unless it is already a root.
+          if (CommonTol.isZero(y, POLYNOMIAL_ESILON))
+          {
+            double num1 = 0.0;
+            if (!new RegionPolynomial(y1, y2, y3, y4).getCubicRoots(ref roots))
+              return false;
+            bool flag = false;
+            for (int index = 0; index < roots.size(); ++index)
+            {
+              if (CommonTol.isZero(roots[index], POLYNOMIAL_ESILON))
+              {
+                flag = true;
+                break;
+              }
+            }
+            if (!flag)
+              roots.append(num1);
+          }
+          else
+          {
+            if (!CommonTol.isZero(y4, POLYNOMIAL_ESILON))
+            {
+              y3 /= y4;
+              y2 /= y4;
+              y1 /= y4;
+              y /= y4;
+            }
+            CommonArray<double> roots1 = new CommonArray<double>();
+            // Solves the resolvent cubic and uses only its first root to split the quartic into
+            // two quadratics.
+            if (!new RegionPolynomial(-y3 * y3 * y + 4.0 * y2 * y - y1 * y1, y3 * y1 - 4.0 * y, -y2, 1.0).getCubicRoots(ref roots1))
+              return false;
+            double num2 = roots1[0];
+            double num3 = y3 * y3 / 4.0 - y2 + num2;
+            if (Math.Abs(num3) <= POLYNOMIAL_ESILON)
+              num3 = 0.0;
+            if (num3 > 0.0)
+            {
+              double num4 = Math.Sqrt(num3);
+              double num5 = 3.0 * y3 * y3 / 4.0 - num4 * num4 - 2.0 * y2;
+              double num6 = (4.0 * y3 * y2 - 8.0 * y1 - y3 * y3 * y3) / (4.0 * num4);
+              double num7 = num5 + num6;
+              double num8 = num5 - num6;
+              // Values within tolerance are snapped to zero so that a double root is not lost to a
+              // tiny negative under the square root.
+              if (Math.Abs(num7) <= POLYNOMIAL_ESILON)
+                num7 = 0.0;
+              if (Math.Abs(num8) <= POLYNOMIAL_ESILON)
+                num8 = 0.0;
+              if (num7 >= 0.0)
+              {
+                double num9 = Math.Sqrt(num7);
+                roots.append((-y3 / 4.0 + (num4 + num9) / 2.0));
+                roots.append(-y3 / 4.0 + (num4 - num9) / 2.0);
+              }
+              if (num8 >= 0.0)
+              {
+                double num9 = Math.Sqrt(num8);
+                roots.append(-y3 / 4.0 + (num9 - num4) / 2.0);
+                roots.append(-y3 / 4.0 - (num9 + num4) / 2.0);
+              }
+            }
+            else if (CommonTol.isZero(num3, POLYNOMIAL_ESILON))
+            {
+              double l = num2 * num2 - 4.0 * y;
+              if (l >= -1e-9)
+              {
+                if (l < 0.0)
+                  l = 0.0;
+                double num4 = 2.0 * Math.Sqrt(l);
+                double num5 = 3.0 * y3 * y3 / 4.0 - 2.0 * y2;
+                if (num5 + num4 >= -1e-9)
+                {
+                  double num6 = Math.Sqrt(num5 + num4);
+                  if (num6 != 0.0)
+                  {
+                    roots.append(-y3 / 4.0 + num6 / 2.0);
+                    roots.append(-y3 / 4.0 - num6 / 2.0);
+                  }
+                  else
+                    roots.append(-y3 / 4.0);
+                }
+                double num7 = num5 - num4;
+                if (num7 >= -1e-9)
+                {
+                  double num6 = Math.Sqrt(num7);
+                  if (num6 != 0.0)
+                  {
+                    roots.append(-y3 / 4.0 + num6 / 2.0);
+                    roots.append(-y3 / 4.0 - num6 / 2.0);
+                  }
+                  else
+                    roots.append(-y3 / 4.0);
+                }
+              }
+            }
+          }
+        }
+        return roots.size() > 0;
+      }
+
+      /// <summary>
+      /// Evaluates a monic polynomial of degree n: the leading 1 is implicit and k holds the n
+      /// lower coefficients.
+      /// </summary>
+      private double polinom(int n, double x, double[] k)
+      {
+        double num = 1.0;
+        for (int index = n - 1; index >= 0; --index)
+          num = num * x + k[index];
+        return num;
+      }
+
+      /// <summary>
+      /// Bisection between a point where the value is negative and one where it is positive. It
+      /// stops only when the midpoint equals one of the ends, meaning the interval has shrunk to
+      /// adjacent doubles.
+      /// </summary>
+      private double dihot(int degree, double edgeNegativ, double edgePositiv, double[] kf)
+      {
+        while (true)
+        {
+          double d = 0.5 * (edgeNegativ + edgePositiv);
+          if (d != edgeNegativ && d != edgePositiv)
+          {
+            if (this.polinom(degree, d, kf) < 0.0)
+              edgeNegativ = d;
+            else
+              edgePositiv = d;
+          }
+          else
+            return d;
+        }
+      }
+
+      /// <summary>
+      /// Uses the roots of level-1, plus outer bounds of plus or minus (1 + max |coef|), as
+      /// interval ends. Every real root of the monic level polynomial lies within those bounds, and
+      /// each interval holds at most one root.
+      /// </summary>
+      private void stepUp(int level, double[][] A, double[][] B, int[] currentRootsCount)
+      {
+        double num1 = 0.0;
+        for (int index = 0; index < level; ++index)
+        {
+          double num2 = Math.Abs(A[level][index]);
+          if (num2 > num1)
+            num1 = num2;
+        }
+        double num3 = num1 + 1.0;
+        currentRootsCount[level] = 0;
+        for (int index = 0; index <= currentRootsCount[level - 1]; ++index)
+        {
+          int num4;
+          int num5;
+          double min;
+          if (index == 0)
+            min = -num3;
+          else
+            min = B[level - 1][index - 1];
+          double x1;
+          double x2;
+          double kf;
+          double num6 = this.polinom(level, min, A[level]);
+          if (CommonTol.isZero(num6, POLYNOMIAL_ESILON))
+          {
+            B[level][currentRootsCount[level]] = min;
+            ++currentRootsCount[level];
+          }
+          else
+          {
+            if (num6 > 0.0)
+              num4 = 1;
+            else
+              num4 = -1;
+            if (index == currentRootsCount[level - 1])
+              x1 = num3;
+            else
+              x1 = B[level - 1][index];
+            num6 = this.polinom(level, x1, A[level]);
+            if (CommonTol.isZero(num6, POLYNOMIAL_ESILON))
+            {
+              B[level][currentRootsCount[level]] = x1;
+              ++currentRootsCount[level];
+            }
+            else
+            {
+              if (num6 > 0.0)
+                num5 = 1;
+              else
+                num5 = -1;
+              if (num4 != num5)
+              {
+                if (num4 < 0)
+                {
+                  x2 = min;
+                  kf = x1;
+                }
+                else
+                {
+                  x2 = x1;
+                  kf = min;
+                }
+                B[level][currentRootsCount[level]] = this.dihot(level, x2, kf, A[level]);
+                ++currentRootsCount[level];
+              }
+            }
+          }
+        }
+      }
+
+      /// <summary>
+      /// The iteration count is ceil(log2((max - min) * 10^9)), enough to narrow the interval below
+      /// 1e-9. Always returns true, even without a sign change, so root may be left unchanged.
+      /// </summary>
+      private bool bisection(ref double root, double min, double max)
+      {
+        double num1 = this.evaluate(min);
+        double num2 = this.evaluate(max);
+        if (Math.Abs(num1) <= POLYNOMIAL_ESILON)
+          root = min;
+        else if (Math.Abs(num2) <= POLYNOMIAL_ESILON)
+        {
+          root = max;
+        }
+        else
+        {
+          if (num1 * num2 <= 0.0)
+          {
+            double num3 = Math.Log(max - min);
+            double num4 = Math.Log(10.0) * 9.0;
+            double num5 = Math.Ceiling((num3 + num4) / Math.Log(2.0));
+            for (int index = 0; index < num5; ++index)
+            {
+              root = 0.5 * (min + max);
+              double num6 = this.evaluate(root);
+              if (Math.Abs(num6) <= POLYNOMIAL_ESILON)
+                break;
+              if (num6 * num1 < 0.0)
+              {
+                max = root;
+                num2 = num6;
+              }
+              else
+              {
+                min = root;
+                num1 = num6;
+              }
+            }
+          }
+        }
+        return true;
+      }
+    }
+}

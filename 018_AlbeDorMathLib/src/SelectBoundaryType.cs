@@ -1,0 +1,10 @@
+ 
+namespace AlbeDor.MathLib
+{
+    public enum SelectBoundaryType
+    {
+        none,
+        entity,
+        area
+    }
+}

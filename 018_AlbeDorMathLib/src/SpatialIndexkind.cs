@@ -1,0 +1,11 @@
+namespace AlbeDor.MathLib
+{
+    /// <summary>
+    /// Chooses which tree structure backs an ISpatialIndex.
+    /// </summary>
+    public enum SpatialIndexKind
+    {
+        RTree,
+        QuadTree,
+    }
+}

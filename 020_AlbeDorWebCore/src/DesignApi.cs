@@ -1,0 +1,159 @@
+using RalnonoModel.DesignFile;
+using AlbeDor;
+using Newtonsoft.Json.Linq;
+
+namespace AlbeDor.WebCore
+{
+    /// <summary>
+    /// 对接WebAPI
+    /// </summary>
+    public class DesignApi : IDesignApi
+    {
+        /// <summary>
+        /// Shared instance; it captures Ralnono.AppApiCall when the type is first used.
+        /// </summary>
+        public static DesignApi Current = new DesignApi();
+
+        /// <summary>
+        /// Design file calls go to the app service, not the core service that CoreSvrApi uses.
+        /// </summary>
+        ApiCall apiCall = Ralnono.AppApiCall;
+
+        public CallResult BindDesignFile(object obj)
+        {
+            // The body is any object the ApiCall can serialize, so its shape is set by the caller.
+            CallResult result = apiCall.Post<CallResult>("/api/designfile/BindDesignFile", null, obj);
+            return result;
+        }
+
+        /// <summary>
+        /// 备份设计文件到服务器已绑定的设计文件上
+        /// </summary>
+        /// <param name="obj"></param>
+        /// <returns></returns>
+        public CallResult BackupDesignFile(object obj)
+        {
+            CallResult result = apiCall.Post<CallResult>("/api/designfile/BackupDesignFile", null, obj);
+            return result;
+        }
+
+        public CallResult QueryTree(string folderId, string phaseId, string majorCode, string verType)
+        {
+            // The four filters are sent as query parameters; nulls are handed to ApiCall along
+            // with the rest.
+            CallResult result = apiCall.Get<CallResult>("/api/designfile/QueryTree", new { folderId, phaseId, majorCode, verType });
+            return result;
+        }
+
+        public CallResult GetFileVerList(string logicId)
+        {
+            CallResult result = apiCall.Get<CallResult>("/api/designfile/GetFileVerList", new { logicId });
+            return result;
+        }
+        /// <summary>
+        /// 删除设计文件
+        /// </summary>
+        /// <param name="design"></param>
+        /// <returns></returns>
+        public CallResult DeleteDesign(DesignFile design)
+        {
+            CallResult result = apiCall.Post<CallResult>("/api/designfile/DeleteDesign", null, design);
+            return result;
+        }
+
+        /// <summary>
+        /// 更改设计文件锁定状态
+        /// </summary>
+        /// <param name="obj"></param>
+        /// <returns></returns>
+        public CallResult ChangeLock(object obj)
+        {
+            CallResult result = apiCall.Post<CallResult>("/api/designfile/ChangeLock", null, obj);
+            return result;
+        }
+
+        /// <summary>
+        /// 设置实时同步状态
+        /// </summary>
+        /// <param name="designId"></param>
+        /// <param name="isRealTime"></param>
+        /// <returns></returns>
+        public CallResult SetRealTimeMode(string designId, bool isRealTime)
+        {
+            // bool interpolates as "True" or "False", so that is the text the server receives.
+            string qs = $"designId={designId}&isRealTime={isRealTime}";
+            // Both values travel in the query string and the body is null.
+            CallResult result = apiCall.Post<CallResult>("/api/designfile/SetRealTimeMode", qs, null);
+            return result;
+        }
+
+        /// <summary>
+        /// 获取实时同步状态
+        /// </summary>
+        /// <param name="designId"></param>
+        /// <returns></returns>
+        public CallResult GetRealTimeState(string designId)
+        {
+            // designId is not escaped, so it must already be safe to use in a URL.
+            string qs = $"designId={designId}";
+            CallResult result = apiCall.Get<CallResult>("/api/designfile/GetRealTimeState", qs);
+            return result;
+        }
+
+        public CallResult ShareLightModelForm(string StoreId)
+        {
+            // The form always carries an empty PrjId, so the share is made without a project.
+            JObject form = new JObject();
+            form.Add("StoreId", StoreId);
+            form.Add("PrjId", "");
+            CallResult result = apiCall.Post<CallResult>("/api/sharelightmodel/CreateShareLightModel", null, form);
+            return result;
+        }
+    }
+
+    /// <summary>
+    /// 对接WebAPI
+    /// </summary>
+    public class RalnonoAlbedorToLightWeightApi
+    {
+        /// <summary>
+        /// Never set in this class; callers must assign it before using it.
+        /// </summary>
+        public static RalnonoAlbedorToLightWeightApi Current;
+
+        ApiCall apiCall = Ralnono.AppApiCall;
+        /// <summary>
+        /// The given ApiCall replaces the default AppApiCall taken in the field initializer.
+        /// </summary>
+        public RalnonoAlbedorToLightWeightApi(ApiCall apiCall)
+        {
+            this.apiCall = apiCall;
+        }
+
+        public CallResult ShareLightModelForm(string StoreId)
+        {
+            JObject form = new JObject();
+            form.Add("StoreId", StoreId);
+            form.Add("PrjId", "");
+            CallResult result = apiCall.Post<CallResult>("/api/sharelightmodel/CreateShareLightModel", null, form);
+            return result;
+        }
+
+        /// <summary>
+        /// A variant that records the project and the user; a null logicId is sent as an empty
+        /// string.
+        /// </summary>
+        public CallResult ShareLightModelForm2(string StoreId, string prjId, string prjName, string UserId, string UserName, string logicId = "")
+        {
+            JObject form = new JObject();
+            form.Add("StoreId", StoreId);
+            form.Add("prjId", prjId);
+            form.Add("prjName", prjName);
+            form.Add("UserId", UserId);
+            form.Add("UserName", UserName);
+            form.Add("logicId", logicId ?? string.Empty);
+            CallResult result = apiCall.Post<CallResult>("/api/sharelightmodel/CreateShareLightModel2", null, form);
+            return result;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace AlbeDor.Runtime
+{
+    /// <summary>
+    /// Called with the cover context once covering is finished.
+    /// </summary>
+    public delegate void CoverEndDelegate(CoverContext coverContext);
+}

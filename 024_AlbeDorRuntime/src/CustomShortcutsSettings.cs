@@ -1,0 +1,9 @@
+namespace AlbeDor.Runtime
+{
+    /// <summary>
+    /// Holds no settings yet.
+    /// </summary>
+    public class CustomShortcutsSettings
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace AlbeDor.Runtime
+{
+    /// <summary>
+    /// Takes no arguments and returns nothing.
+    /// </summary>
+    public delegate void DimHandler();
+}

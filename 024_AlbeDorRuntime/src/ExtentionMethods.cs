@@ -1,0 +1,6 @@
+using System.Text.Encodings.Web;
+using System.Text.Json;
+
+namespace AlbeDor.Runtime
+{
+}

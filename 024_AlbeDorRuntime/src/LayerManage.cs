@@ -1,0 +1,11 @@
+namespace AlbeDor.Runtime;
+
+/// <summary>
+/// Holds no state and does no work.
+/// </summary>
+public class LayerManage
+{
+    public LayerManage()
+    {
+    }
+}

@@ -1,0 +1,16 @@
+using AlbeDor.MathLib;
+using static AlbeDor.Core.ExpressionHelper;
+
+namespace AlbeDor.Core
+{
+    /// <summary>
+    /// Separate type so dimension parts can be told apart from ordinary element collections.
+    /// </summary>
+    public class DimElementCollection : ElementCollection
+    {
+        
+        public DimElementCollection() { 
+        
+        }
+    }
+}

@@ -1,0 +1,101 @@
+using AlbeDor.Core.Text;
+using AlbeDor.MathLib;
+using System.Collections.Generic;
+using System.Text.Json;
+
+namespace AlbeDor.Core.Elements;
+
+/// <summary>
+/// 引线
+/// </summary>
+public class LcMLeader : LcElement,IElement3d
+{
+    /// <summary>
+    /// Leader start point; together with TextLocation it spans the bounding box.
+    /// </summary>
+    public Vector2 ToleranceLocation { get; set; }
+    public double DoglegLength { get; set; }
+    public Vector2 TextLocation { get; set; }
+    public Color TextColor { get; set; }
+    public double TextHeight { get; set; }
+    public LcTextStyle TextStyle { get; set; }
+    public LcMText Text { get; set; }
+
+    public LcMLeader() : base()
+    {
+        Type = BuiltinElementType.MLeader;
+    }
+
+    /// <summary>
+    /// Bounds cover only the two end points, so text extending past TextLocation lies outside the
+    /// box.
+    /// </summary>
+    public override Box2 GetBoundingBox()
+    {
+        return new Box2().SetFromPoints(ToleranceLocation, TextLocation);
+    }
+
+    /// <summary>
+    /// Only the two end points are transformed, so under rotation the result is the box of the
+    /// transformed ends.
+    /// </summary>
+    public override Box2 GetBoundingBox(Matrix3 matrix)
+    {
+        return new Box2().SetFromPoints(matrix.MultiplyPoint(ToleranceLocation),
+            matrix.MultiplyPoint(TextLocation));
+    }
+
+    /// <summary>
+    /// The leader is treated as two segments: start to dog-leg knee, and text point to knee.
+    /// Crossing or containing either segment counts as a hit.
+    /// </summary>
+    public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)
+    {
+        // Cheap bounds rejection before any per-segment test.
+        if (!this.BoundingBox.IntersectsBox(testPoly.BoundingBox))
+            return false;
+        // The knee sits DoglegLength to the left of TextLocation on the same Y. For example, text
+        // at (500, 200) with length 50 gives a knee at (450, 200).
+        var dogLeg = new Vector2(TextLocation.X - DoglegLength, TextLocation.Y);
+        return Intersect2d.IsPolygonWithLine(testPoly.Points, ToleranceLocation, dogLeg)
+            || Intersect2d.IsPolygonWithLine(testPoly.Points, TextLocation, dogLeg)
+            || Polygon2d.ContainLine(testPoly.Points, TextLocation, dogLeg)
+            || Polygon2d.ContainLine(testPoly.Points, ToleranceLocation, dogLeg);
+    }
+
+    /// <summary>
+    /// Inclusion needs only one of the two segments fully inside the polygon.
+    /// </summary>
+    public override bool IncludedByBox(Polygon2d testPoly, List<RefChildElement> includedChildren = null)
+    {
+        if (!this.BoundingBox.IntersectsBox(testPoly.BoundingBox))
+            return false;
+        var dogLeg = new Vector2(TextLocation.X - DoglegLength, TextLocation.Y);
+        return Polygon2d.ContainLine(testPoly.Points, ToleranceLocation, dogLeg)
+            || Polygon2d.ContainLine(testPoly.Points, TextLocation, dogLeg);
+    }
+
+    public void OnModelCreateAfter(ModelObject node)
+    {
+    }
+
+    public void OnNodeRenderAfter(ModelNode node)
+    {
+    }
+
+    public void OnModelRemoveAfter(ModelObject node)
+    {
+    }
+
+    public void OnModelChangeAfter(ModelObject node)
+    {
+    }
+
+    /// <summary>
+    /// Batch changes are handed to the shared default handler; the other model hooks do nothing.
+    /// </summary>
+    public void OnModelBatchNotify(IDictionary<DirtyType, List<ModelNode>> groupedNodes)
+    {
+        this.DefaultOnModelBatchNotify(groupedNodes);
+    }
+}

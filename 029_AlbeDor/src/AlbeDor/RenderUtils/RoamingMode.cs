@@ -1,0 +1,10 @@
+namespace AlbeDor.RenderUtils
+{
+    /// <summary>
+    /// Camera movement style while roaming through the view.
+    /// </summary>
+    public enum RoamingMode
+    {
+        Walk, Fly
+    }
+}

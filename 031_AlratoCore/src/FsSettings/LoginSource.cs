@@ -1,0 +1,14 @@
+namespace Alrato.Core.FsSettings
+{
+    /// <summary>
+    /// 登录来源。
+    /// </summary>
+    public enum LoginSource
+    {
+        /// <summary>
+        /// Source of the user's login.
+        /// </summary>
+        Email,
+        QQ,
+    }
+}

@@ -1,0 +1,9 @@
+namespace Microsoft.CodeAnalysis
+{
+    /// <summary>
+    /// Marks the local shim types so they stay internal to this assembly.
+    /// </summary>
+    internal sealed class EmbeddedAttribute : System.Attribute
+    {
+    }
+}

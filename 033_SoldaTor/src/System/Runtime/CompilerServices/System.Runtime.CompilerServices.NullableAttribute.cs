@@ -1,0 +1,15 @@
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Property | AttributeTargets.Field |
+        AttributeTargets.Event | AttributeTargets.Parameter | AttributeTargets.ReturnValue |
+        AttributeTargets.GenericParameter, AllowMultiple = false, Inherited = false)]
+    internal sealed partial class NullableAttribute : Attribute
+    {
+        /// <summary>
+        /// A single flag is stored as a one-element array so both constructors expose the same
+        /// shape.
+        /// </summary>
+        public NullableAttribute(byte flag) => NullableFlags = new[] { flag };
+        public NullableAttribute(byte[] flags) => NullableFlags = flags;
+    }
+}
