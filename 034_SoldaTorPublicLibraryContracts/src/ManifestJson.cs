@@ -128,7 +128,7 @@ namespace SoldaTor.PublicLibrary.Contracts
             using var document = JsonDocument.Parse(JsonSerializer.Serialize(manifest, Options));
             // Output is canonical JSON plus a trailing newline. The size limit is checked again on
             // this final text.
-            var text = ResourceJson.Canonicalize(document.RootElement, topLevelObject: true) + "\n";
+            var text = ResourceJson.Canonicalize(document.RootElement, indented: true) + "\n";
             if (Encoding.UTF8.GetByteCount(text) > MaxBytes) throw new ResourceContractException("清单超过 16 MiB。");
             return text;
         }

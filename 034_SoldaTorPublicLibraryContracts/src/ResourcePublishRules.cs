@@ -183,15 +183,15 @@ public static class ResourcePublishRules
         ManifestJson.ValidateFiles(ManifestJson.MergeUpserts(current, files), true);
         var paths = files.Select(f => ResourceLayout.ParseFilePath(f.Path)).ToList();
         var kinds = paths.Select(p => p.Kind).Distinct(StringComparer.Ordinal).ToList();
-        // If changed files span more than one kind, the plan is Multiple. A single kind other than
-        // "panel" or "node" maps to Library.
+        // If changed files span more than one kind, the plan is MixedFiles. A single kind other than
+        // "panel" or "node" maps to EdgeResources.
         var kind = kinds.Count != 1
-            ? CloudLibraryPublishKind.Multiple
+            ? CloudLibraryPublishKind.MixedFiles
             : kinds[0] == "panel"
-                ? CloudLibraryPublishKind.Panel
+                ? CloudLibraryPublishKind.PanelLibrary
                 : kinds[0] == "node"
-                    ? CloudLibraryPublishKind.NodeGroup
-                    : CloudLibraryPublishKind.Library;
+                    ? CloudLibraryPublishKind.NodeResources
+                    : CloudLibraryPublishKind.EdgeResources;
         var resources = paths.Select(p => p.Kind + "/" + p.Id).Distinct(StringComparer.Ordinal).OrderBy(k => k, StringComparer.Ordinal).ToList();
         return new CloudLibraryPublishPlan
         {

@@ -537,7 +537,7 @@ public sealed class ResourceStore
                 Directory.CreateDirectory(StorageFilePath.ForIo(stage));
                 // Downloaded bytes are written verbatim. Otherwise the resource is serialized with
                 // unknown fields kept.
-                WriteDurable(Path.Combine(stage, "resource.json"), request.MetadataBytes ?? Utf8.GetBytes(ResourceJson.Serialize(request.Resource, includeUnknown: true)));
+                WriteDurable(Path.Combine(stage, "resource.json"), request.MetadataBytes ?? Utf8.GetBytes(ResourceJson.Serialize(request.Resource)));
                 var stagedHashes = new Dictionary<string, string>(StringComparer.Ordinal);
                 foreach (var representation in requestedRepresentationHashes[Identity(request.Resource)])
                 {

@@ -71,7 +71,7 @@ public sealed class ResourceWorkbook
                     else cell.Text = field.Display(value);
                 }
                 string snapshot = Convert.ToBase64String(Encoding.UTF8.GetBytes(
-                    ResourceJson.Serialize(record.Resource, writeIndented: true)));
+                    ResourceJson.Serialize(record.Resource, indented: true)));
                 // The Base64 snapshot is split into 30,000-character chunks so each piece fits in
                 // one cell, since Excel caps cell text at 32,767 characters. A 65,000-character
                 // snapshot is written as chunks 0, 1 and 2 with lengths 30,000, 30,000 and 5,000,
