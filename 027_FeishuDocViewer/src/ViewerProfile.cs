@@ -170,7 +170,7 @@ namespace FeishuDocViewer
             {
                 SchemaVersion = SupportedSchemaVersion,
                 ProfileId = "FeishuDocsKit",
-                DefaultUrl = "https://docs.example/wiki/EAkswXcTTiyTwQk6PPEcMnvjnSb",
+                DefaultUrl = "https://docs-tenant.example/wiki/EAkswXcTTiyTwQk6PPEcMnvjnSb",
                 InstanceId = "FeishuDocsKit",
                 WindowTitle = "飞书帮助文档",
                 WindowIconPath = null,
