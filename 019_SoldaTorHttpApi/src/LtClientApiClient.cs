@@ -282,7 +282,7 @@ public sealed class LtClientApiClient : ApiClient, ILtClientApiClient
         var manifest = response.Data ?? throw new HttpApiClientException("服务端没有返回云端公共库清单。");
         // The manifest is checked against the requested space before it is returned. A manifest
         // for a different space, or a malformed one, never reaches the caller.
-        CloudLibraryManifestValidator.Validate(manifest, librarySpaceId);
+        ManifestJson.Validate(manifest, librarySpaceId);
         return manifest;
     }
 
@@ -371,6 +371,13 @@ public sealed class LtClientApiClient : ApiClient, ILtClientApiClient
         response.Validate();
         return response.Data ?? throw new HttpApiClientException("服务端没有返回发布复核结果。");
     }
+
+    /// <summary>
+    /// 微信登录（服务端尚未开放）
+    /// </summary>
+    /// <param name="cancellationToken">取消令牌</param>
+    public Task<LoginResponse> LoginByWeChatAsync(CancellationToken cancellationToken = default) =>
+        Task.FromException<LoginResponse>(new NotSupportedException("微信登录功能暂未开放"));
 
     #region 心跳管理
 
