@@ -87,7 +87,7 @@ public static class DiagnosticProfiles
         new ProductDiagnosticProfile("general", "环境检查", "", "", Platforms.Select(p => p.Id).ToArray()),
         new ProductDiagnosticProfile("valrerex", "鸿路CAD", @"SOFTWARE\Fs\ValreRex", "ValreRex",
                                      "ZW_2022", "AC_2019"),
-        new ProductDiagnosticProfile("lightningcad", "闪电围护", @"SOFTWARE\Fs\LightningCAD",
+        new ProductDiagnosticProfile("lightningcad", "闪电围护", @"SOFTWARE\Alrato\LightningCAD",
                                      "LightningCAD", "ZW_2022", "AC_2019", "AC_2021", "AC_2025", "AC_2027"),
     };
 

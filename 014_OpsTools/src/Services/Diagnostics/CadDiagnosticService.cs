@@ -100,7 +100,7 @@ namespace OpsTools.Services.Diagnostics
             // 34404 is the PE machine value this check treats as 64-bit. Any other machine type is
             // reported as a Problem.
             var architecture = officialArchitecture.Machine == 34404;
-            section.Finding("CadArchitecture", "CAD 程序位数", architecture ? DiagnosticStatus.OK : DiagnosticStatus.Problem, architecture ? "目标 CAD 为 64 位。" : "目标 CAD 与当前产品所需的 64 位环境不匹配。", architecture ? "" : "请使用对应的 64 位 CAD。", target + "\n" + officialArchitecture.Architecture, true);
+            section.Finding("CadArchitecture", "CAD 程序位数", architecture ? DiagnosticStatus.Passed : DiagnosticStatus.Problem, architecture ? "目标 CAD 为 64 位。" : "目标 CAD 与当前产品所需的 64 位环境不匹配。", architecture ? "" : "请使用对应的 64 位 CAD。", target + "\n" + officialArchitecture.Architecture, true);
 
             // Without a selected running process, only the installation files are checked, and the
             // section still completes.

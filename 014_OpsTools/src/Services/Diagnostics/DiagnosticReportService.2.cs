@@ -69,7 +69,7 @@ public sealed class DiagnosticReportService
         output.AppendLine(DiagnosticSummary.CadScope(snapshot));
         foreach (var runtime in snapshot.Sections.Where(s => !DiagnosticSections.IsCad(s.Id)).SelectMany(s => s.Runtimes).Where(r => !r.IsReferenceInventory))
             output.AppendLine($"{runtime.Name}：{runtime.Version} · {runtime.StatusText}");
-        foreach (var finding in snapshot.Sections.Where(s => s.State != CollectionState.Skipped).SelectMany(s => s.Findings)
+        foreach (var finding in snapshot.Sections.Where(s => s.State != CollectionState.NotRun).SelectMany(s => s.Findings)
                 .Where(f => f.Status is DiagnosticStatus.Problem or DiagnosticStatus.Risk or DiagnosticStatus.Unknown))
         {
             output.AppendLine($"【{finding.StatusText}】{finding.Title}：{finding.Evidence}");
@@ -92,7 +92,7 @@ public sealed class DiagnosticReportService
         output.AppendLine($"检查时间范围：{snapshot.StartedAt} — {snapshot.FinishedAt}");
         output.AppendLine($"报告导出时间：{document.ExportedAt}");
         output.AppendLine(DiagnosticSummary.CadScope(snapshot));
-        foreach (var section in snapshot.Sections.Where(s => !DiagnosticSections.IsCad(s.Id) || s.State != CollectionState.Skipped))
+        foreach (var section in snapshot.Sections.Where(s => !DiagnosticSections.IsCad(s.Id) || s.State != CollectionState.NotRun))
         {
             output.AppendLine($"\n【{section.Title} · {section.StateText}】");
             output.AppendLine($"检查时间：{section.StartedAt} — {section.FinishedAt}");
@@ -191,7 +191,7 @@ public sealed class DiagnosticReportService
         // Same filter as the text report, so both formats show the same sections. It is
         // materialised once because it is used for the nav links, the section bodies and the
         // closing note.
-        var sections = snapshot.Sections.Where(s => !DiagnosticSections.IsCad(s.Id) || s.State != CollectionState.Skipped).ToList();
+        var sections = snapshot.Sections.Where(s => !DiagnosticSections.IsCad(s.Id) || s.State != CollectionState.NotRun).ToList();
         var title = $"{snapshot.Context.ProductName} · 环境检查报告";
         var html = new StringBuilder();
         html.Append("<!doctype html><html lang=\"zh-CN\"><meta charset=\"utf-8\"><meta name=\"viewport\" content=\"width=device-width,initial-scale=1\">");

@@ -45,7 +45,7 @@ namespace OpsTools.Services.Diagnostics
                         file.Architecture = image.Architecture;
                         file.CompatibleWithX64 = image.CompatibleWithX64;
                         section.Finding("Architecture", name + " 架构",
-                            image.CompatibleWithX64 ? DiagnosticStatus.Normal : DiagnosticStatus.Problem,
+                            image.CompatibleWithX64 ? DiagnosticStatus.Passed : DiagnosticStatus.Problem,
                             image.CompatibleWithX64 ? "文件位数满足当前 64 位 CAD 的要求。" : "文件位数与当前 64 位 CAD 不匹配。",
                             image.CompatibleWithX64 ? "" : "请使用完整的产品安装文件修复。",
                             image.Architecture + " · " + file.Path, true);

@@ -97,7 +97,7 @@ namespace OpsTools.Services.Diagnostics
             {
                 // Status and the install offer are set only when reading succeeded. On error the
                 // status stays as RuntimeInventory set it.
-                evidence.Status = required ? (evidence.Installed ? DiagnosticStatus.Normal : DiagnosticStatus.Problem) : DiagnosticStatus.Information;
+                evidence.Status = required ? (evidence.Installed ? DiagnosticStatus.Passed : DiagnosticStatus.Problem) : DiagnosticStatus.Information;
                 evidence.InstallationAvailable = required && !evidence.Installed;
             }
             return evidence;

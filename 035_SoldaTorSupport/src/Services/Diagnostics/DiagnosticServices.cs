@@ -95,7 +95,7 @@ namespace SoldaTor.Support.Services.Diagnostics
             // 0x8664 is the PE machine value for x64, and any other value is a Problem. The
             // coordinator looks for this code and status to skip the library checks.
             section.Finding("CadArchitecture", "CAD 程序位数",
-                image.Machine == 0x8664 ? DiagnosticStatus.Normal : DiagnosticStatus.Problem,
+                image.Machine == 0x8664 ? DiagnosticStatus.Passed : DiagnosticStatus.Problem,
                 image.Machine == 0x8664 ? "目标 CAD 为 64 位。" : "目标 CAD 与当前产品所需的 64 位环境不匹配。",
                 image.Machine == 0x8664 ? "" : "请使用对应的 64 位 CAD。",
                 source + "\n" + image.Architecture,
@@ -208,8 +208,8 @@ namespace SoldaTor.Support.Services.Diagnostics
                 else
                 {
                     var section = session.Sections.First(s => s.Id == "libraries");
-                    // The section is Skipped unless the session was already canceled.
-                    section.State = session.Canceled ? CollectionState.Canceled : CollectionState.Skipped;
+                    // The section stays NotRun unless the session was already canceled.
+                    section.State = session.Canceled ? CollectionState.Canceled : CollectionState.NotRun;
                     section.NotRunReason = incompatibleTarget
                         ? "目标 CAD 位数不符合要求，共用文件依赖排查未执行。"
                         : "目标 CAD 信息读取未完成，共用文件依赖排查尚未执行。";
@@ -223,10 +223,10 @@ namespace SoldaTor.Support.Services.Diagnostics
         public static void RecordCollectionFailure(DiagnosticSection section, Exception error)
         {
             // Hardware and CAD inventory count as reference data. Their failure is Unknown and not
-            // flagged, while every other section reports Error.
+            // flagged, while every other section's Unknown counts in the summary.
             bool context = section.Id == "hardware" || section.Id == "cad-inventory";
             section.State = CollectionState.Failed; section.Error = error.Message;
-            section.Finding("CollectionFailed", section.Title + "读取未完成", context ? DiagnosticStatus.Unknown : DiagnosticStatus.Error,
+            section.Finding("CollectionFailed", section.Title + "读取未完成", DiagnosticStatus.Unknown,
                 context ? "部分参考信息未能读取，其他已完成的检查结果仍可使用。" : "此项检查未完成，尚不能判断是否满足要求。",
                 "请将报告交给技术支持核实。", error.ToString(), !context);
         }

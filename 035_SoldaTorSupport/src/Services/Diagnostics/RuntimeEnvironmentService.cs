@@ -96,7 +96,7 @@ public sealed class RuntimeEnvironmentService {
 
     /// <summary>
     /// Checks run in this order: read error gives Unknown, not installed gives Problem, an
-    /// unparseable installed version gives Unknown. Pass needs the same major and at least the
+    /// unparseable installed version gives Unknown. Passed needs the same major and at least the
     /// required version. For example, if 8.0.5 is required, 8.0.11 passes while 8.0.2 and 9.0.0 are
     /// Problem.
     /// </summary>
@@ -105,7 +105,7 @@ public sealed class RuntimeEnvironmentService {
         bool versionParsed=System.Version.TryParse(runtime.Version,out var actual);
         runtime.Scope="客户端声明需要 "+requirement.Name+" "+requirement.Version+" 或同版本族的更新补丁；与 CAD 自带运行时分别判断。";
         runtime.IsReferenceInventory=false;
-        runtime.Status=runtime.Error.Length>0?DiagnosticStatus.Unknown:!runtime.Installed?DiagnosticStatus.Problem:!versionParsed?DiagnosticStatus.Unknown:actual>=required&&actual.Major==required.Major?DiagnosticStatus.Pass:DiagnosticStatus.Problem;
+        runtime.Status=runtime.Error.Length>0?DiagnosticStatus.Unknown:!runtime.Installed?DiagnosticStatus.Problem:!versionParsed?DiagnosticStatus.Unknown:actual>=required&&actual.Major==required.Major?DiagnosticStatus.Passed:DiagnosticStatus.Problem;
         // Installation is offered only for Problem, never for Unknown.
         runtime.InstallationAvailable=runtime.Status==DiagnosticStatus.Problem;
     }
@@ -118,7 +118,7 @@ public sealed class RuntimeEnvironmentService {
         var required=DiagnosticProfiles.Product(session.Context.ProductId).RequiresVcRedist;
         bool versionParsed=System.Version.TryParse(item.Version.TrimStart('v', 'V'),out var actual);
         item.Scope=required?"产品共用原生库的基础运行环境；满足此项不证明具体 CAD 依赖已配套。":"通用环境记录。";
-        item.Status=item.Error.Length>0?DiagnosticStatus.Unknown:!required?DiagnosticStatus.Information:!item.Installed?DiagnosticStatus.Problem:!versionParsed?DiagnosticStatus.Unknown:actual>=MinimumVcRedistVersion?DiagnosticStatus.Pass:DiagnosticStatus.Problem;
+        item.Status=item.Error.Length>0?DiagnosticStatus.Unknown:!required?DiagnosticStatus.Information:!item.Installed?DiagnosticStatus.Problem:!versionParsed?DiagnosticStatus.Unknown:actual>=MinimumVcRedistVersion?DiagnosticStatus.Passed:DiagnosticStatus.Problem;
         item.InstallationAvailable=required&&item.Status==DiagnosticStatus.Problem;
         section.Runtimes.Add(item);
         if(item.Status is DiagnosticStatus.Problem or DiagnosticStatus.Unknown)
@@ -172,13 +172,13 @@ public sealed class RuntimeEnvironmentService {
         var evidence=RuntimeInventory.ReadFramework();
         evidence.Scope=required?"产品客户端或经典 CAD 插件需要此运行环境。":"通用环境记录。";
         if(evidence.Error.Length==0){
-            evidence.Status=required?(evidence.Installed?DiagnosticStatus.Pass:DiagnosticStatus.Problem):DiagnosticStatus.Information;
+            evidence.Status=required?(evidence.Installed?DiagnosticStatus.Passed:DiagnosticStatus.Problem):DiagnosticStatus.Information;
             evidence.InstallationAvailable=required&&!evidence.Installed;
         }
         return evidence;
     }
     /// <summary>
-    /// A missing declared runtime is Risk. This path never yields Pass or Problem.
+    /// A missing declared runtime is Risk. This path never yields Passed or Problem.
     /// </summary>
     private static RuntimeEvidence ReadModern(string framework,int major,bool required){
         var evidence=RuntimeInventory.ReadModern(framework,major);
