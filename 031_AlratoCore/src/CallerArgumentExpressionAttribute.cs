@@ -1,4 +1,4 @@
-namespace Alrato.Core;
+namespace System.Runtime.CompilerServices;
 
 /// <summary>
 /// Usable only on parameters; ParameterName holds the name passed at the use site.

@@ -1,22 +1,24 @@
-using NCalc.Domain;
-using NCalc.Services;
 using NCalc;
+using NCalc.Factories;
 using NCalc.Visitors;
+using System.Globalization;
+using System.Threading;
 
 namespace Alrato.Core.Expressions
 {
     /// <summary>
     /// Evaluation goes through SharpMatchVisitor instead of NCalc's default evaluation.
     /// </summary>
-    public class FsEvaluationService : IEvaluationService
+    public class FsEvaluationService : IEvaluationVisitorFactory
     {
-        public object Evaluate(LogicalExpression expression, ExpressionContext context)
+        public EvaluationVisitor CreateEvaluationVisitor(ExpressionContext context, ExpressionEvaluationOptions options, CultureInfo cultureInfo, CancellationToken cancellationToken)
         {
-            if (expression == null)
-                throw new System.ArgumentNullException(nameof(expression));
+            return new SharpMatchVisitor(context, options, cultureInfo, this, cancellationToken);
+        }
 
-            var visitor = new SharpMatchVisitor(context);
-            return expression.Accept(visitor);
+        public AsyncEvaluationVisitor CreateAsyncEvaluationVisitor(ExpressionContext context, ExpressionEvaluationOptions options, CultureInfo cultureInfo, CancellationToken cancellationToken)
+        {
+            return new AsyncEvaluationVisitor(context, options, cultureInfo, this, cancellationToken);
         }
     }
 }

@@ -1,17 +1,17 @@
 using NCalc;
-using NCalc.Cache;
-using NCalc.Domain;
 using NCalc.Factories;
+using NCalc.Handlers;
 using System.Collections.Frozen;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace Alrato.Core.Expressions
 {
     public class FsExpressionContext : IExpressionFactory
     {
-        private readonly NCalc.Services.IEvaluationService _evaluationService;
+        private readonly IEvaluationVisitorFactory _evaluationService;
 
-        public FsExpressionContext(NCalc.Services.IEvaluationService evaluationService)
+        public FsExpressionContext(IEvaluationVisitorFactory evaluationService)
         {
             _evaluationService = evaluationService;
         }
@@ -20,25 +20,26 @@ namespace Alrato.Core.Expressions
         /// A string expression with no context gets the switch-enabled context and no caching. A
         /// passed-in context is used as it is.
         /// </summary>
-        public NCalc.Expression Create(string expression, ExpressionContext expressionContext = null)
+        public NCalc.Expression Create(string expression, ExpressionConfiguration configuration = null, ExpressionContext expressionContext = null, CultureInfo cultureInfo = null)
         {
-            var logicalExpressionCache = LogicalExpressionCache.GetInstance();
-            var logicalExpressionFactory = LogicalExpressionFactory.GetInstance();
-            return new NCalc.Expression(expression, expressionContext ?? CreateFsExpression(), logicalExpressionFactory, logicalExpressionCache, _evaluationService);
+            if (expressionContext == null)
+            {
+                expressionContext = CreateFsExpression();
+                configuration ??= ExpressionOptions.NoCache;
+            }
+            return new NCalc.Expression(expression, configuration, expressionContext, cultureInfo, _evaluationService);
         }
 
         /// <summary>
         /// A pre-parsed expression with no context gets a plain empty context, without the switch
         /// function.
         /// </summary>
-        public NCalc.Expression Create(LogicalExpression logicalExpression, ExpressionContext expressionContext = null)
+        public NCalc.Expression Create(LogicalExpression logicalExpression, ExpressionConfiguration configuration = null, ExpressionContext expressionContext = null, CultureInfo cultureInfo = null)
         {
-            var logicalExpressionCache = LogicalExpressionCache.GetInstance();
-            var logicalExpressionFactory = LogicalExpressionFactory.GetInstance();
             return new NCalc.Expression(logicalExpression, 
+                configuration,
                 expressionContext ?? new(),
-                logicalExpressionFactory, 
-                logicalExpressionCache, 
+                cultureInfo,
                 _evaluationService);
         }
 
@@ -46,13 +47,11 @@ namespace Alrato.Core.Expressions
         {
             var context = new ExpressionContext
             {
-                Options = ExpressionOptions.NoCache
+                Functions = new Dictionary<string, ExpressionFunction>
+                {
+                    { "switch", Switch.ExpressionFunction },
+                }.ToFrozenDictionary()
             };
-
-            context.Functions = new Dictionary<string, ExpressionFunction>
-            {
-                { "switch", Switch.ExpressionFunction },
-            }.ToFrozenDictionary();
             return context;
         }
     }

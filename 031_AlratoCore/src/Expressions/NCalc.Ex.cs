@@ -31,7 +31,7 @@ namespace Alrato.Core.Expressions
         /// Only expressions that contain both '[' and ']' are parsed for names. Others, including
         /// null, return an empty list.
         /// </summary>
-        public static List<string> GetFsParameterNames(this Expression expression)
+        public static List<string> GetFsParameterNames(this NCalc.Expression expression)
         {
             var expString = expression.ExpressionString;
             List<string> names;

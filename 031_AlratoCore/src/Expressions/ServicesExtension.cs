@@ -1,8 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
-using NCalc;
-using NCalc.DependencyInjection;
 using NCalc.Factories;
-using NCalc.Services;
 
 namespace Alrato.Core.Expressions
 {
@@ -14,9 +11,8 @@ namespace Alrato.Core.Expressions
         /// </summary>
         public static IServiceCollection AddFsNCalc(this IServiceCollection services)
         {
-            services.AddNCalc()
-                .WithExpressionFactory<FsExpressionContext>()
-                .WithEvaluationService<FsEvaluationService>();
+            services.AddSingleton<IEvaluationVisitorFactory, FsEvaluationService>();
+            services.AddSingleton<IExpressionFactory, FsExpressionContext>();
             return services;
         }
     }

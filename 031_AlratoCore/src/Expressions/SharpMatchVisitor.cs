@@ -1,8 +1,10 @@
-using NCalc.Domain;
 using NCalc.Exceptions;
 using NCalc;
+using NCalc.Factories;
 using NCalc.Handlers;
 using NCalc.Visitors;
+using System.Globalization;
+using System.Threading;
 using System.Linq;
 using Alrato.Core.Utils;
 
@@ -15,7 +17,8 @@ namespace Alrato.Core.Expressions
     public class SharpMatchVisitor : EvaluationVisitor, ILogicalExpressionVisitor<object>
     {
         private readonly ExpressionContext _context;
-        public SharpMatchVisitor(ExpressionContext context) : base(context)
+        public SharpMatchVisitor(ExpressionContext context, ExpressionEvaluationOptions options, CultureInfo cultureInfo, IEvaluationVisitorFactory evaluationVisitorFactory, CancellationToken cancellationToken)
+            : base(context, options, cultureInfo, evaluationVisitorFactory, cancellationToken)
         {
             _context = context;
         }
@@ -29,8 +32,8 @@ namespace Alrato.Core.Expressions
         {
             var name = identifier.Name;
 
-            var args = new ParameterArgs(identifier.Id);
-            OnEvaluateParameter(name, args);
+            var args = new ParameterEventArgs(identifier.Id, CancellationToken);
+            _context.EvaluateParameterHandler?.Invoke(name, args);
             if (args.HasResult)
             {
                 return args.Result;
@@ -43,7 +46,7 @@ namespace Alrato.Core.Expressions
 
             if (_context.DynamicParameters.TryGetValue(name, out var parameter))
             {
-                return parameter(new ExpressionParameterData(identifier.Id, _context));
+                return parameter(new ParameterData(identifier.Id, _context, CancellationToken));
             }
 
             // A wildcard name must match exactly one static parameter; dynamic parameters are

@@ -1,5 +1,5 @@
-using NCalc;
 using NCalc.Exceptions;
+using NCalc.Handlers;
 using System;
 using System.Linq;
 
@@ -12,7 +12,7 @@ namespace Alrato.Core.Expressions
         /// switch(condition, key1, value1, ..., [default]): keys are tried in order and the first
         /// match wins; an even argument count means the last argument is the default.
         /// </summary>
-        public static object ExpressionFunction(ExpressionFunctionData functionArgs)
+        public static object ExpressionFunction(FunctionData functionArgs)
         {
             var exp = functionArgs.ToArray();
             // At least a condition plus one key and value pair is required.
@@ -23,7 +23,7 @@ namespace Alrato.Core.Expressions
             object conditionValue;
             try
             {
-                conditionValue = exp[0].Evaluate();
+                conditionValue = functionArgs.Evaluate(0);
             }
             catch (Exception ex) when (ex is not NCalcException && ex is not FormatException)
             {
@@ -37,10 +37,10 @@ namespace Alrato.Core.Expressions
             // 依次检查每个 key 是否匹配
             for (int i = 0; i < pairs * 2; i += 2)
             {
-                var keyExpr = exp[1 + i];
-                var valueExpr = exp[1 + i + 1];
+                var keyIndex = 1 + i;
+                var valueIndex = 1 + i + 1;
 
-                var key = keyExpr.Evaluate();  // 解析 key
+                var key = functionArgs.Evaluate(keyIndex);  // 解析 key
 
                 // 处理double类型比较，避免浮点数值问题
                 bool isMatch = false;
@@ -68,12 +68,12 @@ namespace Alrato.Core.Expressions
 
                 if (isMatch)
                 {
-                    return valueExpr.Evaluate();  // 返回匹配的值
+                    return functionArgs.Evaluate(valueIndex);  // 返回匹配的值
                 }
             }
             if (exp.Length % 2 == 0)
             {
-                return exp.Last().Evaluate();
+                return functionArgs.Evaluate(exp.Length - 1);
             }
             else
             {

@@ -1,4 +1,3 @@
-using Alrato.Core.Appends;
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;

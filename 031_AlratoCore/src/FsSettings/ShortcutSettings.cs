@@ -29,6 +29,7 @@ public class ShortcutSettings
         PersistenceManager.Tracker.Configure<ShortcutSettings>()
             .Id(_ => "ShortcutSettings", default)
             .Properties(w => new { w.IsShortcutsEnabled, w.Shortcuts, w.Aliases });
+        PersistenceManager.Tracker.Track(this);
     }
 
     /// <summary>

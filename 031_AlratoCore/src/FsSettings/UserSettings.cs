@@ -1,5 +1,3 @@
-using ConfigFramework.Persistence;
-
 namespace Alrato.Core.FsSettings
 {
     /// <summary>
