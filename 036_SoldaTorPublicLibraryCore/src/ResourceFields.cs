@@ -302,7 +302,7 @@ namespace SoldaTor.PublicLibrary.Core
             return copies;
         }
 
-        public static void Delete(ResourceStore store, string sourceId, string root, IEnumerable<ResourceRecord> selected)
+        public static ResourceSaveResult Delete(ResourceStore store, string sourceId, string root, IEnumerable<ResourceRecord> selected)
         {
             var selectedList = selected.ToList();
             if (selectedList.Count == 0) throw new ResourceContractException("请先选择要删除的资料。");
@@ -319,7 +319,7 @@ namespace SoldaTor.PublicLibrary.Core
                 if (references.Count > 0) throw new ResourceContractException("收边仍被以下节点引用，请先调整关联：" + string.Join("、", references.Select(record => record.Resource.Code ?? record.Resource.Name)) + "。");
                 // Each delete carries the caller's fingerprint, so the store can reject records
                 // that changed since they were read.
-                session.Save(Array.Empty<ResourceSaveRequest>(), selectedList.Select(record => new ResourceDeleteRequest(record.Key.Kind, record.Key.Id, record.Fingerprint)));
+                return session.Save(Array.Empty<ResourceSaveRequest>(), selectedList.Select(record => new ResourceDeleteRequest(record.Key.Kind, record.Key.Id, record.Fingerprint)));
             }
         }
 

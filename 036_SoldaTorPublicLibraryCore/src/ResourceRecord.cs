@@ -12,6 +12,7 @@ namespace SoldaTor.PublicLibrary.Core
         public List<string> Problems { get; } = new List<string>();
         public Dictionary<string, ResourceAssetRecord> Assets { get; } = new Dictionary<string, ResourceAssetRecord>(StringComparer.Ordinal);
         public List<string> IntegrityProblems { get; } = new List<string>();
+        public List<string> PresentationWarnings { get; } = new List<string>();
 
         public ResourceRecord(ResourceKey key, string sourceRoot, LibraryResource resource, string metadataPath, string metadataHash,
             IReadOnlyDictionary<string, string>? assetHashes = null)

@@ -3,7 +3,7 @@ namespace Microsoft.CodeAnalysis
     /// <summary>
     /// Marks the local shim types so they stay internal to this assembly.
     /// </summary>
-    internal sealed class EmbeddedAttribute : System.Attribute
+    internal sealed partial class EmbeddedAttribute : System.Attribute
     {
     }
 }

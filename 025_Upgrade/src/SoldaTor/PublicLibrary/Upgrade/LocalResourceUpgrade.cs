@@ -23,7 +23,7 @@ public sealed class LocalResourceUpgrade {
         if (inspection.Problems.Count>0) throw new ResourceContractException("原资料含损坏或无法读取的资源，不能自动升级："+string.Join("；",inspection.Problems));
         // Exactly one schema version, equal to 1, is required; mixed or newer libraries have no
         // Local upgrade path.
-        if (inspection.State!=SourceFormatState.Readable || inspection.SchemaVersions.Count!=1 || inspection.SchemaVersions[0]!=1) throw new ResourceContractException("此来源没有受支持的 Local 升级路径；仅能将完整 schema 1 资料转换为 schema 2。");
+        if (inspection.State!=SourceFormatState.NeedsMigration || inspection.SchemaVersions.Count!=1 || inspection.SchemaVersions[0]!=1) throw new ResourceContractException("此来源没有受支持的 Local 升级路径；仅能将完整 schema 1 资料转换为 schema 2。");
         if (CloudLibraryRegistration.Exists(source)) throw new ResourceContractException("Cloud 工作副本需要连同真实基线转换，不能按 Local 资料升级。");
         return new LocalUpgradePlan(sourceId,source,candidate,ResourceFormatConverter.CaptureInventory(source));
     }
