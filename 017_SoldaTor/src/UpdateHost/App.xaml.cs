@@ -62,7 +62,7 @@ public partial class App : Application
             || !string.Equals(args[1], "--request", StringComparison.OrdinalIgnoreCase)
             || string.IsNullOrWhiteSpace(args[2]))
         {
-            error = "用法: LightningCAD.UpdateHost.exe apply --request \"<request.json 的绝对路径>\"";
+            error = "用法: SoldaTor.UpdateHost.exe apply --request \"<request.json 的绝对路径>\"";
             return false;
         }
 

@@ -108,7 +108,7 @@ namespace SoldaTor.UpdateHost
         }
 
         public Task<UpdateUserAction> ShowTerminalAsync(
-            string status, string detail, string logPath,
+            string status, string detail, string logPath = null,
             UpdatePhase? phase = null, UpdatePromptTone tone = UpdatePromptTone.Error)
         {
             return PromptAsync(new UpdatePrompt

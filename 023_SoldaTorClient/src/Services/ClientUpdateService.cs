@@ -22,7 +22,7 @@ internal static class ClientUpdateService
 {
     private const string UpdateTitle = "闪电围护更新";
     private const string HostDirectoryName = "UpdateHost";
-    private const string HostExecutableName = "LightningCAD.UpdateHost.exe";
+    private const string HostExecutableName = "SoldaTor.UpdateHost.exe";
     private const int MaxReleaseDescriptorBytes = 1024 * 1024;
     private static readonly TimeSpan HostReadyTimeout = TimeSpan.FromSeconds(15);
     private static readonly TimeSpan OperationRetention = TimeSpan.FromDays(7);
@@ -735,7 +735,7 @@ internal static class ClientUpdateService
             throw new InvalidDataException("更新发布时间无效。");
         }
 
-        if (!UpdateSourcePolicy.MatchesReleaseAssetUri(release.ChangelogUrl, "r2-download.example",
+        if (!UpdateSourcePolicy.MatchesReleaseAssetUri(release.ChangelogUrl, UpdateSourcePolicy.R2Host,
                 release.Channel, release.Version, "changelog.html"))
         {
             throw new InvalidDataException("更新日志地址与 R2 发布通道或版本不符。");
@@ -799,7 +799,7 @@ internal static class ClientUpdateService
             throw new InvalidDataException("更新包必须按顺序提供同一文件的 R2 和 Worker 自动下载地址。");
         }
 
-        if (!UpdateSourcePolicy.MatchesReleaseAssetUri(package.InstallManifestUrl, "r2-download.example", channel, version,
+        if (!UpdateSourcePolicy.MatchesReleaseAssetUri(package.InstallManifestUrl, UpdateSourcePolicy.R2Host, channel, version,
                 "LightningCAD_Installer_v" + version + ".manifest.json"))
         {
             throw new InvalidDataException("安装清单地址与 R2 发布通道或版本不符。");

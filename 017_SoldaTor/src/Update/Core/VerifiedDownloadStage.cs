@@ -1,10 +1,11 @@
 namespace SoldaTor.Update.Core;
 
 /// <summary>
-/// Declared in progression order; Verified follows Verifying.
+/// Declared in progression order; Starting comes before Downloading, Verified follows Verifying.
 /// </summary>
 public enum VerifiedDownloadStage
 {
+    Starting,
     Downloading,
     Verifying,
     Verified

@@ -8,7 +8,7 @@ namespace SoldaTor.Update.Core;
 /// </summary>
 public sealed class VerifiedDownloadProgress
 {
-    public VerifiedDownloadProgress(string stage, string sourceId, long bytesRead, long? totalBytes)
+    public VerifiedDownloadProgress(VerifiedDownloadStage stage, string sourceId, long bytesRead, long? totalBytes)
     {
         Stage = stage;
         SourceId = sourceId;
@@ -16,7 +16,7 @@ public sealed class VerifiedDownloadProgress
         TotalBytes = totalBytes;
     }
 
-    public string Stage { get; }
+    public VerifiedDownloadStage Stage { get; }
     public string SourceId { get; }
     public long BytesRead { get; }
     public long? TotalBytes { get; }

@@ -79,9 +79,11 @@ namespace SoldaTor.Update.Core
         public bool TryGet(
             UpdateReleaseDescriptor release,
             UpdatePackageDescriptor package,
-            out VerifiedPackageCacheEntry entry)
+            out VerifiedPackageCacheEntry entry,
+            CancellationToken cancellationToken = default)
         {
             entry = null;
+            cancellationToken.ThrowIfCancellationRequested();
             string packageFileName;
             string manifestFileName;
             if (!UpdateContractConstants.IsSupportedChannel(release.Channel) ||
@@ -155,44 +157,29 @@ namespace SoldaTor.Update.Core
             }
         }
 
+        /// <summary>
+        /// Downloads the manifest, then the package from the declared automatic sources in order
+        /// (r2, then cloudflare with retries). A source that fails hands on to the next one, which
+        /// continues the same partial file. Each failed attempt is passed to onFailure.
+        /// </summary>
         public async Task<VerifiedPackageCacheEntry> DownloadAsync(
             UpdateReleaseDescriptor release,
             UpdatePackageDescriptor package,
-            UpdatePackageSourceDescriptor source,
             VerifiedDownloadEngine downloader,
             IProgress<VerifiedDownloadProgress> progress,
-            CancellationToken cancellationToken)
+            CancellationToken cancellationToken,
+            Action<VerifiedDownloadFailure> onFailure = null)
         {
             if (!UpdateContractConstants.IsSupportedChannel(release.Channel))
             {
                 throw new InvalidDataException("The release channel is not supported.");
             }
 
-            // Exactly two declared sources are accepted, and the chosen source must match one of
-            // them on id, URL and Automatic flag, so a caller cannot substitute an arbitrary URL.
-            if (package.Sources == null ||
-                package.Sources.Count != 2 ||
-                !UpdateContractConstants.IsSupportedPackageSource(source.Id) ||
-                !package.Sources.Any(candidate => candidate != null &&
-                    string.Equals(candidate.Id, source.Id, StringComparison.Ordinal) &&
-                    string.Equals(candidate.Url, source.Url, StringComparison.Ordinal) &&
-                    candidate.Automatic == source.Automatic))
+            // Only the canonical r2 and cloudflare URLs of this channel and version are accepted,
+            // so a descriptor cannot point the cache at an arbitrary URL.
+            if (!UpdateSourcePolicy.MatchesPackageSources(package, release.Channel, release.Version))
             {
-                throw new InvalidDataException("The selected package source is not declared by the release descriptor.");
-            }
-
-            // Cloudflare may only be used as the automatic source and OSS only as the manual one.
-            // A descriptor with these flags swapped is rejected even though it is declared.
-            if (string.Equals(source.Id, UpdateContractConstants.CloudflareSourceId, StringComparison.Ordinal) &&
-                !source.Automatic)
-            {
-                throw new InvalidDataException("The Cloudflare cache source must be automatic.");
-            }
-
-            if (string.Equals(source.Id, UpdateContractConstants.OssSourceId, StringComparison.Ordinal) &&
-                source.Automatic)
-            {
-                throw new InvalidDataException("The OSS cache source must be manual-only.");
+                throw new InvalidDataException("The package sources are not the release's automatic r2 and cloudflare URLs.");
             }
 
             string packageFileName;
@@ -228,26 +215,41 @@ namespace SoldaTor.Update.Core
                     manifestPath,
                     package.InstallManifestSha256,
                     progress,
-                    cancellationToken).ConfigureAwait(false);
-                if (string.Equals(source.Id, UpdateContractConstants.CloudflareSourceId, StringComparison.Ordinal))
+                    cancellationToken,
+                    onFailure).ConfigureAwait(false);
+                for (int index = 0; ; index++)
                 {
-                    await downloader.DownloadCloudflareWithRetryAsync(
-                        source,
-                        packagePath,
-                        package.Size,
-                        package.Sha256,
-                        progress,
-                        cancellationToken).ConfigureAwait(false);
-                }
-                else
-                {
-                    await downloader.DownloadPackageAsync(
-                        source,
-                        packagePath,
-                        package.Size,
-                        package.Sha256,
-                        progress,
-                        cancellationToken).ConfigureAwait(false);
+                    UpdatePackageSourceDescriptor source = package.Sources[index];
+                    try
+                    {
+                        if (string.Equals(source.Id, UpdateContractConstants.CloudflareSourceId, StringComparison.Ordinal))
+                        {
+                            await downloader.DownloadCloudflareWithRetryAsync(
+                                source,
+                                packagePath,
+                                package.Size,
+                                package.Sha256,
+                                progress,
+                                cancellationToken,
+                                onFailure).ConfigureAwait(false);
+                        }
+                        else
+                        {
+                            await downloader.DownloadPackageAsync(
+                                source,
+                                packagePath,
+                                package.Size,
+                                package.Sha256,
+                                progress,
+                                cancellationToken,
+                                onFailure).ConfigureAwait(false);
+                        }
+
+                        break;
+                    }
+                    catch (VerifiedDownloadException) when (index + 1 < package.Sources.Count)
+                    {
+                    }
                 }
 
                 VerifiedPackageCacheMetadata metadata = new VerifiedPackageCacheMetadata

@@ -138,7 +138,7 @@ internal static class UpdateContractValidator
 
         if (!UpdateSourcePolicy.MatchesReleaseAssetUri(
             descriptor.ChangelogUrl,
-            "releases.example",
+            UpdateSourcePolicy.R2Host,
             descriptor.Channel,
             descriptor.Version,
             "changelog.html"))
@@ -191,7 +191,7 @@ internal static class UpdateContractValidator
             // example, 1.4.2 gives "LightningCAD_Installer_v1.4.2.manifest.json".
             if (!UpdateSourcePolicy.MatchesReleaseAssetUri(
                 package.InstallManifestUrl,
-                "releases.example",
+                UpdateSourcePolicy.R2Host,
                 descriptor.Channel,
                 descriptor.Version,
                 $"LightningCAD_Installer_v{descriptor.Version}.manifest.json"))

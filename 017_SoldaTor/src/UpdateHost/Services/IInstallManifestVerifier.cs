@@ -16,5 +16,5 @@ internal interface IInstallManifestVerifier
         InstallManifest manifest,
         string installationRoot,
         IProgress<UpdateProgress> progress,
-        CancellationToken cancellationToken);
+        CancellationToken cancellationToken = default);
 }

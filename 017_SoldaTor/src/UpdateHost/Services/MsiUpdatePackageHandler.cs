@@ -283,9 +283,11 @@ namespace SoldaTor.UpdateHost.Services
                 _log.Info(string.Format(CultureInfo.InvariantCulture,
                     "Starting msiexec ({0}, attempt {1}). Log: {2}", repair ? "repair" : "install", attempt + 1, msiLogPath));
                 progress.Report(new UpdateProgress(
+                    UpdatePhase.Installing,
                     repair ? "正在修复闪电围护" : "正在安装闪电围护",
-                    "正在等待 Windows Installer 完成"));
-                MsiRunResult msiResult = await _msiRunner.RunAsync(
+                    "正在等待 Windows Installer 完成",
+                    null));
+                PackageApplyResult msiResult = await _msiRunner.RunAsync(
                     new MsiRunRequest(preparedPackage.PackagePath, msiLogPath, repair), cancellationToken)
                     .ConfigureAwait(false);
                 // A cancelled elevation prompt is returned as a result, not thrown.
