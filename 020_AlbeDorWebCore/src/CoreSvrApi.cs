@@ -17,10 +17,10 @@ namespace AlbeDor.WebCore
         public static CoreSvrApi Current = new CoreSvrApi();
 
         /// <summary>
-        /// Taken from Ralnono.CoreApiCall when the instance is built, so a later change to that
+        /// Taken from Acs.CoreApiCall when the instance is built, so a later change to that
         /// property does not reach existing instances.
         /// </summary>
-        ApiCall apiCall = Ralnono.CoreApiCall;
+        ApiCall apiCall = Acs.CoreApiCall;
 
 
         public CoreSvrApi()

@@ -10,14 +10,14 @@ namespace AlbeDor.WebCore
     public class DesignApi : IDesignApi
     {
         /// <summary>
-        /// Shared instance; it captures Ralnono.AppApiCall when the type is first used.
+        /// Shared instance; it captures Acs.AppApiCall when the type is first used.
         /// </summary>
         public static DesignApi Current = new DesignApi();
 
         /// <summary>
         /// Design file calls go to the app service, not the core service that CoreSvrApi uses.
         /// </summary>
-        ApiCall apiCall = Ralnono.AppApiCall;
+        ApiCall apiCall = Acs.AppApiCall;
 
         public CallResult BindDesignFile(object obj)
         {
@@ -121,7 +121,7 @@ namespace AlbeDor.WebCore
         /// </summary>
         public static RalnonoAlbedorToLightWeightApi Current;
 
-        ApiCall apiCall = Ralnono.AppApiCall;
+        ApiCall apiCall = Acs.AppApiCall;
         /// <summary>
         /// The given ApiCall replaces the default AppApiCall taken in the field initializer.
         /// </summary>

@@ -301,10 +301,8 @@ namespace AlbeDor.WebCore
                 {
                     using (var db = new DbContext("default"))
                     {
-                        // This query names design_file literally, while RegisterToLocalDB uses
-                        // TableName, so the two differ if TableName is changed.
                         var localDesign = db.SelectRecord<LocalCoworkFile>(
-                            "select * from design_file where logicId=@logicId",
+                            $"select * from {this.TableName} where logicId=@logicId",
                             new { logicId = task.DownloadInfo.logicId });
 
                         FileInfo localFileInfo = new FileInfo(downloadFile);
@@ -316,7 +314,7 @@ namespace AlbeDor.WebCore
                             // The file counts as edited in two cases. With no DB record, its hash
                             // differs from the server's. With a record, its write time differs
                             // from the one stored at the last download.
-                            if ((localDesign == null && task.DownloadInfo.hashCode != AcsFileUtil.GetHashCode(downloadFile)) ||
+                            if ((localDesign == null && task.DownloadInfo.hashCode != RalnonoFileUtil.GetHashCode(downloadFile)) ||
                                 (localDesign != null && localDesign.localLastWriteTime != localFileInfo.LastWriteTime))  //冲突情况
                             {
                                 //冲突情况 - 如果当前文件cad正在打开，提示并放弃此次下载

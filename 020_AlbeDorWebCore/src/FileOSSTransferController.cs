@@ -190,7 +190,7 @@ namespace AlbeDor.WebCore
         {
             try
             {
-                if (type == FileTransferType.上传文件)
+                if (type == FileTransferType.Upload)
                 {
                     fileStore.creatorId = Acs.CurAcsSvrInfo.UserId; fileStore.creatorName = Acs.CurAcsSvrInfo.UserName;
                     fileStore.id = IdFactory.Get<AcsModel.System.FileStore>();
@@ -257,7 +257,7 @@ namespace AlbeDor.WebCore
                     FileOSSTransferTask task2;
                     Tasks.TryRemove(transferId, out task2);
 
-                    if (task.Type == FileTransferType.上传文件)
+                    if (task.Type == FileTransferType.Upload)
                     {
                         var fileStore = SaveUploadFile(task);
 
@@ -335,14 +335,14 @@ namespace AlbeDor.WebCore
                     string eTag = UploadPartFromFile(task.TransferFile, transferId, blockIndex + 1, fileInfo.FullName, offset, partSize);//块索引从1起始
 
 
-                    // This adds the full 5 MB BlockSize even for a shorter final block, so
+                    // This adds the full BlockSize even for a shorter final block, so
                     // TransferedSize can end up larger than the file.
                     task.SetTransferedSize((int)partSize);
 
                     // The client keeps each part's ETag and sends them all back to
                     // UploadBlockOssComplete.
                     return CallResult.Succ(partSize.ToString())
-                         .SetData("partETag", eTag)
+                         .SetData("partETag", new JObject { ["PartNumber"] = blockIndex + 1, ["ETag"] = eTag, ["Crc64"] = string.Empty, ["Length"] = partSize })
                           .SetData("objectName", objectName);
                 }
                 else
@@ -543,6 +543,10 @@ namespace AlbeDor.WebCore
         {
             if (!IsOssConfigured())
             {
+                SetOssConfig(apiCall);
+            }
+            if (!IsOssConfigured())
+            {
                 throw new InvalidOperationException("OSS配置未初始化，请先调用InitAliyunOSS或InitDefaultAliyunOSS方法进行初始化");
             }
         }
@@ -689,6 +693,8 @@ namespace AlbeDor.WebCore
         /// <returns>OSS对象名称</returns>
         private string BuildObjectName(FileStore fileStore)
         {
+            // The root is part of the name, so the settings must be in place first.
+            EnsureOssConfigured();
             // For example, root "temps", storePath "a\\b", id "X1" and ext ".dwg" give
             // "temps/a/b/X1.dwg".
             return (CombineStorePath(ossRoot, fileStore.storePath) + "/" + fileStore.id + fileStore.ext).Replace("\\","/");
@@ -815,7 +821,7 @@ namespace AlbeDor.WebCore
             using (var fileStream = new FileStream(localFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 // The stream is left positioned at the offset, and PartSize limits the read to
-                // length bytes. For block 2, the offset is 2 × 5 MB = 10485760.
+                // length bytes. For block 2, the offset is 2 × 256 KiB = 524288.
                 fileStream.Seek(offset, SeekOrigin.Begin);
 
                 var uploadPartRequest = new UploadPartRequest(bucket, normalizedPath, uploadId)

@@ -26,7 +26,7 @@ namespace AlbeDor.WebCore
             this.TransferredBlocks = new List<int>();
         }
 
-        private const int BlockSize = 5 * 1024 * 1024;  //  5MB文件块大小
+        private const int BlockSize = FileTransfer.BlockSize;  //  与FileTransfer的块大小一致，块索引才指向同一段数据
 
         private Stream downloadMemoryStream;
         private FileInfo fileInfo;
@@ -94,8 +94,8 @@ namespace AlbeDor.WebCore
             int count = BlockSize;
 
             int fileLen = this.TransferSize;
-            // The last block is cut short. For example, with a 12 MB file (12582912 bytes), block
-            // 2 starts at 10485760 and reads 2097152 bytes. An index past the end gives a negative
+            // The last block is cut short. For example, with a 600,000-byte file, block 2 starts
+            // at 524288 and reads 75712 bytes. An index past the end gives a negative
             // count.
             if (offset + BlockSize > fileLen)
             {
@@ -139,7 +139,7 @@ namespace AlbeDor.WebCore
             string objectName = path + "/" + TransferFile.id + extension;
             objectName = objectName.Replace("\\", "/");
 
-            // Multiplying by long keeps large indexes from overflowing int; block 500 gives offset
+            // Multiplying by long keeps large indexes from overflowing int; block 10000 gives offset
             // 2621440000.
             long offset = blockIndex * (long)BlockSize;
             this.LastActiveTime = DateTime.Now;

@@ -8,7 +8,7 @@ using System.Runtime.Remoting.Contexts;
 using System.Security.Policy;
 using Newtonsoft.Json.Linq;
 using RalnonoModel;
-using RalnonoModel.System;
+using AcsModel.System;
 
 namespace AlbeDor.WebCore
 {

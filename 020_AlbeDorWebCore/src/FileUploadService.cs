@@ -7,7 +7,7 @@ using System.Security.Policy;
 using System.Threading.Tasks;
 using System.Timers;
 using RalnonoModel;
-using RalnonoModel.System;
+using AcsModel.System;
 
 
 namespace AlbeDor.WebCore
@@ -247,7 +247,7 @@ namespace AlbeDor.WebCore
 					this.ExecutingTasks.Remove(task);
 
 					// 移出传输事件
-					if (task.State != FileTransferState.Ready)
+					if (task.State != TaskState.Create)
 					{
 						task.Start -= UploadTask_Start;
 						task.Fault -= UploadTask_Fault;

@@ -1,5 +1,4 @@
 using AcsModel.System;
-using AlbeDor.Model;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

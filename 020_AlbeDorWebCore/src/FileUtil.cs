@@ -30,6 +30,9 @@ namespace AlbeDor.WebCore
         /// <returns></returns>
         public static bool InUse(string vFileName)
         {
+            // kernel32 is only on Windows; elsewhere an exclusive open tells the same.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return !System.IO.File.Exists(vFileName) || RalnonoFileUtil.IsFileLocked(vFileName);
             bool InUse = false;
             // Opening for read and write while allowing sharing fails only when another process
             // holds the file exclusively.

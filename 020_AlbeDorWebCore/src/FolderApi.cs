@@ -1,5 +1,4 @@
 using AcsModel.System;
-using AlbeDor.Model;
 using System.Net.Http;
 
 namespace AlbeDor.WebCore

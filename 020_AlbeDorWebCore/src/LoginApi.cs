@@ -26,7 +26,7 @@ namespace AlbeDor.WebCore
         /// 测试链接
         public CallResult ConnectTest()
         {
-            return coreCall.Get<CallResult>("/api/login/ConnectTest");
+            return coreCall.Get<CallResult>("/api/login/ConnectTest", null);
         }
         /// <summary>
         /// 用户登录，用于核心登录

@@ -1,6 +1,3 @@
-using AlbeDor.Model;
-
-
 namespace AlbeDor.WebCore
 {
     /// <summary>

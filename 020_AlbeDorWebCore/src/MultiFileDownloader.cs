@@ -1,4 +1,3 @@
-using AlbeDor.Model;
 using System;
 using System.Collections.Generic;
 using System.IO;

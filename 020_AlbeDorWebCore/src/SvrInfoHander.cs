@@ -34,7 +34,7 @@ namespace AlbeDor.WebCore
         /// </summary>
         /// <param name="svrId"></param>
         /// <returns></returns>
-        /// <exception cref="AcsException"></exception>
+        /// <exception cref="AlbeDorException"></exception>
         public static string GetFileStorage(string svrId)
         {
             try
@@ -43,7 +43,7 @@ namespace AlbeDor.WebCore
                 if (svrInfos == null)
                 {
                     // Leaves svrInfos null when not connected, so the access below fails and is
-                    // wrapped as an AcsException.
+                    // wrapped as an AlbeDorException.
                     InitFileSvrInfo();
 
                     //从协同平台加载文件服务器信息
@@ -85,7 +85,7 @@ namespace AlbeDor.WebCore
                 {
                     if (IsRepeatRequest) 
                     {
-                        throw new AcsFailException("未找到该文件服务器信息，请检查文件服务器配置");
+                        throw new AlbeDorFailException("未找到该文件服务器信息，请检查文件服务器配置");
                     }
                     else{
                         // Clears the cache and retries exactly once, letting a server added after
@@ -116,13 +116,13 @@ namespace AlbeDor.WebCore
                     }
                 }
             }
-            catch(AcsException)
+            catch(AlbeDorException)
             {
                 throw;
             }
             catch(Exception ex)
             {
-                throw new AcsException("获取文件服务器信息异常", ex);
+                throw new AlbeDorException("获取文件服务器信息异常", ex);
             }
 
         }
@@ -154,7 +154,7 @@ namespace AlbeDor.WebCore
                     {
                         var jItem = item as Newtonsoft.Json.Linq.JObject;
                         // With no company match, the last entry of type "5" wins; if there is
-                        // none, svrInfo stays null and the split below ends as an AcsException.
+                        // none, svrInfo stays null and the split below ends as an AlbeDorException.
                         if (jItem.String("svrType") == "5")
                         {
                             svrInfo = new SvrInfo()
@@ -184,13 +184,13 @@ namespace AlbeDor.WebCore
                 }
                 
             }
-            catch (AcsException)
+            catch (AlbeDorException)
             {
                 throw;
             }
             catch (Exception ex)
             {
-                throw new AcsException("获取文件服务器信息异常", ex);
+                throw new AlbeDorException("获取文件服务器信息异常", ex);
             }
 
         }
@@ -200,7 +200,7 @@ namespace AlbeDor.WebCore
         /// </summary>
         /// <param name="companyId"></param>
         /// <returns></returns>
-        /// <exception cref="AcsException"></exception>
+        /// <exception cref="AlbeDorException"></exception>
         public static string GetCompanySvrId(string companyId)
         {
             try
@@ -217,7 +217,7 @@ namespace AlbeDor.WebCore
                 {
                     if (IsRepeatRequest)
                     {
-                        throw new AcsFailException("未找到该文件服务器信息，请检查文件服务器配置");
+                        throw new AlbeDorFailException("未找到该文件服务器信息，请检查文件服务器配置");
                     }
                     else
                     {
@@ -231,13 +231,13 @@ namespace AlbeDor.WebCore
                     return svrInfo.Id;
                 }
             }
-            catch (AcsException)
+            catch (AlbeDorException)
             {
                 throw;
             }
             catch (Exception ex)
             {
-                throw new AcsException("获取文件服务器信息异常", ex);
+                throw new AlbeDorException("获取文件服务器信息异常", ex);
             }
         }
 
@@ -262,13 +262,13 @@ namespace AlbeDor.WebCore
                     //不能获取文件服务器信息
                 }
             }
-            catch (AcsException)
+            catch (AlbeDorException)
             {
                 throw;
             }
             catch (Exception ex)
             {
-                throw new AcsException("获取文件服务器信息异常", ex);
+                throw new AlbeDorException("获取文件服务器信息异常", ex);
             }
         }
 

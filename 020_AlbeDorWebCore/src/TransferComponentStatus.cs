@@ -50,8 +50,6 @@ namespace AlbeDor.WebCore
         Stopped,//结束，注意，主动终止时产生
     }
 
-    public delegate void TransferStateChangeEventHandler(object sender,TransferEvent transferEvent,EventArgs args);
-    
     public enum FileCoworkState
     {
         None,

@@ -2,7 +2,6 @@ using COSXML;
 using COSXML.Auth;
 using COSXML.Callback;
 using COSXML.Model.Object;
-using COSXML.Model.Tag;
 using System;
 using System.IO;
 using System.Net.Http;
