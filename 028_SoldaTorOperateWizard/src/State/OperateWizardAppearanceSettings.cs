@@ -48,6 +48,21 @@ public sealed class OperateWizardAppearanceSettings
     public int ClickMarkerWidth { get; set; } = DefaultClickMarkerWidth;
 
     /// <summary>
+    /// 预设色方案编号（OperateWizardAccentScheme 的值）；0 为专业蓝。
+    /// </summary>
+    public int AccentScheme { get; set; }
+
+    /// <summary>
+    /// Scroll bar thumb width levels run from 1 (thin) to 5 (wide).
+    /// </summary>
+    internal static int ClampScrollBarThumbWidthLevel(int level) => Math.Max(1, Math.Min(5, level));
+
+    /// <summary>
+    /// The accent share of the scroll bar thumb colour, in percent.
+    /// </summary>
+    internal static int ClampScrollBarAccentStrength(int strength) => Math.Max(0, Math.Min(100, strength));
+
+    /// <summary>
     /// 把背景开关与标记开关组合为最近命令提示样式；背景开关为空时按关闭处理。
     /// </summary>
     internal RecentCommandHintStyle HintStyle =>
@@ -97,6 +112,7 @@ public sealed class OperateWizardAppearanceSettings
         ClickBackgroundStrength = ClickBackgroundStrength,
         ShowClickMarker = ShowClickMarker,
         ShowClickBackground = ShowClickBackground,
-        ClickMarkerWidth = ClickMarkerWidth
+        ClickMarkerWidth = ClickMarkerWidth,
+        AccentScheme = AccentScheme
     };
 }

@@ -129,6 +129,26 @@ public partial class CadToolsetsView : UserControl
             _model.CommitNavigationWidth();
     }
 
+    /// <summary>
+    /// Asks for a local .lsp file, starting in the folder of initialPath when it exists; null when
+    /// the user cancels or picks a path the toolbox does not accept.
+    /// </summary>
+    public static string? PickLispFile(Window owner, string title, string? initialPath)
+    {
+        var dialog = new Microsoft.Win32.OpenFileDialog
+        {
+            Title = title,
+            Filter = "LSP 文件 (*.lsp)|*.lsp",
+            CheckFileExists = true,
+            Multiselect = false,
+        };
+        var folder = string.IsNullOrWhiteSpace(initialPath) ? null : System.IO.Path.GetDirectoryName(initialPath);
+        if (folder is not null && System.IO.Directory.Exists(folder))
+            dialog.InitialDirectory = folder;
+        if (dialog.ShowDialog(owner) != true) return null;
+        return ToolboxLispFile.TryNormalizePath(dialog.FileName, out var normalized) ? normalized : null;
+    }
+
     private static void CloseDropdowns(DependencyObject parent)
     {
         // Walks the whole visual tree; dropdowns in templated content are closed too.

@@ -59,6 +59,7 @@ public sealed class CadToolsetsViewModel : ObservableObject
         RebuildPages();
         _status = _session.Message;
         Refresh();
+        RefreshDirectory();
     }
 
     /// <summary>
@@ -434,7 +435,7 @@ public sealed class CadToolsetsViewModel : ObservableObject
     {
         if (_editorDocument is null || DraftProfile is null ||
             _editorDocument.Profiles.Count >= 50 || !TryWriteProfileNameDraft()) return;
-        var profile = copy ? DraftProfile.Copy() : ToolboxUserState.CreateProfile();
+        var profile = copy ? DraftProfile.Copy() : ToolboxUserState.CreateProfile(string.Empty, string.Empty);
         // Copies get a new id so they never collide with the source profile.
         profile.Id = Guid.NewGuid().ToString("N");
         // For example, with "我的工具箱" already taken, the new profile is named "我的工具箱 2".
@@ -544,6 +545,125 @@ public sealed class CadToolsetsViewModel : ObservableObject
         return result;
     }
 
+    private string? _pickedLispPath;
+    private ToolboxDirectoryItem? _selectedDirectoryItem;
+
+    /// <summary>Every command the toolbox knows, with its file and the buttons that use it.</summary>
+    public ObservableCollection<ToolboxDirectoryItem> DirectoryItems { get; } = [];
+
+    public ToolboxDirectoryItem? SelectedDirectoryItem
+    {
+        get => _selectedDirectoryItem;
+        set => SetProperty(ref _selectedDirectoryItem, value);
+    }
+
+    /// <summary>The .lsp file picked last, so the next picker opens beside it.</summary>
+    public string? PickedLispPath
+    {
+        get => _pickedLispPath;
+        private set => SetProperty(ref _pickedLispPath, value);
+    }
+
+    /// <summary>
+    /// Registers a local .lsp file and adds the commands it defines (<c>defun c:name</c>) to the
+    /// toolbox directory. A command name already registered keeps its first file.
+    /// </summary>
+    public void SelectLayoutLispFile(string path)
+    {
+        if (!ToolboxLispFile.TryNormalizePath(path, out var normalized))
+        {
+            Status = ToolboxLispFile.InvalidPathMessage;
+            return;
+        }
+
+        IReadOnlyList<string> names;
+        try
+        {
+            names = ToolboxLispReader.ReadCommandNames(normalized);
+        }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            Log.Warning(ex, "读取本机 LSP 失败 Path={Path}", normalized);
+            Status = "无法读取该 LSP 文件：" + ex.Message;
+            return;
+        }
+
+        PickedLispPath = normalized;
+        if (names.Count == 0)
+        {
+            Status = "该 LSP 文件没有定义命令（defun c:命令名）。";
+            return;
+        }
+
+        if (!Update(next =>
+            {
+                var file = next.LispFiles.FirstOrDefault(item =>
+                    string.Equals(item.Path, normalized, StringComparison.OrdinalIgnoreCase));
+                if (file is null)
+                {
+                    file = new ToolboxLispFile { Path = normalized };
+                    next.LispFiles.Add(file);
+                }
+                foreach (var name in names)
+                {
+                    var id = ToolboxCommandCatalog.GetCommandId(ToolboxCommandSource.LocalLisp, name);
+                    if (next.UserCommands.All(command => !string.Equals(command.Id, id, StringComparison.OrdinalIgnoreCase)))
+                        next.UserCommands.Add(new ToolboxUserCommand { Id = id, LispFileId = file.Id, CommandName = name });
+                }
+            })) return;
+        RefreshDirectory();
+        Status = $"已从 {System.IO.Path.GetFileName(normalized)} 读取 {names.Count} 个命令。";
+    }
+
+    /// <summary>Points the file of the selected LSP directory entry at a new path.</summary>
+    public void RelocateDirectoryLisp(string path)
+    {
+        var item = SelectedDirectoryItem;
+        if (item is null || !item.IsLisp) return;
+        if (!ToolboxLispFile.TryNormalizePath(path, out var normalized))
+        {
+            Status = ToolboxLispFile.InvalidPathMessage;
+            return;
+        }
+
+        var fileId = State.UserCommands.FirstOrDefault(command =>
+            string.Equals(command.Id, item.Command.Id, StringComparison.OrdinalIgnoreCase))?.LispFileId;
+        if (fileId is null) return;
+        PickedLispPath = normalized;
+        if (Update(next => next.LispFiles.First(file => file.Id == fileId).Path = normalized))
+            RefreshDirectory();
+    }
+
+    /// <summary>
+    /// Lists the catalog commands and the registered LSP commands; a catalog command lists where
+    /// it sits in each profile's pages.
+    /// </summary>
+    private void RefreshDirectory()
+    {
+        var selectedId = SelectedDirectoryItem?.Command.Id;
+        DirectoryItems.Clear();
+        foreach (var command in _commands.Commands)
+        {
+            var locations = new List<ToolboxCommandLocation>();
+            foreach (var profile in State.Profiles)
+            foreach (var page in profile.Pages)
+            foreach (var group in _template.Pages.First(source => source.Id == page.SourcePageId).Groups)
+            foreach (var entry in group.Entries.Where(entry => string.Equals(entry.CommandId, command.Id, StringComparison.OrdinalIgnoreCase)))
+                locations.Add(new ToolboxCommandLocation(profile, page, group, entry, command.Title));
+            DirectoryItems.Add(new ToolboxDirectoryItem(command, string.Empty, locations));
+        }
+
+        foreach (var command in State.UserCommands ?? [])
+        {
+            var file = State.LispFiles?.FirstOrDefault(item => item.Id == command.LispFileId);
+            var definition = new ToolboxCommandDefinition(ToolboxCommandSource.LocalLisp, command.CommandName,
+                command.CommandName, file?.Path ?? string.Empty, string.Empty, null);
+            DirectoryItems.Add(new ToolboxDirectoryItem(definition, file?.Path ?? string.Empty, []));
+        }
+
+        SelectedDirectoryItem = DirectoryItems.FirstOrDefault(item => item.Command.Id == selectedId);
+    }
+
     public static IReadOnlyList<ToolboxChoice<ToolboxTabDisplayMode>> DisplayModes { get; } =
     [
         new(ToolboxTabDisplayMode.Text, "文字"),
@@ -554,7 +674,7 @@ public sealed class CadToolsetsViewModel : ObservableObject
         [new(ToolboxTabDisplayMode.Inherit, "继承工具箱设置"), .. DisplayModes];
     public static IReadOnlyList<ToolboxChoice<ToolboxIconPlacement>> IconPlacements { get; } =
     [
-        new(ToolboxIconPlacement.Left, "文字左侧"),
+        new(ToolboxIconPlacement.Beside, "文字左侧"),
         new(ToolboxIconPlacement.Above, "文字上方")
     ];
     public static IReadOnlyList<ToolboxChoice<ToolboxIconPlacement>> PageIconPlacements { get; } =

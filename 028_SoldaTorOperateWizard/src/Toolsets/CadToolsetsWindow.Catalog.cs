@@ -30,11 +30,16 @@ public sealed class CadToolsetTool(string id, string icon, string title, bool la
         Id is "mleaderedit" or "mleaderedit.remove" ? "特殊选项入口尚未接入" : null;
 
     /// <summary>
-    /// Tooltip is the title, then the command text (mapped for dotted ids, otherwise the id
-    /// upper-cased, e.g. "pline" gives "PLINE"), then the disabled reason on a third line if any.
+    /// The command text: mapped for dotted ids, otherwise the id upper-cased, e.g. "pline" gives
+    /// "PLINE".
+    /// </summary>
+    public string CommandText => Id switch { "point.multiple" => "MULTIPLE → POINT", "zoom.extents" => "ZOOM → Extents", "mleaderedit.remove" => "MLEADEREDIT → Remove", "mleaderedit" => "MLEADEREDIT → Add", _ => Id.ToUpperInvariant() };
+
+    /// <summary>
+    /// Tooltip is the title, then the command text, then the disabled reason on a third line if any.
     /// </summary>
     public string Tooltip =>
-        $"{Title}\n{Id switch { "point.multiple" => "MULTIPLE → POINT", "zoom.extents" => "ZOOM → Extents", "mleaderedit.remove" => "MLEADEREDIT → Remove", "mleaderedit" => "MLEADEREDIT → Add", _ => Id.ToUpperInvariant() }}{(DisabledReason is null ? "" : $"\n{DisabledReason}")}";
+        $"{Title}\n{CommandText}{(DisabledReason is null ? "" : $"\n{DisabledReason}")}";
 }
 
 /// <summary>

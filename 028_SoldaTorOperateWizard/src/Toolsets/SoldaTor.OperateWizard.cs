@@ -41,6 +41,7 @@ public sealed class ToolboxCommandCatalog {
         if (string.IsNullOrWhiteSpace(dispatchId)) throw new ArgumentException("Command identity is required.", nameof(dispatchId));
         return (source switch {
             ToolboxCommandSource.AutoCadNative => "autocad:", ToolboxCommandSource.LightningCad => "lightningcad:",
+            ToolboxCommandSource.LocalLisp => ToolboxUserCommand.IdPrefix,
             _ => throw new ArgumentOutOfRangeException(nameof(source))
         }) + dispatchId.ToLowerInvariant();
     }

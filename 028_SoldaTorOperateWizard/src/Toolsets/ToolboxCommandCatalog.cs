@@ -352,6 +352,27 @@ public sealed class ToolboxLispFile
     public string Path { get; set; } = "";
 
     internal const string InvalidPathMessage = "请选择盘符绝对路径下的本机 .lsp 文件。";
+
+    /// <summary>
+    /// Accepts an absolute local path (no network share) to a .lsp file and gives its full form.
+    /// </summary>
+    public static bool TryNormalizePath(string? path, out string normalized)
+    {
+        normalized = string.Empty;
+        if (string.IsNullOrWhiteSpace(path) || path!.StartsWith(@"\\", StringComparison.Ordinal)
+            || path.StartsWith("//", StringComparison.Ordinal) || !System.IO.Path.IsPathRooted(path)
+            || !string.Equals(System.IO.Path.GetExtension(path), ".lsp", StringComparison.OrdinalIgnoreCase))
+            return false;
+        try
+        {
+            normalized = System.IO.Path.GetFullPath(path);
+            return true;
+        }
+        catch (Exception ex) when (ex is ArgumentException or NotSupportedException or System.IO.PathTooLongException)
+        {
+            return false;
+        }
+    }
 }
 
 /// <summary>

@@ -7,5 +7,8 @@ public enum ToolboxCommandSource
     /// </summary>
     AutoCadNative = 0,
 
-    LightningCad = 1
+    LightningCad = 1,
+
+    /// <summary>A command defined by a registered local .lsp file.</summary>
+    LocalLisp = 2
 }

@@ -16,7 +16,7 @@ public enum ToolboxIconPlacement
     /// </summary>
     Inherit = -1,
 
-    Left = 0,
+    Beside = 0,
 
     Above = 1
 }

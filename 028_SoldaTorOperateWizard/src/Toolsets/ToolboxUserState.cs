@@ -19,6 +19,10 @@ public sealed class ToolboxUserState
     public bool CompactUsesIcon { get; set; }
     public ToolboxIconPlacement IconPlacement { get; set; } = ToolboxIconPlacement.Beside;
     public List<ToolboxProfileState> Profiles { get; set; } = [];
+    /// <summary>Local .lsp files registered with the toolbox.</summary>
+    public List<ToolboxLispFile> LispFiles { get; set; } = [];
+    /// <summary>Commands read from the registered .lsp files.</summary>
+    public List<ToolboxUserCommand> UserCommands { get; set; } = [];
     /// <summary>
     /// Deep copy: profiles and their pages are copied, so edits to the copy never reach this
     /// instance.
@@ -32,7 +36,9 @@ public sealed class ToolboxUserState
         DisplayMode = DisplayMode,
         CompactUsesIcon = CompactUsesIcon,
         IconPlacement = IconPlacement,
-        Profiles = Profiles.Select(profile => profile.Copy()).ToList()
+        Profiles = Profiles.Select(profile => profile.Copy()).ToList(),
+        LispFiles = (LispFiles ?? []).Select(file => file.Copy()).ToList(),
+        UserCommands = (UserCommands ?? []).Select(command => command.Copy()).ToList()
     };
 
     /// <summary>

@@ -131,7 +131,7 @@ public partial class OperateWizardViewModel : ObservableObject, IDisposable
 
         // An undefined value, such as a cast integer, reverts to the stored hint style. The revert
         // re-enters this handler with a defined value.
-        if (!Enum.IsDefined(value))
+        if (!Enum.IsDefined(typeof(RecentCommandHintStyle), value))
         {
             CommandHintStyle = _appearanceSettings.HintStyle;
             return;

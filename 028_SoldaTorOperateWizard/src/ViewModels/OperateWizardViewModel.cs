@@ -35,15 +35,10 @@ public partial class OperateWizardViewModel : ObservableObject, IDisposable
     private string _secondControl;
     private CategoryModel _currentCategory;
 
-    [ObservableProperty] private bool _followThemeTitleColor;
-    [ObservableProperty] private bool _useSolidGroupHeaders;
-    [ObservableProperty] private bool _isDarkTheme;
     private bool _accentSchemeRequiresRepair;
     private OperateWizardAccentSchemeOption _selectedAccentScheme;
     private bool _appearanceSettingsLoadFailed;
     private bool _isApplyingAppearanceSettings;
-    [ObservableProperty] private int _scrollBarAccentStrength;
-    [ObservableProperty] private bool _recentCommandUsesLightIcons;
 
     public const double CategoryComboBoxArrowWidthDip = 22;
 
@@ -95,91 +90,9 @@ public partial class OperateWizardViewModel : ObservableObject, IDisposable
         ChangeAppearance(settings => settings.UseSolidGroupHeaders = !UseSolidGroupHeaders);
     }
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsListView))]
-    [NotifyPropertyChangedFor(nameof(IsGridView))]
-    private CommandViewMode _commandViewMode;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsQuickListView))]
-    [NotifyPropertyChangedFor(nameof(IsQuickGridView))]
-    private CommandViewMode _quickCommandViewMode;
-
-    /// <summary>
-    /// IsQuickAreaVisible depends on this flag, the three section flags and IsSearching. Each of
-    /// them must notify it.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsQuickAreaVisible))]
-    private bool _showQuickToolbar;
-
-    /// <summary>
-    /// Every size derived from the density is listed here. A new derived size needs its own entry,
-    /// or the view keeps the old value after the density changes.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsExtraCompactCommandSpacing))]
-    [NotifyPropertyChangedFor(nameof(IsCompactCommandSpacing))]
-    [NotifyPropertyChangedFor(nameof(IsStandardCommandSpacing))]
-    [NotifyPropertyChangedFor(nameof(IsRelaxedCommandSpacing))]
-    [NotifyPropertyChangedFor(nameof(IsExtraRelaxedCommandSpacing))]
-    [NotifyPropertyChangedFor(nameof(GridCellSizeDip))]
-    [NotifyPropertyChangedFor(nameof(GridCellHorizontalPitchDip))]
-    [NotifyPropertyChangedFor(nameof(ListItemVerticalPitchDip))]
-    [NotifyPropertyChangedFor(nameof(GridCellVerticalPitchDip))]
-    [NotifyPropertyChangedFor(nameof(ListCommandButtonHeightDip))]
-    [NotifyPropertyChangedFor(nameof(ListSeparatorHeightDip))]
-    [NotifyPropertyChangedFor(nameof(GridSeparatorHeightDip))]
-    [NotifyPropertyChangedFor(nameof(GridIconSizeDip))]
-    [NotifyPropertyChangedFor(nameof(ListIconSizeDip))]
-    private CommandSpacingDensity _spacingDensity;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsQuickAreaVisible))]
-    private bool _isFavoritesSectionVisible;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsQuickAreaVisible))]
-    private bool _isRecentSectionVisible;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsQuickAreaVisible))]
-    private bool _isFrequentSectionVisible;
-
-    [ObservableProperty]
-    private bool _isRecentExpanded;
-
-    [ObservableProperty]
-    private bool _isFrequentExpanded;
-
-    [ObservableProperty]
-    private bool _isFavoritePickerOpen;
-
-    /// <summary>
-    /// Starting or ending a search re-evaluates whether the floating group toolbar command can run.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowMainAndQuick))]
-    [NotifyPropertyChangedFor(nameof(IsMainTaskAreaVisible))]
-    [NotifyPropertyChangedFor(nameof(IsQuickAreaVisible))]
-    [NotifyPropertyChangedFor(nameof(SearchSummary))]
-    [NotifyPropertyChangedFor(nameof(CanToggleFloatingGroupToolbar))]
-    [NotifyCanExecuteChangedFor(nameof(ToggleFloatingGroupToolbarCommand))]
-    private bool _isSearching;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SearchSummary))]
-    private int _searchResultCount;
-
-    [ObservableProperty] private string _searchText;
-
-    [ObservableProperty] private string _statusMessage;
-
     private readonly OperateWizardPositionMappingSession _positionMapping;
     private bool _positionInputActive;
     private GroupModel _temporarilyExpandedGroup;
-
-    [ObservableProperty] private bool _positionMappingEnabled;
 
     private bool _quickCommandActivationEnabled;
     private string _quickCommandActivationHostFeedback;
@@ -189,27 +102,4 @@ public partial class OperateWizardViewModel : ObservableObject, IDisposable
 
     private const int QuickCommandSuggestionLimit = 8;
     private int _groupToolbarLayoutWarningVersion;
-
-    /// <summary>
-    /// The apply, update, rename and delete commands depend on a profile being selected. Their
-    /// availability is refreshed whenever the selection changes.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(ApplyGroupToolbarLayoutProfileCommand),
-        nameof(UpdateGroupToolbarLayoutProfileCommand), nameof(RenameGroupToolbarLayoutProfileCommand),
-        nameof(DeleteGroupToolbarLayoutProfileCommand))]
-    private GroupToolbarLayoutProfile _selectedGroupToolbarLayoutProfile;
-
-    /// <summary>
-    /// Apply and update appear in both lists because they need a selected profile and a ready
-    /// layout.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(SaveGroupToolbarLayoutProfileCommand),
-        nameof(ApplyGroupToolbarLayoutProfileCommand), nameof(UpdateGroupToolbarLayoutProfileCommand))]
-    private bool _isGroupToolbarLayoutReady;
-
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(UndoGroupToolbarLayoutApplicationCommand))]
-    private bool _canUndoGroupToolbarLayoutApplication;
 }
