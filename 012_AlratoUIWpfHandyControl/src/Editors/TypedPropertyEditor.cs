@@ -148,7 +148,7 @@ internal sealed class TypedPropertyEditor : PropertyEditorBase
                 // to 255, so out-of-range input is rejected before conversion.
                 var numberBox = new FsNumberBox
                 {
-                    InvalidInputBehavior = NumberInvalidInputBehavior.Reject,
+                    InvalidInputBehavior = NumberInvalidInputBehavior.PreserveText,
                     DecimalPlaces = 0,
                     AllowEmpty = _nullable,
                     ClearButtonEnabled = _nullable,

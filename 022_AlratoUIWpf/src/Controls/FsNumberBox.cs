@@ -309,9 +309,9 @@ public class FsNumberBox : WpfNumberBox, IInputCommitParticipant
         if (InvalidInputBehavior != NumberInvalidInputBehavior.Legacy &&
             (parsed < Minimum || parsed > Maximum || normalized < Minimum || normalized > Maximum))
         {
-            error = string.Create(
+            error = string.Format(
                 CultureInfo.CurrentCulture,
-                $"允许范围为 {Minimum}～{Maximum}。");
+                "允许范围为 {0}～{1}。", Minimum, Maximum);
             return false;
         }
         value = Math.Min(Maximum, Math.Max(Minimum, normalized));
@@ -350,7 +350,7 @@ public class FsNumberBox : WpfNumberBox, IInputCommitParticipant
         if (valueChanged || HasUncommittedText || InputFeedback.GetHasError(this))
             InputFeedback.Clear(this);
         RestoreTextFromValue();
-        LastCommitStatus = valueChanged ? InputCommitStatus.Committed : InputCommitStatus.Unchanged;
+        LastCommitStatus = valueChanged ? InputCommitStatus.Accepted : InputCommitStatus.Unchanged;
         return true;
     }
 
