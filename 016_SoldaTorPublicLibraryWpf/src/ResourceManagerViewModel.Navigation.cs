@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
+using SoldaTor.PublicLibrary.Contracts;
 using SoldaTor.PublicLibrary.Core;
 
 namespace SoldaTor.PublicLibrary.Wpf;

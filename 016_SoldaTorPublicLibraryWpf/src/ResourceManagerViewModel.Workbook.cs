@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
 using SoldaTor.PublicLibrary.Contracts;
 using SoldaTor.PublicLibrary.Core;
 using SoldaTor.PublicLibrary.Excel;
+using SoldaTor.PublicLibrary.Upgrade;
 
 namespace SoldaTor.PublicLibrary.Wpf;
 
@@ -24,9 +26,9 @@ public sealed partial class ResourceManagerViewModel
     public string DraftState => HasUnsavedChanges ? "未保存" : "已保存";
 
     /// <summary>
-    /// Acquires the editor lease once and returns true while it is held. Sources needing a
-    /// different reader are refused before locking. On failure _editingDenied makes IsIdle false,
-    /// which disables every command.
+    /// Acquires the editor lease once and returns true while it is held. A schema-1 Local source is
+    /// upgraded first; other sources needing a different reader are refused before locking. On
+    /// failure _editingDenied makes IsIdle false, which disables every command.
     /// </summary>
     public bool TryAcquireEditor()
     {
@@ -34,13 +36,31 @@ public sealed partial class ResourceManagerViewModel
         try
         {
             SourceFormatInspection legacy = SourceFormatInspector.Inspect(Source.RootPath);
-            if (legacy.RequiresDifferentReader) throw new ResourceContractException(legacy.UserMessage);
+            if (legacy.State == SourceFormatState.NeedsMigration) UpgradeLocalSource();
+            else if (legacy.RequiresDifferentReader) throw new ResourceContractException(legacy.UserMessage);
             _lease = ResourceEditorLease.Acquire(Source.RootPath);
             _editingDenied = false;
             StateChanged();
             return true;
         }
         catch (Exception ex) { _editingDenied = true; _log?.Invoke("打开属性编辑", ex); ErrorMessage = ex.Message; StateChanged(); return false; }
+    }
+
+    /// <summary>
+    /// Builds a verified schema-2 candidate beside the schema-1 source and puts it in the source's
+    /// place; the unchanged old copy stays beside it under a ".schema1-" name. The upgrade refuses
+    /// cloud working copies, mixed versions and damaged resources, leaving the source as it was.
+    /// </summary>
+    private void UpgradeLocalSource()
+    {
+        string root = Path.GetFullPath(Source.RootPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        string stamp = DateTime.UtcNow.ToString("yyyyMMddHHmmss");
+        string candidate = root + ".schema2-" + stamp, previous = root + ".schema1-" + stamp;
+        var upgrade = new LocalResourceUpgrade();
+        upgrade.CreateCandidate(upgrade.Plan(Source.Id, root, candidate));
+        Directory.Move(root, previous);
+        Directory.Move(candidate, root);
+        StatusMessage = "旧版资料已升级为 schema 2；原资料保留在 " + previous + "。";
     }
 
     /// <summary>

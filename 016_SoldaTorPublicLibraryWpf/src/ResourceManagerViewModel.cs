@@ -457,7 +457,7 @@ public sealed partial class ResourceManagerViewModel
             {
                 // Reject any existing target reparse point rather than silently replacing the link object.
                 LibraryProductIsolation.ValidateWritableDirectory(
-                    path, LibraryProductIsolation.ReadFsHoluLibraryRoots());
+                    Path.GetDirectoryName(Path.GetFullPath(path))!, LibraryProductIsolation.ReadFsHoluLibraryRoots());
                 if (File.Exists(path) && (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0)
                     throw new ResourceContractException("导出目标不能是文件链接，请选择普通 Excel 文件。");
                 // Export rereads the source from disk instead of using _catalog and refuses if any

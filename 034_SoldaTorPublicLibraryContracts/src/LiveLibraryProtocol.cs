@@ -110,16 +110,19 @@ namespace SoldaTor.PublicLibrary.Contracts
         public double? ThicknessMm { get; set; }
         public double? ProfileHeightMm { get; set; }
         public double? ProfilePitchMm { get; set; }
+        public string? JointType { get; set; }
         public double? OuterThicknessMm { get; set; }
         public string? OuterColor { get; set; }
         public string? OuterCoating { get; set; }
         public string? OuterCorrosionProtection { get; set; }
+        public string? OuterTexture { get; set; }
         public double? CoreThicknessMm { get; set; }
         public string? CoreMaterial { get; set; }
         public double? InnerThicknessMm { get; set; }
         public string? InnerColor { get; set; }
         public string? InnerCoating { get; set; }
         public string? InnerCorrosionProtection { get; set; }
+        public string? InnerTexture { get; set; }
         public string? Color { get; set; }
         public string? Coating { get; set; }
         public string? Substrate { get; set; }

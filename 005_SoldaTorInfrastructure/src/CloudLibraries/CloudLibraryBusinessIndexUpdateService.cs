@@ -236,7 +236,7 @@ namespace SoldaTor.Infrastructure.CloudLibraries
                 var recoveryErrors = new List<string>();
                 // Files are restored from their backups in reverse swap order. File.Copy leaves
                 // each backup in place, so it can still be used if a restore fails.
-                foreach (var pair in replaced.ToArray().Reverse())
+                foreach (var pair in Enumerable.Reverse(replaced.ToArray()))
                 {
                     try { File.Copy(pair.BackupPath, pair.OriginalPath, true); }
                     catch (Exception recoveryError)

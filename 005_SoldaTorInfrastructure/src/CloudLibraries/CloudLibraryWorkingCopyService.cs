@@ -24,7 +24,7 @@ namespace SoldaTor.Infrastructure.CloudLibraries
 
         public async Task<CloudLibraryRefreshResult> RefreshAsync(string librarySpaceId, string workingCopyPath, CloudLibraryManifest remoteManifest, CloudLibraryDownloadTicketProvider ticketProvider, CancellationToken cancellationToken = default)
         {
-            CloudLibraryManifestValidator.Validate(remoteManifest, librarySpaceId);
+            ManifestJson.Validate(remoteManifest, librarySpaceId);
             string root = PrepareRoot(workingCopyPath);
             // The lease is held for the whole refresh, including the download.
             using var lease = CloudLibraryPublicationService.AcquireLease(root);
@@ -111,13 +111,13 @@ namespace SoldaTor.Infrastructure.CloudLibraries
             // size and hash match. Field-level differences are given only for metadata files that
             // exist both in the baseline and in the catalog. The name and code come from the
             // current record first, then from the baseline metadata.
-            foreach (var id in before.Keys.Union(after.Keys, StringComparer.Ordinal).OrderBy(p => p, StringComparer.Ordinal)) { before.TryGetValue(id, out var old); after.TryGetValue(id, out var file); if (old != null && file != null && old.Size == file.Size && old.Sha256 == file.Sha256) continue; var parsed = ResourceLayout.ParseFilePath(id); var record = catalog.Resources.FirstOrDefault(r => r.Key.Kind == parsed.Kind && r.Key.Id == parsed.Id); LibraryResource historical = null; if (baseline.Metadata.TryGetValue(ResourceLayout.MetadataPath(parsed.Kind, parsed.Id), out var bytes)) historical = ResourceJson.Parse(Utf8.GetString(bytes), parsed.Kind, parsed.Id); result.Changes.Add(new CloudLibraryLocalChange { Path = id, Kind = old == null ? CloudLibraryLocalChangeKind.Added : file == null ? CloudLibraryLocalChangeKind.Deleted : CloudLibraryLocalChangeKind.Modified, Size = file?.Size, Sha256 = file?.Sha256, ResourceName = record?.Resource.Name ?? historical?.Name ?? string.Empty, ResourceCode = record?.Resource.Code ?? historical?.Code ?? string.Empty, FieldChanges = parsed.IsMetadata && historical != null && record != null ? ResourceFieldDiff.Compare(historical, record.Resource) : Array.Empty<ResourceFieldChange>() }); }
+            foreach (var id in before.Keys.Union(after.Keys, StringComparer.Ordinal).OrderBy(p => p, StringComparer.Ordinal)) { before.TryGetValue(id, out var old); after.TryGetValue(id, out var file); if (old != null && file != null && old.Size == file.Size && old.Sha256 == file.Sha256) continue; var parsed = ResourceLayout.ParseFilePath(id); var record = catalog.Resources.FirstOrDefault(r => r.Key.Kind == parsed.Kind && r.Key.Id == parsed.Id); LibraryResource historical = null; if (baseline.Metadata.TryGetValue(ResourceLayout.MetadataPath(parsed.Kind, parsed.Id), out var bytes)) historical = ResourceJson.Parse(Utf8.GetString(bytes), parsed.Kind, parsed.Id); result.Changes.Add(new CloudLibraryLocalChange { Path = id, Kind = old == null ? CloudLibraryLocalChangeKind.Added : file == null ? CloudLibraryLocalChangeKind.Missing : CloudLibraryLocalChangeKind.Modified, Size = file?.Size, Sha256 = file?.Sha256, ResourceName = record?.Resource.Name ?? historical?.Name ?? string.Empty, ResourceCode = record?.Resource.Code ?? historical?.Code ?? string.Empty, FieldChanges = parsed.IsMetadata && historical != null && record != null ? ResourceFieldDiff.Compare(historical, record.Resource) : Array.Empty<ResourceFieldChange>() }); }
             return result;
         }
 
         public async Task<CloudLibraryRestoreResult> SafeRestoreAsync(string librarySpaceId, string workingCopyPath, string recoveryRootPath, CloudLibraryManifest manifest, CloudLibraryDownloadTicketProvider tickets, CancellationToken cancellationToken = default, string expectedFingerprint = null)
         {
-            CloudLibraryManifestValidator.Validate(manifest, librarySpaceId);
+            ManifestJson.Validate(manifest, librarySpaceId);
             string root = Path.GetFullPath(workingCopyPath), recovery = Path.GetFullPath(recoveryRootPath);
             LibraryProductIsolation.ValidateLightningDirectory(root); LibraryProductIsolation.ValidateConversionTarget(root, recovery);
             PhysicalLibraryPath.RejectLinkedAncestors(root); PhysicalLibraryPath.RejectLinkedAncestors(recovery); PrepareRoot(root);

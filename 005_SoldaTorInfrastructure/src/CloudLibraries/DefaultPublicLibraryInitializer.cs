@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
-using FsAppShared;
+using static SoldaTor.Infrastructure.FsAppShared;
 using SoldaTor.PublicLibrary.Contracts;
 using SoldaTor.PublicLibrary.Core;
 
@@ -186,7 +186,7 @@ public sealed class DefaultPublicLibraryInitializer
             if ((File.GetAttributes(staged) & FileAttributes.ReparsePoint) != 0)
                 throw new IOException("标准样例暂存目录不能是链接：" + staged);
             CopyStandardData(staged);
-            var store = new ResourceStore(writableGuard: _validateWritablePath);
+            var store = new ResourceStore(validateRoot: _validateWritablePath);
             // Metadata is read into memory, but Assets still point at files inside the stage. Save
             // must therefore run inside this try, before finally deletes the stage.
             var standardResources = ReadValidSample(store, staged).Resources
@@ -282,7 +282,7 @@ public sealed class DefaultPublicLibraryInitializer
             var localRoot = Path.Combine(staging, "Local");
             Directory.CreateDirectory(localRoot);
             CopyStandardData(localRoot);
-            ReadValidSample(new ResourceStore(writableGuard: _validateWritablePath), localRoot);
+            ReadValidSample(new ResourceStore(validateRoot: _validateWritablePath), localRoot);
 
             // Checked again after the slow copy, since another process may have initialized in the
             // meantime. Returning here lets finally delete the stage.
@@ -304,7 +304,7 @@ public sealed class DefaultPublicLibraryInitializer
 
             try
             {
-                using var session = new ResourceStore(writableGuard: _validateWritablePath).Open("local", Path.Combine(_defaultRoot, "Local"));
+                using var session = new ResourceStore(validateRoot: _validateWritablePath).Open("local", Path.Combine(_defaultRoot, "Local"));
                 // A failed rebuild leaves the sample in place and only adds a warning.
                 PresentationWarnings = session.RebuildPresentation();
             }

@@ -12,9 +12,14 @@ namespace SoldaTor.Infrastructure.CloudLibraries
     {
         private const int BufferSize = 128 * 1024;
         private readonly HttpClient _httpClient;
+        private readonly Uri _storageOrigin;
 
-        public HttpCloudLibraryFileDownloader()
+        /// <param name="storageOrigin">Storage the tickets may name instead of Cloudflare R2: scheme, host
+        /// and port must equal it. Null keeps the R2 rule; a run on this machine points it at its
+        /// loopback stand-in.</param>
+        public HttpCloudLibraryFileDownloader(Uri storageOrigin = null)
         {
+            _storageOrigin = storageOrigin;
             // Redirects are off so a checked R2 URL cannot pass the request on to a host
             // ValidateTicket never saw. Cookies are off so no state carries between tickets.
             _httpClient = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })
@@ -89,16 +94,19 @@ namespace SoldaTor.Infrastructure.CloudLibraries
 
         /// <summary>
         /// Path must validate, size must not be negative, a hash must be present, and the URL must
-        /// be absolute HTTPS on an R2 host.
+        /// be absolute HTTPS on an R2 host, or on the storage origin when one is given.
         /// </summary>
-        private static void ValidateTicket(CloudLibraryDownloadTicket ticket)
+        private void ValidateTicket(CloudLibraryDownloadTicket ticket)
         {
             CloudLibraryPath.NormalizeAndValidateRelativePath(ticket.Path);
             if (ticket.Size < 0 || string.IsNullOrWhiteSpace(ticket.Sha256))
                 throw new CloudLibraryContractException("下载票据无效：" + ticket.Path);
             if (!Uri.TryCreate(ticket.Url, UriKind.Absolute, out Uri uri)
-                || uri.Scheme != Uri.UriSchemeHttps
-                || !uri.Host.EndsWith(".r2.cloudflarestorage.com", StringComparison.OrdinalIgnoreCase))
+                || uri.Scheme != (_storageOrigin?.Scheme ?? Uri.UriSchemeHttps)
+                || _storageOrigin != null && uri.Port != _storageOrigin.Port
+                || !(_storageOrigin != null
+                    ? string.Equals(uri.Host, _storageOrigin.Host, StringComparison.OrdinalIgnoreCase)
+                    : uri.Host.EndsWith(".r2.cloudflarestorage.com", StringComparison.OrdinalIgnoreCase)))
             {
                 throw new CloudLibraryContractException("下载地址不是受信任的 Cloudflare R2 HTTPS 地址。");
             }

@@ -13,9 +13,14 @@ namespace SoldaTor.Infrastructure.CloudLibraries
     {
         private const int BufferSize = 128 * 1024;
         private readonly HttpClient _httpClient;
+        private readonly Uri _storageOrigin;
 
-        public HttpCloudLibraryFileUploader()
+        /// <param name="storageOrigin">Storage the tickets may name instead of Cloudflare R2: scheme, host
+        /// and port must equal it. Null keeps the R2 rule; a run on this machine points it at its
+        /// loopback stand-in.</param>
+        public HttpCloudLibraryFileUploader(Uri storageOrigin = null)
         {
+            _storageOrigin = storageOrigin;
             // Same handler settings as the downloader: no redirects away from the checked host and
             // no cookies.
             _httpClient = new HttpClient(new HttpClientHandler
@@ -59,13 +64,13 @@ namespace SoldaTor.Infrastructure.CloudLibraries
 
         public void Dispose() => _httpClient.Dispose();
 
-        private static void ValidateTicket(CloudLibraryUploadTicket ticket)
+        private void ValidateTicket(CloudLibraryUploadTicket ticket)
         {
             CloudLibraryPath.NormalizeAndValidateRelativePath(ticket.Path);
             // Unlike the download check, the hash must pass IsValidSha256, and the content type
             // must be exactly application/octet-stream.
             if (ticket.Size < 0
-                || !CloudLibraryManifestValidator.IsValidSha256(ticket.Sha256)
+                || !ManifestJson.IsValidSha256(ticket.Sha256)
                 || !string.Equals(ticket.ContentType, "application/octet-stream", StringComparison.Ordinal))
             {
                 throw new CloudLibraryContractException("上传票据无效：" + ticket.Path);
@@ -73,10 +78,12 @@ namespace SoldaTor.Infrastructure.CloudLibraries
             // Stricter than the download check: the port must be 443 and the URL must carry no
             // user info.
             if (!Uri.TryCreate(ticket.Url, UriKind.Absolute, out Uri uri)
-                || uri.Scheme != Uri.UriSchemeHttps
-                || uri.Port != 443
+                || uri.Scheme != (_storageOrigin?.Scheme ?? Uri.UriSchemeHttps)
+                || uri.Port != (_storageOrigin?.Port ?? 443)
                 || !string.IsNullOrEmpty(uri.UserInfo)
-                || !uri.Host.EndsWith(".r2.cloudflarestorage.com", StringComparison.OrdinalIgnoreCase))
+                || !(_storageOrigin != null
+                    ? string.Equals(uri.Host, _storageOrigin.Host, StringComparison.OrdinalIgnoreCase)
+                    : uri.Host.EndsWith(".r2.cloudflarestorage.com", StringComparison.OrdinalIgnoreCase)))
             {
                 throw new CloudLibraryContractException("上传地址不是受信任的 Cloudflare R2 HTTPS 地址。");
             }

@@ -17,7 +17,7 @@ namespace SoldaTor.Infrastructure.CloudLibraries
                 : ShowEmptyChoice ? "准备公共库" : "使用此位置";
             const string empty = "这里还没有本地资料。可以导入软件自带的板材、节点和收边资料，或从空库开始。";
             PrimaryChoice = ShowEmptyChoice ? PublicLibraryLocationChoice.ImportSample
-                : PublicLibraryLocationChoice.UseTarget;
+                : PublicLibraryLocationChoice.UseLocation;
             PrimaryText = isCurrent ? "确定" : ShowEmptyChoice ? "导入标准样例" : "使用此位置";
             string prefix = corrected
                 ? "你选中了公共库里的资料文件夹。下面显示的是公共库的位置。\n\n"

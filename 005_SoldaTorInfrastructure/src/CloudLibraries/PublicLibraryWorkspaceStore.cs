@@ -113,6 +113,38 @@ namespace SoldaTor.Infrastructure.CloudLibraries
         }
 
         /// <summary>
+        /// 是否已保存过工作区配置（否则使用默认位置）。
+        /// </summary>
+        public bool HasExplicitConfiguration => File.Exists(_configPath);
+
+        /// <summary>
+        /// 配置未被他处修改时才保存新的根目录；revision 是调用方读取时配置的修订标识。
+        /// </summary>
+        public void SetRootPathIfUnchanged(string rootPath, string revision)
+        {
+            EnsureRevision(revision);
+            SetRootPath(rootPath);
+        }
+
+        /// <summary>
+        /// 配置的修订标识与调用方读取时不同则拒绝。修订标识是配置文件内容的 SHA-256，未保存配置时为空字符串。
+        /// </summary>
+        public void EnsureRevision(string revision)
+        {
+            var current = File.Exists(_configPath) ? ResourceJson.Sha256(File.ReadAllBytes(_configPath)) : string.Empty;
+            if (!string.Equals(current, revision, StringComparison.Ordinal))
+            {
+                throw new CloudLibraryContractException("公共库位置已在其他窗口中更改，请重新打开后再选择。");
+            }
+        }
+
+        /// <summary>
+        /// 获取某个授权空间的云端副本目录与恢复目录。
+        /// </summary>
+        public (string WorkingCopyPath, string RecoveryRoot) GetCloudPaths(string spaceId) =>
+            (GetCloudPath(spaceId), GetRecoveryPath(spaceId));
+
+        /// <summary>
         /// 获取本地库目录。
         /// </summary>
         public string GetLocalPath() => Path.Combine(GetRootPath(), "Local");

@@ -41,7 +41,7 @@ namespace SoldaTor.Infrastructure.Projects
         /// sandwich warning check. Null details give placeholder text and a key of nulls plus the
         /// current colours.
         /// </summary>
-        public static PanelMaterialReport Create(PanelMaterialDetails details, string commonColor,
+        public static PanelMaterialReport Create(ProjectMaterial details, string commonColor,
             string currentOuterColor, string currentInnerColor, bool isSandwich)
         {
             var preferredOuter = Normalize(currentOuterColor);
@@ -127,7 +127,7 @@ namespace SoldaTor.Infrastructure.Projects
         /// Colours come from the arguments, not from the details, so one panel keys differently
         /// under different current colours.
         /// </summary>
-        private PanelMaterialReportKey(PanelMaterialDetails value, string outerColor, string innerColor)
+        private PanelMaterialReportKey(ProjectMaterial value, string outerColor, string innerColor)
         {
             _values = (
                 value?.ProfileHeightMm,
@@ -159,7 +159,7 @@ namespace SoldaTor.Infrastructure.Projects
         public string JointType => _values.Joint;
         public string OuterTexture => _values.T.OuterTexture;
         public string InnerTexture => _values.T.T.InnerTexture;
-        public static PanelMaterialReportKey Create(PanelMaterialDetails value, string outerColor, string innerColor) =>
+        public static PanelMaterialReportKey Create(ProjectMaterial value, string outerColor, string innerColor) =>
             new PanelMaterialReportKey(value, outerColor, innerColor);
         /// <summary>
         /// Two keys built from null details with the same colours are equal.
