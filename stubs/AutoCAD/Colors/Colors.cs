@@ -114,16 +114,6 @@ namespace Autodesk.AutoCAD.Colors
         public static Color FromRgb(byte red, byte green, byte blue) =>
             new Color(ColorMethod.ByColor, AciPalette.Nearest(red, green, blue), red, green, blue, null, null);
 
-        public static Color FromColor(System.Drawing.Color value) => FromRgb(value.R, value.G, value.B);
-
-        public static Color FromNames(string colorName, string bookName)
-        {
-            throw new NotSupportedException("Colour books are not in the stand-in.");
-        }
-
-        public static Color FromEntityColor(EntityColor value) =>
-            value.ColorMethod == ColorMethod.ByColor ? FromRgb(value.Red, value.Green, value.Blue) : FromColorIndex(value.ColorMethod, value.ColorIndex);
-
         public ColorMethod ColorMethod { get; }
         public short ColorIndex => _index;
         public byte Red { get; }
@@ -131,16 +121,10 @@ namespace Autodesk.AutoCAD.Colors
         public byte Blue { get; }
         public string ColorName { get; }
         public string BookName { get; }
-        public bool HasColorName => ColorName.Length != 0;
         public bool HasBookName => BookName.Length != 0;
         public bool IsByAci => ColorMethod == ColorMethod.ByAci;
         public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
         public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
-        public bool IsByColor => ColorMethod == ColorMethod.ByColor;
-        public bool IsByPen => ColorMethod == ColorMethod.ByPen;
-        public bool IsForeground => ColorMethod == ColorMethod.Foreground;
-        public bool IsNone => ColorMethod == ColorMethod.None;
-        public string ColorNameForDisplay => ToString();
         public System.Drawing.Color ColorValue => System.Drawing.Color.FromArgb(Red, Green, Blue);
 
         public EntityColor EntityColor => ColorMethod == ColorMethod.ByColor
@@ -193,7 +177,6 @@ namespace Autodesk.AutoCAD.Colors
         public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
         public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
         public bool IsByAci => ColorMethod == ColorMethod.ByAci;
-        public bool IsByColor => ColorMethod == ColorMethod.ByColor;
 
         public bool Equals(EntityColor other) =>
             other.ColorMethod == ColorMethod && other.ColorIndex == ColorIndex && other.Red == Red && other.Green == Green && other.Blue == Blue;
@@ -231,7 +214,6 @@ namespace Autodesk.AutoCAD.Colors
         public bool IsByAlpha => TransparencyMethod == TransparencyMethod.ByAlpha;
         public bool IsByBlock => TransparencyMethod == TransparencyMethod.ByBlock;
         public bool IsByLayer => TransparencyMethod == TransparencyMethod.ByLayer;
-        public bool IsClear => IsByAlpha && Alpha == 0;
         public bool IsSolid => IsByAlpha && Alpha == 255;
 
         public bool Equals(Transparency other) => other.TransparencyMethod == TransparencyMethod && (!IsByAlpha || other.Alpha == Alpha);

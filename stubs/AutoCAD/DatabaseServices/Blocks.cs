@@ -68,7 +68,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public ObjectId BlockTableRecord { get => _block; set { Touch(); _block = value; } }
         public ObjectId DynamicBlockTableRecord => _block;
-        public ObjectId AnonymousBlockTableRecord => ObjectId.Null;
         public string Name => _block.Slot?.Object is BlockTableRecord b ? b.Name : "";
         public Point3d Position { get => _position; set { Touch(); _position = value; } }
         public double Rotation { get => _rotation; set { Touch(); _rotation = value; } }
@@ -77,7 +76,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsDynamicBlock => false;
         public AttributeCollection AttributeCollection => new AttributeCollection(this);
         public DynamicBlockReferencePropertyCollection DynamicBlockReferencePropertyCollection => new DynamicBlockReferencePropertyCollection();
-        public bool TreatAsBlockRefForExplode => true;
 
         Point3d BlockOrigin => _block.Slot?.Object is BlockTableRecord b ? b.Origin : Point3d.Origin;
 
@@ -171,22 +169,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     if (id.Slot.Object is Entity e) entitySet.Add(e.GetTransformedCopy(m));
         }
 
-        public void ExplodeToOwnerSpace()
-        {
-            var parts = new DBObjectCollection();
-            Explode(parts);
-            var owner = (BlockTableRecord)OwnerId.GetObject(OpenMode.ForWrite);
-            foreach (Entity e in parts) owner.AppendEntity(e);
-        }
-
         internal override IEnumerable<Curve3d> IntersectionCurves(bool extend)
         {
             var m = BlockTransform;
             return BlockEntities().SelectMany(e => e.GetTransformedCopy(m).IntersectionCurves(false)).ToList();
         }
-
-        public void ResetBlock() { }
-        public void ConvertToStaticBlock() => throw new NotSupportedException("Dynamic blocks are not in the stand-in.");
 
         internal override void AfterClone() { AttributeIds = new List<ObjectId>(); }
 
@@ -247,7 +234,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double TextDefinedSize { get => _textDefinedSize; set { Touch(); _textDefinedSize = value; } }
         public double TextLineSpacingFactor { get => _textLineSpacingFactor; set { Touch(); _textLineSpacingFactor = value; } }
         public LineSpacingStyle TextLineSpacingStyle { get => _textLineSpacingStyle; set { Touch(); _textLineSpacingStyle = value; } }
-        public bool IsConstraintObject => false;
 
         /// <summary>The measured value (without the linear scale factor).</summary>
         public abstract double Measurement { get; }
@@ -258,9 +244,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         /// <summary>The stand-in draws no dimension blocks, so there is nothing to rebuild.</summary>
         public void RecomputeDimensionBlock(bool forceUpdate) { }
-
-        public void UseDefaultTextPosition() { Touch(); _defaultTextPosition = true; }
-        public string FormatMeasurement(double measurement, string dimensionText) => measurement.ToString("F" + Dimdec);
 
         internal override IEnumerable<Point3d> ExtentPoints() => DefiningPoints().Concat(new[] { TextPosition });
 
@@ -383,7 +366,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Point3d Center { get => _center; set { Touch(); _center = value; } }
         public Point3d ChordPoint { get => _chord; set { Touch(); _chord = value; } }
-        public double LeaderLength { get => _leader; set { Touch(); _leader = value; } }
         public override double Measurement => _center.DistanceTo(_chord);
         internal override Point3d DefaultTextPosition => _chord + (_chord - _center).GetNormal() * _leader;
         internal override IEnumerable<Point3d> DefiningPoints() => new[] { _center, _chord };
@@ -406,7 +388,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Point3d ChordPoint { get => _chord; set { Touch(); _chord = value; } }
         public Point3d FarChordPoint { get => _far; set { Touch(); _far = value; } }
-        public double LeaderLength { get => _leader; set { Touch(); _leader = value; } }
         public override double Measurement => _chord.DistanceTo(_far);
         internal override Point3d DefaultTextPosition => _chord + (_chord - _far).GetNormal() * _leader;
         internal override IEnumerable<Point3d> DefiningPoints() => new[] { _chord, _far };

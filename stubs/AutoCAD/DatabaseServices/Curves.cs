@@ -64,7 +64,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return new DBObjectCollection { copy };
         }
 
-        public override void ReverseCurve() { Touch(); var s = _start; _start = _end; _end = s; }
         public override Plane GetPlane() => new Plane(_start, _normal);
         public override void Explode(DBObjectCollection entitySet) => throw new Runtime.Exception(ErrorStatus.NotApplicable);
     }
@@ -199,7 +198,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Normal { get => _normal; set { Touch(); _normal = value.GetNormal(); } }
         public double Radius { get => _radius; set { Touch(); _radius = value; } }
         public double Diameter { get => 2 * _radius; set => Radius = value / 2; }
-        public double Circumference { get => 2 * Math.PI * _radius; set => Radius = value / (2 * Math.PI); }
         public double Thickness { get => _thickness; set { Touch(); _thickness = value; } }
         public override bool Closed { get => true; set { } }
         public override double Area => Math.PI * _radius * _radius;
@@ -264,7 +262,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d MinorAxis => _normal.CrossProduct(_major) * _ratio;
         public double MajorRadius => _major.Length;
         public double MinorRadius => _major.Length * _ratio;
-        public double RadiusRatio { get => _ratio; set { Touch(); _ratio = value; } }
         public double StartAngle => Math.Atan2(Math.Sin(_startParam) * _ratio, Math.Cos(_startParam));
         public double EndAngle => Math.Atan2(Math.Sin(_endParam) * _ratio, Math.Cos(_endParam));
         public override double StartParam => _startParam;
@@ -353,8 +350,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Thickness { get => _thickness; set { Touch(); _thickness = value; } }
         public Vector3d Normal { get => _normal; set { Touch(); _normal = value.GetNormal(); } }
         public bool HasWidth => _vertices.Any(v => v.StartWidth != 0 || v.EndWidth != 0);
-        public bool HasBulges => _vertices.Any(v => v.Bulge != 0);
-        public bool IsOnlyLines => !HasBulges;
 
         /// <summary>The common width of every segment (reading it when the widths differ is an error).</summary>
         public double ConstantWidth
@@ -423,24 +418,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return new LineSegment3d(ToWorld(s.a), ToWorld(s.b));
         }
 
-        public LineSegment2d GetLineSegment2dAt(int index)
-        {
-            var s = Seg(index);
-            return new LineSegment2d(s.a, s.b);
-        }
-
         public CircularArc3d GetArcSegmentAt(int index)
         {
             var s = Seg(index);
             if (s.bulge == 0) throw new Runtime.Exception(ErrorStatus.WrongObjectType, "Segment " + index + " is straight.");
             return ArcOf(s.a, s.b, s.bulge);
-        }
-
-        public CircularArc2d GetArcSegment2dAt(int index)
-        {
-            var s = Seg(index);
-            if (s.bulge == 0) throw new Runtime.Exception(ErrorStatus.WrongObjectType, "Segment " + index + " is straight.");
-            return new CircularArc2d(s.a, s.b, s.bulge, false);
         }
 
         /// <summary>The arc of a bulged segment; clockwise arcs run counterclockwise about the reversed normal.</summary>
@@ -552,24 +534,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         Point2d PointOnSegment(int index, double t) => ToPlane(GetPointAtParameter(index + t));
 
-        public override void ReverseCurve()
-        {
-            Touch();
-            int n = _vertices.Count;
-            if (n < 2) return;
-            var old = _vertices.Select(v => (PolyVertex)v.CopyPart()).ToList();
-            var result = new List<PolyVertex>();
-            for (int k = 0; k < n; k++)
-            {
-                int src = _closed ? (n - k) % n : n - 1 - k;
-                int seg = _closed ? (src - 1 + n) % n : src - 1;
-                var v = new PolyVertex { Point = old[src].Point };
-                if (seg >= 0) { v.Bulge = -old[seg].Bulge; v.StartWidth = old[seg].EndWidth; v.EndWidth = old[seg].StartWidth; }
-                result.Add(v);
-            }
-            _vertices = result;
-        }
-
         /// <summary>The polyline moved sideways: positive distances go to the right of the direction of travel.</summary>
         public override DBObjectCollection GetOffsetCurves(double offsetDist)
         {
@@ -625,11 +589,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             else { var e = end.TransformBy(toPlane); pl._vertices.Add(new PolyVertex { Point = new Point2d(e.X, e.Y) }); }
             return pl;
         }
-
-        public void ConvertFrom(Entity entity, bool transferId) => throw new NotSupportedException("Converting polylines is not in the stand-in.");
-        public Polyline2d ConvertTo(bool transferId) => throw new NotSupportedException("Converting polylines is not in the stand-in.");
-        public void MinimizeMemory() { }
-        public void MaximizeMemory() { }
     }
 
     /// <summary>2D maths of bulged segments: arcs and offsets.</summary>
@@ -866,7 +825,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public Poly3dType PolyType { get; set; }
-        public ObjectId AppendVertex(PolylineVertex3d vertexToAppend) => AppendVertexEntity(vertexToAppend);
         internal override Point3d PositionOf(Entity vertex) => ((PolylineVertex3d)vertex).Position;
         public override double StartParam => 0;
     }
@@ -893,9 +851,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Elevation { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Thickness { get; set; }
-        public double DefaultStartWidth { get; set; }
-        public double DefaultEndWidth { get; set; }
-        public ObjectId AppendVertex(Vertex2d vertexToAppend) => AppendVertexEntity(vertexToAppend);
 
         /// <summary>Vertex positions are in the polyline's object coordinate system.</summary>
         internal override Point3d PositionOf(Entity vertex)
@@ -927,11 +882,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Rational { get; }
         public bool Closed { get; }
         public bool Periodic { get; }
-        public double ControlPointTolerance { get; } = 1e-10;
-        public double KnotTolerance { get; } = 1e-10;
-        public Point3dCollection GetControlPoints() => new Point3dCollection(_controlPoints);
         public DoubleCollection GetKnots() => new DoubleCollection(_knots);
-        public DoubleCollection GetWeights() => new DoubleCollection(_weights);
     }
 
     /// <summary>A NURBS curve; built from control points and knots, or through fit points.</summary>
@@ -960,8 +911,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             : this(fitPoints, order, fitTolerance) { }
 
         public int Degree => _curve.Degree;
-        public int NumControlPoints => _curve.NumberOfControlPoints;
-        public Point3d GetControlPointAt(int index) => _curve.ControlPointAt(index);
         public bool IsRational => _curve.IsRational;
         public NurbsData NurbsData => new NurbsData(_curve, Closed);
         public override bool IsPlanar => true;

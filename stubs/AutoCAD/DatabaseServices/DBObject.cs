@@ -86,14 +86,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Database Database => _slot?.Database;
         public bool IsErased => _slot != null && _slot.Erased;
         public bool IsWriteEnabled => OpenState == OpenMode.ForWrite;
-        public bool IsReadEnabled => true;
-        public bool IsNotifyEnabled => OpenState == OpenMode.ForNotify;
-        public bool IsNewObject => _slot == null;
         public bool IsUndoing => false;
-        public bool IsTransactionResident => _slot != null && _slot.Database.TransactionManager.NumberOfActiveTransactions > 0;
-        public bool IsAProxy => false;
         public virtual bool HasFields => false;
-        public override bool IsPersistent => _slot != null;
         public ObjectId ExtensionDictionary => _extensionDictionary;
         public AnnotativeStates Annotative { get => _annotative; set { Touch(); _annotative = value; } }
         public DuplicateRecordCloning MergeStyle { get => _mergeStyle; set { Touch(); _mergeStyle = value; } }
@@ -105,8 +99,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public void DowngradeOpen() { OpenState = OpenMode.ForRead; }
-        public void UpgradeFromNotify() { OpenState = OpenMode.ForWrite; }
-        public void DowngradeToNotify(bool wasWritten) { OpenState = OpenMode.ForNotify; }
         public void Close() { }
         public void Cancel() { }
 
@@ -136,19 +128,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _extensionDictionary = _slot.Database.AddInternal(new DBDictionary(), ObjectId);
         }
 
-        public void ReleaseExtensionDictionary()
-        {
-            if (_extensionDictionary.IsNull) return;
-            if (_extensionDictionary.Slot.Object is DBDictionary d && d.Count != 0) throw new Runtime.Exception(ErrorStatus.NotApplicable, "The extension dictionary is not empty.");
-            Touch();
-            _extensionDictionary = ObjectId.Null;
-        }
-
         // ---- persistent reactors --------------------------------------------------------------
 
         public ObjectIdCollection GetPersistentReactorIds() => new ObjectIdCollection(_reactors.ToArray());
-        public void AddPersistentReactor(ObjectId id) { Touch(); if (!_reactors.Contains(id)) _reactors.Add(id); }
-        public void RemovePersistentReactor(ObjectId id) { Touch(); _reactors.Remove(id); }
 
         // ---- extended data ------------------------------------------------------------------
 
@@ -170,12 +152,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 }
                 _xdata = groups.SelectMany(g => g.Values).ToList();
             }
-        }
-
-        public ResultBuffer GetXDataForApplication(string applicationName)
-        {
-            var group = Group(_xdata).FirstOrDefault(g => string.Equals(g.App, applicationName, StringComparison.OrdinalIgnoreCase));
-            return group.Values == null ? null : new ResultBuffer(group.Values.ToArray());
         }
 
         struct XGroup
@@ -228,13 +204,5 @@ namespace Autodesk.AutoCAD.DatabaseServices
             filer.WriteSoftPointerId(_ownerId);
             Fields.Write(this, filer);
         }
-
-        public void DwgIn(DwgFiler filer) => throw new NotSupportedException("Reading objects from a filer is not in the stand-in.");
-
-        public void SwapIdWith(ObjectId otherId, bool swapExtendedData, bool swapExtensionDictionary) =>
-            throw new NotSupportedException("Swapping ids is not in the stand-in.");
-
-        public void HandOverTo(DBObject newObject, bool keepXData, bool keepExtDict) =>
-            throw new NotSupportedException("Handing over an id is not in the stand-in.");
     }
 }

@@ -178,29 +178,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Colors.Color Cecolor { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByLayer, 256);
         public LineWeight Celweight { get; set; } = LineWeight.ByLayer;
         public double Celtscale { get; set; } = 1;
-        public double Ltscale { get; set; } = 1;
-        public double Textsize { get; set; } = 2.5;
         public double Dimscale { get; set; } = 1;
         public UnitsValue Insunits { get; set; } = UnitsValue.Millimeters;
         public Point3d Insbase { get; set; } = Point3d.Origin;
         public int Lunits { get; set; } = 2;
         public int Luprec { get; set; } = 4;
-        public int Aunits { get; set; }
         public int Auprec { get; set; }
         public bool Measurement { get; set; } = true;
         public double Elevation { get; set; }
         public double Thickness { get; set; }
-        public int Pdmode { get; set; }
-        public double Pdsize { get; set; }
-        public bool LineWeightDisplay { get; set; }
         public string Filename { get; internal set; } = "";
-        public string OriginalFileName => Filename;
         public string FingerprintGuid { get; set; }
         public string VersionGuid { get; set; }
         public bool UndoRecording { get; private set; } = true;
-        public bool IsBeingDestroyed => IsDisposed;
-        public Point3d Extmin { get; set; } = new Point3d(1e20, 1e20, 1e20);
-        public Point3d Extmax { get; set; } = new Point3d(-1e20, -1e20, -1e20);
         internal string CurrentLayoutName { get; set; }
 
         public void DisableUndoRecording(bool disable) => UndoRecording = !disable;
@@ -229,8 +219,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 return BlockTable[BlockTableRecord.ModelSpace];
             }
         }
-
-        public ObjectId PaperSpaceVportId => ObjectId.Null;
 
         // ---- lookups -------------------------------------------------------------------------
 
@@ -294,14 +282,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             throw new NotSupportedException("Reading DWG files is not in the stand-in.");
         public void ReadDwgFile(string fileName, System.IO.FileShare shareMode, bool allowCPConversion, string password) =>
             throw new NotSupportedException("Reading DWG files is not in the stand-in.");
-        public void SaveAs(string fileName, DwgVersion version) => throw new NotSupportedException("Writing DWG files is not in the stand-in.");
         public void DxfOut(string fileName, int precision, DwgVersion dwgVersion) => throw new NotSupportedException("Writing DXF files is not in the stand-in.");
         public void DxfIn(string fileName, string logFilename) => throw new NotSupportedException("Reading DXF files is not in the stand-in.");
         public void CloseInput(bool closeFile) { }
         public void DetachXref(ObjectId xrefId) => throw new NotSupportedException("External references are not in the stand-in.");
         public void ReloadXrefs(ObjectIdCollection xrefIds) => throw new NotSupportedException("External references are not in the stand-in.");
         public void UnloadXrefs(ObjectIdCollection xrefIds) => throw new NotSupportedException("External references are not in the stand-in.");
-        public void ResolveXrefs(bool useThreadEngine, bool doNewOnly) { }
     }
 
     /// <summary>Placeholder of the purge graph type.</summary>

@@ -172,7 +172,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Set(order);
         }
 
-        public void MoveAbove(ObjectIdCollection ids, ObjectId target) => MoveNear(ids, target, 1);
         public void MoveBelow(ObjectIdCollection ids, ObjectId target) => MoveNear(ids, target, 0);
 
         void MoveNear(ObjectIdCollection ids, ObjectId target, int after)
@@ -194,8 +193,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             for (int k = 0; k < positions.Count && k < wanted.Count; k++) order[positions[k]] = wanted[k];
             Set(order);
         }
-
-        public void SetBlock(ObjectId blockId) { Touch(); BlockId = blockId; }
     }
 
     public class PlotSettings : DBObject
@@ -204,7 +201,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public bool ModelType { get; set; }
         public PlotPaperUnit PlotPaperUnits { get; internal set; } = PlotPaperUnit.Millimeters;
-        public string PlotSettingsName { get; set; } = "";
     }
 
     public class Layout : PlotSettings
@@ -213,7 +209,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public string LayoutName { get; set; } = "";
         public int TabOrder { get; set; }
-        public bool TabSelected { get; set; }
         public ObjectId BlockTableRecordId { get; set; }
 
         /// <summary>Prepares the layout's default viewport; the stand-in has no viewports to make.</summary>
@@ -227,8 +222,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (blockTableRecordId.Slot?.Object is BlockTableRecord block) block.LayoutId = id;
             return id;
         }
-
-        public ObjectIdCollection GetViewports() => new ObjectIdCollection();
     }
 
     public sealed class PlotSettingsValidator : RXObject
@@ -236,7 +229,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static PlotSettingsValidator Current { get; } = new PlotSettingsValidator();
 
         public void SetPlotPaperUnits(PlotSettings plotSettings, PlotPaperUnit units) => plotSettings.PlotPaperUnits = units;
-        public void RefreshLists(PlotSettings plotSettings) { }
     }
 
     /// <summary>The layouts of the working database.</summary>
@@ -261,10 +253,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var layouts = Db.Get<DBDictionary>(Db.LayoutDictionaryId);
             return layouts.TryGet(name, out var id) ? id : ObjectId.Null;
         }
-
-        public bool LayoutExists(string name) => !GetLayoutId(name).IsNull;
-
-        public int LayoutCount => Db.Get<DBDictionary>(Db.LayoutDictionaryId).Count;
     }
 
     public sealed class RasterImageDef : DBObject
@@ -274,7 +262,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsEmbedded => false;
         public bool IsLoaded { get; private set; }
         public Vector2d Size { get; set; }
-        public Vector2d ResolutionMMPerPixel { get; set; } = new Vector2d(1, 1);
         public void Load() => throw new NotSupportedException("Loading images is not in the stand-in.");
         public void Unload(bool modifyDatabase) { IsLoaded = false; }
 
@@ -283,14 +270,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var nod = database.Get<DBDictionary>(database.NamedObjectsDictionaryId);
             return nod.TryGet("ACAD_IMAGE_DICT", out var id) ? id : ObjectId.Null;
-        }
-
-        public static ObjectId CreateImageDictionary(Database database)
-        {
-            var existing = GetImageDictionary(database);
-            if (!existing.IsNull) return existing;
-            var nod = (DBDictionary)database.NamedObjectsDictionaryId.GetObject(OpenMode.ForWrite);
-            return nod.SetAt("ACAD_IMAGE_DICT", new DBDictionary());
         }
     }
 
@@ -305,7 +284,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class ObjectContext : RXObject
     {
         public string Name { get; set; } = "";
-        public string CollectionName { get; set; } = "";
     }
 
     public class HostApplicationServices : RXObject
@@ -346,9 +324,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         /// <summary>True when the user asked to stop; the stand-in has no user to ask.</summary>
         public virtual bool UserBreak() => false;
-
-        public virtual string CompanyName => "";
-        public virtual string Product => "";
     }
 
     public static class SymbolUtilityServices
@@ -371,14 +346,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return new string(chars).Trim();
         }
 
-        public static bool IsBlockModelSpaceName(string name) => string.Equals(name, BlockTableRecord.ModelSpace, StringComparison.OrdinalIgnoreCase);
-        public static bool IsBlockPaperSpaceName(string name) => name != null && name.StartsWith(BlockTableRecord.PaperSpace, StringComparison.OrdinalIgnoreCase);
         public static ObjectId GetBlockModelSpaceId(Database db) => db.BlockTable[BlockTableRecord.ModelSpace];
-        public static ObjectId GetBlockPaperSpaceId(Database db) => db.BlockTable[BlockTableRecord.PaperSpace];
-        public static string LinetypeContinuousName => "Continuous";
-        public static string LinetypeByLayerName => "ByLayer";
-        public static string LinetypeByBlockName => "ByBlock";
-        public static string LayerZeroName => "0";
     }
 
     public static class UnitsConverter

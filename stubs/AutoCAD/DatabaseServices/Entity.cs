@@ -172,12 +172,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId MaterialId { get => _material; set { Touch(); _material = value; } }
         public string Material => _material.Slot?.Object is DBObject m ? m.GetType().Name : "ByLayer";
         public PlotStyleDescriptor PlotStyleNameId { get => _plotStyle; set { Touch(); _plotStyle = value; } }
-        public string PlotStyleName { get; set; } = "ByLayer";
         public Transparency Transparency { get => _transparency; set { Touch(); _transparency = value; } }
         public bool Visible { get => _visible; set { Touch(); _visible = value; } }
         public ObjectId BlockId => OwnerId;
         public string BlockName => OwnerId.Slot?.Object is BlockTableRecord b ? b.Name : "";
-        public bool CloneMeForDragging => true;
         public virtual bool IsPlanar => true;
 
         internal override void OnAppended(Database database)
@@ -270,7 +268,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Highlight() { }
         public void Unhighlight() { }
         public void Draw() { }
-        public void RecordGraphicsModified(bool setModified) { }
 
         public void GetGripPoints(Point3dCollection gripPoints, IntegerCollection snapModes, IntegerCollection geometryIds) =>
             throw new NotSupportedException("Grip points are not in the stand-in.");
@@ -317,8 +314,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual double StartParam => NonEmpty()[0].P0;
         public virtual double EndParam { get { var p = NonEmpty(); return p[p.Count - 1].P1; } }
         public virtual bool Closed { get => StartPoint.IsEqualTo(EndPoint); set => throw new NotSupportedException("Setting Closed of a " + GetType().Name + " is not in the stand-in."); }
-        public virtual bool IsPeriodic => false;
-        public virtual bool IsPersistentClosed => Closed;
 
         /// <summary>Area enclosed by the curve (as if closed), from its sample polygon in its own plane.</summary>
         public virtual double Area
@@ -465,14 +460,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Vector3d GetFirstDerivative(Point3d point) => GetFirstDerivative(GetParameterAtPoint(point));
 
-        public Vector3d GetSecondDerivative(double value)
-        {
-            const double h = 1e-5;
-            var a = GetFirstDerivative(Math.Max(StartParam, value - h));
-            var b = GetFirstDerivative(Math.Min(EndParam, value + h));
-            return (b - a) / (2 * h);
-        }
-
         public Point3d GetClosestPointTo(Point3d givenPoint, bool extend)
         {
             Point3d best = default; double bestD = double.MaxValue;
@@ -551,8 +538,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual DBObjectCollection GetOffsetCurves(double offsetDist) =>
             throw new NotSupportedException("Offsetting a " + GetType().Name + " is not in the stand-in.");
 
-        public DBObjectCollection GetOffsetCurvesGivenPlaneNormal(Vector3d normal, double offsetDist) => GetOffsetCurves(offsetDist);
-
         /// <summary>The curve flattened onto a plane along its normal.</summary>
         public Curve GetOrthoProjectedCurve(Plane planeToProjectOn)
         {
@@ -561,15 +546,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             copy.TransformBy(m);
             return copy;
         }
-
-        public Curve GetProjectedCurve(Plane planeToProjectOn, Vector3d projectionDirection)
-        {
-            var copy = (Curve)Clone();
-            copy.TransformBy(Matrix3d.Projection(planeToProjectOn, projectionDirection));
-            return copy;
-        }
-
-        public virtual void ReverseCurve() => throw new NotSupportedException("Reversing a " + GetType().Name + " is not in the stand-in.");
 
         public override Plane GetPlane()
         {

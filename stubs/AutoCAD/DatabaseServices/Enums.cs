@@ -95,10 +95,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     [Flags]
     public enum GetGripPointsFlags { GripPointsOnly = 1, CyclableGripsOnly = 2, DynamicDimMode = 4, NoMultiModesGrip = 8 }
 
-
-
-
-
     public enum DxfCode
     {
         Invalid = -9999, XDictionary = -6, PReactors = -5, Operator = -4, XDataStart = -3, FirstEntityId = -2,

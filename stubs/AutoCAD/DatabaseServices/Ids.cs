@@ -64,8 +64,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 return !owner.IsNull && owner.Slot != Slot && owner.IsErased;
             }
         }
-        public bool IsResident => IsValid;
-        public bool IsWellBehaved => IsValid && !IsErased;
         public Database Database => Slot?.Database;
         public Database OriginalDatabase => Database;
         public Handle Handle => Slot?.Handle ?? default;

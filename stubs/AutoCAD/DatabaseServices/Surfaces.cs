@@ -181,9 +181,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public void AppendLoop(HatchLoop hatchLoop) { Touch(); _loops.Add((HatchLoop)hatchLoop.CopyPart()); }
-        public void InsertLoopAt(int index, HatchLoop hatchLoop) { Touch(); _loops.Insert(index, (HatchLoop)hatchLoop.CopyPart()); }
         public HatchLoop GetLoopAt(int loopIndex) => (HatchLoop)_loops[loopIndex].CopyPart();
-        public HatchLoopTypes LoopTypeAt(int loopIndex) => _loops[loopIndex].LoopType;
         public void RemoveLoopAt(int loopIndex) { Touch(); _loops.RemoveAt(loopIndex); }
 
         public ObjectIdCollection GetAssociatedObjectIds() => new ObjectIdCollection(_associated.ToArray());
@@ -424,7 +422,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public Point3d GetVertexAt(short index) => _points[index];
-        public void SetVertexAt(short index, Point3d point) { Touch(); _points[index] = point; }
         internal override IEnumerable<Point3d> ExtentPoints() => _points;
         public override void TransformBy(Matrix3d transform) { Touch(); _points = _points.Select(p => p.TransformBy(transform)).ToArray(); }
         internal override IEnumerable<Curve3d> IntersectionCurves(bool extend)
@@ -443,7 +440,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Position { get => _position; set { Touch(); _position = value; } }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Thickness { get; set; }
-        public double EcsRotation { get; set; }
         internal override IEnumerable<Point3d> ExtentPoints() { yield return _position; }
         public override void TransformBy(Matrix3d transform) { Touch(); _position = _position.TransformBy(transform); }
     }
@@ -463,20 +459,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public static void AcisOut(string fileName, DBObjectCollection entities) =>
             throw new NotSupportedException("Writing ACIS files is not in the stand-in.");
-        public static DBObjectCollection AcisIn(string fileName) =>
-            throw new NotSupportedException("Reading ACIS files is not in the stand-in.");
     }
 
     public class ProxyEntity : Entity
     {
-        public string ApplicationDescription => "";
-        public string OriginalClassName => "";
     }
 
     public class ProxyObject : DBObject
     {
-        public string ApplicationDescription => "";
-        public string OriginalClassName => "";
     }
 
     public abstract class Image : Entity { }
@@ -494,7 +484,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId ImageDefId { get => _imageDef; set { Touch(); _imageDef = value; } }
         public ObjectId ReactorId { get => _reactor; set { Touch(); _reactor = value; } }
         public ClipBoundaryType ClipBoundaryType => _clipType;
-        public bool IsClipped => _clip.Count > 0;
         public Vector2d ImageSize => _size;
 
         /// <summary>Origin and the full width/height vectors of the image.</summary>
@@ -594,8 +583,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public AnnotationScale AnnotationScale { get; set; } = new AnnotationScale();
         List<ObjectId> _frozen = new List<ObjectId>();
         public ObjectIdCollection GetFrozenLayers() => new ObjectIdCollection(_frozen.ToArray());
-        public void FreezeLayersInViewport(IEnumerator layerIds) { Touch(); while (layerIds.MoveNext()) if (layerIds.Current is ObjectId id && !_frozen.Contains(id)) _frozen.Add(id); }
-        public void ThawLayersInViewport(IEnumerator layerIds) { Touch(); while (layerIds.MoveNext()) if (layerIds.Current is ObjectId id) _frozen.Remove(id); }
         internal override IEnumerable<Point3d> ExtentPoints()
         {
             var h = new Vector3d(Width / 2, Height / 2, 0);
@@ -642,7 +629,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Point3d GripPoint { get; set; }
         public object AppData { get; set; }
-        public bool ForcedPickOn { get; set; }
         public virtual ReturnValue OnHotGrip(ObjectId entityId, Context contextFlags) => ReturnValue.Failure;
     }
 
@@ -655,8 +641,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         /// <summary>The entity's own grips; the stand-in gives none beyond what overrules add.</summary>
         public virtual void GetGripPoints(Entity entity, GripDataCollection grips, double curViewUnitSize, int gripSize, Vector3d curViewDir, GetGripPointsFlags bitFlags) { }
-
-        public virtual void MoveGripPointsAt(Entity entity, GripDataCollection grips, Vector3d offset, MoveGripPointsFlags bitFlags) { }
     }
 
     [Flags]

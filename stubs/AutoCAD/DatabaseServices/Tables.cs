@@ -59,7 +59,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public SymbolTable IncludingErased => this;
-        public IEnumerable<ObjectId> AllIncludingErased => _records.Where(id => id.IsValid);
 
         public IEnumerator<ObjectId> GetEnumerator() => Live.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -84,7 +83,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Name { get => _name; set { Touch(); _name = value ?? ""; } }
         /// <summary>Records brought in by an external reference carry "xref|name".</summary>
         public bool IsDependent => _name.IndexOf('|') > 0;
-        public bool IsResolved => true;
     }
 
     public sealed class LayerTableRecord : SymbolTableRecord
@@ -100,11 +98,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsOff { get => _off; set { Touch(); _off = value; } }
         public bool IsFrozen { get => _frozen; set { Touch(); _frozen = value; } }
         public bool IsLocked { get => _locked; set { Touch(); _locked = value; } }
-        public bool IsHidden { get => _hidden; set { Touch(); _hidden = value; } }
         public bool IsPlottable { get => _plottable; set { Touch(); _plottable = value; } }
-        public bool IsUsed => !References.ReferencedIds(Database).Contains(ObjectId) ? false : true;
-        public bool IsReconciled { get; set; } = true;
-        public bool ViewportVisibilityDefault { get; set; }
         public ObjectId LinetypeObjectId { get => _linetype; set { Touch(); _linetype = value; } }
         public ObjectId MaterialId { get => _material; set { Touch(); _material = value; } }
         public ObjectId PlotStyleNameId { get => _plotStyle; set { Touch(); _plotStyle = value; } }
@@ -137,7 +131,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double PriorSize { get => _priorSize; set { Touch(); _priorSize = value; } }
         public double TextSize { get => _textSize; set { Touch(); _textSize = value; } }
         public double XScale { get => _xScale; set { Touch(); _xScale = value; } }
-        public AnnotativeStates AnnotativeState => Annotative;
     }
 
     public sealed class LinetypeTableRecord : SymbolTableRecord
@@ -160,10 +153,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 while (_dashes.Count > value) { _dashes.RemoveAt(_dashes.Count - 1); _shapeStyles.RemoveAt(_shapeStyles.Count - 1); }
             }
         }
-        public double PatternLength { get => _patternLength != 0 ? _patternLength : _dashes.Sum(Math.Abs); set { Touch(); _patternLength = value; } }
-        public bool IsScaledToFit { get => _scaledToFit; set { Touch(); _scaledToFit = value; } }
         public double DashLengthAt(int index) => _dashes[index];
-        public void SetDashLengthAt(int index, double value) { Touch(); _dashes[index] = value; }
         public ObjectId ShapeStyleAt(int index) => _shapeStyles[index];
         public void SetShapeStyleAt(int index, ObjectId id) { Touch(); _shapeStyles[index] = id; }
     }
@@ -202,7 +192,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class ViewTableRecord : AbstractViewTableRecord
     {
-        public bool IsPaperspaceView { get; set; }
     }
 
     public sealed class ViewportTableRecord : AbstractViewTableRecord { }
@@ -283,7 +272,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsFromExternalReference => false;
         public bool IsFromOverlayReference => false;
         public bool IsUnloaded => false;
-        public bool IsResolvedXref => false;
         public XrefStatus XrefStatus => XrefStatus.NotAnXref;
         public Database GetXrefDatabase(bool includeUnresolved) => null;
 
@@ -301,8 +289,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 if (!slot.Erased && slot.Object is BlockReference r && r.BlockTableRecord == self) ids.Add(new ObjectId(slot));
             return ids;
         }
-
-        public ObjectIdCollection GetAnonymousBlockIds() => new ObjectIdCollection();
 
         internal override void AfterClone()
         {

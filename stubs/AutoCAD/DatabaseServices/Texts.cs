@@ -51,7 +51,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsMirroredInY { get => _mirroredY; set { Touch(); _mirroredY = value; } }
         public bool IsDefaultAlignment => _hmode == TextHorizontalMode.TextLeft && _vmode == TextVerticalMode.TextBase;
         public override bool HasFields => _text.Contains("%<\\AcVar") || _text.Contains("%<\\AcObjProp");
-        public string TextStringWithoutFields => _text;
 
         public AttachmentPoint Justify
         {
@@ -159,7 +158,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public string getTextWithFieldCodes() => _text;
-        public void SetDatabaseDefaultsTextStyle(Database db) => TextStyleId = db.Textstyle;
     }
 
     public class AttributeDefinition : DBText
@@ -259,8 +257,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _mtext.TextHeight = Height;
         }
 
-        public void ConvertToMTextAttribute() { IsMTextAttribute = true; UpdateMTextAttribute(); }
-
         public override void TransformBy(Matrix3d transform)
         {
             base.TransformBy(transform);
@@ -328,7 +324,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool BackgroundFill { get => _backgroundFill; set { Touch(); _backgroundFill = value; } }
         public bool UseBackgroundColor { get => _useBackgroundColor; set { Touch(); _useBackgroundColor = value; } }
         public double BackgroundScaleFactor { get => _backgroundScale; set { Touch(); _backgroundScale = value; } }
-        public Color BackgroundFillColor { get => _backgroundColor; set { Touch(); _backgroundColor = value; } }
         public override bool HasFields => _contents.Contains("%<\\AcVar") || _contents.Contains("%<\\AcObjProp");
 
         internal static string StripFormat(string contents)

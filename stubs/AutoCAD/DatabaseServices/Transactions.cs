@@ -44,7 +44,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         /// <summary>No display in the stand-in: nothing to flush.</summary>
         public void QueueForGraphicsFlush() { }
-        public void FlushGraphics() { }
 
         internal DBObject GetObjectInternal(ObjectId id, OpenMode mode, bool openErased)
         {
@@ -106,14 +105,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             RecordCreated(slot);
             obj.OpenState = OpenMode.ForWrite;
             _written.Add(slot);
-        }
-
-        public ObjectId[] GetAllObjects()
-        {
-            var ids = new List<ObjectId>();
-            foreach (var slot in _order) ids.Add(new ObjectId(slot));
-            foreach (var slot in _created) if (!_saved.ContainsKey(slot)) ids.Add(new ObjectId(slot));
-            return ids.ToArray();
         }
 
         internal static DBObject Resolve(ObjectId id, OpenMode mode, bool openErased)

@@ -57,12 +57,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2dCollection(Point2d[] points) : base(points) { }
     }
 
-    public class Vector3dCollection : GeCollection<Vector3d>
-    {
-        public Vector3dCollection() { }
-        public Vector3dCollection(Vector3d[] values) : base(values) { }
-    }
-
     public class DoubleCollection : GeCollection<double>
     {
         public DoubleCollection() { }

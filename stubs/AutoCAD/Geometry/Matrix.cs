@@ -52,28 +52,6 @@ namespace Autodesk.AutoCAD.Geometry
             return Displacement(center.GetAsVector()) * rot * Displacement(-center.GetAsVector());
         }
 
-        public static Matrix3d Mirroring(Plane plane)
-        {
-            var n = plane.Normal.GetNormal();
-            var p = plane.PointOnPlane.GetAsVector();
-            var r = new double[]
-            {
-                1 - 2 * n.X * n.X, -2 * n.X * n.Y, -2 * n.X * n.Z, 0,
-                -2 * n.X * n.Y, 1 - 2 * n.Y * n.Y, -2 * n.Y * n.Z, 0,
-                -2 * n.X * n.Z, -2 * n.Y * n.Z, 1 - 2 * n.Z * n.Z, 0,
-                0, 0, 0, 1
-            };
-            return Displacement(p) * new Matrix3d(r) * Displacement(-p);
-        }
-
-        public static Matrix3d Mirroring(Line3d line)
-        {
-            // Reflection through a line: rotate half a turn about it.
-            return Rotation(Math.PI, line.Direction, line.PointOnLine);
-        }
-
-        public static Matrix3d Mirroring(Point3d point) => Scaling(-1, point);
-
         /// <summary>Maps coordinates given in system 1 onto system 2.</summary>
         public static Matrix3d AlignCoordinateSystem(Point3d fromOrigin, Vector3d fromXAxis, Vector3d fromYAxis, Vector3d fromZAxis,
             Point3d toOrigin, Vector3d toXAxis, Vector3d toYAxis, Vector3d toZAxis)
@@ -142,8 +120,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public double GetScale() => Math.Pow(Math.Abs(GetDeterminant()), 1.0 / 3);
 
-        public bool IsUniscaledOrtho() => IsUniscaledOrtho(Tolerance.Global);
-
         public bool IsUniscaledOrtho(Tolerance tol)
         {
             var cs = CoordinateSystem3d;
@@ -188,9 +164,6 @@ namespace Autodesk.AutoCAD.Geometry
             for (int i = 0; i < 16; i++) inv[i] /= det;
             return new Matrix3d(inv);
         }
-
-        public Matrix3d PreMultiplyBy(Matrix3d left) => left * this;
-        public Matrix3d PostMultiplyBy(Matrix3d right) => this * right;
 
         internal Point3d Apply(Point3d p)
         {
@@ -243,45 +216,6 @@ namespace Autodesk.AutoCAD.Geometry
         public override string ToString() => "(" + string.Join(",", M) + ")";
     }
 
-    /// <summary>A 3x3 affine matrix for 2D points, row-major.</summary>
-    public struct Matrix2d
-    {
-        readonly double[] _m;
-
-        public Matrix2d(double[] data) { _m = (double[])data.Clone(); }
-
-        double[] M => _m ?? new double[] { 1, 0, 0, 0, 1, 0, 0, 0, 1 };
-
-        public static Matrix2d Identity => new Matrix2d(new double[] { 1, 0, 0, 0, 1, 0, 0, 0, 1 });
-        public static Matrix2d Displacement(Vector2d v) => new Matrix2d(new double[] { 1, 0, v.X, 0, 1, v.Y, 0, 0, 1 });
-
-        public static Matrix2d Rotation(double angle, Point2d center)
-        {
-            double c = Math.Cos(angle), s = Math.Sin(angle);
-            return new Matrix2d(new double[]
-            {
-                c, -s, center.X - c * center.X + s * center.Y, s, c, center.Y - s * center.X - c * center.Y, 0, 0, 1
-            });
-        }
-
-        public static Matrix2d Scaling(double factor, Point2d center) => new Matrix2d(new double[]
-        {
-            factor, 0, center.X * (1 - factor), 0, factor, center.Y * (1 - factor), 0, 0, 1
-        });
-
-        internal Point2d Apply(Point2d p) { var m = M; return new Point2d(m[0] * p.X + m[1] * p.Y + m[2], m[3] * p.X + m[4] * p.Y + m[5]); }
-        internal Vector2d Apply(Vector2d v) { var m = M; return new Vector2d(m[0] * v.X + m[1] * v.Y, m[3] * v.X + m[4] * v.Y); }
-
-        public static Matrix2d operator *(Matrix2d a, Matrix2d b)
-        {
-            var x = a.M; var y = b.M; var r = new double[9];
-            for (int i = 0; i < 3; i++)
-                for (int j = 0; j < 3; j++)
-                    r[i * 3 + j] = x[i * 3] * y[j] + x[i * 3 + 1] * y[3 + j] + x[i * 3 + 2] * y[6 + j];
-            return new Matrix2d(r);
-        }
-    }
-
     public struct CoordinateSystem3d
     {
         public CoordinateSystem3d(Point3d origin, Vector3d xAxis, Vector3d yAxis)
@@ -323,13 +257,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         /// <summary>Plane coefficients a,b,c,d of ax+by+cz+d=0.</summary>
         public double DistanceTo(Point3d point) => Math.Abs((point - PointOnPlane).DotProduct(Normal));
-
-        public double SignedDistanceTo(Point3d point) => (point - PointOnPlane).DotProduct(Normal);
-
-        public bool IsCoplanarTo(Plane other) => IsCoplanarTo(other, Tolerance.Global);
-
-        public bool IsCoplanarTo(Plane other, Tolerance tol) =>
-            Normal.IsParallelTo(other.Normal, tol) && DistanceTo(other.PointOnPlane) <= tol.EqualPoint;
 
         public Point3d[] IntersectWith(LinearEntity3d line) => IntersectWith(line, Tolerance.Global);
 

@@ -21,9 +21,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point3d Convert3d(Plane plane) => plane.PointOnPlane + plane.XAxisOfPlane * X + plane.YAxisOfPlane * Y;
         public Point2d Add(Vector2d v) => this + v;
         public Point2d Subtract(Vector2d v) => this - v;
-        public Point2d MultiplyBy(double f) => new Point2d(X * f, Y * f);
-        public Point2d DivideBy(double f) => new Point2d(X / f, Y / f);
-        public Point2d TransformBy(Matrix2d m) => m.Apply(this);
         public bool IsEqualTo(Point2d p) => IsEqualTo(p, Tolerance.Global);
         public bool IsEqualTo(Point2d p, Tolerance t) => GetDistanceTo(p) <= t.EqualPoint;
         public double[] ToArray() => new[] { X, Y };
@@ -77,8 +74,6 @@ namespace Autodesk.AutoCAD.Geometry
             var a = GetNormal(); var b = v.GetNormal();
             return Math.Abs(a.X * b.Y - a.Y * b.X) <= t.EqualVector;
         }
-        public Vector2d TransformBy(Matrix2d m) => m.Apply(this);
-        public Vector2d Negate() => -this;
         public double[] ToArray() => new[] { X, Y };
         public Vector3d Convert3d(Plane plane) => plane.XAxisOfPlane * X + plane.YAxisOfPlane * Y;
 
@@ -115,8 +110,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point3d TransformBy(Matrix3d m) => m.Apply(this);
         public Point3d Add(Vector3d v) => this + v;
         public Point3d Subtract(Vector3d v) => this - v;
-        public Point3d MultiplyBy(double f) => new Point3d(X * f, Y * f, Z * f);
-        public Point3d DivideBy(double f) => new Point3d(X / f, Y / f, Z / f);
         public bool IsEqualTo(Point3d p) => IsEqualTo(p, Tolerance.Global);
         public bool IsEqualTo(Point3d p, Tolerance t) => DistanceTo(p) <= t.EqualPoint;
         public Point2d Convert2d(Plane plane)
@@ -175,7 +168,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public Vector3d GetNormal() { var l = Length; return l == 0 ? this : new Vector3d(X / l, Y / l, Z / l); }
         public Vector3d GetNormal(Tolerance t) => GetNormal();
-        public Vector3d Negate() => -this;
         public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
         public Vector3d CrossProduct(Vector3d v) => new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
         public double GetAngleTo(Vector3d v)
@@ -199,18 +191,15 @@ namespace Autodesk.AutoCAD.Geometry
         }
         public bool IsZeroLength() => IsZeroLength(Tolerance.Global);
         public bool IsZeroLength(Tolerance t) => Length <= t.EqualVector;
-        public bool IsUnitLength() => Math.Abs(Length - 1) <= Tolerance.Global.EqualVector;
         public bool IsEqualTo(Vector3d v) => IsEqualTo(v, Tolerance.Global);
         public bool IsEqualTo(Vector3d v, Tolerance t) => (this - v).Length <= t.EqualVector;
         public bool IsParallelTo(Vector3d v) => IsParallelTo(v, Tolerance.Global);
         public bool IsParallelTo(Vector3d v, Tolerance t) => GetNormal().CrossProduct(v.GetNormal()).Length <= t.EqualVector;
         public bool IsPerpendicularTo(Vector3d v) => IsPerpendicularTo(v, Tolerance.Global);
         public bool IsPerpendicularTo(Vector3d v, Tolerance t) => Math.Abs(GetNormal().DotProduct(v.GetNormal())) <= t.EqualVector;
-        public bool IsCodirectionalTo(Vector3d v) => IsParallelTo(v) && DotProduct(v) > 0;
         public Vector3d TransformBy(Matrix3d m) => m.Apply(this);
         public Vector2d Convert2d(Plane plane) => new Vector2d(DotProduct(plane.XAxisOfPlane), DotProduct(plane.YAxisOfPlane));
         public Vector3d OrthoProject(Plane plane) => this - plane.Normal * DotProduct(plane.Normal);
-        public Vector3d RotateBy(double angle, Vector3d axis) => TransformBy(Matrix3d.Rotation(angle, axis, Point3d.Origin));
         public double[] ToArray() => new[] { X, Y, Z };
 
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
@@ -237,7 +226,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double Y { get; }
         public double Z { get; }
         public double this[int i] => i == 0 ? X : i == 1 ? Y : i == 2 ? Z : throw new IndexOutOfRangeException();
-        public bool IsProportional() => X == Y && Y == Z;
         public bool IsEqualTo(Scale3d s) => IsEqualTo(s, Tolerance.Global);
         public bool IsEqualTo(Scale3d s, Tolerance t) =>
             Math.Abs(X - s.X) <= t.EqualVector && Math.Abs(Y - s.Y) <= t.EqualVector && Math.Abs(Z - s.Z) <= t.EqualVector;

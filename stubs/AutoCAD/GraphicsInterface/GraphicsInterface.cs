@@ -12,15 +12,7 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     {
         protected Drawable() { }
         protected Drawable(IntPtr unmanagedPointer, bool autoDelete) : base(unmanagedPointer, autoDelete) { }
-
-        public virtual bool IsPersistent => false;
-
-        protected virtual int SubSetAttributes(DrawableTraits traits) => 0;
-        protected virtual bool SubWorldDraw(WorldDraw wd) => true;
-        protected virtual void SubViewportDraw(ViewportDraw vd) { }
     }
-
-    public abstract class DrawableTraits : RXObject { }
 
     public enum ArcType
     {
@@ -38,22 +30,13 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         Contrast = 4,
     }
 
-    /// <summary>Geometry output of a draw call; the stand-in counts the calls and shows nothing.</summary>
+    /// <summary>Geometry output of a draw call; the stand-in has no display: nothing is drawn and drawing never aborts (false).</summary>
     public class Geometry : RXObject
     {
-        public int PrimitiveCount { get; private set; }
-
-        bool Count() { PrimitiveCount++; return false; }
-
-        public bool WorldLine(Point3d startPoint, Point3d endPoint) => Count();
-        public bool Polyline(Point3dCollection points, Vector3d normal, IntPtr subEntityMarker) => Count();
-        public bool Polygon(Point3dCollection points) => Count();
-        public bool Circle(Point3d center, double radius, Vector3d normal) => Count();
-        public bool CircularArc(Point3d center, double radius, Vector3d normal, Vector3d startVector, double sweepAngle, ArcType arcType) => Count();
-        public bool Text(Point3d position, Vector3d normal, Vector3d direction, double height, double width, double oblique, string message) => Count();
-        public bool Draw(Drawable value) => Count();
-        public void PushModelTransform(Matrix3d matrix) { }
-        public void PopModelTransform() { }
+        public bool WorldLine(Point3d startPoint, Point3d endPoint) => false;
+        public bool CircularArc(Point3d center, double radius, Vector3d normal, Vector3d startVector, double sweepAngle, ArcType arcType) => false;
+        public bool Text(Point3d position, Vector3d normal, Vector3d direction, double height, double width, double oblique, string message) => false;
+        public bool Draw(Drawable value) => false;
     }
 
     public class WorldGeometry : Geometry { }
@@ -61,19 +44,9 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     public class SubEntityTraits : RXObject
     {
         public short Color { get; set; } = 256;
-        public EntityColor TrueColor { get; set; }
-        public Transparency Transparency { get; set; }
-        public int LineWeight { get; set; }
-        public FillType FillType { get; set; }
     }
 
-    public enum FillType
-    {
-        FillAlways = 1,
-        FillNever = 2,
-    }
-
-    /// <summary>What a drawable draws into: the stand-in hands out geometry that records nothing but a count.</summary>
+    /// <summary>What a drawable draws into; the stand-in's geometry draws nothing.</summary>
     public class WorldDraw : RXObject
     {
         public WorldDraw() { Geometry = new WorldGeometry(); }
@@ -81,11 +54,7 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public WorldGeometry Geometry { get; }
         public Geometry RawGeometry => Geometry;
         public SubEntityTraits SubEntityTraits { get; } = new SubEntityTraits();
-        public bool RegenAbort => false;
-        public bool IsDragging => false;
     }
-
-    public class ViewportDraw : WorldDraw { }
 
     public class TransientManager : RXObject
     {
@@ -100,10 +69,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         }
 
         public bool EraseTransient(Drawable drawable, IntegerCollection viewportNumbers) => _transients.Remove(drawable);
-
-        public void UpdateTransient(Drawable drawable, IntegerCollection viewportNumbers) { }
-
-        public int TransientCount => _transients.Count;
     }
 
     /// <summary>Font of a text style: typeface, bold, italic, character set, pitch and family.</summary>

@@ -65,19 +65,27 @@ namespace Autodesk.AutoCAD.Runtime
             ["RasterImage"] = "IMAGE", ["Solid3d"] = "3DSOLID", ["Face"] = "3DFACE", ["MInsertBlock"] = "INSERT",
         };
 
+        static readonly Dictionary<string, string> ClassNames = new Dictionary<string, string>
+        {
+            ["DBText"] = "AcDbText", ["DBPoint"] = "AcDbPoint", ["DBDictionary"] = "AcDbDictionary", ["DBObject"] = "AcDbObject",
+            ["Polyline2d"] = "AcDb2dPolyline", ["Polyline3d"] = "AcDb3dPolyline", ["Solid3d"] = "AcDb3dSolid",
+            ["Vertex2d"] = "AcDb2dVertex", ["PolylineVertex3d"] = "AcDb3dPolylineVertex",
+        };
+
         readonly Type _type;
 
         RXClass(Type type)
         {
             _type = type;
             Name = type.Namespace != null && type.Namespace.StartsWith("Autodesk.AutoCAD", StringComparison.Ordinal)
-                ? "AcDb" + type.Name : type.Name;
-            DxfName = DxfNames.TryGetValue(type.Name, out var dxf) ? dxf : type.Name.ToUpperInvariant();
+                ? ClassNames.TryGetValue(type.Name, out var known) ? known : "AcDb" + type.Name
+                : type.GetCustomAttributes(typeof(WrapperAttribute), false) is WrapperAttribute[] w && w.Length != 0 ? w[0].WrappedClass : type.Name;
+            DxfName = DxfNames.TryGetValue(type.Name, out var dxf) ? dxf :
+                Name.StartsWith("AcDb", StringComparison.Ordinal) ? Name.Substring(4).ToUpperInvariant() : Name.ToUpperInvariant();
         }
 
         public string Name { get; }
         public string DxfName { get; }
-        public RXClass MyParent => _type.BaseType == null ? null : Get(_type.BaseType);
 
         public bool IsDerivedFrom(RXClass other) => other != null && (other._type == _type || _type.IsSubclassOf(other._type));
 
@@ -118,25 +126,17 @@ namespace Autodesk.AutoCAD.Runtime
     public enum ErrorStatus
     {
         OK = 0,
-        eOk = 0,
-        NotImplementedYet = 1,
         NotApplicable = 3,
-        eNotApplicable = 3,
         InvalidInput = 4,
-        eInvalidInput = 4,
         InvalidIndex = 7,
         NullObjectId = 5,
         KeyNotFound = 13,
-        DuplicateKey = 15,
         WasErased = 83,
-        WasOpenForRead = 82,
-        NotOpenForWrite = 84,
         InvalidOpenState = 85,
         FileNotFound = 80,
         WrongObjectType = 29,
         NoActiveTransactions = 116,
         WrongDatabase = 118,
-        OutOfRange = 200,
         WrongApplication = 310,
         UserBreak = 311,
         NotInDatabase = 320,
@@ -144,8 +144,6 @@ namespace Autodesk.AutoCAD.Runtime
         BadDxfSequence = 152,
         NoDatabase = 117,
         InvalidExtents = 140,
-        NotOnCurve = 141,
-        NotSupportedInStandIn = 999,
     }
 
     /// <summary>The host's exception, carrying an <see cref="ErrorStatus"/>.</summary>
@@ -165,20 +163,7 @@ namespace Autodesk.AutoCAD.Runtime
         Transparent = 1,
         UsePickSet = 2,
         Redraw = 4,
-        NoPerspective = 8,
-        NoMultiple = 16,
-        NoTileMode = 32,
-        NoPaperSpace = 64,
-        NoOem = 256,
-        Undefined = 512,
-        InProgress = 1024,
-        Defun = 2048,
-        NoNewStack = 65536,
-        NoInternalLock = 131072,
-        DocReadLock = 524288,
-        DocExclusiveLock = 1048576,
         Session = 2097152,
-        Interruptible = 4194304,
         NoHistory = 8388608,
         NoUndoMarker = 16777216,
         NoBlockEditor = 33554432,
@@ -187,21 +172,18 @@ namespace Autodesk.AutoCAD.Runtime
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public sealed class CommandMethodAttribute : Attribute
     {
-        public CommandMethodAttribute(string globalName) : this(null, globalName, null, CommandFlags.Modal) { }
-        public CommandMethodAttribute(string globalName, CommandFlags flags) : this(null, globalName, null, flags) { }
-        public CommandMethodAttribute(string groupName, string globalName) : this(groupName, globalName, null, CommandFlags.Modal) { }
-        public CommandMethodAttribute(string groupName, string globalName, CommandFlags flags) : this(groupName, globalName, null, flags) { }
-        public CommandMethodAttribute(string groupName, string globalName, string localizedNameId, CommandFlags flags)
+        public CommandMethodAttribute(string globalName) : this(null, globalName, CommandFlags.Modal) { }
+        public CommandMethodAttribute(string groupName, string globalName) : this(groupName, globalName, CommandFlags.Modal) { }
+
+        public CommandMethodAttribute(string groupName, string globalName, CommandFlags flags)
         {
             GroupName = groupName;
             GlobalName = globalName;
-            LocalizedNameId = localizedNameId;
             Flags = flags;
         }
 
         public string GroupName { get; }
         public string GlobalName { get; }
-        public string LocalizedNameId { get; }
         public CommandFlags Flags { get; }
     }
 
