@@ -21,8 +21,7 @@ using SoldaTor.Infrastructure;
 using SoldaTor.Infrastructure.CadInterop;
 using SoldaTor.Infrastructure.CloudLibraries;
 using SoldaTor.Infrastructure.Config;
-using SoldaTor.Infrastructure.FsAppShared;
-using SoldaTor.Infrastructure.HttpApi;
+using static SoldaTor.Infrastructure.FsAppShared;
 using SoldaTor.Infrastructure.Projects;
 using SoldaTor.ProductRuntime;
 using SoldaTor.UI.Wpf.Theming;
@@ -205,11 +204,8 @@ public partial class App : Application
                 using var timing = StartupTiming.Measure("恢复邮箱登录");
                 var loginResult = await apiClient.RefreshTokenAsync(
                     userSettings.AccessToken!,
-                    LoginMethodEnum.MailLogin,
-                    configUrl: "",
-                    googleId: "",
-                    outlookId: "",
-                    token);
+                    LoginMethodEnum.Client,
+                    cancellationToken: token);
                 // Checked before anything is saved, so a cancelled startup never persists the
                 // refreshed tokens.
                 token.ThrowIfCancellationRequested();
@@ -218,11 +214,11 @@ public partial class App : Application
                     throw new HttpApiClientException("登录状态已失效，请重新登录。");
                 }
 
-                // The login source switches to LtUser and stored credentials are cleared before
+                // The login source switches to Email and stored credentials are cleared before
                 // saving, so only the e-mail login remains.
                 userSettings.AccessToken = loginResult.AccessToken;
                 userSettings.RefreshToken = loginResult.RefreshToken;
-                userSettings.CurrentLoginSource = LoginSource.LtUser;
+                userSettings.CurrentLoginSource = LoginSource.Email;
                 LoginCredentialManager.Clear();
                 userSettings.Save();
                 apiClient.RegisterToken(loginResult.AccessToken);
@@ -455,10 +451,10 @@ public partial class App : Application
     private static bool IsLegacyQQLogin(UserSettings userSettings, LoginCredential? credential)
     {
         // && binds tighter than ||. A credential whose LoginSource is "QQ" is legacy regardless of
-        // settings. With no credential, settings must say Qq and hold a QQ number or group number.
+        // settings. With no credential, settings must say QQ and hold a QQ number or group number.
         return credential?.LoginSource == "QQ"
             || credential is null
-               && userSettings.CurrentLoginSource == LoginSource.Qq
+               && userSettings.CurrentLoginSource == LoginSource.QQ
                && (!string.IsNullOrWhiteSpace(userSettings.QqGroupNumber)
                    || !string.IsNullOrWhiteSpace(userSettings.QqNumber));
     }
@@ -473,7 +469,9 @@ public partial class App : Application
 
         userSettings.AccessToken = null;
         userSettings.RefreshToken = null;
-        userSettings.CurrentLoginSource = LoginSource.Qq;
+        userSettings.CurrentLoginSource = credential.LoginSource == LoginSources.InternalTrial
+            ? LoginSource.InternalTrial
+            : LoginSource.QQ;
         userSettings.QqNumber = null;
         userSettings.QqGroupNumber = null;
         // Falls back to the source's display name when the credential has none.
@@ -555,7 +553,7 @@ public partial class App : Application
     {
         var services = new ServiceCollection();
         services.AddSingleton(Log.Logger);
-        services.AddSingleton<ILtClientApiClient>(new LtClientApiClient());
+        services.AddSingleton<ILtClientApiClient>(new LtClientApiClient(LtServerConfig.DefaultServerUrl));
 
         var userSettings = new UserSettings();
         services.AddSingleton(userSettings);

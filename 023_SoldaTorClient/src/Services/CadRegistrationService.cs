@@ -5,7 +5,7 @@ using Microsoft.Win32;
 using Serilog;
 using SoldaTor.Client.Models;
 using SoldaTor.Infrastructure;
-using SoldaTor.Infrastructure.FsAppShared;
+using static SoldaTor.Infrastructure.FsAppShared;
 
 namespace SoldaTor.Client.Services;
 
@@ -456,6 +456,15 @@ public class CadRegistrationService
             Log.Error(ex, "解析插件路径失败");
             return null;
         }
+    }
+
+    /// <summary>
+    /// Whether this installation ships the plug-in for the CAD version, and where it is expected.
+    /// </summary>
+    public static (bool IsAvailable, string? PluginPath) GetPluginAvailability(string cadType, string version)
+    {
+        var pluginPath = GetPluginPath(cadType, version);
+        return (!string.IsNullOrEmpty(pluginPath) && File.Exists(pluginPath), pluginPath);
     }
 
     /// <summary>

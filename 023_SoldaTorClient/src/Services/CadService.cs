@@ -66,4 +66,8 @@ public class CadService
 
         return cadList;
     }
+
+    /// <summary>The display names of the detected AutoCAD releases, for error reports.</summary>
+    public string[] GetDetectedAutoCadVersions()
+        => InstallCADs?.Select(static cad => cad.ReadableVersion).ToArray() ?? [];
 }

@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using SoldaTor.Client.ViewModels;
 using SoldaTor.Client.Views;
-using SoldaTor.Infrastructure.FsAppShared;
+using static SoldaTor.Infrastructure.FsAppShared;
 using Serilog;
 
 namespace SoldaTor.Client.Utils;

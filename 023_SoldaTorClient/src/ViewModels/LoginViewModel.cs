@@ -122,7 +122,7 @@ public partial class LoginViewModel : ObservableObject
     /// Surrounding spaces and letter case are ignored when matching the test account.
     /// </summary>
     public bool IsPublicTestAccount =>
-        string.Equals(Account.Trim(), "test01@mail.example",
+        string.Equals(Account.Trim(), PublicTestAccount.Account,
             StringComparison.OrdinalIgnoreCase);
 
     private bool CanUseTestAccount() => !IsLoggingIn && !IsCaptchaLoading;
@@ -140,8 +140,8 @@ public partial class LoginViewModel : ObservableObject
         _loadedSm2Password = null;
         _isPasswordEncryptedLoaded = false;
 
-        Account = "test01@mail.example";
-        Password = "<PUBLIC_TEST_PASSWORD>";
+        Account = PublicTestAccount.Account;
+        Password = PublicTestAccount.Password;
         IsPasswordVisible = false;
         RememberAccount = false;
         ErrorMessage = string.Empty;
@@ -279,7 +279,7 @@ public partial class LoginViewModel : ObservableObject
             loginStage = "请求登录接口";
             var response = await Task.Run(() => _apiClient.LoginAsync(
                 request,
-                LoginMethodEnum.Account,
+                LoginMethodEnum.Client,
                 string.Empty,
                 string.Empty,
                 string.Empty));

@@ -103,7 +103,7 @@ public partial class MainWindowViewModel : ObservableObject
 
         // 初始化登录来源标志
         IsInternalTrialLogin = _userSettings.CurrentLoginSource == LoginSource.InternalTrial;
-        IsEmailLogin = _userSettings.CurrentLoginSource == LoginSource.EmailCode;
+        IsEmailLogin = _userSettings.CurrentLoginSource == LoginSource.Email;
 
         ClientUpdateService.StatusChanged += OnUpdateStatusChanged;
         // The current status is read after subscribing so a change raised in between is not
@@ -328,7 +328,7 @@ public partial class MainWindowViewModel : ObservableObject
     public void RefreshLoginState()
     {
         IsInternalTrialLogin = _userSettings.CurrentLoginSource == LoginSource.InternalTrial;
-        IsEmailLogin = _userSettings.CurrentLoginSource == LoginSource.EmailCode;
+        IsEmailLogin = _userSettings.CurrentLoginSource == LoginSource.Email;
         // This navigation may be deferred by the public library check. The last home page is set
         // directly so returning lands on Launch either way.
         SelectedPage = ClientPage.Launch;

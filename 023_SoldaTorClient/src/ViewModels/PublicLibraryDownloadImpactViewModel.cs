@@ -35,8 +35,8 @@ public sealed class PublicLibraryDownloadImpactViewModel
                 },
                 Details = string.Join("；", group.Select(change => change.Kind switch
                 {
-                    CloudLibraryLocalChangeKind.LocalOnly => "本机新增内容将仅在备份中保留",
-                    CloudLibraryLocalChangeKind.MissingFile => "本机缺失文件将以确认的云端版本为准",
+                    CloudLibraryLocalChangeKind.Added => "本机新增内容将仅在备份中保留",
+                    CloudLibraryLocalChangeKind.Missing => "本机缺失文件将以确认的云端版本为准",
                     _ => change.FieldChanges.Count == 0
                         ? "本机图形或文件有修改"
                         : "本机属性修改：" + string.Join("、", change.FieldChanges.Select(field =>

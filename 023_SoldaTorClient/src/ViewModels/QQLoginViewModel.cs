@@ -155,7 +155,7 @@ public partial class QQLoginViewModel : ObservableObject
                 // login.
                 _userSettings.AccessToken = null;
                 _userSettings.RefreshToken = null;
-                _userSettings.CurrentLoginSource = LoginSource.QqGroup;
+                _userSettings.CurrentLoginSource = LoginSource.QQ;
                 _userSettings.QqNumber = null;
                 _userSettings.QqGroupNumber = result.GroupNumber;
                 _userSettings.QqGroupName = result.GroupName;

@@ -519,14 +519,14 @@ public partial class RecentProjectsViewModel : ObservableObject
             CadDrawingLaunchResult launchResult = await _mainWindow.LaunchDrawingAsync(fullPath);
             switch (launchResult)
             {
-                case CadDrawingLaunchResult.OpenedInRunningCad:
+                case CadDrawingLaunchResult.HandedOff:
                     StatusMessage = "已在 CAD 中打开“" + relativePath + "”。刷新列表可查看最近访问。";
                     break;
-                case CadDrawingLaunchResult.ActivatedInRunningCad:
+                case CadDrawingLaunchResult.Activated:
                     StatusMessage = "已在 CAD 中切换到“" + relativePath + "”。刷新列表可查看最近访问。";
                     break;
-                // No status is shown for this result.
-                case CadDrawingLaunchResult.KeepCanceled:
+                // No status is shown for this result; the reason was already shown.
+                case CadDrawingLaunchResult.Failed:
                     break;
                 default:
                     StatusMessage = "已启动 CAD，请求打开“" + relativePath + "”。载入完成后，刷新列表可查看最近访问。";
@@ -581,6 +581,23 @@ public partial class RecentProjectsViewModel : ObservableObject
         // The status is cleared so a success note and an error never show together.
         StatusMessage = null;
         OperationErrorMessage = message + " " + ex.Message;
+    }
+
+    /// <summary>
+    /// Reads the project registered at the entry's root: it must still exist, hold a project and
+    /// be the same project as the entry (matched by id).
+    /// </summary>
+    private ProjectAssessment Assess(RecentProjectEntry entry)
+    {
+        if (!Directory.Exists(entry.ProjectRoot))
+            return new ProjectAssessment(null, "位置不可用", "项目目录不存在或暂不可访问，可重新定位。");
+        if (!_repository.Exists(entry.ProjectRoot))
+            return new ProjectAssessment(null, "未找到项目登记", "该目录中没有项目登记，可重新定位到项目目录。");
+        DesignProject project = _repository.Load(entry.ProjectRoot);
+        if (!string.IsNullOrEmpty(entry.ProjectId) &&
+            !string.Equals(entry.ProjectId, project.ProjectId, StringComparison.OrdinalIgnoreCase))
+            return new ProjectAssessment(null, "项目已变化", "该位置现在是另一个项目，可重新定位或移除此入口。");
+        return new ProjectAssessment(project, "可以打开", string.Empty);
     }
 
     private static string ChooseFolder(string description, string initialPath = null)

@@ -385,7 +385,7 @@ public partial class UserProfileViewModel : ObservableObject
         try
         {
             // 当前是手动登录时，清除保存的账号密码
-            if (_settings.CurrentLoginSource == LoginSource.ManualLogin)
+            if (_settings.CurrentLoginSource == LoginSource.Email)
             {
                 Utils.LoginCredentialManager.Clear();
             }

@@ -30,6 +30,8 @@ public partial class MainWindow : LtClientWindow
         _viewModel = viewModel;
         DataContext = viewModel;
         viewModel.PropertyChanged += OnViewModelPropertyChanged;
+        // Starts the heartbeat and the CAD detection once the window is shown.
+        Loaded += (_, _) => _ = viewModel.LoadedCommand.ExecuteAsync(null);
         EnsurePageCreated(viewModel.SelectedPage);
     }
 
@@ -144,7 +146,7 @@ public partial class MainWindow : LtClientWindow
             && _viewModel.SelectedPage == ClientPage.RecentProjects
             && RecentProjectsContent.Content is RecentProjectsView recentView)
         {
-            recentView.RequestVisibleRefresh(forceWorkbenchRefresh: false);
+            recentView.RequestVisibleRefresh(refreshDetails: false);
         }
     }
 
@@ -189,7 +191,7 @@ public partial class MainWindow : LtClientWindow
         }
 
         if (DataContext is MainWindowViewModel vm &&
-            vm.SelectedCloseBehavior == MainWindowCloseBehavior.MinimizeToTray)
+            vm.SelectedCloseBehavior == CloseBehavior.MinimizeToTray)
         {
             e.Cancel = true;
             Hide();

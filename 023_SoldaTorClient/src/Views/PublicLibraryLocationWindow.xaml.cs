@@ -26,12 +26,12 @@ public partial class PublicLibraryLocationWindow
 
     private void OnStartEmpty(object sender, RoutedEventArgs e)
     {
-        Select(PublicLibraryLocationChoice.UseEmptyDatabase);
+        Select(PublicLibraryLocationChoice.StartEmpty);
     }
 
     private void OnChooseAgain(object sender, RoutedEventArgs e)
     {
-        Select(PublicLibraryLocationChoice.ChooseFolder);
+        Select(PublicLibraryLocationChoice.ChooseAgain);
     }
 
     private void Select(PublicLibraryLocationChoice choice)

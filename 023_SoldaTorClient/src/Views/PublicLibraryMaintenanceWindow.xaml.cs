@@ -36,7 +36,7 @@ public partial class PublicLibraryMaintenanceWindow
     /// While the file manager is open it is the topmost modal window, so later dialogs are owned by
     /// it.
     /// </summary>
-    public Window DialogOwner => _fileManager ?? this;
+    public Window DialogOwner => (Window?)_fileManager ?? this;
 
     public PublicLibraryMaintenanceWindow(ResourceManagerViewModel editor) : this(editor, new DwgPreviewPreferences(null))
     {
@@ -196,7 +196,7 @@ public partial class PublicLibraryMaintenanceWindow
             return;
 
         var isPrimaryPanel = _editor.SelectedKind == "panel";
-        if (isPrimaryPanel && _panelPreviewMode == PanelPreviewDisplayMode.None)
+        if (isPrimaryPanel && _panelPreviewMode == PanelPreviewDisplayMode.AlwaysHide)
         {
             ClearPreview("");
             return;

@@ -182,13 +182,13 @@ public sealed class PublicLibraryPropertyEditor : UserControl
         FrameworkElement editor;
         if (field.HasChoices)
         {
-            var combo = new ComboBox { ItemsSource = field.Choices, DisplayMemberPath = nameof(ResourceEditorValue.Label), SelectedValuePath = nameof(ResourceEditorValue.Value) };
+            var combo = new ComboBox { ItemsSource = field.Choices, DisplayMemberPath = nameof(EditorChoice.Label), SelectedValuePath = nameof(EditorChoice.Value) };
             combo.SetResourceReference(StyleProperty, "Alrato.UI.ComboBox");
-            combo.SetBinding(Selector.SelectedValueProperty, FieldBinding(field)); editor = combo;
+            combo.SetBinding(System.Windows.Controls.Primitives.Selector.SelectedValueProperty, FieldBinding(field)); editor = combo;
         }
         else if (field.Definition.Type == typeof(double?))
         {
-            var numeric = new DoubleUpDown { AllowEmpty = true, InvalidInputBehavior = NumberInvalidInputBehavior.Revert, DecimalPlaces = -1, CultureInfo = CultureInfo.InvariantCulture };
+            var numeric = new DoubleUpDown { AllowEmpty = true, InvalidInputBehavior = NumberInvalidInputBehavior.RestoreValue, DecimalPlaces = -1, CultureInfo = CultureInfo.InvariantCulture };
             ((ISupportInitialize)numeric).BeginInit(); numeric.SetBinding(UpDownBase<double?>.ValueProperty, ValueBinding(item)); ((ISupportInitialize)numeric).EndInit();
             // Edits reach the field through Text, not Value, so the typed text, including text
             // that does not parse, goes to the field and its validation.
@@ -196,7 +196,7 @@ public sealed class PublicLibraryPropertyEditor : UserControl
         }
         else if (field.Definition.Type == typeof(int?))
         {
-            var numeric = new IntegerUpDown { AllowEmpty = true, InvalidInputBehavior = NumberInvalidInputBehavior.Revert, CultureInfo = CultureInfo.InvariantCulture };
+            var numeric = new IntegerUpDown { AllowEmpty = true, InvalidInputBehavior = NumberInvalidInputBehavior.RestoreValue, CultureInfo = CultureInfo.InvariantCulture };
             ((ISupportInitialize)numeric).BeginInit(); numeric.SetBinding(UpDownBase<int?>.ValueProperty, ValueBinding(item)); ((ISupportInitialize)numeric).EndInit();
             numeric.SetBinding(InputBase.TextProperty, FieldBinding(field)); editor = numeric;
         }

@@ -119,6 +119,9 @@ public partial class PublicLibraryView : UserControl
             // While the maintenance window is open, dialogs take its DialogOwner. Otherwise they
             // use the window hosting this view.
             model.MaintenanceWindowOwner = () => _maintenanceWindow?.DialogOwner ?? Window.GetWindow(this);
+            // The page shows the libraries as they are on this machine; the server is asked only
+            // on request.
+            model.ReloadCommand.Execute(null);
         }
     }
 

@@ -5,7 +5,7 @@ namespace SoldaTor.Client.Views;
 public partial class UserProfileFlyoutControl : UserControl
 {
     /// <summary>
-    /// This only loads the XAML, whose layout is an empty grid.
+    /// This only loads the XAML; its bindings read the main window's view model.
     /// </summary>
     public UserProfileFlyoutControl()
     {

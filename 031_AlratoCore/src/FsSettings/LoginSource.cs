@@ -10,5 +10,7 @@ namespace Alrato.Core.FsSettings
         /// </summary>
         Email,
         QQ,
+        InternalTrial,
+        None,
     }
 }

@@ -159,7 +159,10 @@ public class PropertyGrid : Control, IPropertyContainer
                          .ThenBy(group => group.Key))
             {
                 _items.Children.Add(new TextBlock { Text = category.Key, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 8, 0, 2) });
-                foreach (var descriptor in category) AddItem(descriptor, selected);
+                // Properties marked [PropertyOrder] keep that order; the rest follow as declared.
+                foreach (var descriptor in category.OrderBy(descriptor =>
+                             descriptor.Attributes[typeof(PropertyOrderAttribute)] is PropertyOrderAttribute attribute ? attribute.Order : int.MaxValue))
+                    AddItem(descriptor, selected);
             }
         }
         else

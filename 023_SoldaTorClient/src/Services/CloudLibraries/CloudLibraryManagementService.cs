@@ -57,13 +57,13 @@ namespace SoldaTor.Client.Services.CloudLibraries
 
         /// <summary>只有官网账号登录且持有访问令牌时才能访问云端公共库。</summary>
         public bool CanAccessCloudService =>
-            _userSettings.CurrentLoginSource == LoginSource.Api &&
+            _userSettings.CurrentLoginSource == LoginSource.Email &&
             !string.IsNullOrWhiteSpace(_userSettings.AccessToken);
 
         public CloudLibraryUploadAvailability GetUploadAvailability(string spaceId)
         {
             return _uploadAccess.Get(
-                _userSettings.CurrentLoginSource == LoginSource.Api,
+                _userSettings.CurrentLoginSource == LoginSource.Email,
                 _userSettings.AccessToken,
                 spaceId);
         }
@@ -252,7 +252,7 @@ namespace SoldaTor.Client.Services.CloudLibraries
             var client = PrepareClient();
             var format = await EnsureSupportedFormatAsync(client, space.Id, cancellationToken).ConfigureAwait(false);
             var manifest = await client.GetCloudLibraryManifestAsync(space.Id, cancellationToken).ConfigureAwait(false);
-            CloudLibraryManifestValidator.Validate(manifest, space.Id);
+            ManifestJson.Validate(manifest, space.Id);
             EnsureSameGeneration(format, manifest);
             var result = await _workingCopyService.RefreshAsync(
                 space.Id,
@@ -282,7 +282,7 @@ namespace SoldaTor.Client.Services.CloudLibraries
             var client = PrepareClient();
             var format = await EnsureSupportedFormatAsync(client, space.Id, cancellationToken).ConfigureAwait(false);
             var manifest = await client.GetCloudLibraryManifestAsync(space.Id, cancellationToken).ConfigureAwait(false);
-            CloudLibraryManifestValidator.Validate(manifest, space.Id);
+            ManifestJson.Validate(manifest, space.Id);
             EnsureSameGeneration(format, manifest);
             var result = await _workingCopyService.SafeRestoreAsync(
                 space.Id,
@@ -429,7 +429,7 @@ namespace SoldaTor.Client.Services.CloudLibraries
             // Base URL and token are registered on every call, so the current token is always the
             // one sent.
             return _apiClient
-                .RegisterBaseUrl(Lt.Infrastructure.Config.LtServerConfig.DefaultServerUrl)
+                .RegisterBaseUrl(SoldaTor.Infrastructure.Config.LtServerConfig.DefaultServerUrl)
                 .RegisterToken(_userSettings.AccessToken);
         }
 
@@ -489,7 +489,7 @@ namespace SoldaTor.Client.Services.CloudLibraries
             var client = PrepareClient();
             var format = await EnsureSupportedFormatAsync(client, space.Id, token).ConfigureAwait(false);
             var manifest = await client.GetCloudLibraryManifestAsync(space.Id, token).ConfigureAwait(false);
-            CloudLibraryManifestValidator.Validate(manifest, space.Id);
+            ManifestJson.Validate(manifest, space.Id);
             EnsureSameGeneration(format, manifest);
             var (fingerprint, change) = await _workingCopyService.InspectDownloadImpactAsync(space.Id, workingCopyPath, token).ConfigureAwait(false);
             return new CloudLibraryDownloadOverwritePlan(space.Id, workingCopyPath, fingerprint, manifest, change, recoveryRoot);
