@@ -493,11 +493,11 @@ namespace Alrato.UI.CAD.Blocks
             thumbBorder.SetValue(Border.CornerRadiusProperty, new CornerRadius(2));
             thumbBorder.SetValue(MarginProperty, new Thickness(0, 0, 0, 4));
 
-            FrameworkElementFactory imageFactory = new FrameworkElementFactory(typeof(Image));
+            FrameworkElementFactory imageFactory = new FrameworkElementFactory(typeof(System.Windows.Controls.Image));
             imageFactory.SetValue(WidthProperty, 50.0);
             imageFactory.SetValue(HeightProperty, 50.0);
-            imageFactory.SetValue(Image.StretchProperty, Stretch.Uniform);
-            imageFactory.SetBinding(Image.SourceProperty, new System.Windows.Data.Binding("Thumbnail"));
+            imageFactory.SetValue(System.Windows.Controls.Image.StretchProperty, Stretch.Uniform);
+            imageFactory.SetBinding(System.Windows.Controls.Image.SourceProperty, new System.Windows.Data.Binding("Thumbnail"));
 
             FrameworkElementFactory gridFactory = new FrameworkElementFactory(typeof(Grid));
             gridFactory.AppendChild(imageFactory);
@@ -513,13 +513,13 @@ namespace Alrato.UI.CAD.Blocks
             Style noIconStyle = new Style(typeof(TextBlock));
             // The placeholder is collapsed by default and shown only while Thumbnail is null.
             // Because Thumbnail raises PropertyChanged, a thumbnail set later hides it.
-            noIconStyle.Setters.Add(new Setter(VisibilityProperty, Visibility.Collapsed));
+            noIconStyle.Setters.Add(new Setter(VisibilityProperty, System.Windows.Visibility.Collapsed));
             DataTrigger dataTrigger = new DataTrigger
             {
                 Binding = new System.Windows.Data.Binding("Thumbnail"),
                 Value = null
             };
-            dataTrigger.Setters.Add(new Setter(VisibilityProperty, Visibility.Visible));
+            dataTrigger.Setters.Add(new Setter(VisibilityProperty, System.Windows.Visibility.Visible));
             noIconStyle.Triggers.Add(dataTrigger);
             noIconText.SetValue(StyleProperty, noIconStyle);
 

@@ -65,7 +65,7 @@ internal static class CadEditorBinding
     /// Display copies are OneWay. Exception and validation notifications are forced on so Accept
     /// can read a rejection from Validation.GetErrors.
     /// </summary>
-    internal static Binding Copy(Binding original, bool editing)
+    internal static Binding Copy(Binding original, bool editing = false)
     {
         // Async bindings are refused outright.
         if (original.IsAsync) throw new NotSupportedException("CAD 编辑列不支持异步源绑定。");

@@ -58,7 +58,7 @@ public sealed class CadDimStyleSnapshotProvider : BraraTiaDimStyleSnapshotProvid
                                 record.Dimtxt,
                                 record.Dimasz,
                                 isAnnotative,
-                                IsMissing: false));
+                                isMissing: false));
                         }
                     }
                 }

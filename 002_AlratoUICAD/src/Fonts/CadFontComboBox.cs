@@ -270,7 +270,7 @@ public sealed class CadFontComboBox : UserControl, IInputCommitParticipant
         // one long press from closing the list and then cancelling the draft.
         if (e.Key == Key.Escape && e.IsRepeat && _escapeConsumed) { e.Handled = true; return; }
         // While a grid cell is in edit mode, its own handling owns Escape and Enter.
-        if (this.Ancestor<DataGridCell>() is { IsEditing: true }) return;
+        if (Alrato.UI.CAD.DataGrid.CadEditorBinding.Ancestor<DataGridCell>(this) is { IsEditing: true }) return;
         if (e.Key == Key.Escape) { _escapeConsumed = TryHandleEscape(); e.Handled = _escapeConsumed; }
         else if (e.Key == Key.Enter)
         {

@@ -62,6 +62,6 @@ public sealed class CadAngleBox : CadUnitBox
                     box.Value.Value,
                     (CadAngleUnit)e.OldValue,
                     box.DecimalPlaces),
-            preserveError: true);
+            affectsParsing: true);
     }
 }

@@ -41,7 +41,7 @@ public abstract class CadUnitBox : FsNumberBox
     {
         // Rounding is off; display precision is applied only through FormatRaw.
         RoundValueToDecimalPlaces = false;
-        InvalidInputBehavior = Alrato.UI.Wpf.Editing.NumberInvalidInputBehavior.Commit;
+        InvalidInputBehavior = Alrato.UI.Wpf.Editing.NumberInvalidInputBehavior.Legacy;
         NumberFormatter = new Adapter(this);
     }
 

@@ -224,7 +224,7 @@ public sealed record CadColorValue
 
     public static CadColorValue FromCadColor(CadColor color)
     {
-        ArgumentNullException.ThrowIfNull(color);
+        if (color is null) throw new ArgumentNullException(nameof(color));
 
         // 1. 色簿颜色需要 ColorBookId 和 ColorNameId。
         // 2. 对话框不降级它，否则保存时会改变文件内容。

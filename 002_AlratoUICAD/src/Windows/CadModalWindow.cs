@@ -21,7 +21,7 @@ public static class CadModalWindow
 {
     public static bool? Show(Window window)
     {
-        ArgumentNullException.ThrowIfNull(window);
+        if (window is null) throw new ArgumentNullException(nameof(window));
         // VerifyAccess throws when called from a thread other than the window's dispatcher thread,
         // before any host call is made.
         window.Dispatcher.VerifyAccess();

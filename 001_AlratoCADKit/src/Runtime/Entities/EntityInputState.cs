@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using Autodesk.AutoCAD.DatabaseServices;
+using Trace = System.Diagnostics.Trace;
 
 namespace Alrato.CAD.Kit.Runtime.Entities;
 #nullable enable
@@ -54,7 +55,7 @@ internal class EntityInputState
     {
         // A different database instance or a switched current space invalidates the whole
         // snapshot.
-        if (_database == nint.Zero || database.UnmanagedObject != _database || database.CurrentSpaceId != _space)
+        if (_database == IntPtr.Zero || database.UnmanagedObject != _database || database.CurrentSpaceId != _space)
             throw Stale();
         foreach (var pair in _values)
         {

@@ -40,7 +40,7 @@ internal static class BasePointOwnedState
             var value = transaction.GetObject(id, OpenMode.ForRead);
             using var filer = new BasePointStateFiler(new[] { value.OwnerId, value.ObjectId }) { CanonicalIds = canonical };
             value.DwgOut(filer);
-            if (filer.FilerStatus != ErrorStatus.Ok) throw new InvalidOperationException("多段线拥有状态读取失败：" + filer.FilerStatus);
+            if (filer.FilerStatus != ErrorStatus.OK) throw new InvalidOperationException("多段线拥有状态读取失败：" + filer.FilerStatus);
             result.Append(clone).Append('|').Append(value.GetRXClass().Name).Append('|').Append(filer.Data).Append(';');
             // Depth-first, in the order the filer reports owned ids.
             foreach (ObjectId child in filer.OwnedIds) Append(child);
@@ -63,7 +63,7 @@ internal static class BasePointOwnedState
             var value = transaction.GetObject(id, OpenMode.ForRead);
             using var filer = new BasePointStateFiler(new[] { value.OwnerId, value.ObjectId });
             value.DwgOut(filer);
-            if (filer.FilerStatus != ErrorStatus.Ok) throw new InvalidOperationException("多段线拥有关系读取失败：" + filer.FilerStatus);
+            if (filer.FilerStatus != ErrorStatus.OK) throw new InvalidOperationException("多段线拥有关系读取失败：" + filer.FilerStatus);
             foreach (ObjectId owned in filer.OwnedIds)
             {
                 // Ownership that crosses into another database throws.

@@ -124,11 +124,11 @@ public static class BlockDefinitionCommands
             string nested = Keyword(editor, "嵌套定义：Deep 独立复制；Share 仍共享", "Deep",
                 "Deep", "Share", "Cancel");
             DefinitionPoint point = default;
-            // Only AddReference needs an insertion point; the default is passed otherwise.
+            // Only NewReference needs an insertion point; the default is passed otherwise.
             if (mode == "New") point = Point(editor, "\n指定新引用的插入点: ", ucs);
             BlockDefinitionService service = new();
             BlockDefinitionPreview result = service.AnalyzeCopy(document.Database, source, target,
-                point, mode == "New" ? BlockCopyMode.AddReference : BlockCopyMode.ReplaceSelected,
+                point, mode == "New" ? BlockCopyMode.NewReference : BlockCopyMode.MakeSelectedIndependent,
                 nested == "Deep" ? BlockNestedCopyPolicy.IndependentClosure : BlockNestedCopyPolicy.Shared);
             ConfirmAndApply(editor, document.Database, service, result);
         }
@@ -155,7 +155,7 @@ public static class BlockDefinitionCommands
                 "Keep", "Convert", "Cancel");
             BlockDefinitionService service = new();
             BlockDefinitionPreview result = service.AnalyzeCreate(document.Database, ids, target,
-                mode == "Keep" ? BlockCreateMode.DefinitionOnly : BlockCreateMode.ConvertSelected,
+                mode == "Keep" ? BlockCreateMode.KeepObjects : BlockCreateMode.ConvertToReference,
                 point, ucs);
             ConfirmAndApply(editor, document.Database, service, result);
         }

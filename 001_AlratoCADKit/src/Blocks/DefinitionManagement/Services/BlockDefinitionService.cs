@@ -91,7 +91,7 @@ public sealed class BlockDefinitionService
     /// <summary>把当前空间顶层选集建为一个新块；不复制/不删除引用。（FR-BL-050）</summary>
     public BlockDefinitionPreview AnalyzeCreate(Database database, IEnumerable<ObjectId> selectedIds, string newName, BlockCreateMode mode, DefinitionPoint? basePointWcs = null, Matrix3d? automaticUcsToWcs = null, CancellationToken cancellationToken = default)
     {
-        Validate(database); ValidateName(newName); ArgumentNullException.ThrowIfNull(selectedIds);
+        Validate(database); ValidateName(newName); if (selectedIds is null) throw new ArgumentNullException(nameof(selectedIds));
         if (!Enum.IsDefined(typeof(BlockCreateMode), mode)) throw new ArgumentOutOfRangeException(nameof(mode));
         // Duplicate ids are dropped first, so each selected object is inspected and counted once.
         ObjectId[] ids = selectedIds.Distinct().ToArray(); if (ids.Length == 0) throw new ArgumentException("建块选集为空。");
@@ -124,7 +124,7 @@ public sealed class BlockDefinitionService
     /// <summary>复验并原子提交一次预览。转换中途失败全部回滚。（FR-BL-060）</summary>
     public BlockDefinitionResult Apply(Database database, BlockDefinitionPreview preview, CancellationToken cancellationToken = default)
     {
-        Validate(database); ArgumentNullException.ThrowIfNull(preview);
+        Validate(database); if (preview is null) throw new ArgumentNullException(nameof(preview));
         // The preview must come from the same native database, not just an equal-looking one.
         if (database.UnmanagedObject != preview.Identity) throw DefinitionDatabaseState.Stale();
         DefinitionDatabaseState.Check(cancellationToken);
@@ -353,7 +353,7 @@ public sealed class BlockDefinitionService
     /// <summary>
     /// The service must own the only transaction, so its commit or abort is the whole undo step.
     /// </summary>
-    private static void Validate(Database database) { ArgumentNullException.ThrowIfNull(database); if (database.TransactionManager.NumberOfActiveTransactions != 0) throw new InvalidOperationException("定义管理服务必须拥有独立事务，请先结束外层事务。"); }
+    private static void Validate(Database database) { if (database is null) throw new ArgumentNullException(nameof(database)); if (database.TransactionManager.NumberOfActiveTransactions != 0) throw new InvalidOperationException("定义管理服务必须拥有独立事务，请先结束外层事务。"); }
     /// <summary>
     /// Release builds drop these calls, including the evaluation of their interpolated arguments.
     /// </summary>

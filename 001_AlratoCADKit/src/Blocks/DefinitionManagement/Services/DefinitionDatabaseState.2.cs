@@ -11,7 +11,7 @@ using Alrato.CAD.Kit.Blocks.DefinitionManagement.Models;
 namespace Alrato.CAD.Kit.Blocks.DefinitionManagement.Services;
 internal sealed record DefinitionRecord(string Name, string Core, ObjectId[] Members, ObjectId[] Order);
 
-internal sealed class DefinitionStage : IDisposable
+internal sealed partial class DefinitionStage : IDisposable
 {
     private readonly Transaction _sourceTransaction;
     internal Database Database { get; }

@@ -71,7 +71,7 @@ public sealed class BlockImportService
         CancellationToken cancellationToken = default)
     {
         EnsureDatabase(database);
-        ArgumentNullException.ThrowIfNull(preview);
+        if (preview is null) throw new ArgumentNullException(nameof(preview));
         // A preview is bound to the native database it was made for.
         if (database.UnmanagedObject != preview.TargetIdentity)
             throw new ArgumentException("预览属于其他数据库。", nameof(preview));
@@ -949,7 +949,7 @@ public sealed class BlockImportService
     private static void ValidateRequest(Database database, BlockImportRequest request)
     {
         if (request == null || request.Placement == null) throw new ArgumentNullException(nameof(request));
-        if (!Enum.IsDefined(request.Kind)) throw new ArgumentOutOfRangeException(nameof(request));
+        if (!Enum.IsDefined(request.Kind.GetType(), request.Kind)) throw new ArgumentOutOfRangeException(nameof(request));
         BlockImportPlacement placement = request.Placement;
         // Negative scale is allowed; only zero and non-finite values are rejected.
         if (new[] { placement.X, placement.Y, placement.Z, placement.Scale, placement.Rotation }.Any(value =>

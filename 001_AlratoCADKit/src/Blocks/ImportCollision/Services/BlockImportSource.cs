@@ -366,7 +366,7 @@ internal sealed class BlockImportSource : IDisposable
         var type = entity.GetType();
         // 名字相似不足以证明是原生实体；只接受来自原生程序集且 RXClass 与托管类型一致的确切类型。
         if (entity is DWG.ProxyEntity || type == typeof(DWG.Entity) || type.Assembly != typeof(DWG.Entity).Assembly ||
-            !string.Equals(entity.GetRXClass().Name, DWG.RXObject.GetClass(type)?.Name, StringComparison.Ordinal))
+            !string.Equals(entity.GetRXClass().Name, Autodesk.AutoCAD.Runtime.RXObject.GetClass(type)?.Name, StringComparison.Ordinal))
             throw new InvalidOperationException("不支持代理或自定义原生实体：" + entity.Handle);
         // Here any persistent reactor rejects the entity, which is stricter than the allowances in
         // HasUnsupportedReactors.
@@ -473,7 +473,7 @@ internal sealed class BlockImportSource : IDisposable
             var type = obj.GetType();
             // 与 EnsureEntity 相同：只有原生类型的标注才可能被视为允许的关联。
             if (type.Assembly != typeof(DWG.Entity).Assembly ||
-                !string.Equals(obj.GetRXClass().Name, DWG.RXObject.GetClass(type)?.Name, StringComparison.Ordinal))
+                !string.Equals(obj.GetRXClass().Name, Autodesk.AutoCAD.Runtime.RXObject.GetClass(type)?.Name, StringComparison.Ordinal))
                 return true;
             if (obj is DWG.Dimension dimReactor && dimReactor.Annotative != DWG.AnnotativeStates.True && !dimReactor.HasFields &&
                 // 标注会把自己登记为其标注样式记录的持久通知者，这是样式数据的固有关联。

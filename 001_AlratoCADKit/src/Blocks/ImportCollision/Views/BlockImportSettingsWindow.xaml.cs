@@ -41,7 +41,7 @@ public partial class BlockImportSettingsWindow : FsWindow
         Blocks.ItemsSource = names;
         // If the saved name is not in the list, no item is selected.
         Blocks.SelectedItem = settings.BlockName;
-        Mode.SelectedIndex = settings.Kind == BlockImportSourceKind.Block ? 0 : 1;
+        Mode.SelectedIndex = settings.Kind == BlockImportSourceKind.NamedBlock ? 0 : 1;
         RootName.Text = settings.RootName;
         Scale.Value = settings.Scale;
         Angle.Value = settings.Rotation;
@@ -96,7 +96,7 @@ public partial class BlockImportSettingsWindow : FsWindow
             return;
         }
         AcceptedSettings = new BlockImportSettings(
-            block ? BlockImportSourceKind.Block : BlockImportSourceKind.ModelSpace,
+            block ? BlockImportSourceKind.NamedBlock : BlockImportSourceKind.ModelSpace,
             Blocks.SelectedItem as string,
             RootName.Text,
             scale,

@@ -13,7 +13,7 @@ public sealed class BlockLibraryFilter
     /// <exception cref="ArgumentException">过滤文字过长。</exception>
     public BlockLibraryFilter(string query)
     {
-        ArgumentNullException.ThrowIfNull(query);
+        if (query is null) throw new ArgumentNullException(nameof(query));
         if (query.Length > MaximumQueryLength)
         {
             throw new ArgumentException("搜索文字不能超过 256 字符。", nameof(query));

@@ -70,7 +70,7 @@ public sealed class BlockLibraryStore
     /// <exception cref="ArgumentException">路径或范围非法。</exception>
     public void Save(BlockLibraryPreferences preferences)
     {
-        ArgumentNullException.ThrowIfNull(preferences);
+        if (preferences is null) throw new ArgumentNullException(nameof(preferences));
         if (!Enum.IsDefined(typeof(BlockLibrarySearchScope), preferences.SearchScope))
         {
             throw new ArgumentException("搜索范围无效。");

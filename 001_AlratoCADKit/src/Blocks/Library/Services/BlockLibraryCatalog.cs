@@ -135,7 +135,7 @@ namespace Alrato.CAD.Kit.Blocks.Library.Services
                             var displayName = Path.GetFileName(item);
                             var names = BlockLibraryNames.Parse(displayName, isDirectory);
                             var entry = new BlockLibraryEntry(
-                                item, displayName, names.Display, names.Category,
+                                item, displayName, names.Name, names.Size,
                                 isDirectory, file?.Length ?? 0,
                                 file?.LastWriteTimeUtc.Ticks ?? 0);
                             if (!filter.Matches(entry))

@@ -93,7 +93,7 @@ internal sealed class BlockLibraryWindow : Window
         Button("上一级", () => Navigate(_draft.Up), navigation);
         // Refresh reruns the search when a query is active and drops cached thumbnails.
         Button("刷新", () => LoadAsync(_draft.Query.Length > 0, refreshThumbnailCache: true), navigation);
-        var goButton = Button("转到目录", () => Navigate(() => _draft.Navigate(_path.Text, resetForward: true)), navigation);
+        var goButton = Button("转到目录", () => Navigate(() => _draft.Navigate(_path.Text, remember: true)), navigation);
         // Right-docked before _path is added, so the last child, _path, fills the remaining width.
         // The search and bottom rows use the same order.
         DockPanel.SetDock(goButton, Dock.Right);
@@ -242,7 +242,7 @@ internal sealed class BlockLibraryWindow : Window
             // Only existing directories are added; dropped files are ignored. Exceptions become
             // the status message via FileAction.
             foreach (string path in (string[])e.Data.GetData(DataFormats.FileDrop)!) if (Directory.Exists(path)) _draft.AddRoot(path);
-            RebindRoots(); Navigate(() => _draft.Navigate(_draft.Directory, resetForward: true)); e.Handled = true;
+            RebindRoots(); Navigate(() => _draft.Navigate(_draft.Directory, remember: true)); e.Handled = true;
         });
         RebindRoots();
         _path.Text = draft.Directory;
@@ -417,7 +417,7 @@ internal sealed class BlockLibraryWindow : Window
                 // This batch may have been superseded by a newer page or closed window between
                 // reads; stop without writing to these rows.
                 if (_closed || cancellation.IsCancellationRequested) return;
-                row.Image = result.Image; row.PreviewState = result.State;
+                row.Image = result.Image; row.PreviewState = result.Message;
             }
         }
         catch (OperationCanceledException)

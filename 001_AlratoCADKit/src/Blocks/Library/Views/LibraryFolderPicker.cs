@@ -8,14 +8,13 @@ namespace Alrato.CAD.Kit.Blocks.Library.Views
     {
         internal static string Choose(Window owner)
         {
-            OpenFolderDialog dialog = new OpenFolderDialog
-            {
-                Title = "添加本地资源目录",
-                Multiselect = false
-            };
-            // ShowDialog returns a nullable bool, so both a cancelled dialog and a null result
-            // yield null, and callers must treat null as no folder chosen.
-            return dialog.ShowDialog(owner) == true ? dialog.FolderName : null;
+            // .NET Framework's WPF has no folder dialog; the Windows Forms one is shown over the owner.
+            using var dialog = new System.Windows.Forms.FolderBrowserDialog { Description = "添加本地资源目录" };
+            var parent = new System.Windows.Forms.NativeWindow();
+            parent.AssignHandle(new System.Windows.Interop.WindowInteropHelper(owner).Handle);
+            // A cancelled dialog yields null, and callers must treat null as no folder chosen.
+            try { return dialog.ShowDialog(parent) == System.Windows.Forms.DialogResult.OK ? dialog.SelectedPath : null; }
+            finally { parent.ReleaseHandle(); }
         }
     }
 }

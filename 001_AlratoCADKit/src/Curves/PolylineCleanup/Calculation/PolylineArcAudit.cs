@@ -13,10 +13,10 @@ internal static class PolylineArcAudit
         cancellationToken.ThrowIfCancellationRequested();
         var findings=new List<PolylineFinding>();var v=input.Vertices;
         for(int i=0;i<v.Count;i++){var s=input.Segments[i];
-            if(!PolylineGeometry.IsFinite(s.Bulge)||!PolylineGeometry.IsFinite(s.StartWidth)||!PolylineGeometry.IsFinite(s.EndWidth)||s.StartWidth<0||s.EndWidth<0)findings.Add(new(PolylineFindingKind.InvalidEntityData,"bulge 或宽度非法；宽度必须是有限非负数。",edgeIndex:i));
+            if(!PolylineGeometry.IsFinite(s.Bulge)||!PolylineGeometry.IsFinite(s.StartWidth)||!PolylineGeometry.IsFinite(s.EndWidth)||s.StartWidth<0||s.EndWidth<0)findings.Add(new(PolylineFindingKind.InvalidEntityData,"bulge 或宽度非法；宽度必须是有限非负数。",EdgeIndex:i));
             if(!PolylineGeometry.IsFinite(v[i].X)||!PolylineGeometry.IsFinite(v[i].Y))findings.Add(new(PolylineFindingKind.NonFiniteCoordinate,"顶点坐标包含非有限数值。",i));
         }
-        if(findings.Count>0)return new(input,findings);
+        if(findings.Count>0)return new(input,findings,null,null,null);
         // Physical edges: a closed polyline uses every vertex, so 4 vertices give 4 edges. An open
         // one has one fewer, so 4 vertices give 3 edges.
         int physical=input.Closed?v.Count:Math.Max(0,v.Count-1);
@@ -26,7 +26,7 @@ internal static class PolylineArcAudit
             var polyline=PolylineAuditCalculator.Analyze(new PolylineSnapshot(v,input.Closed),cancellationToken);
             return new(input,polyline.Findings,polyline.EndpointDistance,polyline.Perimeter,polyline.SignedArea,polyline.ClosingEdgeLength);
         }
-        if(v.Count<2)return new(input,new[]{new PolylineFinding(PolylineFindingKind.DegenerateEntity,"圆弧路径至少需要两个不同顶点。")});
+        if(v.Count<2)return new(input,new[]{new PolylineFinding(PolylineFindingKind.DegenerateEntity,"圆弧路径至少需要两个不同顶点。")},null,null,null);
         Dictionary<PolylinePoint,int>seen=new();PolylineArcGeometry?[]arcs=new PolylineArcGeometry?[physical];
         double perim=0,area=0,absArea=0;var origin=v[0];
         for(int i=0;i<v.Count;i++){cancellationToken.ThrowIfCancellationRequested();if(seen.TryGetValue(v[i],out int prior))findings.Add(new(PolylineFindingKind.DuplicateVertex,"原始顶点坐标重复。",prior,i));else seen.Add(v[i],i);
@@ -34,9 +34,9 @@ internal static class PolylineArcAudit
             // Coordinates are shifted relative to the first vertex to limit cancellation in the
             // cross products.
             var a=new PolylinePoint(v[i].X-origin.X,v[i].Y-origin.Y);var b=new PolylinePoint(v[(i+1)%v.Count].X-origin.X,v[(i+1)%v.Count].Y-origin.Y);
-            if(a==b){findings.Add(new(PolylineFindingKind.ZeroLengthEdge,"实际边端点重合。",edgeIndex:i));continue;}
+            if(a==b){findings.Add(new(PolylineFindingKind.ZeroLengthEdge,"实际边端点重合。",EdgeIndex:i));continue;}
             try{var g=new PolylineArcGeometry(a,b,input.Segments[i].Bulge);arcs[i]=g;perim+=g.Length;double term=(a.X*b.Y-a.Y*b.X)/2+g.AreaCorrection;area+=term;absArea+=Math.Abs(term);}
-            catch(ArithmeticException ex){findings.Add(new(PolylineFindingKind.UnrepresentableMetric,ex.Message,edgeIndex:i));}
+            catch(ArithmeticException ex){findings.Add(new(PolylineFindingKind.UnrepresentableMetric,ex.Message,EdgeIndex:i));}
         }
         // The bounding-box test skips pairs that are clearly apart. Its tolerance grows with the
         // longer edge and never drops below an edge length of 1.
@@ -45,7 +45,7 @@ internal static class PolylineArcAudit
                 // tolerance of that common endpoint are excused. In a closed loop, the first and
                 // last edges also count as adjacent. An overlap that involves an arc is reported
                 // as numerically unrepresentable rather than as overlapping.
-                var(ov,pts)=PolylineArcGeometry.Intersections(a,b);if(ov)findings.Add(new(a.IsArc||b.IsArc?PolylineFindingKind.NumericallyUnrepresentable:PolylineFindingKind.OverlappingEdges,"实际边存在重叠或数值上不可区分的重合。",edgeIndex:i,otherEdgeIndex:j));else{bool adjacent=j==i+1||(input.Closed&&i==0&&j==physical-1);var bad=pts.Where(p=>!adjacent||!IsSharedEndpoint(p,a,b)).ToArray();if(bad.Length>0)findings.Add(new(PolylineFindingKind.EdgeSelfIntersection,"实际直线/圆弧边交叉或接触。",edgeIndex:i,otherEdgeIndex:j));}}}
+                var(ov,pts)=PolylineArcGeometry.Intersections(a,b);if(ov)findings.Add(new(a.IsArc||b.IsArc?PolylineFindingKind.NumericallyUnrepresentable:PolylineFindingKind.OverlappingEdges,"实际边存在重叠或数值上不可区分的重合。",EdgeIndex:i,OtherEdgeIndex:j));else{bool adjacent=j==i+1||(input.Closed&&i==0&&j==physical-1);var bad=pts.Where(p=>!adjacent||!IsSharedEndpoint(p,a,b)).ToArray();if(bad.Length>0)findings.Add(new(PolylineFindingKind.EdgeSelfIntersection,"实际直线/圆弧边交叉或接触。",EdgeIndex:i,OtherEdgeIndex:j));}}}
         if(input.Closed&&area==0)findings.Add(new(PolylineFindingKind.DegenerateArea,"闭合中心线面积退化。"));
         else if(input.Closed&&Math.Abs(area)<=2.842170943040401E-14*absArea)findings.Add(new(PolylineFindingKind.UnrepresentableMetric,"圆弧环面积接近数值抵消界限，不能证明方向和非退化。"));
         double closing=PolylineGeometry.Distance(v[0],v[^1]);if(!PolylineGeometry.IsFinite(perim)||!PolylineGeometry.IsFinite(area)||!PolylineGeometry.IsFinite(closing))findings.Add(new(PolylineFindingKind.UnrepresentableMetric,"中心线指标无法可靠表达。"));

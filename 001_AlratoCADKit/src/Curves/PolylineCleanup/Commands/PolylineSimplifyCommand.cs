@@ -5,6 +5,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Alrato.CAD.Kit.Curves.PolylineCleanup.Models;
 using Alrato.CAD.Kit.Curves.PolylineCleanup.Services;
+using Trace = System.Diagnostics.Trace;
 
 namespace Alrato.CAD.Kit.Curves.PolylineCleanup.Commands;
 
@@ -61,7 +62,7 @@ public static class PolylineSimplifyCommand
             editor.WriteMessage("\n精简结论：{0}\n", analysis.Reason);
             // Every outcome except Changed ends here after the reason, leaving the drawing
             // unchanged.
-            if (analysis.Disposition != PolylineCleanupDisposition.Changed) return;
+            if (analysis.Disposition != PolylineCleanupDisposition.Ready) return;
 
             // A Changed analysis is expected to carry a plan.
             var plan = analysis.Plan!;

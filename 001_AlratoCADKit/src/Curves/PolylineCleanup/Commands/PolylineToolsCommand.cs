@@ -10,6 +10,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Alrato.CAD.Kit.Curves.PolylineCleanup.Models;
 using Alrato.CAD.Kit.Curves.PolylineCleanup.Services;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Trace = System.Diagnostics.Trace;
 
 namespace Alrato.CAD.Kit.Curves.PolylineCleanup.Commands;
 
@@ -132,7 +133,7 @@ public static class PolylineToolsCommand
             editor.WriteMessage("\n检查结论：{0}\n", preview.Reason);
             // The reason has already been printed, so a non-Ready preview ends the command without
             // any change.
-            if (preview.Disposition != PolylineOperationDisposition.Ready) return;
+            if (preview.Disposition != PolylineClosureDisposition.Ready) return;
 
             editor.WriteMessage("\n执行将新增末点到首点的直线闭合边，仅改变 Closed；顶点数、顺序、坐标不变。\n");
             PromptKeywordOptions prompt = new("\n确认闭合") { AllowNone = true };
@@ -183,7 +184,7 @@ public static class PolylineToolsCommand
             PolylineOpenPreview preview = service.Analyze(document.Database, objectId, default(CancellationToken));
             WriteObjectReport(editor, preview.Source);
             editor.WriteMessage("\n检查结论：{0}\n", preview.Reason);
-            if (preview.Disposition != PolylineOperationDisposition.Ready) return;
+            if (preview.Disposition != PolylineOpenDisposition.Ready) return;
             // A Ready disposition is relied on to carry a plan whose original has at least one
             // vertex, so first and last vertices can be indexed without a check.
             PolylineAuditReport report = preview.Plan!.Original;

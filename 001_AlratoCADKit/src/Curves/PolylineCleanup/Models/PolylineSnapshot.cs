@@ -15,7 +15,7 @@ public sealed record PolylineSnapshot
         IEnumerable<PolylineSegment>? segments,
         bool closed)
     {
-        ArgumentNullException.ThrowIfNull(vertices);
+        if (vertices is null) throw new ArgumentNullException(nameof(vertices));
         // Both sequences are copied, so later changes to the caller's source cannot alter the
         // snapshot.
         Vertices = Array.AsReadOnly(vertices.ToArray());

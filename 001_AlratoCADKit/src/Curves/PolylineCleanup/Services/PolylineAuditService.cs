@@ -3,6 +3,7 @@ using System.Diagnostics;
 using Autodesk.AutoCAD.DatabaseServices;
 using Alrato.CAD.Kit.Curves.PolylineCleanup.Calculation;
 using Alrato.CAD.Kit.Curves.PolylineCleanup.Models;
+using Trace = System.Diagnostics.Trace;
 
 namespace Alrato.CAD.Kit.Curves.PolylineCleanup.Services;
 

@@ -9,6 +9,7 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Alrato.CAD.Kit.Curves.PolylineCleanup.Models;
 using AcException = Autodesk.AutoCAD.Runtime.Exception;
+using Trace = System.Diagnostics.Trace;
 
 namespace Alrato.CAD.Kit.Curves.PolylineCleanup.Services;
 

@@ -4,6 +4,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Alrato.CAD.Kit.Curves.PolylineCleanup.Calculation;
 using Alrato.CAD.Kit.Curves.PolylineCleanup.Models;
+using Trace = System.Diagnostics.Trace;
 
 namespace Alrato.CAD.Kit.Curves.PolylineCleanup.Services;
 

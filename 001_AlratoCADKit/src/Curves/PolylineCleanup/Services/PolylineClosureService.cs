@@ -2,6 +2,8 @@ using System.Diagnostics;
 using Autodesk.AutoCAD.DatabaseServices;
 using Alrato.CAD.Kit.Curves.PolylineCleanup.Calculation;
 using Alrato.CAD.Kit.Curves.PolylineCleanup.Models;
+using Trace = System.Diagnostics.Trace;
+using DisposableWrapper = Autodesk.AutoCAD.Runtime.DisposableWrapper;
 namespace Alrato.CAD.Kit.Curves.PolylineCleanup.Services;
 /// <summary>Typed prevalidated preview.</summary>
 public sealed class PolylineClosurePreview

@@ -6,6 +6,7 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using RuntimeException = Autodesk.AutoCAD.Runtime.Exception;
+using Trace = System.Diagnostics.Trace;
 
 namespace Alrato.CAD.Kit.Curves.PolylineCleanup.Services;
 
@@ -76,7 +77,7 @@ public sealed class PolylineOpenService
     public PolylineOpenResult Apply(Database database, PolylineOpenPreview preview, CancellationToken cancellationToken = default)
     {
         PolylineCadAccess.ValidateDatabase(database);
-        ArgumentNullException.ThrowIfNull(preview);
+        if (preview is null) throw new ArgumentNullException(nameof(preview));
         cancellationToken.ThrowIfCancellationRequested();
         // A zero pointer, or a pointer or current space differing from the preview, stops the
         // apply before anything is written.

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using Autodesk.AutoCAD.DatabaseServices;
 using Alrato.CAD.Kit.Curves.PolylineCleanup.Calculation;
 using Alrato.CAD.Kit.Curves.PolylineCleanup.Models;
+using Trace = System.Diagnostics.Trace;
 
 namespace Alrato.CAD.Kit.Curves.PolylineCleanup.Services;
 
@@ -46,7 +47,7 @@ public sealed class PolylineSimplifyService
         CancellationToken token = default)
     {
         PolylineCadAccess.ValidateDatabase(database);
-        ArgumentNullException.ThrowIfNull(preview);
+        if (preview is null) throw new ArgumentNullException(nameof(preview));
         token.ThrowIfCancellationRequested();
         // The preview is bound to the database's native pointer and current space. A zeroed
         // pointer, another drawing or a space switch forces a new plan.

@@ -109,12 +109,12 @@ namespace Alrato.CAD.Kit.Curves.PolylineConnectivity.Services
                         // A local normal with negative Z means the curve is seen from behind, so
                         // the bulge sign flips. An arc's bulge is tan(angle/4): a 180° arc gives
                         // tan(45°) = 1.
-                        if (moved is Line) item = new PolylineSnapshot(new[] { Point(c.StartPoint.TransformBy(local)), Point(c.EndPoint.TransformBy(local)) });
+                        if (moved is Line) item = new PolylineSnapshot(new[] { Point(c.StartPoint.TransformBy(local)), Point(c.EndPoint.TransformBy(local)) }, false);
                         else if (moved is Arc bend)
                             item = new PolylineSnapshot(new[] { Point(c.StartPoint.TransformBy(local)), Point(c.EndPoint.TransformBy(local)) },
-                                new[] { new PolylineSegment(Math.Tan(bend.TotalAngle / 4) * (bend.Normal.Z > 0 ? 1 : -1), 0, 0), default(PolylineSegment) });
+                                new[] { new PolylineSegment(Math.Tan(bend.TotalAngle / 4) * (bend.Normal.Z > 0 ? 1 : -1), 0, 0), default(PolylineSegment) }, false);
                         else if (moved is Polyline p) item = new PolylineSnapshot(Enumerable.Range(0, p.NumberOfVertices).Select(j => Point(((Polyline)c).GetPoint3dAt(j).TransformBy(local))),
-                            Enumerable.Range(0, p.NumberOfVertices).Select(j => new PolylineSegment(p.GetBulgeAt(j) * (p.Normal.Z > 0 ? 1 : -1), p.GetStartWidthAt(j), p.GetEndWidthAt(j))));
+                            Enumerable.Range(0, p.NumberOfVertices).Select(j => new PolylineSegment(p.GetBulgeAt(j) * (p.Normal.Z > 0 ? 1 : -1), p.GetStartWidthAt(j), p.GetEndWidthAt(j))), p.Closed);
                         else
                         {
                             if (!chordHeight.HasValue) throw new NotSupportedException("样条/椭圆拼接须显式提供弦高，不使用固定近似值。");
@@ -125,7 +125,7 @@ namespace Alrato.CAD.Kit.Curves.PolylineConnectivity.Services
                                 // source endpoints keeps gap measurement and bridging anchored to
                                 // the real geometry.
                                 vertices[0] = Point(c.StartPoint.TransformBy(local)); vertices[vertices.Length - 1] = Point(c.EndPoint.TransformBy(local));
-                                item = new PolylineSnapshot(vertices, snap.Segments); notes.Add($"来源{n + 1}按弦高{chordHeight.Value:G17}离散为零宽直线，端点沿用来源精确锚点。");
+                                item = new PolylineSnapshot(vertices, snap.Segments, false); notes.Add($"来源{n + 1}按弦高{chordHeight.Value:G17}离散为零宽直线，端点沿用来源精确锚点。");
                             }
                         }
                         // The segment after a piece's final vertex is replaced by a bridge or the
@@ -215,7 +215,7 @@ namespace Alrato.CAD.Kit.Curves.PolylineConnectivity.Services
         }
 
         static PolylineSnapshot Snapshot(Polyline p) => new PolylineSnapshot(Enumerable.Range(0, p.NumberOfVertices).Select(i => Point(p.GetPoint3dAt(i))),
-            Enumerable.Range(0, p.NumberOfVertices).Select(i => new PolylineSegment(p.GetBulgeAt(i) * (p.Normal.Z > 0 ? 1 : -1), p.GetStartWidthAt(i), p.GetEndWidthAt(i))));
+            Enumerable.Range(0, p.NumberOfVertices).Select(i => new PolylineSegment(p.GetBulgeAt(i) * (p.Normal.Z > 0 ? 1 : -1), p.GetStartWidthAt(i), p.GetEndWidthAt(i))), p.Closed);
         static PolylinePoint Point(Point3d p) => new PolylinePoint(p.X, p.Y);
         static void CheckPlane(Curve c)
         {

@@ -194,14 +194,14 @@ public sealed class PolylineVertexEditService
 			PolylineSegment s = plan.Result.Segments[i];
 			Point2d current = p.GetPoint2dAt(i);
 			// Values are written only when they differ, so unchanged vertices are not modified.
-			if(current.X is not Double x || current.Y is not Double y || x != v.X || y != v.Y)
+			if(current.X != v.X || current.Y != v.Y)
 			{
 				p.SetPointAt(i, new Point2d(v.X, v.Y));
 			}
 
-			if(p.GetBulgeAt(i) is not Double bulge || bulge != s.Bulge) p.SetBulgeAt(i, s.Bulge);
-			if(p.GetStartWidthAt(i) is not Double width || width != s.StartWidth) p.SetStartWidthAt(i, s.StartWidth);
-			if(p.GetEndWidthAt(i) is not Double end || end != s.EndWidth) p.SetEndWidthAt(i, s.EndWidth);
+			if(p.GetBulgeAt(i) != s.Bulge) p.SetBulgeAt(i, s.Bulge);
+			if(p.GetStartWidthAt(i) != s.StartWidth) p.SetStartWidthAt(i, s.StartWidth);
+			if(p.GetEndWidthAt(i) != s.EndWidth) p.SetEndWidthAt(i, s.EndWidth);
 		}
 
 		return;

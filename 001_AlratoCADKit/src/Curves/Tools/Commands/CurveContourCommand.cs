@@ -15,6 +15,7 @@ using Alrato.CAD.Kit.Curves.Tools.Models;
 using Alrato.CAD.Kit.Curves.Tools.Services;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using DatabaseCurve = Autodesk.AutoCAD.DatabaseServices.Curve;
+using Trace = System.Diagnostics.Trace;
 
 namespace Alrato.CAD.Kit.Curves.Tools.Commands;
 

@@ -1,3 +1,4 @@
+using Document = Autodesk.AutoCAD.ApplicationServices.Document;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
@@ -11,6 +12,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using Trace = System.Diagnostics.Trace;
+using Exception = System.Exception;
 
 namespace Alrato.CAD.Kit.Curves.Tools.Commands;
 
@@ -109,7 +112,7 @@ public static class CurveToolsCommand
             if (length is null) return null;
             ObjectId? output = PathOutputLayer(database, editor);
             return output is null ? null : service.AnalyzeMarks(database, path, positions, length.Value, plane, output.Value,
-                centeredOnPath: true);
+                centered: true);
         }
 
         ObjectId[] sources;
@@ -154,7 +157,7 @@ public static class CurveToolsCommand
         }
         ObjectId? layer = PathOutputLayer(database, editor);
         return layer is null ? null : service.AnalyzePlacement(database, path, positions,
-            new CurvePathObjectGroup(sources, basePoint), axis, alignment == "Align", plane, layer.Value);
+            new CurvePathObjectGroup(sources, basePoint, 0d), axis, alignment == "Align", plane, layer.Value);
     });
 
     [CommandMethod("FsCadKit", "FsCadCurveCopyAlongPath", CommandFlags.UsePickSet)]
@@ -212,7 +215,7 @@ public static class CurveToolsCommand
         // Right flips the normal, so the side is judged from the path direction together with that
         // normal.
         return service.AnalyzeMarks(database, path, [position.Value], length.Value,
-            side == "Right" ? -normal : normal, layer.Value, centeredOnPath: false);
+            side == "Right" ? -normal : normal, layer.Value, centered: false);
     });
 
     private static double? PathDistance(Database database, Editor editor, CurvePathService service, ObjectId path,
@@ -355,14 +358,14 @@ public static class CurveToolsCommand
             interaction.Verify();
             ObjectId sourceLayer;
             using (Transaction read = database.TransactionManager.StartTransaction())
-                sourceLayer = CurveToolsService.ReadCurve(database, id, read, requireCoreEntity: false).LayerId;
-            CurveOffsetParameters? parameters = interaction.Prompt(sourceLayer, sides: false, 100, out ObjectId sourceLayerSnapshot);
+                sourceLayer = CurveToolsService.ReadCurve(database, id, read).LayerId;
+            CurveOffsetParameters? parameters = interaction.Prompt(sourceLayer, visibleOffset: false, 100, out ObjectId sourceLayerSnapshot);
             if (parameters is null) return null;
             bool policyLayer = string.IsNullOrEmpty(parameters.LayerName);
             Vector3d normal;
             using (Transaction read = database.TransactionManager.StartTransaction())
             {
-                Curve source = CurveToolsService.ReadCurve(database, id, read, requireCoreEntity: false);
+                Curve source = CurveToolsService.ReadCurve(database, id, read);
                 // When the result keeps the source layer, the layer read at the prompt must still
                 // be the curve's layer. If the layer changed while the dialog was open, the
                 // command stops instead of analysing against a stale snapshot.

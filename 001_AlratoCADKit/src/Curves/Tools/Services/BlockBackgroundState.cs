@@ -3,6 +3,7 @@ using Alrato.CAD.Kit.Curves.Common;
 using Alrato.CAD.Kit.Runtime;
 using Alrato.CAD.Kit.Runtime.Entities;
 using System.Diagnostics;
+using Trace = System.Diagnostics.Trace;
 
 namespace Alrato.CAD.Kit.Curves.Tools.Services;
 

@@ -31,7 +31,7 @@ internal sealed class CurveBreakMetric
                 interior=nurb.DefinitionData.Knots.Cast<double>().Where(k=>k>curve.StartParam&&k<curve.EndParam).ToArray();
         }
         // Repeated knots collapse to one parameter, so no interval has zero width.
-        _parameters=[curve.StartParam,..interior,curve.EndParam].Distinct().OrderBy(p=>p).ToArray();
+        _parameters=new[]{curve.StartParam}.Concat(interior).Concat(new[]{curve.EndParam}).Distinct().OrderBy(p=>p).ToArray();
         _distances=new double[_parameters.Length];
         // The tolerance is spread over all intervals, for example 0.01 over 5 parameters gives
         // 0.01/(16*5) = 0.000125 per integral.

@@ -36,11 +36,11 @@ public sealed class CurveContourService
                 {
                     if (vertices.Count >= MaximumHatchContourVertices) throw new NotSupportedException("填充轮廓超过十万顶点限制。");
                     vertices.Add(new(point.X, point.Y));
-                    segments.Add(new(bulge));
+                    segments.Add(new(bulge, 0, 0));
                 }
                 if (loop.IsPolyline)
                 {
-                    foreach (BulgeVertex bulge in loop.Polyline) { vertices.Add(new(bulge.Vertex.X, bulge.Vertex.Y)); segments.Add(new(bulge.Bulge)); }
+                    foreach (BulgeVertex bulge in loop.Polyline) { vertices.Add(new(bulge.Vertex.X, bulge.Vertex.Y)); segments.Add(new(bulge.Bulge, 0, 0)); }
                 }
                 else
                 {
@@ -95,7 +95,7 @@ public sealed class CurveContourService
             }
             // Maps the hatch island style onto the hole policy. Ignore drops holes. Outer passes 1
             // as the final Combine argument, and every other style passes int.MaxValue.
-            var combined = CurveContourGeometry.Combine(built, hatch.HatchStyle == HatchStyle.Ignore ? CurveContourHoles.Exclude : CurveContourHoles.Include, options.VerificationTolerance, token, hatch.HatchStyle == HatchStyle.Outer ? 1 : int.MaxValue);
+            var combined = CurveContourGeometry.Combine(built, hatch.HatchStyle == HatchStyle.Ignore ? CurveContourHoles.Fill : CurveContourHoles.Preserve, options.VerificationTolerance, token, hatch.HatchStyle == HatchStyle.Outer ? 1 : int.MaxValue);
             try
             {
                 // Hatch loops are 2D in the hatch's own plane. They are lifted to its elevation

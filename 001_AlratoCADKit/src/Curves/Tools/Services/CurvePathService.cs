@@ -55,7 +55,7 @@ public sealed class CurvePathObjectGroup
 {
     public CurvePathObjectGroup(IEnumerable<ObjectId> objectIds, Point3d basePoint, double anchorDistance)
     {
-        ArgumentNullException.ThrowIfNull(objectIds);
+        if (objectIds is null) throw new ArgumentNullException(nameof(objectIds));
         ObjectIds = objectIds.Distinct().ToList().AsReadOnly();
         BasePoint = basePoint; AnchorDistance = anchorDistance;
         // This check runs after duplicates are removed, so the group must hold at least one

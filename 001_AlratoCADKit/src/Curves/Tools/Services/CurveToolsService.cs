@@ -13,6 +13,7 @@ using Alrato.CAD.Kit.Curves.Tools.Calculation;
 using Alrato.CAD.Kit.Curves.Tools.Models;
 using Alrato.CAD.Kit.Runtime;
 using Alrato.CAD.Kit.Runtime.Entities;
+using Trace = System.Diagnostics.Trace;
 
 namespace Alrato.CAD.Kit.Curves.Tools.Services;
 

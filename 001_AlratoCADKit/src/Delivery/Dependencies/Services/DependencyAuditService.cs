@@ -16,7 +16,7 @@ public sealed class DependencyAuditService
 
     public DependencyAuditReport AnalyzeDrawing(Database database, bool isNamedDrawing, CancellationToken cancellationToken = default)
     {
-        ArgumentNullException.ThrowIfNull(database);
+        if (database is null) throw new ArgumentNullException(nameof(database));
         cancellationToken.ThrowIfCancellationRequested();
         string fileName = database.Filename;
         // An unnamed drawing gets no directory, so relative paths stay unresolved instead of being

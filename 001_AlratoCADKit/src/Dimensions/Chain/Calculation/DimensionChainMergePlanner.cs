@@ -15,8 +15,8 @@ public static class DimensionChainMergePlanner
         string referenceKey,
         DimensionChainMergeOptions options)
     {
-        ArgumentNullException.ThrowIfNull(inputs);
-        ArgumentNullException.ThrowIfNull(options);
+        if (inputs is null) throw new ArgumentNullException(nameof(inputs));
+        if (options is null) throw new ArgumentNullException(nameof(options));
         options.Validate();
         if (inputs.Count < 2)
         {
@@ -45,7 +45,7 @@ public static class DimensionChainMergePlanner
         var intervals = new List<Interval>();
         foreach (var input in inputs)
         {
-            if (!Enum.IsDefined(input.Kind) || !ChainGeometry.Finite(input.Measurement) || input.Measurement == 0.0d
+            if (!Enum.IsDefined(input.Kind.GetType(), input.Kind) || !ChainGeometry.Finite(input.Measurement) || input.Measurement == 0.0d
                 || new[] { input.First, input.Second, input.DimensionLinePoint, input.TextPosition }.Any(static point => !ChainGeometry.Finite(point)))
             {
                 throw Rejected(input, "坐标、测量或类型无效");

@@ -21,8 +21,8 @@ public sealed class DimensionChainMergeService
     public DimensionChainMergePreview Analyze(Database database, IEnumerable<ObjectId> selectedIds, ObjectId referenceId, DimensionChainMergeOptions options, CancellationToken cancellationToken = default)
     {
         ValidateDatabase(database);
-        ArgumentNullException.ThrowIfNull(selectedIds);
-        ArgumentNullException.ThrowIfNull(options);
+        if (selectedIds is null) throw new ArgumentNullException(nameof(selectedIds));
+        if (options is null) throw new ArgumentNullException(nameof(options));
         options.Validate();
         CheckCancellation(cancellationToken);
         // Duplicate ids count once, so selecting the same dimension twice still fails the "at
@@ -94,7 +94,7 @@ public sealed class DimensionChainMergeService
     public DimensionChainMergeResult Apply(Database database, DimensionChainMergePreview preview, CancellationToken cancellationToken = default)
     {
         ValidateDatabase(database);
-        ArgumentNullException.ThrowIfNull(preview);
+        if (preview is null) throw new ArgumentNullException(nameof(preview));
         // The merge is all or nothing. Any rejected item blocks the whole merge.
         if (!preview.CanApply || preview.Plan is null)
             throw new InvalidOperationException("预检存在拒绝项，不能部分合并。");
@@ -264,7 +264,7 @@ public sealed class DimensionChainMergeService
         => !id.IsNull && id.IsValid && !id.IsErased && SameDatabase(database, id.Database);
     private static void ValidateDatabase(Database database)
     {
-        ArgumentNullException.ThrowIfNull(database);
+        if (database is null) throw new ArgumentNullException(nameof(database));
         // With no outer transaction, this service's commit or abort is final and forms one undo
         // step.
         if (database.TransactionManager.NumberOfActiveTransactions != 0)

@@ -17,8 +17,8 @@ public static class RangeDimensionCreationPlanner
     {
         // Fails fast on null arguments; every later rejection is returned as a reason in the plan
         // rather than thrown.
-        ArgumentNullException.ThrowIfNull(contours);
-        ArgumentNullException.ThrowIfNull(options);
+        if (contours is null) throw new ArgumentNullException(nameof(contours));
+        if (options is null) throw new ArgumentNullException(nameof(options));
         List<RangeDimensionContourPlan> result = [];
         string? common = DimensionCreationPlanner.ValidateOptions(options.Common);
 
@@ -27,7 +27,7 @@ public static class RangeDimensionCreationPlanner
             return Unavailable(common, result);
         }
 
-        if (!Enum.IsDefined(options.Side))
+        if (!Enum.IsDefined(options.Side.GetType(), options.Side))
         {
             return Unavailable("未知的范围偏置侧。", result);
         }
@@ -43,7 +43,7 @@ public static class RangeDimensionCreationPlanner
             contours.Any(static contour => contour is null) ||
             contours.Select(static contour => contour.Key)
                 .Distinct(StringComparer.Ordinal).Count() != contours.Count ||
-            contours.Count(static contour => contour.Role == RangeContourRole.Outer) != 1)
+            contours.Count(static contour => contour.Role != RangeContourRole.Void) != 1)
         {
             return Unavailable("需要一个明确外环，轮廓键不能重复。", result);
         }
@@ -51,7 +51,7 @@ public static class RangeDimensionCreationPlanner
         // Inside and Outside only make sense for a lone outer boundary; a set with islands must
         // use Region.
         if (options.Side != RangeDimensionSide.Region &&
-            (contours.Count != 1 || contours[0].Role != RangeContourRole.Outer))
+            (contours.Count != 1 || contours[0].Role == RangeContourRole.Void))
         {
             return Unavailable("多个识别环必须采用区域侧，不能混作单边界内/外侧。", result);
         }
@@ -108,7 +108,7 @@ public static class RangeDimensionCreationPlanner
             int outsideSign = Math.Sign(signedArea);
             if (options.Side == RangeDimensionSide.Outside ||
                 (options.Side == RangeDimensionSide.Region &&
-                 contour.Role == RangeContourRole.Island))
+                 contour.Role == RangeContourRole.Void))
             {
                 outsideSign = -outsideSign;
             }

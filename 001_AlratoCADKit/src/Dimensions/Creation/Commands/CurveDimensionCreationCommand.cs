@@ -5,7 +5,6 @@ using Autodesk.AutoCAD.Runtime;
 using Alrato.CAD.Kit.Dimensions.Creation.Interaction;
 using Alrato.CAD.Kit.Dimensions.Creation.Models;
 using Alrato.CAD.Kit.Dimensions.Creation.Services;
-using Alrato.CAD.Kit.Dimensions.Creation.UI;
 
 namespace Alrato.CAD.Kit.Dimensions.Creation.Commands;
 
@@ -64,9 +63,9 @@ public static partial class CurveDimensionCreationCommand
         // The with-expression keeps every field of the incoming options that is not set here.
         return options with
         {
-            Kind = Enum.Parse<CurveDimensionKind>(kindName),
+            Kind = (CurveDimensionKind)Enum.Parse(typeof(CurveDimensionKind), kindName),
             StyleName = styleName,
-            Direction = Enum.Parse<CreationDirection>(directionMode),
+            Direction = (CreationDirection)Enum.Parse(typeof(CreationDirection), directionMode),
             AngleRadians = angle
         };
     }

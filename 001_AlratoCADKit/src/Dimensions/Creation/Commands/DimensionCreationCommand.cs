@@ -4,7 +4,6 @@ using Autodesk.AutoCAD.Runtime;
 using Alrato.CAD.Kit.Dimensions.Creation.Interaction;
 using Alrato.CAD.Kit.Dimensions.Creation.Services;
 using Alrato.CAD.Kit.Dimensions.Creation.Models;
-using Alrato.CAD.Kit.Dimensions.Creation.UI;
 using Document = Autodesk.AutoCAD.ApplicationServices.Document;
 
 namespace Alrato.CAD.Kit.Dimensions.Creation.Commands;

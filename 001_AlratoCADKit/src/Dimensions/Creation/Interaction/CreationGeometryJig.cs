@@ -75,8 +75,7 @@ internal sealed class CreationGeometryJig : DrawJig
         if (!_sampled) return true;
         CreationPoint[] points = _placement ? _points : _points.Concat([Point]).ToArray();
         // A copy, so that setting Placement leaves the stored options untouched.
-        Options options = _placement ? _options with { } : _options;
-        if (_placement) options.Placement = Point;
+        Options options = _placement ? _options with { Placement = Point } : _options;
         Plan preview = DimensionCreationPlanner.Build(points, options, _measurementFactor);
         // If the sample makes the plan unusable, the preview falls back to the plan from the
         // confirmed points.

@@ -90,7 +90,7 @@ public sealed class RangeBoundaryCaptureSession : IDisposable
                         throw new NotSupportedException("寻边返回了未知类型或入库对象，不使用不可靠轮廓。");
                     // The last traced loop is taken as the outer contour, and all earlier ones as
                     // inner.
-                    var role=i==trace.Count-1?RangeContourRole.Outer:RangeContourRole.Inner;
+                    var role=i==trace.Count-1?RangeContourRole.UnitBoundary:RangeContourRole.Void;
                     contours.Add(RangeContourReader.Read(p,$"trace:{i}",role,options,cancellationToken));
                 }
                 RangeContourTopology.Verify(contours,options,cancellationToken);

@@ -77,4 +77,6 @@ public sealed class CurveDimensionCreationPlan
     public double ExpectedNativeMeasurement { get; }
     public bool AnchorWasClamped { get; }
     public string? Reason { get; }
+    /// <summary>A plan without a rejection reason can be written.</summary>
+    public bool CanApply => Reason is null;
 }

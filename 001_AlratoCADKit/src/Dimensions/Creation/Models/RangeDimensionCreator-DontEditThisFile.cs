@@ -14,7 +14,8 @@ public enum RangeContourRole
 public enum RangeDimensionSide
 {
     Inside,
-    Outside
+    Outside,
+    Region
 }
 
 public sealed class RangeDimensionContour

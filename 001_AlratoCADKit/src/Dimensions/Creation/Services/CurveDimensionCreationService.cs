@@ -63,7 +63,7 @@ public sealed class CurveDimensionCreationService
     public CurveDimensionCreationPreview AnalyzeCurve(Database database, ObjectId sourceId, int? segmentIndex, CurveDimensionCreationOptions options, CancellationToken cancellationToken = default)
     {
         Validate(database);
-        ArgumentNullException.ThrowIfNull(options);
+        if (options is null) throw new ArgumentNullException(nameof(options));
         DimensionCreationService.Cancel(cancellationToken);
         CurveCreationSourceState? source = null;
         CreationEnvironment? environment = null;
@@ -71,7 +71,7 @@ public sealed class CurveDimensionCreationService
         string? reason = null;
         // Refusals come in order: unknown kind, then common options, then reading the drawing.
         // Only the first one is kept.
-        if (!Enum.IsDefined(options.Kind)) reason = "未知的输出类型。";
+        if (!Enum.IsDefined(options.Kind.GetType(), options.Kind)) reason = "未知的输出类型。";
         else if (DimensionCreationPlanner.ValidateOptions(options.Common) is { } optionReason) reason = optionReason;
         else try
         {
@@ -90,7 +90,7 @@ public sealed class CurveDimensionCreationService
     public CurveDimensionCreationResult Apply(Database database, CurveDimensionCreationPreview preview, CancellationToken cancellationToken = default)
     {
         Validate(database);
-        ArgumentNullException.ThrowIfNull(preview);
+        if (preview is null) throw new ArgumentNullException(nameof(preview));
         if (!preview.CanApply || preview.Environment is not { } environment || preview.Source is not { } expected || preview.Plan is null) throw new InvalidOperationException("曲线计划不完整或含拒绝项。");
         // Comparing the unmanaged pointer means the preview only applies to the same open database
         // instance, and only while that database's current space is the one previewed.
@@ -240,7 +240,7 @@ public sealed class CurveDimensionCreationService
     private static CreationPoint Plain(Point3d point) => new(point.X, point.Y, point.Z);
     private static void Validate(Database database)
     {
-        ArgumentNullException.ThrowIfNull(database);
+        if (database is null) throw new ArgumentNullException(nameof(database));
         // Each call starts and ends its own transaction. An outer one would decide the commit or
         // abort instead.
         if (database.TransactionManager.NumberOfActiveTransactions != 0) throw new InvalidOperationException("服务拥有自己的事务，不接受外层事务。");

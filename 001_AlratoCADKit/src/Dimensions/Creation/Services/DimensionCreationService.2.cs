@@ -47,7 +47,7 @@ public sealed class DimensionCreationService
         // The database is compared by its unmanaged pointer, so a different managed wrapper of the
         // same drawing still matches. The current space must also be the one the preview was built
         // for.
-        if (!ReferenceEquals(database.UnmanagedObject, preview.Database.UnmanagedObject) || database.CurrentSpaceId != preview.Space) throw new InvalidOperationException("数据库或当前空间已变化，请重新预览。");
+        if (database.UnmanagedObject != preview.Database.UnmanagedObject || database.CurrentSpaceId != preview.Space) throw new InvalidOperationException("数据库或当前空间已变化，请重新预览。");
         Cancel(cancellationToken);
         // This check comes before the transaction starts, so nothing is written when the batch
         // could not be undone as one step.

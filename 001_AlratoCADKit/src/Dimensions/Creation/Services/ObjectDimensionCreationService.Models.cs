@@ -108,7 +108,7 @@ internal sealed record ObjectCreationSourceState(
             // finally block disposes the clone on every path, including when reading extents
             // throws.
             clone.TransformBy(ToWorld(options.Frame).Inverse());
-            AcGe.Extents3d extents = clone.GeometricExtents;
+            Autodesk.AutoCAD.DatabaseServices.Extents3d extents = clone.GeometricExtents;
             ObjectCreationBounds bounds = new(extents.MinPoint.X, extents.MinPoint.Y, extents.MaxPoint.X, extents.MaxPoint.Y);
             if (!bounds.IsValid) throw new NotSupportedException("无法可靠读取来源在工作平面的几何范围。");
             IReadOnlyDictionary<AcDb.ObjectId, string> dependencies = CaptureDependencies(transaction, entity, token);

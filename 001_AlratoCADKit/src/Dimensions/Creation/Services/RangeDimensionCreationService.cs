@@ -32,7 +32,7 @@ public sealed class RangeDimensionCreationService
                 source = CreationCurveSourceState.Read(database, transaction, boundaryId, options.Common, cancellationToken);
                 if (transaction.GetObject(boundaryId, OpenMode.ForRead) is not Polyline polyline)
                     throw new NotSupportedException("显式边界需要一条闭合轻量二维 Polyline。");
-                contours.Add(RangeContourReader.Read(polyline, source.Key, RangeContourRole.Outer, options, cancellationToken));
+                contours.Add(RangeContourReader.Read(polyline, source.Key, RangeContourRole.UserBoundary, options, cancellationToken));
                 RangeContourTopology.Verify(contours, options, cancellationToken);
             }
             catch (Exception exception) when (Readable(exception))
@@ -62,7 +62,7 @@ public sealed class RangeDimensionCreationService
                 VerifyCaptureBinding(database, capture, options);
                 using var transaction = database.TransactionManager.StartTransaction();
                 // During analysis nothing has been written yet.
-                capture.Context.Verify(database, transaction, mutationStarted: false, cancellationToken);
+                capture.Context.Verify(database, transaction, allowNewOutputs: false, cancellationToken);
                 environment = CreationEnvironment.Read(database, transaction, options.Common);
                 RangeContourTopology.Verify(capture.Contours, options, cancellationToken);
             }
@@ -107,7 +107,7 @@ public sealed class RangeDimensionCreationService
                 else
                 {
                     VerifyCaptureBinding(database, preview.Capture!, preview.Options);
-                    preview.Capture!.Context.Verify(database, transaction, mutationStarted: !beforeCreation, cancellationToken);
+                    preview.Capture!.Context.Verify(database, transaction, allowNewOutputs: !beforeCreation, cancellationToken);
                 }
                 beforeCreation = false;
             },

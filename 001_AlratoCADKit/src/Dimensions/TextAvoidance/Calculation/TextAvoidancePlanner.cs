@@ -82,10 +82,10 @@ public static class TextAvoidancePlanner
 
         var final = FindCollisions(ordered, boxes, options.MinimumGap, tolerance);
         var unresolvedKeys = new HashSet<long>(final.SelectMany(c => new[] { c.FirstKey, c.SecondKey }));
-        // Status precedence is Moved, then Unresolved, then Clean.
+        // Status precedence is Moved, then Unresolved, then Unchanged.
         var items = ordered.OrderBy(s => s.Key).Select(s => new TextAvoidanceItem(
             s.Key,
-            moved.Contains(s.Key) ? TextAvoidanceStatus.Moved : unresolvedKeys.Contains(s.Key) ? TextAvoidanceStatus.Unresolved : TextAvoidanceStatus.Clean,
+            moved.Contains(s.Key) ? TextAvoidanceStatus.Moved : unresolvedKeys.Contains(s.Key) ? TextAvoidanceStatus.Unresolved : TextAvoidanceStatus.Unchanged,
             s.TextPosition, positions[s.Key],
             unresolvedKeys.Contains(s.Key) ? s.PreservePosition ? "手动或锁定位置保留，仍有冲突。" : "有限候选已耗尽，保留原位。" : moved.Contains(s.Key) ? "文字框冲突已避让。" : "无需移动。",
             checks[s.Key]));

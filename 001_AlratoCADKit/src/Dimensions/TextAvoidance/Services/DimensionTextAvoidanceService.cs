@@ -62,7 +62,7 @@ namespace Alrato.CAD.Kit.Dimensions.TextAvoidance.Services
                         (dimension.GetType() != typeof(RotatedDimension) && dimension.GetType() != typeof(AlignedDimension)) ||
                         dimension.OwnerId != owner)
                         throw new NotSupportedException("首版仅支持当前空间顶层的普通旋转/对齐标注。");
-                    if (dimension.Annotative == AnnotativeStates.False)
+                    if (dimension.Annotative == AnnotativeStates.True)
                         throw new NotSupportedException("首版不处理注释性标注，请单独选择普通线性标注。");
                     dimensions.Add(dimension);
                 }
@@ -70,7 +70,7 @@ namespace Alrato.CAD.Kit.Dimensions.TextAvoidance.Services
                 {
                     // Ids that cannot be read all get key 0, so several such failures can share
                     // the same key.
-                    failures.Add(new(SafeKey(id), error is NotSupportedException ? TextAvoidanceStatus.Unsupported : TextAvoidanceStatus.Failed, null, null, error.Message));
+                    failures.Add(new(SafeKey(id), error is NotSupportedException ? TextAvoidanceStatus.Unsupported : TextAvoidanceStatus.ReadFailed, null, null, error.Message));
                     TraceReadFailure(SafeKey(id), error);
                 }
             }
@@ -94,7 +94,7 @@ namespace Alrato.CAD.Kit.Dimensions.TextAvoidance.Services
                         dimension.Handle.Value,
                         error is NotSupportedException
                             ? TextAvoidanceStatus.Unsupported
-                            : TextAvoidanceStatus.Failed,
+                            : TextAvoidanceStatus.ReadFailed,
                         null,
                         null,
                         error.Message));

@@ -28,7 +28,7 @@ public static class DimensionTextResetPlanner {
         foreach (var item in items.Where(item => selected.Contains(item.Key))) {
             // Items that are already default, with known original text, are counted as skipped and
             // never reach the CanReset check.
-            if (item.Status == DimensionTextAuditStatus.AlreadyDefault && item.OriginalTextAvailable && !item.HasOverride) {
+            if (item.Status == DimensionTextReadStatus.Supported && item.OriginalTextAvailable && !item.HasOverride) {
                 skippedOutsideSelection++;
                 continue;
             }

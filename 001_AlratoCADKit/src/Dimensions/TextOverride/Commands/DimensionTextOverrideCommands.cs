@@ -5,8 +5,6 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.ApplicationServices;
 using Alrato.CAD.Kit.Dimensions.TextOverride.Calculation;
 using Alrato.CAD.Kit.Dimensions.TextOverride.Models;
-using Alrato.CAD.Kit.Dimensions.TextOverride.Platform;
-using Alrato.CAD.Kit.Dimensions.TextOverride.Presentation;
 
 namespace Alrato.CAD.Kit.Dimensions.TextOverride.Commands
 {

@@ -4,6 +4,7 @@ using Autodesk.AutoCAD.Runtime;
 using Alrato.CAD.Kit.Dimensions.Common;
 using Alrato.CAD.Kit.Dimensions.TextOverride.Calculation;
 using Alrato.CAD.Kit.Dimensions.TextOverride.Models;
+using Exception = System.Exception;
 
 namespace Alrato.CAD.Kit.Dimensions.TextOverride.Services;
 
@@ -20,7 +21,7 @@ public sealed class DimensionTextOverrideService
         Database database, IEnumerable<ObjectId> selectedIds, CancellationToken cancellationToken = default)
     {
         ValidateDatabase(database);
-        ArgumentNullException.ThrowIfNull(selectedIds);
+        if (selectedIds is null) throw new ArgumentNullException(nameof(selectedIds));
         CheckCancellation(cancellationToken);
         var currentSpace = database.CurrentSpaceId;
         var items = new List<DimensionTextAuditItem>();
@@ -107,7 +108,7 @@ public sealed class DimensionTextOverrideService
         Database database, DimensionTextPreview preview, IEnumerable<string> approvedKeys, CancellationToken cancellationToken = default)
     {
         ValidateDatabase(database);
-        ArgumentNullException.ThrowIfNull(preview);
+        if (preview is null) throw new ArgumentNullException(nameof(preview));
         if (!SameDatabase(database, preview.SourceDatabase) || database.CurrentSpaceId != preview.CurrentSpace)
         {
             throw new InvalidOperationException("数据库或当前空间已变化，请重新检查。未提交修改。");
@@ -212,7 +213,7 @@ public sealed class DimensionTextOverrideService
 
     private static void ValidateDatabase(Database database)
     {
-        ArgumentNullException.ThrowIfNull(database);
+        if (database is null) throw new ArgumentNullException(nameof(database));
         // The service starts and ends its own transactions, so it refuses to run inside an outer
         // one.
         if (database.TransactionManager.NumberOfActiveTransactions != 0)
@@ -229,7 +230,7 @@ public sealed class DimensionTextOverrideService
     private static bool SameDatabase(Database first, Database second)
         => first.UnmanagedObject == second.UnmanagedObject;
 
-    private static bool IsObjectReadError(Exception exception)
+    private static bool IsObjectReadError(System.Exception exception)
         => exception is Autodesk.AutoCAD.Runtime.Exception acadException
             ? (int)acadException.ErrorStatus != PropagatedErrorStatus
             : exception is ArgumentException or InvalidOperationException or NotSupportedException;

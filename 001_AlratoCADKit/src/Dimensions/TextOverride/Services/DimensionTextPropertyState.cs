@@ -51,7 +51,7 @@ internal sealed class DimensionTextPropertyState : IEquatable<DimensionTextPrope
             nameof(Dimension.Transparency), nameof(Dimension.Visible),
             nameof(Dimension.MaterialId), nameof(Dimension.PlotStyleNameId));
         AddNamed("presentation.", dimension,
-            nameof(Dimension.Oblique), nameof(Dimension.Elevation),
+            nameof(RotatedDimension.Oblique), nameof(Dimension.Elevation),
             nameof(Dimension.TextAttachment), nameof(Dimension.TextLineSpacingStyle),
             nameof(Dimension.TextLineSpacingFactor),
             nameof(Dimension.HorizontalRotation));

@@ -31,7 +31,7 @@ public static class XrefManagementOperationRules {
 	}
 
 	public static void RequireMutable(DependencyEntry entry) {
-		if (entry.Kind != DependencyEntryKind.ExternalReference)
+		if (entry.Kind != DependencyKind.Dwg)
 			throw new NotSupportedException("图像本期只检查，不修改。");
 		if (entry.IsNested)
 			throw new NotSupportedException("嵌套从属外参由所属源图管理，本次只展示。");

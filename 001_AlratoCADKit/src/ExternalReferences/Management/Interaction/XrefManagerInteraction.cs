@@ -12,6 +12,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Alrato.CAD.Kit.Delivery.Dependencies.Models;
 using Alrato.CAD.Kit.Delivery.Dependencies.Services;
+using Alrato.CAD.Kit.ExternalReferences.Management.Models;
 using Alrato.CAD.Kit.ExternalReferences.Management.Services;
 using Alrato.CAD.Kit.ExternalReferences.Management.ViewModels;
 using Alrato.CAD.Kit.ExternalReferences.Management.Views;

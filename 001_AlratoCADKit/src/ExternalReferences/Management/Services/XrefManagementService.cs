@@ -7,6 +7,7 @@ using Alrato.CAD.Kit.Delivery.Dependencies.Services;
 using Alrato.CAD.Kit.ExternalReferences.Management.Calculation;
 using Alrato.CAD.Kit.ExternalReferences.Management.Models;
 using Alrato.CAD.Kit.Runtime;
+using Exception = System.Exception;
 
 namespace Alrato.CAD.Kit.ExternalReferences.Management.Services;
 

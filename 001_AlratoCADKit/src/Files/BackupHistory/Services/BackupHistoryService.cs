@@ -219,7 +219,7 @@ public sealed class BackupHistoryService
                     stage.DirectoryPath,
                     cancellationToken,
                     verifyHash: true,
-                    allowPreflightScratch: true);
+                    isStaging: true);
                 if (claimed.EntryId != entry.EntryId ||
                     !BackupSourceDirectoryStore.SameIdentity(claimed.Source, entry.Source) ||
                     claimed.Kind != entry.Kind ||

@@ -1,4 +1,3 @@
-#if NET
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -1015,4 +1014,3 @@ public static class HatchCommands
         }
     }
 }
-#endif

@@ -58,9 +58,9 @@ internal sealed class HatchPointSource
                 .Cast<ObjectId>().ToArray();
             foreach (var member in members)
             {
-                HatchAssociationStage.CaptureOwned(transaction, member, bindings);
+                HatchAssociationStage.CaptureOwned(transaction, member, bindings, CancellationToken.None);
                 var entity = (Entity)transaction.GetObject(member, OpenMode.ForRead);
-                HatchAssociationStage.CaptureOwned(transaction, entity.LayerId, bindings);
+                HatchAssociationStage.CaptureOwned(transaction, entity.LayerId, bindings, CancellationToken.None);
             }
         }
         var view = View(editor);

@@ -16,6 +16,28 @@ internal sealed record HatchEditCatalog(BraraTiaHatchPatternProvider Standard, B
     /// </summary>
     private const long MaxPatternFileBytes = 1024L * 1024;
 
+    /// <summary>
+    /// Standard patterns come from acad.pat or acadiso.pat as MEASUREMENT selects (found on the
+    /// support path); custom patterns from the other .pat files beside it, one installed pattern
+    /// file each. A file that cannot be found or read gives no patterns.
+    /// </summary>
+    internal static HatchEditCatalog Read(Database database)
+    {
+        var standardName = ReadSystemVariable("MEASUREMENT") == "1" ? "acadiso.pat" : "acad.pat";
+        var standardPath = FindPatternFile(database, standardName);
+        IReadOnlyList<CadHatchPatternItem> standard = standardPath is null ? [] : ReadPatterns(standardPath);
+        var custom = new List<CadHatchPatternItem>();
+        var folder = standardPath is null ? null : Path.GetDirectoryName(standardPath);
+        if (folder is not null && Directory.Exists(folder))
+            foreach (var file in Directory.GetFiles(folder, "*.pat"))
+            {
+                var name = Path.GetFileName(file);
+                if (name.Equals("acad.pat", StringComparison.OrdinalIgnoreCase) || name.Equals("acadiso.pat", StringComparison.OrdinalIgnoreCase)) continue;
+                custom.AddRange(ReadPatterns(file));
+            }
+        return new HatchEditCatalog(new Snapshot(standard), new Snapshot(custom));
+    }
+
     private static string? ReadSystemVariable(string name)
     {
         try

@@ -53,7 +53,7 @@ internal sealed class HatchAssociationStage : IDisposable
             // Source state uses no aliases, while the copy uses _aliases, which map each clone
             // back to its source handle; equal text means every copied reference maps back to its
             // original.
-            var expected = StoredStateFiler.Canonical(sourceTransaction.GetObject(id, OpenMode.ForRead), new(), true);
+            var expected = StoredStateFiler.Canonical(sourceTransaction.GetObject(id, OpenMode.ForRead), new Dictionary<ObjectId, string>(), true);
             var actual = StoredStateFiler.Canonical(Transaction.GetObject(clone, OpenMode.ForRead), _aliases, true);
             if (expected != actual)
             {

@@ -20,7 +20,7 @@ internal sealed class HatchBoundaryOrder {
         IEnumerable<ObjectId> sources, CancellationToken token) {
         _space = database.CurrentSpaceId;
         _before = HatchOrderPlan.ReadCurrentOrder(transaction, _space);
-        _preflight = new HatchOrderPlan(database, transaction, sources,
+        _preflight = new HatchOrderPlan(database, transaction, sources, null,
             token: token);
     }
 

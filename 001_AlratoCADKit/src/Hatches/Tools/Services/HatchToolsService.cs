@@ -1,6 +1,5 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Alrato.CAD.Kit.Compatibility;
 using Alrato.CAD.Kit.Runtime;
 using Alrato.CAD.Kit.Hatches.Tools.Calculation;
 using Alrato.CAD.Kit.Hatches.Tools.Models;
@@ -637,7 +636,7 @@ public sealed class HatchToolsService {
             // The stored angle is normalised to [0, 2π).
             hatch.PatternAngle = NormalizeAngle(preview.Options.AngleRadians);
         }
-        hatch.HatchStyle = preview.Options.IslandStyle;
+        hatch.HatchStyle = (HatchStyle)preview.Options.IslandStyle;
     }
 
     /// <summary>
@@ -657,7 +656,7 @@ public sealed class HatchToolsService {
             new(ring.Vertices.Select(v => new Point2d(v.X, v.Y)).ToArray()),
             new(ring.Vertices.Select(v => v.Bulge).ToArray()));
 
-    static string GraphicState(Hatch hatch) => StoredStateFiler.Canonical(hatch, [], false);
+    static string GraphicState(Hatch hatch) => StoredStateFiler.Canonical(hatch, new Dictionary<ObjectId, string>(), false);
 
     static string CreationPatternState(Hatch hatch) {
         // Colon-separated fingerprint of the pattern definitions. It includes dash counts, so
@@ -686,7 +685,7 @@ public sealed class HatchToolsService {
         using var marker = new Line(Point3d.Origin, new Point3d(1, 0, 0));
         marker.SetPropertiesFrom(entity);
         marker.Visible = entity.Visible;
-        return StoredStateFiler.Canonical(marker, [], false);
+        return StoredStateFiler.Canonical(marker, new Dictionary<ObjectId, string>(), false);
     }
 
     static void VerifyCreated(Database database, Transaction transaction, HatchCreateResult result,
@@ -702,7 +701,7 @@ public sealed class HatchToolsService {
                 NormalizeAngle(preview.Options.AngleRadians)) > 1e-10 || created.Associative != preview.Options.Associative ||
             created.Annotative != AnnotativeStates.True || created.Elevation != preview.Plane.Elevation ||
             (created.Normal - HatchCreationInput.Vector(preview.Plane.Normal)).Length > 1e-10 ||
-            created.HatchStyle != preview.Options.IslandStyle || created.NumberOfLoops != preview.Rings.Count ||
+            created.HatchStyle != (HatchStyle)preview.Options.IslandStyle || created.NumberOfLoops != preview.Rings.Count ||
             result.GeneratedBoundaryIds.Count != preview.GeneratedBoundaryCount ||
             !created.ExtensionDictionary.IsNull) {
             Trace($"create mismatch name={created.PatternName}/{preview.ResolvedPatternName} type={created.PatternType} file={preview.Options.PatternFile != null} scale={created.PatternScale:R}/{preview.Options.Scale:R} angle={created.PatternAngle:R}/{NormalizeAngle(preview.Options.AngleRadians):R} associative={created.Associative}/{preview.Options.Associative} annotative={created.Annotative} elevation={created.Elevation:R}/{preview.Plane.Elevation:R} loops={created.NumberOfLoops}/{preview.Rings.Count} generated={result.GeneratedBoundaryIds.Count}/{preview.GeneratedBoundaryCount} dictionary={created.ExtensionDictionary}");
@@ -1008,7 +1007,7 @@ public sealed class HatchToolsService {
             throw new NotSupportedException("填充平面无效。");
         var layerRecord = (LayerTableRecord)transaction.GetObject(hatch.LayerId, OpenMode.ForRead);
         if(layerRecord.IsLocked) throw new NotSupportedException("填充位于锁定图层，不会自动解锁。");
-        var style = hatch.HatchStyle;
+        var style = (HatchIslandStyle)hatch.HatchStyle;
         if(!Enum.IsDefined(typeof(HatchIslandStyle), style)) throw new NotSupportedException("未知孤岛样式。");
         var rings = new List<HatchRing>();
         // The binding set starts with the hatch and its layer; each associated boundary and its
@@ -1046,9 +1045,9 @@ public sealed class HatchToolsService {
             token.ThrowIfCancellationRequested();
             var objectId=queue.Dequeue();
             if(bindings.ContainsKey(objectId)) continue;
-            var entity=transaction.GetObject(objectId,OpenMode.ForRead);
-            bindings.Add(objectId,StoredStateFiler.Read(entity));
-            foreach(var owned in StoredStateFiler.ReadOwned(entity)) queue.Enqueue(owned);
+            var bound=transaction.GetObject(objectId,OpenMode.ForRead);
+            bindings.Add(objectId,StoredStateFiler.Read(bound));
+            foreach(var owned in StoredStateFiler.ReadOwned(bound)) queue.Enqueue(owned);
         }
         Trace($"read hatch={hatch.Handle} loops={rings.Count} style={style} area={topology.Area(style):R} associative={hatch.Associative}");
         return new() { Id = id, PatternName = hatch.PatternName, PatternType = hatch.PatternType,
@@ -1076,7 +1075,7 @@ public sealed class HatchToolsService {
         clone.LayerId = database.LayerZero;
         clone.SetHatchPattern(HatchPatternType.UserDefined, "_USER");
         clone.EvaluateHatch(true);
-        return StoredStateFiler.Canonical(clone, [], false);
+        return StoredStateFiler.Canonical(clone, new Dictionary<ObjectId, string>(), false);
     }
 
     static void Apply(Hatch hatch, HatchEditPatch patch, ObjectId layer, HatchState original, double tolerance) {

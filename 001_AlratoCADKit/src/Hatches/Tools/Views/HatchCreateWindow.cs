@@ -97,7 +97,7 @@ internal sealed class HatchCreateWindow:Window
     /// RoundValueToDecimalPlaces is off, so values keep full precision beyond the ten shown
     /// decimals.
     /// </summary>
-    private static FsNumberBox Number()=>new(){DecimalPlaces=10,RoundValueToDecimalPlaces=false,InvalidInputBehavior=Alrato.UI.Wpf.Editing.NumberInvalidInputBehavior.Warn};
+    private static FsNumberBox Number()=>new(){DecimalPlaces=10,RoundValueToDecimalPlaces=false,InvalidInputBehavior=Alrato.UI.Wpf.Editing.NumberInvalidInputBehavior.RestoreValue};
     private void AddField(string text,FrameworkElement field)
     {
         int row=_fields.RowDefinitions.Count;_fields.RowDefinitions.Add(new(){Height=GridLength.Auto});

@@ -27,8 +27,8 @@ public static class LayerIsolationPlanner
         // The checks run in order: a missing layer first, then an unchanged state, then an
         // external change or no write access.
         return Array.AsReadOnly(input.Select(x => new LayerRestoreDecision(x.Key, x.Name, !x.Exists
-            ? LayerRestoreDisposition.MissingManual : x.IsOff == x.OriginalIsOff ? LayerRestoreDisposition.NoChangeNeeded
-            : x.ExternallyChanged || !x.CanWrite ? LayerRestoreDisposition.SkipCurrentOrDependent
+            ? LayerRestoreDisposition.Missing : x.IsOff == x.OriginalIsOff ? LayerRestoreDisposition.AlreadyRestored
+            : x.ExternallyChanged || !x.CanWrite ? LayerRestoreDisposition.Conflict
             : LayerRestoreDisposition.Restore)).ToArray());
     }
 }

@@ -8,6 +8,7 @@ using Autodesk.AutoCAD.Runtime;
 using Alrato.CAD.Kit.Layers.Common;
 using Alrato.CAD.Kit.Layers.Isolation.Models;
 using Alrato.CAD.Kit.Layers.Isolation.Services;
+using Exception = System.Exception;
 
 namespace Alrato.CAD.Kit.Layers.Isolation.Commands;
 
@@ -101,7 +102,7 @@ public static class LayerIsolationCommands
         LayerCommandInput.Refresh(ed);
     }
 
-    [CommandMethod(CG, "FsCadLayerRestore")]
+    [CommandMethod(CG, "FsCadLayerRestore", CommandFlags.Modal)]
     public static void Restore()
     {
         Document? doc = Application.DocumentManager.MdiActiveDocument;
@@ -137,7 +138,7 @@ public static class LayerIsolationCommands
 
             // The session is ended even when some layers are missing or in conflict, and those
             // layers are left as they are.
-            result = svc.Restore(doc.Database, context, preview, finishSession: true);
+            result = svc.Restore(doc.Database, context, preview, endWithConflicts: true);
         }
         catch (Exception ex)
         {

@@ -25,7 +25,7 @@ public sealed class LayerIsolationService
         if (targets.Any(id => !states.ContainsKey(id))) throw new ArgumentException("目标不是此数据库内的有效图层。");
         var plan = LayerIsolationPlanner.Build(states.Values.Select(x => new LayerIsolationInput(x.Key, x.Name, x.IsOff, x.IsFrozen, x.IsLocked, x.IsDependent, x.Id == current, targets.Contains(x.Id))));
         Trace($"prepare close={plan.CloseKeys.Count} protected={plan.ProtectedNames.Count} revision={rev}");
-        return new LayerIsolationPreview(context, rev, current, new(states), plan);
+        return new LayerIsolationPreview(context, rev, current, new Dictionary<ObjectId, LayerCadState>(states), plan);
     }
     public LayerIsolationResult Apply(Database database, LayerToolContext context, LayerIsolationPreview preview,
         CancellationToken cancellationToken = default)
@@ -86,7 +86,7 @@ public sealed class LayerIsolationService
         }
         var decisions = LayerIsolationPlanner.Restore(inputs);
         Trace("restore preview " + string.Join(", ", decisions.Select(x => $"{x.Key}:{x.Disposition}")));
-        return new(context, rev, context.SessionId, current, new(states), decisions);
+        return new(context, rev, context.SessionId, current, new Dictionary<ObjectId, LayerCadState>(states), decisions);
     }
     public LayerIsolationResult Restore(Database database, LayerToolContext context, LayerRestorePreview preview,
         bool endWithConflicts = false, CancellationToken cancellationToken = default)

@@ -1,4 +1,3 @@
-using Alrato.CAD.Kit.Layers.Calculation;
 using Alrato.CAD.Kit.Layers.Merge.Models;
 
 namespace Alrato.CAD.Kit.Layers.Merge.Calculation;

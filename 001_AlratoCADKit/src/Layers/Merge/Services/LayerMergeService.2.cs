@@ -42,7 +42,7 @@ public sealed class LayerMergeService
     public LayerMergeResult Apply(Database database, LayerToolContext context, LayerMergePreview? preview, CancellationToken cancellationToken = default)
     {
         Validate(database, context);
-        ArgumentNullException.ThrowIfNull(preview);
+        if (preview is null) throw new ArgumentNullException(nameof(preview));
         // The preview must come from this exact context instance, at the same revision and with
         // the same current layer.
         if (!ReferenceEquals(context, preview.Context) || context.Revision != preview.Revision || database.Clayer != preview.CurrentLayer)

@@ -39,7 +39,7 @@ public static class ObjectArrangementCommands
         // work.
         ObjectAlignmentMode mode = alignResult.Status == PromptStatus.None
             ? ObjectAlignmentMode.Near
-            : Enum.Parse<ObjectAlignmentMode>(alignResult.StringResult);
+            : (ObjectAlignmentMode)Enum.Parse(typeof(ObjectAlignmentMode), alignResult.StringResult);
 
         // The picked points are in UCS, and every value passed on is turned into WCS with this
         // matrix.

@@ -51,9 +51,9 @@ public sealed class ObjectAlignmentService
             // Freezing into a throwaway state first lets an unsupported object be skipped without
             // leaving partial entries in the shared input state.
             var before = new EntityInputState(database);
-            try { ArrangementCad.Freeze(entity, database, tr, before, cancellationToken, exactDependencies: true); }
+            try { ArrangementCad.Freeze(entity, database, tr, before, cancellationToken); }
             catch (NotSupportedException error) { skipped.Add($"{id.Handle}: {error.Message}"); ArrangementCad.Trace($"Stage=Skip; Object={id.Handle}; Reason={error.Message}"); continue; }
-            ArrangementCad.Freeze(entity, database, tr, input, cancellationToken, exactDependencies: true);
+            ArrangementCad.Freeze(entity, database, tr, input, cancellationToken);
             var bounds = ArrangementCad.Bounds(entity, database, plane, tr);
             // Each object is aligned on its own against the baseline, not relative to the other
             // selected objects.
@@ -88,7 +88,7 @@ public sealed class ObjectAlignmentService
             if (writes.Length > 0)
                 EntityCloneBatch.EnsureUndo(database);
             preview.State.Validate(database, tr, cancellationToken, changed);
-            ArrangementCad.VerifyMembers(database, tr, preview.Members);
+            ArrangementCad.VerifyMembers(database, tr, preview.Members, Array.Empty<ObjectId>());
             ArrangementCad.VerifyGuards(tr, guards, cancellationToken);
         }
         ValidateSelection();

@@ -82,7 +82,7 @@ public sealed class ObjectCopyService {
                 ArrangementCad.VerifyContext(database);
                 cancellationToken.ThrowIfCancellationRequested();
                 EntityCloneBatch.EnsureUndo(database);
-                preview.State.Validate(database, tr, cancellationToken, references: references);
+                preview.State.Validate(database, tr, cancellationToken, addedBlockReferences: references);
                 ArrangementCad.VerifyGuards(tr, guards, cancellationToken);
             };
             Guard();
@@ -147,7 +147,7 @@ public sealed class ObjectCopyService {
             token.ThrowIfCancellationRequested();
             var entity = ArrangementCad.Read(db, id, tr);
             ArrangementCad.Freeze(
-                entity, db, tr, state, token, sourceSet, includeProperties: true);
+                entity, db, tr, state, token, sourceSet, source: true);
         }
         state.Validate(db, tr, token);
         ArrangementCad.Trace(

@@ -33,7 +33,7 @@ public static class NoteCodec
         // Version 1 data is still accepted. It has no per-stroke opacity byte, so those strokes
         // read as fully opaque (255).
         var version = r.ReadInt32(); if (version is not 1 and not Version) throw new NotSupportedException("批注格式或版本不受支持。");
-        NoteKind k = (NoteKind)r.ReadInt32(); if (!Enum.IsDefined(k)) throw new InvalidDataException("批注类型损坏。");
+        NoteKind k = (NoteKind)r.ReadInt32(); if (!Enum.IsDefined(k.GetType(), k)) throw new InvalidDataException("批注类型损坏。");
         var t = r.ReadString();
         var op = new NoteOptions(r.ReadString(), r.ReadString(), r.ReadDouble(), r.ReadDouble(), r.ReadDouble(), r.ReadInt32(), r.ReadBoolean(), r.ReadDouble()); var b = Points(r); var p = Point(r);
         var atts = new NoteAttachment[Count(r)]; for (int i = 0; i < atts.Length; i++) atts[i] = new(r.ReadString(), r.ReadString(), r.ReadString(), Blob(r));

@@ -7,7 +7,7 @@ public static class NoteGeometry
     public const double Epsilon = 1e-8; public const int MaxVertices = 20_000;
     public static void Validate(NoteDraft draft)
     {
-        ArgumentNullException.ThrowIfNull(draft); var o = draft.Options; if (!Enum.IsDefined(draft.Kind) || o is null) throw new ArgumentException("批注类型或设置无效。");
+        if (draft is null) throw new ArgumentNullException(nameof(draft)); var o = draft.Options; if (!Enum.IsDefined(draft.Kind.GetType(), draft.Kind) || o is null) throw new ArgumentException("批注类型或设置无效。");
         // Notes are plain text, so "%<", which starts an AutoCAD field expression, is refused.
         ValidateOptions(o); if (draft.Text is null || draft.Text.IndexOf('\0') >= 0 || draft.Text.IndexOf("%<", StringComparison.Ordinal) >= 0) throw new ArgumentException("批注为普通文字，不能嵌入字段或空字符。");
         if (draft.Kind is NoteKind.Text && string.IsNullOrWhiteSpace(draft.Text)) throw new ArgumentException("文字批注内容不能为空。");
@@ -18,7 +18,7 @@ public static class NoteGeometry
         if (draft.Boundary.Any(p => Math.Abs(p.Z - draft.Boundary[0].Z) > Epsilon)) throw new ArgumentException("批注范围必须在同一二维工作平面。");
         if (Math.Abs(draft.TextPosition.Z - draft.Boundary[0].Z) > Epsilon) throw new ArgumentException("批注文字与范围必须在同一二维工作平面。");
         // The area check rejects outlines whose points are all collinear.
-        if (draft.Kind is NoteKind.Rectangle or NoteKind.Ellipse or NoteKind.Cloud && (draft.Boundary.Length < 3 || Math.Abs(SignedArea(draft.Boundary)) <= 1e-16)) throw new ArgumentException("范围至少需要三个不共线点；请重新绘制。");
+        if (draft.Kind is NoteKind.Rectangle or NoteKind.Polygon or NoteKind.Cloud && (draft.Boundary.Length < 3 || Math.Abs(SignedArea(draft.Boundary)) <= 1e-16)) throw new ArgumentException("范围至少需要三个不共线点；请重新绘制。");
         if (draft.Attachments is null || draft.InkData is null || draft.Strokes is null) throw new ArgumentException("批注数据不完整。");
         foreach (var a in draft.Attachments) if (string.IsNullOrWhiteSpace(a.Name) || a.Bytes is null || a.Bytes.Length == 0 || a.MediaType is not ("image/png" or "image/jpeg" or "image/bmp")) throw new ArgumentException("图片附件为空或格式不支持。");
         if (draft.Kind is NoteKind.Image && draft.Attachments.Length == 0) throw new ArgumentException("请至少添加一张图片。");

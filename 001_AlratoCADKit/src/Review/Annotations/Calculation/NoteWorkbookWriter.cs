@@ -78,5 +78,5 @@ public static partial class NoteWorkbookWriter{
  static void SetCell(Row row,int column,string text){string reference=Letters(column)+row.RowIndex!.Value;var cell=row.Elements<Cell>().FirstOrDefault(c=>c.CellReference==reference);
   if(cell==null){cell=new Cell{CellReference=reference};var next=row.Elements<Cell>().FirstOrDefault(c=>Column(c.CellReference!)>column);if(next==null)row.Append(cell);else row.InsertBefore(cell,next);}
   // Preserve keeps leading and trailing spaces in note text.
-  cell.RemoveAllChildren();cell.DataType=CellValues.InlineString;cell.Append(new InlineString(new Text(text){Space=SpaceProcessingModeValues.Preserve}));}
+  cell.RemoveAllChildren();cell.DataType=CellValues.InlineString;cell.Append(new InlineString(new DocumentFormat.OpenXml.Spreadsheet.Text(text){Space=DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve}));}
 }

@@ -6,6 +6,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Alrato.CAD.Kit.Review.Annotations.Interaction;
 using Alrato.CAD.Kit.Review.Annotations.Views;
+using Exception = System.Exception;
 
 namespace Alrato.CAD.Kit.Review.Annotations.Commands;
 

@@ -4,6 +4,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using Alrato.CAD.Kit.Review.Annotations.Services;
 using Alrato.CAD.Kit.Review.Annotations.Views;
+using Exception = System.Exception;
 
 namespace Alrato.CAD.Kit.Review.Annotations.Interaction;
 

@@ -127,7 +127,7 @@ public static class SelectionQueryEvaluator
     {
         if (options is null) throw new ArgumentNullException(nameof(options));
         if (double.IsNaN(options.AbsoluteTolerance) || double.IsInfinity(options.AbsoluteTolerance) ||
-            options.AbsoluteTolerance < 0 || !Enum.IsDefined(options.ColorMode))
+            options.AbsoluteTolerance < 0 || !Enum.IsDefined(options.ColorMode.GetType(), options.ColorMode))
             throw new ArgumentException("颜色模式或绝对容差无效。");
 
         return Visit(expression) ?? throw new ArgumentException("没有启用的条件，不能查询。");
@@ -143,7 +143,7 @@ public static class SelectionQueryEvaluator
         switch (expression)
         {
             case SelectionCondition condition:
-                if (!Enum.IsDefined(condition.Field) || !Enum.IsDefined(condition.Operator) ||
+                if (!Enum.IsDefined(condition.Field.GetType(), condition.Field) || !Enum.IsDefined(condition.Operator.GetType(), condition.Operator) ||
                     condition.Value is null || condition.Value.Text is null ||
                     condition.Value.Identity is null || condition.Value.Category is null ||
                     condition.Value.Kind != SelectionFieldNames.Kind(condition.Field))
@@ -180,7 +180,7 @@ public static class SelectionQueryEvaluator
                 return condition;
             // Groups are rebuilt from their surviving children. A group with an undefined junction
             // falls to the default branch and throws.
-            case SelectionGroup group when Enum.IsDefined(group.Junction):
+            case SelectionGroup group when Enum.IsDefined(group.Junction.GetType(), group.Junction):
                 var children = group.Children.Select(Visit).Where(child => child is not null).Cast<SelectionExpression>().ToArray();
                 if (children.Length == 0 || (group.Junction == SelectionJunction.Not && children.Length != 1))
                     throw new ArgumentException("条件组不能为空，NOT 必须恰好一个有效子项。");

@@ -17,7 +17,7 @@ public static class SelectionQueryCommands
     {
         var document = Application.DocumentManager.MdiActiveDocument;
         if (document is not null)
-            SelectionQueryInteraction.Run(document, appendSimilarToCurrentSelection: true);
+            SelectionQueryInteraction.Run(document, similar: true);
     }
 
     [CommandMethod("FsCadKit", "FsCadSelectFilter",
@@ -27,6 +27,6 @@ public static class SelectionQueryCommands
     {
         var document = Application.DocumentManager.MdiActiveDocument;
         if (document is not null)
-            SelectionQueryInteraction.Run(document, appendSimilarToCurrentSelection: false);
+            SelectionQueryInteraction.Run(document, similar: false);
     }
 }

@@ -34,13 +34,13 @@ internal static class SelectionQueryInteraction {
                             // snapshots. Only a Complete result is imported; anything else leaves
                             // the draft untouched.
                             try{var requested=window.RequestedField!.Value;var extracted=new SelectionQueryService().QuerySimilar(document.Database,picked,SelectionFieldNames.Flag(requested),SelectionQueryScope.ForObjects(picked),ReadOptions(vm));
-                             if(extracted.Status!=SelectionQueryStatus.Complete)throw new InvalidOperationException(extracted.Message);var count=vm.ImportProperty(requested,extracted.Rows.Select(x=>x.Snapshot).ToArray());vm.Inform($"已追加{SelectionFieldNames.Label(requested)} {count} 个值；其他条件和启用开关保持。");}catch(Exception exception){System.Diagnostics.Debug.WriteLine($"[Alrato.CAD.Kit][SelectionQuery][PickProperty] {exception}");vm.Error("提取未完成，保留原草稿："+exception.Message);}
+                             if(extracted.Status!=SelectionQueryStatus.Completed)throw new InvalidOperationException(extracted.Message);var count=vm.ImportProperty(requested,extracted.Rows.Select(x=>x.Snapshot).ToArray());vm.Inform($"已追加{SelectionFieldNames.Label(requested)} {count} 个值；其他条件和启用开关保持。");}catch(Exception exception){System.Diagnostics.Debug.WriteLine($"[Alrato.CAD.Kit][SelectionQuery][PickProperty] {exception}");vm.Error("提取未完成，保留原草稿："+exception.Message);}
                         }else if(window.Action==SelectionWindowAction.PickReferences){
                             // Similar mode just swaps references and drops the stale preview.
                             // Filter mode imports the picks into the simple fields, and references
                             // change only if that import succeeds.
                             if(similar){references=picked;vm.Invalidate();}
-                            else try{var extracted=new SelectionQueryService().QuerySimilar(document.Database,picked,SelectionMatchFields.Default,SelectionQueryScope.ForObjects(picked),ReadOptions(vm));if(extracted.Status!=SelectionQueryStatus.Complete)throw new InvalidOperationException(extracted.Message);vm.ImportSimple(extracted.Rows.Select(x=>x.Snapshot).ToArray());references=picked;}catch(Exception exception){System.Diagnostics.Debug.WriteLine($"[Alrato.CAD.Kit][SelectionQuery][Extract] {exception}");vm.Error("提取未完成，保留原草稿："+exception.Message);}
+                            else try{var extracted=new SelectionQueryService().QuerySimilar(document.Database,picked,SelectionMatchFields.Default,SelectionQueryScope.ForObjects(picked),ReadOptions(vm));if(extracted.Status!=SelectionQueryStatus.Completed)throw new InvalidOperationException(extracted.Message);vm.ImportSimple(extracted.Rows.Select(x=>x.Snapshot).ToArray());references=picked;}catch(Exception exception){System.Diagnostics.Debug.WriteLine($"[Alrato.CAD.Kit][SelectionQuery][Extract] {exception}");vm.Error("提取未完成，保留原草稿："+exception.Message);}
                         }else{candidates=picked;vm.ScopeIndex=2;vm.Invalidate();}
                     }
                     // Runs after every pick, even an empty one, so picked objects never remain as
@@ -57,7 +57,7 @@ internal static class SelectionQueryInteraction {
                         var service=new SelectionQueryService();viewport=document.Editor.CurrentViewportObjectId;
                         preview=similar?service.QuerySimilar(document.Database,references,vm.Fields,scope,options):service.Query(document.Database,scope,vm.BuildExpression(),options);
                         // Incomplete previews are still listed but yield no applicable objects.
-                        applicable=preview.Status==SelectionQueryStatus.Complete?SelectionResultApplier.Applicable(document,preview,viewport):Array.Empty<ObjectId>();
+                        applicable=preview.Status==SelectionQueryStatus.Completed?SelectionResultApplier.Applicable(document,preview,viewport):Array.Empty<ObjectId>();
                         var applicableLookup=applicable.ToLookup(x=>x);
                         // A matched row that is not applicable, for example one outside the origin
                         // space or on a layer frozen in the viewport, is tagged as report-only.
@@ -67,7 +67,7 @@ internal static class SelectionQueryInteraction {
                         var expression=preview.Expression==null?"":SelectionQueryEvaluator.Describe(preview.Expression);vm.SetReport(rows,expression,preview.Message,applicable.Length);
                         // Always computed in append mode, whichever button is pressed later. The
                         // second figure is the total minus the distinct original count.
-                        var result=SelectionSetPlanner.Build(original,applicable,true);vm.SetSelectionTotals(result.Count,result.Count-original.Distinct().Count());if(preview.Status!=SelectionQueryStatus.Complete)vm.Error(preview.Message);
+                        var result=SelectionSetPlanner.Build(original,applicable,true);vm.SetSelectionTotals(result.Count,result.Count-original.Distinct().Count());if(preview.Status!=SelectionQueryStatus.Completed)vm.Error(preview.Message);
                         continue;
                     }
                     // Append or Replace pressed before any query, or while the view model

@@ -10,10 +10,10 @@ internal static class SelectionResultApplier {
         return preview.Rows.Where(row=>row.Status==Services.SelectionObjectStatus.Matched&&row.SpaceId==preview.OriginSpace&&row.BaseVisible&&!frozen.Contains(row.LayerId)).Select(row=>row.ObjectId).ToArray();
     }
     internal static void Apply(Document document,Services.SelectionQueryPreview preview,ObjectId[] original,bool append,ObjectId[] expectedApplicable,ObjectId expectedViewport){
-        try{Ensure(document,preview,expectedViewport);if(preview.Status!=Services.SelectionQueryStatus.Complete)throw new InvalidOperationException("只有完整查询可应用。");RequirePickFirst();
+        try{Ensure(document,preview,expectedViewport);if(preview.Status!=Services.SelectionQueryStatus.Completed)throw new InvalidOperationException("只有完整查询可应用。");RequirePickFirst();
             // The query is rerun, and both the fingerprint and the applicable set must equal what
             // the user previewed. An empty set returns without touching the selection.
-            var refreshed=preview.Repeat(System.Threading.CancellationToken.None);if(refreshed.Status!=Services.SelectionQueryStatus.Complete||refreshed.Fingerprint!=preview.Fingerprint)throw new InvalidOperationException("查询输入或对象已改变，旧预览失效，请重新查询。");
+            var refreshed=preview.Repeat(System.Threading.CancellationToken.None);if(refreshed.Status!=Services.SelectionQueryStatus.Completed||refreshed.Fingerprint!=preview.Fingerprint)throw new InvalidOperationException("查询输入或对象已改变，旧预览失效，请重新查询。");
             var current=Applicable(document,refreshed,expectedViewport);if(!new HashSet<ObjectId>(current).SetEquals(expectedApplicable))throw new InvalidOperationException("当前可应用范围已改变，请重新查询。");if(current.Length==0)return;
             // Context and PICKFIRST are re-checked right before writing. The selection is then
             // read back and must equal the planned result.

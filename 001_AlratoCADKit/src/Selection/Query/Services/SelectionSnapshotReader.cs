@@ -60,10 +60,10 @@ internal static class SelectionSnapshotReader
             expression, options);
         // Any field error outranks the evaluation, so a failed read reports Error even if the
         // expression matched.
-        SelectionObjectStatus status = errors.Count > 0 ? SelectionObjectStatus.Error :
+        SelectionObjectStatus status = errors.Count > 0 ? SelectionObjectStatus.ReadFailed :
             truth == SelectionTruth.True ? SelectionObjectStatus.Matched :
             truth == SelectionTruth.Unknown ? SelectionObjectStatus.Unknown :
-            SelectionObjectStatus.Mismatch;
+            SelectionObjectStatus.NotMatched;
         // Hidden entities and entities on layers that are off or frozen count as invisible. A
         // locked layer does not affect visibility.
         bool visible = entity.Visible && !layer.IsOff && !layer.IsFrozen;

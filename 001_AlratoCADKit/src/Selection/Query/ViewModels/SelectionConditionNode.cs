@@ -20,7 +20,7 @@ internal sealed class SelectionConditionNode : INotifyPropertyChanged {
     public bool IsLeaf => !IsGroup;
     public ObservableCollection<SelectionConditionNode> Children { get; } = [];
     public IReadOnlyList<SelectionChoice<SelectionField>> FieldChoices { get; } = System.Enum
-        .GetValues<SelectionField>()
+        .GetValues(typeof(SelectionField)).Cast<SelectionField>()
         .Select(x => new SelectionChoice<SelectionField>(x, SelectionFieldNames.Label(x)))
         .ToArray();
 

@@ -262,7 +262,7 @@ internal sealed class SelectionQueryViewModel : INotifyPropertyChanged
             if (root.Junction != SelectionJunction.And && root.Junction != SelectionJunction.Or) return false;
             junction = root.Junction;
         }
-        foreach (var child in root.IsGroup ? root.Children : new[] { root })
+        foreach (var child in root.IsGroup ? root.Children.ToArray() : new[] { root })
         {
             SelectionConditionNode[] values = child.IsLeaf ? new[] { child } :
                 child.Junction == SelectionJunction.Or && child.Children.All(x => x.IsLeaf) ? child.Children.ToArray() :

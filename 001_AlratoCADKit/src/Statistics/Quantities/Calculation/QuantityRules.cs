@@ -189,7 +189,7 @@ public static class QuantityRules
         if (records.Count == 0) return "";
         Summarize(records); // Validates that the records are compatible before display.
         var first = records[0];
-        return string.Join('\n', records.SelectMany(x => x.Items).GroupBy(x => x.SourceKey, StringComparer.Ordinal).Select(x => x.First()).GroupBy(GroupKey).Select(g =>
+        return string.Join("\n", records.SelectMany(x => x.Items).GroupBy(x => x.SourceKey, StringComparer.Ordinal).Select(x => x.First()).GroupBy(GroupKey).Select(g =>
         {
             var item = g.First();
             double value = g.Sum(x => x.RawValue);

@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using System.Xml;
 using Alrato.CAD.Kit.Statistics.Quantities.Calculation;
 using Alrato.CAD.Kit.Statistics.Quantities.Configuration;
-using Alrato.CAD.Kit.Statistics.Quantities.Export;
 using Alrato.CAD.Kit.Statistics.Quantities.Interaction;
 using Alrato.CAD.Kit.Statistics.Quantities.Models;
 namespace Alrato.CAD.Kit.Statistics.Quantities.ViewModels;
@@ -102,7 +101,7 @@ internal sealed class StatisticsViewModel : StatisticsObservable, IDisposable
         string input = kind == QuantityKind.Area ? areaInput : kind == QuantityKind.Blocks && EntireSpace ? "space" : "selected";
         // Areas are summed into one result only for selected objects with SumObjectAreas on; every
         // other capture measures separately.
-        QuantityRecord? record = await _backend.CaptureAsync(new StatisticsCapture(kind, input, Options(), IncludeNested, _reference, Split(Tags), Split(Properties), kind == QuantityKind.Area && areaInput == "selected" && SumObjectAreas ? AreaMeasureMode.Aggregate : AreaMeasureMode.Separate), token);
+        QuantityRecord? record = await _backend.CaptureAsync(new StatisticsCapture(kind, input, Options(), IncludeNested, _reference, Split(Tags), Split(Properties), kind == QuantityKind.Area && areaInput == "selected" && SumObjectAreas ? AreaMeasureMode.ObjectSum : AreaMeasureMode.NetRegion), token);
         if (_ended || record is null) return;
         Rows.Add(new QuantityRecordRow(record) { IsSelected = true });
         Status = record.IsUsable ? "新增统计记录；读取诊断 " + record.Diagnostics.Count + " 项。" : "面积结果已拒绝，请查看明细。";

@@ -10,6 +10,7 @@ using EditorInput = Autodesk.AutoCAD.EditorInput;
 using Geometry = Autodesk.AutoCAD.Geometry;
 using Alrato.CAD.Kit.Text.Alignment.Models;
 using Alrato.CAD.Kit.Text.Alignment.Services;
+using Exception = System.Exception;
 
 namespace Alrato.CAD.Kit.Text.Alignment.Commands
 {

@@ -8,6 +8,7 @@ using Autodesk.AutoCAD.Runtime;
 using Alrato.CAD.Kit.Runtime;
 using Alrato.CAD.Kit.Text.Alignment.Calculation;
 using Alrato.CAD.Kit.Text.Alignment.Models;
+using Trace = System.Diagnostics.Trace;
 
 namespace Alrato.CAD.Kit.Text.Alignment.Services;
 

@@ -116,7 +116,7 @@ public static class TextContentRules
         if (options.MTextWidthFactor is not null && (options.ClearInline & TextInlineFormat.Width) != 0)
             throw new ArgumentException("设置 MText 字宽比与清除局部字宽不能同时勾选。", nameof(options));
         // Bits outside All are rejected even when the known bits are valid.
-        if ((options.ClearInline & ~TextInlineFormat.All) != 0) throw new ArgumentOutOfRangeException(nameof(options));
+        if ((options.ClearInline & ~(TextInlineFormat.Font | TextInlineFormat.Height | TextInlineFormat.Width | TextInlineFormat.Color | TextInlineFormat.Tracking | TextInlineFormat.Oblique | TextInlineFormat.Decoration | TextInlineFormat.Alignment)) != 0) throw new ArgumentOutOfRangeException(nameof(options));
         if ((options.StyleName is not null && string.IsNullOrWhiteSpace(options.StyleName)) ||
             options.LayerName is not null && string.IsNullOrWhiteSpace(options.LayerName))
             throw new ArgumentException("已授权的样式/图层名称不能为空。", nameof(options));

@@ -40,7 +40,7 @@ public sealed class TextSyntax
 
     public static TextSyntax Parse(string raw, bool multiline)
     {
-        ArgumentNullException.ThrowIfNull(raw);
+        if (raw is null) throw new ArgumentNullException(nameof(raw));
         // Field codes are rejected before any parsing, so no token ever stands for a field.
         if (raw.IndexOf("%<", StringComparison.Ordinal) >= 0)
             throw new NotSupportedException("字段内容只读，本工具不会将字段转成文字。");
@@ -87,7 +87,7 @@ public sealed class TextSyntax
             // The check needs seven characters, from the backslash through four hex digits. Each
             // escape yields one UTF-16 unit, and surrogate halves are rejoined after the loop.
             if (character == '\\' && index + 6 < raw.Length && raw[index + 1] == 'U' &&
-                raw[index + 2] == '+' && ushort.TryParse(raw.AsSpan(index + 3, 4),
+                raw[index + 2] == '+' && ushort.TryParse(raw.Substring(index + 3, 4),
                     NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var unicode))
             {
                 tokens.Add(new(raw.Substring(index, 7), ((char)unicode).ToString()));
@@ -112,7 +112,7 @@ public sealed class TextSyntax
                     continue;
                 }
                 if (control == 'U' && index + 5 < raw.Length && raw[index + 1] == '+' &&
-                    ushort.TryParse(raw.AsSpan(index + 2, 4),
+                    ushort.TryParse(raw.Substring(index + 2, 4),
                         NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var mtext))
                 {
                     tokens.Add(new(raw.Substring(index - 1, 7), ((char)mtext).ToString()));
@@ -222,7 +222,7 @@ public sealed class TextSyntax
 
     public static string Encode(string value, bool multiline)
     {
-        ArgumentNullException.ThrowIfNull(value);
+        if (value is null) throw new ArgumentNullException(nameof(value));
         if (value.IndexOf('\0') >= 0 || value.IndexOf("%<", StringComparison.Ordinal) >= 0)
             throw new NotSupportedException("不允许通过纯文字输入创建字段或空字符。");
         if (!multiline)
@@ -273,7 +273,7 @@ public sealed class TextSyntax
 
     private string ReplaceRange(int start, int length, string replacement)
     {
-        ArgumentNullException.ThrowIfNull(replacement);
+        if (replacement is null) throw new ArgumentNullException(nameof(replacement));
         if (start < 0 || length < 0 || start + length > Plain.Length)
             throw new ArgumentOutOfRangeException(nameof(start));
         // If the range already holds the replacement, Raw is returned unchanged and no escapes are

@@ -63,5 +63,5 @@ internal sealed class TextEditingBackend
     /// This session holds no transaction of its own; committing is handed to TextEditingCad.
     /// </summary>
     internal TextEditingApplyResult Apply(TextEditingPreview preview) =>
-        TextEditingCad.Apply(_database, preview);
+        TextEditingCad.Apply(_database, preview, CancellationToken.None);
 }

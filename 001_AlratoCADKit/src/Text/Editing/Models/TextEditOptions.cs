@@ -1,5 +1,3 @@
-using Alrato.CAD.Kit.Text.Editing.Enums;
-
 namespace Alrato.CAD.Kit.Text.Editing.Models;
 
 /// <summary>

@@ -10,7 +10,7 @@ public sealed class TextCompositionService
     public TextEditingPreview PrepareJoin(Database database, ObjectId anchor, IEnumerable<ObjectId> sources,
         string separator = "", CancellationToken token = default)
     {
-        ArgumentNullException.ThrowIfNull(sources);
+        if (sources is null) throw new ArgumentNullException(nameof(sources));
         using var batch = new TextEditingBatch(database, token);
         // The anchor keeps its identity and receives the merged content. An attribute reference
         // cannot be the anchor.

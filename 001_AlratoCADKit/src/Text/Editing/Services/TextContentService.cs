@@ -28,7 +28,7 @@ public sealed class TextContentService
     /// </summary>
     public TextEditingPreview PrepareEdit(Database database, IReadOnlyDictionary<ObjectId, string> values, CancellationToken token = default)
     {
-        ArgumentNullException.ThrowIfNull(values);
+        if (values is null) throw new ArgumentNullException(nameof(values));
         using var batch = new TextEditingBatch(database, token);
         foreach (KeyValuePair<ObjectId, string> item in values)
         {

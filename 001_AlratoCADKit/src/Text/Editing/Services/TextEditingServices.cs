@@ -7,7 +7,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Alrato.CAD.Kit.Text.Editing.Calculation;
-using Alrato.CAD.Kit.Text.Editing.Handlers;
 using Alrato.CAD.Kit.Text.Editing.Models;
 
 namespace Alrato.CAD.Kit.Text.Editing.Services;
@@ -105,7 +104,7 @@ public sealed class TextFormatService
                 TextContentRules.ValidateFormat(options, item.Content.Multiline);
                 // A null raw means the content is left unchanged. When both options are set,
                 // inline clearing runs first and the width factor is applied to the cleared text.
-                string? raw = options.ClearInline == InlineClearScope.None
+                string? raw = options.ClearInline == TextInlineFormat.None
                     ? null : TextSyntax.Parse(item.Content.Raw, true).Clear(options.ClearInline);
                 if (options.MTextWidthFactor is double mtextWidth)
                     raw = TextSyntax.Parse(raw ?? item.Content.Raw, true).SetWidthFactor(mtextWidth);
@@ -135,7 +134,7 @@ public sealed class TextFormatService
         if (options.WidthFactor is double width) parts.Add(FormattableString.Invariant($"DBText 宽度因子={width:R}"));
         if (options.MTextWidth is double box) parts.Add(FormattableString.Invariant($"MText 框宽={box:R}"));
         if (options.MTextWidthFactor is double factor) parts.Add(FormattableString.Invariant($"MText 字宽比={factor:R}"));
-        if (options.ClearInline != InlineClearScope.None) parts.Add("清除局部覆盖=" + options.ClearInline);
+        if (options.ClearInline != TextInlineFormat.None) parts.Add("清除局部覆盖=" + options.ClearInline);
         return string.Join("；", parts);
     }
 

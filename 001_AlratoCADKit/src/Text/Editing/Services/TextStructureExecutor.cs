@@ -17,24 +17,24 @@ internal static class TextStructureExecutor
         TextConversionOptions? conversion, TextMaskOptions? mask, TextJustificationOptions? justification,
         CancellationToken token)
     {
-        ArgumentNullException.ThrowIfNull(ids);
+        if (ids is null) throw new ArgumentNullException(nameof(ids));
         if (kind == TextStructureKind.Convert)
         {
-            ArgumentNullException.ThrowIfNull(conversion);
+            if (conversion is null) throw new ArgumentNullException(nameof(conversion));
             TextStructureRules.ValidateTolerance(conversion.PositionTolerance);
-            if (!Enum.IsDefined(conversion.Target)) throw new ArgumentOutOfRangeException(nameof(conversion));
+            if (!Enum.IsDefined(conversion.Target.GetType(), conversion.Target)) throw new ArgumentOutOfRangeException(nameof(conversion));
         }
         else if (kind == TextStructureKind.Mask)
         {
-            ArgumentNullException.ThrowIfNull(mask);
+            if (mask is null) throw new ArgumentNullException(nameof(mask));
             TextStructureRules.ValidateTolerance(mask.Margin);
             TextStructureRules.ValidateTolerance(mask.PositionTolerance);
         }
         else
         {
-            ArgumentNullException.ThrowIfNull(justification);
+            if (justification is null) throw new ArgumentNullException(nameof(justification));
             TextStructureRules.ValidateTolerance(justification.PositionTolerance);
-            TextStructureRules.ValidatePoint(justification.Point);
+            TextStructureRules.ValidatePoint(justification.Point, false);
         }
         using var batch = new TextEditingBatch(db, token);
         var state = new TextStructureState(db, batch.Transaction, token);
@@ -131,7 +131,7 @@ internal static class TextStructureExecutor
     internal static TextEditingApplyResult Apply(Database db, TextStructurePreview preview, TextStructureKind kind, CancellationToken token)
     {
         TextEditingCad.Ensure(db);
-        ArgumentNullException.ThrowIfNull(preview);
+        if (preview is null) throw new ArgumentNullException(nameof(preview));
         if (preview.Kind != kind) throw new ArgumentException("预览的操作类型与当前服务不符。", nameof(preview));
         // A preview belongs to one database and one current space. Switching either makes it
         // stale.

@@ -154,8 +154,7 @@ internal sealed class TextStructureState
     /// </summary>
     internal static string NativeResourceSignature(DBObject value) =>
         value is DBDictionary dictionary ? FormattableString.Invariant(
-            $"{dictionary.OwnerId}|{dictionary.ExtensionDictionary}|{dictionary.TreatElementsAsHard}|" +
-            $"{(int)dictionary.MergeStyle}|{Data(dictionary)}") : StoredStateFiler.Read(value);
+            $"{dictionary.OwnerId}|{dictionary.ExtensionDictionary}|{dictionary.TreatElementsAsHard}|{(int)dictionary.MergeStyle}|{Data(dictionary)}") : StoredStateFiler.Read(value);
 
     private static string ReadHeader(Database db) =>
         FormattableString.Invariant($"{db.CurrentSpaceId}|{db.Clayer}|{db.Textstyle}|{db.Dimstyle}|{db.Insunits}");
@@ -165,7 +164,7 @@ internal sealed class TextStructureState
         using ResultBuffer? data = value.XData;
         if (data is null) { return ""; }
         using Xrecord sample = new() { Data = data };
-        return StoredStateFiler.Canonical(sample, [], false);
+        return StoredStateFiler.Canonical(sample, new Dictionary<ObjectId, string>(), false);
     }
 
     private sealed record DictionaryState(ObjectId Owner, ObjectId Extension,

@@ -142,7 +142,7 @@ internal partial class TextEditingWindow : Window
             // The "Rows" tag means per-row values from the grid with no bulk operation. Any other
             // tag must parse as TextEditOperation or Enum.Parse throws, and the error is reported.
             string mode = ((ComboBoxItem)EditMode.SelectedItem).Tag!.ToString()!;
-            TextEditOptions? edit = mode == "Rows" ? null : new(Enum.Parse<TextEditOperation>(mode), ValueInput.Text, ReplacementInput.Text, SuffixInput.Text);
+            TextEditOptions? edit = mode == "Rows" ? null : new((TextEditOperation)Enum.Parse(typeof(TextEditOperation), mode), ValueInput.Text, ReplacementInput.Text, SuffixInput.Text);
             // Index 0 joins directly with an empty separator, 1 joins with a newline, and 2 uses
             // the custom text.
             string joinSeparator = JoinMode.SelectedIndex switch { 1 => "\n", 2 => SeparatorInput.Text, _ => "" };
@@ -167,7 +167,7 @@ internal partial class TextEditingWindow : Window
     {
         TextInlineFormat result = TextInlineFormat.None;
         foreach (var box in ClearPanel.Children.OfType<CheckBox>())
-            if (box.IsChecked == true) result |= Enum.Parse<TextInlineFormat>(box.Tag!.ToString()!);
+            if (box.IsChecked == true) result |= (TextInlineFormat)Enum.Parse(typeof(TextInlineFormat), box.Tag!.ToString()!);
         return result;
     }
     /// <summary>

@@ -208,7 +208,7 @@ internal sealed class TextStructureWindow : Windows.Window
             != Windows.MessageBoxResult.OK) return false;
         try
         {
-            var result = TextStructureExecutor.Apply(_database, _preview, _kind);
+            var result = TextStructureExecutor.Apply(_database, _preview, _kind, CancellationToken.None);
             Windows.MessageBox.Show(this, $"已更新 {result.Updated} 个、删除 {result.Deleted} 个、新增 {result.Created} 个。", Title);
             return true;
         }

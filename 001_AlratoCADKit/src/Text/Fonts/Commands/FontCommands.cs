@@ -8,6 +8,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Alrato.CAD.Kit.Text.Fonts.Models;
 using Alrato.CAD.Kit.Text.Fonts.Services;
+using Exception = System.Exception;
 
 namespace Alrato.CAD.Kit.Text.Fonts.Commands;
 
@@ -78,7 +79,7 @@ public static class FontCommands
             // An empty answer means "leave that field alone", so both empty leaves nothing to
             // plan.
             if (primary.Length == 0 && bigFont.Length == 0) { editor.WriteMessage("\n未指定写入字段，已取消。"); return; }
-            var options = new FontReplacementOptions(mode == "Missing" ? FontReplacementMode.MissingOnly : FontReplacementMode.Override, primary, bigFont);
+            var options = new FontReplacementOptions(mode == "Missing" ? FontReplacementMode.MissingOnly : FontReplacementMode.OverrideSelected, primary, bigFont);
             var service = new FontService(); var prepared = service.Prepare(document.Database, options, names);
             editor.WriteMessage("\n字体计划：样式 {0}，拟修改 {1}，诊断 {2}。目标主字体：{3}；BigFont：{4}。", prepared.Plan.Decisions.Count, prepared.Plan.ChangedStyleCount, prepared.Diagnostics.Count, primary.Length == 0 ? "不写" : Display(primary), bigFont.Length == 0 ? "不写" : Display(bigFont));
             foreach (var item in prepared.Plan.Decisions.Take(MaximumDisplayedRows)) editor.WriteMessage("\n{0} | 写主字体 {1}，写 BigFont {2} | {3}", Display(item.StyleName), item.ReplacePrimary, item.ReplaceBigFont, Display(item.Reason));

@@ -4,6 +4,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Alrato.CAD.Kit.Text.Fonts.Interaction;
+using Exception = System.Exception;
 namespace Alrato.CAD.Kit.Text.Fonts.Commands;
 public static class FontManagerCommands
 {

@@ -29,7 +29,7 @@ public static class FontManager
     /// <param name="options">可选的主题、目录和预设选项。</param>
     public static void Show(Document document, FontManagerOptions? options = null)
     {
-        ArgumentNullException.ThrowIfNull(document);
+        if (document is null) throw new ArgumentNullException(nameof(document));
         // A session refuses all work unless its drawing is the active one, so a window for any
         // other drawing could do nothing.
         if (!ReferenceEquals(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument, document))

@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using Autodesk.AutoCAD.ApplicationServices;
 using ADB = Autodesk.AutoCAD.DatabaseServices;
 using Alrato.CAD.Kit.Text.Fonts.Calculation;
-using Alrato.CAD.Kit.Text.Fonts.Metadata;
 using Alrato.CAD.Kit.Text.Fonts.Models;
 using File = System.IO.File;
 
@@ -91,7 +90,7 @@ internal sealed class FontResolver
         // An empty name is only "not configured" when optional, as for a BigFont; otherwise it is
         // missing.
         if (string.IsNullOrWhiteSpace(name))
-            return new FontResolution(name, optional ? FontResolutionStatus.NotConfigured : FontResolutionStatus.Missing,
+            return new FontResolution(name, optional ? FontResolutionStatus.NotDeclared : FontResolutionStatus.Missing,
                 "", optional ? "未配置 BigFont" : "主字体声明为空");
         var host = ADB.HostApplicationServices.Current;
         if (host is null)

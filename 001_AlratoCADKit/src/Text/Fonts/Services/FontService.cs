@@ -7,7 +7,6 @@ using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using Alrato.CAD.Kit.Text.Fonts.Calculation;
-using Alrato.CAD.Kit.Text.Fonts.IO;
 using Alrato.CAD.Kit.Text.Fonts.Models;
 
 namespace Alrato.CAD.Kit.Text.Fonts.Services;
@@ -96,7 +95,7 @@ public sealed class FontService
         foreach (string name in directoryNames.OrderBy(item => item, System.StringComparer.OrdinalIgnoreCase).ThenBy(item => item, System.StringComparer.Ordinal))
         {
             cancellationToken.ThrowIfCancellationRequested();
-            FontResolution resolution = resolver.ResolveFile(name, searchTrueType: false, searchCompiled: false);
+            FontResolution resolution = resolver.ResolveFile(name);
             ShxFontKind kind = ShxFontKind.Unknown;
             // Only a resolved .shx path is opened to read its kind. A read failure downgrades the
             // candidate to Failed.

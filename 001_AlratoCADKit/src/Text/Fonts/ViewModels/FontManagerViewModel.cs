@@ -66,7 +66,7 @@ internal sealed class FontManagerViewModel : FontObservable, IDisposable
     }
     internal Task ReplaceAsync(bool missingOnly, Func<FontUiPreparation, bool> confirm) => RunAsync(async token =>
     {
-        var options = new FontReplacementOptions(missingOnly ? FontReplacementMode.MissingOnly : FontReplacementMode.SelectionReplace,
+        var options = new FontReplacementOptions(missingOnly ? FontReplacementMode.MissingOnly : FontReplacementMode.OverrideSelected,
             UsePrimary ? PrimaryFont : "", UseBigFont ? BigFont : "", false); options.Validate();
         // This includes selected rows hidden by the OnlyProblems filter, as SelectionSummary
         // states. In MissingOnly mode names stays null, so the empty check below never fires for

@@ -67,7 +67,7 @@ internal partial class FontManagerWindow : Window
             DisplayName = DisplayName(item.Name),
             Kind = item.Kind switch
             {
-                ShxFontKind.TextFont => CadFontKind.Text,
+                ShxFontKind.TextFont => CadFontKind.ShxText,
                 ShxFontKind.BigFont => CadFontKind.BigFont,
                 ShxFontKind.Shape => CadFontKind.Shape,
                 _ => CadFontKind.Unknown
@@ -78,7 +78,7 @@ internal partial class FontManagerWindow : Window
                 FontResolutionStatus.Missing => CadFontStatus.Missing,
                 FontResolutionStatus.Failed => CadFontStatus.Failed,
                 FontResolutionStatus.NotDeclared => CadFontStatus.NotDeclared,
-                _ => CadFontStatus.Unknown
+                _ => CadFontStatus.Unverified
             },
             ResolvedPath = item.Resolution.ResolvedPath,
             Diagnostic = item.Resolution.Reason

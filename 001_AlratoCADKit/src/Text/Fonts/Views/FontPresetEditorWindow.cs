@@ -29,7 +29,7 @@ internal partial class FontPresetEditorWindow
         CadDataGridInteraction.SetEnableCadAssistance(PresetGrid, true);
         // The editing templates are built in code because they need the candidate list, which
         // exists only at runtime.
-        PrimaryColumn.CellEditingTemplate = FontEditorTemplate(nameof(FontPresetEditRow.ShxFont), CadFontRole.Shx);
+        PrimaryColumn.CellEditingTemplate = FontEditorTemplate(nameof(FontPresetEditRow.ShxFont), CadFontRole.Primary);
         BigFontColumn.CellEditingTemplate = FontEditorTemplate(nameof(FontPresetEditRow.BigFont), CadFontRole.BigFont);
         DataGridPaste.SetHandler(PresetGrid, ApplyPaste);
         _viewModel = viewModel;
@@ -77,7 +77,7 @@ internal partial class FontPresetEditorWindow
     private string? ApplyPaste(IReadOnlyList<DataGridPasteCell> cells)
     {
         var changes = new Dictionary<FontPresetEditRow, Models.FontPreset>();
-        var primaryInput = new CadFontComboBox { Candidates = _fontCandidates, Role = CadFontRole.Shx };
+        var primaryInput = new CadFontComboBox { Candidates = _fontCandidates, Role = CadFontRole.Primary };
         var bigFontInput = new CadFontComboBox { Candidates = _fontCandidates, Role = CadFontRole.BigFont };
         foreach (var cell in cells)
         {

@@ -16,3 +16,19 @@ public sealed record TextSequenceChange(
 
 /// <summary>Summary of a committed text-sequence operation.</summary>
 public sealed record TextSequenceApplyResult(int ChangedCount, int UnchangedCount);
+
+/// <summary>A selected object left out of the numbering, with the reason shown to the user.</summary>
+public sealed record TextSequenceSkipped(string Key, string Reason);
+
+/// <summary>Every eligible text in reading order; ChangedCount counts those whose string changes.</summary>
+public sealed class TextSequencePlan
+{
+    public TextSequencePlan(IEnumerable<TextSequenceChange> changes)
+    {
+        Changes = Array.AsReadOnly(changes.ToArray());
+        ChangedCount = Changes.Count(change => change.RequiresWrite);
+    }
+
+    public IReadOnlyList<TextSequenceChange> Changes { get; }
+    public int ChangedCount { get; }
+}

@@ -1,0 +1,3 @@
+namespace Alrato.CAD.Kit.Dimensions.Chain.Models;
+
+public enum DimensionChainKind { Rotated, Aligned }

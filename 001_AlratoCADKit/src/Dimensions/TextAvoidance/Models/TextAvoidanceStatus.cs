@@ -1,0 +1,3 @@
+namespace Alrato.CAD.Kit.Dimensions.TextAvoidance.Models;
+
+public enum TextAvoidanceStatus { Unchanged, Moved, Unresolved, Unsupported, ReadFailed }
