@@ -33,6 +33,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         public static bool? ShowModalWindow(System.Windows.Window formToShow) => NotShown(formToShow, "modal");
         public static bool? ShowModalWindow(IntPtr owner, System.Windows.Window formToShow) => NotShown(formToShow, "modal");
         public static bool? ShowModalWindow(IntPtr owner, System.Windows.Window formToShow, bool persistSizeAndPosition) => NotShown(formToShow, "modal");
+        public static bool? ShowModalWindow(System.Windows.Window owner, System.Windows.Window formToShow) => NotShown(formToShow, "modal");
         public static void ShowModelessWindow(System.Windows.Window formToShow) => NotShown(formToShow, "modeless");
         public static void ShowModelessWindow(IntPtr owner, System.Windows.Window formToShow) => NotShown(formToShow, "modeless");
         public static void ShowModelessWindow(IntPtr owner, System.Windows.Window formToShow, bool persistSizeAndPosition) => NotShown(formToShow, "modeless");

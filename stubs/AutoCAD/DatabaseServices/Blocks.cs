@@ -209,6 +209,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         AttachmentPoint _textAttachment = AttachmentPoint.MiddleCenter;
         LineSpacingStyle _textLineSpacingStyle = LineSpacingStyle.AtLeast;
 
+        /// <summary>A dimension can be annotative, so it is not annotative (False) until set.</summary>
+        protected Dimension() { Annotative = AnnotativeStates.False; }
+
         public ObjectId DimensionStyle { get => _style; set { Touch(); _style = value; } }
         public string DimensionStyleName => _style.Slot?.Object is SymbolTableRecord r ? r.Name : "";
         public string DimensionText { get => _text; set { Touch(); _text = value ?? ""; } }
@@ -241,6 +244,32 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal abstract Point3d DefaultTextPosition { get; }
         internal abstract IEnumerable<Point3d> DefiningPoints();
         internal abstract void TransformPoints(Matrix3d m);
+
+        /// <summary>A linear dimension's parts: its extension lines, its dimension line from
+        /// <paramref name="a"/> to <paramref name="b"/>, and its text (an MText at the text position).</summary>
+        internal void ExplodeLinear(DBObjectCollection entitySet, Point3d x1, Point3d x2, Point3d a, Point3d b)
+        {
+            foreach (var (from, to) in new[] { (x1, a), (x2, b), (a, b) })
+            {
+                if (from.IsEqualTo(to)) continue;
+                var line = new Line(from, to);
+                line.SetPropertiesFrom(this);
+                entitySet.Add(line);
+            }
+            var value = (Measurement * Dimlfac).ToString("F" + Math.Max(0, Dimdec), System.Globalization.CultureInfo.InvariantCulture);
+            var text = new MText
+            {
+                Contents = _text.Length == 0 ? value : _text.Replace("<>", value),
+                Location = TextPosition,
+                Normal = _normal,
+                Direction = a.IsEqualTo(b) ? Vector3d.XAxis.TransformBy(Matrix3d.PlaneToWorld(_normal)) : (b - a).GetNormal(),
+                TextHeight = Dimtxt * (Dimscale > 0 ? Dimscale : 1),
+                Attachment = AttachmentPoint.MiddleCenter,
+            };
+            if (!Dimtxsty.IsNull) text.TextStyleId = Dimtxsty;
+            text.SetPropertiesFrom(this);
+            entitySet.Add(text);
+        }
 
         /// <summary>The stand-in draws no dimension blocks, so there is nothing to rebuild.</summary>
         public void RecomputeDimensionBlock(bool forceUpdate) { }
@@ -309,6 +338,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var local = d.TransformBy(Matrix3d.WorldToPlane(n));
             _rotation = Math.Atan2(local.Y, local.X);
         }
+
+        public override void Explode(DBObjectCollection entitySet)
+        {
+            var d = Dir;
+            ExplodeLinear(entitySet, _x1, _x2, _line + d * (_x1 - _line).DotProduct(d), _line + d * (_x2 - _line).DotProduct(d));
+        }
     }
 
     public class AlignedDimension : Dimension
@@ -347,6 +382,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override void TransformPoints(Matrix3d m)
         {
             _x1 = _x1.TransformBy(m); _x2 = _x2.TransformBy(m); _line = _line.TransformBy(m);
+        }
+
+        public override void Explode(DBObjectCollection entitySet)
+        {
+            var d = (_x2 - _x1).GetNormal();
+            var offset = (_line - _x1) - d * (_line - _x1).DotProduct(d);
+            ExplodeLinear(entitySet, _x1, _x2, _x1 + offset, _x2 + offset);
         }
     }
 

@@ -93,7 +93,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 mapping.Add(new IdPair(id, newId, true, primary, true));
                 clones.Add(copy);
                 if (record is BlockTableRecord block)
+                {
+                    // The new record made its own begin and end markers; they stand for the source's.
+                    var copyBlock = (BlockTableRecord)copy;
+                    mapping.Add(new IdPair(block.BlockBeginId, copyBlock.BlockBeginId, true, false, true));
+                    mapping.Add(new IdPair(block.BlockEndId, copyBlock.BlockEndId, true, false, true));
                     foreach (var entity in block) Clone(entity, newId, mapping, clones, false, cloning, null);
+                }
                 CloneOwned(source, copy, mapping, clones, cloning);
                 return newId;
             }
@@ -146,6 +152,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             clones.Add(target);
             if (target is BlockTableRecord block && source is BlockTableRecord sourceBlock)
             {
+                mapping.Add(new IdPair(sourceBlock.BlockBeginId, block.BlockBeginId, false, false, true));
+                mapping.Add(new IdPair(sourceBlock.BlockEndId, block.BlockEndId, false, false, true));
                 foreach (var old in block.ToList()) old.Slot.Object.Erase();
                 foreach (var entity in sourceBlock) Clone(entity, block.ObjectId, mapping, clones, false, cloning, null);
             }

@@ -937,7 +937,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         /// <summary>A polyline through points of the spline; <paramref name="precision"/> points per span.</summary>
-        public Curve ToPolylineWithPrecision(int precision, bool allowArcs, bool checkPlanar)
+        public Curve ToPolylineWithPrecision(int precision, bool convertCubicPolybezier, bool preserveArc)
         {
             var iv = _curve.GetInterval();
             int n = Math.Max(2, precision) * Math.Max(1, _curve.NumberOfControlPoints);

@@ -91,9 +91,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public abstract class Entity : DBObject
     {
-        string _layerName = "0";
+        // The names are kept for an entity not yet in a database; filed is only the id, so an entity
+        // moved to another layer files the same but for the layer id.
+        [NotFiled] string _layerName = "0";
         ObjectId _layerId;
-        string _linetypeName = "ByLayer";
+        [NotFiled] string _linetypeName = "ByLayer";
         ObjectId _linetypeId;
         Color _color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
         double _linetypeScale = 1;

@@ -193,7 +193,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     return;
                 case IEnumerable items:
                 {
-                    var list = items.Cast<object>().ToList();
+                    // An owner no longer files the objects of its own that are erased.
+                    var list = items.Cast<object>().Where(item => !(owned && item is ObjectId id && id.IsErased)).ToList();
                     filer.WriteInt32(list.Count);
                     foreach (var item in list) WriteValue(filer, item, owned);
                     return;

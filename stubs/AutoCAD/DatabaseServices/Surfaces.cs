@@ -83,7 +83,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double BaseY { get; }
         public double OffsetX { get; }
         public double OffsetY { get; }
-        public double[] GetDashes() => (double[])_dashes.Clone();
+        public DoubleCollection GetDashes() => new DoubleCollection(_dashes);
     }
 
     public class Hatch : Entity

@@ -120,6 +120,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         bool _isShapeFile, _isVertical;
         double _obliquingAngle, _priorSize = 2.5, _textSize, _xScale = 1;
 
+        /// <summary>A text style can be annotative, so it is not annotative (False) until set.</summary>
+        public TextStyleTableRecord() { Annotative = AnnotativeStates.False; }
+
         public string FileName { get => _fileName; set { Touch(); _fileName = value ?? ""; } }
         public string BigFontFileName { get => _bigFontFileName; set { Touch(); _bigFontFileName = value ?? ""; } }
         public FontDescriptor Font { get => _font; set { Touch(); _font = value; } }

@@ -355,6 +355,7 @@ namespace Autodesk.AutoCAD.EditorInput
             var entity = id.GetObject(OpenMode.ForRead) as Entity;
             if (entity == null) return;
             if (filter != null && !filter.Matches(entity)) return;
+            if (options.RejectObjectsFromNonCurrentSpace && entity.OwnerId != Document.Database.CurrentSpaceId) return;
             if (!options.AllowDuplicates && selected.Contains(id)) return;
             selected.Add(id);
         }

@@ -227,6 +227,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public string MessageForRemoval { get; set; } = "Remove objects:";
         public bool AllowDuplicates { get; set; }
         public bool RejectObjectsOnLockedLayers { get; set; }
+        public bool RejectObjectsFromNonCurrentSpace { get; set; }
         public bool SingleOnly { get; set; }
         public bool SinglePickInSpace { get; set; }
         public bool AllowSubSelections { get; set; }

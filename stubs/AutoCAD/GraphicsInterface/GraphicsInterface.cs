@@ -21,6 +21,15 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         ArcChord = 2,
     }
 
+    /// <summary>The plain line patterns (the layer manager lists their names).</summary>
+    public enum Linetype
+    {
+        Solid = 0,
+        Dashed = 1,
+        Dotted = 2,
+        DashDot = 3,
+    }
+
     public enum TransientDrawingMode
     {
         DirectShortTerm = 0,

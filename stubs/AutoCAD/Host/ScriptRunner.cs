@@ -57,9 +57,17 @@ namespace AutoCADHost
             catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
             foreach (var type in types)
             {
-                foreach (var method in type.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+                // Under Mono a type or method whose metadata names an assembly that isn't here (WPF) can't be read:
+                // it is skipped, the rest of the assembly still registers.
+                MethodInfo[] methods;
+                try { methods = type.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance | BindingFlags.DeclaredOnly); }
+                catch (System.Exception e) when (IsMissingMetadata(e)) { continue; }
+                foreach (var method in methods)
                 {
-                    foreach (CommandMethodAttribute attribute in method.GetCustomAttributes(typeof(CommandMethodAttribute), false))
+                    object[] attributes;
+                    try { attributes = method.GetCustomAttributes(typeof(CommandMethodAttribute), false); }
+                    catch (System.Exception e) when (IsMissingMetadata(e)) { continue; }
+                    foreach (CommandMethodAttribute attribute in attributes)
                     {
                         if (_commands.ContainsKey(attribute.GlobalName))
                         {
@@ -70,12 +78,33 @@ namespace AutoCADHost
                     }
                 }
             }
-            foreach (var type in types.Where(t => typeof(IExtensionApplication).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract))
+            foreach (var type in types.Where(IsApplication))
             {
                 var application = (IExtensionApplication)Activator.CreateInstance(type);
                 _applications.Add(application);
                 application.Initialize();
             }
+        }
+
+        static bool IsApplication(Type type)
+        {
+            try { return typeof(IExtensionApplication).IsAssignableFrom(type) && type.IsClass && !type.IsAbstract; }
+            catch (System.Exception e) when (IsMissingMetadata(e)) { return false; }
+        }
+
+        static bool IsMissingMetadata(System.Exception e) =>
+            e is TypeLoadException || e is FileNotFoundException || e is FileLoadException || e is ReflectionTypeLoadException;
+
+        /// <summary>A window the command would open: WPF's assemblies (or a type of theirs) can't load here.</summary>
+        static bool IsWindow(System.Exception e)
+        {
+            for (; e != null; e = e.InnerException)
+            {
+                string text = e is FileNotFoundException f ? f.FileName + " " + f.Message : e is FileLoadException l ? l.FileName + " " + l.Message : e is TypeLoadException ? e.Message : null;
+                if (text != null && new[] { "PresentationFramework", "PresentationCore", "WindowsBase" }.Any(n => text.IndexOf(n, StringComparison.OrdinalIgnoreCase) >= 0))
+                    return true;
+            }
+            return false;
         }
 
         /// <summary>Runs the script to its end. Returns 0, or 1 as soon as a command throws.</summary>
@@ -102,7 +131,7 @@ namespace AutoCADHost
             }
         }
 
-        /// <summary>Runs one command; false when it threw.</summary>
+        /// <summary>Runs one command; false when it threw (a command stopped where its WPF window would open goes on).</summary>
         bool Execute(Command command)
         {
             var document = Document;
@@ -118,9 +147,15 @@ namespace AutoCADHost
                 command.Method.Invoke(target, null);
             }
             catch (TargetInvocationException e) { failure = e.InnerException ?? e; }
+            catch (System.Exception e) when (IsMissingMetadata(e)) { failure = e; }
             document.EndCommand(failure != null);
             editor.SetImpliedSelection(new ObjectId[0]);
             if (failure == null) return true;
+            if (IsWindow(failure))
+            {
+                CommandLine.Current.WriteLine("Command " + command.Name + " stops where it opens its window: WPF does not run in this host.");
+                return true;
+            }
             CommandLine.Current.WriteLine("Command " + command.Name + " failed: " + failure);
             return false;
         }

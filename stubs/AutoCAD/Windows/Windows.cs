@@ -138,6 +138,8 @@ namespace Autodesk.AutoCAD.Windows
             ColorIndex = 1,
             TrueColor = 2,
             ColorBook = 4,
+            /// <summary>The colour index tab under the name some callers use.</summary>
+            ACITab = ColorIndex,
         }
 
         public Colors.Color Color { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByLayer, 256);
