@@ -29,7 +29,7 @@ namespace AlbeDor.MathLib
             // Centring coordinates near zero keeps values scaled by Scale64 small and leaves
             // doubles more fractional precision.
             RoundBaseBox();
-            if(this.DataType == ClipperDataType.Long)
+            if(this.DataType == ClipperDataType.Int64)
             {
                 ExcuteLong(boolOpType);
             }
@@ -106,7 +106,7 @@ namespace AlbeDor.MathLib
             }
             else
             {
-                if (this.DataType == ClipperDataType.Long)
+                if (this.DataType == ClipperDataType.Int64)
                 {
                     return GetShapeLong(tolerence);
                 }

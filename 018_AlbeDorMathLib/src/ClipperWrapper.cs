@@ -75,7 +75,7 @@ namespace AlbeDor.MathLib
 
 
         //bool结果出到Polytree中
-        public void Execute(ClipType cmd)
+        public void Execute(ClipperLib.ClipType cmd)
         {
             if (clipper == null)
             {
@@ -128,24 +128,24 @@ namespace AlbeDor.MathLib
             List<List<IntPoint>> intPointsListSubj = Vec2sListToIntPointsList(Subjects, ScaleVal);
             // Holes passed in through Set are added as ordinary subject paths; under the default
             // NonZero fill they only cut out where their winding is opposite to the outline.
-            clipper.AddPaths(intPointsListSubj, PolyType.ptSubject, true);
+            clipper.AddPaths(intPointsListSubj, ClipperLib.PolyType.ptSubject, true);
 
 
             //转换为整数坐标
             List<List<IntPoint>> intOpenPaths = Vec2sListToIntPointsList(SubOpenPaths, ScaleVal);
             // Open paths count as subjects only; the library keeps them out of union with closed
             // paths and returns them as open nodes in the tree.
-            clipper.AddPaths(intOpenPaths, PolyType.ptSubject, false);
+            clipper.AddPaths(intOpenPaths, ClipperLib.PolyType.ptSubject, false);
 
 
             List<List<IntPoint>> intPointsListClip = Vec2sListToIntPointsList(Clips, ScaleVal);
-            clipper.AddPaths(intPointsListClip, PolyType.ptClip, true);
+            clipper.AddPaths(intPointsListClip, ClipperLib.PolyType.ptClip, true);
 
 
             // A new tree is created on every run, so earlier results held by callers are not
             // overwritten.
             Polytree = new PolyTree();
-            clipper.Execute(cmd, Polytree, SubjFillType, ClipFillType);
+            clipper.Execute(cmd, Polytree, (ClipperLib.PolyFillType)SubjFillType, (ClipperLib.PolyFillType)ClipFillType);
 
         }
 

@@ -833,7 +833,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 判断是否一个有面积多边形
         /// </summary>
-        public static bool IsHaveArea(ListEx<Vector2> vec2s, double minArea = 100)
+        public static bool IsHaveArea(this ListEx<Vector2> vec2s, double minArea = 100)
         {
             if (vec2s.Length < 2)
             {

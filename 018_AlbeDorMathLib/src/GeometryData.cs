@@ -202,6 +202,17 @@ namespace AlbeDor.MathLib
         }
 
         /// <summary>
+        /// 简化几何体. Stand-in: the native meshoptimizer simplifier is not available, so the mesh
+        /// comes back unchanged (as a copy).
+        /// </summary>
+        /// <param name="targetTriangleCount">目标三角形数量</param>
+        /// <param name="targetError">允许的误差</param>
+        public GeometryData Simplify(int targetTriangleCount, float targetError = 0.01f)
+        {
+            return this.Clone();
+        }
+
+        /// <summary>
         /// 按组简化几何体，保持材质分离
         /// </summary>
         /// <param name="targetTriangleCount">目标三角形数量</param>

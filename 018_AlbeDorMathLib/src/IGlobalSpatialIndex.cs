@@ -13,3 +13,13 @@ namespace AlbeDor.MathLib
         bool RemoveGlobal(T item);
     }
 }
+
+namespace AlbeDor.MathLib
+{
+    /// <summary>
+    /// A global spatial index of any IBoundingBox items.
+    /// </summary>
+    public interface IGlobalSpatialIndex : IGlobalSpatialIndex<IBoundingBox>, ISpatialIndex
+    {
+    }
+}

@@ -38,3 +38,13 @@ namespace AlbeDor.MathLib
         List<T> Search(Box2 queryBox, int maxCount = 0);
     }
 }
+
+namespace AlbeDor.MathLib
+{
+    /// <summary>
+    /// A spatial index of any IBoundingBox items.
+    /// </summary>
+    public interface ISpatialIndex : ISpatialIndex<IBoundingBox>
+    {
+    }
+}

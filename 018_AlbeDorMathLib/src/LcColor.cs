@@ -595,7 +595,7 @@ namespace AlbeDor.MathLib
         /// </summary>
         /// <param name="color"></param>
         /// <returns></returns>
-        public static uint RGBFromSystem(Color color)
+        public static uint RGBFromSystem(System.Drawing.Color color)
         {
             // The layout is A in bits 24 to 31, then R, G and B. For example, opaque red
             // (255,255,0,0) gives 0xFFFF0000.
@@ -611,7 +611,7 @@ namespace AlbeDor.MathLib
             // This is the inverse of RGBFromSystem: each byte is masked back out, so 0xFFFF0000
             // gives A=255, R=255, G=0, B=0. Because of the masking, every uint maps to a valid
             // colour.
-            return Color.FromArgb((byte)((uintValue >> 24) & 0xFF), (ushort)((uintValue >> 16) & 0xFF), (ushort)((uintValue >> 8) & 0xFF), (ushort)(uintValue & 0xFF));
+            return System.Drawing.Color.FromArgb((byte)((uintValue >> 24) & 0xFF), (ushort)((uintValue >> 16) & 0xFF), (ushort)((uintValue >> 8) & 0xFF), (ushort)(uintValue & 0xFF));
         }
         #endregion
     }

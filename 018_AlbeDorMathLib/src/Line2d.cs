@@ -976,7 +976,7 @@ namespace AlbeDor.MathLib
             return Intersect2d.IsPolygonWithLine(testPoly.Points, Start, End);
         }
 
-        public override (SnapPointType snapPointType, Vector2 p) SnapPoint(Vector2 curPoint, List<Vector2> prePoints, double maxDistance, SnapPointType snapPointType, Polygon2d testPoly = null)
+        public override (SnapPointType, Vector2) SnapPoint(Vector2 curPoint, List<Vector2> prePoints, double maxDistance, SnapPointType snapPointType, Polygon2d testPoly = null)
         {
             //获取所有可以捕捉的点，然后通过到当前点的距离进行排序，再取出最小的那个
             CustomDictionary<Vector2, SnapPointType> ds = new CustomDictionary<Vector2, SnapPointType>();

@@ -178,6 +178,12 @@ namespace AlbeDor.MathLib
         None,
         SRGB,
         LinearSRGB,
+        /// <summary>
+        /// Alpha given on a 0~255 scale.
+        /// </summary>
+        RGB_255,
+        sRGB = SRGB,
+        AlbeDor,
     }
 
     internal enum Direction

@@ -14,7 +14,7 @@ namespace AlbeDor.MathLib
         public double[] Elements;
 
         // 取线程单例的Matrix3Context
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private static Matrix3Context GetContext()
         {
             return ThreadContext.GetCurrThreadContext().Matrix3Ctx;
@@ -73,7 +73,7 @@ namespace AlbeDor.MathLib
         /// <param name="n31">m31 (2, 2)</param>
         /// <param name="n32">m32 (2, 5)</param>
         /// <param name="n33">m33 (2, 8)</param>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Matrix3 Set(double n11, double n12, double n13,
                            double n21, double n22, double n23,
                            double n31, double n32, double n33)
@@ -90,7 +90,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 判断当前矩阵是否是单位矩阵
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool IsIdentity()
         {
             double[] me = Elements;
@@ -110,7 +110,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 设置为单位矩阵
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Matrix3 SetIdentity()
         {
             Set(
@@ -125,7 +125,7 @@ namespace AlbeDor.MathLib
         /// 复制另一矩阵。
         /// </summary>
         /// <param name="m">要复制的矩阵。</param>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Matrix3 Copy(Matrix3 m)
         {
             double[] te = Elements;
@@ -149,7 +149,7 @@ namespace AlbeDor.MathLib
         /// <param name="yAxis">Vector3 that will receive the Y base vector.</param>
         /// <param name="zAxis">Vector3 that will receive the Z base vector.</param>
         /// <returns>The modified current instance.</returns>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Matrix3 ExtractBasis(Vector3 xAxis, Vector3 yAxis, Vector3 zAxis)
         {
             // Column c is stored at indices 3c to 3c + 2. This matrix is left unchanged.
@@ -164,7 +164,7 @@ namespace AlbeDor.MathLib
         /// </summary>
         /// <param name="m">The Matrix4 instance to take the values from.</param>
         /// <returns>The modified current instance.</returns>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Matrix3 SetFromMatrix4(Matrix4 m)
         {
             // This reads the upper-left 3×3 of the column-major Matrix4, which is its linear part.
@@ -177,7 +177,7 @@ namespace AlbeDor.MathLib
             return this;
         }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Matrix4 ToMatrix4()
         {
             // Only translation, one Z rotation and X/Y scale are carried into the Matrix4. Shear,
@@ -195,7 +195,7 @@ namespace AlbeDor.MathLib
         /// </summary>
         /// <param name="m">The matrix to multiply by.</param>
         /// <returns>The modified current instance.</returns>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Matrix3 Multiply(Matrix3 m)
         {
             return MultiplyMatrices(this, m);
@@ -206,7 +206,7 @@ namespace AlbeDor.MathLib
         /// </summary>
         /// <param name="m">The matrix to premultiply by.</param>
         /// <returns>The modified current instance.</returns>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Matrix3 Premultiply(Matrix3 m)
         {
             // The product is m·this, so m acts after this matrix's own transform.
@@ -354,7 +354,7 @@ namespace AlbeDor.MathLib
         /// The normal matrix is the inverse transpose of the matrix (this), useful for accurate lighting calculations.
         /// </summary>
         /// <param name="matrix4">Matrix4 instance.</param>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Matrix3 GetNormalMatrix(Matrix4 matrix4)
         {
             // Order matters: inverting before transposing gives the inverse transpose of the
@@ -414,7 +414,7 @@ namespace AlbeDor.MathLib
         /// <param name="sx">X轴方向的缩放比例</param>
         /// <param name="sy">Y轴方向的缩放比例</param>
         /// <returns>执行缩放后的矩阵</returns>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Matrix3 Scale(double sx, double sy)
         {
             // The per-thread scratch matrix is overwritten here before the product. It must not be
@@ -431,7 +431,7 @@ namespace AlbeDor.MathLib
         /// </summary>
         /// <param name="theta">旋转角度（弧度制）。</param>
         /// <returns>返回旋转后的矩阵。</returns>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Matrix3 Rotate(double theta)
         {
             var _m3 = GetContext()._m3;
@@ -445,7 +445,7 @@ namespace AlbeDor.MathLib
         /// <param name="tx">X轴方向平移量。</param>
         /// <param name="ty">Y轴方向平移量。</param>
         /// <returns>返回平移后的矩阵。</returns>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Matrix3 Translate(double tx, double ty)
         {
             var _m3 = GetContext()._m3;
@@ -456,7 +456,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 生成平移矩阵
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Matrix3 MakeTranslation(double x, double y)
         {
             // This overwrites all nine values, unlike Translate, which composes with the existing
@@ -468,7 +468,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 生成旋转矩阵
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Matrix3 MakeRotation(double theta)
         {
             var c = Math.Cos(theta);
@@ -489,7 +489,7 @@ namespace AlbeDor.MathLib
         /// <param name="point">中心点坐标。</param>
         /// <param name="theta">旋转角度（弧度制）。</param>
         /// <returns>生成的变换矩阵。</returns>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Matrix3 MakeRotationAround(Vector2 point, double theta)
         {
             if (point == null)
@@ -510,7 +510,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 生成缩放矩阵
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Matrix3 MakeScale(double x, double y)
         {
             Set(
@@ -525,7 +525,7 @@ namespace AlbeDor.MathLib
         /// </summary>
         /// <param name="matrix">比较的对象</param>
         /// <returns>相同为True，不相同为False</returns>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool Equals(Matrix3 matrix)
         {
             if (matrix is null) return false;
@@ -548,7 +548,7 @@ namespace AlbeDor.MathLib
         /// </summary>
         /// <param name="obj">比较的对象</param>
         /// <returns>相同为True，不相同为False</returns>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool Equals(IIOArray obj)
         {
             return Equals(obj as Matrix3);
@@ -560,7 +560,7 @@ namespace AlbeDor.MathLib
         /// <param name="array">数组。</param>
         /// <param name="offset">起始索引。</param>
         /// <returns>包含数组值的Matrix3对象。</returns>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Matrix3 FromArray(double[] array, int offset = 0)
         {
             for (int i = 0; i < 9; i++)
@@ -580,7 +580,7 @@ namespace AlbeDor.MathLib
         /// <param name="array">数组。</param>
         /// <param name="offset">起始索引。</param>
         /// <returns>包含数组值的Matrix3对象。</returns>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         IIOArray IIOArray.FromArray(double[] array, int offset)
         {
             return FromArray(array, offset);
@@ -620,7 +620,7 @@ namespace AlbeDor.MathLib
         /// 创建此矩阵的克隆。
         /// <summary>
         /// <returns>克隆的矩阵。</returns>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Matrix3 Clone()
         {
             // FromArray copies the values, so the clone does not share Elements with this matrix.
@@ -632,7 +632,7 @@ namespace AlbeDor.MathLib
         /// </summary>
         /// <param name="v">二维点向量</param>
         /// <returns>点乘以矩阵的结果, 二维点向量</returns>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Vector2 MultiplyPoint(Vector2 v)
         {
             var e = this.Elements;
@@ -647,7 +647,7 @@ namespace AlbeDor.MathLib
         /// <param name="x">二位向量的X坐标</param>
         /// <param name="y">二位向量的Y坐标</param>
         /// <returns>点乘以矩阵的结果, 二维点向量</returns>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Vector2 MultiplyPoint(double x, double y)
         {
             var e = this.Elements;
@@ -659,7 +659,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// <param name="v">二维方向向量</param>
         /// <returns>向量乘以矩阵的结果</returns>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Vector2 MultiplyVector(Vector2 v)
         {
             var e = Elements;
@@ -673,7 +673,7 @@ namespace AlbeDor.MathLib
         /// <param name="x">方向向量的X分量</param>
         /// <param name="y">方向向量的Y分量</param>
         /// <returns>向量乘以矩阵的结果</returns>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Vector2 MultiplyVector(double x, double y)
         {
             var e = Elements;
@@ -683,7 +683,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 获取平移向量
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Vector2 GetTranslateVector()
         {
             var e = Elements;
@@ -693,7 +693,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 设置平移向量
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Matrix3 SetTranslateVector(Vector2 pos)
         {
             pos.ToArray(Elements, 6);
@@ -703,7 +703,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 获取缩放向量，注意，如果矩阵中存在旋转分量，获得的结果可能不准确
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Vector2 GetScaleVector()
         {
             GetScale(out double x, out double y);
@@ -713,7 +713,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 获取缩放分量，注意，如果矩阵中存在旋转分量，获得的结果可能不准确
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public void GetScale(out double scaleX, out double scaleY)
         {
             var m_11 = Elements[0];
@@ -759,7 +759,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 表示Z轴旋转弧度，注意，如果矩阵中存在非等比例缩放分量，获得的结果可能不准确
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public double GetAngle()
         {
             var m_11 = Elements[0];
@@ -835,7 +835,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 是否相等
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public override bool Equals(object obj)
         {
             // Non-Matrix3 objects, including null, return false before the typed compare.
@@ -869,7 +869,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 获取旋转矩阵
         /// <summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         static public Matrix3 RotateInRadian(double angle)
         {
             var c = Math.Cos(angle);
@@ -884,7 +884,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 获取旋转矩阵
         /// <summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         static public Matrix3 Rotate(double degreeAngle, Vector2 center)
         {
             // This static overload takes degrees and returns a new matrix. The instance
@@ -895,7 +895,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 获取旋转矩阵(以中心点为旋转中心)
         /// <summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         static public Matrix3 RotateInRadian(double angle, Vector2 center)
         {
             var c = Math.Cos(angle);
@@ -914,7 +914,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 获取坐标系
         /// <summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         static public Matrix3 GetCoord(Vector2 orgin, Vector2 xAxis, Vector2 yAxis)
         {
             // The columns are xAxis, yAxis and origin, so local (1, 0) maps to origin + xAxis. The
@@ -929,7 +929,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 获取缩放矩阵
         /// <summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         static public Matrix3 GetScale(Vector2 v)
         {
             return new Matrix3(
@@ -942,7 +942,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 获取缩放矩阵
         /// <summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         static public Matrix3 GetScale(double scale)
         {
             return new Matrix3(
@@ -955,7 +955,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 获取缩放矩阵
         /// <summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         static public Matrix3 GetScale(double scaleX, double scaleY)
         {
             return new Matrix3(
@@ -968,7 +968,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 获取以指定点为中心的缩放矩阵
         /// <summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         static public Matrix3 GetScale(Vector2 basePoint, Vector2 scaleVector, Box2 box)
         {
             //没有位移的情况
@@ -1046,7 +1046,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 获取缩放矩阵
         /// <summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         static public Matrix3 GetScale(double scaleRatio, Vector2 basePoint)
         {
             // extend is basePoint times (1 - ratio) per axis, which keeps basePoint fixed. Base
@@ -1062,7 +1062,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 获取平移矩阵
         /// <summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         static public Matrix3 GetTranslate(Vector2 v)
         {
             return new Matrix3(
@@ -1075,7 +1075,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 获取平移矩阵
         /// <summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         static public Matrix3 GetTranslate(double x, double y)
         {
             return new Matrix3(
@@ -1087,7 +1087,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 计算从起点到终点的移动矩阵
         /// <summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         static public Matrix3 GetMove(Vector2 startPoint, Vector2 endPoint)
         {
             return new Matrix3(
@@ -1100,7 +1100,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 矩阵相乘
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         static public Matrix3 operator *(Matrix3 a, Matrix3 b)
         {
             // Both operands are left unchanged and a new matrix holds a·b. Applied to a point, b
@@ -1111,7 +1111,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 矩阵与点相乘
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         static public Vector2 operator *(Matrix3 m, Vector2 v)
         {
             // This goes through Multiply(Matrix3, Vector2), which drops e[6] and e[7], so m * p
@@ -1123,7 +1123,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 判断两个矩阵是否相等
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         static public bool operator ==(Matrix3 a, Matrix3 b)
         {
             // object.Equals treats two nulls as equal and one null as unequal. Otherwise it calls
@@ -1134,7 +1134,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 判断两个矩阵是否不相等
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         static public bool operator !=(Matrix3 a, Matrix3 b)
         {
             return !(a == b);
@@ -1143,7 +1143,7 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 两个矩阵相乘
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         static public Matrix3 Multiply(Matrix3 a, Matrix3 b)
         {
             var matrix = new Matrix3();
@@ -1157,21 +1157,21 @@ namespace AlbeDor.MathLib
         /// <param name="m">矩阵</param>
         /// <param name="v">点</param>
         /// <returns>应用矩阵后的点</returns>
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         static public Vector2 Multiply(Matrix3 m, Vector2 v)
         {
             var te = m.Elements;
             return new Vector2(te[0] * v.X + te[3] * v.Y, te[1] * v.X + te[4] * v.Y);
         }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public double[] GetArray()
         {
             // This returns the live backing array, so writing to it changes this matrix.
             return Elements;
         }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         internal void SetArray(double[] array)
         {
             // This copies the first nine values, so the array must hold at least nine.

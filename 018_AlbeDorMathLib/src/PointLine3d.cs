@@ -21,6 +21,20 @@ namespace AlbeDor.MathLib
         }
 
 
+        public override bool Equals(Curve3d obj)
+        {
+            var line = obj as PointLine3d;
+            if (line == null || Points == null || line.Points == null || Points.Count != line.Points.Count)
+            {
+                return false;
+            }
+            for (int i = 0; i < Points.Count; i++)
+            {
+                if (!Points[i].Equals(line.Points[i])) return false;
+            }
+            return true;
+        }
+
         public override Curve3d Clone()
         {
             var result = new PointLine3d(null);

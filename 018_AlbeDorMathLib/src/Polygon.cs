@@ -179,7 +179,7 @@ namespace AlbeDor.MathLib
             PrjPlane = planeCoord;
         }
 
-        public ListEx<Vector3> GetWorldPoints(WorkPlane planeCoord, bool ignoreZValue)
+        public ListEx<Vector3> GetWorldPoints(WorkPlane planeCoord, bool ignoreZValue = false)
         {
             var rst = new ListEx<Vector3>();
             for (int i = 0; i < PrjPoints.Length; i++)

@@ -31,6 +31,20 @@ namespace AlbeDor.MathLib
             this.Type = Curve3dType.Polyline3d;
         }
 
+        public override bool Equals(Curve3d obj)
+        {
+            var polyline = obj as Polyline3d;
+            if (polyline == null || Curve3ds.Count != polyline.Curve3ds.Count)
+            {
+                return false;
+            }
+            for (int i = 0; i < Curve3ds.Count; i++)
+            {
+                if (!Curve3ds[i].Equals(polyline.Curve3ds[i])) return false;
+            }
+            return true;
+        }
+
         public override Curve3d Clone()
         {
             var result = new Polyline3d();

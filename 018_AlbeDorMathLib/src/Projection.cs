@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using ClipperLib;
-using System.Ext;
-using AlbeDor.MathLib.AlgLib;
 
 namespace AlbeDor.MathLib
 {
@@ -112,7 +110,7 @@ namespace AlbeDor.MathLib
                     // out.
                     sw.Set(new List<List<Vector2>> { faceGroup[0].PrjPoints.ToVector2().ToList() });
                     for(int j = 1; j < faceGroup.Count; j++) {
-                        sw.Execute(ClipType.ctXor);
+                        sw.Execute(BoolOpType.Xor);
                         List<ClipperShape> shapes = sw.GetShapes(0.01);
                         sw.SetClips(new List<List<Vector2>> { faceGroup[j].PrjPoints.ToVector2().ToList() });
                         if (shapes.Count > 0) {
@@ -122,7 +120,7 @@ namespace AlbeDor.MathLib
                     }
                     // Final XOR folds in the last face, or returns the single face unchanged when
                     // the group has one member.
-                    sw.Execute(ClipType.ctXor);
+                    sw.Execute(BoolOpType.Xor);
                     List<ClipperShape> re = sw.GetShapes(0.01);
                     if (re != null && re.Count > 0) {
                         for (int j = 0; j < re.Count; j++) {

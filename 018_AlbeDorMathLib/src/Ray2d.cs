@@ -244,7 +244,7 @@ namespace AlbeDor.MathLib
             return t >= -epsilon;
         }
 
-        public override (SnapPointType snapPointType, Vector2) SnapPoint(Vector2 curPoint, List<Vector2> prePoints, double maxDistance, SnapPointType snapPointType, Polygon2d testPoly = null)
+        public override (SnapPointType, Vector2) SnapPoint(Vector2 curPoint, List<Vector2> prePoints, double maxDistance, SnapPointType snapPointType, Polygon2d testPoly = null)
         {
             var pointDic = new CustomDictionary<Vector2, SnapPointType>();
             if (snapPointType.Has(SnapPointType.Endpoint))

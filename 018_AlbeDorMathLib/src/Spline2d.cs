@@ -288,6 +288,19 @@ namespace AlbeDor.MathLib
 
         #region Spline Tools
         /// <summary>
+        /// On the curve when within epsilon of the polyline through its sample points.
+        /// </summary>
+        public override bool IsPointOn(Vector2 point, double epsilon = 0.001)
+        {
+            var points = GetPoints();
+            for (int i = 1; i < points.Length; i++)
+            {
+                if (MathEx.GetPointIsInLine(point, points[i - 1], points[i], epsilon)) return true;
+            }
+            return false;
+        }
+
+        /// <summary>
         /// ç¦»æ•£åŒ–æ›²çº¿
         /// </summary>
         /// <param name="div">çº¿æ®µæ•°é‡</param>

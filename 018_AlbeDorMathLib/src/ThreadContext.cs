@@ -38,8 +38,7 @@ namespace AlbeDor.MathLib
             this.id = Thread.CurrentThread.ManagedThreadId;
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining |
-                                                    System.Runtime.CompilerServices.MethodImplOptions.AggressiveOptimization)]
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
         public static ThreadContext GetCurrThreadContext()
         {
             return Contexts.GetOrAdd(Thread.CurrentThread.ManagedThreadId, id => new ThreadContext());

@@ -8,6 +8,8 @@ namespace AlbeDor.MathLib
         Front,
         Splite,
         Back,
-        Coplanar
+        Coplanar,
+        Undefine,
+        Both_Pos
     }
 }

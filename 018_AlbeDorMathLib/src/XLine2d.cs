@@ -165,7 +165,7 @@ namespace AlbeDor.MathLib
         }
 
 
-		public override (SnapPointType type, Vector2 pt) SnapPoint(Vector2 curPoint, List<Vector2> prePoints, double maxDistance, SnapPointType snapPointType, Polygon2d testPoly = null)
+		public override (SnapPointType, Vector2) SnapPoint(Vector2 curPoint, List<Vector2> prePoints, double maxDistance, SnapPointType snapPointType, Polygon2d testPoly = null)
         {
 			var ret = new CustomDictionary<Vector2, SnapPointType>();
 

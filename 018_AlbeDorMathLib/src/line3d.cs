@@ -275,7 +275,7 @@ namespace AlbeDor.MathLib
             }
             return true;
         }
-        public Vector3 ClosestPointToPoint(Vector3 point, bool clampToLine, Vector3 target)
+        public Vector3 ClosestPointToPoint(Vector3 point, bool clampToLine, Vector3 target = null)
         {
             double t = ClosestPointToPointParameter(point, clampToLine);
 

@@ -43,6 +43,19 @@ namespace AlbeDor.MathLib.Brep
     }
 
     /// <summary>
+    /// What a trim is: an ordinary curve on the surface, a seam, a singular point, a slit, or a
+    /// point on the surface.
+    /// </summary>
+    public enum BrepTrimType
+    {
+        CurveOnSurface,
+        Seam,
+        Singular,
+        Slit,
+        PointOnSurface
+    }
+
+    /// <summary>
     /// X and Y alias IsoU and IsoV; West through North mark trims lying on an edge of the surface
     /// domain.
     /// </summary>

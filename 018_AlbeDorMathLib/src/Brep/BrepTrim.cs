@@ -269,7 +269,7 @@ namespace AlbeDor.MathLib.Brep
 
         private static bool IsInteriorIsoStatus(BrepTrimIsoStatus isoStatus)
         {
-            return isoStatus == BrepTrimIsoStatus.NotIso ||
+            return isoStatus == BrepTrimIsoStatus.None ||
                    isoStatus == BrepTrimIsoStatus.IsoU ||
                    isoStatus == BrepTrimIsoStatus.IsoV ||
                    isoStatus == BrepTrimIsoStatus.IsoBoth;

@@ -748,7 +748,7 @@ namespace AlbeDor.MathLib.Brep {
 
                 if (!ValidateTrimTypeInContext(trim, loop) &&
                     Add(BrepValidationTargetKind.Trim, trimIndex,
-                        BrepValidationIssueCode.TrimTypeIncompatibleWithLoop,
+                        BrepValidationIssueCode.TrimTypeInvalidForLoop,
                         $"trim type {trim.TrimType} is incompatible with loop type {(loop?.LoopType.ToString() ?? "<none>")}")) {
                     return true;
                 }

@@ -45,7 +45,7 @@ namespace AlbeDor.MathLib.Hatch
                     if(arr2 != null)
                         temp.AddLast(arr2.Clone());
                     else
-                        temp.AddLast(null);
+                        temp.AddLast((Curve2d)null);
                 }
                 rst.m_LoopsArrays.AddLast(temp);
             }
@@ -57,7 +57,7 @@ namespace AlbeDor.MathLib.Hatch
                     if(item != null)
                         temp.AddLast(item.Clone());
                     else
-                        temp.AddLast(null);
+                        temp.AddLast((ObjectID)null);
                 }
                 rst.m_UsedObjectIdArrays.AddLast(temp);
             }

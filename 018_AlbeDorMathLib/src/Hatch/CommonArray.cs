@@ -218,6 +218,33 @@ namespace AlbeDor.MathLib.Hatch
         {
         }
 
+        /// <summary>
+        /// The storage is the list itself, so its physical length is Count.
+        /// </summary>
+        public int physicalLength()
+        {
+            return Count;
+        }
+
+        /// <summary>
+        /// No grow step is kept (see setGrowLength), so this is 0.
+        /// </summary>
+        public int growLength()
+        {
+            return 0;
+        }
+
+        /// <summary>
+        /// Removes the first element equal to v at position start or later.
+        /// </summary>
+        public bool Remove(T v, int start)
+        {
+            int index = -1;
+            if (!find(v, ref index, start)) return false;
+            removeAt(index);
+            return true;
+        }
+
         public int logicalLength()
         {
             return Count;
@@ -394,7 +421,7 @@ namespace AlbeDor.MathLib.Hatch
         /// Copies size elements from array starting at src_index into this list starting at index,
         /// growing or shrinking this list to exactly index + size.
         /// </summary>
-        public void copy (int index, CommonArray<T> array, int src_index, int size, T defalut_value)
+        public void copy (int index, CommonArray<T> array, int src_index, int size, T defalut_value = default)
         {
             CommonArray<T>.copy(this, index, array, src_index, size, defalut_value);
         }

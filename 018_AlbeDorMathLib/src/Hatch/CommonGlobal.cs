@@ -14,5 +14,13 @@ namespace AlbeDor.MathLib.Hatch
         {
             return false;
         }
+
+        /// <summary>
+        /// The pixel density of the flood-fill view, as a point (pixelDensity).
+        /// </summary>
+        public static Point2d getFloodFillViewPixelDensity()
+        {
+            return new Point2d { XY = pixelDensity.Clone() };
+        }
     }
 }

@@ -135,7 +135,7 @@ namespace AlbeDor.MathLib.Hatch
         /// </summary>
         public static bool EqualPoints(RegionPoint2D ori, RegionPoint2D point, CommonTol tol)
         {
-            RegionPoint2D v = ori - point;
+            RegionVector2D v = ori - point;
             return v.lengthSqrd() < (tol.equalPoint() * tol.equalPoint());
         }
 

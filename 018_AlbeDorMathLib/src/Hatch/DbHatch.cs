@@ -2,6 +2,119 @@ namespace AlbeDor.MathLib.Hatch
 {
     internal class DbHatch : RegionEntity
     {
+        /// <summary>
+        /// One boundary loop: its type flags, its edge curves and the ids of the objects it
+        /// follows.
+        /// </summary>
+        private class HatchLoopData
+        {
+            public int LoopType;
+            public CommonArray<Curve2d> Edges = new CommonArray<Curve2d>();
+            public CommonArray<ObjectID> AssocObjIds = new CommonArray<ObjectID>();
+        }
+
+        private readonly System.Collections.Generic.List<HatchLoopData> m_Loops = new System.Collections.Generic.List<HatchLoopData>();
+        private readonly System.Collections.Generic.List<Point2d> m_SeedPoints = new System.Collections.Generic.List<Point2d>();
+        private bool m_Associative;
+
+        public bool associative() { return m_Associative; }
+
+        public void setAssociative(bool isAssociative) { m_Associative = isAssociative; }
+
+        public int numLoops() { return m_Loops.Count; }
+
+        public int loopTypeAt(int loopIndex) { return m_Loops[loopIndex].LoopType; }
+
+        public CommonArray<Curve2d> getLoopAt(int loopIndex) { return m_Loops[loopIndex].Edges; }
+
+        public void appendLoop(int loopType, ref CommonArray<Curve2d> edges)
+        {
+            insertLoopAt(m_Loops.Count, loopType, ref edges);
+        }
+
+        public void insertLoopAt(int loopIndex, int loopType, ref CommonArray<Curve2d> edges)
+        {
+            var loop = new HatchLoopData { LoopType = loopType };
+            loop.Edges.append(edges);
+            m_Loops.Insert(loopIndex, loop);
+        }
+
+        /// <summary>
+        /// Removing a loop drops its associated object ids with it.
+        /// </summary>
+        public void removeLoopAt(int loopIndex) { m_Loops.RemoveAt(loopIndex); }
+
+        public void getAssocObjIdsAt(int loopIndex, ref CommonArray<ObjectID> ids)
+        {
+            ids.append(m_Loops[loopIndex].AssocObjIds);
+        }
+
+        public void setAssocObjIdsAt(int loopIndex, CommonArray<ObjectID> ids)
+        {
+            m_Loops[loopIndex].AssocObjIds = new CommonArray<ObjectID>();
+            m_Loops[loopIndex].AssocObjIds.append(ids);
+        }
+
+        public int numSeedPoints() { return m_SeedPoints.Count; }
+
+        public Point2d getSeedPointAt(int index) { return m_SeedPoints[index]; }
+
+        public void appendSeedPoint(Point2d point) { m_SeedPoints.Add(point); }
+
+        public override RegionEntity Copy()
+        {
+            var copy = new DbHatch { m_Associative = m_Associative };
+            foreach (var loop in m_Loops)
+            {
+                var edges = new CommonArray<Curve2d>();
+                foreach (var edge in loop.Edges) edges.append(edge.Clone());
+                copy.insertLoopAt(copy.numLoops(), loop.LoopType, ref edges);
+                copy.setAssocObjIdsAt(copy.numLoops() - 1, loop.AssocObjIds);
+            }
+            foreach (var seed in m_SeedPoints) copy.m_SeedPoints.Add((Point2d)seed.Clone());
+            return copy;
+        }
+
+        /// <summary>
+        /// Same loops (type and edge count) and seed points.
+        /// </summary>
+        public override bool isEqualTo(RegionEntity entity, CommonTol tol = null)
+        {
+            var other = entity as DbHatch;
+            if (other == null || other.m_Loops.Count != m_Loops.Count || other.m_SeedPoints.Count != m_SeedPoints.Count) return false;
+            for (int i = 0; i < m_Loops.Count; i++)
+            {
+                if (m_Loops[i].LoopType != other.m_Loops[i].LoopType || m_Loops[i].Edges.Count != other.m_Loops[i].Edges.Count) return false;
+            }
+            for (int i = 0; i < m_SeedPoints.Count; i++)
+            {
+                if (!RegionUtil.point2dIsEqualTo(m_SeedPoints[i], other.m_SeedPoints[i], tol)) return false;
+            }
+            return true;
+        }
+
+        public override void transformBy(RegionMatrix2D matrix)
+        {
+            var m = matrix.AsMatrix3();
+            foreach (var loop in m_Loops)
+            {
+                foreach (var edge in loop.Edges) edge.TransformBy(m);
+            }
+            foreach (var seed in m_SeedPoints) seed.TransformBy(m);
+        }
+
+        /// <summary>
+        /// Valid when every loop has at least one edge.
+        /// </summary>
+        public override bool isValid(CommonTol tol = null)
+        {
+            foreach (var loop in m_Loops)
+            {
+                if (loop.Edges.Count == 0) return false;
+            }
+            return true;
+        }
+
         public enum GradientPatternType
         {
             kPreDefinedGradient = 0,

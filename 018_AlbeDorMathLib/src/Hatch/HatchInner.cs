@@ -26,6 +26,14 @@ namespace AlbeDor.MathLib.Hatch
         };
     }
 
+    /// <summary>
+    /// Continuity order of a curve at a parameter (C2: continuous second derivative).
+    /// </summary>
+    internal enum Continuous
+    {
+        kC2 = 2,
+    }
+
     internal enum CompDirEnum
     {
         Left,

@@ -209,7 +209,6 @@ namespace AlbeDor.MathLib.Hatch
             var maxp = extent.maxPointRef();
             var minp = extent.minPointRef();
 
-            if (startpoint.y < maxp.y && startpoint.y > minp.y) startPoints.Add(new RegionPoint2D(startpoint));
             double ax = direct * line.PatternOffset_X;
             double ay = direct * line.PatternOffset_Y;
 

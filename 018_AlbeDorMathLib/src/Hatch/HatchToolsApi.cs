@@ -1,5 +1,4 @@
 using AlbeDor.MathLib;
-using AlbeDor.MathLib.Intersection;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1194,7 +1194,7 @@ namespace AlbeDor.MathLib.Hatch
             var externalLoopCurveCount = externalLoops.Count();
 
             IRegionBuilder.Curve hatchExternalLoop = null;
-            var nTrimmedLoopIndex = 0, expLoopIndex = 0;
+            int nTrimmedLoopIndex = 0, expLoopIndex = 0;
             bool bSeedPointUsed = false;
             var seedPoint = new Point2d();
 
@@ -1410,7 +1410,7 @@ namespace AlbeDor.MathLib.Hatch
             }
         }
 
-        public virtual new RegionObject.ClassType type() { return ClassType.kRegionBuilder; }
+        public virtual new RegionObject.ClassType type() { return RegionObject.ClassType.kRegionBuilder; }
 
         public virtual void clear()
         {

@@ -37,5 +37,35 @@ namespace AlbeDor.MathLib.Hatch
 
             private int getLoopIndex() { return m_LoopIndex; }
         }
+
+        /// <summary>
+        /// The hatch's outer loops (external or outermost), or else its other loops, each as one
+        /// curve (a polyline when the loop has several edges), with the loop indexes alongside.
+        /// </summary>
+        private void getHatchLoops(DbHatch pHatch, bool bExternal, ref CommonArray<Curve2d> loops, ref CommonArray<int> loopIndexes)
+        {
+            const int outerFlags = (int)(DbHatch.HatchLoopType.kExternal | DbHatch.HatchLoopType.kOutermost);
+            for (int i = 0; i < pHatch.numLoops(); i++)
+            {
+                bool isOuter = (pHatch.loopTypeAt(i) & outerFlags) != 0;
+                if (isOuter != bExternal) continue;
+                var edges = pHatch.getLoopAt(i);
+                if (edges.Count == 0) continue;
+                Curve2d loop;
+                if (edges.Count == 1)
+                {
+                    loop = edges.First.Value;
+                }
+                else
+                {
+                    var polyline = new Polyline2d();
+                    foreach (var edge in edges) polyline.Curve2ds.Add(edge);
+                    polyline.IsClosed = true;
+                    loop = polyline;
+                }
+                loops.append(loop);
+                loopIndexes.append(i);
+            }
+        }
     }
 }

@@ -215,9 +215,9 @@ namespace AlbeDor.MathLib.Hatch
         /// 返回对象类型
         /// </summary>
         /// <returns></returns>
-        public virtual ClassType type()
+        public virtual RegionObject.ClassType type()
 		{
-			return ClassType.kCovertex;
+			return RegionObject.ClassType.kCovertex;
 		}
 
 		/// <summary>

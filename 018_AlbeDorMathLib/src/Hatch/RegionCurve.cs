@@ -26,7 +26,7 @@ namespace AlbeDor.MathLib.Hatch
 
         public abstract bool isLinear(ref RegionLine line, CommonTol tol = null);
 
-        public abstract bool isDegenerate(ref RegionType degenerateType, CommonTol tol = null);
+        public abstract bool isDegenerate(ref RegionEntity.Type degenerateType, CommonTol tol = null);
 
         public abstract bool isDegenerate(ref RegionEntity pConvertedEntity, CommonTol tol = null);
 

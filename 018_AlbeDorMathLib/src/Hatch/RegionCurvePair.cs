@@ -1,6 +1,6 @@
 namespace AlbeDor.MathLib.Hatch
 {
-    using Math;
+    using static System.Math;
     using MathLib;
 
     /// <summary>

@@ -1699,19 +1699,19 @@ namespace AlbeDor.MathLib.Hatch {
             RegionCircArc regionCircArc = new RegionCircArc(remotePoint, remotePoint.distanceTo(remotePoint3));
             RegionCircArc regionCircArc2 = new RegionCircArc(remotePoint2, 2.0 * num);
             RegionPoint2D point = new RegionPoint2D();
-            RegionPoint2D point2 = new RegionPoint2D();
+            RegionPoint2D otherPoint = new RegionPoint2D();
             // Exactly two tangent points are expected from an outside point. Any that fail the
             // ellipse test reduce the count, and only a count of two returns true.
-            if (regionCircArc.intersectWith(regionCircArc2, ref tangentNum, ref point, ref point2, tol) && tangentNum == 2) {
+            if (regionCircArc.intersectWith(regionCircArc2, ref tangentNum, ref point, ref otherPoint, tol) && tangentNum == 2) {
                 RegionPoint2D remotePoint4 = remotePoint3 + (point - remotePoint3) * 0.5;
                 RegionLine regionLine = new RegionLine(remotePoint4, remotePoint);
                 if (!regionLine.intersectWith(new RegionLine(remotePoint2, point), ref point1, tol) || !regionEllipArc.isOn(point1, tol)) {
                     tangentNum--;
                 }
 
-                remotePoint4 = remotePoint3 + (point2 - remotePoint3) * 0.5;
+                remotePoint4 = remotePoint3 + (otherPoint - remotePoint3) * 0.5;
                 regionLine.set(remotePoint4, remotePoint);
-                if (!regionLine.intersectWith(new RegionLine(remotePoint2, point2), ref point2, tol) || !regionEllipArc.isOn(point2, tol)) {
+                if (!regionLine.intersectWith(new RegionLine(remotePoint2, otherPoint), ref point2, tol) || !regionEllipArc.isOn(point2, tol)) {
                     tangentNum--;
                 }
             }

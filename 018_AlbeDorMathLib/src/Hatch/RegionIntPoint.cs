@@ -1,4 +1,3 @@
-using AlbeDor.MathLib.Compla.bgi;
 
 namespace AlbeDor.MathLib.Hatch
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using AlbeDor.Compatibility;
 using MathNet.Numerics.LinearAlgebra.Double;
 using MathNet.Numerics.Random;
-using CommonFunc;
 
 namespace AlbeDor.MathLib.Hatch
 {
@@ -830,10 +829,10 @@ namespace AlbeDor.MathLib.Hatch
                                 pNewPath1.updateExtents(true);
                                 pNewPath1.setPathClass(m_PathClass);
 
-                                RegionPoint2D eStart = new RegionPoint2D();
-                                RegionPoint2D eEnd = new RegionPoint2D();
-                                pNewPath1.getEndPoints(ref eStart, ref eEnd);
-                                pNewPath1.m_bClosed = eStart.isEqualTo(eEnd, tol);
+                                RegionPoint2D pathStart = new RegionPoint2D();
+                                RegionPoint2D pathEnd = new RegionPoint2D();
+                                pNewPath1.getEndPoints(ref pathStart, ref pathEnd);
+                                pNewPath1.m_bClosed = pathStart.isEqualTo(pathEnd, tol);
 
                                 newPaths.AddLast(pNewPath1);
                                 bUsePath1 = true;
@@ -1545,7 +1544,7 @@ namespace AlbeDor.MathLib.Hatch
                         double gap = lastSegEnd.distanceTo(startPoint);
                     }
 
-                    if (m_pEndVertex == null && pLastSeg.merge(pSegment, null))
+                    if (m_pEndVertex == null && pLastSeg.merge(pSegment))
                     {
                         pLastSeg.updateExtents(false);
                     }
@@ -2961,7 +2960,7 @@ namespace AlbeDor.MathLib.Hatch
             }
 
             RegionLine line = new RegionLine(closestPoint, tangent);
-            if (line.pointTest(point) != RegionEntity.PointTestResult.kLeft)
+            if (line.pointTest(point) != RegionLine.PointClass.kOnLeft)
             {
                 return Orientation.kClockwise;
             }

@@ -1,4 +1,3 @@
-using AlbeDor.MathLib.wpfHatch;
 using System;
 using System.Collections.Generic;
 using System.Linq;

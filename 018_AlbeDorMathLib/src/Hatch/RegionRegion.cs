@@ -37,6 +37,14 @@ namespace AlbeDor.MathLib.Hatch
             SelfCopyOperator(source);
         }
 
+        /// <summary>
+        /// Regions are not copied (as with RegionPath).
+        /// </summary>
+        private void SelfCopyOperator(RegionRegion region)
+        {
+            throw new InvalidOperationException();
+        }
+
         public void setTolerance(CommonTol tol)
         {
             m_Tolerance = tol;

@@ -1730,7 +1730,7 @@ internal class RegionSegment : IRegionBuilder.Segment, RegionObject
         try
         {
             RegionInterval prmIntvl_ = new RegionInterval(), mIntvl_ = new RegionInterval(m_Start, m_End);
-            RegionCurve? pCurve_ = geometry();
+            RegionCurve? pCurve_ = this.geometry();
             pCurve_!.getInterval(ref prmIntvl_);
             RegionCurve? geometry = null;
             //Take the subset of this geometry curve

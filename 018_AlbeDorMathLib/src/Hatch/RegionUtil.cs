@@ -6,6 +6,8 @@ namespace AlbeDor.MathLib.Hatch
 {
     class RegionUtil
     {
+        public const double kPI = Math.PI;
+
         // Static methods
         public static bool point2dIsEqualTo(Point2d a, Point2d b, CommonTol tol = null)
         {

@@ -1727,7 +1727,7 @@ namespace AlbeDor.MathLib.Hatch
                                 break;
                             }
                         }
-                        else if (pClass == RegionCovertex.PositionClass.kEqual)
+                        else if (pClass == RegionCovertex.PositionClass.kCoinstance)
                         {
                             pPathCovertex.setPrevious(pCovertex.previous());
                             pPathCovertex.setNext(pCovertex);
@@ -1750,7 +1750,7 @@ namespace AlbeDor.MathLib.Hatch
                             return false;
                         }
 
-                        if (pClass == RegionCovertex.PositionClass.kEqual)
+                        if (pClass == RegionCovertex.PositionClass.kCoinstance)
                         {
                             pPathCovertex.setPrevious(pCovertex);
                             pPathCovertex.setNext(m_pCovertex);

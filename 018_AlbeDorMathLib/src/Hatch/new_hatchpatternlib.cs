@@ -10,8 +10,6 @@ namespace AlbeDor.MathLib.Hatch
 {
     public partial class HatchPatternData
     {
-        public string PatternName;
-
         public override string ToString()
         {
             return PatternName;
@@ -689,9 +687,9 @@ namespace AlbeDor.MathLib.Hatch
 
             sw_stepTotal.Start();
 
-            // A non-positive period means a solid line, so each crossing pair becomes one full
-            // segment at the sweep-line height.
-            if (dashperiod > 0)
+            // A non-positive period or an empty dash list means a solid line, so each crossing
+            // pair becomes one full segment at the sweep-line height.
+            if (dashperiod > 0 && dashes.Count > 0)
             {
                 sw_step1.Start();
                 double ofx = dashperiod;
@@ -758,8 +756,8 @@ namespace AlbeDor.MathLib.Hatch
             bool bIn = false;
             double dlval = 0.0f;
             // Repeats the whole dash list until the running offset passes the right end. A dash
-            // list that is empty or sums to zero never advances the offset, so this loop would not
-            // end.
+            // list that sums to zero never advances the offset, so this loop would not end (an
+            // empty list does not get here: EvaluateDashes draws it solid).
             while (offsetx < tox)
             {
                 foreach (double dl in dashes)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using AlbeDor.MathLib.AcGeCurves;
 using AlbeDor.MathLib.Hatch;
 
 namespace AlbeDor.MathLib.Spline

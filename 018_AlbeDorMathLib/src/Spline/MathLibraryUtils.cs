@@ -1,0 +1,6 @@
+namespace AlbeDor.MathLib.Spline
+{
+    internal static class MathLibraryUtils
+    {
+    }
+}

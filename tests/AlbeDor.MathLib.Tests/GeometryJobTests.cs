@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using AlbeDor.MathLib;
+using AlbeDor.MathLib.Hatch;
+using AlbeDor.MathLib.Offset;
+using Xunit;
+
+namespace AlbeDor.MathLib.Tests
+{
+    public class GeometryJobTests
+    {
+        private static List<Curve2d> Square(double x0, double y0, double size)
+        {
+            var p = new[] { new Vector2(x0, y0), new Vector2(x0 + size, y0), new Vector2(x0 + size, y0 + size), new Vector2(x0, y0 + size) };
+            return Enumerable.Range(0, 4).Select(i => (Curve2d)new Line2d(p[i].Clone(), p[(i + 1) % 4].Clone())).ToList();
+        }
+
+        private static List<Vector2> SquarePoints(double x0, double y0, double size)
+        {
+            return new List<Vector2> { new Vector2(x0, y0), new Vector2(x0 + size, y0), new Vector2(x0 + size, y0 + size), new Vector2(x0, y0 + size) };
+        }
+
+        [Fact]
+        public void Delaunay_SquareWithCentre_GivesFourTriangles()
+        {
+            var points = new List<Vector3> { new Vector3(0, 0, 0), new Vector3(10, 0, 0), new Vector3(10, 10, 0), new Vector3(0, 10, 0), new Vector3(5, 5, 0) };
+
+            var triangles = new TriangulationApi().Process(points);
+
+            Assert.Equal(4, triangles.Count);
+            Assert.All(triangles, t => Assert.Contains(4, t));
+        }
+
+        [Fact]
+        public void Offset_SquareOutward_GrowsByTheDistance()
+        {
+            var square = new Polyline2d { Curve2ds = Square(0, 0, 10), IsClosed = true };
+
+            var result = OffsetApi.makeOffsetPolylineOutward(square, 1);
+
+            var box = new Box2().SetFromPoints(result.Curve2ds.SelectMany(c => c.GetPoints(1)));
+            Assert.Equal(-1, box.Min.X, 6);
+            Assert.Equal(-1, box.Min.Y, 6);
+            Assert.Equal(11, box.Max.X, 6);
+            Assert.Equal(11, box.Max.Y, 6);
+        }
+
+        [Fact]
+        public void Clipping_IntersectionOfOverlappingSquares_IsTheirOverlap()
+        {
+            var clipper = ClipperWrapperBase.GetClipperWrapperInt();
+            clipper.Set(new List<List<Vector2>> { SquarePoints(0, 0, 10) });
+            clipper.SetClips(new List<List<Vector2>> { SquarePoints(5, 5, 10) });
+
+            clipper.Execute(BoolOpType.Intersection);
+
+            var shape = Assert.Single(clipper.GetShapes(0.01));
+            Assert.Equal(25, Math.Abs(ShapeUtils.area(shape.Points.ToListEx())), 3);
+        }
+
+        [Fact]
+        public void Intersect2d_LineThroughArc_FindsTheCrossing()
+        {
+            var arc = new Arc2d(0, Math.PI, new Vector2(0, 0), 5, false);
+            var line = new Line2d(new Vector2(3, -10), new Vector2(3, 10));
+
+            var points = Intersect2d.CurveWithCurve(line, arc);
+
+            var p = Assert.Single(points);
+            Assert.Equal(3, p.X, 6);
+            Assert.Equal(4, p.Y, 6);
+        }
+
+        [Fact]
+        public void CurveRegionExtractor_SquareSplitByALine_GivesTwoRegions()
+        {
+            var curves = Square(0, 0, 10);
+            curves.Add(new Line2d(new Vector2(5, 0), new Vector2(5, 10)));
+
+            var regions = CurveRegionExtractor.ExtractClosedRegions(curves);
+
+            Assert.Equal(2, regions.Count);
+            var areas = regions.Select(r => Math.Abs(ShapeUtils.area(r.Outloop.SelectMany(c => c.GetPoints(1)).ToListEx()))).ToList();
+            Assert.All(areas, a => Assert.Equal(50, a, 3));
+        }
+
+        [Fact]
+        public void Hatch_HorizontalPattern_StaysInsideTheBoundary()
+        {
+            var loops = new BoundaryLoops();
+            loops.appendLoop(Square(0, 0, 10), 1); // external loop
+            var pattern = new List<HatchPatternLine> { new HatchPatternLine(0, 0, 0.5, 0, 1, new List<double>()) };
+            bool solid = false;
+            var result = new List<Curve2d>();
+
+            HatchToolsApi.evalHatch(loops, pattern, new Vector2(0, 0), 0, 1, ref solid, ref result);
+
+            Assert.False(solid);
+            Assert.Equal(10, result.Count);
+            Assert.All(result.SelectMany(c => c.GetPoints(1)), p =>
+            {
+                Assert.InRange(p.X, -1e-6, 10 + 1e-6);
+                Assert.InRange(p.Y, 0, 10);
+            });
+        }
+
+        private class Item : IBoundingBox
+        {
+            public Box2 BoundingBox { get; set; }
+            public void ResetBoundingBox() { }
+        }
+
+        [Fact]
+        public void QuadTree_Search_ReturnsOnlyItemsMeetingTheBox()
+        {
+            var tree = new QuadTree();
+            var near = new Item { BoundingBox = new Box2(new Vector2(100, 100), new Vector2(200, 200)) };
+            var far = new Item { BoundingBox = new Box2(new Vector2(50000, 50000), new Vector2(50100, 50100)) };
+            tree.Add(near);
+            tree.Add(far);
+
+            var found = tree.Search(new Box2(new Vector2(150, 150), new Vector2(300, 300)));
+
+            Assert.Equal(new IBoundingBox[] { near }, found);
+        }
+    }
+}
