@@ -28,9 +28,9 @@ namespace ThreeJs4Net
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
             string appDir = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
-            // Relies on ApplicationBase ending with a separator. A missing Font\Shx or Font\TTF
-            // folder makes GetFiles throw, and this is outside any try.
-            string[] files = Directory.GetFiles(appDir + "Font\\Shx", "*.shx");
+            // A missing Font/Shx or Font/TTF folder makes GetFiles throw, and this is outside any
+            // try.
+            string[] files = Directory.GetFiles(Path.Combine(appDir, "Font", "Shx"), "*.shx");
             foreach (string item in files)
             {
                 string shapeName = Path.GetFileName(item);
@@ -55,7 +55,7 @@ namespace ThreeJs4Net
             string sysFontDir = Environment.GetFolderPath(Environment.SpecialFolder.Fonts);
             // The extension test matches only all-lower or all-upper case, so a file ending in
             // ".Ttf" is skipped.
-            IEnumerable<string> appTTFFonts = Directory.GetFiles(appDir + "Font\\TTF").Where(f => f.EndsWith(".ttf") || f.EndsWith(".TTF") || f.EndsWith(".TTC") || f.EndsWith(".ttc"));
+            IEnumerable<string> appTTFFonts = Directory.GetFiles(Path.Combine(appDir, "Font", "TTF")).Where(f => f.EndsWith(".ttf") || f.EndsWith(".TTF") || f.EndsWith(".TTC") || f.EndsWith(".ttc"));
             IEnumerable<string> sysTTFFonts = Directory.GetFiles(sysFontDir).Where(f => f.EndsWith(".ttf") || f.EndsWith(".TTF") || f.EndsWith(".TTC") || f.EndsWith(".ttc"));
             // Application fonts come first and the first font with a given name wins, so they
             // shadow system fonts of the same name. SHX fonts were added earlier, so a TTF never

@@ -189,7 +189,7 @@ namespace ThreeJs4Net
             // Marks the point with a red sphere of radius 50. When a direction is given, it also
             // adds a yellow arrow 1000 long. Both go into this maker's scene.
             var sphereGeo = new SphereGeometry(50, 32, 16, 0, 2 * Math.PI, 0, Math.PI);
-            var material = new MeshPhongMaterial() { color = ((uint)0xff0000) };
+            var material = new MeshPhongMaterial() { color = new Color((uint)0xff0000) };
             var sphere = new Mesh(sphereGeo, material);
             sphere.position.Copy(point);
             this.scene.Add(sphere);

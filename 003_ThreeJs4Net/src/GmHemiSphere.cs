@@ -52,9 +52,9 @@ namespace ThreeJs4Net
             {
                 // Profile points lie on a half circle in the XY plane; each one's Y value becomes
                 // the radius of a ring around the X axis.
-                double x = radius * Math.Cos(angle) + this.center.X;
+                double px = radius * Math.Cos(angle) + this.center.X;
                 double y = radius * Math.Sin(angle) + this.center.Y;
-                centers.Add(new Vector3(x, y, 0));
+                centers.Add(new Vector3(px, y, 0));
             }
             ListEx<ListEx<Vector3>> points = new ListEx<ListEx<Vector3>>();
             for (int i = 0; i < centers.Count; i++)

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using ThreeJs4Net;
+using Color = AlbeDor.MathLib.Color;
 
 namespace ThreeJs4Net
 {

@@ -392,7 +392,7 @@ namespace ThreeJs4Net
                 v.ApplyMatrix3(m3);
             });
         }
-        internal static void RenderPointsLine(this LcCanvasGlobal canvas, LcPaint paint, Vector2[] points, bool isClosed, Action<Vector2> pointTransform = null)
+        internal static void RenderPointsLine(this LcCanvasGlobal canvas, LcPaint paint, Vector2[] points, bool isClosed = false, Action<Vector2> pointTransform = null)
         {
             var cache = canvas.RenderCache.SetPaint(paint);
             // Closing is done by appending a copy of the first point to a new array, so the

@@ -466,10 +466,10 @@ namespace ThreeJs4Net
             double scale = System.Math.Pow(2.0, e - 128.0) / 255.0;
 
             // clamping to 65504, the maximum representable value in float16
-            destArray[destOffset + 0] = DataUtils.toHalfFloat(System.Math.Min(sourceArray[sourceOffset + 0] * scale, 65504));
-            destArray[destOffset + 1] = DataUtils.toHalfFloat(System.Math.Min(sourceArray[sourceOffset + 1] * scale, 65504));
-            destArray[destOffset + 2] = DataUtils.toHalfFloat(System.Math.Min(sourceArray[sourceOffset + 2] * scale, 65504));
-            destArray[destOffset + 3] = DataUtils.toHalfFloat(1);
+            destArray[destOffset + 0] = HalfUtils.toHalfFloat(System.Math.Min(sourceArray[sourceOffset + 0] * scale, 65504));
+            destArray[destOffset + 1] = HalfUtils.toHalfFloat(System.Math.Min(sourceArray[sourceOffset + 1] * scale, 65504));
+            destArray[destOffset + 2] = HalfUtils.toHalfFloat(System.Math.Min(sourceArray[sourceOffset + 2] * scale, 65504));
+            destArray[destOffset + 3] = HalfUtils.toHalfFloat(1);
         }
     }
 }

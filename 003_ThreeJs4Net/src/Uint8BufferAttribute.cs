@@ -11,7 +11,7 @@ namespace ThreeJs4Net
         /// <summary>
         /// Leaves the array null. Used by clone before Copy fills it.
         /// </summary>
-        public Uint8BufferAttribute() : base(null, 0, false) { }
+        public Uint8BufferAttribute() : base((byte[])null, 0, false) { }
         public Uint8BufferAttribute(int length, int itemSize, bool normalized = false) : base(new byte[length], itemSize, normalized)
         {
             uint8Array = (byte[])arrObj;

@@ -1,5 +1,4 @@
 using OpenTK.Graphics.OpenGL4;
-using ThreeJs4Net.Math;
 
 namespace ThreeJs4Net
 {

@@ -17,10 +17,11 @@ namespace ThreeJs4Net
             map = new JsObj<IUniform>();
             // Only uniforms the linker kept active are enumerated, so names optimised out of the
             // shader never get an entry.
-            var n = GL.GetProgramParameter(program, ProgramParameterName.ActiveUniforms);
+            GL.GetProgram(program, GetProgramParameterName.ActiveUniforms, out int n);
             for (var i = 0; i < n; ++i)
             {
-                var info = GL.GetActiveUniform(program, i);
+                var name = GL.GetActiveUniform(program, i, out int size, out ActiveUniformType type);
+                var info = new WebGLActiveInfo { name = name, size = size, type = (int)type };
                 var addr = GL.GetUniformLocation(program, info.name);
                 parseUniform(info, addr, this);
             }

@@ -14,7 +14,7 @@ namespace ThreeJs4Net
         /// Read once when the type is first used, so a GL context must already be current at that
         /// point.
         /// </summary>
-        public static readonly int maxBindingPoints = Convert.ToInt32(GL.GetParameter(GetPName.MaxUniformBufferBindings));
+        public static readonly int maxBindingPoints = GL.GetInteger(GetPName.MaxUniformBufferBindings);
 
         private WebGLInfo info;
         private WebGLCapabilities capabilities;
@@ -77,15 +77,15 @@ namespace ThreeJs4Net
             // since binding and dispose read it back.
             int bindingPointIndex = allocateBindingPointIndex();
             uniformsGroup.__bindingPointIndex = bindingPointIndex;
-            int buffer = GL.CreateBuffer();
+            int buffer = GL.GenBuffer();
             int size = uniformsGroup.__size;
             int usage = uniformsGroup.usage;
             GL.BindBuffer(BufferTarget.UniformBuffer, buffer);
             // Allocates uninitialised storage of the padded std140 size; contents are written
             // piecewise by updateBufferData.
-            GL.BufferData(BufferTarget.UniformBuffer, size, (Array)null, (BufferUsageHint)(usage));
+            GL.BufferData(BufferTarget.UniformBuffer, size, IntPtr.Zero, (BufferUsageHint)(usage));
             GL.BindBuffer(BufferTarget.UniformBuffer, 0);
-            GL.BindBufferBase(BufferTarget.UniformBuffer, bindingPointIndex, buffer);
+            GL.BindBufferBase(BufferRangeTarget.UniformBuffer, bindingPointIndex, buffer);
             return buffer;
         }
 
@@ -206,7 +206,7 @@ namespace ThreeJs4Net
                                 if (objVal is int || objVal is float)
                                 {
                                     uniform.__data[0] = objVal;
-                                    GL.BufferSubData(BufferTarget.UniformBuffer, offset + arrEleArrStartIndex, uniform.__data.byteSize(), uniform.__data as Array);
+                                    GL.BufferSubData(BufferTarget.UniformBuffer, (IntPtr)(offset + arrEleArrStartIndex), uniform.__data.byteSize(), (float[])uniform.__data);
                                 }
                                 else if (objVal is Matrix3)
                                 {
@@ -252,7 +252,7 @@ namespace ThreeJs4Net
                     }
                     // Writes the whole uniform's slot at the offset computed in
                     // prepareUniformsGroup.
-                    GL.BufferSubData(BufferTarget.UniformBuffer, offset, uniform.__data.byteSize(), uniform.__data as Array);
+                    GL.BufferSubData(BufferTarget.UniformBuffer, (IntPtr)offset, uniform.__data.byteSize(), (float[])uniform.__data);
                 }
             }
             GL.BindBuffer(BufferTarget.UniformBuffer, 0);

@@ -24,12 +24,12 @@ namespace AlbeDor.MathLib
         public int Length => Count;
 
         /// <summary>
-        /// Appends the items; returns the new length.
+        /// Appends the items; returns this list, so that calls chain.
         /// </summary>
-        public int Push(params T[] items)
+        public ListEx<T> Push(params T[] items)
         {
             AddRange(items);
-            return Count;
+            return this;
         }
 
         /// <summary>

@@ -143,6 +143,7 @@ namespace AlbeDor.MathLib
         None,
         Point2d,
         Line2d,
+        Line = Line2d,
         Rect2d,
         Arc2d,
         Circle2d,

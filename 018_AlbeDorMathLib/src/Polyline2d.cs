@@ -21,7 +21,7 @@ public class Polyline2d : Curve2d
     /// When it has exactly one (start, end) width pair per segment, ComputeBoundingBox uses these
     /// pairs to grow each segment's box.
     /// </summary>
-    public virtual List<(double, double)> LineWidths { get; set; } = new List<(double, double)>(); //绘制多段线的起始宽度，终止宽度
+    public virtual List<(double Start, double End)> LineWidths { get; set; } = new List<(double Start, double End)>(); //绘制多段线的起始宽度，终止宽度
     public bool IsRect => IsPLRect();
 
     [JsonIgnore]

@@ -13,5 +13,9 @@ namespace AlbeDor.MathLib
         Transparency=2,
         LineType=4,
         LineWeight=8,
+        MultiBlockData=16,
+        ByEntity=None,
+        ByBlockColor=Color,
+        ByBlockOpacity=Transparency,
     }
 }

@@ -15,7 +15,7 @@ namespace AlbeDor.MathLib
         {
         }
 
-        public Vector3(double x, double y, double z)
+        public Vector3(double x, double y, double z = 0)
         {
             X = x;
             Y = y;

@@ -87,7 +87,7 @@ namespace ThreeJs4Net.MassiveModeManager
         /// </summary>
         public VertexBuffers CreateBuffers(int vertexCapacity, int indexCapacity, HashSet<string> requiredAttributes)
         {
-            ThreeFrameworkCompat.ThrowIfDisposed(_disposed, nameof(BufferManager));
+            AlbeDor.Compatibility.FrameworkCompatibility.ThrowIfDisposed(_disposed, nameof(BufferManager));
 
             try
             {
@@ -129,7 +129,8 @@ namespace ThreeJs4Net.MassiveModeManager
         /// </summary>
         private void CreateBuffersDSA(int vertexCapacity, int indexCapacity, VertexBuffers buffers, HashSet<string> requiredAttributes)
         {
-            GL.CreateBuffers(requiredAttributes.Count + 1, out uint[] requiredBuffers);
+            var requiredBuffers = new uint[requiredAttributes.Count + 1];
+            GL.CreateBuffers(requiredBuffers.Length, requiredBuffers);
 
             int index = 0;
             buffers.Position = WrapperGLBufferDSA(requiredBuffers[index++], vertexCapacity, itemSize: 3, bufferTarget: (int)BufferTarget.ArrayBuffer);
@@ -152,7 +153,7 @@ namespace ThreeJs4Net.MassiveModeManager
             int size = GetSize(dataType);
             int usage = isIndexBuffer ? (int)BufferUsageHint.StreamDraw : (int)BufferUsageHint.StaticDraw;
             int byteLength = capacity * itemSize * size;
-            GL.NamedBufferData(buffer, (IntPtr)byteLength, IntPtr.Zero, (BufferUsageHint)usage);
+            GL.NamedBufferData((int)buffer, byteLength, IntPtr.Zero, (BufferUsageHint)usage);
             return new GLBufferWrapper(new GLBufferAttribute((int)buffer, dataType, itemSize, size, capacity) { usage = usage }, bufferTarget, isIndexBuffer);
         }
 
@@ -175,7 +176,7 @@ namespace ThreeJs4Net.MassiveModeManager
         /// </summary>
         public void MoveVertexData(VertexBuffers buffers, int fromOffset, int toOffset, int vertexCount)
         {
-            ThreeFrameworkCompat.ThrowIfDisposed(_disposed, nameof(BufferManager));
+            AlbeDor.Compatibility.FrameworkCompatibility.ThrowIfDisposed(_disposed, nameof(BufferManager));
 
             if (fromOffset == toOffset || vertexCount <= 0)
                 return;
@@ -291,9 +292,9 @@ namespace ThreeJs4Net.MassiveModeManager
             where TObject : Object3D, IGeometry, IMaterialObject
             where TMapping : ObjectMapping<TObject>
         {
-            ThreeFrameworkCompat.ThrowIfDisposed(_disposed, nameof(BufferManager));
-            ThreeFrameworkCompat.ThrowIfNull(buffers, nameof(buffers));
-            ThreeFrameworkCompat.ThrowIfNull(vertexRequests, nameof(vertexRequests));
+            AlbeDor.Compatibility.FrameworkCompatibility.ThrowIfDisposed(_disposed, nameof(BufferManager));
+            AlbeDor.Compatibility.FrameworkCompatibility.ThrowIfNull(buffers, nameof(buffers));
+            AlbeDor.Compatibility.FrameworkCompatibility.ThrowIfNull(vertexRequests, nameof(vertexRequests));
 
             if (vertexRequests.Count == 0)
                 return;
@@ -334,9 +335,9 @@ namespace ThreeJs4Net.MassiveModeManager
             where TObject : Object3D, IGeometry, IMaterialObject
             where TMapping : ObjectMapping<TObject>
         {
-            ThreeFrameworkCompat.ThrowIfDisposed(_disposed, nameof(BufferManager));
-            ThreeFrameworkCompat.ThrowIfNull(buffers, nameof(buffers));
-            ThreeFrameworkCompat.ThrowIfNull(massiveTagRequests, nameof(massiveTagRequests));
+            AlbeDor.Compatibility.FrameworkCompatibility.ThrowIfDisposed(_disposed, nameof(BufferManager));
+            AlbeDor.Compatibility.FrameworkCompatibility.ThrowIfNull(buffers, nameof(buffers));
+            AlbeDor.Compatibility.FrameworkCompatibility.ThrowIfNull(massiveTagRequests, nameof(massiveTagRequests));
 
             if (massiveTagRequests.Count == 0)
                 return;
@@ -394,9 +395,9 @@ namespace ThreeJs4Net.MassiveModeManager
         /// </summary>
         public void BatchReorganizeIndices(GLBufferWrapper indexBuffer, IReadOnlyList<IndexReorganizeOperation> operations, int totalIndexCount)
         {
-            ThreeFrameworkCompat.ThrowIfDisposed(_disposed, nameof(BufferManager));
-            ThreeFrameworkCompat.ThrowIfNull(indexBuffer, nameof(indexBuffer));
-            ThreeFrameworkCompat.ThrowIfNull(operations, nameof(operations));
+            AlbeDor.Compatibility.FrameworkCompatibility.ThrowIfDisposed(_disposed, nameof(BufferManager));
+            AlbeDor.Compatibility.FrameworkCompatibility.ThrowIfNull(indexBuffer, nameof(indexBuffer));
+            AlbeDor.Compatibility.FrameworkCompatibility.ThrowIfNull(operations, nameof(operations));
 
             if (operations.Count == 0 || totalIndexCount <= 0)
                 return;
@@ -464,8 +465,8 @@ namespace ThreeJs4Net.MassiveModeManager
         /// </summary>
         public void ExpandIndexBuffer(VertexBuffers buffers, int newIndexCapacity)
         {
-            ThreeFrameworkCompat.ThrowIfDisposed(_disposed, nameof(BufferManager));
-            ThreeFrameworkCompat.ThrowIfNull(buffers, nameof(buffers));
+            AlbeDor.Compatibility.FrameworkCompatibility.ThrowIfDisposed(_disposed, nameof(BufferManager));
+            AlbeDor.Compatibility.FrameworkCompatibility.ThrowIfNull(buffers, nameof(buffers));
 
             if (buffers.Index == null)
             {
@@ -554,13 +555,13 @@ namespace ThreeJs4Net.MassiveModeManager
             int byteRegionOffset = offset * size;
             int byteRegionLength = length * size;
 
-            var flags = MapBufferAccessMask.MapReadBit | MapBufferAccessMask.MapWriteBit;
+            var flags = BufferAccessMask.MapReadBit | BufferAccessMask.MapWriteBit;
 
             var gramBufferID = (uint)bufferWrapper.GLBufferObject;
 
             // Map the specified region directly
             IntPtr mappedPtr = GL.MapNamedBufferRange(gramBufferID,
-                (IntPtr)byteRegionOffset, (IntPtr)byteRegionLength, flags);
+                (IntPtr)byteRegionOffset, byteRegionLength, flags);
 
             if (mappedPtr != IntPtr.Zero)
             {

@@ -21,7 +21,7 @@ namespace ThreeJs4Net.MassiveModeManager
         /// Index buffers get STREAM_DRAW and vertex buffers STATIC_DRAW. The same hint is used when
         /// the buffer is created and when it grows.
         /// </summary>
-        public int BufferUsge { get { return IsIndexBuffer ? GL.STREAM_DRAW : GL.STATIC_DRAW; } }
+        public int BufferUsge { get { return IsIndexBuffer ? (int)BufferUsageHint.StreamDraw : (int)BufferUsageHint.StaticDraw; } }
 
         /// <summary>
         /// 直接使用已有的 GLBufferAttribute（用于兼容现有代码）
@@ -44,13 +44,13 @@ namespace ThreeJs4Net.MassiveModeManager
         /// </summary>
         /// <param name="capacity">容量（顶点或索引数量）</param>
         /// <param name="itemSize">每项的分量数（顶点通常为3，索引为1）</param>
-        /// <param name="bufferType">缓冲类型：ARRAY_BUFFER 或 ELEMENT_ARRAY_BUFFER</param>
+        /// <param name="bufferTarget">缓冲类型：ARRAY_BUFFER 或 ELEMENT_ARRAY_BUFFER</param>
         /// <param name="dataType">数据类型：FLOAT 或 UNSIGNED_INT</param>
-        public GLBufferWrapper(int capacity, int itemSize, int bufferType, int dataType = GL.FLOAT, bool isIndexBuffer = false)
+        public GLBufferWrapper(int capacity, int itemSize, int bufferTarget, int dataType = (int)VertexAttribPointerType.Float, bool isIndexBuffer = false)
         {
             SupportDSA = false;
 
-            BufferType = bufferType;
+            BufferType = bufferTarget;
             IsIndexBuffer = isIndexBuffer;
             
             int size = GetSize(dataType);
@@ -63,10 +63,10 @@ namespace ThreeJs4Net.MassiveModeManager
             // The current binding is saved here and restored after the upload, so creating a
             // buffer leaves the caller's binding unchanged. Any target other than ARRAY_BUFFER is
             // treated as the element array binding.
-            int currentBuffer = GL.GetInteger(BufferType == GL.ARRAY_BUFFER ? GL.ARRAY_BUFFER_BINDING : GL.ELEMENT_ARRAY_BUFFER_BINDING);
-            GL.BindBuffer(bufferType, buffer);
-            GL.BufferData < byte > (bufferType, bytes, buttferBytes, BufferUsge);
-            GL.BindBuffer(bufferType, currentBuffer);
+            int currentBuffer = GL.GetInteger(BufferType == (int)BufferTarget.ArrayBuffer ? GetPName.ArrayBufferBinding : GetPName.ElementArrayBufferBinding);
+            GL.BindBuffer((BufferTarget)bufferTarget, buffer);
+            GL.BufferData<byte>((BufferTarget)bufferTarget, bytes, buttferBytes, (BufferUsageHint)BufferUsge);
+            GL.BindBuffer((BufferTarget)bufferTarget, currentBuffer);
             // 创建属性对象
             GLAttribute = new GLBufferAttribute(buffer, dataType, itemSize, size, capacity);
             GLAttribute.usage = BufferUsge;
@@ -78,12 +78,12 @@ namespace ThreeJs4Net.MassiveModeManager
             int size = 4;
             switch (dataType)
             {
-                case GL.BYTE:
-                case GL.UNSIGNED_BYTE:
+                case (int)VertexAttribPointerType.Byte:
+                case (int)VertexAttribPointerType.UnsignedByte:
                     size = 1; 
                     break;
-                case GL.SHORT:
-                case GL.UNSIGNED_SHORT:
+                case (int)VertexAttribPointerType.Short:
+                case (int)VertexAttribPointerType.UnsignedShort:
                     size = 2; 
                     break;
                 default: 
@@ -108,12 +108,12 @@ namespace ThreeJs4Net.MassiveModeManager
 
             // INVALIDATE_RANGE lets the driver discard the old contents of the range, so the
             // callback must write every element of the span.
-            int bufferAccess = GL.MAP_WRITE_BIT | GL.MAP_INVALIDATE_RANGE_BIT;
+            int bufferAccess = (int)(BufferAccessMask.MapWriteBit | BufferAccessMask.MapInvalidateRangeBit);
 
-            int current = GL.GetInteger(BufferType == GL.ARRAY_BUFFER ? GL.ARRAY_BUFFER_BINDING : GL.ELEMENT_ARRAY_BUFFER_BINDING);
-            GL.BindBuffer(BufferType, GLAttribute.buffer);
+            int current = GL.GetInteger(BufferType == (int)BufferTarget.ArrayBuffer ? GetPName.ArrayBufferBinding : GetPName.ElementArrayBufferBinding);
+            GL.BindBuffer((BufferTarget)BufferType, GLAttribute.buffer);
 
-            IntPtr ptr = (IntPtr)GL.MapBufferRange(BufferType, byteOffset, (IntPtr)byteLength, bufferAccess);
+            IntPtr ptr = (IntPtr)GL.MapBufferRange((BufferTarget)BufferType, (IntPtr)byteOffset, (IntPtr)byteLength, (BufferAccessMask)bufferAccess);
             // If mapping fails, the callback is skipped and no exception reaches the caller.
             if (ptr != IntPtr.Zero)
             {
@@ -128,10 +128,10 @@ namespace ThreeJs4Net.MassiveModeManager
                 {
                     // The unmap sits in finally so the buffer is unmapped even if the callback
                     // throws. A buffer that stays mapped cannot be used for drawing.
-                    GL.UnmapBuffer(BufferType);
+                    GL.UnmapBuffer((BufferTarget)BufferType);
                 }
             }
-            GL.BindBuffer(BufferType, current);
+            GL.BindBuffer((BufferTarget)BufferType, current);
             GLAttribute.needsUpdate = true;
         }
 
@@ -143,11 +143,11 @@ namespace ThreeJs4Net.MassiveModeManager
             int byteOffset = offset * 4;
             int byteLength = length * 4;
 
-            int bufferAccess = GL.MAP_WRITE_BIT | GL.MAP_INVALIDATE_RANGE_BIT;
-            int current = GL.GetInteger(BufferType == GL.ARRAY_BUFFER ? GL.ARRAY_BUFFER_BINDING : GL.ELEMENT_ARRAY_BUFFER_BINDING);
-            GL.BindBuffer(BufferType, GLAttribute.buffer);
+            int bufferAccess = (int)(BufferAccessMask.MapWriteBit | BufferAccessMask.MapInvalidateRangeBit);
+            int current = GL.GetInteger(BufferType == (int)BufferTarget.ArrayBuffer ? GetPName.ArrayBufferBinding : GetPName.ElementArrayBufferBinding);
+            GL.BindBuffer((BufferTarget)BufferType, GLAttribute.buffer);
 
-            IntPtr ptr = (IntPtr)GL.MapBufferRange(BufferType, byteOffset, (IntPtr)byteLength, bufferAccess);
+            IntPtr ptr = (IntPtr)GL.MapBufferRange((BufferTarget)BufferType, (IntPtr)byteOffset, (IntPtr)byteLength, (BufferAccessMask)bufferAccess);
             if (ptr != IntPtr.Zero)
             {
                 try
@@ -159,10 +159,10 @@ namespace ThreeJs4Net.MassiveModeManager
                 }
                 finally
                 {
-                    GL.UnmapBuffer(BufferType);
+                    GL.UnmapBuffer((BufferTarget)BufferType);
                 }
             }
-            GL.BindBuffer(BufferType, current);
+            GL.BindBuffer((BufferTarget)BufferType, current);
             GLAttribute.needsUpdate = true;
         }
 
@@ -185,21 +185,21 @@ namespace ThreeJs4Net.MassiveModeManager
             int newBuffer = 0;
             if (SupportDSA)
             {
-                GL.CreateBuffers(1, out uint[] bufferObjects1);
-                newBuffer = (int)bufferObjects1[0];
+                GL.CreateBuffers(1, out uint bufferObject1);
+                newBuffer = (int)bufferObject1;
                 // A null data pointer leaves the contents undefined. Only the first oldSize bytes
                 // get defined data, from the copy.
-                GL.NamedBufferData(bufferObjects1[0], (IntPtr)newBufferSize, IntPtr.Zero, BufferUsge);
+                GL.NamedBufferData(newBuffer, newBufferSize, IntPtr.Zero, (BufferUsageHint)BufferUsge);
                 CopyBufferData(oldBuffer, newBuffer, 0, 0, oldSize);
             }
             else
             {
                 newBuffer = GL.GenBuffer();
-                int currentBuffer = GL.GetInteger(BufferType == GL.ARRAY_BUFFER ? GL.ARRAY_BUFFER_BINDING:GL.ELEMENT_ARRAY_BUFFER_BINDING);
-                GL.BindBuffer(BufferType, newBuffer);
+                int currentBuffer = GL.GetInteger(BufferType == (int)BufferTarget.ArrayBuffer ? GetPName.ArrayBufferBinding : GetPName.ElementArrayBufferBinding);
+                GL.BindBuffer((BufferTarget)BufferType, newBuffer);
                 // This path zero-fills the whole new buffer before the old bytes are copied in.
-                GL.BufferData < byte > (BufferType, newBufferSize, new byte[newBufferSize], BufferUsge);
-                GL.BindBuffer(BufferType, currentBuffer);
+                GL.BufferData<byte>((BufferTarget)BufferType, newBufferSize, new byte[newBufferSize], (BufferUsageHint)BufferUsge);
+                GL.BindBuffer((BufferTarget)BufferType, currentBuffer);
                 
                 CopyBufferData(oldBuffer, newBuffer, 0, 0, oldSize);
             }
@@ -221,20 +221,20 @@ namespace ThreeJs4Net.MassiveModeManager
             nint size)
         {
             // 绑定到复制缓冲区
-            GL.BindBuffer(36662, readBuffer);
-            GL.BindBuffer(36663, writeBuffer);
+            GL.BindBuffer(BufferTarget.CopyReadBuffer, readBuffer);
+            GL.BindBuffer(BufferTarget.CopyWriteBuffer, writeBuffer);
             // 执行复制
             GL.CopyBufferSubData(
-                36662,
-                36663,
-                readOffset,
-                writeOffset,
-                size
+                BufferTarget.CopyReadBuffer,
+                BufferTarget.CopyWriteBuffer,
+                (IntPtr)readOffset,
+                (IntPtr)writeOffset,
+                (IntPtr)size
             );
 
             // 解绑
-            GL.BindBuffer(36662, 0);
-            GL.BindBuffer(36663, 0);
+            GL.BindBuffer(BufferTarget.CopyReadBuffer, 0);
+            GL.BindBuffer(BufferTarget.CopyWriteBuffer, 0);
         }
 
         public void Dispose()

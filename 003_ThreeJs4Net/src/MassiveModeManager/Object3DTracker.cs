@@ -92,8 +92,8 @@ namespace ThreeJs4Net.MassiveModeManager
         /// </summary>
         public void RegisterObject(Object3D obj, ObjectTrackingStrategy? customStrategy = null)
         {
-            ThreeFrameworkCompat.ThrowIfDisposed(_disposed, nameof(Object3DTracker));
-            ThreeFrameworkCompat.ThrowIfNull(obj, nameof(obj));
+            AlbeDor.Compatibility.FrameworkCompatibility.ThrowIfDisposed(_disposed, nameof(Object3DTracker));
+            AlbeDor.Compatibility.FrameworkCompatibility.ThrowIfNull(obj, nameof(obj));
 
             // Registering an object twice does nothing: no second listener, no double count, no
             // second event.

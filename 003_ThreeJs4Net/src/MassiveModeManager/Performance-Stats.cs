@@ -44,7 +44,7 @@ namespace ThreeJs4Net.MassiveModeManager
         public DateTime LastUpdateTime { get; set; } = DateTime.Now;
     }
 
-    public static class RangeExt
+    internal static class RangeExt
     {
         /// <summary>
         /// End minus start; 2..5 gives 3. Both ends are read as offsets from the start, so this

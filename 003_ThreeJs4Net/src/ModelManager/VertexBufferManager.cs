@@ -16,9 +16,9 @@ namespace ThreeJs4Net.ModelManager
         public VertexBufferManager(int vertexCount)
         {
             // Positions and normals take three floats per vertex, four bytes each; UVs take two.
-            Postion = new GLBufferAttribute(BufferTarget.ArrayBuffer, VertexAttribPointerType.Float, 3, 4, vertexCount);
-            Normal = new GLBufferAttribute(BufferTarget.ArrayBuffer, VertexAttribPointerType.Float, 3, 4, vertexCount);
-            UV = new GLBufferAttribute(BufferTarget.ArrayBuffer, VertexAttribPointerType.Float, 2, 4, vertexCount);
+            Postion = new GLBufferAttribute((int)BufferTarget.ArrayBuffer, (int)VertexAttribPointerType.Float, 3, 4, vertexCount);
+            Normal = new GLBufferAttribute((int)BufferTarget.ArrayBuffer, (int)VertexAttribPointerType.Float, 3, 4, vertexCount);
+            UV = new GLBufferAttribute((int)BufferTarget.ArrayBuffer, (int)VertexAttribPointerType.Float, 2, 4, vertexCount);
         }
     }
 }

@@ -29,13 +29,13 @@ namespace ThreeJs4Net.bvh
         {
             int offset = _byteOffset + index * 4;
             // Elements are always read as little-endian regardless of platform byte order.
-            return ThreeFrameworkCompat.ReadSingleLittleEndian(_buffer.AsSpan(offset, 4));
+            return AlbeDor.Compatibility.FrameworkCompatibility.ReadSingleLittleEndian(_buffer.AsSpan(offset, 4));
         }
 
         protected override void SetElement(int index, float value)
         {
             int offset = _byteOffset + index * 4;
-            ThreeFrameworkCompat.WriteSingleLittleEndian(_buffer.AsSpan(offset, 4), value);
+            AlbeDor.Compatibility.FrameworkCompatibility.WriteSingleLittleEndian(_buffer.AsSpan(offset, 4), value);
         }
 
         #endregion 索引器和核心访问方法

@@ -29,13 +29,13 @@ namespace ThreeJs4Net.bvh
         {
             int offset = _byteOffset + index * 8;
             // Elements are always read as little-endian regardless of platform byte order.
-            return ThreeFrameworkCompat.ReadDoubleLittleEndian(_buffer.AsSpan(offset, 8));
+            return AlbeDor.Compatibility.FrameworkCompatibility.ReadDoubleLittleEndian(_buffer.AsSpan(offset, 8));
         }
 
         protected override void SetElement(int index, double value)
         {
             int offset = _byteOffset + index * 8;
-            ThreeFrameworkCompat.WriteDoubleLittleEndian(_buffer.AsSpan(offset, 8), value);
+            AlbeDor.Compatibility.FrameworkCompatibility.WriteDoubleLittleEndian(_buffer.AsSpan(offset, 8), value);
         }
 
         #endregion 索引器和核心访问方法

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using AlbeDor.MathLib;
 using static ThreeJs4Net.bvh.ThreeMeshBVH;
-using static ThreeJs4Net.cores.Raycaster;
+using static ThreeJs4Net.Raycaster;
 
 
 namespace ThreeJs4Net.bvh

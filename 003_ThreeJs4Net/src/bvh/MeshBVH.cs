@@ -956,7 +956,7 @@ namespace ThreeJs4Net.bvh
         /// <summary>
         /// Get root ranges as triangle ranges.
         /// </summary>
-        public override PrimitiveRange[] GetRootRanges((int Start, int Count)? range = null)
+        public override PrimitiveRange[] GetRootRanges((int, int)? range = null)
         {
             return base.GetRootRanges(range);
         }

@@ -39,7 +39,7 @@ namespace ThreeJs4Net.bvh
             Objects = new List<Object3D>(objectSet);
             // Enough bits to hold any object index in the low part of a composite id; 5 objects
             // give ceil(log2 5) = 3 bits and mask 0b111.
-            IdBits = (int)Math.Ceiling(ThreeFrameworkCompat.Log2(Objects.Count));
+            IdBits = (int)Math.Ceiling(AlbeDor.Compatibility.FrameworkCompatibility.Log2(Objects.Count));
             IdMask = ConstructIdMask(IdBits);
             // The buffer length has to match what FillPrimitiveBuffer writes, so both use the same
             // IncludeInstances test.
@@ -81,7 +81,7 @@ namespace ThreeJs4Net.bvh
             targetBuffer[writeOffset + 5] = boxTarget.Max.Z;
         }
 
-        public override PrimitiveRange[] GetRootRanges((int start, int count)? range = null)
+        public override PrimitiveRange[] GetRootRanges((int, int)? range = null)
         {
             // All primitives sit under one root; the range argument is not used.
             return new[] { PrimitiveRange.Create(0, PrimitiveBuffer.Length)  };
@@ -96,7 +96,7 @@ namespace ThreeJs4Net.bvh
                 BoundsTraverseOrder = callbacks.BoundsTraverseOrder,
                 IntersectsBounds = callbacks.IntersectsBounds,
                 IntersectsObject = callbacks.IntersectsObject,
-                IntersectsPrimitive = null,
+                IntersectsPrimitive = callbacks.IntersectsObject == null ? null : (o, i, c, d) => callbacks.IntersectsObject((Object3D)o, i, c, d),
                 ScratchPrimitive = null,
                 Iterate = IterateOverObjects
             };
@@ -357,14 +357,14 @@ namespace ThreeJs4Net.bvh
             int idMask = objBvh.IdMask;
             int idBits = objBvh.IdBits;
             // Callbacks of any other delegate type are skipped without error.
-            var cb = callback as Action<Object3D, int>;
+            var cb = callback as Action<object, int, bool, int>;
             for (int i = offset, e = count + offset; i < e; i++)
             {
                 uint compositeId = primitiveBuffer[i];
                 int objId = (int)GetObjectId((int)compositeId, idMask);
                 int instanceId = (int)GetInstanceId((int)compositeId, idBits, idMask);
                 Object3D obj = objects[objId];
-                if (cb != null) cb(obj, instanceId);
+                if (cb != null) cb(obj, instanceId, contained, depth);
             }
             // Returning false keeps the traversal going after every leaf.
             return false;

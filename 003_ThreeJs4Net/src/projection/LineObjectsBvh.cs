@@ -28,7 +28,7 @@ public class LineObjectsBVH : BVH
         Init(options);
     }
 
-    public override PrimitiveRange[] GetRootRanges((int Offset, int Count)? range = null)
+    public override PrimitiveRange[] GetRootRanges((int, int)? range = null)
     {
         return new[]
         {

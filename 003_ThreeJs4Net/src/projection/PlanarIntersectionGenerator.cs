@@ -97,7 +97,7 @@ namespace ThreeJs4Net.projection
             var g = new BufferGeometry();
             // Six floats per segment, three per vertex, so the vertex count is edgesList.Count /
             // 3.
-            var f = new Float32BufferAttribute2(edgesList.ToArray(), 3, true);
+            var f = new Float32BufferAttribute(edgesList.ToArray(), 3, true);
             g.setAttribute("position", f, false);
             return g;
         }

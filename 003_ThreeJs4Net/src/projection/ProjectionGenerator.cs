@@ -457,7 +457,7 @@ public class ProjectionGenerator
         var geometry = solid.Geometry;
         if (geometry == null)
         {
-            solid.CreateMesh(ModelLOD.Normal);
+            solid.CreateMesh(ModelLOD.Middle);
             geometry = solid.Geometry;
         }
 

@@ -147,11 +147,11 @@ namespace ThreeJs4Net.projection
         }
 
         /// <summary>
-        /// Turns sorted, merged [0,1] overlap ranges into segments of the line: with invert the
+        /// Turns sorted, merged [0,1] overlap ranges into segments of the line: with isHidden the
         /// overlaps themselves, otherwise the gaps between them. Returns how many arrays were
         /// appended to target.
         /// </summary>
-        public static int OverlapsToLines(Line3d line, List<(double start, double end)> overlaps, bool invert, List<double[]> target)
+        public static int OverlapsToLines(Line3d line, List<(double start, double end)> overlaps, bool isHidden, List<double[]> target)
         {
             var ctx = GetContext();
             var lineTarget = ctx.TempLine;
@@ -160,7 +160,7 @@ namespace ThreeJs4Net.projection
             {
                 // With no overlaps the inverted result is empty and the plain result is the whole
                 // line.
-                if (invert) return 0;
+                if (isHidden) return 0;
                 lineTarget.Start.Copy(line.Start);
                 lineTarget.End.Copy(line.End);
                 target.Add(new double[] { lineTarget.Start.X, lineTarget.Start.Y, lineTarget.Start.Z, lineTarget.End.X, lineTarget.End.Y, lineTarget.End.Z });
@@ -170,7 +170,7 @@ namespace ThreeJs4Net.projection
             // Boundary pairs [start, end] of the segments to emit.
             List<(double start, double end)> boundaryPairs;
 
-            if (invert)
+            if (isHidden)
             {
                 boundaryPairs = overlaps;
             }
@@ -457,8 +457,8 @@ namespace ThreeJs4Net.projection
             double v0Dot = Math.Sqrt(v0.X * v0.X + v0.Y * v0.Y + v0.Z * v0.Z) / invLen;
             double v1Dot = Math.Sqrt(v1.X * v1.X + v1.Y * v1.Y + v1.Z * v1.Z) / invLen;
 
-            v0Dot = ThreeFrameworkCompat.Clamp(v0Dot, 0, 1);
-            v1Dot = ThreeFrameworkCompat.Clamp(v1Dot, 0, 1);
+            v0Dot = AlbeDor.Compatibility.FrameworkCompatibility.Clamp(v0Dot, 0, 1);
+            v1Dot = AlbeDor.Compatibility.FrameworkCompatibility.Clamp(v1Dot, 0, 1);
 
             if (Math.Abs(v0Dot - v1Dot) <= EPSILON)
             {

@@ -134,6 +134,25 @@ internal static class FrameworkCompatibility {
             throw new ArgumentNullException(parameterName);
     }
 
+    internal static void ThrowIfDisposed(bool disposed, string objectName) {
+        if (disposed)
+            throw new ObjectDisposedException(objectName);
+    }
+
+    internal static double ReadDoubleLittleEndian(ReadOnlySpan<byte> source)
+        => BitConverter.Int64BitsToDouble(System.Buffers.Binary.BinaryPrimitives.ReadInt64LittleEndian(source));
+
+    internal static void WriteDoubleLittleEndian(Span<byte> destination, double value)
+        => System.Buffers.Binary.BinaryPrimitives.WriteInt64LittleEndian(destination, BitConverter.DoubleToInt64Bits(value));
+
+    internal static unsafe float ReadSingleLittleEndian(ReadOnlySpan<byte> source) {
+        int bits = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(source);
+        return *(float*)&bits;
+    }
+
+    internal static unsafe void WriteSingleLittleEndian(Span<byte> destination, float value)
+        => System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(destination, *(int*)&value);
+
     internal static async Task WriteAllTextAsync(string path, string contents) {
         // Writes UTF-8 without a byte order mark and replaces any existing file.
         using var writer = new StreamWriter(path, append: false, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));

@@ -1,0 +1,58 @@
+using System.Linq;
+using AlbeDor.MathLib;
+using ThreeJs4Net;
+using ThreeJs4Net.projection;
+using Xunit;
+
+namespace ThreeJs4Net.Tests
+{
+    public class ProjectionTests
+    {
+        /// <summary>An axis-aligned box from (0,0,0) to (sx,sy,sz), outward-facing triangles.</summary>
+        private static BufferGeometry Box(double sx, double sy, double sz)
+        {
+            var p = new double[]
+            {
+                0, 0, 0, sx, 0, 0, sx, sy, 0, 0, sy, 0,
+                0, 0, sz, sx, 0, sz, sx, sy, sz, 0, sy, sz,
+            };
+            var index = new[]
+            {
+                0, 2, 1, 0, 3, 2, // z = 0
+                4, 5, 6, 4, 6, 7, // z = sz
+                0, 1, 5, 0, 5, 4, // y = 0
+                3, 7, 6, 3, 6, 2, // y = sy
+                0, 4, 7, 0, 7, 3, // x = 0
+                1, 2, 6, 1, 6, 5, // x = sx
+            };
+            var g = new BufferGeometry();
+            g.setAttribute("position", new Float32BufferAttribute(p, 3));
+            g.setIndex(index);
+            return g;
+        }
+
+        [Fact]
+        public void BoxProjectsToItsRectangularOutline()
+        {
+            var result = new ProjectionGenerator().Generate(Box(4, 2, 3));
+
+            var lines = result.VisibleEdges.GetLineGeometry();
+            var pos = lines.attributes.position;
+            Assert.NotNull(pos);
+            Assert.True(pos.count >= 8);
+
+            // Every visible segment lies on the outline of the 4 x 3 footprint (x in 0..4, z in 0..3).
+            var box = new Box2();
+            for (int i = 0; i < pos.count; i++)
+            {
+                double x = pos.getX(i), z = pos.getZ(i);
+                Assert.True(x > -1e-6 && x < 4 + 1e-6 && z > -1e-6 && z < 3 + 1e-6, $"({x}, {z}) is outside the box");
+                bool onBorder = System.Math.Abs(x) < 1e-6 || System.Math.Abs(x - 4) < 1e-6 || System.Math.Abs(z) < 1e-6 || System.Math.Abs(z - 3) < 1e-6;
+                Assert.True(onBorder, $"({x}, {z}) is inside the outline");
+                box.ExpandByPoint(new Vector2(x, z));
+            }
+            Assert.Equal(4, box.Width, 6);
+            Assert.Equal(3, box.Height, 6);
+        }
+    }
+}
