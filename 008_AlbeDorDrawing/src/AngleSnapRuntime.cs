@@ -30,7 +30,7 @@ namespace AlbeDor.Drawing
             // When there is no input point, snapAngle stays NaN and snapP stays null.
             if (vprotRt == null || InputP == null) return;
             var mouseAngle = (mousePoint-InputP).Normalize().Angle();
-            var step = RadianExt.D2r(15);
+            var step = MathEx.DegToRad(15);
             var  d = Round((mouseAngle )/step);
             snapAngle= step*d;
             var snapEnd = new Vector2(1, 0).RotateAround(new Vector2(), snapAngle);

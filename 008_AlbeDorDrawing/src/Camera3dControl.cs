@@ -125,7 +125,8 @@ namespace AlbeDor.Drawing
         public Vector2 ConvertScrToDraw(Vector2 point, Vector2 target = null)
         {
             var vector2 = ConvertScrToNDC(point);
-            var raycaster = new Raycaster().setFromCamera(vector2, camera);
+            var raycaster = new Raycaster();
+            raycaster.setFromCamera(vector2, camera);
             var ray = raycaster.ray;
             var pos = ray.IntersectPlane(plane);
             // A ray parallel to or pointing away from the plane misses it; the reversed ray is

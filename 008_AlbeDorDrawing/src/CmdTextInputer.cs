@@ -68,7 +68,7 @@ namespace AlbeDor.Drawing
         protected override void OnInputBoxKeyDown(KeyEventRuntime e)
         {
             base.OnInputBoxKeyDown(e);
-            if (e.KeyCode == (int)LcKeyCodes.Return || e.KeyCode == (int)LcKeyCodes.SpaceBar)
+            if (e.KeyCode == (int)LcKey.Enter || e.KeyCode == (int)LcKey.Space)
             {
                 string result1 = commandCtrl.GetInputText().Trim();
                 commandCtrl.SetInputText(string.Empty);
@@ -82,7 +82,7 @@ namespace AlbeDor.Drawing
         protected override void OnViewportKeyDown(KeyEventRuntime e)
         {
             base.OnViewportKeyDown(e);
-            if (e.KeyCode == (int)LcKeyCodes.Return || e.KeyCode == (int)LcKeyCodes.SpaceBar)
+            if (e.KeyCode == (int)LcKey.Enter || e.KeyCode == (int)LcKey.Space)
             {
                 // If the command box holds text, its own handler supplies the value; returning
                 // here avoids finishing twice with the dynamic input value.

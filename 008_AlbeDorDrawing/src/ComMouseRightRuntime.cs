@@ -68,7 +68,7 @@ namespace AlbeDor.Drawing
                             if (comPar != null)
                             {
                                 var vr = selectEles.OfType<LcViewRef>().FirstOrDefault();
-                                if (vr != null && VpRt.EditStatus == ViewportEditStatus.Idle)
+                                if (vr != null && VpRt.EditStatus == ViewportEditStatus.None)
                                 {
                                     var parent = comPar as LcElement;
                                     var par1 = parent.RtAction as ElementAction;

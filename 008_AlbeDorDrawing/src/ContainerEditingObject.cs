@@ -2,7 +2,6 @@ using AlbeDor.Core;
 using AlbeDor.MathLib;
 using System;
 using System.Linq;
-using static AlbeDor.Core.IdleActionComponent;
 
 namespace AlbeDor.Drawing
 {
@@ -72,7 +71,7 @@ namespace AlbeDor.Drawing
                     cloneE.Host.Copy(cloneE);
                     cloneE.Host.DirtyType = DirtyType.Geometry;
                     cloneE.Host.ResetBoundingBox();
-                    cloneE.Host.OnPropertyChangedAfter("");
+                    cloneE.Host.OnPropertyChangedAfter("", null, null);
                 }//新增的对象
                 else
                 {

@@ -71,7 +71,7 @@ namespace AlbeDor.Drawing
             {
                 return;
             }
-            if (e.Type == ObjectChangeType.Add)
+            if (e.Type == ObjectChangeType.Insert)
             {
                 FindEditDrawings(ele, out var func, out var documents);
                 if (func != null && documents != null && documents.Length != 0)

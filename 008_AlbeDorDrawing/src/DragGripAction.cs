@@ -40,7 +40,7 @@ namespace AlbeDor.Drawing
             base.StartAction();
             ((vportRt.DocEditor as DrawingEditRuntime).EidtorControl as IDrawingEditControl).AttachProcessKeyDown(KeyDown);
 
-            vportRt.Control.AttachEvents(MouseEvent: MouseEvent);
+            vportRt.Control.AttachEvents(mouseEvent: MouseEvent);
         }
 
 
@@ -54,7 +54,7 @@ namespace AlbeDor.Drawing
                 vportRt.SelectedGrips = null;
 
                 ((vportRt.DocEditor as DrawingEditRuntime).EidtorControl as IDrawingEditControl).DetachProcessKeyDown(KeyDown);
-                vportRt.Control.DetachEvents(MouseEvent: MouseEvent);
+                vportRt.Control.DetachEvents(mouseEvent: MouseEvent);
 
                 base.EndAction();
             }

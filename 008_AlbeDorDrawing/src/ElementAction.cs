@@ -1,7 +1,6 @@
 using AlbeDor.Core;
 using AlbeDor.Core.Elements;
 using AlbeDor.MathLib;
-using AlbeDor.Model;
 using AlbeDor.RenderUtils;
 using AlbeDor.Runtime;
 using System;
@@ -199,7 +198,7 @@ namespace AlbeDor.Drawing
             };
         }
 
-        public static LcPaint GetPaint(AlbeDor.Runtime.DocumentRuntime docRt,uint color,int alpha, string lineType,double lineScale, bool isStorke, RenderByBlockEnum byBlockState=RenderByBlockEnum.None)
+        public static LcPaint GetPaint(AlbeDor.Runtime.DocumentRuntime docRt,uint color,int alpha, string lineType,double lineScale, bool isStorke = true, RenderByBlockEnum byBlockState=RenderByBlockEnum.None)
         {
             char split = '@';
             // The key joins every pen input with '@' so equal inputs share one cached pen; a null
@@ -427,7 +426,7 @@ namespace AlbeDor.Drawing
         }
         #endregion
         #region 交互步骤
-        public LcCreateStep SetCurStep(LcCreateMethod method, int stepIdx)
+        public LcCreateStep SetCurStep(LcCreateMethod method, int stepIdx = 0)
         {
             commandCtrl.SetCurStep(method.Steps[stepIdx]);
             return method.Steps[stepIdx];
@@ -550,7 +549,7 @@ namespace AlbeDor.Drawing
             if (snapSetting.ObjectOn)
             {
                 List<Vector2> perPoints = new List<Vector2>();
-                if (snapSetting.PointType.Has(SnapPointType.NearestPer) || snapSetting.PointType.Has(SnapPointType.PerpExt))
+                if (snapSetting.PointType.Has(SnapPointType.NearestPer) || snapSetting.PointType.Has(SnapPointType.PerpendicularAndExtension))
                     perPoints = GetPerPoints(matrix3);
 
                 Dictionary<Curve2d, (SnapPointType, Vector2)> adaptResult = new Dictionary<Curve2d, (SnapPointType, Vector2)>();
@@ -609,7 +608,7 @@ namespace AlbeDor.Drawing
         /// <param name="startPoint"></param>
         /// <param name="endPoint"></param>
         /// <param name="hight"></param>
-        public static AlbeDor.MathLib.Polygon2d CreateTriangle(Vector2 startPoint, Vector2 endPoint, double hight, bool reverse)
+        public static AlbeDor.MathLib.Polygon2d CreateTriangle(Vector2 startPoint, Vector2 endPoint, double hight, bool reverse = false)
         {
             Vector2[] vertices = new Vector2[3];
             // The tip is always the third vertex; the base sits hight away from it, and its

@@ -127,7 +127,7 @@ namespace AlbeDor.Drawing
         {
             base.OnInputBoxKeyDown(e);
 
-            if (e.KeyCode == (int)LcKeyCodes.Return || e.KeyCode == (int)LcKeyCodes.SpaceBar)
+            if (e.KeyCode == (int)LcKey.Enter || e.KeyCode == (int)LcKey.Space)
             {
                 string result1 = commandCtrl.GetInputText().Trim();
                 commandCtrl.SetInputText(string.Empty);

@@ -128,11 +128,11 @@ namespace AlbeDor.Drawing
         {
             // Escape, Return and Space pressed in the viewport are forwarded to the command box
             // handler, so finishing works without focusing the box.
-            if (e.KeyCode == (int)LcKeyCodes.Escape || e.KeyCode == (int)LcKeyCodes.Return || e.KeyCode == (int)LcKeyCodes.SpaceBar)
+            if (e.KeyCode == (int)LcKey.Escape || e.KeyCode == (int)LcKey.Enter || e.KeyCode == (int)LcKey.Space)
             {
                 // Only an exact Ctrl modifier is excluded; Ctrl combined with other modifiers is
                 // still forwarded.
-                if (e.KeyModifiers != LcKeyModifiers.Ctrl)
+                if (e.KeyModifiers != LcKeyModifiers.Control)
                 {
                     OnInputBoxKeyDown(new KeyEventRuntime() { KeyCode = e.KeyCode, KeyModifiers = e.KeyModifiers });
                 }
@@ -141,11 +141,11 @@ namespace AlbeDor.Drawing
 
         protected virtual void OnInputBoxKeyDown(KeyEventRuntime e)
         {
-            if (e.KeyCode == (int)LcKeyCodes.Escape)
+            if (e.KeyCode == (int)LcKey.Escape)
             {
                 Cancel();
             }
-            else if (e.KeyCode == (int)LcKeyCodes.Return || e.KeyCode == (int)LcKeyCodes.SpaceBar)
+            else if (e.KeyCode == (int)LcKey.Enter || e.KeyCode == (int)LcKey.Space)
             {
                 string input = commandCtrl.GetInputText().Trim();
                 string prompt = commandCtrl.GetPrompt().Trim();

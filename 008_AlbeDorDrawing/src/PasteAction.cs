@@ -3,11 +3,8 @@ using System.Linq;
 using AlbeDor.Core;
 using AlbeDor.Core.Elements;
 using AlbeDor.Drawing.Actions;
-using AlbeDor.Drawing.PropertyEditor;
 using AlbeDor.MathLib;
-using AlbeDor.MathLib.OCC;
 using AlbeDor.Runtime;
-using AlbeDor.Three;
 using ThreeJs4Net;
 
 namespace AlbeDor.Drawing

@@ -53,7 +53,7 @@ namespace AlbeDor.Drawing
             {
                 LcElement orign = e.Target as LcElement;
                 //插入
-                if (e.Type == ObjectChangeType.InsertElement)
+                if (e.Type == ObjectChangeType.Insert)
                 {
                     // The editing copy lives in view space, so the inverse of TargetMatrix maps it
                     // back into the reference's local space before it goes into the source
@@ -72,7 +72,7 @@ namespace AlbeDor.Drawing
                     orign.PropertyChangedAfter += CopyEle_PropertyChangedAfter;
                 }
                 //删除
-                else if (e.Type == ObjectChangeType.RemoveElement)
+                else if (e.Type == ObjectChangeType.Remove)
                 {
                     // Relies on Host having been set at insert or Init; an element without a Host
                     // has no source to remove.

@@ -57,7 +57,7 @@ namespace AlbeDor.Drawing
         /// </summary>
         private void SectionEditingObject_ObjectChangedAfter(object sender, ObjectChangedEventArgs e)
         {
-            if (e.Type== ObjectChangeType.InsertElement)
+            if (e.Type== ObjectChangeType.Insert)
             {
                 if (e.Target is LcPolyLine p  && !(e.Target is LcProfilePolyline))
                 {
@@ -89,7 +89,7 @@ namespace AlbeDor.Drawing
         /// </summary>
         private void SectionEditingObject_ObjectChangedBefore(object sender, ObjectChangedEventArgs e)
         {
-            if (e.Type == ObjectChangeType.InsertElement)
+            if (e.Type == ObjectChangeType.Insert)
             {
                 if (e.Target is LcPolyLine p && !(e.Target is LcProfilePolyline))
                 {

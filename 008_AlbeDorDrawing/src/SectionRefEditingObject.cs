@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using AlbeDor.Core.Elements;
 using AlbeDor.MathLib;
-using AlbeDor.Core.ViewModel.SolidParamViewModel;
 using System.Runtime.Remoting.Messaging;
 using AlbeDor.Compatibility;
 namespace AlbeDor.Drawing
@@ -38,7 +37,7 @@ namespace AlbeDor.Drawing
         {
             // Only creations are intercepted; edits and removals of existing elements pass through
             // unchanged.
-            if (e.Type == ObjectChangeType.Create)
+            if (e.Type == ObjectChangeType.Insert)
             {
                 // Profile polylines are already the wanted kind and are left as they are, which
                 // also stops the replacement inserted below from being handled again.
@@ -103,7 +102,7 @@ namespace AlbeDor.Drawing
         // 截面编辑过程中防止出现空壳，不然会导致有自相交轮廓
         private void SectionRefEditingObject_ObjectChangedBefore(object sender, ObjectChangedEventArgs e)
         {
-            if (e.Type == ObjectChangeType.Create)
+            if (e.Type == ObjectChangeType.Insert)
             {
                 if (e.Target is LcProfilePolyline)
                 {
@@ -240,7 +239,7 @@ namespace AlbeDor.Drawing
                 if (ele is IComponentInstance cInst && cInst.HasProperty("SectionId"))
                 {
                     var sectionId = cInst.GetProperty("SectionId").ToString();
-                    ele.OnPropertyChangedBefore("Section");
+                    ele.OnPropertyChangedBefore("Section", null, null);
                     //组件的截面
                     if (SectionManager.Profiles.TryGetValue(long.Parse(sectionId), out var profile))
                     {
@@ -263,7 +262,7 @@ namespace AlbeDor.Drawing
                     // The cache is reset even when the section id is not found in SectionManager,
                     // so the component is always rebuilt.
                     cInst.ResetCache();
-                    ele.OnPropertyChangedAfter("Section");
+                    ele.OnPropertyChangedAfter("Section", null, null);
                 }
                 else if (ele is LcBlockRef blockRef)
                 {

@@ -4,7 +4,6 @@ using AlbeDor.MathLib;
 using ThreeJs4Net;
 using System;
 using System.Collections.Generic;
-using AlbeDor.A3d;
 using System.Collections.Concurrent;
 using AlbeDor.Compatibility;
 

@@ -194,7 +194,7 @@ namespace AlbeDor.Drawing
                 // Only midpoints and endpoints are tracked as hover reference points; any other
                 // winning type leaves HoverSnapPoints unchanged and also returns before the task
                 // fields are cleared.
-                if(currentResult.Type != SnapPointType.MidPoint && currentResult.Type != SnapPointType.EndPoint)
+                if(currentResult.Type != SnapPointType.Midpoint && currentResult.Type != SnapPointType.Endpoint)
                     return;
                 var temp = HoverSnapPoints.FirstOrDefault(item => item.Point == currentResult.Point&&item.Type==currentResult.Type);
                 if (temp != null)
@@ -493,11 +493,11 @@ namespace AlbeDor.Drawing
 
             foreach (var item in HoverSnapPoints)
             {
-                if (Snap.PointType.Has(SnapPointType.ExtensionPoint) && item.Type == SnapPointType.EndPoint)
+                if (Snap.PointType.Has(SnapPointType.ExtensionPoint) && item.Type == SnapPointType.Endpoint)
                 {
                     foreach (var item1 in item.Curves)
                     {
-                        if (item1.Type == SnapPointType.EndPoint)
+                        if (item1.Type == SnapPointType.Endpoint)
                         {
                             if (item1.Curve is Line2d l)
                             {
@@ -564,7 +564,7 @@ namespace AlbeDor.Drawing
 
                 if (Snap.PointType.Has(SnapPointType.OrthogonalBringFoot))
                 {
-                    if (item.Type == SnapPointType.EndPoint||item.Type==SnapPointType.MidPoint)
+                    if (item.Type == SnapPointType.Endpoint||item.Type==SnapPointType.Midpoint)
                     {
                         foreach (var item1 in item.Curves)
                         {
@@ -677,7 +677,7 @@ namespace AlbeDor.Drawing
             Constants.SnapRefPaint.SizeByPixelAnchor = pos;
             switch (snapResult.Type)
             {
-                case SnapPointType.EndPoint:
+                case SnapPointType.Endpoint:
                     var nA = new Vector2(pos.X - halfSize, pos.Y - halfSize);
                     var nC = new Vector2(pos.X + halfSize, pos.Y + halfSize);
                     var nD = new Vector2(pos.X + halfSize, pos.Y - halfSize);
@@ -711,7 +711,7 @@ namespace AlbeDor.Drawing
                     canvas.DrawLine(Constants.SnapPaint, ntriangleP2, ntriangleP3);
                     canvas.DrawLine(Constants.SnapPaint, ntriangleP3, ntriangleP1);
                     break;
-                case SnapPointType.MidPoint:
+                case SnapPointType.Midpoint:
                     var ntriangleP9 = new Vector2(pos.X, pos.Y - halfSize);
                     // 0.86 is close to sin 60°, which makes an equilateral triangle; turning it
                     // 180 degrees makes it point the other way.
@@ -817,7 +817,7 @@ namespace AlbeDor.Drawing
                 {
                     switch (item.Type)
                     {
-                        case SnapPointType.EndPoint:
+                        case SnapPointType.Endpoint:
                             var nA = new Vector2(srp.X - halfSize, srp.Y - halfSize);
                             var nC = new Vector2(srp.X + halfSize, srp.Y + halfSize);
 
@@ -852,7 +852,7 @@ namespace AlbeDor.Drawing
                             canvas.DrawLine(Constants.SnapPaint, ntriangleP2, ntriangleP3);
                             canvas.DrawLine(Constants.SnapPaint, ntriangleP3, ntriangleP1);
                             break;
-                        case SnapPointType.MidPoint:
+                        case SnapPointType.Midpoint:
                             var ntriangleP9 = new Vector2(srp.X, srp.Y - halfSize);
                             var ntriangleP10 = new Vector2(srp.X - halfSize * 0.86f, srp.Y + halfSize / 2);
                             var ntriangleP11 = new Vector2(srp.X + halfSize * 0.86f, srp.Y + halfSize / 2);
@@ -904,7 +904,7 @@ namespace AlbeDor.Drawing
 
                             DrawExtensionLine(canvas, item, srp, refPoints);
                             break;
-                        case SnapPointType.ParallelPoint:
+                        case SnapPointType.ParallelLine:
                             Constants.SnapPaint.SizeByPixelAnchor = null;
                             var npvP1 = new Vector2(srp.X - halfSize, srp.Y);
                             var npvP2 = new Vector2(srp.X + halfSize, srp.Y);
@@ -995,7 +995,7 @@ namespace AlbeDor.Drawing
                     else
                         canvas.DrawLine(Constants.SnapExtensionLinePaint, srp, lineEnd);
                     break;
-                case Curve2dType.ArcCurve2d:
+                case Curve2dType.Arc2d:
                     var arc = Curve2d as Arc2d;
                     var arcStart = arc.Startp;
                     var arcEnd = arc.Endp;
@@ -1047,7 +1047,7 @@ namespace AlbeDor.Drawing
                         }
                     }
                     break;
-                case Curve2dType.EllipseCurve:
+                case Curve2dType.Ellipse2d:
                     var ellipse = Curve2d as Ellipse2d;
                     if (!ellipse.IsClosed)
                     {

@@ -107,8 +107,8 @@ namespace AlbeDor.Drawing
         /// <summary>
         /// 当前 UCS 中的对象捕捉模式
         /// </summary>
-        public SnapPointType PointType { get; set; } = SnapPointType.Endpoint | SnapPointType.Midpoint | SnapPointType.Center | SnapPointType.Int | SnapPointType.Nearest | SnapPointType.GridLine
-            | SnapPointType.GridPoint | SnapPointType.VisualInt;
+        public SnapPointType PointType { get; set; } = SnapPointType.Endpoint | SnapPointType.Midpoint | SnapPointType.Center | SnapPointType.Intersection | SnapPointType.Nearest | SnapPointType.GridLine
+            | SnapPointType.GridPoint | SnapPointType.APParentIntersect;
 
         /// <summary>
         /// 对象捕捉

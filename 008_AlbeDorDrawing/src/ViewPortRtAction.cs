@@ -1,14 +1,11 @@
 using System;
 using AlbeDor.Runtime;
-using AlbeDor.Three;
 using AlbeDor.MathLib;
 using AlbeDor.Core;
 using AlbeDor.Core.Elements;
 using AlbeDor.Drawing.Actions;
 using ThreeJs4Net;
-using AlbeDor.MathLib.OCC;
 using System.Drawing;
-using AlbeDor.Drawing.PropertyEditor;
 using static OpenTK.Graphics.OpenGL.GL;
 
 namespace AlbeDor.Drawing
@@ -186,7 +183,7 @@ namespace AlbeDor.Drawing
         /// </summary>
         public void SetStatus(ViewportStatus status)
         {
-            vportRt.SetStatus(status, resetOtherStatus: true);
+            vportRt.SetStatus(status, isClear: true);
         }
     }
 }

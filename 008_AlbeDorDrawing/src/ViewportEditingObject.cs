@@ -1,7 +1,6 @@
 using AlbeDor.Core;
 using AlbeDor.Drawing;
 using AlbeDor.MathLib;
-using AlbeDor.Model;
 using AlbeDor.Runtime;
 using System;
 using System.Collections.Generic;
@@ -76,7 +75,7 @@ namespace AlbeDor.Drawing
         {
             // Any command in progress or any current selection is cancelled first, so it does not
             // carry over into the new element set.
-            if (VportRt.Status != ViewportStatus.Default || VportRt.docRt.Action.SelectedElements.Count > 0)
+            if (VportRt.Status != ViewportStatus.None || VportRt.docRt.Action.SelectedElements.Count > 0)
             {
                 VportRt.CancelAll();
             }
@@ -160,7 +159,7 @@ namespace AlbeDor.Drawing
         {
             // As on entry, any pending command or selection is cleared before the element set
             // changes.
-            if (VportRt.Status != ViewportStatus.Default || VportRt.docRt.Action.SelectedElements.Count > 0)
+            if (VportRt.Status != ViewportStatus.None || VportRt.docRt.Action.SelectedElements.Count > 0)
             {
                 VportRt.CancelAll();
             }

@@ -114,8 +114,8 @@ namespace AlbeDor.Drawing
                 };
             }
             // The filled shape is drawn first so the outline stays on top.
-            canvas.DrawCurve(contourPaint, polygon, null);
-            canvas.DrawCurve(fillPaint, polygon, null);
+            canvas.DrawCurve(contourPaint, polygon, (Matrix3)null);
+            canvas.DrawCurve(fillPaint, polygon, (Matrix3)null);
 
         }
 
@@ -432,7 +432,7 @@ namespace AlbeDor.Drawing
 
                                         if (element is IUpdateObject uo && uo.NeedUpdate)
                                         {
-                                            Runtime.CanvseExtension.DrawUpdateFlag(currCanvas, element.BoundingBox, null);
+                                            Runtime.CanvseExtension.DrawUpdateFlag(currCanvas, element.BoundingBox, (Matrix3)null);
                                         }
                                     }
                                     // The element is committed even when it is hidden, so its

@@ -37,7 +37,7 @@ namespace AlbeDor.Drawing
         internal LcCanvasGlobal canvas2d;
         private Group drawTransTemp;
 
-        public static event EventHandler GlobalOffSeChanged;
+        public static event System.EventHandler GlobalOffSeChanged;
 
         public static bool IsOrthogonality = true;
 
@@ -50,7 +50,7 @@ namespace AlbeDor.Drawing
                 if (_IsGlobalOffSet != value)
                 {
                     _IsGlobalOffSet = value;
-                    GlobalOffSeChanged?.Invoke(null, EventArgs.Empty);
+                    GlobalOffSeChanged?.Invoke(null, System.EventArgs.Empty);
                 }
             } 
         }
@@ -332,6 +332,69 @@ namespace AlbeDor.Drawing
         public Vector2 PrePoint { get; set; }
         public Vector2 SelectGripPoint { get; set; }
         internal ListEx<Inputer> Inputers { get; private set; }
+
+        /// <summary>
+        /// Builds the scene groups, the renderer and the grip drag action, takes the command centre
+        /// from the editor, activates model space and attaches to the control; the control calls
+        /// OnInit once its GL context exists. OnDestory undoes the attachments made here.
+        /// </summary>
+        public ViewportRuntime(IDocumentEditor docEditor, LcViewport viewport, IDrawingEditControl control)
+        {
+            this.DocEditor = docEditor;
+            this.docRt = docEditor.DocRt;
+            this.CommandCenter = docEditor.CommandCenter;
+            this.CommandCtrl = docEditor.CommandCenter.Commander;
+            this.Viewport = viewport;
+            this.Control = control;
+            this.Inputers = new ListEx<Inputer>();
+
+            drawByUcs = new Group();
+            drawByWcs = new Group();
+            originXY = new Group();
+            cursor = new Group();
+            sizeByScr = new ListEx<Object3D>();
+            drawTempGrp = new Group();
+            drawAuxLines = new Group();
+            drawTransformer = new Group();
+            drawEleGrp = new Group();
+            drawGrips = new GripGroup();
+            drawSelectBox = new Group();
+            drawTransTemp = new Group();
+            drawEleStreamMesh = new StreamBufferMesh();
+            fixedState = new FrameFixedState();
+            RefEditMaskQueue = new StreamRenderQueue();
+            RefEditMask = new RefEditMask();
+            _viewportBox = new Box2();
+            _viewporSize = new Vector2();
+
+            DefaultTTF = new LcTextPaint()
+            {
+                Color = new Color(0xffffff, -1, -1),
+                FontName = "仿宋",
+                FontName2 = "仿宋",
+                Size = 10,
+                WordSpace = 3,
+            };
+            DefaultSHX = new LcTextPaint()
+            {
+                Color = new Color(0xffffff, -1, -1),
+                FontName = "complex.shx",
+                FontName2 = "hztxt.shx",
+                Size = 10,
+                WordSpace = 3,
+            };
+
+            this.Renderer = new ViewportRenderer(docRt, this);
+            this.dragGripAction = new DragGripAction();
+            // Editing starts in model space, the space ViewportEditingObject.ExiteEdit returns to;
+            // LayoutRuntime replaces it with its layout.
+            this.ActiveElementSet = docRt.Document.ModelSpace;
+
+            docRt.Action.SelectsChanged += Action_SelectsChanged;
+            docRt.Action.PropertyUIChanged += PropertyUIChanged;
+            this.enable = true;
+            Control.AttachEvents(OnInit, OnDestory, OnMouseEvent, OnKeyDown, OnKeyUp, null, OnSizeChanged, OnRender);
+        }
 
         bool enable;
         /// <summary>
@@ -625,7 +688,7 @@ namespace AlbeDor.Drawing
             SetUcs(docRt.Document.ActiveUCS);
             GL.Enable(EnableCap.LineSmooth);
             GL.Hint(HintTarget.LineSmoothHint, HintMode.Nicest);
-            GL.Enable(EnableCap.PointSmooth);
+            GL.Enable((EnableCap)OpenTK.Graphics.OpenGL.EnableCap.PointSmooth);
             GL.Hint(HintTarget.PointSmoothHint, HintMode.Nicest);
         }
 
@@ -683,7 +746,7 @@ namespace AlbeDor.Drawing
             AppRuntime.ChangeLayoutRatio += ChangeLayoutRatio;
             GL.Enable(EnableCap.LineSmooth);
             GL.Hint(HintTarget.LineSmoothHint, HintMode.Nicest);
-            GL.Enable(EnableCap.PointSmooth);
+            GL.Enable((EnableCap)OpenTK.Graphics.OpenGL.EnableCap.PointSmooth);
             GL.Hint(HintTarget.PointSmoothHint, HintMode.Nicest);
         }
         private void InitCursor()
@@ -891,6 +954,9 @@ namespace AlbeDor.Drawing
                             {
                                 return;//被锁定的层内的元素不能被选中
                             }
+                            // Made on first use: its base reads the editor's active viewport,
+                            // which is not yet this one while this runtime is being built.
+                            this.dragSelectAction ??= new DragSelectAction(this);
                             this.dragSelectAction.SetDocEditor(DocEditor);
                             this.dragSelectAction.Excute();
                             return;
@@ -1108,7 +1174,7 @@ namespace AlbeDor.Drawing
                     }
                     else
                     {
-                        CursorAddon = CursorAddonType.Default;
+                        CursorAddon = CursorAddonType.None;
                     }
                 }
             }
@@ -1205,7 +1271,7 @@ namespace AlbeDor.Drawing
                 }
                 else
                 {
-                    CursorAddon = CursorAddonType.Default;
+                    CursorAddon = CursorAddonType.None;
                 }
             }
             CheckStatus(ViewportStatus.None);
@@ -2127,7 +2193,7 @@ namespace AlbeDor.Drawing
         {
             CancelCurrentAction();
             CursorType = LcCursorType.Arrow;
-            CursorAddon = CursorAddonType.Default;
+            CursorAddon = CursorAddonType.None;
             SnapRt = null;
             //如果取消时有元素处于prepareSelected状态，将其回复为正常状态
             if (docRt.Action.SelectedElements.Count > 0)

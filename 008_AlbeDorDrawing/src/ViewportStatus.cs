@@ -2,15 +2,9 @@ using System;
 
 namespace AlbeDor.Drawing
 {
-    public enum ViewportEditStatus
-    {
-        None = 0,
-        RefEditing = 1,
-        BEditing = 2,
-    }
-
     /// <summary>
-    /// Values are single bits so several states can be active at once and tested with HasFlag.
+    /// Values are single bits so several states can be active at once and tested with HasFlag;
+    /// CursorStatus is a mask of some of them.
     /// </summary>
     [Flags]
     public enum ViewportStatus
@@ -26,5 +20,9 @@ namespace AlbeDor.Drawing
         CmdTextInInput = 128,
         Edit = 256,
         ElementInInput = 512,
+        /// <summary>
+        /// The states the cursor shape depends on (ChangeCursor draws the crosshair for them).
+        /// </summary>
+        CursorStatus = Edit | DragGrip,
     }
 }

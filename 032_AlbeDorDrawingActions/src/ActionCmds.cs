@@ -3,8 +3,6 @@ using AlbeDor.Drawing.Actions.Action;
 using AlbeDor.Drawing.Actions.Align2d;
 using AlbeDor.Drawing.Actions.DimActions;
 using AlbeDor.Drawing.Actions.Table;
-using AlbeDor.Drawing.Attribute;
-using AlbeDor.Drawing.Command;
 using AlbeDor.MathLib;
 using AlbeDor.Runtime;
 using System;
@@ -14,10 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Remoting.Messaging;
 using System.Threading.Tasks;
-using ThreeJsNet;
 using AlbeDor.Drawing.Actions.Layer;
-using AlbeDor.Drawing.Layer;
-using AlbeDor.Runtime.WinformUI;
 
 namespace AlbeDor.Drawing.Actions
 {

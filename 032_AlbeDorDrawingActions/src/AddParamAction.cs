@@ -1,6 +1,5 @@
 using AlbeDor.Core;
 using AlbeDor.Runtime;
-using AlbeDor.UI;
 
 namespace AlbeDor.Drawing.Actions
 {

@@ -7,13 +7,11 @@ using ThreeJs4Net;
 using AlbeDor.Core;
 using AlbeDor.Core.Elements;
 using AlbeDor.MathLib;
-using AlbeDor.MathLib.NurbsCurve;
 using AlbeDor.Core.Text;
 using AlbeDor.Runtime;
 using AlbeDor.Drawing;
 using AlbeDor.Runtime.Interface;
 
-using static AlbeDor.Drawing.DrawHelper;
 
 namespace AlbeDor.Drawing.Actions
 {

@@ -9,7 +9,6 @@ namespace AlbeDor.Drawing.Actions
     using AlbeDor.MathLib;
     using AlbeDor.Runtime;
     using ThreeJs4Net;
-    using AlbeDor.Core.Elements.Shape;
 
     /// <summary>
     /// 创建基准点

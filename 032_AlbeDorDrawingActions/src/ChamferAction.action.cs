@@ -93,7 +93,7 @@ namespace AlbeDor.Drawing.Actions
                 // The pick point is cloned so that the next pick cannot overwrite it. It is used
                 // later to choose which side of the corner to keep.
                 Vector2 inputP1 = ElementInputerOnce.InputP?.Clone();
-                selectedElement = inputResult.ValueX;
+                selectedElement = (LcElement)inputResult.ValueX;
 
                 while (true)
                 {
@@ -119,7 +119,7 @@ namespace AlbeDor.Drawing.Actions
                         }
                     }
                     inputP2 = ElementInputerOnce.InputP?.Clone();
-                    nextLcElement = inputResult.ValueX;
+                    nextLcElement = (LcElement)inputResult.ValueX;
 
                     // Picking the same single line twice cannot form a corner, so the command
                     // ends.

@@ -1,4 +1,5 @@
 using AlbeDor.Core;
+using AlbeDor.Core.Elements;
 using AlbeDor.MathLib;
 using AlbeDor.Runtime;
 using Newtonsoft.Json;
@@ -119,7 +120,7 @@ namespace AlbeDor.Drawing.Actions
                 {
                     Sp = null;
                     Ep = null;
-                    Inputer.InputSystem.DynamicInput.SetInputAngle(null);
+                    Inputer.InputSystem.DynamicInput.SetInputAngle();
                     var result = await Inputer.Execute($"请选择水平倾角旋转轴起点：", false);
                     if (Inputer.isCancelled)
                     {
@@ -138,7 +139,7 @@ namespace AlbeDor.Drawing.Actions
                     Sp = (Vector2)result.ValueX;
                     do
                     {
-                        Inputer.InputSystem.DynamicInput.SetInputAngle(null);
+                        Inputer.InputSystem.DynamicInput.SetInputAngle();
                         result = await Inputer.Execute($"请选择水平倾角旋转轴终点", false);
                         if (Inputer.isCancelled)
                         {
@@ -197,7 +198,7 @@ namespace AlbeDor.Drawing.Actions
                     LcComponentInstance com = item.Clone() as LcComponentInstance;
                     com.XNormal = vector;
                     var shapes=com.GetShapesToDraw().SelectMany(cs => cs.Curve2ds);
-                    canvas.DrawCurves(Constants.DraggingPen,shapes, null);
+                    canvas.DrawCurves(Constants.DraggingPen,shapes, (Matrix3)null);
                 }
             }
         }
@@ -455,7 +456,7 @@ namespace AlbeDor.Drawing.Actions
         {
             var majorName=comIns.Definition.Major;
             var categoryName=comIns.Definition.CategoryName;
-            var layer = MaterialInfo2dManager.GetLineLayers(majorName, ViewType.FloorPlan, categoryName,matId, prjType).FirstOrDefault();
+            var layer = MaterialInfo2dManager.GetLineLayers(majorName, ViewType.PlaneGraph, categoryName,matId, prjType, "").FirstOrDefault();
             if(string.IsNullOrEmpty(layer)) return defaultPen;
             var ele = comIns as LcElement;
             LcLayer layr2 = ele.Document.Layers.GetByName(layer);
@@ -1016,7 +1017,7 @@ namespace AlbeDor.Drawing.Actions
             if (SetMaterialForm == null || !SetMaterialForm.Visible)
             {
                 SetMaterialForm = AppRuntime.UISystem.CreateWindow<ISetSolidMaterialForm>();
-                AppRuntime.UISystem.ShowDock(SetMaterialForm, LcDockState.Right, 450);
+                AppRuntime.UISystem.ShowDock(SetMaterialForm, LcDockState.DockRight, 450);
                 // Each material change is wrapped in an action on the editor that is active at
                 // that moment.
                 SetMaterialForm.MaterialChangBefore += (coms, name, mat) =>

@@ -149,8 +149,8 @@ namespace AlbeDor.Drawing.Actions
                     var drawStyle = GetDrawPen(element, true);
                     // The profile marker is two circles of radius 10 and 20 with a cross 100 units
                     // long, drawn at the insert point without the outer matrix.
-                    canvas.DrawArc(drawStyle,pr.InsertPoint,10,0, Math.PI*2);
-                    canvas.DrawArc(drawStyle, pr.InsertPoint, 20, 0, Math.PI*2);
+                    canvas.DrawArc(drawStyle,pr.InsertPoint,10,0, Math.PI*2, false);
+                    canvas.DrawArc(drawStyle, pr.InsertPoint, 20, 0, Math.PI*2, false);
                     canvas.DrawLine(drawStyle, 
                         pr.InsertPoint.Clone().Add(new Vector2(0,50)),
                         pr.InsertPoint.Clone().Add(new Vector2(0,-50)));

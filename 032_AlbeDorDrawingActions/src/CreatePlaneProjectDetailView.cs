@@ -30,7 +30,7 @@ namespace AlbeDor.Drawing.Actions
             StartAction();
 
             var doc = docRt.Document;
-            var fm = new PlaneProjectDetailViewManager(docRt.Document);
+            var fm = new PlaneProjectDetailViewManager(docRt.Document, false);
             if (fm.ShowControl() == LcDialogResult.OK)
             {
                 // When several frames are selected, only the first one is used. The false result

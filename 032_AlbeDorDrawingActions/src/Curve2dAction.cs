@@ -122,7 +122,7 @@ namespace AlbeDor.Drawing.Actions
                 List<Vector2> perPoints = new List<Vector2>();
                 // Perpendicular and extension snaps need the foot points computed under the
                 // current matrix first.
-                if (settings.PointType.Has(SnapPointType.Per)||settings.PointType.Has(SnapPointType.LineExtend))
+                if (settings.PointType.Has(SnapPointType.Perpendicular)||settings.PointType.Has(SnapPointType.LineExtend))
                 {
                     perPoints = GetPerPoints(matrix3);
                 }

@@ -294,8 +294,8 @@ namespace AlbeDor.Drawing.Actions
                 canvas.DrawLine(auxpaint, this.XLine1Point + offsetVec * xlinelength, this.XLine2Point + offsetVec * xlinelength);
                 Polyline2d shape1 = ElementAction.GetArrowShape(dimStyle.ArrowType_Start, this.XLine1Point + offsetVec * xlinelength, arrowsize, angle);
                 Polyline2d shape2 = ElementAction.GetArrowShape(dimStyle.ArrowType_End, this.XLine2Point + offsetVec * xlinelength, arrowsize, 180 + angle);
-                canvas.DrawCurve(auxpaint, shape1, null);
-                canvas.DrawCurve(auxpaint, shape2, null);
+                canvas.DrawCurve(auxpaint, shape1, (Matrix3)null);
+                canvas.DrawCurve(auxpaint, shape2, (Matrix3)null);
 
                 //使文字方向统一
                 if (angle > 90 && angle <= 270)

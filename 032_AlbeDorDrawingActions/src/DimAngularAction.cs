@@ -140,13 +140,13 @@ namespace AlbeDor.Drawing.Actions
                         // A polyline segment is matched to the pick point within a tolerance of
                         // 200. An arc segment keeps the arc path, and a line segment switches to
                         // the two-line path.
-                        if (curve2d.Type == Curve2dType.LINE && curve2d.IsPointOn((Vector2)result.Extent, 200))
+                        if (curve2d.Type == Curve2dType.Line2d && curve2d.IsPointOn((Vector2)result.Extent, 200))
                         {
                             DimLine2dStart = (Line2d)curve2d;
                             isArcDim = false;
                             break;
                         }
-                        else if (curve2d.Type == Curve2dType.ARC && curve2d.IsPointOn((Vector2)result.Extent, 200))
+                        else if (curve2d.Type == Curve2dType.Arc2d && curve2d.IsPointOn((Vector2)result.Extent, 200))
                         {
                             DimArc2d = (Arc2d)curve2d;
                             break;
@@ -251,7 +251,7 @@ namespace AlbeDor.Drawing.Actions
                             // A second line taken from a polyline must be under the pick point
                             // within a tolerance of 10. If no line segment matches, DimLine2dEnd
                             // keeps whatever value it already had.
-                            if (curve2d.Type == Curve2dType.LINE && curve2d.IsPointOn((Vector2)result.Extent, 10))
+                            if (curve2d.Type == Curve2dType.Line2d && curve2d.IsPointOn((Vector2)result.Extent, 10))
                             {
                                 DimLine2dEnd = (Line2d)curve2d;
                                 break;

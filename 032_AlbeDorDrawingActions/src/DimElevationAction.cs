@@ -110,11 +110,11 @@ namespace AlbeDor.Drawing.Actions
 					// throws.
 					if (result.ValueX == null && result.Extent != null)
 					{
-						firstPoint = result.Extent.Clone();
+						firstPoint = ((Vector2)result.Extent).Clone();
 					}
 					else
 					{
-						firstPoint = result.ValueX.Clone();
+						firstPoint = ((Vector2)result.ValueX).Clone();
 					}
 				}
 				var step1 = elevationMethod.Steps[1];
@@ -135,7 +135,7 @@ namespace AlbeDor.Drawing.Actions
 							// the command goes back to asking for the first pick.
 							if (result.Extent != firstPoint)
 							{
-								var secondPoint = result.Extent;
+								var secondPoint = (Vector2)result.Extent;
 								//创建实体
 								var dimElevation = this.docRt.Document.CreateObject<LcDimElevation>();
 								// Failed parses leave default values, such as false and 0. A
@@ -388,7 +388,7 @@ namespace AlbeDor.Drawing.Actions
 						{
 							var p = new Polygon2d();
 							p.Points = canvsPoints.ToArray();
-							canvas.DrawCurve(pen, p, null);
+							canvas.DrawCurve(pen, p, (Matrix3)null);
 						}
 						else
 						{
@@ -451,7 +451,7 @@ namespace AlbeDor.Drawing.Actions
 				pen.IsStroke = false;
 				var polygon = new Polygon2d();
 				polygon.Points = new Vector2[] { elevationMarkPoints[0], elevationMarkPoints[1], elevationMarkPoints[2], elevationMarkPoints[0] };
-				canvas.DrawCurve(pen, polygon, null);
+				canvas.DrawCurve(pen, polygon, (Matrix3)null);
 
 			}
 			else

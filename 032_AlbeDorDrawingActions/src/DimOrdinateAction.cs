@@ -306,7 +306,7 @@ namespace AlbeDor.Drawing.Actions
             dim.DimText = LcDocument.CreateObject<LcText>();
             dim.DimText.Initilize(this.docRt.Document);
             dim.DimText.TextStyleName = textStyle.StyleName;
-            dim.DimText.AlignmentMode = Alignment.MiddleMiddle;
+            dim.DimText.AlignmentMode = Alignment.MiddleCenter;
             // Text height follows the dimension's scale. For TextHeight 2.5 and DimScale 4, the
             // height is 10.
             dim.DimText.Height = dim.TextHeight * dim.DimScale;
@@ -335,7 +335,7 @@ namespace AlbeDor.Drawing.Actions
         {
             var dim = element as DimOrdinate;
             var pen = GetExtensionLine1DrawPen(element);
-            canvas.DrawArc(pen, dim.DefiningPoint, 0.01, 0, Math.PI * 2);
+            canvas.DrawArc(pen, dim.DefiningPoint, 0.01, 0, Math.PI * 2, false);
             canvas.DrawLine(pen, dim.DefStart, dim.DefEnd);
             canvas.DrawLine(pen, dim.DefEnd, dim.LeaderStart);
             canvas.DrawLine(pen, dim.LeaderStart, dim.LeaderEndPoint);

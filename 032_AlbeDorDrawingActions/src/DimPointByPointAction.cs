@@ -7,7 +7,6 @@ using System;
 using AlbeDor.Core.Elements;
 using AlbeDor.Core.Enums;
 using AlbeDor.Core;
-using AlbeDor.Drawing.Controller;
 using AlbeDor.Runtime.Interface;
 using System.Linq;
 
@@ -101,11 +100,12 @@ namespace AlbeDor.Drawing.Actions
             commandCtrl.WriteInfo("命令：DimPointByPoint");
             PointInputer = new PointInputer(docEditor);
             oldOrtho = ViewportRuntime.IsOrthogonality;
+            InputResult iptRtn0;
             while (true)
             {
                 var step0 = SetCurStep(curMethod, 0);
                 PointInputer.InputSystem.DynamicInput.SetInputCoordinate();
-                var iptRtn0 = await PointInputer.Execute(step0.Options);
+                iptRtn0 = await PointInputer.Execute(step0.Options);
                 if (iptRtn0.IsCancelled)
                 {
                     Cancel();
@@ -907,8 +907,8 @@ namespace AlbeDor.Drawing.Actions
 
                         var arrowShape1 = GetArrowShape(dimStyle.ArrowType_Start, DimPoint1 + eLineDir * eLineLength, arrowSize, rotation);
                         var arrowShape2 = GetArrowShape(dimStyle.ArrowType_Start, curP + eLineDir * eLineLength, arrowSize, rotation);
-                        canvas.DrawCurve(dimPen, arrowShape1, null);
-                        canvas.DrawCurve(dimPen, arrowShape2, null);
+                        canvas.DrawCurve(dimPen, arrowShape1, (Matrix3)null);
+                        canvas.DrawCurve(dimPen, arrowShape2, (Matrix3)null);
 
                         AuxText.TextString = Math.Round(DimPoint1.DistanceTo(curP)).ToString();
                         if (rotation > 90 && rotation <= 270)
@@ -947,8 +947,8 @@ namespace AlbeDor.Drawing.Actions
 
                             var arrowShape1 = GetArrowShape(dimStyle.ArrowType_Start, DimPoint1 + eLineVec * eLineLength, arrowSize, rotation);
                             var arrowShape2 = GetArrowShape(dimStyle.ArrowType_Start, DimPoint2 + eLineVec * eLineLength, arrowSize, rotation);
-                            canvas.DrawCurve(dimPen, arrowShape1, null);
-                            canvas.DrawCurve(dimPen, arrowShape2, null);
+                            canvas.DrawCurve(dimPen, arrowShape1, (Matrix3)null);
+                            canvas.DrawCurve(dimPen, arrowShape2, (Matrix3)null);
 
                             if (rotation > 90 && rotation <= 270)
                             {

@@ -140,7 +140,7 @@ namespace AlbeDor.Drawing.Actions
                             // 10 is the on-curve tolerance. A polyline with no arc segment near
                             // the pick leaves both DimArc2d and DimCircle2d null, and the loop
                             // asks for an object again.
-                            if (curve.Type == Curve2dType.Arc && (curve as Curve2d).IsPointOn((Vector2)input.Extent, 10))
+                            if (curve.Type == Curve2dType.Arc2d && (curve as Curve2d).IsPointOn((Vector2)input.Extent, 10))
                             {
                                 DimArc2d = (Arc2d)curve;
                                 break;

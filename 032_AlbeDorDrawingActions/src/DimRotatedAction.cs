@@ -574,7 +574,7 @@ namespace AlbeDor.Drawing.Actions
                      CategoryName = "LineAndArrows",
                      CategoryDisplayName = "直线和箭头",
                      Getter = ele => ((ele as LcDim).ArrowSize),
-                     Setter = (ele, value) => { if (double.TryParse(value.ToString(),out double x1)) {if (x1> 0) (ele as LcDim).ArrowSize = (x1); else AppRuntime.UISystem.ShowMessageBox("必须非负", "错误", LcMessageBoxButtons.Ok, LcMessageBoxIcon.Error); } },
+                     Setter = (ele, value) => { if (double.TryParse(value.ToString(),out double x1)) {if (x1> 0) (ele as LcDim).ArrowSize = (x1); else AppRuntime.UISystem.ShowMessageBox("必须非负", "错误", LcMessageBoxButtons.OK, LcMessageBoxIcon.Error); } },
                 },
                 new PropertyObserver()
                 {
@@ -701,7 +701,7 @@ namespace AlbeDor.Drawing.Actions
                      CategoryName = "LineAndArrows",
                      CategoryDisplayName = "直线和箭头",
                      Getter = ele => ((ele as LcDim).ExceedingLength_ExtensionLine),
-                     Setter = (ele, value) => { if (double.TryParse(value.ToString(),out double x1)) {if (x1> 0) (ele as LcDim).ExceedingLength_ExtensionLine = (x1); else AppRuntime.UISystem.ShowMessageBox("必须非负", "错误", LcMessageBoxButtons.Ok, LcMessageBoxIcon.Error); } },
+                     Setter = (ele, value) => { if (double.TryParse(value.ToString(),out double x1)) {if (x1> 0) (ele as LcDim).ExceedingLength_ExtensionLine = (x1); else AppRuntime.UISystem.ShowMessageBox("必须非负", "错误", LcMessageBoxButtons.OK, LcMessageBoxIcon.Error); } },
                 },
                  new PropertyObserver()
                  {
@@ -710,7 +710,7 @@ namespace AlbeDor.Drawing.Actions
                      CategoryName = "LineAndArrows",
                      CategoryDisplayName = "直线和箭头",
                      Getter = ele => ((ele as LcDim).OffsetLength_ExtensionLine),
-                     Setter = (ele, value) => { if (double.TryParse(value.ToString(),out double x1)) {if (x1> 0) (ele as LcDim).OffsetLength_ExtensionLine = (x1); else AppRuntime.UISystem.ShowMessageBox("必须非负", "错误", LcMessageBoxButtons.Ok, LcMessageBoxIcon.Error); } },
+                     Setter = (ele, value) => { if (double.TryParse(value.ToString(),out double x1)) {if (x1> 0) (ele as LcDim).OffsetLength_ExtensionLine = (x1); else AppRuntime.UISystem.ShowMessageBox("必须非负", "错误", LcMessageBoxButtons.OK, LcMessageBoxIcon.Error); } },
                 },
             };
 

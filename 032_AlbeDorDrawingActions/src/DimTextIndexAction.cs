@@ -7,7 +7,6 @@ using AlbeDor.Drawing;
 using AlbeDor.MathLib;
 using AlbeDor.Runtime;
 using ThreeJs4Net;
-using AlbeDor.Core.Compoment;
 
 namespace AlbeDor.Drawing.Actions
 {

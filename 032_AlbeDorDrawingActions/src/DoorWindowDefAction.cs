@@ -4,7 +4,6 @@ using AlbeDor.Drawing;
 using AlbeDor.MathLib;
 using AlbeDor.RenderUtils;
 using AlbeDor.Runtime;
-using AlbeDor.Three;
 using System.Collections.Generic;
 using ThreeJs4Net;
 

@@ -1,6 +1,5 @@
 using AlbeDor.Core;
 using AlbeDor.Core.Elements;
-using AlbeDor.Core.Elements.HostObjects;
 using AlbeDor.Drawing;
 using AlbeDor.MathLib;
 using AlbeDor.Runtime;
@@ -124,7 +123,7 @@ namespace AlbeDor.Drawing.Actions
                     var levels = win.LcLevels;
                     var outline = DrawingFrameManage.CreateOutLine(this.docRt.Document, win.Box, frameName);
                     DrawingFrameManage.CreateDrawing(this.docRt.Document, buding, levels, outline, insertPoint, frameName);
-                    AppRuntime.ActiveMainUI.RefreshDockWindow(this.docRt.Document);
+                    AppRuntime.ActiveMainUI.RefreshDockWindow(this.docRt.Document, true, true);
                     this.docRt.Action.CancelAll();
                     break;
                 }
@@ -144,7 +143,7 @@ namespace AlbeDor.Drawing.Actions
                         var buding = win.LcBuilding;
                         List<LcElement> outline = DrawingFrameManage.CreateOutLine(this.docRt.Document, b2d, f);
                         DrawingFrameManage.CreateDrawing(this.docRt.Document, buding, l, outline, insertPoint, f);
-                        AppRuntime.ActiveMainUI.RefreshDockWindow(this.docRt.Document);
+                        AppRuntime.ActiveMainUI.RefreshDockWindow(this.docRt.Document, true, true);
                         this.docRt.Action.CancelAll();
                     }
                     break;
@@ -257,7 +256,7 @@ namespace AlbeDor.Drawing.Actions
                             win.Box = new Box2(insertPoint, DeltMax);
                         }
                     }
-                    AppRuntime.ActiveMainUI.RefreshDockWindow(this.docRt.Document);
+                    AppRuntime.ActiveMainUI.RefreshDockWindow(this.docRt.Document, true, true);
                     this.docRt.Action.CancelAll();
                     break;
                 }
@@ -316,7 +315,7 @@ namespace AlbeDor.Drawing.Actions
                                 insertPoint.Add(newBox.Width + 2000, 0);
                             }
                         }
-                        AppRuntime.ActiveMainUI.RefreshDockWindow(this.docRt.Document);
+                        AppRuntime.ActiveMainUI.RefreshDockWindow(this.docRt.Document, true, true);
                         this.docRt.Action.CancelAll();
                     }
                     break;
@@ -384,7 +383,7 @@ namespace AlbeDor.Drawing.Actions
             insertPoint = box2D.LeftBottom.Clone();
             var outline = DrawingFrameManage.CreateOutLine(this.docRt.Document, win.Box, frameName);
             DrawingFrameManage.CreateDrawing(this.docRt.Document, lcBdg, levels, outline, insertPoint, frameName);
-            AppRuntime.ActiveMainUI.RefreshDockWindow(lcBdg.Document);
+            AppRuntime.ActiveMainUI.RefreshDockWindow(lcBdg.Document, true, true);
         }
         private string _gripName;
         private Vector2 _position;

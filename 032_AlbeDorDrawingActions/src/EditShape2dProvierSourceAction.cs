@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using AlbeDor.Core;
-using AlbeDor.Core.Compoment;
 using AlbeDor.Core.Elements;
 using AlbeDor.Drawing;
 using AlbeDor.MathLib;

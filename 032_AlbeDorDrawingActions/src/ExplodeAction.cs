@@ -1,6 +1,5 @@
 using AlbeDor.Core;
 using AlbeDor.Core.Elements;
-using AlbeDor.Drawing.Actions.ElementsActions;
 using AlbeDor.MathLib;
 using AlbeDor.Runtime;
 using System;

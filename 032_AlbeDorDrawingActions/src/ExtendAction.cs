@@ -8,7 +8,6 @@ using System.Linq;
 using ThreeJs4Net;
 using Vector2 = AlbeDor.MathLib.Vector2;
 using Vector3 = AlbeDor.MathLib.Vector3;
-using Line3 = AlbeDor.MathLib.Line3;
 using AlbeDor.Core;
 
 namespace AlbeDor.Drawing.Actions

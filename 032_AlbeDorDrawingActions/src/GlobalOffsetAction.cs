@@ -8,7 +8,6 @@ using AlbeDor.MathLib;
 using AlbeDor.RenderUtils;
 using AlbeDor.Runtime;
 using ThreeJs4Net;
-using static AlbeDor.Drawing.SelectOptions;
 using Newtonsoft;
 using Newtonsoft.Json;
 
@@ -101,7 +100,7 @@ namespace AlbeDor.Drawing.Actions
 
         public new GlobalOffsetAction SetViewport(ViewportRuntime vportRt)
         {
-            base.SetViewport(vportRt);
+            base.SetViewPort(vportRt);
             return this;
         }
         #endregion
@@ -177,7 +176,7 @@ namespace AlbeDor.Drawing.Actions
             // The arrow cursor and the normal cursor addon are restored, and the command center
             // leaves action mode, so later input is no longer routed to this command.
             vportRt.CursorType = LcCursorType.Arrow;
-            vportRt.CursorAddon = CursorAddonType.Normal;
+            vportRt.CursorAddon = CursorAddonType.None;
             vportRt.CommandCenter.InAction = false;
             base.Cancel();
             this.docRt.Action.SetSelectsToDragging(false);

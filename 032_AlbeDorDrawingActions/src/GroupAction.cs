@@ -3,10 +3,8 @@ using System.Linq;
 using AlbeDor.MathLib;
 using AlbeDor.Core;
 using AlbeDor.Core.Elements;
-using AlbeDor.Core.Interface;
 using AlbeDor.Drawing;
 using AlbeDor.Runtime;
-using AlbeDor.Drawing.Actions.Editor;
 using ThreeJs4Net;
 using AlbeDor.Core.Filters;
 

@@ -3,8 +3,6 @@ using AlbeDor.Drawing;
 using AlbeDor.MathLib;
 using AlbeDor.RenderUtils;
 using AlbeDor.Runtime;
-using AlbeDor.ThreeJs;
-using AlbeDor.Three;
 using System.Collections.Generic;
 using ThreeJs4Net;
 

@@ -1,6 +1,5 @@
 using AlbeDor.Core;
 using AlbeDor.Core.Elements;
-using AlbeDor.Drawing.Ucs;
 using AlbeDor.MathLib;
 using AlbeDor.MathLib.Hatch;
 using AlbeDor.Runtime;
@@ -53,7 +52,7 @@ namespace AlbeDor.Drawing.Actions
         public static LcCreateMethod[] CreateMethods;
 
         public bool UseIslandMode = true;
-        public IslandMode CurrentIslandMode = IslandMode.NormalMode;
+        public IslandMode CurrentIslandMode = IslandMode.normal;
         protected HatchAction()
         {
         }
@@ -129,14 +128,14 @@ namespace AlbeDor.Drawing.Actions
                 this.ElementSetInputer = new ElementSelectInputer(docEditor);
                 LcCreateMethod curMethod = null;
                 
-                if (NeedEntity == SelectBoundaryType.BoundaryEntity)
+                if (NeedEntity == SelectBoundaryType.entity)
                 {
                     curMethod = CreateMethods[0];
                     // Entity mode starts from an empty selection; elements already chosen are
                     // skipped with a message, so each boundary element is added only once.
                     ContourElements.Clear();
                 }
-                else if (NeedEntity == SelectBoundaryType.BoundaryPoint)
+                else if (NeedEntity == SelectBoundaryType.area)
                 {
                     curMethod = CreateMethods[1]; //选点就不用选多个元素拉
                     goto pickPoint;
@@ -215,7 +214,7 @@ namespace AlbeDor.Drawing.Actions
             EntityFinished:;
                 CreateHatchElement();
                 
-                if (NeedEntity == SelectBoundaryType.BoundaryPoint)
+                if (NeedEntity == SelectBoundaryType.area)
                     goto pickPoint;
                 goto end;
 
@@ -252,7 +251,7 @@ namespace AlbeDor.Drawing.Actions
 
             pickPointFinished:;
                 CreateHatchElement();
-                if (NeedEntity == SelectBoundaryType.BoundaryPoint)
+                if (NeedEntity == SelectBoundaryType.area)
                     goto pickPoint;
             // Inputers are released and the boundary mode reset so a later ExecCreate starts from
             // a clean state.
@@ -260,7 +259,7 @@ namespace AlbeDor.Drawing.Actions
                 CmdTextInputer = null;
                 PointInputer = null;
                 EndCreating();
-                NeedEntity = SelectBoundaryType.None;
+                NeedEntity = SelectBoundaryType.none;
             }
         }
         /// <summary>
@@ -632,7 +631,7 @@ namespace AlbeDor.Drawing.Actions
         /// </summary>
         void MakeControlPoints(int loopindex, int curveindex, LcElement element, Curve2d curve, List<ControlGrip> grips)
         {
-            if (curve.Type == Curve2dType.Line)
+            if (curve.Type == Curve2dType.Line2d)
             {
                 Line2d ent = curve as Line2d;
                 if (ent == null)
@@ -642,7 +641,7 @@ namespace AlbeDor.Drawing.Actions
                 grips.Add(MakeOnePoint(NameLine2d + " " + NameMid, ent.Mid, loopindex, curveindex, element));
                 grips.Add(MakeOnePoint(NameLine2d + " " + NameEnd, ent.End, loopindex, curveindex, element));
             }
-            else if (curve.Type == Curve2dType.Circle)
+            else if (curve.Type == Curve2dType.Circle2d)
             {
                 Circle2d circle = curve as Circle2d;
                 if (circle == null)
@@ -653,7 +652,7 @@ namespace AlbeDor.Drawing.Actions
                 grips.Add(MakeOnePoint(NameCircle2d + " " + NameRight, circle.Center.X + circle.Radius, circle.Center.Y, loopindex, curveindex, element));
                 grips.Add(MakeOnePoint(NameCircle2d + " " + NameBottom, circle.Center.X, circle.Center.Y - circle.Radius, loopindex, curveindex, element));
             }
-            else if (curve.Type == Curve2dType.Arc)
+            else if (curve.Type == Curve2dType.Arc2d)
             {
                 Arc2d ent = curve as Arc2d;
                 if (ent == null)
@@ -668,14 +667,14 @@ namespace AlbeDor.Drawing.Actions
                 grips.Add(MakeOnePoint(NameArc2d + " " + NameMid, ent.Midp, loopindex, curveindex, element));
                 grips.Add(MakeOnePoint(NameArc2d + " " + NameEnd, ent.Endp, loopindex, curveindex, element));
             }
-            else if (curve.Type == Curve2dType.Ellipse)
+            else if (curve.Type == Curve2dType.Ellipse2d)
             {
                 Ellipse2d ellipse = curve as Ellipse2d;
                 if (ellipse == null)
                     return;
                 var closed = ellipse.IsClosed;
             }
-            else if (curve.Type == Curve2dType.PolyLine)
+            else if (curve.Type == Curve2dType.Polyline2d)
             {
                 Polyline2d polyline = curve as Polyline2d;
                 if (polyline == null)
@@ -688,7 +687,7 @@ namespace AlbeDor.Drawing.Actions
                     var mid = new Vector2();
                     var typeName = NameUnknown;
 
-                    if (ele.Type == Curve2dType.Line)
+                    if (ele.Type == Curve2dType.Line2d)
                     {
                             mid = new Vector2((start.X + end.X) / 2, (start.Y + end.Y) / 2);
                             typeName = NameLine2d;

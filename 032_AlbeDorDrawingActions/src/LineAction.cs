@@ -516,16 +516,16 @@ public class LineAction : Curve2dAction
             var offset = position;
             if (grip.Name == "Start")
             {
-                line.SetProps((EleProp.Start, offset));
+                line.SetProps((LcLine.PN_Start, offset));
             }
             else if (grip.Name == "Mid")
             {
-                line.SetProps((EleProp.Mid, offset));
+                line.SetProps((LcLine.PN_Mid, offset));
 
             }
             else if (grip.Name == "End")
             {
-                line.SetProps((EleProp.End, offset));
+                line.SetProps((LcLine.PN_End, offset));
             }
         }
     }
@@ -582,7 +582,7 @@ public class LineAction : Curve2dAction
                 Setter = (ele, value) => {
                     var elem = ele as LcLine;
                     var start = new Vector2(Convert.ToDouble(value), elem.Start.Y);
-                    elem.SetProps((EleProp.Start, start));
+                    elem.SetProps((LcLine.PN_Start, start));
                 }
             },
 
@@ -596,7 +596,7 @@ public class LineAction : Curve2dAction
                     var elem = ele as LcLine;
                     var y = Convert.ToDouble(value);
                     var start = new Vector2(elem.Start.X, y);
-                    elem.SetProps((EleProp.Start, start));
+                    elem.SetProps((LcLine.PN_Start, start));
 
                 }
             },
@@ -610,7 +610,7 @@ public class LineAction : Curve2dAction
                 Setter = (ele, value) => {
                     var elem = ele as LcLine;
                     var end = new Vector2(Convert.ToDouble(value), elem.End.Y);
-                    elem.SetProps((EleProp.End, end));
+                    elem.SetProps((LcLine.PN_End, end));
                 }
             },
 
@@ -624,7 +624,7 @@ public class LineAction : Curve2dAction
                     var elem = ele as LcLine;
                     var y = Convert.ToDouble(value);
                     var end = new Vector2(elem.End.X, y);
-                    elem.SetProps((EleProp.End, end));
+                    elem.SetProps((LcLine.PN_End, end));
 
                 }
             },

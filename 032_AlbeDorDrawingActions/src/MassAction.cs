@@ -2,6 +2,7 @@ using AlbeDor.Core;
 using AlbeDor.Core.Elements;
 using AlbeDor.Drawing.Actions.Action;
 using AlbeDor.MathLib;
+using AlbeDor.Runtime;
 using ThreeJs4Net;
 using System;
 using System.Collections.Generic;

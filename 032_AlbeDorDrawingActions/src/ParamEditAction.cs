@@ -3,8 +3,6 @@ using AlbeDor.Core.Elements;
 using AlbeDor.Drawing;
 using AlbeDor.Drawing.Actions;
 using AlbeDor.Runtime;
-using AlbeDor.UI;
-using AlbeDor.UI.Elements;
 using System;
 
 namespace AlbeDor.Drawing.Actions

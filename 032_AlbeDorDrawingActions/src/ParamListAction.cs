@@ -1,8 +1,6 @@
 using AlbeDor.Core;
 using AlbeDor.Core.Elements;
 using AlbeDor.Runtime;
-using AlbeDor.UI;
-using AlbeDor.UI.Elements;
 using System;
 
 namespace AlbeDor.Drawing.Actions

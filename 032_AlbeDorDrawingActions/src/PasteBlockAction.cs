@@ -49,7 +49,7 @@ namespace AlbeDor.Drawing.Actions
             {
                 try
                 {
-                    PasteBlock(result.ValueX);
+                    PasteBlock((Vector2)result.ValueX);
                     EndAction();
                 }
                 catch (System.Exception e)

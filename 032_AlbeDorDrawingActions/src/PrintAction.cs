@@ -1108,7 +1108,7 @@ namespace AlbeDor.Drawing.Actions
         private void DrawHatch(PrintPageEventArgs e, LcHatch hatchEle)
         {
             List<Curve2d> lines = new List<Curve2d>();
-            var issolid = hatchEle.Pattern.Fill == HatchFillType.Solid ? true:false;
+            var issolid = hatchEle.Pattern.Fill == HatchFillType.SolidFill ? true:false;
             // EvalHatch may change issolid and fills lines with segments relative to the pattern
             // origin. Solid hatches print nothing here.
             hatchEle.EvalHatch(ref issolid, ref lines);

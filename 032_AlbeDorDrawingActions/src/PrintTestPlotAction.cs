@@ -7,7 +7,6 @@ using AlbeDor.Drawing;
 using System;
 using System.Collections.Generic;
 using ThreeJs4Net;
-using AlbeDor.UI;
 using Flee.CalcEngine;
 
 namespace AlbeDor.Drawing.Actions

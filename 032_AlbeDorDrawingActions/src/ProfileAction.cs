@@ -7,7 +7,6 @@ using AlbeDor.MathLib;
 using AlbeDor.Core;
 using AlbeDor.Compatibility;
 using AlbeDor.Runtime;
-using static AlbeDor.UI.UiSystemEx;
 using ThreeJs4Net;
 using AlbeDor.RenderUtils;
 

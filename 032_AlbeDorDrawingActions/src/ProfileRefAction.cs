@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using AlbeDor.Core.Elements;
 using AlbeDor.Core;
-using AlbeDor.CoreExtension;
 using AlbeDor.Runtime;
 using AlbeDor.Drawing;
 using AlbeDor.MathLib;
-using AlbeDor.UI;
 
 namespace AlbeDor.Drawing.Actions
 {

@@ -3,6 +3,7 @@ using System.Linq;
 using AlbeDor.Core;
 using AlbeDor.MathLib;
 using AlbeDor.Runtime;
+using SpatialIndexFactory = AlbeDor.MathLib.SpatialIndexFactory;
 
 namespace AlbeDor.Drawing.Actions
 {
@@ -35,11 +36,11 @@ namespace AlbeDor.Drawing.Actions
             {
                 case "RTREE":
                 case "R":
-                    return SwitchIndex(docEditor, SpatialIndexKind.LooseRTree);
+                    return SwitchIndex(docEditor, SpatialIndexKind.RTree);
                 case "QUADTREE":
                 case "QUAD":
                 case "Q":
-                    return SwitchIndex(docEditor, SpatialIndexKind.LooseQuadTree);
+                    return SwitchIndex(docEditor, SpatialIndexKind.QuadTree);
                 case "STATSON":
                 case "ON":
                     // Enabling metrics affects only index instances created afterwards, so the

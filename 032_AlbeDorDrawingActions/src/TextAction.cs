@@ -1,6 +1,7 @@
 using AlbeDor.Core;
 using AlbeDor.Core.Elements;
 using AlbeDor.Core.Enums;
+using AlbeDor.Core.Text;
 using AlbeDor.MathLib;
 using AlbeDor.Runtime;
 using AlbeDor.Runtime.Interface;

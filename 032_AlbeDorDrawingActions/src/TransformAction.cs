@@ -8,7 +8,6 @@ using AlbeDor.Core.Elements;
 using AlbeDor.Drawing;
 using AlbeDor.Runtime;
 using ThreeJs4Net;
-using AlbeDor.Core.ExtendedData;
 using System.Globalization;
 using AlbeDor.MathLib.Offset;
 using System.Reflection.Emit;

@@ -446,7 +446,7 @@ namespace AlbeDor.Drawing.Actions
                         // 3000 high and a spacing of 500, the next view starts at -3500.
                         currentY = currentY - height - verticalSpacing;
                     }
-                    else if (layoutType == ViewInsertLayoutType.Grid)
+                    else if (layoutType == ViewInsertLayoutType.FourGrid)
                     {
                         // The wrap test compares currentX with an absolute X (base plus two
                         // widths), while currentX itself starts at 0 and is relative. Whether a

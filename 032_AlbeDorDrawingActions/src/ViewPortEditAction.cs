@@ -3,7 +3,6 @@ using AlbeDor.Core.Elements;
 using AlbeDor.Drawing;
 using AlbeDor.MathLib;
 using AlbeDor.Runtime;
-using AlbeDor.ThreeJs;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,9 +31,9 @@ namespace AlbeDor.Drawing.Actions
 
             // While already editing, only one case continues: the parent is in Normal status and
             // exactly one component instance is selected.
-            if (editStatus != ViewportEditStatus.Normal)//嵌套编辑
+            if (editStatus != ViewportEditStatus.None)//嵌套编辑
             {
-				if (parentEditStatus == ViewportEditStatus.Normal && this.docRt.Action.SelectedElements.Count == 1 && this.docRt.Action.SelectedElements[0] is IComponentInstance)
+				if (parentEditStatus == ViewportEditStatus.None && this.docRt.Action.SelectedElements.Count == 1 && this.docRt.Action.SelectedElements[0] is IComponentInstance)
                 {
                     var element = this.docRt.Action.SelectedElements[0];
                     // If that nested edit cannot be entered, the code falls through to the
@@ -117,7 +116,7 @@ namespace AlbeDor.Drawing.Actions
             }
 
             // Closing applies only in RefEdit status; other statuses only print a message.
-            if (vportRt.EditStatus == ViewportEditStatus.RefEdit)
+            if (vportRt.EditStatus == ViewportEditStatus.RefEditing)
             {
                 var editObj = vportRt.ActiveElementSet as ViewportEditingObject;
 
@@ -126,7 +125,7 @@ namespace AlbeDor.Drawing.Actions
                     //回退一级编辑
                     if (vportRt.ActiveElementSet is not ViewportEditingObject)
                     {
-                        vportRt.EditStatus = ViewportEditStatus.Normal;
+                        vportRt.EditStatus = ViewportEditStatus.None;
                     }
                 }
             }
@@ -143,7 +142,7 @@ namespace AlbeDor.Drawing.Actions
         public async void RefSet(string[] args)
         {
             // REFSET is allowed only while a reference is being edited.
-            if (this.vportRt.EditStatus != ViewportEditStatus.RefEdit)
+            if (this.vportRt.EditStatus != ViewportEditStatus.RefEditing)
             {
                 this.commandCtrl.WriteInfo("** 不允许使用该命令，除非参照已用 REFEDIT 命令提取 **");
                 return;
@@ -275,7 +274,7 @@ namespace AlbeDor.Drawing.Actions
         public void BEdit(string[] args)
         {
             // A block edit cannot be nested inside any other edit.
-            if (vportRt.EditStatus != ViewportEditStatus.Normal)
+            if (vportRt.EditStatus != ViewportEditStatus.None)
             {
                 commandCtrl.WriteInfo("已经处于编辑中. 不允许使用该命令");
                 return;
@@ -296,7 +295,7 @@ namespace AlbeDor.Drawing.Actions
         
         public void BEdit(ViewportEditingObject editObj)
 		{
-			editObj.EditStatus = ViewportEditStatus.BlockEdit;
+			editObj.EditStatus = ViewportEditStatus.BEditing;
 			EnterEdit(editObj);
 		}
 
@@ -316,7 +315,7 @@ namespace AlbeDor.Drawing.Actions
                 needSave = AppRuntime.UISystem.ShowMessageBox("是否保存所做修改",
                       "块 - 未保存更改", LcMessageBoxButtons.YesNo, LcMessageBoxIcon.Warning) == LcDialogResult.Yes;
             }
-            if (vportRt.EditStatus == ViewportEditStatus.BlockEdit)
+            if (vportRt.EditStatus == ViewportEditStatus.BEditing)
             {
                 var editObj = vportRt.ActiveElementSet as ViewportEditingObject;
                 if (editObj != null)
@@ -325,7 +324,7 @@ namespace AlbeDor.Drawing.Actions
                 }
                 else
                 {
-					vportRt.EditStatus = ViewportEditStatus.Normal;
+					vportRt.EditStatus = ViewportEditStatus.None;
 					vportRt.ActiveElementSet = this.vportRt.DocEditor.DocRt.Document.ModelSpace;
 					commandCtrl.WriteInfo("块编辑状态异常，退出.");
 				}
@@ -417,7 +416,7 @@ namespace AlbeDor.Drawing.Actions
 					}
 					// The status is set before entering so that RefClose and RefSet recognise the
 					// edit.
-					editObj.EditStatus = ViewportEditStatus.RefEdit;
+					editObj.EditStatus = ViewportEditStatus.RefEditing;
 					EnterEdit(editObj);
 					flag = true;
 				}

@@ -4,7 +4,6 @@ using AlbeDor.Drawing;
 using AlbeDor.MathLib;
 using AlbeDor.RenderUtils;
 using AlbeDor.Runtime;
-using AlbeDor.Three;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -47,7 +46,7 @@ namespace AlbeDor.Drawing.Actions
             var hitViewEle = ref1.HitViewEleRegion(hitPoint);
             if(hitViewEle != null)
             {
-                var space = docEditor.DocRt.Document.ModelSpace;
+                IElementSet space = docEditor.DocRt.Document.ModelSpace;
                 LcElement finalEle = null;
                 // ElePath is walked from index 2 onward, so the first two entries never take part
                 // in the lookup.

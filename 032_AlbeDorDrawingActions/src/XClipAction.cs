@@ -7,7 +7,6 @@ using AlbeDor.MathLib;
 using AlbeDor.Runtime;
 using ThreeJs4Net;
 using AlbeDor.Core.Elements;
-using static AlbeDor.Drawing.InputState;
 
 namespace AlbeDor.Drawing.Actions
 {

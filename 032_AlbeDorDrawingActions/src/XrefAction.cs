@@ -3,6 +3,7 @@ using Flee.PublicTypes;
 using static System.Net.Mime.MediaTypeNames;
 using System.Security.Cryptography;
 using AlbeDor.Core.Elements;
+using AlbeDor.Runtime;
 using netDxf;
 
 namespace AlbeDor.Drawing.Actions

@@ -285,7 +285,7 @@ namespace AlbeDor.Drawing.Actions
             // other text prints "点无效。" and asks again.
             while (param.SelectInsert)
             {
-                CurrentSelect = SelectParamOnScreen.InsertionPoint;
+                CurrentSelect = SelectParamOnScreen.Insertion;
                 var step = CreateMethods[0].Steps[0];
                 var result = await pointInputer.Execute(step.Options);
                 if (pointInputer.isCancelled)

@@ -117,7 +117,7 @@ namespace AlbeDor.Drawing.Actions
             base.OnInputBoxKeyDown(e);
             // Enter or Space ends input with the trimmed typed text as the option; empty text
             // gives an empty option, not null.
-            if (e.KeyCode == ELcKeyCodes.Enter || e.KeyCode == ELcKeyCodes.Space)
+            if (e.KeyCode == (int)LcKey.Enter || e.KeyCode == (int)LcKey.Space)
             {
                 var option = commandCtrl.GetInputText().Trim();
                 commandCtrl.SetInputText(string.Empty);

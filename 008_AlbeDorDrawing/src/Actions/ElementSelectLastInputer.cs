@@ -105,7 +105,7 @@ namespace AlbeDor.Drawing.Actions
         protected override void OnInputBoxKeyDown(KeyEventRuntime e)
         {
             base.OnInputBoxKeyDown(e);
-            if (e.KeyCode == ELcKeyCodes.Enter || e.KeyCode == ELcKeyCodes.Space)
+            if (e.KeyCode == (int)LcKey.Enter || e.KeyCode == (int)LcKey.Space)
             {
                 var option = commandCtrl.GetInputText().Trim();
                 commandCtrl.SetInputText(string.Empty);

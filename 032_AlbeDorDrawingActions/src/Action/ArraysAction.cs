@@ -145,7 +145,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 return;
                             }
 
-                            foreach (LcElement item in result.ValueX)
+                            foreach (LcElement item in (IEnumerable<LcElement>)result.ValueX)
                             {
                                 if (!CurrentSelectElement.Contains(item))
                                 {
@@ -218,7 +218,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                     return;
                                 }
 
-                                foreach (LcElement item in result.ValueX)
+                                foreach (LcElement item in (IEnumerable<LcElement>)result.ValueX)
                                 {
                                     if (!CurrentSelectElement.Contains(item))
                                     {
@@ -261,7 +261,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                     return;
                                 }
 
-                                foreach (LcElement item in result.ValueX)
+                                foreach (LcElement item in (IEnumerable<LcElement>)result.ValueX)
                                 {
                                     if (!CurrentSelectElement.Contains(item))
                                     {
@@ -291,7 +291,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             }
                             else
                             {
-                                PolarCenterPoint = OptionResult.ValueX;
+                                PolarCenterPoint = (Vector2)OptionResult.ValueX;
 
                                 CreateLcArrayPolar();
                             }
@@ -640,7 +640,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 Vector2 vector = new Vector2(dragposition.X - lcArrayRectang.BasePoint.X, 0);
                 if (isSet)
                 {
-                    lcArrayRectang.Set(XVector: vector);
+                    lcArrayRectang.Set(xVector: vector);
                 }
                 else
                 {
@@ -654,7 +654,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 Vector2 vector = new Vector2(0, h);
                 if (isSet)
                 {
-                    lcArrayRectang.Set(YVector: vector);
+                    lcArrayRectang.Set(yVector: vector);
                 }
                 else
                 {
@@ -683,7 +683,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 }
                 if (isSet)
                 {
-                    lcArrayRectang.Set(XNumber: count_x);
+                    lcArrayRectang.Set(xNumber: count_x);
                 }
                 else
                 {
@@ -706,7 +706,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 }
                 if (isSet)
                 {
-                    lcArrayRectang.Set(YNumber: count_y);
+                    lcArrayRectang.Set(yNumber: count_y);
                 }
                 else
                 {
@@ -731,7 +731,7 @@ namespace AlbeDor.Drawing.Actions.Action
 
                 if (isSet)
                 {
-                    lcArrayRectang.Set(XNumber: count_x);
+                    lcArrayRectang.Set(xNumber: count_x);
                 }
                 else
                 {
@@ -750,7 +750,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 }
                 if (isSet)
                 {
-                    lcArrayRectang.Set(YNumber: count_y);
+                    lcArrayRectang.Set(yNumber: count_y);
                 }
                 else
                 {
@@ -778,7 +778,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 if (isSet)
                 {
                     Vector2 basePoint = new Vector2(lcArrayPolar.BasePoint.X + offset.X, lcArrayPolar.BasePoint.Y + offset.Y);
-                    lcArrayPolar.Set(BasePoint: basePoint, CenterPoint: dragposition);
+                    lcArrayPolar.Set(basePoint: basePoint, centerPoint: dragposition);
                 }
                 else
                 {
@@ -792,7 +792,7 @@ namespace AlbeDor.Drawing.Actions.Action
             {
                 if (isSet)
                 {
-                    lcArrayPolar.Set(BasePoint: dragposition);
+                    lcArrayPolar.Set(basePoint: dragposition);
                 }
                 else
                 {
@@ -815,7 +815,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     return;
                 if (isSet)
                 {
-                    lcArrayPolar.Set(PolarUnitAngle: angle);
+                    lcArrayPolar.Set(polarUnitAngle: angle);
                 }
                 else
                 {
@@ -842,7 +842,7 @@ namespace AlbeDor.Drawing.Actions.Action
 
                 if (isSet)
                 {
-                    lcArrayPolar.Set(PolarNumber: count);
+                    lcArrayPolar.Set(polarNumber: count);
                 }
                 else
                 {

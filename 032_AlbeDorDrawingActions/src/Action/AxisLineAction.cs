@@ -6,7 +6,7 @@ using AlbeDor.Core.Elements;
 using AlbeDor.MathLib;
 using AlbeDor.Runtime;
 using ThreeJs4Net;
-using static AlbeDor.Drawing.ElementActions;
+using static AlbeDor.Drawing.Actions.ElementActions;
 
 namespace AlbeDor.Drawing.Actions.Action
 {
@@ -117,17 +117,17 @@ namespace AlbeDor.Drawing.Actions.Action
                 // and Up|Down spans y -1000 to 2000. Any other flag combination adds no line.
                 switch (axisLineData.Item1)
                 {
-                    case AxisDirection.Up:
+                    case AxisDirection.Top:
                         Vector2 StartV =new Vector2( axisLineData.Item2, retract);
                         Vector2 EndV = new Vector2(axisLineData.Item2, totalDepth+extend);
                         axisLines.Add(new LcAxisLine(StartV,EndV));
                         break;
-                    case AxisDirection.Down:
+                    case AxisDirection.Bottom:
                         Vector2 StartD = new Vector2(axisLineData.Item2, -extend);
                         Vector2 EndD = new Vector2(axisLineData.Item2, totalDepth- retract);
                         axisLines.Add(new LcAxisLine(StartD, EndD));
                         break;
-                    case AxisDirection.Up|AxisDirection.Down:
+                    case AxisDirection.Top|AxisDirection.Bottom:
                         Vector2 StartUD = new Vector2(axisLineData.Item2, -extend);
                         Vector2 EndUD = new Vector2(axisLineData.Item2, totalDepth+extend);
                         axisLines.Add(new LcAxisLine(StartUD, EndUD));

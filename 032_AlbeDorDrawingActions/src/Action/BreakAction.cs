@@ -7,7 +7,6 @@ using ThreeJs4Net;
 using static AlbeDor.Runtime.Constants;
 using System;
 using System.Collections.Generic;
-using AlbeDor.Three;
 
 namespace AlbeDor.Drawing.Actions.Action
 {
@@ -788,21 +787,21 @@ namespace AlbeDor.Drawing.Actions.Action
                         if (new Line2d(lpoint1, line.Start).Length< new Line2d(lpoint2, line.Start).Length)
                         {
                             this.vportRt.ActiveElementSet.AddLine(lpoint2, line.End);
-                            line.SetProps(((int)LcElementPropId.LinePointPropId.EndPoint, lpoint1));
+                            line.SetProps((LcLine.PN_End, lpoint1));
                         }
                         else
                         {
                             this.vportRt.ActiveElementSet.AddLine(lpoint1, line.End);
-                            line.SetProps(((int)LcElementPropId.LinePointPropId.EndPoint, lpoint2));
+                            line.SetProps((LcLine.PN_End, lpoint2));
                         }
                     }
                     else if (new Line2d(lpoint2, line.Start).Length < new Line2d(lpoint2, line.End).Length)
                     {
-                        line.SetProps(((int)LcElementPropId.LinePointPropId.StartPoint, lpoint1));
+                        line.SetProps((LcLine.PN_Start, lpoint1));
                     }
                     else
                     {
-                        line.SetProps(((int)LcElementPropId.LinePointPropId.EndPoint, lpoint1));
+                        line.SetProps((LcLine.PN_End, lpoint1));
                     }
                 }
                 else
@@ -810,7 +809,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     // Only the second cut is inside, so the line keeps second cut→End.
                     if(MathEx.GetPointIsInLine(lpoint2, line.Start, line.End))
                     {
-                        line.SetProps(((int)LcElementPropId.LinePointPropId.StartPoint, lpoint2));
+                        line.SetProps((LcLine.PN_Start, lpoint2));
                     }
                     else
                     {
@@ -911,19 +910,19 @@ namespace AlbeDor.Drawing.Actions.Action
                         if (new Line2d(lpoint1, lcRay.StartPoint).Length < new Line2d(lpoint2, lcRay.StartPoint).Length)
                         {
                             this.vportRt.ActiveElementSet.AddLine(lcRay.StartPoint, lpoint1);
-                            lcRay.SetProps(((int)LcElementPropId.RayPropId.StartPoint, lpoint2));
+                            lcRay.SetProps((LcRay.PN_Start, lpoint2));
                         }
                         else
                         {
                             this.vportRt.ActiveElementSet.AddLine(lcRay.StartPoint, lpoint2);
-                            lcRay.SetProps(((int)LcElementPropId.RayPropId.StartPoint, lpoint1));
+                            lcRay.SetProps((LcRay.PN_Start, lpoint1));
                         }
                     }
                     else
                     {
                         // Only the first cut is on the ray. The ray restarts there and the part
                         // before it is dropped.
-                        lcRay.SetProps(((int)LcElementPropId.RayPropId.StartPoint, lpoint1));
+                        lcRay.SetProps((LcRay.PN_Start, lpoint1));
                         
                     }
                 }
@@ -931,7 +930,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 {
                     if (MathEx.GetPointIsInLine(lpoint2, lcRay.StartPoint, rayPoint1))
                     {
-                        lcRay.SetProps(((int)LcElementPropId.RayPropId.StartPoint, lpoint2));
+                        lcRay.SetProps((LcRay.PN_Start, lpoint2));
                     }
                 }
             }
@@ -984,7 +983,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 {
                     // For an open polyline, this element keeps the head and a new polyline holds
                     // the tail. The middle part is dropped.
-                    pl.SetProps(((int)LcElementPropId.PolylinePropId.Curve2ds, curve.ToLcListCurve()));
+                    pl.SetProps((LcPolyLine.PN_Curve2ds, curve.ToLcListCurve()));
                     this.vportRt.ActiveElementSet.AddPolyline(polyLine, false);
                 }
             }
@@ -1175,7 +1174,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 if (MathEx.GetPointIsInLine(lpoint1, line.Start, line.End))
                 {
                     this.vportRt.ActiveElementSet.AddLine(line.Start, lpoint1);
-                    line.SetProps(((int)LcElementPropId.LinePointPropId.StartPoint, lpoint1));
+                    line.SetProps((LcLine.PN_Start, lpoint1));
                 }
             }
             else if (lcElement is LcArc)
@@ -1207,7 +1206,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 if (MathEx.GetPointIsInLine(lpoint1, lcRay.StartPoint, p2))
                 {
                     vportRt.ActiveElementSet.AddLine(lcRay.StartPoint, lpoint1);
-                    lcRay.SetProps(((int)LcElementPropId.RayPropId.StartPoint, lpoint1));
+                    lcRay.SetProps((LcRay.PN_Start, lpoint1));
                 }
             }
             else if (lcElement is LcXLine)
@@ -1387,7 +1386,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     var circlePoint2 = Circle2d.PointToCircleDisatance(circle.Center, circle.Radius, p, out double disTance2);
                     Arc2d arc = Arc2d.CreatePCE(circlePoint2, circle.Center, circlePoint1, false);
                     canvas.DrawArc(BreakAuxPaint1, arc.Center, arc.Radius, arc.StartAngle, arc.EndAngle, arc.IsClockwise);
-                    canvas.DrawArc(BreakAuxPaint, arc.Center, arc.Radius, arc.StartAngle, arc.EndAngle);
+                    canvas.DrawArc(BreakAuxPaint, arc.Center, arc.Radius, arc.StartAngle, arc.EndAngle, !arc.IsClockwise);
                 }
                 else if (lcElement is LcArc)
                 {
@@ -1504,7 +1503,8 @@ namespace AlbeDor.Drawing.Actions.Action
                 }
                 else if (lcElement is LcPolyLine)
                 {
-                    foreach (var curve in BreakPolyline(point, p, lcElement as LcPolyLine, out List<Curve2d> polyLine, out List<Curve2d> drawPolyLine))
+                    List<Curve2d> polyLine, drawPolyLine;
+                    foreach (var curve in BreakPolyline(point, p, lcElement as LcPolyLine, out polyLine, out drawPolyLine))
                     {
                         if (curve is Line2d)
                         {
@@ -1715,7 +1715,7 @@ namespace AlbeDor.Drawing.Actions.Action
             // holding the first cut and polyLine2[0] the segment holding the second. The partial
             // segments around p1 and p2 are rebuilt below and added to the head, the tail and the
             // removed part.
-            var curves = lcPolyLine.Curve2ds.ToList().SpiltPolyline(index, index2,out List<Curve2d> tailPolyLine, out List<Curve2d> polyLine1,out List<Curve2d> polyLine2 , out List<Curve2d> drawPolyLine2);
+            var curves = Polyline2d.SpiltPolyline(lcPolyLine.Curve2ds.ToList(), index, index2,out List<Curve2d> tailPolyLine, out List<Curve2d> polyLine1,out List<Curve2d> polyLine2 , out List<Curve2d> drawPolyLine2);
 
             Arc2d arc1 = new Arc2d();
             Arc2d arc2 = new Arc2d();

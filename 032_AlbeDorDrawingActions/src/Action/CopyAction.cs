@@ -136,7 +136,7 @@ namespace AlbeDor.Drawing.Actions.Action
 
         public CopyAction SetViewport(ViewportRuntime vportRt)
         {
-            base.SetViewport(vportRt);
+            base.SetViewPort(vportRt);
             return this;
         }
         #endregion

@@ -1597,7 +1597,7 @@ namespace AlbeDor.Drawing.Actions.Action
             var radiusX = (endPoint - center).Length();
             var radiusY = (startPoint - center).Length();
             var rotate = (endPoint - center).Clone().Normalize().Angle() + matrix.GetAngle();
-            canvas.DrawEllipse(LcPaint.Default, center.Clone().ApplyMatrix3(matrix), radiusX, radiusY, ellipse.StartAngle, ellipse.EndAngle, rotate);
+            canvas.DrawEllipse(LcPaint.Default, center.Clone().ApplyMatrix3(matrix), radiusX, radiusY, ellipse.StartAngle, ellipse.EndAngle, rotate, ellipse.IsClockwise);
         }
 
         /// <summary>

@@ -10,7 +10,6 @@ using AlbeDor.Runtime;
 using System.Text.RegularExpressions;
 using AlbeDor.Core.Elements;
 using AlbeDor.Core;
-using AlbeDor.Drawing.Actions.Actions;
 
 
 namespace AlbeDor.Drawing.Actions.Action
@@ -487,7 +486,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                     {
                                         point = new Vector2(firstPoint.X - 5, firstPoint.Y);
                                     }
-                                    else if (Segments.LastOrDefault().Type == Curve2dType.Arc)
+                                    else if (Segments.LastOrDefault().Type == Curve2dType.Arc2d)
                                     {
                                         Arc2d last = Segments.LastOrDefault() as Arc2d;
                                         point = GetVerticalpoint(last.Endp, last.Center, last.Startp, Angle);
@@ -539,7 +538,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 {
                                     point = new Vector2(firstPoint.X - 5, firstPoint.Y);
                                 }
-                                else if (Segments.LastOrDefault().Type == Curve2dType.Arc)
+                                else if (Segments.LastOrDefault().Type == Curve2dType.Arc2d)
                                 {
                                     Arc2d last = Segments.LastOrDefault() as Arc2d;
                                     point = GetVerticalpoint(last.Endp, last.Center, last.Startp, Angle);
@@ -1398,7 +1397,7 @@ namespace AlbeDor.Drawing.Actions.Action
         {
             if (this.PointInputer == null) return;
             Vector2 dpos = this.PointInputer?.InputP;
-            LcPen pen = GetAuxDrawPen();
+            LcPaint pen = GetAuxDrawPen();
             if (firstPoint == null)
             {
                 return;
@@ -1419,7 +1418,7 @@ namespace AlbeDor.Drawing.Actions.Action
             {
                 VerticalPoint = new Vector2(firstPoint.X - 5, firstPoint.Y);
             }
-            else if (Segments.LastOrDefault().Type == Curve2dType.Arc)
+            else if (Segments.LastOrDefault().Type == Curve2dType.Arc2d)
             {
                 Arc2d last = Segments.LastOrDefault() as Arc2d;
                 StartPoint = last.Endp;
@@ -1765,7 +1764,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 Vector2 Startp = LcPolyLine.GetStart(curve);
                 Vector2 Endp = LcPolyLine.GetEnd(curve);
                 Vector2 midp = new Vector2();
-                if (curve.Type == Curve2dType.Line)
+                if (curve.Type == Curve2dType.Line2d)
                 {
                     midp = new Vector2((Startp.X + Endp.X) / 2, (Startp.Y + Endp.Y) / 2);
                     curveName = "Line";
@@ -1916,7 +1915,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                     if (isClosed)
                                     {
                                         var minNum = dragCurves.Count - 1;
-                                        if (dragCurves[minNum].Type == Curve2dType.Line)
+                                        if (dragCurves[minNum].Type == Curve2dType.Line2d)
                                         {
                                             MoveLineEnds(ref dragCurves, minNum, vector, false, true);
                                         }
@@ -1930,7 +1929,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                     if (dragCurves.Count != 1)
                                     {
                                         var maxNum = num + 1;
-                                        if (dragCurves[maxNum].Type == Curve2dType.Line)
+                                        if (dragCurves[maxNum].Type == Curve2dType.Line2d)
                                         {
                                             MoveLineEnds(ref dragCurves, maxNum, vector, true, false);
                                         }
@@ -1944,7 +1943,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 {
                                     var minNum = num - 1;
 
-                                    if (dragCurves[minNum].Type == Curve2dType.Line)
+                                    if (dragCurves[minNum].Type == Curve2dType.Line2d)
                                     {
                                         MoveLineEnds(ref dragCurves, minNum, vector, false, true);
                                     }
@@ -1967,7 +1966,7 @@ namespace AlbeDor.Drawing.Actions.Action
 
                                     if (maxNum >= 0)
                                     {
-                                        if (dragCurves[maxNum].Type == Curve2dType.Line)
+                                        if (dragCurves[maxNum].Type == Curve2dType.Line2d)
                                         {
                                             MoveLineEnds(ref dragCurves, maxNum, vector, true, false);
                                         }
@@ -2047,7 +2046,8 @@ namespace AlbeDor.Drawing.Actions.Action
             // grips[0] has to exist. GetControlGrips must have produced at least one grip before a
             // drag preview is drawn.
             LcPolyLine polyLine = grips[0].Element as LcPolyLine;
-            foreach (var elment in DrawDragCurves(polyLine.Curve2ds.ToList(), grips, dragposition, _gripName, polyLine.IsClosed, out Vector2 position))
+            Vector2 position;
+            foreach (var elment in DrawDragCurves(polyLine.Curve2ds.ToList(), grips, dragposition, _gripName, polyLine.IsClosed, out position))
             {
                 canvas.DrawCurve(Runtime.Constants.DraggingPen, elment, matrix);
             }
@@ -2133,7 +2133,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             }
                             else if (number == polyCurves.Count - 1 && !isClosed)
                             {
-                                if (polyCurves[number - 1].Type == Curve2dType.Line)
+                                if (polyCurves[number - 1].Type == Curve2dType.Line2d)
                                 {
                                     var l = new Line2d();
                                     l.End = LcPolyLine.GetEnd(polyCurves[number - 1]) + vector;
@@ -2170,7 +2170,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                     maxNum = number + 1;
                                 }
 
-                                if (polyCurves[maxNum].Type == Curve2dType.Line)
+                                if (polyCurves[maxNum].Type == Curve2dType.Line2d)
                                 {
                                     var l = new Line2d();
                                     l.Start = LcPolyLine.GetStart(polyCurves[maxNum]) + vector;
@@ -2196,7 +2196,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 }
                                 // This branch runs only for number >= 1, because number 0 is
                                 // handled above, so number - 1 is always a valid index.
-                                if (polyCurves[number - 1].Type == Curve2dType.Line)
+                                if (polyCurves[number - 1].Type == Curve2dType.Line2d)
                                 {
                                     var l = new Line2d();
                                     l.End = LcPolyLine.GetEnd(polyCurves[number - 1]) + vector;
@@ -2257,7 +2257,7 @@ namespace AlbeDor.Drawing.Actions.Action
         {
             Vector2 start = new Vector2();
             Vector2 mid = new Vector2();
-            if (polyCurves[influenceNum].Type == Curve2dType.Line)
+            if (polyCurves[influenceNum].Type == Curve2dType.Line2d)
             {
                 Line2d l1 = new Line2d();
                 if (isClosed && influenceNum == polyCurves.Count - 1)
@@ -2507,14 +2507,14 @@ namespace AlbeDor.Drawing.Actions.Action
         /// </summary>
         protected override void OnViewportKeyDown(KeyEventRuntime e)
         {
-            if (e.KeyCode == Keys.VK_CONTROL)
+            if (e.KeyCode == (int)LcKey.Control)
             {
                 isCtrl = true;
             }
         }
         protected override void OnViewportKeyUp(KeyEventRuntime e)
         {
-            if (e.KeyCode == Keys.VK_CONTROL)
+            if (e.KeyCode == (int)LcKey.Control)
             {
                 isCtrl = false;
             }

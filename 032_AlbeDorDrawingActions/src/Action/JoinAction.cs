@@ -49,7 +49,7 @@ namespace AlbeDor.Drawing.Actions.Action
             commandCtrl.WriteInfo("命令：JOIN");
         }
 
-        public async override void ExecCreate(string[] args = null)
+        public async void ExecCreate(string[] args = null)
         {
             // The currExcuteName value is set before StartAction is called.
             currExcuteName = "Join";

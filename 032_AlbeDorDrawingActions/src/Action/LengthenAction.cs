@@ -1683,8 +1683,8 @@ namespace AlbeDor.Drawing.Actions.Action
                     if (Vector2.Distance(mPoint, SP) < Vector2.Distance(mPoint, EP))
                     {
                         double Angle1 = ((arc1 + incrementAngle) % 360) / 180 * Math.PI;
-                        lcellipse.SetProps((LcObjectProperty.StartAngle, Angle1));
-                        lcellipse.SetProps((LcObjectProperty.StartAngle, Angle1));
+                        lcellipse.SetProps((LcEllipse.PN_StartAngle, Angle1));
+                        lcellipse.SetProps((LcEllipse.PN_StartAngle, Angle1));
                         return lcellipse.Ellipse;
 
                     }
@@ -1697,7 +1697,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             arc2 += 360;
                         }
                         double Angle2 = ((arc2 - incrementAngle) % 360) / 180 * Math.PI;
-                        lcellipse.SetProps((LcObjectProperty.EndAngle, Angle2));
+                        lcellipse.SetProps((LcEllipse.PN_EndAngle, Angle2));
                         return lcellipse.Ellipse;
                     }
 
@@ -1727,14 +1727,14 @@ namespace AlbeDor.Drawing.Actions.Action
                         }
                         double Angle1 = ((arc1 - incrementAngle) % 360) / 180 * Math.PI;
 
-                        lcellipse.SetProps((LcObjectProperty.StartAngle, Angle1));
+                        lcellipse.SetProps((LcEllipse.PN_StartAngle, Angle1));
                         return lcellipse.Ellipse;
 
                     }
                     else
                     {
                         double Angle2 = ((arc2 + incrementAngle) % 360) / 180 * Math.PI;
-                        lcellipse.SetProps((LcObjectProperty.EndAngle, Angle2));
+                        lcellipse.SetProps((LcEllipse.PN_EndAngle, Angle2));
                         return lcellipse.Ellipse;
                     }
                 }
@@ -2157,7 +2157,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 double x1 = SP.X - (incrementLength / Math.Sqrt(1 + slope * slope));
                                 double y1 = slope * x1 + k;
                                 Vector2 vec = new Vector2((float)x1, (float)y1);
-                                lcLine.SetProps((LcObjectProperty.Start, vec));
+                                lcLine.SetProps((LcLine.PN_Start, vec));
 
                                 lcLine.ResetBoundingBox();
                                 return lcLine;
@@ -2170,7 +2170,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                     {
                                         double y2 = SP.Y - incrementLength;
                                         Vector2 vec = new Vector2((float)SP.X, (float)y2);
-                                        lcLine.SetProps((LcObjectProperty.Start, vec));
+                                        lcLine.SetProps((LcLine.PN_Start, vec));
 
                                         lcLine.ResetBoundingBox();
                                         return lcLine;
@@ -2181,7 +2181,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                     {
                                         double y3 = SP.Y + incrementLength;
                                         Vector2 vec = new Vector2((float)SP.X, (float)y3);
-                                        lcLine.SetProps((LcObjectProperty.Start, vec));
+                                        lcLine.SetProps((LcLine.PN_Start, vec));
 
                                         lcLine.ResetBoundingBox();
                                         return lcLine;
@@ -2194,7 +2194,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                     if (mPoint.X < SP.X)
                                     {
                                         Vector2 vec = new Vector2((float)(SP.X - incrementLength), (float)SP.Y);
-                                        lcLine.SetProps((LcObjectProperty.Start, vec));
+                                        lcLine.SetProps((LcLine.PN_Start, vec));
 
                                         lcLine.ResetBoundingBox();
                                         return lcLine;
@@ -2202,7 +2202,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                     else
                                     {
                                         Vector2 vec = new Vector2((float)(SP.X + incrementLength), (float)SP.Y);
-                                        lcLine.SetProps((LcObjectProperty.Start, vec));
+                                        lcLine.SetProps((LcLine.PN_Start, vec));
 
                                         lcLine.ResetBoundingBox();
                                         return lcLine;
@@ -2213,7 +2213,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                     double x4 = SP.X + (incrementLength / Math.Sqrt(1 + slope * slope));
                                     double y4 = slope * x4 + k;
                                     Vector2 vec = new Vector2((float)x4, (float)y4);
-                                    lcLine.SetProps((LcObjectProperty.Start, vec));
+                                    lcLine.SetProps((LcLine.PN_Start, vec));
 
                                     lcLine.ResetBoundingBox();
                                     return lcLine;
@@ -2233,7 +2233,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             double x1 = EP.X - (incrementLength / Math.Sqrt(1 + slope * slope));
                             double y1 = slope * x1 + k;
                             Vector2 vec = new Vector2((float)x1, (float)y1);
-                            lcLine.SetProps((LcObjectProperty.End, vec));
+                            lcLine.SetProps((LcLine.PN_End, vec));
 
                             lcLine.ResetBoundingBox();
                             return lcLine;
@@ -2246,7 +2246,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 {
                                     double y2 = EP.Y - incrementLength;
                                     Vector2 vec = new Vector2((float)EP.X, (float)y2);
-                                    lcLine.SetProps((LcObjectProperty.End, vec));
+                                    lcLine.SetProps((LcLine.PN_End, vec));
 
                                     lcLine.ResetBoundingBox();                                     
                                     return lcLine;
@@ -2257,7 +2257,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 {
                                     double y3 = EP.Y + incrementLength;
                                     Vector2 vec = new Vector2((float)EP.X, (float)y3);
-                                    lcLine.SetProps((LcObjectProperty.End, vec));
+                                    lcLine.SetProps((LcLine.PN_End, vec));
 
                                     lcLine.ResetBoundingBox();
                                     return lcLine;
@@ -2271,7 +2271,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 {
                                     double y4 = EP.X - incrementLength;
                                     Vector2 vec = new Vector2((float)EP.X, (float)y4);
-                                    lcLine.SetProps((LcObjectProperty.End, vec));
+                                    lcLine.SetProps((LcLine.PN_End, vec));
 
                                     lcLine.ResetBoundingBox();
                                     return lcLine;
@@ -2279,7 +2279,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 else
                                 {
                                     Vector2 vec = new Vector2((float)(EP.X + incrementLength), (float)EP.Y);
-                                    lcLine.SetProps((LcObjectProperty.End, vec));
+                                    lcLine.SetProps((LcLine.PN_End, vec));
 
                                     lcLine.ResetBoundingBox();
                                     return lcLine;
@@ -2290,7 +2290,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 double x4 = EP.X + (incrementLength / Math.Sqrt(1 + slope * slope));
                                 double y4 = slope * x4 + k;
                                 Vector2 vec = new Vector2((float)x4, (float)y4);
-                                lcLine.SetProps((LcObjectProperty.End, vec));
+                                lcLine.SetProps((LcLine.PN_End, vec));
 
                                 lcLine.ResetBoundingBox();
                                 return lcLine;
@@ -2379,7 +2379,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         // before the modulo keeps it in [0, 2π). For example, -0.5 rad becomes
                         // about 5.78 rad.
                         double Angle = (((intersections[0] - lcellipse.Center).Angle() - lcellipse.Rotation) + 2 * Math.PI) % (2 * Math.PI);
-                        lcellipse.SetProps((LcObjectProperty.StartAngle, Angle));
+                        lcellipse.SetProps((LcEllipse.PN_StartAngle, Angle));
 
                         lcellipse.ResetBoundingBox();
                         return lcellipse;
@@ -2388,7 +2388,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     else
                     {
                         double Angle = (((intersections[0] - lcellipse.Center).Angle() - lcellipse.Rotation) + 2 * Math.PI) % (2 * Math.PI);
-                        lcellipse.SetProps((LcObjectProperty.EndAngle, Angle));
+                        lcellipse.SetProps((LcEllipse.PN_EndAngle, Angle));
 
                         lcellipse.ResetBoundingBox();
                         return lcellipse;

@@ -362,7 +362,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     case Core.Enums.ParagraphAlignment.maxRight:
                         lineStart.Add(remainSpace, 0);
                         break;
-                    case Core.Enums.ParagraphAlignment.Justify://对齐
+                    case Core.Enums.ParagraphAlignment.Justified://对齐
                         // Free space is shared among the gaps after all but the last fragment; a
                         // single-fragment line divides by zero.
                         var gap = remainSpace / (mTextLine.TextLists.Count - 1);

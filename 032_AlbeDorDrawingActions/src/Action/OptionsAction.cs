@@ -2,7 +2,6 @@ using AlbeDor.Core;
 using AlbeDor.Drawing;
 using AlbeDor.MathLib;
 using AlbeDor.Runtime;
-using AlbeDor.Runtime.Command;
 using AlbeDor.Runtime.Interface;
 using netDxf.Units;
 using System;

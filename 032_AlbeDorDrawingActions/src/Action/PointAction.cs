@@ -62,6 +62,7 @@ namespace AlbeDor.Drawing.Actions.Action
 
         PointInputer PointInputer { get; set; }
         Vector2 Point { get; set; }
+        bool IsClosed { get; set; }
         
         /// <summary>
         /// Single-step creation: one input either adds one point or ends the command, so there is

@@ -157,7 +157,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             ls.Start = firstPoint;
                             ls.End = secondPoint;
                             Segments.Add(ls);
-                            rs();
+                            ReSetCurrentPloy();
                             // The new segment's end becomes the start of the next one. Every
                             // branch that adds a segment keeps this rule.
                             firstPoint = inputResult.Extent as Vector2;
@@ -178,7 +178,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     ls.Start = firstPoint;
                     ls.End = secondPoint;
                     Segments.Add(ls);
-                    rs();
+                    ReSetCurrentPloy();
                     firstPoint = (Vector2)inputResult.ValueX;
                 }
 
@@ -210,8 +210,8 @@ namespace AlbeDor.Drawing.Actions.Action
                         }
                         else if (secondinputResult.Option.ToUpper() == "C")
                         {
-                            // Close is handled by rr, and then the command ends.
-                            rr();
+                            // Close is handled by CloseGraphics, and then the command ends.
+                            CloseGraphics();
                             break;
                         }
                         else if (secondinputResult.Option.ToUpper() == "L")
@@ -231,19 +231,19 @@ namespace AlbeDor.Drawing.Actions.Action
                         }
                         else if (secondinputResult.Option.ToUpper() == "U")
                         {
-                            // Undoing the only segment calls rp and returns to the step 1 prompt,
+                            // Undoing the only segment calls UndoToLine and returns to the step 1 prompt,
                             // where Close is not offered.
                             if (Segments.Count == 1)
                             {
                                 commandCenter.WriteInfo($"PLINE下一个点或[圆弧(A)/半宽(H)/长度(L)/放弃(U)/宽度(W)]：{secondinputResult.Option}");
-                                rp();
+                                UndoToLine();
                                 continue;
                             }
                             else
                             {
                                 commandCenter.WriteInfo($"PLINE下一个点或[圆弧(A)/闭合(C)/半宽(H)/长度(L)/放弃(U)/宽度(W)]：{secondinputResult.Option}");
-                                rp();
-                                // After rp, a remaining last arc resumes arc mode and a remaining
+                                UndoToLine();
+                                // After UndoToLine, a remaining last arc resumes arc mode and a remaining
                                 // last line resumes line mode, so the prompt matches the current
                                 // tail segment.
                                 if (Segments[Segments.Count - 1] is Arc2d)
@@ -268,7 +268,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 ls.Start = firstPoint;
                                 ls.End = secondPoint;
                                 Segments.Add(ls);
-                                rs();
+                                ReSetCurrentPloy();
                                 firstPoint = ls.End;
                                 goto Looppoint;
                             }
@@ -288,7 +288,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         ls.Start = firstPoint;
                         ls.End = secondPoint;
                         Segments.Add(ls);
-                        rs();
+                        ReSetCurrentPloy();
                         firstPoint = (Vector2)secondinputResult.ValueX;
                         goto Looppoint;
                     }
@@ -322,7 +322,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         {
                             // In arc mode, close uses the keyword CL because C is taken by the
                             // centre option CE.
-                            rr();
+                            CloseGraphics();
                             break;
                         }
                         else if (arcinputResult.Option.ToUpper() == "W")
@@ -338,8 +338,8 @@ namespace AlbeDor.Drawing.Actions.Action
                         else if (arcinputResult.Option.ToUpper() == "U")
                         {
                             // Undo in arc mode: with no segments only a message is shown. With one
-                            // segment, rq runs and the command returns to the step 1 prompt.
-                            // Otherwise rq runs and the prompt follows the type of the new last
+                            // segment, UndoToArc runs and the command returns to the step 1 prompt.
+                            // Otherwise UndoToArc runs and the prompt follows the type of the new last
                             // segment.
                             if (Segments.Count == 0)
                             {
@@ -350,11 +350,11 @@ namespace AlbeDor.Drawing.Actions.Action
                             if (Segments.Count == 1)
                             {
                                 commandCenter.WriteInfo($"PLINE[圆弧(A)/半宽(H)/长度(L)/放弃(U)/宽度(W)]：{arcinputResult.Option}");
-                                rq();
+                                UndoToArc();
                                 continue;
                             }
                             commandCenter.WriteInfo($"PLINE[角度(A)/圆心(CE)/闭合(CL)/方向(D)/半宽(H)/直线(L)/半径(R)/第二个点(S)/放弃(U)/宽度(W)]：{arcinputResult.Option}");
-                            rq();
+                            UndoToArc();
                             if (Segments[Segments.Count - 1] is Line2d)
                             {
                                 goto Looppoint;
@@ -435,7 +435,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 ls.Start = firstPoint;
                                 ls.End = secondPoint;
                                 Segments.Add(ls);
-                                rs();
+                                ReSetCurrentPloy();
                                 firstPoint = ls.End;
                                 goto Loopgetarc;
                             }
@@ -453,7 +453,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             // it depends on IsClockwise.
                             arc2d.Midp = arc2d.GetMidPoint(arc2d.IsClockwise);
                             Segments.Add(arc2d);
-                            rs();
+                            ReSetCurrentPloy();
                             firstPoint = arc2d.Endp;
                             goto Loopgetarc;
                         }
@@ -494,7 +494,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             ls.Start = firstPoint;
                             ls.End = secondPoint;
                             Segments.Add(ls);
-                            rs();
+                            ReSetCurrentPloy();
                             firstPoint = ls.End;
                             goto Loopgetarc;
                         }
@@ -506,7 +506,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         }
                         arc2d.Midp = arc2d.GetMidPoint(arc2d.IsClockwise);
                         Segments.Add(arc2d);
-                        rs();
+                        ReSetCurrentPloy();
                         firstPoint = arc2d.Endp;
                         goto Loopgetarc;
                     }
@@ -591,7 +591,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     }
                     arc2d = Arc2d.CreateARC(firstPoint, secondPoint, threePoint);
                     Segments.Add(arc2d);
-                    rs();
+                    ReSetCurrentPloy();
                     // The chain continues from the point that was entered, not from an end point
                     // read back from the arc.
                     firstPoint = threePoint;
@@ -696,7 +696,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     // direction switch named in the prompts.
                     arc2d = CtrlShift(isCtrl, arc2d);
                     Segments.Add(arc2d);
-                    rs();
+                    ReSetCurrentPloy();
                     firstPoint = threePoint;
                     goto Loopgetarc;
                 }
@@ -785,7 +785,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     }
                     arc2d = CtrlShift(isCtrl, arc2d);
                     Segments.Add(arc2d);
-                    rs();
+                    ReSetCurrentPloy();
                     firstPoint = threePoint;
                     goto Loopgetarc;
                 }
@@ -879,7 +879,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     }
                     arc2d = CtrlShift(isCtrl, arc2d);
                     Segments.Add(arc2d);
-                    rs();
+                    ReSetCurrentPloy();
                     firstPoint = threePoint;
                     goto Loopgetarc;
                 }
@@ -1041,7 +1041,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     }
                     arc2d = CtrlShift(isCtrl, arc2d);
                     Segments.Add(arc2d);
-                    rs();
+                    ReSetCurrentPloy();
                     firstPoint = threePoint;
                     goto Loopgetarc;
                 }
@@ -1088,7 +1088,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     // possibly switched arc ends.
                     threePoint = arc2d.Endp;
                     Segments.Add(arc2d);
-                    rs();
+                    ReSetCurrentPloy();
                     firstPoint = threePoint;
                     goto Loopgetarc;
                 }
@@ -1141,7 +1141,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     threePoint = arc2d.Endp;
                     arc2d = CtrlShift(isCtrl, arc2d);
                     Segments.Add(arc2d);
-                    rs();
+                    ReSetCurrentPloy();
                     firstPoint = threePoint;
                     goto Loopgetarc;
                 }
@@ -1243,7 +1243,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     }
                     arc2d = CtrlShift(isCtrl, arc2d);
                     Segments.Add(arc2d);
-                    rs();
+                    ReSetCurrentPloy();
                     firstPoint = arc2d.Endp;
                     goto Loopgetarc;
                 }
@@ -1287,7 +1287,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     }
                     arc2d = Arc2d.CreatePCA(firstPoint, threePoint, Angle);
                     Segments.Add(arc2d);
-                    rs();
+                    ReSetCurrentPloy();
                     firstPoint = arc2d.Endp;
                     goto Loopgetarc;
                 }
@@ -1394,7 +1394,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 }
                             }
                             Segments.Add(line2d);
-                            rs();
+                            ReSetCurrentPloy();
                             firstPoint = line2d.End;
                             goto Looppoint;
                         }

@@ -1,8 +1,6 @@
 using AlbeDor.Core;
 using AlbeDor.Core.Elements;
 using AlbeDor.Drawing;
-using AlbeDor.Drawing.Actions.SubAction;
-using AlbeDor.Drawing.Actions.UserResult;
 using AlbeDor.MathLib;
 using AlbeDor.Runtime;
 using System;

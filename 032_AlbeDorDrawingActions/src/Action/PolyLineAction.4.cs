@@ -10,11 +10,8 @@ using System.Linq;
 using AlbeDor.MathLib.Offset;
 using ThreeJs4Net.Materials;
 using Polygon = AlbeDor.MathLib.Polygon2d;
-using AlbeDor.Core.Elements.Annos;
 using AlbeDor.Drawing.Actions;
-using ThreeJs4Net.Objects;
 using System.Reflection.Emit;
-using AlbeDor.Drawing.Commands.Propertity;
 
 namespace AlbeDor.Drawing.Actions.Action
 {

@@ -109,11 +109,11 @@ namespace AlbeDor.Drawing.Actions.Action
                             if (isClosed)
                             {
                                 int lastnumber = dragCurves.Count - 1;
-                                if (dragCurves[lastnumber].Type == Curve2dType.Line)
+                                if (dragCurves[lastnumber].Type == Curve2dType.Line2d)
                                 {
                                     // The last segment's end meets segment 0's start, so only its
                                     // end moves (moveStart false, moveEnd true).
-                                    ru(ref dragCurves, lastnumber, mouseMove,false,true);
+                                    line2dToLine2d(ref dragCurves, lastnumber, mouseMove,false,true);
                                 }
                                 else
                                 {                                
@@ -125,11 +125,11 @@ namespace AlbeDor.Drawing.Actions.Action
                             // would be out of range.
                             if (dragCurves.Count != 1)
                             {
-                                if (dragCurves[curveNum + 1].Type == Curve2dType.Line)
+                                if (dragCurves[curveNum + 1].Type == Curve2dType.Line2d)
                                 {
                                     // The next segment's start meets this segment's end, so only
                                     // its start moves.
-                                    ru(ref dragCurves, curveNum + 1, mouseMove, true,false);
+                                    line2dToLine2d(ref dragCurves, curveNum + 1, mouseMove, true,false);
 
                                 }
                                 else
@@ -141,9 +141,9 @@ namespace AlbeDor.Drawing.Actions.Action
                         else
                         {
                             //上1条线为线则线延长，为弧则出现弧形
-                            if (dragCurves[curveNum - 1].Type == Curve2dType.Line)
+                            if (dragCurves[curveNum - 1].Type == Curve2dType.Line2d)
                             {
-                                ru(ref dragCurves, curveNum - 1, mouseMove,false,true);
+                                line2dToLine2d(ref dragCurves, curveNum - 1, mouseMove,false,true);
 
                             }
                             else
@@ -166,9 +166,9 @@ namespace AlbeDor.Drawing.Actions.Action
 
                             if (number >= 0)
                             {
-                                if (dragCurves[number].Type == Curve2dType.Line)
+                                if (dragCurves[number].Type == Curve2dType.Line2d)
                                 {
-                                    ru(ref dragCurves, number, mouseMove, true,false );
+                                    line2dToLine2d(ref dragCurves, number, mouseMove, true,false );
 
                                 }
                                 else
@@ -179,7 +179,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         }
                         // The dragged segment is moved on both ends last, after its neighbours
                         // have read its original endpoints.
-                        ru(ref dragCurves, curveNum, mouseMove, true, true);
+                        line2dToLine2d(ref dragCurves, curveNum, mouseMove, true, true);
                     }
                 }
                 else
@@ -351,7 +351,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             // The last segment of an open polyline has only a previous neighbour.
                             if ((curveNum == polyCurves.Count - 1) && !isClosed)
                             {
-                                if (polyCurves[curveNum - 1].Type == Curve2dType.Line)
+                                if (polyCurves[curveNum - 1].Type == Curve2dType.Line2d)
                                 {
                                     Line2d curvecloue1 = new Line2d();
                                     curvecloue1.End = LcPolyLine.GetEnd(polyCurves[curveNum - 1]) + offset;
@@ -392,7 +392,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                     num = curveNum + 1;
                                 }
 
-                                if (polyCurves[num].Type == Curve2dType.Line)
+                                if (polyCurves[num].Type == Curve2dType.Line2d)
                                 {
                                     Line2d nextLine = new Line2d();
                                     nextLine.Start = LcPolyLine.GetStart(polyCurves[num]) + offset;
@@ -416,7 +416,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                     curves.Add(arc);
                                 }
 
-                                if (polyCurves[curveNum - 1].Type == Curve2dType.Line)
+                                if (polyCurves[curveNum - 1].Type == Curve2dType.Line2d)
                                 {
                                     Line2d curve = new Line2d();
                                     curve.End = (LcPolyLine.GetEnd(polyCurves[curveNum - 1]) + offset);
@@ -485,7 +485,7 @@ namespace AlbeDor.Drawing.Actions.Action
             Vector2 other = new Vector2();
             //要加点影响的曲线是直线的话则只需要一种情况，同理如果为弧线则......
             //考虑第一条线移动的话
-            if (polyCurves[influenceNum].Type == Curve2dType.Line)
+            if (polyCurves[influenceNum].Type == Curve2dType.Line2d)
             {
                 Line2d nextLine = new Line2d();
                 if (isClosed && influenceNum == polyCurves.Count - 1)
@@ -608,7 +608,7 @@ namespace AlbeDor.Drawing.Actions.Action
                          Getter=(ele)=>
                          {
                              LcPolyLine ploy = (ele as LcPolyLine);
-                             sb(ploy);
+                             TPoint(ploy);
                              return ploy.CurrentIndex;
                          },
                         Setter=(ele,value)=>
@@ -626,7 +626,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         {
                             LcPolyLine ploy = (ele as LcPolyLine);
                             Vector2 vertex = ploy.GetCurrentPoint();
-                            sb(ploy);
+                            TPoint(ploy);
                             return vertex.X;
                         },
                         Setter = (ele,value) =>
@@ -650,7 +650,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         {
                             LcPolyLine ploy = (ele as LcPolyLine);
                             Vector2 vertex = ploy.GetCurrentPoint();
-                            sb(ploy);
+                            TPoint(ploy);
                             return vertex.Y;
                         },
                         Setter = (ele,value) =>
@@ -673,7 +673,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         {
                             LcPolyLine ploy = (ele as LcPolyLine);
                             (double,double) width = ploy.GetCurrentLineWidth();
-                            sb(ploy);
+                            TPoint(ploy);
                             return width.Item1;
                         },
                         Setter = (ele,value) =>
@@ -701,7 +701,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         {
                             LcPolyLine ploy = (ele as LcPolyLine);
                             (double,double) width = ploy.GetCurrentLineWidth();
-                            sb(ploy);
+                            TPoint(ploy);
                             return width.Item2;
                         },
                         Setter = (ele,value) =>
@@ -735,7 +735,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             }
                             else
                             {
-                                sb(ploy);
+                                TPoint(ploy);
                                 return " ";
                             }
                         },

@@ -1,8 +1,6 @@
 using AlbeDor.Core;
 using AlbeDor.Core.Elements;
-using AlbeDor.Drawing.Actions.UndoRedo;
 using AlbeDor.MathLib;
-using AlbeDor.MathLib.Common;
 using AlbeDor.Runtime;
 using System;
 using System.Collections.Generic;

@@ -1,9 +1,5 @@
 using AlbeDor.Core.Elements;
-using AlbeDor.Drawing.CommandLineParser;
-using AlbeDor.Drawing.DynamicInput;
-using AlbeDor.Drawing.EditElement;
 using AlbeDor.MathLib;
-using AlbeDor.MathLib.DotSpatial.Core;
 using AlbeDor.Runtime;
 using OpenTK.Graphics.OpenGL;
 using System;
@@ -416,7 +412,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         // GetVerticalpoint using the stored Angle.
                         if (Segments.Count == 0)
                             v = new Vector2(firstPoint.X - 5, firstPoint.Y);
-                        else if(Segments.LastOrDefault().Type == Curve2dType.Arc)
+                        else if(Segments.LastOrDefault().Type == Curve2dType.Arc2d)
                         {
                             var arc = Segments.LastOrDefault() as Arc2d;
                             v = GetVerticalpoint(arc.Endp, arc.Center, arc.Startp, Angle);
@@ -473,7 +469,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 Vector2 v;
                 if (Segments.Count == 0)
                     v = new Vector2(firstPoint.X - 5, firstPoint.Y);
-                else if (Segments.LastOrDefault().Type == Curve2dType.Arc)
+                else if (Segments.LastOrDefault().Type == Curve2dType.Arc2d)
                 {
                     var arc = Segments.LastOrDefault() as Arc2d;
                     v = GetVerticalpoint(arc.Endp, arc.Center, arc.Startp, Angle);

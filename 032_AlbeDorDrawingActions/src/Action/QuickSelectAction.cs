@@ -2,8 +2,6 @@ namespace AlbeDor.Drawing.Actions.Action {
     using AlbeDor.Core;
     using AlbeDor.Drawing.Actions;
     using AlbeDor.Drawing.Actions.Action;
-    using AlbeDor.Drawing.Actions.Model;
-    using AlbeDor.Drawing.Windows;
     using AlbeDor.Runtime;
     using AlbeDor.Runtime.Interface;
     using System;
@@ -63,7 +61,7 @@ namespace AlbeDor.Drawing.Actions.Action {
             // Stops before StartAction, so an empty drawing opens no action that would then need
             // ending.
             if (lcDocument.ModelSpace.Elements.Count == 0) {
-                AppRuntime.UISystem.ShowMessageBox("当前图形中没有任何对象", "快速选择-未找到对象", LcMessageBoxButtons.Ok, LcMessageBoxIcon.Warning);
+                AppRuntime.UISystem.ShowMessageBox("当前图形中没有任何对象", "快速选择-未找到对象", LcMessageBoxButtons.OK, LcMessageBoxIcon.Warning);
                 return;
             }
 
@@ -155,7 +153,7 @@ namespace AlbeDor.Drawing.Actions.Action {
 
         private void ExecQuickSelect(QuickSelectCriteria criteria) {
             if (!TryValidateCriteria(criteria, out var validationMessage)) {
-                AppRuntime.UISystem.ShowMessageBox(validationMessage, "快速选择", LcMessageBoxButtons.Ok, LcMessageBoxIcon.Warning);
+                AppRuntime.UISystem.ShowMessageBox(validationMessage, "快速选择", LcMessageBoxButtons.OK, LcMessageBoxIcon.Warning);
                 return;
             }
 

@@ -7,7 +7,6 @@ using AlbeDor.Core.Elements;
 using AlbeDor.Runtime;
 using ThreeJs4Net;
 using AlbeDor.Drawing;
-using AlbeDor.Drawing.PropertyEditor;
 
 namespace AlbeDor.Drawing.Actions.Action
 {
@@ -31,7 +30,7 @@ namespace AlbeDor.Drawing.Actions.Action
         /// carry over to the next SPLINE command. The one registered instance also shares them.
         /// </summary>
         static int degree = 3;
-        static SplineType SpLineType = SplineType.ByControlPoints;   //样条线绘制方式：拟合/控制点
+        static SplineType SpLineType = SplineType.ControlPoints;   //样条线绘制方式：拟合/控制点
         static ParameterType ParameterType = ParameterType.Chord;    //样条线点处理：弦/平方根/统一
 
         static string SpLineTypeName = "控制点";
@@ -107,7 +106,7 @@ namespace AlbeDor.Drawing.Actions.Action
 
             // Control-point mode starts at Step0, which offers degree (D). Fit mode jumps to
             // Step1, which offers knot parameterization (K) instead.
-            if (SpLineType == SplineType.ByControlPoints)
+            if (SpLineType == SplineType.ControlPoints)
             {
                 ActivePointSet = contrilPoints;
                 SpLineTypeName = "控制点";
@@ -205,7 +204,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 {
                     case "F":
                         SpLineTypeName = "拟合";
-                        SpLineType = SplineType.Fit;
+                        SpLineType = SplineType.FitPoints;
                         ActivePointSet = fitPoints;
                         commandCtrl.WriteInfo($"当前设置: 方式=拟合     节点={ParamterTypeName}");
                         // Fit mode continues at Step1, so its first-point prompt offers knots
@@ -213,7 +212,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         goto Point1;
                     case "CV":
                         SpLineTypeName = "控制点";
-                        SpLineType = SplineType.ByControlPoints;
+                        SpLineType = SplineType.ControlPoints;
                         ActivePointSet = contrilPoints;
                         commandCtrl.WriteInfo($"当前设置: 方式={SpLineTypeName}    阶数={degree.ToString()}");
                         goto Point0;
@@ -384,12 +383,12 @@ namespace AlbeDor.Drawing.Actions.Action
                             commandCtrl.WriteInfo($"当前设置: 方式=拟合     节点={ParamterTypeName}");
                             goto Point1;
                         case "S":
-                            ParameterType = ParameterType.SqrtChord;
+                            ParameterType = ParameterType.Square;
                             ParamterTypeName = "平方根";
                             commandCtrl.WriteInfo($"当前设置: 方式=拟合     节点={ParamterTypeName}");
                             goto Point1;
                         case "U":
-                            ParameterType = ParameterType.Uniform;
+                            ParameterType = ParameterType.Unify;
                             ParamterTypeName = "统一";
                             commandCtrl.WriteInfo($"当前设置: 方式=拟合     节点={ParamterTypeName}");
                             goto Point1;
@@ -446,7 +445,7 @@ namespace AlbeDor.Drawing.Actions.Action
         // Both kinds are built from their own list. Control-point splines use `degree`, fit
         // splines use `ParameterType`, and `isClosed` is set only by the Close option.
         Create:
-            if (SpLineType == SplineType.ByControlPoints)
+            if (SpLineType == SplineType.ControlPoints)
             {
                 var spLine = new LcSpline(degree, contrilPoints) { IsClosed = isClosed };
                 vportRt.ActiveElementSet.AddSpLine(spLine.Curve);
@@ -492,7 +491,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 canvas.DrawCurve(Constants.SelectedPen, spLine.Curve, matrix);
                 // Only control-point splines get the dashed orange polygon linking consecutive
                 // control points, drawn at alpha 60 over the selected curve.
-                if (spLine.SpLineType == SplineType.ByControlPoints)
+                if (spLine.SpLineType == SplineType.ControlPoints)
                 {
                     var ctrlLinePaint = new LcPaint()
                     {
@@ -522,7 +521,7 @@ namespace AlbeDor.Drawing.Actions.Action
             {
                 var pt = pointInput?.InputP;
                 //辅助线
-                if (SpLineType == SplineType.ByControlPoints)
+                if (SpLineType == SplineType.ControlPoints)
                 {
                     // For control points, the polygon of picked points is drawn as a guide. Fit
                     // points lie on the curve, so they need no polygon.
@@ -558,7 +557,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     pts.Add(pt);
                 }
                 
-                if (SpLineType == SplineType.ByControlPoints)
+                if (SpLineType == SplineType.ControlPoints)
                 {
                     var tempSpline = new LcSpline(degree, pts);
                     canvas.DrawCurve(paint, tempSpline.Curve, Matrix3.Identity);
@@ -582,7 +581,7 @@ namespace AlbeDor.Drawing.Actions.Action
             // `SetDragGrip` branch on that name.
             var ele=element as LcSpline;
             var grips = new List<ControlGrip>();
-            if (ele.SpLineType == SplineType.ByControlPoints)
+            if (ele.SpLineType == SplineType.ControlPoints)
             {
                 for(int i = 0; i < ele.ControlPoints.Count; i++)
                 {

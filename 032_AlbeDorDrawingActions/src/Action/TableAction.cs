@@ -4,7 +4,6 @@ using AlbeDor.Drawing;
 using AlbeDor.MathLib;
 using AlbeDor.Runtime;
 using AlbeDor.Runtime.Interface;
-using AlbeDor.Runtime.MDI;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

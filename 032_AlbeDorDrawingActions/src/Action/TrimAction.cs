@@ -868,13 +868,13 @@ namespace AlbeDor.Drawing.Actions.Action
                         {
                             LcCircle circle = (LcCircle)lc;
                             BoxSelectedTrimCircle(circle, vector, box, lines, out var trimLc);
-                            canvas.DrawCurves(Constants.BreakAuxPaint, trimLc, null);
+                            canvas.DrawCurves(Constants.BreakAuxPaint, trimLc, (Matrix3)null);
                         }
                         else if (lc is LcArc)
                         {
                             LcArc arc = (LcArc)lc;
                             BoxSelectedTrimArc(arc, vector, box, lines, out var trimLc);
-                            canvas.DrawCurves(Constants.BreakAuxPaint, trimLc, null);
+                            canvas.DrawCurves(Constants.BreakAuxPaint, trimLc, (Matrix3)null);
                         }
                         else if (lc is LcPolyLine)
                         {
@@ -885,14 +885,14 @@ namespace AlbeDor.Drawing.Actions.Action
                             foreach (var curveGroup in polylines)
                             {
                                 foreach(var curve in curveGroup)
-                                    canvas.DrawCurve(Constants.BreakAuxPaint, curve, null);
+                                    canvas.DrawCurve(Constants.BreakAuxPaint, curve, (Matrix3)null);
                             }
                         }
                         else if (lc is LcEllipse)
                         {
                             LcEllipse ellipse = (LcEllipse)lc;
                             BoxSelectedTrimEllipse(ellipse, vector, box, lines, out var trimLc);
-                            canvas.DrawCurves(Constants.BreakAuxPaint, trimLc, null);
+                            canvas.DrawCurves(Constants.BreakAuxPaint, trimLc, (Matrix3)null);
                         }
                         else if (lc is AlbeDor.Core.Elements.DirectComponent com)
                         {
@@ -914,7 +914,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                         // The removed part of a component is previewed using the
                                         // first shape of a clone built on that part.
                                         var shape = newcom.GetShapesToDraw().FirstOrDefault();
-                                        canvas.DrawCurves(Constants.BreakAuxPaint, shape?.Curve2ds, null);
+                                        canvas.DrawCurves(Constants.BreakAuxPaint, shape?.Curve2ds, (Matrix3)null);
                                     }
                                 }
 

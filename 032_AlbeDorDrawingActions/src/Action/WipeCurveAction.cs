@@ -1,8 +1,6 @@
 using AlbeDor.Core;
-using AlbeDor.Drawing.Actions.Command;
 using AlbeDor.MathLib;
 using AlbeDor.Runtime;
-using AlbeDor.RuntimeDrawing;
 
 using System;
 using System.Linq;

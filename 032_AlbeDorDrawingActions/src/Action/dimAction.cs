@@ -8,11 +8,8 @@ using AlbeDor.Core;
 using AlbeDor.MathLib;
 using AlbeDor.Core.Elements;
 using AlbeDor.Core.Enums;
-using AlbeDor.Core.Interface;
-using AlbeDor.Drawing.Actions.Theme;
 using AlbeDor.Drawing.Actions;
 using AlbeDor.Runtime;
-using AlbeDor.Core.Render;
 using AlbeDor.Core.Text;
 
 namespace AlbeDor.Drawing.Actions.Action

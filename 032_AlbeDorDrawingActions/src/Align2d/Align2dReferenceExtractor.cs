@@ -882,7 +882,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
             {
                 return concreteComponent.Matrix3.MultiplyPoint(Vector2.Zero);
             }
-            return component.Transform3d?.Position?.ToVector2(null, null);
+            return component.Transform3d?.Position?.ToVector2();
         }
 
         private static Line2d TransformLine(Line2d line, Matrix3 matrix)

@@ -24,7 +24,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
                 return false;
             }
 
-            if (target.EditableRole == AlignEditableRole.ReadOnly)
+            if (target.EditableRole == AlignEditableRole.ReferenceOnly)
             {
                 diagnostic = AlignDiagnostic.Error(AlignDiagnosticCode.ReadOnly, "外参或只读引用不能作为普通对齐目标修改。");
                 return false;
@@ -37,18 +37,18 @@ namespace AlbeDor.Drawing.Actions.Align2d
                 return false;
             }
 
-            if (operation.Mode == AlignOperationMode2d.Stretch)
+            if (operation.Mode == AlignOperationMode2d.StretchEndpoint)
             {
                 if (target.EditableRole != AlignEditableRole.EditableTarget)
                 {
-                    diagnostic = AlignDiagnostic.Error(AlignDiagnosticCode.StretchEndpointRequired,
+                    diagnostic = AlignDiagnostic.Error(AlignDiagnosticCode.RequiresStretchEndpoint,
                         "组成员、块参照定义成员或外参成员不能按普通 CAD 端点直接拉伸。");
                     return false;
                 }
 
                 if (!CanStretchEndpoint(target))
                 {
-                    diagnostic = AlignDiagnostic.Error(AlignDiagnosticCode.StretchEndpointRequired,
+                    diagnostic = AlignDiagnostic.Error(AlignDiagnosticCode.RequiresStretchEndpoint,
                         "当前目标引用不支持端点拉伸反应。");
                     return false;
                 }
@@ -80,7 +80,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
                     target.OwnerElement.DirtyType = DirtyType.Geometry;
                     return AlignExecutionResult2d.Success();
 
-                case AlignOperationMode2d.Stretch:
+                case AlignOperationMode2d.StretchEndpoint:
                     return ExecuteStretchEndpoint(operation, target);
 
                 default:
@@ -119,7 +119,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
                 return StretchPolyLineEndpoint(polyLine, target.CurveIndex.Value, target.PointIndex.Value, desiredPoint);
 
             return AlignExecutionResult2d.Fail(
-                AlignDiagnostic.Error(AlignDiagnosticCode.StretchEndpointRequired, "当前目标引用不支持端点拉伸反应。"));
+                AlignDiagnostic.Error(AlignDiagnosticCode.RequiresStretchEndpoint, "当前目标引用不支持端点拉伸反应。"));
         }
 
         private static void ApplyRotateThenMove(AlignOperation2d operation, AlignPickRef2d target)
@@ -246,7 +246,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
                 !(polyLine.Curve2ds[curveIndex] is Arc2d))
             {
                 return AlignExecutionResult2d.Fail(
-                    AlignDiagnostic.Error(AlignDiagnosticCode.StretchEndpointRequired, "当前多段线段不支持端点拉伸。"));
+                    AlignDiagnostic.Error(AlignDiagnosticCode.RequiresStretchEndpoint, "当前多段线段不支持端点拉伸。"));
             }
 
             int adjacentIndex = pointIndex == 0 ? curveIndex - 1 : curveIndex + 1;
@@ -262,7 +262,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
                 !CanUpdateCurveEndpoint(polyLine.Curve2ds[adjacentIndex]))
             {
                 return AlignExecutionResult2d.Fail(
-                    AlignDiagnostic.Error(AlignDiagnosticCode.StretchEndpointRequired,
+                    AlignDiagnostic.Error(AlignDiagnosticCode.RequiresStretchEndpoint,
                         "相邻多段线段不支持同步端点拉伸，不能保持多段线连续性。"));
             }
 

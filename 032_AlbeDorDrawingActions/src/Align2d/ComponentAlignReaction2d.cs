@@ -91,9 +91,9 @@ namespace AlbeDor.Drawing.Actions.Align2d
                 return false;
             }
 
-            if (operation.Mode == AlignOperationMode2d.Stretch)
+            if (operation.Mode == AlignOperationMode2d.StretchEndpoint)
             {
-                diagnostic = AlignDiagnostic.Error(AlignDiagnosticCode.StretchEndpointRequired,
+                diagnostic = AlignDiagnostic.Error(AlignDiagnosticCode.RequiresStretchEndpoint,
                     "构件实例二维形状端点不能直接拉伸；需要明确参数映射后才能支持。");
                 return false;
             }

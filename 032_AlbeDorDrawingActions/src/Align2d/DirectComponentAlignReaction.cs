@@ -62,7 +62,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
 
             // Stretching needs a valid endpoint: PointIndex must be 0 or 1, and it must sit on a
             // line, an arc, or a line/arc segment of a polyline.
-            if (operation.Mode == AlignOperationMode2d.Stretch &&
+            if (operation.Mode == AlignOperationMode2d.StretchEndpoint &&
                 !CanStretchBaseCurveEndpoint(directComponent.BaseCurve, target.CurveIndex, target.PointIndex))
             {
                 diagnostic = AlignDiagnostic.Error(AlignDiagnosticCode.UnsupportedMode, "只有 DirectComponent.BaseCurve 的线/弧端点支持拉伸对齐。");
@@ -85,7 +85,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
             var directComponent = (DirectComponent)target.OwnerElement;
             switch (operation.Mode)
             {
-                case AlignOperationMode2d.Move:
+                case AlignOperationMode2d.MoveWhole:
                 case AlignOperationMode2d.Copy:
                     // Move and copy are handled the same way: the component itself takes the
                     // transform, and a null transform fails without changing anything.
@@ -101,7 +101,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
                     // Marks the geometry dirty so the changed shape gets regenerated.
                     directComponent.DirtyType = DirtyType.Geometry;
                     return AlignExecutionResult2d.Success();
-                case AlignOperationMode2d.Stretch:
+                case AlignOperationMode2d.StretchEndpoint:
                     return ExecuteStretchEndpoint(operation, target, directComponent);
                 default:
                     return AlignExecutionResult2d.Fail(new[]

@@ -36,7 +36,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
 
             while (reference == null)
             {
-                AlignPickResult2d referenceResult = await referenceInputer.PickAsync("RVTALIGN 选择对齐参照: ", allowRightEnter: false, allowEsc: false);
+                AlignPickResult2d referenceResult = await referenceInputer.PickAsync("RVTALIGN 选择对齐参照: ", forTarget: false, allowEnd: false);
                 if (referenceResult.IsCancelled)
                 {
                     Cancel();
@@ -55,7 +55,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
 
             while (true)
             {
-                AlignPickResult2d targetResult = await referenceInputer.PickAsync("RVTALIGN 选择要对齐的目标引用，或按 Enter 结束: ", allowRightEnter: true, allowEsc: true);
+                AlignPickResult2d targetResult = await referenceInputer.PickAsync("RVTALIGN 选择要对齐的目标引用，或按 Enter 结束: ", forTarget: true, allowEnd: true);
                 if (targetResult.IsCancelled || targetResult.IsEnded)
                 {
                     break;

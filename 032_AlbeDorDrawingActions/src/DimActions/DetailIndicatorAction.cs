@@ -7,7 +7,6 @@ using AlbeDor.Core;
 using AlbeDor.Core.Elements;
 using AlbeDor.Core.Enums;
 using AlbeDor.Drawing.Actions.Action;
-using AlbeDor.Drawing.Actions.CreateActions;
 using AlbeDor.MathLib;
 using AlbeDor.Runtime;
 using ThreeJs4Net;
@@ -259,7 +258,7 @@ namespace AlbeDor.Drawing.Actions.DimActions
 
         public override void DrawTemp(LcCanvas2d canvas)
         {
-            DimStyle dimStyle = this.docRt.Document.ActiveDimStyle;   
+            LcDimStyle dimStyle = this.docRt.Document.ActiveDimStyle;   
             var mousePoint = this.PointInputer.InputP;
             LcPaint linePaint = new LcPaint()
             {

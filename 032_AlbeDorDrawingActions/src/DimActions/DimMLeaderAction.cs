@@ -2,7 +2,6 @@ using AlbeDor.Core;
 using AlbeDor.Core.Elements;
 using AlbeDor.Core.Enums;
 using AlbeDor.Drawing.Actions.Action;
-using AlbeDor.Drawing.Actions.CreateActions;
 using AlbeDor.MathLib;
 using AlbeDor.Runtime;
 using System.Collections.Generic;

@@ -81,12 +81,12 @@ namespace AlbeDor.Drawing.Actions.DimActions
             // The text height of 500 matches the radius used for the preview circle.
             auxNumber.Height = 500;
             auxNumber.TextStyleName = docRt.Document.ActiveTextStyle.StyleName;
-            auxNumber.AlignmentMode = Enums.Alignment.BottomCenter;
+            auxNumber.AlignmentMode = Core.Enums.Alignment.BottomCenter;
 
             auxSymbol.TextString = indexSymbol;
             auxSymbol.Height = 500;
             auxSymbol.TextStyleName = docRt.Document.ActiveTextStyle.StyleName;
-            auxSymbol.AlignmentMode = Enums.Alignment.BottomCenter;
+            auxSymbol.AlignmentMode = Core.Enums.Alignment.BottomCenter;
 
             var step1 = SetCurStep(curMethod, 1);
             var res1 = await PointInputer.Execute(step1.Options);
@@ -193,7 +193,7 @@ namespace AlbeDor.Drawing.Actions.DimActions
                     var dimMid = new Polyline2d();
                     dimMid.Curve2ds.Add(new Line2d(p1, p2));
                     dimMid.LineWidths.Add((50, 50));
-                    canvas.DrawCurve(drawPen, dimMid, null);
+                    canvas.DrawCurve(drawPen, dimMid, (Matrix3)null);
                     return;
                 }
                 if (textPoint == null)
@@ -234,7 +234,7 @@ namespace AlbeDor.Drawing.Actions.DimActions
                     var dimMid = new Polyline2d();
                     dimMid.Curve2ds.Add(new Line2d(p1, p2));
                     dimMid.LineWidths.Add((50, 50));
-                    canvas.DrawCurve(drawPen, dimMid, null);
+                    canvas.DrawCurve(drawPen, dimMid, (Matrix3)null);
                     return;
                 }
 
@@ -271,7 +271,7 @@ namespace AlbeDor.Drawing.Actions.DimActions
                 var dimMid1 = new Polyline2d();
                 dimMid1.Curve2ds.Add(new Line2d(p3, p4));
                 dimMid1.LineWidths.Add((50, 50));
-                canvas.DrawCurve(drawPen, dimMid1, null);
+                canvas.DrawCurve(drawPen, dimMid1, (Matrix3)null);
             }
         }
 

@@ -4,7 +4,6 @@ using AlbeDor.Core.Enums;
 using AlbeDor.MathLib;
 using AlbeDor.Drawing;
 using AlbeDor.Runtime;
-using AlbeDor.Runtime.Dialogs;
 using System;
 using System.Collections.Generic;
 using System.Linq;

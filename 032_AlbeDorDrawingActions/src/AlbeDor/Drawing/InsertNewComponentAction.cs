@@ -1,11 +1,11 @@
 using AlbeDor.Core;
+using AlbeDor.Core.Elements;
 using AlbeDor.Drawing.Actions;
 using AlbeDor.MathLib;
 using AlbeDor.Runtime;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows.Forms;
 
 namespace AlbeDor.Drawing
 {
