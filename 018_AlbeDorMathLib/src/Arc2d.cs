@@ -52,7 +52,7 @@ namespace AlbeDor.MathLib
         [JsonIgnore]
         public Vector2 Startp
         {
-            get => _startp ??= GetArcPoint(_center, _radius, _startAngle);
+            get => _startp ??= GetArcPoint(_center, _startAngle, _radius);
             set
             {
                 _startp = value;
@@ -64,7 +64,7 @@ namespace AlbeDor.MathLib
         [JsonIgnore]
         public Vector2 Endp
         {
-            get => _endp ??= GetArcPoint(_center, _radius, _endAngle);
+            get => _endp ??= GetArcPoint(_center, _endAngle, _radius);
             set
             {
                 _endp = value;
@@ -138,6 +138,11 @@ namespace AlbeDor.MathLib
         }
 
         /// <summary>
+        /// The point half way along the arc in its own sense.
+        /// </summary>
+        public Vector2 GetMidPoint() => GetMidPoint(_isClockwise);
+
+        /// <summary>
         /// The point half way along the arc, turning from the start in the given sense.
         /// </summary>
         public Vector2 GetMidPoint(bool isClockwise)
@@ -145,7 +150,7 @@ namespace AlbeDor.MathLib
             double sweep = (isClockwise ? _startAngle - _endAngle : _endAngle - _startAngle).NormalizeAngle();
             if (sweep == 0) sweep = Math.PI * 2;
             double angle = _startAngle + (isClockwise ? -sweep / 2 : sweep / 2);
-            return GetArcPoint(_center, _radius, angle);
+            return GetArcPoint(_center, angle, _radius);
         }
 
         /// <summary>
@@ -225,12 +230,12 @@ namespace AlbeDor.MathLib
         {
             target ??= new Box2();
             target.MakeEmpty();
-            target.ExpandByPoint(GetArcPoint(_center, _radius, _startAngle));
-            target.ExpandByPoint(GetArcPoint(_center, _radius, _endAngle));
+            target.ExpandByPoint(GetArcPoint(_center, _startAngle, _radius));
+            target.ExpandByPoint(GetArcPoint(_center, _endAngle, _radius));
             for (int i = 0; i < 4; i++)
             {
                 double angle = i * Math.PI / 2;
-                if (ContainsAngle(angle, 0)) target.ExpandByPoint(GetArcPoint(_center, _radius, angle));
+                if (ContainsAngle(angle, 0)) target.ExpandByPoint(GetArcPoint(_center, angle, _radius));
             }
             return target;
         }
@@ -253,9 +258,9 @@ namespace AlbeDor.MathLib
             double step = (isClockwise ? -sweep : sweep) / div;
             for (int i = 0; i < div; i++)
             {
-                points[i] = GetArcPoint(center, radius, startAngle + step * i);
+                points[i] = GetArcPoint(center, startAngle + step * i, radius);
             }
-            points[div] = GetArcPoint(center, radius, startAngle + (isClockwise ? -sweep : sweep));
+            points[div] = GetArcPoint(center, startAngle + (isClockwise ? -sweep : sweep), radius);
             return points;
         }
 
@@ -363,7 +368,7 @@ namespace AlbeDor.MathLib
             return (p - center).Angle();
         }
 
-        public static Vector2 GetArcPoint(Vector2 center, double radius, double angle)
+        public static Vector2 GetArcPoint(Vector2 center, double angle, double radius)
         {
             return new Vector2(center.X + radius * Math.Cos(angle), center.Y + radius * Math.Sin(angle));
         }
@@ -405,12 +410,12 @@ namespace AlbeDor.MathLib
             Vector2 closest;
             if (point.DistanceTo(arc.Center) > 0 && arc.ContainsAngle(GetAngle(arc.Center, point)))
             {
-                closest = GetArcPoint(arc.Center, arc.Radius, GetAngle(arc.Center, point));
+                closest = GetArcPoint(arc.Center, GetAngle(arc.Center, point), arc.Radius);
             }
             else
             {
-                var s = GetArcPoint(arc.Center, arc.Radius, arc.StartAngle);
-                var e = GetArcPoint(arc.Center, arc.Radius, arc.EndAngle);
+                var s = GetArcPoint(arc.Center, arc.StartAngle, arc.Radius);
+                var e = GetArcPoint(arc.Center, arc.EndAngle, arc.Radius);
                 closest = point.DistanceTo(s) <= point.DistanceTo(e) ? s : e;
             }
             distance = closest.DistanceTo(point);
@@ -467,7 +472,7 @@ namespace AlbeDor.MathLib
         public static Arc2d CreatePCE(Vector2 start, Vector2 center, Vector2 end, bool isClockwise = false)
         {
             double radius = center.DistanceTo(start);
-            var endOnCircle = GetArcPoint(center, radius, GetAngle(center, end));
+            var endOnCircle = GetArcPoint(center, GetAngle(center, end), radius);
             return FromCenter(center.Clone(), radius, start, endOnCircle, isClockwise);
         }
 
@@ -478,7 +483,7 @@ namespace AlbeDor.MathLib
         {
             double radius = center.DistanceTo(start);
             double startAngle = GetAngle(center, start);
-            var end = GetArcPoint(center, radius, startAngle + MathEx.DegToRad(angle));
+            var end = GetArcPoint(center, startAngle + MathEx.DegToRad(angle), radius);
             return FromCenter(center.Clone(), radius, start, end, angle < 0);
         }
 

@@ -12,7 +12,9 @@ namespace AlbeDor.MathLib
         Top,
         Center,
         Bottom,
-        Other
+        Other,
+        Section,
+        Curve
     }
     public enum LineTypeRotateType 
     {

@@ -65,6 +65,12 @@ namespace AlbeDor.MathLib
                 Reset(points);
             Reset2(prjPoints);
         }
+        /// <summary>
+        /// A polygon known only by its projected points; projectToWorld gives it world points.
+        /// </summary>
+        public Polygon(ListEx<Vector23D> points) : this(null, points)
+        {
+        }
         public Polygon(Vector3 p0, Vector3 p1, Vector3 p2) : this(new ListEx<Vector3>() { p0, p1, p2 })
         {
 

@@ -15,6 +15,7 @@ namespace AlbeDor.MathLib
         LineWeight=8,
         MultiBlockData=16,
         ByEntity=None,
+        Default=None,
         ByBlockColor=Color,
         ByBlockOpacity=Transparency,
     }

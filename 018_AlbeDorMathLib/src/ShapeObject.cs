@@ -15,10 +15,24 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// The lists are kept by reference; a null holes list becomes an empty one.
         /// </summary>
-        public ShapeObject(ListEx<Vector23D> points, ListEx<ListEx<Vector23D>> holes)
+        public ShapeObject(ListEx<Vector23D> points, ListEx<ListEx<Vector23D>> holes = null)
         {
             Points = points ?? new ListEx<Vector23D>();
             Holes = holes ?? new ListEx<ListEx<Vector23D>>();
+        }
+
+        /// <summary>
+        /// Copies the points and holes (each point cloned, height kept); the property entries are
+        /// copied into a new table, their values shared.
+        /// </summary>
+        public ShapeObject Clone()
+        {
+            var clone = new ShapeObject(
+                Points.Select(p => (Vector23D)p.Clone()).ToListEx(),
+                Holes.Select(h => h.Select(p => (Vector23D)p.Clone()).ToListEx()).ToListEx());
+            foreach (var kv in ExtProps)
+                clone.ExtProps[kv.Key] = kv.Value;
+            return clone;
         }
 
         /// <summary>

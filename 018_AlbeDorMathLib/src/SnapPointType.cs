@@ -29,6 +29,14 @@ namespace AlbeDor.MathLib
         PerpendicularAndExtension = 1 << 14,//垂足和延伸线交点
         HorzVert = 1 << 15,//水平垂直
         APParentIntersect = 1 << 16,//视觉交点
+        ExtensionPoint = 1 << 17,//端点的延伸点
+        OrthogonalBringFoot = 1 << 18,//正交垂足
+        ShortCutPoint = 1 << 19,//上一点引出的追踪线
+        GridLine = 1 << 20,//网格线
+        GridPoint = 1 << 21,//网格点
+        NearestPer = 1 << 22,//最近点的垂足
+        Extension2 = 1 << 23,//基点的延伸
+        LineExtend = 1 << 24,//直线延长线
         /// <summary>
         /// All leaves out Insertion and HorzVert, so those two must be enabled explicitly.
         /// </summary>

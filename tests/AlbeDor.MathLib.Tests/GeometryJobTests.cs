@@ -105,6 +105,31 @@ namespace AlbeDor.MathLib.Tests
             });
         }
 
+        [Fact]
+        public void Loft_SquareAlongBentPath_TurnsTheProfileWithThePath()
+        {
+            // A 2 x 2 square standing in the XZ plane, centred on the origin, swept up Y by 10 and
+            // then along X by 10.
+            var c = new[] { new Vector3(-1, 0, -1), new Vector3(1, 0, -1), new Vector3(1, 0, 1), new Vector3(-1, 0, 1) };
+            var outline = Enumerable.Range(0, 4).Select(i => (Curve3d)new Line3d(c[i], c[(i + 1) % 4])).ToList();
+            var profile = new PlanarSurface3d(new Plane(new Vector3(0, 1, 0), 0), outline);
+            var path = new List<Curve3d> { new Line3d(new Vector3(0, 0, 0), new Vector3(0, 10, 0)), new Line3d(new Vector3(0, 10, 0), new Vector3(10, 10, 0)) };
+
+            var loft = new Loft3d().SetProperty(profile, path, null, false);
+            loft.CreateMesh();
+
+            var v = loft.Geometry.Verteics;
+            var xs = Enumerable.Range(0, v.Length / 3).Select(i => v[i * 3]).ToList();
+            var ys = Enumerable.Range(0, v.Length / 3).Select(i => v[i * 3 + 1]).ToList();
+            var zs = Enumerable.Range(0, v.Length / 3).Select(i => v[i * 3 + 2]).ToList();
+            // At the end the profile faces along X, so it spans Y 9..11 there.
+            Assert.Equal(-1, xs.Min(), 9); Assert.Equal(10, xs.Max(), 9);
+            Assert.Equal(0, ys.Min(), 9); Assert.Equal(11, ys.Max(), 9);
+            Assert.Equal(-1, zs.Min(), 9); Assert.Equal(1, zs.Max(), 9);
+            // Two wall steps of four quads, and two capping triangles at each end.
+            Assert.Equal((2 * 4 * 2 + 2 * 2) * 3, loft.Geometry.Indics.Length);
+        }
+
         private class Item : IBoundingBox
         {
             public Box2 BoundingBox { get; set; }

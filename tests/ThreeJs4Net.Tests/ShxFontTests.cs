@@ -54,6 +54,26 @@ namespace ThreeJs4Net.Tests
         }
 
         [Fact]
+        public void TextBoxPolygonStartsAtThePositionAndTurnsAboutIt()
+        {
+            var font = new ShxFont(WriteTinyFont());
+            FontManager.GetAllShxFont()[font.Name] = font;
+            FontManager.GetAllFont()[font.Name] = font;
+            var key = new LcTextParams { TextStyleName = font.Name, Size = 20, WidthFactor = 1, Oblique = System.Math.PI / 4 };
+
+            var polygon = TextManager.GetObliqueBoxPolygon(key, "AA", new Vector2(5, 5), System.Math.PI / 2);
+
+            // Two advances of 50, 20 high, turned a quarter about (5, 5): left-bottom, right-bottom, right-top, left-top.
+            var expected = new[] { (5.0, 5.0), (5.0, 105.0), (-15.0, 105.0), (-15.0, 5.0) };
+            Assert.Equal(expected.Length, polygon.Points.Length);
+            for (int i = 0; i < expected.Length; i++)
+            {
+                Assert.Equal(expected[i].Item1, polygon.Points[i].X, 9);
+                Assert.Equal(expected[i].Item2, polygon.Points[i].Y, 9);
+            }
+        }
+
+        [Fact]
         public void CharacterMissingFromFontGivesNoGlyph()
         {
             var font = new ShxFont(WriteTinyFont());

@@ -188,7 +188,7 @@ namespace ThreeJs4Net
     /// <summary>
     /// The attributes of a geometry by name, with the usual names as properties.
     /// </summary>
-    public class BufferAttributes : JsObj<string, BufferAttribute>
+    public class BufferAttributes : JsObj<BufferAttribute>
     {
         private BufferAttribute Get(string key) => TryGetValue(key, out var v) ? v : null;
         private void Put(string key, BufferAttribute value)

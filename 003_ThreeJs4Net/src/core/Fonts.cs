@@ -49,6 +49,11 @@ namespace ThreeJs4Net
             IsLoaded = true;
         }
 
+        private TtfFontLoader _loader;
+
+        /// <summary>The font file's glyph metrics, read on first use.</summary>
+        public TtfFontLoader Loader => _loader ??= new TtfFontLoader(FilePath);
+
         private System.Drawing.Drawing2D.GraphicsPath GlyphPath(char c, double size)
         {
             var path = new System.Drawing.Drawing2D.GraphicsPath();
@@ -157,6 +162,37 @@ namespace ThreeJs4Net
                 if (info != null) width += info.NormalBox.Width + key.WordSpace;
             }
             return new Box2(new Vector2(0, 0), new Vector2(width, key.Size));
+        }
+
+        /// <summary>
+        /// The box of the text laid out with the key's font and size after the oblique angle is
+        /// applied, the first character starting at 0, 0; the advance box when no character has
+        /// a glyph.
+        /// </summary>
+        public static Box2 GetObliqueBox(LcTextParams key, string text)
+        {
+            var box = new Box2();
+            double x = 0;
+            foreach (var c in text ?? "")
+            {
+                key.Code = c;
+                var info = GetShapeNoClone(ref key);
+                if (info == null) continue;
+                if (info.ObliqueBox != null && !info.ObliqueBox.IsEmpty())
+                    box.Union(info.ObliqueBox.Clone().Translate(new Vector2(x, 0)));
+                x += info.NormalBox.Width + key.WordSpace;
+            }
+            return box.IsEmpty() ? GetNormalBox(key, text) : box;
+        }
+
+        /// <summary>
+        /// The oblique box of the text placed at position and turned by rotation (radians) about
+        /// it: left-bottom, right-bottom, right-top, left-top.
+        /// </summary>
+        public static Polygon2d GetObliqueBoxPolygon(LcTextParams key, string text, Vector2 position, double rotation)
+        {
+            var box = GetObliqueBox(key, text).Translate(position);
+            return box.ToPolygon(new Matrix3().MakeRotationAround(position, rotation));
         }
 
         private static TextShapeInfo Build(LcTextParams key)

@@ -72,6 +72,9 @@ namespace ThreeJs4Net
         public Texture specularMap;
         public Color emissive = new Color(0x000000);
         public double emissiveIntensity = 1;
+        /// <summary>Point size (PointsMaterial) and whether points and sprites shrink with distance.</summary>
+        public double size = 1;
+        public bool sizeAttenuation = true;
 
         public ListEx<Plane> clippingPlanes;
         public JsObj<object> defines = new JsObj<object>();
@@ -175,15 +178,12 @@ namespace ThreeJs4Net
 
     public class PointsMaterial : Material
     {
-        public double size = 1;
-        public bool sizeAttenuation = true;
         public PointsMaterial() { type = "PointsMaterial"; }
     }
 
     public class SpriteMaterial : Material
     {
         public double rotation;
-        public bool sizeAttenuation = true;
         public SpriteMaterial() { type = "SpriteMaterial"; transparent = true; }
     }
 
@@ -213,18 +213,26 @@ namespace ThreeJs4Net
 
         public LineMaterial() { type = "LineMaterial"; }
 
-        public LineMaterial Copy(LineMaterial source)
+        /// <summary>
+        /// Takes colour, opacity, transparency and vertex colours from any material; width from a
+        /// shader material; resolution and dashes from a line material.
+        /// </summary>
+        public LineMaterial Copy(Material source)
         {
             color = source.color?.Clone();
             opacity = source.opacity;
             transparent = source.transparent;
-            linewidth = source.linewidth;
-            resolution = source.resolution?.Clone();
-            dashed = source.dashed;
-            dashScale = source.dashScale;
-            dashSize = source.dashSize;
-            gapSize = source.gapSize;
             vertexColors = source.vertexColors;
+            if (source is ShaderMaterial shader)
+                linewidth = shader.linewidth;
+            if (source is LineMaterial line)
+            {
+                resolution = line.resolution?.Clone();
+                dashed = line.dashed;
+                dashScale = line.dashScale;
+                dashSize = line.dashSize;
+                gapSize = line.gapSize;
+            }
             return this;
         }
     }

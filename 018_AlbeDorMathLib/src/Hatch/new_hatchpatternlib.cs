@@ -18,7 +18,8 @@ namespace AlbeDor.MathLib.Hatch
         public enum hatchReadType
         {
             predefined,
-            customed
+            customed,
+            Pat
         }
     }
 
