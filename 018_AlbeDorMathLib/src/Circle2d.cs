@@ -10,7 +10,7 @@ namespace AlbeDor.MathLib
     public class Circle2d : Curve2d
     {
         [JsonInclude]
-        public Vector2 Center { get; set; }
+        public Vector2 Center { get; set; } = new Vector2();
         public double Radius { get; set; }
 
         public override bool IsClosed => true;

@@ -11,9 +11,9 @@ namespace AlbeDor.MathLib
 
         //位置
         [JsonInclude]
-        public Vector2 Start;
+        public Vector2 Start = new Vector2();
         [JsonInclude]
-        public Vector2 End;
+        public Vector2 End = new Vector2();
         /// <summary>
         /// Start与End的中点
         /// </summary>

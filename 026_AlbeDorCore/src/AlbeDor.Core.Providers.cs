@@ -1,7 +1,4 @@
 using System.Collections.ObjectModel;
-using AlbeDor.Drawing;
-using AlbeDor.DBHelper;
-using AlbeDor.IO;
 using AlbeDor.MathLib;
 using System.Security.Principal;
 using System.IO.Compression;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 namespace AlbeDor.Core
 {
-    public enum TokType { Ident, Num, Op, LParen, RParen, Comma, If, SizeLookup, Eof }
-
     public class Tok
     {
         public TokType T;

@@ -55,7 +55,7 @@ namespace AlbeDor.Core
         void AddWipeCurves(IEnumerable<Curve2d> curves);
         void ClearWipeCurves();
         MaterialInfo2d GetSolidMaterial2d(string solidName);
-        (MaterialFrom, MaterialInfo) GetSolidMaterial3d(string solidName);
+        (MaterialFrom MaterialFrom, MaterialInfo MaterialInfo) GetSolidMaterial3d(string solidName);
         List<LcReference> GetReferences(ModelNode node);
         Dictionary<int, Surface3d> GetSurfaces();
     }

@@ -5,17 +5,17 @@ namespace AlbeDor.Core
 {
     public static class ComponentScale3dHelper
     {
-        public static double GetScaleX(IElement3d owner) => owner?.Transform3d?.Scales?.X ?? 1.0;
-        public static double GetScaleY(IElement3d owner) => owner?.Transform3d?.Scales?.Y ?? 1.0;
-        public static double GetScaleZ(IElement3d owner) => owner?.Transform3d?.Scales?.Z ?? 1.0;
+        public static double GetScaleX(this IElement3d owner) => owner?.Transform3d?.Scales?.X ?? 1.0;
+        public static double GetScaleY(this IElement3d owner) => owner?.Transform3d?.Scales?.Y ?? 1.0;
+        public static double GetScaleZ(this IElement3d owner) => owner?.Transform3d?.Scales?.Z ?? 1.0;
 
-        public static void SetScale3d(IElement3d owner, double? x = null, double? y = null, double? z = null)
+        public static void SetScale3d(this IElement3d owner, double? scaleX = null, double? scaleY = null, double? scaleZ = null)
         {
             if (owner == null) { return; }
 
             // 统一拦截；只要该轴非法
             // 就“不覆盖旧值，也不执行其他编辑
-            if (!IsValidScaleValue(x) || !IsValidScaleValue(y) || !IsValidScaleValue(z))
+            if (!IsValidScaleValue(scaleX) || !IsValidScaleValue(scaleY) || !IsValidScaleValue(scaleZ))
             {
                 return;
             }
@@ -24,19 +24,19 @@ namespace AlbeDor.Core
             // transform starts from a default one.
             var clone = owner.Transform3d?.Clone() ?? new Transform3d();
 
-            if (x.HasValue)
+            if (scaleX.HasValue)
             {
-                clone.Scales.X = x.Value;
+                clone.Scales.X = scaleX.Value;
             }
 
-            if (y.HasValue)
+            if (scaleY.HasValue)
             {
-                clone.Scales.Y = y.Value;
+                clone.Scales.Y = scaleY.Value;
             }
 
-            if (z.HasValue)
+            if (scaleZ.HasValue)
             {
-                clone.Scales.Z = z.Value;
+                clone.Scales.Z = scaleZ.Value;
             }
 
             owner.Transform3d = clone;
@@ -83,7 +83,7 @@ namespace AlbeDor.Core
         }
 
         public static Curve2dGroupCollection GetScaledShapesToDraw(
-            LcComponentInstance instance,
+            this LcComponentInstance instance,
             IComponentScale3d scaleOwner)
         {
             var groups = instance.GetShapesToDraw();

@@ -1,5 +1,6 @@
 using AlbeDor.MathLib;
 using System;
+using AlbeDor.Core.Elements;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;

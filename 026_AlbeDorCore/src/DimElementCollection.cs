@@ -1,5 +1,4 @@
 using AlbeDor.MathLib;
-using static AlbeDor.Core.ExpressionHelper;
 
 namespace AlbeDor.Core
 {

@@ -24,7 +24,7 @@ namespace AlbeDor.Core{
         /// <summary>
         /// affect nodes
         /// </summary>
-        internal List<(ModelNode, DirtyType)> AffectNodes = new List<(ModelNode, DirtyType)>();
+        internal List<(ModelNode node, DirtyType dirtyType)> AffectNodes = new List<(ModelNode node, DirtyType dirtyType)>();
 
         /// <summary>
         /// detail 2D drawings collection
@@ -471,7 +471,7 @@ namespace AlbeDor.Core{
         /// for block refs and LcGroups with its members modelled recursively. Other elements
         /// produce nothing and return null.
         /// </summary>
-        public ModelObject CreateEleModel(ModelGroup parent, LcElement ele, Action<ModelObject> trans)
+        public ModelObject CreateEleModel(ModelGroup parent, LcElement ele, Action<ModelObject> trans = null)
         {
             if (ele is IElement3d ele3d)
             {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using AlbeDor.Core.Elements;
 using AlbeDor.MathLib;
-using AlbeDor.Core.ViewModels;
 
 namespace AlbeDor.Core
 {

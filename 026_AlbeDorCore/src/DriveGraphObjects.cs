@@ -38,6 +38,7 @@ namespace AlbeDor.Core
         SketchConstraintLink = 6,
         SketchLoopMember = 7,
         Semantic = 8,
+        AxisAlignment = 9,
     }
 
     /// <summary>
@@ -150,6 +151,7 @@ namespace AlbeDor.Core
         DomainViolation = 6,
         ReconstructionFailure = 7,
         RejectedByPolicy = 8,
+        Failed = 9,
     }
 
     /// <summary>

@@ -54,7 +54,7 @@ namespace AlbeDor.Core
             }
         }
 
-        public static LcElement GetElementById(this IElementSet eleSet, long id, bool throughEleSet)
+        public static LcElement GetElementById(this IElementSet eleSet, long id, bool throughEleSet = false)
         {
             if (throughEleSet)
             {

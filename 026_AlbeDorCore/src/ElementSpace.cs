@@ -610,10 +610,9 @@ namespace AlbeDor.Core
                 element.Parent = this;
                 Elements.Insert(itemIdx, element);
                 element.DirtyType = DirtyType.Add;
-                // The stopwatch times only OnInsertAfter. Its return value, the child element
-                // count, is not used here.
+                // The stopwatch times only OnInsertAfter.
                 sw.Restart();
-                var childelemCount = element.OnInsertAfter(this);
+                element.OnInsertAfter(this);
                 sw.Stop();
                 InsertElementsTime = sw.Elapsed.TotalMilliseconds;
 
@@ -952,7 +951,7 @@ namespace AlbeDor.Core
             LcArc arc = Document.CreateObject<LcArc>();
             // The arc keeps its curve and its separate center, radius and angle fields. All are
             // set from the same arguments.
-            arc.Curve = new Arc2d(startAngle, endAngle, center, radius);
+            arc.Curve = new Arc2d(startAngle, endAngle, center, radius, false);
             // The points are copied into new vectors so the arc does not share them with the
             // caller.
             arc.Center = new Vector2(center.X, center.Y);

@@ -20,7 +20,15 @@ namespace AlbeDor.Core
         None = 0,
         Add = 1,
         Change = 2,
-        Delete = 3
+        Delete = 3,
+        /// <summary>The object's data was replaced wholesale (edited copy written back).</summary>
+        Replace = 4,
+        /// <summary>Only the render data needs rebuilding.</summary>
+        UpdateRenderData = 5,
+        /// <summary>Only the view (display) of the object changed.</summary>
+        View = 6,
+        /// <summary>Elements were removed, so incremental rendering of the space is off.</summary>
+        UnAdd = 7
     }
 
     public delegate void DirtyTypeChangedEventHandle(LcObject obj, DirtyType oldval, DirtyType newval);
@@ -63,5 +71,5 @@ namespace AlbeDor.Core
     /// All equals Library|Document, so it matches either source.
     /// </summary>
     [Flags]
-    public enum FromType { Library = 0x1, Document = 0x2, All = Library | Document };
+    public enum FromType { Library = 0x1, Document = 0x2, All = Library | Document, Standard = 0x4, LocalLib = 0x8, BuiltIn = 0x10, AddDefine = 0x20 };
 }

@@ -1,5 +1,6 @@
 using AlbeDor.Core.Utils;
 using System;
+using AlbeDor.Core.Elements;
 using System.Collections.Generic;
 using System.Linq;
 

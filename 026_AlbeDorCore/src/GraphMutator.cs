@@ -75,7 +75,7 @@ namespace AlbeDor.Core
                 _ = Templates.Remove(template.GraphId);
             }
 
-            _ = Templates.Add(template);
+            Templates.Add(template);
             if (rebuildProjection)
             {
                 _ = Store.UpsertTemplateProjection(template);
@@ -495,7 +495,7 @@ namespace AlbeDor.Core
                     sketchHostKey,
                     sketchPlaneKey,
                     hostKind: hostKind,
-                    profilRole: profileRole);
+                    profileRole: profileRole);
 
                 var bridgeMetadata = CreateSketchMetadata(
                     metadata,
@@ -553,7 +553,7 @@ namespace AlbeDor.Core
                 var sketchHost = adapter.AddSketchHostNode(
                     sketchHostKey,
                     sketchPlaneKey,
-                    profilRole: profileRole);
+                    profileRole: profileRole);
                 var geometryHost = geometryHostElementId > 0
                     ? adapter.AddGeometryHostNode(geometryHostKey, geometryHostElementId, geometryKind)
                     : adapter.AddGeometryHostNode(geometryHostKey, metadata: metadata);
@@ -879,7 +879,7 @@ namespace AlbeDor.Core
                 {
                     // Normalisation is skipped per template because RebuildIndexes below runs once
                     // over the complete store.
-                    _ = store.UpsertTemplateProjection(template, normalize: false);
+                    _ = store.UpsertTemplateProjection(template, rebuildIndexes: false);
                 }
             }
 

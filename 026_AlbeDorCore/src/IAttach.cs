@@ -1,5 +1,6 @@
 using System.Text.Json.Serialization;
 using System.Text.Json;
+using AlbeDor.MathLib;
 
 namespace AlbeDor.Core
 {

@@ -18,6 +18,7 @@ namespace AlbeDor.Core
         EmbedScript = 2,
         ExternalDll = 3,
         System = 4,
+        Standard = 5,
     }
 
     //创建2D平面曲线的接口创建函数

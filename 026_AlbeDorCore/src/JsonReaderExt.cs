@@ -762,7 +762,7 @@ namespace AlbeDor.Core
             return ReadDocComDefs(ref jele, name, string.Empty, 0, 0, 1, null);
         }
 
-        internal static Dictionary<string, int> CountDocComDefSections(ref JsonElement jele, IEnumerable<string> sectionNames)
+        internal static Dictionary<string, int> CountDocComDefSections(this ref JsonElement jele, IEnumerable<string> sectionNames)
         {
             var result = new Dictionary<string, int>();
             foreach (string sectionName in sectionNames)
@@ -781,7 +781,7 @@ namespace AlbeDor.Core
             return result;
         }
 
-        internal static DocComDefCollection ReadDocComDefs(ref JsonElement jele, string name, string stage, int currentBase, int total, int maxDegreeOfParallelism, Action<DocumentLoadProgress> reportProgress, string serializationVersion = null)
+        internal static DocComDefCollection ReadDocComDefs(this ref JsonElement jele, string name, string stage, int currentBase, int total, int maxDegreeOfParallelism, Action<DocumentLoadProgress> reportProgress, string serializationVersion = null)
         {
             if (!jele.TryGetProperty(name, out JsonElement obj) || obj.NullOrUndefined())
             {
@@ -1069,7 +1069,7 @@ namespace AlbeDor.Core
                 {
                     // 虚拟元素不注册到 ModelSpace，但仍需通过同一批次增量读取、
                     // 清理和重建路径，否则会回退到旧的一次性递归加载。
-                    return ElementLoadPipeline.LoadFromJsonProperty(ref jele, name, doc, parentElement: null);
+                    return ElementLoadPipeline.LoadFromJsonProperty(ref jele, name, doc, parent: null);
                 }
 
                 if (doc.ModelSpace == null) doc.ModelSpace = new LcModelSpace(doc);

@@ -4,6 +4,7 @@ using System.CodeDom;
 using System.Linq;
 using AlbeDor.Core.Elements;
 using AlbeDor.MathLib;
+using AlbeDor.Compatibility;
 using System.Dynamic;
 using System.Runtime.CompilerServices;
 using System.ComponentModel.Design;

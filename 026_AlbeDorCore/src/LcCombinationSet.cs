@@ -1,5 +1,4 @@
 using AlbeDor.Core.Elements;
-using AlbeDor.DBHelper;
 using AlbeDor.MathLib;
 using System.Collections.Generic;
 using System.Linq;

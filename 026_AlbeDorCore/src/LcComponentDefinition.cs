@@ -1,13 +1,13 @@
 using AlbeDor.MathLib;
 using AlbeDor.Compatibility;
 using System;
+using AlbeDor.Core.Elements;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics.Eventing.Reader;
 using System.Linq;
 using System.Text;
 using System.Text.Json.Serialization;
-using AlbeDor.DBHelper;
 using System.IO;
 using System.Text.Json;
 

@@ -6,13 +6,9 @@ using AlbeDor.MathLib;
 using AlbeDor.Core.Elements;
 using System.Reflection;
 using AlbeDor.Core.Component;
-using AlbeDor.Core.Component.Script;
-using AlbeDor.Core.PropertySystem;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.CodeDom.Compiler;
-using AlbeDor.DBHelper;
-using AlbeDor.Models;
 using AlbeDor.Compatibility;
 
 namespace AlbeDor.Core
@@ -1308,6 +1304,14 @@ namespace AlbeDor.Core
             Sysmbol = symbol;
         }
 
+        /// <summary>
+        /// 构造未绑定定义的组件; the definition and values are filled when it is read
+        /// (FromDictionary).
+        /// </summary>
+        public LcComponentInstance()
+        {
+        }
+
         public override LcElement Clone()
         {
             // This looks for a constructor that takes the instance's own type. Otherwise it falls
@@ -1977,7 +1981,7 @@ namespace AlbeDor.Core
             }
         }
 
-        public (MaterialFrom, MaterialInfo) GetSolidMaterial3d(string solidName)
+        public (MaterialFrom MaterialFrom, MaterialInfo MaterialInfo) GetSolidMaterial3d(string solidName)
         {
             return this.GetComMaterial3d(solidName);
         }

@@ -1,5 +1,4 @@
 using AlbeDor.Core.Elements;
-using AlbeDor.DBHelper;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;

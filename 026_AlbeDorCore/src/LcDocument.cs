@@ -1,8 +1,6 @@
-using AlbeDor.Core.CommandResult;
 using AlbeDor.Core.DriveEngine;
 using AlbeDor.Core.Elements;
 using AlbeDor.Core.Enums;
-using AlbeDor.Core.LcKeyEvent;
 using AlbeDor.Core.Text;
 using AlbeDor.MathLib;
 using System;
@@ -823,7 +821,7 @@ namespace AlbeDor.Core
             // An Add whose id is still queued as a pending removal cancels that removal and skips
             // re-binding. This covers an element that is removed and re-added inside one
             // transaction: its graph nodes are kept as they were.
-            if (args.Type == ObjectChangeType.Add &&
+            if (args.Type == ObjectChangeType.Insert &&
                 !ConsumePendingDriveGraphRemoval(element.Id.ToString(System.Globalization.CultureInfo.InvariantCulture)))
             {
                 SyncDriveGraphInsertBindings(element);

@@ -1,6 +1,5 @@
 namespace AlbeDor.Core
 {
-    using AlbeDor.Core.Geometry;
     using AlbeDor.MathLib;
     using System.Collections.Generic;
     using System.Linq;

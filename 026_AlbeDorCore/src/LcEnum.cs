@@ -417,18 +417,6 @@ namespace AlbeDor.Core
     }
 
     /// <summary>
-    /// 脚本类型
-    /// </summary>
-    public enum ScriptType
-    {
-        /// <summary>
-        /// None is 0, meaning no script.
-        /// </summary>
-        None = 0,
-        Javascript = 1,
-    }
-
-    /// <summary>
     /// 更新设置
     /// </summary>
     [Flags]

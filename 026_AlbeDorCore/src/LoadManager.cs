@@ -259,7 +259,7 @@ namespace AlbeDor.Core
 
             // Seeds the id counter from the saved index before any object is created while
             // reading. It is raised again after loading to the largest id actually seen.
-            if (docEle.TryGetProperty(nameof(LcDocument.ObjectIdIndex), out JsonElement ObjectIdIndexEle))
+            if (docEle.TryGetProperty(nameof(IdCreator.ObjectIdIndex), out JsonElement ObjectIdIndexEle))
             {
                 doc.IdCreator.RestObjectIdMax(ObjectIdIndexEle.GetInt64());
             }

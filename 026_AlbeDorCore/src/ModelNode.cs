@@ -1,7 +1,6 @@
 using AlbeDor.Core.Component;
 using AlbeDor.Core.Elements;
 using AlbeDor.MathLib;
-using AlbeDor.Model;
 using ThreeJs4Net;
 using System;
 using System.Collections.Generic;
@@ -82,7 +81,7 @@ namespace AlbeDor.Core
                 }
             }
         }
-        private ModelLOD _lod = ModelLOD.Medium;
+        private ModelLOD _lod = ModelLOD.Middle;
 
         public IComponentInstance Component
         {

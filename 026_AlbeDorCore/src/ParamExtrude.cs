@@ -27,8 +27,8 @@ namespace AlbeDor.Core
             var isChanged = base.Execute(executor, lcSolid, errors);
 
             // 获取特殊属性属性值（拓扑变化属性图操作）
-            bool isTopOffsetOwned = LegacyParamAdapter.IsGraphOwnedProperty(solid, EdgeType.TopOffset);
-            bool isBottomOffsetOwned = LegacyParamAdapter.IsGraphOwnedProperty(solid, EdgeType.BottomOffset);
+            bool isTopOffsetOwned = LegacyParamAdapter.IsGraphOwnedProperty(solid, LcExtrude3d.PN_TopOffset);
+            bool isBottomOffsetOwned = LegacyParamAdapter.IsGraphOwnedProperty(solid, LcExtrude3d.PN_BottomOffset);
             double topOffset = isTopOffsetOwned ? solid.TopOffset : executor.EvaluateDouble(solid.TopOffset, TopOffset, "顶部偏移", errors);
             double bottomOffset = isBottomOffsetOwned ? solid.BottomOffset : executor.EvaluateDouble(solid.BottomOffset, BottomOffset, "底部偏移", errors);
 

@@ -1,4 +1,3 @@
-using IndexRange;
 using AlbeDor.Compatibility;
 using AlbeDor.Core.Elements;
 using AlbeDor.MathLib;

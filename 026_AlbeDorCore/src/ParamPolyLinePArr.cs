@@ -1,4 +1,3 @@
-using IndexRange;
 using AlbeDor.MathLib;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,5 @@
 using AlbeDor.MathLib;
+using AlbeDor.Core.Elements;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -20,7 +20,7 @@ namespace AlbeDor.Core
 		/// <param name="newObj"></param>
 		/// <returns></returns>
 		public abstract bool Set(ParameterProvider newObj);
-		public static ParameterProvider CreateProvider(LcObject element, string paramMode)
+		public static ParameterProvider CreateProvider(LcObject element, string paramMode = null)
 		{
 			if (element is LcCurve2d)
 			{

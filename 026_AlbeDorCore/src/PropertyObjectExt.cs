@@ -91,7 +91,7 @@ namespace AlbeDor.Core
 				{
 					{ nameof(LcLineTypeDefinition.Name), lineDef.Name.ToPropertyObject()},
 					{ nameof(LcLineTypeDefinition.Description), lineDef.Description.ToPropertyObject()},
-					{ nameof(LcLineTypeDefinition.Length), lineDef.Length.ToPropertyObject()},
+					{ nameof(LcLineTypeCommonDefinition.Length), lineDef.Length.ToPropertyObject()},
 					{ nameof(LcLineTypeCommonDefinition.DrawCommands), lineDef.DrawCommands.ToPropertyObject()},
 				});
 			}

@@ -36,6 +36,8 @@ namespace AlbeDor.Core
         /// None
         /// </summary>
         None = 5,
+        ElementId = 6,
+        OtherObject = 7,
 
     }
 }

@@ -39,7 +39,7 @@ namespace AlbeDor.Core
         }
         public void DrawArc(Vector2 center, double radius, double startAngle, double endAngle, Matrix3 mat3)
         {
-            Arc2d arc2D = new Arc2d(startAngle, endAngle, center, radius, false).ApplyMatrix(mat3);
+            Arc2d arc2D = (Arc2d)new Arc2d(startAngle, endAngle, center, radius, false).ApplyMatrix(mat3);
             Curves.Add(arc2D);
         }
         public void DrawArcByAngle(Vector2 center, double radius, double startAngle, double endAngle)
@@ -55,7 +55,7 @@ namespace AlbeDor.Core
         }
         public void DrawCircle(Vector2 center, double radius, Matrix3 mat3)
         {
-            Circle2d circle2D = new Circle2d(center, radius).ApplyMatrix(mat3);
+            Circle2d circle2D = (Circle2d)new Circle2d(center, radius).ApplyMatrix(mat3);
             Curves.Add(circle2D);
         }
         public void DrawPoint(Vector2 v)

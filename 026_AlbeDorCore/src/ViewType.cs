@@ -34,6 +34,8 @@ namespace AlbeDor.Core
         Hatch = 2,
         [Description("顶部看线")]
         TopReadLine = 3,
+        Plane = 4,
+        ElementInner = 5,
     }
 
     /// <summary>

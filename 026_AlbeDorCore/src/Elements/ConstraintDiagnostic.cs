@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Text;
 using AlbeDor.MathLib;
-using AlbeDor.DBHelper;
 using System.Text.Json.Nodes;
 using System.Text.Json;
 

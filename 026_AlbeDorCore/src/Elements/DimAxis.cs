@@ -1371,7 +1371,7 @@ namespace AlbeDor.Core.Elements
             // line direction, so the row stays straight.
             if (pointName == "DimPoints1")
             {
-                var point1 = dimPoints1[index];
+                var point1 = this.dimPoints1[index];
 
                 var footPoint1 = Line2d.FindFoot(DimPoints1.First(), DimPoints1.First() + DimPointDir * 10, point) - point1;
                 var footPoint2 = Line2d.FindFoot(point1, point1 + DimLineDir1 * 10, point) - point1;
@@ -1409,7 +1409,7 @@ namespace AlbeDor.Core.Elements
 
             if (pointName == "DimPoints2")
             {
-                var point1 = dimPoints2[index];
+                var point1 = this.dimPoints2[index];
 
                 var footPoint1 = Line2d.FindFoot(DimPoints2.First(), DimPoints2.First() + DimPointDir * 10, point) - point1;
                 var footPoint2 = Line2d.FindFoot(point1, point1 + DimLineDir2 * 10, point) - point1;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System;
 using System.Linq;
 using AlbeDor.Core.Enums;
-using AlbeDor.Core.PropertyEdit;
 
 namespace AlbeDor.Core.Elements
 {
@@ -596,7 +595,7 @@ namespace AlbeDor.Core.Elements
                     case PN_TextIndexPoint:
                         {
                             this.OnPropertyChangedBefore("TextIndexPoint", this.TextIndexPoint, propVal);
-                            Vector2 old = this.TextIndexPoint;
+                            Vector2 oldTextIndexPoint = this.TextIndexPoint;
                             this.SectIndexData.TextIndexPoint = propVal as Vector2;
                             // Moving the text point can change which side the circles lie on, so
                             // the texts are placed again from the new OffsetXDir.
@@ -606,7 +605,7 @@ namespace AlbeDor.Core.Elements
                                 this.TextIndexNumber.Location = this.TextIndexPoint + new Vector2(offsetX / 2, Diameter / 4);
                                 this.TextIndexSymbol.Location = this.TextIndexPoint + new Vector2(offsetX / 2, -Diameter / 4);
                             }
-                            this.OnPropertyChangedAfter("TextIndexPoint", old, this.TextIndexPoint);
+                            this.OnPropertyChangedAfter("TextIndexPoint", oldTextIndexPoint, this.TextIndexPoint);
                             this.ResetBoundingBox();
                         }
                         return true;

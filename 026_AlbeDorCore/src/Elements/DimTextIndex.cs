@@ -1,7 +1,6 @@
 using AlbeDor.Core.Enums;
 using AlbeDor.Core.Text;
 using AlbeDor.MathLib;
-using AlbeDor.MathLib.Curves;
 using System;
 using System.Collections.Generic;
 using System.Linq;

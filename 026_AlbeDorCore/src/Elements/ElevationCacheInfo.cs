@@ -1,4 +1,3 @@
-using AlbeDor.Core.Rendering.Helpers;
 using AlbeDor.MathLib;
 using System.Collections.Generic;
 

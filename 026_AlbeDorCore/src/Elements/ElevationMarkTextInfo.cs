@@ -1,4 +1,3 @@
-using AlbeDor.Core.Rendering.Helpers;
 using AlbeDor.MathLib;
 
 namespace AlbeDor.Core.Elements

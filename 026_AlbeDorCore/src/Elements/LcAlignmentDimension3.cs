@@ -148,7 +148,7 @@ namespace AlbeDor.Core.Elements
                 if (refB.EleRefType == ElementReferenceType.REFERENCE_TYPE_SURFACE)
                 {
                     var array = refB.StableRepresentation.Split(':');
-                    var index = int.Parse(array.Reverse().ElementAt(1));
+                    var index = int.Parse(Enumerable.Reverse(array).ElementAt(1));
                     //1
                     if (index == 1)
                     {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using AlbeDor.DBHelper;
 using AlbeDor.MathLib;
 
 namespace AlbeDor.Core.Elements

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using AlbeDor.Core;
 using AlbeDor.MathLib;
+using AlbeDor.Compatibility;
 using AlbeDor.Core.DynamicBlocks;
 using System.Text.Json;
 namespace AlbeDor.Core.Elements

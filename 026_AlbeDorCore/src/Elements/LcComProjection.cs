@@ -9,7 +9,7 @@ namespace AlbeDor.Core.Elements;
 /// The attribute ties this class to BuiltinElementType.LcComProjection, which the constructor also
 /// sets as Type.
 /// </summary>
-[ElementProxy(BuiltinElementType.LcComProjection)]
+[ElementProxy(nameof(BuiltinElementType.LcComProjection))]
 public class LcComProjection : LcGroup
 {
     public IComponentInstance SourceCom { get; set; }

@@ -6,7 +6,6 @@ using System;
 using ThreeJs4Net;
 using System.Text.RegularExpressions;
 using AlbeDor.Core.Enums;
-using AlbeDor.DrawingIO;
 namespace AlbeDor.Core.Elements
 {
     public  class LcDimElevation : LcElement

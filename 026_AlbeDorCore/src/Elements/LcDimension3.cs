@@ -247,13 +247,13 @@ namespace AlbeDor.Core.Elements
 
             mutator.BindDimensionLabel(
                 graphId: graphId,
-                parameterName: parameterName,
-                bindingKey: bindingKey,
+                parameterKey: parameterName,
+                dimensionKey: bindingKey,
                 dimensionElementId: Id,
                 metadata: metadata,
-                precision: 0,
-                unit: null,
-                displayName: "AlbeDor");
+                priority: 0,
+                name: null,
+                source: "AlbeDor");
         }
 
         /// <summary>
@@ -517,7 +517,7 @@ namespace AlbeDor.Core.Elements
             // With a picked global point on a non-degenerate line, the point is projected onto the
             // line; otherwise the line midpoint is used.
             if (reference?.GlobalPoint != null && line3d.Line != null && !MathEx.FloatEQ(line3d.Line.Length))
-                return line3d.Line.ClosestPointToPoint(reference.GlobalPoint);
+                return line3d.Line.ClosestPointToPoint(reference.GlobalPoint, false);
 
             return start.Add(end).MulScalar(0.5d);
         }

@@ -1,6 +1,5 @@
 using AlbeDor.Compatibility;
 using AlbeDor.MathLib;
-using AlbeDor.Three;
 using System;
 using System.Collections.Generic;
 using System.Linq;

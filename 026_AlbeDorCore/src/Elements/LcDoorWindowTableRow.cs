@@ -1,5 +1,4 @@
 using AlbeDor.MathLib;
-using AlbeDor.Three;
 
 namespace AlbeDor.Core.Elements
 {

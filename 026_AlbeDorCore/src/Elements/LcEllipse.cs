@@ -37,7 +37,7 @@ namespace AlbeDor.Core.Elements
         }
         public Vector2 AxisX 
         {
-            [MethodImpl(MethodImplOptions.AggressiveInlining | MethodImplOptions.AggressiveOptimization)]
+            [MethodImpl(MethodImplOptions.AggressiveInlining)]
             get => _axisX;
             set => _axisX = value;
         }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using AlbeDor.DBHelper;
 using AlbeDor.MathLib;
 
 namespace AlbeDor.Core.Elements

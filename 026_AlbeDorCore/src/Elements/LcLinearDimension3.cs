@@ -124,7 +124,7 @@ namespace AlbeDor.Core.Elements
                 {
                     // The face index is the second-to-last ':'-separated field of the stable
                     // representation.
-                    var index = int.Parse(refB.StableRepresentation.Split(':').Reverse().ElementAt(1));
+                    var index = int.Parse(Enumerable.Reverse(refB.StableRepresentation.Split(':')).ElementAt(1));
                     // 1是顶面，0是底面
                     if (index == 1)
                     {

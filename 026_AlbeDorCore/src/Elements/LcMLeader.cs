@@ -26,6 +26,54 @@ public class LcMLeader : LcElement,IElement3d
         Type = BuiltinElementType.MLeader;
     }
 
+    public Transform3d Transform3d { get; set; } = new Transform3d();
+
+    private object _action;
+
+    /// <summary>The 3D action registered for this element type, looked up until one is found.</summary>
+    public object Rt3DAction
+    {
+        get
+        {
+            if (_action == null)
+            {
+                LcDocument.Element3dActions.TryGetValue(Type, out _action);
+            }
+            return _action;
+        }
+    }
+
+    public ListEx<Vector3> snap3dPoints = new ListEx<Vector3>();
+
+    public ListEx<Vector3> Snap3dPoints => snap3dPoints;
+
+    public void ResetCache()
+    {
+    }
+
+    public override LcElement Clone()
+    {
+        var leader = Document != null ? Document.CreateObject<LcMLeader>() : new LcMLeader();
+        leader.Copy(this);
+        if (Document != null)
+            leader.Initilize(Document);
+        return leader;
+    }
+
+    public override void Copy(LcElement src)
+    {
+        base.Copy(src);
+        var leader = (LcMLeader)src;
+        ToleranceLocation = leader.ToleranceLocation?.Clone();
+        DoglegLength = leader.DoglegLength;
+        TextLocation = leader.TextLocation?.Clone();
+        TextColor = leader.TextColor;
+        TextHeight = leader.TextHeight;
+        TextStyle = leader.TextStyle;
+        Text = leader.Text?.Clone() as LcMText;
+        Transform3d = leader.Transform3d?.Clone();
+    }
+
     /// <summary>
     /// Bounds cover only the two end points, so text extending past TextLocation lies outside the
     /// box.

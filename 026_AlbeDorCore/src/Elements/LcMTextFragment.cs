@@ -1,10 +1,8 @@
 using AlbeDor.Core.Text;
 using System;
 using System.Collections.Generic;
-using AlbeDor.Text;
 using AlbeDor.MathLib;
 
-using static AlbeDor.MathLib.Utils;
 namespace AlbeDor.Core.Elements
 {
     /// <summary>
@@ -199,6 +197,21 @@ namespace AlbeDor.Core.Elements
         /// The box grows from Location by Width and Height and ignores Rotation; without a Location
         /// an empty box is returned.
         /// </summary>
+        /// <summary>
+        /// A fragment is transient layout output, so its clone is a shallow copy with its own
+        /// decoration point lists.
+        /// </summary>
+        public override LcElement Clone()
+        {
+            var clone = (LcMTextFragment)MemberwiseClone();
+            clone.Location = Location?.Clone();
+            clone.Extents = Extents?.Clone();
+            clone.UnderPoints = new List<MathLib.Vector2>(UnderPoints);
+            clone.OverPoints = new List<MathLib.Vector2>(OverPoints);
+            clone.StrikePoints = new List<MathLib.Vector2>(StrikePoints);
+            return clone;
+        }
+
         public override MathLib.Box2 GetBoundingBox()
         {
             if (Location != null)

@@ -116,6 +116,17 @@ namespace AlbeDor.Core.Elements
         /// <summary>
         /// Sets the parent before adding, so every line in the list points back to this paragraph.
         /// </summary>
+        /// <summary>
+        /// A paragraph indent is transient layout state, so its clone is a shallow copy with its
+        /// own line list.
+        /// </summary>
+        public override LcElement Clone()
+        {
+            var clone = (LcMTextIndent)MemberwiseClone();
+            clone.MTextLines = new List<LcMTextLine>(MTextLines);
+            return clone;
+        }
+
         public void AddLine(LcMTextLine line)
         {
             line.Parent = this;

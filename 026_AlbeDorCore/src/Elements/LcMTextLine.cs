@@ -82,6 +82,18 @@ namespace AlbeDor.Core.Elements
         ///获取边界框，文本没有分割前，和分割后的文本框是不同的
         /// </summary>
         /// <returns></returns>
+        /// <summary>
+        /// A layout line is transient layout output, so its clone is a shallow copy with its own
+        /// fragment lists.
+        /// </summary>
+        public override LcElement Clone()
+        {
+            var clone = (LcMTextLine)MemberwiseClone();
+            clone.TextLists = new List<LcMTextFragment>(TextLists);
+            clone.TextOriginLists = new List<LcMTextFragment>(TextOriginLists);
+            return clone;
+        }
+
         public override AlbeDor.MathLib.Box2 GetBoundingBox()
         {
             // The box runs from LineLocation by Width and Height, so LineLocation must be set

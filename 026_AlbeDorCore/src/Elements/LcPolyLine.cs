@@ -52,9 +52,10 @@ namespace AlbeDor.Core.Elements
             get { return currentIndex; }
             set
             {
-                OnPropertyChangedBefore();
+                var oldIndex = currentIndex;
+                OnPropertyChangedBefore(nameof(CurrentIndex), oldIndex, value);
                 currentIndex = value;
-                OnPropertyChangedAfter();
+                OnPropertyChangedAfter(nameof(CurrentIndex), oldIndex, value);
             }
         }
 

@@ -111,9 +111,9 @@ namespace AlbeDor.Core.Elements
         {
             base.UpdateSolid();
 
-           var action = LastStep == null ? PushPull3d.PushPullAction.Unknown : LastStep.Action;
+           var action = LastStep == null ? PushPull3d.PushPullAction.None : LastStep.Action;
 
-                // With no step, the action is Unknown and the length is 0, so SetSize still runs
+                // With no step, the action is None and the length is 0, so SetSize still runs
                 // using only the faces and matrix.
                 PushPull3d.SetSize(action, LastStep?.WorkSurface,LastStep?.Length ?? 0,Matrix, PPFaces?.ToArray());
 

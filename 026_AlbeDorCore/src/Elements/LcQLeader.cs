@@ -70,6 +70,15 @@ namespace AlbeDor.Core.Elements
             return Polygon2d.ContainLine(testPoly.Points, Start, End);
         }
 
+        public override LcElement Clone()
+        {
+            var clone = Document != null ? Document.CreateObject<LcQLeader>() : new LcQLeader();
+            clone.Copy(this);
+            if (Document != null)
+                clone.Initilize(Document);
+            return clone;
+        }
+
         public override void Copy(LcElement src)
         {
             base.Copy(src);

@@ -22,6 +22,15 @@ namespace AlbeDor.Core.Elements
             this.Segments = Segments;
         }
 
+        public override LcElement Clone()
+        {
+            var clone = Document != null ? Document.CreateObject<LcRoLine>() : new LcRoLine();
+            clone.Copy(this);
+            if (Document != null)
+                clone.Initilize(Document);
+            return clone;
+        }
+
         public override void Copy(LcElement src)
         {
             base.Copy(src);

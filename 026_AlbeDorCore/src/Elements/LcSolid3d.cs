@@ -702,9 +702,9 @@ namespace AlbeDor.Core.Elements
             // precedence when both exist. The field is set directly so that loading raises no
             // property change events.
             if (props.ContainsKey("SolidMateril"))
-                _solidMaterial = PropertyObjectExt.GetObject<MaterialInfo>(props, "SolidMateril", convert: createMaterialInfo);
+                _solidMaterial = PropertyObjectExt.GetObject<MaterialInfo>(props, "SolidMateril", func: createMaterialInfo);
             else
-                _solidMaterial = PropertyObjectExt.GetObject<MaterialInfo>(props, nameof(SolidMaterial), convert: createMaterialInfo);
+                _solidMaterial = PropertyObjectExt.GetObject<MaterialInfo>(props, nameof(SolidMaterial), func: createMaterialInfo);
             if (props.ContainsKey(nameof(Materials)))
                 Materials = PropertyObjectExt.GetObjects<LcList<MaterialInfo>, MaterialInfo>(props, nameof(Materials), createMaterialInfo);
             if (props.ContainsKey(nameof(DesignMaterials)))

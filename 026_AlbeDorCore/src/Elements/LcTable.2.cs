@@ -5,7 +5,6 @@ using System.Text;
 using AlbeDor.Core.Enums;
 using AlbeDor.Core.Elements;
 using AlbeDor.MathLib;
-using AlbeDor.DBHelper;
 
 namespace AlbeDor.Core.Elements
 {

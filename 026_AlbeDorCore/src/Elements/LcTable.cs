@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AlbeDor.DBHelper;
 using AlbeDor.MathLib;
 
 namespace AlbeDor.Core.Elements

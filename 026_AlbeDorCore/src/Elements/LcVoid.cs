@@ -1,4 +1,3 @@
-using AlbeDor.DBHelper;
 using AlbeDor.MathLib;
 using System;
 using System.Collections.Generic;

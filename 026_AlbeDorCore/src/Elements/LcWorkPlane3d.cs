@@ -288,14 +288,14 @@ namespace AlbeDor.Core.Elements
         {
             frontMat = new MeshBasicMaterial
             {
-                color = Color.White,
+                color = AlbeDor.MathLib.Color.White,
                 transparent = true,
                 opacity = 0.1,
             };
 
             backMat = new MeshBasicMaterial
             {
-                color = Color.Gray,
+                color = AlbeDor.MathLib.Color.Gray,
                 transparent = true,
                 opacity = 0.5,
                 side = Side.BackSide,
@@ -303,7 +303,7 @@ namespace AlbeDor.Core.Elements
 
             edgeMat = new LineDashedMaterial
             {
-                color = IsRefWorkPlane? Color.Green : Color.Gray,
+                color = IsRefWorkPlane? AlbeDor.MathLib.Color.Green : AlbeDor.MathLib.Color.Gray,
                 scale = 0.05,
             };
         }

@@ -1,6 +1,5 @@
 using AlbeDor.Core;
 using AlbeDor.MathLib.Hatch;
-using AlbeDor.OriginDbContracter;
 using System.Collections.Generic;
 
 namespace AlbeDor.Core.Elements

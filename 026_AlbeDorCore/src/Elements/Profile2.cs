@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using AlbeDor.DBHelper;
 using AlbeDor.MathLib;
 
 namespace AlbeDor.Core.Elements

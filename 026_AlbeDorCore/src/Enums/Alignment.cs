@@ -77,7 +77,10 @@ namespace AlbeDor.Core.Enums
         /// <summary>
         /// 右下
         /// </summary>
-        BottomRight = 15
+        BottomRight = 15,
+        EastBc = 16,
+        SouthEc = 17,
+        WestBc = 18
     }
     
 }

@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Text.Json;
 using AlbeDor.Core.Elements;
 using AlbeDor.MathLib;
-using AlbeDor.Three;
 using System.Collections.Generic;
 
 namespace AlbeDor.Core.Json

@@ -162,8 +162,8 @@ namespace AlbeDor.Core.SketchSolver
                     result.Status = Math.Sqrt(squaredNorm) < options.ResidualTolerance
                         ? SolveStatus.Converged
                         : (equationCount < paramCount
-                            ? SolveStatus.Underdetermined
-                            : SolveStatus.OverConstrained);
+                            ? SolveStatus.Underconstrained
+                            : SolveStatus.Overconstrained);
                     result.FinalError = Math.Sqrt(squaredNorm);
                     // The Jacobian for this iteration has been computed, but no step was taken, so
                     // the count reports iter − 1.
@@ -310,7 +310,7 @@ namespace AlbeDor.Core.SketchSolver
                         // branch effectively always gives OverConstrained.
                         result.Status = Math.Sqrt(squaredNorm) < options.ResidualTolerance
                             ? SolveStatus.Converged
-                            : SolveStatus.OverConstrained;
+                            : SolveStatus.Overconstrained;
                         result.FinalError = Math.Sqrt(squaredNorm);
                         result.Iterations = iter;
                         if (options.VerboseDiagnostics)
@@ -352,8 +352,8 @@ namespace AlbeDor.Core.SketchSolver
                         // On a rejected tiny step, more equations than parameters points to
                         // OverConstrained; otherwise the solve is reported as Stalled.
                         result.Status = equationCount > paramCount
-                            ? SolveStatus.OverConstrained
-                            : SolveStatus.Stalled;
+                            ? SolveStatus.Overconstrained
+                            : SolveStatus.FailedToConverge;
                         result.FinalError = Math.Sqrt(squaredNorm);
                         result.Iterations = iter;
                         return result;

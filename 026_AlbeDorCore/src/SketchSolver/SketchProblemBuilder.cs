@@ -794,8 +794,8 @@ namespace AlbeDor.Core.SketchSolver
 
                 // 添加半径约束
                 problem.Context.AddConstraint(new RadiusConstraint(
-                    radiusParam: arc.Radius,
-                    targetValue: targetRadiusParam,
+                    radius: arc.Radius,
+                    targetRadius: targetRadiusParam,
                     weight: 1.0));
             }
         }
@@ -872,11 +872,11 @@ namespace AlbeDor.Core.SketchSolver
             // 添加角度约束
             problem.Context.AddConstraint(new AngleConstraint(
                 entity1: entities[0].entity,
-                role1a: entities[0].start,
-                role1b: entities[0].end,
+                start1: entities[0].start,
+                end1: entities[0].end,
                 entity2: entities[1].entity,
-                role2a: entities[1].start,
-                role2b: entities[1].end,
+                start2: entities[1].start,
+                end2: entities[1].end,
                 targetAngleRadians: targetAngleRadians,
                 characteristicLength: characteristicLength,
                 weight: 1.0));

@@ -1,0 +1,181 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using AlbeDor.Core;
+using AlbeDor.Core.DriveEngine;
+using AlbeDor.Core.Elements;
+using AlbeDor.MathLib;
+using Xunit;
+
+namespace AlbeDor.Core.Tests
+{
+    public sealed class DocumentTests : IDisposable
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "AlbeDorCoreTests_" + Guid.NewGuid().ToString("N"));
+
+        static DocumentTests()
+        {
+            // What the host does at start (029 DocUtils.InitDocEnv): element types are known only once registered.
+            if (!LcDocument.ElementTypes.Contains(BuiltinElementType.Line))
+                LcDocument.RegistElementTypes(BuiltinElementType.All);
+        }
+
+        public DocumentTests()
+        {
+            Directory.CreateDirectory(folder);
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(folder, true); } catch (IOException) { }
+        }
+
+        private static LcDocument NewDrawing()
+        {
+            return LcDocument.CreateByTemplate();
+        }
+
+        [Fact]
+        public void Drawing_saved_as_ldwg_loads_back_with_its_elements()
+        {
+            var doc = NewDrawing();
+            using (var tr = doc.StartTransaction())
+            {
+                doc.ModelSpace.AddLine(new Vector2(0, 0), new Vector2(100, 50));
+                doc.ModelSpace.AddCircle(new Vector2(10, 20), 5);
+                var text = new LcText("Plan A", doc.ActiveTextStyle.StyleName, 2.5, 1) { Location = new Vector2(3, 4) };
+                doc.ModelSpace.InsertElement(text);
+                var block = doc.CreateObject<LcBlock>();
+                block.Name = "Mark";
+                block.BasePoint = new Vector2();
+                block.InsertElement(new LcLine(0, 0, 1, 1));
+                doc.Blocks.Add(block);
+                var blockRef = new LcBlockRef(block);
+                doc.ModelSpace.InsertElement(blockRef);
+                blockRef.InsertPoint = new Vector2(7, 8);
+                tr.Commit();
+            }
+
+            var path = Path.Combine(folder, "plan.ldwg");
+            Assert.True(SaveManager.Save(doc, path));
+            Assert.Empty(SaveManager.LastSerializationIssues);
+
+            var loaded = LoadManager.Load(path, false, false);
+            Assert.NotNull(loaded);
+            var line = loaded.ModelSpace.Elements.OfType<LcLine>().Single();
+            Assert.Equal(100, line.End.X, 6);
+            Assert.Equal(50, line.End.Y, 6);
+            var circle = loaded.ModelSpace.Elements.OfType<LcCircle>().Single();
+            Assert.Equal(5, circle.Radius, 6);
+            Assert.Equal(20, circle.Center.Y, 6);
+            var loadedText = loaded.ModelSpace.Elements.OfType<LcText>().Single();
+            Assert.Equal("Plan A", loadedText.TextString);
+            Assert.Equal(4, loadedText.Location.Y, 6);
+            var loadedRef = loaded.ModelSpace.Elements.OfType<LcBlockRef>().Single();
+            Assert.Equal("Mark", loadedRef.BlockName);
+            Assert.Equal(8, loadedRef.InsertPoint.Y, 6);
+        }
+
+        private sealed class UnsavableLine : LcLine
+        {
+            public UnsavableLine() : base(new Vector2(0, 0), new Vector2(1, 0)) { }
+
+            public override Dictionary<string, PropertyObject> ToDictionary(Dictionary<string, PropertyObject> dict = null)
+            {
+                throw new InvalidOperationException("cannot be written");
+            }
+        }
+
+        [Fact]
+        public void Element_that_fails_to_save_is_reported_and_the_rest_of_the_drawing_still_loads()
+        {
+            var doc = NewDrawing();
+            doc.ModelSpace.InsertElement(new UnsavableLine());
+            doc.ModelSpace.AddCircle(new Vector2(1, 1), 3);
+            var path = Path.Combine(folder, "partial.ldwg");
+
+            Assert.True(SaveManager.Save(doc, path));
+            var issue = Assert.Single(SaveManager.LastSerializationIssues);
+            Assert.Equal("ModelSpace", issue.Section);
+            Assert.Equal(0, issue.Index);
+            Assert.Equal("cannot be written", issue.Message);
+
+            var loaded = LoadManager.Load(path, false, false);
+            Assert.Empty(loaded.ModelSpace.Elements.OfType<LcLine>());
+            Assert.Equal(3, loaded.ModelSpace.Elements.OfType<LcCircle>().Single().Radius, 6);
+        }
+
+        [Fact]
+        public void Component_formula_parameter_drives_the_size_of_its_geometry()
+        {
+            var definition = new GeneralComponentDefinition { Name = "Plate" };
+            definition.PropertyDefs2.Add(new ParameterDefinition { Name = "W", DataType = StorageType.Double, Value = 10.0 });
+            definition.PropertyDefs2.Add(new ParameterDefinition { Name = "L", DataType = StorageType.Double, Formula = "W*2", Value = 0.0 });
+            var geometry = LcDocument.Create();
+            var label = new LcText("L", geometry.ActiveTextStyle.StyleName, 1, 1);
+            geometry.ModelSpace.InsertElement(label);
+            label.BindParams(LcText.PN_Height, "L/10");
+            var instanceValues = new LcParameterSet(definition.PropertyDefs2);
+            instanceValues["W"] = 40.0;
+
+            ParamExecutor.ApplyComponentInstanceParameters(geometry, definition, instanceValues);
+
+            Assert.Equal(80.0, Convert.ToDouble(geometry.GlobalDef["L"].Value), 6);
+            Assert.Equal(8, label.Height, 6);
+        }
+
+        private static DriveModel TwoPlanes(params (string id, string value)[] dimensions)
+        {
+            var model = new DriveModel { GraphId = "g" };
+            model.Nodes.Add(new DriveNode { NodeId = "A", Kind = DriveNodeKind.ReferencePlane, Data = new Dictionary<string, string> { ["NormalX"] = "1", ["OriginX"] = "0", ["IsFixed"] = "true" } });
+            model.Nodes.Add(new DriveNode { NodeId = "B", Kind = DriveNodeKind.ReferencePlane, Data = new Dictionary<string, string> { ["NormalX"] = "1", ["OriginX"] = "100" } });
+            model.Nodes.Add(new DriveNode { NodeId = "Parameter:Width", Kind = DriveNodeKind.Parameter, Name = "Width", Data = new Dictionary<string, string> { ["Value"] = "100" } });
+            foreach (var (id, value) in dimensions)
+            {
+                model.Nodes.Add(new DriveNode { NodeId = id, Kind = DriveNodeKind.LabeledDimension, Data = new Dictionary<string, string> { ["RefNodeIds"] = "A,B", ["Value"] = value } });
+            }
+            model.Edges.Add(new DriveEdge { EdgeId = "e1", Kind = DriveEdgeKind.DimensionLabel, FromNodeId = "Parameter:Width", ToNodeId = dimensions[0].id });
+            return model;
+        }
+
+        [Fact]
+        public void Drive_graph_moves_the_driven_plane_to_the_dimension_value()
+        {
+            var result = new DriveModelExecutor(NewDrawing()).Execute(TwoPlanes(("D", "100")), new Dictionary<string, object> { ["Width"] = 250.0 });
+
+            Assert.True(result.Success);
+            Assert.Equal(0, result.ResolvedPlanePositions["A"], 6);
+            Assert.Equal(250, result.ResolvedPlanePositions["B"], 6);
+        }
+
+        [Fact]
+        public void Conflicting_dimension_is_reported_and_the_run_fails()
+        {
+            var result = new DriveModelExecutor(NewDrawing()).Execute(TwoPlanes(("D", "100"), ("D2", "300")), new Dictionary<string, object> { ["Width"] = 250.0 });
+
+            Assert.False(result.Success);
+            Assert.Contains(result.Diagnostics, d => d.StartsWith("[Error] Overconstrained", StringComparison.Ordinal));
+            Assert.False(result.ResolvedPlanePositions.ContainsKey("B"));
+        }
+
+        [Fact]
+        public void Xref_is_attached_from_a_saved_drawing_and_detached()
+        {
+            var source = NewDrawing();
+            source.ModelSpace.AddLine(new Vector2(0, 0), new Vector2(10, 0));
+            var path = Path.Combine(folder, "site.ldwg");
+            Assert.True(SaveManager.Save(source, path));
+
+            var doc = NewDrawing();
+            var xref = doc.AttachXref(path, false);
+
+            Assert.Equal(XrefStatus.Resolved, xref.xrefStatus);
+            Assert.Contains(xref, doc.Xrefs);
+            Assert.Single(xref.XrefDoc.ModelSpace.Elements.OfType<LcLine>());
+
+            doc.DetachXref(xref);
+            Assert.DoesNotContain(xref, doc.Xrefs);
+        }
+    }
+}
