@@ -14,4 +14,12 @@ public static class Verify
         if (string.IsNullOrWhiteSpace(value))
             throw new ArgumentException("不能为空或空白。", paramName);
     }
+
+    public static void NotNullOrEmpty<T>(IEnumerable<T> value, [CallerArgumentExpression(nameof(value))] string paramName = null)
+    {
+        if (value is null)
+            throw new ArgumentNullException(paramName);
+        if (!value.Any())
+            throw new ArgumentException("不能为空。", paramName);
+    }
 }

@@ -584,7 +584,7 @@ internal partial class Module1
     internal static unsafe NativeHandleBlock* AllocErrorMessage(NativeHandleBlock* block)
     {
         // The handle is allocated empty; SetErrorMessage fills in its target later.
-        long pointer = (IntPtr) GCHandle.Alloc((object) null);
+        long pointer = (long) (IntPtr) GCHandle.Alloc((object) null);
         *(long*) block = pointer;
         return block;
     }
@@ -701,7 +701,7 @@ internal partial class Module1
         if (Module1.EnsureHandleStored() == flag)
         {
             nint pointer = Marshal.AllocHGlobal(256);
-            Module1.OnExitBegin = (delegate*<void>*) Module1.EncodePointer(pointer.ToPointer());
+            Module1.OnExitBegin = (delegate*<void>*) Module1.EncodePointer((void*) pointer);
             Module1.OnExitEnd = Module1.OnExitBegin;
             Module1.OnExitListSize = 32UL;
             num = 1;
@@ -720,7 +720,7 @@ internal partial class Module1
         if (Module1.EnsureHandleStored() == flag)
         {
             nint pointer = Marshal.AllocHGlobal(256);
-            Module1.__onexitbegin_app_domain = (delegate*<void>*) Module1.EncodePointer(pointer.ToPointer());
+            Module1.__onexitbegin_app_domain = (delegate*<void>*) Module1.EncodePointer((void*) pointer);
             Module1.__onexitend_app_domain = Module1.__onexitbegin_app_domain;
             Module1.__exit_list_size_app_domain = 32UL;
         }
@@ -741,6 +741,6 @@ internal partial class Module1
         ModuleHandle moduleHandle = Module1.GetThisModuleHandle();
         RuntimeMethodHandle methodHandle = moduleHandle.ResolveMethodHandle((int) (nint) methodToken);
         nint functionPointer = methodHandle.GetFunctionPointer();
-        return (delegate*<void*>) functionPointer.ToPointer();
+        return (delegate*<void*>) functionPointer;
     }
 }

@@ -48,7 +48,7 @@ public class CloudRefreshTests
         try
         {
             typeof(LtServerConfig).GetField("DefaultServerUrl", BindingFlags.Public | BindingFlags.Static)!.SetValue(null, server.BaseUrl);
-            PathHelper.Initialize("LightningCAD");
+            PathHelper.Initialize("SoldaTorTests");
             Directory.CreateDirectory(Path.Combine(home, "PublicLibraries"));
             new PublicLibraryWorkspaceStore().SetRootPath(Path.Combine(home, "PublicLibraries"));
             var settings = new UserSettings();

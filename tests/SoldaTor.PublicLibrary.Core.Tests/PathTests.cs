@@ -31,7 +31,7 @@ public class PathTests : LibraryFolder
         var protectedRoot = Folder("FsHolu");
         var inside = Path.Combine(protectedRoot, "Local");
         Assert.Throws<ResourceContractException>(() => LibraryProductIsolation.ValidateWritableDirectory(inside, [protectedRoot]));
-        LibraryProductIsolation.ValidateWritableDirectory(Folder("Lightning"), [protectedRoot]);
+        LibraryProductIsolation.ValidateWritableDirectory(Folder("Other"), [protectedRoot]);
         Assert.Throws<ResourceContractException>(() => LibraryProductIsolation.ValidateConversionTarget(Folder("Old"), Path.Combine(Scratch, "Old", "new"), []));
     }
 }

@@ -11,7 +11,7 @@ namespace SoldaTor.CAD.Kit.Diagnostics;
 [Serializable]
 public class PromptException : Exception
 {
-    public PromptException(PromptStatus status, string message) : base(message)
+    public PromptException(PromptStatus status, string message = null) : base(message)
     {
         Status = status;
     }

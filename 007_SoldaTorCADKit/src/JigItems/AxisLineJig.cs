@@ -1,3 +1,6 @@
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
 using SoldaTor.CAD.AecEntity.Utils;
 using SoldaTor.CAD.Common.Jig;
 using AcGiJ = Autodesk.AutoCAD.GraphicsInterface;

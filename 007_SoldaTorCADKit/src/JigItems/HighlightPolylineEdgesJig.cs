@@ -1,3 +1,6 @@
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
 using SoldaTor.CAD.Common.Jig;
 using SoldaTor.CAD.Common.Utils;
 using AcGiJ = Autodesk.AutoCAD.GraphicsInterface;

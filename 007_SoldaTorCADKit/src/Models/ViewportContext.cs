@@ -1,3 +1,6 @@
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using LayoutMgr = Autodesk.AutoCAD.DatabaseServices.LayoutManager;
 

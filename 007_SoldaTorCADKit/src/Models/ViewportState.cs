@@ -1,3 +1,5 @@
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using AcGeom = Autodesk.AutoCAD.Geometry;
 
 namespace SoldaTor.CAD.Kit.Models;

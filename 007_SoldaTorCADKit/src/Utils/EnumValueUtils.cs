@@ -39,7 +39,7 @@ namespace SoldaTor.CAD.Kit.Utils
 			return field.GetCustomAttribute<DescriptionAttribute>()?.Description ?? field.Name;
 		}
 
-		internal static int ToPromptInt32(Enum value)
+		internal static int ToPromptInt32(this Enum value)
 		{
 			// Called only for its check; undeclared values throw before conversion.
 			GetDeclaredField(value);

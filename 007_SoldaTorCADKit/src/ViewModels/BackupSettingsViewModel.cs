@@ -4,10 +4,8 @@ using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SoldaTor.CAD.Common.Config;
-using SoldaTor.CAD.Common.Helpers;
 using SoldaTor.CAD.Common.UI;
 using SoldaTor.CAD.Kit.UI;
-using MessageBoxType = SoldaTor.CAD.Common.Config.MessageBoxType;
 
 namespace SoldaTor.CAD.Kit.ViewModels;
 

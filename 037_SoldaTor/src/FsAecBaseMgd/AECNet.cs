@@ -34,7 +34,10 @@ namespace SoldaTor.CAD.AecEntity
     {
         Wall = 0,
         Roof = 1,
-        FloorDeck = 8
+        FloorDeck = 8,
+        External = 9,
+        NoTrespassing = 10,
+        Parcel = 11
     }
 
     /// <summary>

@@ -57,6 +57,9 @@ namespace AutoCADHost
             catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
             foreach (var type in types)
             {
+                // Interfaces hold no commands; and Mono crashes natively reading a generic interface method whose
+                // constraint names a WPF type, so they are not read.
+                if (type.IsInterface) continue;
                 // Under Mono a type or method whose metadata names an assembly that isn't here (WPF) can't be read:
                 // it is skipped, the rest of the assembly still registers.
                 MethodInfo[] methods;

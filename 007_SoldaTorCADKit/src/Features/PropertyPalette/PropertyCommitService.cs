@@ -96,7 +96,7 @@ namespace SoldaTor.CAD.Kit.Features.PropertyPalette
                 }
             }
             
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 // Restoring after a commit would show old values for entities that already hold
                 // the new ones, so rollback happens only when nothing was committed.

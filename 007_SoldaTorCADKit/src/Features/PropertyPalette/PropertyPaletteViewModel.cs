@@ -341,7 +341,7 @@ public partial class PropertyPaletteViewModel : ObservableObject
 
         // Only AutoCad mode writes on each commit, and only when the session has no error. In
         // batch mode the change stays in the session until Apply.
-        if (Session.CommitMode == PropertyCommitMode.AutoCad && Session.ErrorMessage is null)
+        if (Session.CommitMode == PropertyCommitMode.Automatic && Session.ErrorMessage is null)
         {
             var result = _commitService.Apply(Session);
             HandleCommitResult(result, property);

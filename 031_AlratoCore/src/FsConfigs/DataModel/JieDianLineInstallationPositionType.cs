@@ -153,6 +153,8 @@ namespace Alrato.Core.FsConfigs.DataModel
         [Description("墙面")]
         Wall,
         [Description("屋面")]
-        Roof
+        Roof,
+        [Description("楼面")]
+        Floor
     }
 }

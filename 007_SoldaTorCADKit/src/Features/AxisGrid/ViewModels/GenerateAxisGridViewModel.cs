@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Alrato.Core.PersistenceManager;
+using static Alrato.Core.PersistenceManager;
 using Serilog;
 using SoldaTor.CAD.AecEntity.Utils;
 

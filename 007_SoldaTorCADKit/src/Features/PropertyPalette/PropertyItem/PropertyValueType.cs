@@ -244,6 +244,14 @@ namespace SoldaTor.CAD.Kit.Features.PropertyPalette.PropertyItem
 
         ShouBianLineSelectSpecification = 118,
 
+        PanelWidth = 119,
+
+        PanelWeightPerSquareMeter = 120,
+
+        SegmentModuleLength = 121,
+
+        SegmentModuleSpacing = 122,
+
         /// <summary>
         /// The values from 10001 on form a separate range from the sequential ones; new sequential
         /// members continue after 118.

@@ -2,7 +2,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using SoldaTor.CAD.AecEntity.JieDianLine.Business;
 using SoldaTor.CAD.AecEntity.JieDianLine.DataModel;
 using SoldaTor.CAD.Common;
 using SoldaTor.CAD.Kit.Features.PropertyPalette.PropertyItem.Context;
@@ -12,7 +11,6 @@ using System.ComponentModel;
 using System.Windows;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices.Core;
-using Alrato.UI.Wpf.Models;
 
 namespace SoldaTor.CAD.Kit.Features.PropertyPalette.PropertyItem
 {

@@ -1,4 +1,3 @@
-using Alrato.UI.Wpf.Services;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -41,6 +41,16 @@ public partial class AecDataNodeMgd : IDisposable
   }
 
   /// <summary>
+  /// Deletes the native node when this wrapper owns it; the pointer is cleared either way.
+  /// </summary>
+  internal unsafe void ReleaseUnmanagedObject()
+  {
+    if (this.m_bAutoDelete && this.m_UnmanagedObject != IntPtr.Zero)
+      NativeWrapper.DataNode_Release(this.GetImpObj());
+    this.m_UnmanagedObject = IntPtr.Zero;
+  }
+
+  /// <summary>
   /// KeepAlive holds the object alive until disposal finishes.
   /// </summary>
   public void Dispose()

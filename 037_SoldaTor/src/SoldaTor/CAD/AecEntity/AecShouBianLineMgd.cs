@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
+using static Module1;
 
 namespace SoldaTor.CAD.AecEntity
 {

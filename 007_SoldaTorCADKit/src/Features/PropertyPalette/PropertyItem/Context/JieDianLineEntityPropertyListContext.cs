@@ -2,9 +2,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Alrato.Core.FsConfigs.DataModel;
-using Alrato.Fox.Basal;
 using Alrato.Fox.Cad;
-using SoldaTor.CAD.AecBase.JieDianLine;
 using SoldaTor.CAD.AecEntity;
 using SoldaTor.CAD.AecEntity.Common;
 using SoldaTor.CAD.AecEntity.JieDianLine;
@@ -13,7 +11,6 @@ using SoldaTor.CAD.AecEntity.Utils;
 using SoldaTor.CAD.Common.FsTag;
 using SoldaTor.CAD.Common.FsXData;
 using SoldaTor.CAD.Common.Utils;
-using SoldaTor.CAD.Kit.Services.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Generic;
@@ -21,7 +18,7 @@ using System.Linq;
 
 namespace SoldaTor.CAD.Kit.Features.PropertyPalette.PropertyItem.Context
 {
-    public class JieDianLineEntityPropertyListContext : EntityPropertyListContext
+    public partial class JieDianLineEntityPropertyListContext : EntityPropertyListContext
     {
         #region Members
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.DatabaseServices;
-using Alrato.Fox.Basal;
 using SoldaTor.CAD.AecEntity;
 using SoldaTor.CAD.AecEntity.Boundary.DataAccess.DataModel;
 using SoldaTor.CAD.Common.FsTag;

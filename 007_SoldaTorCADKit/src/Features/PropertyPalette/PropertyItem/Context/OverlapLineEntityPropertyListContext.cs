@@ -31,19 +31,19 @@ public sealed class OverlapLineEntityPropertyListContext : EntityPropertyListCon
     {
         context.PropertyItems.Add(new TextPropertyItem(
             name: "类型",
-            text: "搭接线",
+            value: "搭接线",
             context: context,
             propertyValueType: PropertyValueType.Normal,
             isReadonly: true,
-            groupName: "基本信息"));
+            category: "基本信息"));
 
         context.PropertyItems.Add(new TextPropertyItem(
             name: "图层",
-            text: overlapLine.Layer,
+            value: overlapLine.Layer,
             context: context,
             propertyValueType: PropertyValueType.Normal,
             isReadonly: true,
-            groupName: "基本信息"));
+            category: "基本信息"));
     }
 
     private static void CreateOverlapProperties(OverlapLineEntityPropertyListContext context, AecOverlapLineMgd overlapLine)
@@ -53,18 +53,18 @@ public sealed class OverlapLineEntityPropertyListContext : EntityPropertyListCon
             value: overlapLine.OverlapLeft,
             context: context,
             propertyValueType: PropertyValueType.OverlapLeft,
-            groupName: "搭接参数",
+            category: "搭接参数",
             isReadonly: false,
-            tipText: "搭接线左侧的搭接宽度 (mm)"));
+            description: "搭接线左侧的搭接宽度 (mm)"));
 
         context.PropertyItems.Add(new DoublePropertyItem(
             name: "右侧搭接宽度",
             value: overlapLine.OverlapRight,
             context: context,
             propertyValueType: PropertyValueType.OverlapRight,
-            groupName: "搭接参数",
+            category: "搭接参数",
             isReadonly: false,
-            tipText: "搭接线右侧的搭接宽度 (mm)"));
+            description: "搭接线右侧的搭接宽度 (mm)"));
 
         // OverlapDirection 1 means right-over-left; every other stored value is shown as
         // left-over-right.
@@ -74,13 +74,13 @@ public sealed class OverlapLineEntityPropertyListContext : EntityPropertyListCon
         
         context.PropertyItems.Add(new DropdownPropertyItem(
             name: "搭接方向",
-            text: currentDirection,
+            value: currentDirection,
             options: [DirectionLeftOverRight, DirectionRightOverLeft],
             context: context,
             propertyValueType: PropertyValueType.OverlapDirection,
-            groupName: "搭接参数",
+            category: "搭接参数",
             isReadonly: false,
-            tipText: "搭接方向（左压右 / 右压左）"));
+            description: "搭接方向（左压右 / 右压左）"));
     }
 
     public override void PropertyValueChanged(EntityPropertyItem propertyItem)

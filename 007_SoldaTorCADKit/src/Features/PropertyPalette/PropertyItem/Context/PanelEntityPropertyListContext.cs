@@ -1,11 +1,9 @@
 using Autodesk.AutoCAD.DatabaseServices;
-using Alrato.Fox.Basal;
 using SoldaTor.CAD.AecEntity;
 using SoldaTor.CAD.AecEntity.Common;
 using SoldaTor.CAD.AecEntity.Panel.Business;
 using SoldaTor.CAD.AecEntity.Panel.DataAccess;
 using SoldaTor.CAD.AecEntity.Panel.DataAccess.DataModel;
-using SoldaTor.CAD.Common.ConfigProvider;
 using SoldaTor.CAD.Common.FsTag;
 using SoldaTor.CAD.Kit.Features.DrawingManage.Models;
 using Microsoft.Extensions.DependencyInjection;
@@ -105,7 +103,7 @@ public class PanelEntityPropertyListContext : EntityPropertyListContext
             this.PanelData.PanelMergeInfo ??= new PanelMergeInfo();
 
             // 应用属性更改。
-            item.Save(reLoadProperty: false);
+            item.Save(false);
 
             switch (item.PropertyValueType)
             {
@@ -275,7 +273,7 @@ public class PanelEntityPropertyListContext : EntityPropertyListContext
 
             // 合并信息（如果存在）。
             if (panelData.PanelMergeInfo != null)
-                context.PropertyItems.Add(new PanelMergePropertyItem(panelData.PanelMergeInfo, context, "合并信息", PropertyValueType.PanelMergeInfo, Category: "合并信息"));
+                context.PropertyItems.Add(new PanelMergePropertyItem(panelData.PanelMergeInfo, context, "合并信息", PropertyValueType.PanelMergeInfo, category: "合并信息"));
 
             // 屋面板特有。
             CreateOrRemoveRoofProperty(context, panelMgd, panelData, installationProperty);
@@ -302,18 +300,18 @@ public class PanelEntityPropertyListContext : EntityPropertyListContext
         var cgy = "基本信息";
         context.PropertyItems.Add(new TextPropertyItem(
             name: "板材名称",
-            stringValue: basicInfo.PanelName,
-            owner: context,
+            value: basicInfo.PanelName,
+            context: context,
             PropertyValueType.PanelName,
             isReadonly: false,
-            Category: cgy));
+            category: cgy));
         context.PropertyItems.Add(new TextPropertyItem(
             name: "颜色",
-            stringValue: basicInfo.BanColor,
-            owner: context,
+            value: basicInfo.BanColor,
+            context: context,
             PropertyValueType.BanColor,
             isReadonly: false,
-            Category: cgy));
+            category: cgy));
     }
 
     private static void CreateOrRemoveRoofProperty(
@@ -348,11 +346,11 @@ public class PanelEntityPropertyListContext : EntityPropertyListContext
             var slopeText = SlopeInputUtil.GetDisplayText(panelData.BasicInfo?.SlopeInputRaw);
             context.PropertyItems.Add(new TextPropertyItem(
                 name: "坡度",
-                stringValue: slopeText,
-                owner: context,
+                value: slopeText,
+                context: context,
                 PropertyValueType.PanelSlopeAngle,
                 isReadonly: false,
-                Category: cgy));
+                category: cgy));
         }
         else
         {
@@ -381,26 +379,26 @@ public class PanelEntityPropertyListContext : EntityPropertyListContext
         // service provider that Create does not have.
         context.PropertyItems.Add(new PanelHatchPatternsPropertyItem(
             "填充图案",
-            cgy: cgy,
-            stringValue: hatchPatternInfo?.PatternName,
-            valueType: PropertyValueType.HatchPatternName,
-            owner: context,
+            category: cgy,
+            value: hatchPatternInfo?.PatternName,
+            propertyValueType: PropertyValueType.HatchPatternName,
+            context: context,
             patterns: [],
-            displayName: null)
+            description: null)
         { IsReadonly = false });
 
         context.PropertyItems.Add(new DoublePropertyItem(
             "填充比例",
-            cgy: cgy,
+            category: cgy,
             value: hatchPatternInfo?.PatScale,
-            owner: context,
-            valueType: PropertyValueType.PanelHatchScale, isReadonly: false));
+            context: context,
+            propertyValueType: PropertyValueType.PanelHatchScale, isReadonly: false));
 
         context.PropertyItems.Add(new ColorPropertyItem("填充颜色",
-            cgy: cgy,
-            colorValue: hatchPatternInfo?.PatFillColor,
-            owner: context,
-            valueType: PropertyValueType.PanelHatchColor));
+            category: cgy,
+            value: hatchPatternInfo?.PatFillColor,
+            context: context,
+            propertyValueType: PropertyValueType.PanelHatchColor));
     }
 
     private static EnumDropdownPropertyItem CreateTypeAndPositionProperty(
@@ -420,8 +418,8 @@ public class PanelEntityPropertyListContext : EntityPropertyListContext
             name: "板类型", basicInfo.BanLeiXing,
             FilteredBanLeiXingOptions(installationProperty.SelectedValue?.Description),
             context,
-            valueType: PropertyValueType.BanLeiXing,
-            Category: cgy);
+            propertyValueType: PropertyValueType.BanLeiXing,
+            category: cgy);
 
         context.PropertyItems.Add(panelLeiXingProperty);
         // The type item is added before the position item even though its options come from the
@@ -459,9 +457,9 @@ public class PanelEntityPropertyListContext : EntityPropertyListContext
             name: "正反压",
             value: defaultValue,
             options,
-            owner: context,
-            valueType: PropertyValueType.PanelIsPositivePressure,
-            Category: "类型与位置",
+            context: context,
+            propertyValueType: PropertyValueType.PanelIsPositivePressure,
+            category: "类型与位置",
             isReadonly: false);
     }
 
@@ -499,24 +497,24 @@ public class PanelEntityPropertyListContext : EntityPropertyListContext
                 dimensionStatus += "; 待复核: 原人工尺寸和编号已保留";
             context.PropertyItems.Add(new TextPropertyItem(
                 name: "屋面尺寸状态",
-                stringValue: dimensionStatus,
-                owner: context,
-                valueType: PropertyValueType.RoofDimensionStatus,
+                value: dimensionStatus,
+                context: context,
+                propertyValueType: PropertyValueType.RoofDimensionStatus,
                 isReadonly: true,
-                Category: cgy));
+                category: cgy));
             context.PropertyItems.Add(new TextPropertyItem(
                 name: "屋面表达",
-                stringValue: basicInfo.RoofGeometryMode switch
+                value: basicInfo.RoofGeometryMode switch
                 {
                     RoofGeometryMode.Unspecified => "未明确",
                     RoofGeometryMode.Projected => "水平投影",
                     RoofGeometryMode.Actual => "坡面实形",
                     _ => $"未知({(int)basicInfo.RoofGeometryMode})"
                 },
-                owner: context,
-                valueType: PropertyValueType.RoofGeometryMode,
+                context: context,
+                propertyValueType: PropertyValueType.RoofGeometryMode,
                 isReadonly: true,
-                Category: cgy));
+                category: cgy));
             if (actual.HasDimensions)
             {
                 context.PropertyItems.Add(new DoublePropertyItem(
@@ -544,7 +542,7 @@ public class PanelEntityPropertyListContext : EntityPropertyListContext
             PropertyValueType.BanKuan,
             cgy,
             isReadonly: true,
-            tip: "板材的几何宽度尺寸"));
+            description: "板材的几何宽度尺寸"));
         context.PropertyItems.Add(new DoublePropertyItem(
             "材料板宽",
             basicInfo?.StandardWidth,
@@ -561,7 +559,7 @@ public class PanelEntityPropertyListContext : EntityPropertyListContext
             PropertyValueType.BanChang,
             cgy,
             isReadonly: true,
-            tip: "图形平面内沿板长方向的跨度"));
+            description: "图形平面内沿板长方向的跨度"));
         // Shown read-only, so the GuiBingBanChang case in Save is only reached if the item's state
         // is changed some other way.
         context.PropertyItems.Add(new DoublePropertyItem(
@@ -580,7 +578,7 @@ public class PanelEntityPropertyListContext : EntityPropertyListContext
             PropertyValueType.BanHou,
             cgy,
             isReadonly: false,
-            tip: "板材的厚度尺寸"));
+            description: "板材的厚度尺寸"));
     }
 
     private static void CreateNumberingProperty(
@@ -623,23 +621,23 @@ public class PanelEntityPropertyListContext : EntityPropertyListContext
 
                 context.PropertyItems.Add(new TextPropertyItem(
                     name: item.DisplayName,
-                    stringValue: value,
-                    owner: context,
-                    valueType: prefixPropertyTypes[i],
+                    value: value,
+                    context: context,
+                    propertyValueType: prefixPropertyTypes[i],
                     isReadonly: false,
-                    Category: cgy,
-                    tip: $"自定义前缀{i + 1}"));
+                    category: cgy,
+                    description: $"自定义前缀{i + 1}"));
             }
         }
 
         context.PropertyItems.Add(new TextPropertyItem(
             name: "编号前缀",
-            stringValue: numberingAndEncodingInfo == null ? string.Empty : numberingAndEncodingInfo.GetFullPrefix(),
-            owner: context,
+            value: numberingAndEncodingInfo == null ? string.Empty : numberingAndEncodingInfo.GetFullPrefix(),
+            context: context,
             PropertyValueType.FullPrefix,
             isReadonly: true,
-            Category: cgy,
-            tip: "板材编号前缀"
+            category: cgy,
+            description: "板材编号前缀"
         ));
 
 

@@ -1,0 +1,145 @@
+using System.IO;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using SoldaTor.CAD.AecEntity.Utils;
+using SoldaTor.CAD.Kit.ViewModels;
+using SoldaTor.CAD.Main.OperateWizard;
+using Xunit;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+
+namespace SoldaTor.CAD.Kit.Tests;
+
+// One class: the stand-in's application and command line are process-wide, so these run one after another.
+// The kit's windows are WPF, which does not load under Mono: their jobs are run through the view models
+// and services the windows bind.
+public class KitHostTests
+{
+    const string TwoAxisLines = "SoldaTorHuiZhiZhouXian\n1\n0,0\n0,5000\n1000,0\n1000,5000\n*CANCEL*\n";
+
+    [Fact]
+    public void Loading_the_launcher_loads_the_modules_and_reports_them()
+    {
+        var (code, output) = Host.Run("");
+
+        Assert.Equal(0, code);
+        Assert.Contains("」已加载", output);
+        Assert.Contains("FsCadCore.arx:", output);
+        Assert.Contains("FsAecBase.dbx:", output);
+        Assert.Contains("FsAecBaseMgd.dll: 加载成功", output);
+        Assert.Contains("SoldaTor.CAD.Main.dll: 加载成功", output);
+        Assert.Contains("Alrato.CAD.Kit.dll: 加载成功", output);
+        Assert.True(KitApp.IsInitialized);
+    }
+
+    [Fact]
+    public void Dev_commands_queue_the_classic_menu_script()
+    {
+        var (code, output) = Host.Run("SoldaTorDevLoadClassicMenu\nSoldaTorDevUnloadClassicMenu\n",
+            before: _ => AcApp.SetSystemVariable("MENUBAR", (short)1));
+
+        Assert.Equal(0, code);
+        Assert.Contains("经典菜单] 提交加载", output);
+        Assert.Contains("经典菜单] 提交卸载", output);
+        Assert.Contains("_.CUILOAD", output);
+        Assert.Contains(Path.Combine(Host.Folder, "Lt.cuix").Replace("\\", "/"), output);
+    }
+
+    [Fact]
+    public void Axis_lines_are_drawn_with_numbers_counting_on()
+    {
+        var (code, output) = Host.Run(TwoAxisLines + "LIST\n");
+
+        Assert.Equal(0, code);
+        Assert.Contains("成功绘制轴线, 轴号: 1", output);
+        Assert.Contains("成功绘制轴线, 轴号: 2", output);
+        // The line stops one bubble radius (400) short of the end picked; the bubble sits there.
+        Assert.Contains("LINE layer=轴线 from 1000,0,0 to 1000,4600,0", output);
+        Assert.Contains("INSERT layer=轴号 extents 600,4600,0 to 1400,5400,0", output);
+    }
+
+    [Fact]
+    public void Axis_line_shorter_than_its_bubble_is_refused()
+    {
+        var (code, output) = Host.Run("SoldaTorHuiZhiZhouXian\n1\n0,0\n0,300\nLIST\n");
+
+        Assert.Equal(0, code);
+        Assert.Contains("轴线长度不能小于轴号圆的半径!", output);
+        Assert.Contains("0 entities in model space.", output);
+    }
+
+    [Fact]
+    public void Axis_line_is_defined_from_a_number_text_and_lines()
+    {
+        var (code, output) = Host.Run(
+            "TEXT\n0,6000\n350\n0\nA\nLINE\n0,0\n0,5500\n\nLINE\n3000,0\n3000,5500\n\nSoldaTorDingYiZhouXian\n20\n21 22\nLIST\n");
+
+        Assert.Equal(0, code);
+        Assert.Contains("成功定义轴线: 1 条", output);
+        Assert.Contains("21 LINE layer=轴线 from 0,0,0 to 0,5500,0", output);
+        Assert.Contains("22 LINE layer=0", output);
+        // The text became a bubble one radius beyond the line's end near it.
+        Assert.Contains("INSERT layer=轴号 extents -400,5500,0 to 400,6300,0", output);
+        Assert.DoesNotContain("TEXT layer", output.Substring(output.LastIndexOf("Command: LIST")));
+    }
+
+    [Fact]
+    public void Axis_grid_numbers_and_spacings_follow_its_dialog_defaults()
+    {
+        // The grid dialog (WPF) numbers X axes from "1" and Y axes from "A" and reads spacings as text.
+        Assert.Equal(new[] { 3000d, 1500, 1500 }, AxisLineHelper.ParseSpacings("3000, 2*1500"));
+        Assert.Equal("3", AxisLineHelper.GetAxisNumber(AxisNumberingMode.Numbers, "1", 2));
+        Assert.Equal("AB", AxisLineHelper.GetAxisNumber(AxisNumberingMode.Letters, "Z", 2));
+        Assert.Throws<FormatException>(() => AxisLineHelper.ParseSpacings("3000,-5"));
+    }
+
+    [Fact]
+    public void Property_palette_reads_the_number_of_an_axis_line()
+    {
+        string? number = null;
+        Host.Run(TwoAxisLines, after: runner =>
+        {
+            // What AxisLineEntityPropertyListContext.Create shows as the number (its view is WPF).
+            var db = runner.Document.Database;
+            using var tr = db.TransactionManager.StartTransaction();
+            var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForRead);
+            var line = space.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Line>().Last();
+            Assert.True(AxisLineHelper.IsAxisLineEntity(line, tr, "轴线"));
+            number = AxisLineHelper.GetAxisNumberValue(line, tr, AxisLineHelper.CollectAxisNumberBlocks(tr, db));
+        });
+
+        Assert.Equal("2", number);
+    }
+
+    [Fact]
+    public void Viewport_bookmark_is_saved_and_restored()
+    {
+        Point2d restored = default;
+        Host.Run("", after: runner =>
+        {
+            var editor = runner.Document.Editor;
+            var view = editor.GetCurrentView();
+            view.CenterPoint = new Point2d(100, 200);
+            editor.SetCurrentView(view);
+            var vm = new ViewportNavigationViewModel(runner.Document) { BookmarkName = "A" };
+            vm.SaveBookmarkCommand.Execute(null);
+            view = editor.GetCurrentView();
+            view.CenterPoint = new Point2d(-5, -5);
+            editor.SetCurrentView(view);
+            vm.RestoreBookmarkCommand.Execute("A");
+            restored = editor.GetCurrentView().CenterPoint;
+            Assert.Contains("A", vm.Bookmarks);
+        });
+
+        Assert.Equal(new Point2d(100, 200), restored);
+    }
+
+    [Fact]
+    public void Operate_wizard_dispatches_its_command_to_the_drawing()
+    {
+        var (code, output) = Host.Run("A\n0,0\n0,5000\n*CANCEL*\n",
+            before: _ => Assert.True(new AcadCommandDispatcher().Dispatch("SoldaTorHuiZhiZhouXian").IsSuccess));
+
+        Assert.Equal(0, code);
+        Assert.Contains("成功绘制轴线, 轴号: A", output);
+    }
+}
