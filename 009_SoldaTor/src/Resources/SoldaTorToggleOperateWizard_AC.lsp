@@ -2,13 +2,13 @@
 ; TheLauncherApp fills in {MenuGroupName}, {CuiFilePath} and {LoadMenu} (T or nil) and sends it as one expression.
 (if {LoadMenu}
   (if (menugroup "{MenuGroupName}")
-    (princ "\n[闪电经典菜单] 已加载。")
+    (princ "\n[经典菜单] 已加载。")
     (progn
       (command "_.CUILOAD" "{CuiFilePath}")
-      (princ "\n[闪电经典菜单] 加载完成。")))
+      (princ "\n[经典菜单] 加载完成。")))
   (if (menugroup "{MenuGroupName}")
     (progn
       (command "_.CUIUNLOAD" "{MenuGroupName}")
-      (princ "\n[闪电经典菜单] 卸载完成。"))
-    (princ "\n[闪电经典菜单] 未加载。")))
+      (princ "\n[经典菜单] 卸载完成。"))
+    (princ "\n[经典菜单] 未加载。")))
 (princ)
