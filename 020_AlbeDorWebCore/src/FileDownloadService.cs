@@ -301,8 +301,10 @@ namespace AlbeDor.WebCore
                 {
                     using (var db = new DbContext("default"))
                     {
+                        // This query names design_file literally, while RegisterToLocalDB uses
+                        // TableName, so the two differ if TableName is changed.
                         var localDesign = db.SelectRecord<LocalCoworkFile>(
-                            $"select * from {this.TableName} where logicId=@logicId",
+                            "select * from design_file where logicId=@logicId",
                             new { logicId = task.DownloadInfo.logicId });
 
                         FileInfo localFileInfo = new FileInfo(downloadFile);

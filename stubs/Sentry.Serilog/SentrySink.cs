@@ -1,6 +1,6 @@
-// Stand-in for Sentry.Serilog's sink (the Sentry.Serilog package is not served): initialises the
-// served Sentry SDK with the configured options and sends each Serilog event it receives as a
-// Sentry event.
+// Stand-in for Sentry.Serilog's sink (the Sentry.Serilog package is not served). Error reporting to Sentry is an
+// outside service, which is not rebuilt: this plain sink takes the configured options and the log events and sends
+// nothing anywhere, so no run reaches the reporting address the client names.
 using Sentry;
 using Serilog.Core;
 using Serilog.Events;
@@ -12,38 +12,12 @@ namespace Sentry.Serilog
     {
     }
 
-    internal sealed class SentrySink : ILogEventSink, IDisposable
+    internal sealed class SentrySink(SentrySerilogOptions options) : ILogEventSink
     {
-        private readonly IDisposable _sdk;
-
-        public SentrySink(SentrySerilogOptions options)
-        {
-            _sdk = SentrySdk.Init(options);
-        }
+        public SentrySerilogOptions Options { get; } = options;
 
         public void Emit(LogEvent logEvent)
         {
-            var sentryEvent = new SentryEvent(logEvent.Exception)
-            {
-                Message = new SentryMessage
-                {
-                    Message = logEvent.MessageTemplate.Text,
-                    Formatted = logEvent.RenderMessage()
-                },
-                Level = ToSentryLevel(logEvent.Level)
-            };
-            SentrySdk.CaptureEvent(sentryEvent);
         }
-
-        public void Dispose() => _sdk.Dispose();
-
-        private static SentryLevel ToSentryLevel(LogEventLevel level) => level switch
-        {
-            LogEventLevel.Fatal => SentryLevel.Fatal,
-            LogEventLevel.Error => SentryLevel.Error,
-            LogEventLevel.Warning => SentryLevel.Warning,
-            LogEventLevel.Information => SentryLevel.Info,
-            _ => SentryLevel.Debug
-        };
     }
 }

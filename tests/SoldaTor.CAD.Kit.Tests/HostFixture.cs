@@ -17,8 +17,9 @@ internal static class Host
     /// </summary>
     internal static (int Code, string Output) Run(string script, Action<ScriptRunner>? before = null, Action<ScriptRunner>? after = null)
     {
-        // The native modules are not part of the build; empty files stand for them.
-        File.WriteAllBytes(Path.Combine(Folder, "FsCadCore.arx"), Array.Empty<byte>());
+        // The native modules are not part of the build: the core module is a bare Windows image header, which the
+        // host's loader takes; the AEC module is an empty file, which it refuses.
+        File.WriteAllBytes(Path.Combine(Folder, "FsCadCore.arx"), new[] { (byte)'M', (byte)'Z' });
         File.WriteAllBytes(Path.Combine(Folder, "FsAecBase.dbx"), Array.Empty<byte>());
         var output = new StringWriter();
         using var runner = new ScriptRunner(new StringReader(script), output);

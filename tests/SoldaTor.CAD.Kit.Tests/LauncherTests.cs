@@ -24,7 +24,7 @@ public class KitHostTests
         Assert.Equal(0, code);
         Assert.Contains("」已加载", output);
         Assert.Contains("FsCadCore.arx: 加载成功", output);
-        Assert.Contains("FsAecBase.dbx: 加载成功", output);
+        Assert.Contains("FsAecBase.dbx: 加载失败", output);
         Assert.Contains("FsAecBaseMgd.dll: 加载成功", output);
         Assert.Contains("SoldaTor.CAD.Main.dll: 加载成功", output);
         Assert.Contains("Alrato.CAD.Kit.dll: 加载成功", output);

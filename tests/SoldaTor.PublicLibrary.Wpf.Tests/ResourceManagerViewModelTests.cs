@@ -59,7 +59,7 @@ public sealed class ResourceManagerViewModelTests : IDisposable
         var folder = Path.Combine(_root, "PanelLibrary", id);
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, "resource.json"),
-            "{\"format\":\"lightning-public-library-resource\",\"schemaVersion\":1,\"id\":\"" + id + "\",\"kind\":\"panel\",\"name\":\"旧板材\",\"revision\":\"\",\"notes\":\"\",\"data\":{\"panelKind\":\"profiled\",\"installationPosition\":\"wall\"},\"extensions\":{}}");
+            "{\"format\":\"" + ResourceJson.FormatName + "\",\"schemaVersion\":1,\"id\":\"" + id + "\",\"kind\":\"panel\",\"name\":\"旧板材\",\"revision\":\"\",\"notes\":\"\",\"data\":{\"panelKind\":\"profiled\",\"installationPosition\":\"wall\"},\"extensions\":{}}");
 
         using var editor = await OpenAsync();
 

@@ -5,7 +5,8 @@ using System.Text.Json;
 namespace SoldaTor.Infrastructure.Projects;
 
 /// <summary>
-/// Keeps each design project as JSON in &lt;projectRoot&gt;/.lightning/project.json.
+/// Keeps each design project as JSON in project.json under the project root's metadata folder
+/// (<see cref="ProjectPaths.MetadataDirectoryName"/>).
 /// </summary>
 public sealed class LocalJsonProjectRepository : IProjectRepository
 {
