@@ -1,5 +1,4 @@
 using AlbeDor.MathLib;
-using AlbeDor.UI;
 
 namespace AlbeDor.Runtime
 {

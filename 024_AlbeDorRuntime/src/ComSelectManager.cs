@@ -1,5 +1,4 @@
 using AlbeDor.Core;
-using AlbeDor.UI;
 using AlbeDor.WebCore;
 using System;
 using System.Collections.Generic;
@@ -181,7 +180,7 @@ namespace AlbeDor.Runtime
             for (int i = 0; i < lastDef.PropertyDefs2.Count; i++)
             {
                 var p = lastDef.PropertyDefs2[i];
-                if (p.DataType == StorageType.Number || p.DataType == StorageType.String || p.DataType == StorageType.Boolean)
+                if (p.DataType == StorageType.Double || p.DataType == StorageType.String || p.DataType == StorageType.Bool)
                 {
                     if (lastDef.CategoryName == "门")
                     {
@@ -235,7 +234,7 @@ namespace AlbeDor.Runtime
             for (int i = 0; i < parameterSet?.Definition.Count; i++)
             {
                 var p = parameterSet.Definition[i];
-                if (p.DataType == StorageType.Number || p.DataType == StorageType.String || p.DataType == StorageType.Boolean)
+                if (p.DataType == StorageType.Double || p.DataType == StorageType.String || p.DataType == StorageType.Bool)
                 {
                     value = parameterSet[i];
                     paramList.Add(p.DisplayName, value);

@@ -1,5 +1,4 @@
 using AlbeDor.Core;
-using AlbeDor.UI;
 using AlbeDor.WebCore;
 using System;
 using System.Linq;
@@ -254,6 +253,18 @@ namespace AlbeDor.Runtime
         private void Control_Search(string searchStr)
         {
             SearchStr = searchStr;
+            ReLoadDefs();
+        }
+
+        /// <summary>
+        /// Only Standard sources can be edited; showing the uneditable components widens the
+        /// source filter to every source type.
+        /// </summary>
+        private void Control_ShowUnEditCom(bool show)
+        {
+            SourceFilter = show
+                ? (GeometrySouceType[])System.Enum.GetValues(typeof(GeometrySouceType))
+                : new[] { GeometrySouceType.Standard };
             ReLoadDefs();
         }
 

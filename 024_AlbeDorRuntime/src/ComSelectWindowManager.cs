@@ -1,5 +1,4 @@
 using AlbeDor.Core;
-using AlbeDor.UI;
 using AlbeDor.WebCore;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using AlbeDor.Core;
-using AlbeDor.UI;
 using System.Collections.Generic;
 
 namespace AlbeDor.Runtime

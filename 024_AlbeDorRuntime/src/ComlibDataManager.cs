@@ -287,7 +287,7 @@ namespace AlbeDor.Runtime
                 {
                     for (global::System.Int32 mi = 0; mi < majorDirs.Length; mi++)
                     {
-                        if(majorDirs[mi].Contains(@"\"+ m))
+                        if(majorDirs[mi].Contains(Path.DirectorySeparatorChar + m))
                             majorDirs_sort.Add(majorDirs[mi]);
                     }
                 });
@@ -857,7 +857,7 @@ namespace AlbeDor.Runtime
                 {
                     for (global::System.Int32 mi = 0; mi < majorDirs.Length; mi++)
                     {
-                        if (majorDirs[mi].Contains(@"\" + m))
+                        if (majorDirs[mi].Contains(Path.DirectorySeparatorChar + m))
                             majorDirs_sort.Add(majorDirs[mi]);
                     }
                 });

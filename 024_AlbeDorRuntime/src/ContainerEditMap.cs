@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using AlbeDor.Core;
 using AlbeDor.Core.Elements;
-using AlbeDor.Core.Trans;
 
 namespace AlbeDor.Runtime
 {

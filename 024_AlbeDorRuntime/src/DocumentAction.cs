@@ -147,7 +147,7 @@ namespace AlbeDor.Runtime
             {
                 // All selected elements are switched together, and any state other than DRAGGING
                 // returns to NONE.
-                ele.RtStatus = dragging ? ElementStatus.DRAGGING : ElementStatus.NONE;
+                ele.RtStatus = dragging ? ElementStatus.Dragging : ElementStatus.Normal;
             }
         }
 
@@ -229,7 +229,7 @@ namespace AlbeDor.Runtime
             // even when nothing is hit.
             if (HoveredElement != null)
             {
-                HoveredElement.SetStatus(ElementStatus.HOVERED, false);
+                HoveredElement.SetStatus(ElementStatus.Hovered, false);
                 HoveredElement = null;
             }
             // This is a square of side 2*selectSize centred on the hit point. For example, hit
@@ -246,7 +246,7 @@ namespace AlbeDor.Runtime
                 var element = container.Elements[i];
                 if (items.Contains(element) && element.GetSelectable() && element.IntersectWithBox(selectRange))
                 {
-                    element.SetStatus(ElementStatus.HOVERED, true);
+                    element.SetStatus(ElementStatus.Hovered, true);
                     HoveredElement = element;
                     return element;
                 }
@@ -257,7 +257,7 @@ namespace AlbeDor.Runtime
         {
             if (HoveredElement != null)
             {
-                HoveredElement.SetStatus(ElementStatus.HOVERED, false);
+                HoveredElement.SetStatus(ElementStatus.Hovered, false);
                 HoveredElement = null;
             }
         }
@@ -507,7 +507,7 @@ namespace AlbeDor.Runtime
                     var ele = itemObj.ReadElement(doc);
                     if (ele != null)
                     {
-                        ele.AttachElementProperty(itemObj);
+                        itemObj.AttachElementProperty(ele);
                         if (cross)
                         {
                             ele.OnParseBefore(filDoc, doc);
@@ -570,7 +570,7 @@ namespace AlbeDor.Runtime
                     var ele = itemObj.ReadElement(doc);
                     if (ele != null)
                     {
-                        ele.AttachElementProperty(itemObj);
+                        itemObj.AttachElementProperty(ele);
                         var oldId = ele.Id;
                         ele.Id = doc.IdCreator.GetObjectId();
                         if (oldId > 0)
@@ -689,7 +689,7 @@ namespace AlbeDor.Runtime
             if (lcStyle == null)
             {
                 // The enum is returned as int, and callers compare it numerically.
-                return (int)LcMessageBoxResult.No;
+                return (int)LcDialogResult.No;
             }
             else
             {

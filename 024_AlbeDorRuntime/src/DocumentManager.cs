@@ -10,7 +10,6 @@ using System.Runtime.InteropServices.ComTypes;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using static AlbeDor.UI.IComponentConflictBox;
 
 namespace AlbeDor.Runtime
 {
@@ -249,7 +248,7 @@ namespace AlbeDor.Runtime
             var embedDoc = shapeProvider.EmbedDoc;
 
             LcDocument doc = LcDocument.Create();
-            doc.GlobalDef = ParamExecutor.BuildDefinitionGlobalDef(comDef);
+            doc.GlobalDef = ParamExecutor.BuildDefinitionGlobalDef(comDef, null);
             doc.FilePath = shapeProvider.Name??comDef.Name + "_2D";
 
             var editMap = new ContainerEditMap(null, embedDoc.ModelSpace, doc, comDef);
@@ -279,7 +278,7 @@ namespace AlbeDor.Runtime
                 shapeProvider = GeometryProviderSource.CreateEmbedDocProvider(GeometryType.Shape2d) as Shape2dProviderSource; //数据不会返回，只有临时编辑，可以返回geoproity的数据
             }
             tmpDoc = LcDocument.Create();
-            tmpDoc.GlobalDef = ParamExecutor.BuildDefinitionGlobalDef(comDef);
+            tmpDoc.GlobalDef = ParamExecutor.BuildDefinitionGlobalDef(comDef, null);
 
             var embeddoc = shapeProvider.EmbedDoc;
             var editMap = new ContainerEditMap(null, embeddoc.ModelSpace, tmpDoc, comDef);
@@ -294,7 +293,7 @@ namespace AlbeDor.Runtime
         {
             LcDocument doc = LcDocument.Create();
             doc.FilePath = solidProvider.Name??comDef.Name + "_3D"; 
-            doc.GlobalDef = ParamExecutor.BuildDefinitionGlobalDef(comDef);
+            doc.GlobalDef = ParamExecutor.BuildDefinitionGlobalDef(comDef, null);
 
             var editMap = new ContainerEditMap(null, solidProvider.EmbedDoc.ModelSpace, doc, comDef);
             editMap.ProviderSource = solidProvider;

@@ -97,7 +97,7 @@ namespace AlbeDor.Runtime
                     _toRedoRecords.Clear();
                 }
                 _currActionRecord = null;
-                State = DocumentRecordState.Normal;
+                State = DocumentRecordState.None;
             }
         }
 
@@ -396,7 +396,7 @@ namespace AlbeDor.Runtime
                 {
                     switch (st)
                     {
-                        case DocumentRecordState.Normal:
+                        case DocumentRecordState.None:
                             UndoAction();
                             break;
                         case DocumentRecordState.ActionRecording:
@@ -442,7 +442,7 @@ namespace AlbeDor.Runtime
                 {
                     switch (st)
                     {
-                        case DocumentRecordState.Normal:
+                        case DocumentRecordState.None:
                             RedoAction();
                             break;
                         case DocumentRecordState.ActionRecording:

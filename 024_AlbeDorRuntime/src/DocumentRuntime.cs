@@ -2,7 +2,6 @@ using AlbeDor.Core;
 using AlbeDor.Core.Elements;
 using AlbeDor.Core.Text;
 using AlbeDor.MathLib;
-using AlbeDor.Model3d;
 using AlbeDor.Runtime.Diagnostics;
 using AlbeDor.Runtime.SyncClient;
 using System;
@@ -17,7 +16,6 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using AlbeDor.DBHelper;
-using AlbeDor.IO;
 using AlbeDor.Compatibility;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
@@ -304,7 +302,7 @@ namespace AlbeDor.Runtime
         {
             if (PropertyChanged != null)
             {
-                PropertyChanged(this, new PropertyChangedEventArgs(name));
+                PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs(name));
             }
         }
         bool changeNotSaved = false;
@@ -514,10 +512,11 @@ namespace AlbeDor.Runtime
             {
                 DocumentUtils.Save(doc, fileFullName);
                 SerializationIssueUiNotifier.ShowLastSaveIssues(fileFullName);
-                // FilePath and the window title change only for drawings whose path starts with
-                // "Drawing". Saving an already named drawing under a new name leaves the document
-                // on its old path. The DWG branch above never changes FilePath either.
-                if (doc.FilePath.StartsWith("Drawing"))
+                // FilePath and the window title change only for new drawings, whose path is the
+                // auto name (DocumentManager.DefaultDrawingName). Saving an already named drawing
+                // under a new name leaves the document on its old path. The DWG branch above never
+                // changes FilePath either.
+                if (doc.FilePath.StartsWith(DocumentManager.DefaultDrawingName))
                 {
                     AppRuntime.ActiveMainUI.ResetTitle(this, doc.FilePath, fileFullName);
                     doc.FilePath = fileFullName;
@@ -1092,6 +1091,8 @@ namespace AlbeDor.Runtime
 
         public List<LcComponentDefinition> GetLoadedComDefs(FromType fromType)
             => Document.GetLoadedComDefs(fromType);
+        public List<LcComponentDefinition> GetLoadedComDefs(FromType fromType, LcCategory category)
+            => Document.GetLoadedComDefs(fromType, category, null);
         public List<LcComponentDefinition> GetLoadedComDefsByMajor(FromType fromType, List<string> major)
             => Document.GetLoadedComDefs(fromType).Where(x => major.Contains(x.Major)).ToList();
 

@@ -8,7 +8,7 @@ namespace AlbeDor.Runtime {
   public static class ElementStatusExt {
     public static void ClearStatus(this LcElement element) {
       // Drops every flag at once, including Selected and Dragging.
-      element.RtStatus = ElementStatus.None;
+      element.RtStatus = ElementStatus.Normal;
     }
     public static bool InStatus(this LcElement element, ElementStatus status) {
       // True only when every bit of status is set, so a combined mask needs all its flags, and

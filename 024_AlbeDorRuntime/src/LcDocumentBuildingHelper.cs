@@ -79,7 +79,7 @@ namespace AlbeDor.Runtime
                     {
                         // With no reference, floors are numbered from the bottom (index 1 upward),
                         // while roofs start right after the last floor.
-                        if (levelType == LcLevelType.Roof)
+                        if (levelType == LcLevelType.RFloor)
                             curLevelIndex = floorCount;
                     }
                     else
@@ -93,7 +93,7 @@ namespace AlbeDor.Runtime
                     lvl.S_Height = height;
                     lvl.LevelType = levelType;
 
-                    if (levelType == LcLevelType.Floor || levelType == LcLevelType.Roof)
+                    if (levelType == LcLevelType.Floor || levelType == LcLevelType.RFloor)
                     {
                         // New levels go directly above the reference in the order they were
                         // created, and every same-type level above the reference moves up by one
@@ -110,7 +110,7 @@ namespace AlbeDor.Runtime
 
                             if (autoCreateName)
                             {
-                                if (curLvl.LevelType == LcLevelType.Roof)
+                                if (curLvl.LevelType == LcLevelType.RFloor)
                                     curLvl.Name = $"R{curLvl.Index - floorCount}F";
                                 else
                                     curLvl.Name = $"{curLvl.Index}F";
@@ -124,13 +124,13 @@ namespace AlbeDor.Runtime
                             // floorCount also grows by one below. Example: 3 floors and a roof at
                             // index 4 named R1F; after one floor is inserted the roof is at index
                             // 5 with floorCount 4, still R1F.
-                            foreach (var roofLvl in building.Levels.Where(x => x.LevelType == LcLevelType.Roof))
+                            foreach (var roofLvl in building.Levels.Where(x => x.LevelType == LcLevelType.RFloor))
                             {
                                 roofLvl.Index++;
                             }
                         }
 
-                        if (lvl.LevelType == LcLevelType.Roof)
+                        if (lvl.LevelType == LcLevelType.RFloor)
                             lvl.Name = $"R{lvl.Index - floorCount}F";
                         else
                             lvl.Name = $"{lvl.Index}F";
@@ -143,13 +143,13 @@ namespace AlbeDor.Runtime
                         {
                             if (levelType == LcLevelType.Floor)
                             {
-                                var lastBasement = building.Levels.LastOrDefault(o => o.LevelType == LcLevelType.Basement);
+                                var lastBasement = building.Levels.LastOrDefault(o => o.LevelType == LcLevelType.BFloor);
                                 if (lastBasement == null)
                                     building.Levels.Insert(-1 + i, lvl);
                                 else
                                     building.Levels.Insert(building.Levels.IndexOf(lastBasement) + i, lvl);
                             }
-                            else if (levelType == LcLevelType.Roof)
+                            else if (levelType == LcLevelType.RFloor)
                             {
                                 var lastFloor = building.Levels.LastOrDefault(o => o.LevelType == LcLevelType.Floor);
                                 if (lastFloor == null)
@@ -467,7 +467,7 @@ namespace AlbeDor.Runtime
         {
             double elevation = 0;
             double sElevation = 0;
-            foreach (var lvl in building.Levels.Where(x => x.LevelType == LcLevelType.Floor || x.LevelType == LcLevelType.Roof).OrderBy(x => x.Index))
+            foreach (var lvl in building.Levels.Where(x => x.LevelType == LcLevelType.Floor || x.LevelType == LcLevelType.RFloor).OrderBy(x => x.Index))
             {
                 lvl.Elevation = elevation;
                 lvl.S_Elevation = sElevation;
@@ -477,7 +477,7 @@ namespace AlbeDor.Runtime
 
             double baseElevation = 0.0;
             double sBaseElevation = 0.0;
-            foreach (var lvl in building.Levels.Where(x => x.LevelType == LcLevelType.Basement).OrderByDescending(x => x.Index))
+            foreach (var lvl in building.Levels.Where(x => x.LevelType == LcLevelType.BFloor).OrderByDescending(x => x.Index))
             {
                 baseElevation -= lvl.Height;
                 sBaseElevation -= lvl.S_Height;
@@ -496,7 +496,7 @@ namespace AlbeDor.Runtime
                 throw new ArgumentNullException(nameof(level));
 
             string currentName;
-            if (level.LevelType == LcLevelType.Roof)
+            if (level.LevelType == LcLevelType.RFloor)
                 currentName = $"R{level.Index - floorCount}F";
             else if (level.LevelType == LcLevelType.Floor)
                 currentName = $"{level.Index}F";

@@ -61,7 +61,7 @@ namespace AlbeDor.Runtime
                 var space = e.ElementSet;
                 if (Space == space)
                 {
-                    ele.DirtyType = DirtyType.Erase;
+                    ele.DirtyType = DirtyType.Delete;
                     RecordRemoveEles(ele);
                 }
             }

@@ -2,7 +2,6 @@ using AlbeDor.Core;
 using AlbeDor.Core.Component;
 using AlbeDor.Core.Elements;
 using AlbeDor.MathLib;
-using AlbeDor.Runtime.Actions;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -33,6 +32,22 @@ namespace AlbeDor.Runtime
         private Task updateLoopTsk;
 
         DocumentRuntime docRt;
+
+        /// <summary>
+        /// The document's 3D model space is the render side's space (its RenderObj is the scene),
+        /// and the document's model data manager works for this runtime with the document as its
+        /// main document. Init then builds the model and starts the update loop.
+        /// </summary>
+        internal Model3dRuntime(DocumentRuntime docRt)
+        {
+            this.docRt = docRt;
+            Document = docRt.Document;
+            ModelSpaceRender = new ModelSpaceRender(docRt);
+            Document.Model3dSpace = ModelSpaceRender.ModelSpace;
+            DocDataManager = Document.DocModelDataManager;
+            DocDataManager.MainDocument = Document;
+            ModelOptions = ModelOptions.Default.Clone();
+        }
 
         private object lckObj = new object();
         /// <summary>

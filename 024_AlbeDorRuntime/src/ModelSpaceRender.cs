@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
 using AlbeDor.MathLib;
-using ThreeJs4Net.MassiveModeManager.Managers;
 using System;
 using System.IO;
 using ThreeJs4Net;
 using AlbeDor.Core;
+using AlbeDor.Core.Component;
 using AlbeDor.Core.Elements;
 using System.Threading.Channels;
 using ThreeJs4Net.MassiveModeManager.Core;
@@ -133,11 +133,11 @@ namespace AlbeDor.Runtime
                         var comIns = node.Component;
                         // Only nodes already marked Changed drop their cached direct-component
                         // data, so an options change alone does not rebuild clean nodes.
-                        if (comIns != null && node.DirtyType == DirtyType.Changed)
+                        if (comIns != null && node.DirtyType == DirtyType.Change)
                             if (comIns is DirectComponent directComIns)
                                 directComIns.ResetCache();
                     }
-                }, hasSelf: true);
+                });
             }
 
             // The loop repeats while ModelSpace is dirty, because rebuilding areas can mark it
@@ -151,11 +151,11 @@ namespace AlbeDor.Runtime
                 {
                     if (area.DirtyType != DirtyType.None)
                     {
-                        if (area.DirtyType == DirtyType.Removed)
+                        if (area.DirtyType == DirtyType.Delete)
                         {
                             WriteRemoveChange(area.RenderObj as Group);
                         }
-                        if (area.DirtyType == DirtyType.Added)
+                        if (area.DirtyType == DirtyType.Add)
                         {
                             Group grp = new Group
                             {
@@ -210,13 +210,13 @@ namespace AlbeDor.Runtime
             {
                 if (site.DirtyType != DirtyType.None)
                 {
-                    if (site.DirtyType == DirtyType.Removed)
+                    if (site.DirtyType == DirtyType.Delete)
                     {
                         WriteRemoveChange(site.RenderObj as Group);
                     }
                     else
                     {
-                        if (site.DirtyType == DirtyType.Added)
+                        if (site.DirtyType == DirtyType.Add)
                         {
                             Group grp = new Group
                             {
@@ -251,13 +251,13 @@ namespace AlbeDor.Runtime
 
             foreach (var grp in site.Groups)
             {
-                if (grp.DirtyType == DirtyType.Removed)
+                if (grp.DirtyType == DirtyType.Delete)
                 {
                     WriteRemoveChange(grp.RenderObj as Group);
                 }
                 else
                 {
-                    if (grp.DirtyType == DirtyType.Added)
+                    if (grp.DirtyType == DirtyType.Add)
                     {
                         Group grpobj = new Group
                         {
@@ -299,7 +299,7 @@ namespace AlbeDor.Runtime
                 // may have changed.
                 if (childGrp.DirtyType == DirtyType.None)
                     childGrp.ResetWorldMatrix();
-                else if (childGrp.DirtyType == DirtyType.Removed)
+                else if (childGrp.DirtyType == DirtyType.Delete)
                 {
                     WriteRemoveChange(childGrp.RenderObj as Group);
                     continue;
@@ -308,7 +308,7 @@ namespace AlbeDor.Runtime
                 {
                     // A missing RenderObj is rebuilt as if the group were newly added, for example
                     // after it was marked Changed without ever being rendered.
-                    if (childGrp.DirtyType == DirtyType.Added || childGrp.RenderObj == null)
+                    if (childGrp.DirtyType == DirtyType.Add || childGrp.RenderObj == null)
                     {
                         Group grpobj = new Group
                         {
@@ -335,7 +335,7 @@ namespace AlbeDor.Runtime
                 node.DirtyType = DirtyType.None;
                 if (dirty == DirtyType.None)
                     node.ResetWorldMatrix();
-                else if (dirty == DirtyType.Removed)
+                else if (dirty == DirtyType.Delete)
                 {
                     // For a node, RenderObj holds the array of drawing objects returned by its
                     // action, not a Group, so removal takes the whole array.
@@ -667,8 +667,8 @@ namespace AlbeDor.Runtime
                             foreach (var item in solidNames)
                             {
                                 var mat = insRef.GetComMaterial3d(item);
-                                if (!mat3ds.Any(n => n.materialId == mat.Material.Uuid))
-                                    mat3ds.Add((item, mat.Material.Uuid));
+                                if (!mat3ds.Any(n => n.materialId == mat.MaterialInfo.Uuid))
+                                    mat3ds.Add((item, mat.MaterialInfo.Uuid));
                             }
                             visable = mat3ds.Any(m3d => VisibleMaterial3ds.Contains(m3d.materialId));
                             if (!visable)

@@ -1,7 +1,6 @@
 using AlbeDor.Core;
 using AlbeDor.Core.Elements;
 using AlbeDor.MathLib;
-using AlbeDor.RenderUtils.Extension3d;
 using System;
 using System.Collections.Generic;
 using System.Linq;

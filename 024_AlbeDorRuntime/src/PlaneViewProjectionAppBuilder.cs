@@ -6,7 +6,6 @@ using AlbeDor.Core;
 using AlbeDor.Core.Elements;
 using AlbeDor.Diagnostics;
 using AlbeDor.MathLib;
-using AlbeDor.Model.RenderModel;
 
 using ThreeJs4Net;
 

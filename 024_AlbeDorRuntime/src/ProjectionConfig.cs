@@ -93,7 +93,7 @@ namespace AlbeDor.Runtime
                 // MergeCondition is still stored, as the enum's default.
                 int key = int.Parse(item.Key.ToString());
                 MergeCondition condition;
-                Enum.TryParse(item.Value.ToString(), out condition);
+                System.Enum.TryParse(item.Value.ToString(), out condition);
                 MergeConditionEnums[key] = condition;
             }
             

@@ -23,7 +23,7 @@ namespace AlbeDor.Runtime
         /// <summary>
         /// Reads straight through to the view context, so ViewCtx must be set before this is used.
         /// </summary>
-        public List<(ModelNode, Mesh[])> PrepareMeshes { get => ViewCtx.PrepareMeshes; }
+        public List<(ModelNode node, Mesh[] meshs)> PrepareMeshes { get => ViewCtx.PrepareMeshes; }
 
         /// <summary>
         /// 名字

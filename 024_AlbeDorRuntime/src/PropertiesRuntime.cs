@@ -72,12 +72,12 @@ namespace AlbeDor.Runtime
                     case StorageType.String:
                     // Integer parameters are edited as text; ConvertText in the setter turns the
                     // text back into the parameter's own type.
-                    case StorageType.Integer:
+                    case StorageType.Int:
                         return PropertyType.String;
                     case StorageType.Double:
                         return PropertyType.Double;
-                    case StorageType.Boolean:
-                        return PropertyType.Boolean;
+                    case StorageType.Bool:
+                        return PropertyType.Bool;
                     case StorageType.ElementId:
                         return PropertyType.ElementId;
                     default:
@@ -224,14 +224,14 @@ namespace AlbeDor.Runtime
                             }
                         });
                         break;
-                    case LcDynamicParameterKind.VisibilityState:
+                    case LcDynamicParameterKind.Visibility:
                         observers.Add(new PropertyObserver
                         {
                             Name = prefixedName,
                             DisplayName = displayName,
                             CategoryName = "DynamicBlock",
                             CategoryDisplayName = "动态块",
-                            PropType = PropertyType.Boolean,
+                            PropType = PropertyType.Bool,
                             Getter = ele => (ele as LcBlockRef)?.ParamSet?[id],
                             Setter = (ele, value) =>
                             {

@@ -79,7 +79,7 @@ namespace AlbeDor.Runtime
                         DisplayName = "颜色",
                         CategoryName = "General",
                         CategoryDisplayName = "常规",
-                        PropType = PropertyType.List,
+                        PropType = PropertyType.Array,
                         Source = ele => ValueFrom.ColorList.Keys.ToArray(),
                         Getter = ele => ele!=null?ValueFrom.ColorList.FirstOrDefault(c => c.Value == ele.Color).Key :
                             ValueFrom.ColorList.FirstOrDefault(c => c.Value == activeColor).Key,
@@ -95,7 +95,7 @@ namespace AlbeDor.Runtime
                         DisplayName = "图层",
                         CategoryName = "General",
                         CategoryDisplayName = "常规",
-                        PropType = PropertyType.List,
+                        PropType = PropertyType.Array,
                         Source = ele => layers,
                         Getter = ele => ele!=null?ele.Layer:activeLayer,
                         Setter = (ele, value) =>
@@ -109,7 +109,7 @@ namespace AlbeDor.Runtime
                         DisplayName = "线型",
                         CategoryName = "General",
                         CategoryDisplayName = "常规",
-                        PropType = PropertyType.List,
+                        PropType = PropertyType.Array,
                         Source = ele =>linetypes,
                         Getter = ele => ele!=null?ele.LineType:activeLineType,
                         Setter = (ele, value) =>

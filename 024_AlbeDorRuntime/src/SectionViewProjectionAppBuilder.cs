@@ -5,10 +5,6 @@ using ThreeJs4Net;
 using AlbeDor.MathLib;
 using AlbeDor.Core;
 using AlbeDor.Core.Elements;
-using AlbeDor.Core.PolygonBuilder;
-using AlbeDor.Model;
-using AlbeDor.IO;
-using AlbeDor.Core.SnapoutSys;
 using AlbeDor.Runtime;
 using AlbeDor.Compatibility;
 

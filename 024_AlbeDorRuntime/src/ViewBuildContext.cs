@@ -3,16 +3,11 @@ using System.Collections.Generic;
 using ThreeJs4Net;
 using AlbeDor.MathLib;
 using System.Drawing.Drawing2D;
-using AlbeDor.Model;
-using AlbeDor.IO;
 using AlbeDor.Core;
 using AlbeDor.Core.Elements;
-using AlbeDor.Core.PolygonBuilder;
-using AlbeDor.Core.SceneUI;
 
 using RPoint = AlbeDor.MathLib.Vector2;
 using RRectangle = AlbeDor.MathLib.Box2;
-using AlbeDor.Core.Albums;
 using AlbeDor.Compatibility;
 
 namespace AlbeDor.Runtime

@@ -4,6 +4,7 @@ using AlbeDor.Core.Elements;
 using AlbeDor.Core.Elements.Dim;
 using AlbeDor.MathLib;
 using AlbeDor.MathLib.Hatch;
+using Polygon = AlbeDor.MathLib.Polygon;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -125,8 +126,8 @@ namespace AlbeDor.Runtime
                     List<DirectComponent> directComponents = relDrw.Elements.ToList().Where((x) => x.Value is DirectComponent d && (d.Definition.CategoryName.Contains("柱") || d.Definition.CategoryName.Contains("墙"))).Select((x)=> x.Value as DirectComponent).ToList();
                     List<LcBlockRef> lcBlockrefs = relDrw.Elements.ToList().Where((x) => x.Value is LcBlockRef d && d.Block.Elements.Where((b)=>b is DirectComponent).Count() > 0)
                         .Select((x) => x.Value as LcBlockRef).ToList();
-                    var structWallMt = MaterialInfo2dManager.GetLineLayers("S", ViewType.Plane, "柱", "任意", ProjectionType.Section, "").FirstOrDefault();
-                    var structWallLayStr = MaterialInfo2dManager.GetLineLayers("S", ViewType.Plane, "结构墙", "任意", ProjectionType.Section, "").FirstOrDefault();
+                    var structWallMt = MaterialInfo2dManager.GetLineLayers("S", ViewType.PlaneGraph, "柱", "任意", ProjectionType.CrossSection, "").FirstOrDefault();
+                    var structWallLayStr = MaterialInfo2dManager.GetLineLayers("S", ViewType.PlaneGraph, "结构墙", "任意", ProjectionType.CrossSection, "").FirstOrDefault();
                     if (relDrw.BuildingBasePoint!=null && sviewProxyDef.Drawing.BuildingBasePoint != null)
                     {
                         // This is the offset between the two drawings' building base points. It
@@ -164,7 +165,7 @@ namespace AlbeDor.Runtime
                                 // masks whatever lies beneath the shape.
                                 var wipeOut = viewDef.Document.CreateObject<LcWipeOut>();
                                 wipeOut.Curve = polygon2d;
-                                wipeOut.borderStyle = LcWipeOut.BorderStyle.WithoutBorder;
+                                wipeOut.borderStyle = LcWipeOut.BorderStyle.Off;
                                 blk.InsertElement(wipeOut);
                                 blk.InsertElement(liens);
                                 //外轮廓处理
@@ -187,7 +188,7 @@ namespace AlbeDor.Runtime
                                     // for the layer lookup.
                                     var matId = MaterialInfo2dManager.MaterialInfo2Ds.FirstOrDefault((x) => x.MaterialName == "钢筋混凝土")?.Uuid ?? "任意";
 
-                                    var layers = MaterialInfo2dManager.GetLineLayers("S", ViewType.Plane, direc.Definition.CategoryName, matId, ProjectionType.ElementInner, "");
+                                    var layers = MaterialInfo2dManager.GetLineLayers("S", ViewType.PlaneGraph, direc.Definition.CategoryName, matId, ProjectionType.ElementInner, "");
                                     var hpd = hatchPattern;
                                     curHatch.Pattern = new HatchPattern(hpd.PatternName, hpd.PatternLines);
                                     curHatch.Pattern.Scale = viewDef.ViewScale;
@@ -1342,7 +1343,7 @@ public static bool IsSameArc(List<string> plStrArr1, List<string> plStrArr2)
 
             if (polygon.IsSectionPoly())
             {
-                prjType = ProjectionType.Section;
+                prjType = ProjectionType.CrossSection;
             }
             // The curve type overrides the section type.
             if(polygon.Type == PolygonType.Curve)

@@ -2,6 +2,7 @@ using AlbeDor.Core.Elements;
 using AlbeDor.Core;
 using AlbeDor.MathLib;
 using ThreeJs4Net;
+using EventHandler = System.EventHandler;
 
 namespace AlbeDor.Runtime
 {

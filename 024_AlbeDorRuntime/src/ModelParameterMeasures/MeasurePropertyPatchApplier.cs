@@ -276,8 +276,8 @@ namespace AlbeDor.Runtime.ModelParameterMeasures
                 if (convertType.IsEnum)
                 {
                     convertedValue = value is string text
-                        ? Enum.Parse(convertType, text, ignoreCase: true)
-                        : Enum.ToObject(convertType, value);
+                        ? System.Enum.Parse(convertType, text, ignoreCase: true)
+                        : System.Enum.ToObject(convertType, value);
                     return true;
                 }
 

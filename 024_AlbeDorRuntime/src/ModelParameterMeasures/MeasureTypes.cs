@@ -54,9 +54,10 @@ namespace AlbeDor.Runtime.ModelParameterMeasures
     /// </summary>
     public enum MeasurePropertyPatchMode
     {
-        SetIfEmpty,
+        FillEmpty,
         Overwrite,
         SetIfValid,
+        MergeList,
     }
 
     /// <summary>

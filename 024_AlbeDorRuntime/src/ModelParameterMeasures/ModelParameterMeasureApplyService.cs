@@ -298,7 +298,7 @@ namespace AlbeDor.Runtime.ModelParameterMeasures
 
             try
             {
-                var document = LoadManager.Load(modelFile.FullPath, isHUD: false, isPerspective: false);
+                var document = LoadManager.Load(modelFile.FullPath, asBlock: false, isShowDialogTip: false);
                 if (document != null)
                 {
                     return document;

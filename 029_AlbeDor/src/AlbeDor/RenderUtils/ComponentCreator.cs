@@ -65,13 +65,13 @@ namespace AlbeDor.RenderUtils
             {
                 foreach(var info in infos)
                 {
-                    BufferGeometry bgeo = info.geometry as BufferGeometry;
-                    MaterialInfo mat = info.materialInfo;
+                    BufferGeometry bgeo = info.shape as BufferGeometry;
+                    MaterialInfo mat = info.matInfo;
                     bgeo.computeBoundingBox();
                     var b = bgeo.boundingBox;
                     var material = RenderMaterialManager.GetRenderMaterial(mat);
                     var mesh = new Mesh(bgeo, material);
-                    mesh.name = info.subNodeName;
+                    mesh.name = info.solidUuid;
                     resObjs.Add(mesh);
                 }
             }
@@ -87,9 +87,9 @@ namespace AlbeDor.RenderUtils
                 solidProvider = providerProp as Solid3dProviderSource;
             }
 
-            // Kind1 sources are rebuilt from the embedded document for this instance. Any other
+            // EmbedDoc sources are rebuilt from the embedded document for this instance. Any other
             // source uses the solids the instance already supplies.
-            if (solidProvider != null && solidProvider.SourceType == GeometrySouceType.Kind1)
+            if (solidProvider != null && solidProvider.SourceType == GeometrySouceType.EmbedDoc)
             {
                 var resObjs = new List<Object3D>();
                 // Parameters must be applied before the embedded elements are read, so that the

@@ -36,7 +36,7 @@ namespace AlbeDor.RenderUtils
                 // Holes are sampled at the same division count, 12, as the outer outline.
                 var clips = this.shape.holes.Select(p => p.getPoints(12).ToList()).ToList();
                 clipper.Clips.AddRange(clips);
-                clipper.Execute(ClipType.Difference);
+                clipper.Execute(BoolOpType.Difference);
                 var list = clipper.GetShapes();
                 // The 2D and 3D lists are filled in step, so entry j in each refers to the same
                 // piece.

@@ -1165,7 +1165,7 @@ namespace AlbeDor.RenderUtils
                 var shape = items.Key;
                 var holes = items.Value;
                 shape.holes.Push(holes.ToArray());
-                var coordShape = new CoordShape3(shape, coordMat4);
+                var coordShape = new CoordShape3(shape, coordMat4, 0);
                 shapes.Push(coordShape);
             }
             return shapes;

@@ -207,16 +207,16 @@ namespace AlbeDor.RenderUtils
 
 		private void handleKeyState(KeyEventRuntime e, bool pressed)
 		{
-			const uint VK_W = 87;
-			const uint VK_S = 83;
-			const uint VK_Q = 81;
-			const uint VK_E = 69;
-			const uint VK_R = 82;
-			const uint VK_F = 70;
-			const uint VK_A = 65;
-			const uint VK_D = 68;
-			const uint VK_SHIFT = 16;
-			const uint VK_V = 86;
+			const int VK_W = 87;
+			const int VK_S = 83;
+			const int VK_Q = 81;
+			const int VK_E = 69;
+			const int VK_R = 82;
+			const int VK_F = 70;
+			const int VK_A = 65;
+			const int VK_D = 68;
+			const int VK_SHIFT = 16;
+			const int VK_V = 86;
 
 			switch (e.KeyCode)
 			{

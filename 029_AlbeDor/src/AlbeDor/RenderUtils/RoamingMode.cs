@@ -5,6 +5,6 @@ namespace AlbeDor.RenderUtils
     /// </summary>
     public enum RoamingMode
     {
-        Walk, Fly
+        Walking, Roaming
     }
 }

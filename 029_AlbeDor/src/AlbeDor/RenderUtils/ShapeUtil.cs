@@ -239,7 +239,7 @@ namespace AlbeDor.RenderUtils
                 ClipperWrapper cw = new ClipperWrapper();
                 cw.Set(new List<List<Vector2>> { host.getPoints(12).ToList<Vector2>() });
                 cw.SetClips(new List<List<Vector2>> { shape.getPoints(12) });
-                cw.Execute(ClipType.ctIntersection);
+                cw.Execute(BoolOpType.Intersection);
                 // Clipper output with fewer than three points cannot form an area and is dropped
                 // before conversion.
                 interShapes = cw.GetShapes(0.01).Where(m => m.Points.Count >= 3).
