@@ -52,8 +52,6 @@ namespace ClipperLib
             }
         }
 
-        public int ChildCount => Childs.Count;
-
         internal void AddChild(PolyNode child)
         {
             child.Parent = this;

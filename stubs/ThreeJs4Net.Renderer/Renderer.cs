@@ -56,7 +56,6 @@ namespace ThreeJs4Net
     {
         public bool isWebGL2 = true;
         public int maxTextureSize = 16384;
-        public int maxSamples = 4;
         public string precision = "highp";
 
         public WebGLCapabilities(WebGLExtensions extensions = null, RenderParams parameters = null)
@@ -96,7 +95,6 @@ namespace ThreeJs4Net
     {
         public class Parameters
         {
-            public string shaderName;
             public Uniforms uniforms = new Uniforms();
             public JsObj<object> defines = new JsObj<object>();
         }
@@ -106,8 +104,6 @@ namespace ThreeJs4Net
     public class WebGLTextures
     {
         private int _textureUnits;
-
-        public void resetTextureUnits() => _textureUnits = 0;
 
         public int allocateTextureUnit() => _textureUnits++;
 

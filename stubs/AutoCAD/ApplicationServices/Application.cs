@@ -132,9 +132,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static Windows.StatusBar StatusBar { get; } = new Windows.StatusBar();
         public static Version Version { get; } = new Version(25, 0);
 
-        public static event EventHandler Idle { add => Core.Application.Idle += value; remove => Core.Application.Idle -= value; }
-        public static event EventHandler QuitWillStart { add => Core.Application.QuitWillStart += value; remove => Core.Application.QuitWillStart -= value; }
-
         public static object GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
         public static void SetSystemVariable(string name, object value) => Core.Application.SetSystemVariable(name, value);
         public static void ShowAlertDialog(string message) => Core.Application.ShowAlertDialog(message);

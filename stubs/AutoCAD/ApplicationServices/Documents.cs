@@ -89,8 +89,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             }
         }
 
-        public Document CurrentDocument => _current;
-
         public IEnumerator GetEnumerator() => _documents.ToArray().GetEnumerator();
 
         /// <summary>Makes a new empty drawing and opens it (the stand-in has no templates).</summary>
@@ -157,7 +155,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         internal bool Modified { get; set; }
         internal int LockCount { get; set; }
-        public DocumentLockMode LockMode(bool includeMyLocks) => LockCount > 0 ? DocumentLockMode.Write : DocumentLockMode.NotLocked;
 
         public event CommandEventHandler CommandWillStart;
         public event CommandEventHandler CommandEnded;

@@ -176,7 +176,6 @@ namespace Autodesk.AutoCAD.Colors
         public byte Blue { get; }
         public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
         public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-        public bool IsByAci => ColorMethod == ColorMethod.ByAci;
 
         public bool Equals(EntityColor other) =>
             other.ColorMethod == ColorMethod && other.ColorIndex == ColorIndex && other.Red == Red && other.Green == Green && other.Blue == Blue;

@@ -213,7 +213,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected Dimension() { Annotative = AnnotativeStates.False; }
 
         public ObjectId DimensionStyle { get => _style; set { Touch(); _style = value; } }
-        public string DimensionStyleName => _style.Slot?.Object is SymbolTableRecord r ? r.Name : "";
         public string DimensionText { get => _text; set { Touch(); _text = value ?? ""; } }
         public Point3d TextPosition { get => _defaultTextPosition ? DefaultTextPosition : _textPosition; set { Touch(); _textPosition = value; _defaultTextPosition = false; } }
         public bool UsingDefaultTextPosition

@@ -12,9 +12,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal static void DeepClone(Database db, ObjectIdCollection ids, ObjectId owner, IdMapping mapping)
         {
-            mapping.OriginalDatabase = db;
-            mapping.DestinationDatabase = owner.Database ?? db;
-            mapping.DeepCloneContext = DeepCloneType.Copy;
             var clones = new List<DBObject>();
             foreach (ObjectId id in ids) Clone(id, owner, mapping, clones, true, DuplicateRecordCloning.Ignore, null);
             Translate(clones, mapping);
@@ -23,10 +20,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal static void WblockClone(Database db, ObjectIdCollection ids, ObjectId owner, IdMapping mapping, DuplicateRecordCloning cloning)
         {
             var dest = owner.Database ?? throw new Runtime.Exception(ErrorStatus.NullObjectId, "The owner must be in a database.");
-            mapping.OriginalDatabase = db;
-            mapping.DestinationDatabase = dest;
             mapping.DuplicateRecordCloning = cloning;
-            mapping.DeepCloneContext = DeepCloneType.Wblock;
             var clones = new List<DBObject>();
             foreach (ObjectId id in ids) Clone(id, owner, mapping, clones, true, cloning, null);
             if (dest != db)

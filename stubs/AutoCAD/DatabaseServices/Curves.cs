@@ -858,8 +858,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var p = ((Vertex2d)vertex).Position;
             return new Point3d(p.X, p.Y, Elevation).TransformBy(Matrix3d.PlaneToWorld(Normal));
         }
-
-        public Point3d VertexPosition(Vertex2d vertex) => PositionOf(vertex);
     }
 
     public class NurbsData
@@ -911,7 +909,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             : this(fitPoints, order, fitTolerance) { }
 
         public int Degree => _curve.Degree;
-        public bool IsRational => _curve.IsRational;
         public NurbsData NurbsData => new NurbsData(_curve, Closed);
         public override bool IsPlanar => true;
 

@@ -28,7 +28,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         readonly Dictionary<long, ObjectSlot> _slots = new Dictionary<long, ObjectSlot>();
         long _nextHandle = 1;
-        ObjectId _textstyle, _dimstyle, _clayer, _celtype;
+        ObjectId _textstyle, _dimstyle, _clayer;
 
         public Database() : this(true, true) { }
 
@@ -36,7 +36,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             TransactionManager = new TransactionManager(this);
             FingerprintGuid = Guid.NewGuid().ToString("B").ToUpperInvariant();
-            VersionGuid = Guid.NewGuid().ToString("B").ToUpperInvariant();
             BuildTables();
         }
 
@@ -55,16 +54,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
             var nod = (DBDictionary)NamedObjectsDictionaryId.Slot.Object;
             LayoutDictionaryId = nod.SetAtInternal("ACAD_LAYOUT", new DBDictionary());
-            GroupDictionaryId = nod.SetAtInternal("ACAD_GROUP", new DBDictionary());
+            nod.SetAtInternal("ACAD_GROUP", new DBDictionary());
             MaterialDictionaryId = nod.SetAtInternal("ACAD_MATERIAL", new DBDictionary());
-            PlotStyleNameDictionaryId = nod.SetAtInternal("ACAD_PLOTSTYLENAME", new DBDictionary());
+            nod.SetAtInternal("ACAD_PLOTSTYLENAME", new DBDictionary());
             nod.SetAtInternal("ACAD_SCALELIST", new DBDictionary());
 
             var linetypes = (SymbolTable)LinetypeTableId.Slot.Object;
             ByBlockLinetype = linetypes.AddInternal(new LinetypeTableRecord { Name = "ByBlock" });
             ByLayerLinetype = linetypes.AddInternal(new LinetypeTableRecord { Name = "ByLayer" });
-            ContinuousLinetype = linetypes.AddInternal(new LinetypeTableRecord { Name = "Continuous", AsciiDescription = "Solid line" });
-            _celtype = ByLayerLinetype;
+            ContinuousLinetype = linetypes.AddInternal(new LinetypeTableRecord { Name = "Continuous", Comments = "Solid line" });
 
             var layers = (SymbolTable)LayerTableId.Slot.Object;
             LayerZero = layers.AddInternal(new LayerTableRecord { Name = "0", LinetypeObjectId = ContinuousLinetype });
@@ -161,9 +159,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId DimStyleTableId { get; private set; }
         public ObjectId NamedObjectsDictionaryId { get; private set; }
         public ObjectId LayoutDictionaryId { get; private set; }
-        public ObjectId GroupDictionaryId { get; private set; }
         public ObjectId MaterialDictionaryId { get; private set; }
-        public ObjectId PlotStyleNameDictionaryId { get; private set; }
         public ObjectId ByBlockLinetype { get; private set; }
         public ObjectId ByLayerLinetype { get; private set; }
         public ObjectId ContinuousLinetype { get; private set; }
@@ -174,10 +170,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Clayer { get => _clayer; set => _clayer = value; }
         public ObjectId Textstyle { get => _textstyle; set => _textstyle = value; }
         public ObjectId Dimstyle { get => _dimstyle; set => _dimstyle = value; }
-        public ObjectId Celtype { get => _celtype; set => _celtype = value; }
-        public Colors.Color Cecolor { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByLayer, 256);
-        public LineWeight Celweight { get; set; } = LineWeight.ByLayer;
-        public double Celtscale { get; set; } = 1;
         public double Dimscale { get; set; } = 1;
         public UnitsValue Insunits { get; set; } = UnitsValue.Millimeters;
         public Point3d Insbase { get; set; } = Point3d.Origin;
@@ -189,7 +181,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Thickness { get; set; }
         public string Filename { get; internal set; } = "";
         public string FingerprintGuid { get; set; }
-        public string VersionGuid { get; set; }
         public bool UndoRecording { get; private set; } = true;
         internal string CurrentLayoutName { get; set; }
 
@@ -317,10 +308,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal XrefGraph(Database database)
         {
             _nodes.Add(new XrefGraphNode(database, ObjectId.Null, false));
-            HostDrawing = _nodes[0];
         }
 
-        public XrefGraphNode HostDrawing { get; }
         public int NumNodes => _nodes.Count;
         public XrefGraphNode GetXrefNode(int index) => _nodes[index];
         public bool IsEmpty => _nodes.Count <= 1;

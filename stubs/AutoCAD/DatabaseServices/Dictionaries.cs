@@ -281,11 +281,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Scale => DrawingUnits == 0 ? 0 : PaperUnits / DrawingUnits;
     }
 
-    public class ObjectContext : RXObject
-    {
-        public string Name { get; set; } = "";
-    }
-
     public class HostApplicationServices : RXObject
     {
         public static HostApplicationServices Current { get; set; } = new HostApplicationServices();

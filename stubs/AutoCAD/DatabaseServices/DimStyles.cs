@@ -45,14 +45,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Dimblk { get => (ObjectId)GetVar("Dimblk"); set => SetVar("Dimblk", value); }
         public ObjectId Dimblk1 { get => (ObjectId)GetVar("Dimblk1"); set => SetVar("Dimblk1", value); }
         public ObjectId Dimblk2 { get => (ObjectId)GetVar("Dimblk2"); set => SetVar("Dimblk2", value); }
-        public int Dimdec { get => (int)GetVar("Dimdec"); set => SetVar("Dimdec", value); }
         public ObjectId Dimldrblk { get => (ObjectId)GetVar("Dimldrblk"); set => SetVar("Dimldrblk", value); }
         public double Dimlfac { get => (double)GetVar("Dimlfac"); set => SetVar("Dimlfac", value); }
         public ObjectId Dimltex1 { get => (ObjectId)GetVar("Dimltex1"); set => SetVar("Dimltex1", value); }
         public ObjectId Dimltex2 { get => (ObjectId)GetVar("Dimltex2"); set => SetVar("Dimltex2", value); }
         public ObjectId Dimltype { get => (ObjectId)GetVar("Dimltype"); set => SetVar("Dimltype", value); }
         public double Dimscale { get => (double)GetVar("Dimscale"); set => SetVar("Dimscale", value); }
-        public int Dimtmove { get => (int)GetVar("Dimtmove"); set => SetVar("Dimtmove", value); }
         public ObjectId Dimtxsty { get => (ObjectId)GetVar("Dimtxsty"); set => SetVar("Dimtxsty", value); }
         public double Dimtxt { get => (double)GetVar("Dimtxt"); set => SetVar("Dimtxt", value); }
     }
@@ -87,16 +85,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (var v in record.Vars) _overrides[v.Key] = v.Value;
         }
 
-        public double Dimasz { get => (double)GetVar("Dimasz"); set => SetVar("Dimasz", value); }
         public ObjectId Dimblk { get => (ObjectId)GetVar("Dimblk"); set => SetVar("Dimblk", value); }
         public ObjectId Dimblk1 { get => (ObjectId)GetVar("Dimblk1"); set => SetVar("Dimblk1", value); }
         public ObjectId Dimblk2 { get => (ObjectId)GetVar("Dimblk2"); set => SetVar("Dimblk2", value); }
         public int Dimdec { get => (int)GetVar("Dimdec"); set => SetVar("Dimdec", value); }
-        public ObjectId Dimldrblk { get => (ObjectId)GetVar("Dimldrblk"); set => SetVar("Dimldrblk", value); }
         public double Dimlfac { get => (double)GetVar("Dimlfac"); set => SetVar("Dimlfac", value); }
-        public ObjectId Dimltex1 { get => (ObjectId)GetVar("Dimltex1"); set => SetVar("Dimltex1", value); }
-        public ObjectId Dimltex2 { get => (ObjectId)GetVar("Dimltex2"); set => SetVar("Dimltex2", value); }
-        public ObjectId Dimltype { get => (ObjectId)GetVar("Dimltype"); set => SetVar("Dimltype", value); }
         public double Dimscale { get => (double)GetVar("Dimscale"); set => SetVar("Dimscale", value); }
         public int Dimtmove { get => (int)GetVar("Dimtmove"); set => SetVar("Dimtmove", value); }
         public ObjectId Dimtxsty { get => (ObjectId)GetVar("Dimtxsty"); set => SetVar("Dimtxsty", value); }

@@ -195,10 +195,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (db == null) return;
             Touch();
             LayerId = db.Clayer;
-            LinetypeId = db.Celtype;
-            _color = db.Cecolor;
-            _lineWeight = db.Celweight;
-            _linetypeScale = db.Celtscale;
+            LinetypeId = db.ByLayerLinetype;
+            _color = Colors.Color.FromColorIndex(Colors.ColorMethod.ByLayer, 256);
+            _lineWeight = LineWeight.ByLayer;
+            _linetypeScale = 1;
             _transparency = new Transparency(TransparencyMethod.ByLayer);
         }
 

@@ -55,17 +55,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsNull => Slot == null;
         public bool IsValid => Slot != null && !Slot.Removed;
         public bool IsErased => Slot != null && (Slot.Erased || Slot.Removed);
-        public bool IsEffectivelyErased
-        {
-            get
-            {
-                if (IsErased) return true;
-                var owner = Slot?.Object?.OwnerId ?? Null;
-                return !owner.IsNull && owner.Slot != Slot && owner.IsErased;
-            }
-        }
         public Database Database => Slot?.Database;
-        public Database OriginalDatabase => Database;
         public Handle Handle => Slot?.Handle ?? default;
         public RXClass ObjectClass => Slot?.Object == null ? null : RXClass.Get(Slot.Object.GetType());
         public long OldIdPtr => Slot == null ? 0 : Slot.Handle.Value;
@@ -183,14 +173,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Value = value;
             IsCloned = isCloned;
             IsPrimary = isPrimary;
-            IsOwnerXlated = isOwnerXlated;
         }
 
         public ObjectId Key { get; }
         public ObjectId Value { get; }
         public bool IsCloned { get; }
         public bool IsPrimary { get; }
-        public bool IsOwnerXlated { get; }
     }
 
     /// <summary>Source id → clone id pairs written by the clone operations.</summary>
@@ -201,10 +189,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public IdMapping() { }
 
-        public Database OriginalDatabase { get; internal set; }
-        public Database DestinationDatabase { get; internal set; }
         public DuplicateRecordCloning DuplicateRecordCloning { get; internal set; } = DuplicateRecordCloning.Ignore;
-        public DeepCloneType DeepCloneContext { get; internal set; }
 
         public void Add(IdPair pair)
         {
@@ -223,17 +208,5 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public IEnumerator<IdPair> GetEnumerator() => _order.Select(k => _pairs[k]).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public enum DeepCloneType
-    {
-        Copy = 0,
-        Explode = 1,
-        Block = 2,
-        XrefBind = 3,
-        SymbolTableMerge = 4,
-        Insert = 6,
-        Wblock = 7,
-        ObjectsToWblock = 8,
     }
 }

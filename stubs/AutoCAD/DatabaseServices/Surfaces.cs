@@ -484,7 +484,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId ImageDefId { get => _imageDef; set { Touch(); _imageDef = value; } }
         public ObjectId ReactorId { get => _reactor; set { Touch(); _reactor = value; } }
         public ClipBoundaryType ClipBoundaryType => _clipType;
-        public Vector2d ImageSize => _size;
 
         /// <summary>Origin and the full width/height vectors of the image.</summary>
         public CoordinateSystem3d Orientation
@@ -642,7 +641,4 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The entity's own grips; the stand-in gives none beyond what overrules add.</summary>
         public virtual void GetGripPoints(Entity entity, GripDataCollection grips, double curViewUnitSize, int gripSize, Vector3d curViewDir, GetGripPointsFlags bitFlags) { }
     }
-
-    [Flags]
-    public enum MoveGripPointsFlags { Polar = 1, Osnapped = 2, DimFocusChanged = 4, DimData = 8 }
 }

@@ -58,8 +58,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        public SymbolTable IncludingErased => this;
-
         public IEnumerator<ObjectId> GetEnumerator() => Live.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -145,7 +143,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         bool _scaledToFit;
 
         public string Comments { get => _comments; set { Touch(); _comments = value ?? ""; } }
-        public string AsciiDescription { get => _comments; set => Comments = value; }
         public int NumDashes
         {
             get => _dashes.Count;
@@ -237,7 +234,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public IEnumerator<ObjectId> GetEnumerator() => Live.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public BlockTableRecord IncludingErased => this;
 
         public ObjectId BlockBeginId => _blockBegin;
         public ObjectId BlockEndId => _blockEnd;

@@ -156,8 +156,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             base.OnAppended(database);
             if (_style.IsNull) _style = database.Textstyle;
         }
-
-        public string getTextWithFieldCodes() => _text;
     }
 
     public class AttributeDefinition : DBText

@@ -37,8 +37,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public ObjectId CurrentViewportObjectId { get; internal set; }
 
         public bool IsQuiescent => Document.CommandInProgress.Length == 0;
-        public bool IsDragging => false;
-        public bool UseCommandLineInterface => true;
 
         /// <summary>Set when a prompt of the running command was cancelled (stand-in only).</summary>
         internal bool CancelledInCommand { get; set; }
@@ -237,7 +235,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 }
                 var match = keywords.Match(answer);
                 if (match != null) return new PromptResult(PromptStatus.OK, match.GlobalName);
-                if (options.AllowArbitraryInput) return new PromptResult(PromptStatus.OK, answer);
                 Reject("Invalid option keyword.");
             }
         }
@@ -289,7 +286,7 @@ namespace Autodesk.AutoCAD.EditorInput
                 var match = options.Keywords.Match(answer);
                 if (match != null) return new PromptNestedEntityResult(PromptStatus.Keyword, match.GlobalName, ObjectId.Null, default);
                 if (!TryEntity(answer, out var id, out var entity)) { Reject("No entity has handle " + answer + "."); continue; }
-                var picked = options.UseNonInteractivePickPoint ? options.NonInteractivePickPoint : PickPoint(entity);
+                var picked = PickPoint(entity);
                 return new PromptNestedEntityResult(PromptStatus.OK, "", id, picked);
             }
         }
@@ -343,7 +340,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 }
                 break;
             }
-            if (options.SingleOnly && selected.Count > 1) selected.RemoveRange(1, selected.Count - 1);
             Line.WriteLine(selected.Count + " found");
             return selected.Count == 0
                 ? new PromptSelectionResult(PromptStatus.Error, "", null)
@@ -477,7 +473,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public void Regen() { }
         public void UpdateScreen() { }
-        public void UpdateTiledViewportsFromDatabase() { }
 
         public void SwitchToModelSpace()
         {

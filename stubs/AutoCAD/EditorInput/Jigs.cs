@@ -71,12 +71,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public JigPromptDistanceOptions(string message) : base(message) { }
     }
 
-    public class JigPromptAngleOptions : JigPromptGeometryOptions
-    {
-        public JigPromptAngleOptions() : base("") { }
-        public JigPromptAngleOptions(string message) : base(message) { }
-    }
-
     /// <summary>What a jig's sampler asks: each call reads one answer from the command line.</summary>
     public class JigPrompts
     {
@@ -128,18 +122,5 @@ namespace Autodesk.AutoCAD.EditorInput
         protected internal abstract bool WorldDraw(WorldDraw draw);
 
         internal override void Show() => WorldDraw(new WorldDraw());
-    }
-
-    public abstract class EntityJig : Jig
-    {
-        protected EntityJig(Entity entity) { Entity = entity; }
-
-        protected Entity Entity { get; }
-
-        public Entity GetEntity() => Entity;
-
-        protected internal abstract bool Update();
-
-        internal override void Show() => Update();
     }
 }

@@ -135,9 +135,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public Point3d BasePoint { get; set; }
         public bool UseBasePoint { get; set; }
         public bool AllowNone { get; set; }
-        public bool UseDashedLine { get; set; }
-        public bool AllowArbitraryInput { get; set; }
-        public bool LimitsChecked { get; set; }
     }
 
     public class PromptPointOptions : PromptCornerOptions
@@ -153,7 +150,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool AllowNone { get; set; }
         public bool AllowZero { get; set; } = true;
         public bool AllowNegative { get; set; } = true;
-        public bool AllowArbitraryInput { get; set; }
         public bool UseDefaultValue { get; set; }
     }
 
@@ -188,7 +184,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptKeywordOptions(string message) : base(message) { }
         public PromptKeywordOptions(string messageAndKeywords, string globalKeywords) : base("") { SetMessageAndKeywords(messageAndKeywords, globalKeywords); }
         public bool AllowNone { get; set; }
-        public bool AllowArbitraryInput { get; set; }
     }
 
     public class PromptEntityOptions : PromptOptions
@@ -198,7 +193,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptEntityOptions(string message) : base(message) { }
 
         public bool AllowNone { get; set; }
-        public bool AllowObjectOnLockedLayer { get; set; }
         internal string RejectMessage { get; private set; } = "Wrong object type.";
 
         public void SetRejectMessage(string message) => RejectMessage = message ?? "";
@@ -209,16 +203,12 @@ namespace Autodesk.AutoCAD.EditorInput
             if (type == null) throw new ArgumentNullException(nameof(type));
             Allowed.Add(new KeyValuePair<Type, bool>(type, exactMatch));
         }
-
-        public void RemoveAllowedClass(Type type) => Allowed.RemoveAll(p => p.Key == type);
     }
 
     public class PromptNestedEntityOptions : PromptOptions
     {
         public PromptNestedEntityOptions(string message) : base(message) { }
         public bool AllowNone { get; set; }
-        public Point3d NonInteractivePickPoint { get; set; }
-        public bool UseNonInteractivePickPoint { get; set; }
     }
 
     public class PromptSelectionOptions
@@ -228,9 +218,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool AllowDuplicates { get; set; }
         public bool RejectObjectsOnLockedLayers { get; set; }
         public bool RejectObjectsFromNonCurrentSpace { get; set; }
-        public bool SingleOnly { get; set; }
-        public bool SinglePickInSpace { get; set; }
-        public bool AllowSubSelections { get; set; }
         public KeywordCollection Keywords { get; } = new KeywordCollection();
     }
 
@@ -238,28 +225,18 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         protected PromptFileOptions(string message) : base(message) { }
         public string Filter { get; set; } = "";
-        public int FilterIndex { get; set; }
         public string InitialDirectory { get; set; } = "";
         public string InitialFileName { get; set; } = "";
-        public string DialogCaption { get; set; } = "";
-        public string DialogName { get; set; } = "";
-        public bool AllowUrls { get; set; }
-        public bool PreferCommandLine { get; set; }
     }
 
     public class PromptOpenFileOptions : PromptFileOptions
     {
         public PromptOpenFileOptions(string message) : base(message) { }
-        public bool SearchPath { get; set; }
-        public bool TransferRemoteFiles { get; set; }
     }
 
     public class PromptSaveFileOptions : PromptFileOptions
     {
         public PromptSaveFileOptions(string message) : base(message) { }
-        public bool DeriveInitialFilenameFromDrawingName { get; set; }
-        public bool DisplaySaveOptionsMenuItem { get; set; }
-        public bool ForceOverwriteWarningForScriptsAndLisp { get; set; }
     }
 
     // ---- results ----------------------------------------------------------------------------------------
@@ -315,7 +292,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
         /// <summary>Entities are picked by handle, never through a block: no containers, no transform.</summary>
         public Matrix3d Transform => Matrix3d.Identity;
-        public ObjectId[] GetContainers() => new ObjectId[0];
     }
 
     public class PromptSelectionResult : PromptResult

@@ -27,12 +27,10 @@ namespace Autodesk.AutoCAD.EditorInput
         {
             ObjectId = id;
             SelectionMethod = method;
-            GraphicsSystemMarker = gsMarker;
         }
 
         public ObjectId ObjectId { get; }
         public SelectionMethod SelectionMethod { get; }
-        public IntPtr GraphicsSystemMarker { get; }
     }
 
     public class SelectionSet : Runtime.DisposableWrapper, IEnumerable
@@ -40,8 +38,6 @@ namespace Autodesk.AutoCAD.EditorInput
         readonly ObjectId[] _ids;
 
         internal SelectionSet(IEnumerable<ObjectId> ids) { _ids = ids.ToArray(); }
-
-        public static SelectionSet FromObjectIds(ObjectId[] ids) => new SelectionSet(ids ?? new ObjectId[0]);
 
         public int Count => _ids.Length;
         public SelectedObject this[int index] => new SelectedObject(_ids[index], SelectionMethod.NonGraphical, IntPtr.Zero);
@@ -58,8 +54,6 @@ namespace Autodesk.AutoCAD.EditorInput
         readonly TypedValue[] _values;
 
         public SelectionFilter(TypedValue[] value) { _values = value ?? throw new ArgumentNullException(nameof(value)); }
-
-        public TypedValue[] GetFilter() => (TypedValue[])_values.Clone();
 
         /// <summary>True when the entity passes the filter (the values are an implicit AND).</summary>
         internal bool Matches(Entity entity)

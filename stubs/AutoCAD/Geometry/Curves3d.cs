@@ -100,8 +100,6 @@ namespace Autodesk.AutoCAD.Geometry
             return true;
         }
 
-        public virtual double GetParameterOf(Point3d point) => ClosestParameter(point);
-
         public PointOnCurve3d GetClosestPointTo(Point3d point)
         {
             var t = ClosestParameter(point);
@@ -164,8 +162,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point3d PointOnLine { get; protected set; }
         /// <summary>Not normalised: for a segment it runs from start to end.</summary>
         public Vector3d Direction { get; protected set; }
-
-        public bool IsColinearTo(LinearEntity3d other) => IsColinearTo(other, Tolerance.Global);
 
         public bool IsColinearTo(LinearEntity3d other, Tolerance tol)
         {
@@ -735,8 +731,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d MinorAxis { get; private set; }
         public double StartAngle { get; }
         public double EndAngle { get; }
-        public double MajorRadius => MajorAxis.Length;
-        public double MinorRadius => MinorAxis.Length;
         public Vector3d Normal => MajorAxis.CrossProduct(MinorAxis).GetNormal();
 
         public override Interval GetInterval() => new Interval(StartAngle, EndAngle, Tolerance.Global.EqualVector);

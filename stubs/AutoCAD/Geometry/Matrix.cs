@@ -120,15 +120,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public double GetScale() => Math.Pow(Math.Abs(GetDeterminant()), 1.0 / 3);
 
-        public bool IsUniscaledOrtho(Tolerance tol)
-        {
-            var cs = CoordinateSystem3d;
-            var l = cs.Xaxis.Length;
-            return Math.Abs(cs.Yaxis.Length - l) <= tol.EqualVector && Math.Abs(cs.Zaxis.Length - l) <= tol.EqualVector &&
-                   cs.Xaxis.IsPerpendicularTo(cs.Yaxis, tol) && cs.Yaxis.IsPerpendicularTo(cs.Zaxis, tol) &&
-                   cs.Xaxis.IsPerpendicularTo(cs.Zaxis, tol);
-        }
-
         public bool IsEqualTo(Matrix3d other) => IsEqualTo(other, Tolerance.Global);
 
         public bool IsEqualTo(Matrix3d other, Tolerance tol)

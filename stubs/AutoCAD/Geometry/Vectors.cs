@@ -20,7 +20,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector2d GetAsVector() => new Vector2d(X, Y);
         public Point3d Convert3d(Plane plane) => plane.PointOnPlane + plane.XAxisOfPlane * X + plane.YAxisOfPlane * Y;
         public Point2d Add(Vector2d v) => this + v;
-        public Point2d Subtract(Vector2d v) => this - v;
         public bool IsEqualTo(Point2d p) => IsEqualTo(p, Tolerance.Global);
         public bool IsEqualTo(Point2d p, Tolerance t) => GetDistanceTo(p) <= t.EqualPoint;
         public double[] ToArray() => new[] { X, Y };
@@ -109,14 +108,8 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d GetAsVector() => new Vector3d(X, Y, Z);
         public Point3d TransformBy(Matrix3d m) => m.Apply(this);
         public Point3d Add(Vector3d v) => this + v;
-        public Point3d Subtract(Vector3d v) => this - v;
         public bool IsEqualTo(Point3d p) => IsEqualTo(p, Tolerance.Global);
         public bool IsEqualTo(Point3d p, Tolerance t) => DistanceTo(p) <= t.EqualPoint;
-        public Point2d Convert2d(Plane plane)
-        {
-            var v = this - plane.PointOnPlane;
-            return new Point2d(v.DotProduct(plane.XAxisOfPlane), v.DotProduct(plane.YAxisOfPlane));
-        }
         public Point3d OrthoProject(Plane plane)
         {
             var n = plane.Normal;
@@ -195,11 +188,8 @@ namespace Autodesk.AutoCAD.Geometry
         public bool IsEqualTo(Vector3d v, Tolerance t) => (this - v).Length <= t.EqualVector;
         public bool IsParallelTo(Vector3d v) => IsParallelTo(v, Tolerance.Global);
         public bool IsParallelTo(Vector3d v, Tolerance t) => GetNormal().CrossProduct(v.GetNormal()).Length <= t.EqualVector;
-        public bool IsPerpendicularTo(Vector3d v) => IsPerpendicularTo(v, Tolerance.Global);
-        public bool IsPerpendicularTo(Vector3d v, Tolerance t) => Math.Abs(GetNormal().DotProduct(v.GetNormal())) <= t.EqualVector;
         public Vector3d TransformBy(Matrix3d m) => m.Apply(this);
         public Vector2d Convert2d(Plane plane) => new Vector2d(DotProduct(plane.XAxisOfPlane), DotProduct(plane.YAxisOfPlane));
-        public Vector3d OrthoProject(Plane plane) => this - plane.Normal * DotProduct(plane.Normal);
         public double[] ToArray() => new[] { X, Y, Z };
 
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);

@@ -9,7 +9,6 @@ namespace Autodesk.AutoCAD.Runtime
     public abstract class DisposableWrapper : MarshalByRefObject, IDisposable
     {
         IntPtr _unmanaged;
-        bool _autoDelete;
 
         static long _nextPointer = 0x10000;
 
@@ -18,7 +17,6 @@ namespace Autodesk.AutoCAD.Runtime
         protected DisposableWrapper()
         {
             _unmanaged = NewPointer();
-            _autoDelete = true;
         }
 
         internal static IntPtr NewPointer() => new IntPtr(System.Threading.Interlocked.Add(ref _nextPointer, 16));
@@ -26,11 +24,9 @@ namespace Autodesk.AutoCAD.Runtime
         protected DisposableWrapper(IntPtr unmanagedPointer, bool autoDelete)
         {
             _unmanaged = unmanagedPointer;
-            _autoDelete = autoDelete;
         }
 
         public IntPtr UnmanagedObject => _unmanaged;
-        public bool AutoDelete => _autoDelete;
         public bool IsDisposed { get; private set; }
 
         public void Dispose()

@@ -205,17 +205,12 @@ namespace Autodesk.AutoCAD.Windows
         public bool Enabled { get; set; } = true;
 
         public event StatusBarMouseDownEventHandler MouseDown;
-
-        /// <summary>What a click on the pane does (stand-in only: there is no mouse).</summary>
-        public void PerformMouseDown(System.Windows.Forms.MouseButtons button) =>
-            MouseDown?.Invoke(this, new StatusBarMouseDownEventArgs(button, 0, 0, false));
     }
 
     public class Pane : StatusBarItem
     {
         public PaneStyles Style { get; set; } = PaneStyles.Normal;
         public int MinimumWidth { get; set; }
-        public int MaximumWidth { get; set; }
     }
 
     public class PaneCollection : IEnumerable

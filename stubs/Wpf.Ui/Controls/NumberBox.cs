@@ -39,7 +39,7 @@ public class NumberBox : TextBox
     /// <summary>Carried for the callers; the stand-in evaluates no expressions.</summary>
     public static readonly DependencyProperty AcceptsExpressionProperty =
         DependencyProperty.Register(
-            nameof(AcceptsExpression), typeof(bool), typeof(NumberBox), new PropertyMetadata(false));
+            "AcceptsExpression", typeof(bool), typeof(NumberBox), new PropertyMetadata(false));
 
     public static readonly DependencyProperty NumberFormatterProperty =
         DependencyProperty.Register(
@@ -52,7 +52,7 @@ public class NumberBox : TextBox
 
     public static readonly DependencyProperty ValidationModeProperty =
         DependencyProperty.Register(
-            nameof(ValidationMode), typeof(NumberBoxValidationMode), typeof(NumberBox),
+            "ValidationMode", typeof(NumberBoxValidationMode), typeof(NumberBox),
             new PropertyMetadata(NumberBoxValidationMode.InvalidInputOverwritten));
 
     public NumberBox()
@@ -98,12 +98,6 @@ public class NumberBox : TextBox
         set => SetValue(MaxDecimalPlacesProperty, value);
     }
 
-    public bool AcceptsExpression
-    {
-        get => (bool)GetValue(AcceptsExpressionProperty);
-        set => SetValue(AcceptsExpressionProperty, value);
-    }
-
     public INumberFormatter? NumberFormatter
     {
         get => (INumberFormatter?)GetValue(NumberFormatterProperty);
@@ -114,12 +108,6 @@ public class NumberBox : TextBox
     {
         get => (NumberBoxSpinButtonPlacementMode)GetValue(SpinButtonPlacementModeProperty);
         set => SetValue(SpinButtonPlacementModeProperty, value);
-    }
-
-    public NumberBoxValidationMode ValidationMode
-    {
-        get => (NumberBoxValidationMode)GetValue(ValidationModeProperty);
-        set => SetValue(ValidationModeProperty, value);
     }
 
     /// <summary>Rewrites the text from the new value.</summary>
