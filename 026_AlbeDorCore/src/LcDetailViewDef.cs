@@ -61,7 +61,7 @@ namespace AlbeDor.Core
         /// <summary>
         /// Each entry is a (long, double, double) triple, saved under the RelatedFloors key.
         /// </summary>
-        public List<(long,double,double)> RelatedFloors;
+        public List<(long floorId, double blocalHeight, double flocalHeight)> RelatedFloors;
         public double SpliceSpacing;
 
         /// <summary>

@@ -7,7 +7,7 @@ namespace AlbeDor.Core
     /// List of (solid name, material) pairs; the lookup helpers treat the solid name as a key,
     /// keeping at most one entry per solid when only SetMaterial is used.
     /// </summary>
-    public sealed class LcSolidMaterials : LcList<(string, string)>, IConvertDictionary
+    public sealed class LcSolidMaterials : LcList<(string solidName, string materialId)>, IConvertDictionary
     {
         public void FromDictionary(Dictionary<string, PropertyObject> props)
         {
@@ -36,7 +36,7 @@ namespace AlbeDor.Core
         /// The tuples are value types, so the clone shares no state with this list, but it gets no
         /// Host until it is attached.
         /// </summary>
-        public override LcList<(string, string)> Clone()
+        public override LcList<(string solidName, string materialId)> Clone()
         {
             var clone = new LcSolidMaterials();
             clone.AddRange(this);
@@ -48,19 +48,19 @@ namespace AlbeDor.Core
         /// Any change to the pairs makes the owning instance drop its cache so its shapes are
         /// rebuilt with the new materials.
         /// </summary>
-        protected override void OnInsertItemAfter(int idx, (string, string) item)
+        protected override void OnInsertItemAfter(int idx, (string solidName, string materialId) item)
         {
             (Host as IComponentInstance)?.ResetCache();
             base.OnInsertItemAfter(idx, item);
         }
 
-        protected override void OnRemoveItemAfter(int idx, (string, string) item)
+        protected override void OnRemoveItemAfter(int idx, (string solidName, string materialId) item)
         {
             (Host as IComponentInstance)?.ResetCache();
             base.OnRemoveItemAfter(idx, item);
         }
 
-        protected override void OnSetItemAfter(int index, (string, string) item)
+        protected override void OnSetItemAfter(int index, (string solidName, string materialId) item)
         {
             (Host as IComponentInstance)?.ResetCache();
             base.OnSetItemAfter(index, item);

@@ -177,5 +177,33 @@ namespace AlbeDor.Core.Tests
             doc.DetachXref(xref);
             Assert.DoesNotContain(xref, doc.Xrefs);
         }
+
+        [Fact]
+        public void Component_file_that_fails_to_load_is_reported_and_the_rest_of_its_library_is_read()
+        {
+            string lib = Path.Combine(Path.GetDirectoryName(typeof(ComponentDefinitionManager).Assembly.Location),
+                ComponentDefinitionManager.ComLibRootName, "TestLib_" + Guid.NewGuid().ToString("N"));
+            string subCategory = Path.Combine(lib, "建筑", "Door", "SingleDoor");
+            Directory.CreateDirectory(subCategory);
+            File.WriteAllText(Path.Combine(subCategory, "door.lcpt"), "{\"Uuid\":\"door-lib-1\",\"Name\":\"Door\"}");
+            File.WriteAllText(Path.Combine(subCategory, "broken.lcpt"), "{\"Uuid\":");
+            // A definition of no known category takes the default one of this namespace (as the host's category config gives it).
+            string nsPath = Path.Combine(folder, "ns.json");
+            File.WriteAllText(nsPath, "{\"Name\":\"建筑施工图设计\",\"DisplayName\":\"\",\"Description\":\"\",\"Categories\":[],\"MajorInfos\":[]}");
+            LcCategoryManager.LoadConfig(nsPath);
+            try
+            {
+                ComponentDefinitionManager.RefreshLocalComponentIndex(true);
+
+                Assert.Contains("broken.lcpt", ComponentDefinitionManager.GetComponentLoadFailures());
+                var def = Assert.Single(ComponentDefinitionManager.GetAllLibraryDefs()[Path.GetFileName(lib)]);
+                Assert.Equal("door-lib-1", def.Uuid);
+                Assert.Same(def, ComponentDefinitionManager.Get("door-lib-1"));
+            }
+            finally
+            {
+                Directory.Delete(lib, true);
+            }
+        }
     }
 }
