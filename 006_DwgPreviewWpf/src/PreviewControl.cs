@@ -63,7 +63,7 @@ public sealed class PreviewControl : UserControl, IDisposable
     private FailureContext failureContext = new(null, null, null, null, null, null, "empty", null, null, null);
 
     private static readonly DependencyPropertyKey StatusKey = DependencyProperty.RegisterReadOnly(
-        nameof(Status), typeof(PreviewStatus), typeof(PreviewControl), new PropertyMetadata(PreviewStatus.Empty));
+        nameof(Status), typeof(PreviewStatus), typeof(PreviewControl), new PropertyMetadata(PreviewStatus.Idle));
     private static readonly DependencyPropertyKey LastErrorKey = DependencyProperty.RegisterReadOnly(
         nameof(LastError), typeof(Exception), typeof(PreviewControl), new PropertyMetadata(null));
     private static readonly DependencyPropertyKey LoadMessageKey = DependencyProperty.RegisterReadOnly(
@@ -487,7 +487,7 @@ public sealed class PreviewControl : UserControl, IDisposable
             Emit("canceled");
             if (!disposed && generation == loadGeneration)
             {
-                SetValue(StatusKey, PreviewStatus.Empty);
+                SetValue(StatusKey, PreviewStatus.Idle);
                 SetValue(LoadMessageKey, "已取消加载。");
             }
         }
@@ -582,7 +582,7 @@ public sealed class PreviewControl : UserControl, IDisposable
             requestSource is null ? "empty" : "runtime_resolve", null, null, null);
         if (requestSource is null)
         {
-            SetValue(StatusKey, PreviewStatus.Empty);
+            SetValue(StatusKey, PreviewStatus.Idle);
             return null;
         }
         SetValue(StatusKey, PreviewStatus.Loading);
@@ -647,7 +647,7 @@ public sealed class PreviewControl : UserControl, IDisposable
             // A property-changed handler may have closed the document or started another load. The
             // remaining properties are then left alone, and the caller treats the result as
             // superseded.
-            if (disposed || generation != loadGeneration || session is not loaded)
+            if (disposed || generation != loadGeneration || !ReferenceEquals(session, loaded))
             {
                 return false;
             }
@@ -689,7 +689,7 @@ public sealed class PreviewControl : UserControl, IDisposable
                     Attempt(() => SetValue(LastErrorKey, null), "DwgPreview.clear_LastError", ref failure);
                     if (failure is null && !disposed && nextGeneration == loadGeneration)
                     {
-                        Attempt(() => SetValue(StatusKey, PreviewStatus.Empty),
+                        Attempt(() => SetValue(StatusKey, PreviewStatus.Idle),
                             "DwgPreview.set_Empty", ref failure);
                     }
                     if (failure is not null)
@@ -722,7 +722,7 @@ public sealed class PreviewControl : UserControl, IDisposable
             ReleaseDocument();
             if (!disposed && applyingGeneration == requestGeneration)
             {
-                SetValue(StatusKey, PreviewStatus.Empty);
+                SetValue(StatusKey, PreviewStatus.Idle);
             }
         }
         catch (Exception failure)

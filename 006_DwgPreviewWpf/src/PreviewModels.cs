@@ -41,7 +41,7 @@ public enum PreviewStatus
     /// No preview request has been applied yet; as the zero value, this is also the default for an
     /// uninitialized field of this type.
     /// </summary>
-    Empty = 0,
+    Idle = 0,
     Loading = 1,
     /// <summary>
     /// Ready and Failed both end a load attempt; only Ready means the drawing is shown.

@@ -5,7 +5,6 @@ using AlbeDor.Core;
 using AlbeDor.Core.Elements;
 using AlbeDor.MathLib;
 using ThreeJs4Net;
-using ThreeJs4Net.Shape;
 
 namespace DwgPreview.AlbeDor
 {

@@ -85,7 +85,7 @@ namespace DwgPreview.AlbeDor
             // computer's actual bootstrap path, without constructing a drawing
             // or requiring an OpenGL context.
             RuntimeBootstrap.RequireSta();
-            return AlbeDor.Runtime.DocumentManager.DocumentRts.Count();
+            return global::AlbeDor.Runtime.DocumentManager.DocumentRts.Count();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -335,7 +335,7 @@ namespace DwgPreview.AlbeDor
                     requested = parsed;
                 }
                 Stopwatch phase = Stopwatch.StartNew();
-                (AlbeDor.Core.LcDocument document, AuditedDrawing drawing) = DrawingLoader.Read(
+                (global::AlbeDor.Core.LcDocument document, AuditedDrawing drawing) = DrawingLoader.Read(
                     snapshot.CopyPath, report, requested, prepared);
                 report.StageTimingsMs["model_build"] = phase.Elapsed.TotalMilliseconds;
                 phase.Restart();

@@ -193,7 +193,7 @@ namespace DwgPreview.AlbeDor
             // Baseline-to-baseline gap is 5/3 of the text height times the factor; height 3 with
             // factor 1 gives 5, with factor 2 gives 10.
             double expectedGap = nominal * 5.0 / 3.0 * text.LineSpacingFactor;
-            bool exact = text.LineSpacingStyle == LineSpacingStyle.Exact;
+            bool exact = text.LineSpacingStyle == LineSpacingStyle.Exactly;
             var heights = metricsAndBounds.Select(s => s.Bounds.IsEmpty() ? nominal : s.Bounds.Max.Y).ToArray();
             var baselines = new double[metricsAndBounds.Length];
             // The first baseline sits one text height below the top, or lower when at-least
@@ -365,7 +365,7 @@ namespace DwgPreview.AlbeDor
         /// </summary>
         private bool NeedsBounds =>
             IsBackward || IsUpsideDown ||
-            AlignmentMode is Alignment.AlignedMiddle or Alignment.Fit or Alignment.Middle;
+            AlignmentMode is Alignment.Align or Alignment.Full or Alignment.Middle;
 
         public override Box2 GetBoundingBox()
             => !Renderable || CadTextMetrics.Create(this, out _) is not { } metrics

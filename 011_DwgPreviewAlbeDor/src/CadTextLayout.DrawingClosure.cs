@@ -29,7 +29,7 @@ internal static class HatchPatternDrawing {
     /// </summary>
     internal static void WithEvaluationPattern(LcHatch hatch, Action evaluate) {
         var source = hatch.Pattern;
-        if (source.Fill != HatchFillType.Regular ||
+        if (source.Fill != HatchFillType.PatternFill ||
             !source.LineDefinitions.Any(line => line.Dashes.Contains(0))) {
             evaluate();
             return;
@@ -79,7 +79,7 @@ internal static class HatchPatternDrawing {
 
     internal static IEnumerable<Curve2d> DisplayCurves(
         HatchPattern pattern, IEnumerable<Curve2d> curves) {
-        if (pattern is null || pattern.Fill != HatchFillType.Regular ||
+        if (pattern is null || pattern.Fill != HatchFillType.PatternFill ||
             !pattern.LineDefinitions.Any(line => line.Dashes.Contains(0))) {
             return curves;
         }

@@ -21,7 +21,7 @@ internal readonly record struct BlockColorContext(CadDisplayColor Layer, CadDisp
     /// ByBackground white.
     /// </summary>
     internal static BlockColorContext Default
-        => new(new(0xffffffff, CadColorKind.ByBackground), new(0xffffffff, CadColorKind.ByBackground));
+        => new(new CadDisplayColor(0xffffffff, CadColorKind.ByBackground), new CadDisplayColor(0xffffffff, CadColorKind.ByBackground));
 
     internal static BlockColorContext Resolve(LcElement element, BlockColorContext parent, bool inside)
     {

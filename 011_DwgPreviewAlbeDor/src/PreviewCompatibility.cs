@@ -39,9 +39,10 @@ internal static class PreviewCompatibility
     /// </summary>
     internal static string Sha256(Stream stream) { using var hash = SHA256.Create(); return BitConverter.ToString(hash.ComputeHash(stream)).Replace("-", "").ToLowerInvariant(); }
     /// <summary>
-    /// UNC-style "\\x" or drive-rooted "C:\" only; "C:x" and "\x" are not fully qualified.
+    /// UNC-style "\\x" or drive-rooted "C:\", and on Unix any path from "/"; "C:x" and "\x" are not
+    /// fully qualified.
     /// </summary>
-    internal static bool IsPathFullyQualified(string path) { static bool Separator(char value) => value is '\\' or '/'; return path.Length >= 2 && Separator(path[0]) && Separator(path[1]) || path.Length >= 3 && char.IsLetter(path[0]) && path[1] == ':' && Separator(path[2]); }
+    internal static bool IsPathFullyQualified(string path) { static bool Separator(char value) => value is '\\' or '/'; return path.Length >= 2 && Separator(path[0]) && Separator(path[1]) || path.Length >= 3 && char.IsLetter(path[0]) && path[1] == ':' && Separator(path[2]) || Path.DirectorySeparatorChar == '/' && path.Length >= 1 && path[0] == '/'; }
     internal static string GetFullPath(string path, string basePath)
     {
         if (path == null) throw new ArgumentNullException(nameof(path));

@@ -51,7 +51,7 @@ internal sealed class SourceEntity
         Normal?.Any(value => !PreviewCompatibility.IsFinite(value)) == true ? "normal" : null,
         LoopVertices?.SelectMany(loop => loop).SelectMany(vertex => vertex).Any(value => !PreviewCompatibility.IsFinite(value)) == true ? "loop_vertices" : null,
         DrawDetails.Any(detail => detail.Matrix?.Any(value => !PreviewCompatibility.IsFinite(value)) == true) ? "draw_details.matrix" : null
-    }.Where(field => field is not null).Select(field => field!).ToArray();
+    }.Where(name => name is not null).Select(name => name!).ToArray();
     public List<string> Issues { get; set; } = [];
     public List<string> PreviewIssues { get; set; } = [];
     public string? ConvertedType { get; set; }
@@ -71,7 +71,7 @@ internal static class DrawingLoader
 {
     internal static (LcDocument Document, AuditedDrawing Audit) Read(string copy, ProbeReport report) => Read(copy, report, null);
 
-    internal static (LcDocument Document, AuditedDrawing Audit) Read(string copy, ProbeReport report, CadEngineType? preferredEngine)
+    internal static (LcDocument Document, AuditedDrawing Audit) Read(string copy, ProbeReport report, CadEngineType? preferredEngine, IPreparedCadInput? prepared = null)
     {
         RuntimeBootstrap.RequireSta();
         report.Stage = "resolve_adapter";
@@ -86,7 +86,8 @@ internal static class DrawingLoader
             CadEngineType.CoreConsole => "extraction_handle",
             _ => report.SourceFormat == "dxf" ? "dxf_handle" : "dwg_handle"
         };
-        CadParseResult result = adapter.Parse(copy, report);
+        // A drawing already read off the UI thread is only converted here.
+        CadParseResult result = prepared?.BuildModel(report) ?? adapter.Parse(copy, report);
         return (result.Document, result.Audit);
     }
 

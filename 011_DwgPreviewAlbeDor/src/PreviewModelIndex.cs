@@ -1,9 +1,9 @@
 namespace DwgPreview.AlbeDor;
 
 using DwgPreview;
-using AlbeDor.Core;
-using AlbeDor.Core.Elements;
-using AlbeDor.MathLib;
+using global::AlbeDor.Core;
+using global::AlbeDor.Core.Elements;
+using global::AlbeDor.MathLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;

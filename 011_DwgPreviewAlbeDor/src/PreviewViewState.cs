@@ -1,7 +1,8 @@
 namespace DwgPreview.AlbeDor;
 
 using DwgPreview;
-using AlbeDor.Core;
+using global::AlbeDor.Core;
+using global::AlbeDor.Core.Elements;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -131,7 +131,7 @@ internal sealed partial class PreviewViewport
         GL.GetInteger(GetPName.ScissorBox, currentScissor);
         var mask = new int[4];
         GL.GetInteger(GetPName.ColorWritemask, mask);
-        OpenTK.Mathematics.Vector4 clear = default; GL.GetFloat(GetPName.ColorClearValue, ref clear);
+        var clear = new float[4]; GL.GetFloat(GetPName.ColorClearValue, clear);
         try
         {
             GL.Enable(EnableCap.ScissorTest);
@@ -144,7 +144,7 @@ internal sealed partial class PreviewViewport
         }
         finally
         {
-            GL.ClearColor(clear.X, clear.Y, clear.Z, clear.W);
+            GL.ClearColor(clear[0], clear[1], clear[2], clear[3]);
             GL.ColorMask(mask[0] != 0, mask[1] != 0, mask[2] != 0, mask[3] != 0);
             GL.Scissor(currentScissor[0], currentScissor[1],
                 currentScissor[2], currentScissor[3]);

@@ -17,6 +17,7 @@ using OpenTK.Graphics.OpenGL4;
 using OpenTK.WinForms;
 using ThreeJs4Net;
 using Color = System.Drawing.Color;
+using EventArgs = System.EventArgs;
 using Path = System.IO.Path;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
 using Point = System.Drawing.Point;
@@ -36,7 +37,7 @@ internal sealed partial class PreviewViewport : UserControl, IDrawingEditControl
     public bool IsCurrent => glControl.HasValidContext && glControl.Context.IsCurrent;
     public int ViewWidth => glControl.Width;
     public int ViewHeight => glControl.Height;
-    public Bounds EditorBounds => new(new Vector2(ViewWidth / 2, ViewHeight / 2), ViewWidth, ViewHeight);
+    public Bounds EditorBounds => new(0, 0, ViewWidth, ViewHeight);
 
     public IDocumentEditor Editor => editor;
 
@@ -99,7 +100,7 @@ internal sealed partial class PreviewViewport : UserControl, IDrawingEditControl
     private readonly DocumentRuntime documentRuntime;
     private readonly DrawingEditRuntime editor;
     private readonly ICommandControl commandBar = new PreviewCommandBar();
-    private GLControl glControl = null!;
+    private PreviewGlControl glControl = null!;
     private ViewportMode mode;
     private ThreeJs4Net.WebGLRenderer? renderer;
     private ViewportRow[] boundRows = [];
@@ -162,7 +163,7 @@ internal sealed partial class PreviewViewport : UserControl, IDrawingEditControl
 
     private void InitializeComponent()
     {
-        glControl = new GLControl(new GLControlSettings
+        glControl = new PreviewGlControl(new GLControlSettings
         {
             APIVersion = new Version(4, 1),
             Profile = OpenTK.Windowing.Common.ContextProfile.Compatability,
@@ -189,8 +190,7 @@ internal sealed partial class PreviewViewport : UserControl, IDrawingEditControl
         // Reading both Handle properties forces the native windows to be created. MakeCurrent and
         // the GL queries need a live context.
         _ = Handle;
-        _ = glControl.Handle;
-        glControl.MakeCurrent();
+        glControl.InitializeContext();
         report.GlVersion = GL.GetString(StringName.Version);
         report.GlRenderer = GL.GetString(StringName.Renderer);
         renderer = CreateRenderer(report.Options);
@@ -836,8 +836,8 @@ internal sealed partial class PreviewViewport : UserControl, IDrawingEditControl
                 if (obj is LineSegments2 wide)
                     wide.material.resolution.Set(width, height);
             });
-        var ray = new Raycaster().setFromCamera(
-            new(2 * x / width - 1, 1 - 2 * y / height), camera);
+        var ray = new Raycaster();
+        ray.setFromCamera(new(2 * x / width - 1, 1 - 2 * y / height), camera);
         ray._params.Line["threshold"] = report.Options.PickTolerancePixels / scale;
         ray._params.Line2 ??= [];
         // Line2 uses a pixel threshold. It is twice the tolerance with the stroke width
@@ -1221,7 +1221,7 @@ internal sealed partial class PreviewViewport : UserControl, IDrawingEditControl
                         lineAction.SetViewport(editor.ActiveViewportRt);
                         lineCanvas.SetElement(line, parentContext, inside);
                         lineCanvas.DrawContext.Colors.Draw(line, inside,
-                            () => lineAction.Draw(lineCanvas, line, new()),
+                            () => lineAction.Draw(lineCanvas, line, new Vector2()),
                             lineCanvas.TextOptions);
                         var rendered = lineCanvas.GetRenderObjs().Values
                             .SelectMany(values => values).ToArray();
@@ -1266,7 +1266,7 @@ internal sealed partial class PreviewViewport : UserControl, IDrawingEditControl
                     attributeAction.SetViewport(editor.ActiveViewportRt);
                     attributeCanvas.SetElement(attribute, context, true);
                     attributeCanvas.DrawContext.Colors.Draw(attribute, true,
-                        () => attributeAction.Draw(attributeCanvas, attribute, new()),
+                        () => attributeAction.Draw(attributeCanvas, attribute, new Vector2()),
                         attributeCanvas.TextOptions);
                     var renderObjects = attributeCanvas.GetRenderObjs()
                         .Values.SelectMany(values => values).ToArray();
@@ -1294,9 +1294,9 @@ internal sealed partial class PreviewViewport : UserControl, IDrawingEditControl
             // The hatch is drawn inside a scope that swaps in its evaluation pattern, then the
             // original pattern is restored.
             HatchPatternDrawing.WithEvaluationPattern(hatch, () =>
-                action.Draw(canvas, hatch, new()));
+                action.Draw(canvas, hatch, new Vector2()));
         }
-        else action.Draw(canvas, element, new());
+        else action.Draw(canvas, element, new Vector2());
     }
 
     // A dynamic block instance's geometry is its temporary body space. Drawing
@@ -1313,7 +1313,7 @@ internal sealed partial class PreviewViewport : UserControl, IDrawingEditControl
             canvas.DrawContainerRef(block.Id, block.Matrix);
             return;
         }
-        action.Draw(canvas, block, new());
+        action.Draw(canvas, block, new Vector2());
     }
 
     private static void RecordDrawDetails(LcElement root, SourceEntity source,
@@ -1409,7 +1409,7 @@ internal sealed partial class PreviewViewport : UserControl, IDrawingEditControl
                     {
                         replacement = source is LineMaterial
                             ? new LineMaterial().Copy(source) : source.clone();
-                        var color = new AlbeDor.MathLib.Color(primitive.HighLightColor);
+                        var color = new global::AlbeDor.MathLib.Color(primitive.HighLightColor);
                         replacement.color = color;
                         replacement.vertexColors = false;
                         if (replacement is ShaderMaterial shader && shader.uniforms.diffuse is not null)

@@ -80,6 +80,11 @@ internal sealed class ProbeReport
     public string CopyAfterSha256 { get; set; } = "";
     public NativeDocumentHeader? NativeDocument { get; set; }
     public double ElapsedMs { get; set; }
+    public double BackgroundPreparationMs { get; set; }
+    public Dictionary<string, double> StageTimingsMs { get; set; } = new();
+    public string InputAuditStatus { get; set; }
+    public int InputAuditThreadId { get; set; }
+    public int DisposeAuditThreadId { get; set; }
     public int ElementCount { get; set; }
     public int SceneElementCount { get; set; }
     public int DrawObjectCount { get; set; }

@@ -4,9 +4,36 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using DwgPreview.AlbeDor.Adapters;
 
 namespace DwgPreview.AlbeDor;
+
+internal static class Program
+{
+    /// <summary>
+    /// Opens the drawing named last on the command line in a preview window. "--runtime DIR" names
+    /// the AlbeDor runtime directory; without it the runtime is looked up beside the program.
+    /// </summary>
+    [STAThread]
+    private static int Main(string[] args)
+    {
+        if (args.Length is not (1 or 3) || args.Length == 3 && args[0] != "--runtime")
+        {
+            Console.Error.WriteLine("usage: DwgPreview.AlbeDor [--runtime DIR] DRAWING");
+            return 2;
+        }
+        Application.EnableVisualStyles();
+        RuntimeBootstrap.Initialize(RuntimeLocation.Resolve(AppContext.BaseDirectory,
+            args.Length == 3 ? args[1] : null, Environment.GetEnvironmentVariable("DWG_PREVIEW_ALBEDOR_DIRECTORY")));
+        using var session = AlbeDorPreviewSession.Load(new PreviewRequest(args[args.Length - 1],
+            Path.Combine(Path.GetTempPath(), "DwgPreview", Guid.NewGuid().ToString("N"))));
+        using var form = new Form { Text = Path.GetFileName(session.SourcePath), Width = 1280, Height = 800 };
+        form.Controls.Add(session.Control);
+        Application.Run(form);
+        return 0;
+    }
+}
 
 internal sealed record DrawingSnapshot(string SourcePath, string Directory, string CopyPath, string Sha256)
 {

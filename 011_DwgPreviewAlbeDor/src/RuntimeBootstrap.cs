@@ -76,9 +76,10 @@ public static class RuntimeBootstrap
                 throw new FileLoadException(
                     $"Loaded {expected.Name} {loaded.GetName().Version} conflicts with the explicit installation {expected.Version}. Restart with the matching build.");
         }
-        // Native AlbeDor dependencies are found through the DLL search directory, and through
-        // PATH for child processes.
-        if (!SetDllDirectory(directory)) throw new Win32Exception();
+        // Native AlbeDor dependencies are found through the DLL search directory (Windows only),
+        // and through PATH for child processes.
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT && !SetDllDirectory(directory))
+            throw new Win32Exception();
         Environment.SetEnvironmentVariable(
             "PATH", directory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         ownerThread = Environment.CurrentManagedThreadId;
@@ -116,8 +117,8 @@ public static class RuntimeBootstrap
         // Skips initialisation if fonts are already registered, so they are not loaded twice.
         if (ThreeJs4Net.FontManager.GetAllFont().Count == 0)
             ThreeJs4Net.FontManager.Initialize();
-        AlbeDor.Core.LcDocument.RegistElementTypes(AlbeDor.Core.BuiltinElementType.All);
-        AlbeDor.Drawing.Actions.Loader.Initilize();
+        global::AlbeDor.Core.LcDocument.RegistElementTypes(global::AlbeDor.Core.BuiltinElementType.All);
+        global::AlbeDor.Drawing.Actions.Loader.Initilize();
         sdkInitialized = true;
     }
 
@@ -127,12 +128,12 @@ public static class RuntimeBootstrap
     {
         // The template is looked up next to the loaded AlbeDor.Core assembly, not in the
         // application directory.
-        var directory = Path.GetDirectoryName(typeof(AlbeDor.Core.LcDocument).Assembly.Location)!;
+        var directory = Path.GetDirectoryName(typeof(global::AlbeDor.Core.LcDocument).Assembly.Location)!;
         var template = Path.Combine(directory, RuntimeLayout.DefaultTemplate);
         if (!File.Exists(template))
             throw new FileNotFoundException("缺少 AlbeDor 默认模板，请使用完整运行包。", template);
         DrawingInput.ValidateNativeJson(template);
-        if (AlbeDor.Core.LoadManager.Load(template, false, false)?.ModelSpace == null)
+        if (global::AlbeDor.Core.LoadManager.Load(template, false, false)?.ModelSpace == null)
             throw new InvalidDataException("AlbeDor 默认模板损坏或不兼容：" + template);
     }
 
@@ -162,7 +163,7 @@ internal static class RuntimeLayout
         "AlbeDor.RenderUtils.dll", "AlbeDor.ImpExpDwg.dll", "AlbeDor.Drawing.Actions.dll",
         "AlbeDor.Drawing.dll", "OpenTK.dll", "OpenTK.WinForms.dll", "ThreeJs4Net.dll",
         "TD_Mgd_24.6_14.dll", "System.Text.Json.dll", "System.Text.Encodings.Web.dll",
-        "System.Diagnostics.DiagnosticSource.dll", "System.IO.Pipelines.dll",
+        "System.IO.Pipelines.dll",
         "System.Threading.Channels.dll", "IndexRange.dll", "Brotli.Core.dll",
         "System.Text.Encoding.CodePages.dll"
     ];

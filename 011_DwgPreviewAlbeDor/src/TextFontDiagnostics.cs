@@ -61,7 +61,7 @@ internal static class TextFontDiagnostics
             {
                 // A style name absent from the document yields null, and both font file fields are
                 // then written as null.
-                var style = document.TextStyles.GetTextStyleByName(text.TextStyleName)?.GetTextStyle(new AlbeDor.MathLib.TextStyle());
+                var style = document.TextStyles.GetTextStyleByName(text.TextStyleName)?.GetTextStyle(new global::AlbeDor.MathLib.TextStyle());
                 var metrics = CadTextMetrics.Create(text, out var metricError);
                 var state = text.GetColorValue();
                 exactLines.Add(new
@@ -80,7 +80,7 @@ internal static class TextFontDiagnostics
                         state,
                         report.Options,
                         default(CadDisplayColor),
-                        overrideBackground: true).ToString("X6"),
+                        ink: true).ToString("X6"),
                     contentHeight = text.Height,
                     widthFactor = text.WidthFactor,
                     fontFileName = style?.FontFileName,

@@ -6,15 +6,11 @@ using System.IO;
 using ACadSharp;
 using ACadSharp.Tables.Collections;
 using CSMath;
-using DwgPreview.AlbeDor.Model;
 using AlbeDor.Drawing.Actions.Action;
 using AlbeDor.Core;
 using AlbeDor.Core.Elements;
 using AlbeDor.Core.Enums;
-using AlbeDor.Core.Layouts;
 using AlbeDor.Drawing.Actions;
-using AlbeDor.Drawing.Actions.Dimensions;
-using AlbeDor.Drawing.Actions.Text;
 using AlbeDor.MathLib;
 using AlbeDor.MathLib.Hatch;
 using ThreeJs4Net;
@@ -115,7 +111,7 @@ namespace DwgPreview.AlbeDor.Adapters
                 case ACE.MText multiline:
                     // The raw rectangle width is recorded by element id so that dimension text
                     // taken from display blocks can be laid out later with the same width.
-                    LcMText mtext=_document.CreateObject<AlbeDorEntities.LcMText>();textLayoutWidths[mtext.Id]=multiline.RectangleWidth;mtext.TextStyleName=TextStyleName(multiline.Style?.Name,issues);mtext.TextStyle=_document.TextStyles[mtext.TextStyleName];mtext.TextHeight=multiline.Height;mtext.LineSpacingFactor=multiline.LineSpacing;mtext.LineSpacingStyle=multiline.LineSpacingStyle==ACE.LineSpacingStyleType.Exact?LineSpacingStyle.Exact:LineSpacingStyle.AtLeast;mtext.Contents=multiline.Value??"";mtext.Mtext=mtext.Contents;mtext.Rotation=multiline.Rotation*180/Math.PI;mtext.Location=new Vector2(multiline.InsertPoint.X,multiline.InsertPoint.Y);mtext.Firstpoint=mtext.Location.Clone();mtext.BoxWidth=multiline.RectangleWidth;mtext.Endpoint=mtext.Firstpoint.Clone().Add(mtext.BoxWidth,0);mtext.TextAlignment=multiline.AttachmentPoint switch{ACE.AttachmentPointType.TopLeft=>Alignment.LeftTop,ACE.AttachmentPointType.TopCenter=>Alignment.CenterTop,ACE.AttachmentPointType.TopRight=>Alignment.RightTop,ACE.AttachmentPointType.MiddleLeft=>Alignment.LeftMiddle,ACE.AttachmentPointType.MiddleCenter=>Alignment.CenterMiddle,ACE.AttachmentPointType.MiddleRight=>Alignment.RightMiddle,ACE.AttachmentPointType.BottomLeft=>Alignment.LeftBottom,ACE.AttachmentPointType.BottomCenter=>Alignment.CenterBottom,ACE.AttachmentPointType.BottomRight=>Alignment.RightBottom,_=>Alignment.LeftTop};
+                    LcMText mtext=_document.CreateObject<AlbeDorEntities.LcMText>();textLayoutWidths[mtext.Id]=multiline.RectangleWidth;mtext.TextStyleName=TextStyleName(multiline.Style?.Name,issues);mtext.TextStyle=_document.TextStyles[mtext.TextStyleName];mtext.TextHeight=multiline.Height;mtext.LineSpacingFactor=multiline.LineSpacing;mtext.LineSpacingStyle=multiline.LineSpacingStyle==ACE.LineSpacingStyleType.Exact?LineSpacingStyle.Exactly:LineSpacingStyle.AtLeast;mtext.Contents=multiline.Value??"";mtext.Mtext=mtext.Contents;mtext.Rotation=multiline.Rotation*180/Math.PI;mtext.Location=new Vector2(multiline.InsertPoint.X,multiline.InsertPoint.Y);mtext.Firstpoint=mtext.Location.Clone();mtext.BoxWidth=multiline.RectangleWidth;mtext.Endpoint=mtext.Firstpoint.Clone().Add(mtext.BoxWidth,0);mtext.TextAlignment=multiline.AttachmentPoint switch{ACE.AttachmentPointType.TopLeft=>Alignment.TopLeft,ACE.AttachmentPointType.TopCenter=>Alignment.TopCenter,ACE.AttachmentPointType.TopRight=>Alignment.TopRight,ACE.AttachmentPointType.MiddleLeft=>Alignment.MiddleLeft,ACE.AttachmentPointType.MiddleCenter=>Alignment.MiddleCenter,ACE.AttachmentPointType.MiddleRight=>Alignment.MiddleRight,ACE.AttachmentPointType.BottomLeft=>Alignment.BottomLeft,ACE.AttachmentPointType.BottomCenter=>Alignment.BottomCenter,ACE.AttachmentPointType.BottomRight=>Alignment.BottomRight,_=>Alignment.TopLeft};
                     mtext.ExplainToFragment();MTextAction.GetCharsWidth(new LcCanvasGlobal(),mtext);var fragments=mtext.MTextLines.SelectMany(line=>line.TextLists).ToArray();double requiredWidth=fragments.Select(f=>f.Width).DefaultIfEmpty(0).Max();
                     // A zero or negative width means the text has no wrap box. The width becomes
                     // the longest line, measured between LineBreak fragments, and is never less
@@ -334,7 +330,7 @@ namespace DwgPreview.AlbeDor.Adapters
         {
             // Issues recorded for a style at import time are copied to every entity that uses it.
             if(string.IsNullOrEmpty(name))return "Standard";if(textStyleIssues.TryGetValue(name,out string[] styleIssues))issues.AddRange(styleIssues);
-            AlbeDor.Core.Text.LcTextStyle style=_document.TextStyles.FirstOrDefault(item=>item.StyleName.Equals(name,StringComparison.OrdinalIgnoreCase));
+            global::AlbeDor.Core.Text.LcTextStyle style=_document.TextStyles.FirstOrDefault(item=>item.StyleName.Equals(name,StringComparison.OrdinalIgnoreCase));
             if(style!=null)return style.StyleName; issues.Add("文字样式缺少定义，回退 Standard：" + name); return "Standard";
         }
     }

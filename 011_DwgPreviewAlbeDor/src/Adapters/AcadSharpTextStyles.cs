@@ -70,7 +70,7 @@ namespace DwgPreview.AlbeDor.Adapters
                     lc.Vertical = style.Flags.HasFlag(StyleFlags.VerticalText);
                     lc.Backward = style.MirrorFlag.HasFlag(TextMirrorFlag.Backward);
                     lc.UpsideDown = style.MirrorFlag.HasFlag(TextMirrorFlag.UpsideDown);
-                    lc.FontStyle = style.TrueType.HasFlag(FontFlags.Bold) ? style.TrueType.HasFlag(FontFlags.Italic) ? FontStyle.BoldItalic : FontStyle.Bold : style.TrueType.HasFlag(FontFlags.Italic) ? FontStyle.Italic : FontStyle.Normal;
+                    lc.FontStyle = style.TrueType.HasFlag(FontFlags.Bold) ? style.TrueType.HasFlag(FontFlags.Italic) ? FontStyle.BoldItalic : FontStyle.Bold : style.TrueType.HasFlag(FontFlags.Italic) ? FontStyle.Italic : FontStyle.Regular;
                 }
                 catch (Exception exception)
                 {

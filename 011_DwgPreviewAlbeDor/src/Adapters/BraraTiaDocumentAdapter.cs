@@ -15,7 +15,7 @@ namespace DwgPreview.AlbeDor.Adapters
         bool SupportsSourceAssociation,
         string EngineDescription);
 
-    internal sealed record CadParseResult(AlbeDor.Core.LcDocument Document, AuditedDrawing Audit);
+    internal sealed record CadParseResult(global::AlbeDor.Core.LcDocument Document, AuditedDrawing Audit);
 
     internal interface BraraTiaDocumentAdapter
     {

@@ -11,11 +11,11 @@ namespace DwgPreview.AlbeDor.Adapters
         public string Name => "CAD Extraction File Loader";
         public CadEngineType EngineType => CadEngineType.CoreConsole;
         public CadAdapterCapabilities Capabilities => new(
-            CanLoad: true,
-            CanRenderDimension: false,
-            CanRenderHatch: false,
-            HasColorPolicy: false,
-            Notes: "Existing dwg-preview.extraction.v1/v2 file -> AlbeDor model on the owning STA");
+            CanParseInProcess: true,
+            SupportsBackgroundThread: false,
+            RequiresExternalHost: false,
+            SupportsSourceAssociation: false,
+            EngineDescription: "Existing dwg-preview.extraction.v1/v2 file -> AlbeDor model on the owning STA");
 
         public bool CanHandle(string filePath)
         {

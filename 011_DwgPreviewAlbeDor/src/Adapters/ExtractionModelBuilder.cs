@@ -72,13 +72,13 @@ namespace DwgPreview.AlbeDor.Adapters
                     mtext.Contents = item.Text; mtext.Mtext = item.Text; mtext.Rotation = (item.Rotation ?? 0) * 180 / Math.PI; mtext.Location = Point(item.Position); mtext.Firstpoint = mtext.Location.Clone();
                     mtext.BoxWidth = item.Width ?? 0; mtext.Endpoint = mtext.Firstpoint.Clone().Add(mtext.BoxWidth, 0);
                     // Attachment values 1–9 are shifted by 6 into the Alignment enum. Anything out
-                    // of range falls back to LL.
-                    mtext.TextAlignment = item.Attachment is >= 1 and <= 9 ? (Alignment)(item.Attachment.Value + 6) : Alignment.LL;
+                    // of range falls back to BottomLeft.
+                    mtext.TextAlignment = item.Attachment is >= 1 and <= 9 ? (Alignment)(item.Attachment.Value + 6) : Alignment.BottomLeft;
                     mtext.ExplainToFragment();
                     if (item.WidthFactor.HasValue) foreach (LcMTextFragment fragment in mtext.MTextLines.SelectMany(line => line.TextLists)) fragment.WidthFactor *= item.WidthFactor.Value;
                     // Character widths must be measured before the box width can be derived from
                     // the fragments.
-                    AlbeDor.Drawing.Actions.Action.MTextAction.GetCharsWidth(new LcCanvasGlobal(), mtext);
+                    global::AlbeDor.Drawing.Actions.Action.MTextAction.GetCharsWidth(new LcCanvasGlobal(), mtext);
                     LcMTextFragment[] fragments = mtext.MTextLines.SelectMany(line => line.TextLists).ToArray();
                     double minimumWidth = fragments.Select(fragment => fragment.Width).DefaultIfEmpty(0).Max();
                     // A zero or missing box width is replaced by the widest line, summing fragment
@@ -103,7 +103,7 @@ namespace DwgPreview.AlbeDor.Adapters
                     foreach (LcMTextLine line in mtext.MTextLines) line.Width = mtext.BoxWidth;
                     // Lines are laid out again only after every line width has been set to the
                     // final box width.
-                    int left = 0, right = 0; AlbeDor.Drawing.Actions.Action.MTextAction.ExplainMTextLines(mtext, ref left, ref right, false); result = mtext; break;
+                    int left = 0, right = 0; global::AlbeDor.Drawing.Actions.Action.MTextAction.ExplainMTextLines(mtext, ref left, ref right, false); result = mtext; break;
                 case "Insert": case "BlockReference": case "Dimension":
                     // Block() must run before blockIssues is read, because it is the only place
                     // that fills the issue entry.

@@ -102,7 +102,7 @@ public partial class PublicLibraryDrawingPreview : UserControl, System.IDisposab
             throw new System.ObjectDisposedException(GetType().FullName);
         }
 
-        var source = new PreviewSource(record.DrawingPath, "AcadSharp", drawingHash: record.DrawingHash);
+        var source = new PreviewSource(record.DrawingPath, "AcadSharp", ExpectedSourceSha256: record.DrawingHash);
         // For example, code "A01" and name "门" give "A01 · 门". A blank part is dropped, and both
         // blank give an empty name.
         _drawingName = string.Join(" · ", new[] { record.Resource.Code, record.Resource.Name }

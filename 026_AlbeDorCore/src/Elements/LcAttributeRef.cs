@@ -11,6 +11,8 @@ namespace AlbeDor.Core.Elements
         public bool Constant { get; set; }
         public bool Verifiable { get; set; }
         public bool Preset { get; set; }
+        public bool IsMTextAttributeDefinition { get; set; }
+        public bool LockPositionInBlock { get; set; }
 
         public LcAttributeRef() : base()
         {
@@ -36,6 +38,8 @@ namespace AlbeDor.Core.Elements
                 Constant = attribute.Constant;
                 Verifiable = attribute.Verifiable;
                 Preset = attribute.Preset;
+                IsMTextAttributeDefinition = attribute.IsMTextAttributeDefinition;
+                LockPositionInBlock = attribute.LockPositionInBlock;
             }
         }
 
