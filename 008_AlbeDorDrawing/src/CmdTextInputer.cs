@@ -32,7 +32,7 @@ namespace AlbeDor.Drawing
         public async Task<InputText> Execute(string prompt)
         {
             option = null;
-            vportRt.CursorType = LcCursorType.Input;
+            vportRt.CursorType = LcCursorType.InputText;
             vportRt.SetStatus(ViewportStatus.CmdTextInInput, false);
             commandCtrl.SetAlternateCommandState(false);
             DrawingEditControl.AddInputTipLabel(prompt);
@@ -51,7 +51,7 @@ namespace AlbeDor.Drawing
             DetachEvents();
             commandCtrl.SetAlternateCommandState(true);
             vportRt.RemoveStatus(ViewportStatus.CmdTextInInput);
-            vportRt.CursorType = LcCursorType.Pointer;
+            vportRt.CursorType = LcCursorType.None;
             if (isCancelled)
             {
                 // Cancel returns null rather than an InputText, so callers must check for null.

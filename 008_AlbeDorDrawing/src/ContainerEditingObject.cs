@@ -69,7 +69,7 @@ namespace AlbeDor.Drawing
                 if (cloneE.Host != null && Target.Elements.Any(e => cloneE.Host == e))
                 {
                     cloneE.Host.Copy(cloneE);
-                    cloneE.Host.DirtyType = DirtyType.Geometry;
+                    cloneE.Host.DirtyType = DirtyType.Change;
                     cloneE.Host.ResetBoundingBox();
                     cloneE.Host.OnPropertyChangedAfter("", null, null);
                 }//新增的对象
@@ -88,7 +88,7 @@ namespace AlbeDor.Drawing
                     }
                 }
             }
-            Target.DirtyType = DirtyType.Geometry;
+            Target.DirtyType = DirtyType.Change;
             Target.ResetBoundingBox();
             // Grips still point at the clones, so they are cleared before listeners react to the
             // change.

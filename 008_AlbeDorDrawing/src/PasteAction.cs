@@ -115,7 +115,7 @@ namespace AlbeDor.Drawing
             {
                 foreach (var element in set.Elements)
                 {
-                    element.DirtyType = DirtyType.New;
+                    element.DirtyType = DirtyType.Add;
                 }
             }
         }

@@ -116,7 +116,7 @@ namespace AlbeDor.Drawing
             SnapElement = null;
             PressKey = null;  //键盘响应
 
-            vportRt.CursorType = LcCursorType.PlusSign;
+            vportRt.CursorType = LcCursorType.InputPoint;
 
             commandCtrl.SetAlternateCommandState(false);
             Reset();
@@ -144,7 +144,7 @@ namespace AlbeDor.Drawing
                 inputp = PrePoints.Last().Clone();
             }
             commandCtrl.SetAlternateCommandState(true);
-            vportRt.CursorType = LcCursorType.Arrow;
+            vportRt.CursorType = LcCursorType.None;
             if (isCancelled)
                 return new InputResult() { IsCancelled = true };
 

@@ -274,8 +274,8 @@ namespace AlbeDor.Drawing
             base.Active();
             // The real reference is hidden while it is being edited, so only the editing copies
             // render. The model space is set as the deactivated set.
-            Target.RtStatus = ElementStatus.BeEditing;
-            Target.DirtyType = DirtyType.Render;
+            Target.RtStatus = ElementStatus.RefEditingSelected;
+            Target.DirtyType = DirtyType.UpdateRenderData;
             Target.Renderable = false;
             VportRt.DeactiveElementSet = Document.ModelSpace;
         }
@@ -284,7 +284,7 @@ namespace AlbeDor.Drawing
             // Renderable is restored before base.Deactive so the reference reappears when the
             // session ends.
             Target.Renderable = true;
-            Target.DirtyType = DirtyType.Render;
+            Target.DirtyType = DirtyType.UpdateRenderData;
             base.Deactive();
             VportRt.DeactiveElementSet = null;
         }

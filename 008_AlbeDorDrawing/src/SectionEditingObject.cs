@@ -142,7 +142,7 @@ namespace AlbeDor.Drawing
             Target.Elements.Clear();
             Target.InsertElements( outElements);
             Profile?.CheckLoops(out _);
-            Target.DirtyType = DirtyType.Render;
+            Target.DirtyType = DirtyType.Change;
             Target.ResetBoundingBox();
             //属性变化后处理
             Target.OnPropertyChangedAfter("Elements", orig, outElements);

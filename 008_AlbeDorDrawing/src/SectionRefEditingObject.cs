@@ -136,8 +136,8 @@ namespace AlbeDor.Drawing
             base.Active();
             // The reference is hidden while editing and the model space is set as the inactive
             // set, so only the editable loops are shown live.
-            Target.RtStatus = ElementStatus.RemoveElementSet;
-            Target.DirtyType = DirtyType.Geometry;
+            Target.RtStatus = ElementStatus.RefEditingSelected;
+            Target.DirtyType = DirtyType.Change;
             Target.Renderable = false;
             VportRt.DeactiveElementSet = Document.ModelSpace;
         }
@@ -147,7 +147,7 @@ namespace AlbeDor.Drawing
             // Restores rendering and marks the geometry dirty so the reference redraws with the
             // edited profile.
             Target.Renderable = true;
-            Target.DirtyType = DirtyType.Geometry;
+            Target.DirtyType = DirtyType.Change;
             base.Deactive();
             VportRt.DeactiveElementSet = null;
         }
@@ -207,7 +207,7 @@ namespace AlbeDor.Drawing
             Target.Profile?.CheckLoops(out var msg);
             //变更脏位
 
-            Target.DirtyType = DirtyType.Geometry;
+            Target.DirtyType = DirtyType.Change;
             Target.ResetBoundingBox();
 
             Target.OnPropertyChangedAfter("Elements", oldEles, newEles);

@@ -143,7 +143,7 @@ namespace AlbeDor.Drawing
             vportRt.CommandCenter.InAction = false;
             this.RemoveStatus(ViewportStatus.InAction);
             commandCtrl.Prompt(string.Empty);
-            vportRt.CursorType = LcCursorType.Arrow;
+            vportRt.CursorType = LcCursorType.None;
             // Transform-drawer actions also drop the selection and its grips when they end.
             if (this is ITransformDrawer)
             {

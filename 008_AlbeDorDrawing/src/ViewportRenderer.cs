@@ -308,11 +308,11 @@ namespace AlbeDor.Drawing
                 }
                 else
                 {
-                    //嵌套livexref
+                    //嵌套的图纸外部参照
                     foreach (var xref in xrefManager)
                     {
-                        if (xref.xrefStatus == XrefStatus.Loaded &&
-                            (xref.xrefType == XrefType.LiveXref || xref.xrefType == XrefType.OverlayXref))//overlay注册回调是为了排序的时候使用
+                        if (xref.xrefStatus == XrefStatus.Resolved &&
+                            (xref.xrefType == XrefType.MainFile || xref.xrefType == XrefType.DwgFile))//overlay注册回调是为了排序的时候使用
                         {
                             if (xref.XrefDoc != null && xref.XrefDoc.Blocks != null)
                             {
@@ -415,9 +415,9 @@ namespace AlbeDor.Drawing
                                     dirtyElementCount++;
                                     if (vportRt.DeactiveElementSet == eleSpace)
                                     {
-                                        element.RtStatus = ElementStatus.Deactived;
+                                        element.RtStatus = ElementStatus.Disabled;
                                     }
-                                    else element.RtStatus = ElementStatus.Actived;
+                                    else element.RtStatus = ElementStatus.Normal;
                                     if (element.GetVisible() && element.Renderable)
                                     {
                                         var drawAction = element.RtAction as ElementAction;

@@ -239,7 +239,7 @@ namespace AlbeDor.Drawing
         /// </summary>
         private void ElementSpace_PropertyChangedAfter(object sender, PropertyChangedEventArgs e)
         {
-            e.Object.DirtyType = DirtyType.Render;
+            e.Object.DirtyType = DirtyType.UpdateRenderData;
             LcElement ele = e.Object as LcElement;
             if (ele != null)
             {
@@ -2192,7 +2192,7 @@ namespace AlbeDor.Drawing
         internal void CancelAll()
         {
             CancelCurrentAction();
-            CursorType = LcCursorType.Arrow;
+            CursorType = LcCursorType.None;
             CursorAddon = CursorAddonType.None;
             SnapRt = null;
             //如果取消时有元素处于prepareSelected状态，将其回复为正常状态
@@ -2222,14 +2222,14 @@ namespace AlbeDor.Drawing
             rectSelFisrt = PointerPressedWorldPostion;
 
             SetStatus(ViewportStatus.RectSelect, false);
-            CursorType = LcCursorType.Cross;
+            CursorType = LcCursorType.SelectElement;
         }
 
         public void EndRectSelect()
         {
             rectSelSec = PointerPressedWorldPostion;
             RemoveStatus(ViewportStatus.RectSelect);
-            CursorType = LcCursorType.Arrow;
+            CursorType = LcCursorType.None;
             RectSelects(rectSelFisrt, rectSelSec);
         }
 

@@ -101,7 +101,8 @@ namespace AlbeDor.Runtime
 
                             // A method flagged for both Drawing and Model is registered twice,
                             // once per list, so a combined Usage sees it twice in Commands.
-                            if (usage.HasFlag(CommandUsage.Drawing))
+                            if (usage.HasFlag(CommandUsage.Drawing)
+                                || (usage & (CommandUsage.Command | CommandUsage.Element | CommandUsage.Internal)) != 0)
                             {
                                 RegisterCommand(asm, type, method, mattr, CommandUsage.Drawing);
                             }

@@ -18,6 +18,16 @@ namespace AlbeDor.Runtime
         [Description("二维绘图")]
         Drawing,
         [Description("三维模型")]
-        Model
+        Model,
+        /// <summary>
+        /// Command, Element and Internal commands all run on the 2D drawing editor (their actions
+        /// take it as DrawingEditRuntime), so they are registered with the Drawing commands.
+        /// </summary>
+        [Description("命令")]
+        Command = 4,
+        [Description("图元")]
+        Element = 8,
+        [Description("内部")]
+        Internal = 16
     }
 }

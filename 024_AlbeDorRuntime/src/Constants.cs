@@ -12,6 +12,12 @@ namespace AlbeDor.Runtime
         /// </summary>
         public const string DefaultDrawingName = "图纸{0}.ldwg";
 
+        /// <summary>Names of the steps of a create method, as the actions name them ("Step0", ...).</summary>
+        public const string CreateStep0 = "Step0";
+        public const string CreateStep1 = "Step1";
+        public const string CreateStep2 = "Step2";
+        public const string CreateStep3 = "Step3";
+
         /// <summary>
         /// Read through on every access, so preference changes apply without restarting.
         /// </summary>

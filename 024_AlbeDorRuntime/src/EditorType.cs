@@ -14,6 +14,10 @@ namespace AlbeDor.Runtime
         Paper = 2,
         Model3d = 3,
         Component = 4,
-        View3d = 5
+        View3d = 5,
+        /// <summary>The solid (topology) 3D editor.</summary>
+        TopoSolid3d = 6,
+        /// <summary>An editor hosted in a UI control.</summary>
+        UiControl = 7
     }
 }

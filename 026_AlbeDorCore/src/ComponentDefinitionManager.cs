@@ -388,5 +388,50 @@ namespace AlbeDor.Core
         {
             return _definitions.Values.ToList();
         }
+
+        /// <summary>
+        /// Definitions whose instances in the open document must be pointed at a newly read copy;
+        /// the insert-component action rebinds them and then clears the list.
+        /// </summary>
+        public static HashSet<LcComponentDefinition> NeedRefLcComponentDefinitions { get; } = new HashSet<LcComponentDefinition>();
+
+        /// <summary>The loaded definitions of one major (discipline code).</summary>
+        public static IEnumerable<LcComponentDefinition> GetByMajor(string major)
+        {
+            return _definitions.Values.Where(d => d.Major == major).ToList();
+        }
+
+        /// <summary>
+        /// Writes the definitions as a library zip (*.lclib, one *.lcpt per definition) that
+        /// LoadLibraryZip reads back; a null path writes the built-in library under the
+        /// component library root.
+        /// </summary>
+        public static void SaveBuiltinDefs(List<LcComponentDefinition> defs, string zipPath)
+        {
+            zipPath = zipPath ?? Path.Combine(GetComLibRootPath(), BuiltinLibraryName + ".lclib");
+            Directory.CreateDirectory(Path.GetDirectoryName(zipPath));
+            using (var zip = new ZipArchive(File.Create(zipPath), ZipArchiveMode.Create))
+            {
+                foreach (var def in defs)
+                {
+                    var entry = zip.CreateEntry(def.Uuid + ComponentFileExtension);
+                    using (var stream = entry.Open())
+                    using (var writer = new Utf8JsonWriter(stream))
+                    {
+                        writer.WriteStartObject();
+                        writer.WriteString("SerializationVersion", "1.0");
+                        foreach (var kv in def.ToDictionary())
+                        {
+                            if (kv.Key == "SerializationVersion")
+                                continue;
+                            writer.WritePropertyObject(kv.Key, kv.Value, null);
+                        }
+                        writer.WriteEndObject();
+                    }
+                }
+            }
+        }
+
+        private const string BuiltinLibraryName = "Builtin";
     }
 }

@@ -15,6 +15,20 @@ namespace AlbeDor.Core
     }
 
     //备注：以前是Symbol或Group, 现在为Component
+    /// <summary>Named parameter lookups on a component instance's Properties.</summary>
+    public static class ComponentInstanceExt
+    {
+        public static bool HasProperty(this IComponentInstance instance, string name)
+        {
+            return instance.Properties?.Definition != null && instance.Properties.Definition.Contains(name);
+        }
+
+        public static object GetProperty(this IComponentInstance instance, string name)
+        {
+            return instance.Properties?[name];
+        }
+    }
+
     public interface IComponentInstance : IElement3d, ISolidMaterialObj
     {
         string Major { get; set; }

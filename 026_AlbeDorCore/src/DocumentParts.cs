@@ -80,6 +80,9 @@ namespace AlbeDor.Core
     {
         public string Name { get; set; }
 
+        /// <summary>The layout's paper viewports; the drawing editor opens the layout on the first.</summary>
+        public List<LcPViewport> PViewports { get; } = new List<LcPViewport>();
+
         public LcLayoutSpace()
         {
             Elements = new ElementCollection();

@@ -13,6 +13,10 @@ namespace AlbeDor.Core
         Selected = 4,
         InputSelected = 8,
         RefEditingSelected = 16,
-        Hovered = 32
+        Hovered = 32,
+        /// <summary>Not drawn (hidden while another copy stands in for it).</summary>
+        Hidden = 64,
+        /// <summary>Taken out of the drawing.</summary>
+        Deleted = 128
     }
 }

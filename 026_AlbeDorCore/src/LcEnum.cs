@@ -280,6 +280,8 @@ namespace AlbeDor.Core
         RFloor = 0,
         Floor = 1,
         BFloor = 2,
+        /// <summary>The site (场地) level.</summary>
+        Site = 3,
     }
 
     /// <summary>

@@ -85,6 +85,46 @@ namespace AlbeDor.Core
             return IsPolygonIntersectLine(polygon, xline.StartPoint, xline.Direction, double.NegativeInfinity, double.PositiveInfinity);
         }
 
+        /// <summary>Where the ray enters and leaves the box (its start point when it starts inside); empty when it misses.</summary>
+        public static List<Vector2> IntersectRayBox(LcRay ray, Box2 box)
+        {
+            return ClipLineToBox(ray.StartPoint, ray.Direction, 0, double.PositiveInfinity, box);
+        }
+
+        /// <summary>The two points where the infinite construction line crosses the box edges; empty when it misses.</summary>
+        public static List<Vector2> IntersectXLineBox(LcXLine xline, Box2 box)
+        {
+            return ClipLineToBox(xline.StartPoint, xline.Direction, double.NegativeInfinity, double.PositiveInfinity, box);
+        }
+
+        /// <summary>Clips origin + t·dir, t in [tMin, tMax], to the box and returns the two end points of the part inside.</summary>
+        private static List<Vector2> ClipLineToBox(Vector2 origin, Vector2 dir, double tMin, double tMax, Box2 box)
+        {
+            var result = new List<Vector2>();
+            double[] o = { origin.X, origin.Y }, d = { dir.X, dir.Y };
+            double[] min = { box.Min.X, box.Min.Y }, max = { box.Max.X, box.Max.Y };
+            for (int axis = 0; axis < 2; axis++)
+            {
+                if (Math.Abs(d[axis]) < 1e-12)
+                {
+                    if (o[axis] < min[axis] || o[axis] > max[axis])
+                        return result;
+                    continue;
+                }
+                double t1 = (min[axis] - o[axis]) / d[axis];
+                double t2 = (max[axis] - o[axis]) / d[axis];
+                tMin = Math.Max(tMin, Math.Min(t1, t2));
+                tMax = Math.Min(tMax, Math.Max(t1, t2));
+                if (tMin > tMax)
+                    return result;
+            }
+            if (double.IsInfinity(tMin) || double.IsInfinity(tMax))
+                return result;
+            result.Add(new Vector2(origin.X + dir.X * tMin, origin.Y + dir.Y * tMin));
+            result.Add(new Vector2(origin.X + dir.X * tMax, origin.Y + dir.Y * tMax));
+            return result;
+        }
+
         /// <summary>
         /// Tests the line origin + t·dir, t in [tMin, tMax], against the polygon: an origin inside
         /// counts, as does any crossing of an edge.

@@ -100,4 +100,24 @@ namespace AlbeDor.Core
             Trace.TraceError($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {Where}: {Message} ({OtherRemark}) {InnerException}");
         }
     }
+
+    /// <summary>
+    /// A plain event ("punch") recorded to the trace log: a title and a description, no error.
+    /// </summary>
+    public class PunchRecordGeneral
+    {
+        public string Title { get; }
+        public string Description { get; }
+
+        public PunchRecordGeneral(string title, string description)
+        {
+            Title = title;
+            Description = description;
+        }
+
+        public void RecordPunch()
+        {
+            Trace.TraceInformation($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {Title}: {Description}");
+        }
+    }
 }

@@ -2101,7 +2101,7 @@ namespace AlbeDor.Drawing.Actions
         {
             string path = @"F:\AlbeDor临时文件\组件保存\组件.lclib";
             // Loads the component library from a fixed local path.
-            ComponentDefinitionManager.LoadLibrary(path);
+            ComponentDefinitionManager.LoadLibraryZip(path);
             return CommandResult.Succ();
         }
 

@@ -2159,7 +2159,7 @@ namespace AlbeDor.Drawing.Actions
             // minus start 300° gives -270, which becomes 90.
             if (Angle < 0)
                 Angle = 360 + Angle;
-            if (LcArc.IsAngleTrue(Angle, TotalAngle, 0.0001))
+            if (MathEx.IsEqual(Angle, TotalAngle, 0.0001))
             {
                 arc2D.StartAngle = arc2D.StartAngle * Math.PI / 180f;
                 arc2D.EndAngle = arc2D.EndAngle * Math.PI / 180f;
@@ -2267,7 +2267,7 @@ namespace AlbeDor.Drawing.Actions
                 //若选集合中包含组对象则高亮显示出来
                 LcArc lcArc = (LcArc)element;
                 (lcArc.IsSelected, lcArc.IsSelectChange) = (true, true);
-                lcArc.DirtyType = DirtyType.Graph;
+                lcArc.DirtyType = DirtyType.UpdateRenderData;
             }
             return points.ToArray();
         }
@@ -2298,19 +2298,19 @@ namespace AlbeDor.Drawing.Actions
 
                 if (_gripName == "Start")
                 {
-                    arc.SetProps((PropType.StartpX, pos));
+                    arc.SetProps((LcArc.PN_Start, pos));
                 }
                 if (_gripName == "End")
                 {
-                    arc.SetProps((PropType.EndpX, pos));
+                    arc.SetProps((LcArc.PN_End, pos));
                 }
                 if (_gripName == "Mid")
                 {
-                    arc.SetProps((PropType.MidpX, pos));
+                    arc.SetProps((LcArc.PN_Mid, pos));
                 }
                 if (_gripName == "Center")
                 {
-                    arc.SetProps((PropType.CenterX, pos));
+                    arc.SetProps((LcArc.PN_Center, pos));
                 }
             }
         }
@@ -3428,60 +3428,60 @@ namespace AlbeDor.Drawing.Actions
                     Setter=(ele, value) =>{
                         LcArc arc = (ele as LcArc);
                         var pos = new Vector2(Convert.ToDouble(value), arc.Startp.Y);
-                        arc.SetProps((PropType.StartpX, pos));
+                        arc.SetProps((LcArc.PN_Start, pos));
                     } },
                 new PropertyObserver(){Name="StartpY",DisplayName="起点 Y 坐标",Getter=ele =>Math.Round((ele as LcArc).Startp.Y,4),
                     Setter=(ele, value) =>{
                         LcArc arc = (ele as LcArc);
                         double val1 = Convert.ToDouble(value);
                         var pos = new Vector2(arc.Startp.X, val1);
-                        // Both the X and Y setters use the StartpX key with a full point, so
+                        // Both the X and Y setters use the PN_Start key with a full point, so
                         // SetProps receives the whole new position.
-                        arc.SetProps((PropType.StartpX, pos));
+                        arc.SetProps((LcArc.PN_Start, pos));
                     } },
                new PropertyObserver(){Name="CenterX",DisplayName="圆心 X 坐标",Getter=ele =>Math.Round((ele as LcArc).Center.X,4),
                     Setter=(ele, value) =>{
                         LcArc arc = (ele as LcArc);
                         var pos = new Vector2(Convert.ToDouble(value), arc.Center.Y);
-                        arc.SetProps((PropType.CenterX, pos));
+                        arc.SetProps((LcArc.PN_Center, pos));
                     } },
                 new PropertyObserver(){Name="CenterY",DisplayName="圆心 Y 坐标",Getter=ele =>Math.Round((ele as LcArc).Center.Y,4),
                     Setter=(ele, value) =>{
                         LcArc arc = (ele as LcArc);
                         double val1 = Convert.ToDouble(value);
                         var pos = new Vector2(arc.Center.X, val1);
-                        arc.SetProps((PropType.CenterX, pos));
+                        arc.SetProps((LcArc.PN_Center, pos));
                     } },
                  new PropertyObserver(){Name="EndpX",DisplayName="端点 X 坐标",Getter=ele =>Math.Round((ele as LcArc).Endp.X,4),
                     Setter=(ele, value) =>{
                         LcArc arc = (ele as LcArc);
                         var pos = new Vector2(Convert.ToDouble(value), arc.Endp.Y);
-                        arc.SetProps((PropType.EndpX, pos));
+                        arc.SetProps((LcArc.PN_End, pos));
                     } },
                 new PropertyObserver(){Name="EndpY",DisplayName="端点 Y 坐标",Getter=ele =>Math.Round((ele as LcArc).Endp.Y,4),
                     Setter=(ele, value) =>{
                         LcArc arc = (ele as LcArc);
                         double val1 = Convert.ToDouble(value);
                         var pos = new Vector2(arc.Endp.X, val1);
-                        arc.SetProps((PropType.EndpX, pos));
+                        arc.SetProps((LcArc.PN_End, pos));
                     } },
                               new PropertyObserver(){Name="Radius",DisplayName="半径",Getter=ele =>Math.Round((ele as LcArc).Radius,4),
                     Setter=(ele, value) =>{
                         LcArc arc = (ele as LcArc);
                       double val1 = Convert.ToDouble(value);
-                        arc.SetProps((PropType.Radius, val1));
+                        arc.SetProps((LcArc.PN_Radius, val1));
                     } },
                        new PropertyObserver(){Name="StartAngle",DisplayName="起点角度",Getter=ele =>Math.Round((ele as LcArc).StartAngle*180/Math.PI),
                     Setter=(ele, value) =>{
                         LcArc arc = (ele as LcArc);
                         double val1 = Convert.ToDouble(value);
-                        arc.SetProps((PropType.StartAngle, val1));
+                        arc.SetProps((LcArc.PN_StartAngle, val1 * Math.PI / 180));
                     } },
                            new PropertyObserver(){Name="EndAngle",DisplayName="端点角度",Getter=ele =>Math.Round((ele as LcArc).EndAngle*180/Math.PI),
                     Setter=(ele, value) =>{
                         LcArc arc = (ele as LcArc);
                         double val1 = Convert.ToDouble(value);
-                        arc.SetProps((PropType.EndAngle, val1));
+                        arc.SetProps((LcArc.PN_EndAngle, val1 * Math.PI / 180));
                     } },
                 new PropertyObserver(){Name="SumAngle",DisplayName="总角度",Getter=ele =>{
                     double startAngle=(ele as LcArc).StartAngle*180/Math.PI;

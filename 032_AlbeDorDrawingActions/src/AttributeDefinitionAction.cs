@@ -95,7 +95,7 @@ namespace AlbeDor.Drawing.Actions
                         {
                             // Marking the geometry dirty makes the reference rebuild with the
                             // values accepted in the dialog.
-                            lcBlockRef.DirtyType = DirtyType.Geometry;
+                            lcBlockRef.DirtyType = DirtyType.Change;
                         }
                     }
             this.EndAction();

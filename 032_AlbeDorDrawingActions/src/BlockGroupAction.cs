@@ -44,7 +44,7 @@ namespace AlbeDor.Drawing.Actions
                 .Where(e => e is LcBlockRef)
                 .ToList();
 
-            var updateSetting = UpdateSettings.Default;
+            var updateSetting = UpdateSettings.OverrideProps;
            
             // The selection was copied to a list first, so removing and inserting elements here
             // does not disturb the enumeration.

@@ -141,7 +141,7 @@ namespace AlbeDor.Drawing.Actions
                             });
                         }
                         // Polar-rotation parameter: single rotation grip at (GripLocalX, GripLocalY).
-                        else if (dynParam.Kind == LcDynamicParameterKind.PolarRotation)
+                        else if (dynParam.Kind == LcDynamicParameterKind.Rotation)
                         {
                             var rotPos = blockRef.Matrix.MultiplyPoint(
                                 new Vector2(dynParam.GripLocalX, dynParam.GripLocalY));
@@ -310,7 +310,7 @@ namespace AlbeDor.Drawing.Actions
                 // into account.
                 var translate = position - container.InsertPoint;
                 element.Translate(translate);
-                container.DirtyType = DirtyType.Geometry;
+                container.DirtyType = DirtyType.Change;
             }
 
             // Reset dynamic drag-session state only after the end callback has completed

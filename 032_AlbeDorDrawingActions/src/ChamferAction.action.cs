@@ -518,7 +518,7 @@ namespace AlbeDor.Drawing.Actions
                                     }
                                 }
                             }
-                            nextLcElement.DirtyType = DirtyType.Grip;
+                            nextLcElement.DirtyType = DirtyType.Change;
                             nextLcElement.ResetBoundingBox();
                         }
                         else if (nextLcElement is DirectComponent selectedSec)
@@ -669,7 +669,7 @@ namespace AlbeDor.Drawing.Actions
                             // The merged path replaces the first polyline's curves, and the second
                             // element is taken out of the drawing.
                             selectedPolyLine.Curve2ds = list.ToLcListCurve();
-                            selectedPolyLine.DirtyType = DirtyType.Grip;
+                            selectedPolyLine.DirtyType = DirtyType.Change;
                             selectedElement.ResetBoundingBox();
                             vportRt.ActiveElementSet.RemoveElement(nextLcElement);
                         }
@@ -725,7 +725,7 @@ namespace AlbeDor.Drawing.Actions
                             }
 
                             nextPolyLine2.Curve2ds = list.ToLcListCurve();
-                            nextLcElement.DirtyType = DirtyType.Grip;
+                            nextLcElement.DirtyType = DirtyType.Change;
                             nextLcElement.ResetBoundingBox();
                             vportRt.ActiveElementSet.RemoveElement(selectedElement);
                         }
@@ -740,7 +740,7 @@ namespace AlbeDor.Drawing.Actions
                                 && TryMergeDirectPolyline(selectedSec, nextSec0, line1, line2, arc, flag, out var mergedPolyline))
                             {
                                 selectedSec.BaseCurve = mergedPolyline;
-                                selectedSec.DirtyType = DirtyType.Grip;
+                                selectedSec.DirtyType = DirtyType.Change;
                                 selectedElement.ResetBoundingBox();
                                 vportRt.ActiveElementSet.RemoveElement(nextLcElement);
                                 RefreshDirectComponentAfterChamfer(selectedSec);
@@ -793,7 +793,7 @@ namespace AlbeDor.Drawing.Actions
             commandCtrl.Prompt(string.Empty);
             vportRt.CancelCurrentAction();
             vportRt.CurrentAction = null;
-            vportRt.CursorType = LcCursorType.SelectBox;
+            vportRt.CursorType = LcCursorType.SelectElement;
             vportRt.CursorAddon = CursorAddonType.None;
             vportRt.CommandCenter.InAction = false;
 
@@ -839,7 +839,7 @@ namespace AlbeDor.Drawing.Actions
             if (component?.BaseCurve is Line2d lineBase)
             {
                 component.BaseCurve = CreateLineByDirection(lineBase, newLine);
-                component.DirtyType = DirtyType.Grip;
+                component.DirtyType = DirtyType.Change;
                 component.ResetCache();
                 return true;
             }
@@ -856,7 +856,7 @@ namespace AlbeDor.Drawing.Actions
                 {
                     polyline.Curve2ds[curveIndex] = CreateLineByDirection(segmentLine, newLine);
                     component.BaseCurve = polyline;
-                    component.DirtyType = DirtyType.Grip;
+                    component.DirtyType = DirtyType.Change;
                     component.ResetCache();
                     return true;
                 }

@@ -1480,7 +1480,7 @@ namespace AlbeDor.Drawing.Actions
                 LcCircle c = (LcCircle)element;
                 c.IsSelected = true;
                 c.IsSelectChange = true;
-                c.DirtyType =  DirtyType.Graphic;
+                c.DirtyType =  DirtyType.UpdateRenderData;
             }
             return grips.ToArray();
         }

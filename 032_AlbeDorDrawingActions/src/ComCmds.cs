@@ -19,7 +19,7 @@ namespace AlbeDor.Drawing.Actions
             var activeSpace = drawingEditRuntime.ActiveViewportRt.ActiveElementSet;
             var docRt = drawingEditRuntime.DocRt;
             // The 3D editor is optional. Without one the command still reports success.
-            var lc3d = docRt.DocEditors.FirstOrDefault(d => d.EditorType == EditorType.Runtime3D) as IDocument3dEditor;
+            var lc3d = docRt.DocEditors.FirstOrDefault(d => d.EditorType == EditorType.Model3d) as IDocument3dEditor;
             // When several components are selected, the one selected last in the active space is
             // used.
             var com = docRt.Action.SelectedElements

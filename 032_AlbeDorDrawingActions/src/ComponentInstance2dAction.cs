@@ -548,7 +548,7 @@ namespace AlbeDor.Drawing.Actions
             var propObservers = base.GetPropertyObservers();
             propObservers.Add(new PropertyObserver()
             {
-                Name = nameof(LcComponentInstance.Bottom),
+                Name = "Bottom",
                 DisplayName = "底高度",
                 CategoryName = "Geometry",
                 CategoryDisplayName = "几何图形",
@@ -567,11 +567,11 @@ namespace AlbeDor.Drawing.Actions
                         rtBim.Position = rtBim.Position.Clone().SetZ(newBottom);
                         return;
                     }
-                    (com as LcElement).OnPropertyChangedBefore(nameof(LcComponentInstance.Bottom), com.Transform3d.Position.Z, newBottom);
+                    (com as LcElement).OnPropertyChangedBefore("Bottom", com.Transform3d.Position.Z, newBottom);
                     LcElement ele1 = com as LcElement;
                     com.Transform3d.Position.Z = newBottom;
                     com.ResetCache();
-                    ele1.OnPropertyChangedAfter(nameof(LcComponentInstance.Bottom), com.Transform3d.Position.Z, newBottom);
+                    ele1.OnPropertyChangedAfter("Bottom", com.Transform3d.Position.Z, newBottom);
                 }
             });
             // Tilt, scale, text, angle and shape/solid choices are not offered for direct
@@ -586,7 +586,7 @@ namespace AlbeDor.Drawing.Actions
                         DisplayName = "水平倾角",
                         CategoryName = "Geometry",
                         CategoryDisplayName = "几何图形",
-                        PropType = PropertyType.TextAndButton,
+                        PropType = PropertyType.Double,
                         Getter = ele =>
                         {
                             return (ele as LcComponentInstance).XAngle;
@@ -607,7 +607,7 @@ namespace AlbeDor.Drawing.Actions
                         DisplayName = "X比例",
                         CategoryName = "Geometry",
                         CategoryDisplayName = "几何图形",
-                        PropType = PropertyType.TextAndButton,
+                        PropType = PropertyType.Double,
                         Getter = ele =>
                         {
                             return (ele as LcComponentInstance).XScale;
@@ -627,7 +627,7 @@ namespace AlbeDor.Drawing.Actions
                         DisplayName = "Y比例",
                         CategoryName = "Geometry",
                         CategoryDisplayName = "几何图形",
-                        PropType = PropertyType.TextAndButton,
+                        PropType = PropertyType.Double,
                         Getter = ele =>
                         {
                             return (ele as LcComponentInstance).YScale;
@@ -647,7 +647,7 @@ namespace AlbeDor.Drawing.Actions
                         DisplayName = "文字",
                         CategoryName = "Geometry",
                         CategoryDisplayName = "几何图形",
-                        PropType = PropertyType.Text,
+                        PropType = PropertyType.String,
                         Getter = ele =>
                         {
                             return (ele as LcComponentInstance).TextContent;
@@ -667,7 +667,7 @@ namespace AlbeDor.Drawing.Actions
                         DisplayName = "二维斜角",
                         CategoryName = "Geometry",
                         CategoryDisplayName = "几何图形",
-                        PropType = PropertyType.TextAndButton,
+                        PropType = PropertyType.Double,
                         Getter = ele =>
                         {
                             return (ele as LcComponentInstance).RotationAngle_2d;
@@ -687,7 +687,7 @@ namespace AlbeDor.Drawing.Actions
                         DisplayName = "三维斜角",
                         CategoryName = "Geometry",
                         CategoryDisplayName = "几何图形",
-                        PropType = PropertyType.TextAndButton,
+                        PropType = PropertyType.Double,
                         Getter = ele =>
                         {
                             return (ele as LcComponentInstance).RotationAngle_3d;
@@ -710,7 +710,7 @@ namespace AlbeDor.Drawing.Actions
                         DisplayName = "二维表达",
                         CategoryName = "ComponentProvider",
                         CategoryDisplayName = "构件图形",
-                        PropType = PropertyType.SelectList,
+                        PropType = PropertyType.Array,
                         Source = ele =>
                         {
                             return ((ele as LcComponentInstance).Definition).Shape2dProviders.Select(s => s.Name).ToList();
@@ -738,7 +738,7 @@ namespace AlbeDor.Drawing.Actions
                         DisplayName = "三维表达",
                         CategoryName = "ComponentProvider",
                         CategoryDisplayName = "构件图形",
-                        PropType = PropertyType.SelectList,
+                        PropType = PropertyType.Array,
                         Source = ele =>
                         {
                             return ((ele as LcComponentInstance).Definition).Solid3dProviders.Select(s => s.Name).ToList();
@@ -768,7 +768,7 @@ namespace AlbeDor.Drawing.Actions
             {
                 new PropertyObserver()
                 {
-                    Name =nameof(LcComponentInstance.ComCategoryName),
+                    Name ="ComCategoryName",
                     DisplayName = "类别",
                     CategoryName = "ComponentBaseProperty",
                     CategoryDisplayName = "构件属性",
@@ -779,7 +779,7 @@ namespace AlbeDor.Drawing.Actions
                 },
                 new PropertyObserver()
                 {
-                    Name =nameof(LcComponentInstance.ComSubCategoryName),
+                    Name ="ComSubCategoryName",
                     DisplayName = "子类别",
                     CategoryName = "ComponentBaseProperty",
                     CategoryDisplayName = "构件属性",
@@ -790,7 +790,7 @@ namespace AlbeDor.Drawing.Actions
                 },
                 new PropertyObserver()
                 {
-                    Name =nameof(LcComponentInstance.ComName),
+                    Name ="ComName",
                     DisplayName = "名称",
                     CategoryName = "ComponentBaseProperty",
                     CategoryDisplayName = "构件属性",
@@ -801,7 +801,7 @@ namespace AlbeDor.Drawing.Actions
                 },
                 new PropertyObserver()
                 {
-                    Name =nameof(LcComponentInstance.ComMajor),
+                    Name ="ComMajor",
                     DisplayName = "专业",
                     CategoryName = "ComponentBaseProperty",
                     CategoryDisplayName = "构件属性",
@@ -817,7 +817,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName = "剖切高度",
                     CategoryName = "ComponentBaseProperty",
                     CategoryDisplayName = "构件属性",
-                    PropType = PropertyType.TextAndButton,
+                    PropType = PropertyType.Double,
                     Getter = ele =>
                     {
                         return (ele as IComponentInstance).CuttingHeight;
@@ -836,7 +836,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName = "视图比例",
                     CategoryName = "ComponentBaseProperty",
                     CategoryDisplayName = "构件属性",
-                    PropType = PropertyType.INT,
+                    PropType = PropertyType.Int,
                     Getter = ele =>
                     {
                         return (ele as IComponentInstance).ViewScale;
@@ -854,7 +854,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName = "缺失二维投影",
                     CategoryName = "ComponentBaseProperty",
                     CategoryDisplayName = "构件属性",
-                    PropType = PropertyType.SelectList,
+                    PropType = PropertyType.Array,
                     Source = _ => EnumManager.GetAllDescriptions<ProjectionMode>(),
                     Getter = ele =>
                     {

@@ -398,7 +398,7 @@ namespace AlbeDor.Drawing.Actions
             grips.Add(center);
             // The text grip sits a third of the text height from the text location, along
             // TextOffsetDir.
-            var text = new ControlGrip { Element = a, Name = nameof(a.TextPoint), Position = a.DimText.Location + a.TextOffsetDir * a.DimText.Height / 3 };
+            var text = new ControlGrip { Element = a, Name = "TextPoint", Position = a.DimText.Location + a.TextOffsetDir * a.DimText.Height / 3 };
             grips.Add(text);
             return grips.ToArray();
         }
@@ -447,7 +447,7 @@ namespace AlbeDor.Drawing.Actions
             {
                 a.SetProps(new[] { (10344, (object)DimArcGridPosition) });
             }
-            if (DimArcGridName == nameof(a.TextPoint))
+            if (DimArcGridName == "TextPoint")
             {
                 // Marks the text as user-placed before the change is applied.
                 a.IsTextPositionChange = true;
@@ -509,7 +509,7 @@ namespace AlbeDor.Drawing.Actions
                     var matrix = Matrix3.GetMove(DimArc.CenterPoint, DimArcGridPosition);
                     DimArc.CenterPoint.ApplyMatrix3(matrix);
                 }
-                if (DimArcGridName == nameof(DimArc.TextPoint))
+                if (DimArcGridName == "TextPoint")
                 {
                     canvas.DrawLine(Constants.AuxOrangePaint, DimArc.DimText.Location, DimArcGridPosition);
                     // The text target is shifted by TextOffset × DimScale along TextOffsetDir,
@@ -545,7 +545,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName="箭头1",
                     CategoryName="LineAndArrows",
                     CategoryDisplayName="直线和箭头",
-                    PropType=PropertyType.Enum ,
+                    PropType=PropertyType.Array ,
                     Source=(LcElement ele)=>{
                         // The fixed arrow names stored in ArrowType_Start/End. Draw passes them on
                         // to DrawCADArrow.
@@ -567,7 +567,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName="箭头2",
                     CategoryName="LineAndArrows",
                     CategoryDisplayName="直线和箭头",
-                    PropType=PropertyType.Enum ,
+                    PropType=PropertyType.Array ,
                     Source=(LcElement ele)=>{
                         return new string[] { "实心闭合", "建筑标记" };
                     },
@@ -650,7 +650,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName="尺寸线1",
                     CategoryName="LineAndArrows",
                     CategoryDisplayName="直线和箭头",
-                    PropType=PropertyType.Enum,
+                    PropType=PropertyType.Array,
                     Source=(LcElement ele)=>{
                         return ValueFrom.OpenOrClose;
                     },
@@ -675,7 +675,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName="尺寸线2",
                     CategoryName="LineAndArrows",
                     CategoryDisplayName="直线和箭头",
-                    PropType=PropertyType.Enum,
+                    PropType=PropertyType.Array,
                     Source=(LcElement ele)=>{
                         return ValueFrom.OpenOrClose;
                     },
@@ -698,7 +698,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName="尺寸线颜色",
                     CategoryName="LineAndArrows",
                     CategoryDisplayName="直线和箭头",
-                    PropType=PropertyType.Enum,
+                    PropType=PropertyType.Array,
                     Source=(LcElement ele)=>{
                         return ValueFrom.ColorList.Keys.ToArray();
                     },
@@ -723,7 +723,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName="尺寸线的线型",
                     CategoryName="LineAndArrows",
                     CategoryDisplayName="直线和箭头",
-                    PropType=PropertyType.Enum,
+                    PropType=PropertyType.Array,
                     Source=(LcElement ele)=>{
                         return Linetypes;
                     },
@@ -745,7 +745,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName="尺寸界线1的线型",
                     CategoryName="LineAndArrows",
                     CategoryDisplayName="直线和箭头",
-                    PropType=PropertyType.Enum,
+                    PropType=PropertyType.Array,
                     Source=(LcElement ele)=>{
                         return Linetypes;
                     },
@@ -767,7 +767,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName="尺寸界线2的线型",
                     CategoryName="LineAndArrows",
                     CategoryDisplayName="直线和箭头",
-                    PropType=PropertyType.Enum,
+                    PropType=PropertyType.Array,
                     Source=(LcElement ele)=>{
                         return Linetypes;
                     },
@@ -789,7 +789,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName="尺寸界线1",
                     CategoryName="LineAndArrows",
                     CategoryDisplayName="直线和箭头",
-                    PropType=PropertyType.Enum,
+                    PropType=PropertyType.Array,
                     Source=(LcElement ele)=>{
                         return ValueFrom.OpenOrClose;
                     },
@@ -811,7 +811,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName="尺寸界线2",
                     CategoryName="LineAndArrows",
                     CategoryDisplayName="直线和箭头",
-                    PropType=PropertyType.Enum,
+                    PropType=PropertyType.Array,
                     Source=(LcElement ele)=>{
                         return ValueFrom.OpenOrClose;
                     },
@@ -833,7 +833,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName="尺寸界线颜色",
                     CategoryName="LineAndArrows",
                     CategoryDisplayName="直线和箭头",
-                    PropType=PropertyType.Enum,
+                    PropType=PropertyType.Array,
                     Source=(LcElement ele)=>{
                         return ValueFrom.ColorList.Keys.ToArray();
                     },

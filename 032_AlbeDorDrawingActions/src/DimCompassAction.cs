@@ -331,7 +331,7 @@ namespace AlbeDor.Drawing.Actions
                 new PropertyObserver{
                         Name = "TextStyle",
                         DisplayName="文字样式",CategoryName="Data", CategoryDisplayName="数据",
-                        PropType = PropertyType.ComboBox,
+                        PropType = PropertyType.Array,
                         Source= ele => ele.Document.TextStyles.Select(d=>d.StyleName).ToArray(),
                         Getter = ele => (ele as DimCompass).TextStyle,
                         Setter = (ele, value) => { 
@@ -341,7 +341,7 @@ namespace AlbeDor.Drawing.Actions
                 new PropertyObserver{
                         Name = "TextColor",
                         DisplayName="文字颜色",CategoryName="Data", CategoryDisplayName="数据",
-                        PropType = PropertyType.ComboBox,
+                        PropType = PropertyType.Array,
                         Source= ele => ValueFrom.ColorList.Keys.ToArray(),
                         Getter = ele => ValueFrom.ColorList.FirstOrDefault(c => c.Value == (ele as DimCompass).TextColor).Key,
                         Setter = (ele, value) => { 

@@ -204,13 +204,13 @@ namespace AlbeDor.Drawing.Actions
 			{
 				foreach (var info in markInfoCacheDic[markHashCode])
 				{
-					if (!info.CheckCacheInfoType(ElevationCacheInfoType.Text))
+					if (!info.CheckCacheInfoType(ElevationCacheInfoType.MarkText))
 					{
 						var canvsPoints = info.Points.Select(m => m.Clone()).ToList();
 						canvsPoints.ForEach(p => p.ApplyMatrix3(elevationMarkMoveMat));
 						if (!info.IsHasSolidFill)
 						{
-							if (info.CheckCacheInfoType(ElevationCacheInfoType.ElevationMark))
+							if (info.CheckCacheInfoType(ElevationCacheInfoType.MarkLine))
 							{
 								activedTriangleGrips = ListExt.Clone(canvsPoints);
 							}
@@ -322,7 +322,7 @@ namespace AlbeDor.Drawing.Actions
 			{
 				foreach (var info in markInfoCacheDic[markTextHashCode])
 				{
-					if (info.CheckCacheInfoType(ElevationCacheInfoType.Text))
+					if (info.CheckCacheInfoType(ElevationCacheInfoType.MarkText))
 					{
 						if (!string.IsNullOrEmpty(info.TextContent))
 						{
@@ -376,7 +376,7 @@ namespace AlbeDor.Drawing.Actions
 				var activedMarkGrips = new List<Vector2>();
 				foreach (var info in markInfoCacheDic[markHashCode])
 				{
-					if (!info.CheckCacheInfoType(ElevationCacheInfoType.Text))
+					if (!info.CheckCacheInfoType(ElevationCacheInfoType.MarkText))
 					{
 						pen.Color = info.LcPaintColor;
 						var canvsPoints = info.Points.Select(m => m.Clone()).ToList();
@@ -393,7 +393,7 @@ namespace AlbeDor.Drawing.Actions
 						else
 						{
 							canvas.DrawPointsLine(pen, canvsPoints.ToArray());
-							if (info.CheckCacheInfoType(ElevationCacheInfoType.ElevationMark))
+							if (info.CheckCacheInfoType(ElevationCacheInfoType.MarkLine))
 							{
 								// On a cache hit, a filled mark returns an empty list and
 								// leadLinePoints stays empty. On a miss, the triangle points are
@@ -444,7 +444,7 @@ namespace AlbeDor.Drawing.Actions
 				pen.Color = Color.Green;
 				markinfo.Add(new ElevationCacheInfo(
 					new List<Vector2> { elevationMarkPoints[0].Clone(), elevationMarkPoints[1].Clone(), elevationMarkPoints[2].Clone(), elevationMarkPoints[0].Clone() },
-					pen.Color, ElevationCacheInfoType.ElevationMark, true));
+					pen.Color, ElevationCacheInfoType.MarkLine, true));
 				elevationMarkPoints.ForEach(p => p.ApplyMatrix3(elevationMarkMoveMat));
 				// Setting IsStroke to false stays on this pen after the call. Callers pass in a
 				// new pen or a document pen.
@@ -458,7 +458,7 @@ namespace AlbeDor.Drawing.Actions
 			{
 				pen.Color = new Color(0xf5f5f5);
 				markinfo.Add(new ElevationCacheInfo(elevationMarkPoints.Select(p => p.Clone()).ToList(), pen.Color,
-					ElevationCacheInfoType.ElevationMark));
+					ElevationCacheInfoType.MarkLine));
 				elevationMarkPoints.ForEach(p => p.ApplyMatrix3(elevationMarkMoveMat));
 				canvas.DrawPointsLine(pen, elevationMarkPoints.ToArray());
 			}
@@ -758,7 +758,7 @@ namespace AlbeDor.Drawing.Actions
 					 DisplayName="文字样式",
 					 CategoryName="Text",
 					 CategoryDisplayName="文字",
-					 PropType=PropertyType.Option,
+					 PropType=PropertyType.Array,
 					 Source=ele=> ele.Document.TextStyles.textStylesByName.Keys.ToArray() ,
 					 Getter=ele=>(ele as LcDimElevation).TextStyleName,
 					 Setter=(ele,value)=>(ele as LcDimElevation).TextStyleName=value.ToString()
@@ -768,7 +768,7 @@ namespace AlbeDor.Drawing.Actions
 					 DisplayName="精度",
 					 CategoryName="Text",
 					 CategoryDisplayName="文字",
-					 PropType=PropertyType.Option,
+					 PropType=PropertyType.Array,
 					 Source=ele=> new string[] {"0.00","0.000"},
 					 Getter=ele=>(ele as LcDimElevation).Accuracy,
 					 Setter=(ele,value)=>(ele as LcDimElevation).Accuracy=value.ToString()
@@ -778,7 +778,7 @@ namespace AlbeDor.Drawing.Actions
 					 DisplayName="文字颜色",
 					 CategoryName="Text",
 					 CategoryDisplayName="文字",
-					 PropType=PropertyType.Option,
+					 PropType=PropertyType.Array,
 					 Source=ele=>ValueFrom.ColorList.Keys.ToArray(),
 					 Getter=ele=>ValueFrom.ColorList.FirstOrDefault(c=>c.Value==(ele as LcDimElevation).TextColor).Key,
 					 Setter=(ele,value)=>(ele as LcDimElevation).TextColor=ValueFrom.ColorList[(string)value]
@@ -796,7 +796,7 @@ namespace AlbeDor.Drawing.Actions
 					 DisplayName="基线",
 					 CategoryName="Exterior",
 					 CategoryDisplayName="外观",
-					 PropType=PropertyType.Option,
+					 PropType=PropertyType.Array,
 					 Source=ele=> new string[] {"是","否"},
 					 Getter=ele=>(ele as LcDimElevation).IsHasBaseLine==true?"是":"否",
 					 Setter=(ele,value)=>(ele as LcDimElevation).IsHasBaseLine= value.ToString()=="是"?true:false
@@ -806,7 +806,7 @@ namespace AlbeDor.Drawing.Actions
 					 DisplayName="引线",
 					 CategoryName="Exterior",
 					 CategoryDisplayName="外观",
-					 PropType=PropertyType.Option,
+					 PropType=PropertyType.Array,
 					 Source=ele=> new string[] {"是","否"},
 					 Getter=ele=>(ele as LcDimElevation).IsHasLeandLine==true?"是":"否",
 					 Setter=(ele,value)=>(ele as LcDimElevation).IsHasLeandLine= value.ToString()=="是"?true:false
@@ -816,7 +816,7 @@ namespace AlbeDor.Drawing.Actions
 					 DisplayName="实心填充",
 					 CategoryName="Exterior",
 					 CategoryDisplayName="外观",
-					 PropType=PropertyType.Option,
+					 PropType=PropertyType.Array,
 					 Source=ele=> new string[] {"是","否"},
 					 Getter=ele=>(ele as LcDimElevation).IsHasSolidFill==true?"是":"否",
 					 Setter=(ele,value)=>

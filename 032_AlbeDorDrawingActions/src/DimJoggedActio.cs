@@ -625,7 +625,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName = "箭头",
                     CategoryName = "LineAndArrows",
                     CategoryDisplayName = "直线和箭头",
-                    PropType = PropertyType.Dropdown,
+                    PropType = PropertyType.Array,
                     Source = ele => new[] { "实心闭合", "建筑标记" },
                     Getter = ele => (ele as LcDim).ArrowType_Start,
                     Setter = (ele, value) =>
@@ -658,7 +658,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName = "圆心标记",
                     CategoryName = "LineAndArrows",
                     CategoryDisplayName = "直线和箭头",
-                    PropType = PropertyType.Dropdown,
+                    PropType = PropertyType.Array,
                     Source = ele => (ValueFrom.DimCenterMarkMap.Values).ToArray(),
                     Getter = ele => ValueFrom.DimCenterMarkMap[(ele as LcDim).CenterMarkType],
                     Setter = (ele, value) =>
@@ -702,7 +702,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName = "尺寸线",
                     CategoryName = "LineAndArrows",
                     CategoryDisplayName = "直线和箭头",
-                    PropType = PropertyType.Dropdown,
+                    PropType = PropertyType.Array,
                     Source =ele => ValueFrom.OpenOrClose,
                     Getter = ele => (ele as LcDim).IsHide_Dimension1 ? "关" : "开",
                     Setter = (ele, value) =>
@@ -716,7 +716,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName = "尺寸线颜色",
                     CategoryName = "LineAndArrows",
                     CategoryDisplayName = "直线和箭头",
-                    PropType = PropertyType.Dropdown,
+                    PropType = PropertyType.Array,
                     Source = ele => ValueFrom.ColorList.Keys.ToArray(),
                     Getter = ele => ValueFrom.ColorList.FirstOrDefault(c => c.Value == (ele as LcDim).Color_DimensionLine).Key,
                     Setter = (ele, value) =>
@@ -730,7 +730,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName = "尺寸线的线型",
                     CategoryName = "LineAndArrows",
                     CategoryDisplayName = "直线和箭头",
-                    PropType = PropertyType.Dropdown,
+                    PropType = PropertyType.Array,
                     Source =ele => Linetypes,
                     Getter = ele => (ele as LcDim).LineType_DimensionLine,
                     Setter = (ele, value) =>
@@ -793,7 +793,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName = "尺寸界线",
                     CategoryName = "LineAndArrows",
                     CategoryDisplayName = "直线和箭头",
-                    PropType = PropertyType.Dropdown,
+                    PropType = PropertyType.Array,
                     Source =ele => ValueFrom.OpenOrClose,
                     Getter = ele => (ele as LcDim).IsHide_ExtensionLine1 ? "关" : "开",
                     Setter = (ele, value) =>
@@ -819,7 +819,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName = "尺寸界线颜色",
                     CategoryName = "LineAndArrows",
                     CategoryDisplayName = "直线和箭头",
-                    PropType = PropertyType.Dropdown,
+                    PropType = PropertyType.Array,
                     Source = ele => ValueFrom.ColorList.Keys.ToArray(),
                     Getter = ele => ValueFrom.ColorList.FirstOrDefault(c => c.Value == (ele as LcDim).Color_ExtensionLine).Key,
                     Setter = (ele, value) =>
@@ -845,7 +845,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName = "尺寸界线类型",
                     CategoryName = "LineAndArrows",
                     CategoryDisplayName = "直线和箭头",
-                    PropType = PropertyType.Dropdown,
+                    PropType = PropertyType.Array,
                     Source =ele => Linetypes,
                     Getter = ele => (ele as LcDim).LineType_ExtensionLine1,
                     Setter = (ele, value) =>

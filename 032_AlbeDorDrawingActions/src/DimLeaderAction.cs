@@ -569,7 +569,7 @@ namespace AlbeDor.Drawing.Actions
                 new PropertyObserver()
                 {
                     Name = "TextStyle", DisplayName = "文字样式", CategoryName = "Data", CategoryDisplayName = "数据",
-                    PropType = PropertyType.Combox,
+                    PropType = PropertyType.Array,
                     Source = (LcElement ele) =>
                     {
                         string[] textStyles = ele.Document.TextStyles.Select(d => d.StyleName).ToArray();
@@ -593,7 +593,7 @@ namespace AlbeDor.Drawing.Actions
                 new PropertyObserver()
                 {
                     Name = "TextColor", DisplayName = "文字颜色", CategoryName = "Data", CategoryDisplayName = "数据",
-                    PropType = PropertyType.Combox,
+                    PropType = PropertyType.Array,
                     Source = (LcElement ele) => ValueFrom.ColorList.Keys.ToArray(),
                     Getter = (LcElement ele) => ValueFrom.ColorList.FirstOrDefault(c => c.Value == ((DimLeader)ele).TextColor).Key,
                     Setter = (LcElement ele, object value) => ((DimLeader)ele).TextColor = ValueFrom.ColorList[(string)value]
@@ -613,7 +613,7 @@ namespace AlbeDor.Drawing.Actions
                 new PropertyObserver()
                 {
                     Name = "ArrowStyle", DisplayName = "箭头样式", CategoryName = "Data", CategoryDisplayName = "数据",
-                    PropType = PropertyType.Combox,
+                    PropType = PropertyType.Array,
                     Source = (LcElement ele) => new string[] { "无", "点", "实心闭合", "建筑标记" },
                     Getter = (LcElement ele) => ((DimLeader)ele).ArrowStyle,
                     Setter = (LcElement ele, object value) => ((DimLeader)ele).ArrowStyle = value.ToString()
@@ -633,7 +633,7 @@ namespace AlbeDor.Drawing.Actions
                 new PropertyObserver()
                 {
                     Name = "IsHideLeader", DisplayName = "隐藏引线", CategoryName = "Data", CategoryDisplayName = "数据",
-                    PropType = PropertyType.Check,
+                    PropType = PropertyType.Bool,
                     Getter = (LcElement ele) => ((DimLeader)ele).IsHideLeader,
                     Setter = (LcElement ele, object value) => ((DimLeader)ele).IsHideLeader = bool.Parse(value.ToString())
                 },

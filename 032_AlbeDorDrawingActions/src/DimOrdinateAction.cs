@@ -662,15 +662,15 @@ namespace AlbeDor.Drawing.Actions
                         // The defining start moves with the drag. The elbow follows along the axis
                         // of the first leg so the leader stays square: Y for a horizontal-first
                         // leader, X otherwise.
-                        dimOrdinate.SetProps((ObjProp.DefStart, dragposition));
+                        dimOrdinate.SetProps((DimOrdinate.PN_Start, dragposition));
                         dimOrdinate.SecondPoint.Y = dragposition.Y;
-                        dimOrdinate.SetProps((ObjProp.SecondPoint, dimOrdinate.SecondPoint));
+                        dimOrdinate.SetProps((DimOrdinate.PN_Second, dimOrdinate.SecondPoint));
                     }
                     else
                     {
-                        dimOrdinate.SetProps((ObjProp.DefStart, dragposition));
+                        dimOrdinate.SetProps((DimOrdinate.PN_Start, dragposition));
                         dimOrdinate.SecondPoint.X = dragposition.X;
-                        dimOrdinate.SetProps((ObjProp.SecondPoint, dimOrdinate.SecondPoint));
+                        dimOrdinate.SetProps((DimOrdinate.PN_Second, dimOrdinate.SecondPoint));
                     }
                 }
                 else
@@ -693,18 +693,18 @@ namespace AlbeDor.Drawing.Actions
                             // start-to-elbow direction at the dragged height.
                             dimOrdinate.SecondPoint.X = dimOrdinate.SecondPoint.X + (dragposition.X - this.textstart.X);
                             dimOrdinate.Textend = (dimOrdinate.SecondPoint - dimOrdinate.StartPoint).Normalize() * 10 + new Vector2(dimOrdinate.SecondPoint.X, dragposition.Y);
-                            dimOrdinate.SetProps((ObjProp.SecondPoint, dimOrdinate.SecondPoint));
-                            dimOrdinate.SetProps((ObjProp.Textend, dimOrdinate.Textend));
+                            dimOrdinate.SetProps((DimOrdinate.PN_Second, dimOrdinate.SecondPoint));
+                            dimOrdinate.SetProps((DimOrdinate.PN_TextEnd, dimOrdinate.Textend));
                         }
                         else
                         {
                             // Left of the start, the text end keeps its offset of 10 units from
                             // the new text start, along the previous start-to-end direction.
                             this.textend = -(textend - textstart).Normalize() * 10 + dragposition;
-                            dimOrdinate.SetProps((ObjProp.Textend, this.textend));
+                            dimOrdinate.SetProps((DimOrdinate.PN_TextEnd, this.textend));
                         }
                     }
-                    dimOrdinate.SetProps((ObjProp.Textstart, dragposition));
+                    dimOrdinate.SetProps((DimOrdinate.PN_TextStart, dragposition));
                     
                 }
                 else
@@ -728,18 +728,18 @@ namespace AlbeDor.Drawing.Actions
                             // distance from textend, and the text start is placed 2 units along
                             // the start-to-elbow direction.
                             dimOrdinate.Textstart = (dimOrdinate.SecondPoint - dimOrdinate.StartPoint).Normalize() * 2 + new Vector2(dimOrdinate.SecondPoint.X, dragposition.Y);
-                            dimOrdinate.SetProps((ObjProp.SecondPoint, dimOrdinate.SecondPoint));
-                            dimOrdinate.SetProps((ObjProp.Textstart, dimOrdinate.Textstart));
+                            dimOrdinate.SetProps((DimOrdinate.PN_Second, dimOrdinate.SecondPoint));
+                            dimOrdinate.SetProps((DimOrdinate.PN_TextStart, dimOrdinate.Textstart));
                         }
                     }
-                    dimOrdinate.SetProps((ObjProp.Textend, dragposition));
+                    dimOrdinate.SetProps((DimOrdinate.PN_TextEnd, dragposition));
 
                 }
 
             }
             // Marking the geometry dirty and rebuilding the bounding box makes the edited points
             // show up in redraws and hit tests.
-            dimOrdinate.DirtyType = DirtyType.Geometry;
+            dimOrdinate.DirtyType = DirtyType.Change;
             dimOrdinate.ResetBoundingBox();
         }
         public override List<PropertyObserver> GetPropertyObservers()

@@ -1169,7 +1169,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName = "标注样式",
                     CategoryName = "Data",
                     CategoryDisplayName = "数据",
-                    PropType = PropertyType.ComboBox,
+                    PropType = PropertyType.Array,
                     Source = (LcElement ele) => ele.Document.DimStyles.Select(d=>d.Name).ToArray(),
                     Getter = (LcElement ele) => (ele as LcDim).DimStyleName,
                     Setter = (LcElement ele, object value) => { (ele as LcDim).DimStyleName = value.ToString(); }

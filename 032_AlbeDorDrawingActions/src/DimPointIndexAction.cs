@@ -42,7 +42,7 @@ namespace AlbeDor.Drawing.Actions
                 },
             }
         };
-        DimPointIndexType indexType = DimPointIndexType.PointLine;
+        DimPointIndexType indexType = DimPointIndexType.Circle;
         string indexNumber = "1";
         string indexSymbol = "-";
         int dimScale = 100;
@@ -72,7 +72,7 @@ namespace AlbeDor.Drawing.Actions
             LcCreateMethod createMethod;
             // The two point-picking types use the centre-and-range prompts. Any other type uses
             // the two-corner prompts.
-            if(indexType == DimPointIndexType.PointCorner || indexType == DimPointIndexType.PointLine)
+            if(indexType == DimPointIndexType.Line || indexType == DimPointIndexType.Circle)
                createMethod = SetCurMethod(CreateMethods, 0);
             else createMethod = SetCurMethod(CreateMethods, 1);
 
@@ -104,7 +104,7 @@ namespace AlbeDor.Drawing.Actions
             auxSymbol.TextStyleName = docRt.Document.ActiveTextStyle.StyleName;
             auxSymbol.AlignmentMode = Alignment.MiddleCenter;
             //给Step1
-            if(indexType != DimPointIndexType.PointCorner)
+            if(indexType != DimPointIndexType.Line)
             {
                 step = SetCurStep(createMethod, 1);
                 PointInputer.InputSystem.DynamicInput.SetInputCoordinate();
@@ -134,7 +134,7 @@ namespace AlbeDor.Drawing.Actions
                 goto CreateEnd;
             turnPoint = (Vector2)vr.ValueX;
             //如果类型是带指引线的，修正索引范围
-            if(indexType == DimPointIndexType.PointLine)
+            if(indexType == DimPointIndexType.Circle)
             {
                 // For the leader type, the range point is moved onto the range circle where the
                 // line from the index point toward the bend point crosses it, so the leader starts
@@ -181,11 +181,11 @@ namespace AlbeDor.Drawing.Actions
             
             switch (indexType)
             {
-                case DimPointIndexType.PointCorner:
+                case DimPointIndexType.Line:
                     if (turnPoint == null)
                         canvas.DrawLine(Constants.AuxOrangePaint, indexPoint, p);
                     break;
-                case DimPointIndexType.PointLine:
+                case DimPointIndexType.Circle:
                     if (rangePoint == null)
                     {
                         canvas.DrawLine(Constants.AuxOrangePaint, indexPoint, p);
@@ -212,7 +212,7 @@ namespace AlbeDor.Drawing.Actions
                 {
                     switch (indexType)
                     {
-                        case DimPointIndexType.PointCorner:
+                        case DimPointIndexType.Line:
                             canvas.DrawLine(pen, indexPoint, p);
                             canvas.DrawLine(pen, p, p.Clone().Add(1500, 0));
                             var ip = p.Clone().Add(500, 0);
@@ -225,7 +225,7 @@ namespace AlbeDor.Drawing.Actions
                             (auxNumber.RtAction as ElementAction).Draw(canvas, auxNumber, Matrix3.Identity);
                             (auxSymbol.RtAction as ElementAction).Draw(canvas, auxSymbol, Matrix3.Identity);
                             break;
-                        case DimPointIndexType.PointLine:
+                        case DimPointIndexType.Circle:
                             canvas.DrawArc(pen, indexPoint, p.DistanceTo(indexPoint), 0, Math.PI * 2, false);
                             break;
                         default:
@@ -237,7 +237,7 @@ namespace AlbeDor.Drawing.Actions
                 {
                     switch (indexType)
                     {
-                        case DimPointIndexType.PointCorner:
+                        case DimPointIndexType.Line:
                             canvas.DrawLine(pen, indexPoint, p);
                             canvas.DrawLine(pen, p, p.Clone().Add(1500, 0));
                             var ip = p.Clone().Add(500, 0);
@@ -247,7 +247,7 @@ namespace AlbeDor.Drawing.Actions
                             (auxNumber.RtAction as ElementAction).Draw(canvas, auxNumber, Matrix3.Identity);
                             (auxSymbol.RtAction as ElementAction).Draw(canvas, auxSymbol, Matrix3.Identity);
                             break;
-                        case DimPointIndexType.PointLine:
+                        case DimPointIndexType.Circle:
                             canvas.DrawArc(pen, indexPoint, rangePoint.DistanceTo(indexPoint), 0, Math.PI * 2, false);
                             var interPoints = Intersect2d.LineWithCircle(new Line2d(indexPoint, p), new Circle2d(indexPoint, indexPoint.DistanceTo(rangePoint)));
                             if (interPoints != null)
@@ -268,7 +268,7 @@ namespace AlbeDor.Drawing.Actions
                 }
                 switch (indexType)
                 {
-                    case DimPointIndexType.PointCorner:
+                    case DimPointIndexType.Line:
                         canvas.DrawLine(pen, indexPoint, turnPoint);
                         var dp = p.Clone().SetY(turnPoint.Y);
                         canvas.DrawLine(pen, turnPoint, dp.Clone().Add(1000, 0));
@@ -278,7 +278,7 @@ namespace AlbeDor.Drawing.Actions
                         (auxNumber.RtAction as ElementAction).Draw(canvas, auxNumber, Matrix3.Identity);
                         (auxSymbol.RtAction as ElementAction).Draw(canvas, auxSymbol, Matrix3.Identity);
                         break;
-                    case DimPointIndexType.PointLine:
+                    case DimPointIndexType.Circle:
                         canvas.DrawArc(pen, indexPoint, rangePoint.DistanceTo(indexPoint), 0, Math.PI * 2, false);
                         var interPoints = Intersect2d.LineWithCircle(new Line2d(indexPoint, turnPoint), new Circle2d(indexPoint, indexPoint.DistanceTo(rangePoint)));
                         if (interPoints != null)
@@ -316,9 +316,9 @@ namespace AlbeDor.Drawing.Actions
             var pen = GetDrawPen(ele, true);
             switch (ele.PointIndexType)
             {
-                case DimPointIndexType.PointCorner:
+                case DimPointIndexType.Line:
                     break;
-                case DimPointIndexType.PointLine:
+                case DimPointIndexType.Circle:
                     canvas.DrawArc(pen, ele.IndexPoint, ele.RangePoint.DistanceTo(ele.IndexPoint), 0, Math.PI * 2, false, matrix);
                     //当转折点到索引点的距离小于索引范围点到索引范围点时，绘制转折点到索引点的离开
                     if (ele.IndexPoint.DistanceTo(ele.TurnPoint) <= ele.IndexPoint.DistanceTo(ele.RangePoint))
@@ -405,10 +405,10 @@ namespace AlbeDor.Drawing.Actions
             List<ControlGrip> grips = new List<ControlGrip>();
             switch (ele.PointIndexType)
             {
-                case DimPointIndexType.PointCorner:
+                case DimPointIndexType.Line:
                     
                     break;
-                case DimPointIndexType.PointLine:
+                case DimPointIndexType.Circle:
                     var grip = new ControlGrip() { Element = ele, Name = "IndexPoint", Position = ele.IndexPoint };
                     grips.Add(grip);
                     // The range grip is offered only when the leader starts on the circle edge,
@@ -480,9 +480,9 @@ namespace AlbeDor.Drawing.Actions
             var pen = GetDrawPen(ele, true);
             switch (ele.PointIndexType)
             {
-                case DimPointIndexType.PointCorner:
+                case DimPointIndexType.Line:
                     break;
-                case DimPointIndexType.PointLine:
+                case DimPointIndexType.Circle:
                     canvas.DrawArc(pen, ele.IndexPoint, ele.RangePoint.DistanceTo(ele.IndexPoint), 0, Math.PI * 2, false, matrix);
                     //当转折点到索引点的距离小于索引范围点到索引范围点时，绘制转折点到索引点的离开
                     if (ele.IndexPoint.DistanceTo(ele.TurnPoint) <= ele.IndexPoint.DistanceTo(ele.RangePoint))
@@ -545,10 +545,10 @@ namespace AlbeDor.Drawing.Actions
             var pen = GetDrawPen(ele, true);
             switch (ele.PointIndexType)
             {
-                case DimPointIndexType.PointCorner:
+                case DimPointIndexType.Line:
                     
                     break;
-                case DimPointIndexType.PointLine:
+                case DimPointIndexType.Circle:
                     canvas.DrawArc(pen, ele.IndexPoint, ele.RangePoint.DistanceTo(ele.IndexPoint), 0, Math.PI * 2, false, matrix);
                     //当转折点到索引点的距离小于索引范围点到索引范围点时，绘制转折点到索引点的离开
                     if (ele.IndexPoint.DistanceTo(ele.TurnPoint) <= ele.IndexPoint.DistanceTo(ele.RangePoint))
@@ -610,7 +610,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName = "出图比例",
                     CategoryName = "General",
                     CategoryDisplayName = "常规",
-                    PropType = PropertyType.DoubleInput,
+                    PropType = PropertyType.Double,
                     Getter = ele => (ele as DimPointIndex).DimScale,
                     Setter = (ele, value) =>
                     {

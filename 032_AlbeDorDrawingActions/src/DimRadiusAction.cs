@@ -231,7 +231,7 @@ namespace AlbeDor.Drawing.Actions
             dimRadial.DimText.Height = dimRadial.TextHeight * dimRadial.DimScale;
             text.Color = dimRadial.TextColor;
             text.TextStyleName = dimRadial.TextStyle;
-            text.AlignmentMode = Alignment.BaselineCenter;
+            text.AlignmentMode = Alignment.Center;
             vportRt.ActiveElementSet.AddLcDim(dimRadial);
         }
         #endregion
@@ -513,7 +513,7 @@ namespace AlbeDor.Drawing.Actions
                 //直线和箭头
                 new PropertyObserver
                 {
-                    Name = "Arrows1", DisplayName = "箭头1", CategoryName = "LineAndArrows", CategoryDisplayName = "直线和箭头", PropType = PropertyType.Combox,
+                    Name = "Arrows1", DisplayName = "箭头1", CategoryName = "LineAndArrows", CategoryDisplayName = "直线和箭头", PropType = PropertyType.Array,
                     Source = ele => new string[]{ "实心闭合","建筑标记"},
                     Getter = ele =>(ele as LcDim).ArrowType_Start,
                     Setter = (ele, value) => { (ele as LcDim).ArrowType_Start = value.ToString(); }
@@ -526,7 +526,7 @@ namespace AlbeDor.Drawing.Actions
                 },
                 new PropertyObserver
                 {
-                    Name = "CenterMarkType", DisplayName = "圆心标记", CategoryName = "LineAndArrows", CategoryDisplayName = "直线和箭头", PropType = PropertyType.Combox,
+                    Name = "CenterMarkType", DisplayName = "圆心标记", CategoryName = "LineAndArrows", CategoryDisplayName = "直线和箭头", PropType = PropertyType.Array,
                     Source = ele => ValueFrom.DimCenterMarkMap.Values.ToArray(),
                     Getter = ele =>ValueFrom.DimCenterMarkMap[(ele as LcDim).CenterMarkType],
                     Setter = (ele, value) => { (ele as LcDim).CenterMarkType = ValueFrom.DimCenterMarkMap.FirstOrDefault(c => c.Value == value.ToString()).Key; }
@@ -545,28 +545,28 @@ namespace AlbeDor.Drawing.Actions
                 },
                 new PropertyObserver
                 {
-                    Name = "IsHide_Dimension1", DisplayName = "尺寸线1", CategoryName = "LineAndArrows", CategoryDisplayName = "直线和箭头", PropType = PropertyType.Combox,
+                    Name = "IsHide_Dimension1", DisplayName = "尺寸线1", CategoryName = "LineAndArrows", CategoryDisplayName = "直线和箭头", PropType = PropertyType.Array,
                     Source = ele => ValueFrom.OpenOrClose,
                     Getter = ele =>(ele as LcDim).IsHide_Dimension1?"关":"开",
                     Setter = (ele, value) => { (ele as LcDim).IsHide_Dimension1 = value?.ToString() == "关"; }
                 },
                 new PropertyObserver
                 {
-                    Name = "Color_DimensionLine", DisplayName = "尺寸线颜色", CategoryName = "LineAndArrows", CategoryDisplayName = "直线和箭头", PropType = PropertyType.Combox,
+                    Name = "Color_DimensionLine", DisplayName = "尺寸线颜色", CategoryName = "LineAndArrows", CategoryDisplayName = "直线和箭头", PropType = PropertyType.Array,
                     Source = ele => ValueFrom.ColorList.Keys.ToArray(),
                     Getter = ele =>ValueFrom.ColorList.FirstOrDefault(c=>c.Value==(ele as LcDim).Color_DimensionLine).Key,
                     Setter = (ele, value) => { (ele as LcDim).Color_DimensionLine = ValueFrom.ColorList[value.ToString()]; }
                 },
                 new PropertyObserver
                 {
-                    Name = "LineType_DimensionLine", DisplayName = "尺寸线的线型", CategoryName = "LineAndArrows", CategoryDisplayName = "直线和箭头", PropType = PropertyType.Combox,
+                    Name = "LineType_DimensionLine", DisplayName = "尺寸线的线型", CategoryName = "LineAndArrows", CategoryDisplayName = "直线和箭头", PropType = PropertyType.Array,
                     Source = ele => Linetypes,
                     Getter = ele =>(ele as LcDim).LineType_DimensionLine,
                     Setter = (ele, value) => { (ele as LcDim).LineType_DimensionLine = value.ToString(); }
                 },
                 new PropertyObserver
                 {
-                    Name = "IsHide_ExtensionLine", DisplayName = "尺寸界线", CategoryName = "LineAndArrows", CategoryDisplayName = "直线和箭头", PropType = PropertyType.Combox,
+                    Name = "IsHide_ExtensionLine", DisplayName = "尺寸界线", CategoryName = "LineAndArrows", CategoryDisplayName = "直线和箭头", PropType = PropertyType.Array,
                     Source = ele => ValueFrom.OpenOrClose,
                     Getter = ele =>(ele as LcDim).IsHide_ExtensionLine1?"关":"开",
                     Setter = (ele, value) => { (ele as LcDim).IsHide_ExtensionLine1 = value.ToString() == "关"?true:false; }
@@ -579,7 +579,7 @@ namespace AlbeDor.Drawing.Actions
                 },
                 new PropertyObserver
                 {
-                    Name = "LineType_ExtensionLine", DisplayName = "尺寸界线类型", CategoryName = "LineAndArrows", CategoryDisplayName = "直线和箭头", PropType = PropertyType.Combox,
+                    Name = "LineType_ExtensionLine", DisplayName = "尺寸界线类型", CategoryName = "LineAndArrows", CategoryDisplayName = "直线和箭头", PropType = PropertyType.Array,
                     Source = ele => Linetypes,
                     Getter = ele =>(ele as LcDim).LineType_ExtensionLine1,
                     Setter = (ele, value) => { (ele as LcDim).LineType_ExtensionLine1 = value.ToString(); }
@@ -592,7 +592,7 @@ namespace AlbeDor.Drawing.Actions
                 },
                 new PropertyObserver
                 {
-                    Name = "Color_ExtensionLine", DisplayName = "尺寸界线颜色", CategoryName = "LineAndArrows", CategoryDisplayName = "直线和箭头", PropType = PropertyType.Combox,
+                    Name = "Color_ExtensionLine", DisplayName = "尺寸界线颜色", CategoryName = "LineAndArrows", CategoryDisplayName = "直线和箭头", PropType = PropertyType.Array,
                     Source = ele => ValueFrom.ColorList.Keys.ToArray(),
                     Getter = ele =>ValueFrom.ColorList.FirstOrDefault(c=>c.Value==(ele as LcDim).Color_ExtensionLine).Key,
                     Setter = (ele, value) => { (ele as LcDim).Color_ExtensionLine = ValueFrom.ColorList[value.ToString()]; }

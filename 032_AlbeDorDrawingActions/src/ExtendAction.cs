@@ -889,7 +889,7 @@ namespace AlbeDor.Drawing.Actions
                                             var nds = docRt.Document.Model3dSpace.GetEleNodes(n);
                                             foreach (ModelNode nd in nds)
                                             {
-                                                nd.DirtyType = DirtyType.Component;
+                                                nd.DirtyType = DirtyType.Change;
                                                 ((IElement3d)nd.Component).ResetCache();
                                             }
                                         });

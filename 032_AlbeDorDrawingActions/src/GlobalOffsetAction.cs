@@ -175,7 +175,7 @@ namespace AlbeDor.Drawing.Actions
 
             // The arrow cursor and the normal cursor addon are restored, and the command center
             // leaves action mode, so later input is no longer routed to this command.
-            vportRt.CursorType = LcCursorType.Arrow;
+            vportRt.CursorType = LcCursorType.None;
             vportRt.CursorAddon = CursorAddonType.None;
             vportRt.CommandCenter.InAction = false;
             base.Cancel();

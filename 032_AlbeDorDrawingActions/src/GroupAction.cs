@@ -467,9 +467,9 @@ namespace AlbeDor.Drawing.Actions
                         for (int i = 0; i < @group.Elements.Count; i++)
                         {
                             doc.ModelSpace.RemoveElement(@group.Elements[i]);
-                            @group.Elements[i].DirtyType = DirtyType.Other;
+                            @group.Elements[i].DirtyType = DirtyType.Change;
                         }
-                        @group.DirtyType = DirtyType.Other;
+                        @group.DirtyType = DirtyType.Change;
                         // The Id goes into eleIds right before InsertElement, keeping the two
                         // lists the same length. GetControlGrips depends on that.
                         _group.eleIds.Add(ele.Id);
@@ -478,7 +478,7 @@ namespace AlbeDor.Drawing.Actions
                     else
                     {
                         doc.ModelSpace.RemoveElement(ele);
-                        ele.DirtyType = DirtyType.Other;
+                        ele.DirtyType = DirtyType.Change;
                         _group.eleIds.Add(ele.Id);
                         _group.InsertElement(ele);
                     }
@@ -578,7 +578,7 @@ namespace AlbeDor.Drawing.Actions
                     (group as LcGroup).InsertElement(ele);
                     (group as LcGroup).eleIds.Add(ele.Id);
                 }
-                ele.DirtyType = DirtyType.Rerender;
+                ele.DirtyType = DirtyType.UpdateRenderData;
             }
             //清空选择状态
             docRt.Action.ClearSelects();
@@ -735,7 +735,7 @@ namespace AlbeDor.Drawing.Actions
             else     //无边框
             {
                 // A member's grip was dragged, so the group is only marked for redrawing here.
-                _group.DirtyType = DirtyType.Rerender;
+                _group.DirtyType = DirtyType.UpdateRenderData;
             }
         }
 

@@ -524,7 +524,7 @@ namespace AlbeDor.Drawing.Actions
                     Name = "PatternName",
                     DisplayName = "图案名称",
                     CategoryDisplayName = "填充",
-                    PropType=PropertyType.Combox,
+                    PropType=PropertyType.Array,
                     Source = ele => {
                         return PreDefine.HatchPatternDict.Keys.ToArray();
                     },
@@ -752,7 +752,7 @@ namespace AlbeDor.Drawing.Actions
                 LcElement ancient = (LcHatch)element;
                 ((LcElement)ancient).IsSelected = true;
                 ((LcElement)ancient).IsSelectChange = true;
-                ((LcObject)ancient).DirtyType = DirtyType.Group;
+                ((LcObject)ancient).DirtyType = DirtyType.Change;
             }   
             return TempGripList.ToArray();
         }

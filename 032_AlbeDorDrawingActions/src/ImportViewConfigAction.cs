@@ -133,14 +133,14 @@ namespace AlbeDor.Drawing.Actions
                         // original object becomes a third, fill-projection entry only when a
                         // profile hatch is given, and it then uses the profile layer.
                         var p = new ViewConfig().Copy(viewConfig);
-                        p.ProjectionType = ProjectionType.上投影;
+                        p.ProjectionType = ProjectionType.TopReadLine;
                         var p2 = new ViewConfig().Copy(viewConfig);
-                        p2.ProjectionType = ProjectionType.下投影;
+                        p2.ProjectionType = ProjectionType.ReadLine;
                         context.ViewConfigs.Add(p);
                         context.ViewConfigs.Add(p2);
                         if (!string.IsNullOrEmpty(profileHatch))
                         {
-                            viewConfig.ProjectionType = ProjectionType.投影填充;
+                            viewConfig.ProjectionType = ProjectionType.Hatch;
                             viewConfig.LayerName = profileLayer;
                             context.ViewConfigs.Add(viewConfig);
                         }

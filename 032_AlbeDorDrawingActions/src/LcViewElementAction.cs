@@ -25,21 +25,21 @@ public class LcViewElementAction : ElementAction
         var viewelement = element as LcViewElement;
         var fillPen = GetPaint(
             docRt,
-            AppRuntime.Preferences.Display.ViewEleColor,
+            (uint)AppRuntime.Preferences.Display.ViewEleColor,
             60,
             null,
             1,
             false,
-            RenderByBlockEnum.Default);
+            RenderByBlockEnum.None);
 
         var drawPen = GetPaint(
             docRt,
-            AppRuntime.Preferences.Display.ViewEleEdgeColor,
+            (uint)AppRuntime.Preferences.Display.ViewEleEdgeColor,
             0,
             null,
             1,
             true,
-            RenderByBlockEnum.Default);
+            RenderByBlockEnum.None);
 
         //遍历区和洞
         for (int i = 0; i < viewelement.Regions.Count; i++)

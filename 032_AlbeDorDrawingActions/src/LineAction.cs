@@ -487,7 +487,7 @@ public class LineAction : Curve2dAction
         {
             ((LcLine)element).IsSelected = true;
             ((LcLine)element).IsSelectChange = true;
-            ((LcLine)element).DirtyType = DirtyType.Updated;
+            ((LcLine)element).DirtyType = DirtyType.Change;
         }
         return grips.ToArray();
     }

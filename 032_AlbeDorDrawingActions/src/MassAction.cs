@@ -123,7 +123,7 @@ namespace AlbeDor.Drawing.Actions
             // value is passed through as text.
             pobs.Add(new PropertyObserver()
             {
-                Name = nameof(LcMass.Opacity),
+                Name = "Opacity",
                 DisplayName = "透明度",
                 CategoryName = "Geometry",
                 CategoryDisplayName = "几何图形",
@@ -145,7 +145,7 @@ namespace AlbeDor.Drawing.Actions
                 DisplayName = "体量类型",
                 CategoryName = "Geometry",
                 CategoryDisplayName = "几何图形",
-                PropType = PropertyType.EnumRef,
+                PropType = PropertyType.Array,
                 Source = ele => 
                 {
                     return Enum.GetNames(typeof(Masstype));

@@ -211,9 +211,9 @@ namespace AlbeDor.Drawing.Actions
                         item.MatchpropElement(selectedElement, MatchpropSetInfog);
                         // Newly appended elements keep the Append state; only existing ones are
                         // marked Modify so they get saved as changes.
-                        if (item.DirtyType != DirtyType.Append)
+                        if (item.DirtyType != DirtyType.Add)
                         {
-                            item.DirtyType = DirtyType.Modify;
+                            item.DirtyType = DirtyType.Change;
                         }
                     }
                     // Every painted element is kept here for the preview drawing in DrawTrans.
@@ -274,7 +274,7 @@ namespace AlbeDor.Drawing.Actions
             base.commandCtrl.Prompt(string.Empty);
             vportRt.CancelCurrentAction();
             vportRt.CurrentAction = null;
-            vportRt.CursorType = LcCursorType.Cross;
+            vportRt.CursorType = LcCursorType.SelectElement;
             vportRt.CursorAddon = CursorAddonType.None;
             vportRt.CommandCenter.InAction = false;
             base.Cancel();
@@ -309,7 +309,7 @@ namespace AlbeDor.Drawing.Actions
 
 
 
-                    if (element.DirtyType != DirtyType.Append)
+                    if (element.DirtyType != DirtyType.Add)
                     {
 
                         element.IsSelected = false;

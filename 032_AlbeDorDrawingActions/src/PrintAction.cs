@@ -1207,7 +1207,7 @@ namespace AlbeDor.Drawing.Actions
             float moveAng = (float)arcEle.StartAngle;
             // The sweep is negated because BeginDraw flips the Y axis, which reverses the rotation
             // direction.
-            float StartAng = (float)-arcEle.MoveAngle;
+            float StartAng = (float)-arcEle.Arc.MoveAngle;
             // A zero sweep falls back to computing the angles from the start, mid and end points.
             // The direction is taken from the winding of those three points.
             if (StartAng == 0)

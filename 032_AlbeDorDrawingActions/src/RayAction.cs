@@ -321,7 +321,7 @@ namespace AlbeDor.Drawing.Actions
 				LcRay ray = (LcRay)element;
 				ray.IsSelected = true;
 				ray.IsSelectChange = true;
-				ray.DirtyType = DirtyType.Update;
+				ray.DirtyType = DirtyType.Change;
 			}
 			return controlGrips.ToArray();
 		}

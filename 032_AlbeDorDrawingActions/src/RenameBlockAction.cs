@@ -38,7 +38,7 @@ namespace AlbeDor.Drawing.Actions
             originalBlock.Name = newBlockName;
             // The definition keeps its Id, so references that point at it by Id stay attached;
             // only the cached names on those references need updating below.
-            originalBlock.DirtyType = DirtyType.Update;
+            originalBlock.DirtyType = DirtyType.Change;
 
             // 更新所有块引用的名称
             UpdateBlockRefNames(doc, originalBlock.Id, newBlockName);
@@ -98,7 +98,7 @@ namespace AlbeDor.Drawing.Actions
             // added to doc.Blocks only after it is fully named and copied, so a throw before this
             // point leaves the document's block table unchanged.
             newBlock.Initilize(doc);
-            newBlock.DirtyType = DirtyType.New;
+            newBlock.DirtyType = DirtyType.Add;
             doc.Blocks.Add(newBlock);
 
             // 初始化所有元素并执行批量插入后操作
@@ -127,7 +127,7 @@ namespace AlbeDor.Drawing.Actions
             newBlock.ResetBoundingBox();
             foreach (LcElement elem in newBlock.Elements)
             {
-                elem.DirtyType = DirtyType.Update;
+                elem.DirtyType = DirtyType.Change;
             }
 
             // 记录块引用所在的父级空间
@@ -147,7 +147,7 @@ namespace AlbeDor.Drawing.Actions
                 {
                     // Replacing Block can change the reference's Container. The old container is
                     // flagged as well so it still gets refreshed after it is detached.
-                    oldContainer.DirtyType = DirtyType.Update;
+                    oldContainer.DirtyType = DirtyType.Change;
                 }
 
                 // 重置块引用以加载新块定义的元素
@@ -164,12 +164,12 @@ namespace AlbeDor.Drawing.Actions
             }
 
             // 确保块引用自身也设置为 Update
-            blockRef.DirtyType = DirtyType.Update;
+            blockRef.DirtyType = DirtyType.Change;
             // Container is read again after Reset, so this flags the container that belongs to the
             // new definition.
             if (blockRef.Container != null)
             {
-                blockRef.Container.DirtyType = DirtyType.Update;
+                blockRef.Container.DirtyType = DirtyType.Change;
             }
 
             // 确保父级容器也标记为 Update
@@ -177,7 +177,7 @@ namespace AlbeDor.Drawing.Actions
             {
                 // The parent is captured before Block is replaced, so this flags the space that
                 // held the reference at the start.
-                blockRefParent.DirtyType = DirtyType.Update;
+                blockRefParent.DirtyType = DirtyType.Change;
             }
 
             // The box is reset a second time after the dirty flags are set. IsSelectChange marks
@@ -259,7 +259,7 @@ namespace AlbeDor.Drawing.Actions
                 // 复制块定义的所有元素
                 newBlock.Copy(originalBlock);
                 newBlock.Initilize(doc);
-                newBlock.DirtyType = DirtyType.New;
+                newBlock.DirtyType = DirtyType.Add;
                 doc.Blocks.Add(newBlock);
 
                 // 初始化所有元素并执行批量插入后操作
@@ -281,7 +281,7 @@ namespace AlbeDor.Drawing.Actions
                 newBlock.ResetBoundingBox();
                 foreach (LcElement elem in newBlock.Elements)
                 {
-                    elem.DirtyType = DirtyType.Update;
+                    elem.DirtyType = DirtyType.Change;
                 }
 
                 // 逐个更新块引用
@@ -302,7 +302,7 @@ namespace AlbeDor.Drawing.Actions
                         // 原容器定义已变化时标记为更新
                         if (oldContainer != null && oldContainer != blockRef.Container)
                         {
-                            oldContainer.DirtyType = DirtyType.Update;
+                            oldContainer.DirtyType = DirtyType.Change;
                         }
 
                         // 重置块引用以加载新块定义的元素
@@ -312,16 +312,16 @@ namespace AlbeDor.Drawing.Actions
                         blockRef.ResetBoundingBox();
 
                         // 确保块引用自身也设置为 Update
-                        blockRef.DirtyType = DirtyType.Update;
+                        blockRef.DirtyType = DirtyType.Change;
                         if (blockRef.Container != null)
                         {
-                            blockRef.Container.DirtyType = DirtyType.Update;
+                            blockRef.Container.DirtyType = DirtyType.Change;
                         }
 
                         // 确保父级容器也标记为 Update
                         if (blockRefParent != null)
                         {
-                            blockRefParent.DirtyType = DirtyType.Update;
+                            blockRefParent.DirtyType = DirtyType.Change;
                         }
 
                         blockRef.ResetBoundingBox();
@@ -674,7 +674,7 @@ namespace AlbeDor.Drawing.Actions
                 {
                     // 更新块引用的名称属性
                     blockRef.Name = newBlockName;
-                    blockRef.DirtyType = DirtyType.Update;
+                    blockRef.DirtyType = DirtyType.Change;
                 }
 
                 // 递归处理容器

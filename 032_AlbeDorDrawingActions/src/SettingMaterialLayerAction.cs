@@ -1,4 +1,5 @@
 using AlbeDor.Runtime;
+using AlbeDor.Runtime.Interface;
 
 namespace AlbeDor.Drawing.Actions
 {

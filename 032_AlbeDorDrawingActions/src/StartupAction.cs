@@ -43,17 +43,17 @@ namespace AlbeDor.Drawing.Actions
                 var mode = wnd.StartMode;
                 switch (mode)
                 {
-                    case StartModeEnum.OpenFile:
+                    case StartModeEnum.RunAndOpenFile:
                         await DocumentManager.Open(wnd.OpenFilePath);
                         break;
                     // Opening a template takes the same path as a blank drawing: a new document is
                     // created and no template path is read here.
                     case StartModeEnum.OpenTemplate:
-                    case StartModeEnum.NewBlankDrawing:
+                    case StartModeEnum.RunAndOpenEmptyFile:
                         DocumentManager.New();
                         break;
-                    case StartModeEnum.CreateProject:
-                    case StartModeEnum.CreateMajor:
+                    case StartModeEnum.RunAndOpenProject:
+                    case StartModeEnum.RunAndOpenProjectAndFile:
                         if (AppRuntime.UISystem.MainWindow is IMainWindow mainWindow)
                         {
                             ILocalSolutionControl form = mainWindow.LocalSolutionForm;
@@ -75,7 +75,7 @@ namespace AlbeDor.Drawing.Actions
                             // having taken effect.
                             await Task.Delay(200);
 
-                            if (mode == StartModeEnum.CreateMajor)
+                            if (mode == StartModeEnum.RunAndOpenProjectAndFile)
                             {
                                 mainWindow.HidePropertyWindow("DockLeft");//关闭左侧栏
                                 await Task.Delay(200);

@@ -294,7 +294,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName = "当前边",
                     CategoryName = "Lock",
                     CategoryDisplayName = "锁定",
-                    PropType = PropertyType.Enum,
+                    PropType = PropertyType.Array,
                     Source = (element) => {
                         // 获取所有可选边的索引
                         var stretchDomain = element as StretchDomainCurve;

@@ -450,7 +450,7 @@ namespace AlbeDor.Drawing.Actions
                 group.DomainCurve.PolyLine = new Polyline2d { Curve2ds = curves };
             }
             // Reconstruct marks the element for a full rebuild after any grip edit.
-            group.DirtyType = DirtyType.Reconstruct;
+            group.DirtyType = DirtyType.Change;
             
         }
 
@@ -515,7 +515,7 @@ namespace AlbeDor.Drawing.Actions
                     DisplayName = "当前边",
                     CategoryName = "Lock",
                     CategoryDisplayName = "锁定",
-                    PropType = PropertyType.Combox,
+                    PropType = PropertyType.Array,
                     Source = (e) =>
                     {
                         var group = e as StretchDomainGroup;

@@ -390,7 +390,7 @@ public class TextAction : ElementAction
                 DisplayName="样式",
                 CategoryName = "Text",
                 CategoryDisplayName = "文字",
-                PropType = PropertyType.Select,
+                PropType = PropertyType.Array,
                 Source = (LcElement ele) =>
                 {
                     return ele.Document.TextStyles.textStylesByName.Keys.ToArray();
@@ -410,7 +410,7 @@ public class TextAction : ElementAction
                 DisplayName="对正",
                 CategoryName = "Text",
                 CategoryDisplayName = "文字",
-                PropType = PropertyType.Select,
+                PropType = PropertyType.Array,
                 Source = (LcElement ele) =>
                 {
                     return AlignmentMap.Keys.ToArray();
@@ -569,7 +569,7 @@ public class TextAction : ElementAction
                 DisplayName="颠倒",
                 CategoryName = "Other",
                 CategoryDisplayName = "其他",
-                PropType = PropertyType.Checkbox,
+                PropType = PropertyType.Bool,
                 Getter = (LcElement ele) =>
                 {
                     return (ele as LcText).IsUpsideDown;
@@ -585,7 +585,7 @@ public class TextAction : ElementAction
                 DisplayName="反向",
                 CategoryName = "Other",
                 CategoryDisplayName = "其他",
-                PropType = PropertyType.Checkbox,
+                PropType = PropertyType.Bool,
                 Getter = (LcElement ele) =>
                 {
                     return (ele as LcText).IsBackward;

@@ -655,7 +655,7 @@ namespace AlbeDor.Drawing.Actions
                 }
             }
             this.commandCtrl.EnabledControl(true);
-            this.vportRt.CursorType = LcCursorType.Text;
+            this.vportRt.CursorType = LcCursorType.InputText;
             time++;
             // time is kept between 0 and 100 so that the counter cannot grow without bound.
             if (time > 100)

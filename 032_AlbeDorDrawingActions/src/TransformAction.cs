@@ -663,7 +663,7 @@ namespace AlbeDor.Drawing.Actions
                         if (Double.TryParse(step3Result.Option, out number))
                         {
                             // Degrees are converted to radians. For example, 90 becomes π/2.
-                            rotateAngle=number*Constants.Angle2Radian;
+                            rotateAngle=MathEx.DegToRad(number);
                             BeforerRotateAngle = rotateAngle;
                             goto contine;
                         }
@@ -709,7 +709,7 @@ namespace AlbeDor.Drawing.Actions
                         // The reference angle is stored negated, so the final angle is the new
                         // angle plus referAngle. For example, a reference of 30° and a new angle
                         // of 90° rotates by 60°.
-                        referAngle = -number * Constants.Angle2Radian;
+                        referAngle = -MathEx.DegToRad(number);
                         goto point;
                     }
                     else
@@ -745,7 +745,7 @@ namespace AlbeDor.Drawing.Actions
 
                     if (Double.TryParse(step5Result.Option, out number))
                     {
-                        referAngle = -number * Constants.Angle2Radian;
+                        referAngle = -MathEx.DegToRad(number);
                         goto point;
                     }
                     else
@@ -797,7 +797,7 @@ namespace AlbeDor.Drawing.Actions
                     {
                         if (Double.TryParse(step6Result.Option, out number))
                         {
-                            rotateAngle = number*Constants.Angle2Radian+referAngle;
+                            rotateAngle = MathEx.DegToRad(number)+referAngle;
                             BeforerRotateAngle = rotateAngle;
                             goto contine;
                         }
@@ -830,7 +830,7 @@ namespace AlbeDor.Drawing.Actions
                 {
                     if (Double.TryParse(step7Result.Option, out number))
                     {
-                        rotateAngle = number * Constants.Angle2Radian+referAngle;
+                        rotateAngle = MathEx.DegToRad(number)+referAngle;
                         BeforerRotateAngle = rotateAngle;
                         goto contine;
                     }
@@ -871,7 +871,7 @@ namespace AlbeDor.Drawing.Actions
 
                     if (Double.TryParse(step8Result.Option, out number))
                     {
-                        rotateAngle = number * Constants.Angle2Radian+referAngle;
+                        rotateAngle = MathEx.DegToRad(number)+referAngle;
                         BeforerRotateAngle = rotateAngle;                   
                         goto contine;
                     }

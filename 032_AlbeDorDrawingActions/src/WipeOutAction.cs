@@ -341,7 +341,7 @@ namespace AlbeDor.Drawing.Actions
                     }
                     else if (res6.ToString() == "D")
                     {
-                        borderStyle = LcWipeOut.BorderStyle.NoDraw;
+                        borderStyle = LcWipeOut.BorderStyle.ShowNoPlot;
                     }
                     // After the mode is set, the command returns to picking the first point.
                     step = 0;

@@ -180,11 +180,11 @@ namespace AlbeDor.Drawing.Actions
                     xref.Reload(docRt.Document);
                 }
             }
-            // Reload runs first; only then is the Active status set across all xrefs for this
+            // Reload runs first; only then is the Resolved status set across all xrefs for this
             // name.
             foreach (LcXref xref in docRt.Document.Xrefs)
             {
-                xref.SetStatusForAll(fileInfo.Name, XrefStatus.Active);
+                xref.SetStatusForAll(fileInfo.Name, XrefStatus.Resolved);
             }
             EndExcute();
             Refresh();//重载外参时刷新界面
@@ -340,7 +340,7 @@ namespace AlbeDor.Drawing.Actions
                     // offset to bitmap size. For example, with a bitmap of 200×100 at (0,0) and a
                     // pick at (100,80), the ratios are 0.5 and 0.8, so all three scales become
                     // 0.8. The result is always non-negative.
-                    if (CurrentDraft.xrefType == XrefType.Raster)
+                    if (CurrentDraft.xrefType == XrefType.BitMap)
                     {
                         ex = CurrentDraft.xrefBitMap.Width;
                         ey = CurrentDraft.xrefBitMap.Height;
@@ -358,8 +358,8 @@ namespace AlbeDor.Drawing.Actions
                         CurrentInfo.ScaleZ = finals1;
 
                     }
-                    else if (CurrentDraft.xrefType == XrefType.DWG ||
-                        CurrentDraft.xrefType == XrefType.DXF)
+                    else if (CurrentDraft.xrefType == XrefType.DwgFile ||
+                        CurrentDraft.xrefType == XrefType.MainFile)
                     {
                         // DWG/DXF scale is taken per axis from the draft's bounding box and keeps
                         // its sign. For example, with a 50×20 box at (0,0) and a pick at
@@ -407,7 +407,7 @@ namespace AlbeDor.Drawing.Actions
                     double rotate;
                     double ex, ey, c1, c2, sx, sy,
                         rotateRadin;
-                    if (CurrentDraft.xrefType == XrefType.Raster)
+                    if (CurrentDraft.xrefType == XrefType.BitMap)
                     {
                         ex = CurrentDraft.xrefBitMap.Width;
                         ey = CurrentDraft.xrefBitMap.Height;
@@ -429,8 +429,8 @@ namespace AlbeDor.Drawing.Actions
                         }
                         CurrentInfo.Rotation = rotate;
                     }
-                    else if (CurrentDraft.xrefType == XrefType.DWG ||
-                        CurrentDraft.xrefType == XrefType.DXF)
+                    else if (CurrentDraft.xrefType == XrefType.DwgFile ||
+                        CurrentDraft.xrefType == XrefType.MainFile)
                     {
                         ex = CurrentBox.Width;
                         ey = CurrentBox.Height;
@@ -542,18 +542,18 @@ namespace AlbeDor.Drawing.Actions
         {
             if (CurrentSelect == SelectParamOnScreen.None) return;
             if (CurrentInfo == null) return;
-            // No preview is drawn unless a pick is in progress and the draft is Active.
-            if (CurrentDraft == null || CurrentDraft.xrefStatus != XrefStatus.Active) return;
+            // No preview is drawn unless a pick is in progress and the draft is Resolved.
+            if (CurrentDraft == null || CurrentDraft.xrefStatus != XrefStatus.Resolved) return;
             Vector2 mp = pointInputer?.InputP;
             if (CurrentSelect == SelectParamOnScreen.Scale)
             {
                 bool singleScale = false;
-                if (CurrentDraft.xrefType == XrefType.Raster)
+                if (CurrentDraft.xrefType == XrefType.BitMap)
                 {
                     singleScale = true;
                 }
-                else if (CurrentDraft.xrefType == XrefType.DWG ||
-                 CurrentDraft.xrefType == XrefType.DXF)
+                else if (CurrentDraft.xrefType == XrefType.DwgFile ||
+                 CurrentDraft.xrefType == XrefType.MainFile)
                 {
                     singleScale = false;
                 }
@@ -568,7 +568,7 @@ namespace AlbeDor.Drawing.Actions
             }
             else if (CurrentSelect == SelectParamOnScreen.Rotation)
             {
-                if (CurrentDraft.xrefType != XrefType.Raster && CurrentDraft.xrefType != XrefType.DWG && CurrentDraft.xrefType != XrefType.DXF)
+                if (CurrentDraft.xrefType != XrefType.BitMap && CurrentDraft.xrefType != XrefType.DwgFile && CurrentDraft.xrefType != XrefType.MainFile)
                 {
                     return;
                 }

@@ -28,7 +28,7 @@ namespace AlbeDor.Drawing.Actions
 			// nothing, with no placeholder.
 			if (!(element is LcXrefRef xrefRef))
 				return;
-			if (xrefRef.Xref.xrefStatus != XrefStatus.Found)
+			if (xrefRef.Xref.xrefStatus != XrefStatus.Resolved)
 				return;
 
 			// A bitmap reference is drawn directly with the reference's transform and never enters
@@ -40,7 +40,7 @@ namespace AlbeDor.Drawing.Actions
 				LcPaint pen = GetDrawPen(element, false);
 				canvas.DrawBitMap(pen, xrefRef.Xref.xrefBitMap, m);
 			}
-			else if (xrefRef.Xref.xrefType == XrefType.Reference || xrefRef.Xref.xrefType == XrefType.Overlay)
+			else if (xrefRef.Xref.xrefType == XrefType.MainFile || xrefRef.Xref.xrefType == XrefType.DwgFile)
 			{
 				// Skips a reference whose container is already being drawn further up the stack,
 				// which stops a file that references itself, directly or through others, from
@@ -66,7 +66,7 @@ namespace AlbeDor.Drawing.Actions
 					// Child elements are drawn in the reference's space composed onto the caller's
 					// matrix, so nested references accumulate their transforms.
 					Matrix3 m = matrix * xrefRef.Matrix;
-					if (xrefRef.Xref.xrefType == XrefType.Reference || xrefRef.Xref.xrefType == XrefType.Overlay)
+					if (xrefRef.Xref.xrefType == XrefType.MainFile || xrefRef.Xref.xrefType == XrefType.DwgFile)
 					{
 						// Keeps this reference as the render container while its children draw,
 						// and releases it when the block ends.
@@ -242,7 +242,7 @@ namespace AlbeDor.Drawing.Actions
 			{
 				xrefRef.IsSelected = true;
 				xrefRef.IsSelectChange = true;
-				xrefRef.DirtyType = DirtyType.Indicator;
+				xrefRef.DirtyType = DirtyType.Change;
 			}
 
 			return TempGripList.ToArray();//返回列表
@@ -273,7 +273,7 @@ namespace AlbeDor.Drawing.Actions
 
 			Matrix3 mat = ucsInvertMat * xrefMat;
 
-			if (TempXrefref.Xref.xrefType == XrefType.Reference || TempXrefref.Xref.xrefType == XrefType.Overlay)
+			if (TempXrefref.Xref.xrefType == XrefType.MainFile || TempXrefref.Xref.xrefType == XrefType.DwgFile)
 			{
 				using var r = LcElement.PushRenderContainerRef(TempXrefref);
 				foreach (var e in TempXrefref.Container.Elements)

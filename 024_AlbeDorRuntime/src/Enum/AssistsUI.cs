@@ -282,7 +282,9 @@ public enum StartModeEnum
      RunAndOpenFileByJson,
      RunAndOpenEmptyFile,
      RunAndOpenProject,
-     RunAndOpenProjectAndFile
+     RunAndOpenProjectAndFile,
+     /// <summary>Start from a template: a new drawing.</summary>
+     OpenTemplate
 }
 
 public interface IStartupWindow : IWindow
@@ -344,4 +346,18 @@ public interface IXrefConfig : IWindow
 
     void ShowConfig();
 }
+}
+
+namespace AlbeDor.Runtime.Interface
+{
+/// <summary>Windows the drawing commands open by name and only show, close or show as dialogs.</summary>
+public interface IAxisAddLabelWindow : IWindow { }
+public interface IAxisDelLabelWindow : IWindow { }
+public interface IComponentProperty : IWindow { }
+public interface IFrameManagement : IWindow { }
+public interface IMaterialConfiguration : IWindow { }
+public interface IMaterialForm : IWindow { }
+public interface IMaterialInfo2d : IWindow { }
+public interface IPreferencesWindow : IWindow { }
+public interface ISettingMaterialLayer : IWindow { }
 }

@@ -25,6 +25,18 @@ namespace AlbeDor.Core.Align
         ReferenceLostAfterExecution = 6,
         AlignmentToleranceExceeded = 7,
         ComponentAlignNotImplemented = 8,
+        InvalidOperation = 9,
+        /// <summary>A transform or curve the operation needs is missing.</summary>
+        MissingGeometry = 10,
+        UnsupportedMode = 11,
+        UnsupportedTarget = 12,
+        NoReferenceFound = 13,
+        /// <summary>The reference could not be extracted again.</summary>
+        ReReadFailed = 14,
+        /// <summary>A segment index recorded in the reference no longer fits the target.</summary>
+        StaleReference = 15,
+        /// <summary>The target needs its own (component) edit, not a plain element edit.</summary>
+        RequiresEditContext = 16,
     }
 
     /// <summary>
@@ -80,5 +92,6 @@ namespace AlbeDor.Core.Align
         MoveWhole = 0,
         RotateThenMove = 1,
         StretchEndpoint = 2,
+        Copy = 3,
     }
 }

@@ -367,6 +367,16 @@ public class DimOrdinate : LcDim
                 return DefiningPoint;
             case PN_LeaderEndPoint:
                 return LeaderEndPoint;
+            case PN_Start:
+                return Start;
+            case PN_End:
+                return End;
+            case PN_Second:
+                return Second;
+            case PN_TextStart:
+                return Textstart;
+            case PN_TextEnd:
+                return Textend;
         }
         return null;
     }
@@ -409,6 +419,30 @@ public class DimOrdinate : LcDim
                     leaderStart = null;
                     ResetBoundingBox();
                     return true;
+                case PN_Start:
+                case PN_End:
+                case PN_Second:
+                case PN_TextStart:
+                case PN_TextEnd:
+                    {
+                        // The leader's own points: each is stored in its field.
+                        string name = propId == PN_Start ? nameof(StartPoint) : propId == PN_End ? nameof(EndPoint)
+                            : propId == PN_Second ? nameof(SecondPoint) : propId == PN_TextStart ? nameof(TextStart) : nameof(TextEnd);
+                        var oldVal = GetProp(propId);
+                        OnPropertyChangedBefore(name, oldVal, propVal);
+                        var point = (Vector2)propVal;
+                        switch (propId)
+                        {
+                            case PN_Start: Start = point; break;
+                            case PN_End: End = point; break;
+                            case PN_Second: Second = point; break;
+                            case PN_TextStart: Textstart = point; break;
+                            default: Textend = point; break;
+                        }
+                        OnPropertyChangedAfter(name, oldVal, point);
+                        ResetBoundingBox();
+                        return true;
+                    }
                 default:
                     return false;
             }

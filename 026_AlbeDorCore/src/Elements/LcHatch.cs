@@ -70,6 +70,15 @@ namespace AlbeDor.Core.Elements
             Type = BuiltinElementType.Hatch;
         }
 
+        /// <summary>Whether the pattern is a solid fill.</summary>
+        public bool IsSolidFill => _pattern?.Fill == HatchFillType.SolidFill;
+
+        /// <summary>Makes sure HatchCurves is evaluated (it stays cached until the boundary or pattern changes).</summary>
+        public void EvalHatch()
+        {
+            _ = HatchCurves;
+        }
+
         /// <summary>Evaluates the pattern lines inside the boundary loops.</summary>
         public void EvalHatch(ref bool isSolid, ref List<Curve2d> lines)
         {

@@ -34,5 +34,8 @@ namespace AlbeDor.Core.Enums
         ///分配好的
         /// </summary>
         Distributed = 5,
+
+        /// <summary>Flush right: the line moves by all of its free space.</summary>
+        maxRight = 6,
     }
 }

@@ -477,7 +477,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     var arrayRectEle = (LcArrayRect)element;
                     arrayRectEle.IsSelected = true;
                     arrayRectEle.IsSelectChange = true;
-                    arrayRectEle.DirtyType = DirtyType.Render;
+                    arrayRectEle.DirtyType = DirtyType.UpdateRenderData;
                 }
 
                 return grips.ToArray();
@@ -526,7 +526,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     var arrayPolarEle = (LcArrayPolar)element;
                     arrayPolarEle.IsSelected = true;
                     arrayPolarEle.IsSelectChange = true;
-                    arrayPolarEle.DirtyType = DirtyType.Render;
+                    arrayPolarEle.DirtyType = DirtyType.UpdateRenderData;
                 }
 
                 return grips.ToArray();
@@ -758,7 +758,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 }
             }
             // Marks the array for re-render and refreshes its bounds after any grip change.
-            lcArrayRectang.DirtyType = DirtyType.Render;
+            lcArrayRectang.DirtyType = DirtyType.UpdateRenderData;
             lcArrayRectang.ResetBoundingBox();
         }
 
@@ -849,7 +849,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     lcArrayPolar.PolarNumber = count;
                 }
             }
-            lcArrayPolar.DirtyType = DirtyType.Render;
+            lcArrayPolar.DirtyType = DirtyType.UpdateRenderData;
             lcArrayPolar.ResetBoundingBox();
         }
 
@@ -869,7 +869,7 @@ namespace AlbeDor.Drawing.Actions.Action
             commandCtrl.Prompt(string.Empty);
             vportRt.CancelCurrentAction();
             vportRt.CurrentAction = null;
-            vportRt.CursorType = LcCursorType.Target;
+            vportRt.CursorType = LcCursorType.SelectElement;
             vportRt.CursorAddon = CursorAddonType.None;
             vportRt.CommandCenter.InAction = false;
 

@@ -1046,7 +1046,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     }
                     // The angles were changed on the Ellipse2d directly. The dirty flag makes the
                     // element rebuild its geometry.
-                    ellipse.DirtyType = DirtyType.Geometry;
+                    ellipse.DirtyType = DirtyType.Change;
                 }
                 else
                 {
@@ -1086,7 +1086,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         }
                         ellipse2d.StartAngle = angle4;
                         ellipse2d.EndAngle = angle3;
-                        ellipse.DirtyType = DirtyType.Geometry;
+                        ellipse.DirtyType = DirtyType.Change;
                     }
                 }
             }
@@ -1188,7 +1188,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 {
                     Arc2d arc1 = Arc2d.CreatePCE(arc2.Startp, arc2.Center, circlePoint1, false);
                     vportRt.ActiveElementSet.AddArc(arc1.Center, arc1.Radius, arc1.StartAngle, arc1.EndAngle, arc1.Startp, arc1.Endp, arc1.Midp);
-                    arc.SetProps(((int)LcElementPropId.ArcPropId.EndPoint, circlePoint1));
+                    arc.SetProps((LcArc.PN_End, circlePoint1));
                 }
             }
             else if (lcElement is LcRay)

@@ -885,7 +885,7 @@ namespace AlbeDor.Drawing.Actions.Action
             base.commandCtrl.Prompt(string.Empty);            //命令完成，清空命令行
             vportRt.CancelCurrentAction();
             vportRt.CurrentAction = null;
-            vportRt.CursorType = LcCursorType.Select;             //设置为选择鼠标
+            vportRt.CursorType = LcCursorType.SelectElement;             //设置为选择鼠标
             vportRt.CursorAddon = CursorAddonType.None;           //清空附加符号
             this.vportRt.CommandCenter.InAction = false;      //标记为不在动作中
             // An action still registered as active is cancelled here, so the document is not left

@@ -1554,7 +1554,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 var e = (LcEllipse)element;
                 e.IsSelected = true;
                 e.IsSelectChange = true;
-                e.DirtyType = DirtyType.Render;
+                e.DirtyType = DirtyType.UpdateRenderData;
             }
             return grips.ToArray();
         }

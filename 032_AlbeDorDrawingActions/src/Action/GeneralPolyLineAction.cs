@@ -1742,7 +1742,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 LcPolyLine polyLine = (LcPolyLine)element;
                 polyLine.IsSelected = true;
                 polyLine.IsSelectChange = true;
-                polyLine.DirtyType = DirtyType.Memory;
+                polyLine.DirtyType = DirtyType.Change;
             }
             return grips.ToArray();
         }
@@ -2341,7 +2341,7 @@ namespace AlbeDor.Drawing.Actions.Action
         {
             var observers = new List<PropertyObserver>()
             {
-                    new  PropertyObserver(){Name = "CurrentIndex", DisplayName ="当前顶点", CategoryName= "Geometry", CategoryDisplayName="几何图形",PropType = PropertyType.List, Source = e =>{
+                    new  PropertyObserver(){Name = "CurrentIndex", DisplayName ="当前顶点", CategoryName= "Geometry", CategoryDisplayName="几何图形",PropType = PropertyType.Array, Source = e =>{
                         var pline = e as LcPolyLine;
                         List<string> pos = new List<string>();
                         // The vertex list is numbered from 1. An open polyline has segment count +
@@ -2484,7 +2484,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     new  PropertyObserver(){Name = "Length", DisplayName ="长度", CategoryName= "Geometry", CategoryDisplayName="几何图形",Getter = (e) =>
                             $"{(e as LcPolyLine).Curve.Length:N4}"
                     },
-                    new  PropertyObserver(){Name = "Close", DisplayName ="闭合", CategoryName= "Geometry", CategoryDisplayName="几何图形",PropType = PropertyType.Enum,
+                    new  PropertyObserver(){Name = "Close", DisplayName ="闭合", CategoryName= "Geometry", CategoryDisplayName="几何图形",PropType = PropertyType.Array,
                         Getter = (e) =>
                             (e as LcPolyLine).IsClosed,
                         Setter = (e, value)=>

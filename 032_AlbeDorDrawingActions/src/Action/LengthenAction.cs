@@ -574,7 +574,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                     LcElement el1 = LengthenAction.DEALengthen(incrementAngle, el, (Vector2)res12.Extent);
                                     if (el1 != null)
                                     {
-                                        el1.DirtyType = DirtyType.BasicProp;
+                                        el1.DirtyType = DirtyType.Change;
                                     }
                                 }
                                 else
@@ -582,7 +582,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                     LcElement el1 = LengthenAction.DELLengthen(incrementLength, el, (Vector2)res12.Extent);
                                     if (el1 != null)
                                     {
-                                        el1.DirtyType = DirtyType.BasicProp;
+                                        el1.DirtyType = DirtyType.Change;
                                     }
                                 }
                             }
@@ -616,7 +616,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                     LcElement el1 = LengthenAction.DEALengthen(incrementAngle, el, (Vector2)res12.Extent);
                                     if (el1 != null)
                                     {
-                                        el1.DirtyType = DirtyType.BasicProp;
+                                        el1.DirtyType = DirtyType.Change;
                                     }
                                 }
                             }
@@ -626,7 +626,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             LcElement el1 = LengthenAction.DELLengthen(incrementLength, el, (Vector2)res12.Extent);
                             if (el1 != null)
                             {
-                                el1.DirtyType = DirtyType.BasicProp;
+                                el1.DirtyType = DirtyType.Change;
                             }
                         }
 
@@ -654,7 +654,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 LcElement el1 = LengthenAction.DELLengthen(incrementLength, el, (Vector2)res12.Extent);
                                 if (el1 != null)
                                 {
-                                    el1.DirtyType = DirtyType.BasicProp;
+                                    el1.DirtyType = DirtyType.Change;
                                 }
                             }
                         }
@@ -687,7 +687,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                     LcElement el1 = LengthenAction.DEALengthen(incrementAngle, el, (Vector2)res12.Extent);
                                     if (el1 != null)
                                     {
-                                        el1.DirtyType = DirtyType.BasicProp;
+                                        el1.DirtyType = DirtyType.Change;
                                     }
                                 }
                             }
@@ -698,7 +698,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 LcElement el1 = LengthenAction.DEALengthen(incrementAngle, el, (Vector2)res12.Extent);
                                 if (el1 != null)
                                 {
-                                    el1.DirtyType = DirtyType.BasicProp;
+                                    el1.DirtyType = DirtyType.Change;
                                 }
 
                             }
@@ -763,7 +763,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             LcElement el5 = DELLengthen(incrementLength, el4, (Vector2)res12.Extent);
                             if (el5 != null)
                             {
-                                el5.DirtyType = DirtyType.BasicProp;
+                                el5.DirtyType = DirtyType.Change;
                             }
                         }
                         else
@@ -772,7 +772,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             LcElement el2 = LengthenAction.DELLengthen(incrementLength, el, (Vector2)res12.Extent);
                             if (el2 != null)
                             {
-                                el2.DirtyType = DirtyType.BasicProp;
+                                el2.DirtyType = DirtyType.Change;
                             }
                         }
 
@@ -783,7 +783,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         {
                             LcArc cur = el.Clone() as LcArc;
 
-                            incrementLength = overallLength - cur.Length;
+                            incrementLength = overallLength - cur.Arc.Length;
 
                             double arc1 = cur.StartAngle;
                             double arc2 = cur.EndAngle;
@@ -805,7 +805,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                     LcElement el1 = LengthenAction.DEALengthen(incrementAngle, el, (Vector2)res12.Extent);
                                     if (el1 != null)
                                     {
-                                        el1.DirtyType = DirtyType.BasicProp;
+                                        el1.DirtyType = DirtyType.Change;
                                     }
                                 }
                                 else
@@ -813,7 +813,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                     LcElement el1 = LengthenAction.DELLengthen(incrementLength, el, (Vector2)res12.Extent);
                                     if (el1 != null)
                                     {
-                                        el1.DirtyType = DirtyType.BasicProp;
+                                        el1.DirtyType = DirtyType.Change;
                                     }
                                 }
                             }
@@ -848,7 +848,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                     LcElement el1 = LengthenAction.DEALengthen(incrementAngle, el, (Vector2)res12.Extent);
                                     if (el1 != null)
                                     {
-                                        el1.DirtyType = DirtyType.BasicProp;
+                                        el1.DirtyType = DirtyType.Change;
                                     }
                                 }
                                 else
@@ -856,7 +856,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                     LcElement el1 = LengthenAction.DELLengthen(incrementLength, el, (Vector2)res12.Extent);
                                     if (el1 != null)
                                     {
-                                        el1.DirtyType = DirtyType.BasicProp;
+                                        el1.DirtyType = DirtyType.Change;
                                     }
                                 }
                             }
@@ -909,7 +909,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             LcElement el5 = DELLengthen(incrementLength, el4, (Vector2)res12.Extent);
                             if (el5 != null)
                             {
-                                el5.DirtyType = DirtyType.BasicProp;
+                                el5.DirtyType = DirtyType.Change;
                             }
 
 
@@ -920,7 +920,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             LcElement el1 = LengthenAction.DELLengthen(incrementLength, el, (Vector2)res12.Extent);
                             if (el1 != null)
                             {
-                                el1.DirtyType = DirtyType.BasicProp;
+                                el1.DirtyType = DirtyType.Change;
                             }
                         }
 
@@ -1937,7 +1937,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     else
                     {
                         Arc2d arc2d = LengthenAction.ArcLengthen(arc4, lcarc.Arc, mPoint);
-                        lcarc.SetProps((LcObjectProperty.Arc, arc2d));
+                        lcarc.SetProps((LcArc.PN_Curve, arc2d));
                         lcarc.ResetBoundingBox();
                         return lcarc;
                     }
@@ -2086,7 +2086,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     else
                     {
                         Arc2d arc2d = LengthenAction.ArcLengthen(incrementAngle, lcArc.Arc, mPoint);
-                        lcArc.SetProps((LcObjectProperty.Arc, arc2d));
+                        lcArc.SetProps((LcArc.PN_Curve, arc2d));
 
                         lcArc.ResetBoundingBox();
                         return lcArc;
@@ -2322,7 +2322,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         {
                             double Angle = (lcArc.StartAngle + incrementAngle) % (2 * Math.PI);
                             Vector2 vec = new Vector2(lcArc.Center.X + lcArc.Radius * Math.Cos(Angle), lcArc.Center.Y + lcArc.Radius * Math.Sin(Angle));
-                            lcArc.SetProps((LcObjectProperty.StartPoint, vec));
+                            lcArc.SetProps((LcArc.PN_Start, vec));
                             lcArc.ResetBoundingBox();
                             return lcArc;
 
@@ -2331,7 +2331,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         {
                             double Angle = (lcArc.StartAngle - incrementAngle) % (2 * Math.PI);
                             Vector2 vec = new Vector2(lcArc.Center.X + lcArc.Radius * Math.Cos(Angle), lcArc.Center.Y + lcArc.Radius * Math.Sin(Angle));
-                            lcArc.SetProps((LcObjectProperty.StartPoint, vec));
+                            lcArc.SetProps((LcArc.PN_Start, vec));
 
                             lcArc.ResetBoundingBox();
                             return lcArc;
@@ -2344,7 +2344,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         {
                             double Angle = (lcArc.EndAngle - incrementAngle) % (2 * Math.PI);
                             Vector2 vec = new Vector2(lcArc.Center.X + lcArc.Radius * Math.Cos(Angle), lcArc.Center.Y + lcArc.Radius * Math.Sin(Angle));
-                            lcArc.SetProps((LcObjectProperty.EndPoint, vec));
+                            lcArc.SetProps((LcArc.PN_End, vec));
 
                             lcArc.ResetBoundingBox();
                             return lcArc;
@@ -2354,7 +2354,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         {
                             double Angle = (lcArc.EndAngle + incrementAngle) % (2 * Math.PI);
                             Vector2 vec = new Vector2(lcArc.Center.X + lcArc.Radius * Math.Cos(Angle), lcArc.Center.Y + lcArc.Radius * Math.Sin(Angle));
-                            lcArc.SetProps((LcObjectProperty.EndPoint, vec));
+                            lcArc.SetProps((LcArc.PN_End, vec));
 
                             lcArc.ResetBoundingBox();
                             return lcArc;

@@ -8,7 +8,6 @@ using AlbeDor.Runtime;
 using System;
 using System.Linq;
 using AlbeDor.MathLib.Offset;
-using ThreeJs4Net.Materials;
 using Polygon = AlbeDor.MathLib.Polygon2d;
 using AlbeDor.Drawing.Actions;
 using System.Reflection.Emit;
@@ -523,7 +522,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 AlbeDor.Core.Elements.LcPolyLine element1 = (AlbeDor.Core.Elements.LcPolyLine)element;
                 element1.IsSelected = true;
                 element1.IsSelectChange = true;
-                element1.DirtyType = AlbeDor.Core.DirtyType.Children;
+                element1.DirtyType = AlbeDor.Core.DirtyType.Change;
             }
             return grips.ToArray();
         }

@@ -590,7 +590,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         DisplayName="当前顶点",
                         CategoryName = "Geometry",
                         CategoryDisplayName = "几何图形",
-                        PropType = PropertyType.Enum,
+                        PropType = PropertyType.Array,
                         Source=(ele)=>
                         {
                             LcPolyLine ploy = ele as LcPolyLine;
@@ -777,7 +777,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         DisplayName="闭合",
                         CategoryName = "Geometry",
                         CategoryDisplayName = "几何图形",
-                        PropType = PropertyType.Boolean,
+                        PropType = PropertyType.Bool,
                          Getter=(ele)=>
                          {
                              LcPolyLine ploy = (ele as LcPolyLine);

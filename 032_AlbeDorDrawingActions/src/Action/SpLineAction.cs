@@ -486,7 +486,7 @@ namespace AlbeDor.Drawing.Actions.Action
             canvas.DrawCurve(paint, spLine.Curve, matrix);
 
             //当前图元被选中,绘制折线
-            if (element.IsSelected && element.RtStatus != ElementStatus.NoDraw)
+            if (element.IsSelected && element.RtStatus != ElementStatus.Hidden)
             {
                 canvas.DrawCurve(Constants.SelectedPen, spLine.Curve, matrix);
                 // Only control-point splines get the dashed orange polygon linking consecutive
@@ -690,7 +690,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     DisplayName = "控制点数",
                     CategoryName = "DataPoint",
                     CategoryDisplayName = "数据点",
-                    PropType = PropertyType.Readonly,
+                    PropType = PropertyType.Int,
                     Getter = (LcElement ele) => (ele as LcSpline).NumControlPoints,
                 },
                 new PropertyObserver()
@@ -699,7 +699,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     DisplayName = "当前控制点",
                     CategoryName = "DataPoint",
                     CategoryDisplayName = "数据点",
-                    PropType = PropertyType.NumberCombox,
+                    PropType = PropertyType.Array,
                     Source = (LcElement ele) => {
                        // The combo box lists "1" to n, one entry per control point. Getters and
                        // setters subtract 1 to index the 0-based lists.

@@ -936,7 +936,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     DisplayName = "视图比例",
                     CategoryName = "Table",
                     CategoryDisplayName ="表格",
-                    PropType = PropertyType.Float,
+                    PropType = PropertyType.Double,
                     Getter= (LcElement ele)=>(ele as LcTable).ViewScale,
                     Setter= (LcElement ele, object value) =>{
                         // An unparsable value is ignored and the scale stays as it was.
@@ -959,7 +959,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     DisplayName = "文字样式",
                     CategoryName = "Title",
                     CategoryDisplayName ="表格标题",
-                    PropType = PropertyType.Enum,
+                    PropType = PropertyType.Array,
                     Source= (LcElement ele)=> ele.Document.TextStyles.Select(d=> d.StyleName).ToArray(),
                     Getter= (LcElement ele)=>(ele as LcTable).TitleTextStyle,
                     Setter= (LcElement ele, object value) =>(ele as LcTable).TitleTextStyle = value.ToString()
@@ -977,7 +977,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     DisplayName = "文字颜色",
                     CategoryName = "Title",
                     CategoryDisplayName ="表格标题",
-                    PropType =  PropertyType.Enum,
+                    PropType =  PropertyType.Array,
                     Source= (LcElement ele)=> ValueFrom.ColorList.Keys.ToArray(),
                     Getter= (LcElement ele)=>ValueFrom.ColorList.FirstOrDefault(c => c.Value == (ele as LcTable).TitleTextColor).Key,
                     Setter= (LcElement ele, object value) =>(ele as LcTable).TitleTextColor = ValueFrom.ColorList[(string)value]
@@ -995,7 +995,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     DisplayName = "标题在外",
                     CategoryName = "Title",
                     CategoryDisplayName ="表格标题",
-                    PropType = PropertyType.Boolean,
+                    PropType = PropertyType.Bool,
                     Getter= (LcElement ele)=>(ele as LcTable).IsTitleBorderHide,
                     Setter= (LcElement ele, object value) =>(ele as LcTable).IsTitleBorderHide = bool.Parse(value.ToString())
                 },
@@ -1004,7 +1004,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     DisplayName = "标题隐藏",
                     CategoryName = "Title",
                     CategoryDisplayName ="表格标题",
-                    PropType = PropertyType.Boolean,
+                    PropType = PropertyType.Bool,
                     Getter= (LcElement ele)=>(ele as LcTable).IsTitleHide,
                     Setter= (LcElement ele, object value) =>(ele as LcTable).IsTitleHide = bool.Parse(value.ToString())
                 },
@@ -1013,7 +1013,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     DisplayName = "隐藏边线",
                     CategoryName = "TableCell",
                     CategoryDisplayName ="单元格",
-                    PropType = PropertyType.Boolean,
+                    PropType = PropertyType.Bool,
                     Getter= (LcElement ele)=>(ele as LcTable).IsBorderHide,
                     Setter= (LcElement ele, object value) =>(ele as LcTable).IsBorderHide = bool.Parse(value.ToString())
                 },

@@ -346,14 +346,14 @@ namespace AlbeDor.Drawing.Actions.Action
                     // Circles and ellipses with too few cuts are deselected and redrawn, so they
                     // do not stay highlighted.
                     s.IsSelected = false;
-                    s.SetStatus(ElementStatus.None, true);
-                    s.DirtyType = DirtyType.Display;
+                    s.SetStatus(ElementStatus.Normal, true);
+                    s.DirtyType = DirtyType.View;
                 }
                 foreach (var s in listE)
                 {
                     s.IsSelected = false;
-                    s.SetStatus(ElementStatus.None, true);
-                    s.DirtyType = DirtyType.Display;
+                    s.SetStatus(ElementStatus.Normal, true);
+                    s.DirtyType = DirtyType.View;
                 }
             }
             if (selectedTrimResult != null)

@@ -1360,7 +1360,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 var el = (LcXLine)element;
                 el.IsSelected = true;
                 el.IsSelectChange = true;
-                el.DirtyType = DirtyType.Render;
+                el.DirtyType = DirtyType.UpdateRenderData;
             }
             return list.ToArray();
         }

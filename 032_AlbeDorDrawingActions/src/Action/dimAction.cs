@@ -72,7 +72,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 pen.Color.SetAlpha(LcDocument.Alpha);
             }
 
-            if (element.RtStatus == ElementStatus.Old)  //拉伸状态
+            if (element.RtStatus == ElementStatus.Dragging)  //拉伸状态
             {
                 pen.Color.SetAlpha(50);
             }
@@ -133,7 +133,7 @@ namespace AlbeDor.Drawing.Actions.Action
 
             // The stretch alpha of 50 overrides both the element transparency and the locked-layer
             // alpha set above.
-            if (element.RtStatus == ElementStatus.Old)  //拉伸状态
+            if (element.RtStatus == ElementStatus.Dragging)  //拉伸状态
             {
                 pen.Color.SetAlpha(50);
             }
@@ -188,7 +188,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 pen.Color.SetAlpha(LcDocument.Alpha);
             }
 
-            if (element.RtStatus == ElementStatus.Old)  //拉伸状态
+            if (element.RtStatus == ElementStatus.Dragging)  //拉伸状态
             {
                 pen.Color.SetAlpha(50);
             }
@@ -244,7 +244,7 @@ namespace AlbeDor.Drawing.Actions.Action
 
             // The stretch alpha of 50 takes precedence over the transparency and the locked-layer
             // alpha set above.
-            if (element.RtStatus == ElementStatus.Old)  //拉伸状态
+            if (element.RtStatus == ElementStatus.Dragging)  //拉伸状态
             {
                 pen.Color.SetAlpha(50);
             }
@@ -887,7 +887,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     DisplayName = "标注样式",
                     CategoryName="Other",
                     CategoryDisplayName= "其他",
-                    PropType= PropertyType.Combox,
+                    PropType= PropertyType.Array,
                     Source=ele => ((LcDim)ele).Document.DimStyles.Select(d=>d.Name).ToArray(),
                     Getter=ele=>((LcDim)ele).DimStyleName,
                     Setter=delegate(LcElement ele, object value)
@@ -901,7 +901,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     DisplayName = "注释性",
                     CategoryName="Other",
                     CategoryDisplayName= "其他",
-                    PropType= PropertyType.Combox,
+                    PropType= PropertyType.Array,
                     Source=ele => ValueFrom.YesOrNo,
                     Getter=ele=>((LcDim)ele).Annotation ? "是" : "否",
                     Setter=delegate(LcElement ele, object value)
@@ -915,7 +915,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     DisplayName = "填充颜色",
                     CategoryName="Text",
                     CategoryDisplayName= "文字",
-                    PropType= PropertyType.Combox,
+                    PropType= PropertyType.Array,
                     Source=ele => colors.Select(c=>c.Key).ToArray(),
                     Getter=delegate(LcElement ele)
                     {
@@ -947,7 +947,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     DisplayName = "文字颜色",
                     CategoryName="Text",
                     CategoryDisplayName= "文字",
-                    PropType= PropertyType.Combox,
+                    PropType= PropertyType.Array,
                     Source=ele => ValueFrom.ColorList.Keys.ToArray(),
                     Getter=delegate(LcElement ele)
                     {
@@ -1005,7 +1005,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     DisplayName = "文字界外对齐",
                     CategoryName="Text",
                     CategoryDisplayName= "文字",
-                    PropType= PropertyType.Combox,
+                    PropType= PropertyType.Array,
                     Source=ele => ValueFrom.OpenOrClose,
                     Getter=ele=>((LcDim)ele).IsTextOutSideLineAlignment ? "开" : "关",
                     Setter=delegate(LcElement ele, object value)
@@ -1020,7 +1020,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     DisplayName = "水平放置文字",
                     CategoryName="Text",
                     CategoryDisplayName= "文字",
-                    PropType= PropertyType.Combox,
+                    PropType= PropertyType.Array,
                     Source=ele => ValueFrom.DimHorizontalMap.Values.ToArray(),
                     Getter=ele=>ValueFrom.DimHorizontalMap[((LcDim)ele).TextHorizontal],
                     Setter=delegate(LcElement ele, object value)
@@ -1037,7 +1037,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     DisplayName = "垂直放置文字",
                     CategoryName="Text",
                     CategoryDisplayName= "文字",
-                    PropType= PropertyType.Combox,
+                    PropType= PropertyType.Array,
                     Source=ele => ValueFrom.DimVerticalMap.Values.ToArray(),
                     Getter=ele=>ValueFrom.DimVerticalMap[((LcDim)ele).TextVertical],
                     Setter=delegate(LcElement ele, object value)
@@ -1052,7 +1052,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     DisplayName = "文字样式",
                     CategoryName="Text",
                     CategoryDisplayName= "文字",
-                    PropType= PropertyType.Combox,
+                    PropType= PropertyType.Array,
                     Source=ele => ((LcDim)ele).Document.TextStyles.textStylesByName.Keys.ToArray(),
                     Getter=ele=>((LcDim)ele).TextStyle,
                     Setter=delegate(LcElement ele, object value)
@@ -1066,7 +1066,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     DisplayName = "文字界内对齐",
                     CategoryName="Text",
                     CategoryDisplayName= "文字",
-                    PropType= PropertyType.Combox,
+                    PropType= PropertyType.Array,
                     Source=ele => ValueFrom.OpenOrClose,
                     Getter=ele=>((LcDim)ele).IsTextInLineAlignment ? "开" : "关",
                     Setter=delegate(LcElement ele, object value)
@@ -1184,7 +1184,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     DisplayName = "精度",
                     CategoryName="Unit",
                     CategoryDisplayName= "主单位",
-                    PropType= PropertyType.Combox,
+                    PropType= PropertyType.Array,
                     Source=ele => ValueFrom.DimPrecisions,
                     Getter=ele=>((LcDim)ele).Precision,
                     Setter=delegate(LcElement ele, object value)

@@ -58,7 +58,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
             {
                 return AlignExecutionResult2d.Fail(new[]
                 {
-                    AlignDiagnostic.Error(AlignDiagnosticCode.PostExecutionValidationFailed, "执行后目标引用残差超过允许范围。")
+                    AlignDiagnostic.Error(AlignDiagnosticCode.AlignmentToleranceExceeded, "执行后目标引用残差超过允许范围。")
                 });
             }
 

@@ -41,7 +41,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
                     return AlignPickResult2d.Ended();
                 }
 
-                return AlignPickResult2d.Invalid(AlignDiagnostic.Error(AlignDiagnosticCode.NoPickedReference, "没有命中可对齐的二维对象。"));
+                return AlignPickResult2d.Invalid(AlignDiagnostic.Error(AlignDiagnosticCode.NoReferenceFound, "没有命中可对齐的二维对象。"));
             }
 
             LcElement element = result.ValueX as LcElement;

@@ -26,7 +26,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
 
             if (target.EditableRole == AlignEditableRole.ReferenceOnly)
             {
-                diagnostic = AlignDiagnostic.Error(AlignDiagnosticCode.ReadOnly, "外参或只读引用不能作为普通对齐目标修改。");
+                diagnostic = AlignDiagnostic.Error(AlignDiagnosticCode.TargetNotEditable, "外参或只读引用不能作为普通对齐目标修改。");
                 return false;
             }
 
@@ -67,7 +67,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
             {
                 case AlignOperationMode2d.MoveWhole:
                     ApplyMoveWhole(operation, target);
-                    target.OwnerElement.DirtyType = DirtyType.Geometry;
+                    target.OwnerElement.DirtyType = DirtyType.Change;
                     return AlignExecutionResult2d.Success();
 
                 case AlignOperationMode2d.RotateThenMove:
@@ -77,7 +77,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
                             AlignDiagnostic.Error(AlignDiagnosticCode.MissingGeometry, "旋转对齐缺少变换矩阵。"));
                     }
                     ApplyRotateThenMove(operation, target);
-                    target.OwnerElement.DirtyType = DirtyType.Geometry;
+                    target.OwnerElement.DirtyType = DirtyType.Change;
                     return AlignExecutionResult2d.Success();
 
                 case AlignOperationMode2d.StretchEndpoint:
@@ -99,7 +99,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
                     line.Start = desiredPoint;
                 else
                     line.End = desiredPoint;
-                target.OwnerElement.DirtyType = DirtyType.Geometry;
+                target.OwnerElement.DirtyType = DirtyType.Change;
                 return AlignExecutionResult2d.Success();
             }
 
@@ -110,7 +110,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
                     arc.Startp = desiredPoint;
                 else
                     arc.Endp = desiredPoint;
-                target.OwnerElement.DirtyType = DirtyType.Geometry;
+                target.OwnerElement.DirtyType = DirtyType.Change;
                 return AlignExecutionResult2d.Success();
             }
 
@@ -273,7 +273,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
                 UpdateCurveEndpoint(polyLine, adjacentIndex, adjacentPointIndex, desiredPoint);
             }
 
-            polyLine.DirtyType = DirtyType.Geometry;
+            polyLine.DirtyType = DirtyType.Change;
             return AlignExecutionResult2d.Success();
         }
 

@@ -47,7 +47,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
             if (target?.OwnerElement is LcComponentInstance)
                 return componentInstanceReaction;
 
-            diagnostic = AlignDiagnostic.Error(AlignDiagnosticCode.UnsupportedTarget,
+            diagnostic = AlignDiagnostic.Error(AlignDiagnosticCode.ComponentAlignNotImplemented,
                 "当前构件类型尚未接入二维对齐反应策略。");
             return null;
         }
@@ -86,7 +86,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
 
             if (target.EditableRole != AlignEditableRole.RequiresEditContext)
             {
-                diagnostic = AlignDiagnostic.Error(AlignDiagnosticCode.ReadOnly,
+                diagnostic = AlignDiagnostic.Error(AlignDiagnosticCode.TargetNotEditable,
                     "当前构件实例目标不处于构件编辑语义中。");
                 return false;
             }
@@ -113,7 +113,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
             {
                 case AlignOperationMode2d.MoveWhole:
                     ApplyMoveWhole(operation, instance);
-                    instance.DirtyType = DirtyType.Geometry;
+                    instance.DirtyType = DirtyType.Change;
                     return AlignExecutionResult2d.Success();
 
                 case AlignOperationMode2d.RotateThenMove:
@@ -123,7 +123,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
                             AlignDiagnostic.Error(AlignDiagnosticCode.MissingGeometry, "构件实例对齐缺少写回矩阵。"));
                     }
                     ApplyRotateThenMove(operation, instance);
-                    instance.DirtyType = DirtyType.Geometry;
+                    instance.DirtyType = DirtyType.Change;
                     return AlignExecutionResult2d.Success();
 
                 default:

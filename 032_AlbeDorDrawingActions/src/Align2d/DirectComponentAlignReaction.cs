@@ -99,7 +99,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
 
                     directComponent.ApplyMatrix(operation.Transform);
                     // Marks the geometry dirty so the changed shape gets regenerated.
-                    directComponent.DirtyType = DirtyType.Geometry;
+                    directComponent.DirtyType = DirtyType.Change;
                     return AlignExecutionResult2d.Success();
                 case AlignOperationMode2d.StretchEndpoint:
                     return ExecuteStretchEndpoint(operation, target, directComponent);
@@ -135,7 +135,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
             // The new curve is built on a clone and only assigned once it succeeded, so a failure
             // leaves the component unchanged.
             directComponent.BaseCurve = updatedCurve;
-            directComponent.DirtyType = DirtyType.Geometry;
+            directComponent.DirtyType = DirtyType.Change;
             return AlignExecutionResult2d.Success();
         }
 
@@ -247,7 +247,7 @@ namespace AlbeDor.Drawing.Actions.Align2d
             diagnostic = null;
             if (curveIndex < 0 || curveIndex >= polyline.Curve2ds.Count)
             {
-                diagnostic = AlignDiagnostic.Error(AlignDiagnosticCode.EntityUnavailable, "DirectComponent 基线段索引失效。");
+                diagnostic = AlignDiagnostic.Error(AlignDiagnosticCode.StaleReference, "DirectComponent 基线段索引失效。");
                 return false;
             }
 

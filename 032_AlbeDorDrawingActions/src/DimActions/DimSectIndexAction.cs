@@ -634,7 +634,7 @@ namespace AlbeDor.Drawing.Actions.DimActions
                     DisplayName="索引文字样式",
                     CategoryName="Text",
                     CategoryDisplayName="文字",
-                    PropType = PropertyType.Combo,
+                    PropType = PropertyType.Array,
                     Source = (ele)=>
                     {
                         return ele.Document.TextStyles.textStylesByName.Keys.ToArray();

@@ -15,6 +15,12 @@ public struct Bounds
         Height = height;
     }
 
+    /// <summary>An area of the given size centred on <paramref name="center"/>.</summary>
+    public Bounds(Vector2 center, double width, double height)
+        : this(center.X - width / 2, center.Y - height / 2, width, height)
+    {
+    }
+
     public double Left { get; }
 
     public double Top { get; }

@@ -21,7 +21,9 @@ namespace AlbeDor.Runtime
     public enum LcKeyModifiers
     {
         None = 0,
-        Alt = 1, Control = 2, Shift = 4, Meta = 8
+        Alt = 1, Control = 2, Shift = 4, Meta = 8,
+        /// <summary>The key was sent by a right mouse click (which confirms like Enter).</summary>
+        RightButton = 16
     }
 
     /// <summary>
@@ -44,10 +46,10 @@ namespace AlbeDor.Runtime
         /// Handlers are passed one by one so DetachEvents can remove exactly the same delegates;
         /// the string names the mouse event kind.
         /// </summary>
-        void AttachEvents(Action onInit, Action onDestory, Action<string, MouseEventRuntime> mouseEvent, Action<KeyEventRuntime> keyDown, 
-            Action<KeyEventRuntime> keyUp, Action<KeyEventRuntime> keyPress, Action<Bounds> sizeChanged, Action onRender);
-        void DetachEvents(Action onInit, Action onDestory, Action<string, MouseEventRuntime> mouseEvent, Action<KeyEventRuntime> keyDown,
-            Action<KeyEventRuntime> keyUp, Action<KeyEventRuntime> keyPress, Action<Bounds> sizeChanged, Action onRender);
+        void AttachEvents(Action onInit = null, Action onDestory = null, Action<string, MouseEventRuntime> mouseEvent = null, Action<KeyEventRuntime> keyDown = null, 
+            Action<KeyEventRuntime> keyUp = null, Action<KeyEventRuntime> keyPress = null, Action<Bounds> sizeChanged = null, Action onRender = null);
+        void DetachEvents(Action onInit = null, Action onDestory = null, Action<string, MouseEventRuntime> mouseEvent = null, Action<KeyEventRuntime> keyDown = null,
+            Action<KeyEventRuntime> keyUp = null, Action<KeyEventRuntime> keyPress = null, Action<Bounds> sizeChanged = null, Action onRender = null);
         void ReDraw();
     }
 }

@@ -56,7 +56,7 @@ namespace AlbeDor.Drawing
                     
                 }
                 comInstance.ClearShapes();
-                comInstance.DirtyType= DirtyType.Render;
+                comInstance.DirtyType= DirtyType.UpdateRenderData;
             });
 
             // Emptied after use so the next refresh only handles definitions queued since this
