@@ -5,6 +5,12 @@ using System.Collections.ObjectModel;
 
 namespace AlbeDor.Core
 {
+    /// <summary>The document's scene settings: the point the base point command makes relative.</summary>
+    public class LcScene : LcObject
+    {
+        public Vector2 RelativePoint { get; set; }
+    }
+
     /// <summary>图纸信息 (document information saved under "Info").</summary>
     public class LcDocumentInfo : LcObject
     {

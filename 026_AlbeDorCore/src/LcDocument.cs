@@ -267,6 +267,7 @@ namespace AlbeDor.Core
         /// 文档本身的数据信息
         /// </summary>
         public LcDocumentInfo Info { get; set; }
+        public LcScene Scene { get; set; }
         /// <summary>
         /// . 项目信息
         /// </summary>

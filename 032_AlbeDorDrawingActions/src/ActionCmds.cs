@@ -1525,6 +1525,7 @@ namespace AlbeDor.Drawing.Actions
             return CommandResult.Succ();
         }
 
+#if SHAPE2D_PLOTTER // Out of the build: its action needs a 2D plotter subsystem that is in no file of the tree.
         [CommandMethod(Name = "EditShape2dProvierSourceAction", ShortCuts = "EditShape2dProvierSourceAction", Usage = CommandUsage.Command)]
         public CommandResult EditShape2dProvierSourceAction(IDocumentEditor docEditor, string[] args)
         {
@@ -1532,6 +1533,7 @@ namespace AlbeDor.Drawing.Actions
             actoin.Exec(args);
             return CommandResult.Succ();
         }
+#endif
 
         /// <summary>
         /// 剖面转平面
@@ -1579,6 +1581,7 @@ namespace AlbeDor.Drawing.Actions
             return CommandResult.Succ();
         }
 
+#if DIMLEADER_OLD_DATA // Out of the build: its action is in no file, and nothing in the tree says what old data it clears.
         [CommandMethod(Name = "ClearDimLeaderOldData", ShortCuts = "ClearDimLeaderOldData", Usage = CommandUsage.Element)]
         public CommandResult ClearDimLeaderOldData(IDocumentEditor docEditor, string[] args)
         {
@@ -1586,6 +1589,7 @@ namespace AlbeDor.Drawing.Actions
             actoin.ExecCreate(args);
             return CommandResult.Succ();
         }
+#endif
         [CommandMethod(Name = "CreateMaterialInfo2d", ShortCuts = "CreateMaterialInfo2d", Usage = CommandUsage.Element)]
         public CommandResult CreateMaterialInfo2d(IDocumentEditor docEditor, string[] args)
         {
