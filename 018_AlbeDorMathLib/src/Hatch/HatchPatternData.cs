@@ -13,15 +13,16 @@ namespace AlbeDor.MathLib.Hatch
 
 		public HatchPatternData.hatchReadType PatternInternalType;
 
-		public static HatchPatternData[] AcadPat;
+		// The predefined pattern tables ship empty: no file of the tree holds their patterns.
+		public static HatchPatternData[] AcadPat = new HatchPatternData[0];
 
-		public static HatchPatternData[] AcadIsoPat;
+		public static HatchPatternData[] AcadIsoPat = new HatchPatternData[0];
 
-		public static HatchPatternData[] PreDefineWall;
+		public static HatchPatternData[] PreDefineWall = new HatchPatternData[0];
 
-		public static Dictionary<string, string> AcadPatMapping;
-		public static Dictionary<string, string> AcadIsoPatMapping;
-		public static Dictionary<string, string> PreDefineWallMapping;
+		public static Dictionary<string, string> AcadPatMapping = new Dictionary<string, string>();
+		public static Dictionary<string, string> AcadIsoPatMapping = new Dictionary<string, string>();
+		public static Dictionary<string, string> PreDefineWallMapping = new Dictionary<string, string>();
 
 		public HatchPatternData(string name, List<HatchPatternLine> lines, string desp = "", hatchReadType itp = hatchReadType.predefined)
 		{
