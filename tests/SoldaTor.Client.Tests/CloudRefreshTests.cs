@@ -1,15 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Alrato.Core.FsSettings;
 using Alrato.Core.StdDot.GM;
 using Alrato.Core.Utils;
-using ApiServer;
 using Serilog;
 using SoldaTor.Client.Services.CloudLibraries;
 using SoldaTor.HttpApi;
@@ -40,21 +35,20 @@ public class CloudRefreshTests
             var panel = new SoldaTor.PublicLibrary.Contracts.PanelResource { Name = "板材" + space, Data = { Profile = "YX35-125-750", ThicknessMm = 0.5 } };
             new SoldaTor.PublicLibrary.Core.ResourceStore().Save(space, spaceRoot, new[] { new SoldaTor.PublicLibrary.Core.ResourceSaveRequest(panel, null, drawing) }.ToList());
         }
-        var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
         var log = new StringWriter();
-        var server = new StandInServer(port, root, "tester@example.com", Array.Empty<string>(), log);
-        server.Start();
+        var server = StandIn.Start(root, "tester@example.com", log);
         try
         {
-            typeof(LtServerConfig).GetField("DefaultServerUrl", BindingFlags.Public | BindingFlags.Static)!.SetValue(null, server.BaseUrl);
+            var profile = SoldaTor.Infrastructure.FsAppShared.UserProfilePath.UserProfileFolder;
+            Directory.CreateDirectory(profile);
+            File.WriteAllText(Path.Combine(profile, ConfigConstants.ClientSettingsFileName), "{\"ServerUrl\":\"" + server.BaseUrl + "\"}");
             PathHelper.Initialize("SoldaTorTests");
             Directory.CreateDirectory(Path.Combine(home, "PublicLibraries"));
             new PublicLibraryWorkspaceStore().SetRootPath(Path.Combine(home, "PublicLibraries"));
             var settings = new UserSettings();
             var api = new LtClientApiClient(server.BaseUrl);
             var captcha = await api.GetCaptchaAsync();
-            var code = Regex.Match(log.ToString(), "captcha " + captcha.Data!.CodeId + ": (\\d+)").Groups[1].Value;
+            var code = StandIn.LastCode(log, "captcha " + captcha.Data!.CodeId);
             var login = await api.LoginAsync(new LoginRequest
             {
                 Account = "tester@example.com", Password = GMUtil.SM2Encrypt(Key, "secret-password"),
@@ -87,7 +81,7 @@ public class CloudRefreshTests
                 heartbeat.OnlineStatusChanged += value => online.TrySetResult(value);
                 heartbeat.Start();
                 Assert.Same(online.Task, await Task.WhenAny(online.Task, Task.Delay(10000)));
-                Assert.True(online.Task.Result);
+                Assert.True(await online.Task);
             }
 
             settings.CurrentLoginSource = LoginSource.InternalTrial;

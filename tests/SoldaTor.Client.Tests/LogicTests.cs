@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using SoldaTor.Client.Models;
+using SoldaTor.Client.Services;
 using SoldaTor.Client.Services.CloudLibraries;
 using SoldaTor.Client.Utils;
 using SoldaTor.Infrastructure.CloudLibraries;
@@ -45,11 +48,53 @@ public class LogicTests
     }
 
     [Fact]
-    public void CadCommandLineQuotesDrawingAndScript()
+    public void HomeCadStartsWithThePluginLoadScriptAndTheDrawing()
     {
-        Assert.Equal("\"C:\\p q\\a.dwg\" /b \"C:\\s\\load.scr\"",
-            CadLaunchArgumentBuilder.Build(CadProductType.AutoCAD, "C:\\s\\load.scr", "C:\\p q\\a.dwg"));
-        Assert.Equal("", CadLaunchArgumentBuilder.Build(CadProductType.ZWCAD, null, null));
+        // The registry scan that fills CadVersionInfo is Windows-only; the plug-in is looked for
+        // beside the client's folder, as in an installation.
+        var cad = new CadVersionInfo { ProductType = CadProductType.ZWCAD, VersionCode = "2024\\zh-CN" };
+        Assert.Null(CadScriptHelper.CreatePluginLoadScript(cad.ProductType.ToString(), cad.VersionCode));
+        var plugin = CadRegistrationService.GetPluginPath(cad.ProductType.ToString(), cad.VersionCode)!;
+        Directory.CreateDirectory(Path.GetDirectoryName(plugin)!);
+        File.WriteAllText(plugin, "");
+        try
+        {
+            var script = CadScriptHelper.CreatePluginLoadScript(cad.ProductType.ToString(), cad.VersionCode)!;
+            Assert.Contains("_.NETLOAD \"" + plugin.Replace('\\', '/') + "\"", File.ReadAllText(script));
+            Assert.Equal("\"/p q/a.dwg\" /b \"" + script + "\"", CadLaunchArgumentBuilder.Build(cad.ProductType, script, "/p q/a.dwg"));
+            Assert.Equal("", CadLaunchArgumentBuilder.Build(CadProductType.AutoCAD, null, null));
+        }
+        finally
+        {
+            Directory.Delete(Path.GetDirectoryName(plugin)!, true);
+        }
+    }
+
+    [Fact]
+    public async Task PrefetchRefusesAPackageSourceOnThisMachineBeforeAnyRequest()
+    {
+        // The feed and package sources must be HTTPS on the release hosts (UpdateChannelResolver,
+        // UpdateSourcePolicy), so a local feed is not fetched: the prefetch's cache refuses the
+        // source before it connects.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var path = UpdateSourcePolicy.GetReleaseAssetPath("stable", "9.0.0", "p.bin");
+        var local = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + path;
+        var package = new UpdatePackageDescriptor
+        {
+            Kind = "delta-v1", FromVersion = "1.0.0", Size = 1, InstallManifestUrl = local + ".json",
+            Sources =
+            {
+                new UpdatePackageSourceDescriptor { Id = "r2", Automatic = true, Url = local },
+                new UpdatePackageSourceDescriptor { Id = "cloudflare", Automatic = true, Url = "https://" + UpdateSourcePolicy.CloudflareHost + path }
+            }
+        };
+        var cache = new SoldaTor.Update.Core.VerifiedPackageCache(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+        await Assert.ThrowsAsync<InvalidDataException>(() => cache.DownloadAsync(
+            new UpdateReleaseDescriptor { Channel = "stable", Version = "9.0.0" }, package,
+            new SoldaTor.Update.Core.VerifiedDownloadEngine(null, null, null), null!, new CancellationTokenSource(5000).Token));
+        Assert.False(listener.Pending());
+        listener.Stop();
     }
 
     [Fact]
