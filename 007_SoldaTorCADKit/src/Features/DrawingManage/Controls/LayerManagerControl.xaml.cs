@@ -36,7 +36,7 @@ namespace SoldaTor.CAD.Kit.Features.DrawingManage.Controls
                 {
                     string enumName = lineWeightDlg.LineWeight.ToString();
                     // Writes the text box directly. The binding's PropertyChanged trigger pushes
-                    // the converted short name back to LineWeight.
+                    // the converted short name back to LineWidth.
                     textBox.Text = LineWeightEnumConvert.GetSimNameFromEnumName(enumName);
                 }
             }
