@@ -56,7 +56,8 @@ namespace ThreeJs4Net
             // The extension test matches only all-lower or all-upper case, so a file ending in
             // ".Ttf" is skipped.
             IEnumerable<string> appTTFFonts = Directory.GetFiles(Path.Combine(appDir, "Font", "TTF")).Where(f => f.EndsWith(".ttf") || f.EndsWith(".TTF") || f.EndsWith(".TTC") || f.EndsWith(".ttc"));
-            IEnumerable<string> sysTTFFonts = Directory.GetFiles(sysFontDir).Where(f => f.EndsWith(".ttf") || f.EndsWith(".TTF") || f.EndsWith(".TTC") || f.EndsWith(".ttc"));
+            // GetFolderPath gives "" for a fonts folder that does not exist, as off Windows.
+            IEnumerable<string> sysTTFFonts = (Directory.Exists(sysFontDir) ? Directory.GetFiles(sysFontDir) : new string[0]).Where(f => f.EndsWith(".ttf") || f.EndsWith(".TTF") || f.EndsWith(".TTC") || f.EndsWith(".ttc"));
             // Application fonts come first and the first font with a given name wins, so they
             // shadow system fonts of the same name. SHX fonts were added earlier, so a TTF never
             // replaces an SHX entry in _fonts.

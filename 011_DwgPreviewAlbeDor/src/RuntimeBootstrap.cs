@@ -21,6 +21,7 @@ public static class RuntimeBootstrap
     private static string? runtimeDirectory;
     private static int ownerThread;
     private static bool sdkInitialized;
+    private static int sdkStepsDone;
 
     [DllImport("kernel32", CharSet=CharSet.Unicode, SetLastError=true)]
     private static extern bool SetDllDirectory(string? path);
@@ -114,11 +115,21 @@ public static class RuntimeBootstrap
         if (!Directory.Exists(Path.Combine(fontRoot, "Shx"))
             || !Directory.Exists(Path.Combine(fontRoot, "TTF")))
             throw new DirectoryNotFoundException("预览程序目录缺少 Font/Shx 或 Font/TTF，请使用完整运行包。");
-        // Skips initialisation if fonts are already registered, so they are not loaded twice.
-        if (ThreeJs4Net.FontManager.GetAllFont().Count == 0)
-            ThreeJs4Net.FontManager.Initialize();
-        global::AlbeDor.Core.LcDocument.RegistElementTypes(global::AlbeDor.Core.BuiltinElementType.All);
-        global::AlbeDor.Drawing.Actions.Loader.Initilize();
+        // The engine's start in order: diagnostics, fonts, element types and materials, component
+        // templates, how each element is drawn, the runtime (the preview has no app or main UI).
+        // Each step runs once: most register names a second run finds taken ("Guid of … is
+        // repeated"), so a retry resumes at the step that failed.
+        Action[] steps =
+        [
+            () => global::AlbeDor.Diagnostics.Bootstrap.AppDiagnosticsInstaller.Install(new()),
+            // Skips initialisation if fonts are already registered, so they are not loaded twice.
+            () => { if (ThreeJs4Net.FontManager.GetAllFont().Count == 0) ThreeJs4Net.FontManager.Initialize(); },
+            () => global::AlbeDor.RenderUtils.DocUtils.InitDocEnv([], [], []),
+            global::AlbeDor.Core.TemplateManager.Initialize,
+            global::AlbeDor.Drawing.Actions.Loader.Initilize,
+            () => global::AlbeDor.Runtime.AppRuntime.Initilize(null, null, []),
+        ];
+        for (; sdkStepsDone < steps.Length; sdkStepsDone++) steps[sdkStepsDone]();
         sdkInitialized = true;
     }
 

@@ -824,11 +824,15 @@ namespace AlbeDor.Runtime
         public void Dispose()
         {
             isUpdateloopEnd = true;
-            do
+            // The update loop runs only once Init has started it (a 2D-only editor never does).
+            if (updateLoopTsk != null)
             {
-                updateLoopSignal.Set();
-            } while (!updateLoopTsk.Wait(100));
-            updateLoopTsk.Dispose();
+                do
+                {
+                    updateLoopSignal.Set();
+                } while (!updateLoopTsk.Wait(100));
+                updateLoopTsk.Dispose();
+            }
             ChangeQueues.Writer.Complete();
             ObjChangeItemPool.Clear();
             PropChangeItemPool.Clear();

@@ -13,12 +13,7 @@ public sealed class PreviewTests : IDisposable
     private static readonly string Drawing = Path.Combine(AppContext.BaseDirectory, "Drawings", "TwoLayers.dxf");
     private readonly string folder = Path.Combine(Path.GetTempPath(), "DwgPreviewTests_" + Guid.NewGuid().ToString("N"));
 
-    // The engine's font start reads the system fonts folder, which every Windows machine has; on Linux it may not exist.
-    public PreviewTests()
-    {
-        Directory.CreateDirectory(folder);
-        Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Fonts, Environment.SpecialFolderOption.DoNotVerify));
-    }
+    public PreviewTests() => Directory.CreateDirectory(folder);
 
     public void Dispose()
     {

@@ -34,7 +34,7 @@ namespace ThreeJs4Net
         }
     }
 
-    /// <summary>A TrueType font: glyph outlines through System.Drawing.</summary>
+    /// <summary>A TrueType font: its name through System.Drawing, its glyph outlines and advances from the font file.</summary>
     public class TtfFont : LcFont
     {
         private readonly System.Drawing.Text.PrivateFontCollection _collection = new System.Drawing.Text.PrivateFontCollection();
@@ -54,74 +54,36 @@ namespace ThreeJs4Net
         /// <summary>The font file's glyph metrics, read on first use.</summary>
         public TtfFontLoader Loader => _loader ??= new TtfFontLoader(FilePath);
 
-        private System.Drawing.Drawing2D.GraphicsPath GlyphPath(char c, double size)
-        {
-            var path = new System.Drawing.Drawing2D.GraphicsPath();
-            path.AddString(c.ToString(), _family, (int)System.Drawing.FontStyle.Regular, (float)size, new System.Drawing.PointF(0, 0), System.Drawing.StringFormat.GenericTypographic);
-            return path;
-        }
-
-        /// <summary>Horizontal advance of the character at the given height.</summary>
+        /// <summary>Horizontal advance of the character at the given height; 0 when the font lacks it.</summary>
         public double GetAdvanceWidth(char c, double size)
         {
-            using (var bmp = new System.Drawing.Bitmap(1, 1))
-            using (var g = System.Drawing.Graphics.FromImage(bmp))
-            using (var font = new System.Drawing.Font(_family, (float)size, System.Drawing.GraphicsUnit.Pixel))
-            {
-                var format = System.Drawing.StringFormat.GenericTypographic;
-                return g.MeasureString(c.ToString(), font, 0, format).Width;
-            }
+            var typeface = Loader.Typeface;
+            return typeface.CharacterToGlyphMap.TryGetValue(c, out var glyph) ? typeface.AdvanceWidths[glyph] * size : 0;
         }
 
         /// <summary>The filled outline of the character (y up, baseline at 0), or null when the font has no glyph for it.</summary>
         public TextShape GetTextShape(char c, double size, double strokeWidth = 0)
         {
-            using (var path = GlyphPath(c, size))
+            var typeface = Loader.Typeface;
+            var contours = typeface.CharacterToGlyphMap.TryGetValue(c, out var glyph)
+                ? typeface.GetGlyphOutline(glyph) : new List<List<(double X, double Y)>>();
+            if (contours.Count == 0) return char.IsWhiteSpace(c) ? new TextShape { Width = GetAdvanceWidth(c, size), Height = size } : null;
+            var figures = contours.Select(contour => new ListEx<Vector2>(contour.Select(p => new Vector2(p.X * size, p.Y * size)))).ToList();
+            var shape = new TextShape { Width = GetAdvanceWidth(c, size), Height = size };
+            // Clockwise figures are outlines, the others holes of the outline that contains them.
+            var outlines = figures.Where(f => f.Count > 2 && ShapeUtils.isClockWise(f)).ToList();
+            var holes = figures.Where(f => f.Count > 2 && !ShapeUtils.isClockWise(f)).ToList();
+            if (outlines.Count == 0) { outlines = holes; holes = new List<ListEx<Vector2>>(); }
+            foreach (var outline in outlines)
             {
-                if (path.PointCount == 0) return char.IsWhiteSpace(c) ? new TextShape { Width = GetAdvanceWidth(c, size), Height = size } : null;
-                double ascent = size * _family.GetCellAscent(System.Drawing.FontStyle.Regular) / _family.GetEmHeight(System.Drawing.FontStyle.Regular);
-                var pts = path.PathPoints;
-                var types = path.PathTypes;
-                var figures = new List<ListEx<Vector2>>();
-                ListEx<Vector2> current = null;
-                Vector2 P(int i) => new Vector2(pts[i].X, ascent - pts[i].Y);
-                for (int i = 0; i < pts.Length; i++)
-                {
-                    int type = types[i] & 0x07;
-                    if (type == 0)
-                    {
-                        current = new ListEx<Vector2> { P(i) };
-                        figures.Add(current);
-                    }
-                    else if (type == 3 && i + 2 < pts.Length)
-                    {
-                        var p0 = current[current.Count - 1];
-                        var curve = new CubicBezierCurve(p0, P(i), P(i + 1), P(i + 2));
-                        var sampled = curve.getPoints(6);
-                        for (int k = 1; k < sampled.Count; k++) current.Add(sampled[k]);
-                        i += 2;
-                    }
-                    else
-                    {
-                        current.Add(P(i));
-                    }
-                }
-                var shape = new TextShape { Width = GetAdvanceWidth(c, size), Height = size };
-                // Clockwise figures are outlines, the others holes of the outline that contains them.
-                var outlines = figures.Where(f => f.Count > 2 && ShapeUtils.isClockWise(f)).ToList();
-                var holes = figures.Where(f => f.Count > 2 && !ShapeUtils.isClockWise(f)).ToList();
-                if (outlines.Count == 0) { outlines = holes; holes = new List<ListEx<Vector2>>(); }
-                foreach (var outline in outlines)
-                {
-                    var s = new Shape(outline);
-                    var box = new Box2().SetFromPoints(outline);
-                    foreach (var hole in holes.Where(h => box.ContainsPoint(h[0])))
-                        s.holes.Add(new Shape(hole));
-                    shape.Shapes.Add(s);
-                    shape.Points.Add(outline);
-                }
-                return shape;
+                var s = new Shape(outline);
+                var box = new Box2().SetFromPoints(outline);
+                foreach (var hole in holes.Where(h => box.ContainsPoint(h[0])))
+                    s.holes.Add(new Shape(hole));
+                shape.Shapes.Add(s);
+                shape.Points.Add(outline);
             }
+            return shape;
         }
     }
 

@@ -73,9 +73,11 @@ namespace AlbeDor.Core.Elements
             this.Curve.ParentElement = this;
         }
 
-        public LcArc(Vector2 center, double radius, double startAngle, double endAngle) : this()
+        public LcArc(Vector2 center, double radius, double startAngle, double endAngle) : this(center, radius, startAngle, endAngle, false) { }
+
+        public LcArc(Vector2 center, double radius, double startAngle, double endAngle, bool isClockwise) : this()
         {
-            this.Curve = new Arc2d(startAngle, endAngle, center, radius, false);
+            this.Curve = new Arc2d(startAngle, endAngle, center, radius, isClockwise);
             this.Curve.ParentElement = this;
         }
 
