@@ -52,7 +52,7 @@ public class LogicTests
     {
         // The registry scan that fills CadVersionInfo is Windows-only; the plug-in is looked for
         // beside the client's folder, as in an installation.
-        var cad = new CadVersionInfo { ProductType = CadProductType.ZWCAD, VersionCode = "2024\\zh-CN" };
+        var cad = new CadVersionInfo { ProductType = CadProductType.ZWCAD, VersionCode = "2024" };
         Assert.Null(CadScriptHelper.CreatePluginLoadScript(cad.ProductType.ToString(), cad.VersionCode));
         var plugin = CadRegistrationService.GetPluginPath(cad.ProductType.ToString(), cad.VersionCode)!;
         Directory.CreateDirectory(Path.GetDirectoryName(plugin)!);
