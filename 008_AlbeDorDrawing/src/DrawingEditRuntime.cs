@@ -44,6 +44,8 @@ namespace AlbeDor.Drawing
             Config(docRt, control, commandControl);
             this.InputSystem = new InputSystem(this);
             this.ActiveViewportRt = new ViewportRuntime(this, control.ViewPort, control);
+            // Enter in the command bar runs the typed command.
+            this.CommandCenter.Initilize();
 
             // On close the editor takes itself out of the document's editor list, which is the
             // list OnCloseBefore reads to decide whether it is the last one.

@@ -33,6 +33,7 @@ namespace AlbeDor.Drawing
         {
             inputp = null;
             option = null;
+            inputElement = null;
             commandCtrl.SetAlternateCommandState(false);
             DrawingEditControl.AddInputTipLabel(prompt);//在canvas状态栏以外前景绘制指令提示
 
@@ -136,7 +137,9 @@ namespace AlbeDor.Drawing
                 // that hits an element also sets the element.
                 if (InputUtils.ParsePoint(option) != null)
                 {
-                    var hitElement = InputUtils.ElementsClickSelect(vportRt.ActiveElementSet.Elements, InputUtils.ParsePoint(option), vportRt.SelectBoxRadiusWcs);
+                    // A typed point picks like a click there: it is the result's Extent and InputP.
+                    inputp = InputUtils.ParsePoint(option);
+                    var hitElement = InputUtils.ElementsClickSelect(vportRt.ActiveElementSet.Elements, inputp, vportRt.SelectBoxRadiusWcs);
                     if (hitElement != null)
                     {
                         inputElement = hitElement;

@@ -347,6 +347,7 @@ namespace AlbeDor.Drawing
             this.Viewport = viewport;
             this.Control = control;
             this.Inputers = new ListEx<Inputer>();
+            this.StretchElements = new Dictionary<LcElement, Box2>();
 
             drawByUcs = new Group();
             drawByWcs = new Group();

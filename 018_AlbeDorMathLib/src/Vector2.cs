@@ -436,6 +436,15 @@ namespace AlbeDor.MathLib
             return RotateInRadian(v, center, angle * Math.PI / 180);
         }
 
+        /// <summary>
+        /// Points compare by value: the callers test "same point" with == and !=, key point
+        /// graphs by Vector2 and close a polyline when its last end equals its first start.
+        /// </summary>
+        public static bool operator ==(Vector2 a, Vector2 b) => a is null ? b is null : a.Equals(b);
+        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
+        public override bool Equals(object obj) => obj is Vector2 v && Equals(v);
+        public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397);
+
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.X + b.X, a.Y + b.Y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.X - b.X, a.Y - b.Y);
         public static Vector2 operator -(Vector2 a) => new Vector2(-a.X, -a.Y);

@@ -1632,7 +1632,8 @@ namespace AlbeDor.Drawing.Actions
                     this.Cancel();
                     goto contine;
                 }
-                if (step3Result.Option != null)
+                // A typed point comes with its text as the option; what it picks is the object.
+                if (step3Result.Option != null && step3Result.ValueX == null)
                 {
                     if (step3Result.Option.ToUpper() == "E")
                     {
@@ -1686,7 +1687,8 @@ namespace AlbeDor.Drawing.Actions
                     this.Cancel();
                     goto contine;
                 }
-                if (step4Result.Option != null)
+                // A typed point comes with its text as the option; it is the side point.
+                if (step4Result.Option != null && step4Result.ValueX == null)
                 {
                     if (step4Result.Option.ToUpper() == "E")
                     {

@@ -49,7 +49,7 @@ namespace AlbeDor.Core.Elements
             set { var p = _pattern.Clone(); p.Origin = value; Pattern = p; }
         }
 
-        /// <summary>The pattern lines clipped to the boundary (null for a solid fill).</summary>
+        /// <summary>The pattern lines clipped to the boundary, or the solid fill's curves.</summary>
         public List<Curve2d> HatchCurves
         {
             get
@@ -59,7 +59,7 @@ namespace AlbeDor.Core.Elements
                     bool solid = _pattern?.Fill == HatchFillType.SolidFill;
                     var lines = new List<Curve2d>();
                     EvalHatch(ref solid, ref lines);
-                    _hatchCurves = solid ? null : lines;
+                    _hatchCurves = lines;
                 }
                 return _hatchCurves;
             }
