@@ -75,8 +75,38 @@ namespace AlbeDor.Drawing.Actions
 
         #region methods
 
+        /// <summary>
+        /// Places a reference to a block of the drawing, named in the arguments or typed, at a
+        /// picked point.
+        /// </summary>
         public async void ExecInsert(string[] args = null)
         {
+            currExcuteName = "InsertBlock";
+            StartAction();
+            var name = args?.FirstOrDefault();
+            if (string.IsNullOrWhiteSpace(name))
+            {
+                var nameInputer = new CmdTextInputer(docEditor);
+                var text = await nameInputer.Execute("输入块名:");
+                if (nameInputer.isCancelled) { EndAction(); return; }
+                name = text?.ValueX?.Trim();
+            }
+            var block = docRt.Document.Blocks.FirstOrDefault(b => string.Equals(b.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (block == null)
+            {
+                commandCtrl.WriteInfo("未找到块：" + name);
+                EndAction();
+                return;
+            }
+            var pointInputer = new PointInputer(docEditor);
+            var result = await pointInputer.Execute("指定插入点:");
+            if (!pointInputer.isCancelled && result?.ValueX != null)
+            {
+                var blockRef = docRt.Document.CreateObject<LcBlockRef>(block);
+                blockRef.Matrix = Matrix3.GetTranslate((Vector2)result.ValueX);
+                vportRt.ActiveElementSet.InsertElement(blockRef);
+            }
+            EndAction();
         }
 
         public override void Draw(LcCanvas2d canvas, LcElement element, Matrix3 matrix)
