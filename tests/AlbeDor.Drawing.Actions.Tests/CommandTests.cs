@@ -1,0 +1,215 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using AlbeDor.Core;
+using AlbeDor.Core.Elements;
+using AlbeDor.Drawing;
+using AlbeDor.MathLib;
+using AlbeDor.Runtime;
+using AlbeDorEditorHost;
+using DwgPreview.AlbeDor;
+using Xunit;
+
+namespace AlbeDor.Drawing.Actions.Tests;
+
+/// <summary>
+/// Commands typed into the editor's command bar on a drawing open in the editor's window; points
+/// and values are typed as the command line takes them, selections made before the command.
+/// </summary>
+public sealed class CommandTests : IDisposable
+{
+    private readonly UiLoop loop = new();
+    private DrawingWindow window = null!;
+    private CommandBar bar = null!;
+    private DrawingEditRuntime editor = null!;
+    private LcDocument document = null!;
+
+    /// <summary>A new drawing opened in a drawing window, which starts the editor on its GL context.</summary>
+    private void Open()
+    {
+        RuntimeBootstrap.InitializeSdk();
+        document = LcDocument.CreateByTemplate();
+        window = new DrawingWindow(document, 800, 600);
+        bar = window.CommandBar;
+        editor = window.Editor;
+        SynchronizationContext.SetSynchronizationContext(loop);
+    }
+
+    /// <summary>Closes the drawing as a window would: a command still running is abandoned first.</summary>
+    public void Dispose() => Sta.Run(() =>
+    {
+        DocumentManager.ActiveActionExcute?.ExcuteAction.Abort();
+        window?.Dispose();
+    });
+
+    /// <summary>Types a line into the command bar and presses Enter, then lets the command take it.</summary>
+    private void Type(string text) => Press(text, 13);
+
+    private void Press(string text, int key)
+    {
+        bar.SetInputText(text);
+        bar.PressKey(new KeyEventRuntime { KeyCode = key });
+        // The command goes on when its awaited input is given; it is done or waiting again when
+        // the editor is out of action or shows the next prompt.
+        while (editor.CommandCenter.InAction && bar.GetPrompt().Length == 0)
+            if (!loop.RunNext(10000)) throw new TimeoutException("No prompt after " + text + ":\n" + bar.GetAllInfos());
+        loop.RunNext(0);
+    }
+
+    /// <summary>
+    /// The UI thread's loop: it runs the commands' continuations in order on this thread, and a
+    /// command's failure fails the test.
+    /// </summary>
+    private sealed class UiLoop : SynchronizationContext
+    {
+        private readonly BlockingCollection<(SendOrPostCallback Callback, object State)> work = new();
+
+        public override void Post(SendOrPostCallback d, object state) => work.Add((d, state));
+
+        public bool RunNext(int wait)
+        {
+            if (!work.TryTake(out var next, wait)) return false;
+            next.Callback(next.State);
+            while (work.TryTake(out next)) next.Callback(next.State);
+            return true;
+        }
+    }
+
+    private IEnumerable<LcElement> Elements => document.ModelSpace.Elements;
+
+    private void Run(params string[] inputs)
+    {
+        foreach (var input in inputs) Type(input);
+    }
+
+    private LcLine Line(double x1, double y1, double x2, double y2) =>
+        document.ModelSpace.AddLine(new Vector2(x1, y1), new Vector2(x2, y2));
+
+    /// <summary>Selects as a click before the command does, then runs the command with its input.</summary>
+    private void RunOn(LcElement element, params string[] inputs)
+    {
+        editor.DocRt.Action.SelectElements(editor, new List<LcElement> { element });
+        Run(inputs);
+    }
+
+    /// <summary>An element's extent as "minX,minY,maxX,maxY", to six decimals.</summary>
+    private static string Box(LcElement element)
+    {
+        var box = element.BoundingBox;
+        return string.Join(",", new[] { box.Min.X, box.Min.Y, box.Max.X, box.Max.Y }.Select(value => Math.Round(value, 6)));
+    }
+
+    [Fact]
+    public void Every_command_method_is_registered_for_the_drawing_editor()
+    {
+        var actions = typeof(Loader).Assembly;
+        var methods = actions.GetTypes().SelectMany(type => type.GetMethods()).Where(method => method.GetCustomAttribute<CommandMethodAttribute>() != null);
+
+        Assert.Equal(methods.Count(), CommandCenter.AllCommands[CommandUsage.Drawing].Count(command => command.Entry.Assembly == actions));
+    }
+
+    [Fact]
+    public void Draw_commands_add_their_elements() => Sta.Run(() =>
+    {
+        Open();
+        Run("LINE", "0,0", "100,0", "E", "CIRCLE", "50,50", "10", "PLINE", "0,0", "10,0", "10,10", "", "RECTANG", "20,20", "30,40");
+
+        Assert.Equal("0,0,100,0", Box(Elements.OfType<LcLine>().Single()));
+        var circle = Elements.OfType<LcCircle>().Single();
+        Assert.Equal((50.0, 50.0, 10.0), (circle.Center.X, circle.Center.Y, circle.Radius));
+        var polylines = Elements.OfType<LcPolyLine>().ToArray();
+        Assert.Equal(new[] { (false, 2), (true, 4) }, polylines.Select(p => (p.IsClosed, p.GetCurves().Length)));
+        Assert.Equal(new[] { "0,0,10,10", "20,20,30,40" }, polylines.Select(Box));
+        Assert.False(editor.CommandCenter.InAction);
+    });
+
+    [Fact]
+    public void Modify_commands_change_their_elements() => Sta.Run(() =>
+    {
+        // A pick takes what lies within 50 units at this zoom, so the lines stand far apart.
+        Open();
+        var moved = Line(0, 0, 1000, 0);
+        var rotated = Line(0, 10000, 1000, 10000);
+        var scaled = Line(0, 20000, 1000, 20000);
+        var mirrored = Line(0, 30000, 1000, 31000);
+        var offset = Line(0, 40000, 1000, 40000);
+        var edge = Line(500, 50000, 500, 51000);
+        var trimmed = Line(0, 50500, 1000, 50500);
+        var boundary = Line(2000, 60000, 2000, 61000);
+        var extended = Line(0, 60500, 1000, 60500);
+        var first = Line(0, 70000, 1000, 70000);
+        var second = Line(0, 70000, 0, 71000);
+        RunOn(moved, "MOVE", "0,0", "500,500");
+        RunOn(moved, "COPY", "0,0", "0,2000", "E");
+        RunOn(rotated, "ROTATE", "0,10000", "90");
+        RunOn(scaled, "SCALE", "0,20000", "2");
+        RunOn(mirrored, "MIRROR", "0,0", "0,1", "N");
+        Run("OFFSET", "100", "500,40000", "500,40500", "E");
+        RunOn(edge, "TRIM", "F", "800,50000", "800,51000");
+        RunOn(boundary, "EXTEND", "F", "900,60000", "900,61000", "");
+        Run("FILLET", "900,70000", "0,70900", "100");
+
+        Assert.Equal(new[]
+        {
+            "500,500,1500,500", "0,10000,0,11000", "0,20000,2000,20000", "0,30000,1000,31000", "0,40000,1000,40000",
+            "500,50000,500,51000", "2000,60000,2000,61000", "0,60500,2000,60500", "100,70000,1000,70000", "0,70100,0,71000",
+            "500,2500,1500,2500", "-1000,30000,0,31000", "0,40100,1000,40100", "0,50500,500,50500", "0,70000,100,70100",
+        }, Elements.Select(Box));
+        Assert.Equal(new[] { "LcArc" }, Elements.Where(e => e is not LcLine).Select(e => e.GetType().Name));
+        Assert.False(editor.CommandCenter.InAction);
+    });
+
+    [Fact]
+    public void Annotation_commands_add_a_dimension_and_a_text() => Sta.Run(() =>
+    {
+        Open();
+        Run("DIMLINEAR", "0,0", "1000,0", "500,300", "TEXT", "0,2000", "");
+
+        var dimension = Elements.OfType<DimRotated>().Single();
+        Assert.Equal(((0.0, 0.0), (1000.0, 0.0), 1000.0), ((dimension.XLine1Point.X, dimension.XLine1Point.Y), (dimension.XLine2Point.X, dimension.XLine2Point.Y), dimension.Length));
+        var text = Elements.OfType<LcText>().Single();
+        Assert.Equal((0.0, 2000.0), (text.Location.X, text.Location.Y));
+        Assert.False(editor.CommandCenter.InAction);
+    });
+
+    [Fact]
+    public void Insert_places_a_block_and_block_and_layer_stop_where_their_window_would_open() => Sta.Run(() =>
+    {
+        Open();
+        var line = Line(0, 0, 1000, 0);
+        var door = document.CreateObject<LcBlock>();
+        door.Name = "Door";
+        door.BasePoint = Vector2.Zero;
+        door.InsertElement(document.CreateObject<LcLine>(new Vector2(0, 0), new Vector2(0, 100)));
+        document.Blocks.Add(door);
+        Run("INSERT", "door", "5000,0", "INSERT", "Window");
+
+        var placed = Elements.OfType<LcBlockRef>().Single();
+        Assert.Equal((door, "5000,0,5000,100"), (placed.Block, Box(placed)));
+        Assert.EndsWith("未找到块：Window", bar.GetAllInfos());
+        Assert.IsType<NullReferenceException>(Record.Exception(() => Run("LAYER")).GetBaseException());
+        Assert.IsType<NullReferenceException>(Record.Exception(() => RunOn(line, "BLOCK")).GetBaseException());
+        Assert.Equal(new LcElement[] { line, placed }, Elements);
+        Assert.Same(door, document.Blocks.Single());
+    });
+
+    [Fact]
+    public void Unknown_command_and_cancelled_input_leave_the_drawing_as_it_was() => Sta.Run(() =>
+    {
+        Open();
+        var line = Line(0, 0, 1000, 0);
+
+        Assert.IsType<NullReferenceException>(Record.Exception(() => Run("NOSUCH")));
+        Assert.EndsWith("无效命令！", bar.GetAllInfos());
+        Run("CIRCLE", "5000,5000");
+        Press("", 27);
+        RunOn(line, "MOVE", "0,0");
+        Press("", 27);
+
+        Assert.Equal("0,0,1000,0", Box(Elements.Single()));
+        Assert.False(editor.CommandCenter.InAction);
+    });
+}
