@@ -98,10 +98,6 @@ namespace AlbeDor.Core
             ClassType = typeof(LcGroup)
         };
 
-        /// <summary>
-        /// This entry is not listed in All, so code that enumerates All never sees it. It is
-        /// reachable only through this field.
-        /// </summary>
         public static ElementType BlockGroup = new ElementType {
             Guid = GuidExt.ToLcGuid(Guid.ParseExact("{CAC568AD-CF59-99D5-3BDA-638986384D15}", "B")),
             Name = "BlockGroup",
@@ -1187,7 +1183,7 @@ namespace AlbeDor.Core
         /// Static field initializers run in textual order. This array must stay after every field
         /// it lists, because a field declared below it would still be null when the array is built.
         /// Entries declared above but left out of this list (for example Polygon, Rectang, Rec2d,
-        /// MLeader, Composite, BlockGroup, DimJogged, LcXLine3, LcAuxiliaryLine3) are invisible to
+        /// MLeader, DimJogged, LcXLine3, LcAuxiliaryLine3) are invisible to
         /// any code that enumerates All. Where Name or ClassType repeats, a first-match search
         /// returns the earlier position in this list.
         /// </summary>
@@ -1209,7 +1205,7 @@ namespace AlbeDor.Core
           VoidElement, Mass,DimDetailCutting,DoorWindowDef,LcViewProxyProject,LcGroupViewDef,DimElevation,
           Table,DoorWindowTable,DimCompass, MetrolBasePoint, LcLinearDimension3, LcAlignmentDimension3,
               LcAngularDimension3,LcArcLengthDimension3,LcRadialDimension3, DetailViewFrame,LocalDetailViewFrame,
-            LcComProjection, StrechReferenceEdge, StretchDomain, StretchDomainGroup,SUSolid
+            LcComProjection, StrechReferenceEdge, StretchDomain, StretchDomainGroup,SUSolid, Composite, BlockGroup
         };
     }
 }

@@ -77,6 +77,30 @@ namespace AlbeDor.Core.Tests
             Assert.Equal(8, loadedRef.InsertPoint.Y, 6);
         }
 
+        [Fact]
+        public void Block_group_saved_in_a_drawing_loads_back_with_its_elements()
+        {
+            var doc = NewDrawing();
+            var block = doc.CreateObject<LcBlock>();
+            block.Name = "Door";
+            block.BasePoint = new Vector2();
+            block.InsertElement(new LcLine(0, 0, 0, 100));
+            doc.Blocks.Add(block);
+            var group = new LcBlockGroup();
+            group.Initilize(doc);
+            group.Block = block;
+            group.Init();
+            doc.ModelSpace.InsertElement(group);
+            var path = Path.Combine(folder, "groups.ldwg");
+            Assert.True(SaveManager.Save(doc, path));
+
+            var loaded = LoadManager.Load(path, false, false);
+
+            Assert.Empty(LoadManager.LastSerializationIssues);
+            var line = loaded.ModelSpace.Elements.OfType<LcBlockGroup>().Single().Elements.OfType<LcLine>().Single();
+            Assert.Equal(100, line.End.Y, 6);
+        }
+
         private sealed class UnsavableLine : LcLine
         {
             public UnsavableLine() : base(new Vector2(0, 0), new Vector2(1, 0)) { }

@@ -10,10 +10,9 @@ namespace AlbeDor.Core.Filters
     {
         public static void RegisterFilterProvider(IFilterProvider provider)
         {
-            // The provider is validated but never stored, so this call does not add it to
-            // _providers.
             if (provider == null)
                 throw new ArgumentNullException("provider");
+            _providers[provider.ProviderId] = provider;
         }
 
         public static void UnregisterFilterProvider(string providerId)

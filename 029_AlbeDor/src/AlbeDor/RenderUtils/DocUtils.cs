@@ -55,6 +55,7 @@ namespace AlbeDor.RenderUtils
             LcDocument.RegistElementTypes(BuiltinElementType.All);
             MaterialInfo2dManager.Initialize();
             MaterialManager.Initilize();
+            HatchManager.Initilize();
             foreach (var nm in namespaces)
             {
                 string location = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
