@@ -29,6 +29,25 @@ public abstract class CadValueCellEditor<T> : UserControl, IInputCommitParticipa
     private ComboBox? _draftSelector;
     private int _generation;
 
+    /// <summary>
+    /// The picker button docks right and the input fills the rest; UseDraftSelector swaps the
+    /// input, the last child, for its selector.
+    /// </summary>
+    protected CadValueCellEditor()
+    {
+        var panel = new DockPanel();
+        DockPanel.SetDock(_pickerButton, Dock.Right);
+        panel.Children.Add(_pickerButton);
+        panel.Children.Add(_input);
+        Content = panel;
+        _pickerButton.Click += (_, _) => OpenPicker();
+        _input.TextChanged += (_, _) => InputFeedback.Clear(this);
+        PreviewKeyDown += OnEditorKeyDown;
+        // Unloading or rebinding makes the result of a pick already under way stale.
+        Unloaded += (_, _) => _generation++;
+        DataContextChanged += (_, _) => _generation++;
+    }
+
     public T? Value { get => (T?)GetValue(ValueProperty); set => SetValue(ValueProperty, value); }
     public string DraftText
     {

@@ -39,6 +39,15 @@ namespace AutoCADHost
             Document = Application.DocumentManager.Add(null);
             Application.DocumentManager.MdiActiveDocument = Document;
             Load(typeof(ScriptRunner).Assembly);
+            // Like AutoCAD, the host takes up every plug-in assembly loaded into the process later (a launcher's
+            // Assembly.LoadFrom, a plug-in's dependencies), not only those it is asked to load.
+            AppDomain.CurrentDomain.AssemblyLoad += OnAssemblyLoad;
+        }
+
+        void OnAssemblyLoad(object sender, AssemblyLoadEventArgs e)
+        {
+            var api = typeof(Application).Assembly.GetName().Name;
+            if (!_terminated && e.LoadedAssembly.GetReferencedAssemblies().Any(name => name.Name == api)) Load(e.LoadedAssembly);
         }
 
         public Document Document { get; }
@@ -168,6 +177,7 @@ namespace AutoCADHost
         {
             if (_terminated) return;
             _terminated = true;
+            AppDomain.CurrentDomain.AssemblyLoad -= OnAssemblyLoad;
             Application.RaiseQuitWillStart();
             foreach (var application in _applications) application.Terminate();
             Application.DocumentManager.Close(Document);
