@@ -27,7 +27,25 @@ namespace SoldaTor.CAD.Main.OperateWizard
                 return;
             }
             var palette = new PaletteSet("操作向导");
-            palette.AddVisual("操作向导", new OperateWizardView(CreateViewModel()));
+            var viewModel = CreateViewModel();
+            var view = new OperateWizardView(viewModel);
+            // The quick command window leaves closing to its host: it ends its session and hides,
+            // and the next request begins a new session in the same window.
+            QuickCommandWindow quickCommands = null;
+            view.QuickCommandsRequested += (_, _) =>
+            {
+                if (quickCommands == null)
+                {
+                    var window = quickCommands = new QuickCommandWindow(viewModel, viewModel.TryExecuteQuickCommand);
+                    EventHandler hide = (_, _) => { window.EndSession(); window.Hide(); };
+                    window.CloseRequested += hide;
+                    window.DismissRequested += hide;
+                }
+                quickCommands.BeginSession();
+                quickCommands.Show();
+                quickCommands.FocusSearch();
+            };
+            palette.AddVisual("操作向导", view);
             palette.Visible = true;
             _palette = palette;
         }
@@ -46,7 +64,9 @@ namespace SoldaTor.CAD.Main.OperateWizard
                 "OperateWizard.json",
                 Path.Combine(profile, "OperateWizard.user.json"),
                 Path.Combine(profile, "OperateWizard.machine.json")));
-            return new OperateWizardViewModel(catalog, new AcadCommandDispatcher(), store);
+            // The kit's shortcut settings let the wizard warn of shortcut conflicts.
+            return new OperateWizardViewModel(catalog, new AcadCommandDispatcher(), store,
+                shortcutSettings: (ShortcutSettings)SoldaTor.CAD.Kit.KitApp.Services.GetService(typeof(ShortcutSettings)));
         }
     }
 }
