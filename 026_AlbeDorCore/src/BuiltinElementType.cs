@@ -329,7 +329,8 @@ namespace AlbeDor.Core
         {
             Guid = GuidExt.ToLcGuid(Guid.ParseExact("{45B098C1-CA00-4901-B448-C89DC043A865}", "B")),
             Name = "DIMJOGGED",
-            DispalyName = "折弯"
+            DispalyName = "折弯",
+            ClassType = typeof(DimRadialLarge)
         };
 
         /// <summary>
@@ -1183,7 +1184,7 @@ namespace AlbeDor.Core
         /// Static field initializers run in textual order. This array must stay after every field
         /// it lists, because a field declared below it would still be null when the array is built.
         /// Entries declared above but left out of this list (for example Polygon, Rectang, Rec2d,
-        /// MLeader, DimJogged, LcXLine3, LcAuxiliaryLine3) are invisible to
+        /// LcXLine3, LcAuxiliaryLine3) are invisible to
         /// any code that enumerates All. Where Name or ClassType repeats, a first-match search
         /// returns the earlier position in this list.
         /// </summary>
@@ -1205,7 +1206,7 @@ namespace AlbeDor.Core
           VoidElement, Mass,DimDetailCutting,DoorWindowDef,LcViewProxyProject,LcGroupViewDef,DimElevation,
           Table,DoorWindowTable,DimCompass, MetrolBasePoint, LcLinearDimension3, LcAlignmentDimension3,
               LcAngularDimension3,LcArcLengthDimension3,LcRadialDimension3, DetailViewFrame,LocalDetailViewFrame,
-            LcComProjection, StrechReferenceEdge, StretchDomain, StretchDomainGroup,SUSolid, Composite, BlockGroup
+            LcComProjection, StrechReferenceEdge, StretchDomain, StretchDomainGroup,SUSolid, Composite, BlockGroup, MLeader, DimJogged
         };
     }
 }

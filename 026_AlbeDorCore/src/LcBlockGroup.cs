@@ -108,6 +108,26 @@ namespace AlbeDor.Core
 			Type = BuiltinElementType.BlockGroup;
 		}
 
+		public override Dictionary<string, PropertyObject> ToDictionary(Dictionary<string, PropertyObject> dict = null)
+		{
+			dict = base.ToDictionary(dict);
+			dict.Add("BlockId", BlockId);
+			dict.Add("UpdateSettings", (int)updateSettings);
+			if (LastRefIdMap != null)
+				dict.Add("LastRefIdMap", LastRefIdMap);
+			return dict;
+		}
+
+		/// <summary>Map keys and values are saved as text and numbers and read back as ids.</summary>
+		public override void FromDictionary(Dictionary<string, PropertyObject> props)
+		{
+			base.FromDictionary(props);
+			BlockId = props.GetLong("BlockId");
+			updateSettings = (UpdateSettings)props.GetInt("UpdateSettings");
+			if (props.ContainsKey("LastRefIdMap"))
+				LastRefIdMap = props.GetDictionary("LastRefIdMap").ToDictionary(kv => long.Parse(kv.Key), kv => long.Parse(kv.Value.ToString()));
+		}
+
 		public void Init()
 		{
 			// Rebuilds the map from scratch; throws if Block is null. Every source element is

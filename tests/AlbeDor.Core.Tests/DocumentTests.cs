@@ -101,6 +101,90 @@ namespace AlbeDor.Core.Tests
             Assert.Equal(100, line.End.Y, 6);
         }
 
+        [Fact]
+        public void Block_group_reopened_from_a_drawing_still_updates_from_its_block()
+        {
+            var doc = NewDrawing();
+            var block = doc.CreateObject<LcBlock>();
+            block.Name = "Door";
+            block.BasePoint = new Vector2();
+            block.InsertElement(new LcLine(0, 0, 0, 100));
+            doc.Blocks.Add(block);
+            var group = new LcBlockGroup();
+            group.Block = block;
+            group.Initilize(doc);
+            group.Init();
+            group.UpdateSettings = UpdateSettings.OverrideNewEles;
+            doc.ModelSpace.InsertElement(group);
+            var path = Path.Combine(folder, "groups.ldwg");
+            Assert.True(SaveManager.Save(doc, path));
+
+            var loaded = LoadManager.Load(path, false, false);
+            var loadedGroup = loaded.ModelSpace.Elements.OfType<LcBlockGroup>().Single();
+            loadedGroup.Block.InsertElement(new LcLine(0, 0, 50, 0));
+            loadedGroup.UpdateFromBlock();
+
+            Assert.Equal(UpdateSettings.OverrideNewEles, loadedGroup.UpdateSettings);
+            Assert.Equal(new[] { 100.0, 0.0 }, loadedGroup.Elements.OfType<LcLine>().Select(l => l.End.Y).OrderByDescending(y => y));
+        }
+
+        [Fact]
+        public void Multileader_saved_in_a_drawing_loads_back_with_its_text()
+        {
+            var doc = NewDrawing();
+            // As MLEADER builds it: the text box starts 8 right of and 250 above the landing point.
+            // The text's style name and contents are given here: LcMText saves those two, not its TextStyle or fragments.
+            var mText = new LcMText(new Vector2(18, 260), new Vector2(5018, -1990)) { Contents = "Note", TextStyleName = doc.ActiveTextStyle.StyleName };
+            mText.Initilize(doc);
+            var leader = new LcMLeader { ToleranceLocation = new Vector2(0, 0), DoglegLength = 8, TextLocation = new Vector2(18, 10), TextHeight = 4, Text = mText, TextStyle = doc.ActiveTextStyle };
+            leader.Initilize(doc);
+            doc.ModelSpace.InsertElement(leader);
+            mText.TextStyle = doc.ActiveTextStyle;
+            var path = Path.Combine(folder, "leader.ldwg");
+            Assert.True(SaveManager.Save(doc, path));
+
+            var loaded = LoadManager.Load(path, false, false);
+
+            Assert.Empty(LoadManager.LastSerializationIssues);
+            var loadedLeader = loaded.ModelSpace.Elements.OfType<LcMLeader>().Single();
+            Assert.Equal(18, loadedLeader.TextLocation.X, 6);
+            Assert.Equal(8, loadedLeader.DoglegLength, 6);
+            Assert.Equal(doc.ActiveTextStyle.StyleName, loadedLeader.TextStyle.StyleName);
+            Assert.Equal("Note", loadedLeader.Text.Contents);
+            Assert.Equal(260, loadedLeader.Text.Location.Y, 6);
+        }
+
+        [Fact]
+        public void Jogged_dimension_saved_in_a_drawing_loads_back_with_its_bend_points()
+        {
+            var doc = NewDrawing();
+            // As DIMJOGGED builds it.
+            var dim = doc.CreateObject<DimRadialLarge>();
+            dim.DimText = doc.CreateObject<LcText>();
+            dim.CenterPosition = new Vector2(0, -40);
+            dim.FarChordPoint = new Vector2(30, 40);
+            dim.ChordPoint = new Vector2(0, 0);
+            dim.BendingPosition = new Vector2(10, 0);
+            dim.BendingPoint1 = new Vector2(8, -5);
+            dim.BendingPoint2 = new Vector2(12, 5);
+            dim.TextLocation = new Vector2(20, 20);
+            dim.ArcPoints = new List<Vector2> { new Vector2(50, 0), new Vector2(0, 50) };
+            dim.DimText.TextStyleName = dim.TextStyle;
+            doc.ModelSpace.AddLcDim(dim);
+            var path = Path.Combine(folder, "jogged.ldwg");
+            Assert.True(SaveManager.Save(doc, path));
+
+            var loaded = LoadManager.Load(path, false, false);
+
+            Assert.Empty(LoadManager.LastSerializationIssues);
+            var loadedDim = loaded.ModelSpace.Elements.OfType<DimRadialLarge>().Single();
+            Assert.Equal(-5, loadedDim.BendingPoint1.Y, 6);
+            Assert.Equal(12, loadedDim.BendingPoint2.X, 6);
+            Assert.Equal(-40, loadedDim.CenterPosition.Y, 6);
+            Assert.Equal(50, loadedDim.ArcPoints[1].Y, 6);
+            Assert.Equal(20, loadedDim.TextLocation.X, 6);
+        }
+
         private sealed class UnsavableLine : LcLine
         {
             public UnsavableLine() : base(new Vector2(0, 0), new Vector2(1, 0)) { }

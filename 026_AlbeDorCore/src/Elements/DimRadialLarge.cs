@@ -69,6 +69,7 @@ namespace AlbeDor.Core.Elements
         {
             // Element type is DimJogged although the class is named DimRadialLarge.
             Type = BuiltinElementType.DimJogged;
+            DimData = new DimData();
         }
         public override LcElement Clone()
         {
@@ -223,6 +224,32 @@ namespace AlbeDor.Core.Elements
         public override void Translate(double dx, double dy)
         {
 
+        }
+
+        public override void FromDictionary(Dictionary<string, PropertyObject> props)
+        {
+            base.FromDictionary(props);
+            CenterPosition = props.GetVector2("CenterPosition");
+            FarChordPoint = props.GetVector2("FarChordPoint");
+            ChordPoint = props.GetVector2("ChordPoint");
+            BendingPosition = props.GetVector2("BendingPosition");
+            BendingPoint1 = props.GetVector2("BendingPoint1");
+            BendingPoint2 = props.GetVector2("BendingPoint2");
+            ArcPoints = props.GetVector2Array<List<Vector2>>("ArcPoints") ?? new List<Vector2>();
+        }
+
+        public override Dictionary<string, PropertyObject> ToDictionary(Dictionary<string, PropertyObject> dict = null)
+        {
+            dict = base.ToDictionary(dict);
+            // Keys must match those read in FromDictionary.
+            dict.Add("CenterPosition", CenterPosition);
+            dict.Add("FarChordPoint", FarChordPoint);
+            dict.Add("ChordPoint", ChordPoint);
+            dict.Add("BendingPosition", BendingPosition);
+            dict.Add("BendingPoint1", BendingPoint1);
+            dict.Add("BendingPoint2", BendingPoint2);
+            dict.Add("ArcPoints", ArcPoints);
+            return dict;
         }
     }
 }

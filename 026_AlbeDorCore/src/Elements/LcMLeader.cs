@@ -74,6 +74,38 @@ public class LcMLeader : LcElement,IElement3d
         Transform3d = leader.Transform3d?.Clone();
     }
 
+    public override Dictionary<string, PropertyObject> ToDictionary(Dictionary<string, PropertyObject> dict = null)
+    {
+        dict = base.ToDictionary(dict);
+        dict.Add("ToleranceLocation", ToleranceLocation);
+        dict.Add("DoglegLength", DoglegLength);
+        dict.Add("TextLocation", TextLocation);
+        if (TextColor != null)
+            dict.Add("TextColor", TextColor);
+        dict.Add("TextHeight", TextHeight);
+        if (TextStyle != null)
+            dict.Add("TextStyleName", TextStyle.StyleName);
+        if (Text != null)
+            dict.Add("Text", Text);
+        dict.Add("Transform3d", Transform3d);
+        return dict;
+    }
+
+    /// <summary>The style is looked up by name in the owning document, as LcMText does.</summary>
+    public override void FromDictionary(Dictionary<string, PropertyObject> props)
+    {
+        base.FromDictionary(props);
+        ToleranceLocation = props.GetVector2("ToleranceLocation");
+        DoglegLength = props.GetDouble("DoglegLength");
+        TextLocation = props.GetVector2("TextLocation");
+        TextColor = props.GetColor("TextColor");
+        TextHeight = props.GetDouble("TextHeight");
+        if (props.ContainsKey("TextStyleName"))
+            TextStyle = Document.TextStyles[props.GetString("TextStyleName")];
+        Text = props.GetElement<LcMText>("Text", Document);
+        Transform3d = props.GetTransform3("Transform3d");
+    }
+
     /// <summary>
     /// Bounds cover only the two end points, so text extending past TextLocation lies outside the
     /// box.
