@@ -128,18 +128,61 @@ namespace AlbeDor.Core.Tests
             Assert.Equal(new[] { 100.0, 0.0 }, loadedGroup.Elements.OfType<LcLine>().Select(l => l.End.Y).OrderByDescending(y => y));
         }
 
+        // As the text editor of MTEXT and MLEADER leaves it: one fragment a typed character, styled from the
+        // editor window, Enter as a "\P" fragment after which the text wraps onto a new line.
+        private static void Type(LcMText text, string chars, bool bold, double height)
+        {
+            if (text.MTextLines.Count == 0)
+                text.AddLine(new LcMTextLine());
+            foreach (char c in chars)
+            {
+                text.MTextLines.Last().TextLists.Add(new LcMTextFragment(c == '\n' ? "\\P" : c.ToString())
+                {
+                    LineBreak = c == '\n', FontName = text.TextStyle.FontFileName, Bold = bold, Height = height,
+                    WidthFactor = text.TextStyle.WidthFactor, ObliqueAngle = text.TextStyle.ObliqueAngle,
+                });
+                if (c == '\n')
+                    text.AddLine(new LcMTextLine());
+            }
+        }
+
+        [Fact]
+        public void Multiline_text_saved_in_a_drawing_loads_back_with_its_lines_and_styles()
+        {
+            var doc = NewDrawing();
+            // As MTEXT builds it.
+            var mText = new LcMText(new Vector2(0, 100), new Vector2(500, 0));
+            mText.Initilize(doc);
+            mText.TextStyle = doc.ActiveTextStyle;
+            Type(mText, "Ab", false, 2.5);
+            Type(mText, "cd", true, 5);
+            Type(mText, "\nE", false, 2.5);
+            doc.ModelSpace.InsertElement(mText);
+            var path = Path.Combine(folder, "mtext.ldwg");
+            Assert.True(SaveManager.Save(doc, path));
+
+            var loaded = LoadManager.Load(path, false, false);
+
+            Assert.Empty(LoadManager.LastSerializationIssues);
+            var fragments = loaded.ModelSpace.Elements.OfType<LcMText>().Single().MTextLines.SelectMany(l => l.TextLists).ToList();
+            Assert.Equal(new[] { "A", "b", "c", "d", "\\P", "E" }, fragments.Select(f => f.Text));
+            Assert.True(fragments[4].LineBreak);
+            Assert.Equal(new[] { false, false, true, true, false, false }, fragments.Select(f => f.Bold));
+            Assert.Equal(new[] { 2.5, 2.5, 5, 5, 2.5, 2.5 }, fragments.Select(f => f.Height));
+        }
+
         [Fact]
         public void Multileader_saved_in_a_drawing_loads_back_with_its_text()
         {
             var doc = NewDrawing();
             // As MLEADER builds it: the text box starts 8 right of and 250 above the landing point.
-            // The text's style name and contents are given here: LcMText saves those two, not its TextStyle or fragments.
-            var mText = new LcMText(new Vector2(18, 260), new Vector2(5018, -1990)) { Contents = "Note", TextStyleName = doc.ActiveTextStyle.StyleName };
+            var mText = new LcMText(new Vector2(18, 260), new Vector2(5018, -1990));
             mText.Initilize(doc);
             var leader = new LcMLeader { ToleranceLocation = new Vector2(0, 0), DoglegLength = 8, TextLocation = new Vector2(18, 10), TextHeight = 4, Text = mText, TextStyle = doc.ActiveTextStyle };
             leader.Initilize(doc);
             doc.ModelSpace.InsertElement(leader);
             mText.TextStyle = doc.ActiveTextStyle;
+            Type(mText, "Note", false, 2.5);
             var path = Path.Combine(folder, "leader.ldwg");
             Assert.True(SaveManager.Save(doc, path));
 
@@ -150,7 +193,7 @@ namespace AlbeDor.Core.Tests
             Assert.Equal(18, loadedLeader.TextLocation.X, 6);
             Assert.Equal(8, loadedLeader.DoglegLength, 6);
             Assert.Equal(doc.ActiveTextStyle.StyleName, loadedLeader.TextStyle.StyleName);
-            Assert.Equal("Note", loadedLeader.Text.Contents);
+            Assert.Equal("Note", string.Concat(loadedLeader.Text.MTextLines.SelectMany(l => l.TextLists).Select(f => f.Text)));
             Assert.Equal(260, loadedLeader.Text.Location.Y, 6);
         }
 

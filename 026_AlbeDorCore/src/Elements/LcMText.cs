@@ -228,7 +228,8 @@ namespace AlbeDor.Core.Elements
 
         /// <summary>
         /// When Contents is null, ExplainToString is called first so that Contents can be saved.
-        /// The keys must match those read in FromDictionary.
+        /// The style name is taken from TextStyle, the style the text is drawn with. The keys must
+        /// match those read in FromDictionary.
         /// </summary>
         public override Dictionary<string, PropertyObject> ToDictionary(Dictionary<string, PropertyObject> dict = null)
         {
@@ -237,7 +238,7 @@ namespace AlbeDor.Core.Elements
             {
                 this.ExplainToString();
             }
-            dict.Add("TextStyleName", TextStyleName);
+            dict.Add("TextStyleName", TextStyle.StyleName);
             dict.Add("TextHeight", TextHeight);
             dict.Add("Mtext", Mtext);
             dict.Add("Contents", Contents);
@@ -580,9 +581,81 @@ namespace AlbeDor.Core.Elements
 
             IsChange = true;
         }
+        /// <summary>
+        /// Rebuilds Contents from the fragments of all lines, as the inverse of ExplainToFragment.
+        /// Runs of fragments with one style are written as they are when that style is the one
+        /// the parser holds at that point, or else inside braces with a code for each property
+        /// that differs: font, bold and italic together as one \f code, height as a ratio of
+        /// TextHeight, width factor, oblique angle and the three lines. Tracking is not reset by
+        /// "}", so it is written whenever it changes. A text whose TextHeight was never set (as
+        /// MTEXT leaves it) takes the style's size, as the MTEXT sample text does, so heights can
+        /// be written as ratios of it.
+        /// </summary>
         public void ExplainToString()
         {
-
+            if (TextHeight == 0)
+            {
+                TextHeight = TextStyle.TextSize == 0 ? TextStyle.AutoTextSize : TextStyle.TextSize;
+            }
+            // Before the first "}" the parser has bold and italic off; after it, the style's.
+            bool baseBold = false;
+            bool baseItalic = false;
+            double trackingFactor = 1;
+            var fragments = MTextLines.SelectMany(line => line.TextLists).ToList();
+            var contents = new StringBuilder();
+            for (int i = 0; i < fragments.Count;)
+            {
+                var frag = fragments[i];
+                int end = i + 1;
+                while (end < fragments.Count && fragments[end].FontName == frag.FontName && fragments[end].Bold == frag.Bold
+                    && fragments[end].Italic == frag.Italic && fragments[end].Height == frag.Height
+                    && fragments[end].WidthFactor == frag.WidthFactor && fragments[end].ObliqueAngle == frag.ObliqueAngle
+                    && fragments[end].TrackingFactor == frag.TrackingFactor && fragments[end].UnderLined == frag.UnderLined
+                    && fragments[end].OverLined == frag.OverLined && fragments[end].StrikeThrough == frag.StrikeThrough)
+                {
+                    end++;
+                }
+                if (frag.TrackingFactor != trackingFactor)
+                {
+                    contents.Append("\\T").Append(frag.TrackingFactor.ToString("R")).Append(';');
+                    trackingFactor = frag.TrackingFactor;
+                }
+                bool fontDiffers = frag.FontName != TextStyle.FontFileName || frag.Bold != baseBold || frag.Italic != baseItalic;
+                bool scoped = fontDiffers || frag.Height != TextHeight || frag.WidthFactor != TextStyle.WidthFactor
+                    || frag.ObliqueAngle != TextStyle.ObliqueAngle || frag.UnderLined || frag.OverLined || frag.StrikeThrough;
+                if (scoped)
+                {
+                    contents.Append('{');
+                    // The parser reads a font sub-field only when "|" ends it, so a closing "p"
+                    // field (which it skips) follows the italic one.
+                    if (fontDiffers)
+                        contents.Append("\\f").Append(frag.FontName).Append("|b").Append(frag.Bold ? '1' : '0')
+                            .Append("|i").Append(frag.Italic ? '1' : '0').Append("|p0;");
+                    if (frag.Height != TextHeight)
+                        contents.Append("\\H").Append((frag.Height / TextHeight).ToString("R")).Append("x;");
+                    if (frag.WidthFactor != TextStyle.WidthFactor)
+                        contents.Append("\\W").Append(frag.WidthFactor.ToString("R")).Append(';');
+                    if (frag.ObliqueAngle != TextStyle.ObliqueAngle)
+                        contents.Append("\\Q").Append(frag.ObliqueAngle.ToString("R")).Append(';');
+                    if (frag.UnderLined)
+                        contents.Append("\\L");
+                    if (frag.OverLined)
+                        contents.Append("\\O");
+                    if (frag.StrikeThrough)
+                        contents.Append("\\K");
+                }
+                for (; i < end; i++)
+                {
+                    contents.Append(fragments[i].Text);
+                }
+                if (scoped)
+                {
+                    contents.Append('}');
+                    baseBold = TextStyle.Bold;
+                    baseItalic = TextStyle.Italic;
+                }
+            }
+            Contents = contents.ToString();
         }
         protected override object GetProp(int propId)
         {
