@@ -198,7 +198,7 @@ namespace AlbeDor.Core.Tests
         }
 
         [Fact]
-        public void Jogged_dimension_saved_in_a_drawing_loads_back_with_its_bend_points()
+        public void Jogged_dimension_saved_in_a_drawing_or_copied_keeps_its_bend_points()
         {
             var doc = NewDrawing();
             // As DIMJOGGED builds it.
@@ -226,6 +226,9 @@ namespace AlbeDor.Core.Tests
             Assert.Equal(-40, loadedDim.CenterPosition.Y, 6);
             Assert.Equal(50, loadedDim.ArcPoints[1].Y, 6);
             Assert.Equal(20, loadedDim.TextLocation.X, 6);
+            var copy = (DimRadialLarge)dim.Clone();
+            Assert.Equal((8.0, -5.0, 0.0), (copy.BendingPoint1.X, copy.BendingPoint1.Y, copy.ArcPoints[1].X));
+            Assert.NotSame(dim.BendingPoint1, copy.BendingPoint1);
         }
 
         private sealed class UnsavableLine : LcLine

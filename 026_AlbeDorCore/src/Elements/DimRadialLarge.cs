@@ -80,7 +80,15 @@ namespace AlbeDor.Core.Elements
 
         public override void Copy(LcElement src)
         {
+            base.Copy(src);
             var source = (DimRadialLarge)src;
+            // The points are cloned so the copy does not share point objects with the source.
+            P = source.P?.Clone(); Start = source.Start?.Clone(); End = source.End?.Clone();
+            Second = source.Second?.Clone(); Three = source.Three?.Clone();
+            ChordPoint = source.ChordPoint?.Clone(); FarChordPoint = source.FarChordPoint?.Clone();
+            CenterPosition = source.CenterPosition?.Clone(); BendingPosition = source.BendingPosition?.Clone();
+            BendingPoint1 = source.BendingPoint1?.Clone(); BendingPoint2 = source.BendingPoint2?.Clone();
+            ArcPoints = source.ArcPoints.Select(point => point.Clone()).ToList();
         }
 
         public override Box2 GetBoundingBox()
