@@ -180,9 +180,9 @@ namespace AlbeDor.MathLib
 					theta = theta + 360;
 				}
 
-				var thetaHalf = theta / 2;
-				// The half angle here is in degrees, unlike every other angle in this class.
-				midVector = new Matrix4().MakeRotationAxis(Normal, thetaHalf).MultiplyPoint(Start.Clone());
+				// Half the sweep, in radians, turns the start about the centre.
+				var thetaHalf = theta / 2 * Math.PI / 180;
+				midVector = new Matrix4().MakeRotationAxis(Normal, thetaHalf).MultiplyPoint(Start - Center) + Center;
 
 			}
 			else {
@@ -195,8 +195,8 @@ namespace AlbeDor.MathLib
 					theta = theta + 360;
 				}
 
-				var thetaHalf = theta / 2;
-				midVector = new Matrix4().MakeRotationAxis(Normal, thetaHalf).MultiplyPoint(End.Clone());
+				var thetaHalf = theta / 2 * Math.PI / 180;
+				midVector = new Matrix4().MakeRotationAxis(Normal, thetaHalf).MultiplyPoint(End - Center) + Center;
 			}
 
 

@@ -33,6 +33,16 @@ namespace AlbeDor.MathLib.Tests
         }
 
         [Fact]
+        public void Arc3dMidPoint_LiesHalfWayAlongTheArcAboutItsCentre()
+        {
+            var mid = new Arc3d(new Vector3(10, 0, 0), 5, 0, Math.PI / 2).GetMidPoint();
+            var clockwiseMid = new Arc3d(new Vector3(10, 0, 0), 5, Math.PI / 2, 0, true).GetMidPoint(true);
+
+            foreach (var point in new[] { mid, clockwiseMid })
+                Assert.Equal((Math.Round(10 + 5 * Math.Sqrt(0.5), 6), Math.Round(5 * Math.Sqrt(0.5), 6)), (Math.Round(point.X, 6), Math.Round(point.Y, 6)));
+        }
+
+        [Fact]
         public void Offset_SquareOutward_GrowsByTheDistance()
         {
             var square = new Polyline2d { Curve2ds = Square(0, 0, 10), IsClosed = true };
