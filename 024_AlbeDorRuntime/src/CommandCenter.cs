@@ -130,7 +130,7 @@ namespace AlbeDor.Runtime
             {
                 Name = mattr.Name ?? method.Name,
                 Description = mattr.Descr,
-                ShortCuts = mattr.ShortCuts == null ? new List<string>() : new List<string>(mattr.ShortCuts.Split(',')),
+                ShortCuts = mattr.ShortCuts == null ? new List<string>() : new List<string>(mattr.ShortCuts.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)),
                 Usage = mattr.Usage,
                 Entry = new LcCommandEntry(asm, type, method),
                 AuthKey = mattr.AuthKey

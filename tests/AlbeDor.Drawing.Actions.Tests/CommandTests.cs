@@ -204,6 +204,9 @@ public sealed class CommandTests : IDisposable
 
         Assert.IsType<NullReferenceException>(Record.Exception(() => Run("NOSUCH")));
         Assert.EndsWith("无效命令！", bar.GetAllInfos());
+        // An empty line is no command: "" declared as a command's shortcuts names none.
+        Assert.IsType<NullReferenceException>(Record.Exception(() => Run("")));
+        Assert.False(editor.CommandCenter.InAction);
         Run("CIRCLE", "5000,5000");
         Press("", 27);
         RunOn(line, "MOVE", "0,0");
