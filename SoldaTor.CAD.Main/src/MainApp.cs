@@ -20,6 +20,9 @@ namespace SoldaTor.CAD.Main
         /// <summary>The folder this plug-in was loaded from; its config and data files lie there.</summary>
         internal static string PluginFolder => Path.GetDirectoryName(typeof(MainApp).Assembly.Location) ?? string.Empty;
 
+        /// <summary>Answers the desktop client, which hands drawings to this CAD.</summary>
+        CadHostPipeServer? _hostPipe;
+
         /// <summary>
         /// A failure is logged and shown on the command line instead of thrown, so it does not stop
         /// the host loading other plug-ins; what was set going before it keeps working.
@@ -28,6 +31,7 @@ namespace SoldaTor.CAD.Main
         {
             try
             {
+                _hostPipe = new CadHostPipeServer();
                 Start();
             }
             catch (System.Exception ex)
@@ -54,6 +58,8 @@ namespace SoldaTor.CAD.Main
 
         public void Terminate()
         {
+            _hostPipe?.Dispose();
+            _hostPipe = null;
         }
     }
 }

@@ -1,9 +1,11 @@
+using System.Diagnostics;
 using System.IO;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using SoldaTor.CAD.AecEntity.Utils;
 using SoldaTor.CAD.Kit.ViewModels;
 using SoldaTor.CAD.Main.OperateWizard;
+using SoldaTor.Infrastructure.CadInterop;
 using Xunit;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
@@ -141,5 +143,42 @@ public class KitHostTests
 
         Assert.Equal(0, code);
         Assert.Contains("成功绘制轴线, 轴号: A", output);
+    }
+
+    [Fact]
+    public void Desktop_client_finds_this_cad_and_hands_it_drawings_over_the_host_pipe()
+    {
+        var pid = Process.GetCurrentProcess().Id;
+        var answers = new List<CadHostPipeResponse>();
+        Host.Run("", before: runner =>
+        {
+            CadHostPipeResponse Send(string command, string? path)
+            {
+                var task = new CadHostPipeClient().SendAsync(pid,
+                    new CadHostPipeRequest { Command = command, DrawingPath = path }, TimeSpan.FromSeconds(10));
+                // The test is the host's main thread here: it goes idle until the answer comes.
+                while (!task.Wait(10)) AcApp.RaiseIdle();
+                return task.Result;
+            }
+            answers.Add(Send(CadHostPipeProtocol.DescribeCommand, null));
+            answers.Add(Send(CadHostPipeProtocol.OpenDrawingCommand, runner.Document.Name));
+            answers.Add(Send(CadHostPipeProtocol.OpenDrawingCommand, Path.Combine(Host.Folder, "other.dwg")));
+            answers.Add(Send(CadHostPipeProtocol.OpenDrawingCommand, " "));
+            runner.Document.BeginCommand("LINE");
+            answers.Add(Send(CadHostPipeProtocol.OpenDrawingCommand, runner.Document.Name));
+            runner.Document.EndCommand(false);
+        });
+        // Terminate stopped the server: nobody answers any more.
+        Assert.ThrowsAny<Exception>(() => new CadHostPipeClient().SendAsync(pid,
+            new CadHostPipeRequest { Command = CadHostPipeProtocol.DescribeCommand }, TimeSpan.FromMilliseconds(300)).GetAwaiter().GetResult());
+
+        Assert.Equal((CadHostPipeProtocol.ReadyStatus, pid), (answers[0].Status, answers[0].ProcessId));
+        Assert.True(answers[0].Success);
+        Assert.Equal(CadHostPipeProtocol.ActivatedStatus, answers[1].Status);
+        // The stand-in has no DWG reading: its refusal comes back as the failure.
+        Assert.Equal(CadHostPipeProtocol.FailedStatus, answers[2].Status);
+        Assert.Contains("no DWG reading", answers[2].Message);
+        Assert.Equal(CadHostPipeProtocol.RejectedStatus, answers[3].Status);
+        Assert.Equal(CadHostPipeProtocol.BusyStatus, answers[4].Status);
     }
 }
