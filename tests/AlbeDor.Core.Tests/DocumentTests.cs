@@ -78,31 +78,7 @@ namespace AlbeDor.Core.Tests
         }
 
         [Fact]
-        public void Block_group_saved_in_a_drawing_loads_back_with_its_elements()
-        {
-            var doc = NewDrawing();
-            var block = doc.CreateObject<LcBlock>();
-            block.Name = "Door";
-            block.BasePoint = new Vector2();
-            block.InsertElement(new LcLine(0, 0, 0, 100));
-            doc.Blocks.Add(block);
-            var group = new LcBlockGroup();
-            group.Initilize(doc);
-            group.Block = block;
-            group.Init();
-            doc.ModelSpace.InsertElement(group);
-            var path = Path.Combine(folder, "groups.ldwg");
-            Assert.True(SaveManager.Save(doc, path));
-
-            var loaded = LoadManager.Load(path, false, false);
-
-            Assert.Empty(LoadManager.LastSerializationIssues);
-            var line = loaded.ModelSpace.Elements.OfType<LcBlockGroup>().Single().Elements.OfType<LcLine>().Single();
-            Assert.Equal(100, line.End.Y, 6);
-        }
-
-        [Fact]
-        public void Block_group_reopened_from_a_drawing_still_updates_from_its_block()
+        public void Block_group_reopened_from_a_drawing_keeps_its_elements_and_still_updates_from_its_block()
         {
             var doc = NewDrawing();
             var block = doc.CreateObject<LcBlock>();
@@ -120,7 +96,9 @@ namespace AlbeDor.Core.Tests
             Assert.True(SaveManager.Save(doc, path));
 
             var loaded = LoadManager.Load(path, false, false);
+            Assert.Empty(LoadManager.LastSerializationIssues);
             var loadedGroup = loaded.ModelSpace.Elements.OfType<LcBlockGroup>().Single();
+            Assert.Equal(100, loadedGroup.Elements.OfType<LcLine>().Single().End.Y, 6);
             loadedGroup.Block.InsertElement(new LcLine(0, 0, 50, 0));
             loadedGroup.UpdateFromBlock();
 

@@ -11,6 +11,7 @@ using AlbeDor.MathLib;
 using AlbeDor.Runtime;
 using AlbeDorEditorHost;
 using DwgPreview.AlbeDor;
+using DwgPreview.AlbeDor.Tests;
 using Xunit;
 
 namespace AlbeDor.Drawing.Actions.Tests;
