@@ -65,17 +65,25 @@ namespace SoldaTor.CAD.Main
         {
             try
             {
+                NamedPipeServerStream? next = null;
                 while (true)
                 {
                     NamedPipeServerStream pipe;
                     lock (_gate)
                     {
                         if (_stop.IsCancellationRequested) return;
-                        _pipe = pipe = new NamedPipeServerStream(CadHostPipeProtocol.GetPipeName(_processId), PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                        _pipe = pipe = next ?? CreatePipe();
                     }
                     using (pipe)
                     {
                         await pipe.WaitForConnectionAsync(_stop.Token).ConfigureAwait(false);
+                        // The next instance listens before this one closes, so a client that connects
+                        // meanwhile is not dropped with the closing one.
+                        lock (_gate)
+                        {
+                            if (_stop.IsCancellationRequested) return;
+                            _pipe = next = CreatePipe();
+                        }
                         try
                         {
                             var request = await CadHostPipeTransport.ReadAsync<CadHostPipeRequest>(pipe, _stop.Token).ConfigureAwait(false);
@@ -95,6 +103,9 @@ namespace SoldaTor.CAD.Main
                 if (!_stop.IsCancellationRequested) Log.Error(ex, "CAD 通信管道已停止");
             }
         }
+
+        NamedPipeServerStream CreatePipe() =>
+            new NamedPipeServerStream(CadHostPipeProtocol.GetPipeName(_processId), PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
         async Task<CadHostPipeResponse> AnswerAsync(CadHostPipeRequest request)
         {
