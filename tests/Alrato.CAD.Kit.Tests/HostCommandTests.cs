@@ -9,7 +9,7 @@ namespace Alrato.CAD.Kit.Tests
     // The kit's commands run in the host example from a script, on input drawn with the host's own
     // commands, and their results are read from LIST or the command line. One class: the host's
     // application and command line are process-wide, so these run one after another.
-    public class HostCommandTests
+    public partial class HostCommandTests
     {
         static HostCommandTests()
         {

@@ -289,12 +289,12 @@ internal static class TextStructureExecutor
                 continue;
             }
             if (!TextEditingCad.Valid(db, guard.Key)) throw TextEditingCad.Stale();
-            var source = (Entity)tr.GetObject(guard.Key, OpenMode.ForRead);
+            var source = tr.GetObject(guard.Key, OpenMode.ForRead);
             // Entities this apply already justified are compared by their new Signature, because
             // their stored state changed on purpose. All others must still match the stored state
             // captured at preview.
             var fresh = updated.TryGetValue(guard.Key, out var expected)
-                ? TextEditingCad.Signature(source) == expected
+                ? TextEditingCad.Signature((Entity)source) == expected
                 : StoredStateFiler.Read(source) == guard.Value;
             if (!fresh) { Debug.WriteLine("[Alrato.CAD.Kit.Text.Structure] stale id=" + guard.Key); throw TextEditingCad.Stale(); }
         }
