@@ -37,5 +37,16 @@ namespace Alrato.CAD.Kit.Tests
             }
         }
 
+        [Fact]
+        public void Crossing_dimensions_with_a_total_set_it_off_by_the_given_spacing()
+        {
+            var (code, output, _) = Run("LINE\n0,0\n0,20\n\nLINE\n10,0\n10,20\n\nLINE\n25,0\n25,20\n\n" +
+                "FsCadDimCrossing\n20 21 22\n-5,10\n30,10\n\n\n4\n5,30\nApply\nLIST\n");
+
+            Assert.Equal(0, code);
+            var list = After(output, "LIST");
+            Assert.Contains("24 DIMENSION layer=0 extents 10,10,0 to 25,30,0", list);
+            Assert.Contains("25 DIMENSION layer=0 extents 0,10,0 to 25,34,0", list);
+        }
     }
 }

@@ -32,21 +32,31 @@ public static partial class CrossingDimensionCreationCommand
             var end = PickPoint("\n指定有限测量线终点：", editor, context);
             string? style;
             bool includeTotal;
+            var spacing = double.NaN;
             if (ui)
             {
                 style = CreationParameterInteraction.Read(document, context.Verify, CreationParameterPage.CrossingStyle).StyleName;
-                includeTotal = CreationParameterInteraction.Read(document, context.Verify, CreationParameterPage.CrossingTotal).IncludeTotal;
+                var total = CreationParameterInteraction.Read(document, context.Verify, CreationParameterPage.CrossingTotal);
+                includeTotal = total.IncludeTotal;
+                spacing = total.Distance;
             }
             else
             {
                 style = ReadNativeStyle(editor);
                 includeTotal = Choice(editor, "是否附加总尺寸", "Yes", "No") == "Yes";
+                if (includeTotal)
+                {
+                    var distance = editor.GetDouble(new PromptDoubleOptions("\n指定总尺寸线向外间距：") { AllowNegative = false, AllowZero = false });
+                    context.Verify();
+                    if (distance.Status != PromptStatus.OK) throw new OperationCanceledException();
+                    spacing = distance.Value;
+                }
             }
             var placement = PickPoint("\n指定尺寸线位置：", editor, context);
             var options = new CrossingDimensionCreationOptions
             {
                 Frame = context.Frame, Start = start, End = end, Placement = placement,
-                IncludeTotal = includeTotal, StyleName = style
+                IncludeTotal = includeTotal, TotalSpacing = spacing, StyleName = style
             };
             var service = new CrossingDimensionCreationService();
             var preview = service.Analyze(document.Database, ids, options);
