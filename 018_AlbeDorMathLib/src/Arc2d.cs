@@ -46,9 +46,6 @@ namespace AlbeDor.MathLib
         /// </summary>
         public Vector2 RefVec { get; set; } = new Vector2(1, 0);
 
-        /// <summary>
-        /// Setting it also moves StartAngle to the direction of the point.
-        /// </summary>
         [JsonIgnore]
         public Vector2 Startp
         {
@@ -56,7 +53,6 @@ namespace AlbeDor.MathLib
             set
             {
                 _startp = value;
-                if (value != null && _center != null) _startAngle = GetAngle(_center, value);
                 _midp = null;
             }
         }
@@ -68,7 +64,6 @@ namespace AlbeDor.MathLib
             set
             {
                 _endp = value;
-                if (value != null && _center != null) _endAngle = GetAngle(_center, value);
                 _midp = null;
             }
         }

@@ -20,7 +20,7 @@ namespace AlbeDor.Drawing.Actions.Tests;
 /// Commands typed into the editor's command bar on a drawing open in the editor's window; points
 /// and values are typed as the command line takes them, selections made before the command.
 /// </summary>
-public sealed class CommandTests : IDisposable
+public sealed partial class CommandTests : IDisposable
 {
     private readonly UiLoop loop = new();
     private DrawingWindow window = null!;

@@ -6,7 +6,7 @@ namespace AlbeDor.Core.Elements
 {
     /// <summary>
     /// 圆弧：its geometry is the Arc2d in Curve; centre, radius, angles and the start, end and
-    /// mid points read and write that arc.
+    /// mid points read and write that arc; a new start or end point also turns its angle there.
     /// </summary>
     public class LcArc : LcCurve2d
     {
@@ -51,13 +51,13 @@ namespace AlbeDor.Core.Elements
         public Vector2 Startp
         {
             get => Arc?.Startp;
-            set { if (Arc != null) { Arc.Startp = value; ResetBoundingBox(); } }
+            set { if (Arc != null) { if (value != null && Arc.Center != null) Arc.StartAngle = Arc2d.GetAngle(Arc.Center, value); Arc.Startp = value; ResetBoundingBox(); } }
         }
 
         public Vector2 Endp
         {
             get => Arc?.Endp;
-            set { if (Arc != null) { Arc.Endp = value; ResetBoundingBox(); } }
+            set { if (Arc != null) { if (value != null && Arc.Center != null) Arc.EndAngle = Arc2d.GetAngle(Arc.Center, value); Arc.Endp = value; ResetBoundingBox(); } }
         }
 
         public Vector2 Midp

@@ -1,0 +1,37 @@
+using System;
+using System.Linq;
+using AlbeDor.Core;
+using AlbeDor.Core.Elements;
+using AlbeDor.MathLib;
+using DwgPreview.AlbeDor.Tests;
+using Xunit;
+
+namespace AlbeDor.Drawing.Actions.Tests;
+
+public sealed partial class CommandTests
+{
+    [Fact]
+    public void Arc_through_three_points_drawn_clockwise_is_the_half_arc_through_them() => Sta.Run(() =>
+    {
+        Open();
+        Run("ARC", "5000,0", "5500,500", "6000,0");
+
+        var arc = Elements.OfType<LcArc>().Single();
+        Assert.Equal("5000,0,6000,500", Box(arc));
+        Assert.Equal((6000.0, 0.0, 5000.0, 0.0), (Math.Round(arc.Startp.X, 6), Math.Round(arc.Startp.Y, 6), Math.Round(arc.Endp.X, 6), Math.Round(arc.Endp.Y, 6)));
+    });
+
+    [Fact]
+    public void Dragging_an_arc_start_grip_turns_the_arc_to_it() => Sta.Run(() =>
+    {
+        Open();
+        Run("ARC", "5000,0", "5500,500", "6000,0");
+        var arc = Elements.OfType<LcArc>().Single();
+        var action = new ArcAction(editor);
+        var grip = action.GetControlGrips(arc).Single(g => g.Name == "Start");
+        action.SetDragGrip(arc, grip, new Vector2(5500, -500), false);
+        action.SetDragGrip(arc, grip, new Vector2(5500, -500), true);
+
+        Assert.Equal("5000,-500,6000,500", Box(arc));
+    });
+}
