@@ -24,7 +24,8 @@ public sealed class DrawingWindow : UserControl, IDrawingEditControl
     /// <summary>
     /// Opens the document in a window of the given size: the editor is created on the window and
     /// the command bar, the window's GL context is made and the editor started on it, and the
-    /// document's 3D manager is started as the editor application does on opening a drawing.
+    /// document's 3D manager is started and the editor added to the document and made the active
+    /// editor, as the editor application does on opening a drawing.
     /// </summary>
     public DrawingWindow(LcDocument document, int width, int height)
     {
@@ -51,6 +52,8 @@ public sealed class DrawingWindow : UserControl, IDrawingEditControl
         glControl.Resize += (_, _) => sizeChanged?.Invoke(EditorBounds);
         glControl.Paint += (_, _) => render?.Invoke();
         documentRuntime.Document3dManager.Init();
+        documentRuntime.AddDocumentEditor(Editor);
+        DocumentManager.SetActiveDocEditor(Editor);
     }
 
     public DrawingEditRuntime Editor { get; }

@@ -34,4 +34,18 @@ public sealed partial class CommandTests
 
         Assert.Equal("5000,-500,6000,500", Box(arc));
     });
+
+    [Fact]
+    public void Erase_then_undo_and_redo_take_the_element_out_and_back() => Sta.Run(() =>
+    {
+        Open();
+        var line = Line(0, 0, 1000, 0);
+        RunOn(line, "ERASE");
+        Assert.Empty(Elements);
+        Run("UNDO");
+        Assert.Equal(new LcElement[] { line }, Elements);
+        Run("REDO");
+        Assert.Empty(Elements);
+        Assert.False(editor.CommandCenter.InAction);
+    });
 }
