@@ -2887,10 +2887,8 @@ namespace AlbeDor.Drawing.Actions
         }
 
         [CommandMethod(Name = "Import", ShortCuts = "CMA", Usage = CommandUsage.Element)]
-        public async Task<CommandResult> Import(IDocumentEditor docEditor, string[] args)
+        public CommandResult Import(IDocumentEditor docEditor, string[] args)
         {
-            // The method is async but awaits nothing, so it completes synchronously and returns
-            // the result once ExecImport returns.
             var action = new ImportViewConfigAction(docEditor);
             action.ExecImport(args);
             return CommandResult.Succ();

@@ -48,4 +48,12 @@ public sealed partial class CommandTests
         Assert.Empty(Elements);
         Assert.False(editor.CommandCenter.InAction);
     });
+
+    [Fact]
+    public void Import_stops_where_its_file_dialog_would_open() => Sta.Run(() =>
+    {
+        Open();
+        Assert.IsType<NullReferenceException>(Record.Exception(() => Run("IMPORT")).GetBaseException());
+        Assert.False(editor.CommandCenter.InAction);
+    });
 }
