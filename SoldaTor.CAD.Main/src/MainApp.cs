@@ -1,5 +1,6 @@
 using System.IO;
 using System.Threading;
+using Alrato.Core.Utils;
 using Autodesk.AutoCAD.Runtime;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
@@ -7,6 +8,7 @@ using SoldaTor.CAD.AecEntity.Panel.Business;
 using SoldaTor.CAD.Common.Utils;
 using SoldaTor.CAD.Kit;
 using SoldaTor.CAD.Kit.UI;
+using SoldaTor.Infrastructure;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace SoldaTor.CAD.Main
@@ -43,6 +45,8 @@ namespace SoldaTor.CAD.Main
 
         private static void Start()
         {
+            // The user folders under the client's application name, before any kit service keeps settings there.
+            PathHelper.Initialize(FsAppShared.ConstNames.AppName);
             var config = KitAppConfig.Load(Path.Combine(PluginFolder, "Config", "KitAppConfig.json"));
             var services = new ServiceCollection();
             services.AddSingleton<ILogger>(Log.Logger);
