@@ -125,11 +125,6 @@ namespace SoldaTor.CAD.AecEntity.Utils
             if (!reference.IsWriteEnabled)
                 reference.UpgradeOpen();
             reference.TransformBy(move);
-            foreach (ObjectId id in reference.AttributeCollection)
-            {
-                var attribute = (AttributeReference)trans.GetObject(id, OpenMode.ForWrite);
-                attribute.TransformBy(move);
-            }
         }
 
         /// <summary>Adds a bubble with <paramref name="axisNumber"/> centred at <paramref name="center"/>.</summary>
