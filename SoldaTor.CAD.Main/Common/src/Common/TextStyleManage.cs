@@ -118,6 +118,9 @@ namespace SoldaTor.CAD.Common.TextStyleManage.Utils
 
         public static TextStyleConfigStore ConfigurationStore { get; } = new TextStyleConfigStore(UserConfigPath, DefaultConfigPath);
 
+        /// <summary>The user's config folder exists before its path is handed out (a new profile has none).</summary>
+        static TextStyleManager() => Directory.CreateDirectory(Path.GetDirectoryName(UserConfigPath));
+
         /// <summary>The configured styles by tag, as last loaded or saved.</summary>
         public static IReadOnlyDictionary<string, TextStyleInfo> TextStyles { get; private set; } = new Dictionary<string, TextStyleInfo>();
 
