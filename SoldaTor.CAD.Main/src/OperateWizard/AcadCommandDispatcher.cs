@@ -1,15 +1,20 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using SoldaTor.OperateWizard.Abstractions;
+using SoldaTor.OperateWizard.Toolsets;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace SoldaTor.CAD.Main.OperateWizard
 {
     /// <summary>
-    /// Runs a wizard command in AutoCAD: the command name goes to the active drawing's command line,
+    /// Runs a wizard or toolbox command in AutoCAD: the command name goes to the active drawing's command line,
     /// after two cancels that end whatever is pending there.
     /// </summary>
-    public sealed class AcadCommandDispatcher : IOperateWizardCommandDispatcher
+    public sealed class AcadCommandDispatcher : IOperateWizardCommandDispatcher, BraraTiaToolsetsCommandDispatcher
     {
+        /// <summary>A toolbox tool runs its catalog command text, an option as its next input ("ZOOM → Extents": ZOOM _Extents).</summary>
+        CommandDispatchResult BraraTiaToolsetsCommandDispatcher.Dispatch(string toolId) =>
+            Dispatch(CadToolsetsCatalog.Find(toolId)?.CommandText.Replace(" → ", " _") ?? toolId);
+
         public CommandDispatchResult Dispatch(string commandId, bool requireIdle = false)
         {
             if (string.IsNullOrWhiteSpace(commandId))

@@ -3,8 +3,10 @@ using Alrato.Core.FsSettings;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Windows;
 using SoldaTor.OperateWizard.Configuration;
+using SoldaTor.OperateWizard.Toolsets;
 using SoldaTor.OperateWizard.ViewModels;
 using SoldaTor.OperateWizard.Views;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace SoldaTor.CAD.Main.OperateWizard
 {
@@ -17,6 +19,7 @@ namespace SoldaTor.CAD.Main.OperateWizard
         public const string GlobalName = "SoldaTorToggleOperateWizard";
 
         private static PaletteSet _palette;
+        private static PaletteSet _toolboxPalette;
 
         [CommandMethod("SoldaTorGroup", GlobalName, CommandFlags.Modal)]
         public void Toggle()
@@ -64,9 +67,35 @@ namespace SoldaTor.CAD.Main.OperateWizard
                 "OperateWizard.json",
                 Path.Combine(profile, "OperateWizard.user.json"),
                 Path.Combine(profile, "OperateWizard.machine.json")));
-            // The kit's shortcut settings let the wizard warn of shortcut conflicts.
+            // The kit's shortcut settings let the wizard warn of shortcut conflicts; its toolbox button
+            // shows or hides the toolbox, which keeps its state in the same store.
             return new OperateWizardViewModel(catalog, new AcadCommandDispatcher(), store,
-                shortcutSettings: (ShortcutSettings)SoldaTor.CAD.Kit.KitApp.Services.GetService(typeof(ShortcutSettings)));
+                shortcutSettings: (ShortcutSettings)SoldaTor.CAD.Kit.KitApp.Services.GetService(typeof(ShortcutSettings)),
+                toggleCadToolbox: () => ToggleToolbox(store));
+        }
+
+        /// <summary>The personal toolbox palette: shown on first use, then shown or hidden on each call.</summary>
+        static void ToggleToolbox(IScopedSettingsStore store)
+        {
+            if (_toolboxPalette != null)
+            {
+                _toolboxPalette.Visible = !_toolboxPalette.Visible;
+                return;
+            }
+            _toolboxPalette = CreateToolboxPalette(new CadToolsetsViewModel(store, new AcadCommandDispatcher()));
+        }
+
+        /// <summary>Its buttons are enabled while a drawing is current; its close button hides the palette.</summary>
+        static PaletteSet CreateToolboxPalette(CadToolsetsViewModel viewModel)
+        {
+            var palette = new PaletteSet("个人工具箱");
+            var view = new CadToolsetsView(viewModel);
+            view.CloseRequested += (_, _) => palette.Visible = false;
+            viewModel.HasActiveDocument = AcApp.DocumentManager.MdiActiveDocument != null;
+            AcApp.DocumentManager.DocumentBecameCurrent += (_, e) => viewModel.HasActiveDocument = e.Document != null;
+            palette.AddVisual("个人工具箱", view);
+            palette.Visible = true;
+            return palette;
         }
     }
 }
