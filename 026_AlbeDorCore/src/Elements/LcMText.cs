@@ -687,9 +687,9 @@ namespace AlbeDor.Core.Elements
                 Vector2 locationBefore = Location;
                 location = propVal as Vector2;
                 // The corners move with the location. The line and fragment locations have the
-                // same difference subtracted, so they move the opposite way. If the old Location
-                // is null, the subtraction here runs on a null value.
-                Vector2 diff = Location - locationBefore;
+                // same difference subtracted, so they move the opposite way. A first Location (the
+                // old one null) moves nothing.
+                Vector2 diff = locationBefore == null ? new Vector2(0, 0) : Location - locationBefore;
                 Firstpoint.Add(diff);
                 Endpoint.Add(diff);
                 foreach (var mTextLine in MTextLines)
