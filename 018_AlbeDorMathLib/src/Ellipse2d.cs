@@ -105,7 +105,7 @@ namespace AlbeDor.MathLib
 
         /// <summary>
         /// The point at fraction t of the way from start to end (three.js EllipseCurve.getPoint);
-        /// the angles are geometric.
+        /// the angles are geometric, and equal start and end angles are a full turn.
         /// </summary>
         public static Vector2 getEllipsePoint(Vector2 center, double radiusX, double radiusY, double startAngle, double endAngle, double rotation, bool isClockwise, double t)
         {
@@ -114,11 +114,10 @@ namespace AlbeDor.MathLib
             double end = ParamOf(ratio, endAngle);
             double twoPi = Math.PI * 2;
             double delta = end - start;
-            bool samePoints = Math.Abs(delta) < double.Epsilon;
             while (delta < 0) delta += twoPi;
             while (delta > twoPi) delta -= twoPi;
-            if (delta < double.Epsilon) delta = samePoints ? 0 : twoPi;
-            if (isClockwise && !samePoints) delta = delta == twoPi ? -twoPi : delta - twoPi;
+            if (delta < double.Epsilon) delta = twoPi;
+            if (isClockwise) delta = delta == twoPi ? -twoPi : delta - twoPi;
             return PointAtParam(center, radiusX, radiusY, rotation, start + t * delta);
         }
 
