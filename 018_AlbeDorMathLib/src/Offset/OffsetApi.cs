@@ -362,7 +362,7 @@ namespace AlbeDor.MathLib.Offset
 
                 if (curve is Line2d line)
                 {
-                    distance = line.DistanceTo(clickPoint);
+                    distance = line.PointToCurveDistance(clickPoint);
                 }
                 else if (curve is Arc2d arc)
                 {
