@@ -570,12 +570,7 @@ public partial class App : Application
         services.AddSingleton(provider => _heartbeatService = new HeartbeatService(
             provider.GetRequiredService<ILtClientApiClient>(),
             provider.GetRequiredService<ILogger>()));
-        services.AddSingleton<PublicLibraryWorkspaceStore>();
-        services.AddSingleton<CloudLibraryClientStateStore>();
-        services.AddSingleton<ICloudLibraryFileDownloader, HttpCloudLibraryFileDownloader>();
-        services.AddSingleton<ICloudLibraryFileUploader, HttpCloudLibraryFileUploader>();
-        services.AddSingleton<CloudLibraryWorkingCopyService>();
-        services.AddSingleton<CloudLibraryManagementService>();
+        CloudLibraryRegistrations.Add(services);
         // 登录相关的 ViewModel 改为瞬态，因为退出登录后会创建新的实例
         services.AddTransient<LoginViewModel>();
         // 主窗口视图模型
@@ -602,6 +597,22 @@ public partial class App : Application
             e.IsTerminating ? LogEventLevel.Fatal : LogEventLevel.Error,
             e.ExceptionObject as Exception,
             "客户端进程发生未处理异常");
+    }
+}
+
+/// <summary>The cloud library services of App.ConfigServices, apart from App so that they load without WPF.</summary>
+public static class CloudLibraryRegistrations
+{
+    public static void Add(IServiceCollection services)
+    {
+        services.AddSingleton<PublicLibraryWorkspaceStore>();
+        services.AddSingleton<CloudLibraryClientStateStore>();
+        // The server the settings file names also serves the library's storage; without one only R2 is trusted.
+        var storageOrigin = LtServerConfig.ConfiguredServerUrl is { } serverUrl ? new Uri(serverUrl) : null;
+        services.AddSingleton<ICloudLibraryFileDownloader>(_ => new HttpCloudLibraryFileDownloader(storageOrigin));
+        services.AddSingleton<ICloudLibraryFileUploader>(_ => new HttpCloudLibraryFileUploader(storageOrigin));
+        services.AddSingleton<CloudLibraryWorkingCopyService>();
+        services.AddSingleton<CloudLibraryManagementService>();
     }
 }
 
