@@ -169,6 +169,13 @@ public partial class PublicLibraryViewModel : ObservableObject
                 source,
                 new ResourceEditorDialogs(() => MaintenanceWindowOwner?.Invoke()),
                 (message, exception) => _logger.Warning(exception, "{Message}", message));
+            // The editor lease comes first; taking it upgrades a schema-1 local library before it is read.
+            if (!editor.TryAcquireEditor())
+            {
+                StatusMessage = editor.ErrorMessage;
+                return;
+            }
+
             if (!await editor.ReloadAsync())
             {
                 editor.Dispose();
