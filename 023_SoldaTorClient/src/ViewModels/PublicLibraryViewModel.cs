@@ -173,6 +173,7 @@ public partial class PublicLibraryViewModel : ObservableObject
             if (!editor.TryAcquireEditor())
             {
                 StatusMessage = editor.ErrorMessage;
+                editor.Dispose();
                 return;
             }
 
