@@ -140,7 +140,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (var f in Fields.Of(target.GetType()))
             {
                 if (f.Name == "_ownerId" || f.Name == "_extensionDictionary" || f.Name == "_entities" || f.Name == "_blockBegin" ||
-                    f.Name == "_blockEnd" || f.Name == "_drawOrder" || f.Name == "_layout") continue;
+                    f.Name == "_blockEnd" || f.Name == "_layout") continue;
                 f.SetValue(target, f.GetValue(copy));
             }
             clones.Add(target);

@@ -204,7 +204,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         [Owns] List<ObjectId> _entities = new List<ObjectId>();
         [Owns] ObjectId _blockBegin, _blockEnd;
-        [Owns] ObjectId _drawOrder;
         ObjectId _layout;
         Point3d _origin;
         string _comments = "", _pathName = "";
@@ -238,18 +237,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId BlockBeginId => _blockBegin;
         public ObjectId BlockEndId => _blockEnd;
 
-        /// <summary>The draw order table, created on first use.</summary>
+        /// <summary>The draw order table, kept in the extension dictionary under ACAD_SORTENTS; created on first use.</summary>
         public ObjectId DrawOrderTableId
         {
             get
             {
-                if (_drawOrder.IsNull && Slot != null)
-                {
-                    var table = new DrawOrderTable();
-                    _drawOrder = Database.AddInternal(table, ObjectId);
-                    table.BlockId = ObjectId;
-                }
-                return _drawOrder;
+                if (Slot == null) return ObjectId.Null;
+                CreateExtensionDictionary();
+                var dictionary = (DBDictionary)ExtensionDictionary.Slot.Object;
+                if (dictionary.TryGet("ACAD_SORTENTS", out var id)) return id;
+                return dictionary.SetAt("ACAD_SORTENTS", new DrawOrderTable { BlockId = ObjectId });
             }
         }
 
@@ -292,7 +289,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override void AfterClone()
         {
             _entities = new List<ObjectId>();
-            _blockBegin = _blockEnd = _drawOrder = ObjectId.Null;
+            _blockBegin = _blockEnd = ObjectId.Null;
         }
     }
 
