@@ -92,7 +92,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         List<ObjectId> _associated = new List<ObjectId>();
         string _patternName = "SOLID";
         HatchPatternType _patternType = HatchPatternType.PreDefined;
-        double _angle, _scale = 1, _space = 1, _elevation;
+        double _angle, _scale = 1, _elevation;
         bool _double, _associative, _gradient;
         HatchStyle _style = HatchStyle.Normal;
         Point2d _origin;
@@ -105,7 +105,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public HatchPatternType PatternType => _patternType;
         public double PatternAngle { get => _angle; set { Touch(); _angle = value; } }
         public double PatternScale { get => _scale; set { Touch(); _scale = value; } }
-        public double PatternSpace { get => _space; set { Touch(); _space = value; } }
+        /// <summary>The drawing keeps one value for a pattern's scale and a user pattern's spacing (group code 41).</summary>
+        public double PatternSpace { get => _scale; set { Touch(); _scale = value; } }
         public bool PatternDouble { get => _double; set { Touch(); _double = value; } }
         public bool Associative { get => _associative; set { Touch(); _associative = value; } }
         public HatchStyle HatchStyle { get => _style; set { Touch(); _style = value; } }
@@ -132,7 +133,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (index < 0 || index >= NumberOfPatternDefinitions) throw new Runtime.Exception(ErrorStatus.InvalidIndex);
             var angle = _angle + index * Math.PI / 2;
-            return new PatternDefinition(angle, 0, 0, -Math.Sin(angle) * _space, Math.Cos(angle) * _space, new double[0]);
+            return new PatternDefinition(angle, 0, 0, -Math.Sin(angle) * _scale, Math.Cos(angle) * _scale, new double[0]);
         }
 
         Matrix3d ToPlane => Matrix3d.WorldToPlane(_normal);
