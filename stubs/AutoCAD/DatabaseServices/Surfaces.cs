@@ -38,6 +38,64 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Dispose() { }
     }
 
+    /// <summary>Boundary loops of lines and arcs in a plane (of a hatch or a region): exact area and length, and mapping.</summary>
+    internal static class PlaneLoops
+    {
+        /// <summary>A line or arc piece of a curve as a 2D curve in the plane with the given normal.</summary>
+        internal static Curve2d Flat(Piece piece, Func<Point3d, Point2d> flat, Vector3d normal)
+        {
+            if (!(piece.Ge is CircularArc3d a)) return new LineSegment2d(flat(piece.Ge.EvaluatePoint(piece.G0)), flat(piece.Ge.EvaluatePoint(piece.G1)));
+            var c = flat(a.Center);
+            var s = flat(a.EvaluatePoint(piece.G0)) - c; var t = flat(a.EvaluatePoint(piece.G1)) - c;
+            return a.Normal.DotProduct(normal) > 0 ? new CircularArc2d(c, a.Radius, s.Angle, s.Angle + (piece.G1 - piece.G0), Vector2d.XAxis, false)
+                                                   : new CircularArc2d(c, a.Radius, t.Angle, t.Angle + (piece.G1 - piece.G0), Vector2d.XAxis, true);
+        }
+
+        /// <summary>The curve with its points moved by <paramref name="map"/> (a similarity; a mirror reverses arcs).</summary>
+        internal static Curve2d Map(Curve2d curve, Func<Point2d, Point2d> map, bool mirrored)
+        {
+            if (curve is LineSegment2d s) return new LineSegment2d(map(s.StartPoint), map(s.EndPoint));
+            var a = (CircularArc2d)curve;
+            var center = map(a.Center);
+            var start = map(a.StartPoint); var end = map(a.EndPoint);
+            var cw = a.IsClockWise ^ mirrored;
+            var sa = ((cw ? end : start) - center).Angle;
+            return new CircularArc2d(center, center.GetDistanceTo(start), sa, sa + (a.EndAngle - a.StartAngle), Vector2d.XAxis, cw);
+        }
+
+        internal static List<Curve2d> FromBulges(List<BulgeVertex> vertices)
+        {
+            var loop = new List<Curve2d>();
+            for (int i = 0; i < vertices.Count; i++)
+            {
+                var a = vertices[i]; var b = vertices[(i + 1) % vertices.Count];
+                if (a.Vertex.IsEqualTo(b.Vertex)) continue;
+                loop.Add(a.Bulge == 0 ? (Curve2d)new LineSegment2d(a.Vertex, b.Vertex) : new CircularArc2d(a.Vertex, b.Vertex, a.Bulge, true));
+            }
+            return loop;
+        }
+
+        /// <summary>Signed area of a closed loop: each piece's chord, and each arc's circular segment.</summary>
+        internal static double SignedArea(IEnumerable<Curve2d> loop)
+        {
+            double area = 0;
+            foreach (var c in loop)
+            {
+                Point2d p = c.StartPoint, q = c.EndPoint;
+                area += (p.X * q.Y - q.X * p.Y) / 2;
+                if (c is CircularArc2d a)
+                {
+                    var sweep = a.EndAngle - a.StartAngle;
+                    area += (a.IsClockWise ? -1 : 1) * a.Radius * a.Radius / 2 * (sweep - Math.Sin(sweep));
+                }
+            }
+            return area;
+        }
+
+        internal static double Length(Curve2d curve) =>
+            curve is CircularArc2d a ? a.Radius * (a.EndAngle - a.StartAngle) : ((LineSegment2d)curve).Length;
+    }
+
     /// <summary>One boundary of a hatch, either bulged polyline vertices or 2D curves, in the hatch's plane.</summary>
     public sealed class HatchLoop : IFiledPart
     {
@@ -155,18 +213,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 }
                 else
                 {
-                    foreach (var piece in e.Pieces())
-                    {
-                        if (piece.Ge is CircularArc3d a)
-                        {
-                            var c = Flat(a.Center);
-                            var s = Flat(a.EvaluatePoint(piece.G0)) - c; var t = Flat(a.EvaluatePoint(piece.G1)) - c;
-                            var ccw = a.Normal.DotProduct(_normal) > 0;
-                            loop.CurveList.Add(ccw ? new CircularArc2d(c, a.Radius, s.Angle, s.Angle + (piece.G1 - piece.G0), Vector2d.XAxis, false)
-                                                   : new CircularArc2d(c, a.Radius, t.Angle, t.Angle + (piece.G1 - piece.G0), Vector2d.XAxis, true));
-                        }
-                        else loop.CurveList.Add(new LineSegment2d(Flat(piece.Ge.EvaluatePoint(piece.G0)), Flat(piece.Ge.EvaluatePoint(piece.G1))));
-                    }
+                    foreach (var piece in e.Pieces()) loop.CurveList.Add(PlaneLoops.Flat(piece, Flat, _normal));
                 }
                 if (_associative && !_associated.Contains(id)) _associated.Add(id);
             }
@@ -192,20 +239,23 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The stand-in draws no hatch lines, so there is nothing to evaluate.</summary>
         public void EvaluateHatch(bool underEstimateNumLines) { }
 
+        /// <summary>The hatched area: each loop's exact area, islands (loops inside an odd number of others) taken away.</summary>
         public double Area
         {
             get
             {
+                var loops = _loops.Select(l => l.IsPolyline ? PlaneLoops.FromBulges(l.PolylineList) : l.CurveList).Where(l => l.Count > 0).ToList();
+                var outlines = loops.Select(l => new PathD(l.SelectMany(c => c.SamplePoints(c.GetInterval().LowerBound, c.GetInterval().UpperBound, 1e-4)).Select(q => new PointD(q.X, q.Y)))).ToList();
                 double area = 0;
-                foreach (var loop in _loops)
+                for (int i = 0; i < loops.Count; i++)
                 {
-                    var pts = loop.Points().ToList();
-                    double a = 0;
-                    for (int i = 0; i < pts.Count; i++) a += pts[i].X * pts[(i + 1) % pts.Count].Y - pts[(i + 1) % pts.Count].X * pts[i].Y;
-                    a = Math.Abs(a) / 2;
-                    area += (loop.LoopType & (HatchLoopTypes.External | HatchLoopTypes.Outermost)) != 0 || area == 0 ? a : -a;
+                    var start = new PointD(loops[i][0].StartPoint.X, loops[i][0].StartPoint.Y);
+                    var depth = Enumerable.Range(0, loops.Count).Count(j => j != i && Clipper.PointInPolygon(start, outlines[j]) == PointInPolygonResult.IsInside);
+                    if (_style == HatchStyle.Ignore && depth > 0 || _style == HatchStyle.Outer && depth > 1) continue;
+                    var a = Math.Abs(PlaneLoops.SignedArea(loops[i]));
+                    area += depth % 2 == 0 ? a : -a;
                 }
-                return Math.Abs(area);
+                return area;
             }
         }
 
@@ -227,22 +277,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     var v = loop.PolylineList[i];
                     loop.PolylineList[i] = new BulgeVertex(Map(v.Vertex), mirrored ? -v.Bulge : v.Bulge);
                 }
-                for (int i = 0; i < loop.CurveList.Count; i++)
-                {
-                    var c = loop.CurveList[i];
-                    if (c is LineSegment2d s) loop.CurveList[i] = new LineSegment2d(Map(s.StartPoint), Map(s.EndPoint));
-                    else if (c is CircularArc2d a)
-                    {
-                        var center = Map(a.Center);
-                        var start = Map(a.StartPoint); var end = Map(a.EndPoint);
-                        var r = center.GetDistanceTo(start);
-                        var sweep = a.EndAngle - a.StartAngle;
-                        var cw = a.IsClockWise ^ mirrored;
-                        var first = cw ? end : start;
-                        var sa = (first - center).Angle;
-                        loop.CurveList[i] = new CircularArc2d(center, r, sa, sa + sweep, Vector2d.XAxis, cw);
-                    }
-                }
+                for (int i = 0; i < loop.CurveList.Count; i++) loop.CurveList[i] = PlaneLoops.Map(loop.CurveList[i], Map, mirrored);
             }
             var o = World(_origin).TransformBy(transform).TransformBy(toNew);
             _origin = new Point2d(o.X, o.Y);
@@ -255,11 +290,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override Plane GetPlane() => new Plane(World(Point2d.Origin), _normal);
     }
 
-    /// <summary>A planar area bounded by closed loops, kept as polygons in its plane.</summary>
+    /// <summary>A planar area bounded by closed loops, kept as polygons in its plane; a region made from a closed curve of
+    /// lines and arcs also keeps that curve's loop, which gives its area, perimeter and boundary exactly.</summary>
     public class Region : Entity
     {
         const int Precision = 6;
         List<List<Point2d>> _paths = new List<List<Point2d>>();
+        List<List<Curve2d>> _loops = new List<List<Curve2d>>();
         Point3d _origin;
         Vector3d _normal = Vector3d.ZAxis;
 
@@ -277,7 +314,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (var c in curves)
             {
                 var pts = c.SamplePolygon();
-                if (c.Closed || c.StartPoint.IsEqualTo(c.EndPoint)) result.Add(FromLoop(pts, c.GetPlane().Normal));
+                if (c.Closed || c.StartPoint.IsEqualTo(c.EndPoint)) result.Add(FromLoop(pts, c.GetPlane().Normal, c.Pieces()));
                 else { pts.Add(c.EndPoint); open.Add(pts); }
             }
             while (open.Count > 0)
@@ -302,7 +339,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 if (chain.Count > 3 && chain[0].IsEqualTo(chain[chain.Count - 1]))
                 {
                     chain.RemoveAt(chain.Count - 1);
-                    result.Add(FromLoop(chain, NormalOf(chain)));
+                    result.Add(FromLoop(chain, NormalOf(chain), null));
                 }
             }
             return result;
@@ -315,7 +352,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return n.IsZeroLength() ? Vector3d.ZAxis : n.GetNormal();
         }
 
-        static Region FromLoop(List<Point3d> pts, Vector3d normal)
+        static Region FromLoop(List<Point3d> pts, Vector3d normal, List<Piece> pieces)
         {
             var n = normal.IsZeroLength() ? Vector3d.ZAxis : normal.GetNormal();
             if (n.Z < 0 || n.Z == 0 && (n.Y < 0 || n.Y == 0 && n.X < 0)) n = -n;
@@ -323,6 +360,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var m = r.ToPlane;
             r._paths.Add(pts.Select(p => { var l = p.TransformBy(m); return new Point2d(l.X, l.Y); }).ToList());
             r._paths = FromClipper(Clipper.Union(ToClipper(r._paths), new PathsD(), FillRule.NonZero, Precision));
+            if (r._paths.Count == 1 && pieces != null && pieces.All(p => p.Ge is LinearEntity3d || p.Ge is CircularArc3d))
+                r._loops.Add(pieces.Select(p => PlaneLoops.Flat(p, q => { var l = q.TransformBy(m); return new Point2d(l.X, l.Y); }, n)).ToList());
             return r;
         }
 
@@ -342,8 +381,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public bool IsNull => _paths.Count == 0;
         public Vector3d Normal => _normal;
-        public double Area => Math.Abs(Clipper.Area(ToClipper(_paths)));
-        public double Perimeter => _paths.Sum(p => p.Select((q, i) => q.GetDistanceTo(p[(i + 1) % p.Count])).Sum());
+        public double Area => _loops.Count > 0 ? Math.Abs(_loops.Sum(PlaneLoops.SignedArea)) : Math.Abs(Clipper.Area(ToClipper(_paths)));
+        public double Perimeter => _loops.Count > 0 ? _loops.Sum(l => l.Sum(PlaneLoops.Length)) :
+            _paths.Sum(p => p.Select((q, i) => q.GetDistanceTo(p[(i + 1) % p.Count])).Sum());
 
         public void BooleanOperation(BooleanOperationType operation, Region otherRegion)
         {
@@ -355,9 +395,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var type = operation == BooleanOperationType.BoolUnite ? ClipType.Union :
                        operation == BooleanOperationType.BoolIntersect ? ClipType.Intersection : ClipType.Difference;
             _paths = FromClipper(Clipper.BooleanOp(type, ToClipper(_paths), ToClipper(other), FillRule.NonZero, Precision));
+            _loops = new List<List<Curve2d>>();
             // The host empties the argument region.
             otherRegion.Touch();
             otherRegion._paths = new List<List<Point2d>>();
+            otherRegion._loops = new List<List<Curve2d>>();
         }
 
         internal override IEnumerable<Point3d> ExtentPoints() => _paths.SelectMany(p => p).Select(World).ToList();
@@ -368,16 +410,28 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override void TransformBy(Matrix3d transform)
         {
             Touch();
+            var toWorld = ToPlane.Inverse();
             var world = _paths.Select(p => p.Select(q => World(q).TransformBy(transform)).ToList()).ToList();
             _origin = _origin.TransformBy(transform);
             _normal = _normal.TransformBy(transform).GetNormal();
             var m = ToPlane;
             _paths = world.Select(p => p.Select(q => { var l = q.TransformBy(m); return new Point2d(l.X, l.Y); }).ToList()).ToList();
+            Point2d Map(Point2d p) { var l = new Point3d(p.X, p.Y, 0).TransformBy(toWorld).TransformBy(transform).TransformBy(m); return new Point2d(l.X, l.Y); }
+            _loops = _loops.Select(l => l.Select(c => PlaneLoops.Map(c, Map, transform.GetDeterminant() < 0)).ToList()).ToList();
         }
 
+        /// <summary>The boundary as lines, arcs and circles (as lines of its polygons once booleans have changed it).</summary>
         public override void Explode(DBObjectCollection entitySet)
         {
-            foreach (var c in IntersectionCurves(false)) entitySet.Add(new Line(c.StartPoint, c.EndPoint));
+            if (_loops.Count == 0)
+            {
+                foreach (var c in IntersectionCurves(false)) entitySet.Add(new Line(c.StartPoint, c.EndPoint));
+                return;
+            }
+            var xAxis = World(new Point2d(1, 0)) - World(Point2d.Origin);
+            foreach (var c in _loops.SelectMany(l => l))
+                entitySet.Add(c is CircularArc2d a ? Curve.CreateFromGeCurve(new CircularArc3d(World(a.Center), _normal, xAxis, a.Radius, a.StartAngle, a.EndAngle))
+                                                   : new Line(World(c.StartPoint), World(c.EndPoint)));
         }
 
         public override Plane GetPlane() => new Plane(_origin, _normal);
