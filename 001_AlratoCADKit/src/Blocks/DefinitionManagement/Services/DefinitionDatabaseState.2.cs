@@ -133,7 +133,10 @@ internal sealed partial class DefinitionStage : IDisposable
     }
     internal static void RestoreOrder(BlockTableRecord record,ObjectId[] order,Transaction transaction)
     {
-        if(order.Length==0)return;var table=(DrawOrderTable)transaction.GetObject(record.DrawOrderTableId,OpenMode.ForWrite);
+        // A definition already in the wanted order is left as it is, so no sort table is made for
+        // one in ownership order.
+        if(order.Length==0||DefinitionDatabaseState.ReadOrder(record,transaction,[.. record.Cast<ObjectId>().Where(DefinitionDatabaseState.Live)]).SequenceEqual(order))return;
+        var table=(DrawOrderTable)transaction.GetObject(record.DrawOrderTableId,OpenMode.ForWrite);
         // Moving each id to the top in turn leaves the list in bottom-to-top order. The check
         // fails unless the list covers every entity in the table.
         foreach(ObjectId id in order)table.MoveToTop(new ObjectIdCollection([id]));
