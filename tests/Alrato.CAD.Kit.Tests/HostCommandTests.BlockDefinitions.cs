@@ -19,5 +19,15 @@ namespace Alrato.CAD.Kit.Tests
             Assert.Contains("2A INSERT layer=0 extents 20,0,0 to 30,10,0", list);
             Assert.Contains("2 entities in model space.", list);
         }
+
+        // The freshly created block has no draw order table yet; Apply makes one for its mask.
+        [Fact]
+        public void Block_background_masks_a_freshly_created_block()
+        {
+            var (code, output, _) = Run(BlockOfLines + "FsCadBlockBackground\n23\nPreserve\n0.01\n0.001\n\nApply\n");
+
+            Assert.Equal(0, code);
+            Assert.Contains("已向共享定义添加 1 个背景遮罩", output);
+        }
     }
 }

@@ -59,8 +59,7 @@ namespace Alrato.CAD.Kit.Tests
                     foreach (var (x, y) in new[] { (0, 0), (10, 0), (10, 10), (0, 10) }) square.AddVertexAt(square.NumberOfVertices, new Point2d(x, y), 0, 0, 0);
                     record.AppendEntity(square);
                     tr.AddNewlyCreatedDBObject(square, true);
-                    // A definition with its draw order table (as DRAWORDER leaves one): for a definition without, the
-                    // kit's own state check counts the table Apply makes as an outside change.
+                    // A definition with its draw order table (as DRAWORDER leaves one).
                     _ = record.DrawOrderTableId;
                     var reference = new BlockReference(Point3d.Origin, record.ObjectId);
                     ((BlockTableRecord)tr.GetObject(database.CurrentSpaceId, OpenMode.ForWrite)).AppendEntity(reference);

@@ -65,7 +65,7 @@ internal sealed class BlockBackgroundState {
         _definition = definition.ObjectId;
         _owner = definition.OwnerId;
         _dictionary = definition.ExtensionDictionary;
-        _header = EntityInputState.BlockHeader(definition, tr);
+        _header = EntityInputState.BlockHeader(definition, tr, false);
         _members = [.. definition.Cast<ObjectId>()];
         _entries = Entries(_dictionary, tr);
         _sort = _entries.TryGetValue(SortentsKey, out ObjectId sort)
@@ -176,7 +176,7 @@ internal sealed class BlockBackgroundState {
             OpenMode.ForRead
         );
         if (definition.OwnerId != _owner ||
-            EntityInputState.BlockHeader(definition, tr) != _header ||
+            EntityInputState.BlockHeader(definition, tr, false) != _header ||
             !definition.Cast<ObjectId>().SequenceEqual(_members.Concat(additions))) {
             throw Stale();
         }
