@@ -114,5 +114,16 @@ namespace Alrato.CAD.Kit.Tests
                 return "";
             }, database => { });
         }
+
+        [Fact]
+        public void Outline_of_separate_lines_and_arcs_keeps_the_arcs_and_the_exact_area()
+        {
+            // Picked from the top line, so the right arc, the bottom line and the left arc join it reversed.
+            var output = Run("LINE\n0,0\n20,0\n\nLINE\n0,10\n20,10\n\nARC\n20,0\n25,5\n20,10\nARC\n0,10\n-5,5\n0,0\n" +
+                "FsCadObjectOutline\n21 20 22 23\nPolyline\nPreserve\n0.01\n0.001\n\nApply\nLIST\n", _ => "", _ => { });
+
+            Assert.Contains("净面积 278.5398163397448", output);
+            Assert.Contains("24 LWPOLYLINE layer=0 closed (0,10 bulge 1) (0,0) (20,0 bulge 1) (20,10)", output);
+        }
     }
 }

@@ -290,8 +290,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override Plane GetPlane() => new Plane(World(Point2d.Origin), _normal);
     }
 
-    /// <summary>A planar area bounded by closed loops, kept as polygons in its plane; a region made from a closed curve of
-    /// lines and arcs also keeps that curve's loop, which gives its area, perimeter and boundary exactly.</summary>
+    /// <summary>A planar area bounded by closed loops, kept as polygons in its plane; a region made from a closed curve, or from
+    /// curves chained end to end, of lines and arcs also keeps that loop, which gives its area, perimeter and boundary exactly.</summary>
     public class Region : Entity
     {
         const int Precision = 6;
@@ -310,16 +310,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var curves = curveSegments.Cast<DBObject>().Select(o => o as Curve ?? throw new Runtime.Exception(ErrorStatus.InvalidInput, "Regions are made from curves.")).ToList();
             var result = new DBObjectCollection();
-            var open = new List<List<Point3d>>();
+            var open = new List<(List<Point3d> pts, List<Piece> pieces)>();
             foreach (var c in curves)
             {
                 var pts = c.SamplePolygon();
                 if (c.Closed || c.StartPoint.IsEqualTo(c.EndPoint)) result.Add(FromLoop(pts, c.GetPlane().Normal, c.Pieces()));
-                else { pts.Add(c.EndPoint); open.Add(pts); }
+                else { pts.Add(c.EndPoint); open.Add((pts, c.Pieces())); }
             }
             while (open.Count > 0)
             {
-                var chain = open[0];
+                var (chain, pieces) = open[0];
                 open.RemoveAt(0);
                 bool grown = true;
                 while (grown && !chain[0].IsEqualTo(chain[chain.Count - 1]))
@@ -327,9 +327,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     grown = false;
                     for (int i = 0; i < open.Count; i++)
                     {
-                        var next = open[i];
-                        if (next[0].IsEqualTo(chain[chain.Count - 1])) chain.AddRange(next.Skip(1));
-                        else if (next[next.Count - 1].IsEqualTo(chain[chain.Count - 1])) chain.AddRange(Enumerable.Reverse(next).Skip(1));
+                        var next = open[i].pts;
+                        if (next[0].IsEqualTo(chain[chain.Count - 1])) { chain.AddRange(next.Skip(1)); pieces.AddRange(open[i].pieces); }
+                        else if (next[next.Count - 1].IsEqualTo(chain[chain.Count - 1]))
+                        {
+                            chain.AddRange(Enumerable.Reverse(next).Skip(1));
+                            pieces.AddRange(Enumerable.Reverse(open[i].pieces).Select(Reversed));
+                        }
                         else continue;
                         open.RemoveAt(i);
                         grown = true;
@@ -339,11 +343,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 if (chain.Count > 3 && chain[0].IsEqualTo(chain[chain.Count - 1]))
                 {
                     chain.RemoveAt(chain.Count - 1);
-                    result.Add(FromLoop(chain, NormalOf(chain), null));
+                    result.Add(FromLoop(chain, NormalOf(chain), pieces));
                 }
             }
             return result;
         }
+
+        /// <summary>The piece run the other way (a piece other than a line or arc is kept, and keeps its loop out).</summary>
+        static Piece Reversed(Piece p) =>
+            p.Ge is CircularArc3d a ? new Piece(new CircularArc3d(a.Center, -a.Normal, a.EvaluatePoint(p.G1) - a.Center, a.Radius, 0, p.G1 - p.G0), p.P1, p.P0) :
+            p.Ge is LinearEntity3d ? new Piece(new LineSegment3d(p.Ge.EvaluatePoint(p.G1), p.Ge.EvaluatePoint(p.G0)), p.P1, p.P0) : p;
 
         static Vector3d NormalOf(List<Point3d> pts)
         {
