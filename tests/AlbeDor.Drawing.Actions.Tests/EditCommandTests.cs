@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using AlbeDor.Core;
 using AlbeDor.Core.Elements;
+using AlbeDor.Drawing.Actions.Action;
 using AlbeDor.MathLib;
 using DwgPreview.AlbeDor.Tests;
 using Xunit;
@@ -47,6 +48,50 @@ public sealed partial class CommandTests
         Run("REDO");
         Assert.Empty(Elements);
         Assert.False(editor.CommandCenter.InAction);
+    });
+
+    /// <summary>A two-line multiline text laid out into its lines, as the editor's draw of it does.</summary>
+    private LcMText TwoLineText()
+    {
+        var text = new LcMText(new Vector2(0, 3000), new Vector2(2000, 2000)) { TextStyle = document.ActiveTextStyle, TextHeight = 100, Contents = @"FIRST LINE\PSECOND LINE" };
+        text.Initilize(document);
+        text.ExplainToFragment();
+        document.ModelSpace.InsertElement(text);
+        int row = -1, col = -1;
+        MTextAction.ExplainMTextLines(text, ref row, ref col);
+        return text;
+    }
+
+    /// <summary>Each line's start, its fragments' boxes and its text, less (dx, dy), to six decimals.</summary>
+    private static string[] Layout(LcMText text, double dx = 0, double dy = 0) => text.MTextLines.Select(line =>
+        string.Join(" ", line.TextLists.SelectMany(f => new[] { f.BoundingBox.Min, f.BoundingBox.Max }).Prepend(line.LineLocation)
+            .Select(p => Math.Round(p.X - dx, 6) + "," + Math.Round(p.Y - dy, 6))) + " " + string.Concat(line.TextLists.Select(f => f.Text))).ToArray();
+
+    [Fact]
+    public void Copy_of_a_multiline_text_holds_its_text_and_lines_at_the_offset() => Sta.Run(() =>
+    {
+        Open();
+        var text = TwoLineText();
+        var before = Layout(text);
+        RunOn(text, "COPY", "0,0", "0,-200", "E");
+
+        var copy = Elements.OfType<LcMText>().Last();
+        Assert.Equal((text.Contents, text.TextStyle, "0,1800,2000,2800"), (copy.Contents, copy.TextStyle, Box(copy)));
+        Assert.Equal(before, Layout(copy, 0, -200));
+        Assert.Equal("0,2000,2000,3000", Box(text));
+        Assert.Equal(before, Layout(text));
+    });
+
+    [Fact]
+    public void Move_of_a_multiline_text_carries_its_lines_and_fragments_with_its_corners() => Sta.Run(() =>
+    {
+        Open();
+        var text = TwoLineText();
+        var before = Layout(text);
+        RunOn(text, "MOVE", "0,0", "100,50");
+
+        Assert.Equal("100,2050,2100,3050", Box(text));
+        Assert.Equal(before, Layout(text, 100, 50));
     });
 
     [Fact]

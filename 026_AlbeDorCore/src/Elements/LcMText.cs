@@ -132,12 +132,40 @@ namespace AlbeDor.Core.Elements
         }
 
         /// <summary>
-        /// Only casts the source, so no fields are copied. A Clone made from this is a default
-        /// LcMText with zero corners. The cast throws if src is not an LcMText.
+        /// Copies the element state, location, corners, box, heights, style, contents, alignment,
+        /// spacing and the lines with their fragments, each with its own locations, so moving the
+        /// copy leaves the source in place. The cast throws if src is not an LcMText.
         /// </summary>
         public override void Copy(LcElement src)
         {
+            base.Copy(src);
             var lcMText = (LcMText)src;
+            location = lcMText.Location?.Clone();
+            Firstpoint = lcMText.Firstpoint.Clone();
+            Endpoint = lcMText.Endpoint.Clone();
+            Rotation = lcMText.Rotation;
+            BoxWidth = lcMText.BoxWidth;
+            BoxHeight = lcMText.BoxHeight;
+            Height = lcMText.Height;
+            TextHeight = lcMText.TextHeight;
+            TextStyle = lcMText.TextStyle;
+            TextStyleName = lcMText.TextStyleName;
+            Contents = lcMText.Contents;
+            Mtext = lcMText.Mtext;
+            TextAlignment = lcMText.TextAlignment;
+            TextDirection = lcMText.TextDirection;
+            LineSpacingStyle = lcMText.LineSpacingStyle;
+            LineSpacingFactor = lcMText.LineSpacingFactor;
+            ShowBorders = lcMText.ShowBorders;
+            CharCount = lcMText.CharCount;
+            IsChange = lcMText.IsChange;
+            MTextLines = lcMText.MTextLines.Select(line =>
+            {
+                var copy = (LcMTextLine)line.Clone();
+                copy.LineLocation = line.LineLocation?.Clone();
+                copy.TextLists = line.TextLists.Select(fragment => (LcMTextFragment)fragment.Clone()).ToList();
+                return copy;
+            }).ToList();
         }
 
         /// <summary>
@@ -686,18 +714,19 @@ namespace AlbeDor.Core.Elements
                 OnPropertyChangedBefore("Location", Location, propVal);
                 Vector2 locationBefore = Location;
                 location = propVal as Vector2;
-                // The corners move with the location. The line and fragment locations have the
-                // same difference subtracted, so they move the opposite way. A first Location (the
-                // old one null) moves nothing.
+                // The corners, lines and fragments (and so the fragment boxes a pick tests) move
+                // with the location, by the same difference. A first Location (the old one null)
+                // moves nothing.
                 Vector2 diff = locationBefore == null ? new Vector2(0, 0) : Location - locationBefore;
                 Firstpoint.Add(diff);
                 Endpoint.Add(diff);
                 foreach (var mTextLine in MTextLines)
                 {
-                    mTextLine.LineLocation.Sub(diff);
+                    mTextLine.LineLocation.Add(diff);
                     foreach (var fragment in mTextLine.TextLists)
                     {
-                        fragment.Location.Sub(diff);
+                        fragment.Location.Add(diff);
+                        fragment.ResetBoundingBox();
                     }
                 }
                 OnPropertyChangedAfter("Location", locationBefore, Location);
