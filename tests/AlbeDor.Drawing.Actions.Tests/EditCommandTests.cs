@@ -50,13 +50,14 @@ public sealed partial class CommandTests
         Assert.False(editor.CommandCenter.InAction);
     });
 
-    /// <summary>A two-line multiline text laid out into its lines, as the editor's draw of it does.</summary>
+    /// <summary>A two-line multiline text in the template's style, measured and laid out into its lines, as the editor's draw of it does.</summary>
     private LcMText TwoLineText()
     {
         var text = new LcMText(new Vector2(0, 3000), new Vector2(2000, 2000)) { TextStyle = document.ActiveTextStyle, TextHeight = 100, Contents = @"FIRST LINE\PSECOND LINE" };
         text.Initilize(document);
         text.ExplainToFragment();
         document.ModelSpace.InsertElement(text);
+        MTextAction.GetCharsWidth(new ThreeJs4Net.LcCanvasGlobal(), text);
         int row = -1, col = -1;
         MTextAction.ExplainMTextLines(text, ref row, ref col);
         return text;

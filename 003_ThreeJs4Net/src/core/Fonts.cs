@@ -159,7 +159,9 @@ namespace ThreeJs4Net
 
         private static TextShapeInfo Build(LcTextParams key)
         {
-            var font = FontManager.GetFont(key.TextStyleName) ?? FontManager.GetAllShxFont().Values.FirstOrDefault(f => !f.IsBigFont());
+            // A font not registered under the style's name falls back to the first SHX font, else the first TrueType font.
+            var font = FontManager.GetFont(key.TextStyleName) ?? FontManager.GetAllShxFont().Values.FirstOrDefault(f => !f.IsBigFont())
+                ?? (LcFont)FontManager.GetAllTtfFont().Values.FirstOrDefault();
             double widthFactor = key.WidthFactor == 0 ? 1 : key.WidthFactor;
             double shear = Math.Tan(key.Oblique);
             TextShape shape = null;
