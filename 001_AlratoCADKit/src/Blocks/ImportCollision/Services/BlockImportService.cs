@@ -31,7 +31,7 @@ public sealed class BlockImportService
             // dependent, with the origin at 0,0,0.
             if (!record.IsLayout && !record.IsAnonymous && !record.IsDynamicBlock &&
                 !record.IsFromExternalReference && !record.IsFromOverlayReference &&
-                !record.IsDependent && record.Annotative != AnnotativeStates.False &&
+                !record.IsDependent && record.Annotative != AnnotativeStates.True &&
                 record.Origin.X == 0 && record.Origin.Y == 0 && record.Origin.Z == 0)
                 visibleNames.Add(record.Name);
         }
