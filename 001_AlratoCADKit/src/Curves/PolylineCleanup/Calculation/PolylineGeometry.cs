@@ -42,6 +42,7 @@ namespace Alrato.CAD.Kit.Curves.PolylineCleanup.Calculation
         {
             // p must project onto the closed span from a to b. Points beyond either end are
             // rejected even when collinear.
+            if (a.X == b.X && a.Y == b.Y) return IsWithinDistance(p, a, deviation);
             if (ProjectionSign(a, p, a, b) < 0 || ProjectionSign(b, p, a, b) > 0) return false;
             var cross = Cross(a, b, p);
             if (cross.Sign == 0) return true;
