@@ -97,8 +97,9 @@ internal sealed class NoteSession : IDisposable
             else
             {
                 _waiting = work.Ticket;
+                if (!_idle)
+                    AcadApplication.Idle += Idle;
                 _idle = true;
-                AcadApplication.Idle += Idle;
             }
         }
         catch (Exception ex)
