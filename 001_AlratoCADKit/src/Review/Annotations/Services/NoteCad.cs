@@ -150,7 +150,7 @@ internal static class NoteCad
         var style = (TextStyleTableRecord)tr.GetObject(table[name], OpenMode.ForRead);
         // A TextSize other than zero means the style fixes the text height, which would override
         // the note height.
-        if (style.IsDependent || style.IsShapeFile || style.Annotative == default(AnnotativeStates) || style.TextSize != 0)
+        if (style.IsDependent || style.IsShapeFile || style.Annotative == AnnotativeStates.True || style.TextSize != 0)
             throw new InvalidOperationException("请选择非注释性、非形文件、无固定字高的本地文字样式。");
         return style.ObjectId;
     }
