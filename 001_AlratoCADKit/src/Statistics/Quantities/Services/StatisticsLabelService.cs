@@ -225,7 +225,7 @@ public sealed class StatisticsLabelService
     {
         // This check runs at preview and twice during apply.
         if (layer.IsLocked || layer.IsDependent || style.IsDependent || style.IsShapeFile ||
-            style.Annotative == AnnotativeStates.NotApplicable)
+            style.Annotative == AnnotativeStates.True)
             throw new InvalidOperationException("锁定/从属图层、形状字体或注释性样式不能用于本次普通文字标记。");
     }
 
