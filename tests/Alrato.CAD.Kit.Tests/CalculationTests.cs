@@ -9,6 +9,7 @@ using Alrato.CAD.Kit.Selection.Query.Calculation;
 using Alrato.CAD.Kit.Selection.Query.Models;
 using Alrato.CAD.Kit.Text.Alignment.Calculation;
 using Alrato.CAD.Kit.Text.Alignment.Models;
+using Alrato.CAD.Kit.Text.Editing.Calculation;
 using Alrato.CAD.Kit.Text.Sequence.Calculation;
 using Alrato.CAD.Kit.Text.Sequence.Models;
 using Xunit;
@@ -155,6 +156,14 @@ namespace Alrato.CAD.Kit.Tests
             Assert.Equal("ROWS", again.Name);
             Assert.Equal(new[] { 2.0, -1.0 }, again.Lines.Single().Dashes);
             Assert.Throws<FormatException>(() => HatchPatParser.Parse("45,0,0,0,3.175\n"));
+        }
+
+        [Fact]
+        public void Text_boundaries_end_an_indic_syllable_after_its_vowel_sign_but_not_after_a_virama()
+        {
+            // कि|क: two syllables; क्ष: one conjunct.
+            Assert.Equal(new[] { 2 }, TextBoundaries.Internal("\u0915\u093F\u0915"));
+            Assert.Empty(TextBoundaries.Internal("\u0915\u094D\u0937"));
         }
     }
 }

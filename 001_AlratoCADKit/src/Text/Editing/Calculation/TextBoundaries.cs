@@ -29,7 +29,7 @@ public static class TextBoundaries
             bool continuation = combiningCategory || emoji || previous == Zwj;
             continuation = continuation || HangulContinuation(previous, current) ||
                 previousCategory == UnicodeCategory.Format;
-            continuation = continuation || previous is >= 0x0900 and <= 0x0DFF &&
+            continuation = continuation || previous is >= 0x0900 and <= 0x0DFF && ((previous & 0x7F) == 0x4D || previous == 0x0DCA) &&
                 previousCategory is UnicodeCategory.NonSpacingMark or UnicodeCategory.SpacingCombiningMark;
             bool flag = current is >= 0x1F1E6 and <= 0x1F1FF;
             // Regional indicators pair up: in a run of four, only the third starts a new flag.
