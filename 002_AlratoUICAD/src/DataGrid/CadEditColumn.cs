@@ -54,17 +54,18 @@ public abstract class CadEditColumn : DataGridTemplateColumn
         {
             case CadColorCellEditor color:
                 color.FocusDraft();
-                if (text is not null) color.DraftText = text;
+                // FocusDraft left focus in the draft's text box; the caret goes after the typed text.
+                if (text is not null) { color.DraftText = text; if (System.Windows.Input.Keyboard.FocusedElement is TextBox box) box.CaretIndex = text.Length; }
                 break;
             case CadLineweightCellEditor line:
                 line.FocusDraft();
-                if (text is not null) line.DraftText = text;
+                if (text is not null) { line.DraftText = text; if (System.Windows.Input.Keyboard.FocusedElement is TextBox box) box.CaretIndex = text.Length; }
                 break;
             case CadUnitCellEditor unit:
                 unit.Input.Focus();
                 // Selection comes before any typed text, so typed text replaces the old content.
                 unit.Input.SelectAll();
-                if (text is not null) unit.Input.Text = text;
+                if (text is not null) { unit.Input.Text = text; unit.Input.CaretIndex = text.Length; }
                 break;
             case CadNameCellEditor name:
                 name.Input.Focus();
