@@ -202,25 +202,12 @@ public class CadDimStyleComboBox : ComboBox
     private static DataTemplate CreateDefaultItemTemplate()
     {
         // 1. 构造可视化树
-        var gridFactory = new FrameworkElementFactory(typeof(Grid));
+        var gridFactory = new FrameworkElementFactory(typeof(DimStyleItemGrid));
         gridFactory.SetValue(MarginProperty, new Thickness(2, 3, 2, 3));
         gridFactory.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
 
         // 工具提示 — 绑定 DetailsText
         gridFactory.SetBinding(ToolTipProperty, new System.Windows.Data.Binding(nameof(CadDimStyleItem.DetailsText)));
-
-        // 列定义
-        var col1 = new FrameworkElementFactory(typeof(System.Windows.Controls.ColumnDefinition));
-        // Widths: 24 for the icon, 120 for the name, the rest for the summary.
-        col1.SetValue(System.Windows.Controls.ColumnDefinition.WidthProperty, new GridLength(24));
-        var col2 = new FrameworkElementFactory(typeof(System.Windows.Controls.ColumnDefinition));
-        col2.SetValue(System.Windows.Controls.ColumnDefinition.WidthProperty, new GridLength(120));
-        var col3 = new FrameworkElementFactory(typeof(System.Windows.Controls.ColumnDefinition));
-        col3.SetValue(System.Windows.Controls.ColumnDefinition.WidthProperty, new GridLength(1, GridUnitType.Star));
-
-        gridFactory.AppendChild(col1);
-        gridFactory.AppendChild(col2);
-        gridFactory.AppendChild(col3);
 
         // A. 字标图标
         var iconTextFactory = new FrameworkElementFactory(typeof(TextBlock));
@@ -272,5 +259,17 @@ public class CadDimStyleComboBox : ComboBox
         dataTemplate.Triggers.Add(trigger);
 
         return dataTemplate;
+    }
+
+    // 条目网格：列定义在构造时创建
+    private sealed class DimStyleItemGrid : Grid
+    {
+        public DimStyleItemGrid()
+        {
+            // Widths: 24 for the icon, 120 for the name, the rest for the summary.
+            ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(24) });
+            ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(120) });
+            ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        }
     }
 }
