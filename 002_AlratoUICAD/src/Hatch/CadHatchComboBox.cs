@@ -300,26 +300,11 @@ namespace Alrato.UI.CAD.Hatch
 
         private static DataTemplate CreateDefaultItemTemplate()
         {
-            var grid = new FrameworkElementFactory(typeof(Grid));
+            var grid = new FrameworkElementFactory(typeof(HatchItemGrid));
             grid.SetValue(MarginProperty, new Thickness(2, 2, 2, 2));
             grid.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
 
             grid.SetBinding(ToolTipProperty, new Binding(nameof(CadHatchPatternItem.DetailsText)));
-
-            var col0 = new FrameworkElementFactory(typeof(ColumnDefinition));
-            // Fixed widths keep swatch and name aligned across rows, and the description takes the
-            // rest.
-            col0.SetValue(ColumnDefinition.WidthProperty, new GridLength(62));
-
-            var col1 = new FrameworkElementFactory(typeof(ColumnDefinition));
-            col1.SetValue(ColumnDefinition.WidthProperty, new GridLength(95));
-
-            var col2 = new FrameworkElementFactory(typeof(ColumnDefinition));
-            col2.SetValue(ColumnDefinition.WidthProperty, new GridLength(1, GridUnitType.Star));
-
-            grid.AppendChild(col0);
-            grid.AppendChild(col1);
-            grid.AppendChild(col2);
 
             var swatch = new FrameworkElementFactory(typeof(CadHatchSwatch));
             // These element names are the targets of the missing-item trigger setters below, so
@@ -390,6 +375,19 @@ namespace Alrato.UI.CAD.Hatch
             dataTemplate.Triggers.Add(missingTrigger);
 
             return dataTemplate;
+        }
+
+        // 条目网格：列定义在构造时创建
+        private sealed class HatchItemGrid : Grid
+        {
+            public HatchItemGrid()
+            {
+                // Fixed widths keep swatch and name aligned across rows, and the description takes
+                // the rest.
+                ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(62) });
+                ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(95) });
+                ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            }
         }
     }
 }

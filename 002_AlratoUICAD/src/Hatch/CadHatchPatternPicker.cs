@@ -474,16 +474,8 @@ public class CadHatchPatternPicker : ContentControl
 
     private static DataTemplate CreateListBoxTemplate()
     {
-        var factory = new FrameworkElementFactory(typeof(Grid));
+        var factory = new FrameworkElementFactory(typeof(PatternItemGrid));
         factory.SetValue(FrameworkElement.MarginProperty, new Thickness(2, 3, 2, 3));
-        var col1 = new FrameworkElementFactory(typeof(ColumnDefinition));
-        // The 58px column holds the 50px swatch plus its 6px right margin, with a little room to
-        // spare.
-        col1.SetValue(ColumnDefinition.WidthProperty, new GridLength(58));
-        var col2 = new FrameworkElementFactory(typeof(ColumnDefinition));
-        col2.SetValue(ColumnDefinition.WidthProperty, new GridLength(1, GridUnitType.Star));
-        factory.AppendChild(col1);
-        factory.AppendChild(col2);
 
         var swatchFactory = new FrameworkElementFactory(typeof(CadHatchSwatch));
         swatchFactory.SetValue(FrameworkElement.WidthProperty, 50.0);
@@ -543,6 +535,18 @@ public class CadHatchPatternPicker : ContentControl
         if (SelectedPattern != null)
         {
             RaiseEvent(new RoutedPropertyChangedEventArgs<CadHatchPatternItem>(null, SelectedPattern, PatternSelectedEvent));
+        }
+    }
+
+    // 条目网格：列定义在构造时创建
+    private sealed class PatternItemGrid : Grid
+    {
+        public PatternItemGrid()
+        {
+            // The 58px column holds the 50px swatch plus its 6px right margin, with a little room
+            // to spare.
+            ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(58) });
+            ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         }
     }
 }

@@ -721,22 +721,8 @@ namespace Alrato.UI.CAD.Layers
                 ItemsSource = new Binding(nameof(CadLayerTreeNode.Children))
             };
 
-            var rowGridFactory = new FrameworkElementFactory(typeof(Grid));
+            var rowGridFactory = new FrameworkElementFactory(typeof(LayerRowGrid));
             rowGridFactory.SetValue(Grid.MarginProperty, new Thickness(2, 2, 2, 2));
-
-            var col0 = new FrameworkElementFactory(typeof(ColumnDefinition));
-            col0.SetValue(ColumnDefinition.WidthProperty, GridLength.Auto);
-            var col1 = new FrameworkElementFactory(typeof(ColumnDefinition));
-            col1.SetValue(ColumnDefinition.WidthProperty, GridLength.Auto);
-            var col2 = new FrameworkElementFactory(typeof(ColumnDefinition));
-            col2.SetValue(ColumnDefinition.WidthProperty, new GridLength(1, GridUnitType.Star));
-            var col3 = new FrameworkElementFactory(typeof(ColumnDefinition));
-            col3.SetValue(ColumnDefinition.WidthProperty, GridLength.Auto);
-
-            rowGridFactory.AppendChild(col0);
-            rowGridFactory.AppendChild(col1);
-            rowGridFactory.AppendChild(col2);
-            rowGridFactory.AppendChild(col3);
 
             // 列 0：主开关 CheckBox
             var checkBoxFactory = new FrameworkElementFactory(typeof(CheckBox));
@@ -951,5 +937,17 @@ namespace Alrato.UI.CAD.Layers
         }
 
         #endregion
+
+        // 行网格：列定义在构造时创建
+        private sealed class LayerRowGrid : Grid
+        {
+            public LayerRowGrid()
+            {
+                ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            }
+        }
     }
 }

@@ -253,20 +253,10 @@ public class CadLinetypeComboBox : ComboBox
     // 模板创建方法：样本、名称和说明分列展示
     private static DataTemplate CreateDefaultItemTemplate()
     {
-        var gridFactory = new FrameworkElementFactory(typeof(Grid));
+        var gridFactory = new FrameworkElementFactory(typeof(LinetypeItemGrid));
         gridFactory.SetValue(FrameworkElement.MarginProperty, new Thickness(2));
         gridFactory.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
         gridFactory.SetBinding(FrameworkElement.ToolTipProperty, new Binding(nameof(CadLinetypeItem.DetailsText)));
-        var c1 = new FrameworkElementFactory(typeof(ColumnDefinition));
-        // The first column is fixed at 60 so swatches line up across rows.
-        c1.SetValue(ColumnDefinition.WidthProperty, new GridLength(60));
-        var c2 = new FrameworkElementFactory(typeof(ColumnDefinition));
-        c2.SetValue(ColumnDefinition.WidthProperty, GridLength.Auto);
-        var c3 = new FrameworkElementFactory(typeof(ColumnDefinition));
-        c3.SetValue(ColumnDefinition.WidthProperty, new GridLength(1, GridUnitType.Star));
-        gridFactory.AppendChild(c1);
-        gridFactory.AppendChild(c2);
-        gridFactory.AppendChild(c3);
 
         // 1. 线型矢量样本卡片
         var swatchFactory = new FrameworkElementFactory(typeof(CadLinetypeSwatch));
@@ -322,5 +312,17 @@ public class CadLinetypeComboBox : ComboBox
         template.Triggers.Add(missingTrigger);
 
         return template;
+    }
+
+    // 条目网格：列定义在构造时创建
+    private sealed class LinetypeItemGrid : Grid
+    {
+        public LinetypeItemGrid()
+        {
+            // The first column is fixed at 60 so swatches line up across rows.
+            ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(60) });
+            ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        }
     }
 }

@@ -216,20 +216,10 @@ public class CadTextStyleComboBox : ComboBox {
     }
 
     private static DataTemplate CreateDefaultItemTemplate() {
-        var grid = new FrameworkElementFactory(typeof(Grid));
+        var grid = new FrameworkElementFactory(typeof(TextStyleItemGrid));
         grid.SetValue(MarginProperty, new Thickness(2, 3, 2, 3));
         grid.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
         grid.SetBinding(ToolTipProperty, new Binding(nameof(CadTextStyleItem.DetailsText)));
-
-        var c1 = new FrameworkElementFactory(typeof(ColumnDefinition));
-        c1.SetValue(ColumnDefinition.WidthProperty, new GridLength(95));
-        var c2 = new FrameworkElementFactory(typeof(ColumnDefinition));
-        c2.SetValue(ColumnDefinition.WidthProperty, new GridLength(110));
-        var c3 = new FrameworkElementFactory(typeof(ColumnDefinition));
-        c3.SetValue(ColumnDefinition.WidthProperty, new GridLength(1, GridUnitType.Star));
-        grid.AppendChild(c1);
-        grid.AppendChild(c2);
-        grid.AppendChild(c3);
 
         // 样式名称
         var name = new FrameworkElementFactory(typeof(TextBlock));
@@ -286,5 +276,14 @@ public class CadTextStyleComboBox : ComboBox {
 
         template.Triggers.Add(missingTrigger);
         return template;
+    }
+
+    // 条目网格：列定义在构造时创建
+    private sealed class TextStyleItemGrid : Grid {
+        public TextStyleItemGrid() {
+            ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(95) });
+            ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(110) });
+            ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        }
     }
 }
