@@ -174,6 +174,7 @@ public class CadSymbolNameBox : TextBox
             e.CancelCommand();
 
             SelectedText = sanitized;
+            CaretIndex = SelectionStart + SelectionLength;
         }
     }
 
