@@ -23,6 +23,7 @@ namespace ThreeJs4Net
             this.name = GLTF_EXTENSIONS.KHR_BINARY_GLTF;
             this.content = null;
             this.body = null;
+            this.buffers = new JsArr<byte[]>();
             // Header layout is magic at bytes 0-3, version at 4 and total length at 8, all
             // little-endian.
             var headerView = new DataView(data, 0, GLTF.BINARY_EXTENSION_HEADER_LENGTH, true);
