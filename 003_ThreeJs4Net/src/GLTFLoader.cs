@@ -161,7 +161,7 @@ namespace ThreeJs4Net
 
             // Only the first character of the version is compared, so "2.0" passes and "1.0" is
             // rejected.
-            if (gltfSchema.asset == null || gltfSchema.asset.version[0] < 2)
+            if (gltfSchema.asset == null || gltfSchema.asset.version[0] < '2')
             {
                 if (onError != null)
                     onError(new ErrorEvent() { exception = new Exception("GLTFLoader: Unsupported asset. glTF versions >=2.0 are supported.") });
