@@ -357,11 +357,11 @@ namespace ThreeJs4Net
                     pC = new Vector3(), cb = new Vector3(), ab = new Vector3();
             if (index.Count > 0)
             {
-                for (int i = 0; i < index.Count; i += 9)
+                for (int i = 0; i < index.Count; i += 3)
                 {
-                    int vA = index[i];
-                    int vB = index[i + 3];
-                    int vC = index[i + 6];
+                    int vA = index[i] * 3;
+                    int vB = index[i + 1] * 3;
+                    int vC = index[i + 2] * 3;
 
                     pA.FromArray(position, vA);
                     pB.FromArray(position, vB);
