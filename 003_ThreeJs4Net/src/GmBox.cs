@@ -37,10 +37,9 @@ namespace ThreeJs4Net
         {
             this.gm = gm;
             this.id = id;
-            // Both corners sit at Z = 0 here, so generate yields a flat box of zero thickness
-            // unless min or max is changed afterwards.
+            // The box spans from Z = 0 up to Z = height.
             this.min = new Vector3(minX, minY, 0);
-            this.max = new Vector3(maxX, maxY, 0);
+            this.max = new Vector3(maxX, maxY, height);
             this.height = height;
             this.gm.geometry.faces.Add(this);
         }
