@@ -73,6 +73,7 @@ namespace ThreeJs4Net
                 // there are points, for example 3 walls for 4 points.
                 if (!path.isClosed && i == (points.Length - 1))
                 {
+                    attribute.addLinePoints(exPoints.ToArray());
                     break;
                 }
                 if (isHole)
