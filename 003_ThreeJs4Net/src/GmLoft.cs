@@ -472,10 +472,10 @@ namespace ThreeJs4Net
                         for (var p = 0; p < preConnPoints.Length; p++)
                         {
                             var cur = curConnPoints[p] as InspVector3;
-                            // Trailing sections from nextIndex on are overwritten with the
+                            // Trailing sections from curIndex on are overwritten with the
                             // incoming mitre point. A null entry here, from a failed intersect,
                             // would throw.
-                            if (cur.nextIndex > 0 && i >= cur.nextIndex)
+                            if (cur.curIndex > 0 && i >= cur.curIndex)
                             {
                                 pl[p].Copy(cur);
                             }
