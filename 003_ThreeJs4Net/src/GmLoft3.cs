@@ -597,12 +597,12 @@ namespace ThreeJs4Net
             {
                 Vector3 curdir = cur.dirs[cur.dirs.Count - 1];
                 Vector3 nextdir = next.dirs[0];
-                // Rounds the length of the tangent difference down to an int. A result of 0 means
-                // the tangents differ by less than about 1, and then the plane normal comes from
+                // Measures the length of the tangent difference. A result under 0.001 means
+                // the tangents are nearly equal, and then the plane normal comes from
                 // nextdir alone instead of a nearly zero difference.
-                int compare = (int)(Math.Abs(nextdir.Clone().Add(curdir.Clone().Negate()).Length()) + 0.001);
+                double compare = Math.Abs(nextdir.Clone().Add(curdir.Clone().Negate()).Length());
                 Vector3 intpt = null;
-                if (compare == 0)
+                if (compare < 0.001)
                 {
                     intpt = nextdir.Clone().RotateRoundAxis(new Vector3(), axisY, Math.PI / 2);
                 }
@@ -859,7 +859,7 @@ namespace ThreeJs4Net
                 {
                     if (!GeoUtil.Vec3EQ(newsp, sp, 1))
                     {
-                        dotpts.Insert(dotpts.Count -1, newsp);
+                        dotpts.Add(newsp);
                     }
 
                     map[i] = dotpts;
@@ -889,10 +889,10 @@ namespace ThreeJs4Net
             
             Vector3 curdir =  cur.dirs[cur.dirs.Count - 1];
             Vector3 nextdir = next.dirs[0];
-            int compare = (int)(Math.Abs(nextdir.Clone().Add(curdir.Clone().Negate()).Length()) + 0.001);
+            double compare = Math.Abs(nextdir.Clone().Add(curdir.Clone().Negate()).Length());
             Vector3 intpt = null;
             // 平行情况
-            if (compare == 0)
+            if (compare < 0.001)
             {
                 intpt = nextdir.Clone().RotateRoundAxis(new Vector3(), axisY, Math.PI / 2);
             }
@@ -1201,10 +1201,9 @@ namespace ThreeJs4Net
                                 }
 
                                 map[j].Add(pts[j]);
-                                // outlineDirs is indexed by the vertex index j, not by the sample
-                                // index i, so it needs dirs to hold at least as many entries as
-                                // the outline has vertices.
-                                outlineDirs[j].Add(dirs[j]);
+                                // outlineDirs is keyed by the vertex index j and collects the
+                                // tangent of each sample i along that vertex's polyline.
+                                outlineDirs[j].Add(dirs[i]);
                             }
                         }
 
