@@ -130,8 +130,8 @@ namespace ThreeJs4Net
         {
             var maxPt = max.Clone();
             var anotherMaxPt = new Vector3(min.X, max.Y, 0);
-            var minPt = min.Clone();
-            var anotherMinPt = new Vector3(max.X, min.Y, 0);
+            var minPt = new Vector3(max.X, min.Y, 0);
+            var anotherMinPt = min.Clone();
             // Midpoint of min and max; the rectangle is shifted so this point sits at the origin,
             // which makes the four corners symmetric about both axes.
             var centPt = min.Clone().Add( max.Clone().Sub(min).MulScalar(0.5) );
