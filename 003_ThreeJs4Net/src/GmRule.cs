@@ -123,8 +123,8 @@ namespace ThreeJs4Net
                     if (toFace)
                     {
                         // The top cap is flipped so it faces away from the bottom cap. Its points
-                        // already have Z = height, and offset raises it by height again.
-                        var toFaceGeo = new GmPlane(new GmPolygon(topPoints)).offset(0, 0, height).turnSide().generate();
+                        // already sit at the top of the side surface.
+                        var toFaceGeo = new GmPlane(new GmPolygon(topPoints)).turnSide().generate();
                         geo.merge(toFaceGeo);
                     }
                 }
