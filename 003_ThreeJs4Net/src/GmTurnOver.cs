@@ -196,15 +196,15 @@ namespace ThreeJs4Net
                 var p1 = points[0];
                 var p2 = points[1];
                 GmAttribute attribute = null;
-                // Only a single segment is built here, and only it gets the start and end caps;
-                // with several segments the first and last are skipped by the next branch.
+                // A single segment gets both the start and end caps; with several segments the
+                // first gets the start cap and the last gets the end cap.
                 if (i == list1.Count - 1 && i == 0)
                 {
                     attribute = generatePath(curPoints, p1, p2, fromFace, toFace);
                 }
                 else if ((i == list1.Count - 1 && i != 0) || i == 0)
                 {
-                    continue;
+                    attribute = generatePath(curPoints, p1, p2, i == 0 && fromFace, i != 0 && toFace);
                 }
                 else
                 {
