@@ -208,9 +208,9 @@ namespace ThreeJs4Net
                 double d2 = p1_1.DistanceTo(c1);
                 double d3 = p1_1.DistanceTo(p2_1);
                 // Triangle inequality: the sum equals d3 only when c1 lies on the segment between
-                // p1_1 and p2_1. Any excess, including rounding error, means the bend start falls
+                // p1_1 and p2_1. An excess beyond rounding tolerance means the bend start falls
                 // outside the incoming segment, so that segment is replaced by one sloped run.
-                if ((d1 + d2) > d3)
+                if ((d1 + d2) > d3 + 0.001)
                 {
                     fromOther = true;
                 }
@@ -318,7 +318,7 @@ namespace ThreeJs4Net
                 double d1 = p2_1.DistanceTo(c1);
                 double d2 = p1_1.DistanceTo(c1);
                 double d3 = p1_1.DistanceTo(p2_1);
-                if ((d1 + d2) > d3)
+                if ((d1 + d2) > d3 + 0.001)
                 {
                     fromOther = true;
                 }
@@ -329,7 +329,7 @@ namespace ThreeJs4Net
                 // Same test as above for the outgoing segment; when the bend end falls outside it,
                 // the down-flank and following run merge into one sloped run ending at height
                 // turningHeight.
-                if ((d4 + d5) > d6)
+                if ((d4 + d5) > d6 + 0.001)
                 {
                     toOther = true;
                 }
@@ -377,7 +377,8 @@ namespace ThreeJs4Net
                 {
                     result_f.Add(new ListEx<Vector3> { dp2_1, sp3_1 });
 
-                    result_f.Add(new ListEx<Vector3> { p1_2, p2_2 });
+                    if (i == path.Count - 2)
+                        result_f.Add(new ListEx<Vector3> { p1_2, p2_2 });
 
                     result_t.Add(new ListEx<Vector3> { ep2_1, rd3, sp3_1, rd2 });
                     result_t.Add(new ListEx<Vector3> { dp2_1, rd2.Clone().Negate(), p1_2, normal_2 });
