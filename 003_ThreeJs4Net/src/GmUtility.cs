@@ -93,7 +93,7 @@ namespace ThreeJs4Net
         {
             // intersect is the zero vector when false is returned.
             intersect = new Vector3();
-            if (v1.Clone().Dot(v2) == 1)
+            if (v1.Clone().Cross(v2).Length() == 0)
                 return false;
 
             Vector3 p = p2.Clone().Sub(p1);
@@ -102,7 +102,7 @@ namespace ThreeJs4Net
 
             p.Clone().Dot(vc);
             double vcLength = vc.Length();
-            double d = (va.Clone().Dot(vc) / vcLength) * vcLength;
+            double d = va.Clone().Dot(vc) / (vcLength * vcLength);
             intersect = p1.Clone().Add(v1.Clone().MulScalar(d));
 
             return true;
@@ -437,6 +437,8 @@ namespace ThreeJs4Net
             int[] idx_array = geo.index.intArray;
             foreach (BufferGeometry bg in geos)
             {
+                if (bg.attributes.Count == 0)
+                    continue;
                 double[] vertices = bg.attributes["position"].array;
                 double[] normals = bg.attributes["normal"].array;
                 // Floats already written divided by 3 gives the vertex count before this input.
@@ -490,7 +492,8 @@ namespace ThreeJs4Net
                 if (bg.attributes.Count == 0)
                     continue;
                 vertices_len += bg.attributes["position"].array.Length;
-                index_len += bg.index.intArray.Length;
+                if (bg.index != null)
+                    index_len += bg.index.intArray.Length;
             }
             geo.setAttribute("position", new Float32BufferAttribute(vertices_len, 3, false), false);
             Uint32BufferAttribute idx = new Uint32BufferAttribute(index_len, 1, false);
@@ -502,6 +505,8 @@ namespace ThreeJs4Net
             int[] idx_array = geo.index.intArray;
             foreach (BufferGeometry bg in geos)
             {
+                if (bg.attributes.Count == 0)
+                    continue;
                 double[] vertices = bg.attributes["position"].array;
                 int vertexOffset = vnIndex / 3;
                 if (bg.index != null)
