@@ -18,10 +18,10 @@ namespace ThreeJs4Net
         static BufferGeometry makeBuffergeometry(int size, int divisions, Color color1, Color color2)
         {
             var center = divisions / 2;
-            // This is integer division. For example, size 10 with 10 divisions gives step 1 and
+            // This is floating-point division. For example, size 10 with 10 divisions gives step 1 and
             // lines at -5 to 5.
-            var step = size / divisions;
-            var halfSize = size / 2;
+            var step = (double)size / divisions;
+            var halfSize = size / 2.0;
 
             ListEx<double> vertices = new ListEx<double>();
             ListEx<double> colors = new ListEx<double>();
