@@ -60,7 +60,7 @@ namespace ThreeJs4Net
                 if (cross == null)
                 {
                     int width = 1;//总宽度的一半
-                    int innnerWidth = 1;//内部的宽度的一半
+                    float innnerWidth = 0.5f;//内部的宽度的一半
                     ListEx<Vector2> path = new ListEx<Vector2>();
                     path.Add(new Vector2(-innnerWidth, width)); //0
                     path.Add(new Vector2(-innnerWidth, -width)); //1
