@@ -46,7 +46,7 @@ namespace ThreeJs4Net
         /// <returns></returns>
         internal static bool DrawWithLineType(this LcCanvas2d canvas, LcPaint paint, Curve2d curve, Func<Vector2, Vector2> pointTransform, double matScale)
         {
-            if (paint.LineType.DrawCommands != null && paint.LineType.DrawCommands.Length == 0)
+            if (paint.LineType.DrawCommands == null || paint.LineType.DrawCommands.Length == 0)
             {
                 return false;
             }
@@ -205,9 +205,7 @@ namespace ThreeJs4Net
                     (lineList as List<Vector2[]>).Add(ps);
                 }
             }
-            // Dashes are emitted only for zero-width paints; with a non-zero LineWidth this method
-            // still returns true, so no fallback drawing happens.
-            if (paint.LineWidth == 0)
+            // Dashes are emitted for every line width.
             {
                 var icolor = paint.Color.GetHexABGR();
                 void drawLineList()
@@ -284,8 +282,8 @@ namespace ThreeJs4Net
                             };
                             var matrix = new Matrix3();
                             // For upright text pointing against the X axis, a half-turn around the
-                            // rotated text centre would keep it readable; this matrix is built but
-                            // DrawText2 below receives a fresh identity matrix instead.
+                            // rotated text centre keeps it readable; DrawText2 below receives this
+                            // matrix.
                             if (sltProps.RotateType == LineTypeRotateType.U && TangentialDirec(curve, p).X < 0)
                             {
                                 var pCenter = TextManager.GetNormalBox(new LcTextParams
@@ -297,7 +295,7 @@ namespace ThreeJs4Net
                                 }, ts.Text).GetCenter().Add(tp).RotateAround(tp, MathEx.DegToRad(angle));
                                 matrix = new Matrix3().MakeRotationAround(pCenter, Math.PI);
                             }
-                            canvas.DrawText2(textPaint, ts.Text, new Matrix3());
+                            canvas.DrawText2(textPaint, ts.Text, matrix);
                         }
                         else
                         {
@@ -563,7 +561,7 @@ namespace ThreeJs4Net
             for (int i = 0; i < polyline.Curve2ds.Count; i++)
             {
                 var curveLen = polyline.Curve2ds[i].Length;
-                if (accumulatedLen <= currentLen + curveLen)
+                if (accumulatedLen < currentLen + curveLen)
                 {
                     var t = (accumulatedLen - currentLen) / curveLen;
                     return (i, Math.Max(0, Math.Min(1, t)));
@@ -595,10 +593,10 @@ namespace ThreeJs4Net
                 {
                     var splitT = startOffset / segLen;
                     var newP1 = p1.Clone().Add(p2.Clone().Sub(p1).MultiplyScalar(splitT));
-                    // Maps a split fraction within the piece onto the remaining parameter span;
-                    // with t1 0.5 and splitT 0.5 the result is 0.75. It treats t as running to 1
-                    // at the piece's end.
-                    var newT1 = t1 + splitT * (1 - t1);
+                    // Advances t by the cut length relative to the sub-curve length, matching how
+                    // piece start parameters are estimated; with t1 0.5, a cut of 1 on a sub-curve
+                    // of 10 gives 0.6.
+                    var newT1 = Math.Min(1, t1 + startOffset / polyline.Curve2ds[curveIdx].Length);
 
                     pl[0] = (newP1, p2, segLen - startOffset, curveIdx, newT1);
                     break;
@@ -636,7 +634,7 @@ namespace ThreeJs4Net
                 {
                     var splitT = remainingLen / segLen;
                     var newP2 = p1.Clone().Add(p2.Clone().Sub(p1).MultiplyScalar(splitT));
-                    var newT2 = t1 + splitT * (1 - t1);
+                    var newT2 = Math.Min(1, t1 + remainingLen / polyline.Curve2ds[curveIdx].Length);
 
                     segPoints.Push(newP2);
                     var w = GetLineWidthAt(polyline, curveIdx, newT2);
@@ -920,17 +918,18 @@ namespace ThreeJs4Net
             for (int i = 0; i < specialLTInfos.Length; i++)
             {
                 var (p, sltProps) = specialLTInfos[i];
-                // Positions are transformed before the tangent lookup, so with a non-identity
-                // transform the lookup runs against the untransformed polyline geometry.
-                if (pointTransform != null)
-                {
-                    p = pointTransform(p);
-                }
 
                 var xOffset = sltProps.Xoffset * ltScale;
                 var yOffset = sltProps.Yoffset * ltScale;
                 var angle = GetTextRotation(sltProps, polyline, p);
                 var tp = GetTextPosition(sltProps, polyline, p, xOffset, yOffset, out Vector2 rotP);
+                // Tangents are looked up on the untransformed polyline geometry; the resulting
+                // position is transformed afterwards.
+                if (pointTransform != null)
+                {
+                    tp = pointTransform(tp).Clone();
+                    rotP = tp;
+                }
 
                 if (sltProps is TextLineTypeProps ts)
                 {
