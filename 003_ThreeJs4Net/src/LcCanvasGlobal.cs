@@ -192,6 +192,7 @@ namespace ThreeJs4Net
                 // The region is reduced to points at screen resolution and rebuilt as straight
                 // segments; neighbouring equal points are skipped so no zero-length line is made.
                 var pts = region.Region.GetPoints(-1, this.WcsToScrScale);
+                foreach (var pt in pts) pt.ApplyMatrix3(matrix);
                 var newRegion = new Polyline2d();
 
                 newRegion.Curve2ds = new List<Curve2d>();
@@ -484,12 +485,13 @@ namespace ThreeJs4Net
                     var code = c;
                     TextShape charShape = shxFont.GetTextShape(code, size);
                     // Single-byte shapes are tried first and the big font only when they are
-                    // missing; if FontName2 is not an SHX font, bigFont is null and this call
-                    // throws.
-                    if (charShape == null) charShape = bigFont.GetTextShape(code, size);
+                    // missing and FontName2 is an SHX font.
+                    if (charShape == null && bigFont != null) charShape = bigFont.GetTextShape(code, size);
                     // Characters missing from both fonts fall back to a full-width question mark
-                    // from the big font, so the pen still advances by a width.
-                    if (charShape == null) charShape = bigFont.GetTextShape('？', size);//绘图一个替代字符
+                    // from the big font, or the main font when there is none, so the pen still
+                    // advances by a width.
+                    if (charShape == null) charShape = (bigFont ?? shxFont).GetTextShape('？', size);//绘图一个替代字符
+                    if (charShape == null) continue;
 
                     mat.MakeTranslation(penPos.X, penPos.Y);
                     if (!rotation.IsEqualZero(1e-8))
