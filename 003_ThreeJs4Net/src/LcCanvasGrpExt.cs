@@ -297,7 +297,7 @@ namespace ThreeJs4Net
                 //剩余空间
                 double lastLen = curveLen % lineTypeLen;
                 //线段线型数量
-                ctx.count = Math.Ceiling(curveLen / lineTypeLen);
+                ctx.count = Math.Floor(curveLen / lineTypeLen) + 1;
                 // Centres the pattern on an open curve: half of the leftover length plus the first
                 // dash is consumed before the first full cycle. Example: curveLen 25, lineTypeLen
                 // 10, firstLen 4 gives lastLen 5 and offset 4.5.
@@ -331,13 +331,9 @@ namespace ThreeJs4Net
                 AddLastCycle(ref ctx);
             }
 
-            // Dashes are only sent to the cache for zero line width; with any other width the
-            // context is built but nothing is drawn.
-            if (paint.LineWidth == 0)
-            {
-                RenderDashLines(ref ctx);
-                RenderDashPoints(ref ctx);
-            }
+            // Dashes are sent to the cache for every line width.
+            RenderDashLines(ref ctx);
+            RenderDashPoints(ref ctx);
             return ctx.cache;
         }
         /// <summary>
