@@ -70,7 +70,7 @@ namespace ThreeJs4Net
             {
                 fillPos(i, geo.Position);
 
-                if (lastIndex > i)
+                if (!isSeg && lastIndex > i)
                 {
                     int i1 = i;
                     int i2 = i + 1;
