@@ -181,8 +181,11 @@ namespace ThreeJs4Net.MassiveModeManager
             }
             catch (Exception ex)
             {
-                // Only the membership entry is undone before the wrapped exception is thrown.
+                // Membership, merged geometry and tracker registration are undone before the
+                // wrapped exception is thrown.
                 _managedObjects.Remove(obj); // Rollback
+                RemoveObjectFromSystem(obj);
+                _objectTracker.UnregisterObject(obj);
                 throw new MassiveModelManagerException($"Failed to add object: {ex.Message}", ex);
             }
         }
