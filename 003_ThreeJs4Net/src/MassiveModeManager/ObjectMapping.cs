@@ -215,6 +215,8 @@ namespace ThreeJs4Net.MassiveModeManager
                     return false;
 
                 if (mapping == null) return false;
+                _pendingVertexUpdates.Remove(mapping);
+                _pendingMassiveTagUpdates.Remove(mapping);
                 // 将空间标记为可用碎片
                 _availableFragments.Add(new FragmentInfo
                 {
