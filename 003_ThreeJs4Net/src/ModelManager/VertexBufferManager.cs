@@ -15,6 +15,7 @@ namespace ThreeJs4Net.ModelManager
         /// </summary>
         public VertexBufferManager(int vertexCount)
         {
+            VertexCount = vertexCount;
             // Positions and normals take three floats per vertex, four bytes each; UVs take two.
             Postion = new GLBufferAttribute((int)BufferTarget.ArrayBuffer, (int)VertexAttribPointerType.Float, 3, 4, vertexCount);
             Normal = new GLBufferAttribute((int)BufferTarget.ArrayBuffer, (int)VertexAttribPointerType.Float, 3, 4, vertexCount);
