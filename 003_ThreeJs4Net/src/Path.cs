@@ -267,6 +267,7 @@ namespace ThreeJs4Net
                             (double)cmd.args[2], (bool)cmd.args[3], (bool)cmd.args[4]);
                         this.curves.Add(arc2); break;
                     case "q":
+                    case "b":
                         var x4 = currX;
                         var y4 = currY;
                         // The control point is relative to the start point, not to the end.
@@ -277,6 +278,7 @@ namespace ThreeJs4Net
                         this.curves.Add(new GmBezier2((x4), (y4), (currX), (currY), x5, y5));
                         break;
                     case "Q":
+                    case "B":
                         var x6 = currX;
                         var y6 = currY;
                         var x7 = (double)cmd.args[2];
@@ -394,12 +396,13 @@ namespace ThreeJs4Net
             // Rebuilds the curves first, so the counts apply to new curve objects. divCounts needs
             // one entry per curve.
             genCurves().curves.ForEach((GmCurve c, int i) => { c.divCount = divCounts[i]; });
+            points = null;
         }
 
         public int[] getDivCount()
         {
             ListEx<int> divCounts = new ListEx<int>();
-            genCurves().curves.ForEach((GmCurve c) => { divCounts.Push(c.divCount); });
+            (curves ?? genCurves().curves).ForEach((GmCurve c) => { divCounts.Push(c.divCount); });
 
             return divCounts.ToArray();
         }
