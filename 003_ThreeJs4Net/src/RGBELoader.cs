@@ -193,7 +193,7 @@ namespace ThreeJs4Net
                 row += a1;
                 i += a1.Length;
                 p += 128;
-                a1 += System.Text.Encoding.UTF8.GetString(buffer.data.subarray(p, p + 128) as byte[]);
+                a1 = System.Text.Encoding.UTF8.GetString(buffer.data.subarray(p, p + 128) as byte[]);
             }
 
             if (-1 < eo)
