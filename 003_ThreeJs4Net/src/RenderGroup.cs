@@ -139,7 +139,7 @@ namespace ThreeJs4Net
                 // with a null children array never takes this path.
                 if (parentMatWorld == null && _object.children?.Length <= 0 && _object._rotation == null && _object._scale == null)
                 {
-                    _object.geometry.Translate(_object.position);
+                    _object.geometry?.Translate(_object.position);
                     goto ApplyMat;
                 }
                 else
@@ -149,7 +149,11 @@ namespace ThreeJs4Net
                 // With a parent matrix, the local matrix is folded into it. Without one, the
                 // object's local matrix starts the chain for its children.
                 if (parentMatWorld != null)
-                    parentMatWorld.MultiplyMatrices(parentMatWorld, _object.matrix);
+                {
+                    var localWorld = new Matrix4();
+                    localWorld.MultiplyMatrices(parentMatWorld, _object.matrix);
+                    parentMatWorld = localWorld;
+                }
                 else
                     parentMatWorld = _object.matrix;
             }
@@ -161,7 +165,7 @@ namespace ThreeJs4Net
             // still visited.
             ApplyMat:
 
-            if (_object.Type != LightObjType.Group && _object.geometry.PositionLength > 0)
+            if (_object.Type != LightObjType.Group && _object.geometry?.PositionLength > 0)
                 PutPoolObjToPool(_object);
             if (_object.children != null)
                 for (int i = 0; i < _object.children.Length; i++)
@@ -296,7 +300,7 @@ namespace ThreeJs4Net
                     if (mesh2.position.LengthSq() > 0 || mesh2.rotation.ToVector3().LengthSq() > 0 || mesh2.scale.LengthSq() != 3)
                     {
                         Matrix4 matrix = new Matrix4();
-                        matrix.Compose(mesh2.position, new Quaternion(0, 0, 0, 1).SetFromEuler(mesh2.rotation), scale);
+                        matrix.Compose(mesh2.position, new Quaternion(0, 0, 0, 1).SetFromEuler(mesh2.rotation), mesh2.scale);
                         mesh2.geometry.applyMatrix4(matrix);
                     }
                     if (PutMeshIntoPool(mesh2))
@@ -341,7 +345,7 @@ namespace ThreeJs4Net
         {
             removeIndics.Sort();
             removeIndics.Reverse();
-            for (int i = removeIndics.Count - 1; i >= 0; i--)
+            for (int i = 0; i < removeIndics.Count; i++)
             {
                 base.RemoveAt(removeIndics[i]);
             }
