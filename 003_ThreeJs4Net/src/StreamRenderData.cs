@@ -315,6 +315,8 @@ namespace ThreeJs4Net
         {
             //前置检查
             var viCount = UsedVertexCount;
+            Init(Math.Max(VerticeCapacity, Math.Max(viCount + data.UsedVertexCount, IColors.Count + data.IColors.Count)),
+                Math.Max(IndexCapacity, Indexs.Count + data.Indexs.Count));
 
             //基本数据拷贝
             CopyData(data.Positions, Positions);
@@ -363,6 +365,12 @@ namespace ThreeJs4Net
             CopyData(Positions, clone.Positions);
             CopyData(IColors, clone.IColors);
             CopyData(Indexs, clone.Indexs);
+            clone.IsStroke = IsStroke;
+            // The ray data is copied, not shared, so filling the clone's colour leaves the
+            // source's ray as it is.
+            if (RayData != null)
+                clone.RayData = new StreamRenderRayData { Start = RayData.Start, Dir = RayData.Dir, isDoubleSide = RayData.isDoubleSide, IColor = RayData.IColor };
+            clone.ByBlockState = ByBlockState;
             return clone;
         }
         /// <summary>
@@ -489,14 +497,14 @@ namespace ThreeJs4Net
         {
             if (IsStroke)//线段
             {
-                // Each stroke segment takes four vertices (12 floats); this steps by 6 floats (two
-                // vertices) and compares the vertex at i with the one after it.
-                for (int i = 0; i < Positions.Count - 6; i += 6)
+                // Each stroke segment takes four vertices (12 floats); this steps by 12 floats and
+                // compares the start vertex at i with the end vertex at i + 6.
+                for (int i = 0; i < Positions.Count - 6; i += 12)
                 {
                     var x1 = Positions[i + 0];
                     var y1 = Positions[i + 1];
-                    var x2 = Positions[i + 3];
-                    var y2 = Positions[i + 4];
+                    var x2 = Positions[i + 6];
+                    var y2 = Positions[i + 7];
                     var vr = VisibilityChecker.LineSegIsVisible(x1, y1, x2, y2, currVisibleScope);
                     if (vr)
                         return vr;
