@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Globalization;
 
 namespace ThreeJs4Net.Ttf.Geometry
 {
@@ -73,13 +74,13 @@ namespace ThreeJs4Net.Ttf.Geometry
         {
             // Every coordinate is shifted by (x, y) before rounding. For example, Point1 (1.234,
             // 5.678) with x = 10, y = 0 and two digits gives "C11.23,5.68". Numbers use the
-            // current culture's format.
+            // invariant culture's format.
             var str = new System.Text.StringBuilder();
             // No separator comes before the "C"; the command letter alone divides this segment
             // from the one before it.
-            str.Append("C" + Math.Round(Point1.X + x, roundDigits).ToString() + "," + Math.Round(Point1.Y + y, roundDigits).ToString());
-            str.Append(" " + Math.Round(Point2.X + x, roundDigits).ToString() + "," + Math.Round(Point2.Y + y, roundDigits).ToString());
-            str.Append(" " + Math.Round(Point3.X + x, roundDigits).ToString() + "," + Math.Round(Point3.Y + y, roundDigits).ToString());
+            str.Append("C" + Math.Round(Point1.X + x, roundDigits).ToString(CultureInfo.InvariantCulture) + "," + Math.Round(Point1.Y + y, roundDigits).ToString(CultureInfo.InvariantCulture));
+            str.Append(" " + Math.Round(Point2.X + x, roundDigits).ToString(CultureInfo.InvariantCulture) + "," + Math.Round(Point2.Y + y, roundDigits).ToString(CultureInfo.InvariantCulture));
+            str.Append(" " + Math.Round(Point3.X + x, roundDigits).ToString(CultureInfo.InvariantCulture) + "," + Math.Round(Point3.Y + y, roundDigits).ToString(CultureInfo.InvariantCulture));
             return str.ToString();
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace ThreeJs4Net.Ttf.Geometry
 {
@@ -53,7 +54,7 @@ namespace ThreeJs4Net.Ttf.Geometry
         {
             // The offset is added before rounding. For example, Point (3.14159, 2) with x = 1, y =
             // 1 and two digits gives "L4.14,3". A whole number is written without a decimal point.
-            return "L" + Math.Round(this.Point.X + x, roundDigits).ToString() + "," + Math.Round(this.Point.Y + y, roundDigits).ToString();
+            return "L" + Math.Round(this.Point.X + x, roundDigits).ToString(CultureInfo.InvariantCulture) + "," + Math.Round(this.Point.Y + y, roundDigits).ToString(CultureInfo.InvariantCulture);
         }
     }
 }

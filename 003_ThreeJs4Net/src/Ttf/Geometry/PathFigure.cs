@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Globalization;
 
 namespace ThreeJs4Net.Ttf.Geometry
 {
@@ -63,7 +64,7 @@ namespace ThreeJs4Net.Ttf.Geometry
             var str = new StringBuilder();
             // Output has the form "M" start, then the segments joined with no separator, then "z
             // ". For example, start (0,0) with one line to (5,0) gives "M0,0L5,0z ".
-            str.Append("M" + Math.Round(this.StartPoint.X + x, roundDigits).ToString() + "," + Math.Round(this.StartPoint.Y + y, roundDigits).ToString());
+            str.Append("M" + Math.Round(this.StartPoint.X + x, roundDigits).ToString(CultureInfo.InvariantCulture) + "," + Math.Round(this.StartPoint.Y + y, roundDigits).ToString(CultureInfo.InvariantCulture));
             str.Append(Segments.ToString(x, y, roundDigits));
             // "z " is appended to every figure. Its trailing space separates this figure from the
             // next one when a collection joins them.

@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Globalization;
 
 namespace ThreeJs4Net.Ttf.Geometry
 {
@@ -63,8 +64,8 @@ namespace ThreeJs4Net.Ttf.Geometry
             var str = new System.Text.StringBuilder();
             // The offset is added before rounding. For example, Point1 (0.5, 0.5), Point2 (1, 0),
             // offset (2, 3) and one digit give "Q2.5,3.5 3,3".
-            str.Append("Q" + Math.Round(Point1.X + x, roundDigits).ToString() + "," + Math.Round(Point1.Y + y, roundDigits).ToString());
-            str.Append(" " + Math.Round(Point2.X + x, roundDigits).ToString() + "," + Math.Round(Point2.Y + y, roundDigits).ToString());
+            str.Append("Q" + Math.Round(Point1.X + x, roundDigits).ToString(CultureInfo.InvariantCulture) + "," + Math.Round(Point1.Y + y, roundDigits).ToString(CultureInfo.InvariantCulture));
+            str.Append(" " + Math.Round(Point2.X + x, roundDigits).ToString(CultureInfo.InvariantCulture) + "," + Math.Round(Point2.Y + y, roundDigits).ToString(CultureInfo.InvariantCulture));
             return str.ToString();
         }
     }
