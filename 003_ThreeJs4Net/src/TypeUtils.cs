@@ -134,20 +134,23 @@ namespace ThreeJs4Net
             return int.Parse(val);
         }
         /// <summary>
-        /// Writes four bytes per value, so the output length is vals.Length * 4.
+        /// Writes four bytes per value (eight when toSingle is false), so the output length is
+        /// vals.Length times that size.
         /// </summary>
         public static byte[] ToByteArr(this double[] vals, bool toSingle = true)
         {
-            var bytes = new byte[vals.Length * 4];
+            var size = toSingle ? 4 : 8;
+            var bytes = new byte[vals.Length * size];
             for (int i = 0; i < vals.Length; i++)
             {
                 var item = vals[i];
-                var index = i * 4;
+                var index = i * size;
                 var valArr = toSingle ? BitConverter.GetBytes((float)item) : BitConverter.GetBytes(item);
                 bytes[index] = valArr[0];
                 bytes[index + 1] = valArr[1];
                 bytes[index + 2] = valArr[2];
                 bytes[index + 3] = valArr[3];
+                for (int j = 4; j < valArr.Length; j++) bytes[index + j] = valArr[j];
             }
             return bytes;
         }
