@@ -30,8 +30,8 @@ namespace ThreeJs4Net
 
         public Uniform clone()
         {
-            // A null value clones to null, not to an empty Uniform.
-            if (value == null) return null;
+            // A null value clones to a new Uniform holding null.
+            if (value == null) return new Uniform(null, true);
 
             // Values exposing clone are deep copied through reflection. Other values are shared.
             if (value.HasMethod("clone"))
