@@ -51,8 +51,23 @@ namespace ThreeJs4Net
             else if (matches.Count == 2)
             {
                 // step into anonymous nested structures
-                UniformItem lastMatchObj = new PureArrayUniform(matches[0].Value.Trim(new char[]{'[', ']' }), activeInfo, addr);
-                addUniform(container, lastMatchObj);
+                if (matches[0].Groups[3].Value == ".")
+                {
+                    string idName = matches[0].Groups[1].Value;
+                    IUniform subObj = container.map.get(idName);
+                    if (subObj == null)
+                    {
+                        subObj = new StructuredUniform(idName);
+                        addUniform(container, subObj);
+                    }
+                    container = subObj as UniformContainer;
+                    addUniform(container, new SingleUniform(matches[1].Groups[1].Value, activeInfo, addr));
+                }
+                else
+                {
+                    UniformItem lastMatchObj = new PureArrayUniform(matches[0].Value.Trim(new char[]{'[', ']' }), activeInfo, addr);
+                    addUniform(container, lastMatchObj);
+                }
             }
             else if (matches.Count == 3 || matches.Count == 4)
             {
