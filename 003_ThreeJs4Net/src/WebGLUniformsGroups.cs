@@ -182,11 +182,21 @@ namespace ThreeJs4Net
                         }
                         else
                         {
-                            // Matrix arrays and other element types write themselves, each
-                            // advancing the start index by its storage in floats.
+                            // Matrix3 elements are written with each column padded to 4 floats;
+                            // other element types write themselves. Each element advances the
+                            // start index by its storage in floats.
                             for (int ii = 0; ii < arrEleArray.Length; ii++)
                             {
-                                (arrEleArray.GetValue(ii) as IIOArray).ToArray(uniformData, arrEleArrStartIndex);
+                                if (arrEleArray.GetValue(ii) is Matrix3 m3)
+                                {
+                                    for (int c = 0; c < 3; c++)
+                                        for (int r = 0; r < 3; r++)
+                                            uniformData[arrEleArrStartIndex + c * 4 + r] = (float)m3.Elements[c * 3 + r];
+                                }
+                                else
+                                {
+                                    (arrEleArray.GetValue(ii) as IIOArray).ToArray(uniformData, arrEleArrStartIndex);
+                                }
                                 arrEleArrStartIndex += arrEleSize.storage / 4;
                             }
                         }
@@ -198,8 +208,8 @@ namespace ThreeJs4Net
                         {
                             var objVal = arrEleArray.GetValue(ii);
                             var arrEleSize = this.getUniformSize(objVal, false);
-                            // For non-array values only scalars and Matrix3 are packed here; the
-                            // other types pass through with __data unchanged before the upload
+                            // For non-array values scalars and Matrix3 are packed here; the
+                            // other types write themselves into __data before the upload
                             // below.
                             if (!(uniform.value is Array))
                             {
@@ -232,6 +242,12 @@ namespace ThreeJs4Net
                                     uniform.__data[9] = value.Elements[7];
                                     uniform.__data[10] = value.Elements[8];
                                     uniform.__data[11] = value.Elements[0];
+                                }
+                                else if (objVal is IIOArray ioArr)
+                                {
+                                    // Sized to the slot, so a colour writes r, g and b but not its alpha.
+                                    var values = ioArr.ToArray(new double[uniform.__data.Count], 0);
+                                    for (int k = 0; k < values.Length; k++) uniform.__data[k] = (float)values[k];
                                 }
 
                             }
@@ -408,10 +424,16 @@ namespace ThreeJs4Net
                 uniform.__data = new float[info.storage / 4]; // Note: only support float[]
                 uniform.__offset = offset;
 
-                // Padding is added only when the value would cross a 16-byte chunk; a value that
+                // Values smaller than a chunk are first aligned to their own boundary; chunk
+                // padding is added only when the value would cross a 16-byte chunk; a value that
                 // starts exactly on a boundary is never moved.
                 if (i > 0)
                 {
+                    if (info.boundary > 0 && info.boundary < chunkSize && offset % info.boundary != 0)
+                    {
+                        offset += info.boundary - offset % info.boundary;
+                        uniform.__offset = offset;
+                    }
                     chunkOffset = offset % chunkSize;
                     var remainingSizeInChunk = chunkSize - chunkOffset;
                     // check for chunk overflow
@@ -522,7 +544,8 @@ namespace ThreeJs4Net
                     this.allocatedBindingPoints.Splice(index, 1, Array.Empty<int>());
                 }
                 var buffer = this.buffers[uniformsGroup.id];
-                GL.DeleteBuffer(buffer.Value);
+                if (buffer != null)
+                    GL.DeleteBuffer(buffer.Value);
                 this.buffers[uniformsGroup.id] = null;
                 this.updateList[uniformsGroup.id] = null;
             }
