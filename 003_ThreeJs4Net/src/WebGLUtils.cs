@@ -157,10 +157,20 @@ namespace ThreeJs4Net
                     return 36284;
                     //gl.COMPRESSED_SIGNED_RED_RGTC1;
                 }
-                else if (p == 36492)
+                else if (p == 36283)
                 {
                     return 36283;
                     //gl.COMPRESSED_RED_RGTC1;
+                }
+                else if (p == 36285)
+                {
+                    return 36285;
+                    //gl.COMPRESSED_RED_GREEN_RGTC2;
+                }
+                else if (p == 36286)
+                {
+                    return 36286;
+                    //gl.COMPRESSED_SIGNED_RED_GREEN_RGTC2;
                 }
             }
 
