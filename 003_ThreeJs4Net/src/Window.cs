@@ -21,6 +21,7 @@ namespace ThreeJs4Net
             // ms.
             if (interval <= 0) interval = 1;
 
+            var id = timerId++;
             var timer = new System.Timers.Timer(interval);
             // The callback runs on a thread pool thread, not the thread that called setTimeout, so
             // GL calls inside it have no current context.
@@ -28,29 +29,33 @@ namespace ThreeJs4Net
             {
                 timer.Stop();
                 timer.Dispose();
+                lock (timers) timers.Remove(id);
                 callback();
             };
 
+            // Entries are removed from the dictionary when the timer fires or is cleared.
+            lock (timers) timers.Add(id, timer);
             timer.Start();
-            var id = timerId++;
-            // Entries stay in the dictionary after firing or clearing; clearing an expired handle
-            // stops an already disposed timer.
-            timers.Add(id, timer);
             return id;
         }
         public static void clearTimeout(int handle)
         {
-            if (timers.ContainsKey(handle))
+            lock (timers)
             {
-                var timer = timers[handle];
-                timer.Stop();
-                timer.Dispose();
+                if (timers.ContainsKey(handle))
+                {
+                    var timer = timers[handle];
+                    timers.Remove(handle);
+                    timer.Stop();
+                    timer.Dispose();
+                }
             }
         }
         public static int setInterval(Action callback, int interval = 0)
         {
-            // Unlike setTimeout there is no guard, so an interval of 0 or less makes the Timer
-            // constructor throw.
+            // System.Timers.Timer needs a positive interval, so zero and negative intervals become
+            // 1 ms.
+            if (interval <= 0) interval = 1;
             var timer = new System.Timers.Timer(interval);
             timer.Elapsed += (object a, System.Timers.ElapsedEventArgs b) =>
             {
@@ -59,17 +64,21 @@ namespace ThreeJs4Net
 
             timer.Start();
             var id = timerId++;
-            timers.Add(id, timer);
+            lock (timers) timers.Add(id, timer);
             return id;
         }
 
         public static void clearInterval(int handle)
         {
-            if (timers.ContainsKey(handle))
+            lock (timers)
             {
-                var timer = timers[handle];
-                timer.Stop();
-                timer.Dispose();
+                if (timers.ContainsKey(handle))
+                {
+                    var timer = timers[handle];
+                    timers.Remove(handle);
+                    timer.Stop();
+                    timer.Dispose();
+                }
             }
         }
 
