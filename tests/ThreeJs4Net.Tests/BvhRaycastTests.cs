@@ -1,6 +1,7 @@
 using AlbeDor.MathLib;
 using ThreeJs4Net;
 using ThreeJs4Net.bvh;
+using ThreeJs4Net.bvh.utils;
 using Xunit;
 
 namespace ThreeJs4Net.Tests
@@ -61,6 +62,22 @@ namespace ThreeJs4Net.Tests
             var hits = new Raycaster(new Vector3(0, 0, 10), new Vector3(0, 0, -1)).intersectObject(mesh, false);
 
             Assert.Equal(7, hits[0].distance, 6);
+        }
+
+        [Fact]
+        public void RefitTreeFollowsMovedTriangles()
+        {
+            var mesh = TwoSquares();
+            GeometryBVH bvh = BvhCacheManager.GetOrCreateBoundsTree(mesh.geometry, new BvhBuildOptions { MaxLeafSize = 1 });
+            var position = mesh.geometry.getAttribute("position");
+            for (int i = 0; i < 4; i++)
+                position.setZ(i, 2);
+
+            bvh.Refit();
+
+            Assert.Equal(2, bvh.GetBoundingBox(new Box3()).Max.Z, 6);
+            var hits = new Raycaster(new Vector3(0, 0, 10), new Vector3(0, 0, -1)).intersectObject(mesh, false);
+            Assert.Equal(8, hits[0].distance, 6);
         }
     }
 }

@@ -340,9 +340,9 @@ namespace ThreeJs4Net.bvh
 
                         var bounds = new double[6];
                         WritePrimitiveRangeBounds(offset, count, bounds, 0);
-                        // The bounds are written at n32 in the double view, so this assumes n32
-                        // also works as a double index, as it does elsewhere in this loop.
-                        float32Array.Set(bounds, n32);
+                        // The bounds are written at n32 / 2 in the double view, since each double
+                        // spans two uint32 slots.
+                        float32Array.Set(bounds, n32 / 2);
                     }
                     else
                     {
@@ -351,13 +351,13 @@ namespace ThreeJs4Net.bvh
                         for (int j = 0; j < 3; j++)
                         {
                             // 左右节点的bounding min
-                            double leftMin = float32Array[left + j];
+                            double leftMin = float32Array[left / 2 + j];
                             // 左右节点的bounding max
-                            double leftMax = float32Array[left + j + 3];
-                            double rightMin = float32Array[right + j];
-                            double rightMax = float32Array[right + j + 3];
-                            float32Array[n32 + j] = leftMin < rightMin ? leftMin : rightMin;
-                            float32Array[n32 + j + 3] = leftMax > rightMax ? leftMax : rightMax;
+                            double leftMax = float32Array[left / 2 + j + 3];
+                            double rightMin = float32Array[right / 2 + j];
+                            double rightMax = float32Array[right / 2 + j + 3];
+                            float32Array[n32 / 2 + j] = leftMin < rightMin ? leftMin : rightMin;
+                            float32Array[n32 / 2 + j + 3] = leftMax > rightMax ? leftMax : rightMax;
                         }
                     }
                 }
@@ -393,9 +393,9 @@ namespace ThreeJs4Net.bvh
             if (intersectsRange != null && intersectsPrimitive != null)
             {
                 var originalIntersectsRange = intersectsRange;
-                intersectsRange = (offset, count, contained, depth, nodeIndex, _) =>
+                intersectsRange = (offset, count, contained, depth, nodeIndex, box) =>
                 {
-                    var result = originalIntersectsRange(offset, count, contained, depth, nodeIndex, null);
+                    var result = originalIntersectsRange(offset, count, contained, depth, nodeIndex, box);
                     if (!result)
                     {
                         result = iterate(offset, count, this, intersectsPrimitive, contained, depth, scratchPrimitive);
