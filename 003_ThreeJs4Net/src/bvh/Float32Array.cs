@@ -63,9 +63,9 @@ namespace ThreeJs4Net.bvh
 
         /// <summary>
         /// Negative indices count from the end, as in JavaScript: with length 10, Subarray(-3)
-        /// covers elements 7 and 8, because the default end of -1 becomes 9.
+        /// covers elements 7 to 9, because the default end is clamped to the length.
         /// </summary>
-        public Float32Array Subarray(int begin, int end = -1)
+        public Float32Array Subarray(int begin, int end = int.MaxValue)
         {
             if (begin < 0)
                 begin = _length + begin;
