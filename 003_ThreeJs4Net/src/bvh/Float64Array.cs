@@ -62,10 +62,10 @@ namespace ThreeJs4Net.bvh
         #region 子数组操作
 
         /// <summary>
-        /// Negative indices count from the end: with length 10, Subarray(-3) covers elements 7 and
-        /// 8, because the default end of -1 becomes 9.
+        /// Negative indices count from the end: with length 10, Subarray(-3) covers elements 7, 8
+        /// and 9, because the default end runs to the end of the array.
         /// </summary>
-        public Float64Array Subarray(int begin, int end = -1)
+        public Float64Array Subarray(int begin, int end = int.MaxValue)
         {
             if (begin < 0)
                 begin = _length + begin;
