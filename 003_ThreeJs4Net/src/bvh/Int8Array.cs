@@ -52,7 +52,7 @@ namespace ThreeJs4Net.bvh
 
         #region 子数组操作
 
-        public Int8Array Subarray(int begin, int end = -1)
+        public Int8Array Subarray(int begin, int end = int.MaxValue)
         {
             if (begin < 0)
                 begin = _length + begin;
