@@ -62,7 +62,7 @@ public partial class Uint16Array : TypedArray<ushort> {
 	/// <summary>
 	/// The result is a view sharing this buffer, so writes through either one are seen by both.
 	/// </summary>
-	public Uint16Array Subarray(int begin, int end = -1)
+	public Uint16Array Subarray(int begin, int end = int.MaxValue)
 	{
 		// Handle negative indices
 		if (begin < 0) {
@@ -70,8 +70,8 @@ public partial class Uint16Array : TypedArray<ushort> {
 			begin = this._length + begin;
 		}
 		if (end < 0) {
-			// The default end of -1 becomes length - 1, so the last element is excluded unless end
-			// is passed explicitly.
+			// A negative end counts from the end: -1 becomes length - 1, so the last element is
+			// excluded; the default end reaches the end of the array.
 			end = this._length + end;
 		}
 

@@ -61,9 +61,9 @@ public partial class Uint32Array : TypedArray<uint> {
 
 	/// <summary>
 	/// Returns a view over the same buffer. Negative indices count from the end, and the default
-	/// end of -1 excludes the last element.
+	/// end reaches the end of the array.
 	/// </summary>
-	public Uint32Array Subarray(int begin, int end = -1)
+	public Uint32Array Subarray(int begin, int end = int.MaxValue)
 	{
 		// Handle negative indices
 		if (begin < 0) {

@@ -39,9 +39,9 @@ public partial class Uint64Array : TypedArray<ulong> {
 
 	/// <summary>
 	/// Returns a view sharing this buffer; negative indices count from the end, and the default end
-	/// of -1 excludes the last element.
+	/// reaches the end of the array.
 	/// </summary>
-	public Uint64Array Subarray(int begin, int end = -1)
+	public Uint64Array Subarray(int begin, int end = int.MaxValue)
 	{
 		// Handle negative indices
 		if (begin < 0) {

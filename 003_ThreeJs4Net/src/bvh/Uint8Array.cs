@@ -32,9 +32,9 @@ public partial class Uint8Array : TypedArray<byte> {
 
 	/// <summary>
 	/// Returns a view sharing this buffer. Negative indices count from the end, and the default end
-	/// of -1 drops the last byte.
+	/// reaches the last byte.
 	/// </summary>
-	public Uint8Array Subarray(int begin, int end = -1)
+	public Uint8Array Subarray(int begin, int end = int.MaxValue)
 	{
 		// Handle negative indices
 		if (begin < 0) {
