@@ -29,12 +29,9 @@ public static class BvhCacheManager
         // 3. 构建新的 BVH
         if(options is null)
             options = new BvhBuildOptions();
-        // The tree is built outside any lock. Two threads missing the cache at once both build
-        // one, and the second Add throws ArgumentException for the duplicate key.
-        var newBvh = new MeshBVH(geometry, options);
-        _cache.Add(geometry, newBvh);
-        
-        return newBvh;
+        // The tree is built outside any lock. Two threads missing the cache at once may both build
+        // one; GetValue keeps the first stored tree and returns it to both.
+        return _cache.GetValue(geometry, g => new MeshBVH(g, options));
     }
 
     /// <summary>
