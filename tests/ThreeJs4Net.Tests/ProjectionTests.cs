@@ -54,5 +54,27 @@ namespace ThreeJs4Net.Tests
             Assert.Equal(4, box.Width, 6);
             Assert.Equal(3, box.Height, 6);
         }
+
+        /// <summary>A flat square at height y over x, z in lo..hi, facing up or down.</summary>
+        private static Mesh Square(double lo, double hi, double y, bool up)
+        {
+            var g = new BufferGeometry();
+            g.setAttribute("position", new Float32BufferAttribute(new double[] { lo, y, lo, hi, y, lo, hi, y, hi, lo, y, hi }, 3));
+            g.setIndex(up ? new[] { 0, 2, 1, 0, 3, 2 } : new[] { 0, 1, 2, 0, 2, 3 });
+            return new Mesh(g);
+        }
+
+        [Fact]
+        public void DownFacingOneSidedFaceHidesNoEdgeBelowIt()
+        {
+            var lower = Square(1, 3, 0, up: true);
+            var result = new ProjectionGenerator().Generate(new Object3D[] { Square(0, 4, 2, up: false), lower });
+
+            // The upper square shows its back to the view from above, so the whole 2 x 2 outline
+            // of the lower one stays visible.
+            var visible = result.VisibleEdges.MeshToSegments[lower];
+            Assert.Equal(8, visible.Sum(e => new Vector2(e[3] - e[0], e[5] - e[2]).Length()), 6);
+            Assert.Empty(result.HiddenEdges.MeshToSegments[lower]);
+        }
     }
 }

@@ -67,7 +67,7 @@ public static class BvhCastUtils
 
                 // With side 2 every triangle is tested. Otherwise the facing check decides,
                 // flipped for mirrored transforms.
-                if (side == 2 || ((triangle.Plane.Normal.Dot(UP_VECTOR) != 0.0 ? 1 : 0) ^ (inverted ? 1 : 0)) != (side == 1 ? 1 : 0))
+                if (side == 2 || ((triangle.Plane.Normal.Dot(UP_VECTOR) > 0.0 ? 1 : 0) ^ (inverted ? 1 : 0)) != (side == 1 ? 1 : 0))
                 {
                     // The triangle's Y span allows a cheap reject before any plane work.
                     double triangleMaxY = Math.Max(temp_a.Y, Math.Max(temp_b.Y, temp_c.Y));
