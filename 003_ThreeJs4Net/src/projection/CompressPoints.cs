@@ -29,7 +29,7 @@ namespace ThreeJs4Net.projection
             // about 0.49975; the difference is under 0.001, so they match.
             var m0 = x / y;
             var m1 = x1 / y1;
-            return Math.Abs(m0 - m1) < DIRECTION_EPSILON;
+            return y * y1 > 0 && Math.Abs(m0 - m1) < DIRECTION_EPSILON;
         }
 
         private static bool AreClose(Vector3 p0, Vector3 p1)
