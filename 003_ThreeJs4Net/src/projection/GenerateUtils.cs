@@ -126,9 +126,9 @@ public static class GenerateUtils
             Vector3Ext.FromBufferAttribute(triLocal.B, posAttr, indices[1]);
             Vector3Ext.FromBufferAttribute(triLocal.C, posAttr, indices[2]);
 
-            keys[0] = $"{Math.Round(triLocal.A.X * keyScale)},{Math.Round(triLocal.A.Y * keyScale)},{Math.Round(triLocal.A.Z * keyScale)}";
-            keys[1] = $"{Math.Round(triLocal.B.X * keyScale)},{Math.Round(triLocal.B.Y * keyScale)},{Math.Round(triLocal.B.Z * keyScale)}";
-            keys[2] = $"{Math.Round(triLocal.C.X * keyScale)},{Math.Round(triLocal.C.Y * keyScale)},{Math.Round(triLocal.C.Z * keyScale)}";
+            keys[0] = $"{Math.Round(triLocal.A.X * keyScale) + 0.0},{Math.Round(triLocal.A.Y * keyScale) + 0.0},{Math.Round(triLocal.A.Z * keyScale) + 0.0}";
+            keys[1] = $"{Math.Round(triLocal.B.X * keyScale) + 0.0},{Math.Round(triLocal.B.Y * keyScale) + 0.0},{Math.Round(triLocal.B.Z * keyScale) + 0.0}";
+            keys[2] = $"{Math.Round(triLocal.C.X * keyScale) + 0.0},{Math.Round(triLocal.C.Y * keyScale) + 0.0},{Math.Round(triLocal.C.Z * keyScale) + 0.0}";
 
             // Skips degenerate triangles whose corners collapse to the same welded key, since they
             // have no usable normal.
