@@ -118,9 +118,9 @@ public class MeshVisibilityCuller
             var pixelBuffer = new byte[rt.width * rt.height * 4];
 
             cam.rotation.X = -Math.PI / 2.0;
-            // The camera sits just above the top of the bounds and reaches exactly to its bottom,
+            // The camera sits just above the top of the bounds and reaches just past its bottom,
             // so every mesh falls inside the depth range.
-            cam.far = box.Max.Y - box.Min.Y + cam.near;
+            cam.far = box.Max.Y - box.Min.Y + cam.near * 2;
             cam.position.Y = box.Max.Y + cam.near;
 
             var prevClearColor = _renderer.getClearColor(ctx.ClearColor);
