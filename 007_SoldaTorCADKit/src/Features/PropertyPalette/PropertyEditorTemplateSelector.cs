@@ -49,6 +49,7 @@ public class PropertyEditorTemplateSelector : DataTemplateSelector
                 PropertyUIType.Dropdown => DropdownTemplate,
                 PropertyUIType.EnumDropDown => EnumDropdownTemplate,
                 PropertyUIType.GroupedDropdown => GroupedDropdownTemplate,
+                PropertyUIType.OrderDataDropdown => OrderDataDropdownTemplate,
                 PropertyUIType.HatchPatternsDropdown => HatchPatternsDropdownTemplate,
                 PropertyUIType.Color => ColorTemplate,
                 PropertyUIType.PanelMergeInfo => PanelMergeInfoDataTemplate,
