@@ -254,7 +254,7 @@ namespace SoldaTor.CAD.Kit.Features.PropertyPalette.PropertyItem.Context
                 // ordinally, and falls back to the same position in the list. If neither finds
                 // one, the stored trim list no longer lines up with the draft, and the save is
                 // aborted with an exception instead of writing to the wrong item.
-                var shouBianInfo = bag.FirstOrDefault(info => string.Equals(info.BaseInfo?.ShouBianNumber, number, StringComparison.Ordinal)) ?? bag.ElementAtOrDefault(contextIndex)
+                var shouBianInfo = (number is null ? null : bag.FirstOrDefault(info => string.Equals(info.BaseInfo?.ShouBianNumber, number, StringComparison.Ordinal))) ?? bag.ElementAtOrDefault(contextIndex)
                                    ?? throw new InvalidOperationException("节点线关联的收边信息已变化，请放弃草稿后重试。");
 
                 foreach (var item in context.PropertyItems)
