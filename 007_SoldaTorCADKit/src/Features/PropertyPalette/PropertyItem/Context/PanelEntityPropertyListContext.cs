@@ -100,6 +100,7 @@ public class PanelEntityPropertyListContext : EntityPropertyListContext
             // hatch cases assign into HatchPatternInfo without a null check. The merge info is
             // created here but the merge item itself is saved by its own item.Save call.
             this.PanelData.HatchPatternInfo ??= new HatchPatternInfo();
+            this.PanelData.NumberingAndEncodingInfo ??= new NumberingAndEncodingInfo();
             this.PanelData.PanelMergeInfo ??= new PanelMergeInfo();
 
             // 应用属性更改。
@@ -427,7 +428,7 @@ public class PanelEntityPropertyListContext : EntityPropertyListContext
         context.PropertyItems.Add(installationProperty);
 
         context.PropertyItems.Add(CreateEnumProperty<PreDefineds.PanelShapeType>(
-            "板形状", shapeInfo.ShapeType, context,
+            "板形状", shapeInfo?.ShapeType ?? default(PreDefineds.PanelShapeType), context,
             PropertyValueType.PanelShapeType, cgy, true));
 
         // The pressure item exists only for profiled panels ("压型板"). Save reads it only when it
