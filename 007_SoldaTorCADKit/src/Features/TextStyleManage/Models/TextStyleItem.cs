@@ -107,8 +107,7 @@ namespace SoldaTor.CAD.Kit.Features.TextStyleManage.Models
         /// <returns>字体信息</returns>
         public TextStyleInfo ToTextStyleInfo()
         {
-            // UpsideDown, Backwards and IsVertical are always written as false here, whatever this
-            // item holds. Every other setting is copied as it stands.
+            // Every setting is copied as it stands.
             return new TextStyleInfo
             {
                 TextStyleTag = TextStyleTag,
@@ -123,9 +122,9 @@ namespace SoldaTor.CAD.Kit.Features.TextStyleManage.Models
                 FontStyle = FontStyle,
                 Annotative = Annotative,
                 PaperOrientation = PaperOrientation,
-                UpsideDown = false,
-                Backwards = false,
-                IsVertical = false,
+                UpsideDown = UpsideDown,
+                Backwards = Backwards,
+                IsVertical = IsVertical,
                 ObliquingAngle = ObliquingAngle
             };
         }
