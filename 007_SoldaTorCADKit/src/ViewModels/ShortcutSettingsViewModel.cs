@@ -187,7 +187,11 @@ public sealed partial class ShortcutSettingsViewModel : ObservableObject
             e.Key == Key.LeftAlt || e.Key == Key.RightAlt ||
             e.Key == Key.LeftShift || e.Key == Key.RightShift ||
             e.Key == Key.LWin || e.Key == Key.RWin ||
-            e.Key == Key.System)
+            (e.Key == Key.System &&
+             (e.SystemKey == Key.LeftAlt || e.SystemKey == Key.RightAlt ||
+              e.SystemKey == Key.LeftCtrl || e.SystemKey == Key.RightCtrl ||
+              e.SystemKey == Key.LeftShift || e.SystemKey == Key.RightShift ||
+              e.SystemKey == Key.LWin || e.SystemKey == Key.RWin)))
         {
             var tempParts = new List<string>();
             if ((Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
