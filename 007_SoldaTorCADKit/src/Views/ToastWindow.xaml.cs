@@ -124,11 +124,14 @@ public partial class ToastWindow : Window
                     if (GetMonitorInfo(monitor, ref info))
                     {
                         var rect = info.rcWork;
+                        // The native work area is in device pixels; convert it to device-independent units.
+                        var dpi = GetDpiForWindow(handle);
+                        var scale = dpi == 0 ? 1.0 : dpi / 96.0;
                         return new Rect(
-                            x: rect.Left,
-                            y: rect.Top,
-                            width: rect.Right - rect.Left,
-                            height: rect.Bottom - rect.Top);
+                            x: rect.Left / scale,
+                            y: rect.Top / scale,
+                            width: (rect.Right - rect.Left) / scale,
+                            height: (rect.Bottom - rect.Top) / scale);
                     }
                 }
             }
@@ -168,4 +171,7 @@ public partial class ToastWindow : Window
 
     [DllImport("user32.dll", SetLastError = true)]
     private static extern bool GetMonitorInfo(IntPtr hMonitor, ref MonitorInfo lpmi);
+
+    [DllImport("user32.dll")]
+    private static extern uint GetDpiForWindow(IntPtr hwnd);
 }
