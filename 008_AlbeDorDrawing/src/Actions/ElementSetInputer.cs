@@ -76,14 +76,15 @@ namespace AlbeDor.Drawing.Actions
                     }
                     Finish();
                     this.Status = ViewportStatus.None;
+                    return;
                 }
             if (result == null)
             {
                 vportRt.StartRectSelect();
                 PerPoint = vportRt.PointerMovedWorldPosition;
             }
-            // Status is set even after a hit has finished input, so the next press in a later wait
-            // still sees RectSelect unless Status is changed.
+            // Status is set when no hit has finished input, so the next press sees RectSelect
+            // unless Status is changed.
             Status = ViewportStatus.RectSelect;
         }
 
