@@ -82,7 +82,7 @@ namespace AlbeDor.Drawing
                 }
                 else
                 {
-                    double angle2 = Vector2.GetAngle(prept, dynamicInput.MouseWcsPoint);
+                    double angle2 = Vector2.GetAngle(new Vector2(prept.X + 1, prept.Y) - prept, dynamicInput.MouseWcsPoint - prept);
                     angle2 = Math.Abs(angle2 * 180 / Math.PI);
                     // Folded into 0..180 so the shown value is a size, with side given by the
                     // cursor.

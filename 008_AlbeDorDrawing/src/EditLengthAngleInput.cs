@@ -47,7 +47,7 @@ namespace AlbeDor.Drawing
                 }
 
                 double length = mouseP.DistanceTo(newPrePoint);
-                double angle = Vector2.GetAngle(newPrePoint, mouseP) * 180 / System.Math.PI;
+                double angle = Vector2.GetAngle(new Vector2(newPrePoint.X + 1, newPrePoint.Y) - newPrePoint, mouseP - newPrePoint) * 180 / System.Math.PI;
 
                 if (!textboxs[0].GetIsLocked() && !textboxs[0].GetIsEdited())
                 {
