@@ -100,9 +100,8 @@ namespace AlbeDor.Drawing
                             if (editControl.Editor is IDocument3dEditor editor)
                             {
                                 editor.ResetCamera();
-                                // The timer is cleared only when a reset happens, so an old
-                                // release time stays set and a later press outside the window
-                                // never resets.
+                                // The timer is cleared when a reset happens; a release time
+                                // older than the window is replaced by the next release.
                                 lastPressTime = DateTime.MinValue;
                             }
                         }
@@ -115,7 +114,7 @@ namespace AlbeDor.Drawing
         {
             if (e.Key == LcKey.VSpace)
             {
-                if (lastPressTime == DateTime.MinValue)
+                if (lastPressTime == DateTime.MinValue || (DateTime.Now - lastPressTime).TotalMilliseconds > doubleClickTime)
                     lastPressTime = DateTime.Now;
             }
         }
@@ -209,9 +208,9 @@ namespace AlbeDor.Drawing
             // The ratio is recomputed after clamping, so the cursor anchoring uses the zoom
             // actually applied; at a limit it is 1 and the camera does not move.
             var scale = zoom / cameraZoom;
-            deltaZoom = scale - 1;
+            deltaZoom = 1 - 1 / scale;
 
-            // Moving the camera by offset/zoom * (ratio-1) keeps the drawing point under the
+            // Moving the camera by offset/zoom * (1-1/ratio) keeps the drawing point under the
             // cursor fixed. This uses the old zoom, so it must run before camera.zoom is assigned.
             Vector2 vector2 = mouseLoc.Clone().DivideScalar(camera.zoom).MultiplyScalar(deltaZoom);
             camera.position.Add(new Vector3(vector2, 0));

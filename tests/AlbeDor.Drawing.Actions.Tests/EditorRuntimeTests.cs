@@ -1,0 +1,39 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using AlbeDor.Core.Elements;
+using AlbeDor.MathLib;
+using AlbeDor.Runtime;
+using AlbeDorEditorHost;
+using DwgPreview.AlbeDor.Tests;
+using Xunit;
+
+namespace AlbeDor.Drawing.Actions.Tests;
+
+/// <summary>The editor runtime's own work under the commands: its view, its arrow heads and its edit sessions.</summary>
+public sealed partial class CommandTests
+{
+    /// <summary>
+    /// Calls the mouse handler that the view's 2D camera attached to the window, as the window does
+    /// for an event at the given pixel.
+    /// </summary>
+    private void CameraMouse(string type, float x, float y, float wheel = 0)
+    {
+        var handlers = (Action<string, MouseEventRuntime>)typeof(DrawingWindow).GetField("mouse", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+        var camera = handlers.GetInvocationList().Single(handler => handler.Target is Camera2dControl);
+        camera.DynamicInvoke(type, new MouseEventRuntime { X = x, Y = y, DeltaWheel = wheel });
+    }
+
+    [Fact]
+    public void Wheel_zoom_keeps_the_drawing_point_under_the_cursor() => Sta.Run(() =>
+    {
+        Open();
+        CameraMouse("Move", 700, 100);
+        var before = editor.ActiveViewportRt.PointerMovedWorldPosition.Clone();
+        CameraMouse("Wheel", 700, 100, 120);
+        CameraMouse("Wheel", 700, 100, 120);
+        var after = editor.ActiveViewportRt.PointerMovedWorldPosition;
+
+        Assert.Equal((Math.Round(before.X, 6), Math.Round(before.Y, 6)), (Math.Round(after.X, 6), Math.Round(after.Y, 6)));
+    });
+}
