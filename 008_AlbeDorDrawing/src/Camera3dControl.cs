@@ -141,9 +141,9 @@ namespace AlbeDor.Drawing
                 }
             }
 
-            // The result is expressed in the UCS group's local frame, which is the frame the plane
-            // was built from.
-            pos = drawUcsGrp.WorldToLocal(pos);
+            // The result is expressed in the draw space's local frame, as ConvertDrawToScr and the
+            // viewport's draw-to-world conversions take it.
+            pos = drawSpace.WorldToLocal(pos);
             if (target == null)
             {
                 target = new Vector2();
