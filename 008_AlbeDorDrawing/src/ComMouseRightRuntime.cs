@@ -50,7 +50,7 @@ namespace AlbeDor.Drawing
                 Control.ClearTabMenuItems();
                 // This cast requires a DrawingEditRuntime; other editor kinds give a null viewport
                 // here.
-                var VpRt = (this.DocEditor as DrawingEditRuntime).ActiveViewportRt;
+                var VpRt = (this.DocEditor as DrawingEditRuntime)?.ActiveViewportRt;
                 var selectEles = this.DocRt.Action.SelectedElements;
                 var ele = selectEles.FirstOrDefault();
 
