@@ -84,6 +84,11 @@ namespace AlbeDor.Drawing
                             ok = false;
                         }
                     }
+                    if (!ok)
+                    {
+                        msg = null;
+                        return false;
+                    }
                     (bool, List<LcElement>) ret = Sort(Elements.ToList());
                     var canSort = ret.Item1;
                     var sortResult = ret.Item2;

@@ -36,4 +36,25 @@ public sealed partial class CommandTests
 
         Assert.Equal((Math.Round(before.X, 6), Math.Round(before.Y, 6)), (Math.Round(after.X, 6), Math.Round(after.Y, 6)));
     });
+
+    [Fact]
+    public void Component_outline_edit_refuses_a_circle_or_a_closed_polyline_in_its_chain() => Sta.Run(() =>
+    {
+        Open();
+        Run("RECTANG", "0,0", "1000,1000");
+        var rectangle = Elements.OfType<LcPolyLine>().Single();
+        // A line goes on from the corner where the closed polyline starts and ends.
+        var corner = LcPolyLine.GetStart(rectangle.Curve);
+        var edit = new ComponentEditingObject(editor.ActiveViewportRt, null);
+        edit.Initilize(document);
+        edit.InsertElement(rectangle.Clone());
+        edit.InsertElement(document.CreateObject<LcLine>(corner.Clone(), new Vector2(corner.X - 1000, corner.Y)));
+        var withCircle = new ComponentEditingObject(editor.ActiveViewportRt, null);
+        withCircle.Initilize(document);
+        withCircle.InsertElement(document.CreateObject<LcLine>(new Vector2(0, 0), new Vector2(-1000, 0)));
+        withCircle.InsertElement(document.CreateObject<LcCircle>(new Vector2(0, 0), 500.0));
+
+        Assert.False(edit.CheckExit(out _));
+        Assert.False(withCircle.CheckExit(out _));
+    });
 }
