@@ -81,6 +81,7 @@ namespace AlbeDor.Drawing
                         InputTextBoxs[0].SetIsLocked(true);
                         InputTextBoxs[1].SetIsEditing(true);
                     }
+                    return false;
                 }
             }
             if (keyData.Key == LcKey.Tab)
