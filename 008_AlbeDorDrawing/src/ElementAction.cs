@@ -79,6 +79,7 @@ namespace AlbeDor.Drawing
             if (!isFinish)
             {
                 vportRt.SetCreateDrawer(null);
+                DetachEvents();
                
                 // Grips are cleared before the selection so no grip stays attached to an element
                 // that is no longer selected.
@@ -618,11 +619,11 @@ namespace AlbeDor.Drawing
             if (!reverse)
             {
                 // A vertical axis would make the slope infinite, so the base is placed straight
-                // below the tip; this branch ignores both direction and reverse.
+                // above or below the tip, on the side away from endPoint.
                 if ((startPoint.X - endPoint.X) == 0)
                 {
                     p.X = startPoint.X;
-                    p.Y = startPoint.Y - hight;
+                    p.Y = startPoint.Y + (startPoint.Y > endPoint.Y ? hight : -hight);
 
                     vertices[0] = new Vector2(p.X - hight / 6, p.Y);
                     vertices[1] = new Vector2(p.X + hight / 6, p.Y);
@@ -634,11 +635,11 @@ namespace AlbeDor.Drawing
                     p = startPoint + (startPoint - endPoint).Normalize() * hight;
                     double k = (startPoint.Y - endPoint.Y) / (startPoint.X - endPoint.X);
                     // The base is built along the perpendicular slope -1/k; a horizontal axis
-                    // gives k = 0 and so an infinite perpendicular.
+                    // gives k = 0, so its base is taken as vertical.
                     double linek = -(1 / k);
                     double b = p.Y - linek * p.X;
-                    var p1 = new Vector2(p.X + 1, linek * (p.X + 1) + b);
-                    var p2 = new Vector2(p.X - 1, linek * (p.X - 1) + b);
+                    var p1 = k == 0 ? new Vector2(p.X, p.Y + 1) : new Vector2(p.X + 1, linek * (p.X + 1) + b);
+                    var p2 = k == 0 ? new Vector2(p.X, p.Y - 1) : new Vector2(p.X - 1, linek * (p.X - 1) + b);
                     vertices[1] = p + hight / 6 * (p - p1).Normalize();
                     vertices[0] = p + hight / 6 * (p - p2).Normalize();
                 }
@@ -648,7 +649,7 @@ namespace AlbeDor.Drawing
                 if ((startPoint.X - endPoint.X) == 0)
                 {
                     p.X = startPoint.X;
-                    p.Y = startPoint.Y - hight;
+                    p.Y = startPoint.Y + (startPoint.Y < endPoint.Y ? hight : -hight);
 
                     vertices[0] = new Vector2(p.X - hight / 6, p.Y);
                     vertices[1] = new Vector2(p.X + hight / 6, p.Y);
@@ -660,8 +661,8 @@ namespace AlbeDor.Drawing
                     double k = (startPoint.Y - endPoint.Y) / (startPoint.X - endPoint.X);
                     double linek = -(1 / k);
                     double b = p.Y - linek * p.X;
-                    var p1 = new Vector2(p.X + 1, linek * (p.X + 1) + b);
-                    var p2 = new Vector2(p.X - 1, linek * (p.X - 1) + b);
+                    var p1 = k == 0 ? new Vector2(p.X, p.Y + 1) : new Vector2(p.X + 1, linek * (p.X + 1) + b);
+                    var p2 = k == 0 ? new Vector2(p.X, p.Y - 1) : new Vector2(p.X - 1, linek * (p.X - 1) + b);
                     vertices[1] = p + hight / 6 * (p - p1).Normalize();
                     vertices[0] = p + hight / 6 * (p - p2).Normalize();
 

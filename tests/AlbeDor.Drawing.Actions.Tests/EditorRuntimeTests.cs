@@ -57,4 +57,16 @@ public sealed partial class CommandTests
         Assert.False(edit.CheckExit(out _));
         Assert.False(withCircle.CheckExit(out _));
     });
+
+    [Fact]
+    public void Arrow_heads_on_level_and_upright_axes_point_along_the_axis()
+    {
+        string Head(Vector2 tip, Vector2 toward, bool reverse) => string.Join(" ",
+            ElementAction.CreateTriangle(tip, toward, 6, reverse).Points.Select(p => Math.Round(p.X, 6) + "," + Math.Round(p.Y, 6)));
+
+        Assert.Equal("6,1 6,-1 0,0", Head(new Vector2(0, 0), new Vector2(-100, 0), false));
+        Assert.Equal("6,1 6,-1 0,0", Head(new Vector2(0, 0), new Vector2(100, 0), true));
+        Assert.Equal("-1,6 1,6 0,0", Head(new Vector2(0, 0), new Vector2(0, -100), false));
+        Assert.Equal("-1,6 1,6 0,0", Head(new Vector2(0, 0), new Vector2(0, 100), true));
+    }
 }
