@@ -30,6 +30,7 @@ namespace AlbeDor.Drawing
         {
             inputp = null;
             option = null;
+            inputElement = null;
 
             Reset();
             AttachEvents();
@@ -43,8 +44,7 @@ namespace AlbeDor.Drawing
             }
             else
             {
-                // inputElement is not cleared per call, so keyboard input returns the element
-                // picked in an earlier call, if any.
+                // inputElement is cleared per call, so keyboard input returns no element.
                 return new InputResult(inputElement, option);
             }
         }
