@@ -145,7 +145,7 @@ namespace AlbeDor.Drawing
         {
             Vector2 prept = dynamicInput.PrePoint == null ? new Vector2() : dynamicInput.PrePoint;
 
-            string txt = dynamicInput.InputTextBoxs[0].GetText();
+            string txt = dynamicInput.InputTextBoxs[0].GetText().TrimEnd('°');
             if (dynamicInput.InputTextBoxs[0].GetIsLocked() && double.TryParse(txt, out double angle2))
             {
                 double dis = Vector2.Distance(prept, dynamicInput.CurrentInputP);

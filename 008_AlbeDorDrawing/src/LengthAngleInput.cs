@@ -110,7 +110,7 @@ namespace AlbeDor.Drawing
                 {
                     // The free angle is folded into 0 to 180 degrees, so 270 is shown as 90; the
                     // side of the X axis is recovered later from the cursor's Y.
-                    var freeAngle = Vector2.GetAngle(start, dynamicInput.MouseWcsPoint);
+                    var freeAngle = Vector2.GetAngle(new Vector2(start.X + 1, start.Y) - start, dynamicInput.MouseWcsPoint - start);
                     freeAngle = Math.Abs(freeAngle * 180 / Math.PI);
                     if (freeAngle > 180)
                     {
@@ -162,7 +162,7 @@ namespace AlbeDor.Drawing
         public override Vector2 OnEnterCoordinate(DynamicInput dynamicInput)
         {
             var dynamicInputLength = dynamicInput.InputTextBoxs[0].GetText();
-            var dynamicInputangle = dynamicInput.InputTextBoxs[1].GetText();
+            var dynamicInputangle = dynamicInput.InputTextBoxs[1].GetText().TrimEnd('°');
             var pos = dynamicInput.MouseWcsPoint;
             if (Double.TryParse(dynamicInputLength, out double length) && Double.TryParse(dynamicInputangle, out double angle))
             {
@@ -187,7 +187,7 @@ namespace AlbeDor.Drawing
             var end = dynamicInput.CurrentInputP;
             var angle = Vector2.GetAngle(new Vector2(start.X + 1, start.Y) - start, end - start) * 180 / Math.PI;
             var dynamicInputLength = dynamicInput.InputTextBoxs[0].GetText();
-            var dynamicInputangle = dynamicInput.InputTextBoxs[1].GetText();
+            var dynamicInputangle = dynamicInput.InputTextBoxs[1].GetText().TrimEnd('°');
             var length_isLocked = dynamicInput.InputTextBoxs[0].GetIsLocked();
             var angle_isLocked = dynamicInput.InputTextBoxs[1].GetIsLocked();
             if (length_isLocked && Double.TryParse(dynamicInputLength, out var length))

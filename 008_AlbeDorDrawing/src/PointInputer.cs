@@ -354,7 +354,7 @@ namespace AlbeDor.Drawing
                         {
                             // One empty or non-numeric box turns the whole entry into an option
                             // taken from the first box.
-                            if (string.IsNullOrEmpty(str) || !double.TryParse(str, out _))
+                            if (string.IsNullOrEmpty(str) || !double.TryParse(str.TrimEnd('°'), out _))
                             {
                                 tList.Add(str);
 
