@@ -65,11 +65,11 @@ namespace AlbeDor.Drawing
         }
         /// <summary>
         /// While the length is locked, the point slides along the cursor direction at the fixed
-        /// distance. PrePoint is used here without a null fallback.
+        /// distance from the previous point (or the origin).
         /// </summary>
         public override Vector2 OnMoveCoordinate(DynamicInput dynamicInput)
         {
-            var start = dynamicInput.PrePoint;
+            var start = dynamicInput.PrePoint == null? new Vector2(): dynamicInput.PrePoint;
             var end = dynamicInput.CurrentInputP;
             var angle = Vector2.GetAngle(new Vector2(start.X + 1, start.Y) - start, end - start) * 180 / Math.PI;
             var dynamicInputLength = dynamicInput.InputTextBoxs[0].GetText();
