@@ -60,9 +60,9 @@ namespace AlbeDor.Drawing
             SetLineInput(extend, ExtendAux);
 
             // 锁定状态
-            if(total.GetIsLocked() || total.GetIsLocked())
+            if(total.GetIsLocked() || extend.GetIsLocked())
             {
-                extend.SetIsLocked(true);
+                total.SetIsLocked(true);
                 extend.SetIsLocked(true);
             }
         }
