@@ -30,6 +30,7 @@ namespace AlbeDor.Drawing
         {
             inputp = null;
             option = null;
+            inputElement = null;
             Reset();
             AttachEvents();
             Prompt(prompt);
@@ -78,7 +79,7 @@ namespace AlbeDor.Drawing
                 if (InputUtils.ParsePoint(option) != null)
                 {
                     // A typed coordinate is hit-tested like a click, with the same world-space
-                    // selection radius. On a miss the element keeps its previous value.
+                    // selection radius. On a miss the element stays null.
                     LcElement nele = InputUtils.ElementsClickSelect(vportRt.ActiveElementSet.Elements, InputUtils.ParsePoint(option), vportRt.SelectBoxRadiusWcs);
                     if (nele != null)
                     {
