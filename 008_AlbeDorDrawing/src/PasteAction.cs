@@ -67,6 +67,10 @@ namespace AlbeDor.Drawing
                         RollBack();
                     }
                 }
+                else
+                {
+                    EndAction();
+                }
             }
         }
 
@@ -103,6 +107,7 @@ namespace AlbeDor.Drawing
                     // On failure, the batch state started by OnBatchProcessBefore is cleared.
                     BatchProcessElesManager.Clear(docRt.Document);
                     t.Dispose();
+                    throw;
                 }
             }
 

@@ -57,6 +57,10 @@ namespace AlbeDor.Drawing.Actions
                     this.RollBack();
                 }
             }
+            else
+            {
+                EndAction();
+            }
 
         }
 
