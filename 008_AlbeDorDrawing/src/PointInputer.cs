@@ -219,7 +219,7 @@ namespace AlbeDor.Drawing
 
                 // double.Equals treats NaN as equal to NaN, unlike ==, so this detects a failed
                 // post-process and falls back to the raw click.
-                if (inputp.X.Equals(double.NaN) || inputp.Y.Equals(double.NaN))
+                if (inputp != null && (inputp.X.Equals(double.NaN) || inputp.Y.Equals(double.NaN)))
                 {
                     inputp = vportRt.PointerMovedWorldPosition;
                 }
@@ -276,6 +276,7 @@ namespace AlbeDor.Drawing
                     }
                 }
                 inputp = InputUtils.ParsePoint(txt);
+                extInputp = inputp;
                 option = txt;
                 if (inputp != null)
                 {
