@@ -136,7 +136,7 @@ namespace AlbeDor.Drawing
         /// </summary>
         public override void AcceptChange()
         {
-            var orig = Target.Elements;
+            var orig = Target.Elements.ToList();
             var outElements = Profile.ConvertToLcProfilePolyline(Elements.ToList());
             Target.OnPropertyChangedBefore("Elements",orig, outElements);
             Target.Elements.Clear();
