@@ -189,9 +189,9 @@ namespace AlbeDor.Drawing
         }
         public override void AcceptChange()
         {
-            // oldEles is the same list that is cleared below, so listeners of the Before event see
-            // it before it is emptied.
-            var oldEles = Target.Profile.Elements;
+            // oldEles is a copy of the list that is cleared below, so listeners of both events see
+            // the previous elements.
+            var oldEles = Target.Profile.Elements.ToList();
             var newEles = Target.Profile.ConvertToLcProfilePolyline(Elements.ToList());
             Target.OnPropertyChangedBefore("Elements", oldEles, newEles);
             Target.Profile.Elements.Clear();
