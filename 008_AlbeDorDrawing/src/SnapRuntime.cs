@@ -99,8 +99,9 @@ namespace AlbeDor.Drawing
                     }
             }
             // The task reads PointerMovedWorldPosition when it runs instead of using the clamped
-            // local mousePoint, and it does not take the token created above.
-            moveTask = new Task(() => { DoMoveTask(vportRt.PointerMovedWorldPosition); });
+            // local mousePoint, and it carries the token source created above.
+            var cts = moveTaskCTS;
+            moveTask = new Task(() => { DoMoveTask((vportRt.PointerMovedWorldPosition, cts)); });
             moveTask.Start();
         }
 
@@ -196,6 +197,8 @@ namespace AlbeDor.Drawing
                 // fields are cleared.
                 if(currentResult.Type != SnapPointType.Midpoint && currentResult.Type != SnapPointType.Endpoint)
                     return;
+                lock (syncObj)
+                {
                 var temp = HoverSnapPoints.FirstOrDefault(item => item.Point == currentResult.Point&&item.Type==currentResult.Type);
                 if (temp != null)
                 {
@@ -218,6 +221,7 @@ namespace AlbeDor.Drawing
                     temp.Curves.AddRange(currentResult.Curves);
                     HoverSnapPoints.Add(temp);
                 }
+                }
             }
             // These fields are cleared only on the paths that reach the end; the early return
             // above leaves them set, and MouseHover then cancels that finished task on the next
@@ -228,7 +232,9 @@ namespace AlbeDor.Drawing
 
         private void DoMoveTask(object pointObject)
         {
-            Vector2 mousePoint = (Vector2)pointObject;
+            var args = ((Vector2, System.Threading.CancellationTokenSource))pointObject;
+            Vector2 mousePoint = args.Item1;
+            var cts = args.Item2;
             var scale = vportRt.cursor.scale.X > 30 ? 30 : vportRt.cursor.scale.X;
             var range = scale * 40;
             Box2 bbox = new Box2(null, null).SetFromCenterAndSize(mousePoint, new Vector2(range, range));
@@ -248,7 +254,7 @@ namespace AlbeDor.Drawing
             }
             foreach (var item in lcElements)
             {
-                if (moveTaskCTS != null && moveTaskCTS.IsCancellationRequested) break;
+                if (cts != null && cts.IsCancellationRequested) break;
                 var action = item.Key.RtAction as ElementAction;
                 
                 item.Value.Clone().Invert().GetScaleAndAngle(out Vector2 scale1, out double angle);
@@ -266,6 +272,7 @@ namespace AlbeDor.Drawing
                 points.Add(item.Value.Point, item.Value.Type);
             }
 
+            if (cts != null && cts.IsCancellationRequested) return;
             // Nearest is the weakest kind: as soon as any other kind of point is found, every
             // Nearest candidate is dropped, even one closer to the cursor than the rest.
             if (points.Where(r=>r.Value!=SnapPointType.Nearest).Count() > 0)
@@ -330,13 +337,17 @@ namespace AlbeDor.Drawing
             }
 
 
-            moveTask = null;
-            moveTaskCTS = null;
+            if (moveTaskCTS == cts)
+            {
+                moveTask = null;
+                moveTaskCTS = null;
+            }
         }
 
         public List<SnapPointResult> GetRefPoints(LcElement element)
         {
             List<SnapPointResult> refPoints = new List<SnapPointResult>();
+            lock (syncObj)
             foreach (var item in HoverSnapPoints)
             {
                 if (element == item.Element)
@@ -491,6 +502,7 @@ namespace AlbeDor.Drawing
             SnapPointResult result = new SnapPointResult();
             CustomDictionary<Vector2, List<Curve2d>> resultDic =new CustomDictionary<Vector2, List<Curve2d>>();
 
+            lock (syncObj)
             foreach (var item in HoverSnapPoints)
             {
                 if (Snap.PointType.Has(SnapPointType.ExtensionPoint) && item.Type == SnapPointType.Endpoint)
@@ -641,6 +653,7 @@ namespace AlbeDor.Drawing
             // Reference markers are small plus signs sized by RefPointSize, drawn relative to the
             // anchor set just before.
             float halfSize = SnapSettings.RefPointSize / 2f;
+            lock (syncObj)
             foreach (SnapPointResult item in refPoints)
             {
                  var pos = item.Point;
