@@ -153,6 +153,7 @@ namespace AlbeDor.Drawing
             this.GridOn = ss.GridOn;
             this.GridSpaceX = ss.GridSpaceX;
             this.GridSpaceY = ss.GridSpaceY;
+            this.GridUnitCount = ss.GridUnitCount;
             this.GridSpaceEqual = ss.GridSpaceEqual;
             this.GridOnModelSpace = ss.GridOnModelSpace;
             this.GridOnPaperSpace = ss.GridOnPaperSpace;
@@ -164,6 +165,7 @@ namespace AlbeDor.Drawing
             this.PolarAngleMeasureAbsolute = ss.PolarAngleMeasureAbsolute;
             this.PolarFreqAngles = ListExt.Clone(ss.PolarFreqAngles);
             this.ObjectOn = ss.ObjectOn;
+            this.ObjectSnapTracking = ss.ObjectSnapTracking;
             this.PointType = ss.PointType;
             this.Object3dOn = ss.Object3dOn;
             this.Point3dType = ss.Point3dType;
