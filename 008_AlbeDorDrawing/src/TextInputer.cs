@@ -20,6 +20,7 @@ namespace AlbeDor.Drawing
         private List<Vector2> PrePoints;
         private LcDocument lcDocument;
         private Vector2 endPoint; //矩形选择单行文本的右下点
+        private Vector2 downPoint;
         private ViewportStatus Status { get; set; }
         public TextInputer(IDocumentEditor docEditor) : base(docEditor)
         {
@@ -30,6 +31,7 @@ namespace AlbeDor.Drawing
         {
             inputp = null;
             option = null;
+            endPoint = null;
             Reset();
             AttachEvents();
             await WaitFinish();
@@ -44,6 +46,7 @@ namespace AlbeDor.Drawing
             if (e.Button == LcMouseButtons.Left)
             {
                 inputp = vportRt.PointerMovedWorldPosition;
+                downPoint = inputp;
                 if (vportRt.SnapRt?.Current != null)
                 {
                     extInputp = inputp;
@@ -71,7 +74,7 @@ namespace AlbeDor.Drawing
                 endPoint = vportRt.PointerMovedWorldPosition;
                 // A click without a drag leaves EndPoint null, so callers see a single point
                 // instead of a rectangle.
-                if (endPoint == inputp) endPoint = null;
+                if (endPoint == downPoint) endPoint = null;
                 Finish();
                 Status = ViewportStatus.None;
             }
