@@ -1899,7 +1899,7 @@ namespace AlbeDor.Drawing
         public void BuildLevelEditPlane(LcLevel level)
         {
             //根据图框的基准点构造视口基础数据
-            if (level==null || level.DrawingFrames?.Count == 0)
+            if (level==null || (level.DrawingFrames?.Count ?? 0) == 0)
             {
                 RenderOrigin = null;
                 RenderBox = null;
