@@ -422,9 +422,9 @@ public class TheLauncherApp : IExtensionApplication
         {
             // 检查当前的 CAD 环境是否为目标环境
             object cprofile = Application.GetSystemVariable("CPROFILE");
-            // Under the product's own profile no button is added. The comparison is upper-case and
-            // ordinal against the constant.
-            if (cprofile != null && cprofile.ToString().ToUpper() == ProfileName)
+            // Under the product's own profile no button is added. The comparison is ordinal and
+            // ignores case.
+            if (cprofile != null && string.Equals(cprofile.ToString(), ProfileName, StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }
