@@ -98,7 +98,7 @@ namespace DwgPreview.AlbeDor.Adapters
                     }
                     legacy.IsClosed=legacyPolyline.IsClosed;PolylinePatternHints.Set(legacy,legacyPolyline.Flags.HasFlag(ACE.PolylineFlags.ContinuousLinetypePattern));element=legacy;break;
                 case ACE.Ellipse ellipse:
-                    XYZ majorEnd=ellipse.MajorAxisEndPoint;double major=Math.Sqrt(majorEnd.X*majorEnd.X+majorEnd.Y*majorEnd.Y),minor=major*ellipse.RadiusRatio,rotation=Math.Atan2(majorEnd.Y,majorEnd.X);element=_document.CreateObject<AlbeDorEntities.LcEllipse>(new Vector2(ellipse.Center.X,ellipse.Center.Y),major,minor,rotation,ellipse.StartParameter,ellipse.EndParameter);break;
+                    XYZ majorEnd=ellipse.MajorAxisEndPoint;double major=Math.Sqrt(majorEnd.X*majorEnd.X+majorEnd.Y*majorEnd.Y),minor=major*ellipse.RadiusRatio,rotation=Math.Atan2(majorEnd.Y,majorEnd.X);element=_document.CreateObject<AlbeDorEntities.LcEllipse>(new Vector2(ellipse.Center.X,ellipse.Center.Y),major,minor,rotation,ellipse.Normal.Z<0?2*Math.PI-ellipse.EndParameter:ellipse.StartParameter,ellipse.Normal.Z<0?2*Math.PI-ellipse.StartParameter:ellipse.EndParameter);break;
                 case ACE.TextEntity text:
                     var textTransform=AcadSharpOcsTransform.For(text.Normal);var a1=textTransform.ToWorld2D(text.InsertPoint.X,text.InsertPoint.Y,text.InsertPoint.Z);LcText textElement;
                     // An attribute definition becomes a model attribute definition unless it is
@@ -260,7 +260,7 @@ namespace DwgPreview.AlbeDor.Adapters
             string key=(dimensionDisplay?"dimension:":"block:")+record.Name;
             string name=dimensionDisplay?"DwgPreviewDimension_"+record.Handle.ToString("X"):record.Name;
             // Each record is converted once per builder, and later inserts reuse the cached block.
-            if(blocks.TryGetValue(key,out var existing))return existing;
+            if(!convertingBlocks.Contains(key)&&blocks.TryGetValue(key,out var existing))return existing;
             // convertingBlocks holds the keys still being built. Meeting one again means a block
             // contains itself, directly or through nesting.
             if(!convertingBlocks.Add(key))throw new InvalidDataException("检测到循环嵌套图块定义: "+name);
