@@ -2,11 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using AlbeDor.Core.Elements;
+using AlbeDor.MathLib;
 using Xunit;
 
 namespace DwgPreview.AlbeDor.Tests;
 
-/// <summary>Drawings read through the ACadSharp adapter: a block that inserts itself.</summary>
+/// <summary>Drawings read through the ACadSharp adapter: curves on a plane facing downward, and a block that inserts itself.</summary>
 public sealed class PlaneAndBlockTests : IDisposable
 {
     private readonly string folder = Path.Combine(Path.GetTempPath(), "DwgPreviewPlaneTests_" + Guid.NewGuid().ToString("N"));
@@ -26,6 +27,33 @@ public sealed class PlaneAndBlockTests : IDisposable
         var snapshot = DrawingSnapshot.Create(path, Path.Combine(folder, Guid.NewGuid().ToString("N")), null);
         return DrawingLoader.Read(snapshot.CopyPath, new ProbeReport()).Audit;
     }
+
+    /// <summary>The angle halfway along a counter-clockwise sweep from start to end.</summary>
+    private static double Middle(double start, double end)
+    {
+        double sweep = (end - start) % (2 * Math.PI);
+        if (sweep <= 0) sweep += 2 * Math.PI;
+        return start + sweep / 2;
+    }
+
+    [Fact]
+    public void Arcs_on_a_downward_plane_keep_their_side() => Sta.Run(() =>
+    {
+        // An arc from 0° to 90° on a slightly tilted downward plane passes over world (7, 7), and
+        // so does a polyline arc (bulge tan 22.5°) between the same ends; an elliptical arc from
+        // parameter 0 to 90° on the (0,0,-1) plane passes below the X axis.
+        var audit = Read("", "0\nARC\n5\n40\n8\n0\n10\n0\n20\n0\n30\n0\n40\n10\n50\n0\n51\n90\n210\n0.1\n220\n0\n230\n-0.995\n" +
+            "0\nLWPOLYLINE\n5\n42\n8\n0\n90\n2\n70\n0\n10\n10\n20\n0\n42\n0.41421356\n10\n0\n20\n10\n210\n0.1\n220\n0\n230\n-0.995\n" +
+            "0\nELLIPSE\n5\n41\n8\n0\n10\n0\n20\n0\n30\n0\n11\n10\n21\n0\n31\n0\n40\n0.5\n41\n0\n42\n1.5707963267948966\n210\n0\n220\n0\n230\n-1\n");
+
+        var arc = audit.Elements.OfType<LcArc>().Single();
+        double arcMiddle = Middle(arc.StartAngle, arc.EndAngle);
+        Assert.True(Math.Cos(arcMiddle) > 0.5 && Math.Sin(arcMiddle) > 0.5, $"arc {arc.StartAngle}..{arc.EndAngle}");
+        var bulgeArc = (Arc2d)audit.Elements.OfType<LcPolyLine>().Single().Curve2ds.Single();
+        Assert.True(bulgeArc.Center.Length() < 1, $"polyline arc centre {bulgeArc.Center.X}, {bulgeArc.Center.Y}");
+        var ellipse = audit.Elements.OfType<LcEllipse>().Single();
+        Assert.True(Math.Sin(Middle(ellipse.StartAngle, ellipse.EndAngle)) < 0, $"ellipse {ellipse.StartAngle}..{ellipse.EndAngle}");
+    });
 
     [Fact]
     public void A_block_that_inserts_itself_is_reported_not_built() => Sta.Run(() =>

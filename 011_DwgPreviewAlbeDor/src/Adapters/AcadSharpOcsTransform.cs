@@ -102,10 +102,16 @@ namespace DwgPreview.AlbeDor.Adapters
                 wcsEndAngle = NormalizeAngle(Math.PI - startAngle);
                 return;
             }
-            // For general planes each endpoint is rotated on its own; the sweep direction is kept
-            // as given.
+            // For general planes each endpoint is rotated on its own; a plane facing downward
+            // projects mirrored, so start and end swap to keep the arc counter-clockwise.
             wcsStartAngle = TransformAngle(startAngle);
             wcsEndAngle = TransformAngle(endAngle);
+            if (Normal.Z < 0d)
+            {
+                double swap = wcsStartAngle;
+                wcsStartAngle = wcsEndAngle;
+                wcsEndAngle = swap;
+            }
         }
 
         public static double NormalizeAngle(double angle)
