@@ -1181,7 +1181,7 @@ public class AutoCompleteTextBox : ComboBox, IInputCommitParticipant
     {
         for (int i = 0; i < Items.Count; i++)
         {
-            if (ItemContainerGenerator.ContainerFromIndex(i) is AutoCompleteTextBoxItem container)
+            if (ItemContainerGenerator.ContainerFromItem(Items[i]) is AutoCompleteTextBoxItem container)
             {
                 container.IsHighlighted = (i == targetIndex);
 
@@ -1197,7 +1197,7 @@ public class AutoCompleteTextBox : ComboBox, IInputCommitParticipant
     {
         for (int i = 0; i < Items.Count; i++)
         {
-            if (ItemContainerGenerator.ContainerFromIndex(i) is AutoCompleteTextBoxItem container)
+            if (ItemContainerGenerator.ContainerFromItem(Items[i]) is AutoCompleteTextBoxItem container)
             {
                 container.IsHighlighted = false;
             }
