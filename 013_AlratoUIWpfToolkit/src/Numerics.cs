@@ -64,12 +64,12 @@ namespace Alrato.UI.Wpf.Toolkit
 
         protected override System.UInt32 IncrementValue(System.UInt32 value, System.UInt32 increment)
         {
-            return value + increment;
+            return checked(value + increment);
         }
 
         protected override System.UInt32 DecrementValue(System.UInt32 value, System.UInt32 increment)
         {
-            return value - increment;
+            return checked(value - increment);
         }
     }
 
@@ -96,12 +96,12 @@ namespace Alrato.UI.Wpf.Toolkit
 
         protected override System.UInt64 IncrementValue(System.UInt64 value, System.UInt64 increment)
         {
-            return value + increment;
+            return checked(value + increment);
         }
 
         protected override System.UInt64 DecrementValue(System.UInt64 value, System.UInt64 increment)
         {
-            return value - increment;
+            return checked(value - increment);
         }
     }
 
