@@ -89,9 +89,9 @@ namespace Alrato.UI.Wpf.Toolkit
 
             Loaded += (_, _) =>
             {
-                // The draft is reloaded only when it is still empty and a source exists, so edits
-                // made before Loaded survive a later Loaded event.
-                if (DraftItems.Count == 0 && ItemsSource != null)
+                // The draft is reloaded only when it is still empty, a source exists and nothing was
+                // edited or committed, so edits made before Loaded survive a later Loaded event.
+                if (DraftItems.Count == 0 && ItemsSource != null && !HasPendingChanges && CommittedResult is null)
                 {
                     ResetDraftFromSource();
                 }
