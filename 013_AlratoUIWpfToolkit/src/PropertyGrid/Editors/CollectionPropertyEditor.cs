@@ -241,11 +241,13 @@ public abstract class CollectionPropertyEditor : Button, IInputCommitParticipant
             expression.UpdateSource();
         }
         ValidationResult validation = Item.ValidateSourceValue();
-        // When this check fails the value has already been set on the item, and only false tells
+        // When this check fails the opening value is written back to the item, and only false tells
         // the dialog to stay open.
         if (!validation.IsValid)
         {
             error = validation.ErrorContent?.ToString() ?? "数据源拒绝集合结果。";
+            Item.SetCurrentValue(CustomPropertyItem.ValueProperty, _valueAtOpen);
+            expression?.UpdateSource();
                 return false;
         }
         return true;
