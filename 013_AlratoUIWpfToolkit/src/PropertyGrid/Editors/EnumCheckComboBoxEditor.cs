@@ -286,8 +286,9 @@ public class PropertyGridEditorEnumCheckComboBox : CheckComboBox
             if (args.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset)
             {
                 _draftBits = _unknownBits;
-                // A reset clears to the unknown bits and to null whenever the type is nullable.
-                _draftIsNull = AllowsNull;
+                // A reset clears to the unknown bits, and to null only when the type is nullable
+                // and there are no unknown bits.
+                _draftIsNull = AllowsNull && _unknownBits == 0;
             }
             if (args.OldItems != null)
             {
