@@ -335,8 +335,9 @@ namespace Alrato.Core.StdDot.ConfigExt
 
         public void ClearAllSection()
         {
-            // Passes null for the section, key and value to the write call.
-            SetValueOfKey(null, null, null);
+            // Deletes every section listed in the file, one at a time.
+            foreach (string section in ReadSections())
+                ClearSection(section);
         }
 
         public void ClearSection(string Section)
