@@ -114,6 +114,14 @@ public sealed class UpdateHostTests : IDisposable
     }
 
     [Fact]
+    public async Task RunningClientWithNoTimeLeftIsCheckedOnceWithoutWaiting()
+    {
+        using var running = System.Diagnostics.Process.GetCurrentProcess();
+
+        Assert.False(await new SoldaTor.UpdateHost.Services.ProcessInspector().WaitForExitAsync(running, TimeSpan.FromMilliseconds(-5)));
+    }
+
+    [Fact]
     public async Task BrokenOffDownloadIsResumedWithRange()
     {
         var body = Enumerable.Range(0, 150_000).Select(i => (byte)(i * 3)).ToArray();

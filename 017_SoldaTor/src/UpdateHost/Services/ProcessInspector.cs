@@ -153,7 +153,7 @@ namespace SoldaTor.UpdateHost.Services
                 {
                     // A timeout that is not positive checks once without waiting; a process that
                     // can no longer be queried counts as exited.
-                    return process.HasExited || process.WaitForExit((int)timeout.TotalMilliseconds);
+                    return process.HasExited || process.WaitForExit(Math.Max(0, (int)timeout.TotalMilliseconds));
                 }
                 catch (InvalidOperationException)
                 {
