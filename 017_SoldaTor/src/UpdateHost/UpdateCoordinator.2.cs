@@ -304,7 +304,7 @@ namespace SoldaTor.UpdateHost
                         Detail = "管理员授权已取消，Windows Installer 尚未启动。",
                         AllowRetry = true,
                         RetryText = "重试",
-                        AllowRestartClient = true,
+                        AllowRestartClient = !_msiHasStarted,
                         LogPath = _log.Path
                     }).ConfigureAwait(true);
                     if (cancelled == UpdateUserAction.Retry)
@@ -314,7 +314,7 @@ namespace SoldaTor.UpdateHost
                             continue;
                         }
                     }
-                    else if (cancelled == UpdateUserAction.RestartClient)
+                    else if (cancelled == UpdateUserAction.RestartClient && !_msiHasStarted)
                     {
                         await RestartPreviousClientAndExitAsync().ConfigureAwait(true);
                     }
