@@ -626,7 +626,7 @@ namespace AlbeDor.MathLib
             linelist.Add(line);
             if (JudgeDup(linelist.ToArray())) {
                 linelist.RemoveAt(linelist.Count - 1);
-                basestack.RemoveAt(basestack.Count - 1);
+                basestack.Remove(line);
             }            
         }
 
@@ -697,9 +697,8 @@ namespace AlbeDor.MathLib
                     AddBaseStack(BaseLineStack, tmpline1);
                     AddBaseStack(BaseLineStack, tmpline2);
 
-                    // AddLine pops the stack's last entry when the edge was already in line_list.
-                    // The two AddBaseStack calls above decide what that last entry is, so keep
-                    // these four calls in this order.
+                    // AddLine takes the edge back off the stack when it was already in line_list,
+                    // so keep these four calls in this order.
                     AddLine(line_list, BaseLineStack,tmpline1);
                     AddLine(line_list, BaseLineStack, tmpline2);
                     AddTriangle(triangle_List, tmptri);
