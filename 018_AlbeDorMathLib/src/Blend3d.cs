@@ -61,7 +61,11 @@ public class Blend3d : Solid3d{
 		/// Base point for the upper outline. The upper loop is translated to Origin + normal *
 		/// depth.
 		/// </summary>
-		public Vector3 Origin { get; set; } = new Vector3();
+		private Vector3 origin = new Vector3();
+		public Vector3 Origin{
+			get { return origin; }
+			set { origin = value; topoFaceModel = null; }
+		}
 		
 		/// <summary>
 		/// The normal is fixed to +Z, so Depth raises the upper outline along Z.
@@ -146,13 +150,13 @@ public class Blend3d : Solid3d{
 			if (topcurves.Count < botcurves.Count)
 			{
 				//判断曲线数量，上小下大的时候，对大的进行移动，判断下面多边形里面哪个是与上面的曲线匹配的
-				unionDic = SDicMatch(topcurves, botcurves, topGravityPoint-botGravityPoint);
+				unionDic = SDicMatch(topcurves, botcurves, botGravityPoint-topGravityPoint);
 				//上面的曲线里面存在不是上面多边形的曲线，因为不存在匹配曲线，需要遍历下面的曲线，进行分配。
 				matchResult = MatchTopBotPL(botcurves, unionDic);
 			}
 			else if (topcurves.Count > botcurves.Count)
 			{
-				unionDic = SDicMatch(botcurves, topcurves, botGravityPoint-topGravityPoint);
+				unionDic = SDicMatch(botcurves, topcurves, topGravityPoint-botGravityPoint);
 				matchResult = MatchTopBotPL(topcurves, unionDic);
 			}
 			else 
