@@ -557,6 +557,19 @@ namespace AlbeDor.MathLib.Brep
                 case SumSurface3d sumSurface:
                     TransformProfiles(sumSurface.Profiles, matrix, transformedPoints);
                     break;
+                case CylindricalSurface3d cylindricalSurface:
+                    TransformRhinoCompatibleSurface(cylindricalSurface.Origin, cylindricalSurface.Normal, null, matrix);
+                    TransformProfiles(cylindricalSurface.Profiles, matrix, transformedPoints);
+                    break;
+                case EllipsoidSurface3d ellipsoidSurface:
+                    TransformRhinoCompatibleSurface(ellipsoidSurface.Origin, null, null, matrix);
+                    TransformProfiles(ellipsoidSurface.Profiles, matrix, transformedPoints);
+                    break;
+                case RevolvedSurface3d revolvedSurface:
+                    TransformCurve(revolvedSurface.Curve, matrix, transformedPoints);
+                    TransformRhinoCompatibleSurface(revolvedSurface.Origin, revolvedSurface.Axis, null, matrix);
+                    TransformProfiles(revolvedSurface.Profiles, matrix, transformedPoints);
+                    break;
                 default:
                     TransformProfiles(surface.Profiles, matrix, transformedPoints);
                     break;
