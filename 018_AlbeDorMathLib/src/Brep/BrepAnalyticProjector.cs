@@ -245,8 +245,9 @@ namespace AlbeDor.MathLib.Brep
         {
             var ray = new Ray(point, direction);
             // 创建一条很长的线（通过延伸方向向量）
+            Vector3 start = point.Clone().AddScaledVector(direction, -1e6);
             Vector3 end = point.Clone().AddScaledVector(direction, 1e6);
-            var line = new Line3d(point, end);
+            var line = new Line3d(start, end);
             return plane.IntersectLine(line);
         }
 
@@ -270,9 +271,10 @@ namespace AlbeDor.MathLib.Brep
             double totalArea = 0;
             foreach (var loop in curveLoops)
             {
-                // Loop areas are absolute values and are added together, so holes increase the
-                // total instead of being subtracted.
-                totalArea += CalculateCurveLoopArea(loop);
+                // Loop areas are absolute values; a loop lying inside an odd number of other
+                // loops is a hole and is subtracted.
+                double loopArea = CalculateCurveLoopArea(loop);
+                totalArea += IsHoleLoop(loop, curveLoops) ? -loopArea : loopArea;
             }
             result.Area = totalArea;
 
@@ -299,6 +301,31 @@ namespace AlbeDor.MathLib.Brep
                 new Vector2(minX, minY),
                 new Vector2(maxX, maxY)
             );
+        }
+
+        /// <summary>
+        /// 判断环是否位于奇数个其他环内（即为孔）
+        /// </summary>
+        private static bool IsHoleLoop(List<Curve2d> loop, List<List<Curve2d>> curveLoops)
+        {
+            var probe = loop[0].GetPoints(50).First();
+            int depth = 0;
+            foreach (var other in curveLoops)
+            {
+                if (ReferenceEquals(other, loop))
+                    continue;
+                var poly = other.SelectMany(c => c.GetPoints(50)).ToList();
+                bool inside = false;
+                for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++)
+                {
+                    if ((poly[i].Y > probe.Y) != (poly[j].Y > probe.Y) &&
+                        probe.X < (poly[j].X - poly[i].X) * (probe.Y - poly[i].Y) / (poly[j].Y - poly[i].Y) + poly[i].X)
+                        inside = !inside;
+                }
+                if (inside)
+                    depth++;
+            }
+            return depth % 2 == 1;
         }
 
         /// <summary>
