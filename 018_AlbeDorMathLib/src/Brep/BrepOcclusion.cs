@@ -167,7 +167,12 @@ namespace AlbeDor.MathLib.Brep
 
             // 2. 使用射线投射法检查点是否在面的边界内
             Vector3 normal = GetFaceNormal(face);
-            Ray ray = new Ray(point, normal);
+            // 射线方向取在面内（与法向垂直），以便穿过面内的边界
+            Vector3 inPlane = normal.Clone().Cross(new Vector3(1, 0, 0));
+            if (inPlane.Length() < 1e-6)
+                inPlane = normal.Clone().Cross(new Vector3(0, 1, 0));
+            inPlane.Normalize();
+            Ray ray = new Ray(point, inPlane);
 
             int intersectionCount = 0;
 
@@ -344,7 +349,7 @@ namespace AlbeDor.MathLib.Brep
         private List<Vector3> SampleBrepPoints(Brep brep, int count)
         {
             var points = new List<Vector3>();
-            int pointsPerFace = count / brep.Faces.Count;
+            int pointsPerFace = brep.Faces.Count == 0 ? 0 : Math.Max(1, count / brep.Faces.Count);
 
             foreach (var face in brep.Faces)
             {
