@@ -219,8 +219,8 @@ namespace AlbeDor.MathLib.Brep
                 return line.Start;
             if (curve is Arc2d arc)
                 return arc.Startp;
-            // The same call is used for the start and the end points here, so both return the
-            // first sampled point. An empty sample gives (0,0).
+            // The same call is used for the start and the end points here; the start takes the
+            // first sampled point and the end the last. An empty sample gives (0,0).
             var points = curve.GetPoints(1, 1.0).ToList();
             if (points.Count <= 0)
                 return new Vector2();
@@ -239,7 +239,7 @@ namespace AlbeDor.MathLib.Brep
             var points = curve.GetPoints(1, 1.0).ToList();
             if (points.Count <= 0)
                 return new Vector2();
-            return new Vector2(points[0].X, points[0].Y);
+            return new Vector2(points[points.Count - 1].X, points[points.Count - 1].Y);
         }
         
         /// <summary>
