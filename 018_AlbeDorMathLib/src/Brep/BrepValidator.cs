@@ -137,7 +137,7 @@ namespace AlbeDor.MathLib.Brep {
                     // Back-references are checked only for endpoints that resolved. An unresolved
                     // endpoint was already reported just above.
                     if (startIndex >= 0 &&
-                        !brep.Vertices[startIndex].EdgeIndices.Contains(index) &&
+                        brep.Vertices[startIndex].EdgeIndices?.Contains(index) == false &&
                         Add(BrepValidationTargetKind.Edge, index,
                             BrepValidationIssueCode.EdgeEndpointBackReferenceMissing,
                             $"start vertex {startIndex} does not reference this edge",
@@ -146,7 +146,7 @@ namespace AlbeDor.MathLib.Brep {
                     }
 
                     if (endIndex >= 0 &&
-                        !brep.Vertices[endIndex].EdgeIndices.Contains(index) &&
+                        brep.Vertices[endIndex].EdgeIndices?.Contains(index) == false &&
                         Add(BrepValidationTargetKind.Edge, index,
                             BrepValidationIssueCode.EdgeEndpointBackReferenceMissing,
                             $"end vertex {endIndex} does not reference this edge",
@@ -503,7 +503,7 @@ namespace AlbeDor.MathLib.Brep {
 
                     // OuterLoopIndex is required, and when loops are listed it must be the first
                     // entry.
-                    if (face.OuterLoopIndex < 0 || face.LoopIndices.Count > 0 &&
+                    if (face.OuterLoopIndex < 0 || face.LoopIndices?.Count > 0 &&
                         (!face.LoopIndices.Contains(face.OuterLoopIndex) ||
                          face.LoopIndices[0] != face.OuterLoopIndex)) {
                         if (Add(BrepValidationTargetKind.Face, index,
@@ -713,7 +713,7 @@ namespace AlbeDor.MathLib.Brep {
                 // empty list is reported separately as LoopTrimReferenceInvalid during loop
                 // validation.
                 if (trim.LoopIndex >= 0 && loop != null &&
-                    loop.TrimIndices.Count > 0 &&
+                    loop.TrimIndices?.Count > 0 &&
                     !loop.TrimIndices.Contains(trimIndex) &&
                     Add(BrepValidationTargetKind.Trim, trimIndex,
                         BrepValidationIssueCode.TrimLoopBackReferenceMissing,
@@ -737,7 +737,7 @@ namespace AlbeDor.MathLib.Brep {
                 // As with loops, a face with an empty loop list is not checked here, because
                 // FaceLoopReferenceInvalid reports it.
                 if (trim.FaceIndex >= 0 && face != null && trim.LoopIndex >= 0 &&
-                    face.LoopIndices.Count > 0 &&
+                    face.LoopIndices?.Count > 0 &&
                     !face.LoopIndices.Contains(trim.LoopIndex) &&
                     Add(BrepValidationTargetKind.Trim, trimIndex,
                         BrepValidationIssueCode.TrimFaceLoopBackReferenceMissing,
@@ -805,7 +805,7 @@ namespace AlbeDor.MathLib.Brep {
                             return true;
                         }
                     } else {
-                        if (!edge.TrimIndices.Contains(trimIndex) && Add(BrepValidationTargetKind.Trim,
+                        if (edge.TrimIndices?.Contains(trimIndex) == false && Add(BrepValidationTargetKind.Trim,
                             trimIndex, BrepValidationIssueCode.TrimEdgeBackReferenceMissing,
                             $"edge {trim.EdgeIndex} does not reference this trim",
                             ("Edge", trim.EdgeIndex))) {
