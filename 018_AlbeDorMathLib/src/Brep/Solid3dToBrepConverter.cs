@@ -182,16 +182,20 @@ namespace AlbeDor.MathLib.Brep
                     BrepVertex endVertex = loopVertices[(i + 1) % loopVertices.Count];
                     
                     // 创建边
-                    BrepEdge brepEdge = new BrepEdge(startVertex, endVertex, curve.Clone());
-                    // The edge holds a clone of the curve, so later edits to the edge do not reach
-                    // the source surface.
-                    brepEdge.Tolerance = tolerance;
-                    
-                    // 确定边的类型
-                    brepEdge.EdgeType = DetermineEdgeType(curve);
-                    
-                    // 添加边到Brep
-                    brep.AddEdge(brepEdge);
+                    BrepEdge brepEdge = FindExistingEdge(brep, startVertex, endVertex, curve, tolerance);
+                    if (brepEdge == null)
+                    {
+                        brepEdge = new BrepEdge(startVertex, endVertex, curve.Clone());
+                        // The edge holds a clone of the curve, so later edits to the edge do not reach
+                        // the source surface.
+                        brepEdge.Tolerance = tolerance;
+                        
+                        // 确定边的类型
+                        brepEdge.EdgeType = DetermineEdgeType(curve);
+                        
+                        // 添加边到Brep
+                        brep.AddEdge(brepEdge);
+                    }
                     
                     // 添加边到环
                     brepLoop.AddEdge(brepEdge);
@@ -202,6 +206,29 @@ namespace AlbeDor.MathLib.Brep
             brep.AddLoop(brepLoop);
             
             return brepLoop;
+        }
+        
+        /// <summary>
+        /// 在Brep中查找连接相同两个顶点的同类型边
+        /// Two curves can join the same two vertices, such as the halves of a circle, so the
+        /// middle sample of the curves must match too where both curves give one.
+        /// </summary>
+        private static BrepEdge FindExistingEdge(Brep brep, BrepVertex startVertex, BrepVertex endVertex, Curve3d curve, double tolerance)
+        {
+            BrepEdgeType edgeType = DetermineEdgeType(curve);
+            var middle = curve.GetPoints(2);
+            foreach (var edge in brep.Edges)
+            {
+                if (edge.EdgeType == edgeType &&
+                    ((edge.StartVertex == startVertex && edge.EndVertex == endVertex) ||
+                     (edge.StartVertex == endVertex && edge.EndVertex == startVertex)))
+                {
+                    var other = edge.Curve?.GetPoints(2);
+                    if (middle?.Count != 3 || other?.Count != 3 || AlbeDor.MathLib.GeoUtil.Vec3EQ(middle[1], other[1], tolerance))
+                        return edge;
+                }
+            }
+            return null;
         }
         
         /// <summary>
@@ -325,6 +352,7 @@ namespace AlbeDor.MathLib.Brep
             // 提取组内的顶点和三角形索引
             List<Vector3> groupVertices = new List<Vector3>();
             List<int> groupIndices = new List<int>();
+            Dictionary<int, int> localIndexMap = new Dictionary<int, int>();
 
             // Start and Count are offsets into the index array and are stepped by three; a
             // trailing partial triangle is dropped.
@@ -340,18 +368,17 @@ namespace AlbeDor.MathLib.Brep
                     // 检查索引是否在有效范围内
                     if (idx0 * 3 + 2 < vertices.Length && idx1 * 3 + 2 < vertices.Length && idx2 * 3 + 2 < vertices.Length)
                     {
-                        Vector3 v0 = new Vector3(vertices[idx0 * 3], vertices[idx0 * 3 + 1], vertices[idx0 * 3 + 2]);
-                        Vector3 v1 = new Vector3(vertices[idx1 * 3], vertices[idx1 * 3 + 1], vertices[idx1 * 3 + 2]);
-                        Vector3 v2 = new Vector3(vertices[idx2 * 3], vertices[idx2 * 3 + 1], vertices[idx2 * 3 + 2]);
-                        
-                        groupVertices.Add(v0);
-                        groupVertices.Add(v1);
-                        groupVertices.Add(v2);
-                        
-                        // 重新索引三角形
-                        groupIndices.Add(groupVertices.Count - 3);
-                        groupIndices.Add(groupVertices.Count - 2);
-                        groupIndices.Add(groupVertices.Count - 1);
+                        foreach (int idx in new[] { idx0, idx1, idx2 })
+                        {
+                            // 重新索引三角形
+                            if (!localIndexMap.TryGetValue(idx, out int localIndex))
+                            {
+                                localIndex = groupVertices.Count;
+                                groupVertices.Add(new Vector3(vertices[idx * 3], vertices[idx * 3 + 1], vertices[idx * 3 + 2]));
+                                localIndexMap[idx] = localIndex;
+                            }
+                            groupIndices.Add(localIndex);
+                        }
                     }
                 }
             }
@@ -364,8 +391,8 @@ namespace AlbeDor.MathLib.Brep
         /// </summary>
         private static BrepFace ConvertTriangleMeshToBrepFace(double[] vertices, int[] indices, Brep brep, double tolerance)
         {
-            // This overload lists boundary edges in dictionary order, without chaining them into a
-            // connected sequence.
+            // This overload chains the boundary edges into a connected sequence before adding them
+            // to the loop.
             if (vertices == null || indices == null)
                 return null;
                 
@@ -382,7 +409,7 @@ namespace AlbeDor.MathLib.Brep
                 outerLoop.Tolerance = tolerance;
                 outerLoop.LoopType = BrepLoopType.Outer;
                 
-                foreach (var edge in boundaryEdges)
+                foreach (var edge in OrderEdgesToFormLoop(boundaryEdges))
                 {
                     outerLoop.AddEdge(edge);
                 }
