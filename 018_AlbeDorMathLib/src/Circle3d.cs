@@ -88,9 +88,9 @@ namespace AlbeDor.MathLib
         }
         public override Curve3d Translate(Vector3 offset)
         {
-            // Mutates this circle in place; with a null Center the call is a no-op and the circle
-            // keeps treating its center as the origin.
-            this.Center?.Add(offset);
+            // Mutates this circle in place; a null Center is taken as the origin before the offset
+            // is applied.
+            this.Center = (this.Center ?? new Vector3()).Add(offset);
             return this;
         }
         /// <summary>
@@ -104,7 +104,7 @@ namespace AlbeDor.MathLib
         }
         protected override Curve3d ApplyMatrix4Core(Matrix4 matrix)
         {
-            this.Center?.ApplyMatrix4(matrix);
+            this.Center = (this.Center ?? new Vector3()).ApplyMatrix4(matrix);
             return this;
         }
         #region Implementing CurveBase3d
