@@ -120,7 +120,7 @@ namespace AlbeDor.MathLib
         private List<ClipperShape> GetShapeDouble(double tolerence)
         {
             // Recursion depth grows with the nesting depth of the result tree.
-            void Fill(Clipper2Lib.PolyPathD poly, List<ClipperShape> shapes)
+            void Fill(Clipper2Lib.PolyPathD poly, List<ClipperShape> shapes, ClipperShape owner)
             {
                 var p = poly.Polygon;
                 // A node with no polygon, such as the tree root, only recurses into its children.
@@ -128,33 +128,36 @@ namespace AlbeDor.MathLib
                 {
                     // With the closed flag set, the last point is also compared with the first.
                     p = Clipper2Lib.Clipper.StripNearDuplicates(p, tolerence, true); // 去除靠的很近的重复点
-                    p = Clipper2Lib.Clipper.TrimCollinear(p, 2, false); // 移除共线点
+                    p = Clipper2Lib.Clipper.TrimCollinear(p, PrecisionD, false); // 移除共线点
                     var shape = new ClipperShape(PathDToVec2s(p));
                     shape.IsOpen = false;
-                    // In this pre-order walk a hole is added to the most recently added outer
-                    // shape.
+                    // In this pre-order walk a hole is added to the shape of its parent outer
+                    // polygon.
                     if (!poly.IsHole)
+                    {
                         shapes.Add(shape);
+                        owner = shape;
+                    }
                     else
-                        shapes.LastOrDefault().Holes.Add(shape);
+                        owner.Holes.Add(shape);
                 }
 
                 for (int i = 0; i < poly.Count; i++)
                 {
-                    Fill(poly[i], shapes);
+                    Fill(poly[i], shapes, owner);
                 }
             }
 
             var _shapes = new List<ClipperShape>();
             var tree = PolyTree as Clipper2Lib.PolyTreeD;
-            Fill(tree, _shapes);
+            Fill(tree, _shapes, null);
             return _shapes;
         }
 
 
         private List<ClipperShape> GetShapeLong(double tolerence)
         {
-            void Fill(Clipper2Lib.PolyPath64 poly, List<ClipperShape> shapes)
+            void Fill(Clipper2Lib.PolyPath64 poly, List<ClipperShape> shapes, ClipperShape owner)
             {
                 var p = poly.Polygon;
                 if (p != null)
@@ -166,20 +169,23 @@ namespace AlbeDor.MathLib
                     var shape = new ClipperShape(Point64sToVec2s(p, Scale64));
                     shape.IsOpen = false;
                     if (!poly.IsHole)
+                    {
                         shapes.Add(shape);
+                        owner = shape;
+                    }
                     else
-                        shapes.LastOrDefault().Holes.Add(shape);
+                        owner.Holes.Add(shape);
                 }
 
                 for (int i = 0; i < poly.Count; i++)
                 {
-                    Fill(poly[i], shapes);
+                    Fill(poly[i], shapes, owner);
                 }
             }
 
             var _shapes = new List<ClipperShape>();
             var tree = PolyTree as Clipper2Lib.PolyTree64;
-            Fill(tree, _shapes);
+            Fill(tree, _shapes, null);
             return _shapes;
         }
         #region 数据转换
