@@ -35,8 +35,8 @@ namespace AlbeDor.MathLib
         public static ExPolygon PolyNodeToExPolygonsTree(this PolyNode polynode, int tolerence)
         {
             ExPolygon expolygon = new ExPolygon();
-            // Tree mode cleans open paths too, unlike EvenOdd mode.
-            expolygon.Outer = Clipper.CleanPolygon(polynode.Contour, tolerence);
+            // Only closed contours are cleaned, as in EvenOdd mode.
+            expolygon.Outer = polynode.IsOpen ? polynode.Contour : Clipper.CleanPolygon(polynode.Contour, tolerence);
             expolygon.IsOpen = polynode.IsOpen;
             List<PolyNode> children = polynode.Childs;
             int childCount = children.Count;
