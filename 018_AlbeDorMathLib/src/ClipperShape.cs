@@ -137,6 +137,7 @@ namespace AlbeDor.MathLib
             if (dot < 0) return false;
 
             double lenSq = (b.X - a.X) * (b.X - a.X) + (b.Y - a.Y) * (b.Y - a.Y);
+            if (lenSq == 0) return Math.Abs(p.X - a.X) <= eps && Math.Abs(p.Y - a.Y) <= eps;
             if (dot > lenSq) return false;
 
             return true;

@@ -14,6 +14,11 @@ namespace AlbeDor.MathLib.Tests
             return new PlanarSurface3d(new Plane(new Vector3(0, 0, 1), 0), Enumerable.Range(0, p.Length).Select(i => (Curve3d)new Line3d(p[i].Clone(), p[(i + 1) % p.Length].Clone())).ToList());
         }
 
+        private static List<Vector2> Rect(double x0, double y0, double x1, double y1)
+        {
+            return new List<Vector2> { new Vector2(x0, y0), new Vector2(x1, y0), new Vector2(x1, y1), new Vector2(x0, y1) };
+        }
+
         [Fact]
         public void Delaunay_ScatteredPoints_CoverTheHull()
         {
@@ -50,6 +55,27 @@ namespace AlbeDor.MathLib.Tests
             var breps = new[] { box, cylinder }.Select(s => Solid3dToBrepConverter.ConvertFromTopoFaceModel(new TopoFaceModel { Surfaces = s })).ToList();
 
             Assert.Equal(new[] { (12, true), (6, true) }, breps.Select(b => (b.Edges.Count, b.IsSolid)));
+        }
+
+        [Fact]
+        public void Clipping_HolesWithIslands_StayWithTheirOuterAndKeepTheirPrecision()
+        {
+            foreach (var clipper in new[] { ClipperWrapperBase.GetClipperWrapperD(FillRule.EvenOdd), ClipperWrapperBase.GetClipperWrapper64(FillRule.EvenOdd) })
+            {
+                clipper.Set(new List<List<Vector2>> { Rect(0, 0, 100.004, 50), Rect(10, 10, 40, 40), Rect(20, 20, 30, 30), Rect(60, 10, 90, 40), Rect(70, 20, 80, 30) });
+                clipper.SetClips(new List<List<Vector2>>());
+
+                clipper.Execute(BoolOpType.Union);
+
+                var shapes = clipper.GetShapes(0.0001);
+                var outer = shapes.Single(s => s.Points.Max(p => p.X) > 100);
+                Assert.Equal(100.004, outer.Points.Max(p => p.X), 6);
+                Assert.Equal(2, outer.Holes.Count);
+                Assert.Equal(2, shapes.Count(s => s.Holes.Count == 0));
+            }
+            // A repeated closing point makes a zero-length edge.
+            var square = new ClipperShape(new List<Vector2> { new Vector2(0, 0), new Vector2(10, 0), new Vector2(10, 10), new Vector2(0, 10), new Vector2(0, 0) });
+            Assert.False(square.IsPointInShape(new Vector2(50, 50)));
         }
     }
 }
