@@ -100,7 +100,7 @@ namespace AlbeDor.MathLib
 
             // 判断相交类型
             // 1. 平行于母线 → 抛物线
-            if (Math.Abs(theta - semiVerticalAngle) < tolerance)
+            if (Math.Abs((Math.PI / 2 - theta) - semiVerticalAngle) < tolerance)
             {
                 // Angles are compared within tolerance. For example, with Radius=1 and Height=1
                 // the half-angle is π/4, so a normal tilted π/4 from the axis chooses this branch.
@@ -111,7 +111,7 @@ namespace AlbeDor.MathLib
                 }
             }
             // 2. 夹角小于半锥角 → 双曲线
-            else if (theta < semiVerticalAngle - tolerance)
+            else if (Math.PI / 2 - theta < semiVerticalAngle - tolerance)
             {
                 var hyperbola = IntersectHyperbola(plane, apex, axisDirection, semiVerticalAngle, tolerance);
                 if (hyperbola != null)
