@@ -58,7 +58,7 @@ namespace AlbeDor.MathLib
             List<Vector2> merged = new List<Vector2>();
 
             // 添加外环部分（到最接近点为止）
-            for (int i = 0; i <= outerIndex; i++)
+            for (int i = 0; i < outerIndex; i++)
             {
                 merged.Add(outer[i]);
             }
@@ -67,21 +67,21 @@ namespace AlbeDor.MathLib
             merged.AddRange(connection);
 
             // 添加内环部分（逆序）
-            for (int i = holeIndex; i >= 0; i--)
+            for (int i = holeIndex - 1; i >= 0; i--)
             {
                 merged.Add(hole[i]);
             }
 
-            for(int i = hole.Count - 1; i >= holeIndex; i--)
+            for(int i = hole.Count - 1; i > holeIndex; i--)
             {
                 merged.Add(hole[i]);
             }
 
             merged.AddRange(connection.AsEnumerable().Reverse());
 
-            // Restarting at outerIndex repeats that vertex, closing the outline's side of the
-            // bridge.
-            for (int i = outerIndex; i < outer.Count; i++)
+            // The reversed connection already repeats the outline vertex, closing the outline's
+            // side of the bridge, so the outline continues after outerIndex.
+            for (int i = outerIndex + 1; i < outer.Count; i++)
             {
                 merged.Add(outer[i]);
             }
