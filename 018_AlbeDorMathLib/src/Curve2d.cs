@@ -100,7 +100,7 @@ namespace AlbeDor.MathLib
         public abstract Curve2d Scale(Vector2 basePoint, double scaleFactor);
         public virtual Curve2d Scale(Vector2 basePoint, Vector2 scaleVectors)
         {
-            return Scale(basePoint, scaleVectors);
+            return this;
         }
         public abstract Curve2d Scale(double scaleFactor, Matrix3 matrix3);
         public abstract Curve2d Scale(Vector2 basePoint, Vector2 scaleVector, Box2 box2);
@@ -958,9 +958,9 @@ namespace AlbeDor.MathLib
                                 foreach (var item in intersectPs)
                                 {
                                     //追加，出现重合，若是已知点已经存在，不添加新的点
-                                    if (item != null && !double.IsNaN(item.X) && !double.IsNaN(item.Y) && !twoTerminalLines.ElementAt(index).Item2.Contains(item))
+                                    if (item != null && !double.IsNaN(item.X) && !double.IsNaN(item.Y) && !twoTerminalLines.ElementAt(index).Item2.Contains(item) && curves[i].IsPointOn(item) && curves[j].IsPointOn(item))
                                     {
-                                        twoTerminalLines.ElementAt(index).Item2.AddRange(intersectPs);
+                                        twoTerminalLines.ElementAt(index).Item2.Add(item);
                                     }
                                 }
                             }
