@@ -201,9 +201,10 @@ namespace AlbeDor.MathLib
         // 辅助方法：将3D点投影到平面
         private static Vector3 ProjectPointToPlane(Vector3 point, Plane plane, Vector3 direction)
         {
-            // 创建一条足够长的射线（从螺线上点沿投影方向延伸）
+            // 创建一条足够长的线段（经过螺线上点，沿投影方向两侧延伸）
             Vector3 farPoint = point.Clone().AddScaledVector(direction, 1e6);
-            Line3d ray = new Line3d(point, farPoint);
+            Vector3 backPoint = point.Clone().AddScaledVector(direction, -1e6);
+            Line3d ray = new Line3d(backPoint, farPoint);
 
             // 计算射线与平面的交点
             return plane.IntersectLine(ray, null);
