@@ -120,7 +120,7 @@ namespace AlbeDor.MathLib
                 }
             }
             // 3. 垂直于轴线 → 圆
-            else if (Math.Abs(cosTheta) > 1 - tolerance * tolerance)
+            else if (Math.Abs(cosTheta) > 1 - tolerance)
             {
                 var circle = IntersectCircle(plane, apex, axisDirection, tolerance);
                 if (circle != null)

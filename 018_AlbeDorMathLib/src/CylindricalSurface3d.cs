@@ -178,7 +178,7 @@ namespace AlbeDor.MathLib
                 var parallelResult = IntersectWithParallelPlane(plane, bottomCenter, axisDirection, tolerance);
                 result.AddRange(parallelResult);
             }
-            else if (cosTheta > 1 - tolerance * tolerance)
+            else if (cosTheta > 1 - tolerance)
             {
                 // 平面垂直于轴线（法线与轴线共线）
                 // 相交结果是圆
@@ -232,15 +232,15 @@ namespace AlbeDor.MathLib
             double distance = Math.Sqrt(RadiusBottom * RadiusBottom - distanceToBottom * distanceToBottom);
 
             // 计算平面在底部圆面上与圆柱的交点
-            Vector3 planeNormalProjected = plane.Normal.Cross(axisDirection).Normalize();
+            Vector3 planeNormalProjected = plane.Normal.Clone().Cross(axisDirection).Normalize();
             if (planeNormalProjected.Length() < tolerance)
             {
                 return result;
             }
 
             // 两个交点
-            Vector3 point1 = bottomCenter.Clone().AddScaledVector(planeNormalProjected, distance);
-            Vector3 point2 = bottomCenter.Clone().AddScaledVector(planeNormalProjected, -distance);
+            Vector3 point1 = plane.ProjectPoint(bottomCenter).AddScaledVector(planeNormalProjected, distance);
+            Vector3 point2 = plane.ProjectPoint(bottomCenter).AddScaledVector(planeNormalProjected, -distance);
 
             // 创建两条平行于轴线的直线
             var line1 = new Line3d(point1, point1.Clone().AddScaledVector(axisDirection, Height));
@@ -295,8 +295,8 @@ namespace AlbeDor.MathLib
                 return curves;
 
             // 计算椭圆的主轴方向
-            Vector3 majorAxisDirection = plane.Normal.Cross(axisDirection).Normalize();
-            Vector3 minorAxisDirection = plane.Normal.Cross(majorAxisDirection).Normalize();
+            Vector3 minorAxisDirection = plane.Normal.Clone().Cross(axisDirection).Normalize();
+            Vector3 majorAxisDirection = plane.Normal.Clone().Cross(minorAxisDirection).Normalize();
 
             // 离散化椭圆，采样点数
             int segments = 100;

@@ -77,5 +77,26 @@ namespace AlbeDor.MathLib.Tests
             var square = new ClipperShape(new List<Vector2> { new Vector2(0, 0), new Vector2(10, 0), new Vector2(10, 10), new Vector2(0, 10), new Vector2(0, 0) });
             Assert.False(square.IsPointInShape(new Vector2(50, 50)));
         }
+
+        [Fact]
+        public void Sections_OfConeAndCylinder_LieOnTheCuttingPlane()
+        {
+            var cone = new ConicalSurface3d(1, 2, 0, Math.PI * 2);
+            var cylinder = new CylindricalSurface3d(1, 1, 2, 0, Math.PI * 2, new Vector3(), new Vector3(0, 0, 1));
+            // +Z turned by 1.6 radians and back keeps a rounding error: Z is 0.99999999999999989.
+            var rounded = new Vector3(0, 0, 1).ApplyMatrix4(new Matrix4().MakeRotationAxis(new Vector3(1, 0, 0), 1.6)).ApplyMatrix4(new Matrix4().MakeRotationAxis(new Vector3(1, 0, 0), -1.6));
+
+            var sections = new[]
+            {
+                cone.IntersectPlane(new Plane(new Vector3(0, 0, 1), -1.5)),
+                cone.IntersectPlane(new Plane(rounded, -1.5)),
+                cylinder.IntersectPlane(new Plane(rounded, -0.5)),
+            };
+
+            Assert.Equal(new[] { 0.25, 0.25, 1 }, sections.Select(s => Math.Round(Assert.IsType<Circle3d>(Assert.Single(s)).Radius, 9)));
+            // The plane x = 0.5 runs along the axis and cuts the wall in two lines.
+            var lines = cylinder.IntersectPlane(new Plane(new Vector3(1, 0, 0), -0.5));
+            Assert.Equal(new[] { 0.5, 0.5 }, lines.Select(l => Math.Round(((Line3d)l).Start.X, 9)));
+        }
     }
 }
