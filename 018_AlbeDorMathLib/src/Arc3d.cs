@@ -303,10 +303,10 @@ namespace AlbeDor.MathLib
 
 		private static Vector3 ProjectPointToPlane(Vector3 point, Plane plane,Vector3 direction)
 		{
-			// The point is pushed 1e6 units along the direction to make a segment for
+			// The point is pushed 1e6 units both ways along the direction to make a segment for
 			// IntersectLine; null is returned when there is no hit.
 			var cS = point.Clone().AddScaledVector(direction,1e6);
-			Line3d vecLine = new Line3d(point, cS);
+			Line3d vecLine = new Line3d(point.Clone().AddScaledVector(direction,-1e6), cS);
 			return plane.IntersectLine(vecLine);
 		}
 

@@ -96,7 +96,7 @@ namespace AlbeDor.MathLib
                 double t = i / (double)div;
                 // Points are built around the origin in the local XY plane, then rotated and
                 // finally translated to Center.
-                Vector2 p= Ellipse2d.getEllipsePoint(new Vector2(),RadiusX,RadiusY,StartAngle,EndAngle,Rotation,false, t);
+                Vector2 p= Ellipse2d.getEllipsePoint(new Vector2(),RadiusX,RadiusY,StartAngle,EndAngle,Rotation,IsClockwise, t);
                 poitns.Add(p.ToVector3());
             }
             return poitns.Select(n => {                                               
@@ -119,7 +119,7 @@ namespace AlbeDor.MathLib
             Center.ApplyMatrix4(matrix);           
             // Rotating the normal through a full matrix with translation can move it off unit
             // length, so it is renormalized.
-            Normal.ApplyMatrix4(matrix).Normalize();  // 确保方向矢量归一化
+            Normal.ApplyMatrix4(matrix).Sub(new Vector3().ApplyMatrix4(matrix)).Normalize();  // 确保方向矢量归一化
             return this;
         }
 
@@ -175,6 +175,7 @@ namespace AlbeDor.MathLib
             // 应用旋转并投影到平面
             Vector3 rotatedAxis = localAxis
                 .ApplyMatrix4(this.GetLocalMatrix())
+                .Sub(new Vector3().ApplyMatrix4(this.GetLocalMatrix()))
                 .Clone()               
                 .ProjectOnPlane(plane.Normal) 
                 .Normalize();
@@ -199,8 +200,8 @@ namespace AlbeDor.MathLib
                 centerUV.Y,
                 projectedRadiusX,
                 projectedRadiusY,
-                0.0,  // StartAngle
-                Math.PI*2, // EndAngle
+                this.StartAngle,  // StartAngle
+                this.EndAngle, // EndAngle
                 this.IsClockwise,// isClockWise
                 angle  // 绕Z轴的旋转角度
             );
@@ -250,9 +251,9 @@ namespace AlbeDor.MathLib
         /// </summary>
         private static Vector3 ProjectPointToPlane(Vector3 point, Plane plane, Vector3 direction)
         {
-            // 创建一条足够长的射线（从点沿投影方向延伸）
+            // 创建一条足够长的射线（从点沿投影方向两侧延伸）
             Vector3 farPoint = point.Clone().AddScaledVector(direction, 1e6);
-            Line3d ray = new Line3d(point, farPoint);
+            Line3d ray = new Line3d(point.Clone().AddScaledVector(direction, -1e6), farPoint);
 
             // 计算射线与平面的交点
             return plane.IntersectLine(ray, null);

@@ -742,10 +742,10 @@ namespace AlbeDor.MathLib
 
         private static Vector3 ProjectPointToPlane(Vector3 point, Plane plane, Vector3 direction)
         {
-            // The ray is made a long line segment 1e6 units along the direction, so a plane
-            // farther away than that along the ray is not reached.
+            // The ray is made a long line segment 1e6 units both ways along the direction, so a
+            // plane farther away than that is not reached.
             Vector3 pointOnLine = point.Clone().AddScaledVector(direction, 1e6);
-            var line = new Line3d(point, pointOnLine);
+            var line = new Line3d(point.Clone().AddScaledVector(direction, -1e6), pointOnLine);
 
             var result = plane.IntersectLine(line);
 

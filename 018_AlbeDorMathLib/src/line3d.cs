@@ -103,7 +103,7 @@ namespace AlbeDor.MathLib
         private static Vector3 ProjectPointToPlane(Vector3 point, Plane plane, Vector3 direction)
         {
             Vector3 end = point.Clone().AddScaledVector(direction, 1e6);
-            Line3d line = new Line3d(point, end);
+            Line3d line = new Line3d(point.Clone().AddScaledVector(direction, -1e6), end);
             // 计算射线与平面的交点
             return plane.IntersectLine(line);
         }

@@ -98,5 +98,17 @@ namespace AlbeDor.MathLib.Tests
             var lines = cylinder.IntersectPlane(new Plane(new Vector3(1, 0, 0), -0.5));
             Assert.Equal(new[] { 0.5, 0.5 }, lines.Select(l => Math.Round(((Line3d)l).Start.X, 9)));
         }
+
+        [Fact]
+        public void ProjectToPlane_CurvesBelowThePlane_StillProject()
+        {
+            // The default direction runs against the normal, away from curves below the plane.
+            var plane = new Plane(new Vector3(0, 0, 1), 0);
+            var line = new Line3d(new Vector3(0, 0, -5), new Vector3(3, 4, -5));
+            var ellipse = new Ellipse3d { Center = new Vector3(0, 0, -5), Normal = new Vector3(0, 0, 1), RadiusX = 4, RadiusY = 2 };
+
+            Assert.NotNull(line.ProjectToPlane(plane));
+            Assert.NotNull(ellipse.ProjectToPlane(new Plane(new Vector3(0, 0, 1), 0)));
+        }
     }
 }
