@@ -19,6 +19,11 @@ class EllipseAndEllipse {
     var delta = b * b - 4 * c;
     if (Math.Abs(delta) < 0.0000001) {
       res.Add(-0.5 * b);
+      return res;
+    }
+
+    if (delta < 0) {
+      return res;
     }
 
     var x = Math.Sqrt(delta);
