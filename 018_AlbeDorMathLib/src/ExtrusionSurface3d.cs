@@ -307,8 +307,8 @@ namespace AlbeDor.MathLib
         public ExtrusionSurface3d Clone()
         {
             // The object initializer runs after the parameterless constructor, which does not call
-            // UpdateProfiles. So the clone's Profiles are not rebuilt.
-            return new ExtrusionSurface3d
+            // UpdateProfiles. So the clone's Profiles are rebuilt after it is set up.
+            var clone = new ExtrusionSurface3d
             {
                 _profileCurve = _profileCurve?.Clone(),
                 _extrusionDirection = _extrusionDirection.Clone(),
@@ -317,6 +317,8 @@ namespace AlbeDor.MathLib
                 _extrusionDistance = _extrusionDistance,
                 _isCapped = _isCapped
             };
+            clone.UpdateProfiles();
+            return clone;
         }
     }
 }
