@@ -127,7 +127,7 @@ namespace AlbeDor.MathLib
         /** Use line's starting to ending as Vector，and another point to this line vector
         cross multiply.
         If is zero, the point in the line
-        If is positive, the point in the left of the line，the normal direction
+        If is negative, the point in the left of the line，the normal direction
         Otherwise, it is in the right side
         */
         public static int PointLocationWithLine(Vector2 Start, Vector2 End, Vector2 point)
@@ -135,8 +135,8 @@ namespace AlbeDor.MathLib
             Vector2 point1 = End;
             Vector2 point2 = Start;
 
-            // Cross product of (End - Start) with (point - Start), expanded; e.g. Start (0,0), End
-            // (1,0), point (0,1) gives 1, on the left.
+            // Cross product of (point - Start) with (End - Start), expanded; e.g. Start (0,0), End
+            // (1,0), point (0,1) gives -1, on the left.
             double number = (point1.Y - point2.Y) * point.X + (point2.X - point1.X) * point.Y + point1.X * point2.Y - point2.X * point1.Y;
 
             // Exact comparison with zero, so points only nearly on the line still get 1 or -1.
