@@ -116,6 +116,24 @@ namespace AlbeDor.MathLib.Tests
         }
 
         [Fact]
+        public void BoundaryLoops_RemoveAtAndClear_KeepEachLoopsType()
+        {
+            var loops = new BoundaryLoops();
+            loops.appendLoop(Square(0, 0, 10), 1);
+            loops.appendLoop(Square(2, 2, 2), 2);
+            int type = 0;
+
+            loops.removeAt(0);
+            loops.getTypeLoopAt(0, ref type);
+            Assert.Equal(2, type);
+
+            loops.clear();
+            loops.appendLoop(Square(0, 0, 10), 4);
+            loops.getTypeLoopAt(0, ref type);
+            Assert.Equal(4, type);
+        }
+
+        [Fact]
         public void Loft_SquareAlongBentPath_TurnsTheProfileWithThePath()
         {
             // A 2 x 2 square standing in the XZ plane, centred on the origin, swept up Y by 10 and

@@ -319,9 +319,10 @@ namespace AlbeDor.MathLib.Hatch
         /// </summary>
         public void clear()
         {
-            // Empties loops and ids; the type list is left as is.
+            // Empties loops, ids and loop types.
             m_LoopsArrays.clear();
             m_UsedObjectIdArrays.clear();
+            m_TypeLoops.clear();
         }
         /// <summary>
         /// 删掉位于指定环号处的环
@@ -331,13 +332,16 @@ namespace AlbeDor.MathLib.Hatch
         public int removeAt(int loopIndex)
         {
             int rst = 1;
-            // Removes from the loop and id lists only, after checking the index against both.
+            // Removes from the loop and id lists after checking the index against both, and from
+            // the type list when it holds an entry at that index.
             if (loopIndex >= 0 && loopIndex < m_LoopsArrays.length()
                 && loopIndex < m_UsedObjectIdArrays.length())
             {
                 rst = 0;
                 m_LoopsArrays.removeAt(loopIndex);
                 m_UsedObjectIdArrays.removeAt(loopIndex);
+                if (loopIndex < m_TypeLoops.length())
+                    m_TypeLoops.removeAt(loopIndex);
             }
             return rst;
         }
