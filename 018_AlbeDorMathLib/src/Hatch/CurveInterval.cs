@@ -196,7 +196,7 @@ namespace AlbeDor.MathLib.Hatch
                             otherInterval.lowerBound(), m_Tol)
                      && lowerBound() < otherInterval.lowerBound())
                 {
-                    lInterval.set(lowerBound(), otherInterval.lowerBound());
+                    lInterval.set(lowerBound(), Math.Min(upperBound(), otherInterval.lowerBound()));
                     ++result;
                 }
                     
@@ -210,11 +210,11 @@ namespace AlbeDor.MathLib.Hatch
                         if (result == 0)
                         {
                             lInterval.set(
-                                otherInterval.upperBound(), upperBound());
+                                Math.Max(lowerBound(), otherInterval.upperBound()), upperBound());
                         }
                         else {
                             rInterval.set(
-                                otherInterval.upperBound(), upperBound());
+                                Math.Max(lowerBound(), otherInterval.upperBound()), upperBound());
                         }
                         ++result;
                     }
