@@ -273,8 +273,8 @@ namespace AlbeDor.MathLib.Hatch
         {
             for (SweepLineStatusIter it = begin(); it.node != null; it = it.next())
             {
-                // Returns the first element for which the value does not sort before it.
-                if (!comparer.Compare(value, it.value()))
+                // Returns the first element that does not sort before the value.
+                if (!comparer.Compare(it.value(), value))
                     return it;
             }
             return end();
@@ -516,13 +516,14 @@ namespace AlbeDor.MathLib.Hatch
 
             if (this.complex)
             {
-                // Dictionary.Add throws ArgumentException if s1 or s2 is already in segs. This
-                // includes a repeat of the stored segment once the item is complex, and s1 equal
-                // to s2 for an intersection.
-                this.segs.Add(s1, _type);
+                // A segment that is already in segs keeps its recorded type. This covers a repeat
+                // of a stored segment, and s1 equal to s2 for an intersection.
+                if (!this.segs.ContainsKey(s1))
+                    this.segs.Add(s1, _type);
                 if (_type == HatchQueueItemType.HatchQueueItemType_Intersection)
                 {
-                    this.segs.Add(s2, _type);
+                    if (!this.segs.ContainsKey(s2))
+                        this.segs.Add(s2, _type);
                 }
             }
         }
