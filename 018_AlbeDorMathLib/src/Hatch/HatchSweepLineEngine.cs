@@ -212,7 +212,7 @@ namespace AlbeDor.MathLib.Hatch
                     flag = true;
                 }
                 else
-                    x = iter.next();
+                    iter = (x = iter).next();
             }
             if (sweepLineStatus.size() != 0)
             {
@@ -420,10 +420,11 @@ namespace AlbeDor.MathLib.Hatch
                 // The lower coordinate starts at -1E+25 so that, while the catcher runs, the
                 // comparer sees a point below every segment at this sweep position; the real lower
                 // value is restored right after Fire.
-                eventPoint = new HatchDoublePair(key.higher, -1E+25);
+                eventPoint.higher = key.higher;
+                eventPoint.lower = -1E+25;
                 pEvtCatcher.Fire(ref key, ref lineStatus, ref p, ref eventQueue);
                 eventPoint.lower = key.lower;
-                LSC_Dir = new CompDirWrapper(CompDirEnum.Left);
+                LSC_Dir.Dir = CompDirEnum.Left;
                 // The catcher may change the status or queue, so order is checked before the
                 // status is used.
                 HatchSweepLineEngine.validateLineStatus(ref lineStatus);
@@ -452,7 +453,7 @@ namespace AlbeDor.MathLib.Hatch
                     // comparer set to Right so new items are ordered after the event.
                     for (int index = 0; index < iters2Erase.size(); ++index)
                         lineStatus.erase(iters2Erase[index]);
-                    LSC_Dir = new CompDirWrapper(CompDirEnum.Right);
+                    LSC_Dir.Dir = CompDirEnum.Right;
                     if (!flag1)
                         HatchSweepLineEngine.validateLineStatus(ref lineStatus);
                     foreach (KeyValuePair<int, HatchQueueItemType> seg2 in p.segs)
@@ -513,7 +514,7 @@ namespace AlbeDor.MathLib.Hatch
                     // and the equal run directly below it.
                     if (p.s.type == HatchQueueItemType.HatchQueueItemType_Begin)
                     {
-                        LSC_Dir = new CompDirWrapper(CompDirEnum.Right);
+                        LSC_Dir.Dir = CompDirEnum.Right;
                         SweepLineStatus.SweepLineStatusIter iter = lineStatus.insert(segment);
                         SweepLineStatus.SweepLineStatusIter b1 = iter;
                         b1 = b1.next();
@@ -612,7 +613,7 @@ namespace AlbeDor.MathLib.Hatch
                             // and reinserted, which keeps the set's position.
                             i1.set(val);
                             i2.set(higherSegment);
-                            LSC_Dir = new CompDirWrapper(CompDirEnum.Right);
+                            LSC_Dir.Dir = CompDirEnum.Right;
                         }
                     }
                 }
