@@ -116,6 +116,21 @@ namespace AlbeDor.MathLib.Tests
         }
 
         [Fact]
+        public void Hatch_PickPointBetweenOuterAndHole_GivesEachLoopOnce()
+        {
+            var sources = new LinkedList<LcObjectWrapper>();
+            foreach (var square in new[] { Square(0, 0, 20), Square(5, 5, 10), Square(8, 8, 4) })
+                sources.AddLast(new LcObjectWrapper(sources.Count, square.ToArray()));
+            var loops = new BoundaryLoops();
+
+            HatchToolsApi.computeHatchBoundaryFromPoint(sources, new Box2(new Vector2(-100, -100), new Vector2(100, 100)),
+                new Point2d { XY = new Vector2(2, 2) }, ref loops, true, 0);
+
+            // The outer square, the hole and the island inside the hole.
+            Assert.Equal(3, loops.numLoops());
+        }
+
+        [Fact]
         public void BoundaryLoops_RemoveAtAndClear_KeepEachLoopsType()
         {
             var loops = new BoundaryLoops();

@@ -194,9 +194,9 @@ namespace AlbeDor.MathLib.Hatch
                     type = canBePolyLine ? (DbHatch.HatchLoopType.kPolyline | DbHatch.HatchLoopType.kDerived | DbHatch.HatchLoopType.kOutermost) : (DbHatch.HatchLoopType.kDerived | DbHatch.HatchLoopType.kOutermost);
                 }
                 boundarloops.appendLoop(curve2dList, (int)type);
-                // This check sits inside the loop over boundaries, so inner regions are appended
-                // once for each boundary of the outer region.
-                if (hpIslandDetection == 0 && pRegionRegion.numOfInnerRegions() > 0)
+                // This check sits inside the loop over boundaries and passes only on the last
+                // boundary, so inner regions are appended once, after all outer boundaries.
+                if (j == numOfLoop - 1 && hpIslandDetection == 0 && pRegionRegion.numOfInnerRegions() > 0)
                 {
                     appendInnerRegion(pRegionRegion, ref boundarloops, ref loops, normM.inverse());
                 }
