@@ -149,6 +149,19 @@ namespace AlbeDor.MathLib.Tests
         }
 
         [Fact]
+        public void Polygon_SplitOfAConcaveOutline_GivesConvexPieces()
+        {
+            var outline = new Hatch.Polygon(new List<Vector2> { new Vector2(0, 0), new Vector2(20, 0), new Vector2(20, 10), new Vector2(10, 10), new Vector2(10, 20), new Vector2(0, 20) });
+
+            var split = System.Threading.Tasks.Task.Run(() => outline.Split());
+
+            Assert.True(split.Wait(10000), "Split did not finish");
+            var areas = split.Result.Select(c => Math.Abs(ShapeUtils.area(new Hatch.Polygon(c.StartVertex).points().ToListEx()))).ToList();
+            Assert.Equal(2, areas.Count);
+            Assert.Equal(300, areas.Sum(), 6);
+        }
+
+        [Fact]
         public void Loft_SquareAlongBentPath_TurnsTheProfileWithThePath()
         {
             // A 2 x 2 square standing in the XZ plane, centred on the origin, swept up Y by 10 and

@@ -72,16 +72,14 @@ namespace AlbeDor.MathLib.Hatch
         }
         public Polygon(Vertex v)
         {
-            // The copied start vertex still points at the original neighbours, but no neighbour
-            // points back to it, so a walk around the ring never returns to it. points() and
-            // Count() only stop on reaching the start vertex, so they are not suited to this form.
-            _startVertex = new Vertex(v);
+            // The given vertex becomes the start vertex; the ring it reaches is shared, not copied.
+            _startVertex = v;
         }
 
         public Vertex StartVertex => _startVertex;
         /// <summary>
         /// The start vertex is read last: the walk begins at Next, and the start's own position is
-        /// never added.
+        /// added at the end.
         /// </summary>
         public List<Vector2> points()
         {
@@ -91,8 +89,8 @@ namespace AlbeDor.MathLib.Hatch
             {
                 v = v.Next;
                 if (v == null) throw new NullReferenceException();
-                if (v == _startVertex) break;
                 points.Add(new Vector2(v.Position.X, v.Position.Y));
+                if (v == _startVertex) break;
             }
             return points;
         }
@@ -105,8 +103,8 @@ namespace AlbeDor.MathLib.Hatch
             {
                 v = v.Next;
                 if (v == null) throw new NullReferenceException();
-                if (v == _startVertex) return count;
                 count++;
+                if (v == _startVertex) return count;
             }
         }
         public List<Vector2> GetVertexPoints()
@@ -115,13 +113,13 @@ namespace AlbeDor.MathLib.Hatch
             Vertex v = _startVertex;
             do
             {
-                v = v.Next;
                 if (v == null) throw new NullReferenceException();
                 vertexList.Add(new Vector2(v.Position.X, v.Position.Y));
+                v = v.Next;
             }
             while (v != _startVertex);
-            // The start vertex appears both as the last ring item and once more here, so the list
-            // is closed with a repeated point.
+            // The start vertex appears both as the first ring item and once more here, so the list
+            // is closed on its first point.
             vertexList.Add(new Vector2(_startVertex.Position.X, _startVertex.Position.Y));
             return vertexList;
         }
