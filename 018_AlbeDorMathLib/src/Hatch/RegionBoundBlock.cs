@@ -26,6 +26,7 @@ namespace AlbeDor.MathLib.Hatch
         {
             RegionPoint2D[] vertices = new RegionPoint2D[4];
             getVertices(ref vertices);
+            m_Extents = new RegionExtents();
             // Extending by all four corners gives the axis-aligned bounds even for a rotated
             // block.
             for (int i = 0; i < 4; i++)
@@ -69,11 +70,10 @@ namespace AlbeDor.MathLib.Hatch
 
         private RegionExtents getECSExtents()
         {
-            // Local-frame box from the origin, using one component of each edge vector; this
-            // matches the edge lengths only when the edges lie along the axes.
+            // Local-frame box from the origin, using the length of each edge vector.
             return new RegionExtents(
                 new RegionPoint2D(0.0, 0.0),
-                new RegionPoint2D(System.Math.Abs(m_Dir[0].x), System.Math.Abs(m_Dir[1].y)));
+                new RegionPoint2D(m_Dir[0].length(), m_Dir[1].length()));
         }
 
         private void destoryExtents()
@@ -234,13 +234,15 @@ namespace AlbeDor.MathLib.Hatch
             if (!m_bIsValid)
                 return;
 
-            // The cache is dropped because a transform can rotate the block, and its old
+            // The cache is rebuilt because a transform can rotate the block, and its old
             // axis-aligned bounds no longer fit.
             destoryExtents();
 
             m_BasePoint.transformBy(matrix);
             m_Dir[0].transformBy(matrix);
             m_Dir[1].transformBy(matrix);
+            calcExtents();
+            m_bExtentsValid = true;
         }
 
         public override bool isOn(RegionPoint2D point, CommonTol tol = null)
