@@ -1968,11 +1968,11 @@ namespace AlbeDor.MathLib.Hatch
                         toParam += dPeriodParam;
                 }
 
-                double dSpanParam = rangeAngle;
+                double dSpanParam = toParam - fromParam;
 
                 // The step angle is limited so the chord sag stays within approxEps relative to
                 // the radius.
-                double dMaxStepAngle = maxArcStepAngle(approxEps / m_Radius);
+                double dMaxStepAngle = maxArcStepAngle(approxEps);
 
                 // The number of points is one more than the number of segments. For a span of π
                 // with a 0.283 step: 12 segments and 13 points.
@@ -2036,7 +2036,7 @@ namespace AlbeDor.MathLib.Hatch
                 double dSpanParam = m_Interval.length() / numSegments;
                 pointArray.setPhysicalLength(numSamplePoints);
 
-                getArcPoints(m_Center, refnormal, n, m_Interval.lowerBound(), dSpanParam, numSegments, ref pointArray);
+                getArcPoints(m_Center, refnormal, n, m_Interval.lowerBound(), dSpanParam, numSegments + 1, ref pointArray);
 
                 // Samples of a closed arc end back on the first point.
                 if (isClosed() && !pointArray.First().isEqualTo(pointArray.Last()))
@@ -2373,7 +2373,7 @@ namespace AlbeDor.MathLib.Hatch
             while ((num--) > 0)
             {
                 RegionPoint2D newPoint = center + (refVec * c0) + (perpVec * s0);
-                if (i != 0 || (i == 0 && (pointArray.size() == 0 || newPoint.isEqualTo(pointArray.Last()))))
+                if (i != 0 || (i == 0 && (pointArray.size() == 0 || !newPoint.isEqualTo(pointArray.Last()))))
                 {
                     pointArray.append(newPoint);
                 }
@@ -2401,17 +2401,15 @@ namespace AlbeDor.MathLib.Hatch
             while ((num--) > 0)
             {
                 RegionPoint2D newPoint = center + refVec * c0 + perpVec * s0;
-                if (i != 0 || (i == 0 && (pointArray.size() == 0 || newPoint.isEqualTo(pointArray.Last()))))
+                if (i != 0 || (i == 0 && (pointArray.size() == 0 || !newPoint.isEqualTo(pointArray.Last()))))
                 {
                     pointArray.append(newPoint);
+                    paramArray.append(xparam);
                 }
 
                 var ccCos = c0;
                 c0 = c0 * cosAngle - s0 * sinAngle;
                 s0 = ccCos * sinAngle + s0 * cosAngle;
-                // Parameters are appended for every step, including the first, even when its point
-                // was not appended.
-                paramArray.append(xparam);
                 xparam += paramDetla;
                 i++;
             }

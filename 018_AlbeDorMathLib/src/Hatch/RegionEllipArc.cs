@@ -1302,9 +1302,8 @@ namespace AlbeDor.MathLib.Hatch {
                     toParam += 2.0 * Math.PI;
                 }
 
-                // Steps are taken from the original span num, not from the wrapped toParam, so a
-                // reversed request samples a negative span.
-                double num3 = num;
+                // Steps are taken from the wrapped span, so a reversed request samples forward.
+                double num3 = toParam - fromParam;
                 double num4 = maxArcStepAngle(approxEps);
                 // Number of steps is ceil(span/maxStep). For example, a span of pi with a pi/16
                 // step gives 16 steps and 17 points.
@@ -1357,15 +1356,14 @@ namespace AlbeDor.MathLib.Hatch {
 
             pointArray.clear();
             // The start point is appended, and then getEllipticArcPoints appends num points
-            // beginning at the same start. The sequence therefore begins with a duplicate and ends
-            // one step short of the end.
+            // beginning one step after the start, so the sequence ends on the end point.
             pointArray.append(startPoint());
             if (numSamplePoints > 1) {
                 int num = numSamplePoints - 1;
                 double paramDetla = m_Interval.length() / (double)num;
                 RegionVector2D majorAxis = m_MajorRadius * m_MajorAxis;
                 RegionVector2D minorAxis = m_MinorRadius * m_MinorAxis;
-                getEllipticArcPoints(m_Center, majorAxis, minorAxis, m_Interval.lowerBound(), paramDetla, num, ref pointArray);
+                getEllipticArcPoints(m_Center, majorAxis, minorAxis, m_Interval.lowerBound() + paramDetla, paramDetla, num, ref pointArray);
                 if (isClosed() && !pointArray.First().isEqualTo(pointArray.Last())) {
                     pointArray.append(pointArray.First());
                 }
