@@ -151,7 +151,7 @@ namespace AlbeDor.MathLib.Hatch
                 }
                 // The interval is copied last and as it was, so a trimmed source gives a trimmed
                 // copy.
-                m_Interval = source.m_Interval;
+                m_Interval = new RegionInterval(source.m_Interval.lowerBound(), source.m_Interval.upperBound(), source.m_Interval.tolerance());
             }
         }
 
@@ -179,6 +179,7 @@ namespace AlbeDor.MathLib.Hatch
         public bool simplify(double tol = 1e-06)
         {
             CommonArray<object> tempCurveList = new CommonArray<object>();
+            CommonArray<int> tempOwnerList = new CommonArray<int>();
             int n = m_CurveList.Count();
             if (n < 3) { return false; }
             bool first = isClosed();
@@ -241,13 +242,15 @@ namespace AlbeDor.MathLib.Hatch
                     }
                 }
                 tempCurveList.AddLast(sub);
+                tempOwnerList.AddLast(m_OwnerOfCurves.ElementAt(i));
             }
 
             if (n > tempCurveList.Count())
             {
-                // The owner list is not rebuilt here, so it keeps its old count while the curve
-                // list becomes shorter. Null pieces are also dropped on this path.
+                // The owner list is rebuilt alongside, so both lists keep the same count. Null
+                // pieces are also dropped on this path.
                 m_CurveList = tempCurveList;
+                m_OwnerOfCurves = tempOwnerList;
                 // The lengths must be rebuilt because pieces were removed and the neighbours were
                 // moved.
                 updateCurveLengthList();
@@ -782,6 +785,10 @@ namespace AlbeDor.MathLib.Hatch
             {
                 throw new InvalidCastException(); 
             }
+            if (!firstSegC.isLinear(ref line, tol))
+            {
+                return false;
+            }
             firstSegC.evalPoint(localSParam, 1, ref derivArray);
 
             RegionVector2D originalDerive = derivArray[0];
@@ -801,9 +808,8 @@ namespace AlbeDor.MathLib.Hatch
                 }
 
                 segC.getInterval(ref interval);
-                // The piece's local lower bound is passed to the composite evalPoint, which takes
-                // a global parameter.
-                evalPoint(interval.lowerBound(), 1, ref derivArray);
+                // The piece's local lower bound is passed to the piece's own evalPoint.
+                segC.evalPoint(interval.lowerBound(), 1, ref derivArray);
 
                 RegionVector2D checkD = derivArray[0];
                 int resInt = 0;
@@ -1092,11 +1098,10 @@ namespace AlbeDor.MathLib.Hatch
                                 CurveSegment a = disjointCurveSegment[j];
                                 if (!c2.getOrthoExtents().isDisjoint(a.m_pCurve.getOrthoExtents(), tol.equalPoint()))
                                 {
-                                    // Dictionary.Add throws on a duplicate key. A piece of this
-                                    // chain whose box touches more than one piece of the other
-                                    // chain would be added twice here.
-                                    segToOverlap.Add(a.m_Index, a.m_pCurve);
-                                    segToOverlap2.Add(i, c2);
+                                    // A piece of this chain whose box touches more than one
+                                    // piece of the other chain is stored once.
+                                    segToOverlap[a.m_Index] = a.m_pCurve;
+                                    segToOverlap2[i] = c2;
                                 }
                             }
                         }
@@ -1107,7 +1112,7 @@ namespace AlbeDor.MathLib.Hatch
                             int begin = -1, end = -1;
                             int begin2 = -1, end2 = -1;
                             double dbParam0Begin = 0.0, dbParam0End = 0.0,
-                                dbParam1Begin = 0.0;
+                                dbParam1Begin = 0.0, dbParam1End = 0.0;
                             foreach (var it in segToOverlap)
                             {
                                 int num = 0;
@@ -1126,7 +1131,8 @@ namespace AlbeDor.MathLib.Hatch
                                     // Once a run has started, only pieces of the other chain whose
                                     // position in the loop is past the last matched index are
                                     // tried, so the run keeps moving forward.
-                                    if ((begin2 == -1 || num > end))
+                                    num = it2.Key;
+                                    if ((begin2 == -1 || num > end2))
                                     {
                                         if (c1.isOverlapWith(c2, ref overlapDomain1, ref overlapDomain2, tol))
                                         {
@@ -1143,6 +1149,8 @@ namespace AlbeDor.MathLib.Hatch
                                                 dbParam1Begin = overlapDomain2.lowerBound();
                                             }
                                             end2 = it2.Key;
+                                            dbParam1End = overlapDomain2.upperBound();
+                                            break;
                                         }
                                         else
                                         {
@@ -1166,7 +1174,7 @@ namespace AlbeDor.MathLib.Hatch
                                 // The local overlap ends are mapped to global parameters using the
                                 // index of the piece each came from.
                                 overlapDomain1.set(localToGlobalParam(dbParam0Begin, begin), localToGlobalParam(dbParam0End, end));
-                                overlapDomain2.set(localToGlobalParam(dbParam1Begin, begin2), localToGlobalParam(dbParam0End, end));
+                                overlapDomain2.set(curve2.localToGlobalParam(dbParam1Begin, begin2), curve2.localToGlobalParam(dbParam1End, end2));
                                 return true;
                             }
                         }
@@ -1436,7 +1444,7 @@ namespace AlbeDor.MathLib.Hatch
                                             // the end, again leaving out the closing duplicate.
                                             // This produces the reversed loop starting at the
                                             // matching point.
-                                            for (int j = begin; j > 0; j--)
+                                            for (int j = begin; j >= 0; j--)
                                             {
                                                 temporary.AddLast(pointArray2[j]);
                                             }
@@ -1772,7 +1780,7 @@ namespace AlbeDor.MathLib.Hatch
                     {
                         interval.setLower(dbLocalStart);
                     }
-                    else if (i == segIndexEnd)
+                    if (i == segIndexEnd)
                     {
                         interval.setUpper(dbLocalEnd);
                     }
@@ -1824,11 +1832,11 @@ namespace AlbeDor.MathLib.Hatch
 
                 RegionInterval interval = new RegionInterval();
                 sub.getInterval(ref interval);
-                if (i == segIndexStart)
+                if (pInterval1 != null && i == segIndexStart)
                 {
                     interval.setLower(dbLocalStart);
                 }
-                else if (i == segIndexEnd)
+                if (pInterval1 != null && i == segIndexEnd)
                 {
                     interval.setUpper(dbLocalEnd);
                 }
@@ -2221,10 +2229,9 @@ namespace AlbeDor.MathLib.Hatch
 
                         array.Clear();
                         otherParams.Clear();
-                        // In the wrapping branch the pieces write straight into pointArray and
-                        // paramArray. The array and otherParams buffers stay empty, and their
-                        // parameters are local to each piece.
-                        localCurve.getSamplePoints(thisSParam, thisEParam, approxEps, ref pointArray, ref paramArray);
+                        // In the wrapping branch the pieces write into the array and otherParams
+                        // buffers, and their parameters are converted to global ones below.
+                        localCurve.getSamplePoints(thisSParam, thisEParam, approxEps, ref array, ref otherParams);
 
                         if (array.Count() != 0 && pointArray.Count() != 0
                             && array.First().isEqualTo(pointArray.Last()))
@@ -2264,7 +2271,7 @@ namespace AlbeDor.MathLib.Hatch
 
                         array.Clear();
                         otherParams.Clear();
-                        localCurve.getSamplePoints(thisSParam, thisEParam, approxEps, ref pointArray, ref paramArray);
+                        localCurve.getSamplePoints(thisSParam, thisEParam, approxEps, ref array, ref otherParams);
 
                         if (array.Count() != 0 && pointArray.Count() != 0
                             && array.First().isEqualTo(pointArray.Last()))
@@ -2488,10 +2495,9 @@ namespace AlbeDor.MathLib.Hatch
                         {
                             throw new InvalidCastException();
                         }
-                        // endParam() and startParam() here are the composite's global bounds, and
-                        // they are passed as local parameters of the pieces.
-                        neighboCurve.evalPoint(endParam(), 2, ref aLeftDeri); 
-                        segCurve.evalPoint(startParam(), 2, ref aRightDeri);
+                        // Each piece is evaluated at its own end that lies on the joint.
+                        neighboCurve.evalPoint(neighboCurve.endParam(), 2, ref aLeftDeri); 
+                        segCurve.evalPoint(segCurve.startParam(), 2, ref aRightDeri);
                         int k = 0;
                         if (aLeftDeri.Count() == aRightDeri.Count())
                         {
@@ -2520,8 +2526,8 @@ namespace AlbeDor.MathLib.Hatch
                         {
                             throw new InvalidCastException();
                         }
-                        neighboCurve.evalPoint(startParam(), 2, ref aLeftDeri);
-                        segCurve.evalPoint(endParam(), 2, ref aRightDeri); 
+                        neighboCurve.evalPoint(neighboCurve.startParam(), 2, ref aLeftDeri);
+                        segCurve.evalPoint(segCurve.endParam(), 2, ref aRightDeri); 
                         int k = 0;
                         if (aLeftDeri.Count() == aRightDeri.Count())
                         {
@@ -2735,7 +2741,7 @@ namespace AlbeDor.MathLib.Hatch
             //if the outside extents do not contain all parts, but the extents of some parts are within the inside extents, then wrong code will be used.
             bool bCheckBoundary = !area.contains(blockExtents, 0.0); 
 
-            RegionInterval interval= m_Interval;
+            RegionInterval interval= new RegionInterval(m_Interval.lowerBound(), m_Interval.upperBound(), m_Interval.tolerance());
             double locaStart = 0.0, locaEnd = 0.0;
             int startSegIndex = 0, endSegIndex = m_CurveList.Count();
 
