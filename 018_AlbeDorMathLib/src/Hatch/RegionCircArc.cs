@@ -161,6 +161,7 @@ namespace AlbeDor.MathLib.Hatch
             // The new interval must be longer than its own tolerance.
             RegionUtil.miniAssert(interval.upperBound() > interval.lowerBound() + interval.tolerance());
             m_Interval = new RegionInterval(interval);
+            m_pOrthoExtents = null;
 
             normalizeIntervalIfRequired();
             return true;

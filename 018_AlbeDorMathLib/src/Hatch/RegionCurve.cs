@@ -89,7 +89,7 @@ namespace AlbeDor.MathLib.Hatch
             if (this != source)
             {
                 base.SelfCopyOperator(source);
-                m_Interval = source.m_Interval;
+                m_Interval = new RegionInterval(source.m_Interval);
             }
         }
 
@@ -176,6 +176,7 @@ namespace AlbeDor.MathLib.Hatch
             if (m_Interval != interval)
             {
                 m_Interval = interval;
+                m_pOrthoExtents = null;
             }
         }
 
@@ -190,6 +191,7 @@ namespace AlbeDor.MathLib.Hatch
             if (interval.isBounded())
             {
                 m_Interval = new RegionInterval(interval);
+                m_pOrthoExtents = null;
             }
 
             return interval.isBounded();
@@ -209,6 +211,11 @@ namespace AlbeDor.MathLib.Hatch
 
         public virtual void getInterval(RegionInterval interval, ref RegionPoint2D start, ref RegionPoint2D end)
         {
+            if (interval != null)
+            {
+                interval.set(m_Interval.lowerBound(), m_Interval.upperBound());
+            }
+
             interval = new RegionInterval(m_Interval);
             if (interval.isBoundedBelow())
             {
@@ -242,7 +249,8 @@ namespace AlbeDor.MathLib.Hatch
                 m_Interval.set(m_Interval.lowerBound() + rangeOffset, m_Interval.upperBound() - rangeOffset);
                 if (m_pOrthoExtents != null)
                 {
-                    m_pOrthoExtents = orthoBoundBlock().asExtents();
+                    m_pOrthoExtents = null;
+                    m_pOrthoExtents = new RegionExtents(orthoBoundBlock(m_Interval).asExtents());
                 }
                 else
                 {
@@ -312,7 +320,12 @@ namespace AlbeDor.MathLib.Hatch
 
             double closestPointTo = 0.0;
             RegionPoint2D regionPoint2D = evalPoint(getClosestPointTo(curve, ref closestPointTo, tol));
-            pointOnOtherCurve = curve.evalPoint(closestPointTo);
+            RegionPoint2D regionPoint2D3 = curve.evalPoint(closestPointTo);
+            if (pointOnOtherCurve != null)
+            {
+                pointOnOtherCurve.x = regionPoint2D3.x;
+                pointOnOtherCurve.y = regionPoint2D3.y;
+            }
             return regionPoint2D;
         }
 
@@ -641,7 +654,9 @@ namespace AlbeDor.MathLib.Hatch
                 pointArray.AddLast(pointArray.ElementAt(0));
             }
 
-            // The incoming centroid value is the starting point for the moment sums, not replaced.
+            // The moment sums start from zero.
+            centroid.x = 0.0;
+            centroid.y = 0.0;
             int num = pointArray.Count() - 1;
             double num2 = 0.0;
             // Shoelace centroid: each edge contributes its cross term num3 to twice the signed
@@ -683,6 +698,8 @@ namespace AlbeDor.MathLib.Hatch
                 pointArray.AddLast(pointArray.ElementAt(0));
             }
 
+            centroid.x = 0.0;
+            centroid.y = 0.0;
             int num = pointArray.Count() - 1;
             double num2 = 0.0;
             for (int i = 0; i < num; i++)
@@ -725,7 +742,7 @@ namespace AlbeDor.MathLib.Hatch
             // handed to the other curve's own override.
             if (pOtherCurve.isKindOf(Type.kPolyline) || pOtherCurve.isKindOf(Type.kCompositeCurve) || pOtherCurve.isKindOf(Type.kOffsetCurve) || pOtherCurve.isKindOf(Type.kExternalCurve))
             {
-                pOtherCurve.getLocalClosestPoint(this, approxPointOnOtherCurve, approxPointOnOtherCurve, pInterval2, pInterval2, tol);
+                pOtherCurve.getLocalClosestPoint(this, approxPointOnOtherCurve, approxPointOnThisCurve, pInterval2, pInterval1, tol);
                 return;
             }
 
@@ -750,8 +767,8 @@ namespace AlbeDor.MathLib.Hatch
             CommonArray<RegionVector2D> derivArray2 = new CommonArray<RegionVector2D>();
             for (num = 0; num < num2; num++)
             {
-                pullInDomain(num7, pInterval1);
-                pOtherCurve.pullInDomain(num8, pInterval2);
+                num7 = pullInDomain(num7, pInterval1);
+                num8 = pOtherCurve.pullInDomain(num8, pInterval2);
                 point = evalPoint(num7, 1, ref derivArray);
                 regionVector2D = derivArray.ElementAt(0);
                 point2 = pOtherCurve.evalPoint(num8, 1, ref derivArray2);
@@ -812,14 +829,15 @@ namespace AlbeDor.MathLib.Hatch
             RegionVector2D regionVector2D5 = new RegionVector2D();
             for (num = 0; num < num2; num++)
             {
-                pullInDomain(num7, pInterval1);
-                pOtherCurve.pullInDomain(num8, pInterval2);
-                evalPoint(num7, 2, ref derivArray);
+                num7 = pullInDomain(num7, pInterval1);
+                num8 = pOtherCurve.pullInDomain(num8, pInterval2);
+                point = evalPoint(num7, 2, ref derivArray);
                 regionVector2D = derivArray.ElementAt(0);
                 regionVector2D4 = derivArray.ElementAt(1);
                 point2 = pOtherCurve.evalPoint(num8, 2, ref derivArray2);
                 regionVector2D2 = derivArray2.ElementAt(0);
                 regionVector2D5 = derivArray2.ElementAt(1);
+                regionVector2D3 = point - point2;
                 num5 = regionVector2D3.lengthSqrd();
                 if (num5 < num6)
                 {
@@ -904,10 +922,9 @@ namespace AlbeDor.MathLib.Hatch
             secondDerivArray.Clear();
             if (numSamplePoints >= 1)
             {
-                // Samples are spaced by arc length divided by numSamplePoints - 1, and that step
-                // is used as a parameter step. The two agree only for arc-length parametrisation.
+                // Samples are spaced by the parameter range divided by numSamplePoints - 1.
                 // With one sample, the division is by zero.
-                double num = length(m_Interval.lowerBound(), m_Interval.upperBound());
+                double num = m_Interval.upperBound() - m_Interval.lowerBound();
                 int num2 = numSamplePoints - 1;
                 double num3 = num / (double)num2;
                 CommonArray<RegionVector2D> derivArray = new CommonArray<RegionVector2D>();
@@ -1283,7 +1300,7 @@ namespace AlbeDor.MathLib.Hatch
                     }
                     else
                     {
-                        throw new InvalidCastException();
+                        flag = false;
                     }
                 }
                 else if (!flag2 && flag3)
@@ -1330,7 +1347,7 @@ namespace AlbeDor.MathLib.Hatch
                     }
                     else
                     {
-                        throw new InvalidCastException();
+                        flag = false;
                     }
                 }
                 else if (flag4 && flag5)
@@ -1620,8 +1637,8 @@ namespace AlbeDor.MathLib.Hatch
 
         /// <summary>
         /// The cache is filled lazily. Anything that changes m_Interval without clearing
-        /// m_pOrthoExtents leaves stale extents behind; shrink refreshes it, while setInterval does
-        /// not.
+        /// m_pOrthoExtents leaves stale extents behind; shrink refreshes it, and setInterval clears
+        /// it.
         /// </summary>
         public virtual RegionExtents getOrthoExtents()
         {

@@ -212,6 +212,7 @@ namespace AlbeDor.MathLib.Hatch {
             // reversed interval trips the assert.
             RegionUtil.miniAssert(interval.upperBound() > interval.lowerBound() + interval.tolerance());
             m_Interval = new RegionInterval(interval);
+            m_pOrthoExtents = null;
             // The interval may be shifted by whole turns. After this call the stored bounds can
             // differ from the ones passed in while covering the same points.
             normalizeIntervalIfRequired();
