@@ -362,10 +362,10 @@ internal class RegionExtents
     {
         if (isValid())
         {
-            // These are the live corner objects, not copies. The second extend reads maxPoint
-            // after the first may have moved it.
-            RegionPoint2D minPoint = m_MinPoint;
-            RegionPoint2D maxPoint = m_MaxPoint;
+            // Copies of the corners, so the second extend reads the original maxPoint even
+            // after the first has moved the live corner.
+            RegionPoint2D minPoint = new RegionPoint2D(m_MinPoint);
+            RegionPoint2D maxPoint = new RegionPoint2D(m_MaxPoint);
             extend(minPoint + vector);
             extend(maxPoint + vector);
             m_SwellSize = 0.0;
