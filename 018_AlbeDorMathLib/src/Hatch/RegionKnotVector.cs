@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 namespace AlbeDor.MathLib.Hatch
@@ -29,11 +30,11 @@ namespace AlbeDor.MathLib.Hatch
         public RegionKnotVector(int numOfKnots, ref double[] pKnots, double eps = 1e-09)
         {
             m_Tolerance = eps;
-            // resize fills numOfKnots zeros first, then pKnots is appended after them.
+            // resize sets numOfKnots entries, which are then filled from pKnots.
             m_Data.resize(numOfKnots, 0.0);
-            for (int i = 0; i < pKnots.Length; ++i)
+            for (int i = 0; i < numOfKnots; ++i)
             {
-                m_Data.AddLast(pKnots[i]);
+                m_Data[i] = pKnots[i];
             }
         }
         /// <summary>
@@ -268,8 +269,12 @@ namespace AlbeDor.MathLib.Hatch
                 else
                 {
                     // When the end values already match within tolerance, knotVector is copied
-                    // unshifted, starting just after index.
-                    m_Data.copy(index + 1, knotVector.m_Data, 0, knotVector.m_Data.length(), 0);
+                    // unshifted, starting just after index. Without bC0 its first knot is skipped.
+                    int pos = index + 1;
+                    for (int i = (!bC0 ? 1 : 0); i < knotVector.m_Data.length(); ++i)
+                    {
+                        m_Data[pos++] = knotVector.m_Data[i];
+                    }
                 }
             }
             else
@@ -286,13 +291,13 @@ namespace AlbeDor.MathLib.Hatch
             }
             int size = m_Data.size();
             double multFactor = m_Data[size - 1] - m_Data[0];
+            double startValue = m_Data[0];
             for (int i = 0; i < size; ++i)
             {
-                // Every knot is measured against the current m_Data[0], which the first pass
-                // itself sets to 0. Reusing it keeps the result correct only because its new value
-                // is 0. An empty vector would fail on the index, and equal first and last knots
+                // Every knot is measured against the original first knot, saved before the loop.
+                // An empty vector would fail on the index, and equal first and last knots
                 // give a zero divisor.
-                m_Data[i] = (m_Data[i] - m_Data[0]) / multFactor;
+                m_Data[i] = (m_Data[i] - startValue) / multFactor;
             }
             return this;
         }
@@ -445,7 +450,7 @@ namespace AlbeDor.MathLib.Hatch
             {
                 double knotRight = 0;
                 int captureCnt = m_Data.length() - 2;
-                for (int i = 0; i < captureCnt; ++i)
+                for (int i = 0; i <= captureCnt; ++i)
                 {
                     knotRight = m_Data[i + 1];
                     // Returns the first span whose right knot is clearly above knotValue, so a
@@ -659,9 +664,9 @@ namespace AlbeDor.MathLib.Hatch
                 return 0;
             }
             int retIndex = -1;
-            // The loop stops at size-multiplicity, so a run that ends exactly on the last knot is
-            // never examined.
-            for (int i = 0; i < m_Data.size() - multiplicity; ++i)
+            // The loop runs through size-multiplicity, so a run that ends exactly on the last knot
+            // is examined too.
+            for (int i = 0; i <= m_Data.size() - multiplicity; ++i)
             {
                 bool mFound = true;
                 double curKnotFirst = m_Data[i];
@@ -693,7 +698,7 @@ namespace AlbeDor.MathLib.Hatch
                 return m_Data.size() - 1;
             }
             int retIndex = -1;
-            for (int KVi = m_Data.size() - 1; KVi > multiplicity - 1; --KVi)
+            for (int KVi = m_Data.size() - 1; KVi >= multiplicity - 1; --KVi)
             {
                 bool mFound = true;
                 double curKnotFirst = m_Data[KVi];
@@ -852,7 +857,7 @@ namespace AlbeDor.MathLib.Hatch
             if (iCount > 0)
             {
                 // The distinct knot list is cached in distinctKnots. Every method that changes the
-                // data must clear it. The caller receives this same array, not a copy.
+                // data must clear it. The caller receives a copy of this array.
                 if (distinctKnots == null)
                 {
                     distinctKnots = new CommonArray<double>();
@@ -869,7 +874,7 @@ namespace AlbeDor.MathLib.Hatch
                         }
                     }
                 }
-                knots = distinctKnots;
+                knots = new CommonArray<double>(distinctKnots);
             }
             else
             {
@@ -1148,9 +1153,8 @@ namespace AlbeDor.MathLib.Hatch
             else if (par > m_Data.Last() - m_Tolerance)
             {
                 pKnotVector1 = new RegionKnotVector(this);
-                // The index comes from casting the last knot value to int, not from the knot
-                // count.
-                retInt = (int)m_Data.Last() - 1;
+                // The index is that of the last knot.
+                retInt = m_Data.size() - 1;
             }
             else
             {
@@ -1164,14 +1168,16 @@ namespace AlbeDor.MathLib.Hatch
                         {
                             retInt = KVi;
                             int count = 1;
+                            pKnotVector1.append(m_Data[KVi]);
                             if (CommonTol.EqualDouble(par, m_Data[KVi], m_Tolerance))
                             {
-                                // KVi is post-incremented inside the condition, so this loop also
-                                // moves the outer loop variable past the repeated knots it
-                                // consumed.
-                                while (CommonTol.EqualDouble(par, m_Data[KVi++], m_Tolerance))
+                                // KVi is advanced to the last repeated knot, so the outer loop
+                                // resumes at the first knot after them.
+                                while (CommonTol.EqualDouble(par, m_Data[KVi + 1], m_Tolerance))
                                 {
+                                    ++KVi;
                                     ++count;
+                                    pKnotVector1.append(m_Data[KVi]);
                                 }
                             }
                             else
@@ -1180,9 +1186,9 @@ namespace AlbeDor.MathLib.Hatch
                             }
                             // count becomes the number of extra copies of par that pKnotVector1
                             // still needs to reach multLast. If count ends above multLast, it goes
-                            // negative and the count != 0 loop never reaches zero.
+                            // negative and no copies are added.
                             count = multLast - count;
-                            for (; count != 0; --count)
+                            for (; count > 0; --count)
                             {
                                 pKnotVector1.append(par);
                             }
@@ -1270,11 +1276,12 @@ namespace AlbeDor.MathLib.Hatch
                 m_Tolerance = minTol;
                 return true;
             }
-            // Checks each gap between consecutive knotMaps entries. A gap above degree means more
-            // than degree knots fell into one distinct value under the current tolerance.
-            for (int i = 1; i < knotMaps.size() - 1; ++i)
+            // Counts consecutive knotMaps entries that share one distinct value. A run above degree
+            // means more than degree knots fell into one distinct value under the current tolerance.
+            int curDif = 1;
+            for (int i = 1; i < knotMaps.size(); ++i)
             {
-                int curDif = knotMaps[i + 1] - knotMaps[i];
+                curDif = (knotMaps[i] == knotMaps[i - 1]) ? curDif + 1 : 1;
                 if (curDif > degree)
                 {
                     double minTol = guessTolerance();
@@ -1415,6 +1422,11 @@ namespace AlbeDor.MathLib.Hatch
         }
         public void set(int degree, CommonArray<double> source, int innerMultiplicity, double eps = 1e-09)
         {
+            if (distinctKnots != null)
+            {
+                deleteDistinctKnots();
+                distinctKnots = null;
+            }
             m_Data.resize(0, 0.0);
             if (source.size() == 0)
             {
@@ -1498,7 +1510,7 @@ namespace AlbeDor.MathLib.Hatch
             }
             if (minTol < m_Tolerance)
             {
-                char[] precChar = new char[256];
+                char[] precChar = ((decimal)minTol).ToString(CultureInfo.InvariantCulture).ToCharArray();
                 int nLength = precChar.Length;
                 double precTol = 0;
                 for (int i = 1; i < nLength; ++i)
