@@ -168,12 +168,29 @@ namespace AlbeDor.MathLib.Hatch
                             }
                             break;
                         }
-                    // A colinear ray is treated as covering the whole segment without checking on
-                    // which side of the ray's origin the segment lies.
+                    // A colinear ray covers the part of this segment that lies on the ray's side of
+                    // its origin.
                     case RegionEntity.Type.kRay:
                         {
-                            overlapCurve = new RegionLineSeg(this.startPoint(), this.endPoint());
-                            return true;
+                            RegionPoint2D rayOrigin = new RegionPoint2D();
+                            pOtherCurve.hasStartPoint(ref rayOrigin);
+                            double originParam = this.paramOf(rayOrigin, tol);
+                            double lower = this.m_Interval.lowerBound();
+                            double upper = this.m_Interval.upperBound();
+                            if (this.m_Dir.isEqualTo(pOtherCurve.direction(), tol))
+                            {
+                                lower = Math.Max(lower, originParam);
+                            }
+                            else
+                            {
+                                upper = Math.Min(upper, originParam);
+                            }
+                            if (upper - lower > this.m_Interval.tolerance())
+                            {
+                                overlapCurve = new RegionLineSeg(this.evalPoint(lower), this.evalPoint(upper));
+                                return true;
+                            }
+                            return false;
                         }
 
                     default:
@@ -247,11 +264,12 @@ namespace AlbeDor.MathLib.Hatch
                             RegionInterval regionInterval = new RegionInterval();
                             if (overlapDomain1.intersectWith(overlapDomain2, ref regionInterval))
                             {
-                                // The line parameters are turned back into points and then into
-                                // the other curve's own parameters, so the second domain is
-                                // expressed in that curve's parameter space.
-                                regionPoint2D3 = regionLine.evalPoint(num);
-                                regionPoint2D4 = regionLine.evalPoint(num2);
+                                // The overlap's line parameters are turned back into points and
+                                // then into the other curve's own parameters, so the second domain
+                                // is expressed in that curve's parameter space.
+                                overlapDomain1.set(regionInterval.lowerBound(), regionInterval.upperBound());
+                                regionPoint2D3 = regionLine.evalPoint(regionInterval.lowerBound());
+                                regionPoint2D4 = regionLine.evalPoint(regionInterval.upperBound());
                                 num = curve.paramOf(regionPoint2D3, tol);
                                 num2 = curve.paramOf(regionPoint2D4, tol);
                                 if (num < num2)
@@ -508,6 +526,7 @@ namespace AlbeDor.MathLib.Hatch
                 this.m_Dir = vector / num2;
             }
             this.m_Point = point;
+            this.m_pOrthoExtents = null;
         }
 
         public void set(RegionPoint2D point1, RegionPoint2D point2)
@@ -519,6 +538,7 @@ namespace AlbeDor.MathLib.Hatch
             // instead of dividing by a near-zero length.
             this.m_Dir = ((num > 1e-09) ? (regionVector2D / num) : RegionVector2D.kIdentity());
             this.m_Point = point1;
+            this.m_pOrthoExtents = null;
         }
 
         public void set(RegionCurve curve, RegionPoint2D point, ref double param, ref bool bSuccess)
@@ -567,6 +587,7 @@ namespace AlbeDor.MathLib.Hatch
                     num2 = this.paramAtLength(this.m_Interval.upperBound(), disFromEnd, true, tol.equalPoint());
                 }
                 this.m_Interval.set(num, num2);
+                this.m_pOrthoExtents = null;
                 return true;
             }
             return false;
@@ -646,9 +667,8 @@ namespace AlbeDor.MathLib.Hatch
 
         public override RegionExtents getOrthoExtents()
         {
-            // The extents are computed once and cached; set, extend and transformBy shown here do
-            // not clear the cache, so a segment changed after the first call keeps its old
-            // extents.
+            // The extents are computed once and cached; set, extend, setInterval and transformBy
+            // clear the cache, so a changed segment gets fresh extents.
             if (this.m_pOrthoExtents == null)
             {
                 RegionPoint2D lp = new RegionPoint2D();
@@ -683,6 +703,7 @@ namespace AlbeDor.MathLib.Hatch
                 throw new InvalidOperationException();
             }
             this.m_Interval = new RegionInterval(interval);
+            this.m_pOrthoExtents = null;
             return interval.isBounded();
         }
     }
