@@ -90,6 +90,7 @@ namespace AlbeDor.MathLib.Hatch
                 {
                     onThisLine.append(m_Interval.lowerBound());
                     onOtherLine.append(param);
+                    return true;
                 }
 
             }
@@ -104,6 +105,7 @@ namespace AlbeDor.MathLib.Hatch
                 {
                     onThisLine.append(param);
                     onOtherLine.append(pOtherCurveImpl.m_Interval.lowerBound());
+                    return true;
                 }
 
             }
@@ -208,7 +210,7 @@ namespace AlbeDor.MathLib.Hatch
                 double th = (m_Dir.x * (pCircArcImpl.center().x - m_Point.x) + m_Dir.y * (pCircArcImpl.center().y - m_Point.y)) / (m_Dir.x * m_Dir.x + m_Dir.y * m_Dir.y);
                 RegionPoint2D point1 = m_Point + m_Dir * th;
                 double d = point1.distanceTo(pCircArcImpl.center());
-                if (d > pCircArcImpl.radius())
+                if (d > pCircArcImpl.radius() && !CommonTol.EqualDouble(d, pCircArcImpl.radius(), tol.equalReal()))
                 {
                     return false;
                 }
@@ -260,7 +262,7 @@ namespace AlbeDor.MathLib.Hatch
                 }
             }
 
-            return false;
+            return onThisCurve.length() != 0;
         }
 
         public bool intersectWith(RegionEllipArc pEllipArc, ref CommonArray<double> onThisCurve, ref CommonArray<double> onOtherCurve, CommonTol tol = null)
@@ -291,13 +293,14 @@ namespace AlbeDor.MathLib.Hatch
             RegionPoint2D v0 = pLine.pointOnLine();
             RegionVector2D dir = pLine.direction();
 
-            double A1 = a + b;
-            double B1 = 2.0 * (a * v0.y * dir.y + b * v0.x * dir.x);
-            double C = a * v0.y * v0.y + b * v0.x * v0.x - a * b;
+            double A1 = b * b * dir.x * dir.x + a * a * dir.y * dir.y;
+            double B1 = 2.0 * (a * a * v0.y * dir.y + b * b * v0.x * dir.x);
+            double C = a * a * v0.y * v0.y + b * b * v0.x * v0.x - a * a * b * b;
 
-            // Only the double-root case of the quadratic appends a result. The method returns
-            // false in every path, so callers must inspect the arrays.
-            if (CommonTol.isZero(B1 * B1 - 4 * A1 * C, tol.equalReal()))
+            // A double root of the quadratic appends at most one result and two real roots at
+            // most two. The method reports true when the arrays hold a hit.
+            double disc = B1 * B1 - 4 * A1 * C;
+            if (CommonTol.isZero(disc, tol.equalReal()))
             {
                 double th = -B1 / (2 * A1);
                 if (isInBound(ref th, tol))
@@ -313,9 +316,29 @@ namespace AlbeDor.MathLib.Hatch
                     }
                 }
             }
+            else if (disc > 0)
+            {
+                double sq = System.Math.Sqrt(disc);
+                foreach (double root in new double[] { (-B1 + sq) / (2 * A1), (-B1 - sq) / (2 * A1) })
+                {
+                    double th = root;
+                    if (isInBound(ref th, tol))
+                    {
+                        RegionPoint2D point1 = pLine.evalPoint(th);
+                        point1.transformBy(capCoordSys);
+                        double d = pEllipArc.paramOf(point1, tol);
+
+                        if (pEllipArc.isInBound(ref d, tol))
+                        {
+                            onThisCurve.append(th);
+                            onOtherCurve.append(d);
+                        }
+                    }
+                }
+            }
 
             pLine = null;
-            return false;
+            return onThisCurve.length() != 0;
         }
 
         /// <summary>
