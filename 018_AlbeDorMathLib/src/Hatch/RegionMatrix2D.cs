@@ -313,7 +313,7 @@ namespace AlbeDor.MathLib.Hatch
             {
                 scale = xScale;
                 xAxis.normalize();
-                angle = xAxis.dotProduct(RegionVector2D.kXAxis());
+                angle = Math.Atan2(xAxis.y, xAxis.x);
                 // A product of diagonal terms below zero marks the axes as flipped against each
                 // other.
                 bIsMirror = this.m_a00 * this.m_a11 < 0;//镜像很容易判断，如果是镜像，需要画反向箭头，否则画正向箭头
@@ -659,12 +659,12 @@ namespace AlbeDor.MathLib.Hatch
             double denominator = v10.y * v12.x - v12.y * v10.x; //计算公式的分母
             m_a00 = (v10.y * v2.x - v1.x * v12.y) / denominator;
             m_a01 = (v12.x * v1.x - v2.x * v10.x) / denominator;
-            // The translation column is the offset between the second points of each set.
-            m_a02 = toPoint2.x - fromPoint2.x;
+            // The translation column maps fromPoint2 onto toPoint2 after the linear part.
+            m_a02 = toPoint2.x - (m_a00 * fromPoint2.x + m_a01 * fromPoint2.y);
 
             m_a10 = (v10.y * v2.y - v1.y * v12.y) / denominator;
             m_a11 = (v12.x * v1.y - v2.y * v10.x) / denominator;
-            m_a12 = toPoint2.y - fromPoint2.y;
+            m_a12 = toPoint2.y - (m_a10 * fromPoint2.x + m_a11 * fromPoint2.y);
             return this;
         }
 
