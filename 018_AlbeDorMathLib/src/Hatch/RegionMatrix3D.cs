@@ -379,11 +379,10 @@ namespace AlbeDor.MathLib.Hatch
         {
             double currResult;
             double maxResult = 0.0;
-            // The loops run only over rows and columns 0 and 1, so only the upper-left 2x2 block
-            // is considered.
-            for (int i = 2 - 1; i != -1; --i)
+            // The loops run over all four rows and columns, so every element is considered.
+            for (int i = 4 - 1; i != -1; --i)
             {
-                for (int j = 2 - 1; j != -1; --j)
+                for (int j = 4 - 1; j != -1; --j)
                 {
                     currResult = Math.Abs(m_Elements[i * 4 + j]);
                     if (currResult > maxResult)
@@ -642,8 +641,10 @@ namespace AlbeDor.MathLib.Hatch
                 && CommonTol.EqualDouble(m_a32, 0.0, tol.equalReal()))
             {
                 // All checks except m_a03, m_a13 and m_a23 are on the linear part; the result then
-                // depends only on z translation, so a pure x/y shift returns false.
-                return !CommonTol.isZero(m_a23, tol.equalReal());
+                // depends on whether any translation component is nonzero.
+                return !(CommonTol.isZero(m_a03, tol.equalReal())
+                    && CommonTol.isZero(m_a13, tol.equalReal())
+                    && CommonTol.isZero(m_a23, tol.equalReal()));
             }
             return false;
         }
