@@ -942,9 +942,13 @@ namespace AlbeDor.MathLib.Hatch
                                 }
                                 case Type.kPolyline:
                                 {
-                                                    if (pBaseCurve as RegionPolyline == null)
+                                                    RegionPolyline basePolyline = pBaseCurve as RegionPolyline;
+                                                    if (basePolyline == null)
                                                                 throw new NullReferenceException();
-                                                    CommonArray<RegionPoint2D> ptArray = RegionUtil.icrbGetPolylineOffsetCurve(new CommonArray<RegionPoint2D>(), m_OffsetDistance);
+                                                    CommonArray<RegionPoint2D> basePoints = new CommonArray<RegionPoint2D>();
+                                                    for (int k = 0; k < basePolyline.numFitPoints(); k++)
+                                                                basePoints.append(basePolyline.fitPointAt(k));
+                                                    CommonArray<RegionPoint2D> ptArray = RegionUtil.icrbGetPolylineOffsetCurve(basePoints, m_OffsetDistance);
                                                     if (ptArray != null)
                                                     {
                                                                 pOffsetCurve = new RegionPolyline(ptArray);
@@ -1261,6 +1265,7 @@ namespace AlbeDor.MathLib.Hatch
                                     unboundInt.getIntParams(0, ref param1, ref param2);
                                 }
                                 RegionInterval tempInterval1 = interval1, tempInterval2 = interval2;
+                                double savedUpper1 = interval1.upperBound(), savedLower2 = interval2.lowerBound();
                                 double curvePeriod = 0.0;
                                 // On a periodic curve the crossing may come back as a parameter
                                 // before segment 1's current end. Adding one period moves it
@@ -1290,6 +1295,8 @@ namespace AlbeDor.MathLib.Hatch
                                 // intervals are restored and a fillet is used instead.
                                 if (pOffsetSegment1.isClosed() || pOffsetSegment2.isClosed())
                                 {
+                                    interval1.setUpper(savedUpper1);
+                                    interval2.setLower(savedLower2);
                                     pOffsetSegment1.setInterval(interval1);
                                     pOffsetSegment2.setInterval(interval2);
                                     extType = ExtType.kFillet;
