@@ -377,7 +377,7 @@ namespace AlbeDor.MathLib.Hatch
                     Node pNode = null!;
                     // A caller-supplied tolerance overrides the index's own tolerance for this one
                     // search only.
-                    CommonTol zeroTol = tol == null ? m_Tolerance : tol;
+                    CommonTol zeroTol = tol ?? m_Tolerance ?? CommonTol.GlobalTol();
 
                     for (int i = 0; i < pData.size(); i++)
                     {
@@ -621,12 +621,11 @@ namespace AlbeDor.MathLib.Hatch
                 int res = -1;
                 int i = 0;
 
-                // The search is by reference, so a freshly built probe node is never found. Each
-                // path then gets its own new node, and a node whose x lies within tolerance of an
-                // existing one is dropped by Add.
+                // The search uses the set's comparer, so a probe node matches an existing node
+                // whose x lies within tolerance, and the path joins that node.
                 foreach (RegionXNode node in this)
                 {
-                    if (ReferenceEquals(node, obj))
+                    if (Comparer.Compare(node, obj) == 0)
                     {
                         res = i; break;
                     }
@@ -878,6 +877,7 @@ namespace AlbeDor.MathLib.Hatch
             if (m_pIndex != null)
             {
                 m_pIndex.removeAll();
+                m_pIndex = null!;
             }
 
             base.Clear();
@@ -1040,6 +1040,7 @@ namespace AlbeDor.MathLib.Hatch
                 // After sorting, the list no longer has an index. The paths are re-added through
                 // base.AddLast, which bypasses indexing.
                 m_pIndex.removeAll();
+                m_pIndex = null!;
             }
 
             List<RegionPath> sortList = new();
@@ -1228,10 +1229,15 @@ namespace AlbeDor.MathLib.Hatch
                         break;
                     }
                 }
+
+                if (size() == 0 && !newTopPath.isClosed())
+                {
+                    islands.push_back(newTopPath);
+                }
             }
 
-            // append(RegionPathList) adds through base.AddLast, so the leftovers are not placed in
-            // the index.
+            // append(RegionPathList) adds through push_back, so the leftovers are placed in the
+            // index when it is on.
             append(islands);
         }
 
@@ -1255,9 +1261,9 @@ namespace AlbeDor.MathLib.Hatch
             {
                 for (var node = First; node != null; node = node.Next)
                 {
-                    // Without the index, tol must not be null, because it is dereferenced here.
+                    // Without the index, a null tol falls back to the global tolerance.
                     // This branch uses equalPoint, while the index path uses equalReal.
-                    if (bbox.isEqualTo(node.Value.extents(), tol!.equalPoint()))
+                    if (bbox.isEqualTo(node.Value.extents(), (tol ?? CommonTol.GlobalTol()).equalPoint()))
                     {
                         findPath = node.Value;
                         break;
@@ -1688,7 +1694,7 @@ namespace AlbeDor.MathLib.Hatch
         {
             foreach (RegionPath pPath in list)
             {
-                base.AddLast(pPath);
+                push_back(pPath);
             }
 
             return this;
