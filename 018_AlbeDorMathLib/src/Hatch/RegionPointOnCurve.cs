@@ -140,9 +140,8 @@ namespace AlbeDor.MathLib.Hatch
 
                 RegionCurve otherCurve = pSrcPt.m_pCurve;
 
-                // The parameter is compared within equalReal, but the curves are compared by
-                // reference. Since every instance copies its curve, two distinct instances hold
-                // different curve objects and this comparison will not return true for them.
+                // The parameter is compared within equalReal, and the curves with RegionEntity's ==,
+                // which compares their geometry, since every instance holds its own copy of its curve.
                 return CommonTol.EqualDouble(pSrcPt.m_Parameter, m_Parameter, tol.equalReal()) &&
                 (m_pCurve == otherCurve);
             }
