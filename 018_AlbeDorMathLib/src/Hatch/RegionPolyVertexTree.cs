@@ -14,9 +14,9 @@ namespace AlbeDor.MathLib.Hatch
          */
         RegionQuadTree m_pVertexTree;
 
-        CommonArray<RegionPolyVertexData> m_VertexArray;
+        CommonArray<RegionPolyVertexData> m_VertexArray = new CommonArray<RegionPolyVertexData>();
 
-        CommonArray<RegionPolySegment> m_RemoveSegments;
+        CommonArray<RegionPolySegment> m_RemoveSegments = new CommonArray<RegionPolySegment>();
 
         public RegionPolyVertexTree(RegionPolyVertexTree source)
         {
