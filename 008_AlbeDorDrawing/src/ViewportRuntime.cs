@@ -99,7 +99,7 @@ namespace AlbeDor.Drawing
         public (bool, Vector2) IsPolyLineDrawPoint { get; set; }
 
 
-        internal Vector2 PointerPressedPosition { get; }
+        internal Vector2 PointerPressedPosition { get; } = new Vector2();
 
 
         internal Vector2 PointerPressedWorldPostion { get; set; }
@@ -144,11 +144,11 @@ namespace AlbeDor.Drawing
         internal Vector2 PointerMovedDrawPosition => cameraHelper.MouseDrawPosition;
 
 
-        internal Vector2 PointerReleasedPosition { get; }
+        internal Vector2 PointerReleasedPosition { get; } = new Vector2();
 
         internal Vector2 PointerReleasedWorldPosition { get; set; }
 
-        internal Vector2 PointerWheelPosition { get; }
+        internal Vector2 PointerWheelPosition { get; } = new Vector2();
 
 
 

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using AlbeDor.Core;
 using AlbeDor.Core.Elements;
 using AlbeDor.MathLib;
 using AlbeDor.Runtime;
@@ -35,6 +36,20 @@ public sealed partial class CommandTests
         var after = editor.ActiveViewportRt.PointerMovedWorldPosition;
 
         Assert.Equal((Math.Round(before.X, 6), Math.Round(before.Y, 6)), (Math.Round(after.X, 6), Math.Round(after.Y, 6)));
+    });
+
+    [Fact]
+    public void A_click_on_a_line_selects_it() => Sta.Run(() =>
+    {
+        Open();
+        var at = editor.ActiveViewportRt.ConvertScrToWcs(new Vector2(400, 300));
+        var line = Line(at.X - 100, at.Y, at.X + 100, at.Y);
+        var mouse = (Action<string, MouseEventRuntime>)typeof(DrawingWindow).GetField("mouse", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+
+        mouse("Down", new MouseEventRuntime { X = 400, Y = 300, Button = LcMouseButtons.Left, Clicks = 1 });
+        mouse("Up", new MouseEventRuntime { X = 400, Y = 300, Button = LcMouseButtons.Left, Clicks = 1 });
+
+        Assert.Equal(new LcElement[] { line }, editor.DocRt.Action.SelectedElements);
     });
 
     [Fact]
