@@ -300,9 +300,12 @@ namespace AlbeDor.MathLib.Hatch
             // A double root of the quadratic appends at most one result and two real roots at
             // most two. The method reports true when the arrays hold a hit.
             double disc = B1 * B1 - 4 * A1 * C;
-            if (CommonTol.isZero(disc, tol.equalReal()))
+            double[] roots = CommonTol.isZero(disc, tol.equalReal()) ? new double[] { -B1 / (2 * A1) }
+                : disc > 0 ? new double[] { (-B1 + System.Math.Sqrt(disc)) / (2 * A1), (-B1 - System.Math.Sqrt(disc)) / (2 * A1) }
+                : new double[0];
+            foreach (double root in roots)
             {
-                double th = -B1 / (2 * A1);
+                double th = root;
                 if (isInBound(ref th, tol))
                 {
                     RegionPoint2D point1 = pLine.evalPoint(th);
@@ -313,26 +316,6 @@ namespace AlbeDor.MathLib.Hatch
                     {
                         onThisCurve.append(th);
                         onOtherCurve.append(d);
-                    }
-                }
-            }
-            else if (disc > 0)
-            {
-                double sq = System.Math.Sqrt(disc);
-                foreach (double root in new double[] { (-B1 + sq) / (2 * A1), (-B1 - sq) / (2 * A1) })
-                {
-                    double th = root;
-                    if (isInBound(ref th, tol))
-                    {
-                        RegionPoint2D point1 = pLine.evalPoint(th);
-                        point1.transformBy(capCoordSys);
-                        double d = pEllipArc.paramOf(point1, tol);
-
-                        if (pEllipArc.isInBound(ref d, tol))
-                        {
-                            onThisCurve.append(th);
-                            onOtherCurve.append(d);
-                        }
                     }
                 }
             }
