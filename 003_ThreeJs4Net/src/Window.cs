@@ -70,16 +70,8 @@ namespace ThreeJs4Net
 
         public static void clearInterval(int handle)
         {
-            lock (timers)
-            {
-                if (timers.ContainsKey(handle))
-                {
-                    var timer = timers[handle];
-                    timers.Remove(handle);
-                    timer.Stop();
-                    timer.Dispose();
-                }
-            }
+            // Timeouts and intervals share one table of handles, as in a browser.
+            clearTimeout(handle);
         }
 
         public static void requestAnimationFrame(object control)
