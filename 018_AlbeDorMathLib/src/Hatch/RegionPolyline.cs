@@ -94,7 +94,7 @@ namespace AlbeDor.MathLib.Hatch
             int i = 1, start = 0;
             while (i < size)
             {
-                if (m_ControlPoints[i].distanceTo(m_ControlPoints[start]) <= minSegmentSizeSqrd) { i++; continue; }
+                if ((m_ControlPoints[i] - m_ControlPoints[start]).lengthSqrd() <= minSegmentSizeSqrd) { i++; continue; }
                 tempPoints.append(m_ControlPoints[i]);
                 start = i;
                 i++;
@@ -294,7 +294,7 @@ namespace AlbeDor.MathLib.Hatch
             {
                 RegionVector2D regionVector2D = this.m_ControlPoints[i + 1] - this.m_ControlPoints[i];
                 length = regionVector2D.length();
-                double num1 = regionVector2D.dotProduct(point - this.m_ControlPoints[i]);
+                double num1 = regionVector2D.dotProduct(point - this.m_ControlPoints[i]) / length;
                 if (num1 > -tol.equalReal() && num1 < length + tol.equalReal())
                 {
                     double num2 = m_bParamByLength ? this.m_KnotVector[i] + num1 : m_KnotVector[i] + (m_KnotVector[i + 1] - m_KnotVector[i]) * num1 / length;
@@ -697,7 +697,7 @@ namespace AlbeDor.MathLib.Hatch
                         if ((double)param > (double)this.m_KnotVector[index] + (double)1e-09)
                         {
                             RegionPoint2D pt = this.evalPoint(index, param);
-                            double knot = (double)param - (double)this.m_KnotVector[index];
+                            double knot = (double)param;
                             curveElements1.append(pt);
                             knots1.append(knot);
                             curveElements2.append(pt);
@@ -719,13 +719,13 @@ namespace AlbeDor.MathLib.Hatch
             }
             pCurve1 = new RegionPolyline(knots1, curveElements1);
             pCurve1.getInterval(ref interval);
-            // Each half's interval starts at the parameter of this curve's start or end point as
-            // seen from the new half.
+            // The first half's interval starts at the parameter of this curve's start point, and
+            // the second half's ends at that of this curve's end point, as seen from the new half.
             interval.setLower(pCurve1.paramOf(this.startPoint()));
             pCurve1.setInterval(interval);
             pCurve2 = new RegionPolyline(knots2, curveElements2);
             pCurve2.getInterval(ref interval);
-            interval.setLower(pCurve2.paramOf(this.endPoint()));
+            interval.set(interval.lowerBound(), pCurve2.paramOf(this.endPoint()));
             pCurve2.setInterval(interval);
         }
         /// <summary>
@@ -865,7 +865,7 @@ namespace AlbeDor.MathLib.Hatch
             {
                 RegionPoint2D pt1 = pLin.evalPoint(actParam1);
                 double distanceTo = point.distanceTo(pt1);
-                for (int index = segment1; index < segment2 - 1; ++index)
+                for (int index = segment1 + 1; index < segment2; ++index)
                 {
                     pLine.set(this.m_ControlPoints[index], this.m_ControlPoints[index + 1]);
                     double actParam2 = pLin.getClosestPointTo(point, tol);
@@ -1311,15 +1311,15 @@ namespace AlbeDor.MathLib.Hatch
         public CommonArray<RegionPoint2D> fitPoints() { return this.m_ControlPoints; }
         public bool insertFitPointBefore(int index, RegionPoint2D point)
         {
-            if (index < 1 && index >= this.m_ControlPoints.length())
+            if (index < 1 || index >= this.m_ControlPoints.length())
                 return false;
-            m_ControlPoints.insertAt(index - 1, point);
+            m_ControlPoints.insertAt(index, point);
             this.updateKnotVector();
             return true;
         }
         public bool insertFitPointAfter(int index, RegionPoint2D point)
         {
-            if (index < 0 && index >= this.m_ControlPoints.length() - 1)
+            if (index < 0 || index >= this.m_ControlPoints.length() - 1)
                 return false;
             m_ControlPoints.insertAt(index + 1, point);
             this.updateKnotVector();
@@ -1388,9 +1388,9 @@ namespace AlbeDor.MathLib.Hatch
         }
         /// <summary>
         /// Recomputes knots as cumulative chord length. With no index, knots are rebuilt from zero;
-        /// with an index, only the knot at that index is reset from its predecessor. Either way the
-        /// curve is then marked as parameterized by length and the interval is reset to the first
-        /// and last knot.
+        /// with an index, the knots from that index on are reset from their predecessors. The
+        /// curve is then marked as parameterized by length if its knots now are, and the interval
+        /// is reset to the first and last knot.
         /// </summary>
         public void updateKnotVector(ref int? index)
         {
@@ -1410,6 +1410,8 @@ namespace AlbeDor.MathLib.Hatch
                     b = m_ControlPoints[index.Value - 1];
                     m_KnotVector[index.Value] = m_KnotVector[index.Value - 1] + b.distanceTo(m_ControlPoints[index.Value]);
                 }
+                for (int i = index.Value + 1; i < logicalLength; ++i)
+                    m_KnotVector[i] = m_KnotVector[i - 1] + m_ControlPoints[i - 1].distanceTo(m_ControlPoints[i]);
             }
             else
             {
@@ -1427,7 +1429,7 @@ namespace AlbeDor.MathLib.Hatch
                 }
             }
             updateInterval();
-            m_bParamByLength = true;
+            m_bParamByLength = !index.HasValue || this.isParameterizedByLength(true);
         }
 
         /// <summary>
@@ -1735,16 +1737,18 @@ namespace AlbeDor.MathLib.Hatch
                             int num3 = num1 + 1;
                             for (int index = 2; index < this.numFitPoints() - 1; ++index)
                             {
-                                if (num3 == pOtherPolyline.numFitPoints() && pOtherPolyline.isClosed())
+                                if (num3 == pOtherPolyline.numFitPoints())
+                                {
+                                    if (!pOtherPolyline.isClosed())
+                                        return false;
                                     num3 = 1;
-                                else
-                                    return false;
+                                }
                                 if (!this.fitPointAt(index).isEqualTo(pOtherPolyline.fitPointAt(num3), tol))
                                     return false;
                                 ++num3;
                             }
-                            num2 = num3;
-                            if (num2 > pOtherPolyline.numFitPoints() - 1) return false;
+                            num2 = num3 - 1;
+                            if (num2 >= pOtherPolyline.numFitPoints() - 1) return false;
                             RegionLineSeg regionLineSeg = new RegionLineSeg(pOtherPolyline.fitPointAt(num1 - 1), pOtherPolyline.fitPointAt(num1));
                             if (!regionLineSeg.isOn(startPoint, ref actParam, tol))
                             {
@@ -1848,7 +1852,7 @@ namespace AlbeDor.MathLib.Hatch
             {
                 int startSeg = this.startIndex();
                 int endSeg = this.endIndex();
-                for (int i = startSeg; i < endSeg; i++)
+                for (int i = startSeg; i <= endSeg; i++)
                 {
                     RegionLineSeg pSeg = this.getSegment(i);
                     if (pSeg != null)
@@ -2030,8 +2034,9 @@ namespace AlbeDor.MathLib.Hatch
                         curve1.hasStartPoint(ref pStart1);
                         curve1.hasEndPoint(ref pEnd1);
                         if (pStart1.isEqualTo(pEnd1)) { throw new InvalidOperationException(); }
-                        for (LinkedListNode<RegionCurve> node = newOffsetCurves.First; node != null; node = node.Next)
+                        for (LinkedListNode<RegionCurve> node = newOffsetCurves.First, nextNode = null; node != null; node = nextNode)
                         {
+                            nextNode = node.Next;
                             RegionCurve curve2 = node.Value;
                             if (curve2 == null) { throw new NullReferenceException(); }
                             curve2.hasStartPoint(ref pStart2);
@@ -2091,7 +2096,7 @@ namespace AlbeDor.MathLib.Hatch
                     if (isRefined)
                         offsetCurves.resize(newOffsetCurves.size(), null);
                     for (int i = 0; i < newOffsetCurves.Count(); i++) { offsetCurves[i] = newOffsetCurves[i]; }
-                    offsetCurves.clear();
+                    newOffsetCurves.clear();
                 }
             }
             return isRefined;
@@ -2111,7 +2116,7 @@ namespace AlbeDor.MathLib.Hatch
             base.invalidateCache();
         }
         /// <summary>
-        /// Fills the table with 0 followed by each segment length.
+        /// Fills the table with 0 followed by the running length at each later point.
         /// </summary>
         private void parameterizedByLength(ref RegionKnotVector knotVector)
         {
@@ -2119,8 +2124,9 @@ namespace AlbeDor.MathLib.Hatch
             {
                 knotVector.append(0.0);
                 int num = m_ControlPoints.length() - 1;
+                double total = 0.0;
                 for (int index = 0; index < num; ++index)
-                    knotVector.append((double)m_ControlPoints[index].distanceTo(m_ControlPoints[index + 1]));
+                    knotVector.append(total += (double)m_ControlPoints[index].distanceTo(m_ControlPoints[index + 1]));
             }
         }
         /// <summary>
