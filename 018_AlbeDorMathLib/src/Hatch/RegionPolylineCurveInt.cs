@@ -46,6 +46,7 @@ namespace AlbeDor.MathLib.Hatch
             if ((object)this == (object)source)
                 return;
 
+            m_bFirstCurveIsPolyline = source.m_bFirstCurveIsPolyline;
             base.SelfCopyOperator(source);
         }
 
@@ -71,6 +72,7 @@ namespace AlbeDor.MathLib.Hatch
                 || (curve1.type() == RegionEntity.Type.kCompositeCurve && curve2.type() == RegionEntity.Type.kPolyline))
                 throw new System.NullReferenceException();
 
+            m_bFirstCurveIsPolyline = (curve1.type() == RegionEntity.Type.kPolyline);
             base.set(curve1, curve2, tol);
         }
 
@@ -82,6 +84,7 @@ namespace AlbeDor.MathLib.Hatch
                 || (curve1.type() == RegionEntity.Type.kCompositeCurve && curve2.type() == RegionEntity.Type.kPolyline))
                 throw new System.NullReferenceException();
 
+            m_bFirstCurveIsPolyline = (curve1.type() == RegionEntity.Type.kPolyline);
             base.set(curve1, curve2, range1, range2, tol);
         }
 
