@@ -180,8 +180,8 @@ namespace AlbeDor.MathLib.Hatch
                         RegionPoint2D startPoint2 = polyline2.startPoint();
                         RegionPoint2D endPoint2 = polyline2.endPoint();
                         // The end-point cases are tried in order and only the first match is
-                        // recorded, so at most one crossing is added here. The second case writes
-                        // polyline2's parameter first.
+                        // recorded, so at most one crossing is added here. Every case writes
+                        // polyline1's parameter first.
                         if(endPoint1.isEqualTo(startPoint2, null)) 
                             // 一条mlsegment的终点与另外一条mlsegment的起点重合
                             this.m_Intersections.append(new RegionXPoint(polyline1.endParam(), 
@@ -189,8 +189,8 @@ namespace AlbeDor.MathLib.Hatch
                         
                         else if(endPoint2.isEqualTo(startPoint1, null)) 
                             // 一条mlsegment的终点与另外一条mlsegment的起点重合
-                            this.m_Intersections.append(new RegionXPoint(polyline2.endParam(), 
-                                                  polyline1.startParam(), 0, 0, m_Tolerance.equalReal()));
+                            this.m_Intersections.append(new RegionXPoint(polyline1.startParam(), 
+                                                  polyline2.endParam(), 0, 0, m_Tolerance.equalReal()));
                         
                         else if(startPoint1.isEqualTo(startPoint2, null)) 
                             // 两条mlsegment的起点相互重合
