@@ -333,6 +333,7 @@ namespace AlbeDor.MathLib.Hatch
                         pRay.getInterval(ref overlapDomain2);
                         overlapDomain2.setUpper(param);
                         getInterval(ref overlapDomain1);
+                        overlapDomain1.setUpper(paramOf(pRay.pointOnLine(), tol));
                         return true;
                     }
                 }
