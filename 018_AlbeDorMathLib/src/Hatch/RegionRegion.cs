@@ -338,7 +338,7 @@ namespace AlbeDor.MathLib.Hatch
         /// <summary>
         /// Boundary tests come first, so a point lying on any loop reports kOnBoundary before any
         /// containment test. A point inside a hole that has an island is classified by that island.
-        /// A point inside a hole with no island still returns kInsideBoundary.
+        /// A point inside a hole with no island returns kOutsideBoundary.
         /// </summary>
         public RegionRegion.PointRegionClass classifyPoint(RegionPoint2D pt, CommonTol tol = null)
         {
@@ -371,7 +371,7 @@ namespace AlbeDor.MathLib.Hatch
                             if (inner_region.m_pParentLoop == m_InnerLoops[j])
                                 return inner_region.classifyPoint(pt, tol);
                         }
-                        return RegionRegion.PointRegionClass.kInsideBoundary;
+                        return RegionRegion.PointRegionClass.kOutsideBoundary;
                     }
                 }
                 return RegionRegion.PointRegionClass.kInsideBoundary;
@@ -421,7 +421,7 @@ namespace AlbeDor.MathLib.Hatch
 
         public virtual bool isNull()
         {
-            return m_pOuterLoop != null;
+            return m_pOuterLoop == null;
         }
 
         public void setOuterBoundaryChanged(bool bChanged)
