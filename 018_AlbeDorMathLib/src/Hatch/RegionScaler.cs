@@ -197,9 +197,11 @@ namespace AlbeDor.MathLib.Hatch
         {
             if (matrix.isScaledOrtho())
             {
-                // This divides only the diagonal by the stored factors, so it expects extractScale
+                // This divides each column by its stored factor, so it expects extractScale
                 // to have been run on the same matrix first.
                 matrix.DivAt(0, 0, this.sx);
+                matrix.DivAt(1, 0, this.sx);
+                matrix.DivAt(0, 1, this.sy);
                 matrix.DivAt(1, 1, this.sy);
             }
             return this;
