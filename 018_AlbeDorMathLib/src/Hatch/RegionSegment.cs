@@ -336,7 +336,7 @@ internal class RegionSegment : IRegionBuilder.Segment, RegionObject
     /// <summary>
     /// Lengthens the geometry at both ends by dis and records the new domain as the extended range.
     /// m_Start and m_End stay where they are. This changes the shared geometry, and the extents are
-    /// not updated here.
+    /// grown to cover the new end points.
     /// </summary>
     public bool extendEndPoints(double dis, CommonTol? tol = null)
     {
@@ -349,6 +349,8 @@ internal class RegionSegment : IRegionBuilder.Segment, RegionObject
                 pCurve.getInterval(ref intvl_);
                 m_AltStart = intvl_.lowerBound(); //线段延长线的开始点
                 m_AltEnd = intvl_.upperBound(); //线段延长线的结束点
+                m_Extents.extend(this.altStartPoint());
+                m_Extents.extend(this.altEndPoint());
                 return true;
             }
         }
@@ -685,9 +687,10 @@ internal class RegionSegment : IRegionBuilder.Segment, RegionObject
                             if (geometry_ != null)
                             {
                                 // The first and last polyline pieces are trimmed to the segment's
-                                // end points. When start and end fall in the same piece, only the
-                                // start is trimmed.
-                                var curveTmp_ = i == nStartSegment_ ? new Line2d(point2D, geometry_.endPoint()) :
+                                // end points. When start and end fall in the same piece, it is
+                                // trimmed at both.
+                                var curveTmp_ = i == nStartSegment_ && i == num7 ? new Line2d(point2D, point2D2) :
+                                                 i == nStartSegment_ ? new Line2d(point2D, geometry_.endPoint()) :
                                                  i == num7 ? new Line2d(geometry_.startPoint(), point2D2) :
                                                  new Line2d(geometry_.startPoint(), geometry_.endPoint());
                                 curves.append(curveTmp_);
@@ -711,7 +714,7 @@ internal class RegionSegment : IRegionBuilder.Segment, RegionObject
                             if (i_ == nStartSegIndex_)
                             {
                                 geometry_!.getInterval(ref param_td_);
-                                curves.append(asOdGeCurve2d(geometry_, new RegionInterval(param_start_, param_td_.upperBound())));
+                                curves.append(asOdGeCurve2d(geometry_, new RegionInterval(param_start_, i_ == nEndSegIndex_ ? param_end_ : param_td_.upperBound())));
                             }
                             else if (i_ == nEndSegIndex_)
                             {
@@ -998,19 +1001,19 @@ internal class RegionSegment : IRegionBuilder.Segment, RegionObject
                 double curPointPara = this.m_Intersections.First();
                 if (!CommonTol.EqualDouble(m_Start, curPointPara, m_Tolerance.equalPoint()))
                 {
-                    segments.AddLast(new RegionSegment(this.m_spCurve!, nextPointPara, curPointPara, m_Tolerance));
+                    segments.AddLast(subSegment(nextPointPara, curPointPara));
                 }
                 nextPointPara = curPointPara;
                 for (int i = 1; i < m_Intersections.Count(); i++)
                 {
                     curPointPara = this.m_Intersections.ElementAt(i);
-                    segments.AddLast(new RegionSegment(this.m_spCurve!, nextPointPara, curPointPara, m_Tolerance));
+                    segments.AddLast(subSegment(nextPointPara, curPointPara));
                     nextPointPara = curPointPara;
                 }
                 curPointPara = this.m_End;
                 if (!CommonTol.EqualDouble(nextPointPara, curPointPara, m_Tolerance.equalPoint()))
                 {
-                    segments.AddLast(new RegionSegment(this.m_spCurve!, nextPointPara, curPointPara, m_Tolerance));
+                    segments.AddLast(subSegment(nextPointPara, curPointPara));
                 }
             }
             return true;
@@ -1105,7 +1108,7 @@ internal class RegionSegment : IRegionBuilder.Segment, RegionObject
         // The extension is applied with the old start offset on the new start and the old end
         // offset on the new end. The extension lengths are not swapped.
         m_AltStart = m_Start - startOffset;
-        m_AltEnd = m_End + endOffset;
+        m_AltEnd = m_End - endOffset;
     }
     /// <summary>
     /// Return a random ray with suggested extents
@@ -2006,5 +2009,19 @@ internal class RegionSegment : IRegionBuilder.Segment, RegionObject
         }
         var geCurve = pCurve.getSubCurve(param_rg_.lowerBound(), param_rg_.upperBound());
         return RegionToGeo.curve2d(geCurve);
+    }
+
+    /// <summary>
+    /// Builds a piece of the base curve read in this segment's direction.
+    /// </summary>
+    private RegionSegment subSegment(double start, double end)
+    {
+        RegionSegment segment = new RegionSegment(this.m_spCurve!, start, end, m_Tolerance);
+        if (!segment.isNull())
+        {
+            segment.m_CurveDir = m_CurveDir;
+            segment.evalExtents(false);
+        }
+        return segment;
     }
 }
