@@ -185,16 +185,14 @@ namespace AlbeDor.MathLib.Hatch
                     // The polyline counts as closed when its first and last points compare equal.
                     bool isClosed = pline[0] == pline[num];
                     offsetPline = new CommonArray<RegionPoint2D>();
-                    offsetPline.resize(num, new RegionPoint2D());
+                    offsetPline.resize(num + 1, new RegionPoint2D());
                     int num2 = num;
                     RegionVector2D dir, dir2;
                     if (isClosed)
                     {
-                        // For a closed polyline, the last point repeats the first, so the loop
-                        // stops one earlier and point 0 uses the closing segment as its incoming
-                        // direction.
-                        num2--;
-                        dir = pline[0] - pline[num];
+                        // For a closed polyline, the last point repeats the first, so point 0
+                        // uses the closing segment as its incoming direction.
+                        dir = pline[num] - pline[num - 1];
                         dir.normalize();
                         dir2 = pline[1] - pline[0];
                         dir2.normalize();
@@ -273,7 +271,7 @@ namespace AlbeDor.MathLib.Hatch
                 else
                     d = -1;
             }
-            else if (d < 0 && index1 < pointArray1.size() - 1)
+            if (d < 0 && index1 < pointArray1.size() - 1)
             {
                 RegionVector2D dir = pointArray1[index1 + 1] - pointArray1[index1];
                 d = dir.dotProduct(pointArray2[index2] - pointArray1[index1]) / dir.lengthSqrd();
@@ -312,7 +310,7 @@ namespace AlbeDor.MathLib.Hatch
                 else
                     d = -1;
             }
-            else if (d < 0 && index2 < pointArray2.size() - 1)
+            if (d < 0 && index2 < pointArray2.size() - 1)
             {
                 RegionVector2D dir2 = pointArray2[index2 + 1] - pointArray2[index2];
                 d = dir2.dotProduct(pointArray1[index1] - pointArray2[index2]) / dir2.lengthSqrd();
