@@ -511,16 +511,23 @@ namespace AlbeDor.MathLib.Hatch
                 int numOfPaths = 0;
                 do
                 {
+                    if (numOfPaths++ >= CommonTol.g_MaxNumOfPathsOnVertex + 10)
+                        throw new InvalidOperationException();
                     pPath1 = pCovertex1.path();
+                    pNextCovertex = pCovertex1.next();
                     if (pPath1 != null)
                     {
                         try
                         {
                             if (pPath1.type() != RegionObject.ClassType.kPath)
+                            {
+                                pCovertex1 = pNextCovertex;
                                 continue;
+                            }
                         }
                         catch
                         {
+                            pCovertex1 = pNextCovertex;
                             continue;
                         }
                         RegionPath partner = pPath1.partner();
@@ -576,11 +583,9 @@ namespace AlbeDor.MathLib.Hatch
                         pPath1.setStartVertex(null);
                         pPath1.setEndVertex(null);
                         pCovertex1 = pNextCovertex;
-
-                        numOfPaths++;
-                        if (numOfPaths >= CommonTol.g_MaxNumOfPathsOnVertex + 10)
-                            throw new InvalidOperationException();
                     }
+                    else
+                        pCovertex1 = pNextCovertex;
                 }
                 while (pCovertex1 != pCovertex2);
                 m_pCovertex = null;
@@ -1232,6 +1237,7 @@ namespace AlbeDor.MathLib.Hatch
                                 }
                             }
                             pPathOut = pPath1;
+                            pNextPartnerCovertex = pNextPartnerCovertex.previous();
                             int num = loopCount;
                             loopCount = num + 1;
                             if (loopCount >= CommonTol.g_MaxNumOfPathsOnVertex + 10)
@@ -1333,7 +1339,7 @@ namespace AlbeDor.MathLib.Hatch
                     if (pCovertex.path() != null)
                         m_PathExtents.unitedWith(pCovertex.path().extents());
                     pCovertex = pCovertex.next();
-                    if (++loopCount >= 20)
+                    if (++loopCount >= CommonTol.g_MaxNumOfPathsOnVertex + 10)
                         throw new InvalidOperationException();
                 }
                 while (pCovertex != m_pCovertex);
@@ -1754,6 +1760,7 @@ namespace AlbeDor.MathLib.Hatch
                         {
                             pPathCovertex.setPrevious(pCovertex);
                             pPathCovertex.setNext(m_pCovertex);
+                            break;
                         }
                         else if (pClass == RegionCovertex.PositionClass.kBehind)
                         {
@@ -1763,6 +1770,7 @@ namespace AlbeDor.MathLib.Hatch
                             pPathCovertex.setAngle(0.0, true);
                             pPathCovertex.setPrevious(m_pCovertex);
                             pPathCovertex.setNext(m_pCovertex.next());
+                            break;
                         }
                         else
                         {
