@@ -130,6 +130,7 @@ namespace AlbeDor.MathLib.Hatch
             {
                 this.ElementAt(i).switchOrder();
             }
+            m_Order = m_Order == Order.kWrtFirst ? Order.kWrtSecond : (m_Order == Order.kWrtSecond ? Order.kWrtFirst : m_Order);
         }
         private Order straightInsertSort(Order order)
         {
