@@ -260,14 +260,14 @@ namespace AlbeDor.MathLib
 
 
                     // When the arc has no stored end points, membership is tested by angle
-                    // normalised to [0, 2π). The plain StartAngle ≤ angle ≤ EndAngle test does not
-                    // handle arcs that cross angle zero.
+                    // normalised to [0, 2π). An end angle below the start angle means the arc
+                    // crosses angle zero.
                     if (arc.Startp == null || arc.Endp == null)
                     {
                         //圆弧角点
                         double angle = (Arc2d.GetAngle(arc.Center, pnt1) + 2 * Math.PI) % (2 * Math.PI);
                         //圆弧角点在圆弧上
-                        if ((angle <= arc.EndAngle && angle >= arc.StartAngle) && ray.IsPointOn(pnt1, 0.001))
+                        if ((arc.EndAngle < arc.StartAngle ? (angle >= arc.StartAngle || angle <= arc.EndAngle) : (angle <= arc.EndAngle && angle >= arc.StartAngle)) && ray.IsPointOn(pnt1, 0.001))
                         {
                             ints.Add(pnt1);
                         }
@@ -287,7 +287,7 @@ namespace AlbeDor.MathLib
                     {
                         //圆弧角点
                         double angle = (Arc2d.GetAngle(arc.Center, pnt2) + 2 * Math.PI) % (2 * Math.PI);
-                        if ((angle <= arc.EndAngle && angle >= arc.StartAngle) && ray.IsPointOn(pnt2, 0.001))
+                        if ((arc.EndAngle < arc.StartAngle ? (angle >= arc.StartAngle || angle <= arc.EndAngle) : (angle <= arc.EndAngle && angle >= arc.StartAngle)) && ray.IsPointOn(pnt2, 0.001))
                         {
                             ints.Add(pnt2);
                         }
@@ -615,7 +615,7 @@ namespace AlbeDor.MathLib
 
 
             //          			找到交点之后将交点XY值转回到正常椭圆坐标系
-            for (var jj = 0; jj < result.Count; jj++)
+            for (var jj = 0; jj < raw.Count; jj++)
             {
                 // The point is scaled from the unit frame back by the circle radius, still
                 // relative to the circle centre.
@@ -624,7 +624,7 @@ namespace AlbeDor.MathLib
 
             //找到交点之后将交点XY值转回到正常椭圆坐标系
 
-            for (var jj = 0; jj < result.Count; jj++)
+            for (var jj = 0; jj < raw.Count; jj++)
             {
                 // The point is rotated back by ea, which is zero here, and shifted by the circle
                 // centre into world coordinates.
@@ -682,7 +682,7 @@ namespace AlbeDor.MathLib
                         {
                             ints.Add(pnt2d);
                         }
-                        else if (rayVector.X == 0 && (pnt2d - ray.Origin).Normalize().X == 0 || ((pnt2d - ray.Origin).Normalize().Y == 0 && rayVector.Y == 0))
+                        else if ((rayVector.X == 0 && (pnt2d - ray.Origin).Normalize().X == 0 && (pnt2d - ray.Origin).Normalize().Y * rayVector.Y > 0) || ((pnt2d - ray.Origin).Normalize().Y == 0 && rayVector.Y == 0 && (pnt2d - ray.Origin).Normalize().X * rayVector.X > 0))
                         {
                             ints.Add(pnt2d);
                         }
@@ -700,7 +700,7 @@ namespace AlbeDor.MathLib
                         {
                             ints.Add(pnt3d);
                         }
-                        else if (rayVector.X == 0 && (pnt3d - ray.Origin).Normalize().X == 0 || ((pnt3d - ray.Origin).Normalize().Y == 0 && rayVector.Y == 0))
+                        else if ((rayVector.X == 0 && (pnt3d - ray.Origin).Normalize().X == 0 && (pnt3d - ray.Origin).Normalize().Y * rayVector.Y > 0) || ((pnt3d - ray.Origin).Normalize().Y == 0 && rayVector.Y == 0 && (pnt3d - ray.Origin).Normalize().X * rayVector.X > 0))
                         {
                             ints.Add(pnt3d);
                         }
@@ -958,14 +958,14 @@ namespace AlbeDor.MathLib
 
 
             //          			找到交点之后将交点XY值转回到正常椭圆坐标系
-            for (var jj = 0; jj < result.Count; jj++)
+            for (var jj = 0; jj < raw.Count; jj++)
             {
                 raw[jj] = new Vector2((g + h * raw[jj].X + i * raw[jj].Y) * a, (j + k * raw[jj].X + l * raw[jj].Y) * b);
             }
 
             //找到交点之后将交点XY值转回到正常椭圆坐标系
 
-            for (var jj = 0; jj < result.Count; jj++)
+            for (var jj = 0; jj < raw.Count; jj++)
             {
                 raw[jj] = new Vector2(EllipseAndEllipse.Rotate(raw[jj], ea).X + ellipseA.Center.X, EllipseAndEllipse.Rotate(raw[jj], ea).Y + ellipseA.Center.Y);
             }
@@ -1048,7 +1048,7 @@ namespace AlbeDor.MathLib
                         var l1 = GeoUtil.PointLocationWithLine(ellipse.Center, Ellipse2d.GetEllipseSP(ellipse), item);
                         var l2 = GeoUtil.PointLocationWithLine(ellipse.Center, Ellipse2d.GetEllipseEP(ellipse), item);
                         var l3 = GeoUtil.PointLocationWithLine(ellipse.Center, Ellipse2d.GetEllipseEP(ellipse), Ellipse2d.GetEllipseSP(ellipse));
-                        if ((l1 == l2 && l3 < 0) || (l2 > 0 && l1 < 0))
+                        if (Math.Abs(ellipse.StartAngle - ellipse.EndAngle) % (2 * Math.PI) == 0 || (l1 == l2 && l3 < 0) || (l2 > 0 && l1 < 0))
                         {
                             originIntersectionPoints.Add(item);
                         }
@@ -1117,13 +1117,12 @@ namespace AlbeDor.MathLib
                 foreach (var item in intersectList)
                 {
 
-                    // Here the sweep test runs on the points still in the rotated frame, while the
-                    // reference points from GetEllipseSP and GetEllipseEP are passed unchanged.
-                    // EllipseWithRay instead tests after rotating back.
-                    var l1 = GeoUtil.PointLocationWithLine(ellipse.Center, Ellipse2d.GetEllipseSP(ellipse), item);
-                    var l2 = GeoUtil.PointLocationWithLine(ellipse.Center, Ellipse2d.GetEllipseEP(ellipse), item);
+                    // The sweep test runs on each point after rotating it back, so it matches the
+                    // reference points from GetEllipseSP and GetEllipseEP, as in EllipseWithRay.
+                    var l1 = GeoUtil.PointLocationWithLine(ellipse.Center, Ellipse2d.GetEllipseSP(ellipse), matrixK.MultiplyPoint(item));
+                    var l2 = GeoUtil.PointLocationWithLine(ellipse.Center, Ellipse2d.GetEllipseEP(ellipse), matrixK.MultiplyPoint(item));
                     var l3 = GeoUtil.PointLocationWithLine(ellipse.Center, Ellipse2d.GetEllipseEP(ellipse), Ellipse2d.GetEllipseSP(ellipse));
-                    if ((l1 == l2 && l3 < 0) || (l2 > 0 && l1 < 0))
+                    if (Math.Abs(ellipse.StartAngle - ellipse.EndAngle) % (2 * Math.PI) == 0 || (l1 == l2 && l3 < 0) || (l2 > 0 && l1 < 0))
                     {
                         newIntersectList.Add(matrixK.MultiplyPoint(item));
                     }
@@ -1544,7 +1543,7 @@ namespace AlbeDor.MathLib
             Vector2 normalDirection = new Vector2(-lineDirection.Y, lineDirection.X);
 
             //线段与射线平行
-            if (rayVector.Equals(lineDirection) || rayVector.Equals(-lineDirection))
+            if (d1.Equals(lineDirection) || d1.Equals(-lineDirection))
             {
                 return null;
             }
