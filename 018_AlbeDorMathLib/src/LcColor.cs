@@ -518,9 +518,10 @@ namespace AlbeDor.MathLib
                 LcColor lcColor = new LcColor() { isByAci = true };
                 var colorIndex = Default_LCI_Names[name];
                 lcColor.ColorIndex = colorIndex;
-                // For "ByLayer" this copies the unset ColorValue of the palette's ByLayer entry,
-                // and as in FromColorIndex, the IsByBlock and IsByLayer flags are not set.
+                // For "ByLayer" this copies the unset ColorValue of the palette's ByLayer entry
+                // and sets IsByLayer, while as in FromColorIndex, the IsByBlock flag is not set.
                 lcColor.ColorValue = Default_LCI_ColorValue[colorIndex].ColorValue;                
+                lcColor.IsByLayer = colorIndex == 256;
                 return lcColor;
             }
             else
@@ -557,7 +558,7 @@ namespace AlbeDor.MathLib
         public static int GetIndexByColor(LcColor color)
         {
             // Only the flags are checked here, so a colour from FromColorIndex(0) or
-            // FromColorIndex(256) falls through to the name search below.
+            // FromColorIndex(256) falls through to the ACI check below.
             if (color.IsByBlock)
             {
                 return 0;
@@ -566,11 +567,14 @@ namespace AlbeDor.MathLib
             {
                 return 256;
             }
+            if (color.IsByAci)
+            {
+                return color.ColorIndex;
+            }
             // The match is by display text, and every RGB palette entry has index -1 and shows as
             // "R,G,B". So an RGB colour maps to the first palette position with the same
-            // components. For example, (255,0,0) gives 1, not 10. An ACI colour other than indices
-            // 0 to 7 and 256 shows as prefix plus number and matches no entry, so the result is -1
-            // unless the palette text happens to be equal. A null color throws.
+            // components. For example, (255,0,0) gives 1, not 10. An ACI colour returns its own
+            // index above, so only RGB colours reach this search. A null color throws.
             return Default_LCI_ColorValue.FindIndex(o => o.ColorNameForDisplay == color.ColorNameForDisplay);
         }
         /// <summary>
