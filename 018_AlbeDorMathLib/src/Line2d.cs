@@ -142,7 +142,7 @@ namespace AlbeDor.MathLib
             var xlen1 = Math.Sqrt((xx * xx + yy * yy));
             var xlen2 = Math.Sqrt((zx * zx + zy * zy));
             //计算夹角
-            return Math.Acos(xa / (xlen1 * xlen2)) * 180 / Math.PI;
+            return Math.Acos(Math.Max(-1.0, Math.Min(1.0, xa / (xlen1 * xlen2)))) * 180 / Math.PI;
         }
 
         /// <summary>根据直线上两个不同的点计算直线投影点</summary>
@@ -624,7 +624,7 @@ namespace AlbeDor.MathLib
             var xlen1 = Math.Sqrt((xx * xx + yy * yy));
             var xlen2 = Math.Sqrt((zx * zx + zy * zy));
             //计算夹角
-            return Math.Acos(xa / (xlen1 * xlen2));
+            return Math.Acos(Math.Max(-1.0, Math.Min(1.0, xa / (xlen1 * xlen2))));
         }
         /// <summary>//计算两个向量的夹角角度</summary>
         public static double AngleToInDegree(Vector2 line1start, Vector2 line1End, Vector2 line2start, Vector2 line2End)
@@ -648,7 +648,7 @@ namespace AlbeDor.MathLib
             var xlen1 = Math.Sqrt((xx * xx + yy * yy));
             var xlen2 = Math.Sqrt((zx * zx + zy * zy));
             //计算夹角
-            double angle = Math.Acos(xa / (xlen1 * xlen2)) * 180 / Math.PI;
+            double angle = Math.Acos(Math.Max(-1.0, Math.Min(1.0, xa / (xlen1 * xlen2)))) * 180 / Math.PI;
             //用行列式计算两个向量之间的方向是顺时针还是逆时针，就可以方便的计算出有向夹角。有向夹角不同于180外角，比如45度和-45度就表示了不同的方向。
             if ((xx * zy - yy * zx) < 0)
             {
@@ -705,30 +705,30 @@ namespace AlbeDor.MathLib
         /// <returns></returns>
         public static bool AreCollinear(Vector2 p1, Vector2 p2, Vector2 q1, Vector2 q2, double tolerance = 1E-8)
         {
-            double v1x = q1.X - p1.X, v1y = q1.Y - p1.Y;
-            // The first test is the cross product of q1-p1 and q2-p2; the two connecting vectors
-            // must be parallel before the points are tested against a line.
+            double v1x = p2.X - p1.X, v1y = p2.Y - p1.Y;
+            // The first test is the cross product of p2-p1 and q2-p2; the two vectors must be
+            // parallel before the points are tested against a line.
             double b = q2.X - p2.X, c = q2.Y - p2.Y;
             if (Abs(v1x * c - v1y * b) > tolerance)
                 return false;
             double px = p1.X, py = p1.Y;
-            // This line runs through p1 along q1-p1, so when q1 equals p1 every point passes and
+            // This line runs through p1 along p2-p1, so when p2 equals p1 every point passes and
             // the result rests on the length check below.
             Func<double, double, bool> IsPointOnInfiniteLine = (x, y) => Abs((x - px) * v1y - (y - py) * v1x) <= tolerance;
             if (!(IsPointOnInfiniteLine(q1.X, q1.Y) && IsPointOnInfiniteLine(p2.X, p2.Y)
                 && IsPointOnInfiniteLine(q2.X, q2.Y)))
                 return false;
             double len = System.Math.Sqrt(v1x * v1x + v1y * v1y);
-            // Coincident p1 and q1 give no usable direction, and the segments are then counted as
+            // Coincident p1 and p2 give no usable direction, and the segments are then counted as
             // collinear.
             if (len < tolerance)
                 return true;
             double ux = v1x / len, uy = v1y / len;
             Func<Vector2, double> proj = (pt) => (pt.X - px) * ux + (pt.Y - py) * uy;
-            // The first interval is always [min(0,t(q1)), max(0,t(q1))], which is the projection
-            // of p1..q1, not of p1..p2.
-            double p1t = System.Math.Min(0, proj(q1)), p1t2 = System.Math.Max(0, proj(q1));
-            double p2t = System.Math.Min(proj(p2), proj(q2)), p2t2 = System.Math.Max(proj(p2), proj(q2));
+            // The first interval is always [min(0,t(p2)), max(0,t(p2))], which is the projection
+            // of p1..p2.
+            double p1t = System.Math.Min(0, proj(p2)), p1t2 = System.Math.Max(0, proj(p2));
+            double p2t = System.Math.Min(proj(q1), proj(q2)), p2t2 = System.Math.Max(proj(q1), proj(q2));
             // The intervals may touch or overlap by up to the tolerance; for example [0,4] and
             // [4.00001,6] with tolerance 1e-4 still count.
             return p1t2 >= p2t - tolerance && p2t2 >= p1t - tolerance;
