@@ -65,12 +65,12 @@ namespace AlbeDor.MathLib
 
                 if (destinationType == typeof(InstanceDescriptor))
                 {
-                    // Looks up the public single-string constructor so designer code can rebuild
-                    // the object from its escaped text form.
-                    ConstructorInfo? info = typeof(NameValueString).GetConstructor(new Type[] { typeof(string) });
+                    // Looks up the public constructor taking text and delimiters so designer code can
+                    // rebuild the object from its escaped text form.
+                    ConstructorInfo? info = typeof(NameValueString).GetConstructor(new Type[] { typeof(string), typeof(string), typeof(string), typeof(bool) });
                     if (info != null)
                     {
-                        return new InstanceDescriptor(info, new object[] { av.ToString() });
+                        return new InstanceDescriptor(info, new object[] { av.ToString(), av.SplitChar, av.LinkChar, true });
                     }
                 }
             }
@@ -144,7 +144,7 @@ namespace AlbeDor.MathLib
 
         /// <summary>
         /// Clears and reparses. Each character of SplitChar and LinkChar splits separately. Text
-        /// after a second link character is dropped, so "a:1:2" gives a = "1". A pair with no link
+        /// after a second link character stays in the value, so "a:1:2" gives a = "1:2". A pair with no link
         /// character gets an empty value.
         /// </summary>
         public void Reset(string nameValueString, bool unescape)
@@ -163,7 +163,7 @@ namespace AlbeDor.MathLib
             {
                 if (strArray[i].Trim() != "")
                 {
-                    string[] strArray2 = strArray[i].Trim().Split(this.linkChar.ToCharArray());
+                    string[] strArray2 = strArray[i].Trim().Split(this.linkChar.ToCharArray(), 2);
                     string str = unescape ? StringUtility.Unescape(strArray2[0]) : strArray2[0];
                     if (strArray2.Length > 1)
                     {
