@@ -681,7 +681,7 @@ namespace AlbeDor.MathLib
             int count = cvCount - order + 2;
             int span;
 
-            if (hint >= 0 && hint < count && t >= knots[startIndex + hint] && t <= knots[startIndex + hint + 1])
+            if (hint >= 0 && hint < count && t >= knots[startIndex + hint] && t < knots[startIndex + hint + 1])
             {
                 span = hint;
             }
@@ -1257,7 +1257,7 @@ namespace AlbeDor.MathLib
                         int delta_i = Order - k;
                         for (int i = k - 1; i >= 0; i--, delta++)
                         {
-                            double d0 = loc[degree + i] - loc[i];
+                            double d0 = loc[degree + i] - loc[i + delta_i - 1];
                             // A zero-length knot interval gives alpha0 = 0, which keeps the right
                             // point unchanged instead of dividing by zero.
                             double alpha0 = d0 != 0.0 ? denom[delta] / d0 : 0.0;

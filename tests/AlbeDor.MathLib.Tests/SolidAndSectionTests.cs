@@ -110,5 +110,21 @@ namespace AlbeDor.MathLib.Tests
             Assert.NotNull(line.ProjectToPlane(plane));
             Assert.NotNull(ellipse.ProjectToPlane(new Plane(new Vector3(0, 0, 1), 0)));
         }
+
+        private static readonly Vector3[] Cvs = { new Vector3(0, 0, 0), new Vector3(1, 2, 0), new Vector3(3, 3, 0), new Vector3(5, 1, 0), new Vector3(6, 0, 0) };
+
+        [Fact]
+        public void NurbsCurve3d_SplitAtAKnotOrInsideASpan_PiecesMeetOnTheCurve()
+        {
+            var curve = NurbsCurve3d.Create(3, false, 3, 5);
+            for (int i = 0; i < 5; i++) curve.Points[i] = new NurbsControlPoint(Cvs[i]);
+
+            foreach (var t in new[] { 1.0, 1.5 })
+            {
+                Assert.True(curve.Split(t, out var left, out var right));
+                Assert.True(left.GetEndPoint().DistanceTo(curve.PointAt(t)) < 1e-9);
+                Assert.True(right.GetStartPoint().DistanceTo(curve.PointAt(t)) < 1e-9);
+            }
+        }
     }
 }
