@@ -1589,7 +1589,7 @@ namespace AlbeDor.MathLib
             int span;
             // The span index from the first search is used as a hint. It is kept if t still falls
             // inside that span, which saves a second binary search after a tweak.
-            if (hint >= 0 && hint < length && t >= knots[start + hint] && t <= knots[start + hint + 1])
+            if (hint >= 0 && hint < length && t >= knots[start + hint] && t < knots[start + hint + 1])
             {
                 span = hint;
             }
@@ -1756,7 +1756,7 @@ namespace AlbeDor.MathLib
                         {
                             // Zero-length knot intervals give a blend factor of 0 instead of
                             // dividing by zero.
-                            double denom = k[degree + dim] - k[dim];
+                            double denom = k[degree + dim] - k[dim + cOffset - 1];
                             double a0 = denom != 0.0 ? alpha[m] / denom : 0.0;
                             double a1 = 1.0 - a0;
                             int index = dim + cOffset;
@@ -1957,6 +1957,7 @@ namespace AlbeDor.MathLib
             {
                 leftCurve.Knots[i] = t;
             }
+            EvaluatePackedNurbsDeBoorSegment(leftCurve, 0, 1, leftCurve.Knots[leftCurve.Order - 2]);
             ClampCurveEndKnots(leftCurve.Knots, leftCurve.Order, leftCurve.CvCount);
 
             if (!EvaluatePackedNurbsDeBoorSegment(rightCurve, 0, 1, trimT))
@@ -1972,6 +1973,7 @@ namespace AlbeDor.MathLib
             {
                 rightCurve.Knots[i] = t;
             }
+            EvaluatePackedNurbsDeBoorSegment(rightCurve, rightCurve.CvCount - rightCurve.Order, -1, rightCurve.Knots[rightCurve.CvCount - 1]);
             ClampCurveEndKnots(rightCurve.Knots, rightCurve.Order, rightCurve.CvCount);
 
             return true;

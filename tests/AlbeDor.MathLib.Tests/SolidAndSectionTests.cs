@@ -126,5 +126,17 @@ namespace AlbeDor.MathLib.Tests
                 Assert.True(right.GetStartPoint().DistanceTo(curve.PointAt(t)) < 1e-9);
             }
         }
+
+        [Fact]
+        public void NurbsSurface3d_SplitOfUnclampedKnots_KeepsTheShape()
+        {
+            var surface = NurbsSurface3d.Create(3, false, 3, 2, 5, 2);
+            for (int i = 0; i < 5; i++) for (int j = 0; j < 2; j++) surface.Points[i, j] = new NurbsControlPoint(Cvs[i] + new Vector3(0, 0, j));
+            for (int i = 0; i < 6; i++) surface.KnotsU[i] = i;
+
+            Assert.True(surface.Split(0, 2.5, out var left, out var right));
+            foreach (var u in new[] { 1.2, 2.0, 3.0, 3.8 })
+                Assert.True((u < 2.5 ? left : right).PointAt(u, 0.5).DistanceTo(surface.PointAt(u, 0.5)) < 1e-9);
+        }
     }
 }
