@@ -824,11 +824,17 @@ namespace AlbeDor.MathLib.Offset
             foreach (var c1 in newCurve2ds)
             {
                 bool foundCurve = false;
+                var pieces = new List<Line2d>();
+                if (c1 is Line2d c1Line)
+                {
+                    pieces.Add(c1Line);
+                }
                 foreach (var c2 in oldCurve2ds)
                 {
-                    if (c1 is Line2d firstLine && c2 is Line2d secondLine)
+                    if (c1 is Line2d && c2 is Line2d secondLine)
                     {
-                        if (Intersect2d.IsLineWithLine(firstLine, secondLine))
+                        var firstLine = pieces.FirstOrDefault(piece => Intersect2d.IsLineWithLine(piece, secondLine));
+                        if (firstLine != null)
                         {
                             Vector2 vec = Intersect2d.LineWithLine(firstLine, secondLine, 1e-8);
 
@@ -841,11 +847,12 @@ namespace AlbeDor.MathLib.Offset
 
                             residualCurve2d.Add(firstLine1);
                             residualCurve2d.Add(secondLine1);
-                            // firstLine was never added to residualCurve2d, so this Remove finds
-                            // nothing. Splitting it twice against two originals adds both sets of
-                            // pieces.
+                            // A piece from an earlier crossing is replaced by its own two pieces,
+                            // so each part of the line appears once.
                             residualCurve2d.Remove(firstLine);
-                            firstLine = firstLine1;
+                            pieces.Remove(firstLine);
+                            pieces.Add(firstLine1);
+                            pieces.Add(secondLine1);
                             foundCurve = true;
                         }
                     }
@@ -940,17 +947,16 @@ namespace AlbeDor.MathLib.Offset
                 }
                 
             }
-            // All single-curve groups are merged into one polyline even when they do not touch. It
-            // is marked closed whenever there are more than two of them.
+            // Each single-curve group becomes its own open polyline.
             if (noGroupNewPolyline.Count > 0)
             {
-                var noGroupPolyline = new Polyline2d();
                 foreach (var g in noGroupNewPolyline)
                 {
+                    var noGroupPolyline = new Polyline2d();
                     noGroupPolyline.Curve2ds.Add(g);
+                    noGroupPolyline.IsClosed = false;
+                    arrPolyline2Curve.Add(noGroupPolyline);
                 }
-                noGroupPolyline.IsClosed = noGroupNewPolyline.Count > 2;
-                arrPolyline2Curve.Add(noGroupPolyline);
             }
            
             return arrPolyline2Curve;
