@@ -101,12 +101,12 @@ namespace AlbeDor.MathLib.Offset
 
             // 计算原始曲线上对应的参数
             double baseParam;
-            // Parameters outside Range are clamped to the base endpoints, and those are not
-            // mirrored even when BaseReversed is set.
+            // Parameters outside Range are clamped to the base endpoints, and those are
+            // mirrored when BaseReversed is set.
             if (offsetCurveParam <= Range.Min)
-                baseParam = BaseRange.Min;
+                baseParam = BaseReversed ? BaseRange.Max : BaseRange.Min;
             else if (offsetCurveParam >= Range.Max)
-                baseParam = BaseRange.Max;
+                baseParam = BaseReversed ? BaseRange.Min : BaseRange.Max;
             else
             {
                 // This is a linear map. Range [0,10] to base [2,6] sends 5 to 4. A zero-length
@@ -181,19 +181,18 @@ namespace AlbeDor.MathLib.Offset
                 if (onCurve1 && onCurve2)
                 {
                     // 选择当前边需要修剪的参数值
-                    trimParamValue = param1;
-                    valid = true;
                     if (otherIsNext)
                     {
                         // 如果未来信息已知，排除不合理组合
-                        if (i > 0 && param1 > intParams[i - 1])
+                        if (!valid || param1 > trimParamValue)
                             trimParamValue = param1;
                     }
                     else
                     {
-                        if (i > 0 && param1 < intParams[i - 1])
+                        if (!valid || param1 < trimParamValue)
                             trimParamValue = param1;
                     }
+                    valid = true;
 
                 }
             }
