@@ -21,6 +21,9 @@ namespace AlbeDor.MathLib.Offset
         // 存储所有偏移边
         private List<OffsetEdge> _edgesStorage = new List<OffsetEdge>();
 
+        // 连接过程中生成的辅助边（连接结束后再加入存储）
+        private List<OffsetEdge> _pendingAuxEdges = new List<OffsetEdge>();
+
         // 存储连通分量
         private List<List<OffsetEdge>> _compEdges = new List<List<OffsetEdge>>();
 
@@ -242,6 +245,9 @@ namespace AlbeDor.MathLib.Offset
                 // 连接边缘
                 ConnectEdgeWithNext(curEdge, type, minAngleForContinuation);
             }
+
+            _edgesStorage.AddRange(_pendingAuxEdges);
+            _pendingAuxEdges.Clear();
         }
 
         /// <summary>
@@ -365,6 +371,9 @@ namespace AlbeDor.MathLib.Offset
                         intParams2.Add(t2);
                     }
 
+                    intParams.Sort((a, b) => b.CompareTo(a));
+                    intParams2.Sort((a, b) => b.CompareTo(a));
+
                     // 处理每个交点
                     for (int i = 0; i < intCount; i++)
                     {
@@ -375,9 +384,9 @@ namespace AlbeDor.MathLib.Offset
                         if (param1 > edge1.Range.Min + _tolerance.equalPoint() &&
                             param1 < edge1.Range.Max - _tolerance.equalPoint())
                         {
-                            // This shrinks edge1 to [Min, param1]. Later intersection parameters
-                            // above param1 fall outside the new range and are rejected by
-                            // SplitEdgeAtParameter.
+                            // This shrinks edge1 to [Min, param1]. Parameters are taken in
+                            // descending order, so each later one still lies inside the
+                            // shrunken range.
                             SplitEdgeAtParameter(edge1, param1);
                         }
 
@@ -740,6 +749,8 @@ namespace AlbeDor.MathLib.Offset
             // 延伸曲线
             Hatch.RegionInterval extRange1 = new Hatch.RegionInterval(edge1.Range.Min, edge1.Range.Max + extLength, 1e-9);
             Hatch.RegionInterval extRange2 = new Hatch.RegionInterval(edge2.Range.Min - extLength, edge2.Range.Max, 1e-9);
+            InterRange savedRange1 = new InterRange(edge1.Range.Min, edge1.Range.Max);
+            InterRange savedRange2 = new InterRange(edge2.Range.Min, edge2.Range.Max);
 
             if (edge1IsExtendable)
                 edge1.ExtendInterval(extLength, true); // 延伸末端
@@ -752,21 +763,37 @@ namespace AlbeDor.MathLib.Offset
                 // Both edges are trimmed to the common intersection: edge1 at its end (true) and
                 // edge2 at its start (false). If either trim fails, the joint stays unconnected.
                 if (!edge1.TrimByOtherEdgeExtended(edge2, true, _tolerance, extRange1, extRange2))
+                {
+                    edge1.Range = savedRange1;
+                    edge2.Range = savedRange2;
                     return false;
+                }
                 if (!edge2.TrimByOtherEdgeExtended(edge1, false, _tolerance, extRange2, extRange1))
+                {
+                    edge1.Range = savedRange1;
+                    edge2.Range = savedRange2;
                     return false;
+                }
             }
             else if (edge1IsExtendable)
             {
                 if (!edge1.TrimByOtherEdgeExtended(edge2, true, _tolerance, extRange1,
                     new Hatch.RegionInterval(edge2.Range.Min, edge2.Range.Max, 1e-9)))
+                {
+                    edge1.Range = savedRange1;
+                    edge2.Range = savedRange2;
                     return false;
+                }
             }
             else if (edge2IsExtendable)
             {
                 if (!edge2.TrimByOtherEdgeExtended(edge1, false, _tolerance, extRange2,
                     new Hatch.RegionInterval(edge1.Range.Min, edge1.Range.Max, 1e-9)))
+                {
+                    edge1.Range = savedRange1;
+                    edge2.Range = savedRange2;
                     return false;
+                }
             }
 
             // 验证连接是否成功
@@ -827,9 +854,10 @@ namespace AlbeDor.MathLib.Offset
             // 调整两条边的范围以适应圆角
             if (edge1.Curve is Hatch.RegionLineSeg || edge1.Curve is Hatch.RegionCircArc)
             {
-                // The trim is in parameter units. It divides by the tangent length after
-                // normalisation, so it equals filletRadius.
-                double trimAmount = filletRadius / tangent1.length();
+                // The trim is in parameter units. For a line it divides by the tangent length
+                // after normalisation, so it equals filletRadius; for an arc it divides by the
+                // radius to give an angle.
+                double trimAmount = edge1.Curve is Hatch.RegionCircArc filletArc1 ? filletRadius / filletArc1.radius() : filletRadius / tangent1.length();
                 double newParamMax = edge1.Range.Max - trimAmount;
                 // The trim is applied only when it leaves a non-empty range. A short edge keeps
                 // its full length.
@@ -841,7 +869,7 @@ namespace AlbeDor.MathLib.Offset
 
             if (edge2.Curve is Hatch.RegionLineSeg || edge2.Curve is Hatch.RegionCircArc)
             {
-                double trimAmount = filletRadius / tangent2.length();
+                double trimAmount = edge2.Curve is Hatch.RegionCircArc filletArc2 ? filletRadius / filletArc2.radius() : filletRadius / tangent2.length();
                 double newParamMin = edge2.Range.Min + trimAmount;
                 if (newParamMin < edge2.Range.Max)
                 {
@@ -860,7 +888,7 @@ namespace AlbeDor.MathLib.Offset
 
             // 计算中心点：从第一条边的端点沿法向偏移
             Hatch.RegionPoint2D center = new Hatch.RegionPoint2D();
-            double radius = 2.0;
+            double radius = filletRadius;
             center.x = end1.x + dir1.x * radius;
             center.y = end1.y + dir1.y * radius;
 
@@ -889,11 +917,11 @@ namespace AlbeDor.MathLib.Offset
             arc.setInterval(interval);
 
             // 将圆弧作为辅助边缘添加到边缘列表中
-            OffsetEdge arcEdge = new OffsetEdge(arc, new InterRange(0, 1));
-            // Auxiliary joint edges are appended to storage. They are not in _curveStorage and
-            // carry no base curve, so GetInputData leaves them out.
+            OffsetEdge arcEdge = new OffsetEdge(arc, new InterRange(Math.Min(startAngle, endAngle), Math.Max(startAngle, endAngle)));
+            // Auxiliary joint edges are appended to storage once the joining pass ends. They are
+            // not in _curveStorage and carry no base curve, so GetInputData leaves them out.
             arcEdge.Auxiliary = true; // 标记为连接辅助边
-            _edgesStorage.Add(arcEdge);
+            _pendingAuxEdges.Add(arcEdge);
 
             // 更新原始边缘的连接状态
             edge1.ConnectedWithNext = true;
@@ -948,7 +976,7 @@ namespace AlbeDor.MathLib.Offset
             // 调整两条边的范围以适应斜角
             if (edge1.Curve is Hatch.RegionLineSeg || edge1.Curve is Hatch.RegionCircArc)
             {
-                double trimAmount = chamferSegmentLength / tangent1.length();
+                double trimAmount = edge1.Curve is Hatch.RegionCircArc chamferArc1 ? chamferSegmentLength / chamferArc1.radius() : chamferSegmentLength / tangent1.length();
                 double newParamMax = edge1.Range.Max - trimAmount;
                 if (newParamMax > edge1.Range.Min)
                 {
@@ -958,7 +986,7 @@ namespace AlbeDor.MathLib.Offset
 
             if (edge2.Curve is Hatch.RegionLineSeg || edge2.Curve is Hatch.RegionCircArc)
             {
-                double trimAmount = chamferSegmentLength / tangent2.length();
+                double trimAmount = edge2.Curve is Hatch.RegionCircArc chamferArc2 ? chamferSegmentLength / chamferArc2.radius() : chamferSegmentLength / tangent2.length();
                 double newParamMin = edge2.Range.Min + trimAmount;
                 if (newParamMin < edge2.Range.Max)
                 {
@@ -973,7 +1001,7 @@ namespace AlbeDor.MathLib.Offset
             // 直接在两个端点之间创建斜角线段
             OffsetEdge chamferEdge = new OffsetEdge(new Hatch.RegionLineSeg(end1, start2), new InterRange(0.0, 1.0));
             chamferEdge.Auxiliary = true; // 标记为连接辅助边
-            _edgesStorage.Add(chamferEdge);
+            _pendingAuxEdges.Add(chamferEdge);
 
             // 更新原始边缘的连接状态
             edge1.ConnectedWithNext = true;
@@ -1212,7 +1240,7 @@ namespace AlbeDor.MathLib.Offset
             double radius = arc.radius();
 
             // 更新半径
-            double newRadius = radius + offsetDist;
+            double newRadius = arc.isClockWise() ? radius + offsetDist : radius - offsetDist;
             // A zero or negative radius means the arc collapsed past its centre on the inner side.
             // That edge is not created, and AddOffsetEdge returns false.
             if (newRadius <= _tolerance.equalPoint())
@@ -1224,8 +1252,8 @@ namespace AlbeDor.MathLib.Offset
             double endAng = arc.endAng();
             bool clockwise = arc.isClockWise();
             // The arc keeps its centre, its angles, its reference vector and its direction. Only
-            // the radius changes, so a positive offset moves the arc outward whatever the side
-            // setting.
+            // the radius changes, so a positive offset moves the arc to the left of its
+            // direction, as for lines.
             offsetArc.set(center, newRadius, startAng, endAng, arc.refVec(), clockwise);
 
             return offsetArc;
@@ -1251,6 +1279,7 @@ namespace AlbeDor.MathLib.Offset
 
             // 计算每个线段的偏移
             var resultPoints = new Hatch.CommonArray<Hatch.RegionPoint2D>();
+            Hatch.RegionVector2D prevPerpDir = new Hatch.RegionVector2D(0, 0);
 
             for (int i = 0; i < offsetPoints.Count - 1; i++)
             {
@@ -1260,9 +1289,9 @@ namespace AlbeDor.MathLib.Offset
                 // 计算方向向量
                 Hatch.RegionVector2D dir = end - start;
                 Hatch.RegionVector2D perpDir = new Hatch.RegionVector2D(-dir.y, dir.x);
-                // Each segment moves by its own normal, and the next segment's start overwrites
-                // the shared vertex. Corners are therefore not mitred. Example: with an offset of
-                // 1 on (0,0)-(1,0)-(1,1), the result is (0,1), (2,0), (2,1).
+                // Each segment moves by its own normal, and an interior vertex is placed where
+                // the two adjacent offset lines meet, so corners are mitred. Example: with an
+                // offset of 1 on (0,0)-(2,0)-(2,2), the result is (0,1), (1,1), (1,2).
                 perpDir.normalize();
 
                 // 计算偏移向量
@@ -1274,6 +1303,17 @@ namespace AlbeDor.MathLib.Offset
                     x = start.x + offsetVec.x,
                     y = start.y + offsetVec.y
                 };
+                if (i > 0)
+                {
+                    double denom = 1.0 + prevPerpDir.x * perpDir.x + prevPerpDir.y * perpDir.y;
+                    if (denom > _tolerance.equalPoint())
+                    {
+                        double scale = offsetDist / denom;
+                        offsetStart.x = start.x + (prevPerpDir.x + perpDir.x) * scale;
+                        offsetStart.y = start.y + (prevPerpDir.y + perpDir.y) * scale;
+                    }
+                }
+                prevPerpDir = perpDir;
                 resultPoints.append(offsetStart);
 
                 // 如果是最后一个线段，还要添加终点
