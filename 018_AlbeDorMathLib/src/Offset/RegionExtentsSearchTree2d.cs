@@ -33,7 +33,7 @@ namespace AlbeDor.MathLib.Offset
             _leaves.Add(new Leaf());
             _nodes.Add(new Node());
             // An empty tree's root points at leaf 0, which has no elements.
-            _nodes[0].Leaf = 0;
+            _nodes[0].Reset(0);
         }
         
         /// <summary>
@@ -65,6 +65,11 @@ namespace AlbeDor.MathLib.Offset
                 ids.Add(i);
             }
             Build(ids, 0);
+            if (_extents.Count == 0)
+            {
+                _leaves.Add(new Leaf());
+                _nodes[0].Reset(0);
+            }
             _adds = 0;
             _max = _extents.Count;
         }
