@@ -237,7 +237,7 @@ namespace AlbeDor.MathLib
             foreach (var curves in this.Innerloops)
             {
                 var ips = Intersect2d.PolygonWithCurves(ps, curves);
-                var inneraryall = this.BreakOuterLoopByPoints(ips);
+                var inneraryall = Curve2d.BreakOutLoopByPoints(curves, ips);
                // A piece that sticks out of the box even a little is dropped, so a kept loop may
                // no longer be closed.
                var innerary = inneraryall.Where((x) => { return box.ContainsBox(x.ComputeBoundingBox()); }).ToList();
