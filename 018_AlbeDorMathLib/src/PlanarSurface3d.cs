@@ -205,7 +205,9 @@ namespace AlbeDor.MathLib
         {
 
             var matrix = new Matrix4().MakeRotationAxis(axis, angle);
+            this.Plane.Translate(origin.Clone().MulScalar(-1));
             this.Plane.ApplyMatrix4(matrix);
+            this.Plane.Translate(origin);
             if (ParameterOrigin != null)
             {
                 ParameterOrigin.RotateRoundAxis(origin, axis, angle);
@@ -240,7 +242,7 @@ namespace AlbeDor.MathLib
             double b = Math.Sqrt(Math.Pow(x1, 2) + Math.Pow(y1, 2) + Math.Pow(z1, 2));
             double c = Math.Sqrt(Math.Pow(x2, 2) + Math.Pow(y2, 2) + Math.Pow(z2, 2));
 
-            return Math.Acos(a / (b * c));
+            return Math.Acos(Math.Min(1.0, a / (b * c)));
 
         }
 
@@ -311,9 +313,9 @@ namespace AlbeDor.MathLib
             //两个面平行 没有交点或交线为整个面
             if (Math.Abs(this.Plane.Normal.Dot(cuttingPlane.Normal)) > 0.9999)
             {
-                // Compares only the constants, so opposite-facing normals with equal constants are
-                // not treated as coplanar.
-                if (Math.Abs(this.Plane.Constant - cuttingPlane.Constant) < tolerance)
+                // Compares the constants with the cutting constant's sign matched to the normals'
+                // direction, so opposite-facing normals of the same plane are treated as coplanar.
+                if (Math.Abs(this.Plane.Constant - Math.Sign(this.Plane.Normal.Dot(cuttingPlane.Normal)) * cuttingPlane.Constant) < tolerance)
                 {
 
                     foreach (var profile in Profiles)
@@ -357,10 +359,10 @@ namespace AlbeDor.MathLib
                 // 步骤3：生成交线并检查是否在边界内
                 if (outlinePoints.Count >= 2)
                 {
-                    // Sorting by X alone keeps only the two points with the smallest X, and a line
-                    // parallel to the Y axis gives ties.
-                    outlinePoints.Sort((a, b) => a.X.CompareTo(b.X));
-                    intersectCurves.Add(new Line3d(outlinePoints[0], outlinePoints[1]));
+                    // Sorting along the intersection line direction puts the extreme points first
+                    // and last.
+                    outlinePoints.Sort((a, b) => a.Dot(intersectionLine.Dir).CompareTo(b.Dot(intersectionLine.Dir)));
+                    intersectCurves.Add(new Line3d(outlinePoints[0], outlinePoints[outlinePoints.Count - 1]));
                 }
             }
 
