@@ -234,6 +234,7 @@ namespace AlbeDor.MathLib
                 Points.Add(p);
             }
             this.Points = Points.ToArray();
+            Reset();
             return this;
         }
 
@@ -606,11 +607,11 @@ namespace AlbeDor.MathLib
         public override (SnapPointType, Vector2) SnapPoint(Vector2 curPoint, List<Vector2> prePoints, double maxDistance, SnapPointType snapPointType, Polygon2d testPoly = null)
         {
             var result = new CustomDictionary<Vector2, SnapPointType>();
-            // Only the open chain of edges is tested here; the closing edge from the last vertex
-            // to vertex 0 is not.
-            for (int i = 0; i < Points.Length - 1; i++)
+            // Every edge is tested here, including the closing edge from the last vertex to
+            // vertex 0.
+            for (int i = 0; i < Points.Length; i++)
             {
-                var (surtype, snapPoint) = new Line2d(Points[i], Points[i + 1]).SnapPoint(curPoint, prePoints, maxDistance, snapPointType);
+                var (surtype, snapPoint) = new Line2d(Points[i], Points[(i + 1) % Points.Length]).SnapPoint(curPoint, prePoints, maxDistance, snapPointType);
                 result.Add(snapPoint, surtype);
             }
             //如果多边形是闭合多边形
