@@ -273,6 +273,9 @@ namespace AlbeDor.MathLib
                     arr = ClipMesh(prjPlane, plane, b, arr, out clipedTriIndexs);
                 }
             }
+            else if (prjPlane != null) {
+                arr.ForEach(tri => tri.ProjectToPlane(prjPlane));
+            }
             return arr;
         }
 
