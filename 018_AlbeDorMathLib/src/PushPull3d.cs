@@ -831,8 +831,8 @@ namespace AlbeDor.MathLib
                                         var twoplength = Math.Pow((osp as Arc3d).Radius, 2);
                                         var twor = Math.Pow(dis, 2);
                                         var sqr = Math.Sqrt(Math.Abs(twoplength - twor));
-                                        var xiao = middlePoint.AddScaledVector(twodirection, sqr);
-                                        var da = middlePoint.AddScaledVector(-twodirection, sqr);
+                                        var xiao = middlePoint.Clone().AddScaledVector(twodirection, sqr);
+                                        var da = middlePoint.Clone().AddScaledVector(-twodirection, sqr);
                                         if ((osp as Arc3d).IsPointOn(xiao, 0.001) ||
                                             (osp as Arc3d).IsPointOn(da, 0.001))
                                         {
@@ -937,13 +937,13 @@ namespace AlbeDor.MathLib
                             double? startParamOnCurve = (curve as Line3d)?.ClosestPointToPointParameter(line.Start, true);
                             double? endParamOnCurve = (curve as Line3d)?.ClosestPointToPointParameter(line.End, true);
                             // Only line edges are tested. For an arc edge the parameter is null,
-                            // and .Value throws.
-                            if (!double.IsNaN(startParamOnCurve.Value) && !MathEx.FloatEQ(0, startParamOnCurve.Value, 1e-8) && !MathEx.FloatEQ(1, startParamOnCurve.Value, 1e-8) && curve.IsPointOn(line.Start, 0.001))
+                            // and the edge is skipped.
+                            if (startParamOnCurve.HasValue && !double.IsNaN(startParamOnCurve.Value) && !MathEx.FloatEQ(0, startParamOnCurve.Value, 1e-8) && !MathEx.FloatEQ(1, startParamOnCurve.Value, 1e-8) && curve.IsPointOn(line.Start, 0.001))
                             {
                                 isCrossed = true;
                                 crossParams.Add(new Tuple<double, Vector3>(startParamOnCurve.Value, line.Start));
                             }
-                            if (!double.IsNaN(startParamOnCurve.Value) && !MathEx.FloatEQ(0, endParamOnCurve.Value, 1e-8) && !MathEx.FloatEQ(1, endParamOnCurve.Value, 1e-8) && curve.IsPointOn(line.End, 0.001))
+                            if (startParamOnCurve.HasValue && endParamOnCurve.HasValue && !double.IsNaN(startParamOnCurve.Value) && !MathEx.FloatEQ(0, endParamOnCurve.Value, 1e-8) && !MathEx.FloatEQ(1, endParamOnCurve.Value, 1e-8) && curve.IsPointOn(line.End, 0.001))
                             {
                                 isCrossed = true;
                                 crossParams.Add(new Tuple<double, Vector3>(endParamOnCurve.Value, line.End));
@@ -952,6 +952,7 @@ namespace AlbeDor.MathLib
                             {
                                 isCrossed = false;
                                 crossedCurves.Add(new Tuple<Curve3d, List<Tuple<double, Vector3>>>(curve, crossParams));
+                                crossParams = new List<Tuple<double, Vector3>>();
                             }
                         }
                         if (crossedCurves.Count() == 0)
@@ -1079,11 +1080,12 @@ namespace AlbeDor.MathLib
 
         /// <summary>
         /// Splices each curve in after the loop curve whose end touches it, reversing it when
-        /// needed so the directions line up. The method calls itself until every curve is placed. A
-        /// curve that never touches the loop causes endless recursion.
+        /// needed so the directions line up. The method calls itself while curves are still being
+        /// placed. A curve that never touches the loop is left out.
         /// </summary>
         internal static void RemoveSameCurve(List<Curve3d> releatCurs, ref List<Curve3d> outerLoops)
         {
+            int startCount = releatCurs.Count;
             for (int i = 0; i < releatCurs.Count; i++)
             {
                 var sameCur = releatCurs[i];
@@ -1105,7 +1107,7 @@ namespace AlbeDor.MathLib
                     outerLoops.Insert(ii + 1, sameCur);
                 }
             }
-            if (releatCurs.Count != 0)
+            if (releatCurs.Count != 0 && releatCurs.Count < startCount)
             {
                 RemoveSameCurve(releatCurs, ref outerLoops);
                 return;
