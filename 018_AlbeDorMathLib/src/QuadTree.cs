@@ -316,7 +316,8 @@ namespace AlbeDor.MathLib
                 return false;
             }
 
-            if (element.BoundingBox.Width.ToString() == "NaN" ||
+            if (element.BoundingBox == null ||
+                element.BoundingBox.Width.ToString() == "NaN" ||
                 element.BoundingBox.Height.ToString() == "NaN" ||
                 element.BoundingBox.Max.ToString() == "NaN" ||
                 element.BoundingBox.Min.ToString() == "NaN")
@@ -359,7 +360,7 @@ namespace AlbeDor.MathLib
 
             if (box2 == null ||
                 box2.Width.ToString() == "NaN" ||
-                box2.ToString()== "NaN" ||
+                box2.Height.ToString() == "NaN" ||
                 box2.Max.ToString() == "NaN" ||
                 box2.Min.ToString() == "NaN")
             {
@@ -448,8 +449,8 @@ namespace AlbeDor.MathLib
                     var firstBoxKey = new QuadTreeNodeKey(minX, minY, minX, minY);
                     var firstNodePath = GetPathNodes(firstBoxKey);
 
-                    int maxX = (int)Math.Floor(bbox.Max.X / MinNodeSize);
-                    int maxY = (int)Math.Floor(bbox.Max.Y / MinNodeSize);
+                    int maxX = Math.Min((int)Math.Floor(bbox.Max.X / MinNodeSize), this.Key.MaxDivX);
+                    int maxY = Math.Min((int)Math.Floor(bbox.Max.Y / MinNodeSize), this.Key.MaxDivY);
                     var secondBoxKey = new QuadTreeNodeKey(maxX, maxY, maxX, maxY);
                     var secondNodePath = GetPathNodes(secondBoxKey);
 
@@ -497,7 +498,7 @@ namespace AlbeDor.MathLib
                     int minY = (int)Math.Floor(point.Y / MinNodeSize);
                     var boxKey = new QuadTreeNodeKey(minX, minY, minX, minY);
                     var path = GetPathNodes(boxKey);
-                    return path.Last();
+                    return path.First();
                 }
                 else
                 {
