@@ -87,10 +87,9 @@ namespace AlbeDor.MathLib
         public override Curve2d RotateAround(Vector2 basePoint, double angle)
         {
             Origin.RotateAround(basePoint, angle);
-            // Direction is turned as if it were a point about basePoint, not about the origin; the
-            // result matches a pure rotation of the direction only when basePoint is the zero
-            // vector.
-            Direction.RotateAround(basePoint, angle);
+            // Direction is a vector, not a point, so it is turned about the zero vector rather
+            // than about basePoint.
+            Direction.RotateAround(new Vector2(), angle);
 
             return this;
         }
@@ -113,11 +112,11 @@ namespace AlbeDor.MathLib
         public override Curve2d newMirror(Vector2 axisStart, Vector2 axisDir) 
         {
             var matrix = Matrix3.GetMirror(axisStart, axisDir);
-            // Origin and direction both pass through the mirror matrix as points; subtracting the
-            // mapped origin turns the mapped direction back into a vector relative to the new
-            // origin.
+            // Origin and origin plus direction both pass through the mirror matrix as points;
+            // subtracting the mapped origin turns the mapped end point back into a vector relative
+            // to the new origin.
             var o = matrix.MultiplyPoint(Origin.Clone());
-            var d = matrix.MultiplyPoint(Direction.Clone());
+            var d = matrix.MultiplyPoint(Origin + Direction);
             d = d - o;
             var newRay = Ray2d.CreateRAY(o, d);
             Origin = newRay.Origin;
@@ -131,9 +130,9 @@ namespace AlbeDor.MathLib
 
             var matrix = Matrix3.RotateInRadian(rotateAngle, basePoint);
             var o = matrix.MultiplyPoint(Origin.Clone());
-            // Direction goes through the same point transform as the origin and is then made
-            // relative to the new origin, as in newMirror.
-            var d = matrix.MultiplyPoint(Direction.Clone());
+            // Origin plus direction goes through the same point transform as the origin and is
+            // then made relative to the new origin, as in newMirror.
+            var d = matrix.MultiplyPoint(Origin + Direction);
             d = d - o;
             var newRay = Ray2d.CreateRAY(o, d);
             Origin = newRay.Origin;
