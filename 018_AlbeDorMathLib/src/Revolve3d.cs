@@ -135,7 +135,9 @@ namespace AlbeDor.MathLib
         private PlanarSurface3d GeneratesPlanarSurface(Vector3 origin, Vector3 axis, double angle)
         {
             var plane = profile.Plane.Clone();
-            var matrix = new Matrix4().MakeRotationAxis(axis, angle);
+            var matrix = new Matrix4().MakeTranslation(origin.X, origin.Y, origin.Z)
+                .Multiply(new Matrix4().MakeRotationAxis(axis, angle))
+                .Multiply(new Matrix4().MakeTranslation(-origin.X, -origin.Y, -origin.Z));
             plane.ApplyMatrix4(matrix);
 
             var profiles = Profile.Profiles.Select(pf =>
