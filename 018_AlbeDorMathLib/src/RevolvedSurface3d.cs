@@ -185,11 +185,13 @@ namespace AlbeDor.MathLib
             }
 
             // 计算圆上与交线平行的两个点
-            var distanceToIntersectionStartLine = Math.Sqrt(radius * radius - distanceToCenter * distanceToCenter);
-            var offsetDirection = plane.ProjectPoint(center).Clone().Sub(center).Cross(intersectionLineDirection).Normalize();
+            var offsetDirection = normal.Clone().Cross(intersectionLineDirection).Normalize();
+            var offsetToLine = -distanceToCenter / offsetDirection.Dot(plane.Normal);
+            var distanceToIntersectionStartLine = Math.Sqrt(radius * radius - offsetToLine * offsetToLine);
+            var lineCenter = center.Clone().AddScaledVector(offsetDirection, offsetToLine);
 
-            var point1 = center.Clone().AddScaledVector(offsetDirection, distanceToIntersectionStartLine);
-            var point2 = center.Clone().AddScaledVector(offsetDirection, -distanceToIntersectionStartLine);
+            var point1 = lineCenter.Clone().AddScaledVector(intersectionLineDirection, distanceToIntersectionStartLine);
+            var point2 = lineCenter.Clone().AddScaledVector(intersectionLineDirection, -distanceToIntersectionStartLine);
 
             if (point1.DistanceTo(center) - radius < tolerance)
             {
@@ -348,12 +350,12 @@ namespace AlbeDor.MathLib
                     {
                         var line = Curve as Line3d;
                         var lineDir = line.End - line.Start;
-                        var newLineDir1 = lineDir.Clone().RotateRoundAxis(Origin, Axis, k * angle_conut);
-                        var newLineDir2 = lineDir.Clone().RotateRoundAxis(Origin, Axis, l * angle_conut);
-                        var n1 = newLineDir1.Cross(Axis).Normalize();
-                        var n2 = newLineDir1.Cross(Axis).Normalize();
-                        var n3 = newLineDir2.Cross(Axis).Normalize();
-                        var n4 = newLineDir2.Cross(Axis).Normalize();
+                        var newLineDir1 = lineDir.Clone().RotateRoundAxis(new Vector3(), Axis, k * angle_conut);
+                        var newLineDir2 = lineDir.Clone().RotateRoundAxis(new Vector3(), Axis, l * angle_conut);
+                        var n1 = newLineDir1.Clone().Cross(Axis).Normalize();
+                        var n2 = newLineDir1.Clone().Cross(Axis).Normalize();
+                        var n3 = newLineDir2.Clone().Cross(Axis).Normalize();
+                        var n4 = newLineDir2.Clone().Cross(Axis).Normalize();
                         newNormals.Push(n1, n3, n2);
                         newNormals.Push(n3, n4, n2);
                     }
