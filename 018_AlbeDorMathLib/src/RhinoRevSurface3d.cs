@@ -159,10 +159,9 @@ namespace AlbeDor.MathLib
             if (curvePoints.Count == 0)
                 return;
 
-            // The sweep angles are read from DomainU, not AngleDomain, so the boundary matches
-            // evaluation only while the two intervals are equal or the surface is not transposed.
-            double startAngle = _domainU.T0;
-            double endAngle = _domainU.T1;
+            // The sweep angles are read from AngleDomain, the range evaluation maps into.
+            double startAngle = _angleDomain.T0;
+            double endAngle = _angleDomain.T1;
             Vector3 axisDir = AxisDirection;
 
             Vector3 firstPoint = curvePoints.First();
@@ -178,21 +177,22 @@ namespace AlbeDor.MathLib
             Curve3d endCurve = _revoluteCurve.Clone().RotateRoundAxis(_axisOfRevolution.Start, axisDir, endAngle);
 
             var profileCurves = new List<Curve3d>();
+            Curve3d firstArc = null;
+            Curve3d lastArc = null;
 
             // An end point lying on the axis sweeps no arc; skipping it avoids a zero-radius arc,
             // and the loop then closes with only three curves.
             if (firstRadius > 1e-8)
             {
-                Curve3d firstArc = CreateArc(firstProjection, firstRadius, startAngle, endAngle, axisDir);
+                firstArc = CreateArc(firstProjection, firstRadius, startAngle, endAngle, axisDir);
                 profileCurves.Add(firstArc);
             }
 
             if (lastRadius > 1e-8)
             {
-                // Start and end are swapped so this arc runs backward before Reverse flips it
-                // again; both arcs therefore end up traversed from the end angle to the start
-                // angle.
-                Curve3d lastArc = CreateArc(lastProjection, lastRadius, endAngle, startAngle, axisDir);
+                // This arc runs from the start angle to the end angle; the first arc is reversed
+                // in the loop so it runs from the end angle back to the start angle.
+                lastArc = CreateArc(lastProjection, lastRadius, startAngle, endAngle, axisDir);
                 profileCurves.Add(lastArc);
             }
 
@@ -202,9 +202,9 @@ namespace AlbeDor.MathLib
                     // curves.
                     OuterLoop = new List<Curve3d> {
                         startCurve,
-                        profileCurves.Count > 0 ? profileCurves[0] : null,
+                        lastArc,
                         endCurve?.Reverse(),
-                        profileCurves.Count > 1 ? profileCurves[1]?.Reverse() : null
+                        firstArc?.Reverse()
                     }.Where(c => c != null).ToList()
                 }
             };
@@ -316,9 +316,8 @@ namespace AlbeDor.MathLib
                 Vector3 prevPoint = GetPointOnCurve(curveParam - epsilon);
                 curveTangent = GetPointOnCurve(curveParam + epsilon).Clone().Sub(prevPoint);
             }
-            // The tangent is a direction, yet it is rotated about the axis start point like a
-            // position.
-            curveTangent.RotateRoundAxis(_axisOfRevolution.Start, axisDir, angle);
+            // The tangent is a direction, so it is rotated about an axis through the origin.
+            curveTangent.RotateRoundAxis(new Vector3(0, 0, 0), axisDir, angle);
 
             return angleTangent.Cross(curveTangent).Normalize();
         }
