@@ -277,6 +277,10 @@ namespace AlbeDor.MathLib
 
                 if (t.Normals != null)
                 {
+                    while (normals.Count < startVertexIndex * 3)
+                    {
+                        normals.Add(0d);
+                    }
                     if (normalMatrix != null)
                     {
                         var normal = new Vector3();
@@ -311,10 +315,14 @@ namespace AlbeDor.MathLib
                     }
                 }
 
-                // UVs are added only when there is exactly one pair per vertex. If one face has
-                // none, later faces' UVs no longer line up with their vertices.
+                // UVs are added only when there is exactly one pair per vertex. Vertices of faces
+                // without them get zero UVs, so later faces' UVs still line up with their vertices.
                 if (uv != null && uv.Length / 2 == t.Position.Length / 3)
                 {
+                    while (uvs.Count < startVertexIndex * 2)
+                    {
+                        uvs.Add(0d);
+                    }
                     uvs.AddRange(uv);
                 }
 
@@ -360,10 +368,18 @@ namespace AlbeDor.MathLib
             geoemtry.Groups = groups.ToArray();
             if (normals.Count > 0)
             {
+                while (normals.Count < verts.Count)
+                {
+                    normals.Add(0d);
+                }
                 geoemtry.Normals = normals.ToArray();
             }
             if (uvs.Count > 0)
             {
+                while (uvs.Count < verts.Count / 3 * 2)
+                {
+                    uvs.Add(0d);
+                }
                 geoemtry.Uvs = uvs.ToArray();
             }
 
