@@ -66,6 +66,8 @@ namespace AlbeDor.MathLib
                 var indices = new List<int>();
                 var groups = new List<GeometryGroup>();
                 int idxOffset = 0;
+                bool hasNormals = false;
+                bool hasUvs = false;
 
                 // Every surface's indices are shifted by the vertices already added, and each
                 // surface gets its own group whose MaterialIndex is its surface index j.
@@ -76,23 +78,35 @@ namespace AlbeDor.MathLib
                     {
                         var tris = surface.Trianglate(lod);
                         vertices.AddRange(tris.Position);
+                        var vertCount = tris.Position.Length / 3;
                         if (tris.Normals != null)
                         {
                             normals.AddRange(tris.Normals);
+                            hasNormals = true;
+                        }
+                        else
+                        {
+                            normals.AddRange(new double[vertCount * 3]);
                         }
                         if (tris.Uvs != null)
                         {
                             uvs.AddRange(tris.Uvs);
+                            hasUvs = true;
                         }
                         else
                         { // 没有uv才需要生成
-                            // UVs are generated only when the surface has normals. If some
-                            // surfaces lack normals or UVs, the merged arrays fall out of step
-                            // with the vertices.
+                            // UVs are generated only when the surface has normals. Surfaces
+                            // lacking normals or UVs are padded with zeros so the merged arrays
+                            // stay in step with the vertices.
                             var tempUvs = GetUvs(j, surface, tris.Position, tris.Normals);
                             if (tris.Normals != null && tempUvs != null)
                             {
                                 uvs.AddRange(tempUvs);
+                                hasUvs = true;
+                            }
+                            else
+                            {
+                                uvs.AddRange(new double[vertCount * 2]);
                             }
                         }
 
@@ -112,8 +126,8 @@ namespace AlbeDor.MathLib
                 this.Geometry.Groups = groups.ToArray();
                 this.Geometry.Verteics = vertices.ToArray();
                 this.Geometry.Indics = indices.ToArray();
-                if (normals.Count > 0) { this.Geometry.Normals = normals.ToArray(); }
-                if (uvs.Count > 0) { this.Geometry.Uvs = uvs.ToArray(); }
+                if (hasNormals && normals.Count > 0) { this.Geometry.Normals = normals.ToArray(); }
+                if (hasUvs && uvs.Count > 0) { this.Geometry.Uvs = uvs.ToArray(); }
 
                 this.Topoable = true;
                 this.topoFaceModel = topoFaceModel;

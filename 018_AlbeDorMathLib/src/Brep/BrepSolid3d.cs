@@ -62,6 +62,8 @@ namespace AlbeDor.MathLib.Brep
                 List<GeometryGroup> groups = new List<GeometryGroup>();
 
                 int idxOffset = 0;
+                bool hasNormals = false;
+                bool hasUvs = false;
 
                 for (int i = 0; i < topoModel.Surfaces.Length; i++)
                 {
@@ -71,22 +73,34 @@ namespace AlbeDor.MathLib.Brep
                         TrianglateResult result = surface.Trianglate(lod);
 
                         positions.AddRange(result.Position);
+                        int vertCount = result.Position.Length / 3;
 
                         if (result.Normals != null)
+                        {
                             normals.AddRange(result.Normals);
+                            hasNormals = true;
+                        }
+                        else
+                            normals.AddRange(new double[vertCount * 3]);
 
                         if (result.Uvs != null)
                         {
                             uvs.AddRange(result.Uvs);
+                            hasUvs = true;
                         }
                         else
                         {
-                            // UVs are worked out only when the triangulator gives none. If a
-                            // surface yields null, the UV array no longer lines up with the
-                            // vertices.
+                            // UVs are worked out only when the triangulator gives none. A
+                            // surface that yields null is padded with zeros, so the UV array
+                            // still lines up with the vertices.
                             double[] surfaceUvs = GetUvs(i, surface, result.Position, result.Normals);
                             if (surfaceUvs != null)
+                            {
                                 uvs.AddRange(surfaceUvs);
+                                hasUvs = true;
+                            }
+                            else
+                                uvs.AddRange(new double[vertCount * 2]);
                         }
 
                         groups.Add(new GeometryGroup
@@ -109,10 +123,10 @@ namespace AlbeDor.MathLib.Brep
                 Geometry.Verteics = positions.ToArray();
                 Geometry.Indics = indices.ToArray();
 
-                if (normals.Count > 0)
+                if (hasNormals && normals.Count > 0)
                     Geometry.Normals = normals.ToArray();
 
-                if (uvs.Count > 0)
+                if (hasUvs && uvs.Count > 0)
                     Geometry.Uvs = uvs.ToArray();
 
                 // The topology model is stored only when it was built. A null model leaves the
