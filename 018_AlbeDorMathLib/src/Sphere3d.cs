@@ -14,8 +14,8 @@ namespace AlbeDor.MathLib
         private double radius;
         private bool isClosed = true;
         /// <summary>
-        /// Every property setter goes through SetSize so a cached topology is dropped when the
-        /// radius changes.
+        /// Every property setter goes through SetSize so a cached topology is dropped when a
+        /// value changes.
         /// </summary>
         public bool IsClosed { get => isClosed; set=> SetSize(radius, startAngle, endAngle,value); }
         public double Radius { get => radius; set => SetSize(value, startAngle, endAngle, isClosed); }
@@ -32,9 +32,8 @@ namespace AlbeDor.MathLib
 
         public Sphere3d SetSize(double radius = 10.0f, double startAngle = 0, double endAngle = Math.PI * 2, bool isClosed = true, int radialSegments = 32)
         {
-            // Only a radius change clears the cached topology; changing angles or closure alone
-            // keeps the old cache.
-            if (topoFaceModel != null && this.radius != radius)
+            // A change of radius, angles or closure clears the cached topology.
+            if (topoFaceModel != null && (this.radius != radius || this.startAngle != startAngle || this.endAngle != endAngle || this.isClosed != isClosed))
             {
                 topoFaceModel = null;
             }
