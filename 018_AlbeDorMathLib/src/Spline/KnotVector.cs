@@ -221,9 +221,9 @@ namespace AlbeDor.MathLib.Spline
         */
         public int getInterval(int order, double param, RegionInterval interval)
         {
-            // Needs more than 2*order knots. The search runs over spans from order-1 up to
+            // Needs at least 2*order knots. The search runs over spans from order-1 up to
             // length-order-1, and the result counts only non-zero spans before the match.
-            if (order < 1 || order * 2 >= m_Data.Count())
+            if (order < 1 || order * 2 > m_Data.Count())
                 return -1;
 
             int last = m_Data.Count() - order;
@@ -235,10 +235,11 @@ namespace AlbeDor.MathLib.Spline
 
             for (; leftEnd < last; ++leftEnd)
             {
-                // Both comparisons are strict, so a parameter that equals a knot exactly matches
-                // no span and the method returns -1.
-                if (m_Data.ElementAt(leftEnd) < param
-                    && m_Data.ElementAt(leftEnd + 1) > param)
+                // Spans are half-open [left, right), except the last one, which also includes
+                // its right end.
+                if (m_Data.ElementAt(leftEnd) <= param
+                    && (m_Data.ElementAt(leftEnd + 1) > param
+                        || (leftEnd + 1 == last && m_Data.ElementAt(leftEnd + 1) >= param)))
                 {
                     interval.set(m_Data.ElementAt(leftEnd), m_Data.ElementAt(leftEnd + 1));
                     return index;
@@ -376,9 +377,9 @@ namespace AlbeDor.MathLib.Spline
             if (startIndex >= 0 && startIndex < logicalLength() &&
                 endIndex >= 0 && endIndex < logicalLength())
             {
-                // The second argument to RemoveRange is a count, so endIndex is used as a number
-                // of items, not an end position. Start plus count past the end throws.
-                m_Data.RemoveRange(startIndex, endIndex);
+                // The second argument to RemoveRange is a count, so it is taken as the number
+                // of knots from startIndex to endIndex, both included.
+                m_Data.RemoveRange(startIndex, endIndex - startIndex + 1);
             }
             return this;
         }
