@@ -385,7 +385,7 @@ namespace AlbeDor.MathLib.Spline
             // clamping, because either can change them.
             m_interval.set(startKnotParam(), endKnotParam());
 
-            m_bPeriodic = isPeriodic;
+            m_bPeriodic = false;
             if (isPeriodic)
             {
                 makeClosed();
@@ -796,6 +796,10 @@ namespace AlbeDor.MathLib.Spline
         private RegionPoint3D BaseEvalPoint(double param, int numDeriv, List<RegionVector3D> derivatives)
         {
             List<RegionVector3D> der = new List<RegionVector3D>();
+            for (int i = 0; i <= numDeriv; i++)
+            {
+                der.Add(new RegionVector3D());
+            }
             evaluate(param, numDeriv, der);
             if (numDeriv >= 1)
             {
