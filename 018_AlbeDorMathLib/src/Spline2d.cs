@@ -198,9 +198,18 @@ namespace AlbeDor.MathLib
         }
         public override Curve2d Reverse()
         {
-            // Reverses only the point order; knots and weights stay as they are.
+            // Reverses the point order, weights and knots, and swaps the end points.
             ControlPoints.Reverse();
             FitPoints.Reverse();
+            Weights.Reverse();
+            if (NumKnots > 0)
+            {
+                double knotSum = Knots.First() + Knots.Last();
+                Knots = Knots.Select(k => knotSum - k).Reverse().ToList();
+            }
+            Vector2 oldStart = StartPoint;
+            StartPoint = EndPoint;
+            EndPoint = oldStart;
             return this;
         }
         public override Curve2d Mirror(Vector2 axisStart, Vector2 axisDir)
@@ -568,11 +577,20 @@ namespace AlbeDor.MathLib
                         Knots.Add(addValue);
                     }
                     break;
-                // Square and Unify add no interior knots here; only the clamping knots are added
-                // below.
+                // Square uses the square root of each distance; Unify adds 1 per fit point step.
                 case ParameterType.Square:
+                    for (int i = 0; i < numFitPoints - 1; i++)
+                    {
+                        addValue += Math.Sqrt(FitPoints[i].DistanceTo(FitPoints[i + 1]));
+                        Knots.Add(addValue);
+                    }
                     break;
                 case ParameterType.Unify:
+                    for (int i = 0; i < numFitPoints - 1; i++)
+                    {
+                        addValue += 1.0;
+                        Knots.Add(addValue);
+                    }
                     break;
             }
             // Three zeros are prepended and the last value repeated three times, then one more
@@ -625,6 +643,7 @@ namespace AlbeDor.MathLib
             StartPoint = FitPoints.First();
             EndPoint = FitPoints.Last();
             ControlPoints = GetControlPoints3();
+            Weights.Clear();
         }
 
         public List<Vector2> GetControlPoints()
