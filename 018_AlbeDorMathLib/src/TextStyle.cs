@@ -43,8 +43,8 @@ namespace AlbeDor.MathLib
             get
             {
                 // 防止字体完全丢失
-                return (!IsFontMiss || !IsUseReplaceFont || 
-                        !IsBigFontMiss || !IsUseReplaceBigFont) && 
+                return (!IsFontMiss || IsUseReplaceFont || 
+                        !IsBigFontMiss || IsUseReplaceBigFont) && 
                        !MathEx.IsEqualZero(TextSize, 1E-5);
             }
         }
