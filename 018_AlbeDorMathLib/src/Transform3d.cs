@@ -75,7 +75,9 @@ namespace AlbeDor.MathLib
                 matrix = value;
                 // Setting the matrix writes back into Position, Euler and Scales instead of
                 // replacing them, so the cache and the components stay consistent.
-                matrix.Decompose(Position, Euler, Scales);
+                var m1 = ThreadContext.GetCurrThreadContext().Matrix4Ctx._m1;
+                matrix.Clone().Multiply(m1.MakeTranslation(Origin.X, Origin.Y, Origin.Z))
+                    .Decompose(Position, Euler, Scales);
                 // Euler is changed in place here, so the quaternion is refreshed explicitly rather
                 // than relying on the change callback.
                 _quaternion.SetFromEuler(Euler);
@@ -184,6 +186,7 @@ namespace AlbeDor.MathLib
                 Euler.Set(0, 0, 0);
                 Position.Set(0, 0, 0);
                 Scales.Set(1, 1, 1);
+                matrix = null;
                 return this;
             }
             Euler.Copy(source.Euler);
@@ -195,12 +198,16 @@ namespace AlbeDor.MathLib
                 // built from the copied components on next access.
                 matrix?.Copy(source.Matrix);
             }
+            else
+            {
+                matrix = null;
+            }
             return this;
         }
 
         public Transform3d Clone()
         {
-            return new Transform3d().Copy(this);
+            return new Transform3d(new Vector3(Origin.X, Origin.Y, Origin.Z)).Copy(this);
         }
 
         /// <summary>

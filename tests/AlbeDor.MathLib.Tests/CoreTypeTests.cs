@@ -31,6 +31,18 @@ namespace AlbeDor.MathLib.Tests
         }
 
         [Fact]
+        public void Transform3d_MatrixSetWithAnOrigin_SurvivesAnUpdate()
+        {
+            var transform = new Transform3d(new Vector3(1, 2, 3));
+            var m = new Matrix4().Compose(new Vector3(5, 0, 0), new Quaternion().SetFromAxisAngle(new Vector3(0, 0, 1), Math.PI / 2), new Vector3(1, 1, 1));
+
+            transform.Matrix = m.Clone();
+            var p = new Vector3(1, 1, 1).ApplyMatrix4(transform.Update().Matrix);
+
+            Assert.True(p.DistanceTo(new Vector3(1, 1, 1).ApplyMatrix4(m)) < 1e-9);
+        }
+
+        [Fact]
         public void Box2_UnionContainsBothAndEmptyStaysEmpty()
         {
             var a = new Box2(new Vector2(0, 0), new Vector2(1, 1));
