@@ -36,11 +36,11 @@ namespace AlbeDor.MathLib
                 double line1Max = arc.EndAngle;
                 double line2Min = wipeArc.StartAngle;
                 double line2Max = wipeArc.EndAngle;
-                // An eraser turning the other way has its angles mirrored as 2π minus the angle so
-                // both arcs are compared in the same sense.
+                // An eraser turning the other way covers the same angles from its end to its
+                // start, so its bounds are swapped and both arcs are compared in the same sense.
                 if (wipeArc.IsClockwise != arc.IsClockwise) {//逆时针象限
-                    line2Min = Math.PI * 2- line2Min;
-                    line2Max = Math.PI * 2 - line2Max;
+                    line2Min = wipeArc.EndAngle;
+                    line2Max = wipeArc.StartAngle;
                 }
 
                 // Angles are compared as plain numbers with no wrap at 2π, so a span crossing zero
