@@ -58,6 +58,7 @@ namespace AlbeDor.MathLib
 
 						//先构建新的poly（pieces[i]被分隔之后的尾部）
 						newpoly.Curve2ds.AddRange(poly.Curve2ds.Skip(i + 1));
+						int tailCount = newpoly.Curve2ds.Count;
 
 						//修改poly（pieces[i]被分隔之后的头部）
 						poly.Curve2ds.RemoveRange(i, poly.Curve2ds.Count - i);
@@ -83,8 +84,9 @@ namespace AlbeDor.MathLib
 						//更新poly（前半段：加上尾巴、继续找；后半段：替换原来的）
 						if (poly.Curve2ds.Count == 0) {
 							// An empty head means the cut was at the front, so the tail simply
-							// becomes this polyline and the scan continues from the next index.
+							// becomes this polyline and the scan continues from its first unchecked piece.
 							poly.Curve2ds.AddRange(newpoly.Curve2ds);
+							i = newpoly.Curve2ds.Count - tailCount - 1;
 						}
 						else if (newpoly.Curve2ds.Count == 0) {
 							//没有后半段
@@ -93,9 +95,10 @@ namespace AlbeDor.MathLib
 						}
 						else {
 							// The head is finished and the tail becomes a new polyline in the
-							// result; the loop keeps scanning it from index i + 1, which now
-							// points past the moved pieces.
+							// result; the loop keeps scanning it from its first piece that was
+							// not yet checked.
 							poly = newpoly;		//继续为后段找碰撞
+							i = newpoly.Curve2ds.Count - tailCount - 1;
 							curves.Add(poly);
 						}
 					}
