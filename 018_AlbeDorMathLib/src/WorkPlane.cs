@@ -108,6 +108,7 @@ namespace AlbeDor.MathLib
         public void UpdateMatrix()
         {
             this.transMat = null;
+            Matrix4 rebuilt = this.TransMat;
         }
 
         public bool IsPointOnPlane(Vector3 point, double eps = 0.00001)
