@@ -75,12 +75,12 @@ namespace AlbeDor.MathLib
         }
 
         /// <summary>
-        /// Direction is rotated as a point about basePoint.
+        /// Direction is rotated as a vector, about the zero point.
         /// </summary>
         public override Curve2d RotateAround(Vector2 basePoint, double angle)
         {
             this.Origin.RotateAround(basePoint, angle);
-            this.Direction.RotateAround(basePoint, angle);
+            this.Direction.RotateAround(new Vector2(), angle);
             return this;
         }
 
