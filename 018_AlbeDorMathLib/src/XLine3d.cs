@@ -112,12 +112,12 @@ public class XLine3d : Curve3d {
   }
 
   /// <summary>
-  /// Start is rotated first so that Next, built from the moved Start, is rotated to the matching
-  /// point; Dir is then rebuilt as a unit vector.
+  /// Next is built and rotated before Start moves, so both points come from the original line;
+  /// Dir is then rebuilt as a unit vector.
   /// </summary>
   public override Curve3d RotateRoundAxis(Vector3 origin, Vector3 axis, double angle) {
-    Start.RotateRoundAxis(origin, axis, angle);
     Vector3 next = Next.RotateRoundAxis(origin, axis, angle);
+    Start.RotateRoundAxis(origin, axis, angle);
     Dir = new Vector3().SubVectors(next, Start).Normalize();
     return this;
   }
@@ -128,20 +128,23 @@ public class XLine3d : Curve3d {
   }
 
   /// <summary>
-  /// Same order as rotation: transform Start, then transform Next, built from the new Start, and
-  /// rebuild Dir as their normalized difference.
+  /// Same order as rotation: transform Next, built from the original Start, then transform Start,
+  /// and rebuild Dir as their normalized difference.
   /// </summary>
   protected override Curve3d ApplyMatrix4Core(Matrix4 matrix) {
-    Start.ApplyMatrix4(matrix);
     Vector3 next = Next.ApplyMatrix4(matrix);
+    Start.ApplyMatrix4(matrix);
     Dir = new Vector3().SubVectors(next, Start).Normalize();
     return this;
   }
 
   // 判断点是否在构造线上
   public override bool IsPointOn(Vector3 p, double epsilon = 0.001) {
-    var p1 = new Vector3().SubVectors(p, Origin).Normalize();
-    return GeoUtil.Vec3EQ(p1, Dir, 0.0001) || GeoUtil.Vec3EQ(p1.Clone().Negate(), Dir, 0.0001);
+    var p1 = new Vector3().SubVectors(p, Origin);
+    if (GeoUtil.Vec3EQ(p1, new Vector3(), epsilon)) return true;
+    p1.Normalize();
+    var d = Dir.Clone().Normalize();
+    return GeoUtil.Vec3EQ(p1, d, epsilon) || GeoUtil.Vec3EQ(p1.Clone().Negate(), d, epsilon);
   }
   #endregion
 
