@@ -36,6 +36,7 @@ namespace AlbeDor.WebCore
         public static object syncObj = new object();
         public static Dictionary<string, FileDownloadService> services = new Dictionary<string, FileDownloadService>();
         Timer execTimer;
+        List<FileDownloadTask> pausedTasks = new List<FileDownloadTask>();
 
         /// <summary>
         /// The lookup and add run outside syncObj, so two threads asking for the same new site at
@@ -627,6 +628,8 @@ namespace AlbeDor.WebCore
                     TaskDict.Remove(task.Id);
                     ReadyTasks.Remove(task);
                     ExecutingTasks.Remove(task);
+                    FaultTasks.Remove(task);
+                    StoppedTasks.Remove(task);
 
                     // A task still in Create state never went through ExecuteTask, so it has no
                     // handlers to detach.
@@ -661,8 +664,16 @@ namespace AlbeDor.WebCore
         {
             lock (syncObj)
             {
-                // Requeued tasks keep the service handlers from their first run. ExecuteTask adds
-                // them again, so each event then fires twice.
+                // Service handlers from the first run are detached, so ExecuteTask attaches them
+                // only once again.
+                foreach (var task in FaultTasks)
+                {
+                    task.Start -= DownloadTask_Start;
+                    task.Fault -= DownloadTask_Fault;
+                    task.Progress -= DownloadTask_Progress;
+                    task.Stopped -= DownloadTask_Cancelled;
+                    task.Complete -= DownloadTask_Complete;
+                }
                 ReadyTasks.AddRange(FaultTasks);
                 FaultTasks.Clear();
             }
@@ -722,6 +733,7 @@ namespace AlbeDor.WebCore
                 // takes syncObj.
                 foreach (var task in ExecutingTasks)
                     task.Stop();
+                pausedTasks.AddRange(ExecutingTasks);
                 IsPause = true;
             }
         }
@@ -732,10 +744,21 @@ namespace AlbeDor.WebCore
         {
             lock (syncObj)
             {
-                // The restart runs even if a task was already moved out of ExecutingTasks by its
-                // Stopped callback.
-                foreach (var task in ExecutingTasks)
-                    task.Execute(true);
+                // The stop flag Pause set is cleared. Tasks already moved to StoppedTasks by their
+                // Stopped callback are taken back into ExecutingTasks and restarted; a task whose
+                // stop has not taken effect yet keeps running.
+                foreach (var task in pausedTasks)
+                {
+                    if (StoppedTasks.Remove(task))
+                    {
+                        ExecutingTasks.Add(task);
+                        task.FileTransfer.Recovery();
+                        task.Execute(true);
+                    }
+                    else if (ExecutingTasks.Contains(task))
+                        task.FileTransfer.Recovery();
+                }
+                pausedTasks.Clear();
                 IsPause = false;
             }
         }

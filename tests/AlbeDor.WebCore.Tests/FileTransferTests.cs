@@ -70,6 +70,35 @@ namespace AlbeDor.WebCore.Tests
         }
 
         [Fact]
+        public void A_queued_download_paused_at_its_first_block_finishes_after_resume()
+        {
+            FileStore uploaded = Upload();
+            string folder = Path.Combine(root, "down");
+            var service = new FileDownloadService();
+            var task = new FileDownloadTask(appApi, appApi, uploaded.id, folder, "plan", FileCoworkState.None, false);
+            var stopped = new ManualResetEventSlim();
+            int progress = 0;
+            var done = new TaskCompletionSource<bool>();
+            service.TransferStateChange += (sender, transferEvent, args) =>
+            {
+                if (transferEvent == TransferEvent.Progress && Interlocked.Increment(ref progress) == 1) service.Pause();
+                else if (transferEvent == TransferEvent.Stopped) stopped.Set();
+                else if (transferEvent == TransferEvent.Complete) done.TrySetResult(true);
+                else if (transferEvent == TransferEvent.Fault) done.TrySetException(new Exception(task.ErrorInfo));
+            };
+            service.AddTasks(task);
+            service.Start();
+            Assert.True(stopped.Wait(TimeSpan.FromSeconds(60)), "the download did not stop");
+            SpinWait.SpinUntil(() => task.EndTime != DateTime.MinValue, 5000);
+
+            service.Resume();
+
+            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(30)), "the resumed download did not end");
+            service.Dispose();
+            Assert.Equal(content, File.ReadAllBytes(Path.Combine(folder, "plan.bin")));
+        }
+
+        [Fact]
         public void A_local_file_whose_hash_differs_is_not_taken_as_the_server_copy()
         {
             FileStore uploaded = Upload();
