@@ -207,6 +207,7 @@ namespace AlbeDor.WebCore
                         // Without a log there is no way to know which blocks are valid, so the
                         // partial file is thrown away.
                         File.Delete(downloadTempFile);
+                        this.TransferId = Guid.Empty.ToString();
                     }
                 }
                 else
@@ -400,7 +401,14 @@ namespace AlbeDor.WebCore
 
             // oss合并分片
             if (!UseFileSvr)
-                FileOSSTransferController.UploadBlockOssComplete(transferId, endTagArray, osskey);
+            {
+                var mergeResult = FileOSSTransferController.UploadBlockOssComplete(transferId, endTagArray, osskey);
+                if (!mergeResult.IsSucc)
+                {
+                    errInfo = "UploadBlockOssComplete failure," + mergeResult.Error.Message;
+                    return false;
+                }
+            }
 
             return true;
         }
