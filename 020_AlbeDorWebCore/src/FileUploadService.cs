@@ -66,6 +66,7 @@ namespace AlbeDor.WebCore
 		public static List<FileStore> Completes = new List<FileStore>();
 		public static List<FileStore> Faults = new List<FileStore>();
 		System.Timers.Timer execTimer;
+		private List<FileUploadTask> pausedTasks = new List<FileUploadTask>();
 		/// <summary>
 		/// 根据服务地址获取队列
 		/// </summary>
@@ -245,6 +246,8 @@ namespace AlbeDor.WebCore
 					this.TaskDict.Remove(task.Id);
 					this.ReadyTasks.Remove(task);
 					this.ExecutingTasks.Remove(task);
+					this.FaultTasks.Remove(task);
+					this.StoppedTasks.Remove(task);
 
 					// 移出传输事件
 					if (task.State != TaskState.Create)
@@ -350,7 +353,9 @@ namespace AlbeDor.WebCore
 			lock (syncObj)
 			{
 				// 传输执行中停止
-				foreach (var task in this.ExecutingTasks)
+				var running = this.ExecutingTasks.ToList();
+				this.pausedTasks.AddRange(running);
+				foreach (var task in running)
 				{
 					// This stops only the running tasks. IsPause keeps the timer from starting new
 					// ones.
@@ -368,12 +373,20 @@ namespace AlbeDor.WebCore
 		{
 			lock (syncObj)
 			{
-				foreach (var task in this.ExecutingTasks)
+				foreach (var task in this.pausedTasks)
 				{
-					// The tasks in ExecutingTasks are started again. Stopped tasks already moved
-					// to StoppedTasks through their event are not included.
-					task.Execute(true);
+					// The stop flag Pause set is cleared. Tasks already moved to StoppedTasks are moved
+					// back to ExecutingTasks and started again; a task still stopping keeps running.
+					if (this.StoppedTasks.Remove(task))
+					{
+						this.ExecutingTasks.Add(task);
+						task.FileTransfer.Recovery();
+						task.Execute(true);
+					}
+					else if (this.ExecutingTasks.Contains(task))
+						task.FileTransfer.Recovery();
 				}
+				this.pausedTasks.Clear();
 
 				this.IsPause = false;
 			}
@@ -416,15 +429,18 @@ namespace AlbeDor.WebCore
 				{
 					Task.Run(() =>
 				 {
-					 // This loop runs outside syncObj and spins while all slots are busy, until
-					 // ReadyTasks is empty.
+					 // This loop takes syncObj on each pass and spins while all slots are busy,
+					 // until ReadyTasks is empty.
 					 while (ReadyTasks.Count > 0)
 					 {
-						 if (ExecutingTasks.Count < FileUploadService.SameTimeExecuteCount)
+						 lock (syncObj)
 						 {
-							 FileUploadTask task = ReadyTasks[0];
-							 ReadyTasks.RemoveAt(0);
-							 ExecuteTask(task);
+							 if (ReadyTasks.Count > 0 && ExecutingTasks.Count < FileUploadService.SameTimeExecuteCount)
+							 {
+								 FileUploadTask task = ReadyTasks[0];
+								 ReadyTasks.RemoveAt(0);
+								 ExecuteTask(task);
+							 }
 						 }
 					 }
 
@@ -464,6 +480,11 @@ namespace AlbeDor.WebCore
 			task.Service = this;
 			// Handlers must be attached before Execute so the Start event is not missed.
 			// RemoveTasks detaches them later.
+			task.Start -= UploadTask_Start;
+			task.Fault -= UploadTask_Fault;
+			task.Progress -= UploadTask_Progress;
+			task.Stopped -= UploadTask_Cancelled;
+			task.Complete -= UploadTask_Complete;
 			task.Start += UploadTask_Start;
 			task.Fault += UploadTask_Fault;
 			task.Progress += UploadTask_Progress;
