@@ -160,7 +160,7 @@ namespace AlbeDor.WebCore
             foreach (var p in obj.GetType().GetProperties())
             {
                 var jToken = jobj.GetValue(p.Name);
-                if (jToken == null)
+                if (jToken == null || !p.CanWrite)
                 {
                     continue;
                 }
