@@ -266,11 +266,13 @@ namespace AlbeDor.WebCore
                     else
                     {
                         TransferId = Guid.Empty.ToString();
+                        File.Delete(downloadTempFile);
                     }
                 }
                 else
                 {
                     File.Delete(downloadTempFile);
+                    TransferId = Guid.Empty.ToString();
                 }
             }
             else
@@ -389,6 +391,7 @@ namespace AlbeDor.WebCore
                 Write(blockIndex, response.BinData);
                 if (IsStop)
                 {
+                    downloadAction?.Invoke(response.BinData.Length, blockIndex);
                     return true;
                 }
                 else
