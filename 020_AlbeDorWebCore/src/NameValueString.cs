@@ -81,12 +81,12 @@ namespace AlbeDor.WebCore
                 }
                 else if (destinationType == typeof(InstanceDescriptor))
                 {
-                    ConstructorInfo ci = typeof(NameValueString).GetConstructor(new Type[] { typeof(String) });
+                    ConstructorInfo ci = typeof(NameValueString).GetConstructor(new Type[] { typeof(String), typeof(String), typeof(String), typeof(bool) });
                     if (ci != null)
                     {
-                        // Describes how to rebuild the value through the string constructor, used
-                        // when designer code is generated.
-                        return new InstanceDescriptor(ci, new Object[] { nameValueString.ToString() });
+                        // Describes how to rebuild the value through the constructor taking text and
+                        // delimiters, used when designer code is generated.
+                        return new InstanceDescriptor(ci, new Object[] { nameValueString.ToString(), nameValueString.SplitChar, nameValueString.LinkChar, true });
                     }
                 }
             }
@@ -206,7 +206,7 @@ namespace AlbeDor.WebCore
             {
                 if (keyValues[i].Trim() != "")
                 {
-                    String[] keyAndValue = keyValues[i].Trim().Split(linkChar.ToCharArray());
+                    String[] keyAndValue = keyValues[i].Trim().Split(linkChar.ToCharArray(), 2);
                     String key = keyAndValue[0].Trim();
                     if (keyAndValue.Length > 1)
                     {
