@@ -24,8 +24,7 @@ namespace AlbeDor.WebCore
         public static bool IsIntranet = false;
         public static bool IsTest = false;
         /// <summary>
-        /// Set on the first miss and never reset, so after one reload every later miss throws at
-        /// once.
+        /// Set while a miss reloads the list and retries once; cleared when that retry ends.
         /// </summary>
         private static bool IsRepeatRequest = false;
         
@@ -92,7 +91,14 @@ namespace AlbeDor.WebCore
                         // the first load be found.
                         IsRepeatRequest = true;
                         svrInfos = null;
-                        return GetFileStorage(svrId);
+                        try
+                        {
+                            return GetFileStorage(svrId);
+                        }
+                        finally
+                        {
+                            IsRepeatRequest = false;
+                        }
                     }
                     
                 }
@@ -223,7 +229,14 @@ namespace AlbeDor.WebCore
                     {
                         IsRepeatRequest = true;
                         svrInfos = null;
-                        return GetCompanySvrId(companyId);
+                        try
+                        {
+                            return GetCompanySvrId(companyId);
+                        }
+                        finally
+                        {
+                            IsRepeatRequest = false;
+                        }
                     }
                 }
                 else 
