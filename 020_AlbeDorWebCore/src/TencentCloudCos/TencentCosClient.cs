@@ -86,7 +86,7 @@ public sealed class TencentCosClient
             throw new FileNotFoundException("Local file does not exist.", localFilePath);
         }
 
-        var request = new PutObjectRequest(bucket, cosObjectKey, localFilePath);
+        var request = new PutObjectRequest(bucket, NormalizeObjectKey(cosObjectKey), localFilePath);
         if (progressCallback != null)
         {
             request.SetCosProgressCallback(delegate (long completed, long total)
@@ -123,7 +123,7 @@ public sealed class TencentCosClient
             throw new ArgumentException("Local destination path must include a file name.", nameof(localFilePath));
         }
 
-        var request = new GetObjectRequest(bucket, cosObjectKey, text2, fileName);
+        var request = new GetObjectRequest(bucket, NormalizeObjectKey(cosObjectKey), text2, fileName);
         if (progressCallback != null)
         {
             request.SetCosProgressCallback(delegate (long completed, long total)
