@@ -612,7 +612,9 @@ public static class DataGridFilter
 
             return string.IsNullOrEmpty(binding.StringFormat)
                 ? Convert.ToString(value, culture)
-                : string.Format(culture, binding.StringFormat, value);
+                : string.Format(culture, binding.StringFormat.IndexOf('{') < 0
+                    ? "{0:" + binding.StringFormat + "}"
+                    : binding.StringFormat, value);
         }
         catch (Exception)
         {
