@@ -266,6 +266,8 @@ public class FsNumberBox : WpfNumberBox, IInputCommitParticipant
         // re-parsing its display.
         if (!RoundValueToDecimalPlaces && !HasUncommittedText)
             baseValue = _acceptedValue;
+        else if (Text.Trim().Length == 0)
+            baseValue = null;
         else if (!TryReadDraft(out baseValue, out string error))
             return RejectDraft(error);
         double target = NormalizeValue((baseValue ?? 0) + change);
