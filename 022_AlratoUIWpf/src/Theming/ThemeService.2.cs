@@ -46,8 +46,8 @@ public sealed class ThemeService : IThemeService
         // A new WPF UI dictionary is inserted at index 0, so that this app's own dictionaries
         // merged after it take precedence.
         if (!ApplyScopedWpfUiTheme(resources, variant))
-            resources.MergedDictionaries.Insert(0, new Wpf.Ui.Markup.ThemesDictionary
-            { Theme = variant == ThemeVariant.Dark ? Wpf.Ui.Appearance.ApplicationTheme.Dark : Wpf.Ui.Appearance.ApplicationTheme.Light });
+            resources.MergedDictionaries.Insert(0, new global::Wpf.Ui.Markup.ThemesDictionary
+            { Theme = variant == ThemeVariant.Dark ? global::Wpf.Ui.Appearance.ApplicationTheme.Dark : global::Wpf.Ui.Appearance.ApplicationTheme.Light });
     }
 
     /// <summary>
@@ -58,11 +58,11 @@ public sealed class ThemeService : IThemeService
     {
         foreach (var dictionary in resources.MergedDictionaries)
         {
-            if (dictionary is Wpf.Ui.Markup.ThemesDictionary themesDictionary)
+            if (dictionary is global::Wpf.Ui.Markup.ThemesDictionary themesDictionary)
             {
                 themesDictionary.Theme = variant == ThemeVariant.Dark
-                    ? Wpf.Ui.Appearance.ApplicationTheme.Dark
-                    : Wpf.Ui.Appearance.ApplicationTheme.Light;
+                    ? global::Wpf.Ui.Appearance.ApplicationTheme.Dark
+                    : global::Wpf.Ui.Appearance.ApplicationTheme.Light;
                 return true;
             }
             if (ApplyScopedWpfUiTheme(dictionary, variant)) return true;
