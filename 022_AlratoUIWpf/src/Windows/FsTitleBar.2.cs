@@ -5,7 +5,7 @@ namespace Alrato.UI.Wpf.Windows;
 /// <summary>
 /// Title bar using the WPFUI title bar implementation.
 /// </summary>
-public class FsTitleBar : Wpf.Ui.Controls.TitleBar
+public class FsTitleBar : global::Wpf.Ui.Controls.TitleBar
 {
     /// <summary>
     /// Applying the style by resource reference keeps the title bar in step when the theme
@@ -14,6 +14,6 @@ public class FsTitleBar : Wpf.Ui.Controls.TitleBar
     public FsTitleBar()
     {
         // The WPFUI style key is typeof(TitleBar), so apply it by type reference.
-        SetResourceReference(StyleProperty, typeof(Wpf.Ui.Controls.TitleBar));
+        SetResourceReference(StyleProperty, typeof(global::Wpf.Ui.Controls.TitleBar));
     }
 }
