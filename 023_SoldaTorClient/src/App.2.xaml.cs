@@ -247,6 +247,7 @@ namespace SoldaTor.Client
                 // running until Shutdown is called.
                 Log.Error("启动时发生异常: {@Exception}", ex);
                 MessageBox.Show(ex.Message, "启动错误", MessageBoxButton.OK, MessageBoxImage.Error);
+                Shutdown();
             }
         }
 
