@@ -85,7 +85,10 @@ public sealed class HeartbeatService : IDisposable
     private async void OnTimerTick(object state)
     {
         // 防止并发心跳检查
-        if (!await _tickLock.WaitAsync(0))
+        bool acquired;
+        try { acquired = await _tickLock.WaitAsync(0); }
+        catch (ObjectDisposedException) { return; }
+        if (!acquired)
             return;
         try
         {
