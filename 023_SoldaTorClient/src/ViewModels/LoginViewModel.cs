@@ -451,10 +451,12 @@ public partial class LoginViewModel : ObservableObject
             TestAccountMessage = string.Empty;
 
         var savedExpected = _userSettings.SavedAccount ?? string.Empty;
-        // The comparison trims both sides and is case-sensitive, so a change in letter case alone
-        // forces re-encryption.
-        if (!string.Equals(value.Trim(), savedExpected.Trim(), StringComparison.Ordinal))
-            _isPasswordEncryptedLoaded = false;
+        // The comparison trims both sides and ignores letter case. The flag is set again whenever
+        // the account matches and the password box still holds the loaded ciphertext.
+        _isPasswordEncryptedLoaded =
+            string.Equals(value.Trim(), savedExpected.Trim(), StringComparison.OrdinalIgnoreCase)
+            && !string.IsNullOrWhiteSpace(_loadedSm2Password)
+            && string.Equals(Password, _loadedSm2Password, StringComparison.Ordinal);
     }
 
     /// <summary>
