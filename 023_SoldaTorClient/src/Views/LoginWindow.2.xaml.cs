@@ -85,7 +85,10 @@ public partial class LoginWindow : Window
             _isSyncingPassword = true;
             try
             {
-                PasswordBox.Password = viewModel.Password;
+                if (PasswordBox.Password != viewModel.Password)
+                {
+                    PasswordBox.Password = viewModel.Password;
+                }
             }
             finally
             {
