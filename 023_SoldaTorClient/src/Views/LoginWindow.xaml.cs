@@ -73,7 +73,8 @@ public partial class LoginWindow : Window
             _isSyncingPassword = true;
             try
             {
-                PasswordBox.Password = vm.Password;
+                if (PasswordBox.Password != vm.Password)
+                    PasswordBox.Password = vm.Password;
             }
             finally
             {
