@@ -31,7 +31,7 @@ namespace AlbeDor.Runtime
 
         /// <summary>
         /// async void because a timer callback can return no task; an exception from the action is
-        /// not caught here.
+        /// caught and written to the error output here.
         /// </summary>
         private async void ExecuteAsync(object state)
         {
@@ -40,7 +40,14 @@ namespace AlbeDor.Runtime
             // rescheduled.
             if (elapsed < _delay) return; // 再次检查时间防止竞态
 
-            await _asyncAction().ConfigureAwait(false);
+            try
+            {
+                await _asyncAction().ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine(ex);
+            }
         }
 
         public void Dispose() => _timer.Dispose();

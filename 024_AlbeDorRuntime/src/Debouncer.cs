@@ -34,7 +34,14 @@ namespace AlbeDor.Runtime
         {
             // Runs on a thread pool thread, not the caller's, so the action must marshal any UI
             // work itself.
-            _action(_latestParameter); // 执行操作
+            try
+            {
+                _action(_latestParameter); // 执行操作
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine(ex);
+            }
         }
 
         public void Dispose()
