@@ -258,7 +258,7 @@ namespace AlbeDor.Runtime
                 else
                 {
                     var standras = DocRt.GetLoadedComDefs(FromType.AddDefine, Category);
-                    LastComDef = standras?.First();
+                    LastComDef = standras?.FirstOrDefault();
                 }
             }
             if (LastShape2dProSour == null)
@@ -300,7 +300,7 @@ namespace AlbeDor.Runtime
             Control.LoadGeoSource(LastShape2dProSour, LastSolid3dProSour, LastComDef);
             if(LastDefParams == null || LastDefParams.Count  == 0)
             {
-                LastDefParams = GetParamValueByComDef(LastComDef);
+                LastDefParams = LastComDef != null ? GetParamValueByComDef(LastComDef) : new Dictionary<string, object>();
             }
 
             Control.LoadParams(LastDefParams);
