@@ -141,7 +141,7 @@ namespace AlbeDor.Runtime
         /// </summary>
         public void ReLoadDefs()
         {
-            if (Control == null)
+            if (Control == null || DocRt == null)
                 return;
 
             if (LockCategory.Item1 != null)
@@ -279,6 +279,8 @@ namespace AlbeDor.Runtime
         private void Control_EditComDef()
         {
             var def = Control.GetCurrSelectedDefinition();
+            if (def == null)
+                return;
 
             // Only Standard-source geometry is opened for editing; the 2D shape is looked up but
             // not passed on.
