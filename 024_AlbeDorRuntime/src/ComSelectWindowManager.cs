@@ -112,9 +112,12 @@ namespace AlbeDor.Runtime
         private void Control_ThumModeChaged()
         {
             Control.LoadComDefs(definitions, Control.CurrGeometryType);
-            // LastComDefinition must be non-null here; it is dereferenced without a check.
-            Control.ResetClickSubCate(LastComDefinition.SubCategoryName);
-            Control.ResetClickDef(LastComDefinition);
+            // The previous pick is highlighted again only when one has been made.
+            if (LastComDefinition != null)
+            {
+                Control.ResetClickSubCate(LastComDefinition.SubCategoryName);
+                Control.ResetClickDef(LastComDefinition);
+            }
         }
 
 
@@ -141,7 +144,7 @@ namespace AlbeDor.Runtime
 
             GetLastProvider();
 
-            if (LastComDefinition.Name != Control.CurrComponentDefinition?.Name)
+            if (LastComDefinition?.Name != Control.CurrComponentDefinition?.Name)
             {
                 DefChanged = true;
             }
