@@ -3285,7 +3285,7 @@ namespace AlbeDor.Runtime
         {
             using (SHA1 sha = SHA1.Create())
             {
-                using (var stream = new FileStream(path, FileMode.Open))
+                using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     byte[] hashBytes = sha.ComputeHash(stream);
                     var sb = new StringBuilder();
@@ -3308,7 +3308,7 @@ namespace AlbeDor.Runtime
             for (int i = 0; i < lcComDef.Shape2dProviders.Count; i++)
             {
                 var shape2dProvider = lcComDef.Shape2dProviders[i];
-                if (shape2dProvider.Thumbnail == null || !string.IsNullOrEmpty(shape2dProvider.Thumbnail.Src))
+                if (shape2dProvider.Thumbnail == null || string.IsNullOrEmpty(shape2dProvider.Thumbnail.Src))
                 {
                     lcComDef.Shape2dProviders[i].Thumbnail = GetImageResourceByThumbnail(lcComDef, shape2dProvider, shape2dProvider.Name);
                 }
