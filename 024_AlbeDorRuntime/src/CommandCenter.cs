@@ -514,8 +514,16 @@ namespace AlbeDor.Runtime
                 }
 
                 // The command method must be an instance method taking (IDocumentEditor, string[])
-                // and returning CommandResult; a mismatch throws here.
-                CommandResult result = (CommandResult)localCmd.Entry.Method.Invoke(localCmd.Entry.Instance, new object[] { DocumentEditor, args });
+                // and returning CommandResult; a mismatch gives an exception result here.
+                CommandResult result;
+                try
+                {
+                    result = (CommandResult)localCmd.Entry.Method.Invoke(localCmd.Entry.Instance, new object[] { DocumentEditor, args });
+                }
+                catch (Exception ex)
+                {
+                    result = CommandResult.GetException(ex is TargetInvocationException tie && tie.InnerException != null ? tie.InnerException : ex);
+                }
 
                 return TrackCommandResult(cmdString, normalizedCmdString, result);
             }

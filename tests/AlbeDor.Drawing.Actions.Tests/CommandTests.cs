@@ -191,7 +191,7 @@ public sealed partial class CommandTests : IDisposable
         var placed = Elements.OfType<LcBlockRef>().Single();
         Assert.Equal((door, "5000,0,5000,100"), (placed.Block, Box(placed)));
         Assert.EndsWith("未找到块：Window", bar.GetAllInfos());
-        Assert.IsType<NullReferenceException>(Record.Exception(() => Run("LAYER")).GetBaseException());
+        Assert.IsType<NullReferenceException>(editor.CommandCenter.Execute("LAYER").Execption);
         Assert.IsType<NullReferenceException>(Record.Exception(() => RunOn(line, "BLOCK")).GetBaseException());
         Assert.Equal(new LcElement[] { line, placed }, Elements);
         Assert.Same(door, document.Blocks.Single());
