@@ -194,6 +194,8 @@ namespace AlbeDor.Runtime
 
         public void ApplyChange()
         {
+            if (TmpDocument.GlobalDef != null)
+                ContainerDoc.GlobalDef = null;
             SyncDocumentParamGraph(TmpDocument, ContainerDoc);
             ApplyLayers();
             ApplyLineTypes();
