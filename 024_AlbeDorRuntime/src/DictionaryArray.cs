@@ -155,13 +155,11 @@ namespace AlbeDor.Runtime
         {
             if (Object != null)
             {
-                if (mSwapDictionary != null)
+                int mapped;
+                if (mSwapDictionary != null && mSwapDictionary.TryGetValue(Object, out mapped)
+                    && IsValidIndex(mapped) && EqualityComparer<T>.Default.Equals(_items[mapped], Object))
                 {
-                    if (mSwapDictionary.ContainsKey(Object))
-                    {
-                        return mSwapDictionary[Object];
-                    }
-                    return -1;
+                    return mapped;
                 }
                 else
                 {
