@@ -485,16 +485,16 @@ namespace AlbeDor.Runtime
             string docUuid = jsonRoot.GetProperty("DocumentUuid").GetString();
             var oldBlocks = doc.Blocks.Select(b => b.Id).ToList();
             var proccessId = jsonRoot.GetProperty("ProcessId").GetString();
+            LcDocument filDoc = DocumentManager.Documents.FirstOrDefault(d => d.Uuid == docUuid);
+            if (filDoc == null)
+                filDoc = sDoc;
             // A matching process id means the source document may still be open here. It is then
             // looked up live, and cross-document handling is used only when its Uuid differs from
-            // the target.
-            if (proccessId == (System.Diagnostics.Process.GetCurrentProcess().Id).ToString())
+            // the target. A source closed since the copy is read as from another process.
+            if (proccessId == (System.Diagnostics.Process.GetCurrentProcess().Id).ToString()
+                && (filDoc != null || docUuid == doc.Uuid))
             {
-                LcDocument filDoc = DocumentManager.Documents.FirstOrDefault(d => d.Uuid == docUuid);
-                if (filDoc == null)
-                    filDoc = sDoc;
-                
-                bool cross = filDoc?.Uuid != doc.Uuid;
+                bool cross = filDoc != null && filDoc.Uuid != doc.Uuid;
                 for (int i = 0; i < itemArray.Length; i++)
                 {
                     var itemObj = itemArray[i].ConvertToDictionaryObject();
