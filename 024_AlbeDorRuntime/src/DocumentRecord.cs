@@ -381,8 +381,14 @@ namespace AlbeDor.Runtime
                 if (_toUndoRecords.Count > 0)
                 {
                     var record = _toUndoRecords.Pop();
-                    record.Undo();
-                    _toRedoRecords.Push(record);
+                    try
+                    {
+                        record.Undo();
+                    }
+                    finally
+                    {
+                        _toRedoRecords.Push(record);
+                    }
                 }
             }
             lock (_syncLock)
@@ -408,7 +414,7 @@ namespace AlbeDor.Runtime
                 }
                 catch (Exception ex)
                 {
-                    return;
+                    throw;
                 }
                 finally
                 {
@@ -427,8 +433,14 @@ namespace AlbeDor.Runtime
                 if (_toRedoRecords.Count > 0)
                 {
                     var record = _toRedoRecords.Pop();
-                    record.Redo();
-                    _toUndoRecords.Push(record);
+                    try
+                    {
+                        record.Redo();
+                    }
+                    finally
+                    {
+                        _toUndoRecords.Push(record);
+                    }
                 }
             }
 
@@ -452,7 +464,7 @@ namespace AlbeDor.Runtime
                 }
                 catch (Exception ex)
                 {
-                    return;
+                    throw;
                 }
                 finally
                 {
@@ -510,6 +522,7 @@ namespace AlbeDor.Runtime
 
             //先停止当前可能的记录
             RollBackRecordChange();
+            EndActionRecord();
 
             // A restore point taken on an empty undo stack means "undo everything".
             if (restorePoint.LastActionRecord == null)
@@ -542,8 +555,7 @@ namespace AlbeDor.Runtime
             }
 
 
-            // Undo and RollBackRecordChange leave any open action in place, so it is discarded
-            // here.
+            // Any open action was already closed above; the field is left cleared here.
             _currActionRecord = null;
         }
     }
