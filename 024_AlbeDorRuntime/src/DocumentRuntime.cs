@@ -1030,7 +1030,7 @@ namespace AlbeDor.Runtime
                     //// 获取当前程序所在目录的dll
                     string currentAssemblyPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                     //注意dll的路径名，必须为英文
-                    string dllPath = @"D:\Projects\AlbeDor\AlbeDor1\albedor1\src\ACADPlugins\TZData_src\bin\Debug\TZData_src.dll";
+                    string dllPath = System.IO.Path.Combine(currentAssemblyPath, "TZData_src.dll");
 
                     // 检查天正CAD文件是否存在
                     if (!File.Exists(tzExePath))
