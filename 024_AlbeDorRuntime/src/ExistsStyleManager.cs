@@ -19,15 +19,20 @@ namespace AlbeDor.Runtime
 
         public LcDialogResult ShowControl()
         {
-            // The dialog is shown only on the first call; later calls return None without showing
-            // it.
+            // The dialog is shown on each call; a call made while it is still open returns None
+            // without showing it.
             if (Control == null)
             {
                 Control = AppRuntime.UISystem.ExistsStyleWindow();
                 Control.OnIni += Control_OnIni;
                 Control.Confirm += Control_Confirm;
                 Control.Cancel += Control_Cancel;
-                return AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                var result = AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                Control.OnIni -= Control_OnIni;
+                Control.Confirm -= Control_Confirm;
+                Control.Cancel -= Control_Cancel;
+                Control = null;
+                return result;
             }
             return LcDialogResult.None;
         }
