@@ -150,7 +150,7 @@ namespace AlbeDor.Runtime {
             Console.WriteLine("启动文件锁定测试...");
 
             // 模拟文件被锁定的情况
-            _ = Task.Run(async () => {
+            var lockTask = Task.Run(async () => {
                 // Timeline: the lock starts near 2 s and lasts to about 4 s, so the main write at
                 // 3 s falls inside it.
                 await Task.Delay(2000);
@@ -173,7 +173,13 @@ namespace AlbeDor.Runtime {
             await Task.Delay(3000);
 
             // 尝试在文件被锁定时更新内容
-            await FrameworkCompatibility.WriteAllTextAsync(testFilePath, "Updated content after lock");
+            try {
+                await FrameworkCompatibility.WriteAllTextAsync(testFilePath, "Updated content after lock");
+            } catch (IOException ex) {
+                Console.WriteLine($"写入失败，等待锁定解除后重试: {ex.Message}");
+                await lockTask;
+                await FrameworkCompatibility.WriteAllTextAsync(testFilePath, "Updated content after lock");
+            }
 
             Console.WriteLine("按 Enter 键停止监视...");
             Console.ReadLine();
