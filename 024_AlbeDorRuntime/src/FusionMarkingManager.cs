@@ -64,7 +64,7 @@ namespace AlbeDor.Runtime
                     var lcFu = fusionMarkings.FirstOrDefault(x => x.Id == id);
                     if (lcFu != null)
                     {
-                        var eles = elements.Where(x => x is IComponentInstance instance && instance.FusionMarkingIds.Contains(lcFu.Id)).ToList();
+                        var eles = elements.Where(x => x is IComponentInstance instance && instance.FusionMarkingIds != null && instance.FusionMarkingIds.Contains(lcFu.Id)).ToList();
                         if (eles != null && eles.Count > 0)
                         {
                             // Group members are added before top level instances, so an instance
@@ -240,6 +240,7 @@ namespace AlbeDor.Runtime
                                     }
 
                                     curves2ds[k].Curve2ds = nes.ToListEx();
+                                    if (curves2ds[k].Planes != null)
                                     {
                                         // After wiping, the shape is treated as one run on its
                                         // first plane covering all remaining curves, e.g. 5 curves
