@@ -24,15 +24,17 @@ namespace AlbeDor.Runtime
 
         public LcDialogResult ShowControl()
         {
-            // A manager shows its dialog only once; later calls return None without showing
-            // anything.
+            // The dialog is shown on each call; a call made while it is still open returns None
+            // without showing it.
             if (Control == null)
             {
                 Control = AppRuntime.UISystem.ShowAddClanParamWin();
                 Control.OnIni += Control_OnIni;
                 Control.OK += Control_OK;
 
-                return AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                var result = AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                Control = null;
+                return result;
             }
             return LcDialogResult.None;
         }

@@ -19,14 +19,16 @@ namespace AlbeDor.Runtime
 
         public LcDialogResult ShowControl()
         {
-            // The dialog is created and shown on the first call only; any later call returns None.
+            // The dialog is created and shown on each call; a call while it is open returns None.
             if (Control == null)
             {
                 Control = AppRuntime.UISystem.ShowAddDocParamsForm();
                 Control.OnIni += Control_OnIni;
                 Control.OK += Control_OK1;
 
-                return AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                var result = AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                Control = null;
+                return result;
             }
             return LcDialogResult.None;
         }

@@ -22,14 +22,16 @@ namespace AlbeDor.Runtime
 
         public LcDialogResult ShowControl()
         {
-            // Only the first call shows the dialog; repeats return None.
+            // Each call shows the dialog; a call while it is open returns None.
             if (Control == null)
             {
                 Control = AppRuntime.UISystem.ShowAddEditParamsForm();
                 Control.OK += Control_OK;
                 Control.Init += Control_Init;
 
-                return AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                var result = AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                Control = null;
+                return result;
             }
             return LcDialogResult.None;
         }

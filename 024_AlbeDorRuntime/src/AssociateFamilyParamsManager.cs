@@ -22,14 +22,16 @@ namespace AlbeDor.Runtime
 
         public LcDialogResult ShowControl()
         {
-            // Shown once per manager; later calls return None.
+            // Shown on each call; a call while it is open returns None.
             if (Control == null)
             {
                 Control = AppRuntime.UISystem.ShowAssociateGlobalParamsWin();
                 Control.OnIni += Control_OnIni;
                 Control.OK += Control_OK;
 
-                return AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                var result = AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                Control = null;
+                return result;
             }
             return LcDialogResult.None;
         }

@@ -79,7 +79,9 @@ namespace AlbeDor.Runtime
                 Control.Confirm += Control_Confirm;
                 Control.DefChanged += Control_DefChanged;
                 Control.ConfirmByDK += Control_ConfirmByDK;
-                return AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                var result = AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                Control = null;
+                return result;
             }
             else
                 return LcDialogResult.None;

@@ -71,7 +71,9 @@ namespace AlbeDor.Runtime
                 Control.ThumModeChaged += Control_ThumModeChaged;
                 Control.Cancel += Control_Cancel;
                 Control.Search += Control_Search;
-                return AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                var result = AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                Control = null;
+                return result;
             }
             else
                 return LcDialogResult.None;

@@ -29,7 +29,9 @@ namespace AlbeDor.Runtime
             {
                 Control = AppRuntime.UISystem.ShowComSymbolEdiWin();
                 Control.OnIni += Control_OnIni;
-                return AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                var result = AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                Control = null;
+                return result;
             }
             else
                 return LcDialogResult.None;

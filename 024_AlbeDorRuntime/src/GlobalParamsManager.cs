@@ -21,7 +21,9 @@ namespace AlbeDor.Runtime
                 Control = AppRuntime.UISystem.ShowGlobalParamsWin();
                 Control.OnIni += Control_OnIni;
                 Control.OK += Control_OK;
-                return AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                var result = AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                Control = null;
+                return result;
             }
             return LcDialogResult.None;
         }

@@ -20,8 +20,8 @@ namespace AlbeDor.Runtime
         }
 
         /// <summary>
-        /// pipeRadius is handed to the window when it is created and is ignored on later calls,
-        /// which return None.
+        /// pipeRadius is handed to the window when it is created; a call made while it is still
+        /// open ignores it and returns None.
         /// </summary>
         public LcDialogResult ShowControl(double pipeRadius = 0)
         {
@@ -30,7 +30,9 @@ namespace AlbeDor.Runtime
                 Control = AppRuntime.UISystem.ShowPipeBendingWin(pipeRadius);
                 Control.OnIni += Control_OnIni;
                 Control.OK += Control_OK;
-                return AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                var result = AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                Control = null;
+                return result;
             }
             return LcDialogResult.None;
         }

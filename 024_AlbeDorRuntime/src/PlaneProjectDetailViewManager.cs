@@ -38,7 +38,9 @@ namespace AlbeDor.Runtime
                 Control = AppRuntime.UISystem.ShowPlaneProjectDetailView();
                 Control.OnIni += Control_OnIni;
                 Control.OK += Control_OK;
-                return AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                var result = AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                Control = null;
+                return result;
             }
             return LcDialogResult.None;
         }

@@ -44,7 +44,9 @@ namespace AlbeDor.Runtime
                 Control.ValueChange += Control_ValueChange;
                 Control.RelatedIdChange += Control_RelatedIdChange;
                 Control.Appaly += Control_Appaly;
-                return AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                var result = AppRuntime.UISystem.ShowDialog(Control, AppRuntime.App.ActiveWindow);
+                Control = null;
+                return result;
             }
             return LcDialogResult.None;
         }
