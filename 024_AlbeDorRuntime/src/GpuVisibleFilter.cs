@@ -159,6 +159,7 @@ namespace AlbeDor.Runtime
                 var oriSt =render.getScissorTest();
                 var oriSc =render.getScissor(new Vector4());
                 var orrOldRenderTarget = render.getRenderTarget();
+                var oriSize = render.getSize(new Vector2());
                 GetRender(render, out var target);
 
                 //[4]设置场景和摄影机       
@@ -185,6 +186,7 @@ namespace AlbeDor.Runtime
                 //[5]回复原视口状态
                 target.dispose();
                 render.setRenderTarget(orrOldRenderTarget);
+                render.setSize(oriSize.X, oriSize.Y, true);
                 render.setViewPort(oriVp);
                 render.setScissorTest(oriSt);
                 render.setScissor(oriSc);

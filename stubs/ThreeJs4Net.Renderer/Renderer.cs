@@ -182,6 +182,12 @@ namespace ThreeJs4Net
             setViewport(0, 0, width, height);
         }
 
+        public Vector2 getSize(Vector2 target)
+        {
+            target.X = canvas.width; target.Y = canvas.height;
+            return target;
+        }
+
         public void setViewport(double x, double y, double width, double height)
         {
             _viewport.X = x; _viewport.Y = y; _viewport.Z = width; _viewport.W = height;
