@@ -189,7 +189,7 @@ namespace AlbeDor.Runtime
                         beforeInsert?.Invoke(lvl, i - 1);
 
                         if (referenceLevel == null)
-                            building.Levels.Insert(0, lvl);
+                            building.Levels.Insert(sameTypeLevels.Count == 0 ? 0 : building.Levels.IndexOf(sameTypeLevels.Last()) + 1, lvl);
                         else
                             building.Levels.Insert(building.Levels.IndexOf(referenceLevel) - i + 1, lvl);
                     }
