@@ -53,8 +53,8 @@ namespace AlbeDor.Runtime
         /// <summary>
         /// Queues a structural change for the update loop. Items come from a pool and go back to it
         /// once UpdateChanges has handled them. The channel is unbounded, so TryWrite should not
-        /// fail before Complete; the loop retries with no limit, so a write after Dispose has
-        /// completed the writer would spin here forever.
+        /// fail before Complete; the loop retries until Dispose ends the update loop, and a change
+        /// that still cannot be written then is dropped.
         /// </summary>
         internal void AddObjChange(LcObject obj, long id, ILcCollection parent, ObjectChangeType type)
         {
@@ -66,9 +66,14 @@ namespace AlbeDor.Runtime
 
             var oWrite = ChangeQueues.Writer.TryWrite(cxt);
 
-            while (!oWrite)
+            while (!oWrite && !isUpdateloopEnd)
             {
                 oWrite = ChangeQueues.Writer.TryWrite(cxt);
+            }
+
+            if (!oWrite)
+            {
+                return;
             }
 
             // Wakes UpdateLoop if it is blocked on WaitOne. Because this is an AutoResetEvent,
@@ -151,6 +156,15 @@ namespace AlbeDor.Runtime
             document.TransactionStarting += Document_TransactionStarting;
             document.TransactionCommitting += Document_TransactionCommitting;
             document.TransactionRollingBack += Document_TransactionRollingBack;
+        }
+
+        private void UnregistDocumentChange(LcDocument document)
+        {
+            document.ObjectChangedAfter -= Document_ObjectChangedAfter;
+            document.PropertyChangedAfter -= Document_PropertyChangedAfter;
+            document.TransactionStarting -= Document_TransactionStarting;
+            document.TransactionCommitting -= Document_TransactionCommitting;
+            document.TransactionRollingBack -= Document_TransactionRollingBack;
         }
 
         /// <summary>
@@ -322,7 +336,8 @@ namespace AlbeDor.Runtime
         /// do building ExSpaces changes, which are turned into object insert or remove events.
         /// Element changes go through only when the element sits directly in an element set; a
         /// nested element instead makes its parent's bounding box refresh. Inside a transaction,
-        /// every property change is buffered without this filtering.
+        /// building ExSpaces changes are buffered as object changes, and every other property
+        /// change is buffered without this filtering.
         /// </summary>
         private void Document_PropertyChangedAfter(object sender, PropertyChangedEventArgs e)
         {
@@ -330,6 +345,20 @@ namespace AlbeDor.Runtime
             {
                 if (_isInTransaction)
                 {
+                    if (e.Object is LcBuilding tBuilding && e.PropertyName.StartsWith("ExSpaces"))
+                    {
+                        ObjectChangeType tType = e.PropertyName.split(":")[1].StartsWith("Insert") ? ObjectChangeType.Insert : ObjectChangeType.Remove;
+                        var tObj = (e.NewValue ?? e.OldValue) as LcObject;
+                        _transactionalObjChanges.Add(new ObjChangeData
+                        {
+                            obj = tObj,
+                            id = tObj.Id,
+                            parent = tBuilding.ExSpaces,
+                            type = tType
+                        });
+                        return;
+                    }
+
                     if (!_transactionalPropChanges.ContainsKey(e.Object))
                     {
                         _transactionalPropChanges[e.Object] = new List<PropChangeData>();
@@ -362,7 +391,7 @@ namespace AlbeDor.Runtime
                             // without a colon throws.
                             ObjectChangeType ctype = e.PropertyName.split(":")[1].StartsWith("Insert") ? ObjectChangeType.Insert : ObjectChangeType.Remove;
 
-                            var obj = e.NewValue as LcObject;
+                            var obj = (e.NewValue ?? e.OldValue) as LcObject;
                             AddObjChange(obj, obj.Id, building.ExSpaces, ctype);
                         }
                     }
@@ -783,7 +812,10 @@ namespace AlbeDor.Runtime
                         }
 
                         //挂起,等待下一个信号 
-                        updateLoopSignal.WaitOne();
+                        if (readEnd)
+                        {
+                            updateLoopSignal.WaitOne();
+                        }
 
                         prv = DateTime.Now;
                     }
@@ -823,6 +855,13 @@ namespace AlbeDor.Runtime
         /// </summary>
         public void Dispose()
         {
+            UnregistDocumentChange(Document);
+            foreach (var linkDoc in Document.LinkDocs)
+            {
+                UnregistDocumentChange(linkDoc);
+            }
+            docRt.Action.SelectsChanged -= DocumentAction_SelectsChanged;
+
             isUpdateloopEnd = true;
             // The update loop runs only once Init has started it (a 2D-only editor never does).
             if (updateLoopTsk != null)
