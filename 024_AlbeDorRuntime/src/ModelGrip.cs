@@ -1,3 +1,4 @@
+using System.Linq;
 using AlbeDor.Core;
 using AlbeDor.Core.Elements;
 using AlbeDor.MathLib;
@@ -101,7 +102,7 @@ namespace AlbeDor.Runtime
         {
             // When the grip has children, only the meshes under the ray are recoloured, and each
             // one's first colour is saved once in ext. Otherwise whole materials are swapped.
-            if (RenderObj.children != null)
+            if (RenderObj.children != null && RenderObj.children.Any())
             {
                 var intersections = raycaster.intersectObject(RenderObj, true);
                 foreach (var it in intersections)
@@ -135,11 +136,11 @@ namespace AlbeDor.Runtime
         /// </summary>
         protected virtual void RecoverStyle(Raycaster raycaster)
         {
-            if (RenderObj.children != null)
+            if (RenderObj.children != null && RenderObj.children.Any())
             {
-                // Only direct children are restored, while SetDragStyle can recolour deeper
-                // descendants hit by the ray.
-                foreach (var it in RenderObj.children)
+                // The root and all descendants are restored, since SetDragStyle can recolour any
+                // mesh hit by the ray.
+                RenderObj.traverse((it) =>
                 {
                     if (it is ThreeJs4Net.Mesh objMesh)
                     {
@@ -148,7 +149,7 @@ namespace AlbeDor.Runtime
                             objMesh.material.color.Copy((Color)objMesh.ext.get("initColor"));
                         }
                     }
-                }
+                });
             }
             else
             {
