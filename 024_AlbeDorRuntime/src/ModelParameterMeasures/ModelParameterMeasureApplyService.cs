@@ -335,7 +335,7 @@ namespace AlbeDor.Runtime.ModelParameterMeasures
             {
                 // An open document is saved through its runtime. A document loaded here is written
                 // straight to its path.
-                if (modelFile.OpenRuntime != null)
+                if (modelFile.OpenRuntime?.Document != null)
                 {
                     DocumentManager.Save(modelFile.OpenRuntime);
                 }
