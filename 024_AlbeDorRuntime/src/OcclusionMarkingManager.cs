@@ -182,6 +182,9 @@ namespace AlbeDor.Runtime
                                 // Item2 and Item3 are the start index and count of this plane's
                                 // curves in the group's curve list.
                                 var fm = curves.GetRange(planePacket.Item2, planePacket.Item3);
+                                // Half-length of the vertical line through each vertex; kept non-zero
+                                // so the line is well defined for planes through the origin.
+                                var ext = Math.Abs(planePacket.Item1.Constant) * 2 + 1;
                                 foreach (var cv in fm)
                                 {
                                     var points3d = cv.GetPoints(1, 1).ToListEx();
@@ -194,13 +197,13 @@ namespace AlbeDor.Runtime
                                         if (indexes.Count == 3)
                                         {
                                             // 此处根据 z = kx+cy 反解出 Z
-                                            Line3d line1 = new Line3d(points3d[indexes[0]].ToVector3(planePacket.Item1.Constant * 2), points3d[indexes[0]].ToVector3(-planePacket.Item1.Constant * 2));
+                                            Line3d line1 = new Line3d(points3d[indexes[0]].ToVector3(ext), points3d[indexes[0]].ToVector3(-ext));
                                             var ptbz = planePacket.Item1.IntersectLine(line1);
 
-                                            Line3d line2 = new Line3d(points3d[indexes[1]].ToVector3(planePacket.Item1.Constant * 2), points3d[indexes[1]].ToVector3(-planePacket.Item1.Constant * 2));
+                                            Line3d line2 = new Line3d(points3d[indexes[1]].ToVector3(ext), points3d[indexes[1]].ToVector3(-ext));
                                             var ptbz1 = planePacket.Item1.IntersectLine(line2);
 
-                                            Line3d line3 = new Line3d(points3d[indexes[2]].ToVector3(planePacket.Item1.Constant * 2), points3d[indexes[2]].ToVector3(-planePacket.Item1.Constant * 2));
+                                            Line3d line3 = new Line3d(points3d[indexes[2]].ToVector3(ext), points3d[indexes[2]].ToVector3(-ext));
                                             var ptbz2 = planePacket.Item1.IntersectLine(line3);
 
                                             // A triangle is dropped if any vertex line misses the
