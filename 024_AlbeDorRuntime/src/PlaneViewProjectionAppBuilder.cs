@@ -56,7 +56,7 @@ namespace AlbeDor.Runtime
 
                 // A drawing frame whose name matches the level is preferred. If none matches, the
                 // first frame's base point is used. If there is still none, baseP stays null and
-                // is passed to Add unchanged.
+                // no shift is applied.
                 Vector2 baseP = lv.DrawingFrames?.FirstOrDefault(x => x.Name == baseLvlName)?.BuildingBasePoint?.Point;
                 if (baseP == null)
                 {
@@ -75,7 +75,7 @@ namespace AlbeDor.Runtime
                 if (curve2ds != null)
                 {
                     List<Vector2> ps = Curve2d.GetCurvePsWithoutSimpleP(curve2ds);
-                    ps.ForEach(x => x.Add(baseP));
+                    if (baseP != null) ps.ForEach(x => x.Add(baseP));
                     ShapeObject s = new ShapeObject(ps.Select(v => new Vector23D(v, 0)).ToListEx());
                     rootApp.SetRangeFrame(s);
                 }
@@ -92,7 +92,7 @@ namespace AlbeDor.Runtime
                         for (int i = 0; i < locDVs.Count; i++)
                         {
                             List<Vector2> ps = Curve2d.GetCurvePsWithoutSimpleP(locDVs[i].Frame.Curve2ds);
-                            ps.ForEach(x => x.Add(baseP));
+                            if (baseP != null) ps.ForEach(x => x.Add(baseP));
                             ShapeObject s = new ShapeObject(ps.Select(v => new Vector23D(v, 0)).ToListEx());
                             cw64.Set(new ListEx<ShapeObject>() { s });
                             // A union of the single shape normalises the local frame outline, for
@@ -155,8 +155,8 @@ namespace AlbeDor.Runtime
 
             string botcutLvlName = globalTopView.BottomCutLevelName;
             // A bot offset of -1 means "no offset given": the cut then starts 10 below the
-            // bounding box's Min.Y. A named bottom-cut level overrides both.
-            double botElevation = botOffset == -1 ? boundingBox.Min.Y - 10 : botOffset;
+            // bounding box's Min.Z. A named bottom-cut level overrides both.
+            double botElevation = botOffset == -1 ? boundingBox.Min.Z - 10 : botOffset;
 
             var botLevel = globalTopView.Document.CurrentBuilding?.Levels?.FirstOrDefault(x => x.Name == botcutLvlName);
             if (botLevel != null)
@@ -164,9 +164,9 @@ namespace AlbeDor.Runtime
                 botElevation = botLevel.Elevation;
             }
 
-            // The top is taken 10 above Max.Y so nothing at the top of the model is lost to the
+            // The top is taken 10 above Max.Z so nothing at the top of the model is lost to the
             // clip plane.
-            double topElevation = boundingBox.Max.Y;
+            double topElevation = boundingBox.Max.Z;
             topElevation += 10;
 
 
@@ -507,7 +507,7 @@ namespace AlbeDor.Runtime
                 ModelNode mn = tri.GetExtAlbElement();
                 // Slabs lying wholly below the branch range are flagged for room computation.
                 if (tri.GetCategory() == "楼板" &&
-                    mn.WorldBBox.Max.Y < context.PrjCtx.Range3.Min.Y)
+                    mn.WorldBBox.Max.Z < context.PrjCtx.Range3.Min.Z)
 
                 {
                     tri.SetIsComputeRoom();
@@ -534,7 +534,7 @@ namespace AlbeDor.Runtime
                 {
                     ListEx<int> index = triangles[j];
                     var points = index.Select(idx => skipRange.Points[idx]).ToList();
-                    // Each fan triangle adds a degenerate shape: the second point is repeated and
+                    // Each fan triangle adds a shape from its three points, and
                     // all Z values are 0.
                     for (int k = 0; k < index.Count; k += 3)
                     {
@@ -542,7 +542,7 @@ namespace AlbeDor.Runtime
                         ListEx<Vector23D> bottomEdge = new ListEx<Vector23D>();
                         bottomEdge.Add(new Vector23D(points[k].Clone(), 0));
                         bottomEdge.Add(new Vector23D(points[k + 1].Clone(), 0));
-                        bottomEdge.Add(new Vector23D(points[k + 1].Clone(), 0));
+                        bottomEdge.Add(new Vector23D(points[k + 2].Clone(), 0));
                         ShapeObject topShape = new ShapeObject(bottomEdge);
 
                         Polygon tri = new Polygon(context.PrjCtx.PrjPlane.PointsToWorld(topShape.Points.Select(x => x.ToVector2().ToVector3(x.ZValue)).ToListEx(), false), topShape.Points);
