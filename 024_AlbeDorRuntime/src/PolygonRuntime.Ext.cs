@@ -487,9 +487,9 @@ public static class PolygonRuntimeExt
     public static void SetExtMaterial(this Polygon polygon, string matName)
     {
         polygon.Ext["matName"] = matName;
-        // Throws if no registered material has exactly this name. The stored value is the material
-        // object, and GetExtMaterial turns it into text with ToString.
-        polygon.Ext["matId"] = MaterialInfo2dManager.MaterialInfo2Ds.First(m => m.MaterialName == matName);
+        // Throws if no registered material has exactly this name. The stored value is the material's
+        // Uuid, which GetExtMaterial reads back as text.
+        polygon.Ext["matId"] = MaterialInfo2dManager.MaterialInfo2Ds.First(m => m.MaterialName == matName).Uuid;
     }
     /// <summary>
     /// matId is empty whenever no "matName" tag is present; a tag set directly without "matId"
