@@ -398,7 +398,6 @@ namespace AlbeDor.Runtime
                     gpuVisibleMeshes = gpuFilter.GpuFilter(inBoxMeshes, wpPlane, totalBox);
                 }
                 context.GpuFilterEnds.ForEach(f => f(gpuSkipMeshesTmp));
-                context.GpuFilterEnds.ForEach(f => f(gpuSkipMeshesTmp));
                 gpuSkipMeshes = gpuSkipMeshesTmp;
 
                 _visibleMeshes.AddRange(gpuVisibleMeshes);
