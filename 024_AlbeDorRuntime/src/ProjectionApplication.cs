@@ -107,6 +107,7 @@ namespace AlbeDor.Runtime
         public void SetRangeFrame(ShapeObject rangeFrame)
         {
             RangeFrame = rangeFrame;
+            ProjectionResult.RangeFrame = rangeFrame;
         }
 
         public void UsePostProcess(string processName, PostProcessDelegate postProcess)
