@@ -182,7 +182,7 @@ namespace AlbeDor.Runtime
 
             // The origin is the containing drawing's building base point, or the drawing's minimum
             // corner when no base point is set.
-            var org = bl1?.BuildingBasePoint?.Point ?? bl1.BoundingBox.Min;
+            var org = bl1?.BuildingBasePoint?.Point ?? bl1?.BoundingBox.Min ?? new Vector2();
 
             var ptBL = (Vector2)secDim.SectStart.Clone();
             var ptUR = (Vector2)secDim.SectEnd.Clone();
