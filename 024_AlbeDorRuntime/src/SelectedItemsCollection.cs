@@ -324,7 +324,7 @@ public class SelectedItemsCollection<T> : INotifyPropertyChanged where T : class
                             _sourceCollection.RemoveAt(i);
                             continue;
                         }
-                        if (SelectNewItems && !_selectedItems.Contains(obj)) {
+                        if (SelectNewItems && i < FilterCount + e.NewItems.Count && !_selectedItems.Contains(obj)) {
                             _selectedItems.Add(obj);
                         }
                     }
