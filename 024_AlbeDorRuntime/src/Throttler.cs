@@ -41,6 +41,7 @@ namespace AlbeDor.Runtime
                 return;
 
             ExecuteImmediately();
+            _latestParameter = default;
             StartThrottling();
         }
 
