@@ -470,8 +470,8 @@ namespace AlbeDor.Runtime
             }
             if (viewDefs == null || viewDefs.Count == 0)
                 return;
-            // The meshes are prepared once, without a major-code filter, and shared by every view
-            // check in this batch.
+            // The meshes are prepared once, without a major-code filter, and each view check in
+            // this batch takes the nodes of its own valid major codes, as Build does.
             var modelMeshes2PrjNMods = PrepareMeshesForProject(buildingGrp as ModelBuilding);
             foreach (var item in viewDefs)
             {
@@ -486,7 +486,7 @@ namespace AlbeDor.Runtime
                     if (!item.NeedUpdate)
                     {
                         //剖面 立面 需要特殊检查
-                        item.NeedUpdate = CheckViewNeedUpdate(building, buildingGrp, modelMeshes2PrjNMods, item);
+                        item.NeedUpdate = CheckViewNeedUpdate(building, buildingGrp, modelMeshes2PrjNMods.Where((nm) => nm.node.Component != null && item.ValidMajorCodes.Contains(nm.node.Component.Definition.Major)).ToList(), item);
                     }
                 }
             }
@@ -999,6 +999,7 @@ namespace AlbeDor.Runtime
                 }
             }
             noMergPolys.AddRange(axisPolys);
+            newNoMergePolys.AddRange(axisPolys);
             foreach (var item in mergeResultList)
             {
                 var config = item.Key;
@@ -1015,12 +1016,13 @@ namespace AlbeDor.Runtime
                     FillPolygonHoles(prjPlane, poly);
                 }
                 
-                newEles.AddRange(newNoMergePolys);
+                if (resolveView.Result.Count == 0)
+                    newEles.AddRange(newNoMergePolys.Distinct());
                 resolveView.Result.Add(new MergeConfigResultPolys
                 {
                     MergeConfig = config,
                     MergedPolys = polys,
-                    UnMergePolys = noMergPolys.Distinct().ToList(),
+                    UnMergePolys = resolveView.Result.Count == 0 ? noMergPolys.Distinct().ToList() : new List<Polygon>(),
                     ShowPolys = newEles
                 });
             }
@@ -1214,7 +1216,7 @@ public static bool IsSameArc(List<string> plStrArr1, List<string> plStrArr2)
             for (int i = 0; i < mrs.Count; i++)
             {
                 var mr = mrs[i];
-                var allpolys = mr.MergedPolys.Concat(mr.UnMergePolys).ToList();
+                var allpolys = mr.ShowPolys.ToList();
 
                 for (int pi = 0; pi < allpolys.Count; pi++)
                 {
@@ -1299,7 +1301,7 @@ public static bool IsSameArc(List<string> plStrArr1, List<string> plStrArr2)
         {
             var profile = new Profile2d();
             profile.Outloop = PointsToCurves(poly.PrjPoints.ToVector2());
-            var shapes = poly.shape.Holes;
+            var shapes = poly.shape?.Holes;
             if (shapes != null)
             {
                 profile.Innerloops = shapes.Select((h) => PointsToCurves(h.ToVector2())).ToList();
