@@ -28,6 +28,13 @@ namespace AlbeDor.Runtime
             }
 
             var detailView = ele as LcViewRef;
+            if (DocData.DetailEles.TryGetValue(detailView, out var oldEles))
+            {
+                foreach (var old in oldEles)
+                {
+                    DocData.freeEles.Add(old);
+                }
+            }
             // The set is built once so the same instance is stored in DetailEles and walked below.
             var eles = DocData.freeEles
                 .Where(e => DocData.IsInView(e, detailView))
