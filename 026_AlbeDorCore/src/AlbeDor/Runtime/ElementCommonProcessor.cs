@@ -32,8 +32,9 @@ namespace AlbeDor.Runtime
                 if (element != null)
                 {
 
-                    // If FindModelLevel returns null, level is null and the next line throws.
+                    // If FindModelLevel returns null, no model level is shown and nothing is created.
                     var level = DocData.FindModelLevel(element)?.GetLevelSpace(element);
+                    if (level == null) return;
                     level.DocObj = element.LevelSpace;
                     // A level space yields exactly one target node.
                     nodes = [level];
