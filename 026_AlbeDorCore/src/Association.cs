@@ -195,7 +195,7 @@ namespace AlbeDor.Core
                 }
 
                 // ParameterValues is written only when there are values; FromDictionary does not
-                // read it back, nor Type.
+                // read it back.
                 dict.Add("ParameterValues", valuesD);
             }
 
@@ -211,6 +211,7 @@ namespace AlbeDor.Core
             Direction.Copy(props.GetVector3(nameof(Direction)));
             Point.Copy(props.GetVector3(nameof(Point)));
             hostId = props.GetLong("HostId");
+            Type = props.GetString(nameof(Type));
         }
 
         public override void ReadObjectRefs<T>(ICollection<T> objs)
@@ -254,9 +255,9 @@ namespace AlbeDor.Core
                 // The next connector of each node is joined to the current connector of the
                 // following node.
                 curr.next.Connect(next.curr);
-                // Finds the link just made by its From side being on the current host; Find
-                // returns the first match, which may be an older link if one already exists.
-                var connector = curr.host.ToAssociations.Find(a => a.From.Host == curr.host);
+                // Finds the link just made: the last one from this next connector to the
+                // following node's current connector.
+                var connector = curr.host.ToAssociations.LastOrDefault(a => a.From == curr.next && a.To == next.curr);
                 road.Push(connector);
             }
             return new ConnectRoad() { Road = road };
