@@ -641,7 +641,7 @@ namespace AlbeDor.Core{
             var box1 = ele.BoundingBox;
             var box2 = viewRef.BoundingBox;
 
-            return box2.ContainsBox(box1) || box2.IntersectsBox(box1);
+            return box1 != null && (box2.ContainsBox(box1) || box2.IntersectsBox(box1));
         }
 
         public void InsertElement(IElementSet parent, LcElement ele)
