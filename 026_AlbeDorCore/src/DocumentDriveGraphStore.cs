@@ -433,7 +433,9 @@ namespace AlbeDor.Core
             // component object is reused, which keeps its identity and any fields not reset below.
             EntityNodes.RemoveAll(node => node != null && IsProjectedFromTemplate(node.Metadata, template.GraphId));
             DofNodes.RemoveAll(node => node != null && IsProjectedFromTemplate(node.Metadata, template.GraphId));
-            Relations.RemoveAll(relation => relation != null && IsProjectedFromTemplate(relation.Metadata, template.GraphId));
+            Relations.RemoveAll(relation => relation != null
+                && (IsProjectedFromTemplate(relation.Metadata, template.GraphId)
+                    || IsSketchProjectedFromTemplate(relation.Metadata, template.GraphId)));
             Components.RemoveAll(existing => existing != null
                 && string.Equals(existing.ComponentId, componentId, StringComparison.OrdinalIgnoreCase));
 
@@ -678,7 +680,7 @@ namespace AlbeDor.Core
         {
             var metadata = CreateProjectionMetadata(sketch.Metadata, template.GraphId, sketch.SketchId, null);
             // This overrides the tag, so sketch relations do not match IsProjectedFromTemplate.
-            // They are neither removed on re-projection nor listed in the component.
+            // They are removed on re-projection by their own tag, but not listed in the component.
             metadata["ProjectionSource"] = "SketchTemplate";
             return new DriveRelation
             {
@@ -1084,6 +1086,15 @@ namespace AlbeDor.Core
 
             return metadata.TryGetValue("ProjectionSource", out var projectionSource)
                 && string.Equals(projectionSource, "DriveGraphTemplate", StringComparison.OrdinalIgnoreCase)
+                && metadata.TryGetValue("TemplateGraphId", out var projectedGraphId)
+                && string.Equals(projectedGraphId, graphId, StringComparison.OrdinalIgnoreCase);
+        }
+
+        private static bool IsSketchProjectedFromTemplate(Dictionary<string, string> metadata, string graphId)
+        {
+            return metadata != null
+                && metadata.TryGetValue("ProjectionSource", out var projectionSource)
+                && string.Equals(projectionSource, "SketchTemplate", StringComparison.OrdinalIgnoreCase)
                 && metadata.TryGetValue("TemplateGraphId", out var projectedGraphId)
                 && string.Equals(projectedGraphId, graphId, StringComparison.OrdinalIgnoreCase);
         }
