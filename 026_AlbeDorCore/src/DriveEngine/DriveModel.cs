@@ -133,8 +133,8 @@ namespace AlbeDor.Core.DriveEngine
 
             GraphId = props.GetString("GraphId");
 
-            // The old _nodeIndex is not cleared here, so FindNode may return nodes from before the
-            // load until InvalidateIndex is called.
+            // The old _nodeIndex is cleared here, so FindNode rebuilds it from the loaded nodes.
+            InvalidateIndex();
             Nodes = new List<DriveNode>();
             if (props.TryGetValue("Nodes", out var nodesObj))
             {
