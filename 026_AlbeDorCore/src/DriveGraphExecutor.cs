@@ -89,6 +89,7 @@ namespace AlbeDor.Core
             var rebuiltGeometryHostIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             ApplyCommitPlanWithRollback(request, result, commitPlan, () =>
             {
+                var solvedAnyHost = false;
                 foreach (var template in _document.DriveGraphTemplates ?? Enumerable.Empty<DriveGraphTemplate>())
                 {
                     if (template == null)
@@ -97,6 +98,15 @@ namespace AlbeDor.Core
                     }
 
                     template.RebuildNodeMap();
+                    if (template.Nodes?.Any(node => node != null
+                        && node.NodeType == DriveNodeType.SketchHost
+                        && (string.Equals(node.SourceKey, sketchHostKey, StringComparison.OrdinalIgnoreCase)
+                            || string.Equals(GetMetadataValue(node.Metadata, "SketchHostKey", string.Empty), sketchHostKey, StringComparison.OrdinalIgnoreCase))) != true)
+                    {
+                        continue;
+                    }
+
+                    solvedAnyHost = true;
                     // This set stays empty, so the value 0 passed below never reaches a constraint
                     // as a target.
                     var activeConstraintNodeIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -109,6 +119,11 @@ namespace AlbeDor.Core
                         commitPlan,
                         appliedModelLineWrites,
                         rebuiltGeometryHostIds);
+                }
+
+                if (!solvedAnyHost)
+                {
+                    FailSketchSolve(result, "sketch-context-invalid", "Sketch 求解找不到 SketchHost 节点：" + sketchHostKey);
                 }
             });
 
@@ -1023,12 +1038,12 @@ namespace AlbeDor.Core
             var resolvedMetadata = metadata != null
                 ? new Dictionary<string, string>(metadata, StringComparer.OrdinalIgnoreCase)
                 : new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            // Normal and base origin are resolved from the incoming metadata before it is
-            // overwritten below.
+            // The normal is resolved from the incoming metadata. The base origin is resolved after
+            // the new offset is stored, because the given work plane already sits at that offset.
             var normal = ResolveReferencePlaneNormal(resolvedMetadata, workPlane);
+            resolvedMetadata["ReferencePlaneOffset"] = offsetValue.ToString(CultureInfo.InvariantCulture);
             var baseOrigin = ResolveReferencePlaneBaseOrigin(resolvedMetadata, workPlane, normal);
             resolvedMetadata["ReferencePlaneAxis"] = axis;
-            resolvedMetadata["ReferencePlaneOffset"] = offsetValue.ToString(CultureInfo.InvariantCulture);
             // "ReferencePlaneConstraintValue" is the fallback target for FixedPoint and
             // OnReferencePlane sketch constraints.
             resolvedMetadata["ReferencePlaneConstraintValue"] = offsetValue.ToString(CultureInfo.InvariantCulture);
