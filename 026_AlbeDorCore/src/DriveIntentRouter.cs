@@ -146,6 +146,7 @@ namespace AlbeDor.Core
             }
 
             request.ValidationPolicy["operation"] = "move-reference-plane";
+            PopulateRequestDofHints(request);
             return Normalize(request);
         }
 
