@@ -107,6 +107,7 @@ namespace AlbeDor.Core.DynamicBlocks
         ApplyInstanceOnlyMatching(block, blockRef, snapshots);
         blockRef.RefreshDynamicContainer(block);
         SetImportMeta(block, "param_only", ReasonNativeGraphParamsOnly, "检测到动态参数快照，但当前定义不可变更，按参数同步处理。", true);
+        dynamicDefinition.ImportedFromDwg = false;
       }
       else
       {
