@@ -56,7 +56,7 @@ namespace AlbeDor.Core
         public LcElement this[int index]
         {
             get { return Items[index]; }
-            set { Items[index] = value; }
+            set { base[index] = value; }
         }
 
         public readonly List<LcElement> ElementList;
