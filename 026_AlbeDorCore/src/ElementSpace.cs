@@ -189,7 +189,7 @@ namespace AlbeDor.Core
 
         public void InsertElement(int index, LcElement element)
         {
-            if (element.Document != Document && Document != null &&element.Id == -1)
+            if ((element.Document != Document && Document != null) || element.Id == -1)
                 element.Initilize(Document);
 
             using (Elements.Lock())
