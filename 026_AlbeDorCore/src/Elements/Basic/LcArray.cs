@@ -285,6 +285,13 @@ public class LcArrayPolar : LcArray
         PolarUnitAngle = lcArray.PolarUnitAngle;
         CenterPoint = lcArray.CenterPoint.Clone();
     }
+
+    public override void Translate(double dx, double dy)
+    {
+        base.Translate(dx, dy);
+        if (CenterPoint != null)
+            CenterPoint = new Vector2(CenterPoint.X + dx, CenterPoint.Y + dy);
+    }
     private void CreateArrayPolarAlElements()
     {
         for (int n = 0; n < PolarNumber; n++)
