@@ -40,7 +40,7 @@ namespace AlbeDor.Core.Elements.Basic
             {
                 // The offset is taken before the new point is stored so the outlines can be moved
                 // by the same amount.
-                Vector2 offset =value- _point;
+                Vector2 offset = _point == null ? new Vector2(0, 0) : value - _point;
                 SetProps([(PN_Point, value)]);
                 ResetMetroOutLines(offset);
             }
