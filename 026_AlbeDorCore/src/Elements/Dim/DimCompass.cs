@@ -128,14 +128,14 @@ public class DimCompass : LcElement
         this.TextString = dimCompass.TextString;
         this.TextStyle = dimCompass.TextStyle;
         this.TextColor = dimCompass.TextColor;
-        // Goes through the TextHeight setter, which also places the label from this element's
-        // Location, Angle and scale as they stand now, not the source's; those fields are assigned
-        // only after this line.
-        this.TextHeight = dimCompass.TextHeight;
+        // Set on DimText directly; the label position is copied from the source once the fields
+        // below are assigned.
+        this.DimText.Height = dimCompass.TextHeight;
         this.dimScale = dimCompass.DimScale;
         this.radius = dimCompass.Radius;
         this.location = dimCompass.Location.Clone();
         this.angle = dimCompass.Angle;
+        this.DimText.Location = dimCompass.DimText.Location.Clone();
     }
 
     /// <summary>
