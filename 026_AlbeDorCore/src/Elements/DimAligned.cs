@@ -297,10 +297,10 @@ namespace AlbeDor.Core.Elements
         {
             if (!BoundingBox.IntersectsBox(testPoly.BoundingBox))
                 return false;
-            return Polygon2d.ContainLine(testPoly.Points, XLine1Point, DimStartPoint) ||
-                Polygon2d.ContainLine(testPoly.Points, DimStartPoint, DimLinePoint) ||
+            return Polygon2d.ContainLine(testPoly.Points, XLine1Point, DimStartPoint) &&
+                Polygon2d.ContainLine(testPoly.Points, DimStartPoint, DimLinePoint) &&
                 Polygon2d.ContainLine(testPoly.Points, DimLinePoint, XLine2Point)
-                || Polygon2d.ContainPoint(testPoly.Points, TextLocation);
+                && Polygon2d.ContainPoint(testPoly.Points, TextLocation);
         }
 
         public override void Translate(Vector2 vec)

@@ -316,11 +316,10 @@ namespace AlbeDor.Core.Elements
             {
                 return false;
             }
-            // Any one of the three segments lying inside, or the text location lying inside,
-            // counts as included.
-            return Polygon2d.ContainLine(testPoly.Points, XLine1Point, DimStartPoint) ||
-                Polygon2d.ContainLine(testPoly.Points, DimStartPoint, DimLinePoint) ||
-                Polygon2d.ContainLine(testPoly.Points, DimLinePoint, XLine2Point) ||
+            // All three segments and the text location must lie inside to count as included.
+            return Polygon2d.ContainLine(testPoly.Points, XLine1Point, DimStartPoint) &&
+                Polygon2d.ContainLine(testPoly.Points, DimStartPoint, DimLinePoint) &&
+                Polygon2d.ContainLine(testPoly.Points, DimLinePoint, XLine2Point) &&
                 Polygon2d.ContainPoint(testPoly.Points, TextLocation);
         }
         public override void Translate(Vector2 vec)
