@@ -307,15 +307,27 @@ namespace AlbeDor.Core.Elements
 
         public override bool IncludedByBox(Polygon2d testPoly, List<RefChildElement> includedChildren = null)
         {
-            // The cheap box test runs first. Inclusion then holds as soon as either extension line
-            // lies inside the polygon.
+            // The cheap box test runs first. Inclusion then needs both extension lines and the
+            // box of the arc to lie inside the polygon.
             if (!BoundingBox.IntersectsBox(testPoly.BoundingBox))
                 return false;
-            if (Polygon2d.ContainLine(testPoly.Points, XLine1Point, DimArc2d.Startp))
-                return true;
-            if (Polygon2d.ContainLine(testPoly.Points, XLine2Point, DimArc2d.Endp))
-                return true;
-            return false;
+            if (!Polygon2d.ContainLine(testPoly.Points, XLine1Point, DimArc2d.Startp))
+                return false;
+            if (!Polygon2d.ContainLine(testPoly.Points, XLine2Point, DimArc2d.Endp))
+                return false;
+            return ContainBoxEdges(testPoly, DimArc2d.GetBoundingBox());
+        }
+
+        internal static bool ContainBoxEdges(Polygon2d poly, Box2 box)
+        {
+            var p1 = new Vector2(box.Min.X, box.Min.Y);
+            var p2 = new Vector2(box.Max.X, box.Min.Y);
+            var p3 = new Vector2(box.Max.X, box.Max.Y);
+            var p4 = new Vector2(box.Min.X, box.Max.Y);
+            return Polygon2d.ContainLine(poly.Points, p1, p2)
+                && Polygon2d.ContainLine(poly.Points, p2, p3)
+                && Polygon2d.ContainLine(poly.Points, p3, p4)
+                && Polygon2d.ContainLine(poly.Points, p4, p1);
         }
 
         public override void Translate(Vector2 vec)

@@ -339,10 +339,11 @@ namespace AlbeDor.Core.Elements
             {
                 return false;
             }
-            // Counts as included when either extension line lies fully inside the polygon; the arc
-            // is not tested.
+            // Counts as included when both extension lines and the box of the arc lie inside the
+            // polygon.
             return Polygon2d.ContainLine(testPoly.Points, XLine1Start, DimArc2d.Startp)
-                || Polygon2d.ContainLine(testPoly.Points, XLine2Start, DimArc2d.Endp);
+                && Polygon2d.ContainLine(testPoly.Points, XLine2Start, DimArc2d.Endp)
+                && DimArc.ContainBoxEdges(testPoly, DimArc2d.GetBoundingBox());
         }
 
         public override void Translate(Vector2 vec)

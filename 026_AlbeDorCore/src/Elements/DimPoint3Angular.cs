@@ -278,7 +278,8 @@ namespace AlbeDor.Core.Elements
         {
             if (BoundingBox.IntersectsBox(testPoly.BoundingBox) == false)
                 return false;
-            return Polygon2d.ContainLine(testPoly.Points, XLine1Point, DimArc2d.Startp) ||  Polygon2d.ContainLine(testPoly.Points, XLine2Point, DimArc2d.Endp);
+            return Polygon2d.ContainLine(testPoly.Points, XLine1Point, DimArc2d.Startp) &&  Polygon2d.ContainLine(testPoly.Points, XLine2Point, DimArc2d.Endp)
+                && DimArc.ContainBoxEdges(testPoly, DimArc2d.GetBoundingBox());
         }
 
         public override void Translate(Vector2 vec)
