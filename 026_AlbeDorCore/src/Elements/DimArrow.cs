@@ -177,6 +177,15 @@ namespace AlbeDor.Core.Elements
         public override void Copy(LcElement src)
         {
             base.Copy(src);
+            var arrow = (DimArrow)src;
+            this.dimPoints = arrow.DimPoints == null ? null : new List<Vector2>(arrow.DimPoints);
+            this.SupText.Copy(arrow.SupText);
+            this.SubText.Copy(arrow.SubText);
+            this.textAlign = arrow.textAlign;
+            this.textOffset = arrow.textOffset;
+            this.arrowStyle = arrow.arrowStyle;
+            this.arrowSize = arrow.arrowSize;
+            this.dimScale = arrow.dimScale;
         }
 
         protected override bool SetProp(int propId, object propVal)
@@ -194,6 +203,46 @@ namespace AlbeDor.Core.Elements
                         var orgVal = this.DimPoints;
                         this.dimPoints = propVal as List<Vector2>;
                         OnPropertyChangedAfter(nameof(DimPoints), orgVal, this.DimPoints);
+                    }
+                    break;
+                case PN_TextAlign:
+                    {
+                        OnPropertyChangedBefore(nameof(TextAlign), this.TextAlign, propVal);
+                        var orgVal = this.TextAlign;
+                        this.textAlign = (string)propVal;
+                        OnPropertyChangedAfter(nameof(TextAlign), orgVal, this.TextAlign);
+                    }
+                    break;
+                case PN_TextOffset:
+                    {
+                        OnPropertyChangedBefore(nameof(TextOffset), this.TextOffset, propVal);
+                        var orgVal = this.TextOffset;
+                        this.textOffset = (double)propVal;
+                        OnPropertyChangedAfter(nameof(TextOffset), orgVal, this.TextOffset);
+                    }
+                    break;
+                case PN_ArrowStyle:
+                    {
+                        OnPropertyChangedBefore(nameof(ArrowStyle), this.ArrowStyle, propVal);
+                        var orgVal = this.ArrowStyle;
+                        this.arrowStyle = (string)propVal;
+                        OnPropertyChangedAfter(nameof(ArrowStyle), orgVal, this.ArrowStyle);
+                    }
+                    break;
+                case PN_ArrowSize:
+                    {
+                        OnPropertyChangedBefore(nameof(ArrowSize), this.ArrowSize, propVal);
+                        var orgVal = this.ArrowSize;
+                        this.arrowSize = (double)propVal;
+                        OnPropertyChangedAfter(nameof(ArrowSize), orgVal, this.ArrowSize);
+                    }
+                    break;
+                case PN_DimScale:
+                    {
+                        OnPropertyChangedBefore(nameof(DimScale), this.DimScale, propVal);
+                        var orgVal = this.DimScale;
+                        this.dimScale = (int)propVal;
+                        OnPropertyChangedAfter(nameof(DimScale), orgVal, this.DimScale);
                     }
                     break;
             }
