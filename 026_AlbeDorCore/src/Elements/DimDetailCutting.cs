@@ -240,6 +240,15 @@ namespace AlbeDor.Core.Elements
             // label instances.
             this.SectStartText = indexSrc.SectStartText.Clone() as LcText;
             this.SectEndText = indexSrc.SectEndText.Clone() as LcText;
+            this.indexNumber = indexSrc.indexNumber;
+            this.textHeight = indexSrc.textHeight;
+            this.SectDepth = indexSrc.SectDepth;
+            this.ViewDefs = new ListEx<long>();
+            foreach (var viewId in indexSrc.ViewDefs)
+            {
+                this.ViewDefs.Add(viewId);
+            }
+            this.TextStyleName = indexSrc.TextStyleName;
         }
 
         /// <summary>
