@@ -603,11 +603,7 @@ namespace AlbeDor.Core
         }
         public virtual Box2 GetBoundingBox(Matrix3 matrix)
         {
-            // Only the Min and Max corners are transformed, and the result is the box spanning
-            // their images.
-            return new Box2(null, null).SetFromPoints(
-                matrix.MultiplyPoint(BoundingBox.Min),
-                matrix.MultiplyPoint(BoundingBox.Max));
+            return BoundingBox.ToPolygon(matrix).BoundingBox;
         }
         public virtual Dictionary<LcElement, Matrix3> GetChildElementsBybox(Box2 bbox)
         {

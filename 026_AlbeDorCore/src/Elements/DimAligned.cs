@@ -280,10 +280,7 @@ namespace AlbeDor.Core.Elements
 
         public override Box2 GetBoundingBox(Matrix3 matrix)
         {
-            // Only the two corners are transformed, so under rotation the result may not enclose
-            // the original box.
-            return new Box2().SetFromPoints(new Vector2[] {
-                matrix.MultiplyPoint(BoundingBox.Min),matrix.MultiplyPoint(BoundingBox.Max)});
+            return BoundingBox.ToPolygon(matrix).BoundingBox;
         }
 
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)

@@ -292,9 +292,7 @@ namespace AlbeDor.Core.Elements
 
         public override Box2 GetBoundingBox(Matrix3 matrix)
         {
-            // Only the two corners are transformed, so under rotation the result is not the box of
-            // the rotated shape.
-            return new Box2(null, null).SetFromPoints(matrix.MultiplyPoint(this.BoundingBox.Min), matrix.MultiplyPoint(this.BoundingBox.Max));
+            return this.BoundingBox.ToPolygon(matrix).BoundingBox;
         }
 
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)

@@ -287,7 +287,7 @@ namespace AlbeDor.Core.Elements
 
         public override Box2 GetBoundingBox(Matrix3 matrix)
         {
-            return new Box2(null, null).SetFromPoints(matrix.MultiplyPoint(this.BoundingBox.Min), matrix.MultiplyPoint(this.BoundingBox.Max));
+            return this.BoundingBox.ToPolygon(matrix).BoundingBox;
         }
 
         /// <summary>

@@ -496,9 +496,7 @@ namespace AlbeDor.Core.Elements
 
         public override Box2 GetBoundingBox(Matrix3 matrix)
         {
-            // Only the two corners are transformed. Under a rotation the result is not the true
-            // bounds of the rotated box.
-            return new Box2().SetFromPoints(matrix.MultiplyPoint(this.BoundingBox.Min), matrix.MultiplyPoint(this.BoundingBox.Max));
+            return this.BoundingBox.ToPolygon(matrix).BoundingBox;
         }
 
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)

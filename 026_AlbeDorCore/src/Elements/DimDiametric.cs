@@ -293,7 +293,10 @@ namespace AlbeDor.Core.Elements
 
         public override Box2 GetBoundingBox(Matrix3 matrix)
         {
-            return new Box2().SetFromPoints(matrix.MultiplyPoint(this.BoundingBox.Min), matrix.MultiplyPoint(this.BoundingBox.Max));
+            var bbox = this.BoundingBox;
+            var box1 = new Box2().SetFromPoints(matrix.MultiplyPoint(bbox.LeftTop), matrix.MultiplyPoint(bbox.RightBottom));
+            var box2 = new Box2().SetFromPoints(matrix.MultiplyPoint(bbox.LeftBottom), matrix.MultiplyPoint(bbox.RightTop));
+            return box1.Union(box2);
         }
 
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)
@@ -303,20 +306,20 @@ namespace AlbeDor.Core.Elements
             {
                 return false;
             }
-            // The hit test builds its arc from FarChordPoint about ChordPoint to the arc point
+            // The hit test builds its arc from FarChordPoint about Center to the arc point
             // nearer FarChordPoint, which is not the arc used for the bounding box.
             if(ArcPoints.Count > 0 )
             {
                 if (FarChordPoint.DistanceTo(ArcPoints[0]) <= FarChordPoint.DistanceTo(ArcPoints[1]))
                 {
-                    var arc1 = Arc2d.CreatePCE(FarChordPoint, ChordPoint, ArcPoints[0]);
+                    var arc1 = Arc2d.CreatePCE(FarChordPoint, Center, ArcPoints[0]);
                     if (Intersect2d.IsPolygonWithArc(testPoly.Points, arc1))
                     {
                         return true;
                     }
                 } else
                 {
-                    var arc2 = Arc2d.CreatePCE(FarChordPoint, ChordPoint, ArcPoints[1]);
+                    var arc2 = Arc2d.CreatePCE(FarChordPoint, Center, ArcPoints[1]);
                     if (Intersect2d.IsPolygonWithArc(testPoly.Points, arc2))
                     {
                         return true;

@@ -321,9 +321,7 @@ namespace AlbeDor.Core.Elements
 
         public override Box2 GetBoundingBox(Matrix3 matrix)
         {
-            // Transforms only the two corners of the cached box, so under rotation the result is
-            // not the true bound of the shape.
-            return new Box2(null, null).SetFromPoints(matrix.MultiplyPoint(BoundingBox.Min), matrix.MultiplyPoint(BoundingBox.Max));
+            return BoundingBox.ToPolygon(matrix).BoundingBox;
         }
 
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)

@@ -473,16 +473,9 @@ public class DimOrdinate : LcDim
         }).Union(DimText.GetBoundingBox());
     }
 
-    /// <summary>
-    /// Only the two corners of the cached box are transformed, so under a rotation the result is
-    /// the box of that diagonal, not of the four corners.
-    /// </summary>
     public override Box2 GetBoundingBox(Matrix3 matrix)
     {
-        return new Box2().SetFromPoints(new[] {
-            matrix.MultiplyPoint(BoundingBox.Min),
-            matrix.MultiplyPoint(BoundingBox.Max)
-        });
+        return BoundingBox.ToPolygon(matrix).BoundingBox;
     }
 
     /// <summary>

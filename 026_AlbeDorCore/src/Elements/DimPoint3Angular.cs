@@ -260,12 +260,7 @@ namespace AlbeDor.Core.Elements
         }
         public override Box2 GetBoundingBox(Matrix3 matrix)
         {
-            // Maps only the two corners of the cached box, so under rotation the result may not
-            // enclose the transformed shape.
-            var p1 = matrix.MultiplyPoint(BoundingBox.Min);
-            var p2 = matrix.MultiplyPoint(BoundingBox.Max);
-            var box = new Box2(null, null).SetFromPoints(p1, p2);
-            return box;
+            return BoundingBox.ToPolygon(matrix).BoundingBox;
         }
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)
         {

@@ -417,17 +417,9 @@ namespace AlbeDor.Core.Elements
             }
             return new Box2(0, 0, 0, 0);
         }
-        /// <summary>
-        /// Only the two box corners are transformed, so under rotation the result may not enclose
-        /// the element.
-        /// </summary>
         public override Box2 GetBoundingBox(Matrix3 matrix)
         {
-            return new Box2().SetFromPoints(new Vector2[]
-                {
-                    matrix.MultiplyPoint(this.BoundingBox.Min),
-                    matrix.MultiplyPoint(this.BoundingBox.Max)
-                });
+            return this.BoundingBox.ToPolygon(matrix).BoundingBox;
         }
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)
         {

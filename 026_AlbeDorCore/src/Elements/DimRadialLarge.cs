@@ -100,12 +100,7 @@ namespace AlbeDor.Core.Elements
 
         public override Box2 GetBoundingBox(Matrix3 matrix)
         {
-            // Only the two corners of the current box are transformed, so under rotation the
-            // result can be smaller than the true transformed extent.
-            return new Box2().SetFromPoints(
-                        matrix.MultiplyPoint(BoundingBox.Min),
-                        matrix.MultiplyPoint(BoundingBox.Max)
-                        );
+            return BoundingBox.ToPolygon(matrix).BoundingBox;
         }
 
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)

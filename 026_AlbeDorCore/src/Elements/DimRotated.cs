@@ -295,10 +295,7 @@ namespace AlbeDor.Core.Elements
 
         public override Box2 GetBoundingBox(Matrix3 matrix)
         {
-            return new Box2().SetFromPoints(
-                    matrix.MultiplyPoint(BoundingBox.Min),
-                    matrix.MultiplyPoint(BoundingBox.Max)
-                ); ;
+            return BoundingBox.ToPolygon(matrix).BoundingBox;
         }
 
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)

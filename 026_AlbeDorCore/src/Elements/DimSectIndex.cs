@@ -730,11 +730,7 @@ namespace AlbeDor.Core.Elements
 
         public override Box2 GetBoundingBox(Matrix3 matrix)
         {
-            // Only the two corners of the cached box are transformed. Under rotation the result is
-            // not the tight box of the rotated shape.
-            Box2 rect = new Box2(null, null).SetFromPoints(matrix.MultiplyPoint(this.BoundingBox.Min),
-                 matrix.MultiplyPoint(this.BoundingBox.Max));
-            return rect;
+            return this.BoundingBox.ToPolygon(matrix).BoundingBox;
         }
 
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)

@@ -549,12 +549,7 @@ namespace AlbeDor.Core.Elements
 
         public override Box2 GetBoundingBox(Matrix3 matrix)
         {
-            var ret = new Box2();
-            return ret.SetFromPoints(
-                new Vector2[] {
-                    matrix.MultiplyPoint(BoundingBox.Min),
-                    matrix.MultiplyPoint(BoundingBox.Max),
-                });
+            return BoundingBox.ToPolygon(matrix).BoundingBox;
         }
 
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)

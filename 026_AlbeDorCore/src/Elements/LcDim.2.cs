@@ -2071,14 +2071,7 @@ namespace AlbeDor.Core.Elements
         /// <returns></returns>
         public override Box2 GetBoundingBox(Matrix3 matrix)
         {
-            Box2 retBox = new Box2(null, null);
-            var box = this.BoundingBox;
-            // Only the two corners are transformed, so under a rotation the result is the box of
-            // those two points, not of all four corners.
-            Vector2 min = matrix.MultiplyPoint(box.Min);
-            Vector2 max = matrix.MultiplyPoint(box.Max);
-            retBox.SetFromPoints(new Vector2[] { min, max });
-            return retBox;
+            return this.BoundingBox.ToPolygon(matrix).BoundingBox;
         }
 
         public override bool IncludedByBox(Polygon2d testPoly, List<RefChildElement> includedChildren = null)

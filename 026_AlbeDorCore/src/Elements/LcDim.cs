@@ -227,13 +227,9 @@ namespace AlbeDor.Core.Elements
             return result;
         }
 
-        /// <summary>
-        /// Only Min and Max of the current bounds are transformed, not every vertex.
-        /// </summary>
         public override Box2 GetBoundingBox(Matrix3 matrix)
         {
-            return new Box2().SetFromPoints(matrix.MultiplyPoint(BoundingBox.Min),
-            matrix.MultiplyPoint(BoundingBox.Max));
+            return BoundingBox.ToPolygon(matrix).BoundingBox;
         }
 
         /// <summary>
