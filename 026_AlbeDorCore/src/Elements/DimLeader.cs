@@ -61,6 +61,7 @@ namespace AlbeDor.Core.Elements
         public void Scale(double scaleFactor , Matrix3 matrix3)
         {
             LeaderLinePoint.ApplyMatrix3(matrix3);
+            TextBaseLinePoint.ApplyMatrix3(matrix3);
             DimPoints.Select(dimPoint => dimPoint.ApplyMatrix3(matrix3)).ToList();
         }
 
@@ -69,6 +70,7 @@ namespace AlbeDor.Core.Elements
             // The angle is in radians and the rotation is about basePoint.
             var matrix3  = Matrix3.RotateInRadian(rotateAngle , basePoint);
             LeaderLinePoint.ApplyMatrix3(matrix3);
+            TextBaseLinePoint.ApplyMatrix3(matrix3);
             DimPoints.Select(dimPoint => dimPoint.ApplyMatrix3(matrix3)).ToList();
         }
 
@@ -77,6 +79,7 @@ namespace AlbeDor.Core.Elements
             // The mirror axis runs through axisStart and axisEnd.
             var matrix3 = Matrix3.GetMirror(axisStart, axisEnd);
             LeaderLinePoint.ApplyMatrix3(matrix3);
+            TextBaseLinePoint.ApplyMatrix3(matrix3);
             DimPoints.Select(dimPoint => dimPoint.ApplyMatrix3(matrix3)).ToList();
         }
         /// <summary>
@@ -86,6 +89,7 @@ namespace AlbeDor.Core.Elements
         public LeaderData ApplyMatrix(Matrix3 matrix3)
         {
             LeaderLinePoint.ApplyMatrix3(matrix3);
+            TextBaseLinePoint.ApplyMatrix3(matrix3);
             DimPoints.Select(dimPoint => dimPoint.ApplyMatrix3(matrix3)).ToList();
             return this;
         }
@@ -366,9 +370,9 @@ namespace AlbeDor.Core.Elements
             TextOffset = lis.TextOffset;
             ArrowStyle = lis.ArrowStyle;
             ArrowSize = lis.ArrowSize;
-            // This setter rescales TextBaseLinePoint by the ratio between the new and the current
-            // DimScale; when both are equal the ratio is 1.
-            DimScale = lis.DimScale;
+            // The field is set directly because the copied TextBaseLinePoint already matches the
+            // source DimScale and must not be rescaled.
+            dimScale = lis.DimScale;
             IsHideLeader = lis.IsHideLeader;
             SupText.AlignmentMode = lis.SupText.AlignmentMode;
             SubText.AlignmentMode = lis.SubText.AlignmentMode;
