@@ -356,8 +356,9 @@ namespace AlbeDor.Core.Elements
         {
             if(scaleVector == null || !(scaleVector.x==1 && scaleVector.y==1))
             {
-                // The returned matrix is not used, and the data is not changed here.
-                Matrix3.GetScale(basePoint, scaleVector, BoundingBox);
+                var d = AlignedData.Clone();
+                d.Scale(1, Matrix3.GetScale(basePoint, scaleVector.x, scaleVector.y));
+                AlignedData = d;
             }
         }
 

@@ -391,7 +391,9 @@ namespace AlbeDor.Core.Elements
         {
             if (scaleVector == null || !(scaleVector.X == 1 && scaleVector.Y == 1))
             {
-                var matrix3 = Matrix3.GetScale(basePoint, scaleVector, this.BoundingBox);
+                var cloned = this.ArcData.Clone();
+                cloned.Scale(1, Matrix3.GetScale(basePoint, scaleVector.X, scaleVector.Y));
+                this.ArcData = cloned;
             }
         }
         public override void FromDictionary(Dictionary<string, PropertyObject> props)

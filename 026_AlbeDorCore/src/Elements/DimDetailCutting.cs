@@ -617,9 +617,9 @@ namespace AlbeDor.Core.Elements
         {
             if (scaleVector == null || scaleVector.X != 1 || scaleVector.Y != 1)
             {
-                // The scale matrix is computed here but never applied, so non-uniform scaling
-                // leaves the element unchanged.
-                Matrix3.GetScale(basePoint, scaleVector, this.BoundingBox);
+                SectIonData cloneData = this.SectIonData.Clone();
+                cloneData.Scale(1, Matrix3.GetScale(basePoint, scaleVector.X, scaleVector.Y));
+                this.SectIonData = cloneData;
             }
         }
 

@@ -424,8 +424,9 @@ namespace AlbeDor.Core.Elements
         {
             if (scaleVector == null || scaleVector.X != 1 || scaleVector.Y != 1)
             {
-                // The scale matrix is computed but never applied.
-                Matrix3.GetScale(basePoint, scaleVector, this.BoundingBox);
+                DiametricData cloneData = this.DiametricData.Clone();
+                cloneData.Scale(1, Matrix3.GetScale(basePoint, scaleVector.X, scaleVector.Y));
+                this.DiametricData = cloneData;
             }
         }
 

@@ -498,8 +498,9 @@ namespace AlbeDor.Core.Elements
                     return;
                 }                
             }       
-            Matrix3.GetScale(basePoint, scaleVector, BoundingBox);
-            
+            var leaderData = LeaderData.Clone();
+            leaderData.Scale(1, Matrix3.GetScale(basePoint, scaleVector.X, scaleVector.Y));
+            LeaderData = leaderData;
         }
         protected override object GetProp(int propId)
         {

@@ -401,7 +401,18 @@ namespace AlbeDor.Core.Elements
         {
             if (scaleVector is null || scaleVector.X != 1 || scaleVector.Y != 1)
             {
-                Matrix3.GetScale(basePoint, scaleVector, this.BoundingBox);
+                Matrix3 matrix3 = Matrix3.GetScale(basePoint, scaleVector.X, scaleVector.Y);
+                var lineAngularData = LineAngularData.Clone();
+                lineAngularData.ArcPoint = matrix3.MultiplyPoint(lineAngularData.ArcPoint);
+                lineAngularData.XLine1Start = matrix3.MultiplyPoint(lineAngularData.XLine1Start);
+                lineAngularData.XLine1End = matrix3.MultiplyPoint(lineAngularData.XLine1End);
+                lineAngularData.XLine2Start = matrix3.MultiplyPoint(lineAngularData.XLine2Start);
+                lineAngularData.XLine2End = matrix3.MultiplyPoint(lineAngularData.XLine2End);
+                if (lineAngularData.TextLocation != null)
+                {
+                    lineAngularData.TextLocation = matrix3.MultiplyPoint(lineAngularData.TextLocation);
+                }
+                LineAngularData = lineAngularData;
             }
         }
 

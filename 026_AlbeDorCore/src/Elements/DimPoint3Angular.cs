@@ -329,7 +329,9 @@ namespace AlbeDor.Core.Elements
         {
             if (scaleVector != null && scaleVector.X == 1 && scaleVector.Y == 1)
                 return;
-            Matrix3.GetScale(basePoint, scaleVector, BoundingBox);
+            var newData = Point3AngularData.Clone();
+            newData.Scale(1, Matrix3.GetScale(basePoint, scaleVector.X, scaleVector.Y));
+            Point3AngularData = newData;
         }
 
 

@@ -536,7 +536,9 @@ namespace AlbeDor.Core.Elements
         {
             if (scaleVector?.X != 1 || scaleVector?.Y != 1)
             {
-                var matrix = Matrix3.GetScale(basePoint, scaleVector, BoundingBox);
+                var data = PointIndexData.Clone();
+                data.Scale(1, Matrix3.GetScale(basePoint, scaleVector.X, scaleVector.Y));
+                PointIndexData = data;
             }
         }
         public override void Mirror(Vector2 axisStart, Vector2 axisEnd)

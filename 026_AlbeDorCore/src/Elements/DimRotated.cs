@@ -383,7 +383,9 @@ namespace AlbeDor.Core.Elements
                     return;
                 }
             }
-            Matrix3.GetScale(basePoint, scaleVector, BoundingBox);
+            var rotatedData = RotatedData.Clone();
+            rotatedData.Scale(1, Matrix3.GetScale(basePoint, scaleVector.X, scaleVector.Y));
+            RotatedData = rotatedData;
         }
 
         public override void FromDictionary(Dictionary<string, PropertyObject> props)

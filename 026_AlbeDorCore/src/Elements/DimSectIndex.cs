@@ -837,7 +837,9 @@ namespace AlbeDor.Core.Elements
         {
             if (scaleVector == null || scaleVector.X != 1 || scaleVector.Y != 1)
             {
-                Matrix3 matrix3 = Matrix3.GetScale(basePoint, scaleVector, this.BoundingBox);
+                SectIndexData data = this.SectIndexData.Clone();
+                data.Scale(1, Matrix3.GetScale(basePoint, scaleVector.X, scaleVector.Y));
+                this.SectIndexData = data;
             }
         }
         public override void Mirror(Vector2 axisStart, Vector2 axisEnd)

@@ -660,8 +660,9 @@ namespace AlbeDor.Core.Elements
         {
             if (scaleVector is null || scaleVector.X != 1 || scaleVector.Y != 1)
             {
-                // The returned matrix is not used, so the element does not change here.
-                Matrix3.GetScale(basePoint, scaleVector, BoundingBox);//非等比缩放
+                var curIonData = SectIonData.Clone();
+                curIonData.Scale(1, Matrix3.GetScale(basePoint, scaleVector.X, scaleVector.Y));//非等比缩放
+                SectIonData = curIonData;
             }
         }
 
