@@ -35,14 +35,13 @@ namespace AlbeDor.Core.Elements
             // positions.
             DimPoints = DimPoints.Select(vector2 => vector2.Add(vec)).ToList();
             LeaderLinePoint += vec;
-            // TextBaseLinePoint moves with translation but is not changed by Scale, Rotate, Mirror
-            // or ApplyMatrix.
             TextBaseLinePoint += vec;
         }
 
         public void Scale(double scaleFactor, Matrix3 matrix3)
         {
             LeaderLinePoint.ApplyMatrix3(matrix3);
+            TextBaseLinePoint.ApplyMatrix3(matrix3);
             // The Select is forced with ToList only to run ApplyMatrix3 on each point; the list it
             // returns is dropped.
             DimPoints.Select((dimPoint) => { return dimPoint.ApplyMatrix3(matrix3); }).ToList();
@@ -52,6 +51,7 @@ namespace AlbeDor.Core.Elements
         {
             var matrix3 = Matrix3.RotateInRadian(rotateAngle, basePoint);
             LeaderLinePoint.ApplyMatrix3(matrix3);
+            TextBaseLinePoint.ApplyMatrix3(matrix3);
             DimPoints.Select((dimPoint) => { return dimPoint.ApplyMatrix3(matrix3); }).ToList();
         }
 
@@ -59,6 +59,7 @@ namespace AlbeDor.Core.Elements
         {
             Matrix3 matrix3 = Matrix3.GetMirror(axisStart, axisEnd);
             LeaderLinePoint.ApplyMatrix3(matrix3);
+            TextBaseLinePoint.ApplyMatrix3(matrix3);
             DimPoints.Select((dimPoint) => { return dimPoint.ApplyMatrix3(matrix3); }).ToList();
 
         }
@@ -68,6 +69,7 @@ namespace AlbeDor.Core.Elements
         public MLeaderData ApplyMatrix(Matrix3 matrix3)
         {
             LeaderLinePoint.ApplyMatrix3(matrix3);
+            TextBaseLinePoint.ApplyMatrix3(matrix3);
             DimPoints.Select((dimPoint) => { return dimPoint.ApplyMatrix3(matrix3); }).ToList();
             return this;
         }
