@@ -133,7 +133,7 @@ public class DimOrdinate : LcDim
             // The derived points are cached until DefiningPoint or LeaderEndPoint changes or
             // ResetDimTextLocation runs; each of those clears all three caches together so they
             // stay consistent.
-            if (defEnd == null && leaderStart == null)
+            if (defEnd == null)
             {
                 Vector2 vecoffset;
                 Vector2 vecoffset1;
@@ -462,13 +462,13 @@ public class DimOrdinate : LcDim
     #region 方法
 
     /// <summary>
-    /// The box covers the origin, the leader end and the text; it is what IntersectWithBox and
+    /// The box covers the defining point, the leader end and the text; it is what IntersectWithBox and
     /// IncludedByBox use for their quick rejection.
     /// </summary>
     public override Box2 GetBoundingBox()
     {
         return new Box2().SetFromPoints(new[] {
-            Origin,
+            DefiningPoint,
             LeaderEndPoint
         }).Union(DimText.GetBoundingBox());
     }
@@ -517,15 +517,25 @@ public class DimOrdinate : LcDim
     }
 
     /// <summary>
-    /// Translation moves the Start/Second/End/Textend points and the text location, marks the
+    /// Translation moves the Start/Second/End/Textstart/Textend points and the ordinate points that
+    /// are set (each constructor sets only one of the two groups), and the text location, marks the
     /// element changed and clears the cached child elements so they are rebuilt.
     /// </summary>
     public override void Translate(double dx, double dy)
     {
-        this.Start = new Vector2(Start.X + dx, Start.Y + dy);
-        this.Second = new Vector2(Second.X + dx, Second.Y + dy);
-        this.End = new Vector2(End.X + dx, End.Y + dy);
-        this.Textend = new Vector2(Textend.X + dx, Textend.Y + dy);
+        Vector2? Move(Vector2? p) => p == null ? null : new Vector2(p.X + dx, p.Y + dy);
+        this.Start = Move(Start);
+        this.Second = Move(Second);
+        this.End = Move(End);
+        this.Textend = Move(Textend);
+        this.Textstart = Move(Textstart);
+        this.OrdinateData.Origin = Move(Origin);
+        this.OrdinateData.DefiningPoint = Move(DefiningPoint);
+        this.OrdinateData.LeaderEndPoint = Move(LeaderEndPoint);
+        defStart = null;
+        defEnd = null;
+        leaderStart = null;
+        ResetBoundingBox();
         this.DimText.Location = new Vector2(DimText.Location.X + dx, DimText.Location.Y + dy);
         this.DirtyType = DirtyType.Change;
         this.elements.Clear();
