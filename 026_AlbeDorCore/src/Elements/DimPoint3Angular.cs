@@ -176,9 +176,8 @@ namespace AlbeDor.Core.Elements
                     break;
                 case PN_XLine1Point:
                     OnPropertyChangedBefore(nameof(XLine1Point), XLine1Point, propVal);
-                    // The old value reported for an extension-line point is ArcPoint, not the line
-                    // point.
-                    var v3 = ArcPoint;
+                    // v3 holds the old extension-line point for the change event.
+                    var v3 = XLine1Point;
                     Point3AngularData.XLine1Point = propVal as Vector2;
                     // Moving an extension line recomputes ArcPoint from the new arc, and this runs
                     // before the text is repositioned, which depends on the arc midpoint.
@@ -189,7 +188,7 @@ namespace AlbeDor.Core.Elements
                     break;
                 case PN_XLine2Point:
                     OnPropertyChangedBefore(nameof(XLine2Point), XLine2Point, propVal);
-                    var v4 = ArcPoint;
+                    var v4 = XLine2Point;
                     Point3AngularData.XLine2Point = propVal as Vector2;
                     Point3AngularData.ArcPoint = ResetDimArcPoint();
                     if (DimText != null)
