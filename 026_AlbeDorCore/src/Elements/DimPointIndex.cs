@@ -180,6 +180,7 @@ namespace AlbeDor.Core.Elements
             this.IndexNumber = src1.IndexNumber;
             this.IndexSymbol = src1.IndexSymbol;
             this.indexNum = src1.IndexNum;
+            this.dimScale = src1.DimScale;
             this.TextIndexNumber = src1.TextIndexNumber.Clone() as LcText;
             this.TextIndexSymbol = src1.TextIndexSymbol.Clone() as LcText;
         }
@@ -246,6 +247,7 @@ namespace AlbeDor.Core.Elements
                 case PN_TurnPoint:  return TurnPoint;
                 case PN_TextIndexPoint: return TextIndexPoint;
                 case PN_IndexNum: return IndexNum;
+                case PN_Diameter: return Diameter;
                 case PN_DimScale: return DimScale;
             }
             return null;
@@ -346,14 +348,14 @@ namespace AlbeDor.Core.Elements
                         if (TextIndexNumber != null 
                             && TextIndexSymbol != null)
                         {
-                            // Unlike the whole-data case this assigns Location directly, and the
-                            // bounding box is not reset here.
+                            // Unlike the whole-data case this assigns Location directly.
                             this.TextIndexNumber.Location = this.TextIndexPoint 
                                 + new Vector2(dx, Diameter * DimScale / 4);
                             this.TextIndexSymbol.Location = this.TextIndexPoint 
                                 + new Vector2(dx, -Diameter * DimScale / 4);
                         }
                         OnPropertyChangedAfter(nameof(TextIndexPoint), old, this.TextIndexPoint);
+                        ResetBoundingBox();
                         return true;
                     }
                 case PN_IndexNum:
@@ -362,6 +364,15 @@ namespace AlbeDor.Core.Elements
                         var old = IndexNum;
                         this.indexNum = (int)propVal;
                         OnPropertyChangedAfter(nameof(IndexNum), old, IndexNum);
+                        ResetBoundingBox();
+                        return true;
+                    }
+                case PN_Diameter:
+                    {
+                        OnPropertyChangedBefore(nameof(Diameter), Diameter, propVal);
+                        var old = Diameter;
+                        this.PointIndexData.Diameter = (double)propVal;
+                        OnPropertyChangedAfter(nameof(Diameter), old, Diameter);
                         ResetBoundingBox();
                         return true;
                     }
@@ -392,23 +403,25 @@ namespace AlbeDor.Core.Elements
                             this. IndexPoint,this.TurnPoint,this.TextIndexPoint
                             });
                             Box2 textBox;
+                            var cell = Diameter * DimScale;
+                            var half = cell / 2;
                             if (TextIndexPoint.X < TurnPoint.X)
                             {
-                                // The text box uses fixed 1000-unit cells (500 half-width) rather
-                                // than Diameter*DimScale, matching the default 10*100.
-                                var textStart = TextIndexPoint - new Vector2(500, 0);
+                                // The text box uses cells of Diameter*DimScale with half that as
+                                // half-width, matching the drawn shapes.
+                                var textStart = TextIndexPoint - new Vector2(half, 0);
                                 var textEnd = textStart
-                                    - new Vector2(1000 * (IndexNum - 1), 0);
-                                textBox = new Box2(new Vector2(textEnd.X - 500, textEnd.Y - 500),
-                                    new Vector2(textStart.X + 500, textStart.Y + 500));
+                                    - new Vector2(cell * (IndexNum - 1), 0);
+                                textBox = new Box2(new Vector2(textEnd.X - half, textEnd.Y - half),
+                                    new Vector2(textStart.X + half, textStart.Y + half));
                             }
                             else
                             {
-                                var textStart = TextIndexPoint + new Vector2(500, 0);
+                                var textStart = TextIndexPoint + new Vector2(half, 0);
                                 var textEnd = textStart
-                                    + new Vector2(1000 * (IndexNum - 1), 0);
-                                textBox = new Box2(new Vector2(textStart.X - 500, textStart.Y - 500),
-                                    new Vector2(textEnd.X + 500, textEnd.Y + 500));
+                                    + new Vector2(cell * (IndexNum - 1), 0);
+                                textBox = new Box2(new Vector2(textStart.X - half, textStart.Y - half),
+                                    new Vector2(textEnd.X + half, textEnd.Y + half));
                             }
                                 // Only the Circle type has bounds; any other type returns an empty
                                 // box at the origin.
@@ -451,9 +464,9 @@ namespace AlbeDor.Core.Elements
                             TurnPoint, TextIndexPoint))
                             return true;
 
-                        // Hit testing also assumes 1000-unit cells with 500-radius circles,
-                        // independent of Diameter and DimScale.
-                        int delta = 1000;
+                        // Hit testing uses cells of Diameter*DimScale with circles of half that
+                        // diameter, as drawn.
+                        double delta = Diameter * DimScale;
                         if (TextIndexPoint.X < TurnPoint.X)  //标注在左侧
                             delta = -delta;
                         if (Intersect2d.IsPolygonWithLine(testPoly.Points,
@@ -468,7 +481,7 @@ namespace AlbeDor.Core.Elements
                         do
                         {
                             if (Intersect2d.IsPolygonWithCircle(testPoly.Points,
-                                pos, 500))
+                                pos, Diameter / 2 * DimScale))
                                 return true;
                             pos.ApplyMatrix3(matrix);
                             i++;
@@ -567,6 +580,7 @@ namespace AlbeDor.Core.Elements
                 dict.Add("RangePoint",RangePoint);
             dict.Add("IndexNum", IndexNum);
             dict.Add("Diameter", Diameter);
+            dict.Add("DimScale", DimScale);
 
             dict.Add(nameof(IndexNumber), IndexNumber);
             dict.Add(nameof(IndexSymbol), IndexSymbol);
@@ -585,6 +599,8 @@ namespace AlbeDor.Core.Elements
             // styling is not restored.
             this.indexNum = props.GetInt("IndexNum");
             this.PointIndexData.Diameter = props.GetDouble("Diameter");
+            if (props.ContainsKey("DimScale"))
+                this.dimScale = props.GetInt("DimScale");
 
             this.IndexNumber=props.GetString(nameof(IndexNumber));
             this.IndexSymbol=props.GetString( nameof(IndexSymbol));
@@ -598,6 +614,11 @@ namespace AlbeDor.Core.Elements
             this.TextIndexSymbol.Height = 500;
             this.TextIndexSymbol.TextStyleName = Document.ActiveTextStyle.StyleName;
             this.TextIndexSymbol.AlignmentMode = Alignment.MiddleCenter;
+            var dx = (TextIndexPoint - TurnPoint).Normalize().X * (Diameter * DimScale / 2);
+            this.TextIndexNumber.Location = this.TextIndexPoint
+                + new Vector2(dx, Diameter * DimScale / 4);
+            this.TextIndexSymbol.Location = this.TextIndexPoint
+                + new Vector2(dx, -Diameter * DimScale / 4);
         }
     }
 }

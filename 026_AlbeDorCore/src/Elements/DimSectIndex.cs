@@ -509,6 +509,8 @@ namespace AlbeDor.Core.Elements
                     return this.IndexSymbol;
                 case PN_IndexNum:
                     return this.IndexNum;
+                case PN_Diameter:
+                    return this.Diameter;
                 case PN_SectIndexData:
                     return this.SectIndexData;
                 case PN_DimScale:
@@ -663,6 +665,15 @@ namespace AlbeDor.Core.Elements
                             // int.
                             this.indexNum = (int)propVal;
                             this.OnPropertyChangedAfter("IndexNum", oldValue, this.IndexNum);
+                            this.ResetBoundingBox();
+                        }
+                        return true;
+                    case PN_Diameter:
+                        {
+                            this.OnPropertyChangedBefore("Diameter", this.Diameter, propVal);
+                            double oldValue = this.Diameter;
+                            this.SectIndexData.Diameter = (double)propVal;
+                            this.OnPropertyChangedAfter("Diameter", oldValue, this.Diameter);
                             this.ResetBoundingBox();
                         }
                         return true;
