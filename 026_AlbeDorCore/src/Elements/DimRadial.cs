@@ -279,7 +279,12 @@ namespace AlbeDor.Core.Elements
                     return;
                 }
             }
-            Matrix3.GetScale(basePoint, scaleVector, BoundingBox);
+            var matrix = Matrix3.GetScale(basePoint, scaleVector.X, scaleVector.Y);
+            var radialData = RadialData.Clone();
+            radialData.Center = matrix.MultiplyPoint(radialData.Center);
+            radialData.ChonrdPoint = matrix.MultiplyPoint(radialData.ChonrdPoint);
+            radialData.TextLocation = matrix.MultiplyPoint(radialData.TextLocation);
+            RadialData = radialData;
         }
 
         public override void FromDictionary(Dictionary<string, PropertyObject> props)
