@@ -118,8 +118,8 @@ namespace AlbeDor.Core.Elements
         }
 
         /// <summary>
-        /// Cached foot of the perpendicular; reset to null whenever XLine1Point or the whole data
-        /// changes so it is recomputed on next read.
+        /// Cached foot of the perpendicular; reset to null whenever XLine1Point, DimLinePoint or the
+        /// whole data changes so it is recomputed on next read.
         /// </summary>
         private Vector2 dimStartPoint;
         /// <summary>
@@ -231,6 +231,7 @@ namespace AlbeDor.Core.Elements
                         DimLinePoint, propVal);
                     var oldDimLinePoint = DimLinePoint;
                     RotatedData.DimLinePoint = propVal as Vector2;
+                    dimStartPoint = null;
                     if (DimText != null)
                     {
                         ResetDimTextLocation();
