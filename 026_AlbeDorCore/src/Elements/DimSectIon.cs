@@ -219,6 +219,9 @@ namespace AlbeDor.Core.Elements
             var src2 = src as DimSectIon;
             // The texts are cloned as well, so the copy never moves the source element's labels.
             sectIonData = src2.SectIonData.Clone();
+            indexNumber = src2.IndexNumber;
+            textHeight = src2.TextHeight;
+            SectDepth = src2.SectDepth;
             SectStartText = src2.SectStartText.Clone() as LcText;
             SectEndText = src2.SectEndText.Clone() as LcText;
             LeftDim = src2.LeftDim;
