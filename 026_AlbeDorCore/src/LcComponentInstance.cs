@@ -505,7 +505,7 @@ namespace AlbeDor.Core
         public override List<LcElement> ExplodeLcElement()
         {
             List<LcElement> eles = new List<LcElement>();
-            foreach (var curveGrp in shapes)
+            foreach (var curveGrp in GetShapesToDraw())
             {
                 if (curveGrp != null)
                 {

@@ -271,7 +271,7 @@ namespace AlbeDor.Core.Elements
         public override List<LcElement> ExplodeLcElement()
         {
             List<LcElement> explodeElements = new List<LcElement>();
-            foreach (var shape in this.shapes)
+            foreach (var shape in this.GetShapesToDraw())
             {
                 if (shape == null)
                     continue;
