@@ -208,6 +208,10 @@ namespace AlbeDor.Core.Elements
 
                                     var preLine = targetLoop.Curve2ds.ElementAt(preIndex) as Line2d;
                                     var nextLine = targetLoop.Curve2ds.ElementAt(nextIndex) as Line2d;
+                                    if (preLine == null || nextLine == null)
+                                    {
+                                        continue;
+                                    }
 
                                     //extend
                                     var preClone = preLine.Clone() as Line2d;

@@ -176,9 +176,13 @@ namespace AlbeDor.Core.Elements
                                     // 边界线
                                     var line4 = outLoop.Curve2ds.ElementAt(before) as Line2d;
                                     var line5 = outLoop.Curve2ds.ElementAt(after) as Line2d;
+                                    if (line4 == null || line5 == null)
+                                    {
+                                        continue;
+                                    }
                                     // The neighbouring edges are stretched so the loop stays
-                                    // closed around the moved edge. The code assumes they are
-                                    // lines.
+                                    // closed around the moved edge; an edge next to a non-line
+                                    // is left as it is.
                                     var line6 = line4.Clone() as Line2d;
                                     line6.End.AddScaledVector(v2, offset);
                                     var line7 = line5.Clone() as Line2d;
