@@ -80,12 +80,12 @@ namespace AlbeDor.Core.Elements
             }
         }
         /// <summary>
-        /// Samples a fresh Arc3d built without Normal and XAxis, so the points follow that object's
-        /// default plane, not this arc's orientation.
+        /// Samples a fresh Arc3d built with this arc's Normal and XAxis, so the points follow this
+        /// arc's orientation.
         /// </summary>
         public override List<Vector3> GetPoints()
         {
-            return new Arc3d() { Center = Center, Radius = Radius, StartAngle = StartAngle, EndAngle = EndAngle, IsClockwise = IsClockwise }.GetPoints(0);
+            return new Arc3d() { Center = Center, Radius = Radius, StartAngle = StartAngle, EndAngle = EndAngle, IsClockwise = IsClockwise, Normal = Normal, XAxis = XAxis }.GetPoints(0);
         }
         /// <summary>
         /// Assumes src is an LcArc3d; any other type throws a NullReferenceException here.
