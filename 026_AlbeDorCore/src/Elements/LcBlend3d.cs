@@ -205,12 +205,13 @@ namespace AlbeDor.Core.Elements
                             OnPropertyChangedAfter(nameof(BotProfileDims), oldVal, propVal);
                         }
                         break;
+                    default:
+                        return false;
                 }
             }
 
-            // The base is called a second time with the same id after the switch, and its result
-            // is what the caller receives.
-            return base.SetProp(propId, propVal);
+            // Reached only when the base or one of the cases above applied the value.
+            return true;
         }
 
         protected override object GetProp(int propId)

@@ -243,12 +243,12 @@ namespace AlbeDor.Core.Elements
                         }
                         break;
                     default:
-                        break;
+                        return false;
                 }
             }
 
-            // The result comes from a second call to the base SetProp, not from the switch above.
-            return base.SetProp(propId, propVal);
+            // Reached only when the base or one of the cases above applied the value.
+            return true;
         }
 
         /// <summary>

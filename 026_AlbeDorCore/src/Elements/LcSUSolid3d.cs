@@ -181,9 +181,13 @@ namespace AlbeDor.Core.Elements
                     ResetCache();
                     OnPropertyChangedAfter(nameof(SUSolid), propOld, propVal);
                 }
+                else
+                {
+                    return false;
+                }
             }
-            // The base SetProp is called a second time and its result is returned.
-            return base.SetProp(propId, propVal);
+            // Reached only when the base or the SUSolid case applied the value.
+            return true;
         }
 
         protected override object GetProp(int propId)
