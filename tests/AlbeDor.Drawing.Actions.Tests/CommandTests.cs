@@ -198,6 +198,25 @@ public sealed partial class CommandTests : IDisposable
     });
 
     [Fact]
+    public void Rename_block_for_the_current_references_copies_the_definition_under_the_new_name() => Sta.Run(() =>
+    {
+        Open();
+        var door = document.CreateObject<LcBlock>();
+        door.Name = "Door";
+        door.BasePoint = Vector2.Zero;
+        door.InsertElement(document.CreateObject<LcLine>(new Vector2(0, 0), new Vector2(0, 100)));
+        document.Blocks.Add(door);
+        Run("INSERT", "door", "5000,0", "INSERT", "door", "8000,0");
+        var placed = Elements.OfType<LcBlockRef>().ToList();
+
+        // What RENAMEBLOCK does in its "current" mode with these two references picked.
+        Assert.Equal(2, new RenameBlockAction(editor).DuplicateBlockDefinitionForMultipleRefs(placed, "Door2"));
+
+        Assert.Equal(new[] { "Door", "Door2" }, document.Blocks.Select(b => b.Name));
+        Assert.Equal(new[] { ("Door2", "5000,0,5000,100"), ("Door2", "8000,0,8000,100") }, placed.Select(p => (p.Block.Name, Box(p))));
+    });
+
+    [Fact]
     public void Unknown_command_and_cancelled_input_leave_the_drawing_as_it_was() => Sta.Run(() =>
     {
         Open();

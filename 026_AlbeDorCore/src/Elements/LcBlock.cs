@@ -107,6 +107,7 @@ namespace AlbeDor.Core.Elements
         protected override LcObject CloneCore()
         {
             var block = new LcBlock();
+            block.Name = Name;
             block.Copy(this);
             return block;
         }
@@ -199,11 +200,21 @@ namespace AlbeDor.Core.Elements
 
         /// <summary>
         /// Appends clones of the source elements to those already present, so copying into a
-        /// non-empty block keeps its old elements.
+        /// non-empty block keeps its old elements. The target keeps its own Name (RENAMEBLOCK copies
+        /// a definition into a block it has already named).
         /// </summary>
         public void Copy(LcBlock src)
         {
             base.Copy(src);
+            BasePoint = src.BasePoint;
+            Description = src.Description;
+            AllowAttribute = src.AllowAttribute;
+            if (src.ParamSetDef != null)
+            {
+                if (ParamSetDef == null)
+                    CreateParams();
+                ParamSetDef.Merge(src.ParamSetDef);
+            }
             foreach (var element in src.Elements)
             {
                 this.Elements.Add(element.Clone());
