@@ -359,6 +359,8 @@ namespace AlbeDor.Core.Elements
                     // change to record.
                     block.DirtyType = DirtyType.Add;
 
+                    if (DynamicInstanceState != null)
+                        DynamicInstanceState.DefinitionBlockId = block.Id;
                     this.Block = block;
                     this.BlockId = block.Id;
                 }
@@ -368,6 +370,8 @@ namespace AlbeDor.Core.Elements
                 // A block with this name is known to exist in the target here, so the name lookup
                 // cannot return null.
                 var block = targetDoc.Blocks.FirstOrDefault(b => b.Name == this.Name);
+                if (DynamicInstanceState != null)
+                    DynamicInstanceState.DefinitionBlockId = block.Id;
                 this.Block=block;
                 this.BlockId=block.Id;
                 
@@ -377,7 +381,7 @@ namespace AlbeDor.Core.Elements
         public override Dictionary<string, Dictionary<string, PropertyObject>> GetCopyRelatedObject(Dictionary<string, Dictionary<string, PropertyObject>> relatedObjDict = null)
         {
             relatedObjDict = base.GetCopyRelatedObject(relatedObjDict);
-            var block = Document.Blocks.FirstOrDefault(b => b.Name == this.Name);
+            var block = Document.Blocks.FirstOrDefault(b => b.Name == this.Name) ?? Block;
             // The definition travels with the copied element under the key "Block", which
             // SetCopyRelatedObject reads back.
             relatedObjDict.Add("Block", block.ToDictionary());
@@ -397,6 +401,8 @@ namespace AlbeDor.Core.Elements
                     block.FromDictionary(blockdic);
                     block.Initilize(Document);
                     Document.Blocks.Add(block);
+                    if (DynamicInstanceState != null)
+                        DynamicInstanceState.DefinitionBlockId = block.Id;
                     this.Block = block;
                     this.BlockId = block.Id;
                 }
@@ -404,6 +410,8 @@ namespace AlbeDor.Core.Elements
             else
             {
                 var block = Document.Blocks.FirstOrDefault(b => b.Name == this.Name);
+                if (DynamicInstanceState != null)
+                    DynamicInstanceState.DefinitionBlockId = block.Id;
                 this.Block=block;
                 this.BlockId=block.Id;
 
