@@ -96,6 +96,7 @@ namespace AlbeDor.Core.Elements
         {
             // Unlike the other clones, Initilize is not called here.
             LcComposite cloned = this.Document.CreateObject<LcComposite>();
+            cloned.Members = new LcElement[this.MembersNum];
             cloned.Copy(this);
             return cloned;
         }
