@@ -387,10 +387,10 @@ namespace AlbeDor.Core.Elements
         }
         public override Box2 GetBoundingBox(Matrix3 matrix)
         {
-            // The matrix is applied to a clone, so the stored Position is left as it is. The box
+            // The matrix is applied to a 2D copy, so the stored Position is left as it is. The box
             // keeps the untransformed Width and Height.
-            var pos = this.Position.Clone().ApplyMatrix3(matrix);
-            return new Box2().SetFromCenterAndSize(pos.ToVector2(), new Vector2(Width, Height));
+            var pos = matrix.MultiplyPoint(this.Position.ToVector2());
+            return new Box2().SetFromCenterAndSize(pos, new Vector2(Width, Height));
         }
         #endregion
 
