@@ -601,13 +601,13 @@ namespace AlbeDor.MathLib
                 Knots = newKnots;
             }
 
-            // 更新参数和起止点
-            UpdateParameters();
-
             // 交换起点和终点
             Vector3 temp = Start;
             Start = End;
             End = temp;
+
+            // 更新参数和起止点
+            UpdateParameters();
 
             return this;
         }
@@ -765,7 +765,26 @@ namespace AlbeDor.MathLib
                     return true;
             }
 
-            return false;
+            // 在最近采样点两侧的参数区间内三分搜索曲线上的最近点
+            int nearest = 0;
+            for (int i = 1; i < samples.Count; ++i)
+            {
+                if (samples[i].DistanceTo(point) < samples[nearest].DistanceTo(point))
+                    nearest = i;
+            }
+            double step = (EndParameter - StartParameter) / (samples.Count - 1);
+            double lo = StartParameter + step * Math.Max(nearest - 1, 0);
+            double hi = StartParameter + step * Math.Min(nearest + 1, samples.Count - 1);
+            for (int iter = 0; iter < 60; ++iter)
+            {
+                double m1 = lo + (hi - lo) / 3, m2 = hi - (hi - lo) / 3;
+                if (EvaluateNurbs(m1).DistanceTo(point) < EvaluateNurbs(m2).DistanceTo(point))
+                    hi = m2;
+                else
+                    lo = m1;
+            }
+
+            return EvaluateNurbs((lo + hi) / 2).DistanceTo(point) < epsilon;
         }
 
         // 私有方法：NURBS求值
@@ -787,13 +806,15 @@ namespace AlbeDor.MathLib
                 Vector3 numerator = new Vector3();
                 double denominator = 0.0;
 
-                for (int i = 0; i < NumControlPoints; ++i)
+                int numBasis = IsPeriodic ? Math.Max(NumKnots - Degree - 1, NumControlPoints) : NumControlPoints;
+                for (int i = 0; i < numBasis; ++i)
                 {
+                    int k = i % NumControlPoints;
                     double basis = EvaluateBasisFunction(i, Degree, u);
-                    double weight = i < NumWeights ? Weights[i] : 1.0;
+                    double weight = k < NumWeights ? Weights[k] : 1.0;
 
                     denominator += basis * weight;
-                    numerator.AddScaledVector(ControlPoints[i], weight * basis);
+                    numerator.AddScaledVector(ControlPoints[k], weight * basis);
                 }
 
                 if (Math.Abs(denominator) >= double.Epsilon)

@@ -111,6 +111,15 @@ namespace AlbeDor.MathLib.Tests
             Assert.NotNull(ellipse.ProjectToPlane(new Plane(new Vector3(0, 0, 1), 0)));
         }
 
+        [Fact]
+        public void NurbSpline3d_Periodic_EndsWhereItStarts()
+        {
+            var spline = new NurbSpline3d { IsPeriodic = true };
+            spline.SetControlPoints(new List<Vector3> { new Vector3(0, 0, 0), new Vector3(10, 0, 0), new Vector3(10, 10, 0), new Vector3(0, 10, 0) }, 2);
+
+            Assert.True(spline.GetStartPoint().DistanceTo(spline.GetEndPoint()) < 1e-9);
+        }
+
         private static readonly Vector3[] Cvs = { new Vector3(0, 0, 0), new Vector3(1, 2, 0), new Vector3(3, 3, 0), new Vector3(5, 1, 0), new Vector3(6, 0, 0) };
 
         [Fact]
