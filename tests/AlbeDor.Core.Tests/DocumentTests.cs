@@ -5,6 +5,9 @@ using System.Linq;
 using AlbeDor.Core;
 using AlbeDor.Core.DriveEngine;
 using AlbeDor.Core.Elements;
+using AlbeDor.Core.Elements.Basic;
+using AlbeDor.Core.Elements.Dim;
+using AlbeDor.Core.Enums;
 using AlbeDor.MathLib;
 using Xunit;
 
@@ -209,6 +212,140 @@ namespace AlbeDor.Core.Tests
             Assert.NotSame(dim.BendingPoint1, copy.BendingPoint1);
         }
 
+        [Fact]
+        public void North_arrow_copied_keeps_its_label_position()
+        {
+            var doc = NewDrawing();
+            // As the north arrow command builds it.
+            var compass = new DimCompass(new Vector2(100, 200), 90);
+            compass.Initilize(doc);
+            doc.ModelSpace.InsertElement(compass);
+
+            var copy = (DimCompass)compass.Clone();
+
+            Assert.Equal(compass.DimText.Location.Y, copy.DimText.Location.Y, 6);
+            Assert.Equal(200, copy.Location.Y, 6);
+        }
+
+        [Fact]
+        public void Leader_copied_keeps_its_path_and_arrow_settings()
+        {
+            var doc = NewDrawing();
+            var leader = doc.CreateObject<DimArrow>();
+            leader.DimPoints = new List<Vector2> { new Vector2(0, 0), new Vector2(10, 10), new Vector2(30, 10) };
+            leader.ArrowSize = 5;
+
+            var copy = (DimArrow)leader.Clone();
+
+            Assert.Equal(30, copy.TextEndPoint.X, 6);
+            Assert.Equal(("箭头", 5.0, "线尾"), (copy.ArrowStyle, copy.ArrowSize, copy.TextAlign));
+        }
+
+        [Fact]
+        public void Metro_exit_point_is_made_at_the_given_point()
+        {
+            var point = new LcMetroBasePoint(new Vector2(5, 6));
+
+            Assert.Equal(6, point.Point.Y, 6);
+        }
+
+        [Fact]
+        public void Element_put_in_place_of_another_is_found_by_its_id()
+        {
+            var doc = NewDrawing();
+            var first = doc.CreateObject<LcLine>();
+            var second = doc.CreateObject<LcLine>();
+            var elements = new ElementCollection { first };
+
+            elements[0] = second;
+
+            Assert.Same(second, elements[second.Id]);
+            Assert.Null(elements[first.Id]);
+        }
+
+        [Fact]
+        public void Point_index_at_a_drawing_scale_saved_in_a_drawing_loads_back_with_its_scale_and_numbers()
+        {
+            var doc = NewDrawing();
+            // As the point-index command builds it, then set to a 1:50 drawing scale in its properties.
+            var number = new LcText("1", doc.ActiveTextStyle.StyleName, 500, 1);
+            var symbol = new LcText("-", doc.ActiveTextStyle.StyleName, 500, 1);
+            var index = doc.CreateObject<DimPointIndex>(DimPointIndexType.Circle, new Vector2(0, 0), new Vector2(100, 0),
+                new Vector2(1000, 1000), new Vector2(2000, 1000), "1", number, "-", symbol);
+            doc.ModelSpace.InsertElement(index);
+            index.DimScale = 50;
+            var path = Path.Combine(folder, "index.ldwg");
+            Assert.True(SaveManager.Save(doc, path));
+
+            var loaded = LoadManager.Load(path, false, false).ModelSpace.Elements.OfType<DimPointIndex>().Single();
+
+            Assert.Equal(50, loaded.DimScale);
+            // The number sits in the middle of the first 500 wide cell, a quarter cell above the row.
+            Assert.Equal((2250.0, 1125.0), (loaded.TextIndexNumber.Location.X, loaded.TextIndexNumber.Location.Y));
+        }
+
+        [Fact]
+        public void Ordinate_dimension_moved_carries_its_defining_and_leader_points()
+        {
+            var doc = NewDrawing();
+            var dim = doc.CreateObject<DimOrdinate>(true, new Vector2(100, 0), new Vector2(100, 50), new Vector2(100, 60), "");
+            dim.DimText = doc.CreateObject<LcText>();
+            doc.ModelSpace.AddLcDim(dim);
+
+            dim.Translate(1000, 0);
+
+            // Read as drawing reads them: the leader before the extension line.
+            Assert.Equal((1100.0, 45.0), (dim.LeaderStart.X, dim.LeaderStart.Y));
+            Assert.Equal((1100.0, 40.0), (dim.DefEnd.X, dim.DefEnd.Y));
+            Assert.Equal(1100, dim.DefiningPoint.X, 6);
+        }
+
+        [Fact]
+        public void Linear_dimension_with_one_extension_line_in_a_selection_window_is_not_inside_it()
+        {
+            var doc = NewDrawing();
+            // As DIMLINEAR builds it from (0,0) and (1000,0) with the line picked at height 300.
+            var dim = doc.CreateObject<DimRotated>(new Vector2(0, 0), new Vector2(1000, 0), new Vector2(1000, 300));
+            dim.DimText = doc.CreateObject<LcText>();
+            dim.TextLocation = (dim.DimStartPoint + dim.DimLinePoint) / 2;
+            doc.ModelSpace.AddLcDim(dim);
+
+            Assert.False(dim.IncludedByBox(new Box2(-100, -100, 100, 400).ToPolygon()));
+            Assert.True(dim.IncludedByBox(new Box2(-100, -100, 1100, 400).ToPolygon()));
+        }
+
+        [Fact]
+        public void Radius_dimension_scaled_by_separate_x_and_y_factors_moves_its_points()
+        {
+            var doc = NewDrawing();
+            // As DIMRADIUS builds it on a circle of radius 100 about (100,100).
+            var dim = doc.CreateObject<DimRadial>(new Vector2(100, 100), new Vector2(200, 100), new Vector2(300, 100));
+            dim.DimText = doc.CreateObject<LcText>();
+            doc.ModelSpace.AddLcDim(dim);
+
+            // As a dynamic block's scale action with X and Y factors scales the elements it drives.
+            dim.Scale(new Vector2(0, 0), new Vector2(2, 3));
+
+            Assert.Equal((200.0, 300.0), (dim.Center.X, dim.Center.Y));
+            Assert.Equal((400.0, 300.0), (dim.ChordPoint.X, dim.ChordPoint.Y));
+        }
+
+        [Fact]
+        public void Block_cloned_keeps_its_name_base_point_and_description()
+        {
+            var doc = NewDrawing();
+            var block = doc.CreateObject<LcBlock>();
+            block.Name = "Door";
+            block.BasePoint = new Vector2(5, 0);
+            block.Description = "single leaf";
+            block.InsertElement(new LcLine(0, 0, 0, 100));
+
+            var copy = block.Clone();
+
+            Assert.Equal(("Door", 5.0, "single leaf"), (copy.Name, copy.BasePoint.X, copy.Description));
+            Assert.Single(copy.Elements);
+        }
+
         private sealed class UnsavableLine : LcLine
         {
             public UnsavableLine() : base(new Vector2(0, 0), new Vector2(1, 0)) { }
@@ -289,6 +426,21 @@ namespace AlbeDor.Core.Tests
             Assert.False(result.Success);
             Assert.Contains(result.Diagnostics, d => d.StartsWith("[Error] Overconstrained", StringComparison.Ordinal));
             Assert.False(result.ResolvedPlanePositions.ContainsKey("B"));
+        }
+
+        [Fact]
+        public void Drive_template_projected_again_keeps_one_relation_per_sketch()
+        {
+            var template = new DriveGraphTemplate { GraphId = "g" };
+            template.Nodes.Add(new DriveNodeTemplate { NodeId = "h", NodeType = DriveNodeType.SketchHost, SourceKey = "host" });
+            template.Nodes.Add(new DriveNodeTemplate { NodeId = "w", NodeType = DriveNodeType.GeometryHost, SourceKey = "wall" });
+            template.Sketches.Add(new SketchTemplate { SketchId = "s", SketchHostKey = "host", GeometryHostKey = "wall" });
+            var store = new DocumentDriveGraphStore();
+
+            store.UpsertTemplateProjection(template);
+            store.UpsertTemplateProjection(template);
+
+            Assert.Single(store.Relations, r => r.RelationId == "rel:g:sketch:s");
         }
 
         [Fact]

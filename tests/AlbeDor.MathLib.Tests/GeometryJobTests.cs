@@ -83,6 +83,51 @@ namespace AlbeDor.MathLib.Tests
         }
 
         [Fact]
+        public void Intersect2d_RayFromInsideACircle_MeetsItOnlyAhead()
+        {
+            var points = Intersect2d.CircleWithRay(new Circle2d(new Vector2(0, 0), 5), new Ray2d(new Vector2(0, 0), new Vector2(0, 1)));
+
+            var p = Assert.Single(points);
+            Assert.Equal(5, p.Y, 6);
+        }
+
+        [Fact]
+        public void Line2d_DisjointSegmentsOnOneLine_AreNotCollinear()
+        {
+            var a = new Line2d(new Vector2(0, 0), new Vector2(1, 0));
+
+            Assert.False(Line2d.IsCollinear(a, new Line2d(new Vector2(5, 0), new Vector2(6, 0))));
+            Assert.True(Line2d.IsCollinear(a, new Line2d(new Vector2(0.5, 0), new Vector2(3, 0))));
+        }
+
+        [Fact]
+        public void Wipe_ArcByAnEraserTurningTheOtherWay_KeepsTheRest()
+        {
+            var arc = new Arc2d(0, Math.PI, new Vector2(0, 0), 5, false);
+            var eraser = new Arc2d(Math.PI / 2, 0, new Vector2(0, 0), 5, true);
+
+            var rest = Assert.IsType<Arc2d>(Assert.Single(eraser.Wipe(arc)));
+
+            Assert.Equal((Math.PI / 2, Math.PI), (rest.StartAngle, rest.EndAngle));
+        }
+
+        [Fact]
+        public void Spline2d_FitPointsBySquareRootAndUniform_PassThroughThePoints()
+        {
+            foreach (var type in new[] { ParameterType.Square, ParameterType.Unify })
+            {
+                var fit = new List<Vector2> { new Vector2(0, 0), new Vector2(4, 3), new Vector2(8, 0), new Vector2(12, 3) };
+                var spline = new Spline2d(type, fit);
+
+                var points = spline.GetPoints(8);
+
+                Assert.Equal(0, points.First().DistanceTo(fit[0]), 6);
+                Assert.Equal(0, points.Last().DistanceTo(fit[3]), 6);
+                Assert.Equal(0, fit.Skip(1).Take(2).Max(f => points.Min(p => p.DistanceTo(f))), 6);
+            }
+        }
+
+        [Fact]
         public void CurveRegionExtractor_SquareSplitByALine_GivesTwoRegions()
         {
             var curves = Square(0, 0, 10);
@@ -128,6 +173,24 @@ namespace AlbeDor.MathLib.Tests
 
             // The outer square, the hole and the island inside the hole.
             Assert.Equal(3, loops.numLoops());
+        }
+
+        [Fact]
+        public void Hatch_PickPointInPolylineWithATinyJog_DropsTheJog()
+        {
+            // (10.0004, 0.0003) lies 0.0005 from the corner (10, 0), under the 0.001 minimum
+            // segment size the polyline is simplified with.
+            var p = new[] { new Vector2(0, 0), new Vector2(10, 0), new Vector2(10.0004, 0.0003), new Vector2(10, 10), new Vector2(0, 10) };
+            var outline = new Polyline2d { Curve2ds = Enumerable.Range(0, 5).Select(i => (Curve2d)new Line2d(p[i].Clone(), p[(i + 1) % 5].Clone())).ToList(), IsClosed = true };
+            var sources = new LinkedList<LcObjectWrapper>();
+            sources.AddLast(new LcObjectWrapper(0, new Curve2d[] { outline }));
+            var loops = new BoundaryLoops();
+
+            HatchToolsApi.computeHatchBoundaryFromPoint(sources, new Box2(new Vector2(-100, -100), new Vector2(100, 100)),
+                new Point2d { XY = new Vector2(5, 5) }, ref loops, true, 0);
+
+            loops.getLoopAt(0, out var loop);
+            Assert.Equal(4, Assert.IsType<Polyline2d>(Assert.Single(loop)).Curve2ds.Count);
         }
 
         [Fact]
@@ -204,6 +267,16 @@ namespace AlbeDor.MathLib.Tests
             var found = tree.Search(new Box2(new Vector2(150, 150), new Vector2(300, 300)));
 
             Assert.Equal(new IBoundingBox[] { near }, found);
+        }
+
+        [Fact]
+        public void QuadTree_BoxEndingOnTheRootEdge_IsFound()
+        {
+            var tree = new QuadTree();
+            var edge = new Item { BoundingBox = new Box2(new Vector2(1023500, 1023500), new Vector2(1024000, 1024000)) };
+            tree.Add(edge);
+
+            Assert.Equal(new IBoundingBox[] { edge }, tree.Search(new Box2(new Vector2(1023000, 1023000), new Vector2(1024000, 1024000))));
         }
     }
 }

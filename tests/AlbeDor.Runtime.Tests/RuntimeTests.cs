@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -174,6 +175,103 @@ namespace AlbeDor.Runtime.Tests
 
             record.Redo();
             Assert.Contains(line, doc.ModelSpace.Elements);
+        }
+
+        [Fact]
+        public void A_global_parameter_edited_in_the_edit_document_is_written_back_to_the_container()
+        {
+            var container = LcDocument.Create();
+            container.GlobalDef.Add(new ParameterDefinition { Name = "W", DataType = StorageType.Double, Value = 900.0 });
+            var tmp = LcDocument.Create();
+            var map = new ContainerEditMap(null, container.ModelSpace, tmp);
+            map.Init();
+            tmp.GlobalDef["W"].Value = 1200.0;
+
+            map.ApplyChange();
+            Assert.Equal(1200.0, container.GlobalDef["W"].Value);
+        }
+
+        [Fact]
+        public async Task Paste_after_the_source_drawing_is_closed_brings_the_layer_of_the_copy()
+        {
+            var source = DocumentManager.New();
+            var walls = source.Document.CreateObject<LcLayer>();
+            walls.Name = "Walls";
+            source.Document.Layers.Add(walls);
+            var line = source.Document.ModelSpace.AddLine(new Vector2(0, 0), new Vector2(30, 40));
+            line.Layer = "Walls";
+            object copied = null;
+            ui.Setup(u => u.SetClipboardData(It.IsAny<object>(), "AlbeDor_Copy_Data", It.IsAny<object>())).Callback((object o, string f, object v) => copied = v);
+            ui.Setup(u => u.GetClipboardData("AlbeDor_Copy_Data")).Returns(() => Task.FromResult(copied));
+            source.Action.SelectElements(source.ActiveEditRt, new System.Collections.Generic.List<LcElement> { line });
+            source.Action.Copy();
+            DocumentManager.RemoveRt(source);
+
+            var target = DocumentManager.New().Document;
+            var pasted = await DocumentAction.GetPastingElements(target);
+
+            Assert.Equal("Walls", pasted.Value.Elements.Single().Layer);
+            Assert.NotNull(target.Layers.GetByName("Walls"));
+        }
+
+        [Fact]
+        public void A_restore_point_restored_while_an_action_is_open_undoes_back_to_it()
+        {
+            var doc = DocumentManager.New().Document;
+            var record = doc.DocRecord;
+            var point = record.CreateRestorePoint("start");
+            record.BeginActionRecord("LINE");
+            doc.ModelSpace.InsertElement(new LcLine(0, 0, 10, 0));
+            record.EndActionRecord();
+            record.BeginActionRecord("LINE");
+            doc.ModelSpace.InsertElement(new LcLine(0, 10, 10, 10));
+
+            Assert.True(Task.Run(() => point.Restore()).Wait(5000));
+            Assert.Empty(doc.ModelSpace.Elements);
+        }
+
+        [Fact]
+        public void Basements_inserted_without_a_reference_go_between_the_old_basements_and_the_floors()
+        {
+            var doc = DocumentManager.New().Document;
+            var building = doc.CreateObject<LcBuilding>();
+            doc.Buildings.Add(building);
+            var helper = new LcDocumentBuildingHelper(doc);
+
+            helper.InsertLevels(building, LcLevelType.Floor, 1, 3000);
+            helper.InsertLevels(building, LcLevelType.BFloor, 1, 3000);
+            helper.InsertLevels(building, LcLevelType.BFloor, 1, 3000);
+
+            Assert.Equal(new[] { "B2F", "B1F", "1F" }, building.Levels.Select(l => l.Name));
+        }
+
+        [Fact]
+        public void A_material_set_by_name_gives_back_its_uuid_as_the_2d_material_id()
+        {
+            var saved = MaterialInfo2dManager.MaterialInfo2Ds;
+            MaterialInfo2dManager.MaterialInfo2Ds = new List<MaterialInfo2d> { new MaterialInfo2d { Uuid = "mat-1", MaterialName = "Brick" } };
+            try
+            {
+                var poly = new Polygon(new ListEx<Vector3>());
+                poly.SetExtMaterial("Brick");
+                Assert.Equal("mat-1", poly.GetMaterial2dId());
+            }
+            finally
+            {
+                MaterialInfo2dManager.MaterialInfo2Ds = saved;
+            }
+        }
+
+        [Fact]
+        public void Inserting_an_item_selects_it_and_keeps_earlier_deselections()
+        {
+            var items = new SelectedItemsCollection<string>(new[] { "a", "b" });
+            items.DeselectItem("b");
+
+            items.SourceCollection.Insert(0, "c");
+
+            Assert.True(items.IsSelected("c"));
+            Assert.False(items.IsSelected("b"));
         }
     }
 }
