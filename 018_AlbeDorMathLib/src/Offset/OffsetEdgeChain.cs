@@ -758,42 +758,30 @@ namespace AlbeDor.MathLib.Offset
                 edge2.ExtendInterval(extLength, false); // 延伸起点
 
             // 计算延伸曲线的相交点
+            bool trimmed;
             if (edge1IsExtendable && edge2IsExtendable)
             {
                 // Both edges are trimmed to the common intersection: edge1 at its end (true) and
                 // edge2 at its start (false). If either trim fails, the joint stays unconnected.
-                if (!edge1.TrimByOtherEdgeExtended(edge2, true, _tolerance, extRange1, extRange2))
-                {
-                    edge1.Range = savedRange1;
-                    edge2.Range = savedRange2;
-                    return false;
-                }
-                if (!edge2.TrimByOtherEdgeExtended(edge1, false, _tolerance, extRange2, extRange1))
-                {
-                    edge1.Range = savedRange1;
-                    edge2.Range = savedRange2;
-                    return false;
-                }
+                trimmed = edge1.TrimByOtherEdgeExtended(edge2, true, _tolerance, extRange1, extRange2)
+                    && edge2.TrimByOtherEdgeExtended(edge1, false, _tolerance, extRange2, extRange1);
             }
             else if (edge1IsExtendable)
             {
-                if (!edge1.TrimByOtherEdgeExtended(edge2, true, _tolerance, extRange1,
-                    new Hatch.RegionInterval(edge2.Range.Min, edge2.Range.Max, 1e-9)))
-                {
-                    edge1.Range = savedRange1;
-                    edge2.Range = savedRange2;
-                    return false;
-                }
+                trimmed = edge1.TrimByOtherEdgeExtended(edge2, true, _tolerance, extRange1,
+                    new Hatch.RegionInterval(edge2.Range.Min, edge2.Range.Max, 1e-9));
             }
-            else if (edge2IsExtendable)
+            else
             {
-                if (!edge2.TrimByOtherEdgeExtended(edge1, false, _tolerance, extRange2,
-                    new Hatch.RegionInterval(edge1.Range.Min, edge1.Range.Max, 1e-9)))
-                {
-                    edge1.Range = savedRange1;
-                    edge2.Range = savedRange2;
-                    return false;
-                }
+                trimmed = edge2.TrimByOtherEdgeExtended(edge1, false, _tolerance, extRange2,
+                    new Hatch.RegionInterval(edge1.Range.Min, edge1.Range.Max, 1e-9));
+            }
+            // A failed trim puts both edges back to their ranges before the extension.
+            if (!trimmed)
+            {
+                edge1.Range = savedRange1;
+                edge2.Range = savedRange2;
+                return false;
             }
 
             // 验证连接是否成功
