@@ -664,16 +664,6 @@ namespace AlbeDor.WebCore
         {
             lock (syncObj)
             {
-                // Service handlers from the first run are detached, so ExecuteTask attaches them
-                // only once again.
-                foreach (var task in FaultTasks)
-                {
-                    task.Start -= DownloadTask_Start;
-                    task.Fault -= DownloadTask_Fault;
-                    task.Progress -= DownloadTask_Progress;
-                    task.Stopped -= DownloadTask_Cancelled;
-                    task.Complete -= DownloadTask_Complete;
-                }
                 ReadyTasks.AddRange(FaultTasks);
                 FaultTasks.Clear();
             }
@@ -822,6 +812,13 @@ namespace AlbeDor.WebCore
         void ExecuteTask(FileDownloadTask task)
         {
             //设置完成和取消事件
+            // Handlers from an earlier run (a requeued failed task) are detached first, so each is
+            // attached once.
+            task.Start -= DownloadTask_Start;
+            task.Fault -= DownloadTask_Fault;
+            task.Progress -= DownloadTask_Progress;
+            task.Stopped -= DownloadTask_Cancelled;
+            task.Complete -= DownloadTask_Complete;
             task.Start += DownloadTask_Start;
             task.Fault += DownloadTask_Fault;
             task.Progress += DownloadTask_Progress;
