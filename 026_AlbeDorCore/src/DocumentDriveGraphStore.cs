@@ -435,7 +435,7 @@ namespace AlbeDor.Core
             DofNodes.RemoveAll(node => node != null && IsProjectedFromTemplate(node.Metadata, template.GraphId));
             Relations.RemoveAll(relation => relation != null
                 && (IsProjectedFromTemplate(relation.Metadata, template.GraphId)
-                    || IsSketchProjectedFromTemplate(relation.Metadata, template.GraphId)));
+                    || IsProjectedFromTemplate(relation.Metadata, template.GraphId, "SketchTemplate")));
             Components.RemoveAll(existing => existing != null
                 && string.Equals(existing.ComponentId, componentId, StringComparison.OrdinalIgnoreCase));
 
@@ -1077,7 +1077,7 @@ namespace AlbeDor.Core
             return projectionMetadata;
         }
 
-        private static bool IsProjectedFromTemplate(Dictionary<string, string> metadata, string graphId)
+        private static bool IsProjectedFromTemplate(Dictionary<string, string> metadata, string graphId, string source = "DriveGraphTemplate")
         {
             if (metadata == null)
             {
@@ -1085,16 +1085,7 @@ namespace AlbeDor.Core
             }
 
             return metadata.TryGetValue("ProjectionSource", out var projectionSource)
-                && string.Equals(projectionSource, "DriveGraphTemplate", StringComparison.OrdinalIgnoreCase)
-                && metadata.TryGetValue("TemplateGraphId", out var projectedGraphId)
-                && string.Equals(projectedGraphId, graphId, StringComparison.OrdinalIgnoreCase);
-        }
-
-        private static bool IsSketchProjectedFromTemplate(Dictionary<string, string> metadata, string graphId)
-        {
-            return metadata != null
-                && metadata.TryGetValue("ProjectionSource", out var projectionSource)
-                && string.Equals(projectionSource, "SketchTemplate", StringComparison.OrdinalIgnoreCase)
+                && string.Equals(projectionSource, source, StringComparison.OrdinalIgnoreCase)
                 && metadata.TryGetValue("TemplateGraphId", out var projectedGraphId)
                 && string.Equals(projectedGraphId, graphId, StringComparison.OrdinalIgnoreCase);
         }
