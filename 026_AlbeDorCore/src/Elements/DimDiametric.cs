@@ -293,10 +293,7 @@ namespace AlbeDor.Core.Elements
 
         public override Box2 GetBoundingBox(Matrix3 matrix)
         {
-            var bbox = this.BoundingBox;
-            var box1 = new Box2().SetFromPoints(matrix.MultiplyPoint(bbox.LeftTop), matrix.MultiplyPoint(bbox.RightBottom));
-            var box2 = new Box2().SetFromPoints(matrix.MultiplyPoint(bbox.LeftBottom), matrix.MultiplyPoint(bbox.RightTop));
-            return box1.Union(box2);
+            return this.BoundingBox.ToPolygon(matrix).BoundingBox;
         }
 
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)

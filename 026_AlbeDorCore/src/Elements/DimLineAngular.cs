@@ -403,15 +403,7 @@ namespace AlbeDor.Core.Elements
             {
                 Matrix3 matrix3 = Matrix3.GetScale(basePoint, scaleVector.X, scaleVector.Y);
                 var lineAngularData = LineAngularData.Clone();
-                lineAngularData.ArcPoint = matrix3.MultiplyPoint(lineAngularData.ArcPoint);
-                lineAngularData.XLine1Start = matrix3.MultiplyPoint(lineAngularData.XLine1Start);
-                lineAngularData.XLine1End = matrix3.MultiplyPoint(lineAngularData.XLine1End);
-                lineAngularData.XLine2Start = matrix3.MultiplyPoint(lineAngularData.XLine2Start);
-                lineAngularData.XLine2End = matrix3.MultiplyPoint(lineAngularData.XLine2End);
-                if (lineAngularData.TextLocation != null)
-                {
-                    lineAngularData.TextLocation = matrix3.MultiplyPoint(lineAngularData.TextLocation);
-                }
+                lineAngularData.Scale(1, matrix3);
                 LineAngularData = lineAngularData;
             }
         }

@@ -281,9 +281,7 @@ namespace AlbeDor.Core.Elements
             }
             var matrix = Matrix3.GetScale(basePoint, scaleVector.X, scaleVector.Y);
             var radialData = RadialData.Clone();
-            radialData.Center = matrix.MultiplyPoint(radialData.Center);
-            radialData.ChonrdPoint = matrix.MultiplyPoint(radialData.ChonrdPoint);
-            radialData.TextLocation = matrix.MultiplyPoint(radialData.TextLocation);
+            radialData.Scale(1, matrix);
             RadialData = radialData;
         }
 
