@@ -196,10 +196,11 @@ namespace AlbeDor.Core.Elements {
             if(Matrix != null)
             {
                 Matrix3 invertMatrix = Matrix.Clone().Invert();
-                // Only the two corners are mapped back. Under rotation the local box built from
-                // them can differ from the true preimage of the query box.
-                newBox = new Box2(null, null).SetFromPoints(new Vector2[]
-                    { invertMatrix.MultiplyPoint(bbox.Min.Clone()), invertMatrix.MultiplyPoint(bbox.Max.Clone())});
+                // All four corners are mapped back, so under rotation the local box covers the
+                // whole preimage of the query box.
+                Polygon2d queryPolygon = bbox.ToPolygon();
+                queryPolygon.ApplyMatrix(invertMatrix);
+                newBox = new Box2(null, null).SetFromPoints(queryPolygon.Points);
             }
 
             List<IBoundingBox> elements = Container?.SpatialIndex?.Search(newBox, 0) ?? new List<IBoundingBox>(0);
@@ -213,9 +214,9 @@ namespace AlbeDor.Core.Elements {
                         // When the same child is reached twice, the first matrix found is kept.
                         if(!childElementMatrixs.ContainsKey(item.Key))
                         {
-                            // The child's own matrix is post-multiplied by this reference's Matrix
+                            // The child's own matrix is pre-multiplied by this reference's Matrix
                             // to give the child's full placement.
-                            childElementMatrixs.Add(item.Key, item.Value.Clone().Multiply(Matrix));
+                            childElementMatrixs.Add(item.Key, Matrix * item.Value);
                         }
                     }
                     else

@@ -373,7 +373,7 @@ namespace AlbeDor.Core.Elements
             //获取矩阵的逆矩阵
             var MatrixInverse = matrix.Clone().Invert();
             //获取表格的包围盒
-            var testBox = new Box2(MatrixInverse.MultiplyPoint(bbox.Min.Clone()), MatrixInverse.MultiplyPoint(bbox.Max.Clone()));
+            var testBox = bbox.ToPolygon(MatrixInverse).BoundingBox;
             //判断标题是否和图框相交
             if (!IsTitleHide && !isTitleBorderHide && Title.BoundingBox.IntersectsBox(testBox))
             {
@@ -381,7 +381,7 @@ namespace AlbeDor.Core.Elements
             }
             matrix = matrix.Clone().Multiply(new Matrix3().SetTranslateVector(TitleOffset));
             MatrixInverse = matrix.Clone().Invert();
-            testBox = new Box2(MatrixInverse.MultiplyPoint(bbox.Min.Clone()), MatrixInverse.MultiplyPoint(bbox.Max.Clone()));
+            testBox = bbox.ToPolygon(MatrixInverse).BoundingBox;
             //判断每个单元格是否与包围盒相交
             for (int i = 0; i < RowNum; i++)
             {
