@@ -190,9 +190,13 @@ namespace AlbeDor.Core.Elements
             // reference type.
             Type = div.Type;
 
-            // Copies into the existing curve, so Curve3d must already be set and compatible with
-            // the source's curve.
-            Curve3d.Copy(div.Curve3d);
+            // Copies into the existing curve when one is set, which must be compatible with the
+            // source's curve; otherwise the source's curve is cloned.
+            if (curve3d == null)
+            {
+                if (div.Curve3d != null) curve3d = div.Curve3d.Clone() as Curve3d;
+            }
+            else Curve3d.Copy(div.Curve3d);
 
             if (WorkPlane == null)
             {
