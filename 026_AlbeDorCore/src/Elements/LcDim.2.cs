@@ -1681,6 +1681,12 @@ namespace AlbeDor.Core.Elements
 
                     OnPropertyChangedAfter("ReplaceTextString", oldTextString, ReplaceTextString);
                     break;
+                case PN_IsForceDimension:
+                    OnPropertyChangedBefore("IsForceDimension", IsForceDimension, propVal);
+                    bool oldIsForceDimension = IsForceDimension;
+                    isForceDimension = (bool)propVal;
+                    OnPropertyChangedAfter("IsForceDimension", oldIsForceDimension, IsForceDimension);
+                    break;
                 case PN_UsingDefaultTextPosition:
                     OnPropertyChangedBefore("UsingDefaultTextPosition", UsingDefaultTextPosition, propVal);
                     bool isexist = UsingDefaultTextPosition;
@@ -1794,7 +1800,10 @@ namespace AlbeDor.Core.Elements
             {
                 dict.Add("ArrowSize", StyleData.ArrowSize);
             }
-            // CenterMarkType is never written, although FromDictionary reads that key.
+            if (StyleData.CenterMarkType != DimCenterMark.ByStyle)
+            {
+                dict.Add("CenterMarkType", (int)StyleData.CenterMarkType);
+            }
             if (StyleData.CenterMarkSize != -1)
             {
                 dict.Add("CenterMarkSize", StyleData.CenterMarkSize);
