@@ -162,6 +162,20 @@ namespace AlbeDor.Core.Elements
                     this.detailIndicatorData.DimLinePoint = propVal as Vector2;
                     OnPropertyChangedAfter("DimLinePoint", old4, DimLinePoint);
                     break;
+
+                case PN_CircleDiameter:
+                    OnPropertyChangedBefore("CircleDiameter", CircleDiameter, propVal);
+                    var old5 = this.CircleDiameter;
+                    this.circleDiameter = (double)propVal;
+                    OnPropertyChangedAfter("CircleDiameter", old5, CircleDiameter);
+                    break;
+
+                case PN_FilletRadius:
+                    OnPropertyChangedBefore("FilletRadius", FilletRadius, propVal);
+                    var old6 = this.FilletRadius;
+                    this.filletRadius = (double)propVal;
+                    OnPropertyChangedAfter("FilletRadius", old6, FilletRadius);
+                    break;
             }
 
             ResetBoundingBox();
