@@ -306,6 +306,8 @@ namespace AlbeDor.Core.Elements
                 case PN_Accuracy: return Accuracy;
                 case PN_TextColor: return TextColor;
                 case PN_MarkInsertPoint: return MarkInsertPoint;
+                case PN_SecondPoint: return SecondPoint;
+                case PN_TextInsertPoint: return TextInsertPoint;
                 case PN_GripElevationDirection: return GripElevationDirection;
                 case PN_GripTextMoveBaseLinePoint: return GripTextMoveBaseLinePoint;
                 case PN_GripTextMovePosition: return GripTextMovePosition;
@@ -337,13 +339,14 @@ namespace AlbeDor.Core.Elements
             gripTextMoveBaseLinePoint = srcData.gripTextMoveBaseLinePoint.Clone();
             gripTextMovePosition = srcData.gripTextMovePosition.Clone();
             TextStyleName = srcData.TextStyleName;
-            TextInsertPoint = srcData.TextInsertPoint.Clone();
+            TextInsertPoint = srcData.TextInsertPoint?.Clone();
             MarkTextContent = srcData.MarkTextContent;
             Accuracy = srcData.Accuracy;
             ElevationAddBrackets = srcData.ElevationAddBrackets;
             RemarkAddBrackets = srcData.RemarkAddBrackets;
             ElevationTextIsAlignment=srcData.ElevationTextIsAlignment;
             TextHeight=srcData.TextHeight;
+            IsHasBaseLine=srcData.IsHasBaseLine;
             IsHasLeandLine=srcData.IsHasLeandLine;
             IsHasSolidFill=srcData.IsHasSolidFill;
             BaseLineDistanceCoefficient=srcData.BaseLineDistanceCoefficient;
@@ -463,10 +466,12 @@ namespace AlbeDor.Core.Elements
             // list, so the points are cloned below before being moved.
             var TrianglePoints = CreateElevationMarkTriangle();
             List<Vector2> triangleAndTextPoints = new List<Vector2>();
+            int quadrant = secondPoint == null ? 0 : GetRelativeQuadrant(markInsertPoint, secondPoint);
+            var elevationDir = GetElevationDirection(quadrant);
             var mat = Matrix3.GetMove(new Vector2(), markInsertPoint);
-            // The triangle is only moved to the insert point here, with no direction matrix, so
-            // the extents are those of the upward triangle whatever quadrant the mark faces.
-            List<Vector2> triangle = TrianglePoints.Select(m => m.Clone().ApplyMatrix3(mat)).ToList();
+            // The triangle gets the same direction matrix as the drawn mark before it is moved to
+            // the insert point, so the extents follow the quadrant the mark faces.
+            List<Vector2> triangle = TrianglePoints.Select(m => m.Clone().ApplyMatrix3(elevationDir).ApplyMatrix3(mat)).ToList();
             triangleAndTextPoints.AddRange(triangle);
             if (GripTextMoveBaseLinePoint != null)
             {
@@ -475,17 +480,18 @@ namespace AlbeDor.Core.Elements
                 triangleAndTextPoints.Add(new Vector2(GripTextMoveBaseLinePoint.X, triangle[1].Y));
             }
             double textHeight = Document.ActiveDimStyle.DimScale * TextHeight;
+            double textDir = (quadrant == 3 || quadrant == 4) ? -1 : 1;
             // The text extent is added only when both the text grip and the content are present;
             // otherwise the box covers the triangle and base line grip alone.
             if (GripTextMovePosition != null && !string.IsNullOrEmpty(markTextContent))
             {
                 // Each "$" separated entry is one text row, so the text block is rows times the
                 // scaled text height tall. For example, 2 rows at DimScale 1 and TextHeight 130
-                // give a block 260 tall above the triangle top.
+                // give a block 260 tall beyond the triangle top, below it when the mark faces down.
                 List<string> texts = JsString.split(markTextContent, "$").ToList();
                 triangleAndTextPoints.Add(new Vector2(GripTextMovePosition.X, triangle[1].Y));
-                triangleAndTextPoints.Add(new Vector2(GripTextMovePosition.X, triangle[1].Y + texts.Count * textHeight));
-                triangleAndTextPoints.Add(new Vector2(triangle[1].X, triangle[1].Y + texts.Count * textHeight));
+                triangleAndTextPoints.Add(new Vector2(GripTextMovePosition.X, triangle[1].Y + textDir * texts.Count * textHeight));
+                triangleAndTextPoints.Add(new Vector2(triangle[1].X, triangle[1].Y + textDir * texts.Count * textHeight));
             }
             return triangleAndTextPoints;
         }
@@ -519,6 +525,7 @@ namespace AlbeDor.Core.Elements
             dict.Add("RemarkAddBrackets", RemarkAddBrackets);
             dict.Add("ElevationTextIsAlignment", ElevationTextIsAlignment);
             dict.Add("TextHeight", TextHeight);
+            dict.Add("IsHasBaseLine", IsHasBaseLine);
             dict.Add("IsHasLeandLine", IsHasLeandLine);
             dict.Add("IsHasSolidFill", IsHasSolidFill);
             dict.Add("BaseLineDistanceCoefficient", BaseLineDistanceCoefficient);
@@ -544,6 +551,7 @@ namespace AlbeDor.Core.Elements
             RemarkAddBrackets = props.GetBool("RemarkAddBrackets");
             ElevationTextIsAlignment = props.GetBool("ElevationTextIsAlignment");
             TextHeight = props.GetDouble("TextHeight");
+            IsHasBaseLine = props.GetBool("IsHasBaseLine");
             IsHasLeandLine = props.GetBool("IsHasLeandLine");
             IsHasSolidFill = props.GetBool("IsHasSolidFill");
             BaseLineDistanceCoefficient = props.GetDouble("BaseLineDistanceCoefficient");
