@@ -23,9 +23,8 @@ namespace AlbeDor.Core.Elements
         {
             base.Copy(src);
             var p = (LcDimLineArray3)src;
-            // The list is shared with the source, not copied, so editing one element's vectors
-            // changes the other's too.
-            Vectors = p.Vectors;
+            // The list is copied from the source, so each element keeps its own vectors.
+            Vectors = p.Vectors == null ? null : new List<Vector2>(p.Vectors);
             Distance = p.Distance;
             Letter = p.Letter;
         }
