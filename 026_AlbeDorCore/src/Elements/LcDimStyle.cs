@@ -106,8 +106,7 @@ namespace AlbeDor.Core.Elements
             return clone;
         }
         /// <summary>
-        /// Round, Prefix, Suffix and LineFactor are not copied, so a clone keeps their defaults
-        /// rather than the source values.
+        /// Copies every field of the source style, including Round, Prefix, Suffix and LineFactor.
         /// </summary>
         public override LcObject Copy(LcObject src)
         {
@@ -156,12 +155,15 @@ namespace AlbeDor.Core.Elements
                 this.DimScale=dimStyle.DimScale;
                 this.Precision=dimStyle.Precision;
                 this.Separator=dimStyle.Separator;
+                this.Round=dimStyle.Round;
+                this.Prefix=dimStyle.Prefix;
+                this.Suffix=dimStyle.Suffix;
+                this.LineFactor=dimStyle.LineFactor;
             }
             return this;
         }
         /// <summary>
-        /// A public field, not a property. It is saved by ToDictionary but neither copied nor
-        /// loaded.
+        /// A public field, not a property. It is saved by ToDictionary and copied, but not loaded.
         /// </summary>
         public double LineFactor = 1.0;
         /// <summary>
