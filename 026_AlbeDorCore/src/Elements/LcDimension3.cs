@@ -20,7 +20,7 @@ namespace AlbeDor.Core.Elements
             }
             set
             {
-                _workPlaneId = value.Id;
+                _workPlaneId = value?.Id ?? 0;
                 _workPlane = value;
             }
         }
@@ -618,16 +618,18 @@ namespace AlbeDor.Core.Elements
         {
             base.OnInsertAfter(parent);
             // Registers this dimension with each referenced element so their changes reach
-            // OnReferenceEleChange; ReferenceArray must be set before insertion.
-            foreach (var reference in ReferenceArray)
-                reference.Ele?.AddBindDimension3(this);
+            // OnReferenceEleChange; a null ReferenceArray registers nothing.
+            if (ReferenceArray != null)
+                foreach (var reference in ReferenceArray)
+                    reference.Ele?.AddBindDimension3(this);
         }
 
         public override void OnRemoveAfter(ILcCollection parent)
         {
             base.OnRemoveAfter(parent);
-            foreach (var reference in ReferenceArray)
-                reference.Ele?.RemoveBindDimension3(this);
+            if (ReferenceArray != null)
+                foreach (var reference in ReferenceArray)
+                    reference.Ele?.RemoveBindDimension3(this);
         }
 
         public override void Copy(LcElement src)
@@ -647,7 +649,7 @@ namespace AlbeDor.Core.Elements
                 if (scr.Transform3d != null)
                     Transform3d.Copy(scr.Transform3d);
                 else
-                    Transform3d.IsIdentity();
+                    Transform3d = null;
             }
         }
 
@@ -686,6 +688,8 @@ namespace AlbeDor.Core.Elements
                 Prefix = props.GetString("Prefix");
             if (props.ContainsKey("Suffix"))
                 Suffix = props.GetString("Suffix");
+            if (props.ContainsKey("ValueOverride"))
+                ValueOverride = props.GetString("ValueOverride");
             if (props.ContainsKey("DimensionShape"))
                 DimensionShape = (DimensionShape)props.GetInt("DimensionShape");
             if (props.ContainsKey("HasLeader"))
