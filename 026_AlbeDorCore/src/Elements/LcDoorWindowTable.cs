@@ -456,9 +456,8 @@ namespace AlbeDor.Core.Elements
             {
                 var levelName = level.Name;
                 allLevelNames.Add(levelName);
-                // A null DrawingFrames gives null here, not 0, so it passes this check and fails
-                // on the next line.
-                if (level.DrawingFrames?.Count == 0)
+                // A level with null or empty DrawingFrames is skipped here.
+                if (level.DrawingFrames == null || level.DrawingFrames.Count == 0)
                 {
                     continue;
                 }
