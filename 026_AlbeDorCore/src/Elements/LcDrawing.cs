@@ -177,12 +177,15 @@ namespace AlbeDor.Core.Elements
         }
         protected override object GetProp(int propId)
         {
-            if (base.GetProp(propId) == null)
+            var baseVal = base.GetProp(propId);
+            if (baseVal == null)
             {
                 switch (propId)
                 {
                     case PN_CuttingHeight:
                         return CuttingHeight;
+                    case PN_ViewScale:
+                        return ViewScale;
                     case PN_BottomProj:
                         return BottomProj;
                     case PN_TopProj:
@@ -190,7 +193,7 @@ namespace AlbeDor.Core.Elements
                 }
 
             }
-            return null;
+            return baseVal;
         }
         public override void ReadObjectRefs<T>(ICollection<T> objs)
         {
