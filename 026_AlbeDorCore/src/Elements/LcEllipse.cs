@@ -116,6 +116,7 @@ namespace AlbeDor.Core.Elements
         public override void Copy(LcElement src)
         {
             base.Copy(src);
+            AxisX.Set(1, 0).RotateAround(0, 0, Rotation);
         }
         protected override bool SetProp(int propId, object propVal)
         {
