@@ -628,6 +628,10 @@ namespace AlbeDor.Core.Elements
 
             if (changeEvent)
             {
+                // The element is already in this group here, so its own after event has bubbled
+                // up to this group; only when it fires no events is the group told directly.
+                if (!spChangeEvent)
+                    OnObjectChangedAfter((object)e, args);
                 Document?.OnObjectChangedAfter(args);
             }
             return true;
