@@ -105,6 +105,9 @@ namespace AlbeDor.Core.Elements {
         }
         public override LcElement Clone() {
             var res = new LcLinearSize3d();
+            res.start = new Vector3();
+            res.end = new Vector3();
+            res.textPos = new Vector3();
             res.Copy(this);
             return res;
         }
