@@ -144,7 +144,7 @@ public class LcMLeader : LcElement,IElement3d
     }
 
     /// <summary>
-    /// Inclusion needs only one of the two segments fully inside the polygon.
+    /// Inclusion needs both segments fully inside the polygon.
     /// </summary>
     public override bool IncludedByBox(Polygon2d testPoly, List<RefChildElement> includedChildren = null)
     {
@@ -152,7 +152,7 @@ public class LcMLeader : LcElement,IElement3d
             return false;
         var dogLeg = new Vector2(TextLocation.X - DoglegLength, TextLocation.Y);
         return Polygon2d.ContainLine(testPoly.Points, ToleranceLocation, dogLeg)
-            || Polygon2d.ContainLine(testPoly.Points, TextLocation, dogLeg);
+            && Polygon2d.ContainLine(testPoly.Points, TextLocation, dogLeg);
     }
 
     public void OnModelCreateAfter(ModelObject node)
