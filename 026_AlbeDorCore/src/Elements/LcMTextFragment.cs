@@ -130,7 +130,7 @@ namespace AlbeDor.Core.Elements
         }
         public LcMTextFragment(string text, AlbeDor.Core.Text.LcTextStyle style) : this(text)
         {
-
+            this.TextStyle = style;
         }
 
         /// <summary>
