@@ -79,11 +79,13 @@ namespace AlbeDor.Core.Elements {
             return res;
         }
         /// <summary>
-        /// Copies into the existing Start and End instances, which a freshly built element does not
-        /// have, so Clone relies on them having been set.
+        /// Copies into the existing Start and End instances, creating them first when a freshly
+        /// built element does not have them yet.
         /// </summary>
         public override void Copy(LcElement src) {
             base.Copy(src); var s = src as LcMeasuringLine3d;
+            this.start = this.start ?? new Vector3();
+            this.end = this.end ?? new Vector3();
             this.Start.Copy(s.Start);
             this.End.Copy(s.End);
             this.Transform3d = s.Transform3d?.Clone();
