@@ -78,8 +78,8 @@ namespace AlbeDor.Core.Elements
             var mesh = src as LcMesh3d;
             Source = mesh?.Source;
             // The arrays are copied so the clone never shares buffers with the source.
-            Verteics = mesh?.Verteics.ToArray();
-            Indices = mesh.Indices.ToArray();
+            Verteics = mesh?.Verteics?.ToArray();
+            Indices = mesh?.Indices?.ToArray();
             Normals = mesh?.Normals?.ToArray();
         }
         public override void Scale(Vector2 basePoint, double scaleFactor)
