@@ -79,12 +79,12 @@ namespace AlbeDor.Core.Elements
         }
 
         /// <summary>
-        /// Creates an LcCircle rather than an LcPCircle, so the clone is of another type. Copy then
-        /// casts src to LcCircle.
+        /// Creates an LcPCircle of the same type as this element. Copy then
+        /// casts src to LcPCircle.
         /// </summary>
         public override LcElement Clone()
         {
-            var newLcCircle = Document.CreateObject<LcCircle>();
+            var newLcCircle = Document.CreateObject<LcPCircle>();
             newLcCircle.Copy(this);
             newLcCircle.Initilize(Document);
             return newLcCircle;
@@ -93,7 +93,7 @@ namespace AlbeDor.Core.Elements
         public override void Copy(LcElement src)
         {
             base.Copy(src);
-            var srcLcCircle = (LcCircle)src;
+            var srcLcCircle = (LcPCircle)src;
         }
 
         /// <summary>
