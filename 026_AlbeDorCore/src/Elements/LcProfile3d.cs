@@ -27,12 +27,12 @@ namespace AlbeDor.Core.Elements {
         }
 
         /// <summary>
-        /// Transform is cloned without a null check, so copying a source with no Transform throws.
+        /// Transform is cloned when present; a source with no Transform yields a copy with no Transform.
         /// </summary>
         public override void Copy(LcElement src) {
             base.Copy(src); var s = src as LcProfile3d;
             Profile2d = s.Profile2d?.Clone() as Profile2;
-            Transform = s.Transform.Clone();
+            Transform = s.Transform?.Clone();
             this.ProfileType = s.ProfileType;
         }
 
