@@ -132,9 +132,10 @@ namespace AlbeDor.Core.Elements
         }
         public override Box2 GetBoundingBox()
         {
-            // The box starts at the origin, so the returned bounds always include (0,0,0) even
-            // when every surface lies away from it.
+            // The box starts at the origin and is replaced by the first profile box, so the
+            // origin box is only returned when there are no profiles.
             var box3 = new Box3(new Vector3(0,0,0), new Vector3(0, 0, 0));
+            bool hasBox = false;
             var pushPull3d = Solid3d as PushPull3d;
             // With no surfaces, the degenerate origin box is returned.
             if (pushPull3d.Surfaces == null)
@@ -143,7 +144,14 @@ namespace AlbeDor.Core.Elements
             {
                 foreach (var profile in surface.Profiles)
                 {
-                    box3.Union(Curve3d.GetBox(profile.OuterLoop));
+                    var profileBox = Curve3d.GetBox(profile.OuterLoop);
+                    if (hasBox)
+                        box3.Union(profileBox);
+                    else
+                    {
+                        box3 = profileBox;
+                        hasBox = true;
+                    }
                 }
             }
             return box3.ToBox2();
