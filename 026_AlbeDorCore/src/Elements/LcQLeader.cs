@@ -85,6 +85,9 @@ namespace AlbeDor.Core.Elements
             var qleader = (LcQLeader)src;
             // The Segments list is shared with the source, not copied.
             Segments = qleader.Segments;
+            ArrowPoints = qleader.ArrowPoints;
+            Start = qleader.Start;
+            End = qleader.End;
         }
 
         public override Dictionary<string, PropertyObject> ToDictionary(Dictionary<string, PropertyObject> dict = null)
