@@ -112,9 +112,8 @@ namespace AlbeDor.Core.Elements
             {
                 OnPropertyChangedBefore(nameof(scale), ScaleValue, scale);
                 double lastValue = ScaleValue;
-                // Scale is rounded like the other sizes, so a factor of 0.4 is stored as 0 and 1.5
-                // as 2.
-                ScaleValue = Math.Round(scale.Value);
+                // Scale is stored as given, so fractional factors such as 0.4 or 1.5 are kept.
+                ScaleValue = scale.Value;
                 OnPropertyChangedAfter(nameof(scale), lastValue, ScaleValue);
             }
             if (imagePath != "" && imagePath != ImagePath)
