@@ -38,7 +38,7 @@ namespace AlbeDor.Core.Elements
 
         protected override bool SetProp(int propId, object propVal)
         {
-            // Only PN_Curve goes to the base class; every other id is handled here or rejected.
+            // PN_Curve and any id not handled here go to the base class.
             if(propId == PN_Curve)
             {
                 return base.SetProp(propId, propVal);
@@ -66,7 +66,7 @@ namespace AlbeDor.Core.Elements
                     OnPropertyChangedAfter(nameof(Angle), Angle1, Angle);
                     break;
                 default:
-                    return false;
+                    return base.SetProp(propId, propVal);
             }
             ResetBoundingBox();
             return true;
