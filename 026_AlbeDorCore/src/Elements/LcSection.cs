@@ -33,11 +33,12 @@ namespace AlbeDor.Core.Elements
         }
 
         /// <summary>
-        /// Neither argument is stored, so Segments stays empty here and ResetSegments returns
-        /// without touching the extent.
+        /// IsClosed is not stored; the given segments become the outer loop and ResetSegments
+        /// computes the extent from them.
         /// </summary>
         public LcSection(bool IsClosed, List<MathLib.Curve2d> _segments) : this()
         {
+            Segments = _segments;
             ResetSegments();
         }
 
@@ -176,8 +177,8 @@ namespace AlbeDor.Core.Elements
             return false;
         }
         /// <summary>
-        /// The element counts as inside only if the window boundary does not run across any segment
-        /// or arc chord of the outer loop or the holes.
+        /// The element counts as inside only if every segment or arc chord of the outer loop and
+        /// the holes lies within the window.
         /// </summary>
         public override bool IncludedByBox(MathLib.Polygon2d testPoly, List<RefChildElement> includedChildren = null)
         {
@@ -187,7 +188,7 @@ namespace AlbeDor.Core.Elements
                 var c = Segments[i];
                 if (c is MathLib.Line2d line2d)
                 {
-                    if (MathLib.Polygon2d.ContainLine(testPoly.Points, line2d.Start, line2d.End))
+                    if (!MathLib.Polygon2d.ContainLine(testPoly.Points, line2d.Start, line2d.End))
                         return false;
                 }
                 else
@@ -196,7 +197,7 @@ namespace AlbeDor.Core.Elements
                     var arcPoints = arc2d.GetPoints(GetArcDiv(arc2d));
                     for (int ii = 1; ii < arcPoints.Count(); ++ii)
                     {
-                        if (MathLib.Polygon2d.ContainLine(testPoly.Points, arcPoints[ii - 1], arcPoints[ii]))
+                        if (!MathLib.Polygon2d.ContainLine(testPoly.Points, arcPoints[ii - 1], arcPoints[ii]))
                             return false;
                     }
                 }
@@ -207,7 +208,7 @@ namespace AlbeDor.Core.Elements
                 {
                     if (c is MathLib.Line2d line2d)
                     {
-                        if (!MathLib.Polygon2d.ContainLine(testPoly.Points, line2d.Start, line2d.End))
+                        if (MathLib.Polygon2d.ContainLine(testPoly.Points, line2d.Start, line2d.End))
                             continue;
                         return false;
                     }
@@ -217,7 +218,7 @@ namespace AlbeDor.Core.Elements
                         var arcPoints = arc2d.GetPoints(GetArcDiv(arc2d));
                         for (int ii = 1; ii < arcPoints.Count(); ++ii)
                         {
-                            if (MathLib.Polygon2d.ContainLine(testPoly.Points, arcPoints[ii - 1], arcPoints[ii]))
+                            if (!MathLib.Polygon2d.ContainLine(testPoly.Points, arcPoints[ii - 1], arcPoints[ii]))
                                 return false;
                         }
                     }
