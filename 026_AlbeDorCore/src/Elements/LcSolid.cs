@@ -20,8 +20,8 @@ namespace AlbeDor.Core.Elements
         public List<MathLib.Vector2> Points { get { return points; } set { points = value; } }
 
         /// <summary>
-        /// Cached outline polygons, built lazily by GetCurves and cleared only when Points is set
-        /// through SetProp.
+        /// Cached outline polygons, built lazily by GetCurves and cleared whenever the points are
+        /// replaced or transformed.
         /// </summary>
         Curve2d[] curves = null;
 
@@ -111,9 +111,11 @@ namespace AlbeDor.Core.Elements
 
         public override LcElement ApplyMatrix(Matrix3 matrix)
         {
-            // ApplyMatrix, and Translate below, assign Points directly and do not clear curves, so
-            // a previously built outline keeps its old coordinates.
+            // ApplyMatrix, and Translate below, assign Points directly and then clear the cached
+            // outline and bounding box so they are rebuilt from the new coordinates.
             Points = Points.Select(p => matrix.MultiplyPoint(p)).ToList();
+            ResetBoundingBox();
+            ResetCurves();
             return this;
         }
 
@@ -133,6 +135,8 @@ namespace AlbeDor.Core.Elements
                 newPts.Add(pt.Clone().Add(dx, dy));
             }
             Points = newPts;
+            ResetBoundingBox();
+            ResetCurves();
         }
 
         protected override object GetProp(int propId)
