@@ -439,6 +439,7 @@ namespace AlbeDor.Core.Elements
             SolidMaterial = elem.SolidMaterial?.Clone();
 
             Materials = elem.Materials?.Select(m => m?.Clone()).ToLcList();
+            DesignMaterials = elem.DesignMaterials?.Select(m => m?.Clone()).ToLcList();
             EdgeMaterials = elem.EdgeMaterials?.Select(m => m?.Clone()).ToLcList();
             CurveMaterials = elem.CurveMaterials?.Select(m => m?.Clone()).ToLcList();
             SolidMaterialId = elem.SolidMaterialId;
@@ -474,9 +475,9 @@ namespace AlbeDor.Core.Elements
                 {
                     Vector3 vector = new Vector3();
                     Box3 box = new Box3(null, null);
-                    for (int i = 0; i < geomdata.Geometry.Verteics.Length; i = i + 3)
+                    for (int i = 0; i < gemdata.Verteics.Length; i = i + 3)
                     {
-                        vector.FromArray(geomdata.Geometry.Verteics, i);
+                        vector.FromArray(gemdata.Verteics, i);
                         box.ExpandByPoint(vector);
                     }
                     var polygon = box.ToBox2().ToPolygon();
@@ -488,7 +489,7 @@ namespace AlbeDor.Core.Elements
                 {
                     // Projection of the mesh onto the drawing plane gives the closed outline
                     // curves used for selection and bounds.
-                    shapes = Projection.GetProjectionResult(geomdata.Geometry, null);
+                    shapes = Projection.GetProjectionResult(gemdata, null);
                 }
             }
             this.shapes = shapes;
@@ -545,10 +546,11 @@ namespace AlbeDor.Core.Elements
                 var vec2s = GetShapes()?.SelectMany(c => c.GetPoints()).ToArray();
                 for (int i = 0; i < vec2s.Length - 1; i++)
                 {
-                    // One segment lying inside the box is enough to count as included.
-                    if (Polygon2d.ContainLine(testPoly.Points, vec2s[i], vec2s[i + 1]))
-                        return true;
+                    // Every segment must lie inside the box to count as included.
+                    if (!Polygon2d.ContainLine(testPoly.Points, vec2s[i], vec2s[i + 1]))
+                        return false;
                 }
+                return true;
             }
             return false;
         }
@@ -618,16 +620,16 @@ namespace AlbeDor.Core.Elements
             var mirrorPlane = new Plane().SetFromNormalAndCoplanarPoint(dir.ToVector3(), axisStart.ToVector3());
             Matrix4 matrix = new Matrix4();
             matrix.MakeMirror(mirrorPlane);
-            // Premultiply places the mirror after the existing matrix, in the same order that
+            // Multiply places the mirror after the existing matrix, in the same order that
             // Rotate uses.
-            Matrix = matrix.Premultiply(Matrix);
+            Matrix = matrix.Multiply(Matrix);
         }
 
         public void Mirror(Plane plane)
         {
             Matrix4 matrix = new Matrix4();
             matrix.MakeMirror(plane);
-            // Unlike the 2D overload, this one multiplies in the other order.
+            // Like the 2D overload, this one multiplies in the same order.
             Matrix = matrix.Multiply(Matrix);
         }
 
