@@ -134,17 +134,17 @@ namespace AlbeDor.Core.Elements
 	    /// </summary>
 	    public void Set(Vector2 controlPoint = null, Vector2 fitPoint = null, Vector2 oldPoint = null, List<double> weights = null, bool fireChangedEvent = true, Spline2d spLine2d = null)
         {
-            // Without events, the point arguments only reassign the local oldPoint and change
-            // nothing; only weights are applied.
+            // Without events, the point arguments are copied into oldPoint and weights are
+            // applied, with no notifications.
             if(!fireChangedEvent)
             {
                 if (controlPoint != null)
                 {                      
-                    oldPoint = controlPoint;
+                    oldPoint.Copy(controlPoint);
                 }
                 if(fitPoint != null)
                 {
-                    oldPoint = fitPoint;
+                    oldPoint.Copy(fitPoint);
                 }
 
                 if (weights != null)
