@@ -115,6 +115,7 @@ namespace AlbeDor.Core.Elements
             this.TextStyle = srcSymbolDesc.TextStyle;
             this.TextColor = srcSymbolDesc.TextColor;
             this.TextHeight = srcSymbolDesc.TextHeight;
+            this.DimText.Location = srcSymbolDesc.DimText.Location?.Clone();
             // Writes the field directly, so no property-change events fire during a copy.
             this.dimScale = srcSymbolDesc.DimScale;
         }
