@@ -258,10 +258,10 @@ namespace AlbeDor.Core.Elements
         public override void OnRemoveAfter(ILcCollection parent)
         {
             base.OnRemoveAfter(parent);
-            // Releases one use of each label's text style. Both labels must exist and their style
-            // names must resolve in the document.
-            Document.TextStyles.GetTextStyleByName(this.SectStartText.TextStyleName).UsedNum--;
-            Document.TextStyles.GetTextStyleByName(this.SectEndText.TextStyleName).UsedNum--;
+            // Releases one use of each label's text style that still exists in the document. Both
+            // labels must exist.
+            if (Document.TextStyles.GetTextStyleByName(this.SectStartText.TextStyleName) is { } startStyle) startStyle.UsedNum--;
+            if (Document.TextStyles.GetTextStyleByName(this.SectEndText.TextStyleName) is { } endStyle) endStyle.UsedNum--;
         }
 
         /// <summary>

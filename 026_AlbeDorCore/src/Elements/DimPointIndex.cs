@@ -229,10 +229,9 @@ namespace AlbeDor.Core.Elements
         public override void OnRemoveAfter(ILcCollection parent)
         {
             base.OnRemoveAfter(parent);
-            // Each removal releases one use of each text style; both styles must still exist in
-            // the document.
-            Document.TextStyles.GetTextStyleByName(TextIndexNumber.TextStyleName).UsedNum--;
-            Document.TextStyles.GetTextStyleByName(TextIndexSymbol.TextStyleName).UsedNum--;
+            // Each removal releases one use of each text style that still exists in the document.
+            if (Document.TextStyles.GetTextStyleByName(TextIndexNumber.TextStyleName) is { } numberStyle) numberStyle.UsedNum--;
+            if (Document.TextStyles.GetTextStyleByName(TextIndexSymbol.TextStyleName) is { } symbolStyle) symbolStyle.UsedNum--;
         }
         protected override object GetProp(int propId)
         {

@@ -419,10 +419,10 @@ namespace AlbeDor.Core.Elements
         public override void OnRemoveAfter(ILcCollection parent)
         {
             base.OnRemoveAfter(parent);
-            // Removing the element releases one use of each child text's style. Both texts are
-            // expected to exist at this point.
-            this.Document.TextStyles.GetTextStyleByName(this.TextIndexNumber.TextStyleName).UsedNum--;
-            this.Document.TextStyles.GetTextStyleByName(this.TextIndexSymbol.TextStyleName).UsedNum--;
+            // Removing the element releases one use of each child text's style that still exists in
+            // the document. Both texts are expected to exist at this point.
+            if (this.Document.TextStyles.GetTextStyleByName(this.TextIndexNumber.TextStyleName) is { } numberStyle) numberStyle.UsedNum--;
+            if (this.Document.TextStyles.GetTextStyleByName(this.TextIndexSymbol.TextStyleName) is { } symbolStyle) symbolStyle.UsedNum--;
         }
         /// <summary>
         /// 获得构成索引的图元

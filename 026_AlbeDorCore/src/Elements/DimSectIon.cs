@@ -232,9 +232,10 @@ namespace AlbeDor.Core.Elements
         {
             base.OnRemoveAfter(parent);
             // Each label holds one use of its text style, so removing the element releases two
-            // uses. If both labels share a style, it is released twice.
-            Document.TextStyles.GetTextStyleByName(SectStartText.TextStyleName).UsedNum--;
-            Document.TextStyles.GetTextStyleByName(SectEndText.TextStyleName).UsedNum--;
+            // uses. If both labels share a style, it is released twice. A style missing from the
+            // document is skipped.
+            if (Document.TextStyles.GetTextStyleByName(SectStartText.TextStyleName) is { } startStyle) startStyle.UsedNum--;
+            if (Document.TextStyles.GetTextStyleByName(SectEndText.TextStyleName) is { } endStyle) endStyle.UsedNum--;
         }
 
         public List<LcElement> GetShapes()

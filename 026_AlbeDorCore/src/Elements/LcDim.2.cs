@@ -2425,9 +2425,11 @@ namespace AlbeDor.Core.Elements
         public override void OnRemoveAfter(ILcCollection parent)
         {
             base.OnRemoveAfter(parent);
-            // Releases this element's use of its text style. GetTextStyleByName must find the
-            // style, or this line throws.
-            Document.TextStyles.GetTextStyleByName(TextStyle).UsedNum--;
+            // Releases this element's use of its text style, when the style still exists in the
+            // document.
+            var ts = Document.TextStyles.GetTextStyleByName(TextStyle);
+            if (ts != null)
+                ts.UsedNum--;
         }
         #endregion
 

@@ -285,10 +285,11 @@ namespace AlbeDor.Core.Elements
         public override void OnRemoveAfter(ILcCollection parent)
         {
             base.OnRemoveAfter(parent);
-            // The style's usage counter is decremented on removal. This assumes the style still
-            // exists in the document.
+            // The style's usage counter is decremented on removal, when the style still exists in
+            // the document.
             var ts = this.Document.TextStyles.GetTextStyleByName(TextStyleName);
-            ts.UsedNum--;
+            if (ts != null)
+                ts.UsedNum--;
         }
         /// <summary>
         /// 克隆
@@ -330,6 +331,8 @@ namespace AlbeDor.Core.Elements
             this.oblique = c.Oblique;
             this.alignmentMode = c.AlignmentMode;
             this.dimScale = c.DimScale;
+            this.isBackward = c.IsBackward;
+            this.isUpsideDown = c.IsUpsideDown;
         }
 
         /// <summary>
@@ -471,10 +474,16 @@ namespace AlbeDor.Core.Elements
 
             // With MirrText 0, the text is kept readable. The insertion point is taken from the
             // mirrored outline's corner that matches the alignment, instead of the mirrored
-            // Location.
+            // Location, when the outline is available.
             if (MirrText == 0)
             {
-                var polygon = GetPolygon2D().Clone().ApplyMatrix(m) as Polygon2d;
+                var polygon = GetPolygon2D()?.Clone().ApplyMatrix(m) as Polygon2d;
+                if (polygon == null)
+                {
+                    this.Location = v1;
+                    this.Rotation = angle > 90 && angle < 270 ? angle - 180 : angle;
+                    return;
+                }
                 //文字被反转
                 if (angle > 90 && angle < 270)
                 {
@@ -682,9 +691,10 @@ namespace AlbeDor.Core.Elements
                     ResetText();
                     OnPropertyChangedAfter(nameof(Location), v10, Location);
                     break;
+                default:
+                    return false;
             }
-            // This runs for any propId the base did not handle, including unknown ids, and the
-            // method always reports true.
+            // This runs for every propId handled here, and the method then reports true.
             ResetBoundingBox();
             return true;
         }
@@ -941,8 +951,8 @@ namespace AlbeDor.Core.Elements
         }
 
         /// <summary>
-        /// Returns null under the same conditions as GetBox2. Callers such as Mirror then need a
-        /// style with usable fonts.
+        /// Returns null under the same conditions as GetBox2. Mirror then falls back to the
+        /// mirrored Location.
         /// </summary>
         private Polygon2d GetPolygon2D()
         {
