@@ -69,8 +69,8 @@ namespace AlbeDor.Core.Elements
             LcVoidElement temp = src as LcVoidElement;
             this.Host = temp.Host;
             this.Transform3d = temp.Transform3d.Clone();
-            this.WorkPlane = temp.WorkPlane.Clone();
-            this.Outloop = temp.Outloop.Clone() as Polyline2d;
+            this.WorkPlane = temp.WorkPlane?.Clone();
+            this.Outloop = temp.Outloop?.Clone() as Polyline2d;
             this.VoidType = temp.VoidType;
             this.Height = temp.Height;
             this.Bottom = temp.Bottom;
