@@ -143,11 +143,11 @@ namespace AlbeDor.Core.Elements
         }
 
         /// <summary>
-        /// Only the two corners are transformed, so the box spans the transformed diagonal.
+        /// All four corners are transformed, so under a rotation the box still encloses the image.
         /// </summary>
         public override Box2 GetBoundingBox(Matrix3 matrix)
         {
-            return new Box2().SetFromPoints(matrix.MultiplyPoint(FirstPoint), matrix.MultiplyPoint(EndPoint));
+            return GetBoundingBox().ToPolygon(matrix).BoundingBox;
         }
 
         /// <summary>

@@ -138,15 +138,12 @@ namespace AlbeDor.Core.Elements
         }
 
         /// <summary>
-        /// Built from the transformed Min and Max alone, so this ignores Angle, unlike
-        /// GetBoundingBox().
+        /// All four corners of GetBoundingBox() are transformed, so the result encloses the whole
+        /// rectangle under a rotation.
         /// </summary>
         public override Box2 GetBoundingBox(Matrix3 matrix)
         {
-            var min = matrix.MultiplyPoint(Min);
-            var max = matrix.MultiplyPoint(Max);
-            var box = new Box2(min, max);
-            return box;
+            return GetBoundingBox().ToPolygon(matrix).BoundingBox;
         }
 
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)

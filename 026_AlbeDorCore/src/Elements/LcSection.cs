@@ -119,10 +119,9 @@ namespace AlbeDor.Core.Elements
         }
         public override MathLib.Box2 GetBoundingBox(MathLib.Matrix3 matrix)
         {
-            ResetSegments();
-            // Only the two corners are transformed, so under a rotation the box can be smaller
-            // than the rotated shape.
-            return new MathLib.Box2(matrix.MultiplyPoint(min), matrix.MultiplyPoint(max));
+            // All four corners are transformed, so under a rotation the box still encloses the
+            // shape.
+            return GetBoundingBox().ToPolygon(matrix).BoundingBox;
         }
         public override bool IntersectWithBox(MathLib.Polygon2d testPoly, List<RefChildElement> intersectChildren = null)
         {
