@@ -41,11 +41,11 @@ namespace AlbeDor.Core.Elements
         }
         public double Angle()
         {
-            // A zero X component is overwritten in the shared direction vector itself, so calling
-            // this changes the line.
+            // A zero X component is a vertical line and is answered directly without touching the
+            // direction vector.
             if(Direction.X==0)
             {
-                Direction.X = 90;
+                return Direction.Y < 0 ? 270 : 90;
             }
             // Atan returns -90 to 90 degrees and negative results are moved up by 360, so the
             // result lies in 0 to 90 or 270 to 360; for example direction (-1,-1) gives 45, not
