@@ -177,13 +177,16 @@ namespace AlbeDor.Core.Elements {
 
         /// <summary>
         /// Flattens nested xrefs into world-space copies. A nested xref reference is expanded using
-        /// only its own matrix, not combined with the outer one.
+        /// its own matrix, then the outer one.
         /// </summary>
         public static List<LcElement> CollectAllRelatedElement(LcXrefRef xrefRef) {
             List<LcElement> elements = new List<LcElement>();
             foreach (var ele in xrefRef.Xref.Elements) {
                 if (ele is LcXrefRef) {
                     var childElements = CollectAllRelatedElement(ele as LcXrefRef);
+                    foreach (var child in childElements) {
+                        child.ApplyMatrix(xrefRef.Matrix);
+                    }
                     elements.AddRange(childElements);
                 }
                 else {
