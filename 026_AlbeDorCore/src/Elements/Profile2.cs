@@ -56,12 +56,12 @@ namespace AlbeDor.Core.Elements
             // null.
             ret &= OutLoop.Equals(prof.OutLoop);
 
-            if(InnerLoops.Count != prof.InnerLoops.Count)
+            if((InnerLoops?.Count ?? 0) != (prof.InnerLoops?.Count ?? 0))
             {
                 return false;
             }
 
-            for (int i = 0; i < InnerLoops.Count; i++)
+            for (int i = 0; i < (InnerLoops?.Count ?? 0); i++)
             {
                 ret &= InnerLoops[i].Equals(prof.InnerLoops[i]);
             }
