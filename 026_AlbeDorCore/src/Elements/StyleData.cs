@@ -148,6 +148,7 @@ namespace AlbeDor.Core.Elements
             style.TextStyle = TextStyle == null ? null : TextStyle;
             style.TextColor = TextColor == null ? null : TextColor;
             style.TextFillColor = TextFillColor == null ? null : TextFillColor;
+            style.IsTextBorder = IsTextBorder == null ? null : IsTextBorder;
             style.TextHeight = TextHeight;
             style.FractionHeightScale = FractionHeightScale;
             style.TextVertical = TextVertical;
