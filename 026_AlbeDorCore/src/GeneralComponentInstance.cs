@@ -14,12 +14,11 @@ namespace AlbeDor.Core
             this.Properties = new LcParameterSet(definition.PropertyDefs2);
         }
         /// <summary>
-        /// Casts Definition with as, so a definition that is not General is passed as null to this
-        /// constructor.
+        /// Passes Definition to the constructor that accepts any definition type.
         /// </summary>
         public override LcElement Clone()
         {
-            var nc = new GeneralComponentInstance(Definition as GeneralComponentDefinition);
+            var nc = new GeneralComponentInstance((LcComponentDefinition)Definition);
             nc.Copy(this);
             return nc;
         }
