@@ -156,7 +156,11 @@ namespace AlbeDor.Core
 
         public static string CreateDimensionConstraintKey(long dimensionElementId, ConstraintKind constraintKind)
         {
-            return $"{constraintKind}:{dimensionElementId}";
+            // A Dimension kind key would equal the dimension node key "Dimension:{id}", so it
+            // gets its own prefix; other kinds keep the key that saved graphs already hold.
+            return constraintKind == ConstraintKind.Dimension
+                ? $"DimensionConstraint:{dimensionElementId}"
+                : $"{constraintKind}:{dimensionElementId}";
         }
 
         /// <summary>
@@ -1920,11 +1924,17 @@ namespace AlbeDor.Core
 
             var newNodes = new List<DriveNodeTemplate>();
             var nodeIdMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var anyMapped = false;
             foreach (var node in template.Nodes ?? [])
             {
                 if (!TryRewriteNode(node, elementIdMap, out var rewrittenNode))
                 {
                     continue;
+                }
+
+                if (TryGetElementId(node.Metadata, out var originalElementId) && elementIdMap.ContainsKey(originalElementId))
+                {
+                    anyMapped = true;
                 }
 
                 newNodes.Add(rewrittenNode);
@@ -1933,7 +1943,7 @@ namespace AlbeDor.Core
                 nodeIdMap[node.NodeId] = rewrittenNode.NodeId;
             }
 
-            if (newNodes.Count == 0)
+            if (newNodes.Count == 0 || !anyMapped)
             {
                 return null;
             }
