@@ -130,17 +130,17 @@ namespace AlbeDor.Core {
                         throw new FileLoadException("Unknown error reading pat file.", file);
                     }
                     line = line.Trim();
-                    if (string.IsNullOrEmpty(line))
+                    if (string.IsNullOrEmpty(line) && !reader.EndOfStream)
                         continue;
 
                     //this is a comment line in the PAT file, which must begin in the first column with (;).
-                    if (line.StartsWith(";", StringComparison.Ordinal))
+                    if (line.StartsWith(";", StringComparison.Ordinal) && !reader.EndOfStream)
                         continue;
 
                     // A new header closes the pattern collected so far. At end of stream the last
-                    // line is added first, so the final pattern is not lost.
+                    // line, unless blank or a comment, is added first, so the final pattern is not lost.
                     if (line.StartsWith("*", StringComparison.Ordinal) || reader.EndOfStream) {
-                        if (reader.EndOfStream) {
+                        if (reader.EndOfStream && line.Length > 0 && !line.StartsWith(";", StringComparison.Ordinal)) {
                             linesSample.Add(line);
                         }
                         // Lines before the first header are dropped, and a header with no lines
