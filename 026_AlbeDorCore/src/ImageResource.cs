@@ -45,8 +45,8 @@ namespace AlbeDor.Core
                 byte[] data = new byte[stream.Length];
                 stream.Position = 0;
                 stream.Read(data, 0, data.Length);
-                // Setting Src directly leaves any cached Image stale.
-                Src = Convert.ToBase64String(data);
+                // Set is used because setting Src directly would leave any cached Image stale.
+                Set(Convert.ToBase64String(data));
             }
             return this;
         }
