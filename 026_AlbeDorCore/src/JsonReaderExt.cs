@@ -744,6 +744,7 @@ namespace AlbeDor.Core
             foreach (var p1 in objele)
             {
                 PropertyObject p1Value = ConvertToPropertyObject(p1.Value);
+                if (p1Value == null) continue;
                 props.Add(p1.Name, p1Value.ToString());
             }
 
