@@ -204,9 +204,11 @@ namespace AlbeDor.Core
 
         protected override LcObject CloneCore()
         {
-            // Only levels are copied: Name, Guid, Drawings, ViewDefineIds and ExSpaces are not,
-            // and the copy gets a new Guid.
+            // Only Name and levels are copied: Guid, Drawings, ViewDefineIds and ExSpaces are not,
+            // and the copy gets a new Guid and, in a document, a new Id.
             var newObj = new LcBuilding();
+            newObj.Name = this.Name;
+            newObj.Initilize(Document);
             foreach (var lvl in Levels)
             {
                 newObj.AddLevel(lvl.Clone());
