@@ -604,9 +604,9 @@ namespace AlbeDor.Core
                 };
                 componentDef.PreSymbols.Add(symbol);
             }
-            // Each entry is cloned separately from the symbol clones above, so in the copy a
-            // symbol's TypeParameterSet and its ParamSymbolValue entry are distinct objects.
-            componentDef.ParamSymbolValue = ParamSymbolValue?.ToDictionary(kv => kv.Key, kv => kv.Value?.Clone()) ?? new Dictionary<string, LcParameterSet>();
+            // An entry whose symbol was copied above reuses that symbol's cloned TypeParameterSet,
+            // so in the copy writes through either path reach the same parameter set.
+            componentDef.ParamSymbolValue = ParamSymbolValue?.ToDictionary(kv => kv.Key, kv => componentDef.PreSymbols.FirstOrDefault(s => s.Uuid == kv.Key)?.TypeParameterSet ?? kv.Value?.Clone()) ?? new Dictionary<string, LcParameterSet>();
 
             componentDef.Shape2dProviders.Clear();
             // Null provider entries are dropped, so the copy can hold fewer providers than the
@@ -674,7 +674,7 @@ namespace AlbeDor.Core
             {
                 // Two definitions count as equal when key, origin, description, display name,
                 // category and PropertyDefs2 match, the provider counts are equal, and at least
-                // one provider of each kind matches.
+                // one provider of each non-empty kind matches.
                 if (def.Key == this.Key
                     && def.Origin == this.Origin
                     && def.Description == this.Description
@@ -683,9 +683,9 @@ namespace AlbeDor.Core
                     if (def.Category?.Key == this.Category?.Key
                         && def.PropertyDefs2.Equals(this.PropertyDefs2)
                         && def.Shape2dProviders.Count == this.Shape2dProviders.Count
-                        && def.Shape2dProviders.Any(p => this.Shape2dProviders.Any(tp => tp.Equals(p)))
+                        && (def.Shape2dProviders.Count == 0 || def.Shape2dProviders.Any(p => this.Shape2dProviders.Any(tp => tp.Equals(p))))
                         && def.Solid3dProviders.Count == this.Solid3dProviders.Count
-                        && def.Solid3dProviders.Any(p => this.Solid3dProviders.Any(tp => tp.Equals(p))))
+                        && (def.Solid3dProviders.Count == 0 || def.Solid3dProviders.Any(p => this.Solid3dProviders.Any(tp => tp.Equals(p)))))
                         return true;
                     else
                         return false;
