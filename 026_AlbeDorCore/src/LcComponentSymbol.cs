@@ -123,7 +123,7 @@ namespace AlbeDor.Core
 
         public override string ToString()
         {
-            return Name.ToString();
+            return Name ?? string.Empty;
         }
 
         /// <summary>
