@@ -1404,6 +1404,7 @@ namespace AlbeDor.Core
                         newLayer.IsOff = true;
                         newLayer.IsFrozen = false;
                         newLayer.SetLineType(LineTypes["Continuous"]);
+                        Layers.Add(newLayer);
                     }
                     continue;
                 }
@@ -1780,6 +1781,8 @@ namespace AlbeDor.Core
             }
 
             var ret = LcXref.CreateFromFile(this, filePath, isOverlay);
+            if (ret == null)
+                return null;
             ret.Initilize(this);
             Xrefs.Add(ret);
 
@@ -2321,6 +2324,8 @@ namespace AlbeDor.Core
                 // objects.
                 var associations = ReadAssociations(props, "Associations", this);
                 ResolveObjectReferences(associations);
+                foreach (var association in associations)
+                    Associations[association.Id] = association;
 
                 var view3ds = ReadObjectCollection<View3DtCollection, LcView3D>(props, "View3Ds", this);
                 if (view3ds.Count > 0)
