@@ -52,15 +52,14 @@ namespace AlbeDor.Core
         public override LcObject Copy(LcObject src)
         {
             base.Copy(src);
-            // The list is shared by reference with the source, so later changes on either object
-            // show up in both.
-            this.FusionInstances = (src as LcFusionMarking).FusionInstances;
+            // The list is copied, so later changes on either object do not show up in the other.
+            this.FusionInstances = (src as LcFusionMarking).FusionInstances?.ToList();
             this.Host = (src as LcFusionMarking).Host;
             return this;
         }
 
         /// <summary>
-        /// Because Copy shares FusionInstances, a clone and its source share one list.
+        /// Because Copy copies FusionInstances, a clone and its source each have their own list.
         /// </summary>
         public override LcObject Clone()
         {

@@ -57,9 +57,8 @@ namespace AlbeDor.Core
         {
             base.Copy(src);
            
-            // The list is shared with the source, not copied, so editing one marking's list
-            // affects its copy.
-            OcclusionInstances = (src as LcOcclusionMarking).OcclusionInstances;
+            // The list is copied, so editing one marking's list does not affect its copy.
+            OcclusionInstances = (src as LcOcclusionMarking).OcclusionInstances?.ToList();
             Host = (src as LcOcclusionMarking).Host;
             return this;
         }
