@@ -93,7 +93,7 @@ namespace AlbeDor.Core
         /// ToString
         /// </summary>
         /// <returns></returns>
-        public new string ToString()
+        public override string ToString()
         {
             return this.High.ToString()+"-"+ this.Low.ToString();
         }
