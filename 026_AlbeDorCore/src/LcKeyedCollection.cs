@@ -73,8 +73,7 @@ namespace AlbeDor.Core
         protected override void InsertItem(int index, TValue item)
         {
             // The change is recorded before the insert runs so it can be rolled back. Any
-            // exception rolls back the record and is then swallowed, so callers are not told the
-            // insert failed.
+            // exception rolls back the record and is then rethrown to the caller.
             var doc = this.GetDocument(item);
             var record = GetRecord(doc);
             record?.StartRecordChange();
@@ -89,6 +88,7 @@ namespace AlbeDor.Core
             catch (Exception)
             {
                 record?.RollBackRecordChange();
+                throw;
             }
         }
         /// <summary>
@@ -242,9 +242,11 @@ namespace AlbeDor.Core
             catch (Exception)
             {
                 record?.RollBackRecordChange();
+                throw;
             }
         }
         protected ObjectChangedEventArgs _objChangedArgs;
+        private TValue _setOldItem;
         /// <summary>
         /// call before setting a item at a specified index position. Old item will be replaced by the new one or remove old item and insert a new one.
         /// </summary>
@@ -256,6 +258,7 @@ namespace AlbeDor.Core
         protected void OnSetEventHandleBefore(int index, TValue item)
         {
             var raw = this.Items[index];
+            this._setOldItem = raw;
             var doc = this.GetDocument(item);
 
             // Unlike insert and remove, Set builds the event args whenever a document exists,
@@ -286,9 +289,9 @@ namespace AlbeDor.Core
         }
         protected void OnSetEventHandleAfter(int index, TValue item)
         {
-            // Once the base set has run, Items[index] already holds the new item, so here raw is
-            // the new item and not the one replaced.
-            var raw = this.Items[index];
+            // Once the base set has run, Items[index] already holds the new item, so raw is
+            // the replaced item saved by the before handler.
+            var raw = this._setOldItem;
 
             var doc = this.GetDocument(item);
 
