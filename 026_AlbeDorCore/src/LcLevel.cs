@@ -177,25 +177,23 @@ namespace AlbeDor.Core
             {
                 if (_drawingTransform == value) return;
                 // The old collection is detached only if this level owns it. The getter is rebound
-                // on the drawing-frame collection, which must be assigned before this setter first
-                // runs.
+                // on the transform collection.
                 if (_drawingTransform?.Host == this)
                 {
                     _drawingTransform.Host = null;
-                    _drawingFrames.DocumentGetter = null;
+                    _drawingTransform.DocumentGetter = null;
                 }
                 _drawingTransform = value;
                 _drawingTransform.Host = this;
-                _drawingFrames.DocumentGetter = () => { return Document; };
-                _drawingFrames.Name = "DrawingTransform";
+                _drawingTransform.DocumentGetter = () => { return Document; };
+                _drawingTransform.Name = "DrawingTransform";
             }
         }
         #endregion
 
         public LcLevel()
         {
-            // Order matters: DrawingFrames must exist first because the DrawingTransform setter
-            // touches _drawingFrames.
+            // DrawingFrames is created before DrawingTransform.
             DrawingFrames = new DrawingCollection();
             DrawingTransform = new DrawingTransCollection();
         }
@@ -471,9 +469,9 @@ namespace AlbeDor.Core
 
             void GetValidLcLevel(string f)
             {
-                // Picks the first building whose name is a prefix of f, so with buildings "A" and
-                // "AB", "AB1" can resolve to "A".
-                var building = doc.Buildings.FirstOrDefault(x => f.StartsWith(x.Name));
+                // Picks the building with the longest name that is a prefix of f, so with buildings
+                // "A" and "AB", "AB1" resolves to "AB".
+                var building = doc.Buildings.Where(x => f.StartsWith(x.Name)).OrderByDescending(x => x.Name.Length).FirstOrDefault();
                 if (building == null) return;
                 foreach (var item in building.Levels)
                 {
@@ -481,8 +479,7 @@ namespace AlbeDor.Core
                 }
             }
 
-            // A null name walks every building; each name resolves by prefix, so a level can be
-            // added twice when names overlap.
+            // A null name walks every building; each name resolves to its longest matching prefix.
             if (name == null)
             {
                 foreach (var item in doc.Buildings)
