@@ -65,10 +65,18 @@ namespace AlbeDor.Core
         {
             lineType.Initilize(this.Document);
 
-            // Add throws on a duplicate Id or name. When the name is duplicated the Id is already
-            // stored, so the two maps get out of step.
-            this.linetypeRefById.Add(lineType.Id, lineType);
+            // Add throws on a duplicate Id or name. Neither map keeps the entry when either one
+            // rejects it, so the two maps stay in step.
             this.linetypeRefByName.Add((string)lineType.Name, lineType);
+            try
+            {
+                this.linetypeRefById.Add(lineType.Id, lineType);
+            }
+            catch
+            {
+                this.linetypeRefByName.Remove((string)lineType.Name);
+                throw;
+            }
             return lineType.Id;
         }
 
