@@ -72,8 +72,15 @@ namespace AlbeDor.Core
         public void Copy(LcLineTypeCommonDefinition source)
         {
             // Copies by printing the source and parsing the text, so only what ToString writes
-            // survives; a continuous source yields null.
-            this.ParseDefinition(source.ToString());
+            // survives; a continuous source yields null and leaves an empty pattern.
+            string text = source.ToString();
+            if (text == null)
+            {
+                this.DrawCommands = null;
+                this.Descriptors = null;
+                return;
+            }
+            this.ParseDefinition(text);
         }
 
         const string doubleFormatString = "0.00";  // 1.00
