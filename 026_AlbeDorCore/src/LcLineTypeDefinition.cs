@@ -134,9 +134,8 @@ namespace AlbeDor.Core
                 desc.Add(secStr.Slice(0, index).ToString());
                 secStr = secStr.Slice(index + 1);
             }
-            // Recursion stops when two or fewer characters remain, so a final descriptor of length
-            // 1 or 2 after a bracket block is dropped.
-            if (secStr.Length > 2)
+            // Recursion stops when no characters remain.
+            if (secStr.Length > 0)
             {
                 acd(desc, secStr);
             }
