@@ -116,6 +116,7 @@ namespace AlbeDor.Core
             catch
             {
                 actionRecord?.RollBackRecordChange();
+                throw;
             }
         }
         public void RemoveRange(int index, int count)
@@ -149,6 +150,7 @@ namespace AlbeDor.Core
             catch
             {
                 actionRecord?.RollBackRecordChange();
+                throw;
             }
         }
         public void ForEach(Action<T> itemProcess)
@@ -243,6 +245,7 @@ namespace AlbeDor.Core
             catch (Exception)
             {
                 actionRecord?.RollBackRecordChange();
+                throw;
             }
         }
 
@@ -319,6 +322,7 @@ namespace AlbeDor.Core
             catch (Exception)
             {
                 actionRecord?.RollBackRecordChange();
+                throw;
             }
         }
 
@@ -360,10 +364,13 @@ namespace AlbeDor.Core
         #endregion
 
         #region Set
+        private T _setOldItem;
+
         protected override void SetItem(int index, T item)
         {
             // The document is found from the new item, not the replaced one.
             var oldItem = this.Items[index];
+            _setOldItem = oldItem;
             var doc = GetDocument(item);
             var actionRecord = GetRecord(doc);
 
@@ -380,6 +387,7 @@ namespace AlbeDor.Core
             catch (Exception)
             {
                 actionRecord?.RollBackRecordChange();
+                throw;
             }
         }
         #region OnSet
@@ -413,8 +421,8 @@ namespace AlbeDor.Core
         }
         protected void OnSetEventHandleAfter(int index, T item)
         {
-            // Called after base.SetItem, so this reads the new item and oldItem equals item here.
-            var oldItem = this.Items[index];
+            // Called after base.SetItem, so the replaced item is taken from the value kept by SetItem.
+            var oldItem = _setOldItem;
             var doc = GetDocument(item);
             var newLcItem = item as LcObject;
             var oldLcItem = oldItem as LcObject;
