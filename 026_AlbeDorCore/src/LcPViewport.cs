@@ -178,7 +178,7 @@ namespace AlbeDor.Core
 
 		public override bool IncludedByBox(Polygon2d testPoly, List<RefChildElement> includedChildren = null)
 		{
-			return BoundingBox.IntersectsBox(testPoly.BoundingBox);
+			return testPoly.BoundingBox.ContainsBox(BoundingBox);
 		}
 
 		protected override object GetProp(int propId)
@@ -243,6 +243,7 @@ namespace AlbeDor.Core
 			Shape = vp.Shape.Clone();
 			MatrixWithoutVP = vp.MatrixWithoutVP.Clone();
 			Matrix = vp.Matrix.Clone();
+			ClipRegion = GetClipRegion();
 			ViewportSpace = vp.ViewportSpace;
 		}
 
@@ -402,10 +403,12 @@ namespace AlbeDor.Core
 			// the key is its Id as a string.
 			Viewport = Document.Viewports[props.GetLong("PViewportId").ToString()];
 			InsertPoint = props.GetVector2("InsertPoint");
-			// Shape is set before MatrixWithoutVP, so the clip region built in SetProp still uses
-			// the matrix in place at that moment.
+			// Shape is set before MatrixWithoutVP, so the matrix and clip region are rebuilt once
+			// the loaded matrix is in place.
 			Shape = props.GetCurve2d("Shape");
 			MatrixWithoutVP = props.GetMatrix3("MatrixWithoutVP");
+			ResetMatrix();
+			ClipRegion = GetClipRegion();
 			Container = Document.ModelSpace;
 		}
 	}
