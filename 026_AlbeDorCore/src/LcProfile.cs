@@ -34,8 +34,8 @@ namespace AlbeDor.Core
         {
             List<LcProfilePolyline> lcPolylines = new List<LcProfilePolyline>();
 
-            // The filtered list fixes the loop count, but the body indexes the unfiltered eles
-            // list, so both lists have to stay aligned for a given i to name the same element.
+            // The body reads the filtered list only; a joined element is removed from both lists,
+            // so the caller's eles list loses it too.
             var profileEles = eles.ToListEx().Where(n => n.Type == BuiltinElementType.Line || n.Type == BuiltinElementType.PloyLine || n.Type == BuiltinElementType.Arc || n.Type == BuiltinElementType.Circle).ToList();
 
             for (var i = 0; i < profileEles.Count; i++)
@@ -45,13 +45,13 @@ namespace AlbeDor.Core
                 LcProfilePolyline resultPolyline = new LcProfilePolyline();
                 resultPolyline.Curve = new Polyline2d();
                 //当前元素
-                var curEle = eles[i];
+                var curEle = profileEles[i];
 
                 //将另外一条曲线加入到当前曲线中
                 ChangeLineToPolyLine(resultPolyline, curEle);
 
                 //如果是圆的话，就没必要判断了
-                if (eles[i] is LcCircle)
+                if (profileEles[i] is LcCircle)
                 {
                     resultPolyline.IsClosed = true;
                     lcPolylines.Add(resultPolyline);
@@ -72,15 +72,16 @@ namespace AlbeDor.Core
                 bool isRing = false;
                 // The outer loop limits how many join attempts are made; each pass tries every
                 // later element and appends at most one.
-                for (var j = eles.Count - 1; j > i; j--)
+                for (var j = profileEles.Count - 1; j > i; j--)
                 {
-                    for (var k = eles.Count - 1; k > i; k--)
+                    for (var k = profileEles.Count - 1; k > i; k--)
                     {
                         //尝试连接到当前曲线末端
-                        var addEle = eles[k];
+                        var addEle = profileEles[k];
                         if (ChangeLineToPolyLine(resultPolyline, addEle))
                         {
                             //remove指定的编号
+                            profileEles.Remove(addEle);
                             eles.Remove(addEle);
                             break;
                         }
@@ -128,6 +129,11 @@ namespace AlbeDor.Core
             {
                 Elements.Add(element.Clone());
             }
+
+            Material2ds = new Dictionary<string, string>(src.Material2ds);
+            Material3ds = new Dictionary<string, string>(src.Material3ds);
+            OutLoops = new Dictionary<string, Polyline2d>(src.OutLoops);
+            InnerLoops = src.InnerLoops.ToDictionary(kv => kv.Key, kv => kv.Value.ToList());
         }
 
         /// <summary>
