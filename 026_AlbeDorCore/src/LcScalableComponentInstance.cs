@@ -96,7 +96,7 @@ namespace AlbeDor.Core
             Curve2dGroupCollection cs = this.GetScaledShapesToDraw(this);
             if (cs != null)
             {
-                Vector2[] pts = cs.SelectMany(cg => cg.Curve2ds.SelectMany(c => c.GetPoints())).ToArray();
+                Vector2[] pts = cs.SelectMany(cg => cg?.Curve2ds?.SelectMany(c => c.GetPoints()) ?? Enumerable.Empty<Vector2>()).ToArray();
                 pts.ForEach(p => p.ApplyMatrix3(matrix));
                 box.SetFromPoints(pts);
             }
