@@ -1831,16 +1831,16 @@ namespace AlbeDor.Core
 
             var points = GetShapesToDraw().SelectMany(cs => cs.Curve2ds.SelectMany(c => c.GetPoints())).ToArray();
 
-            // Consecutive points are tested as segments even across curve boundaries. The first
-            // segment inside the polygon is enough.
+            // Consecutive points are tested as segments even across curve boundaries. Every
+            // segment must be inside the polygon.
             for (int i = 0; i < points.Length - 1; i++)
             {
-                if (Polygon2d.ContainLine(testPoly.Points, points[i], points[i + 1]))
+                if (!Polygon2d.ContainLine(testPoly.Points, points[i], points[i + 1]))
                 {
-                    return true;
+                    return false;
                 }
             }
-            return false;
+            return points.Length > 1;
         }
         public override Dictionary<string, PropertyObject> ToDictionary(Dictionary<string, PropertyObject> dict = null)
         {

@@ -79,15 +79,15 @@ namespace AlbeDor.Core
                 .ToArray();
 
             // Consecutive points are treated as segments, including pairs that straddle two curves
-            // or two groups. One contained segment is enough to return true.
+            // or two groups. Every segment must be contained to return true.
             for (int i = 0; i < pts.Length - 1; i++)
             {
-                if(Polygon2d.ContainLine(testPoly.Points, pts[i], pts[i+1]))
+                if(!Polygon2d.ContainLine(testPoly.Points, pts[i], pts[i+1]))
                 {
-                    return true;
+                    return false;
                 }
             }
-            return false;
+            return pts.Length > 1;
         }
 
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)
