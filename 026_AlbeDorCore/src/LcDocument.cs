@@ -1801,7 +1801,7 @@ namespace AlbeDor.Core
                     if (elm is LcXrefRef xrefRef)
                     {
                         var subXref = xrefRef.Xref;
-                        AttachXref(subXref.SaveFilePath, subXref.IsOverlay);
+                        AttachXref(subXref.SaveFilePath, subXref.xrefType == XrefType.DwgFile ? !subXref.IsOverlay : subXref.IsOverlay);
                     }
                 }
             }

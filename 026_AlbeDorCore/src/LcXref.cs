@@ -438,7 +438,7 @@ namespace AlbeDor.Core
         /// </summary>
         public void Reload(LcDocument attachTo)
         {
-            LoadFromFile(attachTo, SaveFilePath, IsOverlay);
+            LoadFromFile(attachTo, SaveFilePath, xrefType == XrefType.DwgFile ? !IsOverlay : IsOverlay);
         }
       
 
