@@ -583,7 +583,9 @@ namespace AlbeDor.Core
             }
             catch (Exception e)
             {
-
+                PunchRecordException exception = new PunchRecordException(e, "合并文件失败", "AlbeDor.Core.LoadManager.LoadCom");
+                exception.OtherRemark = filePath;
+                exception.RecordPunch();
             }
         }
 
@@ -717,7 +719,7 @@ namespace AlbeDor.Core
                             ca.Id = ids[ca.Id];
                         }
                     }
-                    foreach (ConnectRoad cr in iConnectWith.InternalConnects)
+                    foreach (ConnectRoad cr in iConnectWith.LibInternalConnects)
                     {
                         foreach (ConnectAssociation ca in cr.Road)
                         {
