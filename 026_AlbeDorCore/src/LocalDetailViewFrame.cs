@@ -177,6 +177,9 @@ namespace AlbeDor.Core
             // Going through the property setter raises change notifications; the name gains the
             // suffix 副本, so copying a copy appends it again.
             FrameName = src1.FrameName + "副本";
+            topElevation = src1.topElevation;
+            cutElevation = src1.cutElevation;
+            botElevation = src1.botElevation;
         }
 
         // 可用来存储到数据库，或 Json 化，序列化
