@@ -110,7 +110,7 @@ namespace AlbeDor.Core
         }
         public override LcElement Clone()
         {
-            var clnEle = new LcVoidElement(Definition as LcVoidElementDef);
+            var clnEle = new LcMass(Definition as LcMassDef);
             clnEle.Copy(this);
             return clnEle;
         }
