@@ -112,7 +112,7 @@ namespace AlbeDor.Core
                             var mats = MaterialInfo2Ds.Where(y => vc.MaterialIds.Contains(y.Uuid)).Select(a => a.MaterialName).Distinct().ToList();
                             // Without this check a wildcard-component entry listing only other
                             // materials would wrongly match every material.
-                            if (mats.Contains(anyTxt))
+                            if (mats.Contains(anyTxt) || vc.MaterialIds.Contains(anyTxt))
                             {
                                 internalList.Add((vc.LayerName, vc.LineType, 0));
                             }
