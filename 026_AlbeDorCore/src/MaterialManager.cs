@@ -174,11 +174,12 @@ namespace AlbeDor.Core {
                     using (StreamReader reader = new StreamReader(jsonEntry.Open(), System.Text.Encoding.UTF8)) {
                         string content = reader.ReadToEnd();
                         // Each listed key is read with GetProperty, which throws when the key is
-                        // absent, so one incomplete material entry aborts the load of every later
-                        // entry in that archive.
+                        // absent, so an incomplete material entry is skipped and later entries in
+                        // that archive still load.
                         JsonElement jsonRoot = JsonDocument.Parse($"{content}").RootElement;
 
                         foreach (JsonElement material in jsonRoot.GetProperty("materials").EnumerateArray()) {
+                            try {
                             MaterialInfo mat = new MaterialInfo();
 
                             mat.Uuid = material.GetProperty("id").ToString();
@@ -280,6 +281,8 @@ namespace AlbeDor.Core {
                             // archive tag, to MaterialGroup, so the two stay paired per load.
                             MaterialManager.Instance.materials.Add(mat);
                             MaterialManager.MaterialGroup.Add((from,mat));
+                            } catch (KeyNotFoundException) {
+                            }
                         }
                     }
                 }
@@ -315,7 +318,7 @@ namespace AlbeDor.Core {
                         if (!File.Exists(targetPath)) {
                             // An entry that resolves outside the target folder stops the whole
                             // extraction, so no later entry is unpacked either.
-                            if (!targetPath.StartsWith(targetDirectory, StringComparison.OrdinalIgnoreCase)) {
+                            if (!targetPath.StartsWith(Path.GetFullPath(targetDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) {
                                 return; // 路径遍历攻击
                             }
 
