@@ -61,7 +61,7 @@ namespace AlbeDor.Core
             get
             {
                 if (docLevel == null)
-                    docLevel = Level?.Levels?.FirstOrDefault(l => l.Document == (Component as LcElement).Document);
+                    docLevel = Level?.Levels?.FirstOrDefault(l => l.Document == DocObj.Document);
                 return docLevel;
             }
         }
@@ -120,10 +120,9 @@ namespace AlbeDor.Core
                 for (int i = 0; i < obj.children.Length; i++)
                 {
                     var child = obj.children[i];
-                    // m2 is a per-thread scratch matrix, so each recursion level overwrites the
-                    // one before; the child matrix is computed from m before the recursive call,
-                    // which is why the loop still sees the correct parent matrix.
-                    Matrix4 m2 = ThreadContext.GetCurrThreadContext().Matrix4Ctx._m1.Copy(m);
+                    // m2 is a fresh matrix for each child, so recursion cannot overwrite the
+                    // parent matrix that later siblings still need.
+                    Matrix4 m2 = new Matrix4().Copy(m);
                     m2.MultiplyMatrices(m, child.matrix);
                     traverse(child, m2);
                 }
@@ -165,10 +164,10 @@ namespace AlbeDor.Core
                 {
                     var inter = list[i];
                     // Each raw hit is wrapped with this node so callers can tell which node was
-                    // hit; intersects must not be null when the mesh is hit.
+                    // hit; nothing is pushed when intersects is null.
                     ModelIntersection modelInter = new ModelIntersection(inter, this);
                     // 批量推送交点
-                    intersects.Push([modelInter]);
+                    intersects?.Push([modelInter]);
                 }
             }
         }
