@@ -729,10 +729,10 @@ namespace AlbeDor.Core
         {
             // The transforms are multiplied up the chain. When the parent is a building, its
             // transform is applied last and the walk stops there.
-            matrix.Multiply(Transform.Matrix);
+            matrix.MultiplyMatrices(Transform.Matrix, matrix);
             if (Parent != null && Parent is ModelBuilding)
             {
-                matrix.Multiply(Parent.Transform.Matrix);
+                matrix.MultiplyMatrices(Parent.Transform.Matrix, matrix);
                 return matrix;
             }
             else if (Parent != null)
