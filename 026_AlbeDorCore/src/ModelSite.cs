@@ -67,9 +67,9 @@ namespace AlbeDor.Core
             var groupList = Groups as ThreadSafeList<ModelGroup>;
             for (int i = 0; i < len; i++)
             {
-                // This overload marks only the children of the first len groups; the groups
-                // themselves are not marked erased.
+                // This overload marks only the first len groups and their children as erased.
                 groups[i].MarkEraseAllChildren();
+                groups[i].MarkErase();
             }
             return this;
         }
