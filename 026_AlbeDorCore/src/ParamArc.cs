@@ -51,7 +51,7 @@ namespace AlbeDor.Core
                 // Moving the centre translates the whole arc, so the radius and both angles stay
                 // as they were.
                 Vector2 movement = newCenter - arc.Center;
-                arc.Translate(movement);
+                arc = arc.Clone().Translate(movement) as Arc2d;
                 changed = true;
             }
             double newRadius = executor.EvaluateDouble(oldRadius, Radius, "半径", msgList);

@@ -54,8 +54,12 @@ namespace AlbeDor.Core
             // msgList.
             Vector2 newCenter = executor.ExecuteVector2(oldCenter, Center, "起点", msgList);
             double newRadius = executor.EvaluateDouble(oldRadius, Radius, "半径", msgList);
-            // Unlike the arc and line classes, values are written to the curve before the error
-            // check. A failing expression can therefore leave a partly updated circle.
+            // As in the arc and line classes, errors are thrown before anything is written, so a
+            // failing expression leaves the circle untouched.
+            if (msgList.Count > 0)
+            {
+                throw new Exception(string.Join("\n", msgList));
+            }
             if (newCenter != null && newCenter != oldCenter)
             {
                 if (circle != null)
@@ -72,10 +76,6 @@ namespace AlbeDor.Core
                 if (pCircle != null)
                     pCircle.Radius = newRadius;
                 changed = true;
-            }
-            if (msgList.Count > 0)
-            {
-                throw new Exception(string.Join("\n", msgList));
             }
             return changed;
         }
