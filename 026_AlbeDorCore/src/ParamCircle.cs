@@ -88,12 +88,11 @@ namespace AlbeDor.Core
 
         public override ParamCurve Clone()
         {
-            // Center is shared with the clone, not copied. Editing one copy's ParamVector affects
-            // both.
+            // Center is copied, so each copy has its own ParamVector.
             return new ParamCircle() 
             {
                 BasePoint = this.BasePoint.Clone(), 
-                Center = Center, 
+                Center = Center.Clone(), 
                 Radius = Radius
             };
         }
