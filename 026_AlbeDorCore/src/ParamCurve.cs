@@ -221,7 +221,7 @@ namespace AlbeDor.Core
         }
 
         /// <summary>
-        /// A mode change returns early and does not take the new ParamCurve.
+        /// A mode change takes the new ParamCurve and returns early.
         /// </summary>
         public bool Set(ParamCurve2dDealer cpp)
         {
@@ -229,10 +229,11 @@ namespace AlbeDor.Core
             if (ParamMode != cpp.ParamMode)
             {
                 ParamMode = cpp.ParamMode;
+                ParamCurve = cpp.ParamCurve;
                 changed = true;
                 return changed;
             }
-            if (!ParamCurve.Equals(cpp.ParamCurve))
+            if (!ParamCurve.Equals((object)cpp.ParamCurve))
             {
                 // Takes the other dealer's instance by reference, not a clone.
                 ParamCurve = cpp.ParamCurve;
