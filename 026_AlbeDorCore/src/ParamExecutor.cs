@@ -391,9 +391,16 @@ namespace AlbeDor.Core
                 var strs = strValue.Replace('，', ',').Split(',');
                 if (strs.Count() == 3)
                 {
-                    r = (double)Convert.ToDouble(strs[0]) / 255;
-                    g = (double)Convert.ToDouble(strs[1]) / 255;
-                    b = (double)Convert.ToDouble(strs[2]) / 255;
+                    try
+                    {
+                        r = (double)Convert.ToDouble(strs[0]) / 255;
+                        g = (double)Convert.ToDouble(strs[1]) / 255;
+                        b = (double)Convert.ToDouble(strs[2]) / 255;
+                    }
+                    catch (Exception ex)
+                    {
+                        errors?.Add((varName ?? "") + ":" + ex.Message);
+                    }
                 }
                 else
                 {
