@@ -74,7 +74,7 @@ namespace AlbeDor.Core
         {
             bool ret = true;
             
-            ret = ret && this.BasePoint.Equals(other.BasePoint);
+            ret = ret && ParamVector.EQ(this.BasePoint, other.BasePoint);
 
             return ret;
         }

@@ -50,7 +50,10 @@ namespace AlbeDor.Core
 
 		public override bool Equals(ParamArray3 other)
 		{
-			base.Equals(other);
+			if (!base.Equals(other))
+			{
+				return false;
+			}
 
 			var o = other as ParamLinerArray3;
 
