@@ -45,8 +45,8 @@ namespace AlbeDor.Core
 
 
 
-            // Path expressions are evaluated into a clone. The apply step passes solid.Path and
-            // not newPath, so the evaluated path is never written to the solid.
+            // Path expressions are evaluated into a clone. The apply step passes newPath, so the
+            // evaluated path is written to the solid.
             var newPath = solid.Path.Clone();
 
             var isPathChanged = false;
@@ -95,7 +95,7 @@ namespace AlbeDor.Core
 
             if (isPathChanged)
             {
-                solid.Set(solid.ProfileCenter, solid.Path, solid.Profile, solid.Position, null);
+                solid.Set(solid.ProfileCenter, newPath, solid.Profile, solid.Position, null);
                 isChanged = true;
             }
             return isChanged;
