@@ -63,7 +63,7 @@ namespace AlbeDor.Core
 		public virtual bool Equals(ParamArray other)
 		{ 
 			bool b = true;
-			b &= BasePoint.Equals(other.BasePoint);
+			b &= ParamVector.EQ(BasePoint, other.BasePoint);
 			return b;
 		}
 

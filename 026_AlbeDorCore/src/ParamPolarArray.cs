@@ -53,7 +53,10 @@ namespace AlbeDor.Core
 
 		public override bool Equals(ParamArray other)
 		{
-			base.Equals(other);
+			if (!base.Equals(other))
+			{
+				return false;
+			}
 
 			var o = other as ParamPolarArray;
 
