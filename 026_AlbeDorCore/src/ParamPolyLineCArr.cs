@@ -139,10 +139,10 @@ namespace AlbeDor.Core
                     // The center lies 90° from the start tangent, on the left side for
                     // counter-clockwise and the right for clockwise. Sweep is the angle from the
                     // center to the start point.
-                    double sweep = clockwise ? curStart + Math.PI / 2 : curStart - Math.PI / 2;
+                    double sweep = clockwise ? angle + Math.PI / 2 : angle - Math.PI / 2;
                     // For clockwise arcs, 2π is added before the % below, so the end angle does
                     // not go negative when the arc angle is taken off.
-                    double endAngle = clockwise ? sweep + Math.PI * 2 + arcAngle : sweep + arcAngle;
+                    double endAngle = clockwise ? sweep + Math.PI * 2 - arcAngle : sweep + arcAngle;
                     sweep = sweep % (Math.PI * 2);
                     endAngle = endAngle % (Math.PI * 2);
                     double apX = -Math.Cos(sweep);
