@@ -101,7 +101,8 @@ namespace AlbeDor.Core
         public override bool Equals(ParamCurve other)
         {
             ParamPolyLinePArr ot = other as ParamPolyLinePArr;
-            // Runs over the other list's count; if this list is shorter, indexing throws.
+            // Runs over the other list's count once both counts match.
+            if (Points.Count != ot.Points.Count) return false;
             for (int i = 0; i < ot.Points.Count; i++)
             {
                 if (!ParamVector.EQ(Points[i], ot.Points[i])) return false;
