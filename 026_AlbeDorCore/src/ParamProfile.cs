@@ -77,14 +77,17 @@ namespace AlbeDor.Core
         public bool EQ(ParamProfile other)
         {
             var param = other as ParamProfile;
-         // When OuterLoop is null but the other's is not, OuterLoop.Equals throws
-         // NullReferenceException.
+         // A null OuterLoop equals only another null OuterLoop.
          var result = ParamVector.EQ(BasePoint, param.BasePoint) &&
-                (OuterLoop == null && param.OuterLoop == null || OuterLoop.Equals(param.OuterLoop));
+                Equals(OuterLoop, param.OuterLoop);
+            if (this.InnerLoops == null || param.InnerLoops == null)
+                return result && this.InnerLoops == param.InnerLoops;
+            if (this.InnerLoops.Count != param.InnerLoops.Count)
+                return false;
 
             for (int i = 0; i < this.InnerLoops.Count; i++)
             {
-                result &= this.InnerLoops[i].Equals(param.InnerLoops[i]);
+                result &= Equals(this.InnerLoops[i], param.InnerLoops[i]);
             }
             return result;
         }
