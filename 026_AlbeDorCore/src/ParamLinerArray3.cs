@@ -88,7 +88,7 @@ namespace AlbeDor.Core
 
 		public override Dictionary<string, PropertyObject> ToDictionary(Dictionary<string, PropertyObject> dict = null)
 		{
-			dict = base.ToDictionary();
+			dict = base.ToDictionary(dict);
 			// Keys are the property names, and FromDictionary reads the same keys, so renaming a
 			// property changes the saved format.
 			dict.Add(nameof(Count), Count);

@@ -92,7 +92,7 @@ namespace AlbeDor.Core
 
 		public override Dictionary<string, PropertyObject> ToDictionary(Dictionary<string, PropertyObject> dict = null)
 		{
-			dict = base.ToDictionary();
+			dict = base.ToDictionary(dict);
 			dict.Add(nameof(PolarNumber), PolarNumber);
 			dict.Add(nameof(PolarUnitAngle), PolarUnitAngle);
 			dict.Add(nameof(CenterPoint), CenterPoint);

@@ -57,7 +57,10 @@ namespace AlbeDor.Core
 
 		public override bool Equals(ParamArray other)
 		{
-			base.Equals(other);
+			if (!base.Equals(other))
+			{
+				return false;
+			}
 
 			var o = other as ParamRecArray;
 
@@ -93,7 +96,7 @@ namespace AlbeDor.Core
 
 		public override Dictionary<string, PropertyObject> ToDictionary(Dictionary<string, PropertyObject> dict = null)
 		{
-			dict = base.ToDictionary();
+			dict = base.ToDictionary(dict);
 			// Literal keys must match the nameof keys read in FromDictionary.
 			dict.Add("NumberOfLine", NumberOfLine);
 			dict.Add("NumberOfColumn", NumberOfColumn);
