@@ -106,9 +106,12 @@ namespace AlbeDor.Core
         public override bool Equals(ParamSolid other)
         {
             bool result = true;
-            // Profile entries are compared by the other object's count and Path entries by this
-            // one's, so differing lengths can throw instead of returning false.
             var paramSweptBlend = other as ParamLoft;
+            // Lists of different lengths are unequal; the counts are checked before indexing.
+            if (Profile.Count != paramSweptBlend.Profile.Count || Path.Count != paramSweptBlend.Path.Count)
+            {
+                return false;
+            }
 
             result &= ProfileCenter.Equals(paramSweptBlend.ProfileCenter);
             for (int i = 0; i < paramSweptBlend.Profile.Count; i++)

@@ -128,6 +128,10 @@ namespace AlbeDor.Core
                 && Axis.Equals(paramSweptBlend.Axis)
                 && StartAngle == paramSweptBlend.StartAngle
                 && EndAngle == paramSweptBlend.EndAngle;
+            if (Profile.Count != paramSweptBlend.Profile.Count)
+            {
+                return false;
+            }
             for (int i = 0; i < paramSweptBlend.Profile.Count; i++)
             {
                 result &= Profile[i].EQ(paramSweptBlend.Profile[i]);
