@@ -43,7 +43,7 @@ namespace AlbeDor.Core
 			Z = euler.Z.ToString();
 		}
 		[Browsable(false)]
-		public bool IsEmpty { get { return X != null || Y != null || Z != null; } }
+		public bool IsEmpty { get { return X == null && Y == null && Z == null; } }
 		public object[] ToArray()
 		{
 			return new object[] { X, Y, Z };
