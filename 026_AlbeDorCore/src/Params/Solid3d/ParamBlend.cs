@@ -97,7 +97,7 @@ namespace AlbeDor.Core.Params.Solid3d
             return dict;
         }
 
-        public virtual void FromDictionary(Dictionary<string, PropertyObject> props)
+        public override void FromDictionary(Dictionary<string, PropertyObject> props)
         {
             base.FromDictionary(props);
             this.BotProfile = props.GetObject<ParamProfile>("BotProfile");
