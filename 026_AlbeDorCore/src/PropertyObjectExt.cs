@@ -164,7 +164,7 @@ namespace AlbeDor.Core
 			else if (obj is ICollection<IConvertDictionary> propertyObjectList)
 			{
 				propertyType = PropertyObjectType.List;
-				obj = ToListPropertyObject(propertyObjectList);
+				obj = ToListPropertyObject(propertyObjectList).Value;
 			}
 			else if (obj is System.Collections.IDictionary dict1)
 			{
