@@ -27,25 +27,26 @@ namespace AlbeDor.Core
             {
                 return;
             }
-            // Only the first mapped entity is used, and it is cast with "as", so a non-ModelNode
-            // first entry reaches GetReferences as null.
-            var node = entitys.FirstOrDefault() as ModelNode;
+            // Every ModelNode mapped to the element is visited; non-node entries are filtered out.
             var insCmp = (element as IComponentInstance);
-            var lcrs = insCmp.GetReferences(node);
-            for (int i = 0; i < lcrs.Count; i++)
+            foreach (var node in entitys.OfType<ModelNode>())
             {
-                // StableRepresentation is read as colon-separated with the face index in the
-                // second field; a value with no colon throws IndexOutOfRangeException and a
-                // non-numeric field throws FormatException.
-                string val = lcrs[i].StableRepresentation.Split(':')[1];
-                int faceIndex = Convert.ToInt32(val);
-                // References whose face has no entry in oldFaces are skipped, so only faces the
-                // caller captured before the change are compared.
-                if (oldFaces.TryGetValue(faceIndex, out Surface3d oldSur))
+                var lcrs = insCmp.GetReferences(node);
+                for (int i = 0; i < lcrs.Count; i++)
                 {
-                    OnReferenceEleChange(node, lcrs[i], oldSur);
-                }
+                    // StableRepresentation is read as colon-separated with the face index in the
+                    // second field; a value with no colon throws IndexOutOfRangeException and a
+                    // non-numeric field throws FormatException.
+                    string val = lcrs[i].StableRepresentation.Split(':')[1];
+                    int faceIndex = Convert.ToInt32(val);
+                    // References whose face has no entry in oldFaces are skipped, so only faces the
+                    // caller captured before the change are compared.
+                    if (oldFaces.TryGetValue(faceIndex, out Surface3d oldSur))
+                    {
+                        OnReferenceEleChange(node, lcrs[i], oldSur);
+                    }
 
+                }
             }
         }
 
@@ -61,7 +62,7 @@ namespace AlbeDor.Core
                 return;
             }
             var entitys = element.Document?.DocModelDataManager?.GetEleMap(element);
-            // Unlike the face overload, every ModelNode mapped to the element is visited, and
+            // As in the face overload, every ModelNode mapped to the element is visited, and
             // non-node entries are filtered out instead of cast.
             var modelnods = entitys?.OfType<ModelNode>().ToList();
             if (modelnods == null || modelnods.Count == 0)
@@ -215,9 +216,8 @@ namespace AlbeDor.Core
             // was also hosted.
             bool iscontainer = false;
             var mnode = node as ModelNode;
-            // mnode.ModelPath is read before the null-conditional below, so a non-ModelNode
-            // argument throws here.
-            var thisNodePath = mnode.ModelPath;
+            // A non-ModelNode argument yields a null path and component, and nothing is changed.
+            var thisNodePath = mnode?.ModelPath;
             var cmp = mnode?.Component;
             if (cmp != null)
             {
