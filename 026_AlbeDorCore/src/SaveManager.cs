@@ -158,8 +158,8 @@ namespace AlbeDor.Core
 
             writer.WriteCollectionProperty("Blocks", doc.Blocks, soptions);
             writer.WriteCollectionProperty("Buildings", doc.Buildings, soptions);
-            // Only Drawing elements are written under ModelSpace here, not the full model space.
-            writer.WriteCollectionProperty("ModelSpace", modelSpaceElements, soptions);
+            // Only Drawing and axis line elements are written under ModelSpace here, not the full model space.
+            writer.WriteCollectionProperty("ModelSpace", modelSpaceElements.Concat(axis).ToList(), soptions);
 
             writer.WriteEndObject();
             writer.Flush();
