@@ -108,6 +108,11 @@ namespace AlbeDor.Core
             else
             {
                 var lines = File.ReadLines(InitFileName).ToList();
+                if (lines.Count == 0)
+                {
+                    File.WriteAllText(InitFileName, "[\r\n" + json + "\r\n]");
+                    return;
+                }
                 // Inserts the new object plus a leading comma just before the closing "]" line.
                 lines.Insert(lines.Count - 1, "\r\n," + "\r\n" + json);
                 File.WriteAllLines(InitFileName, lines);
