@@ -68,6 +68,7 @@ namespace AlbeDor.Core
             DllPath = providerSource.DllPath;
             XStretching = providerSource.XStretching;
             YStretching = providerSource.YStretching;
+            Relative3dName = providerSource.Relative3dName;
         }
         public Shape2dProviderSource Clone()
         {
