@@ -48,8 +48,11 @@ namespace AlbeDor.Core
 
             // Bounds the relaxation loop to constraints × points × 3 passes, at least one. For
             // example, 4 constraints and 5 points give 60 passes. If it runs out while still
-            // changing, the result still reports success with the last positions.
+            // changing, the result reports failure with a diagnostic.
             var maxIterations = Math.Max(1, (input.Constraints?.Count ?? 0) * Math.Max(1, positions.Count) * 3);
+            // Records which distance rule first locked each "key:axis", so that rule may move its
+            // own lock in a later sweep when its base point has moved.
+            var lockOwners = new Dictionary<string, SketchConstraintSolveState>(StringComparer.OrdinalIgnoreCase);
             var changed = true;
             // Repeats full sweeps because enforcing one constraint can break one handled earlier.
             // It stops on the first sweep that moves nothing.
@@ -58,9 +61,16 @@ namespace AlbeDor.Core
                 changed = false;
                 foreach (var constraint in input.Constraints ?? Enumerable.Empty<SketchConstraintSolveState>())
                 {
-                    if (!ApplyConstraint(constraint, positions, axisLocks, result, ref changed))
+                    if (!ApplyConstraint(constraint, positions, axisLocks, lockOwners, result, ref changed))
                         return result;
                 }
+            }
+
+            if (changed)
+            {
+                result.Succeeded = false;
+                result.Diagnostics.Add("Sketch 约束求解未收敛：迭代次数已用尽。");
+                return result;
             }
 
             result.Succeeded = true;
@@ -99,6 +109,7 @@ namespace AlbeDor.Core
             SketchConstraintSolveState constraint,
             Dictionary<string, Vector3> positions,
             Dictionary<string, double> axisLocks,
+            Dictionary<string, SketchConstraintSolveState> lockOwners,
             SketchSolveResult result,
             ref bool changed)
         {
@@ -117,7 +128,7 @@ namespace AlbeDor.Core
                     return EnforceCoincident(constraint, positions, axisLocks, result, ref changed);
                 case SketchConstraintKind.DistanceX:
                 case SketchConstraintKind.DistanceY:
-                    return ApplyDistanceConstraint(constraint, positions, axisLocks, result, ref changed);
+                    return ApplyDistanceConstraint(constraint, positions, axisLocks, lockOwners, result, ref changed);
                 case SketchConstraintKind.DistanceAlongDirection:
                     // Directional distance neither reads nor writes axis locks, so a later sweep
                     // can move a point that a fixed rule pinned, or the reverse.
@@ -289,6 +300,7 @@ namespace AlbeDor.Core
             SketchConstraintSolveState constraint,
             Dictionary<string, Vector3> positions,
             Dictionary<string, double> axisLocks,
+            Dictionary<string, SketchConstraintSolveState> lockOwners,
             SketchSolveResult result,
             ref bool changed)
         {
@@ -314,6 +326,13 @@ namespace AlbeDor.Core
                     if (!positions.TryGetValue(pointDofKey, out var point))
                         continue;
                     var currentValue = GetAxisValue(point, axis);
+                    // A lock this rule set in an earlier sweep is replaced rather than treated as a
+                    // conflict; a lock set first by another rule still conflicts.
+                    var lockKey = BuildAxisLockKey(pointDofKey, axis);
+                    if (!axisLocks.ContainsKey(lockKey))
+                        lockOwners[lockKey] = constraint;
+                    else if (lockOwners.TryGetValue(lockKey, out var owner) && owner == constraint)
+                        axisLocks.Remove(lockKey);
                     if (!SetLockedAxis(pointDofKey, point, axis, targetValue, axisLocks, result, constraint.ConstraintKey))
                         return false;
                     // The lock is written even when nothing moved, but only a real move keeps the
