@@ -63,6 +63,7 @@ namespace AlbeDor.Core
             EmbedScript = providerSource.EmbedScript;
             DllProviderUuid = providerSource.DllProviderUuid;
             DllPath = providerSource.DllPath;
+            Relative2dName = providerSource.Relative2dName;
         }
         public Solid3dProviderSource Clone()
         {
