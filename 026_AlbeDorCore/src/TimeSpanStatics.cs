@@ -75,6 +75,7 @@ namespace AlbeDor.Core
                 sb.AppendLine(string.Format("{0}:{1}毫秒", item.Key.PadRight(20), item.Value.TotalMilliseconds));
             }
             sb.AppendLine(string.Format("{0}:{1}毫秒", "总耗时".PadRight(20), totalTimeSpan.TotalMilliseconds));
+            Console.Write(sb.ToString());
         }
     }
 }
