@@ -47,7 +47,7 @@ namespace AlbeDor.Core.Utils
                             var format = StringFormat.GenericTypographic;
                             // Sets flags on the shared StringFormat.GenericTypographic instance
                             // returned by GDI+.
-                            format.FormatFlags = StringFormatFlags.NoWrap | StringFormatFlags.NoClip;
+                            format.FormatFlags = StringFormatFlags.NoWrap | StringFormatFlags.NoClip | StringFormatFlags.MeasureTrailingSpaces;
 
                             // 逐个字符处理，确保准确的字间距
                             float currentX = 0;
@@ -55,8 +55,8 @@ namespace AlbeDor.Core.Utils
                             for (int i = 0; i < text.Length; i++)
                             {
                                 var charStr = text[i].ToString();
-                                // Whitespace advances the pen by a space's width, ignoring
-                                // widthFactor, and makes no outline.
+                                // Whitespace advances the pen by a space's width and makes no
+                                // outline.
                                 if (char.IsWhiteSpace(text[i]))
                                 {
                                     // 空格按固定宽度处理
@@ -80,9 +80,9 @@ namespace AlbeDor.Core.Utils
 
                                         // 计算下一个字符的位置（应用width系数）
                                         var charWidth = graphics.MeasureString(charStr, font, int.MaxValue, format).Width;
-                                        // The advance is scaled by widthFactor to match the
-                                        // horizontal scaling applied to the glyph outline itself.
-                                        currentX += charWidth * (float)widthFactor;
+                                        // The advance stays unscaled because the glyph offset is
+                                        // scaled by widthFactor together with the outline itself.
+                                        currentX += charWidth;
                                     }
                                 }
                             }
@@ -177,9 +177,9 @@ namespace AlbeDor.Core.Utils
                 // 应用倾斜角度
                 if (Math.Abs(oblique) > 0.000001)
                 {
-                    // oblique is in radians; shearing x by tan(oblique) times y slants glyphs,
-                    // e.g. 0.2618 rad gives a shear of about 0.268.
-                    matrix.Shear((float)Math.Tan(oblique), 0.0f);
+                    // oblique is in radians; shearing x by -tan(oblique) times y slants glyphs
+                    // (GDI+ y grows downward), e.g. 0.2618 rad gives a shear of about -0.268.
+                    matrix.Shear(-(float)Math.Tan(oblique), 0.0f);
                 }
 
                 if (!matrix.IsIdentity)
