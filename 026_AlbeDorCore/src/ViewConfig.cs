@@ -80,9 +80,11 @@ namespace AlbeDor.Core
 
         public override bool Equals(object obj)
         {
-            // A non-ViewConfig argument gives null, and the next line then throws. GetHashCode is
+            // A non-ViewConfig argument gives null, and the method then returns false. GetHashCode is
             // not overridden alongside this.
             ViewConfig otherViewConfig = obj as ViewConfig;
+            if (otherViewConfig == null)
+                return false;
             bool result = otherViewConfig.Major == this.Major
                        && otherViewConfig.ProjectionType == this.ProjectionType
                        && otherViewConfig.LayerName == this.LayerName
@@ -140,9 +142,9 @@ namespace AlbeDor.Core
             MaterialIds = props.GetList<string>(nameof(MaterialIds));
             UseType = props.GetString(nameof(UseType));
             LineType = props.GetString(nameof(LineType)) ?? "";
-            // ViewTypes is appended to, not replaced, so reading into an object that already has
-            // entries gives duplicates. A missing key makes the foreach throw.
+            // ViewTypes is replaced with the stored entries. A missing key makes the foreach throw.
             var strs = props.GetValue<List<PropertyObject>>(nameof(ViewTypes));
+            ViewTypes = new List<ViewType>();
             foreach (var item in strs)
             {
                 // Each element is read as JSON text of the enum, which is normally its number.
