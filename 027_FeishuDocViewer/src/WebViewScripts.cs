@@ -735,7 +735,7 @@ namespace FeishuDocViewer
             ? element.className.replace(/\s+/g, '.')
             : '';
         const text = normalize(element.innerText || element.textContent).slice(0, 120);
-        return `${element.tagName.toLowerCase()}${className ? '.' + className : ''}:${text}`;
+        return `${String(element.tagName || element.nodeName || '').toLowerCase()}${className ? '.' + className : ''}:${text}`;
     }
 
     function findByTextNode(root, target) {
