@@ -86,8 +86,9 @@ namespace SoldaTor.OperateWizard.State
             _settingsStore = settingsStore ?? throw new ArgumentNullException(nameof(settingsStore));
             try
             {
-                // Load failures are logged and surfaced through LoadWarning only; the session
-                // still builds with whatever profiles it had accepted before the exception.
+                // Load failures are logged and surfaced through LoadWarning; the session still
+                // builds with whatever profiles it had accepted before the exception, but every
+                // save then fails, so stored profiles that could not be read are never overwritten.
                 var loaded = settingsStore.LoadSection<GroupToolbarLayoutProfiles>(SettingsScope.User, SectionKey);
                 if (loaded?.SchemaVersion == GroupToolbarLayoutProfiles.CurrentSchemaVersion)
                 {
@@ -198,6 +199,11 @@ namespace SoldaTor.OperateWizard.State
 
         private bool Save(GroupToolbarLayoutProfiles draft, string operation, out string warning)
         {
+            if (LoadWarning != null)
+            {
+                warning = "布局方案读取失败，暂不能保存方案修改，已存方案保持不变。";
+                return false;
+            }
             try
             {
                 _settingsStore.SaveSection(SettingsScope.User, SectionKey, draft);
