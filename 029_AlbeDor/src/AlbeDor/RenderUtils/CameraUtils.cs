@@ -64,7 +64,7 @@ namespace AlbeDor.RenderUtils
 
                 // 计算缩放因子：使目标在画面中有合适的大小
                 // 这里使用画布高度与可见高度的比例
-                return (canvasHeight / (2.0 * visibleHeight)) * distance / 1000.0;
+                return canvasHeight / (2.0 * visibleHeight);
             }
             return 1.0;
         }
@@ -257,7 +257,7 @@ namespace AlbeDor.RenderUtils
                 double distance = camera.position.DistanceTo(sprite.position);
                 double zoomFactor = GetZoomFactorWithDistance(camera, distance, canvasHeight);
 
-                // A distance of zero makes zoomFactor zero, and the scale then becomes infinite.
+                // A distance of zero makes zoomFactor infinite, and the scale then becomes zero.
                 double scale = baseSize / zoomFactor;
 
                 sprite.scale.Set(scale, scale, scale);
