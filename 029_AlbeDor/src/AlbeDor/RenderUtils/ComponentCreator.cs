@@ -49,6 +49,7 @@ namespace AlbeDor.RenderUtils
                     // The recursive call always returns a list, so no null check is needed here.
                     resObjs.AddRange(rine);
                 }
+                stack.Pop();
             }
             return resObjs;
         }
