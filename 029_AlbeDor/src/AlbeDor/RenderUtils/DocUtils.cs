@@ -19,7 +19,7 @@ namespace AlbeDor.RenderUtils
             result.Verteics = geo.attributes["position"].array;
             // A 16-bit index is widened to int so that Indics always holds ints.
             if(geo.index is Uint16BufferAttribute)
-                result.Indics = geo.attributes["index"].RawArray.ushortToint();
+                result.Indics = geo.index.RawArray.ushortToint();
             else
                 result.Indics = geo.index.intArray;
 
