@@ -35,8 +35,8 @@ namespace AlbeDor.RenderUtils
             GetOriginalSettings();
 
             // 调用API函数来禁用键盘重复输入
-            SetKeybordDelayLevel(0);
-            // Delay level 0 is the shortest, 250 ms, and speed 0 is the slowest repeat rate, so
+            SetKeybordDelayLevel(3);
+            // Delay level 3 is the longest, 1000 ms, and speed 0 is the slowest repeat rate, so
             // holding a key repeats as little as these settings allow.
             SetKeybordSpeed(0);
         }
