@@ -25,7 +25,10 @@ namespace AlbeDor.RenderUtils
         {
             var material = MaterialManager.GetMaterial(uuid);
             int id = GetRenderMatId(material);
-            return renderMaterials[id];
+            lock (renderMaterials)
+            {
+                return renderMaterials[id];
+            }
         }
 
         static MeshMultiRenderModeMaterial GetMultiRenderModeMaterial(MaterialInfo material)
@@ -91,7 +94,10 @@ namespace AlbeDor.RenderUtils
         public static Material GetRenderMaterial(MaterialInfo material)
         {
             int id = GetRenderMatId(material);
-            return renderMaterials[id];
+            lock (renderMaterials)
+            {
+                return renderMaterials[id];
+            }
         }
 
         // 索引渲染材料id
@@ -104,7 +110,10 @@ namespace AlbeDor.RenderUtils
             {
                 //新建材料
                 var mat = GetMultiRenderModeMaterial(material);
-                renderMaterials.Add(mat);
+                lock (renderMaterials)
+                {
+                    renderMaterials.Add(mat);
+                }
                 return mat.id;
             });
         }
