@@ -103,6 +103,9 @@ namespace AlbeDor.RenderUtils
 
         public bool zoomChanged = false;
 
+        private Vector3 _lastPosition = new Vector3();
+        private Quaternion _lastQuaternion = new Quaternion(0, 0, 0, 1);
+
 
         public Vector2 rotateStart = new Vector2();
         public Vector2 rotateEnd = new Vector2();
@@ -222,9 +225,9 @@ namespace AlbeDor.RenderUtils
 
             Quaternion quatInverse = quat.Clone().Invert();
 
-            Vector3 lastPosition = new Vector3();
+            Vector3 lastPosition = this._lastPosition;
 
-            Quaternion lastQuaternion = new Quaternion(0, 0, 0, 1);
+            Quaternion lastQuaternion = this._lastQuaternion;
 
             double TWO_PI = 2 * Math.PI;
 

@@ -66,6 +66,8 @@ namespace AlbeDor.RenderUtils
         public double scale = 1;
         public Vector3 panOffset = new Vector3();
         public bool zoomChanged = false;
+        private Vector3 _lastPosition = new Vector3();
+        private Quaternion _lastQuaternion = new Quaternion(0, 0, 0, 1);
 
         public Vector2 rotateStart = new Vector2();
         public Vector2 rotateEnd = new Vector2();
@@ -214,8 +216,8 @@ namespace AlbeDor.RenderUtils
             var quat = new Quaternion(0, 0, 0, 1).SetFromUnitVectors(this._object.up, new Vector3(0, 1, 0));
             var quatInverse = quat.Clone().Invert();
 
-            var lastPosition = new Vector3();
-            var lastQuaternion = new Quaternion(0, 0, 0, 1);
+            var lastPosition = this._lastPosition;
+            var lastQuaternion = this._lastQuaternion;
 
             const double TWO_PI = 2 * Math.PI;
 
