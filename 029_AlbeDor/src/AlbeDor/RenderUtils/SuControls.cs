@@ -1029,7 +1029,8 @@ namespace AlbeDor.RenderUtils
             var distance = boundingBox.Max.DistanceTo(boundingBox.Min);
             var newPos = center.Clone().AddScaledVector(normal, distance);
             _object.position.Copy(newPos);
-            // target is not changed here.
+            // target moves to the focused center.
+            this.target.Copy(center);
             _object.LookAt(center.X, center.Y, center.Z);
             _object.updateMatrix();
             _object.updateMatrixWorld(false);
