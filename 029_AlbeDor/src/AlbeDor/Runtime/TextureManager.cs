@@ -79,10 +79,14 @@ public static class TextureManager
         return _hdrTextures.GetOrAdd(url, a =>
         {
             // A url without a colon is treated as relative and resolved under the Resources
-            // folder; the loader path is shared state, so it persists for later calls.
+            // folder; the loader path is shared state, so it is cleared for other urls.
             if (!a.Contains(":"))
             {
                 rGBELoader.setPath(".\\Resources\\");
+            }
+            else
+            {
+                rGBELoader.setPath("");
             }
 
             //硬编码需要传递枚举，否则反序列化会反射为uint导致枚举无法加载
@@ -91,7 +95,7 @@ public static class TextureManager
             var texture = rGBELoader.load<RGBELoader>(a, (hdr, obj) =>
             {
                 // Encoding is set as a raw integer before the pixel data is flipped.
-                hdr.encoding = 3001;
+                hdr.encoding = 3000;
 
                 var image = hdr.image as Image;
                 int width = image.width;
