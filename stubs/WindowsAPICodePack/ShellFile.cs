@@ -1,10 +1,11 @@
 // Stand-in for the Windows API Code Pack's ShellFile (the package is not served): the small
 // thumbnail is the icon associated with the file, as System.Drawing gives it, at 16 x 16.
+using System;
 using System.Drawing;
 
 namespace Microsoft.WindowsAPICodePack.Shell
 {
-    public sealed class ShellFile
+    public sealed class ShellFile : IDisposable
     {
         private ShellFile(string path)
         {
@@ -15,6 +16,11 @@ namespace Microsoft.WindowsAPICodePack.Shell
         public string Path { get; }
 
         public ShellThumbnail Thumbnail { get; }
+
+        // The stand-in holds no shell object; the thumbnail bitmaps it hands out are the caller's.
+        public void Dispose()
+        {
+        }
 
         public static ShellFile FromFilePath(string path)
         {

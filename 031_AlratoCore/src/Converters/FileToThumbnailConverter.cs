@@ -44,8 +44,8 @@ namespace Alrato.Core.Converters
 
             // The shell thumbnail is used, so the image is whatever Windows provides for that file
             // type, not necessarily the file's contents.
-            var shellfile = ShellFile.FromFilePath(filePath);
-            var bitmap = shellfile.Thumbnail.SmallBitmap;
+            using var shellfile = ShellFile.FromFilePath(filePath);
+            using var bitmap = shellfile.Thumbnail.SmallBitmap;
 
             if (bitmap is null)
             {
