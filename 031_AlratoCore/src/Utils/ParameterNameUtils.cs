@@ -98,13 +98,16 @@ namespace Alrato.Core.Utils
                     }
 
                     // 寻找下一个匹配字符
-                    while (iIdx < input.Length && input[iIdx] != pattern[pIdx])
+                    for (; iIdx <= input.Length; iIdx++)
                     {
-                        // The scan stops at the first occurrence of the next literal and never
-                        // backtracks, so "A*B" does not match "AxBB". Both '#' and '*' match any
-                        // run, including an empty one.
-                        iIdx++;
+                        // Every split point is tried for the rest of the pattern, so "A*B"
+                        // matches "AxBB". Both '#' and '*' match any run, including an empty one.
+                        if (IsMatch(pattern.Substring(pIdx), input.Substring(iIdx)))
+                        {
+                            return true;
+                        }
                     }
+                    return false;
                 }
                 // 当前字符不是通配符
                 else
