@@ -117,9 +117,9 @@ namespace AlbeDor.Drawing.Actions.Action
         {
         }
         /// <summary>
-        /// Async void, so callers cannot await it. EndAction runs only after the loop exits, and
-        /// the rectangular or polar sub-command it starts runs its own StartCreating and EndAction
-        /// independently.
+        /// Async void, so callers cannot await it. EndAction runs only after the loop exits without
+        /// a sub-command; the rectangular or polar sub-command it starts runs its own StartCreating
+        /// and EndAction instead.
         /// </summary>
         public async void ArrayExecCreate(string[] args = null)
         {
@@ -169,7 +169,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 if (OptionResult.Option != null && OptionResult.Option.ToUpper() == "R")
                                 {
                                     ArrayRectExecCreate(args);
-                                    break;
+                                    return;
                                 }
                                 else if (OptionResult.Option != null && OptionResult.Option.ToUpper() == "PA")
                                 {
@@ -178,7 +178,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 else if (OptionResult.Option != null && OptionResult.Option.ToUpper() == "PO")
                                 {
                                     ArrayPolarExecCreate(args);
-                                    break;
+                                    return;
                                 }
                                 else if (OptionResult.Option == null || OptionResult.Option.Length <= 0)
                                 {
@@ -283,9 +283,9 @@ namespace AlbeDor.Drawing.Actions.Action
                                 return;
                             }
 
-                            // A null result cancels the command instead of building around an
-                            // unset center.
-                            if (OptionResult == null)
+                            // A null result, or an option typed in place of a point, cancels the
+                            // command instead of building around an unset center.
+                            if (OptionResult == null || OptionResult.ValueX == null)
                             {
                                 Cancel();
                             }
@@ -681,6 +681,8 @@ namespace AlbeDor.Drawing.Actions.Action
                     // count change flip.
                     count_x = countx_source + (int)(width_x / lcArrayRectang.XVector.X);
                 }
+                if (count_x < 1)
+                    count_x = 1;
                 if (isSet)
                 {
                     lcArrayRectang.Set(xNumber: count_x);
@@ -704,6 +706,8 @@ namespace AlbeDor.Drawing.Actions.Action
                 {
                     count_y = county_source + (int)(height_y / lcArrayRectang.YVector.Y);
                 }
+                if (count_y < 1)
+                    count_y = 1;
                 if (isSet)
                 {
                     lcArrayRectang.Set(yNumber: count_y);
@@ -728,6 +732,8 @@ namespace AlbeDor.Drawing.Actions.Action
                 {
                     count_x = countx_source + (int)(width_x / lcArrayRectang.XVector.X);
                 }
+                if (count_x < 1)
+                    count_x = 1;
 
                 if (isSet)
                 {
@@ -748,6 +754,8 @@ namespace AlbeDor.Drawing.Actions.Action
                 {
                     count_y = county_source + (int)(height_y / lcArrayRectang.YVector.Y);
                 }
+                if (count_y < 1)
+                    count_y = 1;
                 if (isSet)
                 {
                     lcArrayRectang.Set(yNumber: count_y);
@@ -839,6 +847,8 @@ namespace AlbeDor.Drawing.Actions.Action
                 {
                     count = angle_source + (int)(angle / lcArrayPolar.PolarUnitAngle);
                 }
+                if (count < 1)
+                    count = 1;
 
                 if (isSet)
                 {
