@@ -232,9 +232,14 @@ namespace AlbeDor.Drawing.Actions.Action
                                 CopyNumberMultiple = true;
                                 break;
                             }
+                            else
+                            {
+                                PointInputer.WriteInfo("无效的选项关键字。");
+                                break;
+                            }
                         }
-                        // An option that matches no keyword falls through to here. ValueX is then
-                        // null, and the cast and assignment depend on what the inputer gives back.
+                        // An option that matches no keyword is reported and the base point is asked
+                        // again. Otherwise the cast and assignment depend on what the inputer gives back.
                         CopyBasePoint = (Vector2)input1.ValueX;
                         step = CopyStep.SecondPoint;
                         break;
@@ -496,6 +501,11 @@ namespace AlbeDor.Drawing.Actions.Action
                                     element.OnBatchInsertAfter();
                                 }
                                 BeforeCopyElements.Remove(BeforeCopyElements.Last());
+                                break;
+                            }
+                            else
+                            {
+                                PointInputer.WriteInfo("无效的选项关键字。");
                                 break;
                             }
                         }
