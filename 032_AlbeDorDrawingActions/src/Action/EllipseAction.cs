@@ -207,12 +207,12 @@ namespace AlbeDor.Drawing.Actions.Action
             InputResult resultStepTE;
             LcCreateStep createStepIA;
             InputResult resultStepIA;
-            // A cancelled first prompt still jumps to the axis-point prompt after Cancel instead
-            // of ending the command, so the command stays open.
+            // A cancelled first prompt ends the command.
             if (inputer.isCancelled || result == null)
             {
                 Cancel();
-                goto RaiusC;
+                Clear();
+                return;
             }
             if (result.ValueX == null)
             {
@@ -383,10 +383,8 @@ namespace AlbeDor.Drawing.Actions.Action
                     }
                     else
                     {
-                        // A number without Extent skips to the second endpoint prompt while
-                        // leaving _p0 unset, so later midpoint math relies on _p0 already holding
-                        // a value.
-                        goto AP1;
+                        // A number without Extent re-prompts for the first endpoint.
+                        goto AOption;
                     }
 
                 }
@@ -610,12 +608,12 @@ namespace AlbeDor.Drawing.Actions.Action
         ACenter: createStepP1 = SetCurStep(curMethod, 5);
             inputer.InputSystem.DynamicInput.SetInputLength();
             resultStep = await inputer.Execute(createStepP1.Options, false);
-            // As in the plain center method, a cancel here continues to the next prompt after
-            // Cancel instead of ending the command.
+            // As in the plain center method, a cancel here ends the command.
             if (inputer.isCancelled || resultStep == null)
             {
                 Cancel();
-                goto ARD1;
+                Clear();
+                return;
             }
 
             //如果鼠标点击，此时ValueX取的是点
@@ -630,7 +628,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         // 点输入完成
                         goto ARD1;
                     }
-                    else { goto ARD1; }
+                    else { goto ACenter; }
 
                 }
                 else
@@ -662,7 +660,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         _p1 = (Vector2)resultStepR.ValueX;
                         goto ARD2;
                     }
-                    else { goto ARD2; }
+                    else { goto ARD1; }
 
                 }
                 else
@@ -1126,7 +1124,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         // center, not an angle measured from the start point.
                         includedAngle = Math.Atan2(_p4.Y - c_W.Y, _p4.X - c_W.X);
                     }
-                    endAngle = startAngle + includedAngle;
+                    endAngle = startAngle + (_p4 != null ? includedAngle : includedAngle * Math.PI / 180.0);
                 }
                 // 确保结束角度大于起始角度
                 if (endAngle < startAngle)
@@ -1168,8 +1166,7 @@ namespace AlbeDor.Drawing.Actions.Action
 
         /// <summary>
         /// Copy or move with a transform: the center is transformed and the rotation gains the
-        /// matrix angle. The radii are kept, and the start and end angles are not passed, so only a
-        /// full ellipse is added.
+        /// matrix angle. The radii and the start and end angles are kept.
         /// </summary>
         public override void CreateElement(LcElement element, Matrix3 matrix3)
         {
@@ -1177,13 +1174,13 @@ namespace AlbeDor.Drawing.Actions.Action
 
             var angle = matrix3.GetAngle();
 
-            vportRt.ActiveElementSet.AddEllipse(matrix3.MultiplyPoint(ellipse.Center), ellipse.Rotation + angle, ellipse.RadiusX, ellipse.RadiusY);
+            vportRt.ActiveElementSet.AddEllipse(matrix3.MultiplyPoint(ellipse.Center), ellipse.Rotation + angle, ellipse.RadiusX, ellipse.RadiusY, ellipse.StartAngle, ellipse.EndAngle, ellipse.IsClockwise);
         }
 
         /// <summary>
         /// Mirrors across a line at mirrAngel degrees: the new rotation is 2·m − r. For example,
-        /// mirroring across 90° turns a rotation of 30° into 150°. The arc angles are copied
-        /// unchanged.
+        /// mirroring across 90° turns a rotation of 30° into 150°. The arc angles are reflected
+        /// and swapped.
         /// </summary>
         public override void CreateMirrorElement(LcElement element, Matrix3 matrix3, double mirrAngel)
         {
@@ -1191,18 +1188,18 @@ namespace AlbeDor.Drawing.Actions.Action
             vportRt.ActiveElementSet.AddEllipse(
                 matrix3.MultiplyPoint(c.Center),
                 2 * mirrAngel * Math.PI / 180 - c.Rotation,
-                c.RadiusX, c.RadiusY, c.StartAngle, c.EndAngle);
+                c.RadiusX, c.RadiusY, 2 * Math.PI - c.EndAngle, 2 * Math.PI - c.StartAngle, c.IsClockwise);
         }
 
         /// <summary>
         /// Uniform scale: both radii are multiplied by the factor and the rotation is kept. The arc
-        /// angles are not passed.
+        /// angles are kept.
         /// </summary>
         public override void CreateElement(LcElement element, double scaleFactor, Matrix3 matrix3)
         {
             var ellipse = element as LcEllipse;
             vportRt.ActiveElementSet.AddEllipse(matrix3.MultiplyPoint(ellipse.Center), ellipse.Rotation,
-                ellipse.RadiusX * scaleFactor, ellipse.RadiusY * scaleFactor);
+                ellipse.RadiusX * scaleFactor, ellipse.RadiusY * scaleFactor, ellipse.StartAngle, ellipse.EndAngle, ellipse.IsClockwise);
         }
 
         public override void CreateElement(LcElement element, Vector2 basePoint, Vector2 scaleVector)
@@ -1213,7 +1210,7 @@ namespace AlbeDor.Drawing.Actions.Action
             // bounding-box width. For example, a width of 20 and a drag distance of 15 give 1.5.
             var scaleFactor = Vector2.Distance(basePoint, scaleVector) / (ellipse.BoundingBox.Width / 2);
             vportRt.ActiveElementSet.AddEllipse(matrix3.MultiplyPoint(ellipse.Center), ellipse.Rotation,
-                ellipse.RadiusX * scaleFactor, ellipse.RadiusY * scaleFactor);
+                ellipse.RadiusX * scaleFactor, ellipse.RadiusY * scaleFactor, ellipse.StartAngle, ellipse.EndAngle, ellipse.IsClockwise);
         }
 
         /// <summary>
@@ -1797,7 +1794,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     Setter=(LcElement ele,object value)=>{
                         var ra = Convert.ToDouble(value);
 
-                        (ele as LcEllipse).SetProps((PN_RadiusY, ra * (ele as LcEllipse).RadiusY));
+                        (ele as LcEllipse).SetProps((PN_RadiusY, (ele as LcEllipse).RadiusX / ra));
                     }
                 },
                 new PropertyObserver()
@@ -1837,14 +1834,13 @@ namespace AlbeDor.Drawing.Actions.Action
                     Getter=(LcElement ele)=>
                     {
                         var eleR = ele as LcEllipse;
-                        // The direction is taken from atan2 of AxisX minus Center, mixing a
-                        // direction vector with a position, so the result moves with the center.
-                        var Rotation_well=  Math.Atan2(eleR.AxisX.Y - eleR.Center.Y, eleR.AxisX.X - eleR.Center.X) * 180 / Math.PI;
+                        // The direction is taken from atan2 of AxisX, which is a direction vector.
+                        var Rotation_well=  Math.Atan2(eleR.AxisX.Y, eleR.AxisX.X) * 180 / Math.PI;
                         if(eleR.RadiusY >eleR.RadiusX)
                         {
-                            return Math.Sin(Rotation_well*Math.PI/ 180) *eleR.RadiusY;
+                            return -Math.Sin(Rotation_well*Math.PI/ 180) *eleR.RadiusY;
                         }
-                        return Math.Sin(Rotation_well* Math.PI / 180) * eleR.RadiusX;
+                        return Math.Cos(Rotation_well* Math.PI / 180) * eleR.RadiusX;
                     }
                 },
                 new PropertyObserver()
@@ -1855,12 +1851,12 @@ namespace AlbeDor.Drawing.Actions.Action
                     {
                         var eleR = ele as LcEllipse;
 
-                        var Rotation_well=  Math.Atan2(eleR.AxisX.Y - eleR.Center.Y, eleR.AxisX.X - eleR.Center.X) * 180 / Math.PI;
+                        var Rotation_well=  Math.Atan2(eleR.AxisX.Y, eleR.AxisX.X) * 180 / Math.PI;
                         if(eleR.RadiusY >eleR.RadiusX)
                         {
                             return Math.Cos(Rotation_well*Math.PI/ 180) *eleR.RadiusY;
                         }
-                        return Math.Cos(Rotation_well* Math.PI / 180) * eleR.RadiusX;
+                        return Math.Sin(Rotation_well* Math.PI / 180) * eleR.RadiusX;
                     }
                 },
                                 new PropertyObserver()
@@ -1880,13 +1876,13 @@ namespace AlbeDor.Drawing.Actions.Action
                     {
                         var eleR = ele as LcEllipse;
 
-                        var Rotation_well= Math.Atan2(eleR.AxisX.Y - eleR.Center.Y, eleR.AxisX.X - eleR.Center.X)*180 /Math.PI;
+                        var Rotation_well= Math.Atan2(eleR.AxisX.Y, eleR.AxisX.X)*180 /Math.PI;
                         if(eleR.RadiusY <eleR.RadiusX)
                         {
 
-                            return Math.Sin(Rotation_well*Math.PI/ 180) *eleR.RadiusY;
+                            return -Math.Sin(Rotation_well*Math.PI/ 180) *eleR.RadiusY;
                         }
-                        return Math.Sin(Rotation_well* Math.PI / 180) * eleR.RadiusX;
+                        return Math.Cos(Rotation_well* Math.PI / 180) * eleR.RadiusX;
                     }
                 },
                 new PropertyObserver()
@@ -1896,10 +1892,10 @@ namespace AlbeDor.Drawing.Actions.Action
                     Getter=(LcElement ele)=>
                     {
                         var eleR = ele as LcEllipse;
-                        var Rotation_well= Math.Atan2(eleR.AxisX.Y - eleR.Center.Y, eleR.AxisX.X - eleR.Center.X)*180 / Math.PI;
+                        var Rotation_well= Math.Atan2(eleR.AxisX.Y, eleR.AxisX.X)*180 / Math.PI;
                         if(eleR.RadiusY <eleR.RadiusX)
                         {
-                            return Math.Sin(Rotation_well*Math.PI/ 180) *eleR.RadiusY;
+                            return Math.Cos(Rotation_well*Math.PI/ 180) *eleR.RadiusY;
                         }
                         return Math.Sin(Rotation_well* Math.PI / 180) * eleR.RadiusX;
                     }
