@@ -341,7 +341,11 @@ namespace AlbeDor.Drawing.Actions.Action
                                 }
                                 else if (result.Option.ToUpper() == "U")
                                 {
-                                    if (Segments.Count == 1)
+                                    if (Segments.Count == 0)
+                                    {
+                                        stepIndex = 1;
+                                    }
+                                    else if (Segments.Count == 1)
                                     {
                                         commandCenter.WriteInfo($"{textinfo}下一个点或[圆弧(A)/半宽(H)/长度(L)/放弃(U)/宽度(W)]：{result.Option}", false);
                                         rc();
@@ -415,7 +419,11 @@ namespace AlbeDor.Drawing.Actions.Action
                                 }
                                 else if (result1.Option.ToUpper() == "U")
                                 {
-                                    if (Segments.Count == 1)
+                                    if (Segments.Count == 0)
+                                    {
+                                        commandCenter.WriteInfo("已放弃所有线段。", false);
+                                    }
+                                    else if (Segments.Count == 1)
                                     {
                                         commandCenter.WriteInfo($"{textinfo}下一个点或[圆弧(A)/半宽(H)/长度(L)/放弃(U)/宽度(W)]：{result1.Option}", false);
                                         rd();
@@ -590,7 +598,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 }
                                 else
                                 {
-                                    if (result1.Option.ToUpper() == " ")
+                                    if (result1.Option?.ToUpper() == " ")
                                     {
                                         commandCenter.WriteInfo("二维点无效。", false);
                                     }
@@ -628,7 +636,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 }
                                 else
                                 {
-                                    if (result1.Option.ToUpper() == " " || result1.Option.ToUpper() == "")
+                                    if (result1.Option?.ToUpper() == " " || result1.Option?.ToUpper() == "")
                                     {
                                         commandCenter.WriteInfo("二维点无效。", false);
                                     }
@@ -669,7 +677,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 secondPoint = result1.Extent as Vector2;
                                 stepIndex = 7;
                             }
-                            else if (result1.Option.ToUpper() == " " || result1.Option.ToUpper() == "")
+                            else if (result1.Option?.ToUpper() == " " || result1.Option?.ToUpper() == "")
                             {
                                 commandCenter.WriteInfo("二维点无效。", false);
                             }
@@ -696,13 +704,13 @@ namespace AlbeDor.Drawing.Actions.Action
                                 var vector = ((Vector2)result1.ValueX - secondPoint).Normalize();
                                 threePoint = secondPoint + vector * chord3;
                             }
-                            else if (result1.Option.ToUpper() == "A")
+                            else if (result1.Option?.ToUpper() == "A")
                             {
                                 CommandName = "PCA";
                                 stepIndex = 14;
                                 break;
                             }
-                            else if (result1.Option.ToUpper() == "L")
+                            else if (result1.Option?.ToUpper() == "L")
                             {
                                 CommandName = "PCL";
                                 stepIndex = 15;
@@ -774,7 +782,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 secondPoint = null;
                                 stepIndex = 9;
                             }
-                            else if (result1.Option.ToUpper() == " " || result1.Option.ToUpper() == "")
+                            else if (result1.Option?.ToUpper() == " " || result1.Option?.ToUpper() == "")
                             {
                                 commandCenter.WriteInfo("二维点无效。", false);
                             }
@@ -793,7 +801,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             {
                                 threePoint = (Vector2)result1.ValueX;
                             }
-                            else if (result1.Option.ToUpper() == "A")
+                            else if (result1.Option?.ToUpper() == "A")
                             {
                                 CommandName = "PRA";
                                 stepIndex = 16;
@@ -820,7 +828,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             }
                             else
                             {
-                                if (result1.Option.ToUpper() == " " || result1.Option.ToUpper() == "")
+                                if (result1.Option?.ToUpper() == " " || result1.Option?.ToUpper() == "")
                                 {
                                     commandCenter.WriteInfo("需要二维角点或选项关键字。", false);
                                 }
@@ -874,7 +882,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 secondPoint = null;
                                 stepIndex = 11;
                             }
-                            else if (result1.Option.ToUpper() == " " || result1.Option.ToUpper() == "")
+                            else if (result1.Option?.ToUpper() == " " || result1.Option?.ToUpper() == "")
                             {
                                 commandCenter.WriteInfo("二维点无效。", false);
                             }
@@ -893,13 +901,13 @@ namespace AlbeDor.Drawing.Actions.Action
                             {
                                 threePoint = (Vector2)result1.ValueX;
                             }
-                            else if (result1.Option.ToUpper() == "CE")
+                            else if (result1.Option?.ToUpper() == "CE")
                             {
                                 CommandName = "PAC";
                                 stepIndex = 18;
                                 break;
                             }
-                            else if (result1.Option.ToUpper() == "R")
+                            else if (result1.Option?.ToUpper() == "R")
                             {
                                 CommandName = "PAR";
                                 stepIndex = 19;
@@ -911,7 +919,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             }
                             else
                             {
-                                if (result1.Option.ToUpper() == " " || result1.Option.ToUpper() == "")
+                                if (result1.Option?.ToUpper() == " " || result1.Option?.ToUpper() == "")
                                 {
                                     commandCenter.WriteInfo("需要二维角点或选项关键字。", false);
                                 }
@@ -956,7 +964,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 Angle = com % 360;
                                 isBelow = (result1.Extent as Vector2).Y < firstPoint.Y;
                             }
-                            else if (result1.Option.ToUpper() == " " || result1.Option.ToUpper() == "")
+                            else if (result1.Option?.ToUpper() == " " || result1.Option?.ToUpper() == "")
                             {
                                 var currnetPoint = PointInputer?.InputP;
                                 Angle = Math.Atan2(currnetPoint.Y - firstPoint.Y, currnetPoint.X - firstPoint.X) * 180.0 / Math.PI;
@@ -1028,7 +1036,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             }
                             else
                             {
-                                if (result1.Option.ToUpper() == " " || result1.Option.ToUpper() == "")
+                                if (result1.Option?.ToUpper() == " " || result1.Option?.ToUpper() == "")
                                 {
                                     commandCenter.WriteInfo("二维点无效。", false);
                                 }
@@ -1069,7 +1077,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             }
                             else
                             {
-                                if (result1.Option.ToUpper() == " " || result1.Option.ToUpper() == "")
+                                if (result1.Option?.ToUpper() == " " || result1.Option?.ToUpper() == "")
                                 {
                                     commandCenter.WriteInfo("二维点无效。", false);
                                 }
@@ -1122,7 +1130,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             }
                             else
                             {
-                                if (result1.Option.ToUpper() == " " || result1.Option.ToUpper() == "")
+                                if (result1.Option?.ToUpper() == " " || result1.Option?.ToUpper() == "")
                                 {
                                     commandCenter.WriteInfo("二维点无效。", false);
                                 }
@@ -1174,7 +1182,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 threePoint = null;
                                 stepIndex = 17;
                             }
-                            else if (result1.Option.ToUpper() == " " || result1.Option.ToUpper() == "")
+                            else if (result1.Option?.ToUpper() == " " || result1.Option?.ToUpper() == "")
                             {
                                 commandCenter.WriteInfo("二维点无效。", false);
                             }
@@ -1196,13 +1204,12 @@ namespace AlbeDor.Drawing.Actions.Action
                                     chordAngle = com % 360;
                                     fourthpoint = null;
                                 }
-                                else if (result1.Option.ToUpper() == " " || result1.Option.ToUpper() == "")
+                                else if (result1.Option?.ToUpper() == " " || result1.Option?.ToUpper() == "")
                                 {
                                     var pos = PointInputer?.InputP;
-                                    // This angle is left in radians, while the typed value above
-                                    // is in degrees, so CreatePRA receives both units through this
-                                    // field.
-                                    chordAngle = Math.Atan2(pos.Y - firstPoint.Y, pos.X - firstPoint.X);
+                                    // This angle is converted to degrees, matching the typed value
+                                    // above, so CreatePRA receives one unit through this field.
+                                    chordAngle = Math.Atan2(pos.Y - firstPoint.Y, pos.X - firstPoint.X) * 180.0 / Math.PI;
                                     fourthpoint = null;
                                 }
                                 else
@@ -1257,7 +1264,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             }
                             else
                             {
-                                if (result1.Option.ToUpper() == " " || result1.Option.ToUpper() == "")
+                                if (result1.Option?.ToUpper() == " " || result1.Option?.ToUpper() == "")
                                 {
                                     commandCenter.WriteInfo("二维点无效。", false);
                                 }
@@ -1300,7 +1307,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 threePoint = null;
                                 stepIndex = 17;
                             }
-                            else if (result1.Option.ToUpper() == " " || result1.Option.ToUpper() == "")
+                            else if (result1.Option?.ToUpper() == " " || result1.Option?.ToUpper() == "")
                             {
                                 commandCenter.WriteInfo("二维点无效。", false);
                             }
