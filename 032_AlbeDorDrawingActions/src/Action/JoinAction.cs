@@ -365,11 +365,11 @@ namespace AlbeDor.Drawing.Actions.Action
                     {
                         List<LcElement> elements = (List<LcElement>)r2_1.ValueX;
                         LcElement ele = null;
-                        // Only the second picked element, elements[1], is examined. With a single
-                        // pick ele stays null and falls to the else branch, which prompts again.
+                        // Only the first picked element, elements[0], is examined. With no
+                        // pick the loop below does not run and the Step6 prompt follows.
                         // The loop exits on its first pass, because every branch jumps away.
-                        if (elements.Count > 1)
-                            ele = elements[1];
+                        if (elements.Count > 0)
+                            ele = elements[0];
                         for (int i = 0; i < elements.Count; i++)
                         {
 
@@ -421,7 +421,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             {   //判断输入的是否为空值
                                 // An empty or space-only answer leaves the Step6 loop, which ends
                                 // the Step5 loop as well and runs the join.
-                                if (rs.ValueX == "" || rs.ValueX == " ")
+                                if ((rs.ValueX as List<LcElement>)?.Count == 0 && (rs.Option == "" || rs.Option == " "))
                                     break;
                                 List<LcElement> joinEles = (List<LcElement>)rs.ValueX;
                                 // In Arc, Ellipse or Line mode, only picks of that same type are
