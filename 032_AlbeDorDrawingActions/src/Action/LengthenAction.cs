@@ -110,6 +110,7 @@ namespace AlbeDor.Drawing.Actions.Action
             this.currExcuteName = "LengthenTransform";
             this.StartAction();
             this.CurrentCMDName = "LEN";
+            angleTempDraw = false;
             LcCreateMethod method = CreateMethods[0];
             ElementInputers = new ElementSetInputer(this.docEditor);
             ElementInputerOnce = new ElementInputerOnce(docEditor);
@@ -716,12 +717,12 @@ namespace AlbeDor.Drawing.Actions.Action
                                 int number1 = 0;
                                 if (PolyLinePLength(el4Curves, (Vector2)res12.Extent) == true)
                                 {
-                                    // Walks segments from the last one back toward index 1, adding
+                                    // Walks segments from the last one back toward index 0, adding
                                     // lengths until they pass the target. The segments from
                                     // number1 onward are kept. The overshoot (sum minus target)
                                     // becomes incrementLength for DELLengthen. For example, last
                                     // segments 30 + 25 against 40 stop with an overshoot of 15.
-                                    for (int i = el4Curves.Count - 1; i > 0; i--)
+                                    for (int i = el4Curves.Count - 1; i >= 0; i--)
                                     {
                                         length1 += el4Curves[i].Length;
                                         number1 = i;
@@ -837,7 +838,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             // subtracted.
                             incrementAngle = overallAngle * 180 / Math.PI - Angle;
 
-                            if (incrementAngle * 180 / Math.PI > (360 - Angle))
+                            if (incrementAngle > (360 - Angle))
                             {
                                 PointInputer.WriteInfo("角度无效。", "", "");
                             }
@@ -878,7 +879,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 int number1 = 0;
                                 if (PolyLinePLength(el4Curves, (Vector2)res12.Extent) == true)
                                 {
-                                    for (int i = el4Curves.Count - 1; i > 0; i--)
+                                    for (int i = el4Curves.Count - 1; i >= 0; i--)
                                     {
                                         length1 += el4Curves[i].Length;
                                         number1 = i;
@@ -1236,7 +1237,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             int number1 = 0;
                             if (PolyLinePLength(el4Curves, mPoint) == true)
                             {
-                                for (int i = el4Curves.Count - 1; i > 0; i--)
+                                for (int i = el4Curves.Count - 1; i >= 0; i--)
                                 {
                                     length1 += el4Curves[i].Length;
                                     number1 = i;
@@ -1399,7 +1400,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             {
                                 if (PolyLinePLength(oldLcPolyLineCurve2Ds, mPoint) == true)
                                 {
-                                    for (int i = oldLcPolyLineCurve2Ds.Count - 1; i > 0; i--)
+                                    for (int i = oldLcPolyLineCurve2Ds.Count - 1; i >= 0; i--)
                                     {
                                         length1 += oldLcPolyLineCurve2Ds[i].Length;
                                         number1 = i;
@@ -1545,7 +1546,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 double k = SP.Y - slope * SP.X;
                 if (Vector2.Distance(mPoint, SP) < Vector2.Distance(mPoint, EP))
                 {
-                    if (mPoint.X < SP.X)
+                    if (mPoint.X < SP.X && SP.X != EP.X)
                     {
                         // The X shift for a given length along a line of slope m is length /
                         // sqrt(1 + m²). For example, slope 1 and increment 10 give an X shift of
@@ -1587,7 +1588,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 }
                 else
                 {
-                    if (mPoint.X < EP.X)
+                    if (mPoint.X < EP.X && SP.X != EP.X)
                     {
                         double x1 = EP.X + (incrementLength / Math.Sqrt(1 + slope * slope));
                         double y1 = slope * x1 + k;
@@ -1757,7 +1758,7 @@ namespace AlbeDor.Drawing.Actions.Action
 
 
                 double k = SP.Y - slope * SP.X;
-                if (mPoint.X < SP.X)
+                if (mPoint.X < SP.X && SP.X != EP.X)
                 {
                     double x1 = SP.X + (incrementLength / Math.Sqrt(1 + slope * slope));
                     double y1 = slope * x1 + k;
@@ -1798,11 +1799,11 @@ namespace AlbeDor.Drawing.Actions.Action
                 {
                     Vector2 SP1 = line2dLast.Start;
                     Vector2 EP1 = line2dLast.End;
-                    // In this branch a vertical last segment makes the divisor zero. The later
+                    // For a vertical last segment the slope stays 0. The later
                     // SP1.X == EP1.X test handles the vertical case by moving Y instead.
-                    double slope1 = (EP1.Y - SP1.Y) / (EP1.X - SP1.X);
+                    double slope1 = EP1.X != SP1.X ? (EP1.Y - SP1.Y) / (EP1.X - SP1.X) : 0;
                     double k1 = SP1.Y - slope1 * SP1.X;
-                    if (mPoint.X < EP1.X)
+                    if (mPoint.X < EP1.X && SP1.X != EP1.X)
                     {
                         double x2 = EP1.X + (incrementLength / Math.Sqrt(1 + slope1 * slope1));
                         double y2 = slope1 * x2 + k1;
@@ -2152,7 +2153,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             // distance. For example, mPoint 5 from SP and 3 off the line gives an
                             // increment of 4.
                             double incrementLength = Math.Sqrt(Math.Pow(Vector2.Distance(mPoint, SP), 2) - Math.Pow(distance, 2));
-                            if (mPoint.X < SP.X)
+                            if (mPoint.X < SP.X && SP.X != EP.X)
                             {
                                 double x1 = SP.X - (incrementLength / Math.Sqrt(1 + slope * slope));
                                 double y1 = slope * x1 + k;
@@ -2228,7 +2229,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     {
                         double distance = lcLine.Line.DistanceTo(mPoint);
                         double incrementLength = Math.Sqrt(Math.Pow(Vector2.Distance(mPoint, EP), 2) - Math.Pow(distance, 2));
-                        if (mPoint.X < EP.X)
+                        if (mPoint.X < EP.X && SP.X != EP.X)
                         {
                             double x1 = EP.X - (incrementLength / Math.Sqrt(1 + slope * slope));
                             double y1 = slope * x1 + k;
@@ -2340,7 +2341,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     else
                     {
                         double incrementAngle = Line2d.AngleTo(lcArc.Center, mPoint, lcArc.Center, lcArc.Endp) * (Math.PI / 180);
-                        if (intersections[0].Y < lcArc.Center.Y)
+                        if (lcArc.Arc.IsPointOn(intersections[0]))
                         {
                             double Angle = (lcArc.EndAngle - incrementAngle) % (2 * Math.PI);
                             Vector2 vec = new Vector2(lcArc.Center.X + lcArc.Radius * Math.Cos(Angle), lcArc.Center.Y + lcArc.Radius * Math.Sin(Angle));
