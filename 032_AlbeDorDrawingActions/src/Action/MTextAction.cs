@@ -70,14 +70,15 @@ namespace AlbeDor.Drawing.Actions.Action
                 InputResult result1 = await pointInput.Execute(step2.Options,
                     false);
                 // An option keyword with no point still creates the text, using whatever EndPoint
-                // was left from before; only a reply with neither point nor option aborts.
+                // was left from before; a reply with neither point nor option, or with no earlier
+                // EndPoint, aborts.
                 if (result1 != null)
                 {
                     if (result1.ValueX != null)
                     {
                         EndPoint = (Vector2)result1.ValueX;
                     }
-                    else if (result1.Option == null)
+                    else if (result1.Option == null || EndPoint == null)
                     {
                         EndCreating();
                         return;
@@ -279,8 +280,8 @@ namespace AlbeDor.Drawing.Actions.Action
                         mTextLine.AddedToWidth = textFragment.Width;
                         // Breaks after a paragraph mark or before the fragment that would
                         // overflow; the mark stays on the line it ends, an overflowing fragment
-                        // moves on.
-                        if (textFragment.Text.Equals("\\P") || mTextLine.TrimmedSpaceWidth + mTextLine.AddedToWidth > mTextLine.Width)
+                        // moves on unless it is the first on its line.
+                        if (textFragment.Text.Equals("\\P") || (j > 0 && mTextLine.TrimmedSpaceWidth + mTextLine.AddedToWidth > mTextLine.Width))
                         {
                             List<LcMTextFragment> nextTextFragments;
                             if (textFragment.Text.Equals("\\P"))
@@ -310,7 +311,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 newLine.TextLists = nextTextFragments;
                                 curText.AddLine(newLine);
                                 // Runs after the split, so this reads the last fragment kept on
-                                // the current line; if none was kept the index is out of range.
+                                // the current line, which always keeps at least one.
                                 newLine.Height = mTextLine.TextLists[mTextLine.TextLists.Count - 1].Height;
                             }
                             else
@@ -352,6 +353,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 }
                 var lineStart = mTextLine.LineLocation.Clone();
                 var remainSpace = mTextLine.Width - mTextLine.TrimmedSpaceWidth;
+                var justifyGap = 0.0;
                 switch (mTextLine.Alignment)
                 {
                     case Core.Enums.ParagraphAlignment.Right:
@@ -366,10 +368,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         // Free space is shared among the gaps after all but the last fragment; a
                         // single-fragment line divides by zero.
                         var gap = remainSpace / (mTextLine.TextLists.Count - 1);
-                        for (int k = 0; k < mTextLine.TextLists.Count - 1; k++)
-                        {
-                            mTextLine.TextLists[k].Width += gap;
-                        }
+                        justifyGap = gap;
                         break;
                     default:
                         break;
@@ -398,9 +397,9 @@ namespace AlbeDor.Drawing.Actions.Action
                     else
                         textMulti.Location = lineStart.Add(widthPerTxt, 0).Clone();
 
-                    // Holds the width of this fragment only, to be added to lineStart at the next
-                    // fragment.
-                    widthPerTxt = textMulti.Width;
+                    // Holds the width of this fragment plus any justify gap, to be added to
+                    // lineStart at the next fragment.
+                    widthPerTxt = textMulti.Width + (j < mTextLine.TextLists.Count - 1 ? justifyGap : 0);
 
                     if (textMulti.UnderLined)
                     {
