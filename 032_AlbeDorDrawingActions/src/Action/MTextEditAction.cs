@@ -40,8 +40,8 @@ namespace AlbeDor.Drawing.Actions.Action
                 var input = new ElementInputerOnce(docEditor);
                 input.InputSystem.DynamicInput.SetInputUnState();
                 var result = await input.Execute("选择注释对象");
-                // A cancelled or empty pick ends editing; a picked element that is not an MText
-                // leaves CurTextEle null.
+                // A cancelled or empty pick ends editing, and so does a picked element that is
+                // not an MText.
                 if (input.isCancelled || result == null)
                 {
                     commandCenter.WriteInfo("选择对象：未找到对象");
@@ -49,6 +49,12 @@ namespace AlbeDor.Drawing.Actions.Action
                     return;
                 }
                 CurTextEle = result.ValueX as LcMText;
+                if (CurTextEle == null)
+                {
+                    commandCenter.WriteInfo("选择对象：未找到对象");
+                    EndEditing();
+                    return;
+                }
                 input = null;
             }
             else
