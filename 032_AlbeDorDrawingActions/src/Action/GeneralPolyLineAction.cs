@@ -1227,6 +1227,11 @@ namespace AlbeDor.Drawing.Actions.Action
                                 {
                                     arc2D = Arc2d.CreatePRA(firstPoint, radius, Angle1, chordAngle);
                                 }
+                                else if (threePoint == null && CommandName == "PRA")
+                                {
+                                    radius = Vector2.Distance(firstPoint, secondPoint);
+                                    arc2D = Arc2d.CreatePRA(firstPoint, radius, Angle1, chordAngle);
+                                }
                             }
                             else
                             {

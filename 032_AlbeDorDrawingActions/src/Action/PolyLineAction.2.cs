@@ -233,6 +233,12 @@ namespace AlbeDor.Drawing.Actions.Action
                         {
                             // Undoing the only segment calls UndoToLine and returns to the step 1 prompt,
                             // where Close is not offered.
+                            if (Segments.Count == 0)
+                            {
+                                commandCenter.WriteInfo($"PLINE下一个点或[圆弧(A)/半宽(H)/长度(L)/放弃(U)/宽度(W)]：{secondinputResult.Option}");
+                                commandCenter.WriteInfo("已放弃所有线段。");
+                                continue;
+                            }
                             if (Segments.Count == 1)
                             {
                                 commandCenter.WriteInfo($"PLINE下一个点或[圆弧(A)/半宽(H)/长度(L)/放弃(U)/宽度(W)]：{secondinputResult.Option}");
@@ -536,7 +542,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             {
                                 // Any text that is not an integer repeats the prompt. Only space
                                 // also prints a message.
-                                if (threeinputResult.Option.ToUpper() == " ")
+                                if (threeinputResult.Option == null || threeinputResult.Option.ToUpper() == " ")
                                 {
                                     commandCenter.WriteInfo("二维点无效。");
                                 }
@@ -570,7 +576,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             }
                             else
                             {
-                                if (threeinputResult.Option.ToUpper() == " " || threeinputResult.Option.ToUpper() == "")
+                                if (threeinputResult.Option?.ToUpper() == " " || threeinputResult.Option?.ToUpper() == "")
                                 {
                                     commandCenter.WriteInfo("二维点无效。");
                                 }
@@ -622,7 +628,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             secondPoint = centerResult.Extent as Vector2;
                             break;
                         }
-                        if (centerResult.Option.ToUpper() == " " || centerResult.Option.ToUpper() == "")
+                        if (centerResult.Option?.ToUpper() == " " || centerResult.Option?.ToUpper() == "")
                         {
                             commandCenter.WriteInfo("二维点无效。");
                         }
@@ -649,14 +655,14 @@ namespace AlbeDor.Drawing.Actions.Action
                             threePoint = secondPoint + dir * centerRadius;
                             break;
                         }
-                        if (endResult.Option.ToUpper() == "A")
+                        if (endResult.Option?.ToUpper() == "A")
                         {
                             // A and L switch the centre arc to the included-angle and chord-length
                             // sub-prompts. secondPoint still holds the centre there.
                             CommandName = "PCA";
                             goto LoopCenterAngle;
                         }
-                        if (endResult.Option.ToUpper() == "L")
+                        if (endResult.Option?.ToUpper() == "L")
                         {
                             CommandName = "PCL";
                             goto LoopCenterLength;
@@ -727,7 +733,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             secondPoint = null;
                             break;
                         }
-                        if (radiusResult.Option.ToUpper() == " " || radiusResult.Option.ToUpper() == "")
+                        if (radiusResult.Option?.ToUpper() == " " || radiusResult.Option?.ToUpper() == "")
                         {
                             commandCenter.WriteInfo("二维点无效。");
                         }
@@ -746,7 +752,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             threePoint = (Vector2)endResult.ValueX;
                             break;
                         }
-                        if (endResult.Option.ToUpper() == "A")
+                        if (endResult.Option?.ToUpper() == "A")
                         {
                             CommandName = "PRA";
                             goto LoopRadiusAngle;
@@ -768,7 +774,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             }
                             commandCenter.WriteInfo($"输入长度大于最大弦长，请重新输入或按Ctrl键切换方向。");
                         }
-                        else if (endResult.Option.ToUpper() == " " || endResult.Option.ToUpper() == "")
+                        else if (endResult.Option?.ToUpper() == " " || endResult.Option?.ToUpper() == "")
                         {
                             commandCenter.WriteInfo($"需要二维角点或选项关键字。");
                         }
@@ -826,7 +832,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             secondPoint = null;
                             break;
                         }
-                        if (angleResult.Option.ToUpper() == " " || angleResult.Option.ToUpper() == "")
+                        if (angleResult.Option?.ToUpper() == " " || angleResult.Option?.ToUpper() == "")
                         {
                             commandCenter.WriteInfo("二维点无效。");
                         }
@@ -847,12 +853,12 @@ namespace AlbeDor.Drawing.Actions.Action
                         }
                         // CE and R jump to the centre or radius sub-prompts. Angle and Angle1 from
                         // the prompt above are still used there.
-                        if (endResult.Option.ToUpper() == "CE")
+                        if (endResult.Option?.ToUpper() == "CE")
                         {
                             CommandName = "PAC";
                             goto LoopAngleCenter;
                         }
-                        if (endResult.Option.ToUpper() == "R")
+                        if (endResult.Option?.ToUpper() == "R")
                         {
                             CommandName = "PAR";
                             goto LoopAngleRadius;
@@ -862,7 +868,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             threePoint = endResult.Extent as Vector2;
                             break;
                         }
-                        if (endResult.Option.ToUpper() == " " || endResult.Option.ToUpper() == "")
+                        if (endResult.Option?.ToUpper() == " " || endResult.Option?.ToUpper() == "")
                         {
                             commandCenter.WriteInfo("需要二维角点或选项关键字。");
                         }
@@ -955,7 +961,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         // Enter takes the direction from the start toward the current input point.
                         // Atan2 returns degrees in (-180,180], and these are folded by the same
                         // rules as a typed value.
-                        if (sixinputRst.Option.ToUpper() == " " || sixinputRst.Option.ToUpper() == "")
+                        if (sixinputRst.Option?.ToUpper() == " " || sixinputRst.Option?.ToUpper() == "")
                         {
                             var endSegment = PointInputer?.InputP;
                             Angle = System.Math.Atan2(endSegment.Y - firstPoint.Y, endSegment.X - firstPoint.X) * 180 / Math.PI;
@@ -1024,7 +1030,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             threePoint = endResult.Extent as Vector2;
                             break;
                         }
-                        if (endResult.Option.ToUpper() == " " || endResult.Option.ToUpper() == "")
+                        if (endResult.Option?.ToUpper() == " " || endResult.Option?.ToUpper() == "")
                         {
                             commandCenter.WriteInfo("二维点无效。");
                         }
@@ -1070,7 +1076,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             threePoint = null;
                             break;
                         }
-                        if (angleResult.Option.ToUpper() == " " || angleResult.Option.ToUpper() == "")
+                        if (angleResult.Option?.ToUpper() == " " || angleResult.Option?.ToUpper() == "")
                         {
                             commandCenter.WriteInfo("二维点无效。");
                         }
@@ -1123,7 +1129,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             threePoint = null;
                             break;
                         }
-                        if (lengthResult.Option.ToUpper() == " " || lengthResult.Option.ToUpper() == "")
+                        if (lengthResult.Option?.ToUpper() == " " || lengthResult.Option?.ToUpper() == "")
                         {
                             commandCenter.WriteInfo("二维点无效。");
                         }
@@ -1136,10 +1142,10 @@ namespace AlbeDor.Drawing.Actions.Action
                     {
                         arc2d = Arc2d.CreatePCL(firstPoint, secondPoint, threePoint);
                     }
-                    // Here the end is read before CtrlShift. firstPoint therefore follows the end
-                    // of the arc as built, before the switch.
-                    threePoint = arc2d.Endp;
+                    // The end is read after CtrlShift, so the next segment starts where the
+                    // possibly switched arc ends.
                     arc2d = CtrlShift(isCtrl, arc2d);
+                    threePoint = arc2d.Endp;
                     Segments.Add(arc2d);
                     ReSetCurrentPloy();
                     firstPoint = threePoint;
@@ -1182,7 +1188,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             threePoint = null;
                             break;
                         }
-                        if (angleResult.Option.ToUpper() == " " || angleResult.Option.ToUpper() == "")
+                        if (angleResult.Option?.ToUpper() == " " || angleResult.Option?.ToUpper() == "")
                         {
                             commandCenter.WriteInfo("二维点无效。");
                         }
@@ -1202,7 +1208,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     if (chordResult.ValueX == null)
                     {
                         // A typed chord direction is stored in degrees reduced modulo 360. The
-                        // Enter path below stores Atan2 in radians, without conversion.
+                        // Enter path below converts Atan2 to degrees.
                         if (int.TryParse(chordResult.Option, out dim))
                         {
                             chordAngle = dim % 360;
@@ -1211,12 +1217,12 @@ namespace AlbeDor.Drawing.Actions.Action
                         else
                         {
                             // Text that is neither an integer nor Enter re-shows the chord prompt.
-                            if (chordResult.Option.ToUpper() != " " && chordResult.Option.ToUpper() != "")
+                            if (chordResult.Option?.ToUpper() != " " && chordResult.Option?.ToUpper() != "")
                             {
                                 goto LoopRadiusChord;
                             }
                             var chordPoint = PointInputer?.InputP;
-                            chordAngle = System.Math.Atan2(chordPoint.Y - firstPoint.Y, chordPoint.X - firstPoint.X);
+                            chordAngle = System.Math.Atan2(chordPoint.Y - firstPoint.Y, chordPoint.X - firstPoint.X) * 180 / Math.PI;
                             fourthpoint = null;
                         }
                     }
@@ -1224,12 +1230,17 @@ namespace AlbeDor.Drawing.Actions.Action
                     {
                         fourthpoint = (Vector2)chordResult.ValueX;
                     }
-                    // A typed or Enter-derived chord uses the radius overload only when
-                    // secondPoint is null. Otherwise arc2d keeps its previous value.
+                    // A typed or Enter-derived chord uses the radius overload when secondPoint is
+                    // null, or when a picked radius point is followed by a typed angle.
                     if (fourthpoint == null)
                     {
                         if (secondPoint == null)
                         {
+                            arc2d = Arc2d.CreatePRA(firstPoint, radius, Angle1, chordAngle);
+                        }
+                        else if (threePoint == null && CommandName == "PRA")
+                        {
+                            radius = Vector2.Distance(firstPoint, secondPoint);
                             arc2d = Arc2d.CreatePRA(firstPoint, radius, Angle1, chordAngle);
                         }
                     }
@@ -1270,7 +1281,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             threePoint = centerResult.Extent as Vector2;
                             break;
                         }
-                        if (centerResult.Option.ToUpper() == " " || centerResult.Option.ToUpper() == "")
+                        if (centerResult.Option?.ToUpper() == " " || centerResult.Option?.ToUpper() == "")
                         {
                             commandCenter.WriteInfo("二维点无效。");
                         }
@@ -1317,7 +1328,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             threePoint = null;
                             goto LoopRadiusChord;
                         }
-                        if (radiusResult.Option.ToUpper() == " " || radiusResult.Option.ToUpper() == "")
+                        if (radiusResult.Option?.ToUpper() == " " || radiusResult.Option?.ToUpper() == "")
                         {
                             commandCenter.WriteInfo("二维点无效。");
                         }
