@@ -107,7 +107,7 @@ namespace AlbeDor.Drawing.Actions.Action
         public async Task CreateRectPoly()
         {
             // Orthogonal mode would snap the diagonal corner onto an axis, so it is switched off
-            // for this command. It is restored from this saved value after the rectangle is built.
+            // for this command. It is restored from this saved value when the command ends.
             bool preIsOrthogonality = ViewportRuntime.IsOrthogonality;
 
             if (ViewportRuntime.IsOrthogonality)
@@ -133,6 +133,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 if (PointInputer.isCancelled == true || firstPointInput == null)
                 {
                     Cancel();
+                    ViewportRuntime.IsOrthogonality = preIsOrthogonality;
                     return;
                 }
 
@@ -146,12 +147,14 @@ namespace AlbeDor.Drawing.Actions.Action
                     if (PointInputer.isCancelled == true )
                     {
                         Cancel();
+                        ViewportRuntime.IsOrthogonality = preIsOrthogonality;
                         return;
 
                     }
                     // C ends the command without drawing.
                     if (firstPointInput.Option.ToUpper() == "C")
                     {
+                        ViewportRuntime.IsOrthogonality = preIsOrthogonality;
                         return;
                     }
                     // E, F, T and W fall through to the second-corner loop without setting a new
@@ -164,6 +167,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     else if (firstPointInput.Option.ToUpper() != "C" || firstPointInput.Option.ToUpper() != "E" || firstPointInput.Option.ToUpper() != "F"
                     || firstPointInput.Option.ToUpper() != "T" || firstPointInput.Option.ToUpper() != "W")
                     {
+                        ViewportRuntime.IsOrthogonality = preIsOrthogonality;
                         return;
                     }
                 }
@@ -180,6 +184,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     if (PointInputer.isCancelled == true || secondPointInput == null)
                     {
                         Cancel();
+                        ViewportRuntime.IsOrthogonality = preIsOrthogonality;
                         return;
 
                     }
@@ -234,6 +239,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     else if (PointInputer.isCancelled == true)
                     {
                         Cancel();
+                        ViewportRuntime.IsOrthogonality = preIsOrthogonality;
                         return;                    
                     }
                     else if (secondPointInput.Option.ToUpper() == "A")
@@ -249,6 +255,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             if (CmdTextInputer.isCancelled == true || areaInput == null)
                             {
                                 Cancel();
+                                ViewportRuntime.IsOrthogonality = preIsOrthogonality;
                                 return;
                             }
 
@@ -263,12 +270,13 @@ namespace AlbeDor.Drawing.Actions.Action
                                         var secondAreaStep = createMethod.Steps[9];
 
                                         CmdTextInputer.InputText secondAreaInput = await CmdTextInputer.Execute(secondAreaStep.Options);
-                                        if (CmdTextInputer.isCancelled == true)
+                                        if (CmdTextInputer.isCancelled == true || secondAreaInput == null)
                                         {
                                             Cancel();
+                                            ViewportRuntime.IsOrthogonality = preIsOrthogonality;
                                             return;
                                         }
-                                        if (secondAreaInput.ValueX.ToUpper() == "L")
+                                        if (secondAreaInput.ValueX?.ToUpper() == "L")
                                         {
                                             while (true)
                                             {
@@ -278,6 +286,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                                 if (CmdTextInputer.isCancelled == true || lengthInput == null)
                                                 {
                                                     Cancel();
+                                                    ViewportRuntime.IsOrthogonality = preIsOrthogonality;
                                                     return;
                                                 }
                                                 if (lengthInput.ValueX != null)
@@ -305,7 +314,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                             }
                                             break;
                                         }
-                                        else if (secondAreaInput.ValueX.ToUpper() == "W")
+                                        else if (secondAreaInput.ValueX?.ToUpper() == "W")
                                         {
                                             while (true)
                                             {
@@ -315,6 +324,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                                 if (CmdTextInputer.isCancelled == true || widthInput == null)
                                                 {
                                                     Cancel();
+                                                    ViewportRuntime.IsOrthogonality = preIsOrthogonality;
                                                     return;
                                                 }
                                                 if (widthInput.ValueX != null)
@@ -350,6 +360,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 else if (PointInputer.isCancelled == true)
                                 {
                                     Cancel();
+                                    ViewportRuntime.IsOrthogonality = preIsOrthogonality;
                                     return;
                                 }
                                 else
@@ -372,6 +383,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             if (CmdTextInputer.isCancelled == true || lengthInput == null)
                             {
                                 Cancel();
+                                ViewportRuntime.IsOrthogonality = preIsOrthogonality;
                                 return;
                             }
                             if (lengthInput.ValueX != null)
@@ -385,12 +397,13 @@ namespace AlbeDor.Drawing.Actions.Action
                                         var widthStep = createMethod.Steps[13];
 
                                         CmdTextInputer.InputText widthInput = await CmdTextInputer.Execute(widthStep.Options);
-                                        if (CmdTextInputer.isCancelled == true)
+                                        if (CmdTextInputer.isCancelled == true || widthInput == null)
                                         {
                                             Cancel();
+                                            ViewportRuntime.IsOrthogonality = preIsOrthogonality;
                                             return;
                                         }
-                                        if (lengthInput.ValueX != null)
+                                        if (widthInput.ValueX != null)
                                         {
                                             if (double.TryParse(widthInput.ValueX, out double newWedth))//判断点坐标输入是否符合格式
                                             {
@@ -434,6 +447,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     else if (secondPointInput.Option.ToUpper() == "R")//再次输入进入开始是第一个点相对第二个点转的角度
                     {
                         // From here on, every rectangle in this command is rotated.
+                        var preR = R;
                         R = 1;
                         // Holds the current cursor position in UCS while the angle is being
                         // picked. It is cleared once a point fixes the angle.
@@ -444,6 +458,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         if (PointInputer.isCancelled == true || rotateInput == null)
                         {
                             Cancel();
+                            ViewportRuntime.IsOrthogonality = preIsOrthogonality;
                             return;
 
                         }
@@ -468,6 +483,10 @@ namespace AlbeDor.Drawing.Actions.Action
                                 Matrix3 = Rect2d.NRRectang(rad,firstPoint);
                                 FMatrix3 = Rect2d.FNRRectang(rad, firstPoint);
                                 r = 1;
+                            }
+                            else
+                            {
+                                R = preR;
                             }
                         }
                     }
@@ -545,6 +564,8 @@ namespace AlbeDor.Drawing.Actions.Action
                 if (sidesInput == null || CmdTextInputer.isCancelled == true)
                 {
                     Cancel();
+                    this.PointInputer = null;
+                    ViewportRuntime.IsOrthogonality = preIsOrthogonality;
                     return;
 
                 }
@@ -594,6 +615,8 @@ namespace AlbeDor.Drawing.Actions.Action
                 if (PointInputer.isCancelled == true || centerOrEdge == null)
                 {
                     Cancel();
+                    this.PointInputer = null;
+                    ViewportRuntime.IsOrthogonality = preIsOrthogonality;
                     return;
                 }
 
@@ -633,6 +656,8 @@ namespace AlbeDor.Drawing.Actions.Action
                     if (InORCircle == null || CmdTextInputer.isCancelled == true)
                     {
                         Cancel();
+                        this.PointInputer = null;
+                        ViewportRuntime.IsOrthogonality = preIsOrthogonality;
                         return;
                     }
 
@@ -653,6 +678,8 @@ namespace AlbeDor.Drawing.Actions.Action
                                 if (PointInputer.isCancelled == true || cirPoint == null)
                                 {
                                     Cancel();
+                                    this.PointInputer = null;
+                                    ViewportRuntime.IsOrthogonality = preIsOrthogonality;
                                     return;
                                 }
                                 if (cirPoint.ValueX != null)
@@ -710,6 +737,8 @@ namespace AlbeDor.Drawing.Actions.Action
                                 if (PointInputer.isCancelled == true || wcs == null)
                                 {
                                     Cancel();
+                                    this.PointInputer = null;
+                                    ViewportRuntime.IsOrthogonality = preIsOrthogonality;
                                     return;
                                 }
                                 if (wcs.ValueX != null)
@@ -781,6 +810,8 @@ namespace AlbeDor.Drawing.Actions.Action
                     if (PointInputer.isCancelled == true)
                     {
                         Cancel();
+                        this.PointInputer = null;
+                        ViewportRuntime.IsOrthogonality = preIsOrthogonality;
                         return;                    
                     }
                     else if (vertex.ValueX != null)
@@ -806,6 +837,8 @@ namespace AlbeDor.Drawing.Actions.Action
                     if (PointInputer.isCancelled == true || enPoint == null)
                     {
                         Cancel();
+                        this.PointInputer = null;
+                        ViewportRuntime.IsOrthogonality = preIsOrthogonality;
                         return;
 
                     }
