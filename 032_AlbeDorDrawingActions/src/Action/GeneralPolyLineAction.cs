@@ -1507,7 +1507,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 {
                     if (secondPoint == null)
                     {
-                        arc2D = Arc2d.CreatePCL(firstPoint, secondPoint, Length);
+                        arc2D = Arc2d.CreatePCL(firstPoint, dpos, Length);
                     }
                     else
                     {

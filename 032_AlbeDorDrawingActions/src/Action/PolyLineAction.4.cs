@@ -130,7 +130,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     {
                         if (secondPoint == null)
                         {
-                            arc = Arc2d.CreatePCL(firstPoint, secondPoint, Length);
+                            arc = Arc2d.CreatePCL(firstPoint, endP, Length);
                         }
                         else
                         {
@@ -310,7 +310,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     {
                         if (isRecBySize)//按长宽的方式画矩形
                         {
-                            var widHei = GetRecWidHei(firstPoint, p2, Width, Length);
+                            var widHei = GetRecWidHei(p1, p2, Width, Length);
                             List<Curve2d> curves = MathLib.Rect2d.LWRectang(fpUcs, widHei.Item2, widHei.Item1);
                             canvas.DrawCurves(pen, curves);
                         }
