@@ -129,6 +129,8 @@ namespace AlbeDor.Drawing.Actions.Action
             {
                 goto end;
             }
+            if (result == null)
+                goto end;
 
             // ValueX is null when the user typed text rather than picking a point. The text is
             // then read as a keyword, or as a number that dynamic input has already turned into a
@@ -518,7 +520,7 @@ namespace AlbeDor.Drawing.Actions.Action
             {
                 if (int.TryParse(result.Option, out var layer))
                     secondPoint = result.Extent as Vector2;
-                else if (result.Option.ToUpper() == " ")
+                else if (result.Option?.ToUpper() == " ")
                 {
                     commandCenter.WriteInfo("二维点无效。");
                     goto Second;
@@ -615,7 +617,9 @@ namespace AlbeDor.Drawing.Actions.Action
                 goto end;
             else if (result.ValueX == null)
             {
-                if (result.Option.ToUpper() == "A")
+                if (result.Option == null)
+                    goto end;
+                else if (result.Option.ToUpper() == "A")
                 {
                     CommandName = "PCA";
                     goto CenterAngle;
@@ -1145,7 +1149,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 else if (result.Option.ToUpper() == " " || result.Option.ToUpper() == "")
                 {
                     var pt = PointInputer?.InputP;
-                    chordAngle = Math.Atan2(pt.Y - firstPoint.Y, pt.X - firstPoint.X);
+                    chordAngle = Math.Atan2(pt.Y - firstPoint.Y, pt.X - firstPoint.X) * 180 / Math.PI;
                     fourthpoint = null;
                 }
                 else
@@ -1155,11 +1159,13 @@ namespace AlbeDor.Drawing.Actions.Action
                 fourthpoint = result.ValueX;
 
             // fourthpoint tells a typed direction from a picked one. When it is null and
-            // secondPoint is not, ArcOrLine is not rebuilt here.
+            // secondPoint holds a picked radius point, the radius is measured from the start to it.
             if (fourthpoint == null)
             {
                 if (secondPoint == null)
                     ArcOrLine = Arc2d.CreatePRA(firstPoint, radius, Angle1, chordAngle);
+                else if (CommandName == "PRA")
+                    ArcOrLine = Arc2d.CreatePRA(firstPoint, Vector2.Distance(firstPoint, secondPoint), Angle1, chordAngle);
             }
             else
             {
