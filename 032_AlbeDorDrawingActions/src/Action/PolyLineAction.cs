@@ -313,11 +313,17 @@ namespace AlbeDor.Drawing.Actions.Action
                                     var v = (Vector2)insertRes.ValueX;
                                     var cuLine = new Line2d(insertBaseP, v.Clone());
                                     int index = hoveredGrip.Index + 1;
-                                    // On the last segment the index wraps to 0, so a closed
-                                    // polyline's closing vertex is moved on segment 0's Start.
-                                    if (index >= pl.Curve2ds.Count) index = 0;
-                                    (pl.Curve2ds[index] as Line2d).Start = v.Clone();
-                                    pl.Curve2ds.Insert(index, cuLine);
+                                    // On the last segment of a closed polyline the index wraps to 0,
+                                    // so the closing vertex is moved on segment 0's Start; an open
+                                    // polyline is extended at its end. An arc that follows is left as is.
+                                    if (index >= pl.Curve2ds.Count && pl.IsClosed) index = 0;
+                                    if (index >= pl.Curve2ds.Count)
+                                        pl.Curve2ds.Insert(index, cuLine);
+                                    else if (pl.Curve2ds[index] is Line2d nextLine)
+                                    {
+                                        nextLine.Start = v.Clone();
+                                        pl.Curve2ds.Insert(index, cuLine);
+                                    }
                                 }
                             }
                         }
