@@ -80,9 +80,11 @@ namespace AlbeDor.Drawing.Actions.Action
                 imagePath = ss[0];
                 // The pixel width and height of the image become its unscaled size in drawing
                 // units.
-                System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(imagePath);
-                width = bmp.Width;
-                height = bmp.Height;
+                using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(imagePath))
+                {
+                    width = bmp.Width;
+                    height = bmp.Height;
+                }
             }
             else
             {
@@ -96,9 +98,15 @@ namespace AlbeDor.Drawing.Actions.Action
                     if (result0.ValueX != null) continue;
                     if (string.IsNullOrEmpty(result0.Option) || !File.Exists(result0.Option)) continue;
                     imagePath = result0.Option;
-                    System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(imagePath);
-                    width = bmp.Width;
-                    height = bmp.Height;
+                    try
+                    {
+                        using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(imagePath))
+                        {
+                            width = bmp.Width;
+                            height = bmp.Height;
+                        }
+                    }
+                    catch (ArgumentException) { continue; }
                     break;
                 }
             }
@@ -316,7 +324,7 @@ namespace AlbeDor.Drawing.Actions.Action
             if (grip.Name == "RightBottom")
             {
 
-                numList = CornerPointTransformRectangle(rasterBox.LeftTop, rasterBox.RightBottom, _position, true, false);
+                numList = CornerPointTransformRectangle(rasterBox.LeftTop, rasterBox.RightBottom, _position, true, PointToLineWhichSide(rasterBox.LeftTop, rasterBox.RightBottom, _position) < 0);
                 Vector2 v3 = new Vector2(rasterImage.Box2D.LeftTop.X + numList[0], rasterImage.Box2D.LeftTop.Y - numList[1]);
                 double numScale = numList[0] / _RasterImage.Width;
                 _RasterImage.Set(null, v3, numList[0], numList[1], null, numScale, "", true);
@@ -324,7 +332,7 @@ namespace AlbeDor.Drawing.Actions.Action
             //左上角抓点
             if (grip.Name == "LeftTop")
             {
-                numList = CornerPointTransformRectangle(rasterBox.RightBottom, rasterBox.LeftTop, _position, true, false);
+                numList = CornerPointTransformRectangle(rasterBox.RightBottom, rasterBox.LeftTop, _position, true, PointToLineWhichSide(rasterBox.RightBottom, rasterBox.LeftTop, _position) >= 0);
                 Vector2 v3 = new Vector2(rasterImage.Box2D.RightBottom.X - numList[0], rasterImage.Box2D.RightBottom.Y + numList[1]);
                 double numScale = numList[0] / _RasterImage.Width;
                 _RasterImage.Set(null, v3, numList[0], numList[1], null, numScale, "", true);
@@ -360,12 +368,12 @@ namespace AlbeDor.Drawing.Actions.Action
             }
             if (_gripName == "RightBottom")
             {
-                numList = CornerPointTransformRectangle(rasterBox.LeftTop, rasterBox.RightBottom, _position, true, false);
+                numList = CornerPointTransformRectangle(rasterBox.LeftTop, rasterBox.RightBottom, _position, true, PointToLineWhichSide(rasterBox.LeftTop, rasterBox.RightBottom, _position) < 0);
                 canvas.DrawRect(GetAuxDrawPen(), rasterBox.LeftTop.X, rasterBox.LeftTop.Y, (float)numList[0], -(float)numList[1]);
             }
             if (_gripName == "LeftTop")
             {
-                numList = CornerPointTransformRectangle(rasterBox.RightBottom, rasterBox.LeftTop, _position, true, false);
+                numList = CornerPointTransformRectangle(rasterBox.RightBottom, rasterBox.LeftTop, _position, true, PointToLineWhichSide(rasterBox.RightBottom, rasterBox.LeftTop, _position) >= 0);
                 canvas.DrawRect(GetAuxDrawPen(), rasterBox.RightBottom.X, rasterBox.RightBottom.Y, -(float)numList[0], (float)numList[1]);
             }
             if (_gripName == "LeftBottom")
