@@ -98,6 +98,8 @@ namespace AlbeDor.Drawing.Actions.Action
             //输入器
             contrilPoints = new List<Vector2>();
             fitPoints = new List<Vector2>();
+            startPoint = null;
+            isClosed = false;
             pointInput = new PointInputer(docEditor);
             var cmdInput = new CmdTextInputer(docEditor);
             var elementInputOnce = new ElementInputerOnce(docEditor);
@@ -303,8 +305,10 @@ namespace AlbeDor.Drawing.Actions.Action
                 {
                     if (InputResult6.Option.ToUpper()=="U")
                     {
-                        // Undo drops the most recently picked point and stays at this prompt.
-                        ActivePointSet.RemoveAt(ActivePointSet.Count - 1);
+                        // Undo drops the most recently picked point, never the first one, and
+                        // stays at this prompt.
+                        if (ActivePointSet.Count > 1)
+                            ActivePointSet.RemoveAt(ActivePointSet.Count - 1);
                         continue;
                     }
                     else
@@ -341,7 +345,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         isClosed = true;
                         // Closing sets the flag and also appends a copy of the first point, so the
                         // last point coincides with the first.
-                        ActivePointSet.Add(startPoint.Clone());
+                        ActivePointSet.Add(ActivePointSet[0].Clone());
 
                         goto Create;
                     }
@@ -426,7 +430,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         case "T":
                             goto Point10;
                         case "L":
-                            goto Create;
+                            goto Point11;
                         default:
                             commandCtrl.WriteInfo("需要点或选项关键字。");
                             break;
@@ -442,6 +446,17 @@ namespace AlbeDor.Drawing.Actions.Action
             var InputResult10 = await pointInput.Execute(step10.Options, false);
             if (InputResult10 == null)
                 goto End;
+            if (InputResult10.ValueX != null)
+                StartTangents = (Vector2)InputResult10.ValueX;
+            goto Point9;
+        //指定拟合公差
+        Point11:
+            LcCreateStep step11 = SpLineAction.CreateMethods[0].Steps[11];
+            cmdInput.InputSystem.DynamicInput.SetInputEditValue();
+            var InputResult11 = await cmdInput.Execute(step11.Options);
+            if (InputResult11 != null && InputResult11.ValueX != null && double.TryParse(InputResult11.ValueX, out double tolerance))
+                FitTolerance = tolerance;
+            goto Point9;
         // Both kinds are built from their own list. Control-point splines use `degree`, fit
         // splines use `ParameterType`, and `isClosed` is set only by the Close option.
         Create:
