@@ -116,9 +116,9 @@ namespace AlbeDor.Drawing.Actions.Action
 
                 var pointResult = await pointInputer.Execute(step.Options, false);
 
-                // This only cancels when the inputer has also been cleared, as happens through
-                // Cancel.
-                if (pointResult.IsCancelled && pointInputer == null)
+                // A cancelled prompt ends the command. Enter pressed in the drawing also comes back
+                // as cancelled, with PressKey set, and takes the default instead.
+                if (pointResult.IsCancelled && (pointInputer == null || pointInputer.PressKey != "Enter"))
                 {
                     Cancel();
                     return;
@@ -138,7 +138,7 @@ namespace AlbeDor.Drawing.Actions.Action
 
                         pointInputer.InputSystem.DynamicInput.SetInputEditLengthAngle();
                         pointResult = await pointInputer.Execute(step.Options, false);
-                        if (pointResult.IsCancelled && pointInputer == null)
+                        if (pointResult.IsCancelled && (pointInputer == null || pointInputer.PressKey != "Enter"))
                         {
                             Cancel();
                             return;
@@ -183,7 +183,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             // The prompt shows the last typed displacement, for example "< 10, 0
                             // >", which is reused when the user just presses Enter.
                             pointResult = await pointInputer.Execute(string.Format("{0} < {1}, {2} >", step.Options, Translate.X, Translate.Y), false);
-                            if (pointResult.IsCancelled && pointInputer == null)
+                            if (pointResult.IsCancelled && (pointInputer == null || pointInputer.PressKey != "Enter"))
                             {
                                 Cancel();
                                 return;
