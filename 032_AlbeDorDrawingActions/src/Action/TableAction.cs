@@ -162,6 +162,7 @@ namespace AlbeDor.Drawing.Actions.Action
         public async void ExecMergeCell(string[] args)
         {
             Status = "Merge";
+            firstLoc = (-1, -1);
 
             auxTable = docRt.Action.SelectedElements[0] as AlbeDor.Core.Elements.LcTable;
 
@@ -684,7 +685,7 @@ namespace AlbeDor.Drawing.Actions.Action
             {
                 // (-1, -1) means no first corner has been picked yet, so nothing is previewed
                 // before the first pick.
-                if (firstLoc != (-1, -1))
+                if (firstLoc != (-1, -1) && PointInputer != null && auxTable != null)
                 {
                     var point = PointInputer.InputP;
                     var loc = auxTable.GetRowAndCol(point);
