@@ -192,7 +192,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     else if (result0.Option == " ")
                         goto EndAction;
                     else
-                        goto Point1;
+                        goto End;
                 }
                 else
                 {
@@ -243,11 +243,12 @@ namespace AlbeDor.Drawing.Actions.Action
             }
             else if (result4.ValueX == null)
             {
-                if (result4.Option.ToUpper() == "U")
+                if (result4.Option?.ToUpper() == "U")
                 {
                     UndoStack();
                     goto Point2;
                 }
+                goto EndAction;
             }
             else
             {
@@ -309,6 +310,10 @@ namespace AlbeDor.Drawing.Actions.Action
             var resultX2 = await ElementSelectInputer.Execute(stepX2.Options);
             if (ElementSelectInputer.isCancelled)
             {
+                foreach(LcElement lc in drawElements)
+                {
+                    lc.Renderable = true;
+                }
                 this.Cancel();
                 return;
             }
@@ -713,6 +718,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 continue;
                             }
                         }
+                        continue;
                     }
                     // Circles, arcs, polylines and ellipses are always removed once listed, even
                     // if no pieces were added.
