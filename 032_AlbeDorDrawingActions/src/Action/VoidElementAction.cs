@@ -100,7 +100,7 @@ namespace AlbeDor.Drawing.Actions.Action
             {
                 var eleInputer = new ElementInputerOnce(docEditor);
                 var inputResult = await eleInputer.Execute("选中元素进行开洞");
-                if (inputResult.IsCancelled || inputResult == null || !(inputResult.ValueX is IEmbed))
+                if (inputResult == null || inputResult.IsCancelled || !(inputResult.ValueX is IEmbed))
                     goto endCmd;
                 hostEle = inputResult.ValueX as IEmbed;
             }
