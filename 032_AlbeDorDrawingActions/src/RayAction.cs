@@ -388,10 +388,10 @@ namespace AlbeDor.Drawing.Actions
 					Setter = delegate(LcElement ele, object value)
 					{
 						LcRay ray = ele as LcRay;
-						Vector2 direction = new Vector2(Convert.ToDouble(value), ray.Direction.Y);
+						Vector2 direction = new Vector2(Convert.ToDouble(value), ray.StartPoint.Y + ray.Direction.Y);
 						var _props = new (int, object)[]
 						{
-							(10131, direction)
+							(10131, (direction - ray.StartPoint).Normalize())
 						};
 						ray.SetProps(_props);
 					}
@@ -407,10 +407,10 @@ namespace AlbeDor.Drawing.Actions
 					{
 						LcRay ray = ele as LcRay;
 						double y2 = Convert.ToDouble(value);
-						Vector2 direction2 = new Vector2(ray.Direction.X, y2);
+						Vector2 direction2 = new Vector2(ray.StartPoint.X + ray.Direction.X, y2);
 						var _props = new (int, object)[]
 						{
-							(10131, direction2)
+							(10131, (direction2 - ray.StartPoint).Normalize())
 						};
 						ray.SetProps(_props);
 					}

@@ -153,8 +153,7 @@ namespace AlbeDor.Drawing.Actions.Action
         }
         /// <summary>
         /// Lines, rays and construction lines picked as references accumulate here across
-        /// iterations and are never cleared. The R state always reads index 0, so it keeps the
-        /// first pick of each type. The O and T states read the last pick.
+        /// iterations and are never cleared. The R, O and T states read the last pick.
         /// </summary>
         private List<LcLine> li = new List<LcLine>();
         private List<LcRay> li1 = new List<LcRay>();
@@ -463,9 +462,9 @@ namespace AlbeDor.Drawing.Actions.Action
                     step = curMethod.Steps[0];
                     elementInputerOnce.InputSystem.DynamicInput.SetInputUnState();
                     result = await elementInputerOnce.Execute(step.Options);
-                    // This checks the cancel flag of the point inputer, not of elementInputerOnce,
-                    // which performed the selection.
-                    if (inputer.isCancelled)
+                    // This checks the cancel flag of elementInputerOnce, which performed the
+                    // selection.
+                    if (elementInputerOnce.isCancelled)
                     {
                         Cancel();
                         return;
@@ -480,17 +479,17 @@ namespace AlbeDor.Drawing.Actions.Action
                     if (result.ValueX is LcLine)
                     {
                         li.Add(result.ValueX as LcLine);
-                        angle = li[0].Angle * 180 / Math.PI;
+                        angle = li[li.Count - 1].Angle * 180 / Math.PI;
                     }
                     else if (result.ValueX is LcRay)
                     {
                         li1.Add(result.ValueX as LcRay);
-                        angle = li1[0].Angle;
+                        angle = li1[li1.Count - 1].Angle;
                     }
                     else if (result.ValueX is LcXLine)
                     {
                         li2.Add(result.ValueX as LcXLine);
-                        angle = li2[0].Angle();
+                        angle = li2[li2.Count - 1].Angle();
                     }
                     next = "RFirst";
                 }
@@ -630,6 +629,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     {
                         result.ValueX = result.Extent;
                         firstPoint = ((Vector2)result.ValueX);
+                        originPoint = firstPoint;
                         next = "BStart";
                     }
                     else if (result.Option == " ")
@@ -1237,8 +1237,8 @@ namespace AlbeDor.Drawing.Actions.Action
                     Setter=(ele,value)=>
                     {
                         var line=ele as LcXLine;
-                        var nPos=new Vector2(Convert.ToDouble(value), line.Direction.Y);
-                        line.SetProps(new (int, object)[] { (10141, nPos) });
+                        var nPos=new Vector2(Convert.ToDouble(value), line.StartPoint.Y + line.Direction.Y);
+                        line.SetProps(new (int, object)[] { (10141, (nPos - line.StartPoint).Normalize()) });
                     },
                 },
                 new PropertyObserver{ Name="SecondPointY", DisplayName="第二点 Y 坐标", CategoryName="Geometry", CategoryDisplayName="几何图形",
@@ -1247,8 +1247,8 @@ namespace AlbeDor.Drawing.Actions.Action
                     {
                         var line=ele as LcXLine;
                         var yy = Convert.ToDouble(value);
-                        var nPos=new Vector2(line.Direction.X,yy);
-                        line.SetProps(new (int, object)[] { (10141, nPos) });
+                        var nPos=new Vector2(line.StartPoint.X + line.Direction.X,yy);
+                        line.SetProps(new (int, object)[] { (10141, (nPos - line.StartPoint).Normalize()) });
                     },
                 },
                 new PropertyObserver{ Name="SecondPointZ", DisplayName="第二点 Z 坐标", CategoryName="Geometry", CategoryDisplayName="几何图形",
