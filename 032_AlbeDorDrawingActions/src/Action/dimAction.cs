@@ -339,7 +339,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 return;
             }
 
-            var textStyle = element.Document.TextStyles.GetTextStyleByName(element.TextStyle);
+            var textStyle = element.Document.TextStyles.GetTextStyleByName(element.TextStyle) ?? element.Document.TextStyles.FirstOrDefault();
 
             // The text is skipped when either font is missing and has no replacement, because the
             // pen would otherwise name a font file that is not present.
@@ -1011,7 +1011,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     Setter=delegate(LcElement ele, object value)
                     {
                         var dimText = (LcDim)ele;
-                        dimText.IsTextOutSideLineAlignment = (value== "开");
+                        dimText.IsTextOutSideLineAlignment = (value?.ToString() == "开");
                     }
                 },
                 new PropertyObserver() //标注文字水平对齐
@@ -1028,7 +1028,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         // This is a reverse lookup from the display value back to the enum key. A
                         // value with no match yields the key type's default.
                         var dimText = (LcDim)ele;
-                        dimText.TextHorizontal = ValueFrom.DimHorizontalMap.FirstOrDefault(c=>c.Value == value).Key;
+                        dimText.TextHorizontal = ValueFrom.DimHorizontalMap.FirstOrDefault(c=>Equals(c.Value, value)).Key;
                     }
                 },
                 new PropertyObserver() //标注文字垂直对齐
@@ -1043,7 +1043,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     Setter=delegate(LcElement ele, object value)
                     {
                         var dimText = (LcDim)ele;
-                        dimText.TextVertical = ValueFrom.DimVerticalMap.FirstOrDefault(c=>c.Value == value).Key;
+                        dimText.TextVertical = ValueFrom.DimVerticalMap.FirstOrDefault(c=>Equals(c.Value, value)).Key;
                     }
                 },
                 new PropertyObserver() //标注文字样式
@@ -1072,7 +1072,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     Setter=delegate(LcElement ele, object value)
                     {
                         var dimText = (LcDim)ele;
-                        dimText.IsTextInLineAlignment = (value == "开");
+                        dimText.IsTextInLineAlignment = (value?.ToString() == "开");
                     }
                 },
                 new PropertyObserver() //TextLocationX
