@@ -133,17 +133,25 @@ namespace AlbeDor.Drawing.Actions.Action
                                         Line2d line2d = new Line2d(insertBaseP, newV.Clone());
 
                                         int startIndex = controlGrip.Index + 1;
-                                        // Past the last segment the index wraps to 0, so the
-                                        // polyline's first segment is treated as the one that
-                                        // follows. With segments 0..3 and a grip on 3, segment 0
-                                        // is re-started at P and the new segment is inserted at 0.
-                                        if (startIndex >= polyLine.Curve2ds.Count)
+                                        // Past the last segment of a closed polyline the index
+                                        // wraps to 0, so segment 0 is re-started at P and the new
+                                        // segment is inserted at 0. An open polyline has no segment
+                                        // that follows, so the new segment is appended and extends
+                                        // its end: with segments 0..3 and a grip on 3, it becomes
+                                        // segment 4. An arc that follows is left as is.
+                                        if (startIndex >= polyLine.Curve2ds.Count && polyLine.IsClosed)
                                         {
                                             startIndex = 0;
                                         }
-
-                                        (polyLine.Curve2ds[startIndex] as Line2d).Start = newV.Clone();
-                                        polyLine.Curve2ds.Insert(startIndex, line2d);
+                                        if (startIndex >= polyLine.Curve2ds.Count)
+                                        {
+                                            polyLine.Curve2ds.Insert(startIndex, line2d);
+                                        }
+                                        else if (polyLine.Curve2ds[startIndex] is Line2d nextLine)
+                                        {
+                                            nextLine.Start = newV.Clone();
+                                            polyLine.Curve2ds.Insert(startIndex, line2d);
+                                        }
                                     }
                                 }
                             }
