@@ -1990,7 +1990,7 @@ namespace AlbeDor.Drawing.Actions
             // Every layer of the template document is merged in first. A layer missing from this
             // document is cloned and bound to this document. A layer that already exists keeps its
             // own settings except for its color, which the template's color replaces.
-            foreach (var layer in temDoc.Layers)
+            foreach (var layer in temDoc?.Layers ?? Enumerable.Empty<LcLayer>())
             {
                 var tmpLayer = doc.Layers.FirstOrDefault((l) => l.Name == layer.Name);
                 if (tmpLayer == null)
@@ -2008,7 +2008,7 @@ namespace AlbeDor.Drawing.Actions
             // template supplied is found in this document and only has its color reset.
             foreach (var layerName in tmp)
             {
-                var layer = temDoc.Layers.FirstOrDefault((l) => l.Name == layerName);
+                var layer = temDoc?.Layers.FirstOrDefault((l) => l.Name == layerName);
                 var docLayer = doc.Layers.FirstOrDefault((l) => l.Name == layerName);
                 if (docLayer != null)
                 {
