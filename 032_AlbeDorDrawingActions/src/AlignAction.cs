@@ -169,18 +169,18 @@ namespace AlbeDor.Drawing.Actions
             Line2d line2 = new Line2d(firstPointT, secondPointT);
             // Turning angle is the target direction minus the source direction; if the source line
             // points at 30 and the target at 90, elements turn by 60.
-            var angle = line2.Angle - line.Angle;
+            var angle = line.Length > 0 ? line2.Angle - line.Angle : 0;
             foreach (var item in InputElements)
             {
                 // Translation must come first: after it the first source point sits on
                 // firstPointT, which is then the fixed centre for rotation and scaling.
                 item.Translate(firstPointT.X - firstPoint.X, firstPointT.Y - firstPoint.Y);
                 item.Rotate(firstPointT, angle);
-                if (scale)
+                if (scale && line.Length > 0)
                 {
                     // Factor is the ratio of target to source distance; points 10 apart onto
-                    // points 25 apart scale by 2.5. Equal source points make the source length
-                    // zero.
+                    // points 25 apart scale by 2.5. Equal source points give no source length,
+                    // so no scaling is done.
                     item.Scale(firstPointT, line2.Length/line.Length);
                 }
             }
