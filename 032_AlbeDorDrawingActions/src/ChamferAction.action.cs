@@ -55,7 +55,7 @@ namespace AlbeDor.Drawing.Actions
 
         public ChamferAction SetViewport(ViewportRuntime vportRt)
         {
-            this.SetViewport(vportRt);
+            base.SetViewPort(vportRt);
             return this;
         }
 
@@ -173,7 +173,7 @@ namespace AlbeDor.Drawing.Actions
                     {
                         if (selectedSec.BaseCurve is Line2d)
                         {
-                            line1 = selectedSec.BaseCurve as Line2d;
+                            line1 = selectedSec.BaseCurve.Clone() as Line2d;
                         }
                         else if (selectedSec.BaseCurve is Polyline2d polyline2d)
                         {
@@ -238,7 +238,7 @@ namespace AlbeDor.Drawing.Actions
                     {
                         if (nextSec.BaseCurve is Line2d)
                         {
-                            line2 = nextSec.BaseCurve as Line2d;
+                            line2 = nextSec.BaseCurve.Clone() as Line2d;
                         }
                         else if (nextSec.BaseCurve is Polyline2d polyline2d)
                         {
@@ -673,7 +673,7 @@ namespace AlbeDor.Drawing.Actions
                             selectedElement.ResetBoundingBox();
                             vportRt.ActiveElementSet.RemoveElement(nextLcElement);
                         }
-                        else if (nextLcElement is LcPolyLine nextPolyLine2)
+                        else if (selectedElement is LcLine && nextLcElement is LcPolyLine nextPolyLine2)
                         {
                             // The first pick is a line and the second a polyline. The line is
                             // turned to end at the corner, and the result is stored in the

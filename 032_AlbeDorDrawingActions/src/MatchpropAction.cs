@@ -97,9 +97,7 @@ namespace AlbeDor.Drawing.Actions
 
         public MatchpropAction SetViewport(ViewportRuntime vportRt)
         {
-            // This call picks this same overload again, so it recurses into itself rather than
-            // reaching a base method.
-            this.SetViewport(vportRt);
+            base.SetViewPort(vportRt);
             return this;
         }
 

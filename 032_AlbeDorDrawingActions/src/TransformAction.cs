@@ -131,7 +131,7 @@ namespace AlbeDor.Drawing.Actions
 
         public TransformAction SetViewport(ViewportRuntime vportRt)
         {
-            this.SetViewport(vportRt);
+            base.SetViewPort(vportRt);
             return this;
         }
 
