@@ -652,6 +652,12 @@ namespace AlbeDor.Drawing.Actions
                         {
                             li1.Add(result2.ValueX as LcLine);
                         }
+                        else
+                        {
+                            commandCenter.WriteInfo("选取的点无效", false);
+                            next = "T";
+                            break;
+                        }
 
                         // 第二个相切
                         while (true)
@@ -714,8 +720,8 @@ namespace AlbeDor.Drawing.Actions
                                 break;
                             }
                             // The integer check runs first, so only whole-number radii get
-                            // through. Negative whole numbers pass this check and only zero is
-                            // rejected.
+                            // through. Negative whole numbers pass this check and are rejected
+                            // with zero below.
                             if (!int.TryParse(result5.Option, out _))
                             {
                                 inputer.WriteInfo(" 需要数值距离或两点。", "", "");
@@ -723,7 +729,7 @@ namespace AlbeDor.Drawing.Actions
                             }
                             if (double.TryParse(result5.Option, out double radiusInput))
                             {
-                                if (radiusInput != 0)
+                                if (radiusInput > 0)
                                 {
                                     radius = radiusInput;
                                     break;
@@ -844,15 +850,15 @@ namespace AlbeDor.Drawing.Actions
                                     break;
                                 }
 
-                                // A typed point is accepted and ends this prompt without adding a
-                                // tangent line.
+                                // A typed point adds no tangent line, so the prompt repeats.
                                 if (result9.Option != null)
                                 {
                                     var variable = InputUtils.ParsePoint(result9.Option);
 
                                     if (variable != null)
                                     {
-                                        break;
+                                        commandCenter.WriteInfo("选取的点无效", false);
+                                        continue;
                                     }
                                     inputer.WriteInfo("点无效。", "", "");
                                 }
@@ -991,7 +997,7 @@ namespace AlbeDor.Drawing.Actions
                         circleCenter = cr_center;
                         circleRadius = radius;
                     }
-                    last_radius = radius;
+                    last_radius = circleRadius;
                 }
                 else if (radius == 0)
                 {
@@ -999,7 +1005,7 @@ namespace AlbeDor.Drawing.Actions
                     {
                         // The picked point lies on the rim, so the radius is its distance from the
                         // center. For center (0,0) and point (3,4) the radius is 5.
-                        last_radius = Vector2.Distance(cr_point, cr_center);
+                        last_radius = _methodArg == "D" ? Vector2.Distance(cd_point, cr_center) / 2 : Vector2.Distance(cr_point, cr_center);
                         vportRt.ActiveElementSet.AddCircle(cr_center, last_radius);
                     }
                     else
