@@ -25,7 +25,8 @@ namespace AlbeDor.Drawing.Actions
             var com = docRt.Action.SelectedElements
                 .Where(e => e is IComponentInstance && e.Parent == activeSpace)
                 .LastOrDefault();
-            if (lc3d != null)
+            // Without a selected component there is nothing to locate.
+            if (lc3d != null && com != null)
             {
                 ModelNode modelNode = null;
                 var refEditingObject = activeSpace as RefEditingObject;
@@ -34,7 +35,6 @@ namespace AlbeDor.Drawing.Actions
                 // appear once per placed reference.
                 if (refEditingObject != null)
                 {
-                    // com may be null here if no component was selected.
                     com = com.Host;
                     var containerRef = refEditingObject.Target;
                     modelNode = docRt.Document3dManager.GetDocModelDataManager().GetEleMap(com)
