@@ -141,7 +141,7 @@ namespace AlbeDor.Drawing.Actions
                     {
                         Inputer.InputSystem.DynamicInput.SetInputAngle();
                         result = await Inputer.Execute($"请选择水平倾角旋转轴终点", false);
-                        if (Inputer.isCancelled)
+                        if (Inputer.isCancelled || result == null)
                         {
                             Cancel();
                             isCancelled = true;
@@ -317,7 +317,7 @@ namespace AlbeDor.Drawing.Actions
                         pen1 = GetComDrawPen(viewportRt.DocEditor.DocRt, comIns, curve2dCs.ProjectionType, comIns.GetSolidMaterial2d(curve2dCs.Name)?.Uuid, pen);
                     }
                     // Empty groups, or groups whose first curve is null, are not stroked.
-                    if (curves.Count > 0 && curves.FirstOrDefault() != null)
+                    if (curves != null && curves.Count > 0 && curves.FirstOrDefault() != null)
                     {
                         canvas.DrawCurves(pen1, curves, offset);
                     }
@@ -395,7 +395,7 @@ namespace AlbeDor.Drawing.Actions
             var ele=comIns as LcElement;
             Color color = style.Color;
             string lintTypeName = style.LineTypeName;
-            LcLayer layer= style.LayerName!=null? ele.Document.Layers.GetByName(style.LayerName) : ele.GetLayerValue();
+            LcLayer layer= style.LayerName!=null? (ele.Document.Layers.GetByName(style.LayerName) ?? ele.GetLayerValue()) : ele.GetLayerValue();
             string GetLineTypeName()
             {
                 // A missing or ByBlock line type falls back to the element's own line type.
@@ -534,7 +534,7 @@ namespace AlbeDor.Drawing.Actions
                             if(ele is LcText text)
                             {
                                 LcTextPaint txtPen = TextAction.GetPaint(text);
-                                canvas.DrawText2(txtPen, text.Contents, Matrix3.Identity);
+                                canvas.DrawText2(txtPen, text.Contents, matrix);
                             }
                         }
                     }
@@ -930,10 +930,11 @@ namespace AlbeDor.Drawing.Actions
         {
             StartCreating();
             // The definition is replaced by the one the document uses.
+            bool fromCatalog = comSlRt != null && comSlRt.ConfirmComDef == comDef;
             comDef = docRt.GetUseComDef(comDef);
             // Without a catalog choice, the first 2D shape and the last 3D solid are used.
-            var shape = comSlRt?.Shape2dProvder ?? comDef.Shape2dProviders.FirstOrDefault();
-            var solid = comSlRt?.Solid3dProvider ?? comDef.Solid3dProviders.LastOrDefault();
+            var shape = (fromCatalog ? comSlRt.Shape2dProvder : null) ?? comDef.Shape2dProviders.FirstOrDefault();
+            var solid = (fromCatalog ? comSlRt.Solid3dProvider : null) ?? comDef.Solid3dProviders.LastOrDefault();
             // Keeps placing new instances, one per picked point, until the point prompt is
             // cancelled or gives no result.
             while (true)
@@ -943,15 +944,16 @@ namespace AlbeDor.Drawing.Actions
                 if (comInstance == null) break;
                 if(comInstance is LcComponentInstance insComIns)
                 {
-                    insComIns.ShapeName = shape.Name;
-                    insComIns.SolidName = solid.Name;
+                    insComIns.ShapeName = shape?.Name;
+                    insComIns.SolidName = solid?.Name;
                 }
                 tmpComIns = comInstance;
                 pInputer = new PointInputer(docEditor);
                 var comIns = await pInputer.Execute("选择要插入的位置", false);
                 if (comIns == null || comIns.IsCancelled) break;
+                if (comIns.ValueX is not Vector2 insertPoint) continue;
                 // Only X and Y come from the picked point.
-                tmpComIns.Transform3d.Position.Copy(comIns.ValueX as Vector2);
+                tmpComIns.Transform3d.Position.Copy(insertPoint);
                 vportRt.ActiveElementSet.InsertElement(tmpComIns as LcElement);
             }
             pInputer = null;
