@@ -44,9 +44,9 @@ namespace AlbeDor.Drawing.Actions
             foreach (var item in com.GetMembers())
             {
                 var acion = item.RtAction as ElementAction;     
-            // Unlike the offset overload, the viewport is not set here, so the member action draws
-            // with whatever viewport it last had.
-            acion.Draw(canvas,item, matrix);
+            // As in the offset overload, each member's action gets this action's viewport before
+            // drawing, because member actions are shared and may carry another viewport.
+            acion.SetViewport(vportRt).Draw(canvas,item, matrix);
             }
         }
         
