@@ -104,15 +104,15 @@ namespace AlbeDor.Drawing.Actions.DimActions
                     Cancel();
                     return;
                 }
-                else if (resultA == null)
+                else if (resultA == null || resultA.ValueX == null)
                 {
                     Cancel();
                     return;
                 }
                 else
                 {
-                    // Only ValueX is cast here; when just an option keyword arrives, the cast
-                    // yields null and XLine1Point stays null.
+                    // Only ValueX is cast here; a result without a point ends the command
+                    // above.
                     if (resultA.ValueX != null || resultA.Option != null)
                     {
                         XLine1Point = (Vector2)resultA.ValueX;
@@ -133,8 +133,7 @@ namespace AlbeDor.Drawing.Actions.DimActions
                 else
                 {
                     // A space option ends the command without calling Cancel, and another keyword
-                    // only prints a message and carries on, so XLine2Point can still be null at
-                    // the box calculation.
+                    // prints a message and cancels the command.
                     if (resultB.ValueX != null)
                     {
                         XLine2Point = (Vector2)resultB.ValueX;
@@ -150,12 +149,14 @@ namespace AlbeDor.Drawing.Actions.DimActions
                     else if (resultB.Option != null)
                     {
                         commandCtrl.WriteInfo("需要点或选项关键字。");
+                        Cancel();
+                        return;
                     }
                 }
                 var stepC = curMethod.Steps[2];
                 InputResult resultC;
-                // Repeats the prompt until a point or an option keyword arrives; a cancel or a
-                // null result ends the command.
+                // Repeats the prompt until a point arrives; a cancel or a null result ends the
+                // command.
                 do
                 {
                     PointInputer.InputSystem.DynamicInput.SetInputCoordinate();
@@ -170,7 +171,7 @@ namespace AlbeDor.Drawing.Actions.DimActions
                         Cancel();
                         return;
                     }
-                } while (resultC.ValueX == null && resultC.Option == null);
+                } while (resultC.ValueX == null);
 
                 DimLinePoint = (Vector2)resultC.ValueX;
 
@@ -622,9 +623,9 @@ namespace AlbeDor.Drawing.Actions.DimActions
 
                     var foot = Line2d.FindFoot(p1, p2, DetailIndicatorPosition);
 
-                    // The move goes from the cursor to the foot, which is the reverse of
+                    // The move goes from the foot to the cursor, the same as in
                     // SetDragGrip. The preview points are changed in place on the clone.
-                    Matrix3 matrix3 = Matrix3.GetMove(DetailIndicatorPosition, foot);
+                    Matrix3 matrix3 = Matrix3.GetMove(foot, DetailIndicatorPosition);
                     DetailIndicatorBox.DimPointLists[int.Parse(index)].ApplyMatrix3(matrix3);
                     DetailIndicatorBox.DimPointLists[nextIndex].ApplyMatrix3(matrix3);
 
