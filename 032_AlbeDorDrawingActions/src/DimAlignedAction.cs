@@ -387,11 +387,26 @@ namespace AlbeDor.Drawing.Actions
                     // When the first point moves, the dimension line point is shifted by how far
                     // it sits from the new baseline through XLine2Point, which keeps its offset
                     // from the baseline as the baseline turns.
-                    Vector2 p1 = Line2d.FindFoot(grip.Position, dim.XLine2Point, dim.DimLinePoint);
+                    Vector2 p1 = Line2d.FindFoot(position, dim.XLine2Point, dim.DimLinePoint);
                     dim.DimLinePoint = dim.XLine2Point + dim.DimLinePoint - p1;
                     // The grip position is written after the projection, because the projection
                     // above needs the new point while DimLinePoint is still the old one.
-                    dim.XLine1Point = grip.Position;
+                    dim.XLine1Point = position;
+                }
+                else if (grip.Name == nameof(dim.XLine2Point))
+                {
+                    Vector2 p1 = Line2d.FindFoot(dim.XLine1Point, position, dim.DimLinePoint);
+                    dim.DimLinePoint = position + dim.DimLinePoint - p1;
+                    dim.XLine2Point = position;
+                }
+                else if (grip.Name == nameof(dim.DimLinePoint))
+                {
+                    Vector2 p1 = Line2d.FindFoot(dim.XLine1Point, dim.XLine2Point, position);
+                    dim.DimLinePoint = dim.XLine2Point + position - p1;
+                }
+                else if (grip.Name == nameof(dim.TextLocation))
+                {
+                    dim.TextLocation = position;
                 }
             }
         }
