@@ -132,13 +132,13 @@ namespace AlbeDor.Drawing.Actions
                 else if (element is Elements.LcPolyLine)
                 {
                     Elements.LcPolyLine lcPolyLine = (Elements.LcPolyLine)element;
-                    // A polyline takes the arc path unless a line segment is found under the pick
-                    // point.
-                    isArcDim = true;
+                    // A polyline takes the arc path only when an arc segment is found under the
+                    // pick point.
+                    isArcDim = false;
                     foreach (Curve2d curve2d in lcPolyLine.Curve2ds)
                     {
                         // A polyline segment is matched to the pick point within a tolerance of
-                        // 200. An arc segment keeps the arc path, and a line segment switches to
+                        // 200. An arc segment selects the arc path, and a line segment selects
                         // the two-line path.
                         if (curve2d.Type == Curve2dType.Line2d && curve2d.IsPointOn((Vector2)result.Extent, 200))
                         {
@@ -149,6 +149,7 @@ namespace AlbeDor.Drawing.Actions
                         else if (curve2d.Type == Curve2dType.Arc2d && curve2d.IsPointOn((Vector2)result.Extent, 200))
                         {
                             DimArc2d = (Arc2d)curve2d;
+                            isArcDim = true;
                             break;
                         }
                     }
@@ -847,7 +848,7 @@ namespace AlbeDor.Drawing.Actions
                     // cursor distance and the current arc radius.
                     double radius =Vector2.Distance(DimAngularPosition, dimLineAngular.DimArc2d.Center) - dimLineAngular.DimArc2d.Radius;
                     Vector2 a = dimLineAngular.ArcPoint + (dimLineAngular.ArcPoint - dimLineAngular.DimArc2d.Center).Normalize() * radius;
-                    dimLineAngular.SetProps((10303, a));
+                    dimLineAngular.SetProps((10301, a));
                 }
                 if (DimAngularName == "TextPoint")
                 {
