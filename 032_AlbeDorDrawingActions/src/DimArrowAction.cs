@@ -54,6 +54,7 @@ namespace AlbeDor.Drawing.Actions
         private Vector2 DimArrowPosition { get; set; }
         private DimArrow DimArrow { get; set; }
         private bool IsChange { get; set; }
+        private bool IsCancelled { get; set; }
         /// <summary>
         /// Parameterless form exists only for the shared registered instance built in Initilize.
         /// </summary>
@@ -78,8 +79,8 @@ namespace AlbeDor.Drawing.Actions
         }
         /// <summary>
         /// Collects the start point, then straight-segment points, then the step 2 and step 3
-        /// prompts. Every exit jumps to the end label, which builds the element from whatever
-        /// points were gathered.
+        /// prompts. Every exit jumps to the end label, which builds the element from the gathered
+        /// points unless the command was cancelled or fewer than two points were placed.
         /// </summary>
         public async void ExecCreate(string[] args = null)
         {
@@ -168,12 +169,16 @@ namespace AlbeDor.Drawing.Actions
                         this.Cancel();
                         goto end;
                     }
-                    if (result.ValueX == null && result.Option == null)
+                    if (result.ValueX == null && (result.Option == null || result.Option == " "))
                     {
-
+                        break;
                     }
                     else
                     {
+                        if (result.ValueX != null)
+                        {
+                            TempDimPointList.Add((Vector2)result.ValueX);
+                        }
                         while (true)
                         {
                             var curStepa = this.SetCurStep(curMethod, 3);
@@ -225,16 +230,25 @@ namespace AlbeDor.Drawing.Actions
             }
 
 
-        // Every path, including cancellation, arrives here. Having no points at all is rejected
-        // before any element is created.
+        // Every path, including cancellation, arrives here. A cancelled command or fewer than
+        // two points creates no element.
         end:
-            if (this.TempDimPointList == null || this.TempDimPointList.Count == 0)
+            if (this.IsCancelled)
             {
-                // This throws instead of creating an empty DimArrow, because drawing reads at
-                // least the first two points.
-                throw new ArgumentException("The list of points cannot be null or empty.");
+                PointInputer = null;
+                return;
             }
-            DimArrow arrow = this.docRt.Document.CreateObject<DimArrow>(TempDimPointList);
+            if (this.TempDimPointList == null || this.TempDimPointList.Count < 2)
+            {
+                // No DimArrow is created here, because drawing reads at least the first two
+                // points.
+                PointInputer = null;
+                this.EndCreating();
+                return;
+            }
+            // DimArrow has only a parameterless constructor; the points are set afterwards.
+            DimArrow arrow = this.docRt.Document.CreateObject<DimArrow>();
+            arrow.DimPoints = TempDimPointList;
             CreateDimElements(arrow);
             // Dropping the inputer ends point tracking for DrawTemp, which reads
             // PointInputer.InputP.
@@ -246,11 +260,13 @@ namespace AlbeDor.Drawing.Actions
         {
             // EndCreating also runs after base cancellation, so a cancelled command leaves
             // creation mode the same way a finished one does.
+            this.IsCancelled = true;
             base.Cancel();
             this.EndCreating();
         }
         public void CreateDimElements(DimArrow dimArrow)
         {
+            vportRt.ActiveElementSet.InsertElement(dimArrow);
         }
 
         /// <summary>
