@@ -97,9 +97,8 @@ namespace AlbeDor.Drawing.Actions
                 var step = SetCurStep(method, 1);
                 PointInputer.InputSystem.DynamicInput.SetInputEditLengthAngle();
                 result = await PointInputer.Execute(step.Options);
-                // PointInputer is non-null here throughout, so this branch never runs and
-                // cancelling this prompt takes the paths below.
-                if (result.IsCancelled && this.PointInputer == null) {
+                // Cancelling this prompt ends the command without creating a compass.
+                if (result.IsCancelled) {
                     Cancel();
                     return;
                 }
