@@ -139,6 +139,11 @@ namespace AlbeDor.Drawing.Actions
 
                     List<Vector2> chordpoints = Intersect2d.CircleWithXLine(Circle2d.CreateCR(center, raduis), xline);
 
+                    if (chordpoints.Count < 2)
+                    {
+                        continue;
+                    }
+
                     // 得到通过一个点的弦的一端
                     ChordPoint = ((p1.DistanceTo(chordpoints[0])) <= (p1.DistanceTo(chordpoints[1]))) ? chordpoints[0] : chordpoints[1];
 
@@ -149,6 +154,10 @@ namespace AlbeDor.Drawing.Actions
                     if (p1.DistanceTo(center) != raduis)
                     {
                         textLocation = p1.Clone();
+                    }
+                    else
+                    {
+                        textLocation = ChordPoint.Clone();
                     }
 
                     // 创建标注
@@ -293,7 +302,7 @@ namespace AlbeDor.Drawing.Actions
                         }
                     }
 
-                    canvas.DrawLine(paint, dimension.TextLocation, dimension.FarChordPoint);
+                    canvas.DrawLine(paint, dimension.TextLocation, dimension.FarChordPoint, matrix);
 
                     DrawCADArrow(canvas, dimension, matrix, dimension.ArrowType_End, dimension.ChordPoint, ang);
                     // The far arrow uses the start arrow type and faces opposite to the

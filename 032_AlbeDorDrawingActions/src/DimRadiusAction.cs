@@ -254,13 +254,13 @@ namespace AlbeDor.Drawing.Actions
                 {
 
                     var endp = dim.TextLocation + (dim.Center - dim.TextLocation).Normalize() * 400;
-                    canvas.DrawLine(pen, dim.ChordPoint, endp);
+                    canvas.DrawLine(pen, dim.ChordPoint, endp, matrix);
                     DrawCADArrow(canvas, dim, matrix, dim.ArrowType_Start, dim.ChordPoint, dim.Rotation);
                 }
                 else
                 {
                     var endp = dim.TextLocation + (dim.TextLocation - dim.Center).Normalize() * 400;
-                    canvas.DrawLine(pen, dim.Center, endp);
+                    canvas.DrawLine(pen, dim.Center, endp, matrix);
                     DrawCADArrow(canvas, dim, matrix, dim.ArrowType_Start, dim.ChordPoint, dim.Rotation);
                 }
             }
