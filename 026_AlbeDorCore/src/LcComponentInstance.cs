@@ -344,7 +344,7 @@ namespace AlbeDor.Core
             {
                 var provider = GetCurSolidProvider();
                 return provider != null ? CollectSolidInfos(provider, _options, Transform3d).Item1 : null;
-            }).DeepClone(); ;
+            })?.DeepClone(); ;
         }
 
         /// <summary>
@@ -407,12 +407,11 @@ namespace AlbeDor.Core
                                     if (cmc is LcComponentInstance ins)
                                     {
                                         var provider = ins.GetCurSolidProvider();
-                                        // A nested instance is collected without a parent
-                                        // transform, so its solids come back in its own local
-                                        // space. Only the transform gathered while walking the
-                                        // tree is applied afterwards, which avoids applying the
-                                        // instance transform twice.
-                                        var results = ins.CollectSolidInfos(provider, option);
+                                        // A nested instance is collected with its own transform
+                                        // as the parent, so its solids come back placed in the
+                                        // container's space. The transform gathered while walking
+                                        // the tree is applied afterwards.
+                                        var results = ins.CollectSolidInfos(provider, option, ins.Transform3d);
                                         if (results.Item1 != null)
                                         {
                                             results.Item1.ForEach(x =>
@@ -1314,15 +1313,17 @@ namespace AlbeDor.Core
 
         public override LcElement Clone()
         {
-            // This looks for a constructor that takes the instance's own type. Otherwise it falls
-            // back to the first declared constructor, which is called with the Definition as its
-            // only argument. Subclasses must have such a constructor.
+            // This looks for a constructor that takes the instance's own type and calls it with
+            // this instance. Otherwise it falls back to the first declared constructor, which is
+            // called with the Definition as its only argument. Subclasses must have such a constructor.
             var constructor = GetType().GetConstructor(new Type[] { GetType() });
+            object[] args = new object[] { this };
             if (constructor == null)
             {
                 constructor = GetType().GetConstructors()[0];
+                args = new object[] { Definition };
             }
-            LcComponentInstance clone = constructor.Invoke(new object[] { Definition }) as LcComponentInstance;
+            LcComponentInstance clone = constructor.Invoke(args) as LcComponentInstance;
             clone.Copy(this);
             return clone;
         }
