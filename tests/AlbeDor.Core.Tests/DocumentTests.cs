@@ -314,6 +314,195 @@ namespace AlbeDor.Core.Tests
             Assert.True(dim.IncludedByBox(new Box2(-100, -100, 1100, 400).ToPolygon()));
         }
 
+        private static LcBlock MarkBlock(LcDocument doc, LcLine line)
+        {
+            var block = doc.CreateObject<LcBlock>();
+            block.Name = "Mark";
+            block.BasePoint = new Vector2();
+            block.InsertElement(line);
+            doc.Blocks.Add(block);
+            return block;
+        }
+
+        [Fact]
+        public void Line_of_a_block_reference_turned_45_degrees_is_found_by_a_box_around_it()
+        {
+            var doc = NewDrawing();
+            var line = new LcLine(48, 3, 52, 3);
+            var blockRef = new LcBlockRef(MarkBlock(doc, line));
+            doc.ModelSpace.InsertElement(blockRef);
+            blockRef.Matrix = Matrix3.RotateInRadian(Math.PI / 4);
+            // A 10 wide box around the line's middle, (50,3) turned by 45 degrees.
+            var middle = blockRef.Matrix.MultiplyPoint(new Vector2(50, 3));
+
+            var found = blockRef.GetChildElementsBybox(new Box2(null, null).SetFromCenterAndSize(middle, new Vector2(10, 10)));
+
+            Assert.True(found.ContainsKey(line));
+            var end = found[line].MultiplyPoint(line.End.Clone());
+            Assert.Equal(middle.X + Math.Sqrt(2), end.X, 6);
+            Assert.Equal(middle.Y + Math.Sqrt(2), end.Y, 6);
+        }
+
+        [Fact]
+        public void Line_of_a_block_nested_in_a_turned_block_reference_is_placed_by_both_references()
+        {
+            var doc = NewDrawing();
+            var line = new LcLine(0, 0, 10, 0);
+            var inner = new LcBlockRef(MarkBlock(doc, line));
+            inner.InsertPoint = new Vector2(100, 0);
+            var outerBlock = doc.CreateObject<LcBlock>();
+            outerBlock.Name = "Outer";
+            outerBlock.BasePoint = new Vector2();
+            outerBlock.InsertElement(inner);
+            doc.Blocks.Add(outerBlock);
+            var outer = new LcBlockRef(outerBlock);
+            doc.ModelSpace.InsertElement(outer);
+            outer.Matrix = Matrix3.RotateInRadian(Math.PI / 2);
+
+            var found = outer.GetChildElementsBybox(new Box2(-5, 95, 5, 115));
+
+            // The line runs from (100,0) to (110,0) in the outer block, so from (0,100) to (0,110) once turned.
+            var start = found[line].MultiplyPoint(new Vector2(0, 0));
+            Assert.Equal(0, start.X, 6);
+            Assert.Equal(100, start.Y, 6);
+        }
+
+        [Fact]
+        public void Copy_of_a_3d_dimension_is_put_in_a_drawing_and_deleted()
+        {
+            var doc = NewDrawing();
+            var dim = doc.CreateObject<LcLinearDimension3>();
+            dim.Curve = new Line3d(new Vector3(0, 0, 0), new Vector3(100, 0, 0));
+
+            var copy = dim.Clone();
+            doc.ModelSpace.InsertElement(copy);
+
+            Assert.Contains(copy, doc.ModelSpace.Elements);
+            Assert.True(doc.ModelSpace.RemoveElement(copy));
+        }
+
+        [Fact]
+        public void Element_put_in_a_group_is_reported_by_the_group()
+        {
+            var doc = NewDrawing();
+            var group = doc.CreateObject<LcGroup>();
+            doc.ModelSpace.InsertElement(group);
+            var changes = new List<ObjectChangeType>();
+            group.ObjectChangedAfter += (sender, e) => changes.Add(e.Type);
+
+            var quiet = doc.CreateObject<LcLine>();
+            quiet.IsFireChangedEvent = false;
+
+            group.InsertElement(new LcLine(0, 0, 1, 1));
+            group.InsertElement(quiet);
+
+            Assert.Equal(new[] { ObjectChangeType.Insert, ObjectChangeType.Insert }, changes.ToArray());
+        }
+
+        [Fact]
+        public void Model_curve_copied_keeps_its_curve()
+        {
+            var doc = NewDrawing();
+            var curve = doc.CreateObject<LcCurve3d>();
+            curve.Curve3d = new Line3d(new Vector3(0, 0, 0), new Vector3(10, 0, 0));
+
+            var copy = (LcCurve3d)curve.Clone();
+
+            Assert.Equal(10, ((Line3d)copy.Curve3d).End.X, 6);
+            Assert.NotSame(curve.Curve3d, copy.Curve3d);
+        }
+
+        [Fact]
+        public void Elevation_mark_with_a_base_line_copied_or_saved_in_a_drawing_keeps_its_base_line()
+        {
+            var doc = NewDrawing();
+            // As the elevation command builds it with its base line option on.
+            var mark = doc.CreateObject<LcDimElevation>();
+            mark.TextStyleName = doc.ActiveTextStyle.StyleName;
+            mark.Accuracy = "0.000";
+            mark.TextHeight = 130;
+            mark.MarkInsertPoint = new Vector2(0, 0);
+            mark.TextInsertPoint = new Vector2(0, 0);
+            mark.SecondPoint = new Vector2(1000, 1000);
+            mark.MarkTextContent = "3.000";
+            mark.IsHasBaseLine = true;
+            mark.SetGripPiont(new Vector2(-300, 300), null, new Vector2(0, 300), new Vector2(300, 300));
+            doc.ModelSpace.InsertElement(mark);
+            var path = Path.Combine(folder, "elevation.ldwg");
+            Assert.True(SaveManager.Save(doc, path));
+
+            var loaded = LoadManager.Load(path, false, false).ModelSpace.Elements.OfType<LcDimElevation>().Single();
+
+            Assert.True(loaded.IsHasBaseLine);
+            Assert.True(((LcDimElevation)mark.Clone()).IsHasBaseLine);
+        }
+
+        [Fact]
+        public void Section_made_from_its_segments_is_inside_a_window_only_when_the_window_encloses_it()
+        {
+            var square = new List<Curve2d> { new Line2d(new Vector2(0, 0), new Vector2(100, 0)), new Line2d(new Vector2(100, 0), new Vector2(100, 100)),
+                new Line2d(new Vector2(100, 100), new Vector2(0, 100)), new Line2d(new Vector2(0, 100), new Vector2(0, 0)) };
+            var section = new LcSection(true, square);
+
+            Assert.True(section.IncludedByBox(new Box2(-10, -10, 110, 110).ToPolygon()));
+            Assert.False(section.IncludedByBox(new Box2(-10, -10, 50, 110).ToPolygon()));
+        }
+
+        [Fact]
+        public void Solid_moved_after_a_hit_test_is_hit_at_its_new_place()
+        {
+            var solid = new LcSolid(new Vector2(0, 0), new Vector2(10, 0), new Vector2(0, 10), new Vector2(10, 10));
+            Assert.True(solid.IntersectWithBox(new Box2(5, -5, 15, 5).ToPolygon()));
+
+            solid.Translate(100, 0);
+
+            Assert.True(solid.IntersectWithBox(new Box2(105, -5, 115, 5).ToPolygon()));
+            Assert.False(solid.IntersectWithBox(new Box2(5, -5, 15, 5).ToPolygon()));
+        }
+
+        [Fact]
+        public void Rectangle_in_a_turned_block_is_bounded_by_all_its_turned_corners()
+        {
+            var doc = NewDrawing();
+            var rect = doc.CreateObject<LcRec2d>();
+            rect.Min = new Vector2(0, 0);
+            rect.Max = new Vector2(200, 100);
+            var plane = new LcWorkPlane3d { Bound = new Rect2d(new Vector2(0, 0), new Vector2(200, 100)) };
+            var turn = Matrix3.RotateInRadian(Math.PI / 2, new Vector2(0, 0));
+
+            foreach (var box in new[] { rect.GetBoundingBox(turn), plane.GetBoundingBox(turn) })
+            {
+                Assert.Equal((-100.0, 0.0), (Math.Round(box.Min.X, 6), Math.Round(box.Min.Y, 6)));
+                Assert.Equal((0.0, 200.0), (Math.Round(box.Max.X, 6), Math.Round(box.Max.Y, 6)));
+            }
+        }
+
+        [Fact]
+        public void Rectangle_given_a_colour_keeps_it()
+        {
+            var doc = NewDrawing();
+            var rect = doc.CreateObject<LcRec2d>();
+
+            rect.Color = "1";
+
+            Assert.Equal("1", rect.Color);
+        }
+
+        [Fact]
+        public void Text_copied_after_a_mirror_keeps_its_backward_and_upside_down_flags()
+        {
+            var doc = NewDrawing();
+            var text = new LcText("AB", doc.ActiveTextStyle.StyleName, 10, 1);
+            text.Initilize(doc);
+            text.IsBackward = true;
+            text.IsUpsideDown = true;
+
+            var copy = (LcText)text.Clone();
+
+            Assert.True(copy.IsBackward);
+            Assert.True(copy.IsUpsideDown);
+        }
+
         [Fact]
         public void Radius_dimension_scaled_by_separate_x_and_y_factors_moves_its_points()
         {
@@ -346,6 +535,41 @@ namespace AlbeDor.Core.Tests
             Assert.Single(copy.Elements);
         }
 
+        [Fact]
+        public void Buildings_cloned_keep_each_building_and_its_name()
+        {
+            var doc = NewDrawing();
+            foreach (var name in new[] { "A", "B" })
+            {
+                var building = doc.CreateObject<LcBuilding>();
+                building.Name = name;
+                doc.Buildings.Add(building);
+            }
+
+            var copy = doc.Buildings.Clone();
+
+            Assert.Equal(new[] { "A", "B" }, copy.Select(b => b.Name));
+        }
+
+        [Fact]
+        public void Line_type_pattern_keeps_a_short_last_dash_or_gap()
+        {
+            var lineType = new LcLineTypeCommonDefinition("*BORDER1,__ . __", "A,1,-1");
+
+            Assert.Equal(new[] { "1", "-1" }, lineType.Descriptors);
+        }
+
+        [Fact]
+        public void Hatch_pattern_file_ending_in_a_blank_line_keeps_its_last_pattern()
+        {
+            var path = Path.Combine(folder, "site.pat");
+            File.WriteAllText(path, "*BRICK,Brick\n0, 0,0, 0,6\n*ANSI31,Iron\n45, 0,0, 0,3.175\n\n");
+
+            var patterns = new HatchPatternParser().ParseFile(path);
+
+            Assert.Equal(new[] { "BRICK", "ANSI31" }, patterns.Select(p => p.PatternName));
+        }
+
         private sealed class UnsavableLine : LcLine
         {
             public UnsavableLine() : base(new Vector2(0, 0), new Vector2(1, 0)) { }
@@ -376,6 +600,45 @@ namespace AlbeDor.Core.Tests
         }
 
         [Fact]
+        public void Axis_grid_saved_loads_back_with_its_axis_lines()
+        {
+            var doc = NewDrawing();
+            doc.ModelSpace.InsertElement(new LcAxisLine(new Vector2(0, 0), new Vector2(0, 60)));
+            var path = Path.Combine(folder, "grid.json");
+
+            Assert.True(SaveManager.SaveAxis(doc, path));
+
+            var axis = Assert.Single(LoadManager.LoadAxis(path).ModelSpace.Elements.OfType<LcAxisLine>());
+            Assert.Equal(60, axis.End.Y, 6);
+        }
+
+        [Fact]
+        public void List_of_self_converting_values_saved_in_a_dictionary_reads_back()
+        {
+            var dict = new Dictionary<string, PropertyObject>();
+            dict.Add("Points", new List<IConvertDictionary> { new ParamVector("1", "2", "3") });
+
+            var point = Assert.Single(dict.GetObjects<List<ParamVector>, ParamVector>("Points"));
+            Assert.Equal("2", point.Y);
+        }
+
+        [Fact]
+        public void Clockwise_arc_given_a_new_radius_keeps_its_start_direction_and_sweep()
+        {
+            // Quarter arc from (0,10) clockwise to (10,0) about the origin.
+            var arc = new Arc2d(Math.PI / 2, 0, new Vector2(0, 0), 10, true);
+            var param = new ParamPolyLineCArr();
+            param.Curves.Add(new ParamPLineArc { Radius = "20", Clockwise = true });
+
+            param.Execute(new ParamExecutor(), arc);
+
+            Assert.Equal(0, arc.Startp.X, 6);
+            Assert.Equal(10, arc.Startp.Y, 6);
+            Assert.Equal(20, arc.Endp.X, 6);
+            Assert.Equal(-10, arc.Endp.Y, 6);
+        }
+
+        [Fact]
         public void Component_formula_parameter_drives_the_size_of_its_geometry()
         {
             var definition = new GeneralComponentDefinition { Name = "Plate" };
@@ -392,6 +655,79 @@ namespace AlbeDor.Core.Tests
 
             Assert.Equal(80.0, Convert.ToDouble(geometry.GlobalDef["L"].Value), 6);
             Assert.Equal(8, label.Height, 6);
+        }
+
+        [Fact]
+        public void Component_with_no_solid_shape_gives_no_solids()
+        {
+            var definition = new GeneralComponentDefinition { Name = "Sign" };
+            var instance = new GeneralComponentInstance(definition);
+
+            Assert.Null(instance.GetSolids());
+        }
+
+        [Fact]
+        public void Arc_or_circle_whose_radius_formula_fails_keeps_its_centre()
+        {
+            var arc = Arc2d.CreatePCE(new Vector2(5, 0), new Vector2(0, 0), new Vector2(0, 5));
+            var circle = new Circle2d(new Vector2(0, 0), 5);
+            var centreAt10 = new ParamVector { X = "10", Y = "0" };
+
+            Assert.ThrowsAny<Exception>(() => new ParamArcCRAA { Center = centreAt10, Radius = "Missing*2" }.Execute(new ParamExecutor(), arc));
+            Assert.ThrowsAny<Exception>(() => new ParamCircle { Center = centreAt10, Radius = "Missing*2" }.Execute(new ParamExecutor(), circle));
+
+            Assert.Equal((0.0, 5.0), (arc.Center.X, arc.Startp.X));
+            Assert.Equal(0, circle.Center.X, 6);
+        }
+
+        [Fact]
+        public void Clockwise_arc_given_a_new_centre_keeps_its_sweep()
+        {
+            var arc = Arc2d.CreatePCE(new Vector2(5, 0), new Vector2(0, 0), new Vector2(0, 5), true);
+
+            new ParamArcCRAA { Center = new ParamVector { X = "10", Y = "0" } }.Execute(new ParamExecutor(), arc);
+
+            Assert.True(arc.IsClockwise);
+            Assert.Equal(15, arc.Startp.X, 6);
+            Assert.Equal(10, arc.Endp.X, 6);
+        }
+
+        [Fact]
+        public void Blend_parameters_read_back_through_the_solid_parameter_base_keep_their_height()
+        {
+            var saved = new AlbeDor.Core.Params.Solid3d.ParamBlend { BotProfile = new ParamProfile(), TopProfile = new ParamProfile(), Depth = "H*2" };
+            ParamSolid loaded = new AlbeDor.Core.Params.Solid3d.ParamBlend();
+
+            loaded.FromDictionary(saved.ToDictionary());
+
+            Assert.Equal("H*2", ((AlbeDor.Core.Params.Solid3d.ParamBlend)loaded).Depth);
+        }
+
+        [Fact]
+        public void Mass_copied_is_a_mass_with_its_height()
+        {
+            var outline = new Polyline2d { Curve2ds = Rect2d.TPRectang(new Vector2(0, 0), new Vector2(100, 50)) };
+            var mass = new LcMass(outline, new LcMassDef()) { Height = 3000 };
+
+            var copy = Assert.IsType<LcMass>(mass.Clone());
+
+            Assert.Equal(3000, copy.Height, 6);
+        }
+
+        [Fact]
+        public void Layout_viewport_copied_after_a_move_clips_where_it_stands_and_is_not_inside_a_window_it_only_crosses()
+        {
+            var doc = NewDrawing();
+            var viewport = doc.CreateObject<LcPViewport>();
+            viewport.Move(new Vector2(0, 0), new Vector2(5000, 0));
+
+            var copy = (LcPViewport)viewport.Clone();
+
+            // The default outline is 1200 square about the origin, so after the move it spans 4400..5600.
+            var clip = copy.ClipRegion.Region.ComputeBoundingBox();
+            Assert.Equal((4400.0, 5600.0), (clip.Min.X, clip.Max.X));
+            Assert.False(viewport.IncludedByBox(new Box2(4000, -1000, 5000, 1000).ToPolygon()));
+            Assert.True(viewport.IncludedByBox(new Box2(4000, -1000, 6000, 1000).ToPolygon()));
         }
 
         private static DriveModel TwoPlanes(params (string id, string value)[] dimensions)
@@ -428,6 +764,59 @@ namespace AlbeDor.Core.Tests
             Assert.False(result.ResolvedPlanePositions.ContainsKey("B"));
         }
 
+        // The sketch solver is internal; these cases reach it by reflection.
+        private static (bool ok, Dictionary<string, Vector3> points) SolveSketch(params (string kind, string basePoint, string point, double value)[] rules)
+        {
+            var core = typeof(ParamVector).Assembly;
+            object Make(string name) => Activator.CreateInstance(core.GetType("AlbeDor.Core." + name, true), true);
+            void Set(object o, string name, object value) => o.GetType().GetProperty(name).SetValue(o, value);
+            object Get(object o, string name) => o.GetType().GetProperty(name).GetValue(o);
+            var input = Make("SketchSolveInput");
+            var dofs = (System.Collections.IDictionary)Get(input, "PointDofs");
+            foreach (var (key, x) in new[] { ("A", 0.0), ("B", 1.0), ("C", 2.0), ("D", 3.0) })
+            {
+                var dof = Make("SketchPointDofSolveState");
+                Set(dof, "DofKey", key);
+                Set(dof, "Position", new Vector3(x, x, 0));
+                dofs[key] = dof;
+            }
+            var constraints = (System.Collections.IList)Get(input, "Constraints");
+            foreach (var (kind, basePoint, point, value) in rules)
+            {
+                var rule = Make("SketchConstraintSolveState");
+                Set(rule, "ConstraintKey", kind + ":" + point);
+                Set(rule, "ConstraintKind", Enum.Parse(core.GetType("AlbeDor.Core.SketchConstraintKind", true), kind));
+                Set(rule, "PointDofKeys", basePoint == null ? new List<string> { "D", point } : new List<string> { point });
+                Set(rule, "BasePointDofKey", basePoint);
+                Set(rule, "TargetValue", basePoint == null ? (double?)null : value);
+                constraints.Add(rule);
+            }
+            var solver = Make("SketchConstraintSolver");
+            var result = solver.GetType().GetMethod("Solve").Invoke(solver, new[] { input });
+            return ((bool)Get(result, "Succeeded"), (Dictionary<string, Vector3>)Get(result, "PointDofPositions"));
+        }
+
+        [Fact]
+        public void Sketch_with_chained_distances_listed_last_first_is_solved()
+        {
+            var (ok, points) = SolveSketch(("DistanceX", "B", "C", 3), ("DistanceX", "A", "B", 5));
+
+            Assert.True(ok);
+            Assert.Equal(5, points["B"].X, 6);
+            Assert.Equal(8, points["C"].X, 6);
+        }
+
+        [Fact]
+        public void Sketch_with_an_equality_listed_before_the_distance_that_pins_its_point_is_solved()
+        {
+            // Horizontal (D, C) comes first, then C is set 5 above A.
+            var (ok, points) = SolveSketch(("Horizontal", null, "C", 0), ("DistanceY", "A", "C", 5));
+
+            Assert.True(ok);
+            Assert.Equal(5, points["C"].Y, 6);
+            Assert.Equal(5, points["D"].Y, 6);
+        }
+
         [Fact]
         public void Drive_template_projected_again_keeps_one_relation_per_sketch()
         {
@@ -460,6 +849,24 @@ namespace AlbeDor.Core.Tests
 
             doc.DetachXref(xref);
             Assert.DoesNotContain(xref, doc.Xrefs);
+        }
+
+        [Fact]
+        public void Xref_with_a_defpoints_layer_adds_that_layer_once()
+        {
+            var source = NewDrawing();
+            var defpoints = source.CreateObject<LcLayer>();
+            defpoints.Name = "Defpoints";
+            defpoints.SetLineType(source.LineTypes["Continuous"]);
+            source.Layers.Add(defpoints);
+            source.ModelSpace.AddLine(new Vector2(0, 0), new Vector2(10, 0));
+            var path = Path.Combine(folder, "dims.ldwg");
+            Assert.True(SaveManager.Save(source, path));
+
+            var doc = NewDrawing();
+            doc.AttachXref(path, false);
+
+            Assert.Single(doc.Layers, l => l.IsDefpoints);
         }
 
         [Fact]

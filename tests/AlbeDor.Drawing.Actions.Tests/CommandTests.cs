@@ -164,6 +164,53 @@ public sealed partial class CommandTests : IDisposable
     });
 
     [Fact]
+    public void Pline_undo_with_no_segment_yet_asks_again_and_draws_on() => Sta.Run(() =>
+    {
+        // Arc option, then back to lines: the next-point prompt with nothing drawn yet.
+        Open();
+        Run("PLINE", "0,0", "A", "L", "U", "100,0", "");
+
+        Assert.Equal("0,0,100,0", Box(Elements.OfType<LcPolyLine>().Single()));
+        Assert.False(editor.CommandCenter.InAction);
+    });
+
+    [Fact]
+    public void Rectang_cancelled_gives_back_orthogonal_mode() => Sta.Run(() =>
+    {
+        Open();
+        var before = ViewportRuntime.IsOrthogonality;
+        try
+        {
+            ViewportRuntime.IsOrthogonality = true;
+            Run("RECTANG");
+            Press("", 27);
+            Assert.True(ViewportRuntime.IsOrthogonality);
+            Run("RECTANG", "0,0");
+            Press("", 27);
+            Assert.True(ViewportRuntime.IsOrthogonality);
+            Assert.Empty(Elements);
+        }
+        finally
+        {
+            ViewportRuntime.IsOrthogonality = before;
+        }
+    });
+
+    [Fact]
+    public void Rotated_and_scaled_copies_of_an_elliptical_arc_keep_its_angles() => Sta.Run(() =>
+    {
+        Open();
+        var arc = document.ModelSpace.AddEllipse(new Vector2(0, 0), 0, 1000, 500, 0, Math.PI / 2);
+        // The shared ellipse action gets its viewport as the view's draw of the arc gives it.
+        ((ElementAction)arc.RtAction).SetViewport(editor.ActiveViewportRt);
+        RunOn(arc, "ROTATE", "0,0", "C", "90");
+        RunOn(arc, "SCALE", "0,0", "C", "2");
+
+        Assert.Equal(new[] { (1000.0, 0.0, Math.PI / 2), (2000.0, 0.0, Math.PI / 2) },
+            Elements.OfType<LcEllipse>().Skip(1).Select(e => (e.RadiusX, e.StartAngle, e.EndAngle)));
+    });
+
+    [Fact]
     public void Annotation_commands_add_a_dimension_and_a_text() => Sta.Run(() =>
     {
         Open();
@@ -214,6 +261,43 @@ public sealed partial class CommandTests : IDisposable
 
         Assert.Equal(new[] { "Door", "Door2" }, document.Blocks.Select(b => b.Name));
         Assert.Equal(new[] { ("Door2", "5000,0,5000,100"), ("Door2", "8000,0,8000,100") }, placed.Select(p => (p.Block.Name, Box(p))));
+    });
+
+    [Fact]
+    public void Spline_undo_at_the_second_point_keeps_the_first_point() => Sta.Run(() =>
+    {
+        Open();
+        Run("SPLINE", "0,0", "100,0", "U", "U", "U", "200,0");
+        // With two points, a cancel at this prompt creates the spline.
+        Press("", 27);
+
+        var spline = Elements.OfType<LcSpline>().Single();
+        Assert.Equal(new[] { (0.0, 0.0), (200.0, 0.0) }, spline.ControlPoints.Select(p => (p.X, p.Y)));
+        Assert.False(editor.CommandCenter.InAction);
+    });
+
+    [Fact]
+    public void Stretch_cancelled_at_the_base_point_ends_the_command_and_enter_in_the_drawing_takes_the_displacement() => Sta.Run(() =>
+    {
+        Open();
+        var line = Line(0, 0, 1000, 0);
+        var area = new Box2().SetFromPoints(new Vector2(900, -100), new Vector2(1100, 100));
+        editor.ActiveViewportRt.StretchElements[line] = area;
+        Run("STRETCH");
+        Press("", 27);
+        Assert.False(editor.CommandCenter.InAction);
+        Assert.Equal("0,0,1000,0", Box(line));
+
+        // Enter pressed in the drawing, not in the bar, comes back from the input as a cancel.
+        editor.ActiveViewportRt.StretchElements[line] = area;
+        Run("STRETCH");
+        var keyDown = (Action<KeyEventRuntime>)typeof(DrawingWindow).GetField("keyDown", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+        keyDown(new KeyEventRuntime { KeyCode = 13 });
+        while (editor.CommandCenter.InAction && bar.GetPrompt().Length == 0)
+            if (!loop.RunNext(10000)) throw new TimeoutException("No prompt after Enter:\n" + bar.GetAllInfos());
+        Run("500,0");
+        Assert.False(editor.CommandCenter.InAction);
+        Assert.Equal("0,0,1500,0", Box(line));
     });
 
     [Fact]

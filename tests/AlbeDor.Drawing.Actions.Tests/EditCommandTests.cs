@@ -1,9 +1,13 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using AlbeDor.Core;
 using AlbeDor.Core.Elements;
+using AlbeDor.Core.Elements.Basic;
 using AlbeDor.Drawing.Actions.Action;
 using AlbeDor.MathLib;
+using AlbeDor.Runtime;
+using AlbeDorEditorHost;
 using DwgPreview.AlbeDor.Tests;
 using Xunit;
 
@@ -34,6 +38,56 @@ public sealed partial class CommandTests
         action.SetDragGrip(arc, grip, new Vector2(5500, -500), true);
 
         Assert.Equal("5000,-500,6000,500", Box(arc));
+    });
+
+    [Fact]
+    public void A_vertex_added_at_the_end_grip_of_an_open_polyline_extends_its_end() => Sta.Run(() =>
+    {
+        Open();
+        Run("PLINE", "0,0", "1000,0", "1000,1000", "");
+        var polyline = Elements.OfType<LcPolyLine>().Single();
+        var end = new PolyLineAction(editor).GetControlGrips(polyline).Single(g => g.Name.EndsWith("1End"));
+        editor.ActiveViewportRt.HoveredGrips = new ListEx<ControlGrip> { end };
+        Run("ADDPOINT", "2000,1000");
+
+        Assert.Equal(new[] { "0,0,1000,0", "1000,0,1000,1000", "1000,1000,2000,1000" },
+            polyline.Curve2ds.Cast<Line2d>().Select(l => $"{l.Start.X},{l.Start.Y},{l.End.X},{l.End.Y}"));
+    });
+
+    [Fact]
+    public void Dragging_an_image_corner_outward_enlarges_the_image() => Sta.Run(() =>
+    {
+        Open();
+        var action = new RasterImageAction(editor);
+        (double, double) Drag(string corner, Vector2 to)
+        {
+            var image = document.CreateObject<LcRasterImage>();
+            image.Set(new Vector2(0, 0), new Vector2(200, 100), 200, 100, 0, 1, "a.png");
+            var grip = action.GetControlGrips(image).Single(g => g.Name == corner);
+            action.SetDragGrip(image, grip, to, false);
+            action.SetDragGrip(image, grip, to, true);
+            return (image.Width, image.Height);
+        }
+
+        // A 200 x 100 image: down from its right-bottom corner, on the height side, and left from
+        // its left-top corner, on the width side.
+        Assert.Equal((300.0, 150.0), Drag("RightBottom", new Vector2(200, -50)));
+        Assert.Equal((250.0, 125.0), Drag("LeftTop", new Vector2(-50, 100)));
+    });
+
+    [Fact]
+    public void Second_point_typed_in_the_properties_turns_a_construction_line_and_a_ray_toward_it() => Sta.Run(() =>
+    {
+        Open();
+        var xline = document.CreateObject<LcXLine>(new Vector2(100, 100), new Vector2(1, 0));
+        var ray = document.CreateObject<LcRay>(new Vector2(100, 100), new Vector2(1, 0));
+        new XLineAction(editor).GetPropertyObservers().Single(o => o.Name == "SecondPointY").Setter(xline, 101.0);
+        new RayAction(editor).GetPropertyObservers().Single(o => o.Name == "SecondPointY").Setter(ray, 101.0);
+
+        // From the base point (100,100) through (101,101): a unit direction at 45 degrees.
+        var d = Math.Round(Math.Sqrt(0.5), 6);
+        Assert.Equal((d, d), (Math.Round(xline.Direction.X, 6), Math.Round(xline.Direction.Y, 6)));
+        Assert.Equal((d, d), (Math.Round(ray.Direction.X, 6), Math.Round(ray.Direction.Y, 6)));
     });
 
     [Fact]
@@ -96,10 +150,135 @@ public sealed partial class CommandTests
     });
 
     [Fact]
+    public void Justified_multiline_text_is_laid_out_the_same_on_each_redraw() => Sta.Run(() =>
+    {
+        Open();
+        var text = TwoLineText();
+        foreach (var line in text.MTextLines) line.Alignment = Core.Enums.ParagraphAlignment.Justified;
+        int row = -1, col = -1;
+        MTextAction.ExplainMTextLines(text, ref row, ref col);
+        var first = Layout(text);
+        MTextAction.ExplainMTextLines(text, ref row, ref col);
+
+        Assert.Equal(first, Layout(text));
+    });
+
+    [Fact]
+    public void Multiline_text_in_a_box_narrower_than_a_letter_puts_one_letter_on_each_line() => Sta.Run(() =>
+    {
+        Open();
+        var text = new LcMText(new Vector2(0, 3000), new Vector2(20, 2000)) { TextStyle = document.ActiveTextStyle, TextHeight = 100, Contents = "AB" };
+        text.Initilize(document);
+        text.ExplainToFragment();
+        MTextAction.GetCharsWidth(new ThreeJs4Net.LcCanvasGlobal(), text);
+        text.IsChange = true;
+        int row = -1, col = -1;
+        MTextAction.ExplainMTextLines(text, ref row, ref col);
+
+        Assert.Equal(new[] { "A", "B" }, text.MTextLines.Select(line => string.Concat(line.TextLists.Select(f => f.Text))));
+    });
+
+    [Fact]
+    public void Lengthen_keeps_a_vertical_line_or_polyline_segment_upright() => Sta.Run(() =>
+    {
+        static string Ends(Line2d line) => Math.Round(line.Start.X, 6) + "," + Math.Round(line.Start.Y, 6) + " " + Math.Round(line.End.X, 6) + "," + Math.Round(line.End.Y, 6);
+
+        // The cursor lies just left of the picked end.
+        Assert.Equal("0,-10 0,100", Ends(LengthenAction.LineLengthen(10, new Line2d(new Vector2(0, 0), new Vector2(0, 100)), new Vector2(-1, 5))));
+        Assert.Equal("0,0 0,110", Ends(LengthenAction.LineLengthen(10, new Line2d(new Vector2(0, 0), new Vector2(0, 100)), new Vector2(-1, 95))));
+        Assert.Equal("0,0 0,110", Ends(LengthenAction.PolyLineLineLengthen(10, null, new Line2d(new Vector2(0, 0), new Vector2(0, 100)), new Vector2(-1, 95))));
+    });
+
+    [Fact]
     public void Import_stops_where_its_file_dialog_would_open() => Sta.Run(() =>
     {
         Open();
         Assert.IsType<NullReferenceException>(Record.Exception(() => Run("IMPORT")).GetBaseException());
         Assert.False(editor.CommandCenter.InAction);
+    });
+
+    [Fact]
+    public void Copy_asks_again_for_the_base_point_after_an_unknown_keyword() => Sta.Run(() =>
+    {
+        Open();
+        var line = Line(0, 0, 1000, 0);
+        RunOn(line, "COPY", "X", "0,0", "0,2000", "E");
+
+        Assert.Equal(new[] { "0,0,1000,0", "0,2000,1000,2000" }, Elements.Select(Box));
+        Assert.False(editor.CommandCenter.InAction);
+    });
+
+    /// <summary>Runs ARRAY on a line at the view's center, picked by a click, then types the inputs.</summary>
+    private LcArray ArrayOfLine(params string[] inputs)
+    {
+        var at = editor.ActiveViewportRt.ConvertScrToWcs(new Vector2(400, 300));
+        Line(at.X - 100, at.Y, at.X + 100, at.Y);
+        Run("ARRAY");
+        // The handlers as the command's selection input left them attached.
+        var mouse = (Action<string, MouseEventRuntime>)typeof(DrawingWindow).GetField("mouse", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+        mouse("Down", new MouseEventRuntime { X = 400, Y = 300, Button = LcMouseButtons.Left, Clicks = 1 });
+        mouse("Up", new MouseEventRuntime { X = 400, Y = 300, Button = LcMouseButtons.Left, Clicks = 1 });
+        loop.RunNext(10000);
+        Run(inputs);
+        return Elements.OfType<LcArray>().Single();
+    }
+
+    [Fact]
+    public void Array_polar_option_builds_six_items_around_the_typed_center() => Sta.Run(() =>
+    {
+        Open();
+        var array = (LcArrayPolar)ArrayOfLine("PO", "0,0");
+
+        Assert.Equal((6, 0.0, 0.0), (array.PolarNumber, array.CenterPoint.X, array.CenterPoint.Y));
+        Assert.False(editor.CommandCenter.InAction);
+    });
+
+    [Fact]
+    public void Dragging_an_array_end_grip_back_past_the_base_leaves_one_column_or_item() => Sta.Run(() =>
+    {
+        Open();
+        var rect = (LcArrayRect)ArrayOfLine("R");
+        var action = new ArraysAction(editor);
+        var grip = action.GetControlGrips(rect).Single(g => g.Name == "XEndPoint");
+        var past = rect.BasePoint - rect.XVector * 2;
+        action.SetDragGrip(rect, grip, past, false);
+        action.SetDragGrip(rect, grip, past, true);
+
+        Assert.Equal((1, 3), (rect.XNumber, rect.YNumber));
+    });
+
+    [Fact]
+    public void Circle_by_diameter_takes_half_the_picked_distance_and_remembers_the_radius() => Sta.Run(() =>
+    {
+        Open();
+        Run("CIRCLE", "0,0", "D", "30,40", "CIRCLE", "5000,0", "D", "20", "CIRCLE", "9000,0", " ");
+
+        Assert.Equal(new[] { 25.0, 10.0, 10.0 }, Elements.OfType<LcCircle>().Select(c => Math.Round(c.Radius, 6)));
+        Assert.False(editor.CommandCenter.InAction);
+    });
+
+    [Fact]
+    public void Arrow_leader_ended_with_enter_is_added_with_its_points() => Sta.Run(() =>
+    {
+        Open();
+        Run("DIMARROW", "0,0", "1000,0", "L", "2000,1000", "", "");
+
+        var arrow = Elements.OfType<DimArrow>().Single();
+        Assert.Equal(new[] { "0,0", "1000,0", "2000,1000" }, arrow.DimPoints.Select(p => p.X + "," + p.Y));
+        Assert.False(editor.CommandCenter.InAction);
+    });
+
+    [Fact]
+    public void Dragging_an_aligned_dimension_second_point_moves_it_there() => Sta.Run(() =>
+    {
+        Open();
+        Run("DIMALIGNED", "0,0", "1000,0", "500,300");
+        var dim = Elements.OfType<DimAligned>().Single();
+        var action = new DimAlignedAction(editor);
+        var grip = action.GetControlGrips(dim).Single(g => g.Name == nameof(dim.XLine2Point));
+        action.SetDragGrip(dim, grip, new Vector2(2000, 0), false);
+        action.SetDragGrip(dim, grip, new Vector2(2000, 0), true);
+
+        Assert.Equal((2000.0, 0.0, 2000.0, 300.0), (dim.XLine2Point.X, dim.XLine2Point.Y, Math.Round(dim.DimLinePoint.X, 6), Math.Round(dim.DimLinePoint.Y, 6)));
     });
 }

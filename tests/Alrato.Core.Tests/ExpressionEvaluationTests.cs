@@ -44,4 +44,13 @@ public class ExpressionEvaluationTests
         var error = Assert.Throws<NCalcParameterNotDefinedException>(() => formula.Evaluate());
         Assert.Contains("宽1-宽2", error.Message);
     }
+
+    [Fact]
+    public void WildcardSkipsAnEarlierOccurrenceOfTheFollowingText()
+    {
+        var formula = Factory.Create("[梁*高] * 2", null, null, null);
+        formula.Parameters["梁高_顶高"] = 3;
+
+        Assert.Equal(6d, Convert.ToDouble(formula.Evaluate()));
+    }
 }
