@@ -198,9 +198,7 @@ namespace AlbeDor.Core.Elements {
                 Matrix3 invertMatrix = Matrix.Clone().Invert();
                 // All four corners are mapped back, so under rotation the local box covers the
                 // whole preimage of the query box.
-                Polygon2d queryPolygon = bbox.ToPolygon();
-                queryPolygon.ApplyMatrix(invertMatrix);
-                newBox = new Box2(null, null).SetFromPoints(queryPolygon.Points);
+                newBox = bbox.ToPolygon(invertMatrix).BoundingBox;
             }
 
             List<IBoundingBox> elements = Container?.SpatialIndex?.Search(newBox, 0) ?? new List<IBoundingBox>(0);

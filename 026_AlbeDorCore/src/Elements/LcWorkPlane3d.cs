@@ -276,11 +276,7 @@ namespace AlbeDor.Core.Elements
         public override Box2 GetBoundingBox(Matrix3 matrix)
         {
             // All four corners are transformed, so the result encloses the whole rectangle.
-            var box = new Box2(Bound.Min.Clone().ApplyMatrix3(matrix), Bound.Min.Clone().ApplyMatrix3(matrix));
-            box.ExpandByPoint(Bound.Max.Clone().ApplyMatrix3(matrix));
-            box.ExpandByPoint(new Vector2(Bound.Min.X, Bound.Max.Y).ApplyMatrix3(matrix));
-            box.ExpandByPoint(new Vector2(Bound.Max.X, Bound.Min.Y).ApplyMatrix3(matrix));
-            return box;
+            return new Box2(Bound.Min, Bound.Max).ToPolygon(matrix).BoundingBox;
         }
 
         /// <summary>
