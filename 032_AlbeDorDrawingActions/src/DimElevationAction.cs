@@ -279,8 +279,8 @@ namespace AlbeDor.Drawing.Actions
 		}
 
 		/// <summary>
-		/// Key for the cached text placement. Position is not part of it, yet the cached TextMatrix
-		/// stores an absolute placement that was worked out from the first paint's Position. Any
+		/// Key for the cached text placement. Position is not part of it, because the cached
+		/// TextMatrix is an offset that DrawText2 applies to the paint's own Position. Any
 		/// text field that affects layout must be included here.
 		/// </summary>
 		public int GetMarkTextHashCode(double leadLength, int offsetDirKeyByQuadrant, string markTextContent,
@@ -316,8 +316,8 @@ namespace AlbeDor.Drawing.Actions
 			remarkAddBrackets,
 			textIsAlignment, textStyleName, textHeight, isHasLeandLine,
 			isHasSolidFill, baseLineDistanceCoefficient);
-			// On a cache hit the stored matrices are drawn again exactly as they are, so the
-			// paint's Position for this call plays no part in where the text lands.
+			// On a cache hit the stored matrices are drawn again exactly as they are; they hold
+			// offsets from the paint's Position, so the text lands at this call's Position.
 			if (markInfoCacheDic.ContainsKey(markTextHashCode))
 			{
 				foreach (var info in markInfoCacheDic[markTextHashCode])
@@ -386,6 +386,7 @@ namespace AlbeDor.Drawing.Actions
 						// fill.
 						if (info.IsHasSolidFill)
 						{
+							pen.IsStroke = false;
 							var p = new Polygon2d();
 							p.Points = canvsPoints.ToArray();
 							canvas.DrawCurve(pen, p, (Matrix3)null);
@@ -721,8 +722,11 @@ namespace AlbeDor.Drawing.Actions
 			var baseInsert = dim.MarkInsertPoint.Clone().ApplyMatrix3(matrix);
 			// The dragged insert point is passed together with the drag matrix, so the leader
 			// length follows the moved geometry.
-			var moveLength = LcDimElevation.GetGripMoveEndLeadLength(baseInsert, dim.GripTextMoveBaseLinePoint, matrix);
-			leadLength = leadLength == moveLength ? leadLength : moveLength;
+			if (dim.GripTextMoveBaseLinePoint != null)
+			{
+				var moveLength = LcDimElevation.GetGripMoveEndLeadLength(baseInsert, dim.GripTextMoveBaseLinePoint, matrix);
+				leadLength = leadLength == moveLength ? leadLength : moveLength;
+			}
 
 			if (isDrawMark)
 			{
