@@ -93,8 +93,8 @@ namespace AlbeDor.Drawing.Actions
             PointInputer = new PointInputer(docEditor);
 
 
-            // Repeats the selection prompt until a circle or arc is picked. The loop exits by
-            // cancellation, by a null result, or once the geometry has been captured.
+            // Repeats the selection prompt until a circle or arc is picked. A cancellation or a
+            // null result ends the command; the loop is left once the geometry has been captured.
             while (true)
             {
                 #region 第一步
@@ -103,8 +103,8 @@ namespace AlbeDor.Drawing.Actions
                 var r = await elementInputerOnce.Execute(step1.Options);
 
 
-                if (elementInputerOnce.isCancelled) { Cancel(); break; }
-                if (r == null) { Cancel(); break; }
+                if (elementInputerOnce.isCancelled) { Cancel(); return; }
+                if (r == null) { Cancel(); base.EndCreating(); return; }
                 else
                 if (r.ValueX != null)
                 {
@@ -200,9 +200,9 @@ namespace AlbeDor.Drawing.Actions
                     auxCenterPoint = (centerPoint + farChordPoint) / 2;
                     auxBendingAngle = docRt.Document.ActiveDimStyle.BendAngle;
                     // When the override center coincides with the true center there is no jog.
-                    // Only the text position is chosen: 0.7 of the way out if the pick is outside
+                    // The text position is chosen: 0.7 of the way out if the pick is outside
                     // the circle, halfway if it is within a third of the radius, otherwise at the
-                    // pick itself.
+                    // pick itself. The bend points sit at the center with zero length.
                     if (centerPoint == center)//圆心替代点
                     {
                         var dis = point - center;
@@ -210,13 +210,16 @@ namespace AlbeDor.Drawing.Actions
                         else
                             if (dis.Length() < raduis / 3) textLocation = new Vector2().LerpVectors(center, farChordPoint, 0.5);
                         else textLocation = point.Clone();
+                        unitFarToPro = (center - farChordPoint).Normalize();
+                        lenth = 0;
+                        bendingPoint1 = center.Clone();
+                        bendingPoint2 = center.Clone();
                     }
                     else
                     {
-                        // The jog geometry is computed only when the override center lies farther
-                        // than one radius from the true center. Otherwise the bending points and
-                        // unitFarToPro keep whatever values they already hold.
-                        if (centerPoint.DistanceTo(center) > raduis)//圆心不与替代圆心重合
+                        // The jog geometry is computed whenever the override center lies apart
+                        // from the true center, inside the circle or out.
+                        if (centerPoint.DistanceTo(center) > 0)//圆心不与替代圆心重合
                         {
                             // xAC runs from the attachment point to the midpoint. Pro is its
                             // projection onto the radius direction toward the true center, so the
