@@ -117,7 +117,7 @@ namespace AlbeDor.Drawing.Actions
                 step_0 = curMethod.Steps[0];
                 ElementInputer.InputSystem.DynamicInput.SetInputUnState();
                 result0 = await ElementInputer.Execute(step_0.Options);
-                if (inputer.isCancelled)
+                if (ElementInputer.isCancelled)
                 {
                     this.Cancel();
                     return;
@@ -285,7 +285,7 @@ namespace AlbeDor.Drawing.Actions
                 }
                 if (result1_option == "A")
                 {
-                    textang = Double.Parse(result1_option);
+                    if (Double.TryParse(result1_option, out var ang)) textang = ang;
                 }
             }
             //计算值
@@ -420,7 +420,7 @@ namespace AlbeDor.Drawing.Actions
                     }
                     if (result1_option == "A")
                     {
-                        textang = Double.Parse(result1_option);
+                        if (Double.TryParse(result1_option, out var ang)) textang = ang;
                         return;
                     }
                     if (result1_option == "X")
@@ -461,7 +461,7 @@ namespace AlbeDor.Drawing.Actions
                     }
                     if (result1_option == "A")
                     {
-                        textang = Double.Parse(result1_option);
+                        if (Double.TryParse(result1_option, out var ang)) textang = ang;
                         return;
                     }
                     if (result1_option == "Y")
