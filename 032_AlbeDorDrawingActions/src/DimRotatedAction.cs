@@ -87,7 +87,7 @@ namespace AlbeDor.Drawing.Actions
             {
                 Cancel();
             }
-            else if (dimResult == null)
+            else if (dimResult == null || dimResult.ValueX == null)
             {
                 Cancel();
             }
@@ -108,7 +108,7 @@ namespace AlbeDor.Drawing.Actions
                 var step1 = createMethod.Steps[1];
                 PointInputer.InputSystem.DynamicInput.SetInputEditLengthAngle();
                 dimResult = await PointInputer.Execute(step1.Options, false);
-                if (PointInputer.isCancelled)
+                if (PointInputer.isCancelled || dimResult == null)
                 {
                     Cancel();
                 }
@@ -128,6 +128,10 @@ namespace AlbeDor.Drawing.Actions
                         {
                             commandCtrl.WriteInfo("需要点或选项关键字。");
                         }
+                        Cancel();
+                        PointInputer = null;
+                        EndCreating();
+                        return;
                     }
                     else
                     {
@@ -140,7 +144,7 @@ namespace AlbeDor.Drawing.Actions
 
                     LcCreateStep step2;
                     InputResult dimResult2;
-                    // Prompt again until the input yields either a point or an option. A cancel or
+                    // Prompt again until the input yields a point. A cancel or
                     // a null result ends the whole command here, because the outer branches would
                     // otherwise still run EndCreating.
                     do
@@ -162,10 +166,9 @@ namespace AlbeDor.Drawing.Actions
                             EndCreating();
                             return;
                         }
-                    } while (dimResult2.ValueX == null && dimResult2.Option == null);
+                    } while (dimResult2.ValueX == null);
 
-                    // ValueX is unboxed directly, so an option-only result reaching this line has
-                    // no point to convert.
+                    // The loop above is left only with a point, so ValueX holds one here.
                     var dp = (Vector2)dimResult2.ValueX;
                     // The orientation is chosen in this order. If both origins share an X, the
                     // dimension is vertical (90). If they share a Y, it is horizontal (0).
