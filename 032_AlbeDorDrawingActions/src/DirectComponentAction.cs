@@ -62,6 +62,13 @@ namespace AlbeDor.Drawing.Actions
         public override void SetDragGrip(LcElement element, ControlGrip grip, Vector2 position, bool isEnd)
         {
             var dirCom = element as DirectComponent;
+            if (grip.Name != "Center")
+            {
+                _gripName = grip.Name;
+                _dirCom = null;
+                base.SetDragGrip(element, grip, position, isEnd);
+                return;
+            }
             _dirCom = dirCom;
             if (!isEnd)
             {
@@ -84,6 +91,11 @@ namespace AlbeDor.Drawing.Actions
 
         public override void DrawDragGrip(ThreeJs4Net.LcCanvas2d canvas)
         {
+            if (_gripName != null && _gripName != "Center")
+            {
+                base.DrawDragGrip(canvas);
+                return;
+            }
             if(_dirCom==null) return;
 
             var vec = _position-_dirCom.BoundingBox.Center;
