@@ -175,11 +175,17 @@ namespace AlbeDor.Drawing.Actions
             {
                 if (win.CurrentAction == "SelectPoint")
                 {
+                    var orth = ViewportRuntime.IsOrthogonality;
+                    if (orth == true)
+                    {
+                        ViewportRuntime.IsOrthogonality = false;
+                    }
                     var result = await inputer.Execute("选择第一个点：");
                     // The site variant checks for a null result where the building variant checks
-                    // IsCancelled, and it does not change orthogonal mode.
+                    // IsCancelled, and it also restores orthogonal mode on every exit.
                     if (result == null)
                     {
+                        ViewportRuntime.IsOrthogonality = orth;
                         break;
                     }
                     if (result.ValueX != null)
@@ -188,6 +194,7 @@ namespace AlbeDor.Drawing.Actions
                         var result2 = await inputer.Execute("选择第二个点：");
                         if (result2 == null)
                         {
+                            ViewportRuntime.IsOrthogonality = orth;
                             break;
                         }
                         if (result2.ValueX != null)
@@ -197,6 +204,7 @@ namespace AlbeDor.Drawing.Actions
                             insertPoint = box2D.LeftBottom.Clone();
                         }
                     }
+                    ViewportRuntime.IsOrthogonality = orth;
                 }
                 else if (win.CurrentAction == "OK")
                 {
@@ -442,9 +450,9 @@ namespace AlbeDor.Drawing.Actions
         /// </summary>
         public override void DrawAuxLines(LcCanvas2d canvas)
         {
-            if (firstPoint == null) return;
-            inputer = new PointInputer(docEditor, null);
+            if (firstPoint == null || inputer == null) return;
             var lastPoint = inputer.InputP;
+            if (lastPoint == null) return;
             var start = firstPoint;
             var end = lastPoint;
             var p1 = new Vector2(start.X, end.Y);
@@ -559,6 +567,7 @@ namespace AlbeDor.Drawing.Actions
             // The level is the first one whose DrawingFrames list holds this drawing. The
             // null-conditional check skips levels that have no frame list.
             var lcModelLevel = lcDrawing.LcBuilding.Levels.FirstOrDefault(x => x.DrawingFrames?.Count > 0 && x.DrawingFrames.Contains(lcDrawing));
+            if (modelBuilding == null || lcModelLevel == null) return;
             var modelLevel = modelBuilding.GetLevel(lcModelLevel.Name);
             // The level's plan footprint in X and Y, stretched in Z from BottomProj to TopProj. A
             // component counts as inside only when its whole world box lies within this box, so an
