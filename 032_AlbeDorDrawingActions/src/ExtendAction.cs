@@ -375,6 +375,8 @@ namespace AlbeDor.Drawing.Actions
                             if (pair != null)
                             {
                                 List<Vector2> pointsss = new List<Vector2>();
+                                intersectionPoint1 = null;
+                                intersectionPoint2 = null;
                                 pointsS = new List<Vector2>();
                                 pointsE = new List<Vector2>();
                                 if (pair.Item1 is LcLine)
@@ -1017,6 +1019,8 @@ namespace AlbeDor.Drawing.Actions
                         foreach (var pair in elementAndPoints1)
                         {
                             List<Vector2> pointss = new List<Vector2>();
+                            intersectionPoint1 = null;
+                            intersectionPoint2 = null;
                             pointsS = new List<Vector2>();
                             pointsE = new List<Vector2>();
                             if (pair.Item1 is LcLine)
@@ -1203,7 +1207,7 @@ namespace AlbeDor.Drawing.Actions
                                                 }
                                             }
                                         }
-                                    else if (pair.Item2.Count >= 2)
+                                    else if (pair.Item2.Count >= 2 && intersectionPoint1 != null && intersectionPoint2 != null)
                                         {
                                             arc = Arc2d.CreatePCE(intersectionPoint1, midarc.Center, intersectionPoint2, false);
                                         }
@@ -1391,7 +1395,10 @@ namespace AlbeDor.Drawing.Actions
                                 if (pointsE.Count != 0 && pointsE != null && intersectionPoint2 != null)
                                 arc = Arc2d.CreatePCE(midarc.Startp, midarc.Center, intersectionPoint2, false);
                             }
-                            canvas.DrawArc(Constants.AuxGrayPaint, arc.Center, arc.Radius, arc.StartAngle, arc.EndAngle, arc.IsClockwise);
+                            if (arc.Center != null)
+                            {
+                                canvas.DrawArc(Constants.AuxGrayPaint, arc.Center, arc.Radius, arc.StartAngle, arc.EndAngle, arc.IsClockwise);
+                            }
                         }
                         else if (pair.Item1 is LcRay)
                         {
@@ -1553,8 +1560,8 @@ namespace AlbeDor.Drawing.Actions
                 pointsSss = new List<Vector2>();
                 // When a polyline is to be extended, its own exploded pieces join the boundaries,
                 // except the piece at the end nearer the cursor. This lets the far part of the
-                // same polyline stop the extension. The caller's first list is changed in place,
-                // so callers see these pieces afterwards.
+                // same polyline stop the extension. The caller's first list is changed in place
+                // while candidates are processed, and the pieces are taken out again at the end.
                 if (selectedElement is LcPolyLine pline)
                 {
                     List<LcElement> eleexpt = GetLcPolyLineExplodeEles(pline, movePoint);
@@ -1580,6 +1587,10 @@ namespace AlbeDor.Drawing.Actions
                 
                 var pair = Tuple.Create(selectedElement ,pointsSss);
                 elementAndPoints.Add(pair);
+            }
+            foreach (var item in tmpList)
+            {
+                firstselectedElements.Remove(item);
             }
             return elementAndPoints;
         }
@@ -1825,6 +1836,8 @@ namespace AlbeDor.Drawing.Actions
         List<Vector2> pointsss = new List<Vector2>();
             pointsS = new List<Vector2>();
             pointsE = new List<Vector2>();
+            intersectionPoint1 = null;
+            intersectionPoint2 = null;
             Vector2 moveendP = PointInputer?.InputP;
             var isSp = IsCloseToSP(lcPolyLine, moveendP);
             Curve2d curve2D = null;
@@ -1847,7 +1860,7 @@ namespace AlbeDor.Drawing.Actions
                     }
                 }
                 // If nothing lies beyond the chosen end, the method returns with both intersection
-                // fields untouched.
+                // fields left null.
                 if (pointsss.Count == 0)
                 {
                     return;
@@ -1974,6 +1987,7 @@ namespace AlbeDor.Drawing.Actions
         public void CreatExtension(LcRay lcRay, List<Vector2> points)
         {
             List<Vector2> pointsss = new List<Vector2>();
+            intersectionPoint1 = null;
             if (points.Count > 0)
             {
                 foreach (var item in points)
