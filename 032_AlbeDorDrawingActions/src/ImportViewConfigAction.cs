@@ -27,6 +27,8 @@ namespace AlbeDor.Drawing.Actions
             // All chosen files share one context, so a material that appears in several files is
             // merged by name before one save.
             var files = await AppRuntime.UISystem.OpenFileDialog(true, "Excel表格|*.xls");
+            if (files == null || files.Length == 0)
+                return;
             var context = new ImportorContext();
             for (int i = 0; i < files.Length; i++)
             {
@@ -64,11 +66,14 @@ namespace AlbeDor.Drawing.Actions
 
             // The sheet name must split on "_" into at least three parts: view type, a segment
             // that must equal "A", and an integer scale. For example "X_A_100" gives scale 100. A
-            // malformed name throws out of ParseSheet, because only the row loop is guarded.
+            // name with fewer than three parts is skipped; any other malformed name throws out of
+            // ParseSheet, because only the row loop is guarded.
             void ParseSheet(ISheet sheet)
             {
                 var shName = sheet.SheetName;
                 var sheetNameSplit = JsString.split(shName, "_");
+                if (sheetNameSplit.Count() < 3)
+                    return;
                
                 var seg = sheetNameSplit[1];
                 if(seg!="A")
