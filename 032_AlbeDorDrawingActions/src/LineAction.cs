@@ -202,16 +202,16 @@ public class LineAction : Curve2dAction
                         else if (inputRes3.Option.ToUpper() == "U")
                         {
                             // Undo is handled here only with exactly one segment (two points). It
-                            // drops the end point and the last element in the active set, then
+                            // drops both points and the last element in the active set, then
                             // resumes from the start point. In other cases the input is ignored
                             // and the loop prompts again.
                             if (points.Count == 2)
                             {
-                                points.Remove(points[points.Count - 1]);
+                                firstPoint = points[points.Count - 2];
+                                points.RemoveRange(points.Count - 2, 2);
                                 var lastElement = vportRt.ActiveElementSet.Elements.LastOrDefault();
 
                                 vportRt.ActiveElementSet.RemoveElement(lastElement);
-                                firstPoint = points[points.Count - 1];
                                 goto Loop2;
                             }
                         }
