@@ -188,7 +188,7 @@ namespace AlbeDor.Drawing.Actions
             // DoglegLength left of the text anchor; with the creation values (TextLocation =
             // EndPoint.X + 8, DoglegLength 8) it lands back on the picked baseline point.
             Vector2 jwPoint = new Vector2(mLeader.TextLocation.X - mLeader.DoglegLength, mLeader.TextLocation.Y);
-            canvas.DrawLine(paint, mLeader.ToleranceLocation,jwPoint);
+            canvas.DrawLine(paint, mLeader.ToleranceLocation, jwPoint, matrix);
 
             LcPaint arrowPaint = new LcPaint() { Color = Color.White, IsStroke = false };
             Polygon2d poly = new Polygon2d();
@@ -204,7 +204,7 @@ namespace AlbeDor.Drawing.Actions
            
             poly.Points = new Vector2[] { mLeader.ToleranceLocation, center + 0.5 * v1, center - 0.5 * v1 };
             canvas.DrawCurve(arrowPaint, poly, matrix);
-            canvas.DrawLine(paint, jwPoint, mLeader.TextLocation);
+            canvas.DrawLine(paint, jwPoint, mLeader.TextLocation, matrix);
 
             (mLeader.Text.RtAction as ElementAction).Draw(canvas, mLeader.Text, matrix);
         }
