@@ -181,13 +181,10 @@ namespace AlbeDor.Drawing.Actions
                     }
                     if (result.ValueX == null)
                     {
-                        if (result.Option == null)
-                        {
-                            // A negative Distance tells DrawDistance that the second point is
-                            // still pending, so it draws a line to the cursor instead of a fixed
-                            // one.
-                            Distance = -1;
-                        }
+                        // With no first point the command goes back to navigation, and an
+                        // earlier result stays on the canvas.
+                        curMethod = CreateMethods[0];
+                        continue;
                     }
                     else
                     {
@@ -524,6 +521,11 @@ namespace AlbeDor.Drawing.Actions
                             double area, perimeter;
                             CalAreaFromBoundary(out area, out perimeter);
                         }
+                    }
+                    else
+                    {
+                        ResetArea();
+                        drawType = MeasureDrawType.Area;
                     }
 
                     var step1 = curMethod.Steps[1];
