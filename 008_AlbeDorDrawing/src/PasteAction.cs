@@ -16,7 +16,6 @@ namespace AlbeDor.Drawing
     public class PasteAction : ViewPortRtAction, ITransformDrawer
     {
         PointInputer PointInputer;
-        Vector2 basepoint = new Vector2();
         public bool NeedUpdateCache { get; set; }
 
         public PasteAction(IDocumentEditor documentEditor) : base(documentEditor)
@@ -137,7 +136,8 @@ namespace AlbeDor.Drawing
 
         /// <summary>
         /// Outside the pasting status this returns an identity matrix. Otherwise it translates by
-        /// pointer minus basepoint. A basepoint of (2,3) with the pointer at (10,10) gives (8,7).
+        /// the pointer, as Paste moves the elements by the picked point, so the copy's base point
+        /// follows the pointer.
         /// </summary>
         public Matrix3 DrawTrans(LcCanvas2d canvas)
         {
@@ -145,28 +145,20 @@ namespace AlbeDor.Drawing
             {
                 return new Matrix3();
             }
-            return new Matrix3().Translate(
-                PointerMovedWorldPosition.X - this.basepoint.X, 
-                PointerMovedWorldPosition.Y - this.basepoint.Y);
+            return new Matrix3().Translate(PointerMovedWorldPosition.X, PointerMovedWorldPosition.Y);
         }
 
         public void DrawCache(LcCanvas2d canvas)
         {
             // A zero offset is used here because the movement comes from DrawTrans.
             Vector2 offset = new Vector2();
-            Box2 box2 = new Box2(null, null);
 
             foreach (var item in docRt.Action.PastingElements)
             {
                 var action = item.RtAction as ElementAction;
                 action.SetViewport(vportRt);
                 action.Draw(canvas, item, offset);
-                box2.Union(item.BoundingBox);
             }
-
-            // basepoint is taken from the union of the bounding boxes of the elements just drawn.
-            // DrawTrans uses that value.
-            this.basepoint.Copy(box2.Min);
         }
     }
 }

@@ -15,7 +15,6 @@ namespace AlbeDor.Drawing.Actions
         public bool NeedUpdateCache { get; set; }
 
         private PointInputer pointInputer;
-        private Vector2 basepoint = new Vector2();
         public PasteBlockAction(IDocumentEditor docEditor) : base(docEditor)
         {
             docAction = docEditor.DocRt.Action;
@@ -111,8 +110,9 @@ namespace AlbeDor.Drawing.Actions
 
 
         /// <summary>
-        /// While pasting, the preview moves so that the lower-left corner of the pasted elements
-        /// follows the pointer; otherwise an identity transform is returned.
+        /// While pasting, the preview is moved by the pointer as PasteBlock moves the reference by
+        /// the picked point, so the copy's base point follows the pointer; otherwise an identity
+        /// transform is returned.
         /// </summary>
         public Matrix3 DrawTrans(LcCanvas2d canvas)
         {
@@ -122,23 +122,18 @@ namespace AlbeDor.Drawing.Actions
             }
 
             Vector2 movedPoint = this.PointerMovedWorldPosition;
-            return new Matrix3().Translate(movedPoint.X - basepoint.X, movedPoint.Y - basepoint.Y);
+            return new Matrix3().Translate(movedPoint.X, movedPoint.Y);
         }
 
         public void DrawCache(LcCanvas2d canvas)
         {
             Vector2 movedPoint = new Vector2();
-            var totalBox = new Box2();
             foreach (var ele in this.docRt.Action.PastingElements)
             {
                 var elementAction = ele.RtAction as ElementAction;
                 elementAction.SetViewport(vportRt);
                 elementAction.Draw(canvas, ele, movedPoint);
-                totalBox.Union(ele.BoundingBox);
             }
-            // basepoint is the minimum corner of the union of the elements' bounding boxes and is
-            // updated on each cache draw; DrawTrans uses it as the anchor.
-            this.basepoint.Copy(totalBox.Min);
         }
     }
 }
