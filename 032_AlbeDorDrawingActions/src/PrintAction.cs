@@ -107,8 +107,8 @@ namespace AlbeDor.Drawing.Actions
                 Vector2 v1 = points[(i + 1) % points.Count];
 
                 // Maps world points to page points the same way BeginDraw does, then flips Y by
-                // subtracting from the printable height. Here the offsets are subtracted, whereas
-                // BeginDraw adds them.
+                // subtracting from the printable height. The X offset is added as in BeginDraw,
+                // and the Y offset is subtracted because Y is flipped.
                 var p0 = new PointF((float)((v0.X - current_print_space.X) * wcs_scale)
                     , rf.Height - (float)((v0.Y - current_print_space.Y) * wcs_scale));
                 var p1 = new PointF((float)((v1.X - current_print_space.X) * wcs_scale)
@@ -116,9 +116,9 @@ namespace AlbeDor.Drawing.Actions
 
                 var ox = (float)(offset_x + printable_offset_x);
                 var oy = (float)(offset_y + printable_offset_y);
-                p0.X -= ox;
+                p0.X += ox;
                 p0.Y -= oy;
-                p1.X -= ox;
+                p1.X += ox;
                 p1.Y -= oy;
                 pressPath.AddLine(p0, p1);
 
@@ -456,7 +456,7 @@ namespace AlbeDor.Drawing.Actions
             // The page is always clipped to the print window. In polygon mode it is also
             // intersected with the picked contour, so elements outside the polygon are cut away.
             var clippath = new Region(cal_clip_region(e, box_print));
-            if(polyline_contour)
+            if(polyline_contour && ContourPoints.Count >= 3)
             {
                 var clippath2 = new Region(cal_clip_region(e, ContourPoints));
                 clippath.Intersect(clippath2);
@@ -887,10 +887,10 @@ namespace AlbeDor.Drawing.Actions
             }
             else if (curve is Arc2d arc)
             {
-                // Radians are converted to GDI+ degrees. The sweep is end minus start, without the
-                // sign flip used for LcArc.
+                // Radians are converted to GDI+ degrees. The sweep is the arc's signed MoveAngle, so
+                // an arc crossing zero keeps its own span; there is no sign flip as for LcArc.
                 var sa = arc.StartAngle * 180/Math.PI;
-                var ma = (arc.EndAngle - arc.StartAngle) * 180 / Math.PI;
+                var ma = arc.MoveAngle * 180 / Math.PI;
                 var sp = arc.Startp;
                 var mp = arc.Endp;
                 var cp = arc.Midp;
@@ -1245,9 +1245,13 @@ namespace AlbeDor.Drawing.Actions
             float start_Y = (float)(-ellipse.RadiusY * wcs_scale);
             float w = (float)(box.Width * wcs_scale);
             float h = (float)(box.Height * wcs_scale);
-            double ang_diff = Math.Abs(ellipse.EndAngle - ellipse.StartAngle);
+            double ang_diff = ellipse.EndAngle - ellipse.StartAngle;
+            if (ang_diff < 0)
+            {
+                ang_diff += 2 * Math.PI;
+            }
             // Only an exact full turn draws a closed ellipse. Any other span is drawn as an arc
-            // using the absolute difference, so the sweep is never negative.
+            // from the start angle to the end angle, wrapped so the sweep is never negative.
             if (Math.Abs(ang_diff - 2*Math.PI) <= double.Epsilon)
             {
                 g.DrawEllipse(pen, start_X, start_Y, w, h);
