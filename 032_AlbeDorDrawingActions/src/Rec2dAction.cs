@@ -14,9 +14,8 @@ namespace AlbeDor.Drawing.Actions
 		// Token: 0x06010D55 RID: 68949 RVA: 0x00496382 File Offset: 0x00494582
 		internal static void Initilize()
 		{
-			// Assigns ElementActions.PolyLine yet registers ElementActions.Rec2d for the Rec2d
-			// type; the two fields are distinct as named.
-			ElementActions.PolyLine = new Rec2dAction();
+			// Assigns ElementActions.Rec2d and registers it for the Rec2d type.
+			ElementActions.Rec2d = new Rec2dAction();
 			LcDocument.ElementActions.Add(BuiltinElementType.Rec2d, ElementActions.Rec2d);
 		}
 
@@ -57,21 +56,21 @@ namespace AlbeDor.Drawing.Actions
 				Name = "botRight",
 				Position = points[0]
 			};
-			this.grips.Add(botLeftGrip);
+			this.grips.Add(botRightGrip);
 			ControlGrip topleftGrip = new ControlGrip
 			{
 				Element = element,
 				Name = "topleft",
 				Position = points[0]
 			};
-			this.grips.Add(botLeftGrip);
+			this.grips.Add(topleftGrip);
 			ControlGrip toprightGrip = new ControlGrip
 			{
 				Element = element,
 				Name = "topRight",
 				Position = points[0]
 			};
-			this.grips.Add(botLeftGrip);
+			this.grips.Add(toprightGrip);
 			return this.grips.ToArray();
 		}
 	}
