@@ -43,7 +43,7 @@ namespace AlbeDor.Drawing.Actions
         public static bool IsNumeric(string input)
         {
             // The pattern accepts only ASCII digits, so "0" and "007" pass while "-5", "1.5" and
-            // "" do not. A very long digit string still passes and would overflow Convert.ToInt32.
+            // "" do not. A very long digit string still passes, so callers parse with TryParse.
             Regex reg = new Regex(@"^[0-9]+$");
             return reg.IsMatch(input);
         }
@@ -69,11 +69,11 @@ namespace AlbeDor.Drawing.Actions
                 {
                     SnapSettings.SnapInt = false;
                 }
-                else if (IsNumeric(res.Option))
+                else if (IsNumeric(res.Option) && int.TryParse(res.Option, out int snapLength))
                 {
                     // A numeric option replaces the spacing, for example typing "10" sets
                     // SnapIntLength to 10. Zero is accepted.
-                    SnapSettings.SnapIntLength = Convert.ToInt32(res.Option);
+                    SnapSettings.SnapIntLength = snapLength;
                 }                
             }
             EndAction();
