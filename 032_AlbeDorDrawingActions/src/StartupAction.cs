@@ -58,8 +58,7 @@ namespace AlbeDor.Drawing.Actions
                         {
                             ILocalSolutionControl form = mainWindow.LocalSolutionForm;
                             // When the form cannot be shown yet, ShowLocalSolution is called and
-                            // the form is fetched again; the wizard entity is not passed to it on
-                            // this path.
+                            // the form is fetched again before the wizard entity is passed to it.
                             if (form != null && form.CanShow())
                             {
                                 form.OpenSolutionByWizard(PrjWizardEntity);
@@ -69,6 +68,7 @@ namespace AlbeDor.Drawing.Actions
                             {
                                 mainWindow.ShowLocalSolution();
                                 form = mainWindow.LocalSolutionForm;
+                                form.OpenSolutionByWizard(PrjWizardEntity);
                             } 
                             // Each fixed 200 ms delay gives the UI time to settle before the next
                             // window or command acts on it; each step depends on the one before it
