@@ -119,7 +119,13 @@ namespace AlbeDor.Drawing.Actions
                     this.commandCenter.WriteInfo($"选择对象：未找到对象");
                     goto end;
                 }
-                CurMTextEle = inputerResult.ValueX as LcMText;
+                LcMText pickedText = inputerResult.ValueX is LcMLeader pickedLeader ? pickedLeader.Text : inputerResult.ValueX as LcMText;
+                if (pickedText == null)
+                {
+                    this.commandCenter.WriteInfo($"选择对象：未找到对象");
+                    goto end;
+                }
+                CurMTextEle = pickedText;
             }
             else
             {
@@ -287,6 +293,10 @@ namespace AlbeDor.Drawing.Actions
                     // caret, which then moves past it.
                     if (textInput.Length != 0)
                     {
+                        if (isSelected)
+                        {
+                            RemoveSelectedChar();
+                        }
                         foreach(var c in textInput){
                             var lcMTextFragment = new LcMTextFragment(c.ToString());
                             lcMTextFragment.Initilize(docRt.Document);
@@ -328,7 +338,7 @@ namespace AlbeDor.Drawing.Actions
 
                             curRow = curRow - 1;
                             double startX = insertStart.X;  //终点线x坐标
-                            int j = -1;
+                            int j = CurMTextEle.MTextLines[curRow].TextLists.Count == 0 ? 0 : -1;
                             for (int z = 0; z < CurMTextEle.MTextLines[curRow].TextLists.Count; z++)
                             {  //寻找起点后最靠近的点
                                 if (CurMTextEle.MTextLines[curRow].TextLists[z].Location.X >= startX)
@@ -403,7 +413,7 @@ namespace AlbeDor.Drawing.Actions
                         {
                             curRow = curRow + 1;
                             double startX = insertStart.X;  //终点线x坐标
-                            int j = -1;
+                            int j = CurMTextEle.MTextLines[curRow].TextLists.Count == 0 ? 0 : -1;
                             for (int z = 0; z < CurMTextEle.MTextLines[curRow].TextLists.Count; z++)
                             {  //寻找起点后最靠近的点
                                 if (CurMTextEle.MTextLines[curRow].TextLists[z].Location.X >= startX)
@@ -454,7 +464,11 @@ namespace AlbeDor.Drawing.Actions
                     // the end of the previous line.
                     if (textInputResult.Option == "8KEY") //BackSpace
                     {
-                        if (curCol > 0)
+                        if (isSelected)
+                        {
+                            RemoveSelectedChar();
+                        }
+                        else if (curCol > 0)
                         {
                             int tempCol = Math.Min(curCol - 1, CurMTextEle.MTextLines[curRow].TextLists.Count - 1);
                             CurMTextEle.MTextLines[curRow].TextLists.RemoveAt(tempCol);
@@ -480,7 +494,11 @@ namespace AlbeDor.Drawing.Actions
                     // caret column does not change.
                     if (textInputResult.Option == "46KEY")//Delete
                     {
-                        if (curCol < CurMTextEle.MTextLines[curRow].TextLists.Count)
+                        if (isSelected)
+                        {
+                            RemoveSelectedChar();
+                        }
+                        else if (curCol < CurMTextEle.MTextLines[curRow].TextLists.Count)
                         {
                             int tempCol = Math.Min(curCol, CurMTextEle.MTextLines[curRow].TextLists.Count - 1);
                             CurMTextEle.MTextLines[curRow].TextLists.RemoveAt(tempCol);
@@ -494,6 +512,10 @@ namespace AlbeDor.Drawing.Actions
                     // and curCol by ref, rebuilds the lines from these fragments.
                     if (textInputResult.Option == "13KEY")  //Enter
                     {
+                        if (isSelected)
+                        {
+                            RemoveSelectedChar();
+                        }
                         var lcMTextFragment = new LcMTextFragment("\\P");
                         lcMTextFragment.LineBreak = true;
                         ApplyStyle(lcMTextFragment, win);
@@ -523,6 +545,10 @@ namespace AlbeDor.Drawing.Actions
                     }
                     if (textInputResult.Option == "32KEY")  //Space
                     {
+                        if (isSelected)
+                        {
+                            RemoveSelectedChar();
+                        }
                         var lcMTextFragment = new LcMTextFragment(" ");
                         // The space fragment needs Initilize with the document before use, like
                         // typed characters do. The Enter fragment does not call it.
@@ -642,6 +668,10 @@ namespace AlbeDor.Drawing.Actions
                         stopZ = postCol;
                     }
                     zbg = j == curRow ? curCol : 0;
+                    if (zbg >= stopZ)
+                    {
+                        continue;
+                    }
                     Vector2 pEleStart = CurMTextEle.MTextLines[j].TextLists[zbg].Location.Clone();
                     // The rectangle's Y is moved down by LineSpacing minus Height, and the
                     // rectangle is one LineSpacing tall. This covers the whole line slot rather
@@ -705,8 +735,13 @@ namespace AlbeDor.Drawing.Actions
                 for (int z = zbg; z < stopZ; z++)
                 {
                     CurMTextEle.MTextLines[j].TextLists.RemoveAt(zbg);
+                    CurMTextEle.CharCount--;
                 }
             }
+            CurMTextEle.IsChange = true;
+            isSelected = false;
+            postRow = curRow;
+            postCol = curCol;
             SelectMText.Clear();
         }
     }
