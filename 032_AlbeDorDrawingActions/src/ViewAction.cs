@@ -193,7 +193,8 @@ namespace AlbeDor.Drawing.Actions
                 {
                     // Only the handrail flag is copied back from the dialog. Other settings made
                     // in the dialog are not applied here.
-                    sectionView.IsShowHandrail = wnd.IsShowHandrail;
+                    if (sectionView != null)
+                        sectionView.IsShowHandrail = wnd.IsShowHandrail;
                 }
                 EndAction();
             }
@@ -297,6 +298,11 @@ namespace AlbeDor.Drawing.Actions
 
                 var pointInputer = new PointInputer(docEditor);
                 var inputResult = await pointInputer.Execute("选择位置插入视图");
+                if (inputResult.IsCancelled || inputResult.ValueX == null)
+                {
+                    Cancel();
+                    goto _exit;
+                }
                 basePosition = inputResult.ValueX as Vector2;
 
                 if (GenView(building, viewDef))
@@ -425,8 +431,11 @@ namespace AlbeDor.Drawing.Actions
 
                     // 新插入点位置
                     Vector2 position = new Vector2(currentX, currentY);
+                    // In vertical layout the cursor marks the view's top-left corner.
+                    if (layoutType == ViewInsertLayoutType.Vertical)
+                        position = new Vector2(currentX, currentY - height);
                     // Subtracting the bounding box minimum moves the view's lower-left corner onto
-                    // the running cursor, so every view is anchored by its extent rather than by
+                    // that point, so every view is anchored by its extent rather than by
                     // its own origin. For example, with a cursor of (0,0), a min of (-200,-100)
                     // and a base of (1000,1000), the insert point is (1200,1100).
                     position = position.Sub(boundingBox.Min).Add(basePosition);
@@ -448,12 +457,11 @@ namespace AlbeDor.Drawing.Actions
                     }
                     else if (layoutType == ViewInsertLayoutType.FourGrid)
                     {
-                        // The wrap test compares currentX with an absolute X (base plus two
-                        // widths), while currentX itself starts at 0 and is relative. Whether a
-                        // row wraps therefore depends on where the base point lies.
-                        if (currentX >= basePosition.X + 2 * width) // 假设两列
+                        // The wrap test compares the relative currentX with two widths, so
+                        // whether a row wraps does not depend on where the base point lies.
+                        if (currentX >= 2 * width) // 假设两列
                         {
-                            currentX = basePosition.X;
+                            currentX = 0;
                             // In grid layout a new row goes upward (+Y), while horizontal and
                             // vertical layouts advance downward.
                             currentY = currentY + height + verticalSpacing;
@@ -554,7 +562,7 @@ namespace AlbeDor.Drawing.Actions
             StartAction();
             var viewRefs = this.docRt.Action.SelectedElements.OfType<LcViewRef>().ToArray();
             // Navigation needs exactly one selected view reference. With any other count,
-            // EndAction is never reached after StartAction.
+            // the action ends without navigating.
             if (viewRefs.Count() == 1)
             {
                 var view = viewRefs.FirstOrDefault();
@@ -580,6 +588,8 @@ namespace AlbeDor.Drawing.Actions
                 (docEditor as DrawingEditRuntime).RefreshControl();
                 EndAction();
             }
+            else
+                EndAction();
         }
 
 
@@ -588,8 +598,8 @@ namespace AlbeDor.Drawing.Actions
             currExcuteName = "SectToView";
             StartAction();
             var list = this.docRt.Document.ModelSpace.Elements.OfType<LcViewRef>();
-            // Only a single selected element is handled. Otherwise EndAction is skipped, just as
-            // in ViewToSec.
+            // Only a single selected element is handled. Otherwise the action ends without
+            // navigating, just as in ViewToSec.
             if (this.docRt.Action.SelectedElements.Count == 1)
             {
 
@@ -621,6 +631,8 @@ namespace AlbeDor.Drawing.Actions
                 (docEditor as DrawingEditRuntime).RefreshControl();
                 EndAction();
             }
+            else
+                EndAction();
         }
     }
 }
