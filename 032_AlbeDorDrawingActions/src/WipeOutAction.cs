@@ -177,11 +177,11 @@ namespace AlbeDor.Drawing.Actions
                         points.Add(firstPoint);
                         step = 1;
                     }
-                    else if (res1.Option.ToUpper() == "F")
+                    else if (res1.Option?.ToUpper() == "F")
                     {
                         step = 4;
                     }
-                    else if (res1.Option.ToUpper() == "P")
+                    else if (res1.Option?.ToUpper() == "P")
                     {
                         step = 2;
                     }
@@ -201,6 +201,11 @@ namespace AlbeDor.Drawing.Actions
                     if (inputer.isCancelled)//ESC键退出
                     {
                         CreateWipeOut();
+                        Cancel();
+                        break;
+                    }
+                    if (res2 == null) // 退出
+                    {
                         Cancel();
                         break;
                     }
@@ -460,35 +465,37 @@ namespace AlbeDor.Drawing.Actions
 
         public override void CreateElement(LcElement element, Matrix3 matrix)
         {
-            LcCircle circle = element as LcCircle;
-            vportRt.ActiveElementSet.AddCircle(matrix.MultiplyPoint(circle.Center), circle.Radius);
+            AddTransformedWipeOut(element, matrix);
         }
 
         public override void CreateMirrorElement(LcElement element, Matrix3 matrix, double mirrAngel)
         {
-            LcCircle circle = element as LcCircle;
-            vportRt.ActiveElementSet.AddCircle(matrix.MultiplyPoint(circle.Center), circle.Radius);
+            AddTransformedWipeOut(element, matrix);
         }
         public override void CreateElement(LcElement element, Vector2 basePoint, double scaleFactor)
         {
-            LcCircle circle = element as LcCircle;
             Matrix3 matrix = Matrix3.GetScale(scaleFactor, basePoint);
-            vportRt.ActiveElementSet.AddCircle(matrix.MultiplyPoint(circle.Center), circle.Radius * scaleFactor);
+            AddTransformedWipeOut(element, matrix);
 
         }
 
         public override void CreateElement(LcElement element, double scaleFactor, Matrix3 matrix3)
         {
-            LcCircle circle = element as LcCircle;
-            vportRt.ActiveElementSet.AddCircle(matrix3.MultiplyPoint(circle.Center), circle.Radius * scaleFactor);
+            AddTransformedWipeOut(element, matrix3);
         }
 
         public override void CreateElement(LcElement element, Vector2 basePoint, Vector2 scaleVector)
         {
-            LcCircle circle = element as LcCircle;
-            double scaleFactor = Vector2.Distance(basePoint, scaleVector) / (circle.BoundingBox.Width / 2);
-            Matrix3 matrix = Matrix3.GetScale(basePoint, scaleVector, circle.BoundingBox);
-            vportRt.ActiveElementSet.AddCircle(matrix.MultiplyPoint(circle.Center), circle.Radius * scaleFactor);
+            Matrix3 matrix = Matrix3.GetScale(basePoint, scaleVector, element.BoundingBox);
+            AddTransformedWipeOut(element, matrix);
+        }
+
+        private void AddTransformedWipeOut(LcElement element, Matrix3 matrix)
+        {
+            var wipeOut = element as LcWipeOut;
+            Polygon2d polygon2d = new Polygon2d();
+            polygon2d.Points = wipeOut.Polygon2d.Points.Select(p => matrix.MultiplyPoint(p)).ToArray();
+            vportRt.ActiveElementSet.AddWipeOut(polygon2d, wipeOut.borderStyle);
         }
 
         public override void DrawAuxLines(LcCanvas2d canvas)
