@@ -126,7 +126,7 @@ internal static class CloudLibraryBaselineStore
         // An unreadable or corrupt current baseline does not block a restore. The restore is then
         // checked only against a baseline that can still be read.
         try { current = LoadCurrentManifest(root, target.LibraryId); }
-        catch (Exception ex) when (ex is ResourceContractException or IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is ResourceContractException or IOException or UnauthorizedAccessException or System.Text.DecoderFallbackException)
         {
             return;
         }
@@ -147,7 +147,7 @@ internal static class CloudLibraryBaselineStore
             {
                 existing = LoadSnapshot(root, snapshot.Manifest.LibraryId, snapshot.Manifest.PublishId);
             }
-            catch (Exception ex) when (ex is ResourceContractException or IOException or UnauthorizedAccessException)
+            catch (Exception ex) when (ex is ResourceContractException or IOException or UnauthorizedAccessException or System.Text.DecoderFallbackException)
             {
                 // A snapshot directory that fails to load is moved aside under a unique recovery
                 // name rather than deleted. Stage below then writes a fresh copy in its place.

@@ -388,7 +388,7 @@ public sealed class ResourceStore
                 if (journal.State == "committed" && journal.BaselineId != null)
                 {
                     try { CloudLibraryBaselineStore.Activate(root, journal.LibraryId!, journal.BaselineId); }
-                    catch (Exception ex) when (ex is ResourceContractException or IOException or UnauthorizedAccessException)
+                    catch (Exception ex) when (ex is ResourceContractException or IOException or UnauthorizedAccessException or DecoderFallbackException)
                     {
                         warnings.Add("资料已提交，同步登记尚待修复；事务与备份保留：" + directory + "。" + ex.Message);
                         // Skipping the archive keeps the transaction, so the next Recover tries
