@@ -167,7 +167,7 @@ namespace AlbeDor.Drawing.Actions
                     this.ElementSetInputer.InputSystem.DynamicInput.SetInputUnState();
                     var step1Result = await this.ElementSetInputer.Execute(step1Option.Options);
 
-                    selectedElements = step1Result.ValueX as List<LcElement>;
+                    selectedElements = step1Result?.ValueX as List<LcElement>;
                     if (ElementSetInputer.isCancelled)
                     {
                         this.Cancel();
@@ -176,7 +176,7 @@ namespace AlbeDor.Drawing.Actions
                     if (step1Result == null)
                     {
                         this.Cancel();
-                        goto contine;
+                        return;
                     }
                     if (selectedElements.Count > 0)
                     {
@@ -202,7 +202,7 @@ namespace AlbeDor.Drawing.Actions
                 if (step2Result == null)
                 {
                     this.Cancel();
-                    goto contine;
+                    return;
                 }
                 if (step2Result.ValueX != null)
                 {
@@ -239,7 +239,7 @@ namespace AlbeDor.Drawing.Actions
                 if (step3Result == null)
                 {
                     this.Cancel();
-                    goto contine;
+                    return;
                 }
                 if (step3Result.ValueX != null)
                 {
@@ -297,7 +297,7 @@ namespace AlbeDor.Drawing.Actions
                 if (step4Result == null)
                 {
                     this.Cancel();
-                    goto contine;
+                    return;
                 }
                 if (step4Result.ValueX != null)
                 {
@@ -334,7 +334,7 @@ namespace AlbeDor.Drawing.Actions
                 if (step5Result == null)
                 {
                     this.Cancel();
-                    goto contine;
+                    return;
                 }
                 if (step5Result.ValueX != null)
                 {
@@ -375,7 +375,7 @@ namespace AlbeDor.Drawing.Actions
                 if (step6Result == null)
                 {
                     this.Cancel();
-                    goto contine;
+                    return;
                 }
                 if (step6Result.ValueX != null)
                 {
@@ -394,7 +394,7 @@ namespace AlbeDor.Drawing.Actions
                     {
                         if (Double.TryParse(step6Result.Option, out number))
                         {
-                            referLength=number;
+                            scaleReferLength = number / referLength;
                             goto contine;
                         }
                         else
@@ -420,13 +420,13 @@ namespace AlbeDor.Drawing.Actions
                 if (step7Result == null)
                 {
                     this.Cancel();
-                    goto contine;
+                    return;
                 }
                 if (step7Result.ValueX == null)
                 {
                     if (Double.TryParse(step7Result.Option, out number))
                     {
-                        referLength = number;
+                        scaleReferLength = number / referLength;
                         goto contine;
                     }
                     else
@@ -449,7 +449,7 @@ namespace AlbeDor.Drawing.Actions
                 if (step8Result == null)
                 {
                     this.Cancel();
-                    goto contine;
+                    return;
                 }
                 if (step8Result.ValueX != null)
                 {
@@ -465,7 +465,7 @@ namespace AlbeDor.Drawing.Actions
 
                     if (Double.TryParse(step8Result.Option, out number))
                     {
-                        referLength = number;
+                        scaleReferLength = number / referLength;
                         goto contine;
                     }
                     else
@@ -479,23 +479,23 @@ namespace AlbeDor.Drawing.Actions
             foreach(LcElement ele in selectedElements)
             {
                 if (selBox == null)
-                    selBox = ele.BoundingBox;
+                    selBox = (Box2)ele.BoundingBox.Clone();
                 else
                     selBox.Union(ele.BoundingBox);
             }
            
             Matrix3 mat = new Matrix3();
-            // With no explicit factor, the ratio is the base-to-point distance over half the
-            // selection box width. For example, a width of 20 and a distance of 15 gives 1.5.
+            // With no explicit factor and no reference, the ratio is the base-to-point distance
+            // over half the selection box width. For example, a width of 20 and a distance of 15
+            // gives 1.5.
             if (scaleReferLength==0)
             {
                 if (referLength != 0)
                 {
-                    // In reference mode, the midpoint between the base point and the picked point
-                    // is used as the target.
-                    Vector2 center = (basePoint + scalePoint) / 2;
-                    mat = Matrix3.GetScale(basePoint, center, selBox);//缩放矩阵
-                    scaleRatio = Vector2.Distance(basePoint,center)/(selBox.Width/2);
+                    // In reference mode, the ratio is the base-to-point distance over the
+                    // reference length.
+                    scaleRatio = Vector2.Distance(basePoint, scalePoint) / referLength;
+                    mat = Matrix3.GetScale(basePoint, scaleRatio);//缩放矩阵
                 }
                 else
                 {
@@ -568,7 +568,7 @@ namespace AlbeDor.Drawing.Actions
                     this.ElementSetInputer.InputSystem.DynamicInput.SetInputUnState();
                     var step1Result = await this.ElementSetInputer.Execute(step1Option.Options);
 
-                    selectedElements = step1Result.ValueX as List<LcElement>;
+                    selectedElements = step1Result?.ValueX as List<LcElement>;
                     if (ElementSetInputer.isCancelled)
                     {
                         this.Cancel();
@@ -577,7 +577,7 @@ namespace AlbeDor.Drawing.Actions
                     if (step1Result == null)
                     {
                         this.Cancel();
-                        goto contine;
+                        return;
                     }
                     if (selectedElements.Count > 0)
                     {
@@ -603,7 +603,7 @@ namespace AlbeDor.Drawing.Actions
                 if (step2Result == null)
                 {
                     this.Cancel();
-                    goto contine;
+                    return;
                 }
                 if (step2Result.ValueX != null)
                 {
@@ -640,7 +640,7 @@ namespace AlbeDor.Drawing.Actions
                 if (step3Result == null)
                 {
                     this.Cancel();
-                    goto contine;
+                    return;
                 }
                 if (step3Result.ValueX != null)
                 {
@@ -695,7 +695,7 @@ namespace AlbeDor.Drawing.Actions
                 if (step4Result == null)
                 {
                     this.Cancel();
-                    goto contine;
+                    return;
                 }
                 if (step4Result.ValueX != null)
                 {
@@ -734,7 +734,7 @@ namespace AlbeDor.Drawing.Actions
                 if (step5Result == null)
                 {
                     this.Cancel();
-                    goto contine;
+                    return;
                 }
                 if (step5Result.ValueX != null)
                 {
@@ -774,7 +774,7 @@ namespace AlbeDor.Drawing.Actions
                 if (step6Result == null)
                 {
                     this.Cancel();
-                    goto contine;
+                    return;
                 }
                 if (step6Result.ValueX != null)
                 {
@@ -824,7 +824,7 @@ namespace AlbeDor.Drawing.Actions
                 if (step7Result == null)
                 {
                     this.Cancel();
-                    goto contine;
+                    return;
                 }
                 if (step7Result.ValueX == null)
                 {
@@ -854,7 +854,7 @@ namespace AlbeDor.Drawing.Actions
                 if (step8Result == null)
                 {
                     this.Cancel();
-                    goto contine;
+                    return;
                 }
                 if (step8Result.ValueX != null)
                 {
@@ -967,7 +967,7 @@ namespace AlbeDor.Drawing.Actions
                 var step1Option = moveMethod.Steps[0];
                 this.ElementSetInputer.InputSystem.DynamicInput.SetInputUnState();
                 var step1Result = await this.ElementSetInputer.Execute(step1Option.Options);
-                selectedElements = step1Result.ValueX as List<LcElement>;
+                selectedElements = step1Result?.ValueX as List<LcElement>;
                 if (ElementSetInputer.isCancelled)
                 {
                     this.Cancel();
@@ -976,7 +976,7 @@ namespace AlbeDor.Drawing.Actions
                 if (step1Result == null)
                 {
                     this.Cancel();
-                    goto contine;
+                    return;
                 }
                 if (selectedElements.Count > 0)
                 {
@@ -1011,7 +1011,7 @@ namespace AlbeDor.Drawing.Actions
                 if (step2Result == null)
                 {
                     this.Cancel();
-                    goto contine;
+                    return;
                 }
                 if (step2Result.ValueX != null)
                 {
@@ -1058,7 +1058,7 @@ namespace AlbeDor.Drawing.Actions
             if (step3Result == null)
             {
                 this.Cancel();
-                goto contine;
+                return;
             }
             if (step3Result.ValueX != null)
             {
@@ -1097,7 +1097,7 @@ namespace AlbeDor.Drawing.Actions
             if (step4Result == null)
             {
                 this.Cancel();
-                goto contine;
+                return;
             }
             else
             {
@@ -1215,7 +1215,7 @@ namespace AlbeDor.Drawing.Actions
                 this.ElementSetInputer.InputSystem.DynamicInput.SetInputUnState();
                 var step1Result = await this.ElementSetInputer.Execute(step1Option.Options);
 
-                selectedElements = step1Result.ValueX as List<LcElement>;
+                selectedElements = step1Result?.ValueX as List<LcElement>;
                 if (ElementSetInputer.isCancelled)
                 {
                     this.Cancel();
@@ -1224,7 +1224,7 @@ namespace AlbeDor.Drawing.Actions
                 if (step1Result == null)
                 {
                     this.Cancel();
-                    goto contine;
+                    return;
                 }
                 if (selectedElements.Count > 0)
                 {
@@ -1249,7 +1249,7 @@ namespace AlbeDor.Drawing.Actions
                 if (step2Result == null)
                 {
                     this.Cancel();
-                    goto contine;
+                    return;
                 }
                 if (step2Result.ValueX != null)
                 {
@@ -1287,7 +1287,7 @@ namespace AlbeDor.Drawing.Actions
                 if (step3Result == null)
                 {
                     this.Cancel();
-                    goto contine;
+                    return;
                 }
                 if (step3Result.ValueX != null)
                 {
@@ -1326,7 +1326,7 @@ namespace AlbeDor.Drawing.Actions
                 if (step4Result == null)
                 {
                     Cancel();
-                    goto contine;
+                    return;
                 }
                 else if (step4Result.ValueX.ToString() == "" || step4Result.ValueX.ToString() == ",")
                 {
@@ -1479,6 +1479,7 @@ namespace AlbeDor.Drawing.Actions
                 docRt.Action.ClearSelects();
             }
 
+        start:
             while (true)
             {
 
@@ -1497,7 +1498,7 @@ namespace AlbeDor.Drawing.Actions
                     goto contine;
                 }
                 // A picked point with no keyword starts the two-point distance. The second point
-                // is taken at the next label.
+                // is taken at the next prompt.
                 if (step1Result.ValueX != null&& step1Result.Option == null)
                 {
                     basePoint = (Vector2)step1Result.ValueX;
@@ -1533,7 +1534,6 @@ namespace AlbeDor.Drawing.Actions
                         PointInputer.WriteInfo("需要数值距离、两点或选项关键字", "", "");
                 }
             }
-        next:
             while (true)
             {
                 var step2Option = offSetMethod.Steps[1];
@@ -1608,7 +1608,7 @@ namespace AlbeDor.Drawing.Actions
                 }
                 if (step6Result.ValueX.ToString() == ""|| step6Result.ValueX.ToString() == ","|| (step6Result.ValueX != null && step6Result.ValueX.ToUpper() == "C")|| (step6Result.ValueX != null && step6Result.ValueX.ToUpper() == "S"))
                 {
-                    goto next;
+                    goto start;
                 }
                 PointInputer.WriteInfo("无效的选项关键字。", "", "");
             }
@@ -1754,17 +1754,17 @@ namespace AlbeDor.Drawing.Actions
             }
             if (step5Result.ValueX.ToString() == "" || step5Result.ValueX.ToString() == ",")
             {
-                goto next;
+                goto start;
             }
             else if (step5Result.ValueX != null && step5Result.ValueX.ToUpper() == "Y")
             {
                 OffsetAfterDelete = true;
-                goto next;
+                goto start;
             }
             else if (step5Result.ValueX != null && step5Result.ValueX.ToUpper() == "N")
             {
                 OffsetAfterDelete = false;
-                goto next;
+                goto start;
             }
             else
             {
@@ -1846,7 +1846,8 @@ namespace AlbeDor.Drawing.Actions
                         }
                         else
                         {
-                            vportRt.ActiveElementSet.InsertElement(offSetLcElement);
+                            if (offSetLcElement is not LcPolyLine)
+                                vportRt.ActiveElementSet.InsertElement(offSetLcElement);
                             OffSetDirectionJudgement();
                             // A fresh clone of the untouched source is needed, because the next
                             // offset must start from the original geometry and not from the copy
@@ -2207,7 +2208,7 @@ namespace AlbeDor.Drawing.Actions
                 foreach (LcElement ele in selectedElements)
                 {
                     if (selBox == null)
-                        selBox = ele.BoundingBox;
+                        selBox = (Box2)ele.BoundingBox.Clone();
                     else
                         selBox.Union(ele.BoundingBox);
                 }
@@ -2233,7 +2234,7 @@ namespace AlbeDor.Drawing.Actions
                 foreach (LcElement ele in selectedElements)
                 {
                     if (selBox == null)
-                        selBox = ele.BoundingBox;
+                        selBox = (Box2)ele.BoundingBox.Clone();
                     else
                         selBox.Union(ele.BoundingBox);
                 }
@@ -2597,7 +2598,7 @@ namespace AlbeDor.Drawing.Actions
 
         /// <summary>
         /// Adds the base distance to the side just used, which sets the next multiple-mode copy one
-        /// step farther out. Lines and circles test against the selected source; ellipses and
+        /// step farther out. Lines, circles and ellipses test against the selected source;
         /// polylines test against the working clone.
         /// </summary>
         public void OffSetDirectionJudgement()
@@ -2650,9 +2651,9 @@ namespace AlbeDor.Drawing.Actions
                     offsetMLengthCount1 += offsetInitialLength;
                 }
             }
-            else if (offSetLcElement is LcEllipse)
+            else if (selectedElement is LcEllipse)
             {
-                var ellipse = offSetLcElement as LcEllipse;
+                var ellipse = selectedElement as LcEllipse;
                 if (ellipse.Ellipse.ContainPoint(offSetOptionPoint))
                 {                   
                     offsetMLengthCount2 += offsetInitialLength;
