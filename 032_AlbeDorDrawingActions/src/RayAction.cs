@@ -249,10 +249,10 @@ namespace AlbeDor.Drawing.Actions
 		{
 			LcRay entity = element as LcRay;
 			Vector2 start = matrix.MultiplyPoint(entity.StartPoint.Clone());
-			// The direction is pushed through the same point transform as the start point, so with
-			// a translation the stored direction is offset by it; Ray2d.CreateRAY receives both as
-			// given.
-			Vector2 direction = matrix.MultiplyPoint(entity.Direction.Clone());
+			// AddRay takes a point on the ray and normalizes from the start to it, so the point one
+			// direction step from the start is pushed through the transform, and a translation
+			// leaves the direction as it was; Ray2d.CreateRAY receives both as given.
+			Vector2 direction = matrix.MultiplyPoint(entity.StartPoint + entity.Direction);
 			Ray2d ray2d = Ray2d.CreateRAY(start, direction);
 			base.vportRt.ActiveElementSet.AddRay(ray2d.Origin, ray2d.Direction);
 		}
@@ -262,7 +262,7 @@ namespace AlbeDor.Drawing.Actions
 		{
 			LcRay entity = element as LcRay;
 			Vector2 start = matrix.MultiplyPoint(entity.StartPoint.Clone());
-			Vector2 direction = matrix.MultiplyPoint(entity.Direction.Clone());
+			Vector2 direction = matrix.MultiplyPoint(entity.StartPoint + entity.Direction);
 			Ray2d ray2d = Ray2d.CreateRAY(start, direction);
 			base.vportRt.ActiveElementSet.AddRay(ray2d.Origin, ray2d.Direction);
 		}
@@ -272,16 +272,16 @@ namespace AlbeDor.Drawing.Actions
 		{
 			LcRay entity = element as LcRay;
 			Matrix3 matrix = Matrix3.GetScale(basePoint, scaleFactor);
-			// Scales start point and direction as points about basePoint; with basePoint (0,0) and
-			// factor 2 a direction (1,0) becomes (2,0).
-			base.vportRt.ActiveElementSet.AddRay(matrix.MultiplyPoint(entity.StartPoint), matrix.MultiplyPoint(entity.Direction));
+			// Scales the start point and the point one direction step from it about basePoint; AddRay
+			// takes the direction from the one to the other.
+			base.vportRt.ActiveElementSet.AddRay(matrix.MultiplyPoint(entity.StartPoint), matrix.MultiplyPoint(entity.StartPoint + entity.Direction));
 		}
 
 		// Token: 0x06010C66 RID: 68710 RVA: 0x004DC2E4 File Offset: 0x004DA4E4
 		public override void CreateElement(LcElement element, double scaleFactor, Matrix3 matrix3)
 		{
 			LcRay entity = element as LcRay;
-			base.vportRt.ActiveElementSet.AddRay(matrix3.MultiplyPoint(entity.StartPoint), matrix3.MultiplyPoint(entity.Direction));
+			base.vportRt.ActiveElementSet.AddRay(matrix3.MultiplyPoint(entity.StartPoint), matrix3.MultiplyPoint(entity.StartPoint + entity.Direction));
 		}
 
 		// Token: 0x06010C67 RID: 68711 RVA: 0x004DC31C File Offset: 0x004DA51C
@@ -289,7 +289,7 @@ namespace AlbeDor.Drawing.Actions
 		{
 			LcRay entity = element as LcRay;
 			Matrix3 matrix = Matrix3.GetScale(basePoint, scaleVector, entity.BoundingBox);
-			base.vportRt.ActiveElementSet.AddRay(matrix.MultiplyPoint(entity.StartPoint), matrix.MultiplyPoint(entity.Direction));
+			base.vportRt.ActiveElementSet.AddRay(matrix.MultiplyPoint(entity.StartPoint), matrix.MultiplyPoint(entity.StartPoint + entity.Direction));
 		}
 
 		// Token: 0x06010C69 RID: 68713 RVA: 0x004DC3F0 File Offset: 0x004DA5F0
@@ -453,10 +453,8 @@ namespace AlbeDor.Drawing.Actions
 		// Token: 0x06010C6E RID: 68718 RVA: 0x004DC964 File Offset: 0x004DAB64
 		public override void DrawDragGrip(LcCanvas2d canvas)
 		{
-			// A fresh inputer is created on every redraw, so currPt reflects the inputer's current
-			// point at draw time.
-			this.inputer = new PointInputer(this.docEditor, (Func<SnapSettings, bool>)null);
-			Vector2 currPt = this.inputer?.InputP;
+			// currPt is the drag position last stored by SetDragGrip.
+			Vector2 currPt = this._position;
 			bool flag = this._ray == null;
 			if (!flag)
 			{

@@ -1276,8 +1276,8 @@ namespace AlbeDor.Drawing.Actions.Action
         /// </summary>
         public override void DrawDragGrip(LcCanvas2d canvas)
         {
-            inputer = new PointInputer(docEditor);
-            Vector2 position = inputer?.InputP;
+            // The drag position is the one last stored by SetDragGrip.
+            Vector2 position = _position;
 
             if (_line == null)
                 return;
