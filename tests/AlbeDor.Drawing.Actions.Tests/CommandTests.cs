@@ -319,4 +319,67 @@ public sealed partial class CommandTests : IDisposable
         Assert.Equal("0,0,1000,0", Box(Elements.Single()));
         Assert.False(editor.CommandCenter.InAction);
     });
+
+    [Fact]
+    public void Ordinate_cancelled_at_the_point_pick_ends_the_command() => Sta.Run(() =>
+    {
+        Open();
+        Run("DIMORDINATE");
+        Press("", 27);
+
+        Assert.False(editor.CommandCenter.InAction);
+        Assert.Empty(Elements);
+    });
+
+    [Fact]
+    public void Jogged_dimension_with_its_center_picked_inside_the_circle_or_at_its_center_is_added() => Sta.Run(() =>
+    {
+        Open();
+        document.ModelSpace.AddCircle(new Vector2(0, 0), 1000);
+        Run("DIMJOGGED", "1000,0", "300,0", "0,1500", "100,500");
+        Run("DIMJOGGED", "1000,0", "0,0", "0,1500", "100,500");
+
+        Assert.Equal(new[] { ("300,650", "0,350"), ("0,0", "0,0") },
+            Elements.OfType<DimRadialLarge>().Select(d => ($"{d.BendingPoint1.X},{d.BendingPoint1.Y}", $"{d.BendingPoint2.X},{d.BendingPoint2.Y}")));
+        Assert.False(editor.CommandCenter.InAction);
+    });
+
+    [Fact]
+    public void Linear_dimension_asks_again_for_the_line_location_after_a_keyword() => Sta.Run(() =>
+    {
+        Open();
+        Run("DIMLINEAR", "0,0", "1000,0", "X", "500,300");
+
+        var dimension = Elements.OfType<DimRotated>().Single();
+        Assert.Equal((1000.0, 300.0), (dimension.DimLinePoint.X, dimension.DimLinePoint.Y));
+        Assert.False(editor.CommandCenter.InAction);
+    });
+
+    [Fact]
+    public void Rotated_and_scaled_copies_of_a_ray_keep_it_pointing_from_its_moved_start() => Sta.Run(() =>
+    {
+        Open();
+        var ray = document.CreateObject<LcRay>(new Vector2(100, 100), new Vector2(1, 0));
+        document.ModelSpace.InsertElement(ray);
+        // The shared ray action gets its viewport as the view's draw of the ray gives it.
+        ((ElementAction)ray.RtAction).SetViewport(editor.ActiveViewportRt);
+        RunOn(ray, "ROTATE", "0,0", "C", "90");
+        RunOn(ray, "SCALE", "0,0", "C", "2");
+
+        Assert.Equal(new[] { (-100.0, 100.0, 0.0, 1.0), (200.0, 200.0, 1.0, 0.0) }, Elements.OfType<LcRay>().Skip(1)
+            .Select(r => (Math.Round(r.StartPoint.X, 6), Math.Round(r.StartPoint.Y, 6), Math.Round(r.Direction.X, 6), Math.Round(r.Direction.Y, 6))));
+    });
+
+    [Fact]
+    public void Measure_answered_with_enter_at_the_first_point_goes_on_without_one() => Sta.Run(() =>
+    {
+        Open();
+        // Distance: back to the mode prompt; area: the points picked next make the polygon.
+        Run("MEASURE", "L", "");
+        Assert.StartsWith("NAVIGATE", bar.GetPrompt());
+        Run("E", "", "0,0", "100,0", "100,100", "G");
+        Assert.StartsWith("NAVIGATE", bar.GetPrompt());
+        Press("", 27);
+        Assert.False(editor.CommandCenter.InAction);
+    });
 }

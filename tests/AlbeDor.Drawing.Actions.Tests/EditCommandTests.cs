@@ -281,4 +281,135 @@ public sealed partial class CommandTests
 
         Assert.Equal((2000.0, 0.0, 2000.0, 300.0), (dim.XLine2Point.X, dim.XLine2Point.Y, Math.Round(dim.DimLinePoint.X, 6), Math.Round(dim.DimLinePoint.Y, 6)));
     });
+
+    [Fact]
+    public void Scale_by_reference_takes_the_new_length_over_the_reference_length() => Sta.Run(() =>
+    {
+        Open();
+        var typed = Line(0, 0, 1000, 0);
+        var picked = Line(0, 10000, 1000, 10000);
+        // Reference 500 and new length 1000, both typed; then reference (0,0)-(500,0) and a new
+        // length picked 1000 from the base point.
+        RunOn(typed, "SCALE", "0,0", "R", "500", "1000");
+        RunOn(picked, "SCALE", "0,10000", "R", "0,0", "500,0", "1000,10000");
+
+        Assert.Equal(new[] { "0,0,2000,0", "0,10000,2000,10000" }, Elements.Select(Box));
+        Assert.False(editor.CommandCenter.InAction);
+    });
+
+    /// <summary>Clicks the drawing at a point of the window, then lets the command take it.</summary>
+    private void Click(int x, int y)
+    {
+        var mouse = (Action<string, MouseEventRuntime>)typeof(DrawingWindow).GetField("mouse", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+        mouse("Move", new MouseEventRuntime { X = x, Y = y });
+        mouse("Down", new MouseEventRuntime { X = x, Y = y, Button = LcMouseButtons.Left, Clicks = 1 });
+        mouse("Up", new MouseEventRuntime { X = x, Y = y, Button = LcMouseButtons.Left, Clicks = 1 });
+        while (editor.CommandCenter.InAction && bar.GetPrompt().Length == 0)
+            if (!loop.RunNext(10000)) throw new TimeoutException("No prompt after a click:\n" + bar.GetAllInfos());
+        loop.RunNext(0);
+    }
+
+    [Fact]
+    public void Offset_distance_clicked_after_the_erase_or_layer_option_is_that_between_the_two_points() => Sta.Run(() =>
+    {
+        // The window's center (400,300) is the origin and a pixel is 10 units.
+        Open();
+        Line(0, 40000, 1000, 40000);
+        Run("OFFSET", "E", "Y");
+        Click(400, 300);
+        Click(400, 200);
+        Run("500,40000", "500,40500", "E", "OFFSET", "L", "C");
+        Click(400, 300);
+        Click(400, 250);
+        Run("500,41000", "500,40000", "E");
+
+        Assert.Equal(new[] { "0,41000,1000,41000", "0,40500,1000,40500" }, Elements.Select(Box));
+        Assert.False(editor.CommandCenter.InAction);
+    });
+
+    [Fact]
+    public void Offset_of_a_polyline_in_multiple_mode_adds_the_offset_copy_only() => Sta.Run(() =>
+    {
+        Open();
+        Run("PLINE", "-1000,-1000", "1000,-1000", "1000,1000", "", "OFFSET", "100", "1000,0", "M");
+        // Inside the corner, at (500,0).
+        Click(450, 300);
+        Run("E");
+
+        Assert.Equal(new[] { "-1000,-1000,1000,1000", "-1000,-900,900,1000" }, Elements.Select(Box));
+        Assert.False(editor.CommandCenter.InAction);
+    });
+
+    [Fact]
+    public void Line_undo_after_an_undone_segment_takes_back_one_segment_each() => Sta.Run(() =>
+    {
+        // The first segment is undone and drawn anew, then both new segments are undone.
+        Open();
+        Run("LINE", "0,0", "100,0", "U", "0,100", "100,100", "U", "U", "100,0", "E");
+
+        Assert.Equal(new[] { "0,0,100,0" }, Elements.Select(Box));
+        Assert.False(editor.CommandCenter.InAction);
+    });
+
+    [Fact]
+    public void Extend_fence_leaves_a_line_already_crossing_the_boundary_as_it_is() => Sta.Run(() =>
+    {
+        // The fence crosses a line that is extended to the boundary, then one that already crosses it.
+        Open();
+        var boundary = Line(2000, 0, 2000, 10000);
+        Line(0, 1000, 1500, 1000);
+        Line(1000, 3000, 2200, 3000);
+        RunOn(boundary, "EXTEND", "F", "1200,500", "1200,3500", "");
+
+        Assert.Equal(new[] { "2000,0,2000,10000", "0,1000,2000,1000", "1000,3000,2200,3000" }, Elements.Select(Box));
+        Assert.False(editor.CommandCenter.InAction);
+    });
+
+    [Fact]
+    public void Rotated_copy_of_a_wipeout_is_a_wipeout_with_its_frame_mode() => Sta.Run(() =>
+    {
+        Open();
+        var wipeOut = document.ModelSpace.AddWipeOut(new Polygon2d { Points = new[] { new Vector2(0, 0), new Vector2(1000, 0), new Vector2(1000, 500) } }, LcWipeOut.BorderStyle.Off);
+        // The shared wipeout action gets its viewport as the view's draw of the wipeout gives it.
+        ((ElementAction)wipeOut.RtAction).SetViewport(editor.ActiveViewportRt);
+        RunOn(wipeOut, "ROTATE", "0,0", "C", "90");
+
+        var copy = Elements.OfType<LcWipeOut>().Skip(1).Single();
+        Assert.Equal(("-500,0,0,1000", LcWipeOut.BorderStyle.Off), (Box(copy), copy.borderStyle));
+    });
+
+    [Fact]
+    public void Text_selection_ending_at_the_start_of_the_next_line_is_drawn_and_removed_with_its_count() => Sta.Run(() =>
+    {
+        Open();
+        var text = TwoLineText();
+        // A drag from before "LINE" on the first line to the start of the second.
+        var edit = new TextEditAction(editor) { CurMTextEle = text, curRow = 0, curCol = 6, postRow = 1 };
+        typeof(TextEditAction).GetField("postCol", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(edit, 0);
+        typeof(TextEditAction).GetField("isSelected", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(edit, true);
+        var canvas = new ThreeJs4Net.LcCanvasGlobal();
+        edit.DrawEditingTemp1(canvas);
+        var count = text.CharCount;
+        edit.RemoveSelectedChar();
+        edit.DrawEditingTemp1(canvas);
+
+        Assert.Equal((count - 5, "FIRST SECOND LINE"), (text.CharCount, string.Concat(text.MTextLines.SelectMany(line => line.TextLists).Select(f => f.Text))));
+    });
+
+    [Fact]
+    public void Vertical_layout_puts_each_view_below_the_one_before() => Sta.Run(() =>
+    {
+        Open();
+        var views = new[] { 1000.0, 3000.0 }.Select(height =>
+        {
+            var view = new LcViewDef();
+            view.InsertElement(document.CreateObject<LcLine>(new Vector2(0, 0), new Vector2(500, height)));
+            return view;
+        }).ToList();
+        var layout = typeof(ViewAction).GetMethod("CalculateViewPositions", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var placed = (System.Collections.Generic.List<(LcViewDef view, Vector2 position)>)layout.Invoke(new ViewAction(editor), new object[] { views, ViewInsertLayoutType.Vertical, new Vector2(0, 0), 100.0, 100.0 })!;
+
+        // The first view hangs from the base point, the second starts 100 below its bottom.
+        Assert.Equal(new[] { "0,-1000", "0,-4100" }, placed.Select(p => p.position.X + "," + p.position.Y));
+    });
 }

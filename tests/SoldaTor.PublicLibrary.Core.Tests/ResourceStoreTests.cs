@@ -129,4 +129,26 @@ public class ResourceStoreTests : LibraryFolder
         Assert.Throws<ResourceChangedException>(() => session.RestoreToPublished(candidate, Folder("Recovery"), snapshot, fingerprint));
         Assert.Equal("E-002", Assert.Single(session.Read().Resources).Resource.Code);
     }
+
+    [Fact]
+    public void RestoreGoesAheadOverABaselineThatIsNotValidUtf8AndSetsItAside()
+    {
+        var root = Folder("Cloud");
+        var candidate = Folder("Download");
+        Store.Save(SpaceId, candidate, [new ResourceSaveRequest(Edge("E-001"))]);
+        var snapshot = Publish(Store.Read(SpaceId, candidate));
+        using (var session = Store.Open(SpaceId, root))
+            session.AcceptPublishedBaseline(snapshot);
+        var manifest = Path.Combine(root, ".soldator", "baselines", snapshot.Manifest.PublishId, "library.manifest.json");
+        var bytes = File.ReadAllBytes(manifest);
+        bytes[0] = 0xFF;
+        File.WriteAllBytes(manifest, bytes);
+
+        using (var session = Store.Open(SpaceId, root))
+        {
+            session.RestoreToPublished(candidate, Folder("Recovery"), snapshot, session.CaptureRestoreFingerprint());
+            Assert.Equal(snapshot.Manifest.PublishId, session.LoadBaseline(SpaceId).Manifest.PublishId);
+        }
+        Assert.Single(Directory.EnumerateDirectories(Path.Combine(root, ".soldator", "recovery", "baselines")));
+    }
 }
