@@ -117,9 +117,9 @@ namespace AlbeDor.MathLib
         protected override Curve3d ApplyMatrix4Core(Matrix4 matrix)
         {
             Center.ApplyMatrix4(matrix);           
-            // Rotating the normal through a full matrix with translation can move it off unit
-            // length, so it is renormalized.
-            Normal.ApplyMatrix4(matrix).Sub(new Vector3().ApplyMatrix4(matrix)).Normalize();  // 确保方向矢量归一化
+            // The normal is a direction: only the linear part of the matrix applies, and the
+            // result is renormalized.
+            Normal.TransformDirection(matrix);  // 确保方向矢量归一化
             return this;
         }
 
@@ -174,8 +174,7 @@ namespace AlbeDor.MathLib
 
             // 应用旋转并投影到平面
             Vector3 rotatedAxis = localAxis
-                .ApplyMatrix4(this.GetLocalMatrix())
-                .Sub(new Vector3().ApplyMatrix4(this.GetLocalMatrix()))
+                .TransformDirection(this.GetLocalMatrix())
                 .Clone()               
                 .ProjectOnPlane(plane.Normal) 
                 .Normalize();
