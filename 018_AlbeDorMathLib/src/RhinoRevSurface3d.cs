@@ -176,7 +176,6 @@ namespace AlbeDor.MathLib
             Curve3d startCurve = _revoluteCurve.Clone().RotateRoundAxis(_axisOfRevolution.Start, axisDir, startAngle);
             Curve3d endCurve = _revoluteCurve.Clone().RotateRoundAxis(_axisOfRevolution.Start, axisDir, endAngle);
 
-            var profileCurves = new List<Curve3d>();
             Curve3d firstArc = null;
             Curve3d lastArc = null;
 
@@ -185,7 +184,6 @@ namespace AlbeDor.MathLib
             if (firstRadius > 1e-8)
             {
                 firstArc = CreateArc(firstProjection, firstRadius, startAngle, endAngle, axisDir);
-                profileCurves.Add(firstArc);
             }
 
             if (lastRadius > 1e-8)
@@ -193,7 +191,6 @@ namespace AlbeDor.MathLib
                 // This arc runs from the start angle to the end angle; the first arc is reversed
                 // in the loop so it runs from the end angle back to the start angle.
                 lastArc = CreateArc(lastProjection, lastRadius, startAngle, endAngle, axisDir);
-                profileCurves.Add(lastArc);
             }
 
             Profiles = new List<Profile3> {
