@@ -945,10 +945,7 @@ namespace AlbeDor.MathLib.Hatch
                                                     RegionPolyline basePolyline = pBaseCurve as RegionPolyline;
                                                     if (basePolyline == null)
                                                                 throw new NullReferenceException();
-                                                    CommonArray<RegionPoint2D> basePoints = new CommonArray<RegionPoint2D>();
-                                                    for (int k = 0; k < basePolyline.numFitPoints(); k++)
-                                                                basePoints.append(basePolyline.fitPointAt(k));
-                                                    CommonArray<RegionPoint2D> ptArray = RegionUtil.icrbGetPolylineOffsetCurve(basePoints, m_OffsetDistance);
+                                                    CommonArray<RegionPoint2D> ptArray = RegionUtil.icrbGetPolylineOffsetCurve(basePolyline.fitPoints(), m_OffsetDistance);
                                                     if (ptArray != null)
                                                     {
                                                                 pOffsetCurve = new RegionPolyline(ptArray);
