@@ -151,7 +151,7 @@ namespace AlbeDor.MathLib.Hatch
                 }
                 // The interval is copied last and as it was, so a trimmed source gives a trimmed
                 // copy.
-                m_Interval = new RegionInterval(source.m_Interval.lowerBound(), source.m_Interval.upperBound(), source.m_Interval.tolerance());
+                m_Interval = new RegionInterval(source.m_Interval);
             }
         }
 
@@ -2741,7 +2741,7 @@ namespace AlbeDor.MathLib.Hatch
             //if the outside extents do not contain all parts, but the extents of some parts are within the inside extents, then wrong code will be used.
             bool bCheckBoundary = !area.contains(blockExtents, 0.0); 
 
-            RegionInterval interval= new RegionInterval(m_Interval.lowerBound(), m_Interval.upperBound(), m_Interval.tolerance());
+            RegionInterval interval= new RegionInterval(m_Interval);
             double locaStart = 0.0, locaEnd = 0.0;
             int startSegIndex = 0, endSegIndex = m_CurveList.Count();
 
