@@ -1119,12 +1119,13 @@ namespace AlbeDor.MathLib
 
                     // The sweep test runs on each point after rotating it back, so it matches the
                     // reference points from GetEllipseSP and GetEllipseEP, as in EllipseWithRay.
-                    var l1 = GeoUtil.PointLocationWithLine(ellipse.Center, Ellipse2d.GetEllipseSP(ellipse), matrixK.MultiplyPoint(item));
-                    var l2 = GeoUtil.PointLocationWithLine(ellipse.Center, Ellipse2d.GetEllipseEP(ellipse), matrixK.MultiplyPoint(item));
+                    var point = matrixK.MultiplyPoint(item);
+                    var l1 = GeoUtil.PointLocationWithLine(ellipse.Center, Ellipse2d.GetEllipseSP(ellipse), point);
+                    var l2 = GeoUtil.PointLocationWithLine(ellipse.Center, Ellipse2d.GetEllipseEP(ellipse), point);
                     var l3 = GeoUtil.PointLocationWithLine(ellipse.Center, Ellipse2d.GetEllipseEP(ellipse), Ellipse2d.GetEllipseSP(ellipse));
                     if (Math.Abs(ellipse.StartAngle - ellipse.EndAngle) % (2 * Math.PI) == 0 || (l1 == l2 && l3 < 0) || (l2 > 0 && l1 < 0))
                     {
-                        newIntersectList.Add(matrixK.MultiplyPoint(item));
+                        newIntersectList.Add(point);
                     }
 
                 }
