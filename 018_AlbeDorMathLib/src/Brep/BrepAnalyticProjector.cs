@@ -314,15 +314,7 @@ namespace AlbeDor.MathLib.Brep
             {
                 if (ReferenceEquals(other, loop))
                     continue;
-                var poly = other.SelectMany(c => c.GetPoints(50)).ToList();
-                bool inside = false;
-                for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++)
-                {
-                    if ((poly[i].Y > probe.Y) != (poly[j].Y > probe.Y) &&
-                        probe.X < (poly[j].X - poly[i].X) * (probe.Y - poly[i].Y) / (poly[j].Y - poly[i].Y) + poly[i].X)
-                        inside = !inside;
-                }
-                if (inside)
+                if (Polygon2d.ContainPoint(other.SelectMany(c => c.GetPoints(50)).ToArray(), probe))
                     depth++;
             }
             return depth % 2 == 1;
