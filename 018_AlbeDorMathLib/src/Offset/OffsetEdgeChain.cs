@@ -749,8 +749,8 @@ namespace AlbeDor.MathLib.Offset
             // 延伸曲线
             Hatch.RegionInterval extRange1 = new Hatch.RegionInterval(edge1.Range.Min, edge1.Range.Max + extLength, 1e-9);
             Hatch.RegionInterval extRange2 = new Hatch.RegionInterval(edge2.Range.Min - extLength, edge2.Range.Max, 1e-9);
-            InterRange savedRange1 = new InterRange(edge1.Range.Min, edge1.Range.Max);
-            InterRange savedRange2 = new InterRange(edge2.Range.Min, edge2.Range.Max);
+            InterRange savedRange1 = edge1.Range;
+            InterRange savedRange2 = edge2.Range;
 
             if (edge1IsExtendable)
                 edge1.ExtendInterval(extLength, true); // 延伸末端
