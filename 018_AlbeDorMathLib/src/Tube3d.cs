@@ -237,7 +237,7 @@ namespace AlbeDor.MathLib
                     {
                         startFace.XAxis = (new Vector3()).CrossVectors(new Vector3(0, 0, 1), startFace.Normal);
                     }
-                    PlanarSurface3d p3d = new PlanarSurface3d(new Plane(startFace.Normal.Clone(), -startFace.Normal.Dot(p)), new List<Curve3d>() { startFace });
+                    PlanarSurface3d p3d = new PlanarSurface3d(new Plane().SetFromNormalAndCoplanarPoint(startFace.Normal, p), new List<Curve3d>() { startFace });
                     surfaces.Add(p3d);
                 }
                 else
@@ -255,7 +255,7 @@ namespace AlbeDor.MathLib
                         startFace.XAxis = startArc.Center.Clone().Sub(p).Normalize();
                         startFace.Normal = (new Vector3()).CrossVectors(startArc.Normal, startFace.XAxis).Normalize();
                         startFace.Radius = radius;
-                        PlanarSurface3d p3d = new PlanarSurface3d(new Plane(startFace.Normal.Clone().Negate(), -startFace.Normal.Clone().Negate().Dot(p)), new List<Curve3d>() { startFace });
+                        PlanarSurface3d p3d = new PlanarSurface3d(new Plane().SetFromNormalAndCoplanarPoint(startFace.Normal.Clone().Negate(), p), new List<Curve3d>() { startFace });
                         surfaces.Add(p3d);
                     }
                 }
@@ -285,7 +285,7 @@ namespace AlbeDor.MathLib
                     {
                         endFace.XAxis = (new Vector3()).CrossVectors(new Vector3(0, 0, 1), endFace.Normal);
                     }
-                    PlanarSurface3d p3d = new PlanarSurface3d(new Plane(endFace.Normal.Clone(), -endFace.Normal.Dot(p)), new List<Curve3d>() { endFace });
+                    PlanarSurface3d p3d = new PlanarSurface3d(new Plane().SetFromNormalAndCoplanarPoint(endFace.Normal, p), new List<Curve3d>() { endFace });
                     surfaces.Add(p3d);
                 }
                 else
@@ -301,7 +301,7 @@ namespace AlbeDor.MathLib
                         startFace.XAxis = endArc.Center.Clone().Sub(p).Normalize();
                         startFace.Normal = (new Vector3()).CrossVectors(endArc.Normal, startFace.XAxis).Normalize();
                         startFace.Radius = radius;
-                        PlanarSurface3d p3d = new PlanarSurface3d(new Plane(startFace.Normal.Clone(), -startFace.Normal.Dot(p)), new List<Curve3d>() { startFace });
+                        PlanarSurface3d p3d = new PlanarSurface3d(new Plane().SetFromNormalAndCoplanarPoint(startFace.Normal, p), new List<Curve3d>() { startFace });
                         surfaces.Add(p3d);
                     }
                 }
