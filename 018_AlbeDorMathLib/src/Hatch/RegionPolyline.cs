@@ -1405,12 +1405,7 @@ namespace AlbeDor.MathLib.Hatch
                     throw new System.InvalidOperationException();
                 // Index 0 keeps its knot, so moving the first point leaves the parameter origin
                 // where it was.
-                if (index.Value > 0)
-                {
-                    b = m_ControlPoints[index.Value - 1];
-                    m_KnotVector[index.Value] = m_KnotVector[index.Value - 1] + b.distanceTo(m_ControlPoints[index.Value]);
-                }
-                for (int i = index.Value + 1; i < logicalLength; ++i)
+                for (int i = Math.Max(index.Value, 1); i < logicalLength; ++i)
                     m_KnotVector[i] = m_KnotVector[i - 1] + m_ControlPoints[i - 1].distanceTo(m_ControlPoints[i]);
             }
             else
