@@ -278,11 +278,6 @@ namespace AlbeDor.Core.Elements
             return box2;
         }
 
-        public override Box2 GetBoundingBox(Matrix3 matrix)
-        {
-            return BoundingBox.ToPolygon(matrix).BoundingBox;
-        }
-
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)
         {
             return Intersect2d.IsPolygonWithLine(testPoly.Points, XLine1Point, DimStartPoint) ||

@@ -290,11 +290,6 @@ namespace AlbeDor.Core.Elements
             return box;
         }
 
-        public override Box2 GetBoundingBox(Matrix3 matrix)
-        {
-            return this.BoundingBox.ToPolygon(matrix).BoundingBox;
-        }
-
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)
         {
             if (MathLib.Intersect2d.IsPolygonWithArc(testPoly.Points, DimArc2d)) return true;

@@ -285,11 +285,6 @@ namespace AlbeDor.Core.Elements
             return new Box2(null, null).SetFromPoints(DimPoints);
         }
 
-        public override Box2 GetBoundingBox(Matrix3 matrix)
-        {
-            return this.BoundingBox.ToPolygon(matrix).BoundingBox;
-        }
-
         /// <summary>
         /// 测试是图元是否被多边形选中， 包含相交
         /// </summary>

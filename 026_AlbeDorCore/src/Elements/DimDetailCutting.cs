@@ -494,11 +494,6 @@ namespace AlbeDor.Core.Elements
             return new Box2().SetFromPoints(SectStart, SectEnd, SectStartTextLocation, SectEndTextLocation);
         }
 
-        public override Box2 GetBoundingBox(Matrix3 matrix)
-        {
-            return this.BoundingBox.ToPolygon(matrix).BoundingBox;
-        }
-
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)
         {
             var bbox = BoundingBox;

@@ -319,11 +319,6 @@ namespace AlbeDor.Core.Elements
             return box;
         }
 
-        public override Box2 GetBoundingBox(Matrix3 matrix)
-        {
-            return BoundingBox.ToPolygon(matrix).BoundingBox;
-        }
-
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)
         {
             return Intersect2d.IsPolygonWithArc(testPoly.Points, DimArc2d)

@@ -473,11 +473,6 @@ public class DimOrdinate : LcDim
         }).Union(DimText.GetBoundingBox());
     }
 
-    public override Box2 GetBoundingBox(Matrix3 matrix)
-    {
-        return BoundingBox.ToPolygon(matrix).BoundingBox;
-    }
-
     /// <summary>
     /// A selection hits if the polygon crosses or contains any of the three segments: extension
     /// line, jog and leader, or if it touches the text.

@@ -257,10 +257,6 @@ namespace AlbeDor.Core.Elements
             box2.Union(box2X);
             return box2;
         }
-        public override Box2 GetBoundingBox(Matrix3 matrix)
-        {
-            return BoundingBox.ToPolygon(matrix).BoundingBox;
-        }
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)
         {
             return   Intersect2d.IsPolygonWithArc(testPoly.Points, DimArc2d)

@@ -429,10 +429,6 @@ namespace AlbeDor.Core.Elements
             }
             return new Box2(0, 0, 0, 0);
         }
-        public override Box2 GetBoundingBox(Matrix3 matrix)
-        {
-            return this.BoundingBox.ToPolygon(matrix).BoundingBox;
-        }
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)
         {
             // A cheap box test rejects far selections before the per-part geometry checks.

@@ -98,11 +98,6 @@ namespace AlbeDor.Core.Elements
             return new Box2().SetFromPoints(CenterPosition, FarChordPoint, BendingPoint1, BendingPoint2);
         }
 
-        public override Box2 GetBoundingBox(Matrix3 matrix)
-        {
-            return BoundingBox.ToPolygon(matrix).BoundingBox;
-        }
-
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)
         {
             // Cheap box rejection before the arc and segment tests.

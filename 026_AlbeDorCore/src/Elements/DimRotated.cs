@@ -294,11 +294,6 @@ namespace AlbeDor.Core.Elements
             return box;
         }
 
-        public override Box2 GetBoundingBox(Matrix3 matrix)
-        {
-            return BoundingBox.ToPolygon(matrix).BoundingBox;
-        }
-
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)
         {
             // Unlike the other hit tests there is no bounding box pre-check, and the text is not

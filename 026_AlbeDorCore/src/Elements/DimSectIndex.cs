@@ -739,11 +739,6 @@ namespace AlbeDor.Core.Elements
             return rect;
         }
 
-        public override Box2 GetBoundingBox(Matrix3 matrix)
-        {
-            return this.BoundingBox.ToPolygon(matrix).BoundingBox;
-        }
-
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)
         {
             // A cheap box rejection comes before the per-segment tests.

@@ -551,11 +551,6 @@ namespace AlbeDor.Core.Elements
                 });
         }
 
-        public override Box2 GetBoundingBox(Matrix3 matrix)
-        {
-            return BoundingBox.ToPolygon(matrix).BoundingBox;
-        }
-
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)
         {
             var bbox = BoundingBox;

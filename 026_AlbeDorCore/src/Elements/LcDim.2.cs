@@ -2073,16 +2073,6 @@ namespace AlbeDor.Core.Elements
         }
 
 
-        /// <summary>
-        /// 根据变换矩阵获取包围盒子
-        /// </summary>
-        /// <param name="matrix">变换矩阵</param>
-        /// <returns></returns>
-        public override Box2 GetBoundingBox(Matrix3 matrix)
-        {
-            return this.BoundingBox.ToPolygon(matrix).BoundingBox;
-        }
-
         public override bool IncludedByBox(Polygon2d testPoly, List<RefChildElement> includedChildren = null)
         {
             var box = this.BoundingBox;

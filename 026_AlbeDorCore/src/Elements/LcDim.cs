@@ -241,11 +241,6 @@ namespace AlbeDor.Core.Elements
             return result;
         }
 
-        public override Box2 GetBoundingBox(Matrix3 matrix)
-        {
-            return BoundingBox.ToPolygon(matrix).BoundingBox;
-        }
-
         /// <summary>
         /// No bounds pre-check here; every polyline edge is tested against the polygon.
         /// </summary>
