@@ -243,11 +243,7 @@ namespace AlbeDor.Core.Elements
             this.indexNumber = indexSrc.indexNumber;
             this.textHeight = indexSrc.textHeight;
             this.SectDepth = indexSrc.SectDepth;
-            this.ViewDefs = new ListEx<long>();
-            foreach (var viewId in indexSrc.ViewDefs)
-            {
-                this.ViewDefs.Add(viewId);
-            }
+            this.ViewDefs = indexSrc.ViewDefs.Clone();
             this.TextStyleName = indexSrc.TextStyleName;
         }
 
