@@ -122,8 +122,7 @@ namespace AlbeDor.Core
                     var child = obj.children[i];
                     // m2 is a fresh matrix for each child, so recursion cannot overwrite the
                     // parent matrix that later siblings still need.
-                    Matrix4 m2 = new Matrix4().Copy(m);
-                    m2.MultiplyMatrices(m, child.matrix);
+                    Matrix4 m2 = new Matrix4().MultiplyMatrices(m, child.matrix);
                     traverse(child, m2);
                 }
             }
