@@ -302,6 +302,9 @@ namespace AlbeDor.Core {
             // "textures", "textures/" and "textures\" all match the same entries.
             sourceFolder = sourceFolder.Replace('\\', '/').TrimEnd('/') + "/";
             Directory.CreateDirectory(targetDirectory);
+            // Entries must resolve inside this folder, separator included, so a sibling such as
+            // "target2" does not pass for "target".
+            string targetRoot = Path.GetFullPath(targetDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
             using (ZipArchive archive = ZipFile.OpenRead(zipPath)) {
                 foreach (ZipArchiveEntry entry in archive.Entries) {
@@ -318,7 +321,7 @@ namespace AlbeDor.Core {
                         if (!File.Exists(targetPath)) {
                             // An entry that resolves outside the target folder stops the whole
                             // extraction, so no later entry is unpacked either.
-                            if (!targetPath.StartsWith(Path.GetFullPath(targetDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) {
+                            if (!targetPath.StartsWith(targetRoot, StringComparison.OrdinalIgnoreCase)) {
                                 return; // 路径遍历攻击
                             }
 
