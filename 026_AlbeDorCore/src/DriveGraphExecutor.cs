@@ -101,7 +101,7 @@ namespace AlbeDor.Core
                     if (template.Nodes?.Any(node => node != null
                         && node.NodeType == DriveNodeType.SketchHost
                         && (string.Equals(node.SourceKey, sketchHostKey, StringComparison.OrdinalIgnoreCase)
-                            || string.Equals(GetMetadataValue(node.Metadata, "SketchHostKey", string.Empty), sketchHostKey, StringComparison.OrdinalIgnoreCase))) != true)
+                            || BelongsToSketchHost(node, sketchHostKey))) != true)
                     {
                         continue;
                     }
