@@ -210,9 +210,7 @@ namespace AlbeDor.Drawing.Actions.Action
             // A cancelled first prompt ends the command.
             if (inputer.isCancelled || result == null)
             {
-                Cancel();
-                Clear();
-                return;
+                goto ErrEnd;
             }
             if (result.ValueX == null)
             {
@@ -611,9 +609,7 @@ namespace AlbeDor.Drawing.Actions.Action
             // As in the plain center method, a cancel here ends the command.
             if (inputer.isCancelled || resultStep == null)
             {
-                Cancel();
-                Clear();
-                return;
+                goto ErrEnd;
             }
 
             //如果鼠标点击，此时ValueX取的是点
