@@ -493,9 +493,7 @@ namespace AlbeDor.Drawing.Actions
         private void AddTransformedWipeOut(LcElement element, Matrix3 matrix)
         {
             var wipeOut = element as LcWipeOut;
-            Polygon2d polygon2d = new Polygon2d();
-            polygon2d.Points = wipeOut.Polygon2d.Points.Select(p => matrix.MultiplyPoint(p)).ToArray();
-            vportRt.ActiveElementSet.AddWipeOut(polygon2d, wipeOut.borderStyle);
+            vportRt.ActiveElementSet.AddWipeOut(wipeOut.Polygon2d.Multiply(matrix), wipeOut.borderStyle);
         }
 
         public override void DrawAuxLines(LcCanvas2d canvas)
