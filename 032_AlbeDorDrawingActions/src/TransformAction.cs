@@ -1355,7 +1355,6 @@ namespace AlbeDor.Drawing.Actions
             }
 
 
-            contine:
             var matIdentity = Matrix3.GetMirror(basePoint, endPoint);//镜像矩阵
             List<LcElement> MirrorRemoveList = new List<LcElement>();
             // Maps the source id to the duplicate id as invariant-culture strings, compared
