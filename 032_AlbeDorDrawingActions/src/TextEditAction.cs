@@ -114,13 +114,8 @@ namespace AlbeDor.Drawing.Actions
                 var inputer = new ElementInputerOnce(docEditor);
                 InputResult inputerResult = await inputer.Execute($"选择注释对象");
 
-                if (inputer.isCancelled || inputerResult == null)
-                {
-                    this.commandCenter.WriteInfo($"选择对象：未找到对象");
-                    goto end;
-                }
-                LcMText pickedText = inputerResult.ValueX is LcMLeader pickedLeader ? pickedLeader.Text : inputerResult.ValueX as LcMText;
-                if (pickedText == null)
+                LcMText pickedText = inputerResult?.ValueX is LcMLeader pickedLeader ? pickedLeader.Text : inputerResult?.ValueX as LcMText;
+                if (inputer.isCancelled || pickedText == null)
                 {
                     this.commandCenter.WriteInfo($"选择对象：未找到对象");
                     goto end;

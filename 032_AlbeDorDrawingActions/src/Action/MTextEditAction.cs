@@ -42,19 +42,14 @@ namespace AlbeDor.Drawing.Actions.Action
                 var result = await input.Execute("选择注释对象");
                 // A cancelled or empty pick ends editing, and so does a picked element that is
                 // not an MText.
-                if (input.isCancelled || result == null)
+                var pickedText = result?.ValueX as LcMText;
+                if (input.isCancelled || pickedText == null)
                 {
                     commandCenter.WriteInfo("选择对象：未找到对象");
                     EndEditing();
                     return;
                 }
-                CurTextEle = result.ValueX as LcMText;
-                if (CurTextEle == null)
-                {
-                    commandCenter.WriteInfo("选择对象：未找到对象");
-                    EndEditing();
-                    return;
-                }
+                CurTextEle = pickedText;
                 input = null;
             }
             else
