@@ -586,10 +586,8 @@ namespace AlbeDor.Drawing.Actions
                     }
                 }
                 (docEditor as DrawingEditRuntime).RefreshControl();
-                EndAction();
             }
-            else
-                EndAction();
+            EndAction();
         }
 
 
@@ -629,10 +627,8 @@ namespace AlbeDor.Drawing.Actions
                     }
                 }
                 (docEditor as DrawingEditRuntime).RefreshControl();
-                EndAction();
             }
-            else
-                EndAction();
+            EndAction();
         }
     }
 }
