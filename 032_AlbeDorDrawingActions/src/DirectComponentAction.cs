@@ -77,12 +77,9 @@ namespace AlbeDor.Drawing.Actions
             }
             else
             {
-                if(grip.Name== "Center")
-                {
-                    // The component moves by the pointer minus its current box centre, as in the
-                    // other centre grips.
-                    dirCom.Translate(position - dirCom.BoundingBox.Center);
-                }
+                // The component moves by the pointer minus its current box centre, as in the
+                // other centre grips.
+                dirCom.Translate(position - dirCom.BoundingBox.Center);
                 // Clearing the component at the end stops the drag preview from drawing after the
                 // drop.
                 _dirCom = null;
