@@ -412,10 +412,6 @@ namespace AlbeDor.Runtime
                             break;
                     }
                 }
-                catch (Exception ex)
-                {
-                    throw;
-                }
                 finally
                 {
                     if (State.HasFlag(DocumentRecordState.Undoing))
@@ -461,10 +457,6 @@ namespace AlbeDor.Runtime
                             _currActionRecord.RedoItem();
                             break;
                     }
-                }
-                catch (Exception ex)
-                {
-                    throw;
                 }
                 finally
                 {
