@@ -370,7 +370,12 @@ namespace AlbeDor.Runtime
         /// </summary>
         public static List<(ModelNode node, Mesh[] meshes)> PrepareMeshesForProject(ModelBuilding buildingGrp, LcViewDef viewDef)
         {
-            return PrepareMeshesForProject(buildingGrp, null, (n, m) => n.Component != null && viewDef.ValidMajorCodes.Contains(n.Component.Definition.Major));
+            return PrepareMeshesForProject(buildingGrp, null, (n, m) => IsInValidMajors(n, viewDef));
+        }
+
+        private static bool IsInValidMajors(ModelNode node, LcViewDef viewDef)
+        {
+            return node.Component != null && viewDef.ValidMajorCodes.Contains(node.Component.Definition.Major);
         }
 
         public static List<(ModelNode node, Mesh[] meshes)> PrepareMeshesForProject(ModelBuilding buildingGrp,
@@ -486,7 +491,7 @@ namespace AlbeDor.Runtime
                     if (!item.NeedUpdate)
                     {
                         //剖面 立面 需要特殊检查
-                        item.NeedUpdate = CheckViewNeedUpdate(building, buildingGrp, modelMeshes2PrjNMods.Where((nm) => nm.node.Component != null && item.ValidMajorCodes.Contains(nm.node.Component.Definition.Major)).ToList(), item);
+                        item.NeedUpdate = CheckViewNeedUpdate(building, buildingGrp, modelMeshes2PrjNMods.Where((nm) => IsInValidMajors(nm.node, item)).ToList(), item);
                     }
                 }
             }
