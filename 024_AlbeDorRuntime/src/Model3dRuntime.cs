@@ -343,22 +343,31 @@ namespace AlbeDor.Runtime
         {
             lock (lckObj)
             {
-                if (_isInTransaction)
+                if (e.Object is LcBuilding building && e.PropertyName.StartsWith("ExSpaces"))
                 {
-                    if (e.Object is LcBuilding tBuilding && e.PropertyName.StartsWith("ExSpaces"))
+                    // The property name is expected to carry the operation after a colon.
+                    // Any suffix not starting with "Insert" is treated as a remove. A name
+                    // without a colon throws.
+                    ObjectChangeType ctype = e.PropertyName.split(":")[1].StartsWith("Insert") ? ObjectChangeType.Insert : ObjectChangeType.Remove;
+
+                    var obj = (e.NewValue ?? e.OldValue) as LcObject;
+                    if (_isInTransaction)
                     {
-                        ObjectChangeType tType = e.PropertyName.split(":")[1].StartsWith("Insert") ? ObjectChangeType.Insert : ObjectChangeType.Remove;
-                        var tObj = (e.NewValue ?? e.OldValue) as LcObject;
                         _transactionalObjChanges.Add(new ObjChangeData
                         {
-                            obj = tObj,
-                            id = tObj.Id,
-                            parent = tBuilding.ExSpaces,
-                            type = tType
+                            obj = obj,
+                            id = obj.Id,
+                            parent = building.ExSpaces,
+                            type = ctype
                         });
-                        return;
                     }
-
+                    else
+                    {
+                        AddObjChange(obj, obj.Id, building.ExSpaces, ctype);
+                    }
+                }
+                else if (_isInTransaction)
+                {
                     if (!_transactionalPropChanges.ContainsKey(e.Object))
                     {
                         _transactionalPropChanges[e.Object] = new List<PropChangeData>();
@@ -381,19 +390,6 @@ namespace AlbeDor.Runtime
                     if (e.Object is LcLevel level)
                     {
                         AddPropChange(e.Object, e.PropertyName, e.OldValue, e.NewValue);
-                    }
-                    else if (e.Object is LcBuilding building)
-                    {
-                        if (e.PropertyName.StartsWith("ExSpaces"))
-                        {
-                            // The property name is expected to carry the operation after a colon.
-                            // Any suffix not starting with "Insert" is treated as a remove. A name
-                            // without a colon throws.
-                            ObjectChangeType ctype = e.PropertyName.split(":")[1].StartsWith("Insert") ? ObjectChangeType.Insert : ObjectChangeType.Remove;
-
-                            var obj = (e.NewValue ?? e.OldValue) as LcObject;
-                            AddObjChange(obj, obj.Id, building.ExSpaces, ctype);
-                        }
                     }
                     else if (e.Object is LcElement ele)
                     {
