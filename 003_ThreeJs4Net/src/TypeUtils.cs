@@ -146,11 +146,7 @@ namespace ThreeJs4Net
                 var item = vals[i];
                 var index = i * size;
                 var valArr = toSingle ? BitConverter.GetBytes((float)item) : BitConverter.GetBytes(item);
-                bytes[index] = valArr[0];
-                bytes[index + 1] = valArr[1];
-                bytes[index + 2] = valArr[2];
-                bytes[index + 3] = valArr[3];
-                for (int j = 4; j < valArr.Length; j++) bytes[index + j] = valArr[j];
+                valArr.CopyTo(bytes, index);
             }
             return bytes;
         }
