@@ -182,16 +182,13 @@ public sealed partial class ShortcutSettingsViewModel : ObservableObject
         // forward every key press here.
         if (!IsRecording || SelectedItem is null) return;
 
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
+
         // 忽略单独按下的修饰键
-        if (e.Key == Key.LeftCtrl || e.Key == Key.RightCtrl ||
-            e.Key == Key.LeftAlt || e.Key == Key.RightAlt ||
-            e.Key == Key.LeftShift || e.Key == Key.RightShift ||
-            e.Key == Key.LWin || e.Key == Key.RWin ||
-            (e.Key == Key.System &&
-             (e.SystemKey == Key.LeftAlt || e.SystemKey == Key.RightAlt ||
-              e.SystemKey == Key.LeftCtrl || e.SystemKey == Key.RightCtrl ||
-              e.SystemKey == Key.LeftShift || e.SystemKey == Key.RightShift ||
-              e.SystemKey == Key.LWin || e.SystemKey == Key.RWin)))
+        if (key == Key.LeftCtrl || key == Key.RightCtrl ||
+            key == Key.LeftAlt || key == Key.RightAlt ||
+            key == Key.LeftShift || key == Key.RightShift ||
+            key == Key.LWin || key == Key.RWin)
         {
             var tempParts = new List<string>();
             if ((Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
@@ -214,7 +211,6 @@ public sealed partial class ShortcutSettingsViewModel : ObservableObject
         if ((Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift)
             parts.Add("Shift");
 
-        var key = e.Key == Key.System ? e.SystemKey : e.Key;
         parts.Add(KeyHelper.GetKeyDisplayName(key));
 
         var shortcut = string.Join("+", parts);
