@@ -101,7 +101,7 @@ namespace AlbeDor.Drawing
             // The task reads PointerMovedWorldPosition when it runs instead of using the clamped
             // local mousePoint, and it carries the token source created above.
             var cts = moveTaskCTS;
-            moveTask = new Task(() => { DoMoveTask((vportRt.PointerMovedWorldPosition, cts)); });
+            moveTask = new Task(() => { DoMoveTask(vportRt.PointerMovedWorldPosition, cts); });
             moveTask.Start();
         }
 
@@ -230,11 +230,8 @@ namespace AlbeDor.Drawing
             houverTaskCTS = null;
         }
 
-        private void DoMoveTask(object pointObject)
+        private void DoMoveTask(Vector2 mousePoint, System.Threading.CancellationTokenSource cts)
         {
-            var args = ((Vector2, System.Threading.CancellationTokenSource))pointObject;
-            Vector2 mousePoint = args.Item1;
-            var cts = args.Item2;
             var scale = vportRt.cursor.scale.X > 30 ? 30 : vportRt.cursor.scale.X;
             var range = scale * 40;
             Box2 bbox = new Box2(null, null).SetFromCenterAndSize(mousePoint, new Vector2(range, range));
