@@ -23,12 +23,7 @@ namespace AlbeDor.RenderUtils
 
         public static Material GetRenderMaterial(string uuid)
         {
-            var material = MaterialManager.GetMaterial(uuid);
-            int id = GetRenderMatId(material);
-            lock (renderMaterials)
-            {
-                return renderMaterials[id];
-            }
+            return GetRenderMaterial(MaterialManager.GetMaterial(uuid));
         }
 
         static MeshMultiRenderModeMaterial GetMultiRenderModeMaterial(MaterialInfo material)
