@@ -60,6 +60,10 @@ public sealed partial class CommandTests : IDisposable
         loop.RunNext(0);
     }
 
+    /// <summary>The mouse handlers attached to the window, which it calls for an event in the drawing.</summary>
+    private Action<string, MouseEventRuntime> WindowMouse =>
+        (Action<string, MouseEventRuntime>)typeof(DrawingWindow).GetField("mouse", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+
     /// <summary>
     /// The UI thread's loop: it runs the commands' continuations in order on this thread, and a
     /// command's failure fails the test.

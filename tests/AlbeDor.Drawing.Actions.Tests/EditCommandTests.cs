@@ -7,7 +7,6 @@ using AlbeDor.Core.Elements.Basic;
 using AlbeDor.Drawing.Actions.Action;
 using AlbeDor.MathLib;
 using AlbeDor.Runtime;
-using AlbeDorEditorHost;
 using DwgPreview.AlbeDor.Tests;
 using Xunit;
 
@@ -215,7 +214,7 @@ public sealed partial class CommandTests
         Line(at.X - 100, at.Y, at.X + 100, at.Y);
         Run("ARRAY");
         // The handlers as the command's selection input left them attached.
-        var mouse = (Action<string, MouseEventRuntime>)typeof(DrawingWindow).GetField("mouse", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+        var mouse = WindowMouse;
         mouse("Down", new MouseEventRuntime { X = 400, Y = 300, Button = LcMouseButtons.Left, Clicks = 1 });
         mouse("Up", new MouseEventRuntime { X = 400, Y = 300, Button = LcMouseButtons.Left, Clicks = 1 });
         loop.RunNext(10000);
@@ -300,7 +299,7 @@ public sealed partial class CommandTests
     /// <summary>Clicks the drawing at a point of the window, then lets the command take it.</summary>
     private void Click(int x, int y)
     {
-        var mouse = (Action<string, MouseEventRuntime>)typeof(DrawingWindow).GetField("mouse", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+        var mouse = WindowMouse;
         mouse("Move", new MouseEventRuntime { X = x, Y = y });
         mouse("Down", new MouseEventRuntime { X = x, Y = y, Button = LcMouseButtons.Left, Clicks = 1 });
         mouse("Up", new MouseEventRuntime { X = x, Y = y, Button = LcMouseButtons.Left, Clicks = 1 });

@@ -1,11 +1,9 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using AlbeDor.Core;
 using AlbeDor.Core.Elements;
 using AlbeDor.MathLib;
 using AlbeDor.Runtime;
-using AlbeDorEditorHost;
 using DwgPreview.AlbeDor.Tests;
 using Xunit;
 
@@ -20,8 +18,7 @@ public sealed partial class CommandTests
     /// </summary>
     private void CameraMouse(string type, float x, float y, float wheel = 0)
     {
-        var handlers = (Action<string, MouseEventRuntime>)typeof(DrawingWindow).GetField("mouse", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
-        var camera = handlers.GetInvocationList().Single(handler => handler.Target is Camera2dControl);
+        var camera = WindowMouse.GetInvocationList().Single(handler => handler.Target is Camera2dControl);
         camera.DynamicInvoke(type, new MouseEventRuntime { X = x, Y = y, DeltaWheel = wheel });
     }
 
@@ -44,7 +41,7 @@ public sealed partial class CommandTests
         Open();
         var at = editor.ActiveViewportRt.ConvertScrToWcs(new Vector2(400, 300));
         var line = Line(at.X - 100, at.Y, at.X + 100, at.Y);
-        var mouse = (Action<string, MouseEventRuntime>)typeof(DrawingWindow).GetField("mouse", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+        var mouse = WindowMouse;
 
         mouse("Down", new MouseEventRuntime { X = 400, Y = 300, Button = LcMouseButtons.Left, Clicks = 1 });
         mouse("Up", new MouseEventRuntime { X = 400, Y = 300, Button = LcMouseButtons.Left, Clicks = 1 });
