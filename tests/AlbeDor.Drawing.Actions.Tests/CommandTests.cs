@@ -53,11 +53,18 @@ public sealed partial class CommandTests : IDisposable
     {
         bar.SetInputText(text);
         bar.PressKey(new KeyEventRuntime { KeyCode = key });
-        // The command goes on when its awaited input is given; it is done or waiting again when
-        // the editor is out of action or shows the next prompt.
-        while (editor.CommandCenter.InAction && bar.GetPrompt().Length == 0)
-            if (!loop.RunNext(10000)) throw new TimeoutException("No prompt after " + text + ":\n" + bar.GetAllInfos());
+        AwaitPrompt(text);
         loop.RunNext(0);
+    }
+
+    /// <summary>
+    /// The command goes on when its awaited input is given; it is done or waiting again when the
+    /// editor is out of action or shows the next prompt.
+    /// </summary>
+    private void AwaitPrompt(string after)
+    {
+        while (editor.CommandCenter.InAction && bar.GetPrompt().Length == 0)
+            if (!loop.RunNext(10000)) throw new TimeoutException("No prompt after " + after + ":\n" + bar.GetAllInfos());
     }
 
     /// <summary>The mouse handlers attached to the window, which it calls for an event in the drawing.</summary>
@@ -297,8 +304,7 @@ public sealed partial class CommandTests : IDisposable
         Run("STRETCH");
         var keyDown = (Action<KeyEventRuntime>)typeof(DrawingWindow).GetField("keyDown", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
         keyDown(new KeyEventRuntime { KeyCode = 13 });
-        while (editor.CommandCenter.InAction && bar.GetPrompt().Length == 0)
-            if (!loop.RunNext(10000)) throw new TimeoutException("No prompt after Enter:\n" + bar.GetAllInfos());
+        AwaitPrompt("Enter");
         Run("500,0");
         Assert.False(editor.CommandCenter.InAction);
         Assert.Equal("0,0,1500,0", Box(line));

@@ -303,8 +303,7 @@ public sealed partial class CommandTests
         mouse("Move", new MouseEventRuntime { X = x, Y = y });
         mouse("Down", new MouseEventRuntime { X = x, Y = y, Button = LcMouseButtons.Left, Clicks = 1 });
         mouse("Up", new MouseEventRuntime { X = x, Y = y, Button = LcMouseButtons.Left, Clicks = 1 });
-        while (editor.CommandCenter.InAction && bar.GetPrompt().Length == 0)
-            if (!loop.RunNext(10000)) throw new TimeoutException("No prompt after a click:\n" + bar.GetAllInfos());
+        AwaitPrompt("a click");
         loop.RunNext(0);
     }
 
