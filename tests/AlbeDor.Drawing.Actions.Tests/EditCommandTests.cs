@@ -53,6 +53,14 @@ public sealed partial class CommandTests
             polyline.Curve2ds.Cast<Line2d>().Select(l => $"{l.Start.X},{l.Start.Y},{l.End.X},{l.End.Y}"));
     });
 
+    /// <summary>Drags the element's grip of that name to a point and lets it go there.</summary>
+    private static void DragGrip(ElementAction action, LcElement element, string name, Vector2 to)
+    {
+        var grip = action.GetControlGrips(element).Single(g => g.Name == name);
+        action.SetDragGrip(element, grip, to, false);
+        action.SetDragGrip(element, grip, to, true);
+    }
+
     [Fact]
     public void Dragging_an_image_corner_outward_enlarges_the_image() => Sta.Run(() =>
     {
@@ -62,9 +70,7 @@ public sealed partial class CommandTests
         {
             var image = document.CreateObject<LcRasterImage>();
             image.Set(new Vector2(0, 0), new Vector2(200, 100), 200, 100, 0, 1, "a.png");
-            var grip = action.GetControlGrips(image).Single(g => g.Name == corner);
-            action.SetDragGrip(image, grip, to, false);
-            action.SetDragGrip(image, grip, to, true);
+            DragGrip(action, image, corner, to);
             return (image.Width, image.Height);
         }
 
@@ -237,11 +243,7 @@ public sealed partial class CommandTests
     {
         Open();
         var rect = (LcArrayRect)ArrayOfLine("R");
-        var action = new ArraysAction(editor);
-        var grip = action.GetControlGrips(rect).Single(g => g.Name == "XEndPoint");
-        var past = rect.BasePoint - rect.XVector * 2;
-        action.SetDragGrip(rect, grip, past, false);
-        action.SetDragGrip(rect, grip, past, true);
+        DragGrip(new ArraysAction(editor), rect, "XEndPoint", rect.BasePoint - rect.XVector * 2);
 
         Assert.Equal((1, 3), (rect.XNumber, rect.YNumber));
     });
@@ -273,10 +275,7 @@ public sealed partial class CommandTests
         Open();
         Run("DIMALIGNED", "0,0", "1000,0", "500,300");
         var dim = Elements.OfType<DimAligned>().Single();
-        var action = new DimAlignedAction(editor);
-        var grip = action.GetControlGrips(dim).Single(g => g.Name == nameof(dim.XLine2Point));
-        action.SetDragGrip(dim, grip, new Vector2(2000, 0), false);
-        action.SetDragGrip(dim, grip, new Vector2(2000, 0), true);
+        DragGrip(new DimAlignedAction(editor), dim, nameof(dim.XLine2Point), new Vector2(2000, 0));
 
         Assert.Equal((2000.0, 0.0, 2000.0, 300.0), (dim.XLine2Point.X, dim.XLine2Point.Y, Math.Round(dim.DimLinePoint.X, 6), Math.Round(dim.DimLinePoint.Y, 6)));
     });
