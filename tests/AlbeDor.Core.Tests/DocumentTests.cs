@@ -314,12 +314,12 @@ namespace AlbeDor.Core.Tests
             Assert.True(dim.IncludedByBox(new Box2(-100, -100, 1100, 400).ToPolygon()));
         }
 
-        private static LcBlock MarkBlock(LcDocument doc, LcLine line)
+        private static LcBlock Block(LcDocument doc, string name, LcElement element)
         {
             var block = doc.CreateObject<LcBlock>();
-            block.Name = "Mark";
+            block.Name = name;
             block.BasePoint = new Vector2();
-            block.InsertElement(line);
+            block.InsertElement(element);
             doc.Blocks.Add(block);
             return block;
         }
@@ -329,7 +329,7 @@ namespace AlbeDor.Core.Tests
         {
             var doc = NewDrawing();
             var line = new LcLine(48, 3, 52, 3);
-            var blockRef = new LcBlockRef(MarkBlock(doc, line));
+            var blockRef = new LcBlockRef(Block(doc, "Mark", line));
             doc.ModelSpace.InsertElement(blockRef);
             blockRef.Matrix = Matrix3.RotateInRadian(Math.PI / 4);
             // A 10 wide box around the line's middle, (50,3) turned by 45 degrees.
@@ -348,14 +348,9 @@ namespace AlbeDor.Core.Tests
         {
             var doc = NewDrawing();
             var line = new LcLine(0, 0, 10, 0);
-            var inner = new LcBlockRef(MarkBlock(doc, line));
+            var inner = new LcBlockRef(Block(doc, "Mark", line));
             inner.InsertPoint = new Vector2(100, 0);
-            var outerBlock = doc.CreateObject<LcBlock>();
-            outerBlock.Name = "Outer";
-            outerBlock.BasePoint = new Vector2();
-            outerBlock.InsertElement(inner);
-            doc.Blocks.Add(outerBlock);
-            var outer = new LcBlockRef(outerBlock);
+            var outer = new LcBlockRef(Block(doc, "Outer", inner));
             doc.ModelSpace.InsertElement(outer);
             outer.Matrix = Matrix3.RotateInRadian(Math.PI / 2);
 
