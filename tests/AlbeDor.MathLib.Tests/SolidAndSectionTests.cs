@@ -108,7 +108,7 @@ namespace AlbeDor.MathLib.Tests
             var ellipse = new Ellipse3d { Center = new Vector3(0, 0, -5), Normal = new Vector3(0, 0, 1), RadiusX = 4, RadiusY = 2 };
 
             Assert.NotNull(line.ProjectToPlane(plane));
-            Assert.NotNull(ellipse.ProjectToPlane(new Plane(new Vector3(0, 0, 1), 0)));
+            Assert.NotNull(ellipse.ProjectToPlane(plane));
         }
 
         [Fact]
