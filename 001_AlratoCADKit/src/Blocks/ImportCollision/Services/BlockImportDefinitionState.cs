@@ -41,17 +41,17 @@ internal sealed class BlockImportDefinitionState {
             dictionary, transaction, null);
         _hardElements = dictionary.TreatElementsAsHard;
         foreach (DBDictionaryEntry entry in dictionary) {
-            var value2 = transaction.GetObject(entry.Value, OpenMode.ForRead);
+            var entryObject = transaction.GetObject(entry.Value, OpenMode.ForRead);
             // The ACAD_SORTENTS draw-order table is kept apart from other entries because Verify
             // allows one to appear where none existed before.
-            if (entry.Key == "ACAD_SORTENTS" && value2 is DrawOrderTable) {
+            if (entry.Key == "ACAD_SORTENTS" && entryObject is DrawOrderTable) {
                 _sortents = entry.Value;
                 _sortentsMetadata = BlockMetadataState.StoredTree(
-                    value2, transaction);
+                    entryObject, transaction);
                 continue;
             }
             _entries.Add(entry.Key, (entry.Value, BlockMetadataState.StoredTree(
-                value2, transaction)));
+                entryObject, transaction)));
         }
     }
 
@@ -102,20 +102,20 @@ internal sealed class BlockImportDefinitionState {
         }
         var names = new HashSet<string>(StringComparer.Ordinal);
         foreach (DBDictionaryEntry entry in dictionary) {
-            var value2 = transaction.GetObject(entry.Value, OpenMode.ForRead);
+            var entryObject = transaction.GetObject(entry.Value, OpenMode.ForRead);
             if (entry.Key == "ACAD_SORTENTS" &&
-                value2 is DrawOrderTable) {
+                entryObject is DrawOrderTable) {
                 if (!_sortents.IsNull) {
                     if (entry.Value != _sortents ||
                         BlockMetadataState.StoredTree(
-                            value2, transaction) != _sortentsMetadata)
+                            entryObject, transaction) != _sortentsMetadata)
                         throw Changed();
                 } else {
-                    using var xdata = value2.XData;
+                    using var xdata = entryObject.XData;
                     // A draw-order table that did not exist before is accepted only if it has no
                     // xdata, fields or nested dictionary.
-                    if (xdata is not null || value2.HasFields ||
-                        !value2.ExtensionDictionary.IsNull)
+                    if (xdata is not null || entryObject.HasFields ||
+                        !entryObject.ExtensionDictionary.IsNull)
                         throw Changed();
                 }
                 continue;
@@ -123,7 +123,7 @@ internal sealed class BlockImportDefinitionState {
             names.Add(entry.Key);
             if (!_entries.TryGetValue(entry.Key, out var expected) ||
                 expected.Id != entry.Value || expected.Metadata !=
-                    BlockMetadataState.StoredTree(value2, transaction))
+                    BlockMetadataState.StoredTree(entryObject, transaction))
                 throw Changed();
         }
         // The same set of names must remain, and a previously present ACAD_SORTENTS must not

@@ -124,25 +124,25 @@ public sealed class ObjectAlignmentService
             EntityCloneBatch.Transform(write, transform);
             if (write is DBText aligned)
                 aligned.AdjustAlignment(database);
-            foreach (var item2 in tags)
+            foreach (var entry in tags)
             {
-                var tag = (AttributeReference)tr.GetObject(item2.Key, OpenMode.ForWrite);
+                var tag = (AttributeReference)tr.GetObject(entry.Key, OpenMode.ForWrite);
                 ArrangementCad.VerifyContext(database);
                 cancellationToken.ThrowIfCancellationRequested();
                 EntityCloneBatch.EnsureUndo(database);
                 // The attribute is transformed here only if it still has its pre-move signature.
                 // Either way it must end at the precomputed target signature.
-                if (EntityCloneBatch.Signature(tag, EntityCloneBatch.NoAliases) == item2.Value.Source)
+                if (EntityCloneBatch.Signature(tag, EntityCloneBatch.NoAliases) == entry.Value.Source)
                 {
                     tag.TransformBy(transform);
                     tag.AdjustAlignment(database);
                 }
-                if (EntityCloneBatch.Signature(tag, EntityCloneBatch.NoAliases) != item2.Value.Target)
+                if (EntityCloneBatch.Signature(tag, EntityCloneBatch.NoAliases) != entry.Value.Target)
                 {
-                    ArrangementCad.Trace($"Stage=AttributeMismatch; Object={item2.Key.Handle}; Expected={item2.Value.Target}; Actual={EntityCloneBatch.Signature(tag, EntityCloneBatch.NoAliases)}");
+                    ArrangementCad.Trace($"Stage=AttributeMismatch; Object={entry.Key.Handle}; Expected={entry.Value.Target}; Actual={EntityCloneBatch.Signature(tag, EntityCloneBatch.NoAliases)}");
                     throw new InvalidOperationException("图块属性变换读回不符；本次不提交。");
                 }
-                item2.Value.Metadata.ValidateTransformedXData(item2.Value.Data, tag, tr, identity, cancellationToken);
+                entry.Value.Metadata.ValidateTransformedXData(entry.Value.Data, tag, tr, identity, cancellationToken);
             }
             // Block references are checked by definition, placement, rotation, normal, scale and
             // display rather than by full signature.

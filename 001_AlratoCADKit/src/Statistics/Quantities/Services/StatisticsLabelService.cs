@@ -78,8 +78,8 @@ public sealed class StatisticsLabelService
             var summaryResult = service.Summarize(database, group, editor, cancellationToken).Single();
             if (!options.Templates.TryGetValue(summaryResult.Kind, out string template))
                 throw new ArgumentException("缺少统计类型的模板。");
-            string groups2 = QuantityRules.DescribeGroups(group);
-            string text = QuantityTemplate.Render(template, summaryResult, group[0].Request.Options, groups2);
+            string groupText = QuantityRules.DescribeGroups(group);
+            string text = QuantityTemplate.Render(template, summaryResult, group[0].Request.Options, groupText);
             // The prefix marks a label whose totals were read with diagnostics.
             if (summaryResult.Diagnostics.Count > 0) text = "部分统计（有读取诊断）\n" + text;
             texts.Add(text);

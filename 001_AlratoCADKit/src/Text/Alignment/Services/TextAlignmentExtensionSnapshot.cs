@@ -37,7 +37,7 @@ internal sealed class TextAlignmentExtensionSnapshot
             string kind;
             KeyValuePair<string, ObjectId>[] members;
             TypedValue[] data;
-            bool flag;
+            bool ownershipFlag;
             // Only exact DBDictionary and Xrecord objects are read. Any other or derived class
             // throws, so a partial comparison can never pass as complete.
             if (ExactType(item, typeof(DBDictionary)))
@@ -51,7 +51,7 @@ internal sealed class TextAlignmentExtensionSnapshot
                 // dictionary's enumeration order.
                 members = list.OrderBy(member => member.Key, StringComparer.Ordinal).ToArray();
                 data = Array.Empty<TypedValue>();
-                flag = dictionary.TreatElementsAsHard;
+                ownershipFlag = dictionary.TreatElementsAsHard;
                 foreach (var member in members) pending.Push(member.Value);
             }
             else if (ExactType(item, typeof(Xrecord)))
@@ -62,13 +62,13 @@ internal sealed class TextAlignmentExtensionSnapshot
                 using var buffer = xrecord.Data;
                 // Copy turns a null buffer into an empty array, so the result here is never null.
                 data = Copy(buffer)!;
-                flag = xrecord.XlateReferences;
+                ownershipFlag = xrecord.XlateReferences;
             }
             else throw new InvalidOperationException(
                 "扩展字典包含尚未支持的原生类型 " + item.GetRXClass().Name + "，无法完整复核；本次不提交修改。");
 
             using var xData = item.XData;
-            entries.Add(new(id, item.OwnerId, item.ExtensionDictionary, kind, flag, (int)item.MergeStyle,
+            entries.Add(new(id, item.OwnerId, item.ExtensionDictionary, kind, ownershipFlag, (int)item.MergeStyle,
                 members, data, Copy(xData)!));
             // The extension dictionaries of nested objects are also followed, so the snapshot
             // covers the whole reachable graph.

@@ -49,10 +49,10 @@ public sealed class FontManagerOptions
 	public static FontManagerOptions CreateDefault()
 	{
 		string directoryName = Path.GetDirectoryName(typeof(FontManagerOptions).Assembly.Location);
-		string text = Path.Combine(directoryName, "Configs", "FontReplaceConfig.json");
-		string text2 = Path.Combine(directoryName, "Support", "Fonts");
+		string configFile = Path.Combine(directoryName, "Configs", "FontReplaceConfig.json");
+		string fontsFolder = Path.Combine(directoryName, "Support", "Fonts");
 		// A missing bundled folder or config is left out; the user file sits under roaming app
 		// data and need not exist yet.
-		return new FontManagerOptions(Directory.Exists(text2) ? new string[1] { text2 } : Array.Empty<string>(), File.Exists(text) ? text : null, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Alrato.CAD.Kit", "Fonts", "FontReplaceConfig.json"), "字体检查与替换");
+		return new FontManagerOptions(Directory.Exists(fontsFolder) ? new string[1] { fontsFolder } : Array.Empty<string>(), File.Exists(configFile) ? configFile : null, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Alrato.CAD.Kit", "Fonts", "FontReplaceConfig.json"), "字体检查与替换");
 	}
 }

@@ -30,9 +30,9 @@ internal sealed record FontStyleCadState(ObjectId Id, string Name, string FileNa
 
 	internal FontStyleSnapshot ToModel(FontResolver resolver)
 	{
-		string str = Descriptor.TypeFace ?? "";
+		string typeFace = Descriptor.TypeFace ?? "";
 		// A blank typeface resolves the main font by file name, otherwise by family; the big font
 		// always resolves by file.
-		return new FontStyleSnapshot(Key, Name, FileName, BigFontFileName, str, IsShapeFile, IsDependent, string.IsNullOrWhiteSpace(str) ? resolver.ResolveFile(FileName, IsShapeFile, false) : resolver.ResolveFamily(str), resolver.ResolveFile(BigFontFileName, IsShapeFile, true));
+		return new FontStyleSnapshot(Key, Name, FileName, BigFontFileName, typeFace, IsShapeFile, IsDependent, string.IsNullOrWhiteSpace(typeFace) ? resolver.ResolveFile(FileName, IsShapeFile, false) : resolver.ResolveFamily(typeFace), resolver.ResolveFile(BigFontFileName, IsShapeFile, true));
 	}
 }
