@@ -15,7 +15,7 @@ internal static class ViewportCad
 {
     internal const double DirectionTolerance = 1e-10;
     /// <summary>
-    /// Relative round-off allowance that bap adds to its absolute tolerance, scaled by the larger
+    /// Relative round-off allowance that NearlyEqual adds to its absolute tolerance, scaled by the larger
     /// magnitude but never below 1.
     /// </summary>
     private const double RoundoffBudget = 1.4210854715202004e-14;
@@ -169,22 +169,22 @@ internal static class ViewportCad
         // Scale and target X/Y allow only round-off. View height is in model units, so its
         // tolerance is the paper tolerance divided by scale; for example, 0.001 at scale 0.01
         // allows 0.1.
-        if (!bap(actual.PaperWidth, expected.PaperWidth, tolerance) || !bap(actual.PaperHeight, expected.PaperHeight, tolerance) || !bap(actual.CustomScale, expected.CustomScale, 0) ||
-            !bap(viewport.ViewHeight, expected.PaperHeight / expected.CustomScale, tolerance / expected.CustomScale) || !bap(actual.Twist, expected.Twist, DirectionTolerance) ||
-            !bap(actual.PaperCenter.X, expected.PaperCenter.X, tolerance) || !bap(actual.PaperCenter.Y, expected.PaperCenter.Y, tolerance) ||
-            !bap(actual.Target.X, expected.Target.X, 0) || !bap(actual.Target.Y, expected.Target.Y, 0) || !bap(actual.Target.Z, expected.Target.Z, tolerance / expected.CustomScale))
+        if (!NearlyEqual(actual.PaperWidth, expected.PaperWidth, tolerance) || !NearlyEqual(actual.PaperHeight, expected.PaperHeight, tolerance) || !NearlyEqual(actual.CustomScale, expected.CustomScale, 0) ||
+            !NearlyEqual(viewport.ViewHeight, expected.PaperHeight / expected.CustomScale, tolerance / expected.CustomScale) || !NearlyEqual(actual.Twist, expected.Twist, DirectionTolerance) ||
+            !NearlyEqual(actual.PaperCenter.X, expected.PaperCenter.X, tolerance) || !NearlyEqual(actual.PaperCenter.Y, expected.PaperCenter.Y, tolerance) ||
+            !NearlyEqual(actual.Target.X, expected.Target.X, 0) || !NearlyEqual(actual.Target.Y, expected.Target.Y, 0) || !NearlyEqual(actual.Target.Z, expected.Target.Z, tolerance / expected.CustomScale))
             throw new InvalidOperationException("原生视口读回与计划不一致，整批回滚。");
         // The center and two opposite corners are sent through the planned paper-to-model mapping
         // and the actual model-to-paper mapping. Each must land back within the paper tolerance.
         foreach (var paper in new[] { expected.PaperCenter, new(expected.PaperCenter.X - expected.PaperWidth / 2, expected.PaperCenter.Y - expected.PaperHeight / 2, 0), new(expected.PaperCenter.X + expected.PaperWidth / 2, expected.PaperCenter.Y + expected.PaperHeight / 2, 0) })
         {
             var roundTrip = actual.ModelToPaper(expected.PaperToModel(paper));
-            if (!bap(roundTrip.X, paper.X, tolerance) || !bap(roundTrip.Y, paper.Y, tolerance)) throw new InvalidOperationException("原生视口映射误差超出明确纸面预算，整批回滚。");
+            if (!NearlyEqual(roundTrip.X, paper.X, tolerance) || !NearlyEqual(roundTrip.Y, paper.Y, tolerance)) throw new InvalidOperationException("原生视口映射误差超出明确纸面预算，整批回滚。");
         }
     }
     /// <summary>
     /// Absolute tolerance plus relative round-off. For example, with absolute 0 and values near
     /// 1000, the allowed difference is about 1.4e-11.
     /// </summary>
-    internal static bool bap(double a, double b, double absolute) => Math.Abs(a - b) <= absolute + RoundoffBudget * Math.Max(1.0, Math.Max(Math.Abs(a), Math.Abs(b)));
+    internal static bool NearlyEqual(double a, double b, double absolute) => Math.Abs(a - b) <= absolute + RoundoffBudget * Math.Max(1.0, Math.Max(Math.Abs(a), Math.Abs(b)));
 }
