@@ -49,16 +49,16 @@ internal static class EntityCloneBatch
             {
                 if (!SameDisplay(se, te)) throw EntityInputState.Stale();
             }
-            else if (source is BlockReference sr && target is BlockReference tr2)
+            else if (source is BlockReference sourceReference && target is BlockReference targetReference)
             {
                 // Block references are checked field by field against an identity transform rather
                 // than through a full signature.
-                if (!SameDisplay(sr, tr2) || !SameBlockTransform(sr, tr2, Matrix3d.Identity) || sr.Position != tr2.Position || sr.Normal != tr2.Normal || sr.Rotation != tr2.Rotation || sr.ScaleFactors != tr2.ScaleFactors || sr.IsDynamicBlock != tr2.IsDynamicBlock || tr2.BlockTableRecord != (aliases.TryGetValue(sr.BlockTableRecord, out ObjectId rid) ? rid : sr.BlockTableRecord)) throw new NotSupportedException("图块副本参数/变换/定义与来源不符。");
+                if (!SameDisplay(sourceReference, targetReference) || !SameBlockTransform(sourceReference, targetReference, Matrix3d.Identity) || sourceReference.Position != targetReference.Position || sourceReference.Normal != targetReference.Normal || sourceReference.Rotation != targetReference.Rotation || sourceReference.ScaleFactors != targetReference.ScaleFactors || sourceReference.IsDynamicBlock != targetReference.IsDynamicBlock || targetReference.BlockTableRecord != (aliases.TryGetValue(sourceReference.BlockTableRecord, out ObjectId rid) ? rid : sourceReference.BlockTableRecord)) throw new NotSupportedException("图块副本参数/变换/定义与来源不符。");
             }
             else
             {
-                string expectedState = source is Entity se0 ? Signature(se0, signatureAliases) : StoredStateFiler.Canonical(source, signatureAliases, true);
-                string actualState = target is Entity te0 ? Signature(te0, signatureAliases) : StoredStateFiler.Canonical(target, signatureAliases, true);
+                string expectedState = source is Entity sourceEntity ? Signature(sourceEntity, signatureAliases) : StoredStateFiler.Canonical(source, signatureAliases, true);
+                string actualState = target is Entity targetEntity ? Signature(targetEntity, signatureAliases) : StoredStateFiler.Canonical(target, signatureAliases, true);
                 // The trace shows up to 300 characters starting 30 before the first difference. If
                 // one state is a prefix of the other, the index stays 0.
                 if (expectedState != actualState) { int first = Enumerable.Range(0, Math.Min(expectedState.Length, actualState.Length)).FirstOrDefault(i => expectedState[i] != actualState[i]); System.Diagnostics.Trace.WriteLine($"[FsCadCurvePath] Stage=NativeCloneMismatch; Type={source.GetType().Name}; Source={pair.Key.Handle}; Target={pair.Value.Handle}; Index={first}; Expected={expectedState.Substring(Math.Max(0, first - 30), Math.Min(300, expectedState.Length - Math.Max(0, first - 30)))}; Actual={actualState.Substring(Math.Max(0, first - 30), Math.Min(300, actualState.Length - Math.Max(0, first - 30)))}"); throw new NotSupportedException("原生克隆没有保持全部已存储属性/所有权数据；整批回滚。"); }
