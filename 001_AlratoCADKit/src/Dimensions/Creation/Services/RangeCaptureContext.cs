@@ -58,7 +58,7 @@ internal sealed class RangeCaptureContext {
             if(id.IsNull || graphOwners.Contains(id) || result.ContainsKey(id)) continue;
             if(id.IsErased) continue;
             if(id.Database.UnmanagedObject!=database.UnmanagedObject) throw new NotSupportedException("原场景依赖指向其他数据库，不能建立可靠捕获快照。");
-            var value=(DbObject)transaction.GetObject(id,OpenMode.ForRead);
+            var value=transaction.GetObject(id,OpenMode.ForRead);
             if(value is DimStyleTableRecord style) {
                 // Dimension styles get a composed state instead of the filer dump: dimension
                 // variables, the named properties and xdata.

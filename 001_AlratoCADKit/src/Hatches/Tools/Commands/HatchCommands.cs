@@ -155,7 +155,7 @@ public static class HatchCommands
         {
             var result = editor.GetPoint(message);
             Require(result.Status);
-            var value = ((Point3d)result.Value).TransformBy(editor.CurrentUserCoordinateSystem);
+            var value = result.Value.TransformBy(editor.CurrentUserCoordinateSystem);
             var ocs = value.TransformBy(
                 Matrix3d.WorldToPlane(new Vector3d(original.Normal.X, original.Normal.Y, original.Normal.Z)));
             if (Math.Abs(ocs.Z - original.Elevation) > 1e-8)
@@ -193,7 +193,7 @@ public static class HatchCommands
                 continue;
             }
             Require(point.Status);
-            var value = ((Point3d)point.Value).TransformBy(editor.CurrentUserCoordinateSystem);
+            var value = point.Value.TransformBy(editor.CurrentUserCoordinateSystem);
             var ocs = value.TransformBy(
                 Matrix3d.WorldToPlane(new Vector3d(original.Normal.X, original.Normal.Y, original.Normal.Z)));
             if (Math.Abs(ocs.Z - original.Elevation) > 1e-8)
@@ -453,7 +453,7 @@ public static class HatchCommands
     {
         var result = editor.GetPoint("\n指定填充平面上的新原点: ");
         Require(result.Status);
-        var value = ((Point3d)result.Value).TransformBy(editor.CurrentUserCoordinateSystem);
+        var value = result.Value.TransformBy(editor.CurrentUserCoordinateSystem);
         return new HatchWorldPoint(value.X, value.Y, value.Z);
     }
 

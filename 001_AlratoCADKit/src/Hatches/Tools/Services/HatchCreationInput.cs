@@ -70,7 +70,7 @@ internal static class HatchCreationInput
                 case Polyline polyline:
                     // Later curves are not consulted here. Read rejects them if they are off this
                     // plane.
-                    return (HatchPlaneDefinition)new(
+                    return new(
                         new HatchWorldPoint(
                             polyline.Normal.X, polyline.Normal.Y,
                             polyline.Normal.Z), polyline.Elevation);

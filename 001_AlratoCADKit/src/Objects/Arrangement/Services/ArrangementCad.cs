@@ -89,7 +89,7 @@ internal static class ArrangementCad
         }
         else
         {
-            using var copy=(Entity)e.GetTransformedCopy(worldToLocal);if(copy is DBText t)t.AdjustAlignment(db);ext=copy.GeometricExtents;
+            using var copy=e.GetTransformedCopy(worldToLocal);if(copy is DBText t)t.AdjustAlignment(db);ext=copy.GeometricExtents;
         }
         var b=new ObjectAlignmentBounds(ext.MinPoint.X,ext.MinPoint.Y,ext.MinPoint.Z,ext.MaxPoint.X,ext.MaxPoint.Y,ext.MaxPoint.Z);
         ObjectArrangementCalculator.Align(new[]{new ObjectAlignmentInput("bounds",b)},new ObjectAlignmentOptions(ObjectAlignmentMode.Near,DirectionTolerance));

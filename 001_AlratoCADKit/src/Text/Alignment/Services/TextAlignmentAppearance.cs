@@ -50,7 +50,7 @@ namespace Alrato.CAD.Kit.Text.Alignment.Services
                 text.MaterialId,
                 text.PlotStyleNameId,
                 TextAlignmentExtensionSnapshot.Read(text.ExtensionDictionary, transaction),
-                xdata?.AsArray().Select(value => new TypedValue((int)value.TypeCode, value.Value is byte[] bytes ? (object)bytes.Clone() : value.Value)).ToArray() ?? []);
+                xdata?.AsArray().Select(value => new TypedValue((int)value.TypeCode, value.Value is byte[] bytes ? bytes.Clone() : value.Value)).ToArray() ?? []);
         }
 
         /// <summary>
