@@ -48,7 +48,7 @@ public static class CurveStationCalculator
  {ValidateLength(length); if(parts<1||parts>=MaximumStations)throw new ArgumentOutOfRangeException(nameof(parts));
   // The last station is length itself rather than a product, so it never falls short. A closed
   // curve omits it because it coincides with 0.
-  ReadOnlyCollection<double> result=Enumerable.Range(0,closed?parts:parts+1).Select(i=>i==parts?length:length*(i/(double)parts)).ToList().AsReadOnly(); return result;}
+  return Enumerable.Range(0,closed?parts:parts+1).Select(i=>i==parts?length:length*(i/(double)parts)).ToList().AsReadOnly();}
 
  public static ReadOnlyCollection<double> Spacing(double length,bool closed,double spacing,double origin=0)
  {ValidateLength(length);ValidateSpacing(spacing);if(!Finite(origin)||origin<0||origin>length)throw new ArgumentOutOfRangeException(nameof(origin));

@@ -89,8 +89,7 @@ public static class TextAvoidancePlanner
             s.TextPosition, positions[s.Key],
             unresolvedKeys.Contains(s.Key) ? s.PreservePosition ? "手动或锁定位置保留，仍有冲突。" : "有限候选已耗尽，保留原位。" : moved.Contains(s.Key) ? "文字框冲突已避让。" : "无需移动。",
             checks[s.Key]));
-        var result = new TextAvoidanceResult(Array.AsReadOnly(items.ToArray()), Array.AsReadOnly(final), tolerance);
-        return result;
+        return new TextAvoidanceResult(Array.AsReadOnly(items.ToArray()), Array.AsReadOnly(final), tolerance);
     }
 
     /// <summary>

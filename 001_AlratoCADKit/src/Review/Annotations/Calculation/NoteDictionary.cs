@@ -27,7 +27,7 @@ public static class NoteDictionary
             // Phrases already present in the category, compared case-sensitively, are skipped.
             items.AddRange(Parse(File.ReadAllText(file, Encoding.UTF8)).Where(x => !items.Contains(x)));
         }
-        IReadOnlyDictionary<string, IReadOnlyList<string>> result = groups.OrderBy(x => order[x.Key]).ThenBy(x => x.Key, StringComparer.OrdinalIgnoreCase).ToDictionary(x => x.Key, x => (IReadOnlyList<string>)x.Value.AsReadOnly(), StringComparer.OrdinalIgnoreCase); return result;
+        return groups.OrderBy(x => order[x.Key]).ThenBy(x => x.Key, StringComparer.OrdinalIgnoreCase).ToDictionary(x => x.Key, x => (IReadOnlyList<string>)x.Value.AsReadOnly(), StringComparer.OrdinalIgnoreCase);
     }
     /// <summary>
     /// "3~Title" gives "Title". A name without '~' is used whole.

@@ -172,8 +172,7 @@ internal static class NoteCapture
     }
     private static JigPromptPointOptions Options(string text)
     {
-        JigPromptPointOptions result = new(text) { UserInputControls = UserInputControls.Accept3dCoordinates };
-        return result;
+        return new(text) { UserInputControls = UserInputControls.Accept3dCoordinates };
     }
     private static NotePoint[] Rectangle(NotePoint first, NotePoint second, Matrix3d ucs)
     {
