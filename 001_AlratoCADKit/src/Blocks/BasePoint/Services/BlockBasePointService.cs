@@ -192,12 +192,12 @@ public sealed class BlockBasePointService
 
         for (int index = 0; index < directReferences.Length; index++)
         {
-            var reference2 = (BlockReference)transaction.GetObject(directReferences[index].Id, OpenMode.ForRead);
-            var newPosition = plan is null ? Vector(reference2.Position) : plan.References[index].NewPosition;
+            var directReference = (BlockReference)transaction.GetObject(directReferences[index].Id, OpenMode.ForRead);
+            var newPosition = plan is null ? Vector(directReference.Position) : plan.References[index].NewPosition;
             // Direct references are compensated and must be writable. Their attributes are
             // captured with no projection, so Apply requires them to stay unchanged.
-            Snapshot(reference2, false, true, newPosition);
-            foreach (ObjectId attributeId in reference2.AttributeCollection)
+            Snapshot(directReference, false, true, newPosition);
+            foreach (ObjectId attributeId in directReference.AttributeCollection)
             {
                 Snapshot((Entity)transaction.GetObject(attributeId, OpenMode.ForRead), false, false, default, false);
                 attributeCount++;

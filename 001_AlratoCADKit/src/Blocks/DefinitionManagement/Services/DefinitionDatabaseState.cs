@@ -187,10 +187,10 @@ internal sealed class DefinitionDatabaseState
             if (obj is BlockReference reference)
                 foreach (ObjectId attribute in reference.AttributeCollection) pending.Enqueue(attribute);
             if (obj is DBDictionary dict) foreach (DBDictionaryEntry entry in dict) pending.Enqueue(entry.Value);
-            if (obj is BlockTableRecord child1)
+            if (obj is BlockTableRecord blockRecord)
             {
-                pending.Enqueue(child1.BlockBeginId);
-                pending.Enqueue(child1.BlockEndId);
+                pending.Enqueue(blockRecord.BlockBeginId);
+                pending.Enqueue(blockRecord.BlockEndId);
             }
         }
         return result;

@@ -140,14 +140,14 @@ public sealed class BlockImportService
             foreach (ImportSymbolBinding binding in symbols)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var source0 = (SymbolTableRecord)sourceTransaction.GetObject(sourceIds[binding], OpenMode.ForWrite);
-                var sourceTable = (SymbolTable)sourceTransaction.GetObject(source0.OwnerId, OpenMode.ForRead);
+                var sourceRecord = (SymbolTableRecord)sourceTransaction.GetObject(sourceIds[binding], OpenMode.ForWrite);
+                var sourceTable = (SymbolTable)sourceTransaction.GetObject(sourceRecord.OwnerId, OpenMode.ForRead);
                 var targetTable = Table(database, transaction, binding.Kind);
                 string name;
                 // Repeats until the name is free in both tables.
                 do name = "_FsCadImport_" + Guid.NewGuid().ToString("N");
                 while (sourceTable.Has(name) || targetTable.Has(name));
-                source0.Name = name;
+                sourceRecord.Name = name;
             }
             // These renames are committed into the source database, and a later failure of the
             // target transaction does not undo them.
@@ -338,8 +338,8 @@ public sealed class BlockImportService
         {
             cancellationToken.ThrowIfCancellationRequested();
             var target = (BlockTableRecord)transaction.GetObject(binding.TargetId, OpenMode.ForWrite);
-            var source0 = (BlockTableRecord)transaction.GetObject(importedBlocks[binding], OpenMode.ForRead);
-            var sourceOrderTable = (DrawOrderTable)transaction.GetObject(source0.DrawOrderTableId, OpenMode.ForRead);
+            var sourceRecord = (BlockTableRecord)transaction.GetObject(importedBlocks[binding], OpenMode.ForRead);
+            var sourceOrderTable = (DrawOrderTable)transaction.GetObject(sourceRecord.DrawOrderTableId, OpenMode.ForRead);
             var sourceOrder = sourceOrderTable.GetFullDrawOrder(0);
             using var contentMap = new IdMapping();
             // Copies the temporary clone's entities into the kept target record in its draw order,

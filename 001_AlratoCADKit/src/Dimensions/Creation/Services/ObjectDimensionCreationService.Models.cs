@@ -73,16 +73,16 @@ internal sealed record ObjectCreationSourceState(
             for (int i = 0; i < segments; i++)
             {
                 DimensionCreationService.Cancel(token);
-                AcDb.SegmentType type2 = polyline.GetSegmentType(i);
+                AcDb.SegmentType segmentType = polyline.GetSegmentType(i);
                 string prefix = "segment:" + i.ToString(CultureInfo.InvariantCulture);
-                if (type2 == AcDb.SegmentType.Arc)
+                if (segmentType == AcDb.SegmentType.Arc)
                 {
                     using AcGe.CircularArc3d segmentArc = polyline.GetArcSegmentAt(i);
                     // Parameter i + 0.5 is the middle of segment i, so the chord point lies on
                     // that arc segment.
                     Feature(prefix + ":center", segmentArc.Center); FullRadius(prefix, segmentArc.Center, polyline.GetPointAtParameter(i + 0.5));
                 }
-                else if (type2 != AcDb.SegmentType.Line) throw new NotSupportedException("多段线第 " + (i + 1).ToString() + " 段退化或类型未知，不自动清理来源。");
+                else if (segmentType != AcDb.SegmentType.Line) throw new NotSupportedException("多段线第 " + (i + 1).ToString() + " 段退化或类型未知，不自动清理来源。");
             }
         }
         else

@@ -29,8 +29,8 @@ public sealed class HatchToolsService {
         var space = (BlockTableRecord)transaction.GetObject(database.CurrentSpaceId, OpenMode.ForWrite);
         foreach(var item in preview.Items.Where(i => i.Changed)) {
             token.ThrowIfCancellationRequested();
-            var state0 = item.Original.State;
-            var target = resolve(state0.Id);
+            var originalState = item.Original.State;
+            var target = resolve(originalState.Id);
             var hatch = (Hatch)transaction.GetObject(target, OpenMode.ForWrite);
             // Captured while Associative still holds its original value. Every part, clones
             // included, must reproduce this header after its loops are rebuilt, which is why
@@ -59,17 +59,17 @@ public sealed class HatchToolsService {
                 token.ThrowIfCancellationRequested();
                 var part = (Hatch)transaction.GetObject(parts[p], OpenMode.ForWrite);
                 while(part.NumberOfLoops != 0) part.RemoveLoopAt(part.NumberOfLoops - 1);
-                part.Associative = state0.Associative;
+                part.Associative = originalState.Associative;
                 var loopIndices = item.Indices[p];
-                var target0 = loopIndices.Select(i => item.AllRings[i]).ToArray();
-                var targetTopology = HatchBoundaryAccess.Topology(target0, preview.Tolerance);
+                var targetRings = loopIndices.Select(i => item.AllRings[i]).ToArray();
+                var targetTopology = HatchBoundaryAccess.Topology(targetRings, preview.Tolerance);
                 var generated = new List<ObjectId>();
                 // Loops are appended outer-first by nesting depth, with the ring index as
                 // tie-break. Each island therefore follows its container, and the staged and live
                 // runs generate boundaries in the same order.
-                foreach(var i in Enumerable.Range(0, target0.Length).OrderBy(targetTopology.Depth).ThenBy(i => i)) {
+                foreach(var i in Enumerable.Range(0, targetRings.Length).OrderBy(targetTopology.Depth).ThenBy(i => i)) {
                     token.ThrowIfCancellationRequested();
-                    var ring = target0[i];
+                    var ring = targetRings[i];
                     // loopIndices turns a part-local ring index into an index shared by AllRings
                     // and Sources.
                     var source = loopIndices[i]; var ids = item.Sources[source].Select(resolve).ToArray();
@@ -78,7 +78,7 @@ public sealed class HatchToolsService {
                             // An associative loop needs at least one object. A ring without source
                             // objects, such as a hole given as coordinates, gets a new polyline on
                             // the hatch plane with the hatch's properties, layer and visibility.
-                            using var boundary = HatchBoundaryAccess.Polyline(ring, Normal(state0), state0.Elevation);
+                            using var boundary = HatchBoundaryAccess.Polyline(ring, Normal(originalState), originalState.Elevation);
                             boundary.SetDatabaseDefaults(database);
                             boundary.SetPropertiesFrom(hatch);
                             boundary.Visible = hatch.Visible;
@@ -104,7 +104,7 @@ public sealed class HatchToolsService {
                 // Each planned ring must match a distinct actual loop. A matched loop is removed,
                 // so duplicate rings cannot share one, and any loop left over fails the check
                 // below.
-                foreach(var ring in target0) {
+                foreach(var ring in targetRings) {
                     var match = actual.FindIndex(r => HatchBoundaryAccess.Equivalent(ring, r, preview.Tolerance));
                     if(match < 0) throw new InvalidOperationException("实际填充边界与拓扑计划不符。");
                     actual.RemoveAt(match);
@@ -113,7 +113,7 @@ public sealed class HatchToolsService {
                 // Associated objects must be exactly the reused sources plus the generated
                 // boundaries. Each must also hold a persistent reactor back to the part, so the
                 // link is two-way.
-                if(state0.Associative) {
+                if(originalState.Associative) {
                     var expected=new HashSet<ObjectId>(generated);
                     if(!expected.SetEquals(part.GetAssociatedObjectIds().Cast<ObjectId>()))
                         throw new InvalidOperationException("结果填充关联对象不符。");

@@ -19,11 +19,11 @@ public static class NoteDictionary
         if (defaultsDirectory is not null) files.AddRange(Files(defaultsDirectory));
         foreach (var file in files)
         {
-            var file1 = Path.GetFileNameWithoutExtension(file); var category = Category(file1);
-            if (file1.StartsWith("@", StringComparison.Ordinal) || disabled.Contains(category)) continue;
+            var name = Path.GetFileNameWithoutExtension(file); var category = Category(name);
+            if (name.StartsWith("@", StringComparison.Ordinal) || disabled.Contains(category)) continue;
             // User files come before defaults, so a category's sort position comes from the first
             // file seen for it.
-            if (!groups.TryGetValue(category, out var items)) { groups.Add(category, items = []); order.Add(category, Order(file1)); }
+            if (!groups.TryGetValue(category, out var items)) { groups.Add(category, items = []); order.Add(category, Order(name)); }
             // Phrases already present in the category, compared case-sensitively, are skipped.
             items.AddRange(Parse(File.ReadAllText(file, Encoding.UTF8)).Where(x => !items.Contains(x)));
         }

@@ -167,9 +167,9 @@ namespace Alrato.CAD.Kit.Statistics.Quantities.Services
                             DBObject? entity = transaction.GetObject(id, OpenMode.ForRead);
                             // Non-block objects are expected in whole-space input and are skipped
                             // silently. In an explicit selection they are reported.
-                            if (entity is not BlockReference reference0) { if (request.Input != "space") diagnostics.Add(handle + "：不是块引用。"); continue; }
-                            if (reference0.OwnerId != spaceId) throw new ArgumentException("不是明确空间内的顶层引用。");
-                            Walk(reference0, handle, new HashSet<ObjectId>(), 0);
+                            if (entity is not BlockReference blockReference) { if (request.Input != "space") diagnostics.Add(handle + "：不是块引用。"); continue; }
+                            if (blockReference.OwnerId != spaceId) throw new ArgumentException("不是明确空间内的顶层引用。");
+                            Walk(blockReference, handle, new HashSet<ObjectId>(), 0);
                         }
                         catch (Exception exception) when (ReadFailure(exception))
                         {
@@ -440,14 +440,14 @@ namespace Alrato.CAD.Kit.Statistics.Quantities.Services
                 if (found.Count == 0) fields.Add(new("ATT:" + tag.ToUpperInvariant(), "Missing", "", "", ""));
                 else { if (found.Count > 1) diagnostics.Add(path + "：属性 " + tag + " 有 " + found.Count + " 个值，按多值分组。"); fields.AddRange(found.Select(value => new QuantityField("ATT:" + tag.ToUpperInvariant(), "System.String", "", value, ""))); }
             }
-            HashSet<string> found2 = new(StringComparer.Ordinal);
+            HashSet<string> foundProperties = new(StringComparer.Ordinal);
             if (block.IsDynamicBlock && request.DynamicProperties.Count != 0)
             {
                 using DynamicBlockReferencePropertyCollection properties = block.DynamicBlockReferencePropertyCollection;
                 foreach (DynamicBlockReferenceProperty property in properties)
                     if (request.DynamicProperties.Contains(property.PropertyName, StringComparer.Ordinal))
                     {
-                        found2.Add(property.PropertyName);
+                        foundProperties.Add(property.PropertyName);
                         var value = TypedValue(property.Value);
                         // Length prefixes and ordinal sorting make the allowed-value list
                         // order-independent and stop separators inside values from merging
@@ -458,7 +458,7 @@ namespace Alrato.CAD.Kit.Statistics.Quantities.Services
             }
             // Requested properties absent from the reference, including every one on a non-dynamic
             // block, are recorded as "Missing".
-            foreach (string name in request.DynamicProperties.Where(x => !found2.Contains(x))) fields.Add(new("DYN:" + name, "Missing", "", "", ""));
+            foreach (string name in request.DynamicProperties.Where(x => !foundProperties.Contains(x))) fields.Add(new("DYN:" + name, "Missing", "", "", ""));
             return new(path, definition.Name, 1, fields);
         }
 
