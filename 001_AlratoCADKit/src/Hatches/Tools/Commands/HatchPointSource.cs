@@ -79,7 +79,7 @@ internal sealed class HatchPointSource
                     curves.Add(curve);
                 }
                 var input = HatchCreationInput.ReadTransient(curves, plane, 1e-08);
-                return new HatchPointSource(database, editor, input.Item1, input.Item2.AsReadOnly(),
+                return new HatchPointSource(database, editor, input.Plane, input.Rings.AsReadOnly(),
                     members, bindings, ucs.ToArray(), view);
             }
             finally { foreach (DBObject value in output) value?.Dispose(); }

@@ -127,7 +127,7 @@ public static class LayerMergeCommands
         }
         // Item1 is the layer id. A failed or cancelled pick yields ObjectId.Null, which the caller
         // treats as cancel.
-        return entity.Status == PromptStatus.OK ? ReadLayerOfEntity(database, entity.ObjectId).Item1 : ObjectId.Null;
+        return entity.Status == PromptStatus.OK ? ReadLayerOfEntity(database, entity.ObjectId).Id : ObjectId.Null;
     }
 
     internal static ObjectId ReadLayerId(Database database, string name)

@@ -29,7 +29,7 @@ public static partial class NoteWorkbookWriter{
    Sheet sheet=workbook.Sheets?.Elements<Sheet>().FirstOrDefault()??throw new InvalidDataException("模板没有工作表。"); WorksheetPart part=(WorksheetPart)wb.GetPartById(sheet.Id!); Worksheet ws=part.Worksheet??throw new InvalidDataException("模板工作表不完整。");
    SheetData data=ws.GetFirstChild<SheetData>()??throw new InvalidDataException("模板没有数据区域。"); (Cell Cell,string Text)[] tokens=data.Descendants<Cell>().Select(c=>(c,Text(wb,c).Trim())).Where(x=>Required.Contains(x.Item2)).ToArray();
    // Each required placeholder must appear exactly once, and all four must share one row.
-   if(Required.Any(t=>tokens.Count(x=>x.Item2==t)!=1)) throw new InvalidDataException("模板须恰有一组 <序号>、<类型>、<内容>、<截图>。"); uint[] r=tokens.Select(t=>((Row)t.Cell.Parent!).RowIndex!.Value).Distinct().ToArray(); if(r.Length!=1) throw new InvalidDataException("模板四个占位符必须位于同一数据行。"); uint start=r[0];
+   if(Required.Any(t=>tokens.Count(x=>x.Text==t)!=1)) throw new InvalidDataException("模板须恰有一组 <序号>、<类型>、<内容>、<截图>。"); uint[] r=tokens.Select(t=>((Row)t.Cell.Parent!).RowIndex!.Value).Distinct().ToArray(); if(r.Length!=1) throw new InvalidDataException("模板四个占位符必须位于同一数据行。"); uint start=r[0];
    Row proto=(Row)data.Elements<Row>().Single(r=>r.RowIndex!.Value==start).CloneNode(true); if(part.TableDefinitionParts.Any()||data.Descendants<CellFormula>().Any()) throw new NotSupportedException("首版模板不支持公式或 Excel 表格，请使用静态标题和单行数据模板。");
    MergeCells? mc=ws.GetFirstChild<MergeCells>(); if(mc!=null&&mc.Elements<MergeCell>().Any(m=>RangeEndRow(m.Reference!)>=start)) throw new NotSupportedException("模板的数据行及以下不能有合并单元格，请将合并标题放在数据行上方。");
    // Optional placeholders are looked for only in the data row, and either may be absent.

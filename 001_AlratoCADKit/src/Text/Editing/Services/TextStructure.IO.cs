@@ -70,7 +70,7 @@ internal static class TextStructureFactory
                 // Shifts the replacement by the difference between the source box and the
                 // replacement's rendered box, so the text stays where it was on the sheet.
                 var delta = FsDoc.TextStructureRules.Compensation(before, after, options.PositionTolerance);
-                replacement.TransformBy(Matrix3d.Displacement(plane.WorldDisplacement(delta.Item1, delta.Item2)));
+                replacement.TransformBy(Matrix3d.Displacement(plane.WorldDisplacement(delta.X, delta.Y)));
                 return converted;
             }
 
@@ -207,14 +207,14 @@ internal static class TextStructureFactory
         else ((MText)text).SetAttachmentMovingLocation(attachment);
         FsModels.TextRectangle after = plane.Bounds(text, db, false);
         var delta = FsDoc.TextStructureRules.Compensation(before, after, options.PositionTolerance);
-        text.TransformBy(Matrix3d.Displacement(plane.WorldDisplacement(delta.Item1, delta.Item2)));
+        text.TransformBy(Matrix3d.Displacement(plane.WorldDisplacement(delta.X, delta.Y)));
         // After the shift, DBText alignment is recomputed so the second measurement sees its final
         // geometry.
         if (text is DBText alignedText) alignedText.AdjustAlignment(db);
         FsModels.TextRectangle compensated = plane.Bounds(text, db, false);
         // A leftover offset beyond the tolerance on either axis aborts the change.
         var drift = FsDoc.TextStructureRules.Compensation(before, compensated, options.PositionTolerance);
-        if (Math.Abs(drift.Item1) > options.PositionTolerance || Math.Abs(drift.Item2) > options.PositionTolerance)
+        if (Math.Abs(drift.X) > options.PositionTolerance || Math.Abs(drift.Y) > options.PositionTolerance)
             throw new InvalidOperationException("对齐点补偿后文字框仍漂移，不提交。");
         if (text is MText moved && beforeFragments is not null
             && !TextFragmentWitness.Same(beforeFragments, TextFragmentWitness.Read(moved), options.PositionTolerance))
@@ -234,7 +234,7 @@ internal static class TextStructureFactory
             // before the fragments are compared.
             FsModels.TextRectangle compensatedFallback = plane.Bounds(moved, db, false);
             var fallbackDelta = FsDoc.TextStructureRules.Compensation(before, compensatedFallback, options.PositionTolerance);
-            moved.TransformBy(Matrix3d.Displacement(plane.WorldDisplacement(fallbackDelta.Item1, fallbackDelta.Item2)));
+            moved.TransformBy(Matrix3d.Displacement(plane.WorldDisplacement(fallbackDelta.X, fallbackDelta.Y)));
             if (!TextFragmentWitness.Same(beforeFragments, TextFragmentWitness.Read(moved), options.PositionTolerance))
                 throw new NotSupportedException("固定段落对齐后仍无法保留全部原生字形片段位置；未提交修改。");
         }

@@ -351,7 +351,7 @@ internal static class TextStructureExecutor
             // Boundary points are stored in pixel space. They are taken to model space and then
             // into the text plane, where any Z beyond tolerance means the mask is not coplanar
             // with the text.
-            var modelPoint = new Point3d(vertex.Item1, vertex.Item2, 0).TransformBy(pixelToModel);
+            var modelPoint = new Point3d(vertex.X, vertex.Y, 0).TransformBy(pixelToModel);
             var plane = modelPoint.TransformBy(item.Plane!.ToLocal);
             if (Math.Abs(plane.Z) > item.Mask!.PositionTolerance) throw TextEditingCad.Stale();
             vertices.Add(new ValueTuple<double, double>(plane.X, plane.Y));
