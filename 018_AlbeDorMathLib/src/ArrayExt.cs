@@ -276,7 +276,7 @@ namespace AlbeDor.MathLib
             var b = (double[])arrB;
             for (int i = 0; i < a.Length; i++)
             {
-                if (a[i] != (double)b[i])
+                if (a[i] != b[i])
                     return false;
             }
             return true;

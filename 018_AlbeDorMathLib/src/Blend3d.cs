@@ -248,7 +248,7 @@ public class Blend3d : Solid3d{
 					if (index == 0)
 					{
 						int num = mDicCur.IndexOf(nearMatchP);
-                        result.Add(new Tuple<Curve3d, Curve3d>((Curve3d)nearMatchP, (Curve3d)sDSegement));
+                        result.Add(new Tuple<Curve3d, Curve3d>(nearMatchP, sDSegement));
 						// Rotating right by Count - num moves the element at num to the front. For
 						// example, with Count 5 and num 2, three rotations bring index 2 to index
 						// 0.
@@ -262,7 +262,7 @@ public class Blend3d : Solid3d{
                         // in the same order.
                         if (IsNumberEnough(nearMatchP,mDicCur,nextIndex)&&GetMaxIndex(listTop1, mDicCur, indexnear))
                         {
-                            result.Add(new Tuple<Curve3d, Curve3d>((Curve3d)nearMatchP, (Curve3d)sDSegement));
+                            result.Add(new Tuple<Curve3d, Curve3d>(nearMatchP, sDSegement));
                         }
 						else
 						{
@@ -283,7 +283,7 @@ public class Blend3d : Solid3d{
 									int indexn = mDicCur.IndexOf(b);
 									if (IsNumberEnough(b, mDicCur, nextIndex) && GetMaxIndex(listTop1, mDicCur, indexn))
 									{
-                                        result.Add(new Tuple<Curve3d, Curve3d>((Curve3d)b, (Curve3d)sDSegement));
+                                        result.Add(new Tuple<Curve3d, Curve3d>(b, sDSegement));
                                         break;
 									}
 								}
@@ -310,7 +310,7 @@ public class Blend3d : Solid3d{
 							int indexn = mDicCur.IndexOf(b);
 							if (IsNumberEnough(b, mDicCur, nextIndex) && GetMaxIndex(listTop1, mDicCur, indexn))
 							{
-                                result.Add(new Tuple<Curve3d, Curve3d>((Curve3d)b, (Curve3d)sDSegement));
+                                result.Add(new Tuple<Curve3d, Curve3d>(b, sDSegement));
                                 break;
 							}
 						}

@@ -1017,8 +1017,8 @@ namespace AlbeDor.MathLib
                 //求射线方程中两个解，两个交点，对椭圆方程啊
 
                 var tempdelta = Math.Sqrt(diciriminant);
-                var t1 = (-(double)B - tempdelta) / A;
-                var t2 = (-(double)B + tempdelta) / A;
+                var t1 = (-B - tempdelta) / A;
+                var t2 = (-B + tempdelta) / A;
                 Vector2 pt1 = new Vector2(mStart.X * (1 - t1) + mVector.X * t1, mStart.Y * (1 - t1) + mVector.Y * t1);
                 intersectList.Add(pt1);
                 Vector2 pt2 = new Vector2(mStart.X * (1 - t2) + mVector.X * t2, mStart.Y * (1 - t2) + mVector.Y * t2);
@@ -1103,8 +1103,8 @@ namespace AlbeDor.MathLib
                 //求射线方程中两个解，两个交点，对椭圆方程啊
 
                 var tempdelta = Math.Sqrt(diciriminant);
-                var t1 = (-(double)B - tempdelta) / A;
-                var t2 = (-(double)B + tempdelta) / A;
+                var t1 = (-B - tempdelta) / A;
+                var t2 = (-B + tempdelta) / A;
                 Vector2 pt1 = new Vector2(mStart.X * (1 - t1) + mVector.X * t1, mStart.Y * (1 - t1) + mVector.Y * t1);
                 intersectList.Add(pt1);
                 Vector2 pt2 = new Vector2(mStart.X * (1 - t2) + mVector.X * t2, mStart.Y * (1 - t2) + mVector.Y * t2);
@@ -1468,7 +1468,7 @@ namespace AlbeDor.MathLib
             {
                 //获取射线方程的解
                 double tempdelta = Math.Sqrt(disciriminant);
-                double t = (-(double)A - tempdelta) / B;
+                double t = (-A - tempdelta) / B;
                 Vector2 pas = new Vector2(mStart.X * (1 - t) + mEnd.X * t, mStart.Y * (1 - t) + mEnd.Y * t);
                 //添加射线方程的解为交点
                 intersectList.Add(pas);
@@ -1479,8 +1479,8 @@ namespace AlbeDor.MathLib
                 //求射线方程中两个解，两个交点，对椭圆方程啊
 
                 var tempdelta = Math.Sqrt(disciriminant);
-                var t1 = (-(double)A - tempdelta) / B;
-                var t2 = (-(double)A + tempdelta) / B;
+                var t1 = (-A - tempdelta) / B;
+                var t2 = (-A + tempdelta) / B;
                 Vector2 pt1 = new Vector2(mStart.X * (1 - t1) + mEnd.X * t1, mStart.Y * (1 - t1) + mEnd.Y * t1);
                 intersectList.Add(pt1);
                 Vector2 pt2 = new Vector2(mStart.X * (1 - t2) + mEnd.X * t2, mStart.Y * (1 - t2) + mEnd.Y * t2);
@@ -1582,16 +1582,16 @@ namespace AlbeDor.MathLib
             var lineStart = line.Start;
             var lineEnd = line.End;
 
-            double p1x = (double)xlineStart.X;
-            double p1y = (double)xlineStart.Y;
+            double p1x = xlineStart.X;
+            double p1y = xlineStart.Y;
             // A second point on the endless line is taken 10 direction lengths from the origin.
             // Any nonzero multiple gives the same line.
-            double p2x = (double)xlineStart.X + xlineVector.X * 10;
-            double p2y = (double)xlineStart.Y + xlineVector.Y * 10;
-            double p3x = (double)lineStart.X;
-            double p3y = (double)lineStart.Y;
-            double p4x = (double)lineEnd.X;
-            double p4y = (double)lineEnd.Y;
+            double p2x = xlineStart.X + xlineVector.X * 10;
+            double p2y = xlineStart.Y + xlineVector.Y * 10;
+            double p3x = lineStart.X;
+            double p3y = lineStart.Y;
+            double p4x = lineEnd.X;
+            double p4y = lineEnd.Y;
 
             double a1 = p2y - p1y;
             double b1 = p1x - p2x;

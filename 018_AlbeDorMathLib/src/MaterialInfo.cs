@@ -15,7 +15,7 @@ namespace AlbeDor.MathLib {
     /// <summary>
     /// ARGB的uint显示值, 因 WPF 用ARGB表达颜色信息
     /// </summary>
-    public uint ShadingARGB=(uint)0xFFFFFFFF;
+    public uint ShadingARGB=0xFFFFFFFF;
     public string Category { get; set; } = "其他";
     public double Metalness { get; set; }
     public Color Specular { get; set; } = new Color(0xFFFFFF);

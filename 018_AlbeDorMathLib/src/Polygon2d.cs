@@ -230,7 +230,7 @@ namespace AlbeDor.MathLib
             {
                 // Rotates clones and replaces the array, so arrays handed out earlier by Points
                 // are left untouched, unlike RotateAround, which moves points in place.
-                Vector2 p = (Vector2)rotateMatrix3.MultiplyPoint(point.Clone());
+                Vector2 p = rotateMatrix3.MultiplyPoint(point.Clone());
                 Points.Add(p);
             }
             this.Points = Points.ToArray();

@@ -720,7 +720,7 @@ namespace AlbeDor.MathLib.Hatch
             {
                 Line2d one = all.ElementAt(i);
                 Vector2 p = null;
-                var line = (Line2d)one;
+                var line = one;
                 // The midpoint of a piece decides its side, because the piece lies between
                 // consecutive crossings and is wholly inside or wholly outside.
                 p = (line.Start + line.End) * 0.5;

@@ -178,7 +178,7 @@ namespace AlbeDor.MathLib.Hatch
                 {
                     IRegionBuilder.Segment loopSeg = loopSegList.at(i);
                     IRegionBuilder.Curve loopCurve = loopSeg.curve();
-                    Curve2d pGeCurve = (Curve2d)loopSeg.asGeCurve();
+                    Curve2d pGeCurve = loopSeg.asGeCurve();
                     if (bTranslated) pGeCurve.TransformBy(invM);
                     HatchTools.appendEdgeToArray(pGeCurve, ref curve2dList, ref canBePolyLine);
                 };
@@ -441,7 +441,7 @@ namespace AlbeDor.MathLib.Hatch
         static private void appendBoundarySegmentToArray(IRegionBuilder.Segment pSegment, ref CommonArray<Curve2d> edgeArray, ref CommonArray<ObjectID> objIds, ref bool canBePolyline)
         {
             IRegionBuilder.Curve loopCurve = pSegment.curve();
-            Curve2d pGeCurve = (Curve2d)pSegment.asGeCurve();
+            Curve2d pGeCurve = pSegment.asGeCurve();
             if (pGeCurve == null) return;
             // Object ids are recorded only when appendEdgeToArray returns 0, and duplicates are
             // skipped by a linear search.

@@ -799,7 +799,7 @@ namespace AlbeDor.MathLib.Hatch
                                         return ec;
                                     }
 
-                                    m_Extents = ((RegionPath)m_pOuterPath).extents();
+                                    m_Extents = m_pOuterPath.extents();
                                     if (cnt_copaths == 0)
                                     {
                                         m_pMainRegion = createRegions(m_pOuterPath, ref m_ClosedPathList, true,
@@ -1454,7 +1454,7 @@ namespace AlbeDor.MathLib.Hatch
 
         public RegionPath isOuterPathFound() { return (m_pOuterPath); }
 
-        public RegionMatrix2D normalizationMatrix() { return (RegionMatrix2D)m_NormalizationMatrix; }
+        public RegionMatrix2D normalizationMatrix() { return m_NormalizationMatrix; }
 
         public static bool userBreak()
         {
@@ -2027,7 +2027,7 @@ namespace AlbeDor.MathLib.Hatch
                 // outside them are purged.
                 if (m_pOuterPath != null)
                 {
-                    RegionExtents outerExtents = ((RegionPath)m_pOuterPath).extents();
+                    RegionExtents outerExtents = m_pOuterPath.extents();
                     if (m_Extents.contains(outerExtents))
                     {
                         m_Extents = outerExtents;
@@ -2754,11 +2754,11 @@ namespace AlbeDor.MathLib.Hatch
                         purgeDanglingPaths(ref vertices);
                     }
                 }
-                else if (!((RegionPath)m_pOuterPath).isFullOverlapWith(pPath, aTol)
-                    && ((RegionPath)m_pOuterPath).isEnclosing(pPath, null) )
+                else if (!m_pOuterPath.isFullOverlapWith(pPath, aTol)
+                    && m_pOuterPath.isEnclosing(pPath, null) )
                 {
                     m_pOuterPath = pPath;
-                    m_Extents = ((RegionPath)m_pOuterPath).extents();
+                    m_Extents = m_pOuterPath.extents();
                     m_Extents.swell(CommonTol.ENLARGE_FACTOR * m_Extents.diagonalLength());
                     purgePathListsOutsideOuterPath();
                     var cur = m_ClosedPathList.First;
@@ -2804,9 +2804,9 @@ namespace AlbeDor.MathLib.Hatch
             {
                 if (m_pOuterPath != null)
                 {
-                    if (!((RegionPath)m_pOuterPath).isFullOverlapWith(pPath, aTol))
+                    if (!m_pOuterPath.isFullOverlapWith(pPath, aTol))
                     {
-                        if (!((RegionPath)m_pOuterPath).isEnclosing(pPath , null))
+                        if (!m_pOuterPath.isEnclosing(pPath , null))
                         {
                             pPath = null;
                         }
@@ -3362,7 +3362,7 @@ namespace AlbeDor.MathLib.Hatch
                             m_pTrimmedRegion = null;
 
                             reset();
-                            m_pTrimmedRegion = (RegionRegion)pRegion2;
+                            m_pTrimmedRegion = pRegion2;
                             pRegion2 = null;
 
                             if (m_pPathListBackup == null || m_pPathListBackup.Count() == 0)
@@ -5346,7 +5346,7 @@ namespace AlbeDor.MathLib.Hatch
                 }
                 if (m_IslandDetection == IRegionBuilder.IslandDetection.kIgnore)
                 {
-                    if (((RegionPath)m_pOuterPath).pathClass() == RegionPath.PathClass.kOuter)
+                    if (m_pOuterPath.pathClass() == RegionPath.PathClass.kOuter)
                     {
                         return (true);
                     }
@@ -6229,7 +6229,7 @@ namespace AlbeDor.MathLib.Hatch
                 }
                 else
                 {
-                    simpleCurveArray.append((Curve2d)pCurve.Clone());
+                    simpleCurveArray.append(pCurve.Clone());
                 }
             }
         }

@@ -1116,14 +1116,14 @@ namespace AlbeDor.MathLib.Hatch
                             foreach (var it in segToOverlap)
                             {
                                 int num = 0;
-                                RegionCurve c1 = it.Value as RegionCurve;
+                                RegionCurve c1 = it.Value;
                                 if (c1 == null)
                                 {
                                     throw new InvalidCastException();
                                 }
                                 foreach (var it2 in segToOverlap2)
                                 {
-                                    RegionCurve c2 = it2.Value as RegionCurve;
+                                    RegionCurve c2 = it2.Value;
                                     if (c2 == null)
                                     {
                                         throw new InvalidCastException();
@@ -1922,7 +1922,7 @@ namespace AlbeDor.MathLib.Hatch
             //For every curve segment check whether there's intersection with some other curve segments
             for (int i = 0; i < segCount; i++)
             {
-                c0 = notFakeCurveList[i] as RegionCurve;
+                c0 = notFakeCurveList[i];
                 if (c0 == null)
                 {
                     continue;
@@ -1945,7 +1945,7 @@ namespace AlbeDor.MathLib.Hatch
                 // Starting at i + 1 tests each unordered pair once.
                 for (int j = i + 1; j < segCount; j++)
                 {
-                    c1 = notFakeCurveList[j] as RegionCurve;
+                    c1 = notFakeCurveList[j];
                     if (c1 == null)
                     {
                         continue;

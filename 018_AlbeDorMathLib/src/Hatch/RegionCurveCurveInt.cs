@@ -215,7 +215,7 @@ namespace AlbeDor.MathLib.Hatch
             {
                 // The copy goes through the source's own Copy, so both instances hold separate
                 // intersectors and later reordering of one does not affect the other.
-                m_pEntityImpl = (RegionEntity)source.m_pEntityImpl.Copy();
+                m_pEntityImpl = source.m_pEntityImpl.Copy();
             }
         }
         public RegionCurveCurveInt CopyOperator(RegionCurveCurveInt source)

@@ -46,7 +46,7 @@ namespace AlbeDor.MathLib.Hatch
         public RegionLineSeg CopyOperator(RegionLineSeg source) 
         {
             this.SelfCopyOperator(source);
-            return (RegionLineSeg)this;
+            return this;
         }
 
         public override bool isKindOf(RegionEntity.Type entityType)

@@ -164,7 +164,7 @@ namespace AlbeDor.MathLib.Hatch
             {
                 pivot = RegionPoint2D.kOrigin();
             }
-            return transformBy(RegionMatrix2D.rotation(angle, (RegionPoint2D)pivot));
+            return transformBy(RegionMatrix2D.rotation(angle, pivot));
         }
 
         public RegionPoint2D scaleBy(double scale, RegionPoint2D pivot = null)

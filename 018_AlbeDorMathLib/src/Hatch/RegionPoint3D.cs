@@ -148,7 +148,7 @@ namespace AlbeDor.MathLib.Hatch
             {
                 pivot = kOrigin();
             }
-            return transformBy(RegionMatrix3D.rotation(angle, vector, (RegionPoint3D)pivot));
+            return transformBy(RegionMatrix3D.rotation(angle, vector, pivot));
         }
 
 

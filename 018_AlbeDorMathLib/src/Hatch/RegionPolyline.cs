@@ -259,7 +259,7 @@ namespace AlbeDor.MathLib.Hatch
             {
                 RegionPoint2D closestPointTo = new RegionLineSeg(m_ControlPoints[i], m_ControlPoints[i + 1]).closestPointTo(point, tol);
                 double distanceTo = point.distanceTo(closestPointTo);
-                if (distanceTo < (double)num2)
+                if (distanceTo < num2)
                 {
                     num1 = m_KnotVector[i];
                     if (this.m_bParamByLength)
@@ -275,7 +275,7 @@ namespace AlbeDor.MathLib.Hatch
             {
                 RegionPoint2D pt1 = this.startPoint();
                 RegionPoint2D pt2 = this.endPoint();
-                num1 = point.distanceTo(pt1) < (double)point.distanceTo(pt2) ? this.startParam() : this.endParam();
+                num1 = point.distanceTo(pt1) < point.distanceTo(pt2) ? this.startParam() : this.endParam();
             }
             return num1;
         }
@@ -325,7 +325,7 @@ namespace AlbeDor.MathLib.Hatch
                 {
                     double num1 = point.distanceTo(this.m_ControlPoints[i]);
                     double num2 = point.distanceTo(this.m_ControlPoints[i + 1]);
-                    double num3 = (double)num1 < (double)num2 ? this.m_KnotVector[i] : this.m_KnotVector[i + 1];
+                    double num3 = num1 < num2 ? this.m_KnotVector[i] : this.m_KnotVector[i + 1];
                     if (interval.contains(num3))
                     {
                         pointOnCurve.setParameter(num3);
@@ -415,7 +415,7 @@ namespace AlbeDor.MathLib.Hatch
             RegionInterval interval = new RegionInterval(fromParam, toParam);
             this.getInterval(ref iv1);
             // A reversed range, no knots, or no overlap with the interval gives 0.
-            if (toParam < (double)fromParam || this.m_KnotVector.isEmpty() || !interval.intersectWith(iv1, ref iv2))
+            if (toParam < fromParam || this.m_KnotVector.isEmpty() || !interval.intersectWith(iv1, ref iv2))
                 return 0.0;
             fromParam = iv2.lowerBound();
             toParam = iv2.upperBound();
@@ -427,17 +427,17 @@ namespace AlbeDor.MathLib.Hatch
             {
                 if (!flag)
                 {
-                    if (fromParam > (double)this.m_KnotVector[index] - (double)tol && fromParam < (double)this.m_KnotVector[index + 1] + (double)tol)
+                    if (fromParam > this.m_KnotVector[index] - tol && fromParam < this.m_KnotVector[index + 1] + tol)
                     {
-                        double num = (fromParam - (double)this.m_KnotVector[index]) / (this.m_KnotVector[index + 1] - this.m_KnotVector[index]);
-                        length = this.m_ControlPoints[index + 1].distanceTo(m_ControlPoints[index] + (double)num * (m_ControlPoints[index + 1] - m_ControlPoints[index]));
+                        double num = (fromParam - this.m_KnotVector[index]) / (this.m_KnotVector[index + 1] - this.m_KnotVector[index]);
+                        length = this.m_ControlPoints[index + 1].distanceTo(m_ControlPoints[index] + num * (m_ControlPoints[index + 1] - m_ControlPoints[index]));
                         flag = true;
                     }
                 }
-                else if (toParam > (double)this.m_KnotVector[index] - (double)tol && toParam < (double)this.m_KnotVector[index + 1] + (double)tol)
+                else if (toParam > this.m_KnotVector[index] - tol && toParam < this.m_KnotVector[index + 1] + tol)
                 {
-                    double num = (toParam - (double)this.m_KnotVector[index]) / (this.m_KnotVector[index + 1] - this.m_KnotVector[index]);
-                    length += m_ControlPoints[index].distanceTo(m_ControlPoints[index] + (double)num * (m_ControlPoints[index + 1] - m_ControlPoints[index]));
+                    double num = (toParam - this.m_KnotVector[index]) / (this.m_KnotVector[index + 1] - this.m_KnotVector[index]);
+                    length += m_ControlPoints[index].distanceTo(m_ControlPoints[index] + num * (m_ControlPoints[index + 1] - m_ControlPoints[index]));
                     break;
                 }
                 else
@@ -470,7 +470,7 @@ namespace AlbeDor.MathLib.Hatch
             this.getInterval(ref interval);
             if (!interval.contains(datumParam))
             {
-                if (interval.lowerBound() > (double)datumParam)
+                if (interval.lowerBound() > datumParam)
                     datumParam = interval.lowerBound();
                 else
                     return 0.0;
@@ -478,8 +478,8 @@ namespace AlbeDor.MathLib.Hatch
             if (m_bParamByLength)
             {
                 if (!bPositiveParamDir)
-                    return datumParam - (double)length;
-                return datumParam + (double)length;
+                    return datumParam - length;
+                return datumParam + length;
             }
             int segment = this.findSegment(datumParam);
             int index = segment + 1;
@@ -496,25 +496,25 @@ namespace AlbeDor.MathLib.Hatch
                 {
                     param1 += length;
                     int num = asTempVec.logicalLength() - 1;
-                    if ((double)param1 > asTempVec[num]) { param1 = (double)this.m_KnotVector[num]; }
+                    if (param1 > asTempVec[num]) { param1 = this.m_KnotVector[num]; }
                     else
                     {
                         int secSegment;
-                        for (secSegment = num; secSegment >= segment && (double)param1 < asTempVec[secSegment]; --secSegment) ;
+                        for (secSegment = num; secSegment >= segment && param1 < asTempVec[secSegment]; --secSegment) ;
                         int secIndex = secSegment + 1;
-                        param1 = (double)this.m_KnotVector[secSegment] + (param1 - asTempVec[secSegment]) * (this.m_KnotVector[secIndex] - this.m_KnotVector[secSegment]) / (asTempVec[secIndex] - asTempVec[secSegment]);
+                        param1 = this.m_KnotVector[secSegment] + (param1 - asTempVec[secSegment]) * (this.m_KnotVector[secIndex] - this.m_KnotVector[secSegment]) / (asTempVec[secIndex] - asTempVec[secSegment]);
                     }
                 }
                 else
                 {
                     param1 -= length;
-                    if ((double)param1 < asTempVec[0]) { param1 = (double)this.m_KnotVector[0]; }
+                    if (param1 < asTempVec[0]) { param1 = this.m_KnotVector[0]; }
                     else
                     {
                         int secSegment;
-                        for (secSegment = 0; secSegment < segment && (double)param1 > asTempVec[secSegment]; ++secSegment) ;
+                        for (secSegment = 0; secSegment < segment && param1 > asTempVec[secSegment]; ++secSegment) ;
                         int secIndex = secSegment - 1;
-                        param1 = (double)this.m_KnotVector[secIndex] + (param1 - asTempVec[secIndex]) * (this.m_KnotVector[secSegment] - this.m_KnotVector[secIndex]) / (asTempVec[secSegment] - asTempVec[secIndex]);
+                        param1 = this.m_KnotVector[secIndex] + (param1 - asTempVec[secIndex]) * (this.m_KnotVector[secSegment] - this.m_KnotVector[secIndex]) / (asTempVec[secSegment] - asTempVec[secIndex]);
                     }
                 }
             }
@@ -522,14 +522,14 @@ namespace AlbeDor.MathLib.Hatch
             {
                 param1 += length;
                 double param2 = this.m_KnotVector[m_KnotVector.logicalLength() - 1];
-                if ((double)param1 > param2)
+                if (param1 > param2)
                     param1 = param2;
             }
             else
             {
                 param1 -= length;
-                if ((double)param1 < (double)this.m_KnotVector[0])
-                    param1 = (double)this.m_KnotVector[0];
+                if (param1 < this.m_KnotVector[0])
+                    param1 = this.m_KnotVector[0];
             }
             return param1;
         }
@@ -691,13 +691,13 @@ namespace AlbeDor.MathLib.Hatch
                 if (bCreatingControlPoints)
                 {
                     curveElements1.append(m_ControlPoints[index]);
-                    knots1.append((double)m_KnotVector[index]);
-                    if ((double)param > (double)this.m_KnotVector[index] - (double)1e-09 && (double)param < (double)this.m_KnotVector[index + 1] + (double)1e-09)
+                    knots1.append(m_KnotVector[index]);
+                    if (param > this.m_KnotVector[index] - 1e-09 && param < this.m_KnotVector[index + 1] + 1e-09)
                     {
-                        if ((double)param > (double)this.m_KnotVector[index] + (double)1e-09)
+                        if (param > this.m_KnotVector[index] + 1e-09)
                         {
                             RegionPoint2D pt = this.evalPoint(index, param);
-                            double knot = (double)param;
+                            double knot = param;
                             curveElements1.append(pt);
                             knots1.append(knot);
                             curveElements2.append(pt);
@@ -706,7 +706,7 @@ namespace AlbeDor.MathLib.Hatch
                         else
                         {
                             curveElements2.append(m_ControlPoints[index]);
-                            knots2.append((double)m_KnotVector[index]);
+                            knots2.append(m_KnotVector[index]);
                         }
                         bCreatingControlPoints = false;
                     }
@@ -714,7 +714,7 @@ namespace AlbeDor.MathLib.Hatch
                 else
                 {
                     curveElements2.append(m_ControlPoints[index]);
-                    knots2.append((double)m_KnotVector[index]);
+                    knots2.append(m_KnotVector[index]);
                 }
             }
             pCurve1 = new RegionPolyline(knots1, curveElements1);
@@ -753,18 +753,18 @@ namespace AlbeDor.MathLib.Hatch
                 if (!range.intersectWith(pInterval, ref interval))
                     return false;
                 double param1 = interval.lowerBound();
-                if ((double)param1 < (double)this.m_KnotVector[0])
-                    param1 = (double)this.m_KnotVector[0];
+                if (param1 < this.m_KnotVector[0])
+                    param1 = this.m_KnotVector[0];
                 double param2 = interval.upperBound();
                 int index1 = this.m_KnotVector.logicalLength() - 1;
-                if ((double)param2 > (double)this.m_KnotVector[index1])
-                    param2 = (double)this.m_KnotVector[index1];
+                if (param2 > this.m_KnotVector[index1])
+                    param2 = this.m_KnotVector[index1];
                 bool flag = false;
                 for (int index2 = 0; index2 < this.m_ControlPoints.length() - 1; ++index2)
                 {
                     if (!flag)
                     {
-                        if ((double)param1 > (double)this.m_KnotVector[index2 + 1] - (double)this.m_KnotVector.tolerance() && (double)param1 < (double)this.m_KnotVector[index2 + 1] + (double)this.m_KnotVector.tolerance())
+                        if (param1 > this.m_KnotVector[index2 + 1] - this.m_KnotVector.tolerance() && param1 < this.m_KnotVector[index2 + 1] + this.m_KnotVector.tolerance())
                         {
                             explodedCurves.append(new RegionLineSeg(this.evalPoint(index2, param1), this.m_ControlPoints[index2 + 1]));
                             newExplodedCurves.append(1);
@@ -773,7 +773,7 @@ namespace AlbeDor.MathLib.Hatch
                     }
                     else
                     {
-                        if ((double)param2 > (double)this.m_KnotVector[index2 + 1] - (double)this.m_KnotVector.tolerance() && (double)param2 < (double)this.m_KnotVector[index2 + 1] + (double)this.m_KnotVector.tolerance())
+                        if (param2 > this.m_KnotVector[index2 + 1] - this.m_KnotVector.tolerance() && param2 < this.m_KnotVector[index2 + 1] + this.m_KnotVector.tolerance())
                         {
                             explodedCurves.append(new RegionLineSeg(this.m_ControlPoints[index2], this.evalPoint(index2, param2)));
                             break;
@@ -814,8 +814,8 @@ namespace AlbeDor.MathLib.Hatch
                 {
                     int index1 = this.m_ControlPoints.size() - 1;
                     int index2 = this.m_ControlPoints.size() - 2;
-                    m_ControlPoints[index1] += (double)disFromEnd * (m_ControlPoints[index1] - m_ControlPoints[index2]) / distanceTo;
-                    m_KnotVector[index1] += (double)disFromEnd * (m_KnotVector[index1] - m_KnotVector[index2]) / distanceTo;
+                    m_ControlPoints[index1] += disFromEnd * (m_ControlPoints[index1] - m_ControlPoints[index2]) / distanceTo;
+                    m_KnotVector[index1] += disFromEnd * (m_KnotVector[index1] - m_KnotVector[index2]) / distanceTo;
                     result = true;
                 }
             }
@@ -871,7 +871,7 @@ namespace AlbeDor.MathLib.Hatch
                     double actParam2 = pLin.getClosestPointTo(point, tol);
                     RegionPoint2D pt2 = pLin.evalPoint(actParam2);
                     double num1 = point.distanceTo(pt2);
-                    if (num1 < (double)distanceTo)
+                    if (num1 < distanceTo)
                     {
                         actSegment = index;
                         actParam1 = actParam2;
@@ -885,7 +885,7 @@ namespace AlbeDor.MathLib.Hatch
                 double actParam3 = pLin.getClosestPointTo(point, tol);
                 RegionPoint2D pt3 = pLin.evalPoint(actParam3);
                 double num2 = point.distanceTo(pt3);
-                if (num2 < (double)distanceTo)
+                if (num2 < distanceTo)
                 {
                     actSegment = segment2;
                     actParam1 = actParam3;
@@ -941,7 +941,7 @@ namespace AlbeDor.MathLib.Hatch
                     RegionLineSeg pThisPolyline = new RegionLineSeg(pointArray1[i], pointArray1[i + 1]);
                     pThisPolyline.getLocalClosestPoint(pOtherCurve, approxPointOnThisCurve, approxPointOnOtherCurve, pInterval1, pInterval2, tol);
                     double num1 = approxPointOnThisCurve.point2d().distanceTo(approxPointOnOtherCurve.point2d());
-                    if (num1 < (double)distanceTo)
+                    if (num1 < distanceTo)
                     {
                         actSegment = i;
                         actParam1 = approxPointOnThisCurve.parameter();
@@ -1418,7 +1418,7 @@ namespace AlbeDor.MathLib.Hatch
                 b = m_ControlPoints[0];
                 for (int i = 1; i < logicalLength; ++i)
                 {
-                    num1 += (double)b.distanceTo(m_ControlPoints[i]);
+                    num1 += b.distanceTo(m_ControlPoints[i]);
                     m_KnotVector[i] = num1;
                     b = m_ControlPoints[i];
                 }
@@ -1445,8 +1445,8 @@ namespace AlbeDor.MathLib.Hatch
                     this.m_bParamByLength = true;
                     for (int index = 1; index < this.m_KnotVector.length(); ++index)
                     {
-                        double lhs = (double)this.m_ControlPoints[index].distanceTo(this.m_ControlPoints[index - 1]);
-                        if (!CommonTol.EqualDouble((double)this.m_KnotVector[index] - (double)this.m_KnotVector[index - 1], lhs, 1e-9))
+                        double lhs = this.m_ControlPoints[index].distanceTo(this.m_ControlPoints[index - 1]);
+                        if (!CommonTol.EqualDouble(this.m_KnotVector[index] - this.m_KnotVector[index - 1], lhs, 1e-9))
                         {
                             this.m_bParamByLength = false;
                             break;
@@ -1506,7 +1506,7 @@ namespace AlbeDor.MathLib.Hatch
             {
                 double param = this.startParam();
                 this.m_StartIndex = this.findSegment(param);
-                if (this.m_StartIndex < this.m_KnotVector.length() - 1 && CommonTol.EqualDouble(param, (double)this.m_KnotVector[this.m_StartIndex + 1], this.m_KnotVector.tolerance()))
+                if (this.m_StartIndex < this.m_KnotVector.length() - 1 && CommonTol.EqualDouble(param, this.m_KnotVector[this.m_StartIndex + 1], this.m_KnotVector.tolerance()))
                     ++this.m_StartIndex;
             }
             return this.m_StartIndex;
@@ -1558,7 +1558,7 @@ namespace AlbeDor.MathLib.Hatch
             if (CommonTol.EqualDouble(globalParam, this.m_KnotVector[m_KnotVector.length() - 1], m_Interval.tolerance()))
             {
                 segment = m_KnotVector.length() - 2;
-                return (double)this.m_KnotVector[m_KnotVector.length() - 1];
+                return this.m_KnotVector[m_KnotVector.length() - 1];
             }
             // When no segment's half-open range holds the parameter, segment stays -1 and the
             // result is 0.
@@ -2121,7 +2121,7 @@ namespace AlbeDor.MathLib.Hatch
                 int num = m_ControlPoints.length() - 1;
                 double total = 0.0;
                 for (int index = 0; index < num; ++index)
-                    knotVector.append(total += (double)m_ControlPoints[index].distanceTo(m_ControlPoints[index + 1]));
+                    knotVector.append(total += m_ControlPoints[index].distanceTo(m_ControlPoints[index + 1]));
             }
         }
         /// <summary>
@@ -2129,7 +2129,7 @@ namespace AlbeDor.MathLib.Hatch
         /// </summary>
         private RegionPoint2D evalPoint(int segment, double param)
         {
-            double num = (param - (double)this.m_KnotVector[segment]) / (this.m_KnotVector[segment + 1] - this.m_KnotVector[segment]);
+            double num = (param - this.m_KnotVector[segment]) / (this.m_KnotVector[segment + 1] - this.m_KnotVector[segment]);
             return this.m_ControlPoints[segment] + num * (this.m_ControlPoints[segment + 1] - this.m_ControlPoints[segment]);
         }
         /// <summary>
@@ -2152,7 +2152,7 @@ namespace AlbeDor.MathLib.Hatch
             int logicalLength = this.m_KnotVector.length();
             if (logicalLength == 0)
                 return;
-            this.setInterval(new RegionInterval(m_KnotVector[0], (double)this.m_KnotVector[logicalLength - 1]));
+            this.setInterval(new RegionInterval(m_KnotVector[0], this.m_KnotVector[logicalLength - 1]));
         }
         /// <summary>
         /// The tree is built only for ten or more points. Otherwise callers fall back to a linear

@@ -50,7 +50,7 @@ namespace AlbeDor.MathLib.Hatch
                             }
                             
                             arc2d.RefVec = new Vector2(circArc.refVec().x, circArc.refVec().y);
-                            curve2d = (Curve2d)arc2d;
+                            curve2d = arc2d;
                             
                         }
                         break;
