@@ -514,8 +514,7 @@ public class Blend3d : Solid3d{
                 }
             }
 			int ii = unionCurves.IndexOf(c1);
-			List<Vector3> v1 = Curve3d.GetSE(unionMatchCurves[ii]);
-			return v1;
+			return Curve3d.GetSE(unionMatchCurves[ii]);
 		}
 		
 		/// <summary>

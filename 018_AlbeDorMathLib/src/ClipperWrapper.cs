@@ -224,8 +224,7 @@ namespace AlbeDor.MathLib
             // The tolerance is given in drawing units and turned into integer units here; 0.1 at
             // scale 100000 gives 10000. The cast truncates, so a value below 1/ScaleVal becomes 0.
             List<ExPolygon> expolygons = Polytree.PolyTreeToExPolygons(ExPolygonType.EvenOdd, (int)(tolerence * ScaleVal));
-            List<ClipperShape> shapes = ExPolygonsToClipperShapes(expolygons, ScaleVal);
-            return shapes;
+            return ExPolygonsToClipperShapes(expolygons, ScaleVal);
         }
 
         public List<ClipperShape> ExPolygonsToClipperShapes(List<ExPolygon> expolygons, int ScaleVal)

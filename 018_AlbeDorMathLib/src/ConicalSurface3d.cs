@@ -301,8 +301,7 @@ namespace AlbeDor.MathLib
         /// </summary>
         private Vector3 SampleConeSurface(double t, double semiVerticalAngle, Vector3 apex, Vector3 axisDirection)
         {
-            Vector3 axisPoint = apex.Clone().AddScaledVector(axisDirection, -t);
-            return axisPoint;
+            return apex.Clone().AddScaledVector(axisDirection, -t);
         }
     }
 }

@@ -95,8 +95,7 @@ namespace AlbeDor.MathLib
 			try
 			{
                 string dll_dir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-				string err_file = Path.Combine(dll_dir, "ThreeLog.err");
-				return err_file;
+				return Path.Combine(dll_dir, "ThreeLog.err");
 			}
 			catch
 			{

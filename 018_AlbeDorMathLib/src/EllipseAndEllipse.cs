@@ -132,8 +132,7 @@ class EllipseAndEllipse {
     }
 
     var v = Mul(inverse(u), -t * 0.33333333333);
-    var root = u.Add(v).Sub(Re(a * 0.33333333333));
-    return root;
+    return u.Add(v).Sub(Re(a * 0.33333333333));
   }
 
   /// <summary>
@@ -177,8 +176,7 @@ class EllipseAndEllipse {
       theta = 1;
     }
 
-    var bb = new Vector2(Math.Sqrt(0.5 * (ans + b.X)), theta * Math.Sqrt(0.5 * (ans - b.X)));
-    return bb;
+    return new Vector2(Math.Sqrt(0.5 * (ans + b.X)), theta * Math.Sqrt(0.5 * (ans - b.X)));
   }
 
   /// <summary>
@@ -190,8 +188,7 @@ class EllipseAndEllipse {
   public static Vector2 Rotate(Vector2 a, double angle) {
     var sin = Math.Sin(angle);
     var cos = Math.Cos(angle);
-    var ans = new Vector2(a.X * cos - a.Y * sin, a.X * sin + a.Y * cos);
-    return ans;
+    return new Vector2(a.X * cos - a.Y * sin, a.X * sin + a.Y * cos);
   }
 
   /// <summary>
@@ -211,8 +208,7 @@ class EllipseAndEllipse {
   public static Vector2 Qbrt(Vector2 complex) {
     var arg = Math.Atan2(complex.Y, complex.X) * 0.33333333333;
     var mat = Math.Pow((complex.X * complex.X + complex.Y * complex.Y), 0.16666666666);
-    var root = new Vector2(mat * Math.Cos(arg), mat * Math.Sin(arg));
-    return root;
+    return new Vector2(mat * Math.Cos(arg), mat * Math.Sin(arg));
   }
 
   /// <summary>
@@ -232,7 +228,6 @@ class EllipseAndEllipse {
   /// <param name="factor"></param>
   /// <returns></returns>
   public static Vector2 Mul(Vector2 a, double factor) {
-    var ans = new Vector2(a.X * factor, a.Y * factor);
-    return ans;
+    return new Vector2(a.X * factor, a.Y * factor);
   }
 }

@@ -115,8 +115,7 @@ namespace AlbeDor.MathLib
         }
         public override Curve3d ToCurve3d()
         {
-            var line = new PointLine3d(new List<Vector3> { this.XY.ToVector3() });
-            return line;
+            return new PointLine3d(new List<Vector3> { this.XY.ToVector3() });
         }
         public override bool IsPointOn(Vector2 point, double epsilon = 0.001)
         {

@@ -225,8 +225,7 @@ namespace AlbeDor.MathLib
             Vector3 originToPoint = (point - _axisOfRevolution.Start).Normalize();
             double angle = originToPoint.AngleTo(axisDir);
             double projectionLength = point.DistanceTo(_axisOfRevolution.Start) * Math.Cos(angle);
-            Vector3 projectionPoint = _axisOfRevolution.Start + axisDir.Clone().MulScalar(projectionLength);
-            return projectionPoint;
+            return _axisOfRevolution.Start + axisDir.Clone().MulScalar(projectionLength);
         }
 
         /// <summary>

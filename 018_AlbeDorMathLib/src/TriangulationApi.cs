@@ -531,8 +531,7 @@ namespace AlbeDor.MathLib
             // Law of cosines for the angle at the apex, opposite the base. Base (0,0)→(2,0), apex
             // (1,1): a=2, b=c=√2, cos=(2+2-4)/4=0, a right angle. An apex on a base endpoint gives
             // 0/0, NaN, which never wins the comparison in CreateTri.
-            double cosB = (c * c + b * b - a * a) / (2 * c * b);
-            return cosB;
+            return (c * c + b * b - a * a) / (2 * c * b);
         }
 
         // 找当前点最邻近的点

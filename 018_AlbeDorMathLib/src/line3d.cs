@@ -97,8 +97,7 @@ namespace AlbeDor.MathLib
             }
             Vector2 s = PointToUV(startNew, plane);
             Vector2 e = PointToUV(endNew, plane);
-            Line2d line = new Line2d(s, e);
-            return line;
+            return new Line2d(s, e);
         }
         private static Vector3 ProjectPointToPlane(Vector3 point, Plane plane, Vector3 direction)
         {

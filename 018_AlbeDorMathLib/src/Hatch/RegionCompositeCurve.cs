@@ -723,8 +723,7 @@ namespace AlbeDor.MathLib.Hatch
             {
                 return dbParam;
             }
-            double localParam = getClosestPointTo(point, tol);
-            return localParam;
+            return getClosestPointTo(point, tol);
         }
 
         public override bool isClosed(CommonTol tol = null)

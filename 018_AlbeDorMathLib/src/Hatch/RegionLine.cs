@@ -44,8 +44,7 @@ namespace AlbeDor.MathLib.Hatch
         }
         public override RegionEntity Copy()
         {
-            RegionLine pLine = new RegionLine(this);
-            return pLine;
+            return new RegionLine(this);
         }
         public override void CopyFrom(RegionEntity pEntity)
         {

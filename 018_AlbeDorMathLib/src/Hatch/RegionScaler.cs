@@ -81,8 +81,7 @@ namespace AlbeDor.MathLib.Hatch
         private RegionScaler inverse()
         {
             // A zero factor gives an infinite inverse and is not guarded against.
-            RegionScaler newScale = new RegionScaler(1.0 / sx, 1.0 / sy);
-            return newScale;
+            return new RegionScaler(1.0 / sx, 1.0 / sy);
         }
 
         /// <summary>
@@ -216,14 +215,12 @@ namespace AlbeDor.MathLib.Hatch
         /// <returns></returns>
         public static RegionScaler operator *(RegionScaler self, RegionScaler scale)
         {
-            RegionScaler newScale = new RegionScaler(self.sx * scale.sx, self.sy * scale.sy);
-            return newScale;
+            return new RegionScaler(self.sx * scale.sx, self.sy * scale.sy);
         }
 
         public static RegionScaler operator *(RegionScaler self, double factor)
         {
-            RegionScaler newScale = new RegionScaler(self.sx * factor, self.sy * factor);
-            return newScale;
+            return new RegionScaler(self.sx * factor, self.sy * factor);
         }
 
         public RegionMatrix2D RegionMatrix2DOperator()

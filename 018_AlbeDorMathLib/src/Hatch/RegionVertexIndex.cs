@@ -173,8 +173,7 @@ namespace AlbeDor.MathLib.Hatch
             if (m_pQuadtree == null)
             {
                 // An empty RegionExtents stands for "no extents" when there is no quadtree.
-                RegionExtents invalidExt = new RegionExtents();
-                return invalidExt;
+                return new RegionExtents();
             }
 
             return m_pQuadtree.extents();
