@@ -1508,7 +1508,7 @@ namespace AlbeDor.MathLib.Hatch {
                 for (int k = 0; k < commonArray2.size(); k++) {
                     if (commonArray2[k] != 0.0) {
                         angle2 = Math.Atan(1.0 / commonArray2[k]);
-                        if (angle2 > 0.0 && angle2 < 1.5707963267949) {
+                        if (angle2 > 0.0 && angle2 < CommonTol.PIOVER2) {
                             num12++;
                         }
                     }
@@ -2044,7 +2044,7 @@ namespace AlbeDor.MathLib.Hatch {
             // Tolerances larger than twice the radius would give acos of a value below -1, so pi/2
             // is returned instead.
             if (d <= -1.0) {
-                return 1.5707963267949;
+                return CommonTol.PIOVER2;
             }
 
             double num3 = RegionUtil.icrbArcCos(d) * 2.0;
@@ -2138,17 +2138,17 @@ namespace AlbeDor.MathLib.Hatch {
             // A point on an axis of the ellipse makes the quartic degenerate. The foot is then
             // taken at the nearer axis vertex.
             if (regionVector2D.isParallelTo(RegionVector2D.kYAxis(), tol)) {
-                if (num >= 1.5707963267949 && num <= 4.7123889803847) {
-                    num3 = num - 1.5707963267949;
-                    num4 = 4.7123889803847 - num;
+                if (num >= CommonTol.PIOVER2 && num <= CommonTol.THREEPIOVER2) {
+                    num3 = num - CommonTol.PIOVER2;
+                    num4 = CommonTol.THREEPIOVER2 - num;
                 }
-                else if (num <= 1.5707963267949) {
-                    num3 = 1.5707963267949 - num;
-                    num4 = 1.5707963267949 + num;
+                else if (num <= CommonTol.PIOVER2) {
+                    num3 = CommonTol.PIOVER2 - num;
+                    num4 = CommonTol.PIOVER2 + num;
                 }
                 else {
-                    num3 = 2.0 * Math.PI - num + 1.5707963267949;
-                    num4 = num - 4.7123889803847;
+                    num3 = 2.0 * Math.PI - num + CommonTol.PIOVER2;
+                    num4 = num - CommonTol.THREEPIOVER2;
                 }
 
                 if (pointOnCurve.curve() == null) {
@@ -2156,8 +2156,8 @@ namespace AlbeDor.MathLib.Hatch {
                 }
 
                 if (pointOnCurve.curve().type() == RegionEntity.Type.kEllipArc) {
-                    double num5 = 1.5707963267949;
-                    double param2 = 4.7123889803847;
+                    double num5 = CommonTol.PIOVER2;
+                    double param2 = CommonTol.THREEPIOVER2;
                     if (isInBound(ref num5) && isInBound(ref param2)) {
                         if (regionPoint2D2.distanceTo(evalPoint(num5)) < regionPoint2D2.distanceTo(evalPoint(param2))) {
                             param = num5;
@@ -2177,13 +2177,13 @@ namespace AlbeDor.MathLib.Hatch {
                 }
                 else {
                     if (num3 < num4) {
-                        num2 = 1.5707963267949;
+                        num2 = CommonTol.PIOVER2;
                         if (isInBound(ref num2)) {
                             param = num2;
                         }
                     }
                     else {
-                        num2 = 4.7123889803847;
+                        num2 = CommonTol.THREEPIOVER2;
                         if (isInBound(ref num2)) {
                             param = num2;
                         }

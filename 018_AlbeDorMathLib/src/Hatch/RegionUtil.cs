@@ -130,9 +130,9 @@ namespace AlbeDor.MathLib.Hatch
             // Inputs overshooting ±1 by up to 1e-9 from rounding are clamped. Anything further
             // out, including NaN, throws ArgumentException.
             if (value >= 1.0 && value <= 1.000000001)
-                return 1.5707963267949;
+                return CommonTol.PIOVER2;
             if (value <= -1.0 && value >= -1.000000001)
-                return -1.5707963267949;
+                return -CommonTol.PIOVER2;
             if (value > -1.0 && value < 1.0)
                 return Math.Asin(value);
             throw new System.ArgumentException();

@@ -452,7 +452,7 @@ namespace AlbeDor.MathLib.Hatch
             if (refVector.dotProduct(this.crossProduct(vector)) < 0.0)
             {
                 // For an unsigned angle of π/2 on the negative side the result is 3π/2.
-                num = 6.283185307179586 - num;
+                num = CommonTol.TWOPI - num;
             }
             return num;
         }

@@ -1742,7 +1742,7 @@ namespace AlbeDor.MathLib.Hatch
                         else
                             return false;
                     }
-                    else if (pNextCovertex == m_pCovertex && CommonTol.EqualDouble(angle, 6.2831853071795862, eps))
+                    else if (pNextCovertex == m_pCovertex && CommonTol.EqualDouble(angle, CommonTol.TWOPI, eps))
                     {
 
                         RegionCovertex.PositionClass pClass;
