@@ -154,27 +154,27 @@ namespace AlbeDor.MathLib
                 Clear();
                 return;
             }
-            string[] strArray = null;
+            string[] pairs = null;
 
             Clear();
             // Empty pieces are dropped, so ";;a:1;" gives one pair.
-            strArray = nameValueString.Split(this.splitChar.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-            for (int i = 0; i < strArray.Length; i++)
+            pairs = nameValueString.Split(this.splitChar.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < pairs.Length; i++)
             {
-                if (strArray[i].Trim() != "")
+                if (pairs[i].Trim() != "")
                 {
-                    string[] strArray2 = strArray[i].Trim().Split(this.linkChar.ToCharArray(), 2);
-                    string str = unescape ? StringUtility.Unescape(strArray2[0]) : strArray2[0];
-                    if (strArray2.Length > 1)
+                    string[] nameAndValue = pairs[i].Trim().Split(this.linkChar.ToCharArray(), 2);
+                    string name = unescape ? StringUtility.Unescape(nameAndValue[0]) : nameAndValue[0];
+                    if (nameAndValue.Length > 1)
                     {
-                        string str2 = unescape ? StringUtility.Unescape(strArray2[1]) : strArray2[1];
+                        string value = unescape ? StringUtility.Unescape(nameAndValue[1]) : nameAndValue[1];
                         // Repeated names are added, not replaced, so NameValueCollection joins
                         // their values with commas.
-                        this.Add(str.Trim(), str2.Trim());
+                        this.Add(name.Trim(), value.Trim());
                     }
                     else
                     {
-                        this.Add(str.Trim(), "");
+                        this.Add(name.Trim(), "");
                     }
                 }
             }

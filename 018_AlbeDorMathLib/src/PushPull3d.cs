@@ -286,7 +286,7 @@ namespace AlbeDor.MathLib
                         else if (oEdgeCount == wsProfile.Count)
                         {
 
-                            bool flag1 = false;
+                            bool outlinesTouch = false;
 
                             var wsoutloop = Curve3d.GetCurvePsWithoutSimpleP(wsProfile);
                             PlanarSurface3d innerFace = null;
@@ -314,7 +314,7 @@ namespace AlbeDor.MathLib
                                         // Every vertex must lie inside or on the candidate
                                         // polygon, within 0.001. The loop stops at the first
                                         // vertex that is outside. Reaching the last vertex marks
-                                        // the candidate. A vertex on the boundary sets flag1,
+                                        // the candidate. A vertex on the boundary sets outlinesTouch,
                                         // which means the outlines touch.
                                         for (int i = 0; i < block_newWsProfile_1.Count; i++)
                                         {
@@ -324,7 +324,7 @@ namespace AlbeDor.MathLib
                                             }
                                             if (polygon2d.IsPointOn(block_newWsProfile_1[i], 0.001))
                                             {
-                                                flag1 = true;
+                                                outlinesTouch = true;
                                             }
                                             if (i == block_newWsProfile_1.Count - 1)
                                             {
@@ -342,7 +342,7 @@ namespace AlbeDor.MathLib
                                 // candidate's outline and the rest of the moved outline is spliced
                                 // in. When they do not touch, the moved outline becomes a hole in
                                 // the candidate.
-                                if (flag1)
+                                if (outlinesTouch)
                                 {
                                     var neighbouringLines = new List<(Curve3d, Curve3d)>();
                                     var innerfaceProfile = innerFace.Profiles[0].OuterLoop;

@@ -430,14 +430,14 @@ namespace AlbeDor.MathLib.Hatch
                 HatchSweepLineEngine.validateLineStatus(ref lineStatus);
                 if (p.complex)
                 {
-                    // flag1 stays true only if every segment here ends; only then are the
+                    // testRemovedRunNeighbours stays true only if every segment here ends; only then are the
                     // neighbours around the removed run tested against each other.
-                    bool flag1 = true;
+                    bool testRemovedRunNeighbours = true;
                     foreach (KeyValuePair<int, HatchQueueItemType> seg1 in p.segs)
                     {
                         if (seg1.Value != HatchQueueItemType.HatchQueueItemType_End)
                         {
-                            flag1 = false;
+                            testRemovedRunNeighbours = false;
                             break;
                         }
                     }
@@ -445,16 +445,16 @@ namespace AlbeDor.MathLib.Hatch
                     HatchSweepLineEngine.findItersToErase(p, ref lineStatus, ref LSC_Dir, iters2Erase);
                     SweepLineStatus.SweepLineStatusIter beforeEvent = new SweepLineStatus.SweepLineStatusIter(null);
                     SweepLineStatus.SweepLineStatusIter afterEvent = new SweepLineStatus.SweepLineStatusIter(null);
-                    if (flag1 && iters2Erase.size() != 0)
-                        flag1 = HatchSweepLineEngine.findBeforeAfterPositions(ref lineStatus, iters2Erase, ref beforeEvent, ref afterEvent);
+                    if (testRemovedRunNeighbours && iters2Erase.size() != 0)
+                        testRemovedRunNeighbours = HatchSweepLineEngine.findBeforeAfterPositions(ref lineStatus, iters2Erase, ref beforeEvent, ref afterEvent);
                     else
-                        flag1 = false;
+                        testRemovedRunNeighbours = false;
                     // End segments are erased before Begin segments are inserted, with the
                     // comparer set to Right so new items are ordered after the event.
                     for (int index = 0; index < iters2Erase.size(); ++index)
                         lineStatus.erase(iters2Erase[index]);
                     LSC_Dir.Dir = CompDirEnum.Right;
-                    if (!flag1)
+                    if (!testRemovedRunNeighbours)
                         HatchSweepLineEngine.validateLineStatus(ref lineStatus);
                     foreach (KeyValuePair<int, HatchQueueItemType> seg2 in p.segs)
                     {
@@ -469,7 +469,7 @@ namespace AlbeDor.MathLib.Hatch
                     int a1 = 0;
                     p.getBounds(ref a, ref a1, array);
                     // a is -1 when getBounds finds no bound; then only the neighbours of the
-                    // removed run are tested, and only if flag1 held.
+                    // removed run are tested, and only if testRemovedRunNeighbours held.
                     if (a != -1)
                     {
                         SweepLineStatus.SweepLineStatusIter it1 = lineStatus.lower_bound(a);
@@ -504,7 +504,7 @@ namespace AlbeDor.MathLib.Hatch
                             }
                         }
                     }
-                    else if (flag1)
+                    else if (testRemovedRunNeighbours)
                         HatchSweepLineEngine.appendMultiplePossibleInters(beforeEvent, afterEvent, lineStatus, key, array, localIntersections, tol);
                 }
                 else
@@ -621,9 +621,9 @@ namespace AlbeDor.MathLib.Hatch
                 {
                     HatchSegmentIntersection sPair = localIntersections[index];
                     HatchDoublePair key1 = new HatchDoublePair(sPair.intersection.X, sPair.intersection.Y);
-                    bool flag2 = eventQueue.ContainsKey(key1);
+                    bool alreadyQueued = eventQueue.ContainsKey(key1);
                     HatchQueueItem pItem = (HatchQueueItem) null;
-                    if (!flag2)
+                    if (!alreadyQueued)
                     {
                         HatchQueueItem hatchQueueItem = new HatchQueueItem(HatchQueueItemType.HatchQueueItemType_Intersection, sPair.lowerSegment, sPair.higherSegment);
                         eventQueue.Add(key1, hatchQueueItem);
@@ -660,7 +660,7 @@ namespace AlbeDor.MathLib.Hatch
                                 pItem.addItem(HatchQueueItemType.HatchQueueItemType_Intersection, v1, sPair.higherSegment);
                         }
                         it2 = it2.next();
-                        bool flag3 = false;
+                        bool statusRebuilt = false;
                         // The same is done on the higher side: each segment colinear with the
                         // higher one is paired with every colinear copy of the lower one that
                         // actually intersects it.
@@ -668,11 +668,11 @@ namespace AlbeDor.MathLib.Hatch
                         {
                             int v2 = it2.value();
                             it1 = lineStatus.find_ex(sPair.lowerSegment);
-                            // flag3 lets the status be rebuilt at most once per intersection, so a
+                            // statusRebuilt lets the status be rebuilt at most once per intersection, so a
                             // segment that stays missing cannot trigger repeated validation.
-                            if (it1 == lineStatus.end() && !flag3)
+                            if (it1 == lineStatus.end() && !statusRebuilt)
                             {
-                                flag3 = true;
+                                statusRebuilt = true;
                                 // Validation can move items, so the iterator for v2 is looked up
                                 // again only when something was actually reordered.
                                 if (HatchSweepLineEngine.validateLineStatus(ref lineStatus))

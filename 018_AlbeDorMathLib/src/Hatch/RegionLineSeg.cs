@@ -243,23 +243,23 @@ namespace AlbeDor.MathLib.Hatch
                     else
                     {
                         RegionLine regionLine = new RegionLine(this.pointOnLine(), this.direction());
-                        double num = 0.0;
-                        double num2 = 0.0;
+                        double param3 = 0.0;
+                        double param4 = 0.0;
                         // Both endpoints of the other segment must lie on this segment's infinite
                         // line; a partially colinear segment with one endpoint off the line is
                         // rejected.
-                        if (regionLine.isOn(regionPoint2D3, ref num, tol) && regionLine.isOn(regionPoint2D4, ref num2, tol))
+                        if (regionLine.isOn(regionPoint2D3, ref param3, tol) && regionLine.isOn(regionPoint2D4, ref param4, tol))
                         {
                             this.getInterval(ref overlapDomain1, false);
                             // The line parameters are ordered first so the intersection test below
                             // sees a valid interval.
-                            if (num < num2)
+                            if (param3 < param4)
                             {
-                                overlapDomain2.set(num, num2);
+                                overlapDomain2.set(param3, param4);
                             }
                             else
                             {
-                                overlapDomain2.set(num2, num);
+                                overlapDomain2.set(param4, param3);
                             }
                             RegionInterval regionInterval = new RegionInterval();
                             if (overlapDomain1.intersectWith(overlapDomain2, ref regionInterval))
@@ -270,15 +270,15 @@ namespace AlbeDor.MathLib.Hatch
                                 overlapDomain1.set(regionInterval.lowerBound(), regionInterval.upperBound());
                                 regionPoint2D3 = regionLine.evalPoint(regionInterval.lowerBound());
                                 regionPoint2D4 = regionLine.evalPoint(regionInterval.upperBound());
-                                num = curve.paramOf(regionPoint2D3, tol);
-                                num2 = curve.paramOf(regionPoint2D4, tol);
-                                if (num < num2)
+                                param3 = curve.paramOf(regionPoint2D3, tol);
+                                param4 = curve.paramOf(regionPoint2D4, tol);
+                                if (param3 < param4)
                                 {
-                                    overlapDomain2.set(num, num2);
+                                    overlapDomain2.set(param3, param4);
                                 }
                                 else
                                 {
-                                    overlapDomain2.set(num2, num);
+                                    overlapDomain2.set(param4, param3);
                                 }
                                 return true;
                             }
@@ -510,8 +510,8 @@ namespace AlbeDor.MathLib.Hatch
         {
             // A near-zero vector gives an empty interval at the point with the identity direction,
             // so no division by a tiny length takes place.
-            double num = vector.lengthSqrd();
-            if (CommonTol.isZero(num, 1e-18))
+            double lenSqrd = vector.lengthSqrd();
+            if (CommonTol.isZero(lenSqrd, 1e-18))
             {
                 this.m_Interval.set(0.0, 0.0);
                 this.m_Dir = RegionVector2D.kIdentity();
@@ -521,9 +521,9 @@ namespace AlbeDor.MathLib.Hatch
                 // The vector is normalized and its length becomes the upper bound. For example,
                 // point (1,1) and vector (3,4) give direction (0.6,0.8) and interval [0,5], ending
                 // at (4,5).
-                double num2 = Math.Sqrt(num);
-                this.m_Interval.set(0.0, num2);
-                this.m_Dir = vector / num2;
+                double len = Math.Sqrt(lenSqrd);
+                this.m_Interval.set(0.0, len);
+                this.m_Dir = vector / len;
             }
             this.m_Point = point;
             this.m_pOrthoExtents = null;
@@ -532,11 +532,11 @@ namespace AlbeDor.MathLib.Hatch
         public void set(RegionPoint2D point1, RegionPoint2D point2)
         {
             RegionVector2D regionVector2D = point2 - point1;
-            double num = regionVector2D.length();
-            this.m_Interval.set(0.0, num);
+            double len = regionVector2D.length();
+            this.m_Interval.set(0.0, len);
             // Points closer than 1e-9 give a zero-length segment with the identity direction
             // instead of dividing by a near-zero length.
-            this.m_Dir = ((num > 1e-09) ? (regionVector2D / num) : RegionVector2D.kIdentity());
+            this.m_Dir = ((len > 1e-09) ? (regionVector2D / len) : RegionVector2D.kIdentity());
             this.m_Point = point1;
             this.m_pOrthoExtents = null;
         }
@@ -575,18 +575,18 @@ namespace AlbeDor.MathLib.Hatch
             // and if neither distance is positive nothing changes and the result is false.
             if (disToStart > 0.0 || disFromEnd > 0.0)
             {
-                double num = this.m_Interval.lowerBound();
+                double newStart = this.m_Interval.lowerBound();
                 if (disToStart > 0.0)
                 {
                     // The start moves backwards along the direction, and the end moves forwards.
-                    num = this.paramAtLength(this.m_Interval.lowerBound(), disToStart, false, tol.equalPoint());
+                    newStart = this.paramAtLength(this.m_Interval.lowerBound(), disToStart, false, tol.equalPoint());
                 }
-                double num2 = this.m_Interval.upperBound();
+                double newEnd = this.m_Interval.upperBound();
                 if (disFromEnd > 0.0)
                 {
-                    num2 = this.paramAtLength(this.m_Interval.upperBound(), disFromEnd, true, tol.equalPoint());
+                    newEnd = this.paramAtLength(this.m_Interval.upperBound(), disFromEnd, true, tol.equalPoint());
                 }
-                this.m_Interval.set(num, num2);
+                this.m_Interval.set(newStart, newEnd);
                 this.m_pOrthoExtents = null;
                 return true;
             }

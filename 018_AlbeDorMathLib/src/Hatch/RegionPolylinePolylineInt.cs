@@ -232,10 +232,10 @@ namespace AlbeDor.MathLib.Hatch
                         
                         try
                         {
-                            int num1 = segmentArray1.Count();
-                            int num2 = segmentArray2.Count();
+                            int count1 = segmentArray1.Count();
+                            int count2 = segmentArray2.Count();
 
-                            if(num1 > 0 && num2 > 0)
+                            if(count1 > 0 && count2 > 0)
                             {
                                 RegionXPoint info = new RegionXPoint();
                                 RegionPoint2D point1 = new RegionPoint2D();
@@ -360,14 +360,14 @@ namespace AlbeDor.MathLib.Hatch
                                                 ref List<RegionPolySegment> result1, ref List<RegionPolySegment> result2)
         {
             // 如果数据段集合为空，结束
-            int num1 = segments1.Count();
-            int num2 = segments2.Count();
+            int count1 = segments1.Count();
+            int count2 = segments2.Count();
 
-            if (num1 == 0 || num2 == 0)
+            if (count1 == 0 || count2 == 0)
                 return false;
 
             //递归结束，逐个线段扫描
-            if (subdivideLevel == MAX_SUBDIVIDE_LEVEL || (num1 + num2) < 10)
+            if (subdivideLevel == MAX_SUBDIVIDE_LEVEL || (count1 + count2) < 10)
             {
                 RegionPolySegment pPolySegment = null;
                 List<RegionPolySegment> mlsegmentArray1 = new List<RegionPolySegment>();

@@ -678,10 +678,10 @@ internal class RegionSegment : IRegionBuilder.Segment, RegionObject
                     {
                         RegionPolyline? HatchIc_ = pCurve as RegionPolyline;
                         int nStartSegment_ = HatchIc_!.findSegment(m_Start);
-                        int num7 = HatchIc_.findSegment(m_End);
+                        int nEndSegment_ = HatchIc_.findSegment(m_End);
                         RegionPoint2D point2D = HatchIc_.evalPoint(m_Start);
                         RegionPoint2D point2D2 = HatchIc_.evalPoint(m_End);
-                        for (int i = nStartSegment_; i <= num7; i++)
+                        for (int i = nStartSegment_; i <= nEndSegment_; i++)
                         {
                             RegionLineSeg? geometry_ = HatchIc_.getSegment(i);
                             if (geometry_ != null)
@@ -689,9 +689,9 @@ internal class RegionSegment : IRegionBuilder.Segment, RegionObject
                                 // The first and last polyline pieces are trimmed to the segment's
                                 // end points. When start and end fall in the same piece, it is
                                 // trimmed at both.
-                                var curveTmp_ = i == nStartSegment_ && i == num7 ? new Line2d(point2D, point2D2) :
+                                var curveTmp_ = i == nStartSegment_ && i == nEndSegment_ ? new Line2d(point2D, point2D2) :
                                                  i == nStartSegment_ ? new Line2d(point2D, geometry_.endPoint()) :
-                                                 i == num7 ? new Line2d(geometry_.startPoint(), point2D2) :
+                                                 i == nEndSegment_ ? new Line2d(geometry_.startPoint(), point2D2) :
                                                  new Line2d(geometry_.startPoint(), geometry_.endPoint());
                                 curves.append(curveTmp_);
                             }

@@ -416,21 +416,21 @@ namespace AlbeDor.MathLib.Hatch
         public double angleTo(RegionVector3D vector)
         {
             RegionVector3D a = new RegionVector3D(this);
-            double num = a.length();
+            double aLength = a.length();
             // A zero-length vector has no direction, so the angle is reported as 0 instead of
             // dividing by zero.
-            if (CommonTol.isZero(num, 1E-10))
+            if (CommonTol.isZero(aLength, 1E-10))
             {
                 return 0.0;
             }
-            a /= num;
+            a /= aLength;
             RegionVector3D b = new RegionVector3D(vector);
-            double num2 = b.length();
-            if (CommonTol.isZero(num2, 1E-10))
+            double bLength = b.length();
+            if (CommonTol.isZero(bLength, 1E-10))
             {
                 return 0.0;
             }
-            b /= num2;
+            b /= bLength;
             // Atan2 of the cross-product length and the dot product gives an angle in [0, π] that
             // stays accurate near 0 and π, where an arccosine of the dot product would lose
             // precision. For (1,0,0) and (0,1,0) the cross length is 1 and the dot is 0, giving
@@ -448,13 +448,13 @@ namespace AlbeDor.MathLib.Hatch
             // The unsigned angle is in [0, π]; when the cross product points against refVector the
             // angle is measured the other way round, giving 2π minus it, so the result spans [0,
             // 2π).
-            double num = this.angleTo(vector);
+            double angle = this.angleTo(vector);
             if (refVector.dotProduct(this.crossProduct(vector)) < 0.0)
             {
                 // For an unsigned angle of π/2 on the negative side the result is 3π/2.
-                num = CommonTol.TWOPI - num;
+                angle = CommonTol.TWOPI - angle;
             }
-            return num;
+            return angle;
         }
         /// <summary>
         /// 返回本向量归一化后的目标
@@ -467,14 +467,14 @@ namespace AlbeDor.MathLib.Hatch
             {
                 tol = CommonTol.GlobalTol();
             }
-            double num = this.length();
+            double len = this.length();
             // Vectors no longer than the vector tolerance are returned as an unchanged copy, so a
             // near-zero vector never yields NaN or infinite components.
-            if (num <= tol.equalVector())
+            if (len <= tol.equalVector())
             {
                 return new RegionVector3D(this);
             }
-            return new RegionVector3D(this / num);
+            return new RegionVector3D(this / len);
         }
         /// <summary>
         /// 除法函数
@@ -497,21 +497,21 @@ namespace AlbeDor.MathLib.Hatch
             {
                 tol = CommonTol.GlobalTol();
             }
-            double num = this.length();
+            double len = this.length();
             // Unlike normal(), this returns early only when the length equals the real tolerance
             // within 1e-10; a length of exactly zero that differs from that tolerance reaches
             // SelfDiv and produces NaN components.
-            if (CommonTol.EqualDouble(num, tol.equalReal(), 1E-10))
+            if (CommonTol.EqualDouble(len, tol.equalReal(), 1E-10))
             {
                 return this;
             }
-            this.SelfDiv(num);
+            this.SelfDiv(len);
             return this;
         }
         public RegionVector3D normalize(CommonTol tol, ref int flag)
         {
-            double num = this.length();
-            if (num <= tol.equalVector())
+            double len = this.length();
+            if (len <= tol.equalVector())
             {
                 // flag 2 marks this vector as too short to normalise; the vector is then left
                 // unchanged.
@@ -520,7 +520,7 @@ namespace AlbeDor.MathLib.Hatch
             else
             {
                 flag = 0;
-                this.SelfDiv(num);
+                this.SelfDiv(len);
             }
             return this;
         }
@@ -530,14 +530,14 @@ namespace AlbeDor.MathLib.Hatch
         /// <returns></returns>
         public double length()
         {
-            double num = this.lengthSqrd();
+            double lenSqrd = this.lengthSqrd();
             // Squared lengths within 1e-18 of zero are reported as length 0, so a length below
             // roughly 1e-9 reads as zero.
-            if (CommonTol.isZero(num, 1E-18))
+            if (CommonTol.isZero(lenSqrd, 1E-18))
             {
                 return 0.0;
             }
-            return Math.Sqrt(num);
+            return Math.Sqrt(lenSqrd);
         }
         /// <summary>
         /// 求向量长度的平方
@@ -587,14 +587,14 @@ namespace AlbeDor.MathLib.Hatch
             {
                 tol = CommonTol.GlobalTol();
             }
-            int num = 0;
-            return this.isParallelTo(vector, tol, ref num);
+            int flag = 0;
+            return this.isParallelTo(vector, tol, ref flag);
         }
         public bool isParallelTo(RegionVector3D vector, CommonTol tol, ref int flag)
         {
-            double num = this.length();
-            double num2 = vector.length();
-            if (num <= tol.equalVector())
+            double tlen = this.length();
+            double vlen = vector.length();
+            if (tlen <= tol.equalVector())
             {
                 // flag 2 means this vector is degenerate and flag 3 means the argument is; in both
                 // cases the result is false. The flag is written only in those cases, so a caller
@@ -603,7 +603,7 @@ namespace AlbeDor.MathLib.Hatch
             }
             else
             {
-                if (num2 <= tol.equalVector())
+                if (vlen <= tol.equalVector())
                 {
                     flag = 3;
                 }
@@ -638,21 +638,21 @@ namespace AlbeDor.MathLib.Hatch
         }
         public bool isCodirectionalTo(RegionVector3D vector, CommonTol tol, ref int flag)
         {
-            double num = this.length();
-            double num2 = vector.length();
-            if (num <= tol.equalVector())
+            double tlen = this.length();
+            double vlen = vector.length();
+            if (tlen <= tol.equalVector())
             {
                 flag = 2;
                 return false;
             }
-            if (num2 <= tol.equalVector())
+            if (vlen <= tol.equalVector())
             {
                 flag = 3;
                 return false;
             }
             // Each vector is scaled to unit length first, so the difference length is at most 2
             // and near zero only when both point the same way.
-            RegionVector3D lhs = this / num - vector / num2;
+            RegionVector3D lhs = this / tlen - vector / vlen;
             return lhs.length() <= tol.equalVector();
         }
         /// <summary>
@@ -673,19 +673,19 @@ namespace AlbeDor.MathLib.Hatch
         }
         public bool isPerpendicularTo(RegionVector3D vector, CommonTol tol, ref int flag)
         {
-            double num = this.length();
-            double num2 = vector.length();
-            if (num <= tol.equalVector())
+            double tlen = this.length();
+            double vlen = vector.length();
+            if (tlen <= tol.equalVector())
             {
                 flag = 2;
                 return false;
             }
-            if (num2 <= tol.equalVector())
+            if (vlen <= tol.equalVector())
             {
                 flag = 3;
                 return false;
             }
-            return Math.Abs((this / num).dotProduct(vector / num2)) <= tol.equalVector();
+            return Math.Abs((this / tlen).dotProduct(vector / vlen)) <= tol.equalVector();
         }
         /// <summary>
         /// 求向量点积
@@ -809,25 +809,25 @@ namespace AlbeDor.MathLib.Hatch
         /// <returns></returns>
         public RegionVector3D project(RegionVector3D planeNormal, RegionVector3D projDir)
         {
-            int num = 0;
-            return this.project(planeNormal, projDir, CommonTol.GlobalTol(), ref num);
+            int flag = 0;
+            return this.project(planeNormal, projDir, CommonTol.GlobalTol(), ref flag);
         }
         public RegionVector3D project(RegionVector3D planeNormal, RegionVector3D projDir, CommonTol tol, ref int flag)
         {
             RegionVector3D a = planeNormal.normal(null);
-            double num = projDir.dotProduct(a);
+            double dirDotNormal = projDir.dotProduct(a);
             // A projection direction lying in the plane never reaches it; flag 3 is set and the
             // zero vector is returned.
-            if (Math.Abs(num) <= tol.equalVector())
+            if (Math.Abs(dirDotNormal) <= tol.equalVector())
             {
                 flag = 3;
                 return RegionVector3D.kIdentity();
             }
-            // num2 is the multiple of projDir that removes this vector's component along the unit
-            // normal. For normal (0,0,1), direction (0,0,1) and vector (1,2,3), num2 is 3 and the
+            // scale is the multiple of projDir that removes this vector's component along the unit
+            // normal. For normal (0,0,1), direction (0,0,1) and vector (1,2,3), scale is 3 and the
             // result is (1,2,0).
-            double num2 = this.dotProduct(a) / num;
-            return new RegionVector3D(this - projDir * num2);
+            double scale = this.dotProduct(a) / dirDotNormal;
+            return new RegionVector3D(this - projDir * scale);
         }
         /// <summary>
         /// toTranslationMatrix3d
