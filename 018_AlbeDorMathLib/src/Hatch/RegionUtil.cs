@@ -179,20 +179,19 @@ namespace AlbeDor.MathLib.Hatch
             // Fewer than two points returns null.
             if (pline.size() > 1)
             {
-                int num = pline.length() - 1;
+                int lastIndex = pline.length() - 1;
                 if (!CommonTol.isZero(offsetDistance, 1e-9))
                 {
                     // The polyline counts as closed when its first and last points compare equal.
-                    bool isClosed = pline[0] == pline[num];
+                    bool isClosed = pline[0] == pline[lastIndex];
                     offsetPline = new CommonArray<RegionPoint2D>();
-                    offsetPline.resize(num + 1, new RegionPoint2D());
-                    int num2 = num;
+                    offsetPline.resize(lastIndex + 1, new RegionPoint2D());
                     RegionVector2D dir, dir2;
                     if (isClosed)
                     {
                         // For a closed polyline, the last point repeats the first, so point 0
                         // uses the closing segment as its incoming direction.
-                        dir = pline[num] - pline[num - 1];
+                        dir = pline[lastIndex] - pline[lastIndex - 1];
                         dir.normalize();
                         dir2 = pline[1] - pline[0];
                         dir2.normalize();
@@ -206,7 +205,7 @@ namespace AlbeDor.MathLib.Hatch
                         dir.normalize();
                         offsetPline.setAt(0, pline[0] + offsetDistance * dir.perpVector());
                     }
-                    for (int i = 1; i < num2; ++i)
+                    for (int i = 1; i < lastIndex; ++i)
                     {
 
                         dir2 = pline[i + 1] - pline[i];
@@ -217,9 +216,9 @@ namespace AlbeDor.MathLib.Hatch
                     }
                     // A closed result repeats its first offset point at the end to stay closed.
                     if (isClosed)
-                        offsetPline.setAt(num, offsetPline.at(0));
+                        offsetPline.setAt(lastIndex, offsetPline.at(0));
                     else
-                        offsetPline.setAt(num, pline[num] + offsetDistance * dir.perpVector());
+                        offsetPline.setAt(lastIndex, pline[lastIndex] + offsetDistance * dir.perpVector());
                 }
                 else
                 {

@@ -1789,8 +1789,7 @@ namespace AlbeDor.MathLib.Hatch
 
                         currentAngle = nextAngle;
                     }
-                    int num1 = loopCount;
-                    loopCount = num1 + 1;
+                    loopCount++;
                 }
             }
             else
