@@ -348,9 +348,9 @@ namespace AlbeDor.MathLib.Hatch
 					regionVector2D.transformBy(tr);
 				}
 
-				double num = regionVector2D.angle();
+				double vectorAngle = regionVector2D.angle();
 
-				setAngle(num);
+				setAngle(vectorAngle);
 			}
 
 			return m_Angle;
@@ -481,11 +481,11 @@ namespace AlbeDor.MathLib.Hatch
 
 			// Search radius is 95% of the nearer end distance, so the circle stays inside both
 			// paths, capped at 3.0; e.g. ends 2 and 5 away give 1.9, ends 10 and 8 give 3.0.
-			double num3 = 0.95 * Math.Min(val, val2);
+			double searchRadius = 0.95 * Math.Min(val, val2);
 
-			if (num3 > 3.0)
+			if (searchRadius > 3.0)
 			{
-				num3 = 3.0;
+				searchRadius = 3.0;
 			}
 
 			RegionPoint2D searchRange = new RegionPoint2D();
@@ -493,7 +493,7 @@ namespace AlbeDor.MathLib.Hatch
 			RegionPoint2D searchRange2 = new RegionPoint2D();
 
 			//如果这两个邻域点存在，就用邻域点作为射线 
-			if (findNeighthoodPathPoints(pCovertex.m_pPath, m_pPath, num3, ref searchRange, ref searchRange2))
+			if (findNeighthoodPathPoints(pCovertex.m_pPath, m_pPath, searchRadius, ref searchRange, ref searchRange2))
 			{
 				RegionVector3D regionVector3D = new RegionVector3D(searchRange.x - regionPoint2D3.x, searchRange.y - regionPoint2D3.y, 0.0);
 
@@ -501,14 +501,14 @@ namespace AlbeDor.MathLib.Hatch
 
 				// Z of the cross product of the two rays from the vertex: positive means the other
 				// path's point turns counter-clockwise to this path's point, read as in front.
-				Double num4 = regionVector3D.crossProduct(regionVector3D2).dotProduct(RegionVector3D.kZAxis());
+				Double turnZ = regionVector3D.crossProduct(regionVector3D2).dotProduct(RegionVector3D.kZAxis());
 
-				if (num4 > 0.0)
+				if (turnZ > 0.0)
 				{
 					return PositionClass.kInfront;
 				}
 
-				if (num4 < 0.0)
+				if (turnZ < 0.0)
 				{
 					return PositionClass.kBehind;
 				}
@@ -522,12 +522,12 @@ namespace AlbeDor.MathLib.Hatch
 
 			RegionPoint2D point = m_pVertex.point();
 
-			bool flag = CommonTol.isZero(curvature(), tol);
+			bool isStraight = CommonTol.isZero(curvature(), tol);
 
-			bool flag2 = CommonTol.isZero(pCovertex.curvature(), tol);
+			bool otherIsStraight = CommonTol.isZero(pCovertex.curvature(), tol);
 
 			//如果有一个路径是直线的话
-			if (flag && !flag2)
+			if (isStraight && !otherIsStraight)
 			{
 				num2 = pCovertex.firstDerivative().lengthSqrd();
 
@@ -551,7 +551,7 @@ namespace AlbeDor.MathLib.Hatch
 
 				return PositionClass.kInfront;
 			}
-			else if (!flag && flag2)
+			else if (!isStraight && otherIsStraight)
 			{
 				num2 = firstDerivative().lengthSqrd();
 
@@ -575,7 +575,7 @@ namespace AlbeDor.MathLib.Hatch
 			}
 
 			//如果两个路径都有弧度的话
-			if (!flag && !flag2)
+			if (!isStraight && !otherIsStraight)
 			{
 				num2 = firstDerivative().lengthSqrd();
 
@@ -603,19 +603,19 @@ namespace AlbeDor.MathLib.Hatch
 
 				RegionPoint2D regionPoint2D7 = new RegionPoint2D(point.x - pCovertex.firstDerivative().y * num2 / num, point.y + pCovertex.firstDerivative().x * num2 / num);
 
-				Double num5 = pCovertex.firstDerivative().y * (regionPoint2D7.x - point.x) - pCovertex.firstDerivative().x * (regionPoint2D7.y - point.y);
+				Double otherSide = pCovertex.firstDerivative().y * (regionPoint2D7.x - point.x) - pCovertex.firstDerivative().x * (regionPoint2D7.y - point.y);
 
-				if (val3 * num5 > 0.0)
+				if (val3 * otherSide > 0.0)
 				{
 					// Compares with the cached field, so curvature() is expected to have filled
-					// m_Curvature above via flag.
+					// m_Curvature above via isStraight.
 					if (pCovertex.curvature() > m_Curvature)
 					{
 						return PositionClass.kInfront;
 					}
 					return PositionClass.kBehind;
 				}
-				else if (num5 < 0.0)
+				else if (otherSide < 0.0)
 				{
 					return PositionClass.kBehind;
 				}
@@ -833,7 +833,7 @@ namespace AlbeDor.MathLib.Hatch
 			PositionClass positionClass = PositionClass.kCoinstance;
 
 			//取样精度
-			double num = 1e-05;
+			double sampleTol = 1e-05;
 
 			RegionPoint2D regionPoint2D = pShorterPath.startVertex().point();
 
@@ -847,10 +847,10 @@ namespace AlbeDor.MathLib.Hatch
 
 			RegionPoint2D regionPoint2D4 = new RegionPoint2D();
 
-			Double num2 = 0.0;
+			Double distance = 0.0;
 
 			//获取取样点 
-			pShorterPath.getSamplePoints(num, ref commonArray);
+			pShorterPath.getSamplePoints(sampleTol, ref commonArray);
 
 			//如果分割点数为 2，获取两端点位置
 			if (commonArray.size() == 2 | bEqualLength)
@@ -859,34 +859,34 @@ namespace AlbeDor.MathLib.Hatch
 
 				// The midpoint probe halves toward the start vertex up to 10 times until it leaves
 				// the longer path by more than tol; equal-length paths get one try only.
-				int num3 = bEqualLength ? 1 : 10;
+				int tryCount = bEqualLength ? 1 : 10;
 
-				while (j < num3)
+				while (j < tryCount)
 				{
 					pShorterPath.getEndPoints(ref point, ref regionPoint2D2);
 
 					regionPoint2D3 = RegionPoint2D.middlePoint(point, regionPoint2D2);
 
-					regionPoint2D4 = pLongerPath.closestPointTo(regionPoint2D3, ref num2);
+					regionPoint2D4 = pLongerPath.closestPointTo(regionPoint2D3, ref distance);
 
 					//计算长路径上的与短路径部分顶点距离
-					if (num2 > tol)
+					if (distance > tol)
 					{
 						RegionVector3D regionVector = new RegionVector3D(regionPoint2D3.x - regionPoint2D.x, regionPoint2D3.y - regionPoint2D.y, 0.0);
 
 						RegionVector3D regionVector2 = new RegionVector3D(regionPoint2D4.x - regionPoint2D.x, regionPoint2D4.y - regionPoint2D.y, 0.0);
 
 						//叉乘算出两个向量的夹角
-						Double num4 = regionVector.crossProduct(regionVector2).dotProduct(RegionVector3D.kZAxis());
+						Double turnZ = regionVector.crossProduct(regionVector2).dotProduct(RegionVector3D.kZAxis());
 
 						//计算长向量在时钟 12 的哪个方向，落后还是领先
-						if (num4 > 0.0)
+						if (turnZ > 0.0)
 						{
 							positionClass = PositionClass.kBehind;
 							break;
 						}
 
-						if (!(num4 < 0.0))
+						if (!(turnZ < 0.0))
 						{
 							break;
 						}
@@ -904,29 +904,29 @@ namespace AlbeDor.MathLib.Hatch
 			else
 			{
 				//计算样本点数的中间值
-				int num5 = (int)Math.Floor(commonArray.size() / 2.0);
+				int midIndex = (int)Math.Floor(commonArray.size() / 2.0);
 
 				//如果是等长边，就取短边的中间点
 				if (bEqualLength)
 				{
-					RegionPoint2D edgePoint = commonArray[num5];
+					RegionPoint2D edgePoint = commonArray[midIndex];
 					//长边上与边中点最近的点 
-					regionPoint2D4 = pLongerPath.closestPointTo(edgePoint, ref num2);
+					regionPoint2D4 = pLongerPath.closestPointTo(edgePoint, ref distance);
 
 					//如果存在，就同上方判断
-					if (!CommonTol.isZero(num2, tol))
+					if (!CommonTol.isZero(distance, tol))
 					{
 						RegionVector3D regionVector2 = new RegionVector3D(edgePoint.x - regionPoint2D.x, edgePoint.y - regionPoint2D.y, 0.0);
 
 						RegionVector3D regionVector4 = new RegionVector3D(regionPoint2D4.x - regionPoint2D.x, regionPoint2D4.y - regionPoint2D.y, 0.0);
 
-						Double num6 = regionVector2.crossProduct(regionVector4).dotProduct(RegionVector3D.kZAxis());
+						Double turnZ = regionVector2.crossProduct(regionVector4).dotProduct(RegionVector3D.kZAxis());
 
-						if (num6 > 0.0)
+						if (turnZ > 0.0)
 						{
 							positionClass = PositionClass.kBehind;
 						}
-						else if (num6 < 0.0)
+						else if (turnZ < 0.0)
 						{
 							positionClass = PositionClass.kInfront;
 						}
@@ -935,28 +935,28 @@ namespace AlbeDor.MathLib.Hatch
 				else
 				{
 					//否则从中点到倒数第二个点
-					for (int k = num5; k < commonArray.size() - 1; k++)
+					for (int k = midIndex; k < commonArray.size() - 1; k++)
 					{
 						regionPoint2D2 = commonArray[k];
 
 						//长边上与边中点最近的点 
-						regionPoint2D4 = pLongerPath.closestPointTo(regionPoint2D2, ref num2);
+						regionPoint2D4 = pLongerPath.closestPointTo(regionPoint2D2, ref distance);
 
-						if (num2 > tol)
+						if (distance > tol)
 						{
 							RegionVector3D regionVector3 = new RegionVector3D(regionPoint2D2.x - regionPoint2D.x, regionPoint2D2.y - regionPoint2D.y, 0.0);
 
 							RegionVector3D regionVector4 = new RegionVector3D(regionPoint2D4.x - regionPoint2D.x, regionPoint2D4.y - regionPoint2D.y, 0.0);
 
-							Double num6 = regionVector3.crossProduct(regionVector4).dotProduct(RegionVector3D.kZAxis());
+							Double turnZ = regionVector3.crossProduct(regionVector4).dotProduct(RegionVector3D.kZAxis());
 
-							if (num6 > 0.0)
+							if (turnZ > 0.0)
 							{
 								positionClass = PositionClass.kBehind;
 								break;
 							}
 
-							if (!(num6 < 0.0))
+							if (!(turnZ < 0.0))
 							{
 								break;
 							}
