@@ -37,11 +37,11 @@ namespace AlbeDor.MathLib.Hatch
         public RegionPolyline(RegionPolyline source) { SelfCopyOperator(source); }
         public RegionPolyline(CommonArray<RegionPoint2D> points)
         {
-            int num = points.length();
-            if (num != 0)
+            int count = points.length();
+            if (count != 0)
             {
                 m_ControlPoints.clear();
-                for (int i = 0; i < num; i++) { m_ControlPoints.AddLast(new RegionPoint2D(points[i])); }
+                for (int i = 0; i < count; i++) { m_ControlPoints.AddLast(new RegionPoint2D(points[i])); }
             }
             this.updateKnotVector();
         }
@@ -226,19 +226,19 @@ namespace AlbeDor.MathLib.Hatch
         /// </summary>
         public override void transformBy(RegionMatrix2D matrix)
         {
-            int num1 = m_ControlPoints.length();
+            int pointCount = m_ControlPoints.length();
             RegionPoint2D tPt1 = this.startPoint();
             RegionPoint2D tPt2 = this.endPoint();
-            int num2 = this.findSegment(this.startParam());
-            int num3 = this.findSegment(this.endParam());
+            int startSegment = this.findSegment(this.startParam());
+            int endSegment = this.findSegment(this.endParam());
             tPt1.transformBy(matrix);
             tPt2.transformBy(matrix);
-            for (int index = 0; index < num1; ++index)
+            for (int index = 0; index < pointCount; ++index)
                 m_ControlPoints[index].transformBy(matrix);
             // Must run before paramOf below, because paramOf reads the rebuilt knots.
             this.updateKnotVector();
-            double param1 = this.paramOf(tPt1, num2);
-            double param2 = this.paramOf(tPt2, num3);
+            double param1 = this.paramOf(tPt1, startSegment);
+            double param2 = this.paramOf(tPt2, endSegment);
             m_Interval.set(param1, param2);
         }
 
@@ -251,33 +251,33 @@ namespace AlbeDor.MathLib.Hatch
         public override double getClosestPointTo(RegionPoint2D point, CommonTol tol = null)
         {
             if (tol == null) { tol = CommonTol.GlobalTol(); }
-            double num1 = 0.0;
+            double closestParam = 0.0;
             // 1E+25 acts as an initial distance larger than any real one, so the first segment
             // always wins the first comparison.
-            double num2 = 1E+25;
+            double minDistance = 1E+25;
             for (int i = 0; i < this.m_ControlPoints.length() - 1; ++i)
             {
                 RegionPoint2D closestPointTo = new RegionLineSeg(m_ControlPoints[i], m_ControlPoints[i + 1]).closestPointTo(point, tol);
                 double distanceTo = point.distanceTo(closestPointTo);
-                if (distanceTo < num2)
+                if (distanceTo < minDistance)
                 {
-                    num1 = m_KnotVector[i];
+                    closestParam = m_KnotVector[i];
                     if (this.m_bParamByLength)
-                        num1 += closestPointTo.distanceTo(m_ControlPoints[i]);
+                        closestParam += closestPointTo.distanceTo(m_ControlPoints[i]);
                     else
-                        num1 += closestPointTo.distanceTo(m_ControlPoints[i]) * (m_KnotVector[i + 1] - m_KnotVector[i]) / m_ControlPoints[i].distanceTo(m_ControlPoints[i + 1]);
-                    num2 = distanceTo;
+                        closestParam += closestPointTo.distanceTo(m_ControlPoints[i]) * (m_KnotVector[i + 1] - m_KnotVector[i]) / m_ControlPoints[i].distanceTo(m_ControlPoints[i + 1]);
+                    minDistance = distanceTo;
                 }
             }
             var iv = new RegionInterval();
             this.getInterval(ref iv);
-            if (!iv.contains(num1))
+            if (!iv.contains(closestParam))
             {
                 RegionPoint2D pt1 = this.startPoint();
                 RegionPoint2D pt2 = this.endPoint();
-                num1 = point.distanceTo(pt1) < point.distanceTo(pt2) ? this.startParam() : this.endParam();
+                closestParam = point.distanceTo(pt1) < point.distanceTo(pt2) ? this.startParam() : this.endParam();
             }
-            return num1;
+            return closestParam;
         }
         /// <summary>
         /// Returns the first segment whose projection of the point falls within its extent, widened
@@ -294,13 +294,13 @@ namespace AlbeDor.MathLib.Hatch
             {
                 RegionVector2D regionVector2D = this.m_ControlPoints[i + 1] - this.m_ControlPoints[i];
                 length = regionVector2D.length();
-                double num1 = regionVector2D.dotProduct(point - this.m_ControlPoints[i]) / length;
-                if (num1 > -tol.equalReal() && num1 < length + tol.equalReal())
+                double along = regionVector2D.dotProduct(point - this.m_ControlPoints[i]) / length;
+                if (along > -tol.equalReal() && along < length + tol.equalReal())
                 {
-                    double num2 = m_bParamByLength ? this.m_KnotVector[i] + num1 : m_KnotVector[i] + (m_KnotVector[i + 1] - m_KnotVector[i]) * num1 / length;
-                    if (interval.contains(num2))
+                    double param = m_bParamByLength ? this.m_KnotVector[i] + along : m_KnotVector[i] + (m_KnotVector[i + 1] - m_KnotVector[i]) * along / length;
+                    if (interval.contains(param))
                     {
-                        pointOnCurve.setParameter(num2);
+                        pointOnCurve.setParameter(param);
                         return true;
                     }
                 }
@@ -323,12 +323,12 @@ namespace AlbeDor.MathLib.Hatch
                 segment.set(m_ControlPoints[i], m_ControlPoints[i + 1]);
                 if (segment.isOn(point, tol))
                 {
-                    double num1 = point.distanceTo(this.m_ControlPoints[i]);
-                    double num2 = point.distanceTo(this.m_ControlPoints[i + 1]);
-                    double num3 = num1 < num2 ? this.m_KnotVector[i] : this.m_KnotVector[i + 1];
-                    if (interval.contains(num3))
+                    double distToStart = point.distanceTo(this.m_ControlPoints[i]);
+                    double distToEnd = point.distanceTo(this.m_ControlPoints[i + 1]);
+                    double nearerKnot = distToStart < distToEnd ? this.m_KnotVector[i] : this.m_KnotVector[i + 1];
+                    if (interval.contains(nearerKnot))
                     {
-                        pointOnCurve.setParameter(num3);
+                        pointOnCurve.setParameter(nearerKnot);
                         return true;
                     }
                 }
@@ -422,22 +422,22 @@ namespace AlbeDor.MathLib.Hatch
             if (this.m_bParamByLength)
                 return toParam - fromParam;
             double length = 0.0;
-            bool flag = false;
+            bool startFound = false;
             for (int index = 0; index < this.m_KnotVector.logicalLength() - 1; ++index)
             {
-                if (!flag)
+                if (!startFound)
                 {
                     if (fromParam > this.m_KnotVector[index] - tol && fromParam < this.m_KnotVector[index + 1] + tol)
                     {
-                        double num = (fromParam - this.m_KnotVector[index]) / (this.m_KnotVector[index + 1] - this.m_KnotVector[index]);
-                        length = this.m_ControlPoints[index + 1].distanceTo(m_ControlPoints[index] + num * (m_ControlPoints[index + 1] - m_ControlPoints[index]));
-                        flag = true;
+                        double fraction = (fromParam - this.m_KnotVector[index]) / (this.m_KnotVector[index + 1] - this.m_KnotVector[index]);
+                        length = this.m_ControlPoints[index + 1].distanceTo(m_ControlPoints[index] + fraction * (m_ControlPoints[index + 1] - m_ControlPoints[index]));
+                        startFound = true;
                     }
                 }
                 else if (toParam > this.m_KnotVector[index] - tol && toParam < this.m_KnotVector[index + 1] + tol)
                 {
-                    double num = (toParam - this.m_KnotVector[index]) / (this.m_KnotVector[index + 1] - this.m_KnotVector[index]);
-                    length += m_ControlPoints[index].distanceTo(m_ControlPoints[index] + num * (m_ControlPoints[index + 1] - m_ControlPoints[index]));
+                    double fraction = (toParam - this.m_KnotVector[index]) / (this.m_KnotVector[index + 1] - this.m_KnotVector[index]);
+                    length += m_ControlPoints[index].distanceTo(m_ControlPoints[index] + fraction * (m_ControlPoints[index + 1] - m_ControlPoints[index]));
                     break;
                 }
                 else
@@ -495,12 +495,12 @@ namespace AlbeDor.MathLib.Hatch
                 if (bPositiveParamDir)
                 {
                     param1 += length;
-                    int num = asTempVec.logicalLength() - 1;
-                    if (param1 > asTempVec[num]) { param1 = this.m_KnotVector[num]; }
+                    int lastIndex = asTempVec.logicalLength() - 1;
+                    if (param1 > asTempVec[lastIndex]) { param1 = this.m_KnotVector[lastIndex]; }
                     else
                     {
                         int secSegment;
-                        for (secSegment = num; secSegment >= segment && param1 < asTempVec[secSegment]; --secSegment) ;
+                        for (secSegment = lastIndex; secSegment >= segment && param1 < asTempVec[secSegment]; --secSegment) ;
                         int secIndex = secSegment + 1;
                         param1 = this.m_KnotVector[secSegment] + (param1 - asTempVec[secSegment]) * (this.m_KnotVector[secIndex] - this.m_KnotVector[secSegment]) / (asTempVec[secIndex] - asTempVec[secSegment]);
                     }
@@ -759,16 +759,16 @@ namespace AlbeDor.MathLib.Hatch
                 int index1 = this.m_KnotVector.logicalLength() - 1;
                 if (param2 > this.m_KnotVector[index1])
                     param2 = this.m_KnotVector[index1];
-                bool flag = false;
+                bool startFound = false;
                 for (int index2 = 0; index2 < this.m_ControlPoints.length() - 1; ++index2)
                 {
-                    if (!flag)
+                    if (!startFound)
                     {
                         if (param1 > this.m_KnotVector[index2 + 1] - this.m_KnotVector.tolerance() && param1 < this.m_KnotVector[index2 + 1] + this.m_KnotVector.tolerance())
                         {
                             explodedCurves.append(new RegionLineSeg(this.evalPoint(index2, param1), this.m_ControlPoints[index2 + 1]));
                             newExplodedCurves.append(1);
-                            flag = true;
+                            startFound = true;
                         }
                     }
                     else
@@ -870,12 +870,12 @@ namespace AlbeDor.MathLib.Hatch
                     pLine.set(this.m_ControlPoints[index], this.m_ControlPoints[index + 1]);
                     double actParam2 = pLin.getClosestPointTo(point, tol);
                     RegionPoint2D pt2 = pLin.evalPoint(actParam2);
-                    double num1 = point.distanceTo(pt2);
-                    if (num1 < distanceTo)
+                    double distToPt2 = point.distanceTo(pt2);
+                    if (distToPt2 < distanceTo)
                     {
                         actSegment = index;
                         actParam1 = actParam2;
-                        distanceTo = num1;
+                        distanceTo = distToPt2;
                     }
                 }
                 pLine.set(this.m_ControlPoints[segment2], this.m_ControlPoints[segment2 + 1]);
@@ -884,8 +884,8 @@ namespace AlbeDor.MathLib.Hatch
                 pLin.setInterval(new RegionInterval(interval.lowerBound(), param2));
                 double actParam3 = pLin.getClosestPointTo(point, tol);
                 RegionPoint2D pt3 = pLin.evalPoint(actParam3);
-                double num2 = point.distanceTo(pt3);
-                if (num2 < distanceTo)
+                double distToPt3 = point.distanceTo(pt3);
+                if (distToPt3 < distanceTo)
                 {
                     actSegment = segment2;
                     actParam1 = actParam3;
@@ -923,11 +923,11 @@ namespace AlbeDor.MathLib.Hatch
             if (pOtherCurve.isKindOf(RegionPolyline.Type.kPolyline))
             {
                 pOtherCurve.getSamplePoints(range2.lowerBound(), range2.upperBound(), tol.equalReal(), ref pointArray2, ref paramArray2);
-                double num1 = 0.0;
+                double minDis = 0.0;
                 double actualParameter1 = 0.0;
                 double actualParameter2 = 0.0;
                 if (paramArray1 == null) { throw new NullReferenceException(); }
-                RegionUtil.icrbGetClosestPoint(pointArray1, ref pointArray2, paramArray1, paramArray2, ref actualParameter1, ref actualParameter2, ref num1);
+                RegionUtil.icrbGetClosestPoint(pointArray1, ref pointArray2, paramArray1, paramArray2, ref actualParameter1, ref actualParameter2, ref minDis);
                 approxPointOnThisCurve.setParameter(actualParameter1);
                 approxPointOnOtherCurve.setParameter(actualParameter2);
             }
@@ -940,13 +940,13 @@ namespace AlbeDor.MathLib.Hatch
                 {
                     RegionLineSeg pThisPolyline = new RegionLineSeg(pointArray1[i], pointArray1[i + 1]);
                     pThisPolyline.getLocalClosestPoint(pOtherCurve, approxPointOnThisCurve, approxPointOnOtherCurve, pInterval1, pInterval2, tol);
-                    double num1 = approxPointOnThisCurve.point2d().distanceTo(approxPointOnOtherCurve.point2d());
-                    if (num1 < distanceTo)
+                    double distance = approxPointOnThisCurve.point2d().distanceTo(approxPointOnOtherCurve.point2d());
+                    if (distance < distanceTo)
                     {
                         actSegment = i;
                         actParam1 = approxPointOnThisCurve.parameter();
                         pActParam1 = approxPointOnOtherCurve.parameter();
-                        distanceTo = num1;
+                        distanceTo = distance;
                     }
                 }
                 approxPointOnThisCurve.setParameter(this.localToGlobalParam(actParam1, actSegment));
@@ -1194,41 +1194,41 @@ namespace AlbeDor.MathLib.Hatch
             if (numSamplePoints <= 1)
                 return;
             int length = numSamplePoints - 1;
-            double num1 = (-this.m_Interval.lowerBound() + this.m_Interval.upperBound()) / length;
-            double knot = num1;
+            double step = (-this.m_Interval.lowerBound() + this.m_Interval.upperBound()) / length;
+            double knot = step;
             int logicalLength = this.m_ControlPoints.length();
             if (logicalLength <= 0)
                 return;
             for (int b = 1; b < logicalLength; ++b)
             {
-                double num2 = (-this.m_KnotVector[b - 1] + this.m_KnotVector[b]);
-                if (!CommonTol.isZero(num2, m_KnotVector.tolerance()))
+                double segLength = (-this.m_KnotVector[b - 1] + this.m_KnotVector[b]);
+                if (!CommonTol.isZero(segLength, m_KnotVector.tolerance()))
                 {
-                    if (CommonTol.EqualDouble(knot, num2, m_KnotVector.tolerance()))
+                    if (CommonTol.EqualDouble(knot, segLength, m_KnotVector.tolerance()))
                     {
                         pointArray.append(m_ControlPoints[b]);
-                        knot = num1;
+                        knot = step;
                     }
-                    else if (num2 > knot)
+                    else if (segLength > knot)
                     {
-                        double num3;
-                        double num4;
+                        double fraction;
+                        double remainder;
                         while (true)
                         {
-                            num3 = knot / num2;
-                            pointArray.append(m_ControlPoints[b - 1] + num3 * (m_ControlPoints[b] - m_ControlPoints[b - 1]));
-                            num4 = num2 - knot;
-                            if (!(num4 > num1 - m_KnotVector.tolerance()))
+                            fraction = knot / segLength;
+                            pointArray.append(m_ControlPoints[b - 1] + fraction * (m_ControlPoints[b] - m_ControlPoints[b - 1]));
+                            remainder = segLength - knot;
+                            if (!(remainder > step - m_KnotVector.tolerance()))
                                 break;
-                            knot += num1;
+                            knot += step;
                         }
-                        knot = num1 - num4;
+                        knot = step - remainder;
                     }
                     else
                     {
                         if (b == logicalLength - 1)
                             throw new InvalidOperationException();
-                        knot -= num2;
+                        knot -= segLength;
                     }
                 }
             }
@@ -1347,16 +1347,16 @@ namespace AlbeDor.MathLib.Hatch
             {
                 RegionVector2D vector2D1 = point - this.m_ControlPoints[i];
                 RegionVector2D vector2D2 = this.m_ControlPoints[i + 1] - this.m_ControlPoints[i];
-                double num1 = vector2D1.length();
-                if (num1 > 0.0)
+                double len1 = vector2D1.length();
+                if (len1 > 0.0)
                 {
                     // On the first segment, a point behind the start, pointing away from the
                     // direction of travel, clamps to 0.
                     if (i == 0 && vector2D1.dotProduct(vector2D2) < 0.0)
                         return 0.0;
-                    return this.m_KnotVector[i] + (this.m_KnotVector[i + 1] - this.m_KnotVector[i]) * num1 / vector2D2.length();
+                    return this.m_KnotVector[i] + (this.m_KnotVector[i + 1] - this.m_KnotVector[i]) * len1 / vector2D2.length();
                 }
-                if (num1 <= 1E-09)
+                if (len1 <= 1E-09)
                     return this.m_KnotVector[i];
                 throw new System.InvalidOperationException();
             }
@@ -1414,12 +1414,12 @@ namespace AlbeDor.MathLib.Hatch
                 // the parameter difference across each segment equals its length.
                 m_KnotVector.setLogicalLength(logicalLength);
                 m_KnotVector[0] = 0.0;
-                double num1 = 0.0;
+                double total = 0.0;
                 b = m_ControlPoints[0];
                 for (int i = 1; i < logicalLength; ++i)
                 {
-                    num1 += b.distanceTo(m_ControlPoints[i]);
-                    m_KnotVector[i] = num1;
+                    total += b.distanceTo(m_ControlPoints[i]);
+                    m_KnotVector[i] = total;
                     b = m_ControlPoints[i];
                 }
             }
@@ -1465,9 +1465,9 @@ namespace AlbeDor.MathLib.Hatch
         public int findSegment(double param, CommonTol tol = null)
         {
             if (tol == null) { tol = CommonTol.GlobalTol(); }
-            int num = this.m_ControlPoints.length() - 1;
+            int segmentCount = this.m_ControlPoints.length() - 1;
             int segment = -1;
-            for (int index = 0; index < num; ++index)
+            for (int index = 0; index < segmentCount; ++index)
             {
                 if (param > m_KnotVector[index] - tol.equalReal() && param < m_KnotVector[index + 1] + tol.equalReal())
                     segment = index;
@@ -1487,9 +1487,9 @@ namespace AlbeDor.MathLib.Hatch
                 if (segment != null)
                 {
                     double actParam = 0.0;
-                    bool flag = segment.isOn(point, ref actParam, tol);
+                    bool onSegment = segment.isOn(point, ref actParam, tol);
                     segment = null;
-                    if (flag)
+                    if (onSegment)
                         return index;
                 }
             }
@@ -1563,8 +1563,8 @@ namespace AlbeDor.MathLib.Hatch
             // When no segment's half-open range holds the parameter, segment stays -1 and the
             // result is 0.
             segment = -1;
-            int num = this.m_ControlPoints.length();
-            for (int index = 0; index < num - 1; ++index)
+            int count = this.m_ControlPoints.length();
+            for (int index = 0; index < count - 1; ++index)
             {
                 if (globalParam > m_KnotVector[index] - m_Interval.tolerance() && globalParam < m_KnotVector[index + 1])
                 {
@@ -1649,7 +1649,7 @@ namespace AlbeDor.MathLib.Hatch
         /// </summary>
         public override bool isInside(RegionPoint2D point, CommonTol tol = null)
         {
-            int num = 0;
+            int crossings = 0;
             if (this.isClosed(tol))
             {
                 RegionRay pRay = new RegionRay(point, RegionVector2D.kXAxis());
@@ -1663,19 +1663,19 @@ namespace AlbeDor.MathLib.Hatch
                     if (pRay.intersectWith(segment, ref actUintInt, tol))
                         pPtInt.append(actUintInt);
                 }
-                num = pPtInt.length();
-                if (num > 1)
+                crossings = pPtInt.length();
+                if (crossings > 1)
                 {
                     for (int i = 0; i < pPtInt.length() - 2; i++)
                     {
                         if (pPtInt.at(i).isEqualTo(pPtInt.at(i + 1), tol))
-                            num--;
+                            crossings--;
                     }
                     if (pPtInt.First().isEqualTo(pPtInt.Last(), null))
-                        num--;
+                        crossings--;
                 }
             }
-            return num % 2 != 0;
+            return crossings % 2 != 0;
         }
 
         /// <summary>
@@ -2118,9 +2118,9 @@ namespace AlbeDor.MathLib.Hatch
             if (m_ControlPoints.length() != 0)
             {
                 knotVector.append(0.0);
-                int num = m_ControlPoints.length() - 1;
+                int segmentCount = m_ControlPoints.length() - 1;
                 double total = 0.0;
-                for (int index = 0; index < num; ++index)
+                for (int index = 0; index < segmentCount; ++index)
                     knotVector.append(total += m_ControlPoints[index].distanceTo(m_ControlPoints[index + 1]));
             }
         }
@@ -2129,8 +2129,8 @@ namespace AlbeDor.MathLib.Hatch
         /// </summary>
         private RegionPoint2D evalPoint(int segment, double param)
         {
-            double num = (param - this.m_KnotVector[segment]) / (this.m_KnotVector[segment + 1] - this.m_KnotVector[segment]);
-            return this.m_ControlPoints[segment] + num * (this.m_ControlPoints[segment + 1] - this.m_ControlPoints[segment]);
+            double fraction = (param - this.m_KnotVector[segment]) / (this.m_KnotVector[segment + 1] - this.m_KnotVector[segment]);
+            return this.m_ControlPoints[segment] + fraction * (this.m_ControlPoints[segment + 1] - this.m_ControlPoints[segment]);
         }
         /// <summary>
         /// Converts both ends of a local segment interval to curve parameters.
