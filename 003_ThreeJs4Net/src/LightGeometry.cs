@@ -68,7 +68,7 @@ namespace ThreeJs4Net
         /// Copies a BufferGeometry's data into pooled buffers, taking every size from that
         /// geometry.
         /// </summary>
-        public LightGeometry(BufferGeometry geo) : this((int)(geo.index?.count ?? 0), geo.groups.Count, geo.attributes.position.count,
+        public LightGeometry(BufferGeometry geo) : this(geo.index?.count ?? 0, geo.groups.Count, geo.attributes.position.count,
             geo.attributes.normal != null, geo.attributes.lineDistance != null, geo.attributes.color != null, geo.attributes.uv != null)
         {
             if (Index != null)

@@ -482,38 +482,38 @@ namespace ThreeJs4Net
             if (value is float || value is int)
             {
                 // float/int
-                info.boundary = (int)4;
-                info.storage = (int)4;
+                info.boundary = 4;
+                info.storage = 4;
             }
             else if (value is Vector2)
             {
                 // vec2
-                info.boundary = (int)8;
-                info.storage = (int)8;
+                info.boundary = 8;
+                info.storage = 8;
             }
             else if (value is Vector3 || value is Color)
             {
                 // vec3
-                info.boundary = (int)16;
-                info.storage = (int)12; // evil: vec3 must start on a 16-byte boundary but it only consumes 12 bytes
+                info.boundary = 16;
+                info.storage = 12; // evil: vec3 must start on a 16-byte boundary but it only consumes 12 bytes
             }
             else if (value is Vector4)
             {
                 // vec4
-                info.boundary = (int)16;
-                info.storage = (int)16;
+                info.boundary = 16;
+                info.storage = 16;
             }
             else if (value is Matrix3)
             {
                 // mat3 (in STD140 a 3x3 matrix is represented as 3x4)
-                info.boundary = (int)48;
-                info.storage = (int)48;
+                info.boundary = 48;
+                info.storage = 48;
             }
             else if (value is Matrix4)
             {
                 // mat4
-                info.boundary = (int)64;
-                info.storage = (int)64;
+                info.boundary = 64;
+                info.storage = 64;
             }
             else if (value is Texture)
             {

@@ -113,7 +113,7 @@ namespace ThreeJs4Net.MassiveModeManager
             int current = GL.GetInteger(BufferType == (int)BufferTarget.ArrayBuffer ? GetPName.ArrayBufferBinding : GetPName.ElementArrayBufferBinding);
             GL.BindBuffer((BufferTarget)BufferType, GLAttribute.buffer);
 
-            IntPtr ptr = (IntPtr)GL.MapBufferRange((BufferTarget)BufferType, (IntPtr)byteOffset, (IntPtr)byteLength, (BufferAccessMask)bufferAccess);
+            IntPtr ptr = GL.MapBufferRange((BufferTarget)BufferType, (IntPtr)byteOffset, (IntPtr)byteLength, (BufferAccessMask)bufferAccess);
             // If mapping fails, the callback is skipped and no exception reaches the caller.
             if (ptr != IntPtr.Zero)
             {
@@ -147,7 +147,7 @@ namespace ThreeJs4Net.MassiveModeManager
             int current = GL.GetInteger(BufferType == (int)BufferTarget.ArrayBuffer ? GetPName.ArrayBufferBinding : GetPName.ElementArrayBufferBinding);
             GL.BindBuffer((BufferTarget)BufferType, GLAttribute.buffer);
 
-            IntPtr ptr = (IntPtr)GL.MapBufferRange((BufferTarget)BufferType, (IntPtr)byteOffset, (IntPtr)byteLength, (BufferAccessMask)bufferAccess);
+            IntPtr ptr = GL.MapBufferRange((BufferTarget)BufferType, (IntPtr)byteOffset, (IntPtr)byteLength, (BufferAccessMask)bufferAccess);
             if (ptr != IntPtr.Zero)
             {
                 try

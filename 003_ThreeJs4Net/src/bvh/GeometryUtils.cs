@@ -46,7 +46,7 @@ namespace ThreeJs4Net.bvh
                 var index = GetIndexArray(vertexCount, options.UseSharedArrayBuffer);
                 for (int /* as integer */ i = 0; i < vertexCount; i++)
                 {
-                    index[i] = (int)i;
+                    index[i] = i;
                 }
                 geometry.setIndex(index);
             }
@@ -132,8 +132,8 @@ namespace ThreeJs4Net.bvh
 
             List<PrimitiveRange> rootRanges = new List<PrimitiveRange>();
 
-            int drawStart = (int)drawRange.Offset;
-            int drawEnd = (int)(drawRange.Offset + drawRange.Count);
+            int drawStart = drawRange.Offset;
+            int drawEnd = drawRange.Offset + drawRange.Count;
             int vertexCount = GetVertexCount(geometry);
             int end = vertexCount / stride;
 

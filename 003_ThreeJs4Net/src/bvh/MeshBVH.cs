@@ -933,7 +933,7 @@ namespace ThreeJs4Net.bvh
 
             if (options.MaxLeafTris.HasValue)
             {
-                var newOptions = (BvhBuildOptions)options.Clone();
+                var newOptions = options.Clone();
                 newOptions.MaxLeafSize = options.MaxLeafTris;
                 newOptions.MaxLeafTris = null;
                 return newOptions;

@@ -51,13 +51,13 @@ namespace ThreeJs4Net.bvh
 
         public Object3D GetObjectFromId(int compositeId)
         {
-            int objId = (int)GetObjectId(compositeId, (int)IdMask);
+            int objId = GetObjectId(compositeId, IdMask);
             return Objects[objId];
         }
 
         public int GetInstanceFromId(int compositeId)
         {
-            return (int)GetInstanceId(compositeId, (int)IdBits, (int)IdMask);
+            return GetInstanceId(compositeId, IdBits, IdMask);
         }
 
         new private void Init(BvhBuildOptions options)
@@ -203,8 +203,8 @@ namespace ThreeJs4Net.bvh
         {
             var matrix = new Matrix4();
             var sphere = new Sphere(null, -1);
-            int objId = (int)GetObjectId(compositeId,IdMask);
-            int instanceId = (int)GetInstanceId(compositeId, IdBits, IdMask);
+            int objId = GetObjectId(compositeId,IdMask);
+            int instanceId = GetInstanceId(compositeId, IdBits, IdMask);
             Object3D obj = Objects[objId];
             // When instances are not split out, one box bounds the whole instanced mesh in its own
             // world frame.
@@ -361,8 +361,8 @@ namespace ThreeJs4Net.bvh
             for (int i = offset, e = count + offset; i < e; i++)
             {
                 uint compositeId = primitiveBuffer[i];
-                int objId = (int)GetObjectId((int)compositeId, idMask);
-                int instanceId = (int)GetInstanceId((int)compositeId, idBits, idMask);
+                int objId = GetObjectId((int)compositeId, idMask);
+                int instanceId = GetInstanceId((int)compositeId, idBits, idMask);
                 Object3D obj = objects[objId];
                 if (cb != null) cb(obj, instanceId, contained, depth);
             }

@@ -237,8 +237,8 @@ namespace ThreeJs4Net
             boundingSphere = source.boundingSphere == null ? null : new Sphere(source.boundingSphere.Center.Clone(), source.boundingSphere.Radius);
             drawRange.start = source.drawRange.start;
             drawRange.count = source.drawRange.count;
-            userData = source.userData?.clone() as JsObj<object> ?? new JsObj<object>();
-            ext = source.ext?.clone() as JsObj<object> ?? new JsObj<object>();
+            userData = source.userData?.clone() ?? new JsObj<object>();
+            ext = source.ext?.clone() ?? new JsObj<object>();
             return this;
         }
 

@@ -95,8 +95,8 @@ namespace ThreeJs4Net
             m.uuid = Guid.NewGuid().ToString();
             m.color = color?.Clone();
             m.emissive = emissive?.Clone();
-            m.defines = defines?.clone() as JsObj<object>;
-            m.userData = userData?.clone() as JsObj<object>;
+            m.defines = defines?.clone();
+            m.userData = userData?.clone();
             m.clippingPlanes = clippingPlanes == null ? null : new ListEx<Plane>(clippingPlanes);
             m.ResetListeners();
             return m;

@@ -380,8 +380,8 @@ namespace ThreeJs4Net
             receiveShadow = source.receiveShadow;
             frustumCulled = source.frustumCulled;
             renderOrder = source.renderOrder;
-            userData = source.userData?.clone() as JsObj<object> ?? new JsObj<object>();
-            ext = source.ext?.clone() as JsObj<object> ?? new JsObj<object>();
+            userData = source.userData?.clone() ?? new JsObj<object>();
+            ext = source.ext?.clone() ?? new JsObj<object>();
             _isHighLight = source._isHighLight;
             _isGrayShow = source._isGrayShow;
             _highLightColor = source._highLightColor;

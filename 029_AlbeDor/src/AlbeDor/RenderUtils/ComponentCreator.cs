@@ -85,7 +85,7 @@ namespace AlbeDor.RenderUtils
             if (comIns != null)
             {
                 var providerProp = comIns.GetCurSolidProvider();
-                solidProvider = providerProp as Solid3dProviderSource;
+                solidProvider = providerProp;
             }
 
             // EmbedDoc sources are rebuilt from the embedded document for this instance. Any other
@@ -207,8 +207,8 @@ namespace AlbeDor.RenderUtils
                     var geoData = solid.Geometry;
 
                     BufferGeometry scene = new BufferGeometry();
-                    ((BufferGeometry)scene).setAttribute("position", new BufferAttribute(geoData.Verteics, 3, false));
-                    ((BufferGeometry)scene).setIndex(new BufferAttribute(geoData.Indics, 1, false));
+                    scene.setAttribute("position", new BufferAttribute(geoData.Verteics, 3, false));
+                    scene.setIndex(new BufferAttribute(geoData.Indics, 1, false));
                     // Groups are copied so that each group's material index selects an entry in
                     // the material array built below.
                     scene.groups.AddRange(geoData.Groups);
@@ -252,19 +252,19 @@ namespace AlbeDor.RenderUtils
                 solid.Solid3d.CreateMesh(options.LOD);
                 GeometryData geoData = solid.Solid3d.Geometry;
                 BufferGeometry scene = new BufferGeometry();
-                ((BufferGeometry)scene).setAttribute("position", new BufferAttribute(geoData.Verteics, 3, false));
-                ((BufferGeometry)scene).setIndex(new BufferAttribute(geoData.Indics, 1, false));
+                scene.setAttribute("position", new BufferAttribute(geoData.Verteics, 3, false));
+                scene.setIndex(new BufferAttribute(geoData.Indics, 1, false));
                 // UVs are attached only when the counts match, at 2 floats per vertex against 3.
                 // For example, 12 position floats means 4 vertices, which need 8 UV floats.
                 if (geoData.Uvs != null && geoData.Uvs.Length / 2 == geoData.Verteics.Length / 3)
                 {
-                    ((BufferGeometry)scene).setAttribute("uv", new BufferAttribute(geoData.Uvs, 2, false));
+                    scene.setAttribute("uv", new BufferAttribute(geoData.Uvs, 2, false));
                 }
                 // Supplied normals must have exactly one 3-float normal per vertex, the same
                 // length as the positions.
                 if (geoData.Normals != null && geoData.Normals.Length == geoData.Verteics.Length)
                 {
-                    ((BufferGeometry)scene).setAttribute("normal", new BufferAttribute(geoData.Normals, 3, false));
+                    scene.setAttribute("normal", new BufferAttribute(geoData.Normals, 3, false));
                 }
                 scene.groups.AddRange(geoData.Groups);
 
