@@ -164,7 +164,7 @@ namespace ThreeJs4Net
                                 if (linetype.TextShapeInfo != null && linetype.TextShapeInfo.TryGetValue(j, out SpecialLineTypeProps tsProps))
                                 {
                                     var p = pointsLenArr.FirstOrDefault().Item1;
-                                    (specialLTInfos as List<(Vector2, SpecialLineTypeProps)>).Add((p, tsProps));
+                                    specialLTInfos.Add((p, tsProps));
                                 }
                                 else
                                 {
@@ -198,11 +198,11 @@ namespace ThreeJs4Net
                 // polyline dash.
                 if (ps.Length == 1)
                 {
-                    (pointList as List<Vector2>).Add(ps[0]);
+                    pointList.Add(ps[0]);
                 }
                 else
                 {
-                    (lineList as List<Vector2[]>).Add(ps);
+                    lineList.Add(ps);
                 }
             }
             // Dashes are emitted for every line width.
@@ -242,10 +242,10 @@ namespace ThreeJs4Net
                 {
                     if (pointList.Length > 0)
                     {
-                        var verCount = (pointList as List<Vector2>).Count * 4;
+                        var verCount = pointList.Count * 4;
                         var indiceCount = (verCount / 4) * 6;
                         var data = new StreamRenderData(verCount, indiceCount);
-                        data.DrawPoints((pointList as List<Vector2>).ToArray(), icolor, pointTransform);
+                        data.DrawPoints(pointList.ToArray(), icolor, pointTransform);
                         var renderItem = new StreamRenderItem
                         {
                             Type = RenderItemEnum.Data,
@@ -336,18 +336,18 @@ namespace ThreeJs4Net
                     if (len < dis)
                     {
                         var p = ((p2 - p1) * (len / dis)).Add(p1);
-                        (lines as List<Vector2>).Add(p);
+                        lines.Add(p);
                         // The partly used piece keeps its end point and has its remaining length
                         // reduced; with len 3 on a piece of 10, it becomes (p, p2, 7).
                         pointLens[0] = (p, p2, dis - len);
                         break;
                     }
                     len -= dis;
-                    (lines as List<Vector2>).Add(p2);
-                    (pointLens as List<(Vector2, Vector2, double)>).RemoveAt(0);
+                    lines.Add(p2);
+                    pointLens.RemoveAt(0);
                 }
             }
-            return (lines as List<Vector2>).ToArray();
+            return lines.ToArray();
         }
 
         /// <summary>
@@ -604,7 +604,7 @@ namespace ThreeJs4Net
                 else
                 {
                     startOffset -= segLen;
-                    (pl as List<(Vector2, Vector2, double, int, double)>).RemoveAt(0);
+                    pl.RemoveAt(0);
                 }
             }
 
@@ -628,7 +628,7 @@ namespace ThreeJs4Net
                     var w = GetLineWidthAt(polyline, curveIdx, 1);
                     segWidths.Push((w.startWidth, w.endWidth));
                     remainingLen -= segLen;
-                    (pl as List<(Vector2, Vector2, double, int, double)>).RemoveAt(0);
+                    pl.RemoveAt(0);
                 }
                 else
                 {

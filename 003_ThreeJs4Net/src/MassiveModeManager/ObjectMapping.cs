@@ -613,7 +613,7 @@ namespace ThreeJs4Net.MassiveModeManager
             }
             if (_buffers.Index != null)
             {
-                _mergedGeometry.setIndex((BufferAttribute)_buffers.Index.GLAttribute, true);
+                _mergedGeometry.setIndex(_buffers.Index.GLAttribute, true);
             }
         }
 

@@ -213,12 +213,12 @@ namespace ThreeJs4Net.MassiveModeManager
             // otherwise the cast throws InvalidCastException.
             var attributes = new Dictionary<string, BufferAttribute>();
 
-            if (Position != null) attributes["position"] = (BufferAttribute)Position.GLAttribute;
-            if (Normal != null) attributes["normal"] = (BufferAttribute)Normal.GLAttribute;
-            if (UV != null) attributes["uv"] = (BufferAttribute)UV.GLAttribute;
-            if (MassivTag != null) attributes["massivetag"] = (BufferAttribute)MassivTag.GLAttribute;
+            if (Position != null) attributes["position"] = Position.GLAttribute;
+            if (Normal != null) attributes["normal"] = Normal.GLAttribute;
+            if (UV != null) attributes["uv"] = UV.GLAttribute;
+            if (MassivTag != null) attributes["massivetag"] = MassivTag.GLAttribute;
             foreach (var customAttr in CustomAttributes)
-                attributes[customAttr.Key] = (BufferAttribute)customAttr.Value.GLAttribute;
+                attributes[customAttr.Key] = customAttr.Value.GLAttribute;
 
             return attributes;
         }
