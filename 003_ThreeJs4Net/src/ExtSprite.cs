@@ -174,8 +174,7 @@ namespace ThreeJs4Net
                 material.color = color;
                 material.depthFunc = DepthModes.AlwaysDepth;
             }
-            Sprite sprite = new Sprite(material);
-            return sprite;
+            return new Sprite(material);
         }
         /// <summary>
         /// Returns null for a sprite that was never registered or has been removed.

@@ -908,8 +908,7 @@ namespace ThreeJs4Net
         }
         public override ListEx<GmCurve> toCurves()
         {
-            var curves = base.toCurves();
-            return curves;
+            return base.toCurves();
         }
     }
 }

@@ -108,8 +108,7 @@ namespace ThreeJs4Net.MassiveModeManager
         public bool CanAddMesh(Mesh mesh) => _core.CanAddObject(mesh);
         public SpaceAllocation AddMesh(Mesh mesh)
         {
-            var ret = _core.AllocateSpace(mesh);
-            return ret;
+            return _core.AllocateSpace(mesh);
         }
         public bool RemoveMesh(Mesh mesh) => _core.RemoveObject(mesh);
         /// <summary>

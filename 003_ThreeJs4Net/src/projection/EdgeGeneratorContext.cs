@@ -17,8 +17,7 @@ namespace ThreeJs4Net.projection
         {
             // An entry is created on first use by each thread and never removed, so the dictionary
             // grows with distinct thread ids.
-            var context = Contexts.GetOrAdd(Environment.CurrentManagedThreadId, (id) => new EdgeGeneratorContext());
-            return context;
+            return Contexts.GetOrAdd(Environment.CurrentManagedThreadId, (id) => new EdgeGeneratorContext());
         }
 
         public readonly Matrix4 BToA = new Matrix4();

@@ -305,8 +305,7 @@ public class ProjectionGenerator
         collector.IterationTime = IterationTime;
 
         onProgress?.Invoke(0, "Clipping edges");
-        var result = collector.AddEdges(edges, (prog, tot) => onProgress?.Invoke((double)prog / tot, "Clipping edges"));
-        return result;
+        return collector.AddEdges(edges, (prog, tot) => onProgress?.Invoke((double)prog / tot, "Clipping edges"));
     }
 
     /// <summary>
