@@ -71,7 +71,7 @@ namespace ThreeJs4Net
         public static int arrayMin(int[] array)
         {
             // An empty array yields int.MaxValue.
-            if (array.Length == 0) return 2147483647;
+            if (array.Length == 0) return int.MaxValue;
             int min = array[0];
             for (int i = 1, l = array.Length; i < l; ++i)
             {

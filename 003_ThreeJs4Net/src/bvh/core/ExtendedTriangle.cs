@@ -214,7 +214,7 @@ namespace ThreeJs4Net.bvh
             }
 
             var n1 = Plane.Normal; var n2 = other.Plane.Normal;
-            bool coplanar = Math.Abs(Math.Abs(n1.Dot(n2)) - 1) < 1e-10 && Math.Abs(other.Plane.DistanceToPoint(A)) < 1e-10;
+            bool coplanar = Math.Abs(Math.Abs(n1.Dot(n2)) - 1) < Eps && Math.Abs(other.Plane.DistanceToPoint(A)) < Eps;
             if (coplanar)
             {
                 // Separating axes in the plane: the edge normals of both triangles.
