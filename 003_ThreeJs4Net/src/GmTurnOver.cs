@@ -114,8 +114,8 @@ namespace ThreeJs4Net
                 r = (outline as GmCircle).radius * 2;
             }
 
-            var list1 = new ListEx<ListEx<Vector3>>();
-            var list2 = new ListEx<ListEx<Vector3>>();
+            var segments = new ListEx<ListEx<Vector3>>();
+            var bends = new ListEx<ListEx<Vector3>>();
             for (int i = 0; i < path.Count; i++)
             {
                 var acc = path[i];
@@ -124,7 +124,7 @@ namespace ThreeJs4Net
                 var dir1 = p2.Clone().Sub(p1).Normalize();
                 if (i == path.Count - 1)
                 {
-                    list1.Add(new ListEx<Vector3> { p1, p2 });
+                    segments.Add(new ListEx<Vector3> { p1, p2 });
                     continue;
                 }
                 var acc2 = path[i + 1];
@@ -157,7 +157,7 @@ namespace ThreeJs4Net
                 // corner ends, so consecutive pieces stay joined.
                 p3 = acc2[0] = p3a;
 
-                list1.Add(new ListEx<Vector3> { p1, p2 });
+                segments.Add(new ListEx<Vector3> { p1, p2 });
                 //生成拐角表面
                 var origin1 = p2.Clone().Add(dir1.Clone().MulScalar(r));
                 var offsetUp = up.Clone().MulScalar(r);
@@ -165,12 +165,12 @@ namespace ThreeJs4Net
                 // afterwards.
                 var extOrigin1 = origin1.Add(offsetUp);
                 var extOrigin2 = extOrigin1.Clone().Add(offsetUp);
-                list1.Add(new ListEx<Vector3> { extOrigin1, extOrigin2 });
+                segments.Add(new ListEx<Vector3> { extOrigin1, extOrigin2 });
 
                 var origin2 = p3.Clone().Add(dir2.Clone().MulScalar(r));
                 var extOrigin3 = origin2.Add(offsetUp);
                 var extOrigin4 = extOrigin3.Clone().Add(offsetUp);
-                list1.Add(new ListEx<Vector3> { extOrigin3, extOrigin4 });
+                segments.Add(new ListEx<Vector3> { extOrigin3, extOrigin4 });
 
                 var midup = extOrigin4.Clone().Sub(extOrigin2).Normalize();
                 var or1 = extOrigin2.Clone().Add(offsetUp);
@@ -178,31 +178,31 @@ namespace ThreeJs4Net
                 var or3 = or1.Clone().Add(midup.Clone().MulScalar(r));
                 var or4 = origin2.Clone().Add(midup.Clone().Negate().MulScalar(r));
 
-                list1.Add(new ListEx<Vector3> { or3, or4 });
+                segments.Add(new ListEx<Vector3> { or3, or4 });
 
                 //三角补缺口
                 //直线三角面片
-                list2.Add(new ListEx<Vector3> { p2, dir1, extOrigin1, up.Clone().Negate() });
+                bends.Add(new ListEx<Vector3> { p2, dir1, extOrigin1, up.Clone().Negate() });
                 //圆弧三角面片
-                list2.Add(new ListEx<Vector3> { extOrigin2, up, or3, midup.Clone().Negate() });
-                list2.Add(new ListEx<Vector3> { or4, midup, extOrigin4, up });
-                list2.Add(new ListEx<Vector3> { extOrigin3, up.Clone().Negate(), p3, dir2 });
+                bends.Add(new ListEx<Vector3> { extOrigin2, up, or3, midup.Clone().Negate() });
+                bends.Add(new ListEx<Vector3> { or4, midup, extOrigin4, up });
+                bends.Add(new ListEx<Vector3> { extOrigin3, up.Clone().Negate(), p3, dir2 });
             }
 
             var retPath = new GmAttribute();
-            for (int i = 0; i < list1.Count; i++)
+            for (int i = 0; i < segments.Count; i++)
             {
-                var points = list1[i];
+                var points = segments[i];
                 var p1 = points[0];
                 var p2 = points[1];
                 GmAttribute attribute = null;
                 // A single segment gets both the start and end caps; with several segments the
                 // first gets the start cap and the last gets the end cap.
-                if (i == list1.Count - 1 && i == 0)
+                if (i == segments.Count - 1 && i == 0)
                 {
                     attribute = generatePath(curPoints, p1, p2, fromFace, toFace);
                 }
-                else if ((i == list1.Count - 1 && i != 0) || i == 0)
+                else if ((i == segments.Count - 1 && i != 0) || i == 0)
                 {
                     attribute = generatePath(curPoints, p1, p2, i == 0 && fromFace, i != 0 && toFace);
                 }
@@ -213,9 +213,9 @@ namespace ThreeJs4Net
                 retPath.merge(attribute);
             }
 
-            for (int i = 0; i < list2.Count; i++)
+            for (int i = 0; i < bends.Count; i++)
             {
-                var points = list2[i];
+                var points = bends[i];
                 var p1 = points[0];
                 var dir1 = points[1];
                 var p2 = points[2];

@@ -1015,20 +1015,20 @@ namespace ThreeJs4Net
                 var c = text[i];
                 var code = textParams.Code = c;
 
-                var text2 = TextManager.GetShapeNoClone(ref textParams);
-                if (text2 == null)
+                var glyph = TextManager.GetShapeNoClone(ref textParams);
+                if (glyph == null)
                 {
                     // A glyph missing from the font falls back to the shape for 'a', so layout
                     // still moves forward.
                     textParams.Code = 'a';
-                    text2 = TextManager.GetShapeNoClone(ref textParams);
+                    glyph = TextManager.GetShapeNoClone(ref textParams);
                 }
 
-                var info = text2.GeometryInfo;
+                var info = glyph.GeometryInfo;
                 // Full-width space (12288) and ASCII space draw nothing but still advance the pen.
                 if (code != 12288 && c != ' ')
                 {
-                    if ((font is ShxFont || font == null) && text2 != null)
+                    if ((font is ShxFont || font == null) && glyph != null)
                     {
                         for (int j = 0; j < info.Count; j++)
                         {
@@ -1052,7 +1052,7 @@ namespace ThreeJs4Net
                     {
                         var data = new StreamRenderData();
                         data.ByBlockState = paint.RenderByBlockState;
-                        data.DrawTTFShape(text2, (Vector2 v) => tmpV.Copy(v).Add(off).ApplyMatrix3(translate), color);
+                        data.DrawTTFShape(glyph, (Vector2 v) => tmpV.Copy(v).Add(off).ApplyMatrix3(translate), color);
                         data.IsStroke = false;
 
                         buiders.Push(data);
@@ -1061,7 +1061,7 @@ namespace ThreeJs4Net
 
                 // Advance equals the glyph's normal box width plus the word spacing from the
                 // paint.
-                off2 = text2.NormalBox.Width + paint.WordSpace;
+                off2 = glyph.NormalBox.Width + paint.WordSpace;
                 off.Add(off2, 0);
             }
 
