@@ -43,7 +43,7 @@ namespace DwgPreview.AlbeDor
         {
             backgroundMask = element is LcWipeOut;
             hatchPattern = (element as LcHatch)?.Pattern;
-            cadText = element is LcText text && text is BraraTiaPreviewText ? text : null;
+            cadText = element is LcText text && text is ICadPreviewText ? text : null;
             DrawContext = BlockLineTypeContext.Resolve(element, parent, inside);
             // Curves inside a block whose type is ByBlock, or ByLayer on layer 0, take the
             // inserting context's line type instead of their own.

@@ -258,7 +258,7 @@ namespace DwgPreview.AlbeDor
 
     // Attribute reference whose bounds follow the measured text metrics,
     // falling back to the SDK bounds when no metrics are available.
-    internal sealed class CadPreviewAttributeRef : LcAttributeRef, BraraTiaPreviewText
+    internal sealed class CadPreviewAttributeRef : LcAttributeRef, ICadPreviewText
     {
         private Vector2 savedBaseline;
         public string SourceFontKey { get; set; }
@@ -349,7 +349,7 @@ namespace DwgPreview.AlbeDor
 
     // TEXT whose bounds follow the measured text metrics; without metrics,
     // mirrored or specially aligned text uses the transformed SDK polygon.
-    internal sealed class CadPreviewText : LcText, BraraTiaPreviewText
+    internal sealed class CadPreviewText : LcText, ICadPreviewText
     {
         private Vector2 savedBaseline;
         public string SourceFontKey { get; set; }

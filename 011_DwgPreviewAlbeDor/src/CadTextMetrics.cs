@@ -53,7 +53,7 @@ internal sealed record CadTextMetrics(
         issue = null;
         // Without a saved baseline there is no origin for layout, so null is returned with no
         // issue set.
-        if (text is not BraraTiaPreviewText { SavedBaseline: not null } saved) return null;
+        if (text is not ICadPreviewText { SavedBaseline: not null } saved) return null;
         var style = text.Document.TextStyles.GetTextStyleByName(text.TextStyleName);
         if (style is null) { issue = "TEXT metric layout has no admitted text style."; return null; }
         var font = FontManager.GetFont(saved.SourceFontKey

@@ -44,7 +44,7 @@ internal static class CadTextPlacement
         double slant = Math.IEEERemainder(oblique, 2 * Math.PI);
         target.Oblique = Math.Abs(slant) < 1e-8 ? 0 : slant * 180 / Math.PI;
 
-        if (target is BraraTiaPreviewText preview)
+        if (target is ICadPreviewText preview)
         {
             preview.SourceFontKey = CadTextFonts.Resolve(fontFile, issues)?.Name;
             preview.SavedBaseline = position.Clone();
@@ -66,12 +66,12 @@ internal static class CadTextPlacement
         target.IsBackward = source.IsBackward;
         target.IsUpsideDown = source.IsUpsideDown;
         target.Oblique = source.Oblique;
-        if (target is not BraraTiaPreviewText preview)
+        if (target is not ICadPreviewText preview)
         {
             return;
         }
 
-        BraraTiaPreviewText? origin = source as BraraTiaPreviewText;
+        ICadPreviewText? origin = source as ICadPreviewText;
         preview.SourceFontKey = origin?.SourceFontKey;
         // Clones the baseline so that edits to the copy do not move the source's saved point.
         preview.SavedBaseline = origin?.SavedBaseline?.Clone();

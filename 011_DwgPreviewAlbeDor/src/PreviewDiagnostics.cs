@@ -76,7 +76,7 @@ internal static class DrawingLoader
         RuntimeBootstrap.RequireSta();
         report.Stage = "resolve_adapter";
         report.SourceFormat = DrawingInput.SourceFormatOf(copy);
-        BraraTiaDocumentAdapter adapter = CadAdapterRegistry.ResolveAdapter(copy, preferredEngine);
+        ICadDocumentAdapter adapter = CadAdapterRegistry.ResolveAdapter(copy, preferredEngine);
         report.AdapterName = adapter.Name;
         report.AdapterEngine = adapter.EngineType.ToString();
         report.SupportsSourceAssociation = report.SourceFormat == "dwg" && adapter.Capabilities.SupportsSourceAssociation;

@@ -10,7 +10,7 @@ namespace DwgPreview.AlbeDor.Adapters;
 /// ACadSharp pure-managed reader host. Reads DWG/DXF on the Application STA, converts to AlbeDor,
 /// and merges primary/converted evidence with DrawingLoader.SaveDiagnostics.
 /// </summary>
-internal sealed class AcadSharpCadAdapter : BraraTiaDocumentAdapter
+internal sealed class AcadSharpCadAdapter : ICadDocumentAdapter
 {
     public string Name => "ACadSharp DWG/DXF Parser";
     public CadEngineType EngineType => CadEngineType.AcadSharp;

@@ -13,7 +13,7 @@ namespace DwgPreview.AlbeDor.Adapters;
 /// The pure-managed ACadSharp reader. Its only public result is a constructed
 /// AlbeDor model and the normal audit/report outputs.
 /// </summary>
-internal sealed class AcadSharpCadAdapter : BraraTiaDocumentAdapter {
+internal sealed class AcadSharpCadAdapter : ICadDocumentAdapter {
     public string Name => "ACadSharp DWG/DXF Parser";
     public CadEngineType EngineType => CadEngineType.AcadSharp;
 

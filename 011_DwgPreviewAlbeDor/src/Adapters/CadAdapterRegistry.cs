@@ -12,7 +12,7 @@ namespace DwgPreview.AlbeDor.Adapters
     internal static class CadAdapterRegistry
     {
         private static readonly object Gate = new object();
-        private static readonly List<BraraTiaDocumentAdapter> RegisteredAdapters = new List<BraraTiaDocumentAdapter>(4)
+        private static readonly List<ICadDocumentAdapter> RegisteredAdapters = new List<ICadDocumentAdapter>(4)
         {
             new NativeJsonCadAdapter(),
             new ExtractionCadAdapter(),
@@ -20,13 +20,13 @@ namespace DwgPreview.AlbeDor.Adapters
             new AcadSharpCadAdapter()
         };
 
-        public static IReadOnlyList<BraraTiaDocumentAdapter> GetAllAdapters()
+        public static IReadOnlyList<ICadDocumentAdapter> GetAllAdapters()
         {
             // Returns a snapshot copy so callers can enumerate while another thread registers.
             lock (Gate) { return Array.AsReadOnly(RegisteredAdapters.ToArray()); }
         }
 
-        public static void Register(BraraTiaDocumentAdapter adapter)
+        public static void Register(ICadDocumentAdapter adapter)
         {
             PreviewCompatibility.ThrowIfNull(adapter, nameof(adapter));
             // Inserting at the front lets a custom adapter override a built-in one for the same
@@ -34,7 +34,7 @@ namespace DwgPreview.AlbeDor.Adapters
             lock (Gate) { RegisteredAdapters.Insert(0, adapter); }
         }
 
-        public static BraraTiaDocumentAdapter ResolveAdapter(string filePath, CadEngineType? preferredEngine = null)
+        public static ICadDocumentAdapter ResolveAdapter(string filePath, CadEngineType? preferredEngine = null)
         {
             // An explicit engine wins; otherwise the engine is picked by source format, with DWG
             // and DXF defaults parsed from capability strings. Enum.Parse throws on an unknown
@@ -46,13 +46,13 @@ namespace DwgPreview.AlbeDor.Adapters
                 "cad_extraction" => CadEngineType.CoreConsole,
                 _ => CadEngineType.NativeJson
             });
-            BraraTiaDocumentAdapter[] adapters = GetAllAdapters().Where(adapter => adapter.EngineType == engine && adapter.CanHandle(filePath)).ToArray();
+            ICadDocumentAdapter[] adapters = GetAllAdapters().Where(adapter => adapter.EngineType == engine && adapter.CanHandle(filePath)).ToArray();
             if (adapters.Length == 0)
             {
                 throw new NotSupportedException($"指定的 CAD 解析引擎 '{engine}' 未包含在 AcadSharp SDK 中，或不支持格式 '{Path.GetExtension(filePath)}'。");
             }
             List<string> reasons = new List<string>();
-            foreach (BraraTiaDocumentAdapter adapter in adapters)
+            foreach (ICadDocumentAdapter adapter in adapters)
             {
                 // The first available adapter wins; the reasons from all adapters are collected
                 // only when none is available.

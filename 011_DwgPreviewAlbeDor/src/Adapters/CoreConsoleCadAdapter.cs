@@ -9,7 +9,7 @@ namespace DwgPreview.AlbeDor.Adapters
     /// Reads results produced by a separate extraction process and builds the document on the STA
     /// thread. The synchronous path works only after the async extraction has written its result.
     /// </summary>
-    internal sealed class CoreConsoleCadAdapter : BraraTiaDocumentAdapter
+    internal sealed class CoreConsoleCadAdapter : ICadDocumentAdapter
     {
         public string Name => "AutoCAD 2026 Core Console";
         public CadEngineType EngineType => CadEngineType.CoreConsole;

@@ -6,7 +6,7 @@ using AlbeDor.Core;
 
 namespace DwgPreview.AlbeDor.Adapters
 {
-    internal sealed class ExtractionCadAdapter : BraraTiaDocumentAdapter
+    internal sealed class ExtractionCadAdapter : ICadDocumentAdapter
     {
         public string Name => "CAD Extraction File Loader";
         public CadEngineType EngineType => CadEngineType.CoreConsole;

@@ -5,7 +5,7 @@ using AlbeDor.Core;
 
 namespace DwgPreview.AlbeDor.Adapters
 {
-    internal sealed class NativeJsonCadAdapter : BraraTiaDocumentAdapter
+    internal sealed class NativeJsonCadAdapter : ICadDocumentAdapter
     {
         public string Name => "AlbeDor Native LDWG/JSON Loader";
         public CadEngineType EngineType => CadEngineType.NativeJson;

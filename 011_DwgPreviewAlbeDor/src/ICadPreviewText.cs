@@ -3,7 +3,7 @@ using AlbeDor.MathLib;
 
 namespace DwgPreview.AlbeDor
 {
-    internal interface BraraTiaPreviewText
+    internal interface ICadPreviewText
     {
         /// <summary>
         /// This keeps the original font key so the text can be mapped back after font substitution.

@@ -17,7 +17,7 @@ namespace DwgPreview.AlbeDor.Adapters
 
     internal sealed record CadParseResult(global::AlbeDor.Core.LcDocument Document, AuditedDrawing Audit);
 
-    internal interface BraraTiaDocumentAdapter
+    internal interface ICadDocumentAdapter
     {
         string Name { get; }
         CadEngineType EngineType { get; }
