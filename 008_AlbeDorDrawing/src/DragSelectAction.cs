@@ -83,7 +83,7 @@ namespace AlbeDor.Drawing
             // last drag's offset.
             dragOffset.Set(0, 0);
 
-            ((IGLControl)vportRt.Control).AttachEvents(
+            vportRt.Control.AttachEvents(
                     null,
                     null,
                     MouseEvent,
@@ -128,7 +128,7 @@ namespace AlbeDor.Drawing
                 
                 RemoveStatus(ViewportStatus.DragSelection);
 
-                ((IGLControl)vportRt.Control).DetachEvents(
+                vportRt.Control.DetachEvents(
                         null,
                         null,
                         MouseEvent,

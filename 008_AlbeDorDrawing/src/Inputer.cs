@@ -48,7 +48,7 @@ namespace AlbeDor.Drawing
             // two must stay paired or handlers pile up across calls.
             vportRt.Control.AttachEvents(null, null, OnViewportMouseEvent, OnViewportKeyDown, null, null, null, null);
 
-            (((vportRt.DocEditor as DrawingEditRuntime).EidtorControl as IDrawingEditControl) as IDocumentEidtorControl).AttachProcessKeyDown(OnEditorProcessKeyDown);
+            ((vportRt.DocEditor as DrawingEditRuntime).EidtorControl as IDrawingEditControl).AttachProcessKeyDown(OnEditorProcessKeyDown);
             commandCtrl.AttachInputEvent(OnInputBoxKeyDown, OnInputBoxKeyUp, OnInputGotFocus, OnInputLossFocus);
 
             vportRt.Inputers.Add(this);
@@ -58,7 +58,7 @@ namespace AlbeDor.Drawing
         {
             vportRt.Control.DetachEvents(null, null, OnViewportMouseEvent, OnViewportKeyDown, null, null, null, null);
 
-            (((vportRt.DocEditor as DrawingEditRuntime).EidtorControl as IDrawingEditControl) as IDocumentEidtorControl).DetachProcessKeyDown(OnEditorProcessKeyDown);
+            ((vportRt.DocEditor as DrawingEditRuntime).EidtorControl as IDrawingEditControl).DetachProcessKeyDown(OnEditorProcessKeyDown);
             commandCtrl.DetachInputEvent(OnInputBoxKeyDown, OnInputBoxKeyUp, OnInputGotFocus, OnInputLossFocus);
 
             vportRt.Inputers.Remove(this);

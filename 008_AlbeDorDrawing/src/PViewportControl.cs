@@ -45,7 +45,7 @@ namespace AlbeDor.Drawing
         {
         }
 
-        public double LayoutScale { get => (LayoutRuntime.Canvas2d as LcCanvas2d).WcsToScrScale; }
+        public double LayoutScale { get => LayoutRuntime.Canvas2d.WcsToScrScale; }
         public void SetPViewport(DrawingEditRuntime drawingEditRt, LcPViewport ve, IDrawingEditControl Control, LayoutRuntime layRt)
         {
             this.Control = Control;

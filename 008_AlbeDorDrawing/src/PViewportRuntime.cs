@@ -17,7 +17,7 @@ namespace AlbeDor.Drawing
         public LayoutRuntime LayoutRuntime;
         private DrawingEditRuntime drawEditor;
 
-        public double LayoutScale { get => (LayoutRuntime.Canvas2d as LcCanvas2d).WcsToScrScale; }
+        public double LayoutScale { get => LayoutRuntime.Canvas2d.WcsToScrScale; }
 
         public PViewportRuntime(IDocumentEditor docEditor, LcViewport viewport, IDrawingEditControl control, LcPViewport pViewport,
             WebGLRenderer renderer, LayoutRuntime layoutRuntime) : base(docEditor, viewport, control)

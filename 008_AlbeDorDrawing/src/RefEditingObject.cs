@@ -58,7 +58,7 @@ namespace AlbeDor.Drawing
                     // The editing copy lives in view space, so the inverse of TargetMatrix maps it
                     // back into the reference's local space before it goes into the source
                     // container.
-                    LcElement element = orign.Clone().ApplyMatrix(TargetMatrix.Clone().Invert()) as LcElement;
+                    LcElement element = orign.Clone().ApplyMatrix(TargetMatrix.Clone().Invert());
                     // An Id of -1 means the clone has not been registered in a document yet, so it
                     // is initialized before insertion.
                     if (element.Id == -1)
@@ -87,7 +87,7 @@ namespace AlbeDor.Drawing
         private void CopyEle_PropertyChangedAfter(object sender, PropertyChangedEventArgs e)
         {
             LcElement orign = e.Object as LcElement;
-            LcElement copyEle = orign.Clone().ApplyMatrix(TargetMatrix.Clone().Invert()) as LcElement;
+            LcElement copyEle = orign.Clone().ApplyMatrix(TargetMatrix.Clone().Invert());
             //原生对象复制
             bool isFireChangedEvent = orign.Host.IsFireChangedEvent;
             // Events on the source are muted while copying so that Copy does not fire one change
@@ -125,7 +125,7 @@ namespace AlbeDor.Drawing
             IsFireChangedEvent = false;
             foreach (var sourceElement in Target.Container.Elements)
             {
-                var copyEle = sourceElement.Clone().ApplyMatrix(TargetMatrix) as LcElement;
+                var copyEle = sourceElement.Clone().ApplyMatrix(TargetMatrix);
                 copyEle.Host = sourceElement;
                 copyEle.Initilize(Target.Document);
                 // Copies are muted until every element is inserted, then re-enabled in the loop
@@ -344,7 +344,7 @@ namespace AlbeDor.Drawing
                 sourceElement.ApplyMatrix(TargetMatrix.Clone().Invert());
                 Target.Container.InsertElement(sourceElement);
                 //插入反变换最终复制元素
-                var copyEle = sourceElement.Clone().ApplyMatrix(TargetMatrix) as LcElement;
+                var copyEle = sourceElement.Clone().ApplyMatrix(TargetMatrix);
                 copyEle.Host = sourceElement;
                 copyEle.Initilize(Target.Document);
                 base.InsertElement(copyEle);

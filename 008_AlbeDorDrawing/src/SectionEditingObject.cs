@@ -119,7 +119,7 @@ namespace AlbeDor.Drawing
         public override bool CheckExit(out string msg)
         {
             msg = "";
-            var clone = (Target as LcProfile).Clone() as LcProfile;
+            var clone = (Target as LcProfile).Clone();
             clone.Elements.Clear();
             var outElements = clone.ConvertToLcProfilePolyline(Elements.ToList());
             clone.InsertElements(outElements);

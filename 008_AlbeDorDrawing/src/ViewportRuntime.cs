@@ -1159,7 +1159,7 @@ namespace AlbeDor.Drawing
                     }
                 }
 
-                ((IViewportControl)this.Control).ShowInfo("zoom", $"{Viewport.Scale.ToString("0.00000000")}");
+                this.Control.ShowInfo("zoom", $"{Viewport.Scale.ToString("0.00000000")}");
             }
         }
 
@@ -2165,12 +2165,12 @@ namespace AlbeDor.Drawing
                 // With several grips under the cursor no handle menu is offered; choosing an entry
                 // drags all hovered grips using the chosen index on the first grip.
                 ListEx<string> menus = HoveringGrips.Count > 1 ? new ListEx<string>() : HoveringGrips[0].HandleMenus;
-                ((IViewportControl)this.Control).ShowGripMenus(menus, PointerMovedScrPosition.Clone(), idx =>
+                this.Control.ShowGripMenus(menus, PointerMovedScrPosition.Clone(), idx =>
                 {
                     this.HoveringGrips[0].HandleIdx = idx;
                     dragGripAction.SetDocEditor(DocEditor);
                     dragGripAction.Excute(HoveringGrips);
-                    ((IViewportControl)this.Control).ShowGripMenus(null, null, null);
+                    this.Control.ShowGripMenus(null, null, null);
                 });
             }
         }
@@ -2290,7 +2290,7 @@ namespace AlbeDor.Drawing
 
             var eles = new List<LcElement>();
 
-            var boundBoxEles = container.SpatialIndex.Search(selectPoly.BoundingBox) as List<IBoundingBox>;
+            var boundBoxEles = container.SpatialIndex.Search(selectPoly.BoundingBox);
 
             foreach (var bb in boundBoxEles)
             {
@@ -2340,7 +2340,7 @@ namespace AlbeDor.Drawing
         public Tuple<LcElement, bool> HitSelect(ElementSpace container, Vector2 hitPoint, double selectSize)
         {
             Polygon2d polygon = GetHitPolygon(hitPoint, selectSize, out Box2 hitBox);
-            var boundBoxEles = container.SpatialIndex.Search(hitBox) as List<IBoundingBox>;
+            var boundBoxEles = container.SpatialIndex.Search(hitBox);
             //已选中元素优先选择
             Dictionary<int, LcElement> orders = new Dictionary<int, LcElement>();
 
@@ -3037,7 +3037,7 @@ namespace AlbeDor.Drawing
 
                     g?.LightGrip?.SetColor(g.Color);
                 });
-                ((IViewportControl)this.Control).ShowGripMenus(null, null, null);
+                this.Control.ShowGripMenus(null, null, null);
                 HoveringGrips = null;
                 GripsIsDirty = true;
             }
@@ -3157,7 +3157,7 @@ namespace AlbeDor.Drawing
             var dy = PointerReleasedPosition.Y - PointerPressedPosition.Y;
             if (Math.Abs(dx) < 2 && Math.Abs(dy) < 2)
             {
-                ((IViewportControl)this.Control).PopupContextMenu(() =>
+                this.Control.PopupContextMenu(() =>
                 {
                     SetStatus(storeStatus);
                     HoveredGrips = HoveringGrips?.ToListEx();
@@ -3392,7 +3392,7 @@ namespace AlbeDor.Drawing
             var boundbBox = GetBoundsPolygon().BoundingBox;
             Dictionary<LcElement, Matrix3> retElements = new Dictionary<LcElement, Matrix3>();
 
-            var boundBoxEles = ActiveElementSet.SpatialIndex.Search(boundbBox) as List<IBoundingBox>;
+            var boundBoxEles = ActiveElementSet.SpatialIndex.Search(boundbBox);
             foreach (var bb in boundBoxEles)
             {
                 if (cts != null && cts.IsCancellationRequested)

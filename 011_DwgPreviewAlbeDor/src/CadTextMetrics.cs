@@ -127,7 +127,7 @@ internal sealed record CadTextMetrics(
             var origin = saved.SavedBaseline;
             var transform = new Matrix3().Set(cos * signX, -sin * signY, origin.X,
                 sin * signX, cos * signY, origin.Y, 0, 0, 1);
-            return new CadTextMetrics(((LcFont)font).Name, emSize, glyphs.ToArray(), pending.ToArray(),
+            return new CadTextMetrics(font.Name, emSize, glyphs.ToArray(), pending.ToArray(),
                 new Box2(new Vector2(minX, minY), new Vector2(Math.Max(advance, maxX), maxY)), transform);
         }
         catch (Exception ex) when (ex is NotSupportedException or InvalidDataException or KeyNotFoundException)

@@ -29,34 +29,34 @@ namespace AlbeDor.Runtime
         /// The 0x80000000 bit sets alpha to 128, giving a half-transparent fill; 0xff000000
         /// elsewhere makes a colour fully opaque.
         /// </summary>
-        public static Color SelectRectFillColor_Included = new Color((uint)(0x80000000 | 0x00003B93), -1, -1);
-        public static Color SelectRectFillColor_Crossed = new Color((uint)(0x80000000 | 0x00008217), -1, -1);
+        public static Color SelectRectFillColor_Included = new Color(0x80000000 | 0x00003B93, -1, -1);
+        public static Color SelectRectFillColor_Crossed = new Color(0x80000000 | 0x00008217, -1, -1);
         public static float MouseMove_HoverTimeSpan = 0.5f;
 
-        public static Color DrawEditor_Background = new Color((uint)(0xff000000 | 0x00212830), -1, -1);
+        public static Color DrawEditor_Background = new Color(0xff000000 | 0x00212830, -1, -1);
 
-        public static Color GridColor = new Color((uint)(0xff000000 | 0x00343A4B), -1, -1);
-        public static Color SubGridColor = new Color((uint)(0xff000000 | 0x00282E3A), -1, -1);
+        public static Color GridColor = new Color(0xff000000 | 0x00343A4B, -1, -1);
+        public static Color SubGridColor = new Color(0xff000000 | 0x00282E3A, -1, -1);
 
         public static float GridSize = 5;
 
         public static float GridRatio = 5;
 
-        public static Color OriginAxisColor = new Color((uint)(0xFFFFFFFF), -1, -1);
+        public static Color OriginAxisColor = new Color(0xFFFFFFFF, -1, -1);
 
-        public static Color AxisYColor = new Color((uint)(0xff30ff30), -1, -1);
-        public static Color AxisXColor = new Color((uint)(0xffff3030), -1, -1);
+        public static Color AxisYColor = new Color(0xff30ff30, -1, -1);
+        public static Color AxisXColor = new Color(0xffff3030, -1, -1);
 
 
         public static LcPaint DraggingPen = new LcPaint { Color = Color.Gray, IsStroke = true };
-        public static LcPaint defaultPen = new LcPaint { Color = new Color((uint)(0xffE8E8E8), -1, -1), IsStroke = true };
+        public static LcPaint defaultPen = new LcPaint { Color = new Color(0xffE8E8E8, -1, -1), IsStroke = true };
 
         public static LcPaint auxElementPen = new LcPaint { Color = Color.Silver, IsStroke = true };
 
         /// <summary>
         /// Alpha is lowered to 60 on a 0 to 255 scale so selection highlights stay see-through.
         /// </summary>
-        public static LcPaint SelectedPen = new LcPaint { Color = new Color((uint)(0xff1E90FF), -1, -1).SetAlpha(60, ColorSpace.RGB_255), IsStroke = true };
+        public static LcPaint SelectedPen = new LcPaint { Color = new Color(0xff1E90FF, -1, -1).SetAlpha(60, ColorSpace.RGB_255), IsStroke = true };
 
         //缩放操作的速度
         public static double ZoomSpeed = 2;

@@ -69,7 +69,7 @@ namespace AlbeDor.Runtime
         /// </summary>
         public static DocumentRuntime New()
         {
-            var runtime = AppRuntime.ActiveMainUI.NewDocument() as DocumentRuntime;
+            var runtime = AppRuntime.ActiveMainUI.NewDocument();
             SetActiveRt(runtime);
             _documentRts.PushNoRepeat(runtime);
             return runtime;
@@ -81,14 +81,14 @@ namespace AlbeDor.Runtime
         /// </summary>
         public static async Task<DocumentRuntime> Open(string filePath = null)
         {
-            var runtime = await AppRuntime.ActiveMainUI.OpenDocument(filePath) as DocumentRuntime;
+            var runtime = await AppRuntime.ActiveMainUI.OpenDocument(filePath);
             if (runtime != null)
                 SetCurrent(runtime.Document);
             return runtime;
         }
         public static async Task<DocumentRuntime> Open(bool isNeedDrawWin,string filePath = null)
         {
-            var runtime = await AppRuntime.ActiveMainUI.OpenDocument(isNeedDrawWin, filePath) as DocumentRuntime;
+            var runtime = await AppRuntime.ActiveMainUI.OpenDocument(isNeedDrawWin, filePath);
             if (runtime != null)
                 SetCurrent(runtime.Document);
             return runtime;

@@ -16,7 +16,7 @@ namespace AlbeDor.Runtime {
           if (selectedElement is LcText text) {
             // 如果是删除的文字，则从所有文字样式中移除
             foreach (var txtStyles in docRt.Document.UsingTextStyles.Values) { // 对于每个文字样式，删除已经删除的文字
-              txtStyles.Remove(text as LcText);
+              txtStyles.Remove(text);
             }
           }
         }

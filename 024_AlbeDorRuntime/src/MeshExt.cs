@@ -33,7 +33,7 @@ namespace AlbeDor.Runtime
         { 
             // Assumes the node is a ModelObject whose DocObj implements IComponentInstance; any
             // other case throws.
-            return ((mesh.GetExtAlbElement() as ModelObject).DocObj as IComponentInstance).Definition;
+            return (mesh.GetExtAlbElement().DocObj as IComponentInstance).Definition;
         }
 
         /// <param name="mesh">带有matrix矩阵的WorldMesh,geometry会被修改</param>

@@ -623,7 +623,7 @@ namespace AlbeDor.Runtime
                         // A list that holds nothing but "默认" does not filter by material.
                         if (VisibleMaterial2ds.Where(v => v != "默认").Count() > 0)
                         {
-                            LcSolidMaterials mat2ds = (node.Component as ISolidMaterialObj).SolidMaterial2ds;
+                            LcSolidMaterials mat2ds = node.Component.SolidMaterial2ds;
                             // A component with no solid material list is treated as having the
                             // default one; the component's own materials are then added, skipping
                             // duplicate ids.
@@ -633,7 +633,7 @@ namespace AlbeDor.Runtime
                                 mat2ds.Add(("默认", "默认"));
                             }
 
-                            var solidNames = (node.Component as ISolidMaterialObj).GetSolidNames();
+                            var solidNames = node.Component.GetSolidNames();
 
                             var ins = node.Component;
                             foreach (var item in solidNames)
@@ -655,14 +655,14 @@ namespace AlbeDor.Runtime
                         {
                             // The 3D list is cloned so that adding component materials does not
                             // change the component's stored list, unlike the 2D list above.
-                            var mat3ds = (node.Component as ISolidMaterialObj).SolidMaterial3ds?.Clone();
+                            var mat3ds = node.Component.SolidMaterial3ds?.Clone();
                             if (mat3ds == null)
                             {
                                 mat3ds = new LcList<(string solidName, string materialId)>();
                                 mat3ds.Add(("默认", "默认"));
                             }
 
-                            var solidNames = (node.Component as ISolidMaterialObj).GetSolidNames();
+                            var solidNames = node.Component.GetSolidNames();
                             var insRef = node.Component;
                             foreach (var item in solidNames)
                             {

@@ -562,7 +562,7 @@ public static class PolygonRuntimeExt
     public static Polygon Clone(this Polygon polygon)
     {
         var points = polygon.Points?.Select(p => p.Clone()).ToListEx();
-        var prjPoints = polygon.PrjPoints?.Select(p => ((Vector2)p).Clone() as Vector23D).ToListEx();
+        var prjPoints = polygon.PrjPoints?.Select(p => p.Clone() as Vector23D).ToListEx();
         var polygon2 = new Polygon(points, prjPoints);
         polygon2.shape = polygon.shape?.Clone();
         polygon2.Ext = new JsObj<object>();

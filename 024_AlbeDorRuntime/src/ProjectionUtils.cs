@@ -183,8 +183,8 @@ namespace AlbeDor.Runtime
             // The ContainsKey check stops pairs sharing several cells from being tested again.
             if (!NearDict[polyA.Id].ContainsKey(polyB.Id) && polyA.Box2.IntersectsBox(polyB.Box2))
             {
-                var meshA = ((JsObj<object>)polyA.Ext)["mesh"] as Mesh;
-                var meshB = ((JsObj<object>)polyB.Ext)["mesh"] as Mesh;
+                var meshA = polyA.Ext["mesh"] as Mesh;
+                var meshB = polyB.Ext["mesh"] as Mesh;
                 if (meshA != null && meshB != null)
                 {
                     var attIndex = meshA.geometry.index;

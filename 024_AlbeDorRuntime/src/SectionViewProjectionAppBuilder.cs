@@ -184,8 +184,8 @@ namespace AlbeDor.Runtime
             // corner when no base point is set.
             var org = bl1?.BuildingBasePoint?.Point ?? bl1?.BoundingBox.Min ?? new Vector2();
 
-            var ptBL = (Vector2)secDim.SectStart.Clone();
-            var ptUR = (Vector2)secDim.SectEnd.Clone();
+            var ptBL = secDim.SectStart.Clone();
+            var ptUR = secDim.SectEnd.Clone();
             var z = (ptUR - ptBL).Cross(secDim.SectDir);
             // Start and end are swapped when the section direction lies on the negative side of
             // the cut line, which keeps a consistent winding.

@@ -515,7 +515,7 @@ namespace AlbeDor.Runtime
                 // ComputeViewDefHashcode.
                 if (viewDef.ViewTypeName == "剖面图" || viewDef.ViewTypeName == "立面图")
                 {
-                    rootPrjApp = prjBuilder.BuildFilterApp(viewCtx) as RootProjectionApplication;
+                    rootPrjApp = prjBuilder.BuildFilterApp(viewCtx);
                     rootPrjApp.Run();
                 }
                 var hashCode = ComputeViewDefHashcode(viewDef, rootPrjApp);
@@ -668,7 +668,7 @@ namespace AlbeDor.Runtime
                         {
                             // Clipping can return polylines, which are flattened into single
                             // segments. Only straight segments are kept for a line.
-                            var retCurs = GetUnfoldCurves(((forLine.Clone() as LcLine).Line as Curve2d).ApplyClipregion(new ClipRegion(pl)).ToList());
+                            var retCurs = GetUnfoldCurves((forLine.Clone() as LcLine).Line.ApplyClipregion(new ClipRegion(pl)).ToList());
                             foreach (var item in retCurs)
                             {
                                 if (item is Line2d regionLine)
