@@ -359,8 +359,7 @@ namespace AlbeDor.Drawing
                 byte colorOpactity = (byte)(colorABGR >> 24);
                 var lineType = paint.LineType;
 
-                var rt = new ByBlockRenderParams() { Color = colorABGR, Opacity = colorOpactity, LineType = lineType };
-                return rt;
+                return new ByBlockRenderParams() { Color = colorABGR, Opacity = colorOpactity, LineType = lineType };
             };
 
             StreamCanvas.GetRenderList = (robj) =>

@@ -2307,8 +2307,7 @@ namespace AlbeDor.Drawing
                     // and any elements gathered so far are dropped.
                     if (tempEle is LcGroup && (!EnableGroupSelect))
                     {
-                        var subEles = GetRectGroup(tempEle as LcGroup, selectPoly);
-                        return subEles;
+                        return GetRectGroup(tempEle as LcGroup, selectPoly);
                     }
                 }
             }

@@ -79,8 +79,7 @@ namespace AlbeDor.Runtime
                 Radius = r
             };
             flagCircle.Translate(basePt);
-            var curve = new Curve2d[] { flag, flagCircle };
-            return curve;
+            return new Curve2d[] { flag, flagCircle };
         }
     }
 }

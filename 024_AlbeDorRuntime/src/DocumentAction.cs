@@ -714,8 +714,7 @@ namespace AlbeDor.Runtime
         }
         public List<TabButtonGroup> GetTabButtonGroups()
         {
-            var groups = new List<TabButtonGroup>();
-            return groups;
+            return new List<TabButtonGroup>();
         }
     }
 

@@ -39,8 +39,7 @@ namespace AlbeDor.Runtime
 
             // Indices come from decoded colours, so the result is in the order pixels were first
             // seen, not input order.
-            var outPolys = indexArr.Select(i => polys[i]).ToList();
-            return outPolys;
+            return indexArr.Select(i => polys[i]).ToList();
         }
         //返回可见Mesh
         public List<ThreeJs4Net.Mesh> GpuFilter(List<ThreeJs4Net.Mesh> meshes,WorkPlane prjPlane, Box3 box3)
@@ -59,8 +58,7 @@ namespace AlbeDor.Runtime
             try {
                 // A decoded colour with no matching mesh would throw here; any such failure makes
                 // the method return an empty list instead.
-                var outMeshes = indexArr.Select(i => meshes[i]).ToList();
-                return outMeshes;
+                return indexArr.Select(i => meshes[i]).ToList();
             }
             catch(Exception) { }
             return new List<Mesh>();
@@ -107,8 +105,7 @@ namespace AlbeDor.Runtime
             vertices.Clear();colors.Clear();indexArr.Clear();
             vertices = null;colors = null;indexArr = null;
             var mat = new MeshBasicMaterial() { vertexColors = true };
-            var mergeMesh = new Mesh(geo, mat);
-            return mergeMesh;
+            return new Mesh(geo, mat);
         }
         List<int> GetVisibleIndexArr(Mesh mergeMesh,int count,WorkPlane prjPlane, Box2 box2)
         {
@@ -311,8 +308,7 @@ namespace AlbeDor.Runtime
             vertices.Clear(); colors.Clear(); indexArr.Clear();
             vertices = null; colors = null; indexArr = null;
             var mat = new MeshBasicMaterial() { vertexColors =  true };
-            var mergeMesh = new Mesh(geo, mat);
-            return mergeMesh;
+            return new Mesh(geo, mat);
         }
 
         public void Dispose()

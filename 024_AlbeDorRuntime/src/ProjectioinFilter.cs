@@ -987,8 +987,7 @@ namespace AlbeDor.Runtime
                 {
                     points.Reverse();
                 }
-                var shapePt = new ShapeObject(points);
-                return shapePt;
+                return new ShapeObject(points);
             }
             catch (Exception ex)
             {

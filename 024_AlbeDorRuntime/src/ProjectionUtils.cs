@@ -305,8 +305,7 @@ namespace AlbeDor.Runtime
             Vector3 pA = new Vector3().FromBufferAttribute(positions, positionIndex0);
             Vector3 pB = new Vector3().FromBufferAttribute(positions, positionIndex1);
             Vector3 pC = new Vector3().FromBufferAttribute(positions, positionIndex2);
-            var res = new Polygon(pA, pB, pC);
-            return res;
+            return new Polygon(pA, pB, pC);
         }
         /// <summary>
         /// The box covers the plane-local X and Y of each point; the projected depth is dropped.

@@ -224,8 +224,7 @@ namespace AlbeDor.Runtime
             var pl3 = new Vector3(pl.X, pl.Y, 0);
             var pr3 = new Vector3(pr.X, pr.Y, 0);
             var prUp = new Vector3(pr.X, pr.Y, 100);
-            var plane = new Plane().SetFromCoplanarPoints(pl3, pr3, prUp);
-            return plane;
+            return new Plane().SetFromCoplanarPoints(pl3, pr3, prUp);
         }
         void ConfigBranchBL(ProjectionContext prjCtx, ProjectionApplication app)
         {
