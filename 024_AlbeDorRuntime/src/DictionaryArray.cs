@@ -138,12 +138,12 @@ namespace AlbeDor.Runtime
             {
                 return;
             }
-            int num = (_items.Length == 0 ? _defaultCapacity : _items.Length * 2);
-            if (num < min)
+            int newCapacity = (_items.Length == 0 ? _defaultCapacity : _items.Length * 2);
+            if (newCapacity < min)
             {
-                num = min;
+                newCapacity = min;
             }
-            Capacity = num;
+            Capacity = newCapacity;
         }
 
         public IEnumerator GetEnumerator()
@@ -163,16 +163,16 @@ namespace AlbeDor.Runtime
                 }
                 else
                 {
-                    int num = 0;
+                    int index = 0;
                     foreach (T _item in this)
                     {
                         // Reference comparison, so equal value types never match here; only the
                         // index map can find them.
                         if ((object)_item == (object)Object)
                         {
-                            return num;
+                            return index;
                         }
-                        num++;
+                        index++;
                     }
                 }
             }
@@ -253,12 +253,12 @@ namespace AlbeDor.Runtime
         public void MakeIndexDictionary()
         {
             mSwapDictionary = new Dictionary<T, int>();
-            int num = 0;
+            int index = 0;
             foreach (T _item in this)
             {
                 // Throws on duplicate items, because Dictionary.Add rejects a repeated key.
-                mSwapDictionary.Add(_item, num);
-                num++;
+                mSwapDictionary.Add(_item, index);
+                index++;
             }
         }
 
@@ -345,16 +345,16 @@ namespace AlbeDor.Runtime
 
         public bool SetPosition(object entity)
         {
-            int num = 0;
+            int index = 0;
             foreach (var _item in this)
             {
                 // Reference equality on object; if not found the cursor resets to 0.
                 if (_item == entity)
                 {
-                    pos = num;
+                    pos = index;
                     return true;
                 }
-                num++;
+                index++;
             }
             pos = 0;
             return false;
@@ -378,33 +378,33 @@ namespace AlbeDor.Runtime
             }
             else if ((object)Object1 != (object)Object2)
             {
-                int num = -1;
-                int num1 = -1;
-                num = GetObjectRealPosition(Object1);
-                if (num < 0)
+                int position1 = -1;
+                int position2 = -1;
+                position1 = GetObjectRealPosition(Object1);
+                if (position1 < 0)
                 {
                     return false;
                 }
-                num1 = GetObjectRealPosition(Object2);
-                if (num1 < 0)
+                position2 = GetObjectRealPosition(Object2);
+                if (position2 < 0)
                 {
                     return false;
                 }
                 // Swaps the array positions, then moves each item's index entry when the map
                 // exists.
-                this[num] = Object2;
-                this[num1] = Object1;
+                this[position1] = Object2;
+                this[position2] = Object1;
                 if (mSwapDictionary != null)
                 {
                     if (mSwapDictionary.ContainsKey(Object1))
                     {
                         mSwapDictionary.Remove(Object1);
-                        mSwapDictionary.Add(Object1, num1);
+                        mSwapDictionary.Add(Object1, position2);
                     }
                     if (mSwapDictionary.ContainsKey(Object2))
                     {
                         mSwapDictionary.Remove(Object2);
-                        mSwapDictionary.Add(Object2, num);
+                        mSwapDictionary.Add(Object2, position1);
                     }
                 }
             }
