@@ -533,7 +533,7 @@ namespace AlbeDor.Runtime
                         }
                         // A dialog result of 2 drops the element from the paste. Any other result,
                         // or no dialog at all (para empty), keeps it.
-                        if (!int.TryParse(para, out int num) || num != 2)
+                        if (!int.TryParse(para, out int choice) || choice != 2)
                         {
                             if (cross)
                             {

@@ -267,7 +267,7 @@ namespace AlbeDor.Runtime
             var planeGroups = new List<List<(Plane, List<Curve2d>, IComponentInstance)>>();
             foreach (var plane in planes)
             {
-                var flag = false;
+                var joined = false;
                 foreach (var group in planeGroups)
                 {
                     var p = group.FirstOrDefault().Item1;
@@ -276,14 +276,14 @@ namespace AlbeDor.Runtime
                     if ((plane.Item1 == null && p == null) || GeoUtil.PlaneEQ(plane.Item1, p))
                     {
                         group.Add(plane);
-                        flag = true;
+                        joined = true;
                         break;
                     }
 
                 }
 
 
-                if (!flag)
+                if (!joined)
                 {
                     planeGroups.Add(new List<(Plane, List<Curve2d>, IComponentInstance)>() { plane });
                 }
