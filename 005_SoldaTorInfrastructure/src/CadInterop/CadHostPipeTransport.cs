@@ -8,7 +8,7 @@ namespace SoldaTor.Infrastructure.CadInterop
 {
     public sealed class CadHostPipeRequest
     {
-        public int ProtocolVersion { get; set; } = 1;
+        public int ProtocolVersion { get; set; } = CadHostPipeProtocol.CurrentVersion;
         public string RequestId { get; set; } = Guid.NewGuid().ToString("N");
         public string Command { get; set; } = string.Empty;
         public string DrawingPath { get; set; }
@@ -16,7 +16,7 @@ namespace SoldaTor.Infrastructure.CadInterop
 
     public sealed class CadHostPipeResponse
     {
-        public int ProtocolVersion { get; set; } = 1;
+        public int ProtocolVersion { get; set; } = CadHostPipeProtocol.CurrentVersion;
         public string RequestId { get; set; }
         public string Status { get; set; } = "failed";
         public bool Success { get; set; }
@@ -47,7 +47,7 @@ namespace SoldaTor.Infrastructure.CadInterop
             var payload = JsonSerializer.SerializeToUtf8Bytes(message, SerializerOptions);
             // The same 64 KiB cap is enforced by ReadAsync, so raising it on one side alone makes
             // the peer reject the frame.
-            if (payload.Length == 0 || payload.Length > 64 * 1024) throw new InvalidDataException("CAD 通信消息大小无效。");
+            if (payload.Length == 0 || payload.Length > CadHostPipeProtocol.MaxPayloadBytes) throw new InvalidDataException("CAD 通信消息大小无效。");
             var prefix = BitConverter.GetBytes(payload.Length);
             // Prefix and payload go out as two writes; a cancel between them leaves a half frame
             // on the pipe, so the stream cannot be reused after cancellation.
@@ -64,7 +64,7 @@ namespace SoldaTor.Infrastructure.CadInterop
             var length = BitConverter.ToInt32(lengthBytes, 0);
             // Rejects zero, negative and oversized lengths before allocating, so a corrupt prefix
             // cannot request a huge buffer.
-            if (length <= 0 || length > 64 * 1024) throw new InvalidDataException("CAD 通信消息长度无效。");
+            if (length <= 0 || length > CadHostPipeProtocol.MaxPayloadBytes) throw new InvalidDataException("CAD 通信消息长度无效。");
             var payload = new byte[length];
             await ReadExactlyAsync(stream, payload, cancellationToken).ConfigureAwait(false);
             var message = JsonSerializer.Deserialize<T>(payload, SerializerOptions);
