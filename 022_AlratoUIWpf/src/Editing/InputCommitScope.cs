@@ -259,7 +259,7 @@ public static class InputCommitScope
                 ((IInputCommitParticipant)element).CommitFailureVersion != version).ToArray();
         // Such grids are skipped without CommitEdit, so their edit stays open.
         var affectedGrids = new HashSet<DataGrid>(
-            changedParticipants.Select(element => (DataGrid?)FindAncestor<DataGrid>(element))
+            changedParticipants.Select(element => FindAncestor<DataGrid>(element))
                 .OfType<DataGrid>());
         FrameworkElement? firstInvalid = null;
         var accepted = true;
