@@ -71,8 +71,7 @@ namespace Alrato.Core.Converters
 
                 // Pbgra32 gives premultiplied alpha so transparent regions render correctly in
                 // WPF.
-                var convertedBitmap = new FormatConvertedBitmap(bitmapImage, PixelFormats.Pbgra32, null, 0);
-                return convertedBitmap;
+                return new FormatConvertedBitmap(bitmapImage, PixelFormats.Pbgra32, null, 0);
             }
         }
     }

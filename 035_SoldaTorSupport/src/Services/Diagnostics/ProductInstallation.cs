@@ -109,7 +109,6 @@ public sealed class ProductInstallLocator
         // An empty root gives an empty string, which Collect treats as NotRun. The directory's
         // existence is not checked here.
         if (string.IsNullOrWhiteSpace(installRoot)) return "";
-        string direct = Path.Combine(installRoot, platform.Id);
-        return direct;
+        return Path.Combine(installRoot, platform.Id);
     }
 }
