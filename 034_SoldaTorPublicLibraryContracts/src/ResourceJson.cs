@@ -80,7 +80,7 @@ public static class ResourceJson
         ValidateData(data);
         // A node's edge ID list must be non-null, hold only valid IDs, and contain no ordinal
         // duplicates.
-        if (resource is NodeResource node2 && node2.Data.EdgeIds is null || resource is NodeResource nodeWithEdges && (nodeWithEdges.Data.EdgeIds.Any(id => !ResourceLayout.IsValidId(id)) || nodeWithEdges.Data.EdgeIds.Distinct(StringComparer.Ordinal).Count() != nodeWithEdges.Data.EdgeIds.Count))
+        if (resource is NodeResource nodeResource && nodeResource.Data.EdgeIds is null || resource is NodeResource nodeWithEdges && (nodeWithEdges.Data.EdgeIds.Any(id => !ResourceLayout.IsValidId(id)) || nodeWithEdges.Data.EdgeIds.Distinct(StringComparer.Ordinal).Count() != nodeWithEdges.Data.EdgeIds.Count))
             throw new ResourceContractException("关联收边必须是非重复的有效 ID 列表。");
         if (resource is EdgeResource edgeResource)
         {
