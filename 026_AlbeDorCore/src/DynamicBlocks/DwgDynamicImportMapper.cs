@@ -74,7 +74,7 @@ namespace AlbeDor.Core.DynamicBlocks
     {
       // Returns null for null or blank names; callers skip such snapshots.
       if (string.IsNullOrWhiteSpace(name))
-        return (string) null;
+        return null;
       StringBuilder stringBuilder = new StringBuilder();
       foreach (char ch in name.Trim())
       {
@@ -219,7 +219,7 @@ namespace AlbeDor.Core.DynamicBlocks
       if (blockDefinition5.EntityMap == null)
       {
         Dictionary<string, long> dictionary;
-        blockDefinition5.EntityMap = dictionary = new Dictionary<string, long>((IEqualityComparer<string>) StringComparer.Ordinal);
+        blockDefinition5.EntityMap = dictionary = new Dictionary<string, long>(StringComparer.Ordinal);
       }
       // EntityMap 为空时：用块内元素的 Id 建立 "def:{id}" → id 的默认映射
       if (source.EntityMap.Count == 0)
@@ -265,7 +265,7 @@ namespace AlbeDor.Core.DynamicBlocks
       foreach (DwgDynamicPropertySnapshot snapshot in snapshots)
       {
         string id = DwgDynamicImportMapper.SanitizeParameterId(snapshot.PropertyName);
-        if (!string.IsNullOrEmpty(id) && !definition.Parameters.Any<LcDynamicBlockParameter>((Func<LcDynamicBlockParameter, bool>) (p => p.Id == id)))
+        if (!string.IsNullOrEmpty(id) && !definition.Parameters.Any<LcDynamicBlockParameter>(p => p.Id == id))
           definition.Parameters.Add(DwgDynamicImportMapper.BuildParameterFromSnapshot(id, snapshot));
       }
     }
@@ -301,7 +301,7 @@ namespace AlbeDor.Core.DynamicBlocks
           }
           double result2;
           // Invariant culture, so "1.5" parses the same on every machine locale.
-          if (double.TryParse(str, NumberStyles.Any, (IFormatProvider) CultureInfo.InvariantCulture, out result2))
+          if (double.TryParse(str, NumberStyles.Any, CultureInfo.InvariantCulture, out result2))
           {
             blockParameter.Kind = LcDynamicParameterKind.Linear;
             blockParameter.DefaultValue = result2;
@@ -316,15 +316,15 @@ namespace AlbeDor.Core.DynamicBlocks
           return blockParameter;
         case float num:
           blockParameter.Kind = LcDynamicParameterKind.Linear;
-          blockParameter.DefaultValue = (double) num;
+          blockParameter.DefaultValue = num;
           return blockParameter;
         case int num:
           blockParameter.Kind = LcDynamicParameterKind.Linear;
-          blockParameter.DefaultValue = (double) num;
+          blockParameter.DefaultValue = num;
           return blockParameter;
         case long num:
           blockParameter.Kind = LcDynamicParameterKind.Linear;
-          blockParameter.DefaultValue = (double) num;
+          blockParameter.DefaultValue = num;
           return blockParameter;
         default:
           string str1 = rawValue.ToString();
@@ -336,7 +336,7 @@ namespace AlbeDor.Core.DynamicBlocks
             return blockParameter;
           }
           double result4;
-          if (double.TryParse(str1, NumberStyles.Any, (IFormatProvider) CultureInfo.InvariantCulture, out result4))
+          if (double.TryParse(str1, NumberStyles.Any, CultureInfo.InvariantCulture, out result4))
           {
             blockParameter.Kind = LcDynamicParameterKind.Linear;
             blockParameter.DefaultValue = result4;
@@ -355,13 +355,13 @@ namespace AlbeDor.Core.DynamicBlocks
     private static void ApplySnapshotValuesToState(LcDynamicBlockInstanceState state, LcDynamicBlockDefinition definition, IReadOnlyList<DwgDynamicPropertySnapshot> snapshots)
     {
       if (state.StringParameterValues == null)
-        state.StringParameterValues = new Dictionary<string, string>((IEqualityComparer<string>) StringComparer.Ordinal);
+        state.StringParameterValues = new Dictionary<string, string>(StringComparer.Ordinal);
       foreach (DwgDynamicPropertySnapshot snapshot in snapshots)
       {
         string id = DwgDynamicImportMapper.SanitizeParameterId(snapshot.PropertyName);
         if (!string.IsNullOrEmpty(id))
         {
-          LcDynamicBlockParameter dynamicBlockParameter = definition?.Parameters?.FirstOrDefault<LcDynamicBlockParameter>((Func<LcDynamicBlockParameter, bool>) (p => p.Id == id));
+          LcDynamicBlockParameter dynamicBlockParameter = definition?.Parameters?.FirstOrDefault<LcDynamicBlockParameter>(p => p.Id == id);
           if (dynamicBlockParameter != null)
           {
             switch (dynamicBlockParameter.Kind)
@@ -401,13 +401,13 @@ namespace AlbeDor.Core.DynamicBlocks
           switch (parameter.Kind)
           {
             case LcDynamicParameterKind.Visibility:
-              blockRef.ParamSet.SetValue(parameter.Id, (object) blockRef.DynamicInstanceState.GetStringParameterValue(parameter.Id, blockRef.Block.DynamicDefinition));
+              blockRef.ParamSet.SetValue(parameter.Id, blockRef.DynamicInstanceState.GetStringParameterValue(parameter.Id, blockRef.Block.DynamicDefinition));
               continue;
             case LcDynamicParameterKind.Flip:
-              blockRef.ParamSet.SetValue(parameter.Id, (object) (blockRef.DynamicInstanceState.GetParameterValue(parameter.Id, blockRef.Block.DynamicDefinition) > 0.5));
+              blockRef.ParamSet.SetValue(parameter.Id, blockRef.DynamicInstanceState.GetParameterValue(parameter.Id, blockRef.Block.DynamicDefinition) > 0.5);
               continue;
             default:
-              blockRef.ParamSet.SetValue(parameter.Id, (object) blockRef.DynamicInstanceState.GetParameterValue(parameter.Id, blockRef.Block.DynamicDefinition));
+              blockRef.ParamSet.SetValue(parameter.Id, blockRef.DynamicInstanceState.GetParameterValue(parameter.Id, blockRef.Block.DynamicDefinition));
               continue;
           }
         }
@@ -445,16 +445,16 @@ namespace AlbeDor.Core.DynamicBlocks
           d = num1;
           return true;
         case float num2:
-          d = (double) num2;
+          d = num2;
           return true;
         case int num3:
-          d = (double) num3;
+          d = num3;
           return true;
         case long num4:
-          d = (double) num4;
+          d = num4;
           return true;
         default:
-          return double.TryParse(raw.ToString(), NumberStyles.Any, (IFormatProvider) CultureInfo.InvariantCulture, out d);
+          return double.TryParse(raw.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out d);
       }
     }
   }
