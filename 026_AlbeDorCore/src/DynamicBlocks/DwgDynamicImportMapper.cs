@@ -191,35 +191,25 @@ namespace AlbeDor.Core.DynamicBlocks
       // A null clone falls back to an empty definition; every collection below is then made
       // non-null so later code can iterate without checks.
       LcDynamicBlockDefinition source = definition.Clone() ?? new LcDynamicBlockDefinition();
-      LcDynamicBlockDefinition blockDefinition1 = source;
-      if (blockDefinition1.Parameters == null)
+      if (source.Parameters == null)
       {
-        List<LcDynamicBlockParameter> dynamicBlockParameterList;
-        blockDefinition1.Parameters = dynamicBlockParameterList = new List<LcDynamicBlockParameter>();
+        source.Parameters = new List<LcDynamicBlockParameter>();
       }
-      LcDynamicBlockDefinition blockDefinition2 = source;
-      if (blockDefinition2.Actions == null)
+      if (source.Actions == null)
       {
-        List<LcDynamicBlockAction> lcDynamicBlockActionList;
-        blockDefinition2.Actions = lcDynamicBlockActionList = new List<LcDynamicBlockAction>();
+        source.Actions = new List<LcDynamicBlockAction>();
       }
-      LcDynamicBlockDefinition blockDefinition3 = source;
-      if (blockDefinition3.GraphEdges == null)
+      if (source.GraphEdges == null)
       {
-        List<LcDynamicGraphEdge> dynamicGraphEdgeList;
-        blockDefinition3.GraphEdges = dynamicGraphEdgeList = new List<LcDynamicGraphEdge>();
+        source.GraphEdges = new List<LcDynamicGraphEdge>();
       }
-      LcDynamicBlockDefinition blockDefinition4 = source;
-      if (blockDefinition4.ParameterConstraints == null)
+      if (source.ParameterConstraints == null)
       {
-        List<LcDynamicParameterConstraint> parameterConstraintList;
-        blockDefinition4.ParameterConstraints = parameterConstraintList = new List<LcDynamicParameterConstraint>();
+        source.ParameterConstraints = new List<LcDynamicParameterConstraint>();
       }
-      LcDynamicBlockDefinition blockDefinition5 = source;
-      if (blockDefinition5.EntityMap == null)
+      if (source.EntityMap == null)
       {
-        Dictionary<string, long> dictionary;
-        blockDefinition5.EntityMap = dictionary = new Dictionary<string, long>(StringComparer.Ordinal);
+        source.EntityMap = new Dictionary<string, long>(StringComparer.Ordinal);
       }
       // EntityMap 为空时：用块内元素的 Id 建立 "def:{id}" → id 的默认映射
       if (source.EntityMap.Count == 0)
@@ -236,16 +226,11 @@ namespace AlbeDor.Core.DynamicBlocks
         {
           if (string.IsNullOrEmpty(action.Id))
           {
-            LcDynamicBlockAction lcDynamicBlockAction = action;
-            Guid guid = Guid.NewGuid();
-            string str = guid.ToString("N");
-            lcDynamicBlockAction.Id = str;
+            action.Id = Guid.NewGuid().ToString("N");
           }
-          LcDynamicBlockAction lcDynamicBlockAction1 = action;
-          if (lcDynamicBlockAction1.TargetDefinitionElementIds == null)
+          if (action.TargetDefinitionElementIds == null)
           {
-            List<long> int64List;
-            lcDynamicBlockAction1.TargetDefinitionElementIds = int64List = new List<long>();
+            action.TargetDefinitionElementIds = new List<long>();
           }
           // An action with no targets gets every distinct mapped element id, so it acts on the
           // whole block.
