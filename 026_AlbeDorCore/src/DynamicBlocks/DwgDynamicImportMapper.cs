@@ -153,13 +153,13 @@ namespace AlbeDor.Core.DynamicBlocks
         return;
       // The caller's definition is cloned and normalized, then installed in place of any existing
       // definition.
-      LcDynamicBlockDefinition definition1 = DwgDynamicImportMapper.NormalizeDefinitionForBlock(block, definition);
-      definition1.ImportedFromDwg = true;
-      definition1.ImportCapability = "full_editable";
-      definition1.ImportReasonCode = ReasonNativeGraphOk;
-      if (string.IsNullOrEmpty(definition1.DwgImportNote))
-        definition1.DwgImportNote = FullEditableImportNote;
-      block.DynamicDefinition = definition1;
+      LcDynamicBlockDefinition normalizedDefinition = DwgDynamicImportMapper.NormalizeDefinitionForBlock(block, definition);
+      normalizedDefinition.ImportedFromDwg = true;
+      normalizedDefinition.ImportCapability = "full_editable";
+      normalizedDefinition.ImportReasonCode = ReasonNativeGraphOk;
+      if (string.IsNullOrEmpty(normalizedDefinition.DwgImportNote))
+        normalizedDefinition.DwgImportNote = FullEditableImportNote;
+      block.DynamicDefinition = normalizedDefinition;
       block.ApplyDynamicParametersToParamSetDefinition();
       if (block.ParamSetDef != null)
         blockRef.ParamSet = new LcParameterSet(block.ParamSetDef);
@@ -312,23 +312,23 @@ namespace AlbeDor.Core.DynamicBlocks
           blockParameter.DefaultValue = num;
           return blockParameter;
         default:
-          string str1 = rawValue.ToString();
+          string text = rawValue.ToString();
           bool result3;
-          if (bool.TryParse(str1, out result3))
+          if (bool.TryParse(text, out result3))
           {
             blockParameter.Kind = LcDynamicParameterKind.Flip;
             blockParameter.DefaultValue = result3 ? 1.0 : 0.0;
             return blockParameter;
           }
           double result4;
-          if (double.TryParse(str1, NumberStyles.Any, CultureInfo.InvariantCulture, out result4))
+          if (double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out result4))
           {
             blockParameter.Kind = LcDynamicParameterKind.Linear;
             blockParameter.DefaultValue = result4;
             return blockParameter;
           }
           blockParameter.Kind = LcDynamicParameterKind.Visibility;
-          blockParameter.DefaultString = str1;
+          blockParameter.DefaultString = text;
           return blockParameter;
       }
     }
@@ -426,17 +426,17 @@ namespace AlbeDor.Core.DynamicBlocks
         return false;
       switch (raw)
       {
-        case double num1:
-          d = num1;
+        case double num:
+          d = num;
           return true;
-        case float num2:
-          d = num2;
+        case float num:
+          d = num;
           return true;
-        case int num3:
-          d = num3;
+        case int num:
+          d = num;
           return true;
-        case long num4:
-          d = num4;
+        case long num:
+          d = num;
           return true;
         default:
           return double.TryParse(raw.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out d);
