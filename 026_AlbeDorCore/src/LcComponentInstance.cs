@@ -1053,7 +1053,7 @@ namespace AlbeDor.Core
                                 }
                                 else if (ele is LcAttributeRef ar)
                                 {
-                                    var arClone = ar.Clone() as LcElement;
+                                    var arClone = ar.Clone();
                                     arClone.Initilize(shape2dProvider.EmbedDoc);
                                     var curve2dGroup = new Curve2dGroup() { Curve2ds = new ListEx<Curve2d>() };
                                     curve2dGroup.Elements = new ListEx<LcElement>() { arClone };
@@ -1089,7 +1089,7 @@ namespace AlbeDor.Core
                                 }
                                 else if (ele is LcSolid attrSolid)
                                 {
-                                    var attrSolidClone = attrSolid.Clone() as LcElement;
+                                    var attrSolidClone = attrSolid.Clone();
                                     attrSolidClone.Initilize(shape2dProvider.EmbedDoc);
                                     var curve2dGroup = new Curve2dGroup() { Curve2ds = new ListEx<Curve2d>() };
                                     curve2dGroup.Elements = new ListEx<LcElement>() { attrSolidClone };

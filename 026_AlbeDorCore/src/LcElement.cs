@@ -264,7 +264,7 @@ namespace AlbeDor.Core
         private LcLayer GetXrefLayerValue()
         {
             var xrefRef = GetRenderXrefRef();
-            return xrefRef?.Document?.GetEffectiveXrefLayer(xrefRef.Xref, Layer) as LcLayer;
+            return xrefRef?.Document?.GetEffectiveXrefLayer(xrefRef.Xref, Layer);
         }
 
         /// <summary>

@@ -67,14 +67,14 @@ namespace AlbeDor.Core
 
             // Add throws on a duplicate Id or name. Neither map keeps the entry when either one
             // rejects it, so the two maps stay in step.
-            this.linetypeRefByName.Add((string)lineType.Name, lineType);
+            this.linetypeRefByName.Add(lineType.Name, lineType);
             try
             {
                 this.linetypeRefById.Add(lineType.Id, lineType);
             }
             catch
             {
-                this.linetypeRefByName.Remove((string)lineType.Name);
+                this.linetypeRefByName.Remove(lineType.Name);
                 throw;
             }
             return lineType.Id;

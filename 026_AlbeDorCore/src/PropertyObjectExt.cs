@@ -836,7 +836,7 @@ namespace AlbeDor.Core
 						obj.Initilize(doc);
 					}
 					obj.FromDictionary(lcObjDict);
-					return obj as T;
+					return obj;
 				}
 			}
 			return null;

@@ -239,7 +239,7 @@ namespace AlbeDor.Core.Elements
             var dim = src as DimPointByPoint;
             // Only the data object is deep cloned, so the copy never shares point or text lists
             // with the source.
-            this.PointByPointData = dim.PointByPointData.Clone() as PointByPointData;
+            this.PointByPointData = dim.PointByPointData.Clone();
         }
 
         public override Curve2d[] GetCurves()

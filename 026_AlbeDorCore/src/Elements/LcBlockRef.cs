@@ -308,7 +308,7 @@ namespace AlbeDor.Core.Elements
                             var old = (t as IComponentInstance).Definition;
                             if (old != null)
                             {
-                                LcComponentDefinition def = old.Clone() as LcComponentDefinition;
+                                LcComponentDefinition def = old.Clone();
                                 if (def != null)
                                 {
                                     // Contains works on a fresh clone, so whether a definition is

@@ -170,7 +170,7 @@ namespace AlbeDor.Core.Elements
         {
             // Assigns a translated clone through the setter rather than changing the curve in
             // place, so change events and dimension updates fire.
-            Curve3d = (Curve3d as Curve3d).Clone().Translate(offset);
+            Curve3d = Curve3d.Clone().Translate(offset);
         }
 
         /// <summary>
@@ -194,7 +194,7 @@ namespace AlbeDor.Core.Elements
             // source's curve; otherwise the source's curve is cloned.
             if (curve3d == null)
             {
-                if (div.Curve3d != null) curve3d = div.Curve3d.Clone() as Curve3d;
+                if (div.Curve3d != null) curve3d = div.Curve3d.Clone();
             }
             else Curve3d.Copy(div.Curve3d);
 

@@ -260,7 +260,7 @@ namespace AlbeDor.Core.Elements
             var srcEle = src as LcExtrude3d;
             TopOffset = srcEle.TopOffset;
             BottomOffset = srcEle.BottomOffset;
-            Profile = srcEle.Profile?.Clone() as LcList<Profile2>;
+            Profile = srcEle.Profile?.Clone();
         }
 
         public override LcElement Clone()

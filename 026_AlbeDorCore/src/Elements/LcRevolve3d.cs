@@ -261,7 +261,7 @@ namespace AlbeDor.Core.Elements {
             var revolve = src as LcRevolve3d;
             // Profile and vectors are cloned so the copy shares no mutable geometry with the
             // source; the dimension properties are not copied.
-            Profile = revolve.Profile.Clone() as LcList<Profile2>;
+            Profile = revolve.Profile.Clone();
             Origin = revolve.Origin.Clone();
             Axis = revolve.Axis.Clone();
             StartAngle = revolve.StartAngle;

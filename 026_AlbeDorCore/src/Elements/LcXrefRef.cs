@@ -190,7 +190,7 @@ namespace AlbeDor.Core.Elements {
                     elements.AddRange(childElements);
                 }
                 else {
-                    var newElement = ele.Clone() as LcElement;
+                    var newElement = ele.Clone();
                     newElement.ApplyMatrix(xrefRef.Matrix);
                     elements.Add(newElement);
                 }

@@ -102,7 +102,7 @@ namespace AlbeDor.Core.SketchSolver
             element.End = newEnd;
             // Curve3d is rebuilt from the updated Line, so it must be set after Start and End;
             // otherwise it would hold the old geometry.
-            element.Curve3d = element.Line.Clone() as Curve3d;
+            element.Curve3d = element.Line.Clone();
         }
 
         /// <summary>回写参考线参数（局部→全局，参考线不参与约束但需视觉同步）</summary>
@@ -115,7 +115,7 @@ namespace AlbeDor.Core.SketchSolver
 
             element.Start = newStart;
             element.End = newEnd;
-            element.Curve3d = element.Line.Clone() as Curve3d;
+            element.Curve3d = element.Line.Clone();
         }
 
         /// <summary>回写圆弧参数（局部→全局）</summary>
@@ -142,7 +142,7 @@ namespace AlbeDor.Core.SketchSolver
             element.Radius = newRadius;
             element.StartAngle = newStartAngle;
             element.EndAngle = newEndAngle;
-            element.Curve3d = element.Arc.Clone() as Curve3d;
+            element.Curve3d = element.Arc.Clone();
         }
 
         /// <summary>
