@@ -54,7 +54,7 @@ internal sealed class ResourceFormatConverter {
             foreach(string dir in Directory.EnumerateDirectories(root)){ PhysicalLibraryPath.RejectLinkedAncestors(dir); string resourceId=Path.GetFileName(dir); ResourceLayout.DirectoryPath(kind,resourceId); if(Directory.EnumerateDirectories(dir).Any()) throw new ResourceContractException("原资源含不支持的子目录。");
                 // The strict UTF-8 decoder throws on invalid bytes instead of replacing them, so
                 // damaged text is never carried into the candidate.
-                string jsonPath=Path.Combine(dir,"resource.json"); byte[] jsonBytes=File.ReadAllBytes(jsonPath); if(jsonBytes.Length>1048576) throw new ResourceContractException("原 JSON 超过大小限制。"); sourceSnapshot.Add(jsonPath,ResourceJson.Sha256(jsonBytes)); var strictUtf8=new System.Text.UTF8Encoding(false,true); string text=strictUtf8.GetString(jsonBytes);
+                string jsonPath=Path.Combine(dir,"resource.json"); byte[] jsonBytes=File.ReadAllBytes(jsonPath); if(jsonBytes.Length>ResourceJson.MaxMetadataBytes) throw new ResourceContractException("原 JSON 超过大小限制。"); sourceSnapshot.Add(jsonPath,ResourceJson.Sha256(jsonBytes)); var strictUtf8=new System.Text.UTF8Encoding(false,true); string text=strictUtf8.GetString(jsonBytes);
                 // System.Text.Json keeps duplicate property names when parsing, so this pass
                 // rejects them before JsonNode would silently choose one value.
                 using(var duplicateCheck=JsonDocument.Parse(text,new JsonDocumentOptions{MaxDepth=32})) RejectDuplicateProperties(duplicateCheck.RootElement,"$");
