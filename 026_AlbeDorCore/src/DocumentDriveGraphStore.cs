@@ -440,7 +440,7 @@ namespace AlbeDor.Core
                 && string.Equals(existing.ComponentId, componentId, StringComparison.OrdinalIgnoreCase));
 
             var entityIdsByNodeId = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            var dofIdsByNodeId = new Dictionary<string, List<DriveDofNode>>(StringComparer.OrdinalIgnoreCase);
+            var dofsByNodeId = new Dictionary<string, List<DriveDofNode>>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var node in template.Nodes.Where(n => n != null))
             {
@@ -455,7 +455,7 @@ namespace AlbeDor.Core
                     DofNodes.Add(dof);
                 }
 
-                dofIdsByNodeId[node.NodeId] = projectedDofs;
+                dofsByNodeId[node.NodeId] = projectedDofs;
 
             }
 
@@ -469,8 +469,8 @@ namespace AlbeDor.Core
                     continue;
                 }
 
-                if (!dofIdsByNodeId.TryGetValue(edge.FromNodeId, out var sourceDofs)
-                    || !dofIdsByNodeId.TryGetValue(edge.ToNodeId, out var targetDofs))
+                if (!dofsByNodeId.TryGetValue(edge.FromNodeId, out var sourceDofs)
+                    || !dofsByNodeId.TryGetValue(edge.ToNodeId, out var targetDofs))
                 {
                     continue;
                 }
@@ -493,8 +493,8 @@ namespace AlbeDor.Core
             {
                 if (!TryFindEntityIdBySourceKey(sketch.SketchHostKey, entityIdsByNodeId, template, out var sketchEntityId)
                     || !TryFindEntityIdBySourceKey(sketch.GeometryHostKey, entityIdsByNodeId, template, out var geometryEntityId)
-                    || !TryFindDofIdBySourceKey(sketch.SketchHostKey, dofIdsByNodeId, template, out var sketchDofId)
-                    || !TryFindDofIdBySourceKey(sketch.GeometryHostKey, dofIdsByNodeId, template, out var geometryDofId))
+                    || !TryFindDofIdBySourceKey(sketch.SketchHostKey, dofsByNodeId, template, out var sketchDofId)
+                    || !TryFindDofIdBySourceKey(sketch.GeometryHostKey, dofsByNodeId, template, out var geometryDofId))
                 {
                     continue;
                 }

@@ -23,16 +23,16 @@ namespace AlbeDor.Core
                 // Lookup runs only when the cache is empty or stale and DrawingId is positive.
                 if ((drawing == null || drawing?.Id != DrawingId) && DrawingId > 0)
                 {
-                    var documentId = DrawingId;
+                    var targetId = DrawingId;
                     // Collects the drawings of every building; a matching id is then picked from
                     // this list.
-                    var buildingIds = Document.Buildings.SelectMany(x => x.Drawings).ToList();
-                    var documentIds = buildingIds.Select(x => x.Id).ToList();
-                    if (documentIds.Contains(documentId))
+                    var drawings = Document.Buildings.SelectMany(x => x.Drawings).ToList();
+                    var drawingIds = drawings.Select(x => x.Id).ToList();
+                    if (drawingIds.Contains(targetId))
                     {
                         // The first drawing with the id wins. A miss leaves any stale cache in
                         // place.
-                        drawing = buildingIds.FirstOrDefault(x => x.Id == documentId);
+                        drawing = drawings.FirstOrDefault(x => x.Id == targetId);
                     }
                 }
                 return drawing;
