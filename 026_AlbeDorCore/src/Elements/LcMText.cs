@@ -228,13 +228,13 @@ namespace AlbeDor.Core.Elements
 
             if (ShowBorders)
             {
-                Vector2 vector = box.LeftBottom;
-                Vector2 vector2 = box.LeftTop;
-                Vector2 vector3 = box.RightTop;
-                Vector2 vector4 = box.RightBottom;
+                Vector2 leftBottom = box.LeftBottom;
+                Vector2 leftTop = box.LeftTop;
+                Vector2 rightTop = box.RightTop;
+                Vector2 rightBottom = box.RightBottom;
                 // Each border edge counts if it crosses the polygon or lies inside it. The edges
                 // are taken in order bottom, right, top, left.
-                return Intersect2d.IsPolygonWithLine(testPoly.Points, vector, vector4) || Polygon2d.ContainLine(testPoly.Points, vector, vector4) || Intersect2d.IsPolygonWithLine(testPoly.Points, vector4, vector3) || Polygon2d.ContainLine(testPoly.Points, vector4, vector3) || Intersect2d.IsPolygonWithLine(testPoly.Points, vector3, vector2) || Polygon2d.ContainLine(testPoly.Points, vector3, vector2) || Intersect2d.IsPolygonWithLine(testPoly.Points, vector2, vector) || Polygon2d.ContainLine(testPoly.Points, vector2, vector);
+                return Intersect2d.IsPolygonWithLine(testPoly.Points, leftBottom, rightBottom) || Polygon2d.ContainLine(testPoly.Points, leftBottom, rightBottom) || Intersect2d.IsPolygonWithLine(testPoly.Points, rightBottom, rightTop) || Polygon2d.ContainLine(testPoly.Points, rightBottom, rightTop) || Intersect2d.IsPolygonWithLine(testPoly.Points, rightTop, leftTop) || Polygon2d.ContainLine(testPoly.Points, rightTop, leftTop) || Intersect2d.IsPolygonWithLine(testPoly.Points, leftTop, leftBottom) || Polygon2d.ContainLine(testPoly.Points, leftTop, leftBottom);
             }
 
             return false;
