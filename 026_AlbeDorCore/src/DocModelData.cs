@@ -1037,8 +1037,7 @@ namespace AlbeDor.Core{
         internal LcBlockRef FindDetailViewModelFrame(LcViewRef detailView)
         {
             var viewFrame = (detailView.ViewDef as LcPlaneDetailViewDef).Frame;
-            var viewFrameFrame = FindModelFrame(viewFrame);
-            return viewFrameFrame;
+            return FindModelFrame(viewFrame);
         }
         internal LcDrawing FindDrawingOfDetailview(LcViewRef detailView)
         {

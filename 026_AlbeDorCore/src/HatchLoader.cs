@@ -16,8 +16,7 @@ namespace AlbeDor.Core {
                 // directory.
                 var localPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-                var patPath = Path.Combine(localPath, "PAT");
-                return patPath;
+                return Path.Combine(localPath, "PAT");
             }
         }
         public List<KeyValuePair<string, List<HatchPatternData>>> LocalHatchPatternSetup = new List<KeyValuePair<string, List<HatchPatternData>>>();

@@ -20,8 +20,7 @@ namespace AlbeDor.Core {
         /// <returns></returns>
         public List<HatchPatternData> LoadFromFile(string file) {
             HatchPatternParser parser = new HatchPatternParser();
-            var patterns = parser.ParseFile(file);
-            return patterns;
+            return parser.ParseFile(file);
         }
         /// <summary>
         /// 文件夹pat加载

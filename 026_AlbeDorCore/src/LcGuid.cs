@@ -20,8 +20,7 @@ namespace AlbeDor.Core
             string[] strs = str.Split('-');
             ulong n1 = ulong.Parse(strs[0]);
             ulong n2 = ulong.Parse(strs[1]);
-            LcGuid guid = new LcGuid(n1,n2);
-            return guid;
+            return new LcGuid(n1,n2);
         }
         /// <summary>
         /// High

@@ -47,8 +47,7 @@ namespace AlbeDor.Core
         {
             // Returns a recorder only while the document is recording; otherwise changes go
             // through without undo entries.
-            var record = doc?.DocRecord?.IsJustRecording() == true ? doc.DocRecord : null;
-            return record;
+            return doc?.DocRecord?.IsJustRecording() == true ? doc.DocRecord : null;
         }
         /// <summary>
         /// 设置

@@ -193,8 +193,7 @@ namespace AlbeDor.Core
         {
             // Only outer loops count, since inner loops lie inside them.
             var ponits = OutLoops.SelectMany(n => n.Value.GetPoints()).ToArray();
-            var box2 = new Box2().SetFromPoints(ponits);
-            return box2;
+            return new Box2().SetFromPoints(ponits);
         }
 
         /// <summary>

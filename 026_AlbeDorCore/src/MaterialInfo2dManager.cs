@@ -180,8 +180,7 @@ namespace AlbeDor.Core
         /// <returns></returns>
         public static MaterialInfo2d GetMaterial2d(string uuid) 
         {
-            var info = MaterialInfo2Ds.FirstOrDefault(m => m.Uuid == uuid);
-            return info;
+            return MaterialInfo2Ds.FirstOrDefault(m => m.Uuid == uuid);
         }
     }
 }

@@ -100,8 +100,7 @@ namespace AlbeDor.Core
 
         private static List<Brep> GetBrepsFromRenderObj(ModelNode node)
         {
-            var breps = new List<Brep>();
-            return breps;
+            return new List<Brep>();
         }
 
         /// <summary>

@@ -314,8 +314,7 @@ namespace AlbeDor.Core
 					return null;
 				}
 				var arr = arry.ToArray();
-				Color color = new Color().FromArray(arr, 0);
-				return color;
+				return new Color().FromArray(arr, 0);
 			}
 			return null;
 		}
@@ -872,8 +871,7 @@ namespace AlbeDor.Core
 			if (dict.TryGetValue(name, out PropertyObject? pObj) && pObj != null)
 			{
 				var objDict = pObj.Value as Dictionary<string, PropertyObject>;
-				var newObj = func(objDict);
-				return newObj;
+				return func(objDict);
 			}
 			return default;
 		}

@@ -144,8 +144,7 @@ namespace AlbeDor.Core.Elements
                 // Takes the tangent at the text, which is the radial vector turned 90 degrees, and
                 // adds 180. Example: text directly right of the center gives radial (1,0), normal
                 // (0,1), 90 + 180 = 270.
-                double angle = Math.Atan2(normal.Y, normal.X) * 180 / Math.PI + 180;
-                return angle;
+                return Math.Atan2(normal.Y, normal.X) * 180 / Math.PI + 180;
             }
         }
 
@@ -494,8 +493,7 @@ namespace AlbeDor.Core.Elements
             Vector2 temp =  DimArc2d.Midp.Clone().RotateAround( DimArc2d.Center, - arcAnge * 1/8);
             // The point is pushed along the radial direction by the old distance minus the arc
             // radius, so the dimension keeps its radius.
-            Vector2 temp2 = temp+(temp- DimArc2d.Center).Normalize()* (distance- DimArc2d.Radius);
-            return temp2;
+            return temp+(temp- DimArc2d.Center).Normalize()* (distance- DimArc2d.Radius);
         }
     }
 }

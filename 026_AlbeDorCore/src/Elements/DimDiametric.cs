@@ -349,8 +349,7 @@ namespace AlbeDor.Core.Elements
             else
             {
                 //判断多边形是否完全在直线框内
-                var isInside = Polygon2d.ContainLine(testPoly.Points, startPoint, endPoint);
-                return isInside;
+                return Polygon2d.ContainLine(testPoly.Points, startPoint, endPoint);
             }
         }
 

@@ -338,8 +338,7 @@ namespace AlbeDor.Core.Elements
         }
         public List<LcText> CreateTexts()
         {
-            var result = new List<LcText>();
-            return result;
+            return new List<LcText>();
         }
 
         public override void Initilize(LcDocument document)

@@ -1170,8 +1170,7 @@ namespace AlbeDor.Core.Elements
                 elevationMarkTextInfo.Content = "±" + elevationMarkTextInfo.Content;
                 MarkIncludecalPoints.X -= 300;
             }
-            var mat = Matrix3.GetMove(new Vector2(), MarkIncludecalPoints);
-            return mat;
+            return Matrix3.GetMove(new Vector2(), MarkIncludecalPoints);
         }
 
         /// <summary>

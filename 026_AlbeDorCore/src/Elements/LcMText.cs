@@ -193,14 +193,12 @@ namespace AlbeDor.Core.Elements
         /// </summary>
         public override Box2 GetBoundingBox()
         {
-            var bBox = new Box2(null, null).SetFromPoints(this.Firstpoint, this.Endpoint);
-            return bBox;
+            return new Box2(null, null).SetFromPoints(this.Firstpoint, this.Endpoint);
         }
 
         public override Box2 GetBoundingBox(Matrix3 matrix)
         {
-            var bBox = new Box2(null, null).SetFromPoints(matrix.MultiplyPoint(this.Firstpoint), matrix.MultiplyPoint(this.Endpoint));
-            return bBox;
+            return new Box2(null, null).SetFromPoints(matrix.MultiplyPoint(this.Firstpoint), matrix.MultiplyPoint(this.Endpoint));
 
         }
 

@@ -99,8 +99,7 @@ namespace AlbeDor.Core.Elements
             int index =  GetCurveIndex();
             if (LineWidths.Count > index)
             {
-                var ls = LineWidths[index];
-                return ls;
+                return LineWidths[index];
             }
             return (0,0);
         }

@@ -133,8 +133,7 @@ namespace AlbeDor.Core.Elements
         {
             // Built from the points of the rectangle, so a rotation widens the box.
             var v2Array = Curve.GetPoints();
-            Box2 box2 = new Box2().SetFromPoints(v2Array);
-            return box2;
+            return new Box2().SetFromPoints(v2Array);
         }
 
         /// <summary>

@@ -361,8 +361,7 @@ namespace AlbeDor.Core.Elements
             //以0，0为插入点与高度和宽度构建点，并应用矩阵转换为边界框
             var polyMarker = new Box2().SetFromPoints(new Vector2(0, 0), new Vector2(width, -height)).ToPolygon();
             polyMarker.ApplyMatrix(Matrix);
-            var boundingBox = new Box2().SetFromPoints(polyMarker.Points);
-            return boundingBox;
+            return new Box2().SetFromPoints(polyMarker.Points);
         }
         //通过边界框获取子对象
         public override Dictionary<LcElement, Matrix3> GetChildElementsBybox(Box2 bbox)

@@ -370,8 +370,7 @@ namespace AlbeDor.Core.Elements
             // position is returned.
             if (_boudingBox == null)
             {
-                var bb = new Box2(null, null).SetFromPoints(new Vector2[] { newPos });
-                return bb;
+                return new Box2(null, null).SetFromPoints(new Vector2[] { newPos });
             }
             return _boudingBox;
 
@@ -572,8 +571,7 @@ namespace AlbeDor.Core.Elements
         /// <returns></returns>
         public override bool IncludedByBox(Polygon2d testPoly, List<RefChildElement> includedChildren = null)
         {
-            bool result = testPoly.BoundingBox.ContainsBox(this.BoundingBox);
-            return result;
+            return testPoly.BoundingBox.ContainsBox(this.BoundingBox);
         }
         /// <summary>
         /// 判断元素是否与矩形传递参数相交

@@ -102,8 +102,7 @@ namespace AlbeDor.Core.Elements
             {
                 normal = Vector3.ZAxis;
             }
-            PlanarSurface3d surface = new PlanarSurface3d(new Plane(normal, 0), profs);
-            return surface;
+            return new PlanarSurface3d(new Plane(normal, 0), profs);
         }
 
         public static PlanarSurface3d Union3d(LcList<Profile2> profiles)
