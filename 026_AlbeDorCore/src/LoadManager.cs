@@ -808,7 +808,7 @@ namespace AlbeDor.Core
 
             // For the array form the elements are read through ReadElementSetProperty, and the
             // model space is marked as added only when at least one element was read.
-            var ms = docEle.ReadElementSetProperty("ModelSpace", doc);
+            var ms = docEle.ReadElementSetProperty(key, doc);
             if (ms != null && ms.Count > 0)
             {
                 doc.ModelSpace.DirtyType = DirtyType.Add;
