@@ -2,7 +2,7 @@ using System.Linq;
 
 namespace AlbeDor.Core.DynamicBlocks
 {
-    /// <summary>动态参数类型（CAD9-DV3.md §2.1）</summary>
+    /// <summary>动态参数类型</summary>
     public enum LcDynamicParameterKind
     {
         /// <summary>
@@ -15,7 +15,7 @@ namespace AlbeDor.Core.DynamicBlocks
         Lookup,
         Rotation,
         Flip,
-        /// <summary>用户自定义类别，DynamicProperties 树用 §2.1 标签表反查懒补齐。</summary>
+        /// <summary>用户自定义类别，DynamicProperties 树用标签表反查懒补齐。</summary>
         User = 99,
     }
 }

@@ -10,7 +10,6 @@ namespace AlbeDor.Core.SketchSolver
 {
     /// <summary>
     /// 从 DriveModel 构建 Sketch 问题
-    /// 设计稿 v6.8 §B.1.3、§B.2.2
     /// </summary>
     public sealed class SketchProblemBuilder
     {
@@ -29,7 +28,6 @@ namespace AlbeDor.Core.SketchSolver
 
         /// <summary>
         /// 构建所有 Sketch 问题（按 GeometryHost 分组）
-        /// 设计稿 v6.8 §B.1.3
         /// </summary>
         public List<SketchProblem> BuildAll()
         {
@@ -63,7 +61,7 @@ namespace AlbeDor.Core.SketchSolver
                 GeometryHost = ResolveElement(hostNode.ElementId)
             };
 
-            // 设计稿 v6.8 §B.2.1：设置平面变换矩阵
+            // 设置平面变换矩阵
             // 从 LcGeometryHost 获取平面引用，构建世界坐标 ↔ 局部坐标的变换矩阵
             if (problem.GeometryHost is LcRvtExtrude3d extrude && extrude.Sketch != null)
             {
@@ -118,7 +116,7 @@ namespace AlbeDor.Core.SketchSolver
             }
 
             // 3. 从 DriveEdge 创建约束
-            // 设计稿 v6.8 §B.2.2：展开平面端点引用
+            // 展开平面端点引用
             BuildLockToPlaneConstraints(problem, nodeIdToEntity);
             BuildClosureConstraints(problem, sketchCurveNodes, nodeIdToEntity);
             BuildAngleAndRadiusConstraints(problem, nodeIdToEntity);
@@ -128,13 +126,13 @@ namespace AlbeDor.Core.SketchSolver
 
         /// <summary>
         /// 从 DriveNode 创建辅助实体
-        /// 设计稿 v6.8：优先通过元素引用获取 Curve3d 数据，回退到 DriveNode.Data
+        /// 优先通过元素引用获取 Curve3d 数据，回退到 DriveNode.Data
         /// </summary>
         private ISketchEntity CreateEntityFromNode(DriveNode node, SketchProblem problem)
         {
             var element = ResolveElement(node.ElementId);
 
-            // 设计稿 v6.8：优先通过元素引用获取 Curve3d 数据
+            // 优先通过元素引用获取 Curve3d 数据
             if (node.Kind == DriveNodeKind.SketchLine ||
                 node.Kind == DriveNodeKind.ModelLine ||
                 node.Kind == DriveNodeKind.ReferenceLine)
@@ -177,7 +175,7 @@ namespace AlbeDor.Core.SketchSolver
                 return CreateArcFromNodeData(node, problem);
             }
 
-            // 设计稿 v6.8 §B.1.3 + 实施计划 step 2.2：拒绝静默吞掉未支持的实体类型
+            // 拒绝静默吞掉未支持的实体类型
             problem.Diagnostics.Add(
                 $"[Warning] SketchProblemBuilder: Unsupported sketch entity kind '{node.Kind}' (NodeId={node.NodeId}); skipped.");
             return null;
@@ -195,7 +193,7 @@ namespace AlbeDor.Core.SketchSolver
             var endY = ParseDouble(node.Data, "EndY");
             var endZ = ParseDouble(node.Data, "EndZ");
 
-            // 设计稿 v6.8 §B.2.7：经平面变换矩阵将世界坐标变换到平面局部坐标
+            // 经平面变换矩阵将世界坐标变换到平面局部坐标
             var localStart = TransformToLocal(problem, new Vector3(startX, startY, startZ));
             var localEnd = TransformToLocal(problem, new Vector3(endX, endY, endZ));
 
@@ -222,7 +220,7 @@ namespace AlbeDor.Core.SketchSolver
             var centerZ = ParseDouble(node.Data, "CenterZ");
             var radius = ParseDouble(node.Data, "Radius");
 
-            // 设计稿 v6.8 §B.1.3 + 实施计划 step 2.2：退化半径跳过并登记诊断
+            // 退化半径跳过并登记诊断
             if (radius < 1e-9)
             {
                 problem.Diagnostics.Add(
@@ -230,7 +228,7 @@ namespace AlbeDor.Core.SketchSolver
                 return null;
             }
 
-            // 设计稿 v6.8 §B.2.7：经平面变换矩阵将世界坐标变换到平面局部坐标
+            // 经平面变换矩阵将世界坐标变换到平面局部坐标
             var localCenter = TransformToLocal(problem, new Vector3(centerX, centerY, centerZ));
 
             // 计算起始角和结束角
@@ -270,7 +268,6 @@ namespace AlbeDor.Core.SketchSolver
 
         /// <summary>
         /// 世界坐标 → 局部坐标
-        /// 设计稿 v6.8 §B.2.7
         /// </summary>
         private static Vector3 TransformToLocal(SketchProblem problem, Vector3 point)
         {
@@ -294,7 +291,6 @@ namespace AlbeDor.Core.SketchSolver
 
         /// <summary>
         /// 将世界坐标方向向量变换到平面局部坐标。
-        /// 设计稿 v6.8 §B.2.7
         /// 方向向量仅允许旋转/缩放，不允许平移。
         /// </summary>
         private static Vector3 TransformDirectionToLocal(SketchProblem problem, Vector3 direction)
@@ -320,7 +316,7 @@ namespace AlbeDor.Core.SketchSolver
 
         /// <summary>
         /// 从 DriveEdge 创建锁定到平面约束
-        /// 设计稿 v6.8 §B.2：法向量和原点独立变换
+        /// 法向量和原点独立变换
         /// </summary>
         private void BuildLockToPlaneConstraints(SketchProblem problem, Dictionary<string, ISketchEntity> nodeIdToEntity)
         {
@@ -346,13 +342,13 @@ namespace AlbeDor.Core.SketchSolver
                 if (planeNode == null || planeNode.Kind != DriveNodeKind.ReferencePlane)
                     continue;
 
-                // 设计稿 v6.8 §B.2.4：法向量应用纯线性变换（无平移）
+                // 法向量应用纯线性变换（无平移）
                 // 世界坐标法向量 → 局部坐标法向量
                 var normalX_world = ParseDouble(planeNode.Data, "NormalX");
                 var normalY_world = ParseDouble(planeNode.Data, "NormalY");
                 var normalZ_world = ParseDouble(planeNode.Data, "NormalZ");
 
-                // 设计稿 v6.8 §B.2.7：经平面变换矩阵将世界坐标方向向量变换到平面局部坐标
+                // 经平面变换矩阵将世界坐标方向向量变换到平面局部坐标
                 // 使用 TransformDirectionToLocal 而非 TransformToLocal，因为只有方向向量允许旋转/缩放，
                 // 不允许平移。
                 var normalLocal = TransformDirectionToLocal(problem, new Vector3(normalX_world, normalY_world, normalZ_world));
@@ -371,7 +367,7 @@ namespace AlbeDor.Core.SketchSolver
                 localNormalX /= localNormalLen;
                 localNormalY /= localNormalLen;
 
-                // 设计稿 v4.0 §9.5.7：优先使用求解快照中 LockToPlane 解析后的绝对 offset
+                // 优先使用求解快照中 LockToPlane 解析后的绝对 offset
                 // （沿解析后的平面轴向，缺省为世界法向），否则退化到世界坐标原点投影。
                 double localOffset;
                 // When a resolved position is available, the plane's solved location takes
@@ -481,7 +477,7 @@ namespace AlbeDor.Core.SketchSolver
                 // to the normal, so the line is treated as lying parallel to the plane.
                 var isWholeLockByLocal = Math.Abs(cosTheta) < 0.001;
 
-                // 字段一致性（设计稿 v6.8 §B.2.5）：
+                // 字段一致性：
                 // 字段 LockMode (Data["LockMode"]) 是上游（BuildSketchLockToPlaneEdges）基于**世界坐标**判定后写下的意图。
                 // 但因变换矩阵 / 圆弧退化 / endpoint 接近平面等数值条件，局部几何判断（cosθ）可能给出不同结果。
                 // 协议：Endpoint 字段优先；Whole 以局部几何为准。分歧走诊断，方便排查。
@@ -540,7 +536,7 @@ namespace AlbeDor.Core.SketchSolver
                 else
                 {
                     // 端点锁定：需确定具体锁哪个端点。优先读上游写入的 Data["EndpointIndex"]
-                    // （BuildSketchLockToPlaneEdges 已基于世界坐标判定 — 设计稿 v6.8 §B.2.5 #2 全局最小余量判据），
+                    // （BuildSketchLockToPlaneEdges 已基于世界坐标判定 — 全局最小余量判据），
                     // 缺失或无法解析时回退到根据端点距离当前 RP 绝对 offset 的局部判定。
                     EndpointRole pickedEndpoint;
                     string explicitIdx;
@@ -650,7 +646,7 @@ namespace AlbeDor.Core.SketchSolver
             }
 
             // 检测重合端点：O(n^2) 两两比较并以并查集合并，再在每个连通分量上构造线性 Coincident 链。
-            // 设计稿 v3.5.1 §12.3：闭合路径必须同时维护内结点共点与首尾闭合，
+            // 闭合路径必须同时维护内结点共点与首尾闭合，
             // 因此对分量内相邻成员逐对施加独立约束，
             // 总残差随路径长度线性增长，与语义对齐。
             var n = endpoints.Count;
@@ -750,7 +746,7 @@ namespace AlbeDor.Core.SketchSolver
                 // also catches dimensions that have no value at all.
                 if (double.IsNaN(targetValue) || double.IsInfinity(targetValue))
                 {
-                    // 设计稿 v6.8 §B.1.3 + 实施计划 step 2.2：拒绝无效目标值（NaN/Infinity）
+                    // 拒绝无效目标值（NaN/Infinity）
                     problem.Diagnostics.Add(
                         $"[Warning] SketchProblemBuilder: {constraintNode.Kind} '{constraintNode.NodeId}' has invalid target value ({targetValue}); skipped.");
                     continue;
@@ -809,7 +805,7 @@ namespace AlbeDor.Core.SketchSolver
             // 收集角度约束的目标实体和端点
             var entities = new List<(ISketchEntity entity, EndpointRole start, EndpointRole end)>();
 
-            // 设计稿 v7.7 §10.4：处理所有目标边
+            // 处理所有目标边
             foreach (var targetEdge in targetEdges)
             {
                 // 1. 优先检查草图曲线实体
@@ -830,8 +826,8 @@ namespace AlbeDor.Core.SketchSolver
                     var normalY_world = ParseDouble(targetNode.Data, "NormalY");
                     var normalZ_world = ParseDouble(targetNode.Data, "NormalZ");
 
-                    // 设计稿 §4.0：必须经平面变换矩阵转换到草图局部 2D 坐标系，否则角度计算错误。
-                    // TransformDirectionToLocal 仅施加线性变换（无平移），符合方向向量变换协议（设计稿 v6.8 §B.2.7）。
+                    // 必须经平面变换矩阵转换到草图局部 2D 坐标系，否则角度计算错误。
+                    // TransformDirectionToLocal 仅施加线性变换（无平移），符合方向向量变换协议。
                     var normalWorldVec = new Vector3(normalX_world, normalY_world, normalZ_world);
                     var normalLocalVec = TransformDirectionToLocal(problem, normalWorldVec);
 
@@ -921,7 +917,7 @@ namespace AlbeDor.Core.SketchSolver
         }
 
         /// <summary>
-        /// 估算实体的特征长度（设计稿 v7.7 §10.4 多边形边长求均值）
+        /// 估算实体的特征长度（多边形边长求均值）
         /// </summary>
         private static double EstimateCharacteristicLength(List<(ISketchEntity entity, EndpointRole start, EndpointRole end)> entities)
         {
@@ -946,7 +942,7 @@ namespace AlbeDor.Core.SketchSolver
                 }
             }
             
-            // 如果没有实体的有效长度，使用默认 100 mm (设计稿 v7.7 §10.4)
+            // 如果没有实体的有效长度，使用默认 100 mm
             return count > 0 ? totalLength / count : 100.0;
         }
 
@@ -986,7 +982,7 @@ namespace AlbeDor.Core.SketchSolver
         }
 
         /// <summary>
-        /// 通过元素 ID（字符串形式）解析为 DOM 元素（设计稿 v6.8 §B.1.3）
+        /// 通过元素 ID（字符串形式）解析为 DOM 元素
         /// DriveNode.ElementId 是 string 类型，需转换为 long 后查询 LcDocument。
         /// </summary>
         private LcElement ResolveElement(string elementIdStr)
