@@ -157,43 +157,43 @@ namespace AlbeDor.Core.Elements
                 
                 case PN_ArcPoint:
                     OnPropertyChangedBefore(nameof(ArcPoint), ArcPoint, propVal);
-                    // v1 holds the old value for the change event, because ArcPoint is overwritten
+                    // oldArcPoint holds the old value for the change event, because ArcPoint is overwritten
                     // before OnPropertyChangedAfter runs.
-                    var v1 = ArcPoint;
+                    var oldArcPoint = ArcPoint;
                     Point3AngularData.ArcPoint = propVal as Vector2;
                     if(DimText!=null)
                         DimText.Location = ResetDimTextLocation();
-                    OnPropertyChangedAfter(nameof(ArcPoint), v1, ArcPoint);
+                    OnPropertyChangedAfter(nameof(ArcPoint), oldArcPoint, ArcPoint);
                     
                     break;
                 case PN_CenterPoint:
                     OnPropertyChangedBefore(nameof(CenterPoint), CenterPoint, propVal);
-                    var v2 = CenterPoint;
+                    var oldCenterPoint = CenterPoint;
                     Point3AngularData.CenterPoint = propVal as Vector2;
                     if (DimText != null)
                         DimText.Location = ResetDimTextLocation();
-                    OnPropertyChangedAfter(nameof(CenterPoint), v2, CenterPoint);
+                    OnPropertyChangedAfter(nameof(CenterPoint), oldCenterPoint, CenterPoint);
                     break;
                 case PN_XLine1Point:
                     OnPropertyChangedBefore(nameof(XLine1Point), XLine1Point, propVal);
-                    // v3 holds the old extension-line point for the change event.
-                    var v3 = XLine1Point;
+                    // oldXLine1Point holds the old extension-line point for the change event.
+                    var oldXLine1Point = XLine1Point;
                     Point3AngularData.XLine1Point = propVal as Vector2;
                     // Moving an extension line recomputes ArcPoint from the new arc, and this runs
                     // before the text is repositioned, which depends on the arc midpoint.
                     Point3AngularData.ArcPoint = ResetDimArcPoint();
                     if (DimText != null)
                         DimText.Location = ResetDimTextLocation();
-                    OnPropertyChangedAfter(nameof(XLine1Point), v3, XLine1Point);
+                    OnPropertyChangedAfter(nameof(XLine1Point), oldXLine1Point, XLine1Point);
                     break;
                 case PN_XLine2Point:
                     OnPropertyChangedBefore(nameof(XLine2Point), XLine2Point, propVal);
-                    var v4 = XLine2Point;
+                    var oldXLine2Point = XLine2Point;
                     Point3AngularData.XLine2Point = propVal as Vector2;
                     Point3AngularData.ArcPoint = ResetDimArcPoint();
                     if (DimText != null)
                         DimText.Location = ResetDimTextLocation();
-                    OnPropertyChangedAfter(nameof(XLine2Point), v4, XLine2Point);
+                    OnPropertyChangedAfter(nameof(XLine2Point), oldXLine2Point, XLine2Point);
                     break;
             }
             // Runs even when base.SetProp did not handle the id; any id reaches this line and the

@@ -604,7 +604,7 @@ namespace AlbeDor.Core.Elements
             {
                 case PN_TextString:
                     OnPropertyChangedBefore(nameof(TextString), TextString, propVal);
-                    var v0 = this.TextString;
+                    var oldTextString = this.TextString;
                     this.textString = (string)propVal;
                     // Every property reset clears the cached position and outline, so they are
                     // recomputed from the new values on next read.
@@ -612,32 +612,32 @@ namespace AlbeDor.Core.Elements
                     // Contents is cached, so it must be cleared whenever the source text changes.
                     // The other properties do not affect it.
                     this.contents = null;
-                    OnPropertyChangedAfter(nameof(TextString), v0, TextString);
+                    OnPropertyChangedAfter(nameof(TextString), oldTextString, TextString);
                     break;
                 case PN_TextStyleName:
                     OnPropertyChangedBefore(nameof(TextStyleName), TextStyleName, propVal);
-                    var v1 = this.TextStyleName;
+                    var oldTextStyleName = this.TextStyleName;
                     this.textStyleName = (string)propVal;
                     ResetText();
-                    OnPropertyChangedAfter(nameof(TextStyleName), v1, TextStyleName);
+                    OnPropertyChangedAfter(nameof(TextStyleName), oldTextStyleName, TextStyleName);
                     break;
                 case PN_AlignmentMode:
                     OnPropertyChangedBefore(nameof(AlignmentMode), AlignmentMode, propVal);
-                    var v2 = this.AlignmentMode;
+                    var oldAlignmentMode = this.AlignmentMode;
                     this.alignmentMode = (Alignment)propVal;
                     ResetText();
-                    OnPropertyChangedAfter(nameof(AlignmentMode), v2, AlignmentMode);
+                    OnPropertyChangedAfter(nameof(AlignmentMode), oldAlignmentMode, AlignmentMode);
                     break;
                 case PN_Height:
                     OnPropertyChangedBefore(nameof(Height), Height, propVal);
-                    var v3 = this.Height;
+                    var oldHeight = this.Height;
                     this.height = (double)propVal;
                     ResetText();
-                    OnPropertyChangedAfter(nameof(Height), v3, Height);
+                    OnPropertyChangedAfter(nameof(Height), oldHeight, Height);
                     break;
                 case PN_Rotation:
                     OnPropertyChangedBefore(nameof(Rotation), Rotation, propVal);
-                    var v4 = this.Rotation;
+                    var oldRotation = this.Rotation;
                     this.rotation = (double)propVal;
                     // Rotation is kept in [0,360). For example, -30 becomes 330 and 725 becomes 5.
                     // The loop handles negatives, since C# % keeps the sign of the dividend.
@@ -645,49 +645,49 @@ namespace AlbeDor.Core.Elements
                         this.rotation += 360;
                     this.rotation %= 360;
                     ResetText();
-                    OnPropertyChangedAfter(nameof(Rotation), v4, Rotation);
+                    OnPropertyChangedAfter(nameof(Rotation), oldRotation, Rotation);
                     break;
                 case PN_WidthFactor:
                     OnPropertyChangedBefore(nameof(WidthFactor), WidthFactor, propVal);
-                    var v5 = this.WidthFactor;
+                    var oldWidthFactor = this.WidthFactor;
                     this.widthFactor = (double)propVal;
                     ResetText();
-                    OnPropertyChangedAfter(nameof(WidthFactor), v5, WidthFactor);
+                    OnPropertyChangedAfter(nameof(WidthFactor), oldWidthFactor, WidthFactor);
                     break;
                 case PN_Oblique:
                     OnPropertyChangedBefore(nameof(Oblique), Oblique, propVal);
-                    var v6 = this.Oblique;
+                    var oldOblique = this.Oblique;
                     this.oblique = (double)propVal;
                     ResetText();
-                    OnPropertyChangedAfter(nameof(Oblique), v6, Oblique);
+                    OnPropertyChangedAfter(nameof(Oblique), oldOblique, Oblique);
                     break;
                 case PN_IsBackward:
                     OnPropertyChangedBefore(nameof(IsBackward), IsBackward, propVal);
-                    var v7 = this.IsBackward;
+                    var oldIsBackward = this.IsBackward;
                     this.isBackward = (bool)propVal;
                     ResetText();
-                    OnPropertyChangedAfter(nameof(IsBackward), v7, IsBackward);
+                    OnPropertyChangedAfter(nameof(IsBackward), oldIsBackward, IsBackward);
                     break;
                 case PN_IsUpsideDown:
                     OnPropertyChangedBefore(nameof(IsUpsideDown), IsUpsideDown, propVal);
-                    var v8 = this.IsUpsideDown;
+                    var oldIsUpsideDown = this.IsUpsideDown;
                     this.isUpsideDown = (bool)propVal;
                     ResetText();
-                    OnPropertyChangedAfter(nameof(IsUpsideDown), v8, IsUpsideDown);
+                    OnPropertyChangedAfter(nameof(IsUpsideDown), oldIsUpsideDown, IsUpsideDown);
                     break;
                 case PN_DimScale:
                     OnPropertyChangedBefore(nameof(DimScale), DimScale, propVal);
-                    var v9 = this.DimScale;
+                    var oldDimScale = this.DimScale;
                     this.dimScale = (double)propVal;
                     ResetText();
-                    OnPropertyChangedAfter(nameof(DimScale), v9, DimScale);
+                    OnPropertyChangedAfter(nameof(DimScale), oldDimScale, DimScale);
                     break;
                 case PN_Location:
                     OnPropertyChangedBefore(nameof(Location), Location, propVal);
-                    var v10 = this.Location;
+                    var oldLocation = this.Location;
                     this.location = (Vector2)propVal;
                     ResetText();
-                    OnPropertyChangedAfter(nameof(Location), v10, Location);
+                    OnPropertyChangedAfter(nameof(Location), oldLocation, Location);
                     break;
                 default:
                     return false;
