@@ -1535,25 +1535,25 @@ namespace AlbeDor.Core
         public void RefreshLayers(params LcLayer[] layers)
         {
 
-            var olsit = new List<LcLayer>(layers);
-            if (olsit.Any(o=>o.IsDefpoints))
+            var layersToRefresh = new List<LcLayer>(layers);
+            if (layersToRefresh.Any(o=>o.IsDefpoints))
             {
                 var ls = UpdateXrefsDefpoints();
                 if (ls.Count>0)
-                    olsit.AddRange(ls);
+                    layersToRefresh.AddRange(ls);
             }
 
             // The layers are marked Change only for the duration of this pass. The render walk
             // keys on that flag, and clearing it afterwards stops the next refresh from seeing
             // these layers as changed again.
-            foreach (var layer in olsit)
+            foreach (var layer in layersToRefresh)
             {
                 layer.DirtyType = DirtyType.Change;
             }
 
             ApplyLayerChangeRender();
 
-            foreach (var layer in olsit)
+            foreach (var layer in layersToRefresh)
             {
                 layer.DirtyType = DirtyType.None;
             }
@@ -1562,22 +1562,22 @@ namespace AlbeDor.Core
         public void RefershLayersByColor(params LcLayer[] layers)
         {
 
-            var olsit = new List<LcLayer>(layers);
-            if (olsit.Any(o => o.IsDefpoints))
+            var layersToRefresh = new List<LcLayer>(layers);
+            if (layersToRefresh.Any(o => o.IsDefpoints))
             {
                 var ls = UpdateXrefsDefpoints();
                 if (ls.Count > 0)
-                    olsit.AddRange(ls);
+                    layersToRefresh.AddRange(ls);
             }
 
-            foreach (var layer in olsit)
+            foreach (var layer in layersToRefresh)
             {
                 layer.DirtyType = DirtyType.Change;
             }
 
             ApplyLayerChangeRenderByColor();
 
-            foreach (var layer in olsit)
+            foreach (var layer in layersToRefresh)
             {
                 layer.DirtyType = DirtyType.None;
             }
