@@ -15,7 +15,7 @@ using Serilog;
 namespace SoldaTor.Client.ViewModels;
 
 /// <summary>
-/// 首页“恢复最近项目”的项目列入口（plans/design-project-list.md）。
+/// 首页“恢复最近项目”的项目列入口。
 /// 打开动作复用严格项目解析，再交给 MainWindowViewModel。
 /// </summary>
 public partial class RecentProjectsViewModel : ObservableObject
@@ -213,7 +213,7 @@ public partial class RecentProjectsViewModel : ObservableObject
         }
     }
 
-    /// <summary>把现有项目根加入本机入口（plans/design-project-list.md §3.1）；不复制、不搬移。</summary>
+    /// <summary>把现有项目根加入本机入口；不复制、不搬移。</summary>
     [RelayCommand]
     private async Task AddProjectAsync()
     {
