@@ -110,14 +110,12 @@ namespace AlbeDor.Drawing.Actions
 				LcCreateStep curStep = curMethod.Steps[0];
 				((Inputer)this.inputer).InputSystem.DynamicInput.SetInputCoordinate();
 				inputResult = await this.inputer.Execute(curStep.Options, false);
-				bool flag = this.inputer.isCancelled;
-				if (flag)
+				if (this.inputer.isCancelled)
 				{
 					this.Cancel();
 					break;
 				}
-				bool flag2 = inputResult.ValueX != null;
-				if (flag2)
+				if (inputResult.ValueX != null)
 				{
 					hasOrigin = true;
 					break;
@@ -125,8 +123,7 @@ namespace AlbeDor.Drawing.Actions
 				int direction;
 				// A bare integer typed at this prompt is taken as a distance, and the inputer's
 				// Extent point is used as the origin in place of ValueX.
-				bool flag3 = int.TryParse(inputResult.Option, out direction);
-				if (flag3)
+				if (int.TryParse(inputResult.Option, out direction))
 				{
 					inputResult.ValueX = inputResult.Extent;
 					hasOrigin = true;
@@ -134,8 +131,7 @@ namespace AlbeDor.Drawing.Actions
 				}
 				// A single space ends the command without an origin, so the second step is skipped
 				// and nothing is created.
-				bool flag4 = inputResult.Option == " ";
-				if (flag4)
+				if (inputResult.Option == " ")
 				{
 					break;
 				}
@@ -151,31 +147,26 @@ namespace AlbeDor.Drawing.Actions
 					LcCreateStep curStep = curMethod.Steps[1];
 					((Inputer)this.inputer).InputSystem.DynamicInput.SetInputEditLengthAngle();
 					InputResult inputResult2 = await this.inputer.Execute(curStep.Options, false);
-					bool flag = this.inputer.isCancelled;
-					if (flag)
+					if (this.inputer.isCancelled)
 					{
 						this.Cancel();
 						break;
 					}
-					bool flag2 = inputResult2.ValueX == null;
-					if (flag2)
+					if (inputResult2.ValueX == null)
 					{
 						int direction;
 						// An integer typed here is read only by its sign: positive aims the ray at
 						// the current cursor point, negative aims it the opposite way, zero is
 						// rejected.
-						bool flag3 = int.TryParse(inputResult2.Option, out direction);
-						if (flag3)
+						if (int.TryParse(inputResult2.Option, out direction))
 						{
-							flag2 = (direction == 0);
-							if (flag2)
+							if (direction == 0)
 							{
 								this.commandCenter.WriteInfo("*无效*", false);
 							}
 							else
 							{
-								flag2 = (direction > 0);
-								if (flag2)
+								if (direction > 0)
 								{
 									this.thruPoint = this.inputer.InputP;
 									this.CreateRay();
@@ -192,8 +183,7 @@ namespace AlbeDor.Drawing.Actions
 						}
 						else
 						{
-							bool flag4 = inputResult2.Option == " ";
-							if (flag4)
+							if (inputResult2.Option == " ")
 							{
 								break;
 							}
@@ -205,8 +195,7 @@ namespace AlbeDor.Drawing.Actions
 						this.thruPoint = (Vector2)inputResult2.ValueX;
 						// A through point equal to the origin would leave no direction, so it is
 						// rejected and the prompt repeats.
-						bool flag5 = this.thruPoint == this.originPoint;
-						if (flag5)
+						if (this.thruPoint == this.originPoint)
 						{
 							this.commandCenter.WriteInfo("*无效*", false);
 						}
@@ -237,8 +226,7 @@ namespace AlbeDor.Drawing.Actions
 		public void CreateRay()
 		{
 			// Guards against a call after Cancel, which nulls the origin.
-			bool flag = this.originPoint != null;
-			if (flag)
+			if (this.originPoint != null)
 			{
 				this.docRt.Document.ModelSpace.AddRay(this.originPoint, this.thruPoint);
 			}
@@ -315,8 +303,7 @@ namespace AlbeDor.Drawing.Actions
 			controlGrips.Add(ptGrip2);
 			// For a ray inside a group, it is marked selected and flagged for update so the grips
 			// are shown on a member that is not selected directly.
-			bool flag = element.Parent is LcGroup;
-			if (flag)
+			if (element.Parent is LcGroup)
 			{
 				LcRay ray = (LcRay)element;
 				ray.IsSelected = true;
@@ -455,29 +442,25 @@ namespace AlbeDor.Drawing.Actions
 		{
 			// currPt is the drag position last stored by SetDragGrip.
 			Vector2 currPt = this._position;
-			bool flag = this._ray == null;
-			if (!flag)
+			if (this._ray != null)
 			{
 				Vector2 startPt = this._ray.StartPoint;
 				// Drawing uses the inverse of the current UCS matrix when one is set, otherwise an
 				// identity matrix.
 				Matrix3 eleMatrix = ((vportRt.CurrUcs != null) ? vportRt.CurrUcs.InverseMatrix : null) ?? new Matrix3();
-				bool flag2 = this._gripName == "Start";
-				if (flag2)
+				if (this._gripName == "Start")
 				{
 					canvas.DrawLine(Constants.AuxOrangePaint, startPt, currPt, eleMatrix);
 				}
 				Vector2 endPt = this._ray.StartPoint + this._ray.Direction * 100.0;
-				bool flag3 = this._gripName == "End";
-				if (flag3)
+				if (this._gripName == "End")
 				{
 					canvas.DrawLine(Constants.AuxOrangePaint, endPt, currPt, eleMatrix);
 				}
 				Ray2d curve;
 				// Any grip other than "Start" previews rotation about the fixed start point;
 				// dragging "Start" previews a moved origin with the same direction.
-				bool flag4 = this._gripName != "Start";
-				if (flag4)
+				if (this._gripName != "Start")
 				{
 					curve = new Ray2d(this._ray.StartPoint, (currPt - this._ray.StartPoint).Normalize());
 				}
@@ -496,16 +479,14 @@ namespace AlbeDor.Drawing.Actions
 			this._ray = line;
 			// While dragging only the grip name and position are kept for DrawDragGrip; the
 			// element is changed only when isEnd is true.
-			bool flag = !isEnd;
-			if (flag)
+			if (!isEnd)
 			{
 				this._gripName = grip.Name;
 				this._position = position;
 			}
 			else
 			{
-				bool flag2 = grip.Name == "Start";
-				if (flag2)
+				if (grip.Name == "Start")
 				{
 					var _props = new (int, object)[]
 					{
@@ -515,8 +496,7 @@ namespace AlbeDor.Drawing.Actions
 				}
 				else
 				{
-					bool flag3 = grip.Name == "End";
-					if (flag3)
+					if (grip.Name == "End")
 					{
 						// The stored direction is normalised, so where the End grip is dropped
 						// sets only the angle, not the grip's later distance, which stays 100.
@@ -533,8 +513,7 @@ namespace AlbeDor.Drawing.Actions
 		// Token: 0x06010C70 RID: 68720 RVA: 0x004DCB94 File Offset: 0x004DAD94
 		public override void DrawAuxLines(LcCanvas2d canvas)
 		{
-			bool flag = this.originPoint != null;
-			if (flag)
+			if (this.originPoint != null)
 			{
 				Vector2 currPt = this.inputer?.InputP;
 				canvas.DrawLine(Constants.AuxOrangePaint, this.originPoint, currPt);
