@@ -1347,7 +1347,7 @@ namespace AlbeDor.Drawing.Actions
                         Vector2 center = new Vector2(x, c.Center.Y);
                         // Editing one coordinate keeps the other, so only X moves here. The same
                         // key is used when the center grip is dragged.
-                        c.SetProps((10110, center));
+                        c.SetProps((LcCircle.PN_Center, center));
                     }
                 },
                 new PropertyObserver(){ Name = "CenterY", DisplayName = "圆心 Y 坐标",
@@ -1358,7 +1358,7 @@ namespace AlbeDor.Drawing.Actions
                         LcCircle c = (LcCircle)ele;
                         double y = Convert.ToDouble(value);
                         Vector2 center = new Vector2(c.Center.X, y);
-                        c.SetProps((10110, center));
+                        c.SetProps((LcCircle.PN_Center, center));
                     }
                 },
                 new PropertyObserver(){ Name = "Radius", DisplayName = "半径",
@@ -1368,7 +1368,7 @@ namespace AlbeDor.Drawing.Actions
                     Setter = (LcElement ele, object value) => {
                         LcCircle c = (LcCircle)ele;
                         double r = Convert.ToDouble(value);
-                        c.SetProps((10111, r));
+                        c.SetProps((LcCircle.PN_Radius, r));
                     }
                 },
                 new PropertyObserver(){ Name = "Diameter", DisplayName = "直径",
@@ -1380,7 +1380,7 @@ namespace AlbeDor.Drawing.Actions
                         // The diameter is halved before it is stored as a radius, so 10 gives a
                         // radius of 5.
                         double r = Convert.ToDouble(value) / 2;
-                        c.SetProps((10111, r));
+                        c.SetProps((LcCircle.PN_Radius, r));
                     }
                 },
                 new PropertyObserver(){ Name = "Circumference", DisplayName = "周长",
@@ -1391,7 +1391,7 @@ namespace AlbeDor.Drawing.Actions
                         LcCircle c = (LcCircle)ele;
                         // The radius is the circumference over 2π, so 31.4159 gives about 5.
                         double r = Convert.ToDouble(value) / 2 / Math.PI;
-                        c.SetProps((10111, r));
+                        c.SetProps((LcCircle.PN_Radius, r));
                     }
                 },
                 new PropertyObserver(){ Name = "Area", DisplayName = "面积",
@@ -1402,7 +1402,7 @@ namespace AlbeDor.Drawing.Actions
                         LcCircle c = (LcCircle)ele;
                         // The radius is the square root of area over π, so 78.5398 gives about 5.
                         double r = Math.Sqrt(Convert.ToDouble(value) / Math.PI);
-                        c.SetProps((10111, r));
+                        c.SetProps((LcCircle.PN_Radius, r));
                     }
                 },
                 new PropertyObserver(){ Name = "NormalX", DisplayName = "法向 X 坐标",
@@ -1537,14 +1537,14 @@ namespace AlbeDor.Drawing.Actions
 
             if (grip.Name == "Center")      //拖拽自己这个夹点时，改变自己位置
             {
-                cir.SetProps((10110, endPoint));
+                cir.SetProps((LcCircle.PN_Center, endPoint));
             }
             else //拖拽其它的夹点时，只改变自己的大小
             {
                 // The radius is measured from the current center, so dropping a rim grip on the
                 // center would give radius 0.
                 double r = Vector2.Distance(cir.Center, endPoint);
-                cir.SetProps((10111, r));
+                cir.SetProps((LcCircle.PN_Radius, r));
             }
         }
 

@@ -767,11 +767,11 @@ namespace AlbeDor.Drawing.Actions
             {
                 if (DimAngularName == "XLine1Point")
                 {
-                    dimPoint3Angular.SetProps((10301, DimAngularPosition));
+                    dimPoint3Angular.SetProps((Elements.DimPoint3Angular.PN_XLine1Point, DimAngularPosition));
                 }
                 if (DimAngularName == "XLine2Point")
                 {
-                    dimPoint3Angular.SetProps((10302, DimAngularPosition));
+                    dimPoint3Angular.SetProps((Elements.DimPoint3Angular.PN_XLine2Point, DimAngularPosition));
                 }
                 if (DimAngularName == "ArcPoint")
                 {
@@ -779,11 +779,11 @@ namespace AlbeDor.Drawing.Actions
                     // radius.
                     double radius = Vector2.Distance(DimAngularPosition, dimPoint3Angular.DimArc2d.Center);
                     Vector2 a = dimPoint3Angular.CenterPoint + (dimPoint3Angular.ArcPoint - dimPoint3Angular.DimArc2d.Center).Normalize() * radius;
-                    dimPoint3Angular.SetProps((10303, a));
+                    dimPoint3Angular.SetProps((Elements.DimPoint3Angular.PN_ArcPoint, a));
                 }
                 if (DimAngularName == "CenterPoint")
                 {
-                    dimPoint3Angular.SetProps((10304, DimAngularPosition));
+                    dimPoint3Angular.SetProps((Elements.DimPoint3Angular.PN_CenterPoint, DimAngularPosition));
                 }
                 if (DimAngularName == "TextPoint")
                 {
@@ -798,14 +798,14 @@ namespace AlbeDor.Drawing.Actions
                     point3AngularData.CenterPoint = dimPoint3Angular.CenterPoint;
                     point3AngularData.XLine1Point = dimPoint3Angular.XLine1Point;
                     point3AngularData.XLine2Point = dimPoint3Angular.XLine2Point;
-                    dimPoint3Angular.SetProps((10100, point3AngularData));
+                    dimPoint3Angular.SetProps((Elements.DimPoint3Angular.PN_DimData, point3AngularData));
                 }
             }
             if (dimAngular is Elements.DimLineAngular dimLineAngular)
             {
                 if (DimAngularName == "XLine1Start")
                 {
-                    dimLineAngular.SetProps((10302, DimAngularPosition));
+                    dimLineAngular.SetProps((Elements.DimLineAngular.PN_XLine1Start, DimAngularPosition));
                     // After a line end moves, the arc point is placed the same way as at creation:
                     // turned back an eighth of the sweep from the midpoint and kept at its old
                     // distance from the center.
@@ -813,34 +813,34 @@ namespace AlbeDor.Drawing.Actions
                     double radius = Vector2.Distance(dimLineAngular.DimArc2d.Center, dimLineAngular.ArcPoint);
                     Vector2 arcPoint = dimLineAngular.DimArc2d.Midp.Clone().RotateAround(dimLineAngular.DimArc2d.Center, -angle * 1 / 8);
                     Vector2 dimArcPoint = arcPoint + (arcPoint - dimLineAngular.DimArc2d.Center).Normalize() * (radius - dimLineAngular.DimArc2d.Radius);
-                    dimLineAngular.SetProps((10301, dimArcPoint));
+                    dimLineAngular.SetProps((Elements.DimLineAngular.PN_ArcPoint, dimArcPoint));
                 }
                 if (DimAngularName == "XLine1End")
                 {
-                    dimLineAngular.SetProps((10303, DimAngularPosition));
+                    dimLineAngular.SetProps((Elements.DimLineAngular.PN_XLine1End, DimAngularPosition));
                     double angle = dimLineAngular.DimArc2d.EndAngle - dimLineAngular.DimArc2d.StartAngle;
                     double radius = Vector2.Distance(dimLineAngular.DimArc2d.Center, dimLineAngular.ArcPoint);
                     Vector2 arcPoint = dimLineAngular.DimArc2d.Midp.Clone().RotateAround(dimLineAngular.DimArc2d.Center, -angle * 1 / 8);
                     Vector2 dimArcPoint = arcPoint + (arcPoint - dimLineAngular.DimArc2d.Center).Normalize() * (radius - dimLineAngular.DimArc2d.Radius);
-                    dimLineAngular.SetProps((10301, dimArcPoint));
+                    dimLineAngular.SetProps((Elements.DimLineAngular.PN_ArcPoint, dimArcPoint));
                 }
                 if (DimAngularName == "XLine2Start")
                 {
-                    dimLineAngular.SetProps((10304, DimAngularPosition));
+                    dimLineAngular.SetProps((Elements.DimLineAngular.PN_XLine2Start, DimAngularPosition));
                     double angle = dimLineAngular.DimArc2d.EndAngle - dimLineAngular.DimArc2d.StartAngle;
                     double radius = Vector2.Distance(dimLineAngular.DimArc2d.Center, dimLineAngular.ArcPoint);
                     Vector2 arcPoint = dimLineAngular.DimArc2d.Midp.Clone().RotateAround(dimLineAngular.DimArc2d.Center, -angle * 1 / 8);
                     Vector2 dimArcPoint = arcPoint + (arcPoint - dimLineAngular.DimArc2d.Center).Normalize() * (radius - dimLineAngular.DimArc2d.Radius);
-                    dimLineAngular.SetProps((10301, dimArcPoint));
+                    dimLineAngular.SetProps((Elements.DimLineAngular.PN_ArcPoint, dimArcPoint));
                 }
                 if (DimAngularName == "XLine2End")
                 {
-                    dimLineAngular.SetProps((10305, DimAngularPosition));
+                    dimLineAngular.SetProps((Elements.DimLineAngular.PN_XLine2End, DimAngularPosition));
                     double angle = dimLineAngular.DimArc2d.EndAngle - dimLineAngular.DimArc2d.StartAngle;
                     double radius = Vector2.Distance(dimLineAngular.DimArc2d.Center, dimLineAngular.ArcPoint);
                     Vector2 arcPoint = dimLineAngular.DimArc2d.Midp.Clone().RotateAround(dimLineAngular.DimArc2d.Center, -angle * 1 / 8);
                     Vector2 dimArcPoint = arcPoint + (arcPoint - dimLineAngular.DimArc2d.Center).Normalize() * (radius - dimLineAngular.DimArc2d.Radius);
-                    dimLineAngular.SetProps((10301, dimArcPoint));
+                    dimLineAngular.SetProps((Elements.DimLineAngular.PN_ArcPoint, dimArcPoint));
                 }
                 if (DimAngularName == "ArcPoint")
                 {
@@ -848,13 +848,13 @@ namespace AlbeDor.Drawing.Actions
                     // cursor distance and the current arc radius.
                     double radius =Vector2.Distance(DimAngularPosition, dimLineAngular.DimArc2d.Center) - dimLineAngular.DimArc2d.Radius;
                     Vector2 a = dimLineAngular.ArcPoint + (dimLineAngular.ArcPoint - dimLineAngular.DimArc2d.Center).Normalize() * radius;
-                    dimLineAngular.SetProps((10301, a));
+                    dimLineAngular.SetProps((Elements.DimLineAngular.PN_ArcPoint, a));
                 }
                 if (DimAngularName == "TextPoint")
                 {
                     // This marks the text as placed by hand.
                     dimAngular.IsTextPositionChange = true;
-                    dimAngular.SetProps((10201, DimAngularPosition));
+                    dimAngular.SetProps((Elements.DimAngular.PN_TextLocation, DimAngularPosition));
                 }
             }
         }

@@ -427,13 +427,13 @@ namespace AlbeDor.Drawing.Actions
             {
                 // The numeric keys (10301, 10302, 10303, 10344, 10100) pick which DimArc property
                 // SetProps updates. They must match DimArc's own key handling.
-                a.SetProps(new[] { (10301, (object)DimArcGridPosition) });
+                a.SetProps(new[] { (DimArc.PN_XLine1Point, (object)DimArcGridPosition) });
 
 
             }
             if (DimArcGridName == nameof(a.XLine2Point))
             {
-                a.SetProps(new[] { (10302, (object)DimArcGridPosition) });
+                a.SetProps(new[] { (DimArc.PN_XLine2Point, (object)DimArcGridPosition) });
             }
             if (DimArcGridName == nameof(a.ArcPoint))
             {
@@ -441,11 +441,11 @@ namespace AlbeDor.Drawing.Actions
                 // as the new radius.
                 var r = Vector2.Distance(DimArcGridPosition, a.DimArc2d.Center);
                 var newP = a.CenterPoint + (a.ArcPoint - a.DimArc2d.Center).Normalize() * r;
-                a.SetProps(new[] { (10303, (object)newP) });
+                a.SetProps(new[] { (DimArc.PN_ArcPoint, (object)newP) });
             }
             if (DimArcGridName == nameof(a.CenterPoint))
             {
-                a.SetProps(new[] { (10344, (object)DimArcGridPosition) });
+                a.SetProps(new[] { (DimArc.PN_CenterPoint, (object)DimArcGridPosition) });
             }
             if (DimArcGridName == "TextPoint")
             {
@@ -465,7 +465,7 @@ namespace AlbeDor.Drawing.Actions
 
                 // The whole arc state is sent in one SetProps call so the text and arc point
                 // change together.
-                a.SetProps(new[] { (10100, (object)o) });
+                a.SetProps(new[] { (DimArc.PN_DimData, (object)o) });
             }
 
         }

@@ -634,9 +634,9 @@ namespace AlbeDor.Drawing.Actions
 				else if (lcDimElevationgGripName == "ElevationDirection")
 				{
 					var Mat = Matrix3.GetMove(_LcDimElevation.GripElevationDirection, gripMovePosition);
-					_LcDimElevation.SetProps((10201, gripMovePosition));
+					_LcDimElevation.SetProps((LcDimElevation.PN_SecondPoint, gripMovePosition));
 					SetGripInfo(_LcDimElevation, out var newelD);
-					_LcDimElevation.SetProps((10198, newelD));
+					_LcDimElevation.SetProps((LcDimElevation.PN_GripElevationDirection, newelD));
 				}
 				else if (lcDimElevationgGripName == "TextMoveBaseLine")
 				{
@@ -644,14 +644,14 @@ namespace AlbeDor.Drawing.Actions
 					// The base-line grip can move only horizontally, so its Y value is kept.
 					newPoint.Y = _LcDimElevation.GripTextMoveBaseLinePoint.Y;
 					var Mat = Matrix3.GetMove(_LcDimElevation.GripTextMoveBaseLinePoint, newPoint);
-					_LcDimElevation.SetProps((10200, gripMovePosition));
-					_LcDimElevation.SetProps((10199, _LcDimElevation.GripTextMoveBaseLinePoint.Clone().ApplyMatrix3(Mat)));
+					_LcDimElevation.SetProps((LcDimElevation.PN_GripTextMovePosition, gripMovePosition));
+					_LcDimElevation.SetProps((LcDimElevation.PN_GripTextMoveBaseLinePoint, _LcDimElevation.GripTextMoveBaseLinePoint.Clone().ApplyMatrix3(Mat)));
 				}
 				else if (lcDimElevationgGripName == "TextMovePosition")
 				{
 					var Mat = Matrix3.GetMove(_LcDimElevation.GripTextMovePosition, gripMovePosition);
-					_LcDimElevation.SetProps((10200, gripMovePosition));
-					_LcDimElevation.SetProps((10202, _LcDimElevation.TextInsertPoint.Clone().ApplyMatrix3(Mat)));
+					_LcDimElevation.SetProps((LcDimElevation.PN_GripTextMovePosition, gripMovePosition));
+					_LcDimElevation.SetProps((LcDimElevation.PN_TextInsertPoint, _LcDimElevation.TextInsertPoint.Clone().ApplyMatrix3(Mat)));
 				}
 			}
 		}

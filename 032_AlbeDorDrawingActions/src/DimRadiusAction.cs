@@ -421,11 +421,11 @@ namespace AlbeDor.Drawing.Actions
             if (DimRadialGridName == "Center")
             {
                 // 10301 and 10302 are the SetProps keys used for the center and chord point grips.
-                dim.SetProps((10301, DimRadialGridPosition));
+                dim.SetProps((DimRadial.PN_Center, DimRadialGridPosition));
             }
             if (DimRadialGridName == "Intersection")
             {
-                dim.SetProps((10302, DimRadialGridPosition));
+                dim.SetProps((DimRadial.PN_ChordPoint, DimRadialGridPosition));
             }
             if (DimRadialGridName == "TextPoint")
             {
@@ -437,7 +437,7 @@ namespace AlbeDor.Drawing.Actions
                 // point to face the new text position, for example radius 10 with text dragged
                 // straight up puts the chord point 10 above the center.
                 templd.ChonrdPoint = dim.Center + (DimRadialGridPosition - dim.RadialData.Center).Normalize() * dist;
-                dim.SetProps((10100, templd));
+                dim.SetProps((DimRadial.PN_DimData, templd));
             }
 
         }

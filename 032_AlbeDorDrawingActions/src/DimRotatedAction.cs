@@ -449,11 +449,11 @@ namespace AlbeDor.Drawing.Actions
                 IsChange = false;
                 if (DimRotatedGridName == "XLine1Point")
                 {
-                    dim.SetProps((10301, DimRotatedPosition));
+                    dim.SetProps((DimRotated.PN_XLine1Point, DimRotatedPosition));
                 }
                 if (DimRotatedGridName == "XLine2Point")
                 {
-                    dim.SetProps((10302, DimRotatedPosition));
+                    dim.SetProps((DimRotated.PN_XLine2Point, DimRotatedPosition));
                 }
                 // Both dimension-line grips are projected onto the line through XLine2Point and
                 // DimLinePoint, which is the second extension line's direction. This way a drag
@@ -469,7 +469,7 @@ namespace AlbeDor.Drawing.Actions
                     // default location.
                     dim.IsTextPositionChange = true;
                     dim.RotatedData.TextLocation = DimRotatedPosition;
-                    dim.SetProps((10201, DimRotatedPosition));
+                    dim.SetProps((DimRotated.PN_TextLocation, DimRotatedPosition));
                 }
             }
         }

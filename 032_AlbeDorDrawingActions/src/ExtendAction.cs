@@ -446,14 +446,14 @@ namespace AlbeDor.Drawing.Actions
                                                 // The numeric keys passed to SetProps are used as
                                                 // they stand, and the end each one updates follows
                                                 // from the side chosen here.
-                                                midLine.SetProps((10101, intersectionPoint1));
+                                                midLine.SetProps((LcLine.PN_Start, intersectionPoint1));
                                             }
                                         }
                                         else
                                         {
                                             if (intersectionPoint2 != null)
                                             {
-                                                midLine.SetProps((10102, intersectionPoint2));
+                                                midLine.SetProps((LcLine.PN_End, intersectionPoint2));
                                             }
                                         }
                                     }
@@ -486,7 +486,7 @@ namespace AlbeDor.Drawing.Actions
                                         }
                                         // A ray extends only from its start point, toward the
                                         // nearest hit not already on it.
-                                        midRay.SetProps((10130, intersectionPoint1));
+                                        midRay.SetProps((LcRay.PN_Start, intersectionPoint1));
                                         continue;
                                     }
                                 }
@@ -714,14 +714,14 @@ namespace AlbeDor.Drawing.Actions
                                     // never protects the access.
                                     if (pointsS.Count != 0 && pointsS != null)
                                     {
-                                        line.SetProps((10101, intersectionPoint1));
+                                        line.SetProps((LcLine.PN_Start, intersectionPoint1));
                                     }
                                 }
                                 else
                                 {
                                     if (pointsE.Count != 0 && pointsE != null)
                                     {
-                                        line.SetProps((10102, intersectionPoint2));
+                                        line.SetProps((LcLine.PN_End, intersectionPoint2));
                                     }
                                 }
                             }
@@ -752,7 +752,7 @@ namespace AlbeDor.Drawing.Actions
                                 CreatExtension(midRay, pair.Item2);
                                 if (intersectionPoint1 != null)
                                 {
-                                    midRay.SetProps((10130, intersectionPoint1));
+                                    midRay.SetProps((LcRay.PN_Start, intersectionPoint1));
                                 }
                             }
                             else if (pair.Item1 is LcEllipse)
@@ -871,17 +871,17 @@ namespace AlbeDor.Drawing.Actions
                                         {
                                             if (pointsS.Count != 0 && pointsS != null)
                                             {
-                                                line.SetProps((10101, intersectionPoint1));
+                                                line.SetProps((LcLine.PN_Start, intersectionPoint1));
                                             }
                                         }
                                         else
                                         {
                                             if (pointsE.Count != 0 && pointsE != null)
                                             {
-                                                line.SetProps((10102, intersectionPoint2));
+                                                line.SetProps((LcLine.PN_End, intersectionPoint2));
                                             }
                                         }
-                                        dimLine.SetProps((10901, line.Curve));
+                                        dimLine.SetProps((DirectComponent.PN_BaseCurve, line.Curve));
                                         // After the base curve changes, the cached 3D nodes of the
                                         // boundary elements are marked dirty and their caches
                                         // reset so the model is redrawn.

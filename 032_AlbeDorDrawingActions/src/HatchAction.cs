@@ -536,7 +536,7 @@ namespace AlbeDor.Drawing.Actions
                         var hatchPattern = PreDefine.HatchPatternDict.FirstOrDefault(c => c.Key == (string)value).Value.Clone();
                         hatchPattern.Scale = hatch.PatternScale;
                         hatchPattern.Angle= hatch.PatternAngle;
-                        hatch.SetProps((10112, hatchPattern));
+                        hatch.SetProps((LcHatch.PN_Pattern, hatchPattern));
                     }
                 },
                 new PropertyObserver

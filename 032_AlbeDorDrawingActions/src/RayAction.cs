@@ -333,7 +333,7 @@ namespace AlbeDor.Drawing.Actions
 						Vector2 startPoint = new Vector2(Convert.ToDouble(value), ray.StartPoint.Y);
 						var _props = new (int, object)[]
 						{
-							(10130, startPoint)
+							(LcRay.PN_Start, startPoint)
 						};
 						ray.SetProps(_props);
 					}
@@ -352,7 +352,7 @@ namespace AlbeDor.Drawing.Actions
 						Vector2 startPoint = new Vector2(ray.StartPoint.X, y);
 						var _props = new (int, object)[]
 						{
-							(10130, startPoint)
+							(LcRay.PN_Start, startPoint)
 						};
 						ray.SetProps(_props);
 					}
@@ -378,7 +378,7 @@ namespace AlbeDor.Drawing.Actions
 						Vector2 direction = new Vector2(Convert.ToDouble(value), ray.StartPoint.Y + ray.Direction.Y);
 						var _props = new (int, object)[]
 						{
-							(10131, (direction - ray.StartPoint).Normalize())
+							(LcRay.PN_Direction, (direction - ray.StartPoint).Normalize())
 						};
 						ray.SetProps(_props);
 					}
@@ -397,7 +397,7 @@ namespace AlbeDor.Drawing.Actions
 						Vector2 direction2 = new Vector2(ray.StartPoint.X + ray.Direction.X, y2);
 						var _props = new (int, object)[]
 						{
-							(10131, (direction2 - ray.StartPoint).Normalize())
+							(LcRay.PN_Direction, (direction2 - ray.StartPoint).Normalize())
 						};
 						ray.SetProps(_props);
 					}
@@ -490,7 +490,7 @@ namespace AlbeDor.Drawing.Actions
 				{
 					var _props = new (int, object)[]
 					{
-						(10130, position)
+						(LcRay.PN_Start, position)
 					};
 					line.SetProps(_props);
 				}
@@ -502,7 +502,7 @@ namespace AlbeDor.Drawing.Actions
 						// sets only the angle, not the grip's later distance, which stays 100.
 						var _props2 = new (int, object)[]
 						{
-							(10131, (position - line.StartPoint).Normalize())
+							(LcRay.PN_Direction, (position - line.StartPoint).Normalize())
 						};
 						line.SetProps(_props2);
 					}

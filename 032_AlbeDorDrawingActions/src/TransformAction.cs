@@ -1996,7 +1996,7 @@ namespace AlbeDor.Drawing.Actions
                 }
                 if (offsetRadius <= 0)
                     return false;
-                circle.SetProps((10111, offsetRadius));//偏移元素
+                circle.SetProps((LcCircle.PN_Radius, offsetRadius));//偏移元素
                
                 return true;
             }

@@ -157,7 +157,7 @@ namespace AlbeDor.Drawing.Actions
 						Vector2 pos = new Vector2(Convert.ToDouble(value), xrefRef.BasePoint.Y);
 						// Both base point setters write the full point through property code
 						// 10200, keeping the axis that was not edited.
-						xrefRef.SetProps((10200, pos));
+						xrefRef.SetProps((LcXrefRef.PN_BasePoint, pos));
 					}
 				},
 				new PropertyObserver()
@@ -172,7 +172,7 @@ namespace AlbeDor.Drawing.Actions
 						LcXrefRef xrefRef = ele as LcXrefRef;
 						double d = Convert.ToDouble(value);
 						Vector2 pos = new Vector2(xrefRef.BasePoint.X, d);
-						xrefRef.SetProps((10200, pos));
+						xrefRef.SetProps((LcXrefRef.PN_BasePoint, pos));
 					}
 				},
 				new PropertyObserver()

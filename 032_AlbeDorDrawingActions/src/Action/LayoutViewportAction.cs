@@ -480,7 +480,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         var v = Convert.ToBoolean(value);
                         // The setter passes a numeric property code together with the value to
                         // SetProps, instead of setting IsOpenVP directly.
-                        targetlcp.SetProps((10203, v));
+                        targetlcp.SetProps((LcPViewport.PN_IsOpenVP, v));
                     }
                 },
                 new PropertyObserver()
@@ -494,7 +494,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     {
                         var targetlcp = (LcPViewport)ele;
                         var v = Convert.ToBoolean(value);
-                        targetlcp.SetProps((10204, v));
+                        targetlcp.SetProps((LcPViewport.PN_IsClockVP, v));
                     }
                 },
             };

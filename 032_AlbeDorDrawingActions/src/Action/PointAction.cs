@@ -164,7 +164,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 {
                     // 10130 is the property key used for the point's position, the same key the
                     // X/Y property setters use.
-                    circle.SetProps((10130, wcsPoint));
+                    circle.SetProps((LcPoint.PN_Point, wcsPoint));
                 }
             }
         }
@@ -203,7 +203,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         // moves the other coordinate.
                         Vector2 v2 = new Vector2(Convert.ToDouble(value), point.Point.Y);
 
-                        point.SetProps((10130, v2));
+                        point.SetProps((LcPoint.PN_Point, v2));
                     }
                 },
                 new PropertyObserver
@@ -219,7 +219,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         // Only Y is replaced; the current X is kept.
                         Vector2 v2 = new Vector2(point.Point.X, Convert.ToDouble(value));
 
-                        point.SetProps((10130, v2));
+                        point.SetProps((LcPoint.PN_Point, v2));
                     }
                 }
             };

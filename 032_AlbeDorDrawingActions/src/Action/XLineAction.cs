@@ -1215,7 +1215,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         var nPos=new Vector2(Convert.ToDouble(value), line.StartPoint.Y);
                         // Property code 10140 sets the base point, and 10141 sets the direction.
                         // This matches their use in SetDragGrip.
-                        line.SetProps(new (int, object)[] { (10140, nPos) });
+                        line.SetProps(new (int, object)[] { (LcXLine.PN_Start, nPos) });
                     },
                 },
                 new PropertyObserver{ Name="PointY", DisplayName="基点 Y 坐标", CategoryName="Geometry", CategoryDisplayName="几何图形",
@@ -1225,7 +1225,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         var line=ele as LcXLine;
                         var yy = Convert.ToDouble(value);
                         var nPos=new Vector2(line.StartPoint.X,yy);
-                        line.SetProps(new (int, object)[] { (10140, nPos) });
+                        line.SetProps(new (int, object)[] { (LcXLine.PN_Start, nPos) });
                     },
                 },
                 new PropertyObserver{ Name="PointZ", DisplayName="基点 Z 坐标", CategoryName="Geometry", CategoryDisplayName="几何图形",
@@ -1238,7 +1238,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     {
                         var line=ele as LcXLine;
                         var nPos=new Vector2(Convert.ToDouble(value), line.StartPoint.Y + line.Direction.Y);
-                        line.SetProps(new (int, object)[] { (10141, (nPos - line.StartPoint).Normalize()) });
+                        line.SetProps(new (int, object)[] { (LcXLine.PN_Direction, (nPos - line.StartPoint).Normalize()) });
                     },
                 },
                 new PropertyObserver{ Name="SecondPointY", DisplayName="第二点 Y 坐标", CategoryName="Geometry", CategoryDisplayName="几何图形",
@@ -1248,7 +1248,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         var line=ele as LcXLine;
                         var yy = Convert.ToDouble(value);
                         var nPos=new Vector2(line.StartPoint.X + line.Direction.X,yy);
-                        line.SetProps(new (int, object)[] { (10141, (nPos - line.StartPoint).Normalize()) });
+                        line.SetProps(new (int, object)[] { (LcXLine.PN_Direction, (nPos - line.StartPoint).Normalize()) });
                     },
                 },
                 new PropertyObserver{ Name="SecondPointZ", DisplayName="第二点 Z 坐标", CategoryName="Geometry", CategoryDisplayName="几何图形",
@@ -1319,11 +1319,11 @@ namespace AlbeDor.Drawing.Actions.Action
             else
             {
                 if (grip.Name == "Start")
-                    line.SetProps(new (int, object)[] { (10140, position) });
+                    line.SetProps(new (int, object)[] { (LcXLine.PN_Start, position) });
                 else if (grip.Name == "End")
-                    line.SetProps(new (int, object)[] { (10141, (position - line.StartPoint).Normalize()) });
+                    line.SetProps(new (int, object)[] { (LcXLine.PN_Direction, (position - line.StartPoint).Normalize()) });
                 else if (grip.Name == "End2")
-                    line.SetProps(new (int, object)[] { (10141, (position - line.StartPoint).Normalize()) });
+                    line.SetProps(new (int, object)[] { (LcXLine.PN_Direction, (position - line.StartPoint).Normalize()) });
             }
         }
 

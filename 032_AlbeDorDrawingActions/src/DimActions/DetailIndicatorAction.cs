@@ -603,7 +603,7 @@ namespace AlbeDor.Drawing.Actions.DimActions
                 dimPointLists[nextIndex] = moveP2;
 
                 // 10141 is the property id passed to SetProps along with the new point list.
-                detailBox.SetProps((10141, dimPointLists));
+                detailBox.SetProps((DetailIndicatorBox.PN_DimPointLists, dimPointLists));
             }
         }
         public override void DrawDragGrip(LcCanvas2d canvas)
