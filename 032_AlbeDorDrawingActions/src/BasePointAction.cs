@@ -192,8 +192,8 @@ namespace AlbeDor.Drawing.Actions
         /// </summary>
         public override void SetDragGrip(LcElement element, ControlGrip grip, Vector2 position, bool isEnd)
         {
-            LcBasePoint lcPolyLine = element as LcBasePoint;
-            _basePoint = lcPolyLine;
+            LcBasePoint basePoint = element as LcBasePoint;
+            _basePoint = basePoint;
             // During the drag only the grip name and position are kept, for DrawDragGrip to
             // preview.
             if (!isEnd)
@@ -205,7 +205,7 @@ namespace AlbeDor.Drawing.Actions
             {
                 if (grip.Name == "Point")
                 {
-                    lcPolyLine.Point = position;
+                    basePoint.Point = position;
                 }
             }
         }

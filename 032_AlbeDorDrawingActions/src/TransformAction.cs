@@ -2664,8 +2664,8 @@ namespace AlbeDor.Drawing.Actions
             }
             else if (offSetLcElement is LcPolyLine)
             {
-                var ellipse = offSetLcElement as LcPolyLine;
-                var findCurve2d = FindNearestElementToPoint(ellipse, offSetOptionPoint);
+                var polyLine = offSetLcElement as LcPolyLine;
+                var findCurve2d = FindNearestElementToPoint(polyLine, offSetOptionPoint);
                 // For polylines, the side is decided by the segment nearest the picked point,
                 // using the same rules as a single line or arc.
                 if (findCurve2d is Line2d)

@@ -125,14 +125,14 @@ namespace AlbeDor.Drawing.Actions.Action
         /// </summary>
         public override ControlGrip[] GetControlGrips(LcElement element)
         {
-            var circle = element as LcPoint;
+            var point = element as LcPoint;
             List<ControlGrip> grips = new List<ControlGrip>();
 
             var grip = new ControlGrip()
             {
-                Element = circle,
+                Element = point,
                 Name = "Point",
-                Position = circle.Point
+                Position = point.Point
             };
 
             grips.Add(grip);
@@ -150,8 +150,8 @@ namespace AlbeDor.Drawing.Actions.Action
         /// </summary>
         public override void SetDragGrip(LcElement element, ControlGrip grip, Vector2 position, bool isEnd)
         {
-            var circle = element as LcPoint;
-            this._point = circle;
+            var point = element as LcPoint;
+            this._point = point;
             if (!isEnd)
             {
                 this._gripName = grip.Name;
@@ -164,7 +164,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 {
                     // 10130 is the property key used for the point's position, the same key the
                     // X/Y property setters use.
-                    circle.SetProps((LcPoint.PN_Point, wcsPoint));
+                    point.SetProps((LcPoint.PN_Point, wcsPoint));
                 }
             }
         }
