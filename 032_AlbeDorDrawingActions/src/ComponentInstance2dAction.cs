@@ -30,8 +30,7 @@ namespace AlbeDor.Drawing.Actions
         #region 右键菜单
         public virtual List<TabButtonGroup> GetViewEditTabButtons(LcViewRef viewRef, Vector2 point, LcElement eleInView)
         {
-            var groups = new List<TabButtonGroup>();
-            return groups;
+            return new List<TabButtonGroup>();
         }
         #endregion
         public override List<TabButtonGroup> GetTabButtonGroups()

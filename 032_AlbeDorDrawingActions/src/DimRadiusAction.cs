@@ -394,8 +394,7 @@ namespace AlbeDor.Drawing.Actions
                 Position = dimRadial.RadialData.TextLocation,
             };
             list.Add(cg_location);
-            var grips = list.ToArray();
-            return grips;
+            return list.ToArray();
         }
         /// <summary>
         /// Calls without isEnd only record the grip and position for preview. The end call writes

@@ -909,8 +909,7 @@ namespace AlbeDor.Drawing.Actions
             // terms small. For example, the edge (0,0)→(2,0) with BaseY 0 gives 2·0 = 0, and
             // (2,2)→(0,2) gives -2·4 = -8.
             double dy = (p1y - baseY) + (p2y - baseY);
-            double ans = dx * dy;
-            return ans;
+            return dx * dy;
         }
 
         private void ResetArea()

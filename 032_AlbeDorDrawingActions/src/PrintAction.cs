@@ -378,8 +378,7 @@ namespace AlbeDor.Drawing.Actions
         }
         private System.Drawing.Color get_print_color(LcElement ele)
         {
-            var col = System.Drawing.Color.FromArgb((int)ele.GetColorValue());
-            return col;
+            return System.Drawing.Color.FromArgb((int)ele.GetColorValue());
         }
         private float get_print_line_width(LcElement ele)
         {

@@ -2165,17 +2165,13 @@ namespace AlbeDor.Drawing.Actions
             switch (CurrentTransform)
             {
                 case "SCALE":
-                    Matrix3 matrix1 = DrawScale(canvas, mousePoint);
-                    return matrix1;
+                    return DrawScale(canvas, mousePoint);
                 case "ROTATE":
-                    Matrix3 matrix2 = DrawRotate(canvas, mousePoint);
-                    return matrix2;
+                    return DrawRotate(canvas, mousePoint);
                 case "MIRROR":
-                    Matrix3 matrix3 = DrawMirror(canvas, mousePoint);
-                    return matrix3;
+                    return DrawMirror(canvas, mousePoint);
                 case "MOVE":
-                    Matrix3 matrix4 = DrawMove(canvas, mousePoint);
-                    return matrix4;
+                    return DrawMove(canvas, mousePoint);
                 case "OFFSET":
                     DrawOffSet(canvas, mousePoint);
                     return null;

@@ -767,8 +767,7 @@ namespace AlbeDor.Drawing.Actions.Action
                             LcPolyLine ploy = (ele as LcPolyLine);
                             // Length is read-only: with no setter it is shown but cannot be
                             // edited.
-                            string value = string.Format("{0:N4}", ploy.Curve.Length);
-                            return value;
+                            return string.Format("{0:N4}", ploy.Curve.Length);
                         }
                     },
                     new PropertyObserver()
