@@ -43,14 +43,12 @@ namespace AlbeDor.WebCore
         #region company
         public CallResult RegisterCompany(JObject obj)
         {
-            CallResult result = apiCall.Post<CallResult>("/api/company/RegisterByUser", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/company/RegisterByUser", null, obj);
         }
 
         public CallResult QueryMyCompanys(JObject obj)
         {
-            CallResult result = apiCall.Post<CallResult>("/api/company/QueryMyCompanys", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/company/QueryMyCompanys", null, obj);
         }
         #endregion
 
@@ -64,14 +62,12 @@ namespace AlbeDor.WebCore
 
         public CallResult GetUserBuildLibraryTree()
         {
-            var result = apiCall.Get<CallResult>("/api/buildLibrary/GetUserBuildLibraryTree", string.Empty);
-            return result;
+            return apiCall.Get<CallResult>("/api/buildLibrary/GetUserBuildLibraryTree", string.Empty);
         }
 
         public CallResult GetUserBuildFiles()
         {
-            var result = apiCall.Get<CallResult>("/api/buildLibrary/GetUserBuildFiles", string.Empty);
-            return result;
+            return apiCall.Get<CallResult>("/api/buildLibrary/GetUserBuildFiles", string.Empty);
         }
 
         public CallResult GetComponentCatalogTree(string sourceType = null, string catalogId = null, string companyId = null, string userId = null, string accountId = null)
@@ -166,20 +162,17 @@ namespace AlbeDor.WebCore
         {
             // Catalog, folder, item, version, policy and entitlement edits all post the caller's
             // JObject as the body and send no query string.
-            var result = apiCall.Post<CallResult>("/api/componentCatalog/AddCatalog", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/componentCatalog/AddCatalog", null, obj);
         }
 
         public CallResult UpdateComponentCatalog(JObject obj)
         {
-            var result = apiCall.Post<CallResult>("/api/componentCatalog/UpdateCatalog", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/componentCatalog/UpdateCatalog", null, obj);
         }
 
         public CallResult DeleteComponentCatalog(JObject obj)
         {
-            var result = apiCall.Post<CallResult>("/api/componentCatalog/DeleteCatalog", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/componentCatalog/DeleteCatalog", null, obj);
         }
 
         public CallResult QueryComponentFolders(string catalogId)
@@ -193,20 +186,17 @@ namespace AlbeDor.WebCore
 
         public CallResult AddComponentFolder(JObject obj)
         {
-            var result = apiCall.Post<CallResult>("/api/componentCatalog/AddFolder", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/componentCatalog/AddFolder", null, obj);
         }
 
         public CallResult UpdateComponentFolder(JObject obj)
         {
-            var result = apiCall.Post<CallResult>("/api/componentCatalog/UpdateFolder", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/componentCatalog/UpdateFolder", null, obj);
         }
 
         public CallResult DeleteComponentFolder(JObject obj)
         {
-            var result = apiCall.Post<CallResult>("/api/componentCatalog/DeleteFolder", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/componentCatalog/DeleteFolder", null, obj);
         }
 
         /// <summary>
@@ -229,20 +219,17 @@ namespace AlbeDor.WebCore
 
         public CallResult AddComponentItem(JObject obj)
         {
-            var result = apiCall.Post<CallResult>("/api/componentCatalog/AddItem", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/componentCatalog/AddItem", null, obj);
         }
 
         public CallResult UpdateComponentItem(JObject obj)
         {
-            var result = apiCall.Post<CallResult>("/api/componentCatalog/UpdateItem", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/componentCatalog/UpdateItem", null, obj);
         }
 
         public CallResult DeleteComponentItem(JObject obj)
         {
-            var result = apiCall.Post<CallResult>("/api/componentCatalog/DeleteItem", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/componentCatalog/DeleteItem", null, obj);
         }
 
         public CallResult QueryComponentVersions(string componentItemId)
@@ -256,20 +243,17 @@ namespace AlbeDor.WebCore
 
         public CallResult AddComponentVersion(JObject obj)
         {
-            var result = apiCall.Post<CallResult>("/api/componentCatalog/AddVersion", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/componentCatalog/AddVersion", null, obj);
         }
 
         public CallResult UpdateComponentVersion(JObject obj)
         {
-            var result = apiCall.Post<CallResult>("/api/componentCatalog/UpdateVersion", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/componentCatalog/UpdateVersion", null, obj);
         }
 
         public CallResult DeleteComponentVersion(JObject obj)
         {
-            var result = apiCall.Post<CallResult>("/api/componentCatalog/DeleteVersion", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/componentCatalog/DeleteVersion", null, obj);
         }
 
         /// <summary>
@@ -289,20 +273,17 @@ namespace AlbeDor.WebCore
 
         public CallResult AddComponentPolicy(JObject obj)
         {
-            var result = apiCall.Post<CallResult>("/api/componentCatalog/AddPolicy", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/componentCatalog/AddPolicy", null, obj);
         }
 
         public CallResult UpdateComponentPolicy(JObject obj)
         {
-            var result = apiCall.Post<CallResult>("/api/componentCatalog/UpdatePolicy", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/componentCatalog/UpdatePolicy", null, obj);
         }
 
         public CallResult DeleteComponentPolicy(JObject obj)
         {
-            var result = apiCall.Post<CallResult>("/api/componentCatalog/DeletePolicy", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/componentCatalog/DeletePolicy", null, obj);
         }
 
         /// <summary>
@@ -322,27 +303,23 @@ namespace AlbeDor.WebCore
 
         public CallResult AddComponentEntitlement(JObject obj)
         {
-            var result = apiCall.Post<CallResult>("/api/componentCatalog/AddEntitlement", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/componentCatalog/AddEntitlement", null, obj);
         }
 
         public CallResult UpdateComponentEntitlement(JObject obj)
         {
-            var result = apiCall.Post<CallResult>("/api/componentCatalog/UpdateEntitlement", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/componentCatalog/UpdateEntitlement", null, obj);
         }
 
         public CallResult DeleteComponentEntitlement(JObject obj)
         {
-            var result = apiCall.Post<CallResult>("/api/componentCatalog/DeleteEntitlement", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/componentCatalog/DeleteEntitlement", null, obj);
         }
         
         public CallResult DownloadFile(string sysStoreId)
         {
             // Unlike every other route here, this path has no leading slash.
-            CallResult result = apiCall.GetBinary("api/download/DownloadFile", new { sysStoreId });
-            return result;
+            return apiCall.GetBinary("api/download/DownloadFile", new { sysStoreId });
         }
     }
 }

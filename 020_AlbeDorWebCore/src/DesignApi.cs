@@ -22,8 +22,7 @@ namespace AlbeDor.WebCore
         public CallResult BindDesignFile(object obj)
         {
             // The body is any object the ApiCall can serialize, so its shape is set by the caller.
-            CallResult result = apiCall.Post<CallResult>("/api/designfile/BindDesignFile", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/designfile/BindDesignFile", null, obj);
         }
 
         /// <summary>
@@ -33,22 +32,19 @@ namespace AlbeDor.WebCore
         /// <returns></returns>
         public CallResult BackupDesignFile(object obj)
         {
-            CallResult result = apiCall.Post<CallResult>("/api/designfile/BackupDesignFile", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/designfile/BackupDesignFile", null, obj);
         }
 
         public CallResult QueryTree(string folderId, string phaseId, string majorCode, string verType)
         {
             // The four filters are sent as query parameters; nulls are handed to ApiCall along
             // with the rest.
-            CallResult result = apiCall.Get<CallResult>("/api/designfile/QueryTree", new { folderId, phaseId, majorCode, verType });
-            return result;
+            return apiCall.Get<CallResult>("/api/designfile/QueryTree", new { folderId, phaseId, majorCode, verType });
         }
 
         public CallResult GetFileVerList(string logicId)
         {
-            CallResult result = apiCall.Get<CallResult>("/api/designfile/GetFileVerList", new { logicId });
-            return result;
+            return apiCall.Get<CallResult>("/api/designfile/GetFileVerList", new { logicId });
         }
         /// <summary>
         /// 删除设计文件
@@ -57,8 +53,7 @@ namespace AlbeDor.WebCore
         /// <returns></returns>
         public CallResult DeleteDesign(DesignFile design)
         {
-            CallResult result = apiCall.Post<CallResult>("/api/designfile/DeleteDesign", null, design);
-            return result;
+            return apiCall.Post<CallResult>("/api/designfile/DeleteDesign", null, design);
         }
 
         /// <summary>
@@ -68,8 +63,7 @@ namespace AlbeDor.WebCore
         /// <returns></returns>
         public CallResult ChangeLock(object obj)
         {
-            CallResult result = apiCall.Post<CallResult>("/api/designfile/ChangeLock", null, obj);
-            return result;
+            return apiCall.Post<CallResult>("/api/designfile/ChangeLock", null, obj);
         }
 
         /// <summary>
@@ -83,8 +77,7 @@ namespace AlbeDor.WebCore
             // bool interpolates as "True" or "False", so that is the text the server receives.
             string qs = $"designId={designId}&isRealTime={isRealTime}";
             // Both values travel in the query string and the body is null.
-            CallResult result = apiCall.Post<CallResult>("/api/designfile/SetRealTimeMode", qs, null);
-            return result;
+            return apiCall.Post<CallResult>("/api/designfile/SetRealTimeMode", qs, null);
         }
 
         /// <summary>
@@ -96,8 +89,7 @@ namespace AlbeDor.WebCore
         {
             // designId is not escaped, so it must already be safe to use in a URL.
             string qs = $"designId={designId}";
-            CallResult result = apiCall.Get<CallResult>("/api/designfile/GetRealTimeState", qs);
-            return result;
+            return apiCall.Get<CallResult>("/api/designfile/GetRealTimeState", qs);
         }
 
         public CallResult ShareLightModelForm(string StoreId)
@@ -106,8 +98,7 @@ namespace AlbeDor.WebCore
             JObject form = new JObject();
             form.Add("StoreId", StoreId);
             form.Add("PrjId", "");
-            CallResult result = apiCall.Post<CallResult>("/api/sharelightmodel/CreateShareLightModel", null, form);
-            return result;
+            return apiCall.Post<CallResult>("/api/sharelightmodel/CreateShareLightModel", null, form);
         }
     }
 
@@ -135,8 +126,7 @@ namespace AlbeDor.WebCore
             JObject form = new JObject();
             form.Add("StoreId", StoreId);
             form.Add("PrjId", "");
-            CallResult result = apiCall.Post<CallResult>("/api/sharelightmodel/CreateShareLightModel", null, form);
-            return result;
+            return apiCall.Post<CallResult>("/api/sharelightmodel/CreateShareLightModel", null, form);
         }
 
         /// <summary>
@@ -152,8 +142,7 @@ namespace AlbeDor.WebCore
             form.Add("UserId", UserId);
             form.Add("UserName", UserName);
             form.Add("logicId", logicId ?? string.Empty);
-            CallResult result = apiCall.Post<CallResult>("/api/sharelightmodel/CreateShareLightModel2", null, form);
-            return result;
+            return apiCall.Post<CallResult>("/api/sharelightmodel/CreateShareLightModel2", null, form);
         }
     }
 }

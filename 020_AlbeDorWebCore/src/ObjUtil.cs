@@ -62,8 +62,7 @@ namespace AlbeDor.WebCore
             PropertyInfo propInfo = obj.GetType().GetProperty(propName);
             if (propInfo == null) return null;
             // Indexers are not handled; a property with parameters fails here.
-            object propValue = propInfo.GetValue(obj);
-            return propValue;
+            return propInfo.GetValue(obj);
         }
 
         /// <summary>
