@@ -413,7 +413,7 @@ namespace AlbeDor.Drawing.Actions
                 }
             }
 
-            startPoint = (Vector2)((Vector2)inputResult0.ValueX);
+            startPoint = (Vector2)inputResult0.ValueX;
             InputResult inputResult1;
             while (true)
             {
@@ -470,7 +470,7 @@ namespace AlbeDor.Drawing.Actions
                 }
             }
 
-            midPoint = (Vector2)((Vector2)inputResult1.ValueX);
+            midPoint = (Vector2)inputResult1.ValueX;
             InputResult inputResult2;
             while (true)
             {
@@ -509,7 +509,7 @@ namespace AlbeDor.Drawing.Actions
                     inputer.WriteInfo("需要点或选项关键字");
                 }
             }
-            endPoint = (Vector2)((Vector2)inputResult2.ValueX);
+            endPoint = (Vector2)inputResult2.ValueX;
             //三点位于同一水平线时不创建弧线
             if (startPoint.Y == endPoint.Y && startPoint.Y == midPoint.Y && midPoint.Y == endPoint.Y)
             {
@@ -568,7 +568,7 @@ namespace AlbeDor.Drawing.Actions
                 }
             }
 
-            endPoint = (Vector2)((Vector2)inputResult0.ValueX);//输出的终点
+            endPoint = (Vector2)inputResult0.ValueX;//输出的终点
             InputResult inputResult1;
             while (true)
             {
@@ -626,7 +626,7 @@ namespace AlbeDor.Drawing.Actions
                 }
             }
 
-            center = (Vector2)((Vector2)inputResult1.ValueX);//输出的圆心
+            center = (Vector2)inputResult1.ValueX;//输出的圆心
             CreateArc(out arcLastPoint);
             return ArcStage.End;
         }
@@ -682,7 +682,7 @@ namespace AlbeDor.Drawing.Actions
                 }
             }
 
-            startPoint = (Vector2)((Vector2)inputResult0.ValueX);
+            startPoint = (Vector2)inputResult0.ValueX;
             return ArcStage.PceCenter;
         }
 
@@ -736,7 +736,7 @@ namespace AlbeDor.Drawing.Actions
                 }
             }
 
-            center = (Vector2)((Vector2)inputResult1.ValueX);
+            center = (Vector2)inputResult1.ValueX;
             return ArcStage.PceEnd;
         }
 
@@ -811,7 +811,7 @@ namespace AlbeDor.Drawing.Actions
                 }
             }
 
-            endPoint = (Vector2)((Vector2)inputResult2.ValueX);
+            endPoint = (Vector2)inputResult2.ValueX;
             CreateArc(out arcLastPoint);
             return ArcStage.End;
         }
@@ -867,7 +867,7 @@ namespace AlbeDor.Drawing.Actions
                 }
             }
 
-            startPoint = (Vector2)((Vector2)inputResult0.ValueX);
+            startPoint = (Vector2)inputResult0.ValueX;
             InputResult inputResult1;
             while (true)
             {
@@ -907,7 +907,7 @@ namespace AlbeDor.Drawing.Actions
                 }
             }
 
-            center = (Vector2)((Vector2)inputResult1.ValueX);
+            center = (Vector2)inputResult1.ValueX;
             return ArcStage.PcaAngle;
         }
 
@@ -951,7 +951,7 @@ namespace AlbeDor.Drawing.Actions
                         continue;
                     }
                 }
-                endPoint = (Vector2)((Vector2)inputResult2.ValueX);
+                endPoint = (Vector2)inputResult2.ValueX;
                 CreateArc(out arcLastPoint);
                 return ArcStage.End;
             }
@@ -1008,7 +1008,7 @@ namespace AlbeDor.Drawing.Actions
                 }
             }
 
-            startPoint = (Vector2)((Vector2)inputResult0.ValueX);
+            startPoint = (Vector2)inputResult0.ValueX;
             InputResult inputResult1;
             while (true)
             {
@@ -1048,7 +1048,7 @@ namespace AlbeDor.Drawing.Actions
                 }
             }
 
-            center = (Vector2)((Vector2)inputResult1.ValueX);
+            center = (Vector2)inputResult1.ValueX;
             return ArcStage.PclLength;
         }
 
@@ -1097,7 +1097,7 @@ namespace AlbeDor.Drawing.Actions
                     continue;
                 }
 
-                endPoint = (Vector2)((Vector2)inputResult2.ValueX);
+                endPoint = (Vector2)inputResult2.ValueX;
                 CreateArc(out arcLastPoint);
                 return ArcStage.End;
             }
@@ -1155,7 +1155,7 @@ namespace AlbeDor.Drawing.Actions
             }
 
 
-            startPoint = (Vector2)((Vector2)inputResult0.ValueX);
+            startPoint = (Vector2)inputResult0.ValueX;
             InputResult inputResult1;
             while (true)
             {
@@ -1196,7 +1196,7 @@ namespace AlbeDor.Drawing.Actions
             }
 
 
-            midPoint = (Vector2)((Vector2)inputResult1.ValueX);
+            midPoint = (Vector2)inputResult1.ValueX;
             return ArcStage.PeaAngle;
         }
 
@@ -1224,7 +1224,7 @@ namespace AlbeDor.Drawing.Actions
 
                 if (inputResult2.ValueX != null)
                 {
-                    endPoint = (Vector2)((Vector2)inputResult2.ValueX);
+                    endPoint = (Vector2)inputResult2.ValueX;
                     CreateArc(out arcLastPoint);
                     return ArcStage.End;
                 }
@@ -1232,7 +1232,7 @@ namespace AlbeDor.Drawing.Actions
                 // is null at this point.
                 if (inputResult2.Option != null && tempname == "pea")
                 {
-                    temendpoint = (Vector2)((Vector2)inputResult2.ValueX);
+                    temendpoint = (Vector2)inputResult2.ValueX;
                     CreateArc(out arcLastPoint);
                     return ArcStage.End;
                 }
@@ -1309,7 +1309,7 @@ namespace AlbeDor.Drawing.Actions
             }
 
 
-            startPoint = (Vector2)((Vector2)inputResult0.ValueX);
+            startPoint = (Vector2)inputResult0.ValueX;
 
             InputResult inputResult1;
             while (true)
@@ -1350,7 +1350,7 @@ namespace AlbeDor.Drawing.Actions
                 }
             }
 
-            midPoint = (Vector2)((Vector2)inputResult1.ValueX);
+            midPoint = (Vector2)inputResult1.ValueX;
             return ArcStage.PedDirection;
         }
 
@@ -1383,7 +1383,7 @@ namespace AlbeDor.Drawing.Actions
                 }
                 else if (inputResult2.Option != null && tempname == "ped")
                 {
-                    temendpoint = (Vector2)((Vector2)inputResult2.ValueX);
+                    temendpoint = (Vector2)inputResult2.ValueX;
                     CreateArc(out arcLastPoint);
                     return ArcStage.End;
                 }
@@ -1405,7 +1405,7 @@ namespace AlbeDor.Drawing.Actions
                 }
             }
 
-            endPoint = (Vector2)((Vector2)inputResult2.ValueX);
+            endPoint = (Vector2)inputResult2.ValueX;
             CreateArc(out arcLastPoint);
             return ArcStage.End;
         }
@@ -1463,7 +1463,7 @@ namespace AlbeDor.Drawing.Actions
 
             // The first two points are also kept in the PER_ fields, apart from startPoint and
             // endPoint.
-            PER_result0 = startPoint = (Vector2)((Vector2)inputResult0.ValueX);
+            PER_result0 = startPoint = (Vector2)inputResult0.ValueX;
 
             InputResult inputResult1;
             while (true)
@@ -1504,9 +1504,9 @@ namespace AlbeDor.Drawing.Actions
                 }
             }
 
-            PER_result1 = (Vector2)((Vector2)inputResult1.ValueX);
+            PER_result1 = (Vector2)inputResult1.ValueX;
 
-            endPoint = (Vector2)((Vector2)inputResult1.ValueX);
+            endPoint = (Vector2)inputResult1.ValueX;
             return ArcStage.PerRadius;
         }
 
@@ -1559,7 +1559,7 @@ namespace AlbeDor.Drawing.Actions
                 inputer.WriteInfo("二维点无效");
             }
 
-            PER_result2 = midPoint = (Vector2)((Vector2)inputResult2_.ValueX);
+            PER_result2 = midPoint = (Vector2)inputResult2_.ValueX;
             CreateArc(out arcLastPoint);
             return ArcStage.End;
         }
@@ -1611,7 +1611,7 @@ namespace AlbeDor.Drawing.Actions
                 }
             }
 
-            center = (Vector2)((Vector2)inputResult0.ValueX);//输出的圆心
+            center = (Vector2)inputResult0.ValueX;//输出的圆心
 
             InputResult inputResult1;
             while (true)
@@ -1654,7 +1654,7 @@ namespace AlbeDor.Drawing.Actions
                 }
             }
 
-            startPoint = (Vector2)((Vector2)inputResult1.ValueX);
+            startPoint = (Vector2)inputResult1.ValueX;
             return ArcStage.CpeEnd;
         }
 
@@ -1717,7 +1717,7 @@ namespace AlbeDor.Drawing.Actions
                 break;
             }
 
-            endPoint = (Vector2)((Vector2)inputResult2.ValueX);
+            endPoint = (Vector2)inputResult2.ValueX;
             CreateArc(out arcLastPoint);
             return ArcStage.End;
         }
@@ -1769,7 +1769,7 @@ namespace AlbeDor.Drawing.Actions
                 }
             }
 
-            center = (Vector2)((Vector2)inputResult0.ValueX);//输出的圆心
+            center = (Vector2)inputResult0.ValueX;//输出的圆心
 
             InputResult inputResult1;
             while (true)
@@ -1812,7 +1812,7 @@ namespace AlbeDor.Drawing.Actions
                 }
             }
 
-            startPoint = (Vector2)((Vector2)inputResult1.ValueX);
+            startPoint = (Vector2)inputResult1.ValueX;
 
             InputResult inputResult2;
             while (true)
@@ -1833,7 +1833,7 @@ namespace AlbeDor.Drawing.Actions
 
                 if (inputResult2.ValueX != null)
                 {
-                    endPoint = (Vector2)((Vector2)inputResult2.ValueX);
+                    endPoint = (Vector2)inputResult2.ValueX;
                     CreateArc(out arcLastPoint);
                     return ArcStage.End;
                 }
@@ -1905,7 +1905,7 @@ namespace AlbeDor.Drawing.Actions
                 }
             }
 
-            center = (Vector2)((Vector2)cpl_result0.ValueX);//输出的圆心
+            center = (Vector2)cpl_result0.ValueX;//输出的圆心
 
             InputResult inputResult1;
             while (true)
@@ -1946,7 +1946,7 @@ namespace AlbeDor.Drawing.Actions
                 }
             }
 
-            startPoint = (Vector2)((Vector2)inputResult1.ValueX);
+            startPoint = (Vector2)inputResult1.ValueX;
 
             InputResult inputResult2;
             while (true)
@@ -1996,7 +1996,7 @@ namespace AlbeDor.Drawing.Actions
             {
                 return ArcStage.PclLength;
             }
-            endPoint = (Vector2)((Vector2)inputResult2.ValueX);
+            endPoint = (Vector2)inputResult2.ValueX;
             CreateArc(out arcLastPoint);
             return ArcStage.End;
         }

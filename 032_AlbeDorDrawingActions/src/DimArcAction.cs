@@ -321,14 +321,14 @@ namespace AlbeDor.Drawing.Actions
                 {
                     Vector2 v = (DimArc2d.Startp - arc.Startp).Normalize();
 
-                    canvas.DrawCurve(e1p, (Line2d)new Line2d(arc.Startp + v * ed, DimArc2d.Startp + v * dd), new Matrix3());
+                    canvas.DrawCurve(e1p, new Line2d(arc.Startp + v * ed, DimArc2d.Startp + v * dd), new Matrix3());
                 }
                 var e2p = GetAuxExtensionLine2DrawPen();
                 //e_line_2
                 if (!style.IsHide_ExtensionLine2)
                 {
                     Vector2 v = (DimArc2d.Endp - arc.Endp).Normalize();
-                    canvas.DrawCurve(e2p, (Line2d)new Line2d(arc.Endp + v * ed, DimArc2d.Endp + v * dd), new Matrix3());
+                    canvas.DrawCurve(e2p, new Line2d(arc.Endp + v * ed, DimArc2d.Endp + v * dd), new Matrix3());
                 }
 
                 Vector2 position;

@@ -208,7 +208,7 @@ namespace AlbeDor.Drawing.Actions
                                             continue;
                                         }
                                         else
-                                            TempDimPointList.Remove((Vector2)TempDimPointList.LastOrDefault());
+                                            TempDimPointList.Remove(TempDimPointList.LastOrDefault());
                                     }
 
                                     continue;

@@ -509,7 +509,7 @@ namespace AlbeDor.Drawing.Actions
 
                 if (grip.Name == "DimPoint")
                 {
-                    int index = (int)grip.Index;
+                    int index = grip.Index;
                     dimLeader.UpdateDimPoint(index, position);
                 }
                 else if (grip.Name == "LeaderLinePoint")

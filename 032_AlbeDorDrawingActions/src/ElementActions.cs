@@ -260,7 +260,7 @@ namespace AlbeDor.Drawing.Actions
         public static string GetDescription(this System.Enum value)
         {
             //获取枚举字段
-            FieldInfo _my = (FieldInfo)value.GetType().GetField(value.ToString());
+            FieldInfo _my = value.GetType().GetField(value.ToString());
 
             if (_my == null)
             {

@@ -2129,7 +2129,7 @@ namespace AlbeDor.Drawing.Actions
                 var isSp = IsCloseToSP(lcPolyLine1, movePoint);
                 List<Vector2> lcPolyLineSpPoints = new List<Vector2>();
                 List<Vector2> lcPolyLineEpPoints = new List<Vector2>();
-                LcPolyLine lcP= (LcPolyLine)(element2 as LcPolyLine);
+                LcPolyLine lcP= element2 as LcPolyLine;
                 Curve2d cure2DS = (lcP).Curve2ds[0];
                 Curve2d cure2DE = lcP.Curve2ds.Last();
                 if (isSp)

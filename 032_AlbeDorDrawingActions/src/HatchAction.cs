@@ -338,10 +338,10 @@ namespace AlbeDor.Drawing.Actions
                     {
                         if (v is Line2d)
                         {
-                            temp.Add((Line2d)(v as Line2d));
+                            temp.Add(v as Line2d);
                         }
                         else if (v is Arc2d){
-                            temp.Add((Arc2d)(v as Arc2d));
+                            temp.Add(v as Arc2d);
                         }
                            
                     }

@@ -120,7 +120,7 @@ namespace AlbeDor.Drawing.Actions
             // cursor position held by the point inputer.
             if (this.firstPoint != null)
             {
-                Vector2 secondPoint = pointInputer?.InputP as Vector2;
+                Vector2 secondPoint = pointInputer?.InputP;
                 var pen = this.GetAuxDrawPen();
                 if (ViewportRuntime.IsGlobalOffSet)
                 {

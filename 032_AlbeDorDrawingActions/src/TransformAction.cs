@@ -479,7 +479,7 @@ namespace AlbeDor.Drawing.Actions
             foreach(LcElement ele in selectedElements)
             {
                 if (selBox == null)
-                    selBox = (Box2)ele.BoundingBox.Clone();
+                    selBox = ele.BoundingBox.Clone();
                 else
                     selBox.Union(ele.BoundingBox);
             }
@@ -2203,7 +2203,7 @@ namespace AlbeDor.Drawing.Actions
                 foreach (LcElement ele in selectedElements)
                 {
                     if (selBox == null)
-                        selBox = (Box2)ele.BoundingBox.Clone();
+                        selBox = ele.BoundingBox.Clone();
                     else
                         selBox.Union(ele.BoundingBox);
                 }
@@ -2229,7 +2229,7 @@ namespace AlbeDor.Drawing.Actions
                 foreach (LcElement ele in selectedElements)
                 {
                     if (selBox == null)
-                        selBox = (Box2)ele.BoundingBox.Clone();
+                        selBox = ele.BoundingBox.Clone();
                     else
                         selBox.Union(ele.BoundingBox);
                 }

@@ -582,7 +582,7 @@ namespace AlbeDor.Drawing.Actions.Action
         {
             // This is the live cursor position used by every preview below. DrawTrans draws
             // directly on the canvas and returns no transform.
-            Vector2 mp = (Vector2)PointInputer?.InputP;
+            Vector2 mp = PointInputer?.InputP;
             switch (CurrentDrawTran)
             {
                 case "CopyBase":

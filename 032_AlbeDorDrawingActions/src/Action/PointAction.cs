@@ -195,7 +195,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     DisplayName = "位置 X 坐标",
                     CategoryName = "Geometry",
                     CategoryDisplayName = "几何图形",
-                    Getter = ele => (double)(ele as LcPoint).Point.X,
+                    Getter = ele => (ele as LcPoint).Point.X,
                     Setter = (ele, value) => {
                         var point = ele as LcPoint;
 
@@ -212,7 +212,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     DisplayName = "位置 Y 坐标",
                     CategoryName = "Geometry",
                     CategoryDisplayName = "几何图形",
-                    Getter = ele => (double)((ele as LcPoint).Point.Y),
+                    Getter = ele => ((ele as LcPoint).Point.Y),
                     Setter = (ele, value) => {
                         var point = ele as LcPoint;
 
