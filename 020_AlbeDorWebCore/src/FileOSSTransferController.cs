@@ -337,7 +337,7 @@ namespace AlbeDor.WebCore
 
                     // This adds the full BlockSize even for a shorter final block, so
                     // TransferedSize can end up larger than the file.
-                    task.SetTransferedSize((int)partSize);
+                    task.SetTransferedSize(partSize);
 
                     // The client keeps each part's ETag and sends them all back to
                     // UploadBlockOssComplete.
@@ -446,9 +446,9 @@ namespace AlbeDor.WebCore
                 // Defaults to false before the lookup, so a failed or unparseable config turns OSS
                 // off rather than leaving the value null, which would query again on every call.
                 isOss = false;
-                if (((CallResult)callResult).IsSucc)
+                if (callResult.IsSucc)
                 {
-                    var config = ((CallResult)callResult).Data.ToObject<AccountConfig>();
+                    var config = callResult.Data.ToObject<AccountConfig>();
                     if (config != null && bool.TryParse(config.value, out bool value))
                     {
                         isOss = value;
@@ -463,7 +463,7 @@ namespace AlbeDor.WebCore
                 CallResult callResult = apiCall.Get("/api/ossfile/GetOssClientInfo", new { @companyId = Acs.CurAcsSvrInfo.CompanyId });
                 if (callResult.IsSucc)
                 {
-                    jobject = JsonConvert.DeserializeObject<JObject>(((CallResult)callResult).Data.String("value"));
+                    jobject = JsonConvert.DeserializeObject<JObject>(callResult.Data.String("value"));
                 }
             }
 

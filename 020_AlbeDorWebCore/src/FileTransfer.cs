@@ -477,7 +477,7 @@ namespace AlbeDor.WebCore
                 // written to later log lines.
                 this.TransferId = (string)result.Data["transferId"];
                 this.DownloadFileInfo = result.Data.Object("fileStore").ToObject<FileStore>();
-                this.TransferSize = (int)this.DownloadFileInfo.size;
+                this.TransferSize = this.DownloadFileInfo.size;
                 // The block count comes from the server's size, not the local file. Example: size
                 // 524,288 gives 2 blocks.
                 this.BlockCount = (int)Math.Ceiling(this.TransferSize / (double)FileTransfer.BlockSize);
