@@ -105,16 +105,16 @@ public sealed class TencentCosClient
             throw new ArgumentException("Local destination path cannot be empty.", nameof(localFilePath));
         }
 
-        string text = Path.GetDirectoryName(localFilePath);
-        if (!string.IsNullOrWhiteSpace(text) && !Directory.Exists(text))
+        string directory = Path.GetDirectoryName(localFilePath);
+        if (!string.IsNullOrWhiteSpace(directory) && !Directory.Exists(directory))
         {
-            Directory.CreateDirectory(text);
+            Directory.CreateDirectory(directory);
         }
 
-        string text2 = text;
-        if (string.IsNullOrWhiteSpace(text2))
+        string localDir = directory;
+        if (string.IsNullOrWhiteSpace(localDir))
         {
-            text2 = Directory.GetCurrentDirectory();
+            localDir = Directory.GetCurrentDirectory();
         }
 
         string fileName = Path.GetFileName(localFilePath);
@@ -123,7 +123,7 @@ public sealed class TencentCosClient
             throw new ArgumentException("Local destination path must include a file name.", nameof(localFilePath));
         }
 
-        var request = new GetObjectRequest(bucket, NormalizeObjectKey(cosObjectKey), text2, fileName);
+        var request = new GetObjectRequest(bucket, NormalizeObjectKey(cosObjectKey), localDir, fileName);
         if (progressCallback != null)
         {
             request.SetCosProgressCallback(delegate (long completed, long total)
