@@ -60,10 +60,10 @@ namespace AlbeDor.Drawing.Actions
         }
 
         /// <summary>
-        /// When flag is true, the radius prompt is skipped and no arc is made, so the edges meet in
-        /// a sharp corner. A radius of 0 typed at the prompt sets flag in the same way.
+        /// When noArc is true, the radius prompt is skipped and no arc is made, so the edges meet in
+        /// a sharp corner. A radius of 0 typed at the prompt sets noArc in the same way.
         /// </summary>
-        public async void Chamfer(string[] args, bool flag = false)
+        public async void Chamfer(string[] args, bool noArc = false)
         {
             StartAction("Chamfer");
             //选择一条直线现在支持多段线，选中某个多段线中的某一条直线。（需要计算选中点距离哪一条【线段】最近）
@@ -327,7 +327,7 @@ namespace AlbeDor.Drawing.Actions
                     else
                         line2.Start = crossP.Clone();
 
-                    if (!flag)
+                    if (!noArc)
                     {
                         while (true)
                         {
@@ -345,7 +345,7 @@ namespace AlbeDor.Drawing.Actions
                             // trimmed to the intersection point and no arc is inserted.
                             if (chamferR == 0)
                             {
-                                flag = true;
+                                noArc = true;
                                 break;
                             }
                             else
@@ -443,7 +443,7 @@ namespace AlbeDor.Drawing.Actions
                     {
                         if (nextLcElement is LcLine nextLine)
                         {
-                            if (!flag)
+                            if (!noArc)
                             {
                                 var curve = docRt.Document.CreateObject<LcArc>();
                                 curve.Curve = arc;
@@ -486,7 +486,7 @@ namespace AlbeDor.Drawing.Actions
                                         line.End = line1.Start.Clone();
                                         var lineNext = PL.Curve2ds[i < PL.Curve2ds.Count - 1 ? i + 1 : 0] as Line2d;
 
-                                        if (!flag)
+                                        if (!noArc)
                                         {
                                             // The arc is turned so that it starts where the path
                                             // arrives, at line1's tangent point, before it is
@@ -505,7 +505,7 @@ namespace AlbeDor.Drawing.Actions
                                         line.Start = line1.Start.Clone();
                                         var lineNext = PL.Curve2ds[i > 0 ? i - 1 : PL.Curve2ds.Count - 1] as Line2d;
 
-                                        if (!flag)
+                                        if (!noArc)
                                         {
                                             if (arc.Startp.Similarity(line1.Start, 1))
                                                 PL.Curve2ds.Insert(i, arc.Reverse());
@@ -537,7 +537,7 @@ namespace AlbeDor.Drawing.Actions
                                         line.End = line1.Start.Clone();
                                         var lineNext = PL.Curve2ds[i < PL.Curve2ds.Count - 1 ? i + 1 : 0] as Line2d;
 
-                                        if (!flag)
+                                        if (!noArc)
                                         {
                                             if (arc.Startp.Similarity(line1.Start, 1))
                                                 PL.Curve2ds.Insert(i + 1, arc);
@@ -553,7 +553,7 @@ namespace AlbeDor.Drawing.Actions
                                         line.Start = line1.Start.Clone();
                                         var lineNext = PL.Curve2ds[i > 0 ? i - 1 : PL.Curve2ds.Count - 1] as Line2d;
 
-                                        if (!flag)
+                                        if (!noArc)
                                         {
                                             if (arc.Startp.Similarity(line1.Start, 1))
                                                 PL.Curve2ds.Insert(i, arc.Reverse());
@@ -591,7 +591,7 @@ namespace AlbeDor.Drawing.Actions
                                     {
                                         line.End = line1.Start.Clone();
                                         list = PL.Curve2ds.Take(i + 1).Select(n => n.Clone()).ToList();
-                                        if (flag)
+                                        if (noArc)
                                             break;
                                         if (arc.Startp.Similarity(line1.Start, 1))
                                             list.Add(arc);
@@ -610,7 +610,7 @@ namespace AlbeDor.Drawing.Actions
                                         list.ForEach(n => n.Reverse());
                                         // In sharp-corner mode no arc is appended, and the second
                                         // element joins straight on.
-                                        if (flag)
+                                        if (noArc)
                                             break;
                                         if (arc.Startp.Similarity(line1.Start, 1))
                                             list.Add(arc);
@@ -692,7 +692,7 @@ namespace AlbeDor.Drawing.Actions
                                 list.Add(line.Line);
                             }
                             //修改选择线
-                            if (!flag)
+                            if (!noArc)
                             {
                                 if (arc.Startp.Similarity(line1.Start, 1))
                                     list.Add(arc);
@@ -737,7 +737,7 @@ namespace AlbeDor.Drawing.Actions
                             if (selectedSec.BaseCurve is Polyline2d selectedPolyline
                                 && nextSec0.BaseCurve is Polyline2d nextPolyline
                                 && IsSameDirectComponentType(selectedSec, nextSec0)
-                                && TryMergeDirectPolyline(selectedSec, nextSec0, line1, line2, arc, flag, out var mergedPolyline))
+                                && TryMergeDirectPolyline(selectedSec, nextSec0, line1, line2, arc, noArc, out var mergedPolyline))
                             {
                                 selectedSec.BaseCurve = mergedPolyline;
                                 selectedSec.DirtyType = DirtyType.Change;
@@ -747,7 +747,7 @@ namespace AlbeDor.Drawing.Actions
                             }
                             else
                             {
-                                if (!flag)
+                                if (!noArc)
                                 {
                                     // Without a merge, the arc becomes a new component cloned from
                                     // the first one, so it keeps that component's settings.
@@ -900,10 +900,10 @@ namespace AlbeDor.Drawing.Actions
         /// <param name="line1">第一段倒角前直线。</param>
         /// <param name="line2">第二段倒角前直线。</param>
         /// <param name="arc">倒角圆弧。</param>
-        /// <param name="flag">是否不插入倒角圆弧。</param>
+        /// <param name="noArc">是否不插入倒角圆弧。</param>
         /// <param name="mergedPolyline">合并后的多段线。</param>
         /// <returns>是否成功生成合并多段线。</returns>
-        private static bool TryMergeDirectPolyline(DirectComponent selectedComponent, DirectComponent nextComponent, Line2d line1, Line2d line2, Arc2d arc, bool flag, out Polyline2d mergedPolyline)
+        private static bool TryMergeDirectPolyline(DirectComponent selectedComponent, DirectComponent nextComponent, Line2d line1, Line2d line2, Arc2d arc, bool noArc, out Polyline2d mergedPolyline)
         {
             mergedPolyline = null;
             // The two bases are cloned before editing, so the components stay unchanged when the
@@ -927,7 +927,7 @@ namespace AlbeDor.Drawing.Actions
                 {
                     line.End = line1.Start.Clone();
                     curves = polyline0.Curve2ds.Take(i + 1).Select(n => n.Clone()).ToList();
-                    AddChamferArc(curves, arc, line1, flag);
+                    AddChamferArc(curves, arc, line1, noArc);
                     break;
                 }
                 else if (line.End.Similarity(line1.End, 1) && line.Dir.Similarity(line1.Dir, 0.001))
@@ -936,7 +936,7 @@ namespace AlbeDor.Drawing.Actions
                     curves = polyline0.Curve2ds.Skip(i - 1).Select(n => n.Clone()).ToList();
                     curves.Reverse();
                     curves.ForEach(n => n.Reverse());
-                    AddChamferArc(curves, arc, line1, flag);
+                    AddChamferArc(curves, arc, line1, noArc);
                     break;
                 }
             }
@@ -987,10 +987,10 @@ namespace AlbeDor.Drawing.Actions
         /// <param name="curves">待合并的曲线集合。</param>
         /// <param name="arc">需要加入的倒角圆弧。</param>
         /// <param name="line">倒角圆弧端点所对应的直线。</param>
-        /// <param name="flag">是否不允许加入倒角圆弧。</param>
-        private static void AddChamferArc(List<Curve2d> curves, Arc2d arc, Line2d line, bool flag)
+        /// <param name="noArc">是否不允许加入倒角圆弧。</param>
+        private static void AddChamferArc(List<Curve2d> curves, Arc2d arc, Line2d line, bool noArc)
         {
-            if (flag)
+            if (noArc)
                 return;
             // The arc is cloned for each use, so the shared arc is never placed in a curve list
             // itself. It is reversed when needed so that it starts at the tangent point on the
