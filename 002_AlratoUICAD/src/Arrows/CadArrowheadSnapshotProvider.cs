@@ -12,7 +12,7 @@ namespace Alrato.UI.CAD.Arrows
     /// Lists the named blocks of one document that could serve as custom arrowheads, each with its
     /// availability.
     /// </summary>
-    public sealed class CadArrowheadSnapshotProvider : BraraTiaArrowheadSnapshotProvider
+    public sealed class CadArrowheadSnapshotProvider : ICadArrowheadSnapshotProvider
     {
         public static CadArrowheadSnapshotProvider Default { get; } = new CadArrowheadSnapshotProvider();
 

@@ -11,7 +11,7 @@ public enum CadStandardArrowhead
     Small, None, Oblique, BoxFilled, BoxBlank, ClosedBlank, DatumFilled, DatumBlank, Integral, ArchTick,
 }
 
-public interface BraraTiaArrowheadSnapshotProvider
+public interface ICadArrowheadSnapshotProvider
 {
     IReadOnlyList<CadArrowheadItem> GetCustomArrowheads(nint documentToken);
 }

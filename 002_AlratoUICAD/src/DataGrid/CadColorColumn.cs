@@ -9,7 +9,7 @@ namespace Alrato.UI.CAD.DataGrid;
 
 public sealed class CadColorColumn : CadEditColumn
 {
-    public BraraTiaPickerFacade PickerFacade { get; set; } = CadPickerFacade.Default;
+    public ICadPickerFacade PickerFacade { get; set; } = CadPickerFacade.Default;
 
     public bool AllowByLayerByBlock { get; set; } = true;
 

@@ -6,7 +6,7 @@ namespace Alrato.UI.CAD.DataGrid;
 
 public sealed class CadDimStyleColumn : CadEditColumn
 {
-    public BraraTiaDimStyleSnapshotProvider SnapshotProvider { get; set; } = CadDimStyleSnapshotProvider.Default;
+    public ICadDimStyleSnapshotProvider SnapshotProvider { get; set; } = CadDimStyleSnapshotProvider.Default;
     protected override DependencyProperty EditorValueProperty => CadNameCellEditor.ValueProperty;
 
     /// <summary>

@@ -108,7 +108,7 @@ public sealed class CadUnitColumn : CadEditColumn
     public CadDistanceUnit DistanceUnit { get; set; } = CadDistanceUnit.Decimal;
     public CadAngleUnit AngleUnit { get; set; } = CadAngleUnit.Degrees;
     public int Precision { get; set; } = 2;
-    public BraraTiaUnitConverter UnitConverter { get; set; } = CadUnitFormatter.Default;
+    public ICadUnitConverter UnitConverter { get; set; } = CadUnitFormatter.Default;
 
     protected override FrameworkElement CreateEditor()
     {
@@ -232,7 +232,7 @@ public sealed class CadUnitCellEditor : UserControl, IInputCommitParticipant
 public sealed class CadLayerColumn : CadEditColumn
 {
     protected override DependencyProperty EditorValueProperty => CadNameCellEditor.ValueProperty;
-    public Layers.BraraTiaLayerSnapshotProvider SnapshotProvider { get; set; }
+    public Layers.ICadLayerSnapshotProvider SnapshotProvider { get; set; }
         = Layers.CadLayerSnapshotProvider.Default;
     protected override FrameworkElement CreateEditor()
         => new CadNameCellEditor(new Layers.CadLayerComboBox
@@ -245,7 +245,7 @@ public sealed class CadLayerColumn : CadEditColumn
 public sealed class CadLinetypeColumn : CadEditColumn
 {
     protected override DependencyProperty EditorValueProperty => CadNameCellEditor.ValueProperty;
-    public Linetypes.BraraTiaLinetypeSnapshotProvider SnapshotProvider { get; set; }
+    public Linetypes.ICadLinetypeSnapshotProvider SnapshotProvider { get; set; }
         = Linetypes.CadLinetypeSnapshotProvider.Default;
     protected override FrameworkElement CreateEditor()
         => new CadNameCellEditor(new Linetypes.CadLinetypeComboBox
@@ -258,7 +258,7 @@ public sealed class CadLinetypeColumn : CadEditColumn
 public sealed class CadTextStyleColumn : CadEditColumn
 {
     protected override DependencyProperty EditorValueProperty => CadNameCellEditor.ValueProperty;
-    public TextStyles.BraraTiaTextStyleSnapshotProvider SnapshotProvider { get; set; }
+    public TextStyles.ICadTextStyleSnapshotProvider SnapshotProvider { get; set; }
         = TextStyles.CadTextStyleSnapshotProvider.Default;
     protected override FrameworkElement CreateEditor()
         => new CadNameCellEditor(new TextStyles.CadTextStyleComboBox
@@ -370,7 +370,7 @@ public sealed class CadNameCellEditor : UserControl, IInputCommitParticipant
 public sealed class CadLineweightColumn : CadEditColumn
 {
     protected override DependencyProperty EditorValueProperty => CadValueCellEditor<CadLineweightValue>.ValueProperty;
-    public Pickers.BraraTiaPickerFacade PickerFacade { get; set; } = Pickers.CadPickerFacade.Default;
+    public Pickers.ICadPickerFacade PickerFacade { get; set; } = Pickers.CadPickerFacade.Default;
     public bool AllowByLayerByBlock { get; set; } = true;
     protected override FrameworkElement CreateEditor() => new CadLineweightCellEditor
     {

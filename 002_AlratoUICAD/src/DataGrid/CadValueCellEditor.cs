@@ -55,7 +55,7 @@ public abstract class CadValueCellEditor<T> : UserControl, IInputCommitParticipa
         set { if (_draftSelector != null) _draftSelector.Text = value; else _input.Text = value; }
     }
     /// <summary>统一的 CAD 选值门面；类型化控制器据此委托共享语义。</summary>
-    public BraraTiaPickerFacade? PickerFacade { get; set; }
+    public ICadPickerFacade? PickerFacade { get; set; }
     public bool IsReadOnly { get => (bool)GetValue(IsReadOnlyProperty); set => SetValue(IsReadOnlyProperty, value); }
     /// <summary>宿主提供外层单元格是否仍与当前 DataRow 契约一致。</summary>
     public Func<bool>? IsContextValid { get; set; }

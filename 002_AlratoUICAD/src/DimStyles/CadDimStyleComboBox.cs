@@ -27,7 +27,7 @@ public class CadDimStyleComboBox : ComboBox
             new PropertyMetadata(true, (d, _) => ((CadDimStyleComboBox)d).UpdateMissingPolicy()));
 
     public static readonly DependencyProperty SnapshotProviderProperty =
-        DependencyProperty.Register(nameof(SnapshotProvider), typeof(BraraTiaDimStyleSnapshotProvider), typeof(CadDimStyleComboBox),
+        DependencyProperty.Register(nameof(SnapshotProvider), typeof(ICadDimStyleSnapshotProvider), typeof(CadDimStyleComboBox),
             new PropertyMetadata(CadDimStyleSnapshotProvider.Default));
 
     static CadDimStyleComboBox()
@@ -61,9 +61,9 @@ public class CadDimStyleComboBox : ComboBox
         set => SetValue(AllowMissingDimStyleProperty, value);
     }
 
-    public BraraTiaDimStyleSnapshotProvider SnapshotProvider
+    public ICadDimStyleSnapshotProvider SnapshotProvider
     {
-        get => (BraraTiaDimStyleSnapshotProvider)GetValue(SnapshotProviderProperty);
+        get => (ICadDimStyleSnapshotProvider)GetValue(SnapshotProviderProperty);
         set => SetValue(SnapshotProviderProperty, value);
     }
 

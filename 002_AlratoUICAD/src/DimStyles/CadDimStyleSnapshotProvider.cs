@@ -5,7 +5,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 namespace Alrato.UI.CAD.DimStyles;
 
 /// <summary>从 AutoCAD DIMSTYLE 符号表读取标注样式快照。</summary>
-public sealed class CadDimStyleSnapshotProvider : BraraTiaDimStyleSnapshotProvider
+public sealed class CadDimStyleSnapshotProvider : ICadDimStyleSnapshotProvider
 {
     public static CadDimStyleSnapshotProvider Default { get; } = new();
 

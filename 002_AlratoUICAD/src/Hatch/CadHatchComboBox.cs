@@ -74,7 +74,7 @@ namespace Alrato.UI.CAD.Hatch
         public static readonly DependencyProperty SnapshotProviderProperty =
             DependencyProperty.Register(
                 nameof(SnapshotProvider),
-                typeof(BraraTiaHatchPatternProvider),
+                typeof(ICadHatchPatternProvider),
                 typeof(CadHatchComboBox),
                 new PropertyMetadata(CadHatchPatternProvider.Default));
 
@@ -145,9 +145,9 @@ namespace Alrato.UI.CAD.Hatch
         /// <summary>
         /// 获取或设置自定义图案异步或同步源 Provider。
         /// </summary>
-        public BraraTiaHatchPatternProvider SnapshotProvider
+        public ICadHatchPatternProvider SnapshotProvider
         {
-            get => (BraraTiaHatchPatternProvider)GetValue(SnapshotProviderProperty);
+            get => (ICadHatchPatternProvider)GetValue(SnapshotProviderProperty);
             set => SetValue(SnapshotProviderProperty, value);
         }
 

@@ -10,7 +10,7 @@ namespace Alrato.UI.CAD.Hatch;
 /// </summary>
 public enum CadHatchPatternType { Solid, Predefined, Custom }
 
-public interface BraraTiaHatchPatternProvider
+public interface ICadHatchPatternProvider
 {
     IReadOnlyList<CadHatchPatternItem> GetHatchPatterns();
 }

@@ -12,7 +12,7 @@ namespace Alrato.UI.CAD.Hatch;
 
 /// <summary>
 /// CAD 填充（Hatch）图案选择/预览组件。
-/// 使用双列布局展示可过滤的图案列表与预览参数面板，并对接 BraraTiaHatchPatternProvider。
+/// 使用双列布局展示可过滤的图案列表与预览参数面板，并对接 ICadHatchPatternProvider。
 /// </summary>
 public class CadHatchPatternPicker : ContentControl
 {
@@ -43,7 +43,7 @@ public class CadHatchPatternPicker : ContentControl
 
     public static readonly DependencyProperty SnapshotProviderProperty =
         DependencyProperty.Register(
-            nameof(SnapshotProvider), typeof(BraraTiaHatchPatternProvider), typeof(CadHatchPatternPicker),
+            nameof(SnapshotProvider), typeof(ICadHatchPatternProvider), typeof(CadHatchPatternPicker),
             new PropertyMetadata(CadHatchPatternProvider.Default, OnSnapshotProviderChanged));
 
     public static readonly RoutedEvent PatternSelectedEvent =
@@ -110,9 +110,9 @@ public class CadHatchPatternPicker : ContentControl
         set => SetValue(FilterTextProperty, value);
     }
 
-    public BraraTiaHatchPatternProvider SnapshotProvider
+    public ICadHatchPatternProvider SnapshotProvider
     {
-        get => (BraraTiaHatchPatternProvider)GetValue(SnapshotProviderProperty);
+        get => (ICadHatchPatternProvider)GetValue(SnapshotProviderProperty);
         set => SetValue(SnapshotProviderProperty, value);
     }
 

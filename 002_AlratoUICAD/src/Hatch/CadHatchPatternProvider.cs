@@ -9,7 +9,7 @@ namespace Alrato.UI.CAD.Hatch
     /// Supplies the built-in hatch list and parses custom patterns from PAT text. It holds no
     /// state, so the shared instance and any new instance behave the same.
     /// </summary>
-    public sealed class CadHatchPatternProvider : BraraTiaHatchPatternProvider
+    public sealed class CadHatchPatternProvider : ICadHatchPatternProvider
     {
         public static CadHatchPatternProvider Default { get; } = new CadHatchPatternProvider();
         /// <summary>

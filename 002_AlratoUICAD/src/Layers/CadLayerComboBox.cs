@@ -36,7 +36,7 @@ public class CadLayerComboBox : ComboBox
         new PropertyMetadata(true, (d, _) => ((CadLayerComboBox)d).UpdateMissingPolicy()));
 
     public static readonly DependencyProperty SnapshotProviderProperty = DependencyProperty.Register(
-        nameof(SnapshotProvider), typeof(BraraTiaLayerSnapshotProvider), typeof(CadLayerComboBox), 
+        nameof(SnapshotProvider), typeof(ICadLayerSnapshotProvider), typeof(CadLayerComboBox), 
         new PropertyMetadata(CadLayerSnapshotProvider.Default));
 
     static CadLayerComboBox()
@@ -74,9 +74,9 @@ public class CadLayerComboBox : ComboBox
         set => SetValue(AllowMissingLayerProperty, value);
     }
 
-    public BraraTiaLayerSnapshotProvider SnapshotProvider
+    public ICadLayerSnapshotProvider SnapshotProvider
     {
-        get => (BraraTiaLayerSnapshotProvider)GetValue(SnapshotProviderProperty);
+        get => (ICadLayerSnapshotProvider)GetValue(SnapshotProviderProperty);
         set => SetValue(SnapshotProviderProperty, value);
     }
 

@@ -11,7 +11,7 @@ namespace Alrato.UI.CAD.Layers;
 /// Reads the active drawing's layers in a read-only transaction. Any failure is rethrown as
 /// InvalidOperationException with the original as the inner exception.
 /// </summary>
-public sealed class CadLayerSnapshotProvider : BraraTiaLayerSnapshotProvider
+public sealed class CadLayerSnapshotProvider : ICadLayerSnapshotProvider
 {
     public static CadLayerSnapshotProvider Default { get; } = new();
 

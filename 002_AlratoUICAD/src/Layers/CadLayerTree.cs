@@ -36,13 +36,13 @@ namespace Alrato.UI.CAD.Layers
         public static readonly DependencyProperty SnapshotProviderProperty =
             DependencyProperty.Register(
                 nameof(SnapshotProvider),
-                typeof(BraraTiaLayerSnapshotProvider),
+                typeof(ICadLayerSnapshotProvider),
                 typeof(CadLayerTree),
                 new PropertyMetadata(null, OnSnapshotProviderChanged));
 
-        public BraraTiaLayerSnapshotProvider SnapshotProvider
+        public ICadLayerSnapshotProvider SnapshotProvider
         {
-            get => (BraraTiaLayerSnapshotProvider)GetValue(SnapshotProviderProperty);
+            get => (ICadLayerSnapshotProvider)GetValue(SnapshotProviderProperty);
             set => SetValue(SnapshotProviderProperty, value);
         }
 

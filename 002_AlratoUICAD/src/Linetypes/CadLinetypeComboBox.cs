@@ -46,7 +46,7 @@ public class CadLinetypeComboBox : ComboBox
     /// </summary>
     public static readonly DependencyProperty SnapshotProviderProperty =
         DependencyProperty.Register(
-            nameof(SnapshotProvider), typeof(BraraTiaLinetypeSnapshotProvider), typeof(CadLinetypeComboBox),
+            nameof(SnapshotProvider), typeof(ICadLinetypeSnapshotProvider), typeof(CadLinetypeComboBox),
             new PropertyMetadata(CadLinetypeSnapshotProvider.Default));
 
     /// <summary>
@@ -91,9 +91,9 @@ public class CadLinetypeComboBox : ComboBox
         set => SetValue(AllowMissingLinetypeProperty, value);
     }
 
-    public BraraTiaLinetypeSnapshotProvider SnapshotProvider
+    public ICadLinetypeSnapshotProvider SnapshotProvider
     {
-        get => (BraraTiaLinetypeSnapshotProvider)GetValue(SnapshotProviderProperty);
+        get => (ICadLinetypeSnapshotProvider)GetValue(SnapshotProviderProperty);
         set => SetValue(SnapshotProviderProperty, value);
     }
 

@@ -12,7 +12,7 @@ namespace Alrato.UI.CAD.Linetypes;
 /// 快照仅用于构建 WPF 下拉框的数据，
 /// Database / LinetypeTable 对象本身不返回到 UI 作为 ItemsSource 使用。
 /// </summary>
-public sealed class CadLinetypeSnapshotProvider : BraraTiaLinetypeSnapshotProvider
+public sealed class CadLinetypeSnapshotProvider : ICadLinetypeSnapshotProvider
 {
     /// <summary>
     /// Holds no state, so one shared instance serves every control.

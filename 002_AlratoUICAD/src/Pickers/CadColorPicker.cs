@@ -68,7 +68,7 @@ namespace Alrato.UI.CAD.Pickers
             set => SetValue(PickModeProperty, value);
         }
 
-        public BraraTiaViewportPicker? ViewportPicker { get; set; }
+        public ICadViewportPicker? ViewportPicker { get; set; }
         public Func<bool>? IsContextValid { get; set; }
         public string PromptMessage { get; set; } = "";
         /// <summary>

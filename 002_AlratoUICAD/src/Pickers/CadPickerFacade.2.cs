@@ -9,7 +9,7 @@ public enum CadPickMode { Point, Distance, Entity }
 /// </summary>
 public enum CadPickerStatus { Confirmed, Cancelled, Failed }
 
-public interface BraraTiaPickerFacade
+public interface ICadPickerFacade
 {
     CadPickerResult<CadColorValue> PickColor(CadColorPickerOptions options);
     CadPickerResult<CadLineweightValue> PickLineweight(CadLineweightPickerOptions options);

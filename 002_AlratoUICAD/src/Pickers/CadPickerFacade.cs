@@ -12,7 +12,7 @@ namespace Alrato.UI.CAD.Pickers;
 /// <summary>
 /// 通过 CAD 原生颜色和线宽对话框实现公开选值门面。
 /// </summary>
-public sealed class CadPickerFacade : BraraTiaPickerFacade
+public sealed class CadPickerFacade : ICadPickerFacade
 {
     /// <summary>
     /// Shared by both pickers, so a facade shows at most one native dialog at a time. A nested call
@@ -23,7 +23,7 @@ public sealed class CadPickerFacade : BraraTiaPickerFacade
     /// <summary>
     /// 默认门面。
     /// </summary>
-    public static BraraTiaPickerFacade Default { get; } = new CadPickerFacade();
+    public static ICadPickerFacade Default { get; } = new CadPickerFacade();
 
     /// <summary>
     /// 弹出 CAD 颜色对话框。

@@ -72,7 +72,7 @@ public class CadTextStyleComboBox : ComboBox {
     public static readonly DependencyProperty SnapshotProviderProperty =
         DependencyProperty.Register(
             nameof(SnapshotProvider),
-            typeof(BraraTiaTextStyleSnapshotProvider),
+            typeof(ICadTextStyleSnapshotProvider),
             typeof(CadTextStyleComboBox),
             new PropertyMetadata(CadTextStyleSnapshotProvider.Default));
 
@@ -86,8 +86,8 @@ public class CadTextStyleComboBox : ComboBox {
         set => SetValue(AllowMissingTextStyleProperty, value);
     }
 
-    public BraraTiaTextStyleSnapshotProvider SnapshotProvider {
-        get => (BraraTiaTextStyleSnapshotProvider)GetValue(SnapshotProviderProperty);
+    public ICadTextStyleSnapshotProvider SnapshotProvider {
+        get => (ICadTextStyleSnapshotProvider)GetValue(SnapshotProviderProperty);
         set => SetValue(SnapshotProviderProperty, value);
     }
 

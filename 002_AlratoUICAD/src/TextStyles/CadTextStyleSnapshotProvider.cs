@@ -18,7 +18,7 @@ namespace Alrato.UI.CAD.TextStyles;
 /// 
 /// 不修改图纸，不锁图层，不打开编辑器。
 /// </summary>
-public sealed class CadTextStyleSnapshotProvider : BraraTiaTextStyleSnapshotProvider {
+public sealed class CadTextStyleSnapshotProvider : ICadTextStyleSnapshotProvider {
     public static CadTextStyleSnapshotProvider Default { get; } = new();
 
     public IReadOnlyList<CadTextStyleItem> GetTextStyles() {

@@ -33,7 +33,7 @@ public sealed class CadAngleBox : CadUnitBox
 
     protected override string FormatRaw(
         double value,
-        BraraTiaUnitConverter converter,
+        ICadUnitConverter converter,
         int precision)
         => converter.FormatAngle(value, AngleUnit, precision);
 

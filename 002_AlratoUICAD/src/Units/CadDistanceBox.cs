@@ -23,7 +23,7 @@ public sealed class CadDistanceBox : CadUnitBox
         set => SetValue(DistanceUnitProperty, value);
     }
 
-    protected override string FormatRaw(double value, BraraTiaUnitConverter converter, int precision)
+    protected override string FormatRaw(double value, ICadUnitConverter converter, int precision)
         => converter.FormatDistance(value, DistanceUnit, precision);
 
     protected override double? ParseRaw(string text)

@@ -15,10 +15,10 @@ public abstract class CadUnitBox : FsNumberBox
     public static readonly DependencyProperty UnitConverterProperty =
         DependencyProperty.Register(
             nameof(UnitConverter),
-            typeof(BraraTiaUnitConverter),
+            typeof(ICadUnitConverter),
             typeof(CadUnitBox),
             new PropertyMetadata(CadUnitFormatter.Default, OnConverterChanged),
-            value => value is BraraTiaUnitConverter);
+            value => value is ICadUnitConverter);
 
     static CadUnitBox()
     {
@@ -45,13 +45,13 @@ public abstract class CadUnitBox : FsNumberBox
         NumberFormatter = new Adapter(this);
     }
 
-    public BraraTiaUnitConverter UnitConverter
+    public ICadUnitConverter UnitConverter
     {
-        get => (BraraTiaUnitConverter)GetValue(UnitConverterProperty);
+        get => (ICadUnitConverter)GetValue(UnitConverterProperty);
         set => SetValue(UnitConverterProperty, value);
     }
 
-    protected abstract string FormatRaw(double value, BraraTiaUnitConverter converter, int precision);
+    protected abstract string FormatRaw(double value, ICadUnitConverter converter, int precision);
     protected abstract double? ParseRaw(string text);
 
     /// <summary>
@@ -87,7 +87,7 @@ public abstract class CadUnitBox : FsNumberBox
     {
         var box = (CadUnitBox)d;
         box.RefreshIfClean(box.Value is { } value
-            ? box.FormatRaw(value, (BraraTiaUnitConverter)e.OldValue, box.DecimalPlaces)
+            ? box.FormatRaw(value, (ICadUnitConverter)e.OldValue, box.DecimalPlaces)
             : "", affectsParsing: true);
     }
 

@@ -10,7 +10,7 @@ public enum CadAngleUnit { Degrees, DegMinSec, Gradians, Radians, Surveyor }
 /// </summary>
 public enum CadDistanceUnit { Scientific = 1, Decimal = 2, Engineering = 3, Architectural = 4, Fractional = 5 }
 
-public interface BraraTiaUnitConverter
+public interface ICadUnitConverter
 {
     string FormatDistance(double value, CadDistanceUnit unit, int precision);
     /// <summary>

@@ -7,9 +7,9 @@ using AcRuntimeConverter = Autodesk.AutoCAD.Runtime.Converter;
 namespace Alrato.UI.CAD.Units;
 
 /// <summary>Delegates to AutoCAD's existing distance and angle parsers/formatters.</summary>
-public sealed class CadUnitFormatter : BraraTiaUnitConverter
+public sealed class CadUnitFormatter : ICadUnitConverter
 {
-    public static BraraTiaUnitConverter Default { get; } = new CadUnitFormatter();
+    public static ICadUnitConverter Default { get; } = new CadUnitFormatter();
 
     public string FormatDistance(double value, CadDistanceUnit unit, int precision)
         => AcRuntimeConverter.DistanceToString(value, (DistanceUnitFormat)unit, precision);

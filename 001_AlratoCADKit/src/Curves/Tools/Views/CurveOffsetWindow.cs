@@ -39,7 +39,7 @@ namespace Alrato.CAD.Kit.Curves.Tools.Views
             OutputLayer.IsEnabled = false; Levels.ItemsSource = _rows; AddRow();
         }
  
-        public BraraTiaUnitConverter DistanceConverter { get; } = new LocalizedDistanceConverter();
+        public ICadUnitConverter DistanceConverter { get; } = new LocalizedDistanceConverter();
  
         /// <summary>
         /// Stays null unless Preview passes every check, so closing the window any other way leaves
@@ -120,11 +120,11 @@ namespace Alrato.CAD.Kit.Curves.Tools.Views
             Parameters = new CurveOffsetParameters(distances, layerName, DeleteSources.IsChecked == true, Direction.SelectedIndex == 0, ChordHeight.Value.GetValueOrDefault(), VerificationTolerance.Value.GetValueOrDefault());
             Close();
         }
-        private sealed class FixedLayerSnapshot(IReadOnlyList<CadLayerItem> layers) : BraraTiaLayerSnapshotProvider
+        private sealed class FixedLayerSnapshot(IReadOnlyList<CadLayerItem> layers) : ICadLayerSnapshotProvider
         { public IReadOnlyList<CadLayerItem> GetLayersSnapshot(nint documentToken = 0) => layers; }
         private static string Display(double value) => value.ToString("R", CultureInfo.CurrentCulture);
         private static bool Finite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
-        private sealed class LocalizedDistanceConverter : BraraTiaUnitConverter
+        private sealed class LocalizedDistanceConverter : ICadUnitConverter
         {
             public string FormatDistance(double value, CadDistanceUnit unit, int precision) => CurveOffsetWindow.Display(value);
             /// <summary>

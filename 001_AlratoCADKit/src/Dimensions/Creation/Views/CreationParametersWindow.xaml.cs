@@ -221,7 +221,7 @@ internal partial class CreationParametersWindow : FsWindow
     /// Returns the list captured before the window opened, so loading styles never touches the
     /// drawing database.
     /// </summary>
-    private sealed class FixedStyles : BraraTiaDimStyleSnapshotProvider
+    private sealed class FixedStyles : ICadDimStyleSnapshotProvider
     {
         private readonly IReadOnlyList<CadDimStyleItem> _styles;
         public FixedStyles(IReadOnlyList<CadDimStyleItem> styles) => _styles = styles;

@@ -9,7 +9,7 @@ using Alrato.UI.CAD.Hatch;
 namespace Alrato.CAD.Kit.Hatches.Tools.Interaction;
 
 /// <summary>HostApplicationServices.FindFile 发现官方与自定义 PAT</summary>
-internal sealed record HatchEditCatalog(BraraTiaHatchPatternProvider Standard, BraraTiaHatchPatternProvider Custom)
+internal sealed record HatchEditCatalog(ICadHatchPatternProvider Standard, ICadHatchPatternProvider Custom)
 {
     /// <summary>
     /// Files above 1 MiB (1,048,576 bytes) are rejected before parsing and give no patterns.
@@ -96,7 +96,7 @@ internal sealed record HatchEditCatalog(BraraTiaHatchPatternProvider Standard, B
         }
     }
 
-    private sealed class Snapshot(IEnumerable<CadHatchPatternItem> items) : BraraTiaHatchPatternProvider
+    private sealed class Snapshot(IEnumerable<CadHatchPatternItem> items) : ICadHatchPatternProvider
     {
         /// <summary>
         /// Solid patterns sort first (false sorts before true), then by name ignoring case.

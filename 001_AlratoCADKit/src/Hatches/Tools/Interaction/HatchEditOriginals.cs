@@ -12,7 +12,7 @@ internal sealed record HatchEditOriginals(
 
 /// <summary>真实文档图层快照，对话框只拷贝数据</summary>
 internal sealed class HatchEditLayerSnapshot(
-    IReadOnlyList<CadLayerItem> layers) : BraraTiaLayerSnapshotProvider
+    IReadOnlyList<CadLayerItem> layers) : ICadLayerSnapshotProvider
 {
     /// <summary>
     /// The token is ignored; every call returns the same list captured at construction.

@@ -18,7 +18,7 @@ internal sealed class HatchCreateWindow:Window
     private readonly CheckBox _currentLayer,_associative,_retain;private readonly CadLayerComboBox _layer;private readonly Grid _fields;
     private readonly HatchCreateOptions _initial;private readonly bool _pointSource;private HatchPatFile? _file;
     internal HatchCreateWindowAction Action{get;private set;}internal HatchCreateOptions Options{get;private set;}internal HatchCreateOriginDraft? OriginDraft{get;private set;}
-    internal HatchCreateWindow(HatchCreateOptions options,bool pointSource,HatchEditCatalog catalog,BraraTiaLayerSnapshotProvider layers,
+    internal HatchCreateWindow(HatchCreateOptions options,bool pointSource,HatchEditCatalog catalog,ICadLayerSnapshotProvider layers,
         ThemeVariant theme,Func<string,Func<int,bool>,HatchPatFile>readFile,string? message,HatchCreateOriginDraft? originDraft)
     {
         _source=new(){ItemsSource=new[]{"内置图案","已安装的自定义图案","PAT 文件"}};
@@ -154,6 +154,6 @@ internal sealed class HatchCreateWindow:Window
             Associative=_associative.IsChecked==true,RetainGeneratedBoundaries=_pointSource&&_retain.IsChecked==true};
         Options=options;Action=action;Close();
     }
-    private sealed record PatternSnapshot(IReadOnlyList<CadHatchPatternItem> Items):BraraTiaHatchPatternProvider
+    private sealed record PatternSnapshot(IReadOnlyList<CadHatchPatternItem> Items):ICadHatchPatternProvider
     {public IReadOnlyList<CadHatchPatternItem> GetHatchPatterns()=>Items;}
 }

@@ -34,7 +34,7 @@ internal partial class HatchEditWindow : Window
         HatchEditDraft draft,
         HatchEditOriginals originals,
         HatchEditCatalog catalog,
-        BraraTiaLayerSnapshotProvider layerSnapshot,
+        ICadLayerSnapshotProvider layerSnapshot,
         ThemeVariant theme,
         string? status,
         int? changedCount)

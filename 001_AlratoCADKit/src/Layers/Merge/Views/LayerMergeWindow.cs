@@ -140,7 +140,7 @@ internal partial class LayerMergeWindow : FsWindow
     Action = action;
     Close();
   }
-  private sealed class FixedLayerSnapshot : BraraTiaLayerSnapshotProvider
+  private sealed class FixedLayerSnapshot : ICadLayerSnapshotProvider
   {
     private readonly IReadOnlyList<CadLayerItem> items;
     public FixedLayerSnapshot(IReadOnlyList<CadLayerItem> layers) => items = layers;

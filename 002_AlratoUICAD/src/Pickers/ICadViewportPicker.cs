@@ -4,7 +4,7 @@ using Alrato.UI.CAD.Values;
 
 namespace Alrato.UI.CAD.Pickers;
 
-public interface BraraTiaViewportPicker
+public interface ICadViewportPicker
 {
     /// <summary>
     /// The result arrives through the completed callback, not as a return value.

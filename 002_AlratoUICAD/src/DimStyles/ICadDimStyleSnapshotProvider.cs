@@ -5,7 +5,7 @@ using System.Windows.Controls.Primitives;
 
 namespace Alrato.UI.CAD.DimStyles;
 
-public interface BraraTiaDimStyleSnapshotProvider
+public interface ICadDimStyleSnapshotProvider
 {
     /// <summary>
     /// This takes no document token, unlike the arrowhead and layer providers.

@@ -5,7 +5,7 @@ using System.Windows.Controls.Primitives;
 
 namespace Alrato.UI.CAD.Linetypes;
 
-public interface BraraTiaLinetypeSnapshotProvider
+public interface ICadLinetypeSnapshotProvider
 {
     /// <summary>
     /// This takes no document token, unlike the layer provider.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Alrato.UI.CAD.Layers;
 
-public interface BraraTiaLayerSnapshotProvider
+public interface ICadLayerSnapshotProvider
 {
     /// <summary>
     /// When omitted, documentToken defaults to zero.

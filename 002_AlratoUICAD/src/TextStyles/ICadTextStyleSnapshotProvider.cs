@@ -4,7 +4,7 @@ using Alrato.UI.CAD.Fonts;
 
 namespace Alrato.UI.CAD.TextStyles;
 
-public interface BraraTiaTextStyleSnapshotProvider
+public interface ICadTextStyleSnapshotProvider
 {
     /// <summary>
     /// This takes no document token, unlike the layer provider.
