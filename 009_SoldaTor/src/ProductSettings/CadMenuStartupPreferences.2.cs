@@ -25,7 +25,7 @@ internal sealed class CadMenuStartupSnapshot
     internal string ReadError { get; }
 }
 
-internal interface BraraTiaMenuStartupPreferences
+internal interface ICadMenuStartupPreferences
 {
     CadMenuStartupSnapshot Read();
     void Write(CadMenuStartupOption option, bool enabled);
@@ -35,7 +35,7 @@ internal interface BraraTiaMenuStartupPreferences
 /// Per-user start-up menu choices in HKCU. Every missing, unreadable or invalid value counts as
 /// enabled.
 /// </summary>
-internal sealed class CadMenuStartupPreferences : BraraTiaMenuStartupPreferences
+internal sealed class CadMenuStartupPreferences : ICadMenuStartupPreferences
 {
     internal const string RegistryPath = @"Software\FsLightning\LightningCAD\CadMenuStartup";
     internal const string RibbonValueName = "LoadRibbonOnStartup";

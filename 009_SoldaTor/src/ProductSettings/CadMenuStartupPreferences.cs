@@ -31,7 +31,7 @@ namespace SoldaTor.ProductSettings
         internal string ReadError { get; }
     }
 
-    internal interface BraraTiaMenuStartupPreferences
+    internal interface ICadMenuStartupPreferences
     {
         CadMenuStartupSnapshot Read();
         void Write(CadMenuStartupOption option, bool enabled);
@@ -41,7 +41,7 @@ namespace SoldaTor.ProductSettings
     /// Per-user menu startup choices under HKCU. The defaults are ribbon on and classic menu off.
     /// When its registry value is absent, the classic menu also falls back to a legacy text file.
     /// </summary>
-    internal sealed class CadMenuStartupPreferences : BraraTiaMenuStartupPreferences
+    internal sealed class CadMenuStartupPreferences : ICadMenuStartupPreferences
     {
         internal const string RegistryPath =
             @"Software\FsLightning\LightningCAD\CadMenuStartup";

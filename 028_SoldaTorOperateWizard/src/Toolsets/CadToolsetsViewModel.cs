@@ -19,7 +19,7 @@ public sealed class CadToolsetsViewModel : ObservableObject
     public const string ProfilesSettingsSection = "cadToolsets.profiles";
 
     private readonly ToolboxProfileSession _session;
-    private readonly BraraTiaToolsetsCommandDispatcher _dispatcher;
+    private readonly ICadToolsetsCommandDispatcher _dispatcher;
     private bool _hasActiveDocument;
     private double _navigationWidth;
     private double _scrollOffset;
@@ -44,7 +44,7 @@ public sealed class CadToolsetsViewModel : ObservableObject
     public ObservableCollection<ToolboxChoice<string>> EditorProfiles { get; } = [];
 
     public CadToolsetsViewModel(IScopedSettingsStore settings,
-        BraraTiaToolsetsCommandDispatcher dispatcher)
+        ICadToolsetsCommandDispatcher dispatcher)
     {
         _dispatcher = dispatcher;
         _session = new(settings);

@@ -378,7 +378,7 @@ public sealed class ToolboxLispFile
 /// <summary>
 /// Loads local LSP files and runs external commands in the CAD host.
 /// </summary>
-public interface BraraTiaToolsetsExternalCommands
+public interface ICadToolsetsExternalCommands
 {
     /// <summary>Raised when a local file's load state changes.</summary>
     event EventHandler LispStateChanged;

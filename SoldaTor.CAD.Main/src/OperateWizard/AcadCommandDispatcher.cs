@@ -9,10 +9,10 @@ namespace SoldaTor.CAD.Main.OperateWizard
     /// Runs a wizard or toolbox command in AutoCAD: the command name goes to the active drawing's command line,
     /// after two cancels that end whatever is pending there.
     /// </summary>
-    public sealed class AcadCommandDispatcher : IOperateWizardCommandDispatcher, BraraTiaToolsetsCommandDispatcher
+    public sealed class AcadCommandDispatcher : IOperateWizardCommandDispatcher, ICadToolsetsCommandDispatcher
     {
         /// <summary>A toolbox tool runs its catalog command text, an option as its next input ("ZOOM → Extents": ZOOM _Extents).</summary>
-        CommandDispatchResult BraraTiaToolsetsCommandDispatcher.Dispatch(string toolId) =>
+        CommandDispatchResult ICadToolsetsCommandDispatcher.Dispatch(string toolId) =>
             Dispatch(CadToolsetsCatalog.Find(toolId)?.CommandText.Replace(" → ", " _") ?? toolId);
 
         public CommandDispatchResult Dispatch(string commandId, bool requireIdle = false)

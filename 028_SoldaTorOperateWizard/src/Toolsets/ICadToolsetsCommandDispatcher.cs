@@ -2,7 +2,7 @@ using SoldaTor.OperateWizard.Abstractions;
 
 namespace SoldaTor.OperateWizard.Toolsets;
 
-public interface BraraTiaToolsetsCommandDispatcher
+public interface ICadToolsetsCommandDispatcher
 {
     /// <summary>
     /// Takes a tool id, not a command id, and has no idle option.
