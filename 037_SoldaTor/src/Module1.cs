@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
 using Autodesk.AutoCAD.Geometry;
-using b;
+using CrtImplementationDetails;
 using FsAecBaseMgd;
 
 #nullable disable

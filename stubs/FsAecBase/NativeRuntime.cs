@@ -38,7 +38,7 @@ internal partial class Module1
     internal static bool HasManagedInitializers() => false;
     internal static bool HasNativeInitializers() => false;
     internal static void OnModuleExit() { }
-    internal static unsafe void InitializeLanguageSupport(b.LanguageSupport* support) { }
+    internal static unsafe void InitializeLanguageSupport(CrtImplementationDetails.LanguageSupport* support) { }
     internal static void InitializeDefaultDomain() { }
     internal static void CleanupModule() { }
     internal static void _exit_callback() { }

@@ -32,7 +32,7 @@ namespace ATL
     internal unsafe struct _ATL_OBJMAP_ENTRY110 { }
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
     [StructLayout(LayoutKind.Sequential, Size = 8)]
     [System.Runtime.CompilerServices.NativeCppClass]
