@@ -498,9 +498,9 @@ internal partial class Module1
         // neither cause is lost.
         try
         {
-            bool flag1 = Interlocked.Decrement(ref Module1.ModuleRefCount) == 0;
+            bool wasLastReference = Interlocked.Decrement(ref Module1.ModuleRefCount) == 0;
             Module1.RunAppExitCallback();
-            if (!flag1)
+            if (!wasLastReference)
                 return;
             Module1.CleanupModule();
         }
@@ -546,11 +546,11 @@ internal partial class Module1
             }
             Module1.InitializeLanguageSupport(support);
         }
-        catch (Exception ex1)
+        catch (Exception ex)
         {
             if (flag)
-                Module1.HandleLoadFailure(support, ex1);
-            Module1.ThrowModuleLoadError(Module1.GetErrorMessage((NativeHandleBlock*) support), ex1);
+                Module1.HandleLoadFailure(support, ex);
+            Module1.ThrowModuleLoadError(Module1.GetErrorMessage((NativeHandleBlock*) support), ex);
         }
     }
 

@@ -446,9 +446,9 @@ public partial class OperateWizardViewModel
         // The old status is dismissed first so the StatusMessage read afterwards belongs to this
         // toggle only.
         DismissStatus();
-        bool result2 = TryToggleFavoriteCore(command);
+        bool toggled = TryToggleFavoriteCore(command);
         feedback = StatusMessage;
-        return result2;
+        return toggled;
     }
 
     private bool TryResolveQuickCommand(QuickCommandResult result, out ButtonModel command, out string feedback)

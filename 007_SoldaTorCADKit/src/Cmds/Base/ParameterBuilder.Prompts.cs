@@ -170,13 +170,13 @@ namespace SoldaTor.CAD.Kit.Cmds.Base
                     foreach (string keyword in keywords)
                         promptKeywordOptions.Keywords.Add(keyword);
                     promptKeywordOptions.Keywords.Default = defaultKeyword;
-                    PromptResult keywords1 = Document.Editor.GetKeywords(promptKeywordOptions);
+                    PromptResult keywordResult = Document.Editor.GetKeywords(promptKeywordOptions);
                     // Enter, Escape and an empty answer all resolve to defaultKeyword, so this
                     // prompt never throws for cancellation.
-                    if (keywords1.Status == PromptStatus.None || keywords1.Status == PromptStatus.Cancel ||
-                        string.IsNullOrEmpty(keywords1.StringResult))
+                    if (keywordResult.Status == PromptStatus.None || keywordResult.Status == PromptStatus.Cancel ||
+                        string.IsNullOrEmpty(keywordResult.StringResult))
                         return new PromptResultWrapper<string>(PromptStatus.OK, defaultKeyword);
-                    return new PromptResultWrapper<string>(keywords1.Status, keywords1.StringResult);
+                    return new PromptResultWrapper<string>(keywordResult.Status, keywordResult.StringResult);
                 });
         }
 
