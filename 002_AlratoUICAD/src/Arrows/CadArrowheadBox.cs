@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
-using CadDataGrid = Alrato.UI.CAD.DataGrid.CadEditorBinding;
+using Alrato.UI.CAD.DataGrid;
 using Alrato.UI.Wpf.Editing;
 
 namespace Alrato.UI.CAD.Arrows
@@ -132,13 +132,13 @@ namespace Alrato.UI.CAD.Arrows
             // Nothing to write and no error shown, so success is reported without touching the
             // binding.
             if (!HasUncommittedText && !InputFeedback.GetHasError(this)) return true;
-            if (!CadDataGrid.CanEdit(this, IsReadOnly)) return Reject("当前箭头字段为只读。");
+            if (!CadEditorBinding.CanEdit(this, IsReadOnly)) return Reject("当前箭头字段为只读。");
             var value = DraftValue;
             // Unavailable items, including Missing placeholders, can still be selected in code,
             // for example through DraftValue. They are rejected here.
             if (Input.SelectedItem is not CadArrowheadItem { IsAvailable: true })
                 return Reject("所选箭头已缺失、来自其他图纸或无法识别。");
-            if (!CadDataGrid.Accept(this, ValueProperty, value, out var error))
+            if (!CadEditorBinding.Accept(this, ValueProperty, value, out var error))
             {
                 // The list is rebuilt around the rejected draft so the user's choice stays
                 // selected next to the error.
@@ -202,7 +202,7 @@ namespace Alrato.UI.CAD.Arrows
         private void OnPreviewKeyDown(object sender, KeyEventArgs e)
         {
             // While a DataGrid cell is editing, the grid handles Escape and Enter.
-            if (CadDataGrid.Ancestor<DataGridCell>(this) is { IsEditing: true }) return;
+            if (CadEditorBinding.Ancestor<DataGridCell>(this) is { IsEditing: true }) return;
             if (e.Key == Key.Escape)
             {
                 // The first Escape closes the drop-down and the second discards the draft. With
