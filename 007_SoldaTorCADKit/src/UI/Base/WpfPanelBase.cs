@@ -3,7 +3,6 @@
 using Autodesk.AutoCAD.Windows;
 using System;
 using System.Windows;
-using System.Windows.Media;
 
 namespace SoldaTor.CAD.Kit.UI.Base;
 
@@ -84,8 +83,7 @@ public abstract class WpfPanelBase
     protected Palette AddWPFPanel(string panelName, UIElement control, Func<bool> tryHandleEscape)
     {
         // 使用AddVisual方法添加WPF控件，不需要转换为System.Windows.Controls.UserControl
-        var palette = PaletteSet.AddVisual(panelName, (Visual)control);
-        return palette;
+        return PaletteSet.AddVisual(panelName, control);
     }
 
     /// <summary>
