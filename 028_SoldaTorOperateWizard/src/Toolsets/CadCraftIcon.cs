@@ -163,7 +163,7 @@ public sealed class CadCraftIcon : FrameworkElement
             case "Gear": pen.C(12,12,4,baseBrush); for (var i = 0; i < 8; i++) { var angle = i*Math.PI/4; pen.Wide(12+6*Math.Cos(angle),12+6*Math.Sin(angle),12+9*Math.Cos(angle),12+9*Math.Sin(angle),2.2,baseBrush); } pen.C(12,12,6.5,baseBrush); break;
             // Nine 2-unit strips span x 3..21. The colour channels rise by 22, 16 and 9 per strip,
             // so the last strip is (216, 208, 232).
-            case "Gradient": for (var i = 0; i < 9; i++) pen.Fill(3+i*2,3,2,18,Rgb(40+i*22,80+i*16,160+(int)(i*9))); pen.Rect(3,3,18,18,baseBrush); break;
+            case "Gradient": for (var i = 0; i < 9; i++) pen.Fill(3+i*2,3,2,18,Rgb(40+i*22,80+i*16,160+i*9)); pen.Rect(3,3,18,18,baseBrush); break;
             case "Hatch": pen.Rect(3,3,18,18,baseBrush); for (var i = 0; i < 5; i++) { double offset=i*4.5; pen.A(Math.Min(3+offset,21),21,21,Math.Max(21-(18-offset),3)); pen.A(3,21-offset,Math.Min(3+offset,21),21-offset-Math.Min(offset,18)+offset); } break;
             case "Horizontal": pen.A(3,12,21,12); pen.Dot(3,12); pen.Dot(21,12); break;
             case "Join": pen.L(3,16,11,8); pen.A(11,8,21,16); pen.Dot(11,8); break;

@@ -22,7 +22,7 @@ public partial class AecDataNodeMgd : IDisposable
   internal unsafe DataNode* GetImpObj()
   {
     DataNode* pointer = (DataNode*) this.m_UnmanagedObject.ToPointer();
-    GC.KeepAlive((object) this);
+    GC.KeepAlive(this);
     return pointer;
   }
 
@@ -56,7 +56,7 @@ public partial class AecDataNodeMgd : IDisposable
   public void Dispose()
   {
     this.Dispose(true);
-    GC.SuppressFinalize((object) this);
-    GC.KeepAlive((object) this);
+    GC.SuppressFinalize(this);
+    GC.KeepAlive(this);
   }
 }

@@ -30,7 +30,7 @@ namespace SoldaTor.CAD.AecEntity
         {
             IntPtr unmanagedObject = this.UnmanagedObject;
             void* voidPointer = (void*)unmanagedObject;
-            GC.KeepAlive((object)this);
+            GC.KeepAlive(this);
             return (AecDivisionLine*)voidPointer;
         }
 
@@ -44,14 +44,14 @@ namespace SoldaTor.CAD.AecEntity
                 double ret = Module1.aef(this.GetImpObj());
                 // Keeps the wrapper alive past the native call so a finalizer cannot free the
                 // native object while aef is still reading it.
-                GC.KeepAlive((object)this);
+                GC.KeepAlive(this);
                 return ret;
             }
 
             set
             {
                 Module1.aee(this.GetImpObj(), value);
-                GC.KeepAlive((object)this);
+                GC.KeepAlive(this);
             }
         }
 
@@ -63,14 +63,14 @@ namespace SoldaTor.CAD.AecEntity
             get
             {
                 double ret = Module1.aed(this.GetImpObj());
-                GC.KeepAlive((object)this);
+                GC.KeepAlive(this);
                 return ret;
             }
 
             set
             {
                 Module1.aec(this.GetImpObj(), value);
-                GC.KeepAlive((object)this);
+                GC.KeepAlive(this);
             }
         }
 
@@ -83,7 +83,7 @@ namespace SoldaTor.CAD.AecEntity
             get
             {
                 double ret = Module1.aeb(this.GetImpObj());
-                GC.KeepAlive((object)this);
+                GC.KeepAlive(this);
                 return ret;
             }
 
@@ -97,7 +97,7 @@ namespace SoldaTor.CAD.AecEntity
                 }
 
                 Module1.aea(this.GetImpObj(), value);
-                GC.KeepAlive((object)this);
+                GC.KeepAlive(this);
             }
         }
 
@@ -140,7 +140,7 @@ namespace SoldaTor.CAD.AecEntity
             // Inverse of the bulge formula. A bulge of 1.0 gives 4*atan(1), which is pi. The
             // result always lies strictly between -2*pi and 2*pi.
             double ags = Math.Atan(this.Bulge) * 4.0;
-            GC.KeepAlive((object)this);
+            GC.KeepAlive(this);
             return ags;
         }
 
@@ -154,7 +154,7 @@ namespace SoldaTor.CAD.AecEntity
             get
             {
                 DrawOptions drawOptions = Module1.adz(this.GetImpObj());
-                GC.KeepAlive((object)this);
+                GC.KeepAlive(this);
                 return (int)drawOptions;
             }
 
@@ -162,8 +162,8 @@ namespace SoldaTor.CAD.AecEntity
             {
                 // Any int is cast to DrawOptions unchecked, so undefined bits pass through to
                 // native code.
-                Module1.ady((AecDivisionLine*)GetImpObj(), (DrawOptions)value);
-                GC.KeepAlive((object)this);
+                Module1.ady(GetImpObj(), (DrawOptions)value);
+                GC.KeepAlive(this);
             }
         }
         /// <summary>
@@ -175,7 +175,7 @@ namespace SoldaTor.CAD.AecEntity
         {
             // Pass a single bit. What a combined mask returns depends on the native test.
             bool result = Module1.adx(this.GetImpObj(), (DrawOptions)((uint)option));
-            GC.KeepAlive((object)this);
+            GC.KeepAlive(this);
             return result;
         }
 
@@ -187,8 +187,8 @@ namespace SoldaTor.CAD.AecEntity
                 // The returned buffer belongs to the native object. It is copied into a managed
                 // string right away and never freed here, and a null pointer yields an empty
                 // string.
-                char* layerNameStr = Module1.adw((AecDivisionLine*)GetImpObj());
-                GC.KeepAlive((object)this);
+                char* layerNameStr = Module1.adw(GetImpObj());
+                GC.KeepAlive(this);
                 return new string(layerNameStr);
             }
         }
@@ -201,8 +201,8 @@ namespace SoldaTor.CAD.AecEntity
         {
             get
             {
-                char* layerNameStr = Module1.adu((AecDivisionLine*)GetImpObj());
-                GC.KeepAlive((object)this);
+                char* layerNameStr = Module1.adu(GetImpObj());
+                GC.KeepAlive(this);
                 return new string(layerNameStr);
             }
         }
@@ -211,8 +211,8 @@ namespace SoldaTor.CAD.AecEntity
         {
             get
             {
-                char* layerNameStr = Module1.ads((AecDivisionLine*)GetImpObj());
-                GC.KeepAlive((object)this);
+                char* layerNameStr = Module1.ads(GetImpObj());
+                GC.KeepAlive(this);
                 return new string(layerNameStr);
             }
         }
@@ -221,8 +221,8 @@ namespace SoldaTor.CAD.AecEntity
         {
             get
             {
-                char* layerNameStr = Module1.adq((AecDivisionLine*)GetImpObj());
-                GC.KeepAlive((object)this);
+                char* layerNameStr = Module1.adq(GetImpObj());
+                GC.KeepAlive(this);
                 return new string(layerNameStr);
             }
         }
@@ -234,14 +234,14 @@ namespace SoldaTor.CAD.AecEntity
             {
                 // Color index read straight from native storage. No range check is made on either
                 // get or set.
-                int re = Module1.ado((AecDivisionLine*)GetImpObj());
-                GC.KeepAlive((object)this);
+                int re = Module1.ado(GetImpObj());
+                GC.KeepAlive(this);
                 return re;
             }
             set
             {
-                Module1.adn((AecDivisionLine*)GetImpObj(), value);
-                GC.KeepAlive((object)this);
+                Module1.adn(GetImpObj(), value);
+                GC.KeepAlive(this);
             }
         }
 
@@ -249,14 +249,14 @@ namespace SoldaTor.CAD.AecEntity
         {
             get
             {
-                int re = Module1.adm((AecDivisionLine*)GetImpObj());
-                GC.KeepAlive((object)this);
+                int re = Module1.adm(GetImpObj());
+                GC.KeepAlive(this);
                 return re;
             }
             set
             {
-                Module1.adl((AecDivisionLine*)GetImpObj(), value);
-                GC.KeepAlive((object)this);
+                Module1.adl(GetImpObj(), value);
+                GC.KeepAlive(this);
             }
         }
 
@@ -264,14 +264,14 @@ namespace SoldaTor.CAD.AecEntity
         {
             get
             {
-                int re = Module1.adk((AecDivisionLine*)GetImpObj());
-                GC.KeepAlive((object)this);
+                int re = Module1.adk(GetImpObj());
+                GC.KeepAlive(this);
                 return re;
             }
             set
             {
-                Module1.adj((AecDivisionLine*)GetImpObj(), value);
-                GC.KeepAlive((object)this);
+                Module1.adj(GetImpObj(), value);
+                GC.KeepAlive(this);
             }
         }
 
@@ -279,14 +279,14 @@ namespace SoldaTor.CAD.AecEntity
         {
             get
             {
-                int re = Module1.adi((AecDivisionLine*)GetImpObj());
-                GC.KeepAlive((object)this);
+                int re = Module1.adi(GetImpObj());
+                GC.KeepAlive(this);
                 return re;
             }
             set
             {
-                Module1.adh((AecDivisionLine*)GetImpObj(), value);
-                GC.KeepAlive((object)this);
+                Module1.adh(GetImpObj(), value);
+                GC.KeepAlive(this);
             }
         }
 
@@ -297,14 +297,14 @@ namespace SoldaTor.CAD.AecEntity
         public virtual unsafe AecDataNodeMgd AddNode(string name)
         {
             AecDataNodeMgd ret = Module1.vi(name, GetImpObj());
-            GC.KeepAlive((object)this);
+            GC.KeepAlive(this);
             return ret;
         }
 
         public virtual unsafe AecDataNodeMgd GetNode(string name)
         {
             AecDataNodeMgd ret = Module1.vj(name, GetImpObj());
-            GC.KeepAlive((object)this);
+            GC.KeepAlive(this);
             return ret;
         }
 
@@ -315,20 +315,20 @@ namespace SoldaTor.CAD.AecEntity
         public virtual unsafe void LoadFromNode()
         {
             Module1.vk(GetImpObj());
-            GC.KeepAlive((object)this);
+            GC.KeepAlive(this);
         }
 
         public virtual unsafe AecDataNodeMgd GetOrCreateNode(string key)
         {
             AecDataNodeMgd rst = Module1.vl(key, GetImpObj());
-            GC.KeepAlive((object)this);
+            GC.KeepAlive(this);
             return rst;
         }
 
         public virtual unsafe bool HasNode(string key)
         {
             bool rst = Module1.vm(key, GetImpObj());
-            GC.KeepAlive((object)this);
+            GC.KeepAlive(this);
             return rst;
         }
 
@@ -336,8 +336,8 @@ namespace SoldaTor.CAD.AecEntity
         {
             get
             {
-                char* jsonStr = Module1.adg((AecDivisionLine*)GetImpObj());
-                GC.KeepAlive((object)this);
+                char* jsonStr = Module1.adg(GetImpObj());
+                GC.KeepAlive(this);
                 return new string(jsonStr);
             }
             // The string is copied into an unmanaged UTF-16 buffer that lives only for the
@@ -349,14 +349,14 @@ namespace SoldaTor.CAD.AecEntity
                 try
                 {
                     var ns = (char*)valueToUnmanaged.ToPointer();
-                    Module1.adf((AecDivisionLine*)GetImpObj(), ns);
+                    Module1.adf(GetImpObj(), ns);
                 }
                 finally
                 {
                     // Freed in finally so the buffer is released even if the native setter throws.
                     Marshal.FreeHGlobal(valueToUnmanaged);
                 }
-                GC.KeepAlive((object)this);
+                GC.KeepAlive(this);
             }
         }
 
@@ -364,8 +364,8 @@ namespace SoldaTor.CAD.AecEntity
         {
             get
             {
-                char* jsonStr = Module1.ade((AecDivisionLine*)GetImpObj());
-                GC.KeepAlive((object)this);
+                char* jsonStr = Module1.ade(GetImpObj());
+                GC.KeepAlive(this);
                 return new string(jsonStr);
             }
             set
@@ -374,13 +374,13 @@ namespace SoldaTor.CAD.AecEntity
                 try
                 {
                     var ns = (char*)valueToUnmanaged.ToPointer();
-                    Module1.adc((AecDivisionLine*)GetImpObj(), ns);
+                    Module1.adc(GetImpObj(), ns);
                 }
                 finally
                 {
                     Marshal.FreeHGlobal(valueToUnmanaged);
                 }
-                GC.KeepAlive((object)this);
+                GC.KeepAlive(this);
             }
         }
 
@@ -388,8 +388,8 @@ namespace SoldaTor.CAD.AecEntity
         {
             get
             {
-                char* jsonStr = Module1.adb((AecDivisionLine*)GetImpObj());
-                GC.KeepAlive((object)this);
+                char* jsonStr = Module1.adb(GetImpObj());
+                GC.KeepAlive(this);
                 return new string(jsonStr);
             }
             set
@@ -398,13 +398,13 @@ namespace SoldaTor.CAD.AecEntity
                 try
                 {
                     var ns = (char*)valueToUnmanaged.ToPointer();
-                    Module1.ada((AecDivisionLine*)GetImpObj(), ns);
+                    Module1.ada(GetImpObj(), ns);
                 }
                 finally
                 {
                     Marshal.FreeHGlobal(valueToUnmanaged);
                 }
-                GC.KeepAlive((object)this);
+                GC.KeepAlive(this);
             }
         }
 
@@ -427,7 +427,7 @@ namespace SoldaTor.CAD.AecEntity
             // The double cast goes through object so a non-Polyline wrapper throws
             // InvalidCastException rather than failing to compile.
             var rst = (Polyline)(object)rx;
-            GC.KeepAlive((object)this);
+            GC.KeepAlive(this);
             return rst;
         }
 
@@ -448,7 +448,7 @@ namespace SoldaTor.CAD.AecEntity
             // 将AcDbPolyline转换为托管对象
             var rx = Autodesk.AutoCAD.Runtime.RXObject.Create((IntPtr)tmp, true);
             var rst = (Polyline)(object)rx;
-            GC.KeepAlive((object)this);
+            GC.KeepAlive(this);
             return rst;
         }
     }

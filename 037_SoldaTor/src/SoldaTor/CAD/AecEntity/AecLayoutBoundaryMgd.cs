@@ -19,7 +19,7 @@ namespace SoldaTor.CAD.AecEntity
 
         internal unsafe AecLayoutBoundary* GetImpObj()
         {
-            var ptr = (AecLayoutBoundary*)((IntPtr)this.UnmanagedObject).ToPointer();
+            var ptr = (AecLayoutBoundary*)this.UnmanagedObject.ToPointer();
             GC.KeepAlive(this);
             return ptr;
         }

@@ -18,7 +18,7 @@ namespace SoldaTor.CAD.AecEntity
 
         internal unsafe AecOverlapLine* GetImpObj()
         {
-            var ptr = (AecOverlapLine*)((IntPtr)this.UnmanagedObject).ToPointer();
+            var ptr = (AecOverlapLine*)this.UnmanagedObject.ToPointer();
             GC.KeepAlive(this);
             return ptr;
         }
@@ -29,7 +29,7 @@ namespace SoldaTor.CAD.AecEntity
             {
                 var result = NativeWrapper.global_afu(this.GetImpObj());
                 GC.KeepAlive(this);
-                return (int)result;
+                return result;
             }
             set
             {

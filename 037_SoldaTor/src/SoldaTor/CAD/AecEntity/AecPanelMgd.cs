@@ -18,7 +18,7 @@ namespace SoldaTor.CAD.AecEntity
         /// </summary>
         internal unsafe AecPanel* GetImpObj()
         {
-            var ptr = (AecPanel*)((IntPtr)this.UnmanagedObject).ToPointer();
+            var ptr = (AecPanel*)this.UnmanagedObject.ToPointer();
             // Keeps the wrapper reachable until the pointer has been read, so a finalizer cannot
             // release the native object mid-call.
             GC.KeepAlive(this);

@@ -23,7 +23,7 @@ namespace SoldaTor.CAD.AecEntity
         {
             IntPtr unmanagedObject = this.UnmanagedObject;
             void* voidPointer = (void*)unmanagedObject;
-            GC.KeepAlive((object)this);
+            GC.KeepAlive(this);
             return (AecRectOpening*)voidPointer;
         }
 
@@ -32,34 +32,34 @@ namespace SoldaTor.CAD.AecEntity
             // Each wrapper calls its own native entry points, so node operations are specific to
             // this entity type.
             AecDataNodeMgd ret = Module1.uo(name, GetImpObj());
-            GC.KeepAlive((object)this);
+            GC.KeepAlive(this);
             return ret;
         }
 
         public virtual unsafe AecDataNodeMgd GetNode(string name)
         {
             AecDataNodeMgd ret = Module1.up(name, GetImpObj());
-            GC.KeepAlive((object)this);
+            GC.KeepAlive(this);
             return ret;
         }
 
         public virtual unsafe AecDataNodeMgd GetOrCreateNode(string key)
         {
             AecDataNodeMgd rst = Module1.ur(key, GetImpObj());
-            GC.KeepAlive((object)this);
+            GC.KeepAlive(this);
             return rst;
         }
 
         public virtual unsafe void LoadFromNode()
         {
             Module1.uq(GetImpObj());
-            GC.KeepAlive((object)this);
+            GC.KeepAlive(this);
         }
 
         public virtual unsafe bool HasNode(string key)
         {
             bool rst = Module1.us(key, GetImpObj());
-            GC.KeepAlive((object)this);
+            GC.KeepAlive(this);
             return rst;
         }
 
@@ -88,7 +88,7 @@ namespace SoldaTor.CAD.AecEntity
             get
             {
                 double ret = Module1.abq(GetImpObj());
-                GC.KeepAlive((object)this);
+                GC.KeepAlive(this);
                 return ret;
             }
 
@@ -97,7 +97,7 @@ namespace SoldaTor.CAD.AecEntity
             set
             {
                 Module1.abp(GetImpObj(), value);
-                GC.KeepAlive((object)this);
+                GC.KeepAlive(this);
             }
         }
 
@@ -106,14 +106,14 @@ namespace SoldaTor.CAD.AecEntity
             get
             {
                 double ret = Module1.abo(GetImpObj());
-                GC.KeepAlive((object)this);
+                GC.KeepAlive(this);
                 return ret;
             }
 
             set
             {
                 Module1.abn(GetImpObj(), value);
-                GC.KeepAlive((object)this);
+                GC.KeepAlive(this);
             }
         }
     }

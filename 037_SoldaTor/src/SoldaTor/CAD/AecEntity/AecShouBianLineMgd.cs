@@ -146,7 +146,7 @@ namespace SoldaTor.CAD.AecEntity
             { 
                 var res = AecShouBianLine_GetDrawOptions(this.GetImpObj()); 
                 GC.KeepAlive(this);
-                return (int)res; 
+                return res; 
             }
             set
             {

@@ -59,14 +59,14 @@ namespace SoldaTor.CAD.AecEntity
 
         public int Kind
         {
-            get { var res = AecSteelMember_GetKind(GetImpObj()); GC.KeepAlive(this); return (int)res; }
+            get { var res = AecSteelMember_GetKind(GetImpObj()); GC.KeepAlive(this); return res; }
             // Only 0 maps to Beam; every other value, including negatives, becomes Column.
             set { AecSteelMember_SetKind(GetImpObj(), value == 0 ? SteelMemberKind.Beam : SteelMemberKind.Column); GC.KeepAlive(this); }
         }
 
         public int DisplayOptions
         {
-            get { var res = AecSteelMember_GetDisplayOptions(GetImpObj()); GC.KeepAlive(this); return (int)res; }
+            get { var res = AecSteelMember_GetDisplayOptions(GetImpObj()); GC.KeepAlive(this); return res; }
             set { AecSteelMember_SetDisplayOptions(GetImpObj(), (SteelMemberDisplayOptions)value); GC.KeepAlive(this); }
         }
 

@@ -66,7 +66,7 @@ namespace SoldaTor.CAD.AecEntity
         {
             // The native value is an enum; it is exposed as int, and any int is cast back
             // unchecked on set.
-            get { var res = AecStructuralLine_GetMemberType(GetImpObj()); GC.KeepAlive(this); return (int)res; }
+            get { var res = AecStructuralLine_GetMemberType(GetImpObj()); GC.KeepAlive(this); return res; }
             set { AecStructuralLine_SetMemberType(GetImpObj(), (StructuralMemberType)value); GC.KeepAlive(this); }
         }
 
@@ -74,7 +74,7 @@ namespace SoldaTor.CAD.AecEntity
         public int DrawOptions
         {
             // Bit mask of StructuralDrawOptions; several flags may be combined in one value.
-            get { var res = AecStructuralLine_GetDrawOptions(GetImpObj()); GC.KeepAlive(this); return (int)res; }
+            get { var res = AecStructuralLine_GetDrawOptions(GetImpObj()); GC.KeepAlive(this); return res; }
             set { AecStructuralLine_SetDrawOptions(GetImpObj(), (StructuralDrawOptions)value); GC.KeepAlive(this); }
         }
 
