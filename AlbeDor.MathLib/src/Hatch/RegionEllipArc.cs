@@ -59,59 +59,59 @@ namespace AlbeDor.MathLib.Hatch {
         public RegionEllipArc(RegionPoint2D point1, RegionPoint2D point2, RegionPoint2D point3, RegionPoint2D point4,
             RegionPoint2D point5) {
             setInterval();
-            double num = point1.x * point1.x;
-            double num2 = point1.x * point1.y;
-            double num3 = point1.y * point1.y;
-            double num4 = point2.x * point2.x;
-            double num5 = point2.x * point2.y;
-            double num6 = point2.y * point2.y;
-            double num7 = point3.x * point3.x;
-            double num8 = point3.x * point3.y;
-            double num9 = point3.y * point3.y;
-            double num10 = point4.x * point4.x;
-            double num11 = point4.x * point4.y;
-            double num12 = point4.y * point4.y;
-            double num13 = point5.x * point5.x;
-            double num14 = point5.x * point5.y;
-            double num15 = point5.y * point5.y;
-            double num16 = num2 * num6 * point3.x * point4.y - point2.y * point3.x * num12 * num14;
-            double num17 = num6 * point2.x * point3.y * num13 - point3.y * point4.x * num15 * num;
-            double num18 = point1.x * point2.y * num10 * num14 - point4.y * point5.x * num2 * num4;
-            double num19 = point1.y * num7 * num11 * point5.y - point5.y * num3 * num5 * num7;
-            double num20 = num4 * num8 * num12 * point5.x - point1.x * num6 * num8 * num10;
-            double num21 = num * num5 * num9 * point4.x * point5.y - point1.y * point2.x * num9 * num11 * num13;
+            double xx1 = point1.x * point1.x;
+            double xy1 = point1.x * point1.y;
+            double yy1 = point1.y * point1.y;
+            double xx2 = point2.x * point2.x;
+            double xy2 = point2.x * point2.y;
+            double yy2 = point2.y * point2.y;
+            double xx3 = point3.x * point3.x;
+            double xy3 = point3.x * point3.y;
+            double yy3 = point3.y * point3.y;
+            double xx4 = point4.x * point4.x;
+            double xy4 = point4.x * point4.y;
+            double yy4 = point4.y * point4.y;
+            double xx5 = point5.x * point5.x;
+            double xy5 = point5.x * point5.y;
+            double yy5 = point5.y * point5.y;
+            double coefXX = xy1 * yy2 * point3.x * point4.y - point2.y * point3.x * yy4 * xy5;
+            double coefXY = yy2 * point2.x * point3.y * xx5 - point3.y * point4.x * yy5 * xx1;
+            double coefYY = point1.x * point2.y * xx4 * xy5 - point4.y * point5.x * xy1 * xx2;
+            double coefX = point1.y * xx3 * xy4 * point5.y - point5.y * yy1 * xy2 * xx3;
+            double coefY = xx2 * xy3 * yy4 * point5.x - point1.x * yy2 * xy3 * xx4;
+            double coefConst = xx1 * xy2 * yy3 * point4.x * point5.y - point1.y * point2.x * yy3 * xy4 * xx5;
             // The discriminant of the fitted conic. It is zero for a parabola or a degenerate set
             // of points, and the center division below would then blow up.
-            double num22 = num17 * num17 - 4.0 * num16 * num18;
-            if (CommonTol.isZero(num22)) {
+            double discriminant = coefXY * coefXY - 4.0 * coefXX * coefYY;
+            if (CommonTol.isZero(discriminant)) {
                 throw new ArgumentException();
             }
 
-            m_Center.x = (2.0 * num18 * num19 - num17 * num20) / num22;
-            m_Center.y = (2.0 * num16 * num20 - num17 * num19) / num22;
+            m_Center.x = (2.0 * coefYY * coefX - coefXY * coefY) / discriminant;
+            m_Center.y = (2.0 * coefXX * coefY - coefXY * coefX) / discriminant;
             // Half the rotation angle that removes the xy term. Atan2 keeps the quadrant, so the
             // result lies in (-pi/2, pi/2].
-            double num23 = Math.Atan2(num17, num16 - num18) / 2.0;
-            double num24 = Math.Cos(num23);
-            double num25 = Math.Sin(num23);
-            double num26 = num16 * num24 * num24 + num17 * num25 * num24 + num18 * num25 * num25;
-            double num27 = num16 * num25 * num25 - num17 * num24 * num25 + num18 * num24 * num24;
-            double num28 =
-                -(m_Center.x * (2.0 * num16 * m_Center.x + num17 * m_Center.y + num19) +
-                 m_Center.y * (num17 * m_Center.x + 2.0 * num18 * m_Center.y + num20) +
-                 (num19 * m_Center.x + num20 * m_Center.y + 2.0 * num21)) / 2.0;
+            double rotation = Math.Atan2(coefXY, coefXX - coefYY) / 2.0;
+            double cosRot = Math.Cos(rotation);
+            double sinRot = Math.Sin(rotation);
+            double rotatedXX = coefXX * cosRot * cosRot + coefXY * sinRot * cosRot + coefYY * sinRot * sinRot;
+            double rotatedYY = coefXX * sinRot * sinRot - coefXY * cosRot * sinRot + coefYY * cosRot * cosRot;
+            double rhs =
+                -(m_Center.x * (2.0 * coefXX * m_Center.x + coefXY * m_Center.y + coefX) +
+                 m_Center.y * (coefXY * m_Center.x + 2.0 * coefYY * m_Center.y + coefY) +
+                 (coefX * m_Center.x + coefY * m_Center.y + 2.0 * coefConst)) / 2.0;
             // All three must be positive for a real ellipse. A sign mix means a hyperbola or an
             // empty conic, and the square roots below would be NaN.
-            if (num26 <= 0.0 || num27 <= 0.0 || num28 <= 0.0) {
+            if (rotatedXX <= 0.0 || rotatedYY <= 0.0 || rhs <= 0.0) {
                 throw new ArgumentException();
             }
 
-            m_MajorRadius = Math.Sqrt(num28 / num26);
-            m_MinorRadius = Math.Sqrt(num28 / num27);
+            m_MajorRadius = Math.Sqrt(rhs / rotatedXX);
+            m_MinorRadius = Math.Sqrt(rhs / rotatedYY);
             // Builds the axes from the fitted rotation. The minor axis is always the CCW
             // perpendicular, so a fitted arc is never clockwise.
             m_MajorAxis = RegionVector2D.kXAxis();
-            m_MajorAxis.rotateBy(num23);
+            m_MajorAxis.rotateBy(rotation);
             m_MajorAxis.normalize();
             m_MinorAxis = m_MajorAxis.perpVector();
         }
@@ -236,7 +236,7 @@ namespace AlbeDor.MathLib.Hatch {
                 return new RegionBoundBlock(m_pOrthoExtents.minPoint(), m_pOrthoExtents.maxPoint());
             }
 
-            bool flag = true;
+            bool overlaps = true;
             RegionInterval regionInterval = new RegionInterval(interval);
 
             //If requested interval is different from entity' interval,
@@ -244,18 +244,18 @@ namespace AlbeDor.MathLib.Hatch {
             //If PullInDomain was failed then use direct interval intersection
             if (regionInterval != m_Interval && !CommonTol.EqualDouble(m_Interval.length(), 2.0 * Math.PI, m_Interval.tolerance())) {
                 regionInterval = pullInDomain(regionInterval, m_Interval);
-                flag = regionInterval.intersectWith(m_Interval, ref regionInterval);
+                overlaps = regionInterval.intersectWith(m_Interval, ref regionInterval);
             }
 
             RegionExtents regionExtents = new RegionExtents();
-            if (flag) {
-                RegionVector2D regionVector2D = m_MajorRadius * m_MajorAxis;
-                RegionVector2D regionVector2D2 = m_MinorRadius * m_MinorAxis;
+            if (overlaps) {
+                RegionVector2D scaledMajor = m_MajorRadius * m_MajorAxis;
+                RegionVector2D scaledMinor = m_MinorRadius * m_MinorAxis;
                 // For a full ellipse the half-width along x is sqrt(ax^2 + bx^2) from the two
                 // scaled axes. For example, axes (3,0) and (0,2) give xBulge 3 and yBulge 2.
                 if (CommonTol.EqualDouble(regionInterval.length(), 2.0 * Math.PI, 1e-10)) {
-                    double xBulge = Math.Sqrt(regionVector2D.x * regionVector2D.x + regionVector2D2.x * regionVector2D2.x);
-                    double yBulge = Math.Sqrt(regionVector2D.y * regionVector2D.y + regionVector2D2.y * regionVector2D2.y);
+                    double xBulge = Math.Sqrt(scaledMajor.x * scaledMajor.x + scaledMinor.x * scaledMinor.x);
+                    double yBulge = Math.Sqrt(scaledMajor.y * scaledMajor.y + scaledMinor.y * scaledMinor.y);
                     double minx = m_Center.x - xBulge;
                     double maxx = m_Center.x + xBulge;
                     double miny = m_Center.y - yBulge;
@@ -270,54 +270,54 @@ namespace AlbeDor.MathLib.Hatch {
                     }
 
                     RegionPoint2D extremePoint;
-                    bool flag2 = false;
+                    bool includeEnds = false;
                     // dx/dt = 0 where tan t = b.x/a.x. That gives the two x-extreme angles, t and
                     // t + pi. When a.x is near zero the extreme is at pi/2.
-                    double num = ((!CommonTol.isZero(regionVector2D.x, 1e-10)) ? Math.Atan(regionVector2D2.x / regionVector2D.x) : (Math.PI / 2.0));
-                    if (regionInterval.contains(pullInDomain(num, regionInterval))) {
-                        extremePoint = evalPoint(num);
+                    double extremeAngle = ((!CommonTol.isZero(scaledMajor.x, 1e-10)) ? Math.Atan(scaledMinor.x / scaledMajor.x) : (Math.PI / 2.0));
+                    if (regionInterval.contains(pullInDomain(extremeAngle, regionInterval))) {
+                        extremePoint = evalPoint(extremeAngle);
                         regionExtents.extend(extremePoint);
                     }
                     else {
                         // If any extreme angle falls outside the arc, the box must also include
                         // both end points. Otherwise the box could miss the span between the last
                         // extreme and an end.
-                        flag2 = true;
+                        includeEnds = true;
                     }
 
-                    num += Math.PI;
-                    if (regionInterval.contains(pullInDomain(num, regionInterval))) {
-                        extremePoint = evalPoint(num);
+                    extremeAngle += Math.PI;
+                    if (regionInterval.contains(pullInDomain(extremeAngle, regionInterval))) {
+                        extremePoint = evalPoint(extremeAngle);
                         regionExtents.extend(extremePoint);
                     }
                     else {
-                        flag2 = true;
+                        includeEnds = true;
                     }
 
                     // Same as above for y: tan t = b.y/a.y gives the y-extreme angles.
-                    num = ((!CommonTol.isZero(regionVector2D.y, 1e-10)) ? Math.Atan(regionVector2D2.y / regionVector2D.y) : (Math.PI / 2.0));
-                    if (regionInterval.contains(pullInDomain(num, regionInterval))) {
-                        extremePoint = evalPoint(num);
+                    extremeAngle = ((!CommonTol.isZero(scaledMajor.y, 1e-10)) ? Math.Atan(scaledMinor.y / scaledMajor.y) : (Math.PI / 2.0));
+                    if (regionInterval.contains(pullInDomain(extremeAngle, regionInterval))) {
+                        extremePoint = evalPoint(extremeAngle);
                         regionExtents.extend(extremePoint);
                     }
                     else {
-                        flag2 = true;
+                        includeEnds = true;
                     }
 
-                    num += Math.PI;
-                    if (regionInterval.contains(pullInDomain(num, regionInterval))) {
-                        extremePoint = evalPoint(num);
+                    extremeAngle += Math.PI;
+                    if (regionInterval.contains(pullInDomain(extremeAngle, regionInterval))) {
+                        extremePoint = evalPoint(extremeAngle);
                         regionExtents.extend(extremePoint);
                     }
                     else {
-                        flag2 = true;
+                        includeEnds = true;
                     }
 
-                    if (flag2) {
-                        RegionPoint2D point = evalPoint(regionInterval.lowerBound());
-                        regionExtents.extend(point);
-                        RegionPoint2D point2 = evalPoint(regionInterval.upperBound());
-                        regionExtents.extend(point2);
+                    if (includeEnds) {
+                        RegionPoint2D lowerPoint = evalPoint(regionInterval.lowerBound());
+                        regionExtents.extend(lowerPoint);
+                        RegionPoint2D upperPoint = evalPoint(regionInterval.upperBound());
+                        regionExtents.extend(upperPoint);
                     }
                 }
 
@@ -444,12 +444,12 @@ namespace AlbeDor.MathLib.Hatch {
             if (pInterval != null) {
                 param = pullInDomain(param, pInterval);
                 if (!pInterval.contains(param)) {
-                    RegionPoint2D point2 = evalPoint(param);
-                    RegionPoint2D point3 = evalPoint(pInterval.lowerBound());
-                    RegionPoint2D point4 = evalPoint(pInterval.upperBound());
+                    RegionPoint2D closestPoint = evalPoint(param);
+                    RegionPoint2D lowerPoint = evalPoint(pInterval.lowerBound());
+                    RegionPoint2D upperPoint = evalPoint(pInterval.upperBound());
                     // If the unbounded closest point lies outside the requested interval, the
                     // nearer of the two interval ends is used instead.
-                    param = ((point3.distanceTo(point2) < point4.distanceTo(point2))
+                    param = ((lowerPoint.distanceTo(closestPoint) < upperPoint.distanceTo(closestPoint))
                         ? pInterval.lowerBound()
                         : pInterval.upperBound());
                 }
@@ -469,17 +469,17 @@ namespace AlbeDor.MathLib.Hatch {
         public override void transformBy(RegionMatrix2D matrix) {
             // Transforms the two axis end points rather than the axis vectors, so scaling and
             // shear reach the radii. normalize() also changes the stored axes in place.
-            RegionPoint2D point = m_Center + m_MajorAxis.normalize() * m_MajorRadius;
-            RegionPoint2D point2 = m_Center + m_MinorAxis.normalize() * m_MinorRadius;
+            RegionPoint2D majorEnd = m_Center + m_MajorAxis.normalize() * m_MajorRadius;
+            RegionPoint2D minorEnd = m_Center + m_MinorAxis.normalize() * m_MinorRadius;
             m_Center.transformBy(matrix);
-            point.transformBy(matrix);
-            point2.transformBy(matrix);
-            RegionVector2D regionVector2D = point - m_Center;
-            RegionVector2D regionVector2D2 = point2 - m_Center;
-            m_MajorRadius = regionVector2D.length();
-            m_MinorRadius = regionVector2D2.length();
-            m_MajorAxis = regionVector2D.normal();
-            m_MinorAxis = regionVector2D2.normal();
+            majorEnd.transformBy(matrix);
+            minorEnd.transformBy(matrix);
+            RegionVector2D majorVec = majorEnd - m_Center;
+            RegionVector2D minorVec = minorEnd - m_Center;
+            m_MajorRadius = majorVec.length();
+            m_MinorRadius = minorVec.length();
+            m_MajorAxis = majorVec.normal();
+            m_MinorAxis = minorVec.normal();
             // After a non-uniform scale the minor radius can exceed the major one. The axes are
             // swapped and one is negated to keep the handedness.
             if (m_MinorRadius > m_MajorRadius + 1e-09) {
