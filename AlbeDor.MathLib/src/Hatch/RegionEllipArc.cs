@@ -529,38 +529,38 @@ namespace AlbeDor.MathLib.Hatch {
             // Builds a*cos t + b*sin t + c = 0 from the condition that (point - P(t)) is parallel
             // to the tangent P'(t). The 2D cross products are taken as the z component via the
             // axis normal.
-            RegionVector3D regionVector3D = new RegionVector3D(point - center());
-            RegionVector3D regionVector3D2 = new RegionVector3D(majorAxis());
-            RegionVector3D regionVector3D3 = new RegionVector3D(minorAxis());
-            RegionVector3D regionVector3D4 = regionVector3D2.crossProduct(regionVector3D3);
-            RegionVector3D regionVector3D5 = regionVector3D2 * majorRadius();
-            regionVector3D3 = regionVector3D3 * minorRadius();
-            double num = regionVector3D.crossProduct(regionVector3D3).dotProduct(regionVector3D4);
-            double num2 = regionVector3D5.crossProduct(regionVector3D).dotProduct(regionVector3D4);
-            double num3 = regionVector3D5.crossProduct(regionVector3D3).dotProduct(regionVector3D4);
+            RegionVector3D toPoint = new RegionVector3D(point - center());
+            RegionVector3D majorDir = new RegionVector3D(majorAxis());
+            RegionVector3D minorVec = new RegionVector3D(minorAxis());
+            RegionVector3D normal = majorDir.crossProduct(minorVec);
+            RegionVector3D majorVec = majorDir * majorRadius();
+            minorVec = minorVec * minorRadius();
+            double a = toPoint.crossProduct(minorVec).dotProduct(normal);
+            double b = majorVec.crossProduct(toPoint).dotProduct(normal);
+            double c = majorVec.crossProduct(minorVec).dotProduct(normal);
             int numOfRoots = 0;
-            double root = 0.0;
+            double root1 = 0.0;
             double root2 = 0.0;
-            if (!icrbSolveTrigEquation(num, num2, num3, ref numOfRoots, ref root, ref root2)) {
+            if (!icrbSolveTrigEquation(a, b, c, ref numOfRoots, ref root1, ref root2)) {
                 return false;
             }
 
-            double num4 = pointOnCurve.parameter();
+            double hintParam = pointOnCurve.parameter();
             RegionUtil.miniAssert(numOfRoots == 0 || numOfRoots == 1 || numOfRoots == 2);
             // When the point on curve already holds a nonzero parameter, each root is moved to the
             // copy nearest that hint, and the nearer root is tried first.
-            if (numOfRoots > 0 && num4 != 0.0) {
-                root = RegionUtil.icrbGetClosestArcParam(root, num4);
+            if (numOfRoots > 0 && hintParam != 0.0) {
+                root1 = RegionUtil.icrbGetClosestArcParam(root1, hintParam);
             }
 
-            if (numOfRoots == 2 && num4 != 0.0) {
-                root2 = RegionUtil.icrbGetClosestArcParam(root2, num4);
-                if (Math.Abs(root2 - num4) < Math.Abs(root - num4)) {
-                    RegionUtil.SWAP(ref root, ref root2);
+            if (numOfRoots == 2 && hintParam != 0.0) {
+                root2 = RegionUtil.icrbGetClosestArcParam(root2, hintParam);
+                if (Math.Abs(root2 - hintParam) < Math.Abs(root1 - hintParam)) {
+                    RegionUtil.SWAP(ref root1, ref root2);
                 }
             }
 
-            double param = root;
+            double param = root1;
             // A root is dropped if it lies outside the arc. isInBound may also snap it onto an
             // end.
             if (!isInBound(ref param)) {
@@ -604,18 +604,18 @@ namespace AlbeDor.MathLib.Hatch {
 
             RegionMatrix2D regionMatrix2D = new RegionMatrix2D(m_Center, m_MajorAxis, m_MinorAxis);
             regionMatrix2D.invert();
-            RegionPoint2D regionPoint2D = new RegionPoint2D(point);
-            regionPoint2D.transformBy(regionMatrix2D);
-            double num = m_MajorRadius * m_MajorRadius;
-            double num2 = m_MinorRadius * m_MinorRadius;
+            RegionPoint2D localPoint = new RegionPoint2D(point);
+            localPoint.transformBy(regionMatrix2D);
+            double majorSq = m_MajorRadius * m_MajorRadius;
+            double minorSq = m_MinorRadius * m_MinorRadius;
             // The test uses the implicit equation x^2/a^2 + y^2/b^2 - 1 in the ellipse frame,
             // which has no units, compared against the point tolerance. The effective distance
             // tolerance therefore scales with the radii.
-            if (CommonTol.isZero(regionPoint2D.x * regionPoint2D.x / num + regionPoint2D.y * regionPoint2D.y / num2 - 1.0,
+            if (CommonTol.isZero(localPoint.x * localPoint.x / majorSq + localPoint.y * localPoint.y / minorSq - 1.0,
                     tol.equalPoint())) {
                 // Gives the eccentric angle rather than the polar angle. Dividing by the radii
                 // first maps the point onto the unit circle.
-                param = Math.Atan2(regionPoint2D.y / m_MinorRadius, regionPoint2D.x / m_MajorRadius);
+                param = Math.Atan2(localPoint.y / m_MinorRadius, localPoint.x / m_MajorRadius);
                 if (param < 0.0) {
                     param += 2.0 * Math.PI;
                 }
@@ -667,20 +667,20 @@ namespace AlbeDor.MathLib.Hatch {
 
             if ((CommonTol.isZero(m_MajorRadius, tol.equalReal()) && !CommonTol.isZero(m_MinorRadius, tol.equalReal()))
                 || (!CommonTol.isZero(m_MajorRadius, tol.equalReal()) && CommonTol.isZero(m_MinorRadius, tol.equalReal()))) {
-                RegionPoint2D point;
-                RegionPoint2D point2;
+                RegionPoint2D segStart;
+                RegionPoint2D segEnd;
                 // Returns the span across the center along whichever axis vector is nonzero. Both
                 // end points use the major radius or both use the minor radius.
                 if (!CommonTol.isZero(m_MajorAxis.length(), tol.equalReal())) {
-                    point = m_Center + m_MajorRadius * m_MajorAxis;
-                    point2 = m_Center - m_MajorRadius * m_MajorAxis;
+                    segStart = m_Center + m_MajorRadius * m_MajorAxis;
+                    segEnd = m_Center - m_MajorRadius * m_MajorAxis;
                 }
                 else {
-                    point = m_Center + m_MinorRadius * m_MinorAxis;
-                    point2 = m_Center - m_MinorRadius * m_MinorAxis;
+                    segStart = m_Center + m_MinorRadius * m_MinorAxis;
+                    segEnd = m_Center - m_MinorRadius * m_MinorAxis;
                 }
 
-                pConvertedEntity = new RegionLineSeg(point, point2);
+                pConvertedEntity = new RegionLineSeg(segStart, segEnd);
                 return true;
             }
 
@@ -696,18 +696,18 @@ namespace AlbeDor.MathLib.Hatch {
 
             RegionMatrix2D regionMatrix2D = new RegionMatrix2D(m_Center, m_MajorAxis, m_MinorAxis);
             regionMatrix2D.invert();
-            RegionPoint2D regionPoint2D = new RegionPoint2D(point);
-            regionPoint2D.transformBy(regionMatrix2D);
+            RegionPoint2D localPoint = new RegionPoint2D(point);
+            localPoint.transformBy(regionMatrix2D);
             // Quick rejection using the bounding box in the ellipse frame, before the implicit
             // test.
-            if (Math.Abs(regionPoint2D.y) > m_MinorRadius || Math.Abs(regionPoint2D.x) > m_MajorRadius) {
+            if (Math.Abs(localPoint.y) > m_MinorRadius || Math.Abs(localPoint.x) > m_MajorRadius) {
                 return false;
             }
 
             // Strictly inside by at least equalReal in the implicit measure, so points on the
             // boundary count as outside.
-            return regionPoint2D.x * regionPoint2D.x / (m_MajorRadius * m_MajorRadius)
-                + regionPoint2D.y * regionPoint2D.y / (m_MinorRadius * m_MinorRadius) - 1.0 < 0.0 - tol.equalReal();
+            return localPoint.x * localPoint.x / (m_MajorRadius * m_MajorRadius)
+                + localPoint.y * localPoint.y / (m_MinorRadius * m_MinorRadius) - 1.0 < 0.0 - tol.equalReal();
         }
 
         public override bool isClosed(CommonTol tol = null) {
