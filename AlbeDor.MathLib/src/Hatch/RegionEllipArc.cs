@@ -730,11 +730,11 @@ namespace AlbeDor.MathLib.Hatch {
                 tol = CommonTol.GTol;
             }
 
-            RegionBoundBlock regionBoundBlock = orthoBoundBlock();
-            RegionBoundBlock regionBoundBlock2 = curve.orthoBoundBlock();
+            RegionBoundBlock box = orthoBoundBlock();
+            RegionBoundBlock otherBox = curve.orthoBoundBlock();
             // The bounding boxes are tested first as a cheap early exit before any parametric
             // work.
-            if (regionBoundBlock.isDisjoint(regionBoundBlock2, tol)) {
+            if (box.isDisjoint(otherBox, tol)) {
                 return false;
             }
 
@@ -759,19 +759,19 @@ namespace AlbeDor.MathLib.Hatch {
                         regionEllipArc.getInterval(ref overlapDomain2);
                         RegionPoint2D point = regionEllipArc.evalPoint(overlapDomain2.lowerBound());
                         RegionPoint2D point2 = regionEllipArc.evalPoint(overlapDomain2.upperBound());
-                        double num = paramOf(point, tol);
-                        double num2 = paramOf(point2, tol);
+                        double lowerParam = paramOf(point, tol);
+                        double upperParam = paramOf(point2, tol);
                         if (isClockWise() != regionEllipArc.isClockWise()) {
-                            RegionUtil.SWAP(ref num, ref num2);
+                            RegionUtil.SWAP(ref lowerParam, ref upperParam);
                         }
 
                         // Unwraps the range so the overlap interval always increases. For example,
                         // (5.5, 0.5) becomes (5.5, 6.78).
-                        if (num2 < num) {
-                            num2 += 2.0 * Math.PI;
+                        if (upperParam < lowerParam) {
+                            upperParam += 2.0 * Math.PI;
                         }
 
-                        overlapDomain1.set(num, num2);
+                        overlapDomain1.set(lowerParam, upperParam);
                         return true;
                     }
 
@@ -779,17 +779,17 @@ namespace AlbeDor.MathLib.Hatch {
                         getInterval(ref overlapDomain1);
                         RegionPoint2D point3 = evalPoint(overlapDomain1.lowerBound());
                         RegionPoint2D point4 = evalPoint(overlapDomain1.upperBound());
-                        double num3 = regionEllipArc.paramOf(point3, tol);
-                        double num4 = regionEllipArc.paramOf(point4, tol);
+                        double lowerParam = regionEllipArc.paramOf(point3, tol);
+                        double upperParam = regionEllipArc.paramOf(point4, tol);
                         if (isClockWise() != regionEllipArc.isClockWise()) {
-                            RegionUtil.SWAP(ref num3, ref num4);
+                            RegionUtil.SWAP(ref lowerParam, ref upperParam);
                         }
 
-                        if (num4 < num3) {
-                            num4 += 2.0 * Math.PI;
+                        if (upperParam < lowerParam) {
+                            upperParam += 2.0 * Math.PI;
                         }
 
-                        overlapDomain2.set(num3, num4);
+                        overlapDomain2.set(lowerParam, upperParam);
                         return true;
                     }
 
@@ -807,34 +807,34 @@ namespace AlbeDor.MathLib.Hatch {
 
                     // Parameters are measured on the full ellipse so that end points of the other
                     // arc that fall outside this arc still get angles.
-                    RegionEllipArc regionEllipArc2 = new RegionEllipArc(m_Center, m_MajorAxis, m_MinorAxis, m_MajorRadius, m_MinorRadius);
-                    double num5 = regionEllipArc2.paramOf(point7, tol);
-                    double num6 = regionEllipArc2.paramOf(point8, tol);
+                    RegionEllipArc fullEllipse = new RegionEllipArc(m_Center, m_MajorAxis, m_MinorAxis, m_MajorRadius, m_MinorRadius);
+                    double domain2Lower = fullEllipse.paramOf(point7, tol);
+                    double domain2Upper = fullEllipse.paramOf(point8, tol);
                     if (isClockWise() != regionEllipArc.isClockWise()) {
-                        RegionUtil.SWAP(ref num5, ref num6);
+                        RegionUtil.SWAP(ref domain2Lower, ref domain2Upper);
                     }
 
-                    if (num6 < num5) {
-                        num6 += 2.0 * Math.PI;
+                    if (domain2Upper < domain2Lower) {
+                        domain2Upper += 2.0 * Math.PI;
                     }
 
-                    overlapDomain2.set(num5, num6);
+                    overlapDomain2.set(domain2Lower, domain2Upper);
                     // The first intersection gives the overlap on this arc. Its end points are
                     // then mapped back onto the other arc to get overlapDomain2.
                     if (overlapDomain1.intersectWith(overlapDomain2, ref overlapDomain1)) {
                         point5 = evalPoint(overlapDomain1.lowerBound());
                         point6 = evalPoint(overlapDomain1.upperBound());
-                        num5 = regionEllipArc.paramOf(point5, tol);
-                        num6 = regionEllipArc.paramOf(point6, tol);
+                        domain2Lower = regionEllipArc.paramOf(point5, tol);
+                        domain2Upper = regionEllipArc.paramOf(point6, tol);
                         if (isClockWise() != regionEllipArc.isClockWise()) {
-                            RegionUtil.SWAP(ref num5, ref num6);
+                            RegionUtil.SWAP(ref domain2Lower, ref domain2Upper);
                         }
 
-                        if (num6 < num5) {
-                            num6 += 2.0 * Math.PI;
+                        if (domain2Upper < domain2Lower) {
+                            domain2Upper += 2.0 * Math.PI;
                         }
 
-                        overlapDomain2.set(num5, num6);
+                        overlapDomain2.set(domain2Lower, domain2Upper);
                         return true;
                     }
 
@@ -896,23 +896,23 @@ namespace AlbeDor.MathLib.Hatch {
 
             if (!isClosed()) {
                 //Paranoidal fuzzy test. Sometimes check start-end points equality is not enough.
-                RegionPoint2D point = evalPoint((m_Interval.lowerBound() + m_Interval.upperBound()) / 2.0);
-                RegionPoint2D point2 = curve.evalPoint((regionEllipArc.m_Interval.lowerBound() + regionEllipArc.m_Interval.upperBound()) / 2.0);
-                if (!point.isEqualTo(point2, tol)) {
+                RegionPoint2D mid = evalPoint((m_Interval.lowerBound() + m_Interval.upperBound()) / 2.0);
+                RegionPoint2D otherMid = curve.evalPoint((regionEllipArc.m_Interval.lowerBound() + regionEllipArc.m_Interval.upperBound()) / 2.0);
+                if (!mid.isEqualTo(otherMid, tol)) {
                     return false;
                 }
 
                 //If start-end points of two arcs not coincide then arcs are not equal
-                RegionPoint2D point3 = new RegionPoint2D();
-                RegionPoint2D point4 = new RegionPoint2D();
-                RegionPoint2D point5 = new RegionPoint2D();
-                RegionPoint2D point6 = new RegionPoint2D();
-                hasStartPoint(ref point3);
-                hasEndPoint(ref point4);
-                curve.hasStartPoint(ref point5);
-                curve.hasEndPoint(ref point6);
-                if ((point3.isEqualTo(point5, tol) && point4.isEqualTo(point6, tol)) ||
-                    (point3.isEqualTo(point6, tol) && point4.isEqualTo(point5, tol))) {
+                RegionPoint2D start = new RegionPoint2D();
+                RegionPoint2D end = new RegionPoint2D();
+                RegionPoint2D otherStart = new RegionPoint2D();
+                RegionPoint2D otherEnd = new RegionPoint2D();
+                hasStartPoint(ref start);
+                hasEndPoint(ref end);
+                curve.hasStartPoint(ref otherStart);
+                curve.hasEndPoint(ref otherEnd);
+                if ((start.isEqualTo(otherStart, tol) && end.isEqualTo(otherEnd, tol)) ||
+                    (start.isEqualTo(otherEnd, tol) && end.isEqualTo(otherStart, tol))) {
                     return true;
                 }
 
@@ -931,11 +931,11 @@ namespace AlbeDor.MathLib.Hatch {
                 tol = CommonTol.GTol;
             }
 
-            RegionExtents regionExtents = curve.getOrthoExtents();
-            RegionExtents regionExtents2 = getOrthoExtents();
+            RegionExtents otherExtents = curve.getOrthoExtents();
+            RegionExtents extents = getOrthoExtents();
             // A closed arc is never reported as fully overlapped by another curve, so this returns
             // false for it.
-            if (isClosed() || !regionExtents.contains(regionExtents2, tol.equalPoint())) {
+            if (isClosed() || !otherExtents.contains(extents, tol.equalPoint())) {
                 return false;
             }
 
@@ -957,25 +957,25 @@ namespace AlbeDor.MathLib.Hatch {
                         return true;
                     }
 
-                    RegionInterval regionInterval = new RegionInterval();
-                    RegionInterval regionInterval2 = new RegionInterval();
-                    getInterval(ref regionInterval);
-                    regionEllipArc.getInterval(ref regionInterval2);
-                    double param = (regionInterval.lowerBound() + regionInterval.upperBound()) / 2.0;
+                    RegionInterval interval = new RegionInterval();
+                    RegionInterval otherInterval = new RegionInterval();
+                    getInterval(ref interval);
+                    regionEllipArc.getInterval(ref otherInterval);
+                    double param = (interval.lowerBound() + interval.upperBound()) / 2.0;
                     // The midpoint and both end points of this arc must all map inside the other
                     // arc's interval.
-                    double num = regionEllipArc.paramOf(evalPoint(param), tol);
-                    if (!regionInterval2.contains(num)) {
+                    double otherParam = regionEllipArc.paramOf(evalPoint(param), tol);
+                    if (!otherInterval.contains(otherParam)) {
                         return false;
                     }
 
-                    num = regionEllipArc.paramOf(startPoint(), tol);
-                    if (!regionInterval2.contains(num)) {
+                    otherParam = regionEllipArc.paramOf(startPoint(), tol);
+                    if (!otherInterval.contains(otherParam)) {
                         return false;
                     }
 
-                    num = regionEllipArc.paramOf(endPoint(), tol);
-                    if (!regionInterval2.contains(num)) {
+                    otherParam = regionEllipArc.paramOf(endPoint(), tol);
+                    if (!otherInterval.contains(otherParam)) {
                         return false;
                     }
 
@@ -1059,29 +1059,29 @@ namespace AlbeDor.MathLib.Hatch {
             if (!getNormalPointEx(point, ref closePoint, tol, false)) {
                 RegionUtil.miniAssert(!isClosed());
                 RegionInterval regionInterval = new RegionInterval();
-                RegionPoint2D remotePoint = new RegionPoint2D();
-                RegionPoint2D remotePoint2 = new RegionPoint2D();
-                getInterval(regionInterval, ref remotePoint, ref remotePoint2);
-                result = ((remotePoint.distanceTo(point) < remotePoint2.distanceTo(point))
+                RegionPoint2D lowerPoint = new RegionPoint2D();
+                RegionPoint2D upperPoint = new RegionPoint2D();
+                getInterval(regionInterval, ref lowerPoint, ref upperPoint);
+                result = ((lowerPoint.distanceTo(point) < upperPoint.distanceTo(point))
                     ? regionInterval.lowerBound()
                     : regionInterval.upperBound());
             }
             else if (!isClosed()) {
                 result = closePoint.parameter();
-                double num = point.distanceTo(closePoint.point());
-                RegionInterval regionInterval2 = new RegionInterval();
-                RegionPoint2D remotePoint3 = new RegionPoint2D();
-                RegionPoint2D remotePoint4 = new RegionPoint2D();
-                getInterval(regionInterval2, ref remotePoint3, ref remotePoint4);
+                double minDistance = point.distanceTo(closePoint.point());
+                RegionInterval regionInterval = new RegionInterval();
+                RegionPoint2D lowerPoint = new RegionPoint2D();
+                RegionPoint2D upperPoint = new RegionPoint2D();
+                getInterval(regionInterval, ref lowerPoint, ref upperPoint);
                 // For an open arc an end point can be closer than the foot of the perpendicular,
                 // so both ends are checked.
-                if (remotePoint3.distanceTo(point) < num) {
-                    result = regionInterval2.lowerBound();
-                    num = remotePoint3.distanceTo(point);
+                if (lowerPoint.distanceTo(point) < minDistance) {
+                    result = regionInterval.lowerBound();
+                    minDistance = lowerPoint.distanceTo(point);
                 }
 
-                if (remotePoint4.distanceTo(point) < num) {
-                    result = regionInterval2.upperBound();
+                if (upperPoint.distanceTo(point) < minDistance) {
+                    result = regionInterval.upperBound();
                 }
             }
             else {
@@ -1102,10 +1102,10 @@ namespace AlbeDor.MathLib.Hatch {
             }
 
             RegionPoint2D result = evalPoint(param);
-            RegionVector2D regionVector2D = m_MajorRadius * m_MajorAxis;
-            RegionVector2D regionVector2D2 = m_MinorRadius * m_MinorAxis;
-            double num = Math.Cos(param);
-            double num2 = Math.Sin(param);
+            RegionVector2D scaledMajor = m_MajorRadius * m_MajorAxis;
+            RegionVector2D scaledMinor = m_MinorRadius * m_MinorAxis;
+            double cos = Math.Cos(param);
+            double sin = Math.Sin(param);
             // The null check comes after derivArray would already have been used, so a null
             // argument fails here with NullReferenceException.
             if (derivArray == null) {
@@ -1114,13 +1114,13 @@ namespace AlbeDor.MathLib.Hatch {
 
             if (numDeriv > 0) {
                 // The first derivative is -sin*A + cos*B. The second is -P(t) + center.
-                RegionVector2D item = (0.0 - num2) * regionVector2D + num * regionVector2D2;
-                derivArray.append(item);
+                RegionVector2D firstDeriv = (0.0 - sin) * scaledMajor + cos * scaledMinor;
+                derivArray.append(firstDeriv);
             }
 
             if (numDeriv > 1) {
-                RegionVector2D item2 = (0.0 - num) * regionVector2D - num2 * regionVector2D2;
-                derivArray.append(item2);
+                RegionVector2D secondDeriv = (0.0 - cos) * scaledMajor - sin * scaledMinor;
+                derivArray.append(secondDeriv);
             }
 
             return result;
