@@ -1127,78 +1127,78 @@ namespace AlbeDor.MathLib.Hatch {
         }
 
         private static void getEllipticArcPoints(RegionPoint2D center, RegionVector2D majorAxis, RegionVector2D minorAxis,
-            double startParam, double paramDetla, int num, ref CommonArray<RegionPoint2D> pointArray) {
-            // Appends num points after any already present. cos and sin are advanced by the
+            double startParam, double paramDetla, int numPoints, ref CommonArray<RegionPoint2D> pointArray) {
+            // Appends numPoints points after any already present. cos and sin are advanced by the
             // angle-addition formulas, so each step costs a few multiplies and no trigonometric
             // calls, at the price of rounding that builds up over many steps.
-            int num2 = pointArray.size();
-            pointArray.resize(num2 + num, new RegionPoint2D());
-            pointArray.at(num2);
-            int num3 = num2;
-            double num4 = startParam;
-            double num5 = Math.Cos(paramDetla);
-            double num6 = Math.Sin(paramDetla);
-            double num7 = Math.Cos(num4);
-            double num8 = Math.Sin(num4);
-            while (num-- != 0) {
-                pointArray[num3] = center + majorAxis * num7 + minorAxis * num8;
-                num3++;
-                double num9 = num7;
-                num7 = num7 * num5 - num8 * num6;
-                num8 = num9 * num6 + num8 * num5;
+            int oldSize = pointArray.size();
+            pointArray.resize(oldSize + numPoints, new RegionPoint2D());
+            pointArray.at(oldSize);
+            int index = oldSize;
+            double param = startParam;
+            double cosStep = Math.Cos(paramDetla);
+            double sinStep = Math.Sin(paramDetla);
+            double cos = Math.Cos(param);
+            double sin = Math.Sin(param);
+            while (numPoints-- != 0) {
+                pointArray[index] = center + majorAxis * cos + minorAxis * sin;
+                index++;
+                double prevCos = cos;
+                cos = cos * cosStep - sin * sinStep;
+                sin = prevCos * sinStep + sin * cosStep;
             }
         }
 
         private static void getEllipticArcPoints(RegionPoint2D center, RegionVector2D majorAxis, RegionVector2D minorAxis,
-            double startParam, double paramDetla, int num, ref CommonArray<RegionPoint2D> pointArray,
+            double startParam, double paramDetla, int numPoints, ref CommonArray<RegionPoint2D> pointArray,
             ref CommonArray<double> paramArray) {
-            int num2 = pointArray.size();
-            pointArray.resize(num2 + num, new RegionPoint2D());
-            pointArray.at(num2);
-            int num3 = num2;
+            int oldSize = pointArray.size();
+            pointArray.resize(oldSize + numPoints, new RegionPoint2D());
+            pointArray.at(oldSize);
+            int index = oldSize;
             paramArray.reserve(0);
-            double num4 = startParam;
-            double num5 = Math.Cos(paramDetla);
-            double num6 = Math.Sin(paramDetla);
-            double num7 = Math.Cos(num4);
-            double num8 = Math.Sin(num4);
-            while (num-- != 0) {
-                pointArray[num3] = center + majorAxis * num7 + minorAxis * num8;
-                num3++;
-                double num9 = num7;
-                num7 = num7 * num5 - num8 * num6;
-                num8 = num9 * num6 + num8 * num5;
-                paramArray.append(num4);
-                num4 += paramDetla;
+            double param = startParam;
+            double cosStep = Math.Cos(paramDetla);
+            double sinStep = Math.Sin(paramDetla);
+            double cos = Math.Cos(param);
+            double sin = Math.Sin(param);
+            while (numPoints-- != 0) {
+                pointArray[index] = center + majorAxis * cos + minorAxis * sin;
+                index++;
+                double prevCos = cos;
+                cos = cos * cosStep - sin * sinStep;
+                sin = prevCos * sinStep + sin * cosStep;
+                paramArray.append(param);
+                param += paramDetla;
             }
         }
 
         private static void getEllipticArcPoints(RegionPoint2D center, RegionVector2D majorAxis, RegionVector2D minorAxis,
-            int iThread, int numThreads, double startParam, double paramDetla, int num, ref CommonArray<RegionPoint2D> pointArray,
+            int iThread, int numThreads, double startParam, double paramDetla, int numPoints, ref CommonArray<RegionPoint2D> pointArray,
             ref CommonArray<double> paramArray) {
-            // Splits num points into equal chunks per thread. The last thread takes the remainder.
+            // Splits numPoints points into equal chunks per thread. The last thread takes the remainder.
             // For example, 10 points over 4 threads gives chunks of 3, 3, 3 and 1.
-            int num2 = (int)Math.Ceiling((double)num / (double)numThreads);
-            int num3 = iThread * num2;
-            if (iThread == numThreads - 1 && num2 * numThreads < num) {
-                num2 = num - num3;
+            int chunkSize = (int)Math.Ceiling((double)numPoints / (double)numThreads);
+            int firstIndex = iThread * chunkSize;
+            if (iThread == numThreads - 1 && chunkSize * numThreads < numPoints) {
+                chunkSize = numPoints - firstIndex;
             }
 
-            // The chunk start ignores startParam and begins at num3*paramDetla.
-            double startParam2 = (double)num3 * paramDetla;
-            getEllipticArcPoints(center, majorAxis, minorAxis, startParam2, paramDetla, num2, ref pointArray, ref paramArray);
+            // The chunk start ignores startParam and begins at firstIndex*paramDetla.
+            double chunkStart = (double)firstIndex * paramDetla;
+            getEllipticArcPoints(center, majorAxis, minorAxis, chunkStart, paramDetla, chunkSize, ref pointArray, ref paramArray);
         }
 
         private static void getEllipticArcPoints(RegionPoint2D center, RegionVector2D majorAxis, RegionVector2D minorAxis,
-            int iThread, int numThreads, double startParam, double paramDetla, int num, ref CommonArray<RegionPoint2D> pointArray) {
-            int num2 = (int)Math.Ceiling((double)num / (double)numThreads);
-            int num3 = iThread * num2;
-            if (iThread == numThreads - 1 && num2 * numThreads < num) {
-                num2 = num - num3;
+            int iThread, int numThreads, double startParam, double paramDetla, int numPoints, ref CommonArray<RegionPoint2D> pointArray) {
+            int chunkSize = (int)Math.Ceiling((double)numPoints / (double)numThreads);
+            int firstIndex = iThread * chunkSize;
+            if (iThread == numThreads - 1 && chunkSize * numThreads < numPoints) {
+                chunkSize = numPoints - firstIndex;
             }
 
-            double startParam2 = (double)num3 * paramDetla;
-            getEllipticArcPoints(center, majorAxis, minorAxis, startParam2, paramDetla, num2, ref pointArray);
+            double chunkStart = (double)firstIndex * paramDetla;
+            getEllipticArcPoints(center, majorAxis, minorAxis, chunkStart, paramDetla, chunkSize, ref pointArray);
         }
 
         public override double length(double fromParam, double toParam, double tol = 1E-06) {
@@ -1208,24 +1208,24 @@ namespace AlbeDor.MathLib.Hatch {
                 RegionUtil.SWAP(ref fromParam, ref toParam);
             }
 
-            double num = 0.0;
+            double totalLength = 0.0;
             if (isCircular()) {
                 // Circular case: length = angle * radius.
-                num = (toParam - fromParam) * m_MinorRadius;
+                totalLength = (toParam - fromParam) * m_MinorRadius;
             }
             else {
                 CommonArray<RegionPoint2D> pointArray = new CommonArray<RegionPoint2D>();
                 CommonArray<double> paramArray = new CommonArray<double>();
                 getSamplePoints(fromParam, toParam, tol, ref pointArray, ref paramArray);
                 for (int i = 0; i < pointArray.size() - 1; i++) {
-                    double num2 = paramArray[i + 1] - paramArray[i];
+                    double step = paramArray[i + 1] - paramArray[i];
                     // Treats each chord as a circular arc. chord * d/(2 sin(d/2)) gives that arc's
                     // length, which is closer to the true length than the chord alone.
-                    num += pointArray[i].distanceTo(pointArray[i + 1]) * num2 / (2.0 * Math.Sin(num2 / 2.0));
+                    totalLength += pointArray[i].distanceTo(pointArray[i + 1]) * step / (2.0 * Math.Sin(step / 2.0));
                 }
             }
 
-            return num;
+            return totalLength;
         }
 
         public override double paramAtLength(double datumParam, double length, bool bPositiveParamDir, double tol) {
@@ -1236,37 +1236,37 @@ namespace AlbeDor.MathLib.Hatch {
             // Walks along the curve in fixed angular steps until the requested distance is used
             // up. The final correction adds the leftover distance, in length units, to the
             // parameter, so it is only approximate.
-            double num = maxArcStepAngle(tol);
-            double num2;
-            double num3 = length;
-            double num4 = datumParam;
-            RegionPoint2D remotePoint = evalPoint(datumParam);
+            double step = maxArcStepAngle(tol);
+            double chord;
+            double remaining = length;
+            double param = datumParam;
+            RegionPoint2D prevPoint = evalPoint(datumParam);
             if (bPositiveParamDir) {
                 do {
-                    num4 += num;
-                    RegionPoint2D point = evalPoint(num4);
-                    num2 = point.distanceTo(remotePoint);
-                    remotePoint = point;
-                    num3 -= num2;
-                } while (num3 > 0.0);
-                if (num3 < 0.0) {
-                    num4 -= num3;
+                    param += step;
+                    RegionPoint2D nextPoint = evalPoint(param);
+                    chord = nextPoint.distanceTo(prevPoint);
+                    prevPoint = nextPoint;
+                    remaining -= chord;
+                } while (remaining > 0.0);
+                if (remaining < 0.0) {
+                    param -= remaining;
                 }
             }
             else {
                 do {
-                    num4 -= num;
-                    RegionPoint2D point2 = evalPoint(num4);
-                    num2 = point2.distanceTo(remotePoint);
-                    remotePoint = point2;
-                    num3 -= num2;
-                } while (num3 > 0.0);
-                if (num3 < 0.0) {
-                    num4 += num3;
+                    param -= step;
+                    RegionPoint2D nextPoint = evalPoint(param);
+                    chord = nextPoint.distanceTo(prevPoint);
+                    prevPoint = nextPoint;
+                    remaining -= chord;
+                } while (remaining > 0.0);
+                if (remaining < 0.0) {
+                    param += remaining;
                 }
             }
 
-            return num4;
+            return param;
         }
 
         public override void getSamplePoints(double fromParam, double toParam, double approxEps,
@@ -1277,9 +1277,9 @@ namespace AlbeDor.MathLib.Hatch {
 
         public override void getSamplePoints(double fromParam, double toParam, double approxEps,
             ref CommonArray<RegionPoint2D> pointArray, ref CommonArray<double> paramArray) {
-            double num = toParam - fromParam;
-            bool flag = CommonTol.isZero(num);
-            if (flag) {
+            double span = toParam - fromParam;
+            bool zeroSpan = CommonTol.isZero(span);
+            if (zeroSpan) {
                 if (isInBound(ref fromParam)) {
                     pointArray.append(evalPoint(fromParam));
                     if (paramArray != null) {
@@ -1292,10 +1292,10 @@ namespace AlbeDor.MathLib.Hatch {
 
             if (isInBound(ref fromParam) && isInBound(ref toParam)) {
                 //arc CCW direction
-                if ((!flag && CommonTol.EqualDouble(fromParam, toParam)) || toParam < fromParam) {
-                    double num2 = 0.0;
-                    if (isPeriodic(ref num2)) {
-                        toParam += num2;
+                if ((!zeroSpan && CommonTol.EqualDouble(fromParam, toParam)) || toParam < fromParam) {
+                    double period = 0.0;
+                    if (isPeriodic(ref period)) {
+                        toParam += period;
                     }
                 }
 
@@ -1304,16 +1304,16 @@ namespace AlbeDor.MathLib.Hatch {
                 }
 
                 // Steps are taken from the wrapped span, so a reversed request samples forward.
-                double num3 = toParam - fromParam;
-                double num4 = maxArcStepAngle(approxEps);
+                double delta = toParam - fromParam;
+                double maxStep = maxArcStepAngle(approxEps);
                 // Number of steps is ceil(span/maxStep). For example, a span of pi with a pi/16
                 // step gives 16 steps and 17 points.
-                int num5 = (int)Math.Ceiling(Math.Abs(num3) / num4);
-                if (num5 != 0) {
-                    num3 /= (double)num5;
+                int count = (int)Math.Ceiling(Math.Abs(delta) / maxStep);
+                if (count != 0) {
+                    delta /= (double)count;
                 }
 
-                num5++;
+                count++;
                 RegionVector2D majorAxis = m_MajorRadius * m_MajorAxis;
                 RegionVector2D minorAxis = m_MinorRadius * m_MinorAxis;
                 if (paramArray != null) {
@@ -1322,8 +1322,8 @@ namespace AlbeDor.MathLib.Hatch {
                         majorAxis,
                         minorAxis,
                         fromParam,
-                        num3,
-                        num5,
+                        delta,
+                        count,
                         ref pointArray,
                         ref paramArray);
                 }
@@ -1333,14 +1333,14 @@ namespace AlbeDor.MathLib.Hatch {
                         majorAxis,
                         minorAxis,
                         fromParam,
-                        num3,
-                        num5,
+                        delta,
+                        count,
                         ref pointArray);
                 }
 
                 // For a full turn the last point is forced to equal the first exactly, so the
                 // polyline closes despite rounding. The param array repeats its last value.
-                if (CommonTol.EqualDouble(num, 2.0 * Math.PI) && !pointArray.First().isEqualTo(pointArray.Last())) {
+                if (CommonTol.EqualDouble(span, 2.0 * Math.PI) && !pointArray.First().isEqualTo(pointArray.Last())) {
                     pointArray.append(pointArray.First());
                     if (paramArray != null) {
                         paramArray.append(paramArray.Last());
@@ -1356,15 +1356,15 @@ namespace AlbeDor.MathLib.Hatch {
             }
 
             pointArray.clear();
-            // The start point is appended, and then getEllipticArcPoints appends num points
+            // The start point is appended, and then getEllipticArcPoints appends numSteps points
             // beginning one step after the start, so the sequence ends on the end point.
             pointArray.append(startPoint());
             if (numSamplePoints > 1) {
-                int num = numSamplePoints - 1;
-                double paramDetla = m_Interval.length() / (double)num;
+                int numSteps = numSamplePoints - 1;
+                double paramDetla = m_Interval.length() / (double)numSteps;
                 RegionVector2D majorAxis = m_MajorRadius * m_MajorAxis;
                 RegionVector2D minorAxis = m_MinorRadius * m_MinorAxis;
-                getEllipticArcPoints(m_Center, majorAxis, minorAxis, m_Interval.lowerBound() + paramDetla, paramDetla, num, ref pointArray);
+                getEllipticArcPoints(m_Center, majorAxis, minorAxis, m_Interval.lowerBound() + paramDetla, paramDetla, numSteps, ref pointArray);
                 if (isClosed() && !pointArray.First().isEqualTo(pointArray.Last())) {
                     pointArray.append(pointArray.First());
                 }
