@@ -1373,102 +1373,102 @@ namespace AlbeDor.MathLib.Hatch {
 
         //This method was implemented for approximation of an ellipse with circles
         public bool approxWithArcs(int numOfArcs, ref CommonArray<RegionCircArc> arcs) {
-            CommonArray<RegionPoint2D> commonArray = new CommonArray<RegionPoint2D>();
+            CommonArray<RegionPoint2D> points = new CommonArray<RegionPoint2D>();
             if (isCircular()) {
-                getSamplePoints(numOfArcs, ref commonArray);
+                getSamplePoints(numOfArcs, ref points);
             }
             else {
                 RegionLineSeg regionLineSeg = new RegionLineSeg();
                 RegionLineSeg regionLineSeg2 = new RegionLineSeg();
                 RegionLine regionLine = new RegionLine();
                 RegionLine regionLine2 = new RegionLine();
-                RegionPoint2D point = new RegionPoint2D();
-                RegionPoint2D remotePoint = new RegionPoint2D();
-                RegionPoint2D regionPoint2D = new RegionPoint2D();
-                RegionPoint2D point2 = new RegionPoint2D();
+                RegionPoint2D minorEnd = new RegionPoint2D();
+                RegionPoint2D oppositeMinorEnd = new RegionPoint2D();
+                RegionPoint2D intersection = new RegionPoint2D();
+                RegionPoint2D arcCenter = new RegionPoint2D();
                 // Builds a quarter of the ellipse from numOfArcs/4 circular arcs. At least two per
                 // quadrant are needed, so numOfArcs below 8 returns false.
-                int num = numOfArcs / 4;
-                if (num < 2) {
+                int perQuadrant = numOfArcs / 4;
+                if (perQuadrant < 2) {
                     return false;
                 }
 
                 // The rest of this construction works in the ellipse's own frame, where the center
                 // is at the origin. The final transform maps it back, and passing a point where a
                 // direction is expected relies on that.
-                point = center() + m_MinorAxis * m_MinorRadius;
-                remotePoint = center() - m_MinorAxis * m_MinorRadius;
+                minorEnd = center() + m_MinorAxis * m_MinorRadius;
+                oppositeMinorEnd = center() - m_MinorAxis * m_MinorRadius;
                 regionLineSeg.set(startPoint(), center());
                 regionLineSeg2.set(startPoint(), m_MinorAxis * m_MinorRadius);
-                double num2 = regionLineSeg2.length() / (double)num;
-                double num3 = regionLineSeg.length() / (double)num;
-                commonArray.append(startPoint());
-                for (int i = 1; i < num; i++) {
+                double num2 = regionLineSeg2.length() / (double)perQuadrant;
+                double num3 = regionLineSeg.length() / (double)perQuadrant;
+                points.append(startPoint());
+                for (int i = 1; i < perQuadrant; i++) {
                     // Classic construction: rays from the opposite end of the minor axis meet rays
                     // through the divided side. The intersections give points on the quarter
                     // ellipse.
-                    regionLine.set(regionLineSeg.evalPoint(num3 * (double)i), remotePoint);
-                    regionLine2.set(regionLineSeg2.evalPoint(num2 * (double)i), point);
-                    if (!regionLine2.intersectWith(regionLine, ref regionPoint2D)) {
+                    regionLine.set(regionLineSeg.evalPoint(num3 * (double)i), oppositeMinorEnd);
+                    regionLine2.set(regionLineSeg2.evalPoint(num2 * (double)i), minorEnd);
+                    if (!regionLine2.intersectWith(regionLine, ref intersection)) {
                         return false;
                     }
 
-                    commonArray.append(regionPoint2D);
+                    points.append(intersection);
                 }
 
-                commonArray.append(point);
-                numOfArcs = (commonArray.size() - 1) * 4;
+                points.append(minorEnd);
+                numOfArcs = (points.size() - 1) * 4;
                 arcs.resize(numOfArcs, new RegionCircArc());
                 RegionLineSeg regionLineSeg3 = new RegionLineSeg();
                 RegionPoint2D lineMid = new RegionPoint2D();
                 RegionLine regionLine3 = new RegionLine();
                 RegionLine regionLine4 = new RegionLine();
                 double rad = 0.0;
-                double num4 = 0.0;
+                double sweepAngle = 0.0;
                 RegionVector2D refVec = new RegionVector2D();
                 // Each arc's center lies on the perpendicular bisector of its chord and on the
                 // line through the previous center. This keeps neighbouring arcs tangent.
-                regionLineSeg3.set(commonArray[num], commonArray[num - 1]);
+                regionLineSeg3.set(points[perQuadrant], points[perQuadrant - 1]);
                 lineMid = regionLineSeg3.midPoint();
                 regionLine4.set(lineMid, regionLineSeg3.direction().perpVector());
-                regionLine3.set(point, m_MinorAxis);
-                if (!regionLine4.intersectWith(regionLine3, ref point2)) {
+                regionLine3.set(minorEnd, m_MinorAxis);
+                if (!regionLine4.intersectWith(regionLine3, ref arcCenter)) {
                     return false;
                 }
 
-                rad = point2.distanceTo(commonArray[num - 1]);
-                num4 = m_MinorAxis.angleTo(commonArray[num - 1] - point2);
-                refVec = commonArray[num - 1] - point2;
-                arcs[num - 1] = new RegionCircArc(point2, rad, 0.0, num4, refVec);
-                arcs[num - 1].endPoint();
-                arcs[num - 1].startPoint();
-                for (int j = num - 1; j > 1; j--) {
-                    regionLineSeg3.set(commonArray[j], commonArray[j - 1]);
+                rad = arcCenter.distanceTo(points[perQuadrant - 1]);
+                sweepAngle = m_MinorAxis.angleTo(points[perQuadrant - 1] - arcCenter);
+                refVec = points[perQuadrant - 1] - arcCenter;
+                arcs[perQuadrant - 1] = new RegionCircArc(arcCenter, rad, 0.0, sweepAngle, refVec);
+                arcs[perQuadrant - 1].endPoint();
+                arcs[perQuadrant - 1].startPoint();
+                for (int j = perQuadrant - 1; j > 1; j--) {
+                    regionLineSeg3.set(points[j], points[j - 1]);
                     lineMid = regionLineSeg3.midPoint();
                     regionLine4.set(lineMid, regionLineSeg3.direction().perpVector());
-                    regionLine3.set(commonArray[j], arcs[j].center());
-                    if (!regionLine4.intersectWith(regionLine3, ref point2)) {
+                    regionLine3.set(points[j], arcs[j].center());
+                    if (!regionLine4.intersectWith(regionLine3, ref arcCenter)) {
                         return false;
                     }
 
-                    rad = point2.distanceTo(commonArray[j - 1]);
-                    num4 = (commonArray[j - 1] - point2).angleTo(commonArray[j] - point2);
-                    refVec = commonArray[j - 1] - point2;
-                    arcs[j - 1] = new RegionCircArc(point2, rad, 0.0, num4, refVec);
+                    rad = arcCenter.distanceTo(points[j - 1]);
+                    sweepAngle = (points[j - 1] - arcCenter).angleTo(points[j] - arcCenter);
+                    refVec = points[j - 1] - arcCenter;
+                    arcs[j - 1] = new RegionCircArc(arcCenter, rad, 0.0, sweepAngle, refVec);
                     arcs[j - 1].endPoint();
                     arcs[j - 1].startPoint();
                 }
 
-                regionLine4.set(commonArray[0], m_MajorAxis);
-                regionLine3.set(commonArray[1], arcs[1].center());
-                if (!regionLine4.intersectWith(regionLine3, ref point2)) {
+                regionLine4.set(points[0], m_MajorAxis);
+                regionLine3.set(points[1], arcs[1].center());
+                if (!regionLine4.intersectWith(regionLine3, ref arcCenter)) {
                     return false;
                 }
 
-                rad = point2.distanceTo(commonArray[1]);
-                num4 = m_MajorAxis.angleTo(commonArray[1] - point2);
+                rad = arcCenter.distanceTo(points[1]);
+                sweepAngle = m_MajorAxis.angleTo(points[1] - arcCenter);
                 refVec = new RegionVector2D(m_MajorAxis);
-                arcs[0] = new RegionCircArc(point2, rad, 0.0, num4, refVec);
+                arcs[0] = new RegionCircArc(arcCenter, rad, 0.0, sweepAngle, refVec);
                 arcs[0].endPoint();
                 arcs[0].startPoint();
                 double radius = arcs[0].radius();
@@ -1498,18 +1498,18 @@ namespace AlbeDor.MathLib.Hatch {
                 double num11 = 2.0 * num8 * num9;
                 RegionPolynomial polynomial = new RegionPolynomial(num10 * num10 - num11 * num11, 0.0, -(num11 * num11 + 2.0 * v * num10),
                     0.0, v * v);
-                CommonArray<double> commonArray2 = new CommonArray<double>();
-                if (!polynomial.getRoots(ref commonArray2)) {
+                CommonArray<double> roots = new CommonArray<double>();
+                if (!polynomial.getRoots(ref roots)) {
                     return false;
                 }
 
                 double angle2 = 0.0;
-                int num12 = 0;
-                for (int k = 0; k < commonArray2.size(); k++) {
-                    if (commonArray2[k] != 0.0) {
-                        angle2 = Math.Atan(1.0 / commonArray2[k]);
+                int rootCount = 0;
+                for (int k = 0; k < roots.size(); k++) {
+                    if (roots[k] != 0.0) {
+                        angle2 = Math.Atan(1.0 / roots[k]);
                         if (angle2 > 0.0 && angle2 < CommonTol.PIOVER2) {
-                            num12++;
+                            rootCount++;
                         }
                     }
                 }
@@ -1521,22 +1521,22 @@ namespace AlbeDor.MathLib.Hatch {
                 // then mirrors the half across the major axis. The target index reverses the order
                 // so the arcs stay in sequence.
                 for (int l = numOfArcs / 4 - 1; l >= 0; l--) {
-                    point2 = arcs[l].center().mirror(symLine);
-                    regionVector2D = arcs[l].endPoint().mirror(symLine) - point2;
-                    int num13 = 2 * (numOfArcs / 4) - l - 1;
-                    regionCircArc.set(point2, arcs[l].radius(), 0.0, arcs[l].endAng() - arcs[l].startAng(), regionVector2D);
+                    arcCenter = arcs[l].center().mirror(symLine);
+                    regionVector2D = arcs[l].endPoint().mirror(symLine) - arcCenter;
+                    int targetIndex = 2 * (numOfArcs / 4) - l - 1;
+                    regionCircArc.set(arcCenter, arcs[l].radius(), 0.0, arcs[l].endAng() - arcs[l].startAng(), regionVector2D);
                     // Stores the same regionCircArc object in every slot. Each later set() also
                     // changes the arcs already stored.
-                    arcs[num13] = regionCircArc;
+                    arcs[targetIndex] = regionCircArc;
                 }
 
                 symLine.set(center(), m_MajorAxis);
                 for (int m = numOfArcs / 2 - 1; m >= 0; m--) {
-                    point2 = arcs[m].center().mirror(symLine);
-                    regionVector2D = arcs[m].endPoint().mirror(symLine) - point2;
-                    int num13 = 2 * (numOfArcs / 2) - m - 1;
-                    regionCircArc.set(point2, arcs[m].radius(), 0.0, arcs[m].endAng() - arcs[m].startAng(), regionVector2D);
-                    arcs[num13] = regionCircArc;
+                    arcCenter = arcs[m].center().mirror(symLine);
+                    regionVector2D = arcs[m].endPoint().mirror(symLine) - arcCenter;
+                    int targetIndex = 2 * (numOfArcs / 2) - m - 1;
+                    regionCircArc.set(arcCenter, arcs[m].radius(), 0.0, arcs[m].endAng() - arcs[m].startAng(), regionVector2D);
+                    arcs[targetIndex] = regionCircArc;
                 }
             }
 
@@ -1572,8 +1572,8 @@ namespace AlbeDor.MathLib.Hatch {
             // found there is mapped back and checked against both the segment and the arc range.
             regionLinearEnt.transformBy(regionMatrix2D2);
             intNum = 0;
-            double num = m_MajorRadius * m_MajorRadius;
-            double num2 = m_MinorRadius * m_MinorRadius;
+            double majorSq = m_MajorRadius * m_MajorRadius;
+            double minorSq = m_MinorRadius * m_MinorRadius;
             double param = 0.0;
             // A vertical line cannot use the slope form. It meets the ellipse at x = const, where
             // y = +/- b*sqrt(1 - x^2/a^2).
@@ -1587,14 +1587,14 @@ namespace AlbeDor.MathLib.Hatch {
                     }
                 }
                 else if (Math.Abs(point1.x) < m_MajorRadius) {
-                    double num3 = Math.Sqrt(num2 - num2 * point1.x * point1.x / num);
-                    point1.y = num3;
+                    double y = Math.Sqrt(minorSq - minorSq * point1.x * point1.x / majorSq);
+                    point1.y = y;
                     point1.transformBy(regionMatrix2D);
                     if (linearCurve.isOn(point1) && isOn(point1, ref param)) {
                         intNum++;
                     }
 
-                    point2.y = 0.0 - num3;
+                    point2.y = 0.0 - y;
                     point2.transformBy(regionMatrix2D);
                     if (linearCurve.isOn(point2) && isOn(point2, ref param)) {
                         intNum++;
@@ -1607,34 +1607,34 @@ namespace AlbeDor.MathLib.Hatch {
                 }
             }
             else {
-                double num4 = regionLinearEnt.direction().y / regionLinearEnt.direction().x;
-                double num5 = regionLinearEnt.pointOnLine().y - regionLinearEnt.pointOnLine().x * num4;
-                double num6 = num5 * num5;
-                double num7 = num4 * num4;
+                double slope = regionLinearEnt.direction().y / regionLinearEnt.direction().x;
+                double intercept = regionLinearEnt.pointOnLine().y - regionLinearEnt.pointOnLine().x * slope;
+                double interceptSq = intercept * intercept;
+                double slopeSq = slope * slope;
                 // Substitutes y = kx + m into the ellipse equation, which gives (b^2 + a^2k^2)x^2
                 // + 2a^2km x + a^2(m^2 - b^2) = 0.
-                double num8 = num2 + num * num7;
-                double num9 = 2.0 * num4 * num5 * num;
-                double num10 = num * (num6 - num2);
-                double num11 = num9 * num9 - 4.0 * num8 * num10;
-                if (CommonTol.isZero(num11)) {
-                    point1.x = (0.0 - num9) / (2.0 * num8);
-                    point1.y = regionLinearEnt.pointOnLine().y + num4 * (point1.x - regionLinearEnt.pointOnLine().x);
+                double quadA = minorSq + majorSq * slopeSq;
+                double quadB = 2.0 * slope * intercept * majorSq;
+                double quadC = majorSq * (interceptSq - minorSq);
+                double discriminant = quadB * quadB - 4.0 * quadA * quadC;
+                if (CommonTol.isZero(discriminant)) {
+                    point1.x = (0.0 - quadB) / (2.0 * quadA);
+                    point1.y = regionLinearEnt.pointOnLine().y + slope * (point1.x - regionLinearEnt.pointOnLine().x);
                     point1.transformBy(regionMatrix2D);
                     if (linearCurve.isOn(point1) && isOn(point1, ref param)) {
                         intNum++;
                     }
                 }
-                else if (num11 > 0.0) {
-                    point1.x = (0.0 - num9 + Math.Sqrt(num11)) / (2.0 * num8);
-                    point1.y = regionLinearEnt.pointOnLine().y + num4 * (point1.x - regionLinearEnt.pointOnLine().x);
+                else if (discriminant > 0.0) {
+                    point1.x = (0.0 - quadB + Math.Sqrt(discriminant)) / (2.0 * quadA);
+                    point1.y = regionLinearEnt.pointOnLine().y + slope * (point1.x - regionLinearEnt.pointOnLine().x);
                     point1.transformBy(regionMatrix2D);
                     if (linearCurve.isOn(point1) && isOn(point1, ref param)) {
                         intNum++;
                     }
 
-                    point2.x = (0.0 - num9 - Math.Sqrt(num11)) / (2.0 * num8);
-                    point2.y = regionLinearEnt.pointOnLine().y + num4 * (point2.x - regionLinearEnt.pointOnLine().x);
+                    point2.x = (0.0 - quadB - Math.Sqrt(discriminant)) / (2.0 * quadA);
+                    point2.y = regionLinearEnt.pointOnLine().y + slope * (point2.x - regionLinearEnt.pointOnLine().x);
                     point2.transformBy(regionMatrix2D);
                     if (linearCurve.isOn(point2) && isOn(point2, ref param)) {
                         intNum++;
@@ -1673,44 +1673,44 @@ namespace AlbeDor.MathLib.Hatch {
                 return false;
             }
 
-            double num = m_MajorRadius;
-            double num2 = m_MinorRadius;
+            double a = m_MajorRadius;
+            double b = m_MinorRadius;
             // The focal distance, sqrt(a^2 - b^2). For example, a = 5 and b = 3 give c = 4.
-            double num3 = Math.Sqrt(num * num - num2 * num2);
-            if (CommonTol.EqualDouble(num, num2)) {
-                num3 = 0.0;
+            double c = Math.Sqrt(a * a - b * b);
+            if (CommonTol.EqualDouble(a, b)) {
+                c = 0.0;
             }
 
-            RegionPoint2D remotePoint2;
-            RegionPoint2D remotePoint3;
-            if (remotePoint.distanceTo(m_Center - num3 * m_MajorAxis) < remotePoint.distanceTo(m_Center + num3 * m_MajorAxis)) {
-                remotePoint2 = m_Center + num3 * m_MajorAxis;
-                remotePoint3 = m_Center - num3 * m_MajorAxis;
+            RegionPoint2D farFocus;
+            RegionPoint2D nearFocus;
+            if (remotePoint.distanceTo(m_Center - c * m_MajorAxis) < remotePoint.distanceTo(m_Center + c * m_MajorAxis)) {
+                farFocus = m_Center + c * m_MajorAxis;
+                nearFocus = m_Center - c * m_MajorAxis;
             }
             else {
-                remotePoint2 = m_Center - num3 * m_MajorAxis;
-                remotePoint3 = m_Center + num3 * m_MajorAxis;
+                farFocus = m_Center - c * m_MajorAxis;
+                nearFocus = m_Center + c * m_MajorAxis;
             }
 
             // Focal construction: the circle about the outside point through one focus meets the
             // circle of radius 2a about the other focus at two points. Each tangent point lies on
             // the line from that second focus to one of those points.
-            RegionCircArc regionCircArc = new RegionCircArc(remotePoint, remotePoint.distanceTo(remotePoint3));
-            RegionCircArc regionCircArc2 = new RegionCircArc(remotePoint2, 2.0 * num);
+            RegionCircArc regionCircArc = new RegionCircArc(remotePoint, remotePoint.distanceTo(nearFocus));
+            RegionCircArc regionCircArc2 = new RegionCircArc(farFocus, 2.0 * a);
             RegionPoint2D point = new RegionPoint2D();
             RegionPoint2D otherPoint = new RegionPoint2D();
             // Exactly two tangent points are expected from an outside point. Any that fail the
             // ellipse test reduce the count, and only a count of two returns true.
             if (regionCircArc.intersectWith(regionCircArc2, ref tangentNum, ref point, ref otherPoint, tol) && tangentNum == 2) {
-                RegionPoint2D remotePoint4 = remotePoint3 + (point - remotePoint3) * 0.5;
-                RegionLine regionLine = new RegionLine(remotePoint4, remotePoint);
-                if (!regionLine.intersectWith(new RegionLine(remotePoint2, point), ref point1, tol) || !regionEllipArc.isOn(point1, tol)) {
+                RegionPoint2D mid = nearFocus + (point - nearFocus) * 0.5;
+                RegionLine regionLine = new RegionLine(mid, remotePoint);
+                if (!regionLine.intersectWith(new RegionLine(farFocus, point), ref point1, tol) || !regionEllipArc.isOn(point1, tol)) {
                     tangentNum--;
                 }
 
-                remotePoint4 = remotePoint3 + (otherPoint - remotePoint3) * 0.5;
-                regionLine.set(remotePoint4, remotePoint);
-                if (!regionLine.intersectWith(new RegionLine(remotePoint2, otherPoint), ref point2, tol) || !regionEllipArc.isOn(point2, tol)) {
+                mid = nearFocus + (otherPoint - nearFocus) * 0.5;
+                regionLine.set(mid, remotePoint);
+                if (!regionLine.intersectWith(new RegionLine(farFocus, otherPoint), ref point2, tol) || !regionEllipArc.isOn(point2, tol)) {
                     tangentNum--;
                 }
             }
