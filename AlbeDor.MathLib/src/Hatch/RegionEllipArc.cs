@@ -1846,7 +1846,7 @@ namespace AlbeDor.MathLib.Hatch {
 
             double lowerBound = regionInterval.lowerBound();
             double upperBound = regionInterval.upperBound();
-            double num = param;
+            double angle = param;
             CommonTol commonTol = tol;
             // Changes the point tolerance on the passed tolerance object itself, which may be the
             // shared global GTol.
@@ -1863,11 +1863,11 @@ namespace AlbeDor.MathLib.Hatch {
                 return true;
             }
 
-            if (!(num < lowerBound - tol.equalReal()) && !(num > upperBound + tol.equalReal())) {
-                if (num < lowerBound + tol.equalReal()) {
+            if (!(angle < lowerBound - tol.equalReal()) && !(angle > upperBound + tol.equalReal())) {
+                if (angle < lowerBound + tol.equalReal()) {
                     param = lowerBound;
                 }
-                else if (num > upperBound - tol.equalReal()) {
+                else if (angle > upperBound - tol.equalReal()) {
                     param = upperBound;
                 }
 
@@ -1876,37 +1876,37 @@ namespace AlbeDor.MathLib.Hatch {
 
             // Unwraps by whole turns, at most 30 of them. Anything farther away throws
             // ArgumentException instead of looping.
-            int num2 = 30;
-            int num3 = 0;
-            while (num > upperBound + tol.equalReal()) {
-                num -= 2.0 * Math.PI;
-                num3++;
-                if (num3 == num2) {
+            int maxTurns = 30;
+            int turns = 0;
+            while (angle > upperBound + tol.equalReal()) {
+                angle -= 2.0 * Math.PI;
+                turns++;
+                if (turns == maxTurns) {
                     throw new ArgumentException();
                 }
             }
 
-            num3 = 0;
-            while (num < lowerBound - tol.equalReal()) {
-                num += 2.0 * Math.PI;
-                num3++;
-                if (num3 == num2) {
+            turns = 0;
+            while (angle < lowerBound - tol.equalReal()) {
+                angle += 2.0 * Math.PI;
+                turns++;
+                if (turns == maxTurns) {
                     throw new ArgumentException();
                 }
             }
 
-            if (num < lowerBound - tol.equalReal() || num > upperBound + tol.equalReal()) {
+            if (angle < lowerBound - tol.equalReal() || angle > upperBound + tol.equalReal()) {
                 return false;
             }
 
-            if (num < lowerBound + tol.equalReal()) {
+            if (angle < lowerBound + tol.equalReal()) {
                 param = lowerBound;
             }
-            else if (num > upperBound - tol.equalReal()) {
+            else if (angle > upperBound - tol.equalReal()) {
                 param = upperBound;
             }
             else {
-                param = num;
+                param = angle;
             }
 
             return true;
@@ -1914,71 +1914,71 @@ namespace AlbeDor.MathLib.Hatch {
 
         protected override double pullInDomain(double param, RegionInterval refDomain = null) {
             double period = 0.0;
-            double num = param;
-            RegionInterval regionInterval = ((refDomain != null) ? refDomain : m_Interval);
-            if (!regionInterval.contains(num) && isPeriodic(ref period)) {
-                int num2 = 0;
-                int num3 = 50;
-                double num4 = regionInterval.upperBound() - regionInterval.tolerance();
+            double result = param;
+            RegionInterval domain = ((refDomain != null) ? refDomain : m_Interval);
+            if (!domain.contains(result) && isPeriodic(ref period)) {
+                int count = 0;
+                int maxCount = 50;
+                double upperLimit = domain.upperBound() - domain.tolerance();
                 // Shifts only toward domains that extend outside [0, 2pi]. A domain inside that
                 // range leaves the value as it is. The loop stops after 50 periods.
-                while (num > num4 && regionInterval.lowerBound() < 0.0 - regionInterval.tolerance()) {
-                    num -= period;
-                    if (num2 == num3) {
+                while (result > upperLimit && domain.lowerBound() < 0.0 - domain.tolerance()) {
+                    result -= period;
+                    if (count == maxCount) {
                         throw new ArgumentException();
                     }
 
-                    num2++;
+                    count++;
                 }
 
-                num2 = 0;
-                double num5 = regionInterval.lowerBound() + regionInterval.tolerance();
-                while (num < num5 && regionInterval.upperBound() > period + regionInterval.tolerance()) {
-                    num += period;
-                    if (num2 == num3) {
+                count = 0;
+                double lowerLimit = domain.lowerBound() + domain.tolerance();
+                while (result < lowerLimit && domain.upperBound() > period + domain.tolerance()) {
+                    result += period;
+                    if (count == maxCount) {
                         throw new ArgumentException();
                     }
 
-                    num2++;
+                    count++;
                 }
             }
 
-            return num;
+            return result;
         }
 
         protected override RegionInterval pullInDomain(RegionInterval interval, RegionInterval refDomain = null) {
             // The interval passed in is changed in place and also returned.
             RegionInterval regionInterval = interval;
-            RegionInterval regionInterval2 = ((refDomain != null) ? refDomain : m_Interval);
+            RegionInterval domain = ((refDomain != null) ? refDomain : m_Interval);
             double period = 0.0;
-            if (!regionInterval2.contains(regionInterval) && isPeriodic(ref period)) {
+            if (!domain.contains(regionInterval) && isPeriodic(ref period)) {
                 // A reversed interval is read as one that wraps past the period, so its upper
                 // bound is moved up one turn.
                 if (regionInterval.lowerBound() > regionInterval.upperBound()) {
                     regionInterval.setUpper(regionInterval.upperBound() + period);
                 }
 
-                int num = 0;
-                int num2 = 50;
-                double num3 = regionInterval2.upperBound() - regionInterval2.tolerance();
-                while (regionInterval.lowerBound() > num3) {
+                int count = 0;
+                int maxCount = 50;
+                double upperLimit = domain.upperBound() - domain.tolerance();
+                while (regionInterval.lowerBound() > upperLimit) {
                     regionInterval.set(regionInterval.lowerBound() - period, regionInterval.upperBound() - period);
-                    if (num == num2) {
+                    if (count == maxCount) {
                         throw new ArgumentException();
                     }
 
-                    num++;
+                    count++;
                 }
 
-                num = 0;
-                double num4 = regionInterval2.lowerBound() + regionInterval2.tolerance();
-                while (regionInterval.upperBound() < num4) {
+                count = 0;
+                double lowerLimit = domain.lowerBound() + domain.tolerance();
+                while (regionInterval.upperBound() < lowerLimit) {
                     regionInterval.set(regionInterval.lowerBound() + period, regionInterval.upperBound() + period);
-                    if (num == num2) {
+                    if (count == maxCount) {
                         throw new ArgumentException();
                     }
 
-                    num++;
+                    count++;
                 }
             }
 
@@ -1992,8 +1992,8 @@ namespace AlbeDor.MathLib.Hatch {
 
             double num = m_MajorAxis.dotProduct(m_MinorAxis);
             if (!CommonTol.isZero(num, tol.equalReal())) {
-                RegionVector2D regionVector2D = m_MajorRadius * m_MajorAxis;
-                RegionVector2D regionVector2D2 = m_MinorRadius * m_MinorAxis;
+                RegionVector2D scaledMajor = m_MajorRadius * m_MajorAxis;
+                RegionVector2D scaledMinor = m_MinorRadius * m_MinorAxis;
                 double num2 = m_MajorRadius * m_MajorRadius - m_MinorRadius * m_MinorRadius;
                 // Rotating the skewed conjugate axes by s with tan 2s = 2(A·B)/(|A|^2 - |B|^2)
                 // makes them orthogonal. This is the standard conjugate-diameter formula, valid
@@ -2005,16 +2005,16 @@ namespace AlbeDor.MathLib.Hatch {
 
                 // Records the handedness before rotating, so a mirrored frame keeps its
                 // orientation afterwards.
-                bool flag = m_MajorAxis.x * m_MinorAxis.y - m_MajorAxis.y * m_MinorAxis.x < 0.0;
+                bool mirrored = m_MajorAxis.x * m_MinorAxis.y - m_MajorAxis.y * m_MinorAxis.x < 0.0;
                 num = Math.Sin(shiftAngle);
                 num2 = Math.Cos(shiftAngle);
-                RegionVector2D regionVector2D3 = num2 * regionVector2D + num * regionVector2D2;
-                RegionVector2D regionVector2D4 = -num * regionVector2D + num2 * regionVector2D2;
-                m_MajorRadius = regionVector2D3.length();
-                m_MinorRadius = regionVector2D4.length();
-                m_MajorAxis = regionVector2D3.normal();
-                m_MinorAxis = regionVector2D4.normal();
-                if (flag) {
+                RegionVector2D newMajor = num2 * scaledMajor + num * scaledMinor;
+                RegionVector2D newMinor = -num * scaledMajor + num2 * scaledMinor;
+                m_MajorRadius = newMajor.length();
+                m_MinorRadius = newMinor.length();
+                m_MajorAxis = newMajor.normal();
+                m_MinorAxis = newMinor.normal();
+                if (mirrored) {
                     m_MinorAxis = -m_MinorAxis;
                 }
 
@@ -2030,60 +2030,60 @@ namespace AlbeDor.MathLib.Hatch {
         /// result is capped at pi/4 and limited to pi/500 for very small ratios.
         /// </summary>
         private double maxArcStepAngle(double approxEps) {
-            double num = Math.Max(m_MajorRadius, m_MinorRadius);
-            double num2 = approxEps / num;
-            if (num2 <= 0.0) {
+            double maxRadius = Math.Max(m_MajorRadius, m_MinorRadius);
+            double ratio = approxEps / maxRadius;
+            if (ratio <= 0.0) {
                 return Math.PI / 16.0;
             }
 
-            if (num2 < 0.000005) {
+            if (ratio < 0.000005) {
                 return Math.PI / 500.0;
             }
 
-            double d = 1.0 - num2;
+            double d = 1.0 - ratio;
             // Tolerances larger than twice the radius would give acos of a value below -1, so pi/2
             // is returned instead.
             if (d <= -1.0) {
                 return CommonTol.PIOVER2;
             }
 
-            double num3 = RegionUtil.icrbArcCos(d) * 2.0;
-            if (num3 > 0.7853981633974483) {
+            double angle = RegionUtil.icrbArcCos(d) * 2.0;
+            if (angle > 0.7853981633974483) {
                 return 0.7853981633974483;
             }
 
-            return num3;
+            return angle;
         }
 
         private void normalizeIntervalIfRequired() {
-            double num = m_Interval.lowerBound();
-            double num2 = m_Interval.upperBound();
+            double lower = m_Interval.lowerBound();
+            double upper = m_Interval.upperBound();
             // Makes upper >= lower and then moves both bounds by whole turns, so the start lies in
             // [0, 2pi] or the end is not negative.
-            while (num2 < num) {
-                num2 += 2.0 * Math.PI;
+            while (upper < lower) {
+                upper += 2.0 * Math.PI;
             }
 
-            if (num > 2.0 * Math.PI) {
+            if (lower > 2.0 * Math.PI) {
                 do {
-                    num -= 2.0 * Math.PI;
-                    num2 -= 2.0 * Math.PI;
-                } while (num > 2.0 * Math.PI);
+                    lower -= 2.0 * Math.PI;
+                    upper -= 2.0 * Math.PI;
+                } while (lower > 2.0 * Math.PI);
             }
-            else if (num2 < 0.0) {
+            else if (upper < 0.0) {
                 do {
-                    num2 += 2.0 * Math.PI;
-                    num += 2.0 * Math.PI;
-                } while (num2 < 0.0);
+                    upper += 2.0 * Math.PI;
+                    lower += 2.0 * Math.PI;
+                } while (upper < 0.0);
             }
 
             // Snaps a start that is almost zero to exactly 0, so that comparisons with the 0/2pi
             // seam do not fail by rounding.
-            if (CommonTol.isZero(num)) {
-                num = 0.0;
+            if (CommonTol.isZero(lower)) {
+                lower = 0.0;
             }
 
-            m_Interval.set(num, num2);
+            m_Interval.set(lower, upper);
         }
 
         private bool getNormalPointEx(RegionPoint2D point, ref RegionPointOnCurve pointOnCurve, CommonTol tol = null,
