@@ -2095,9 +2095,9 @@ namespace AlbeDor.MathLib.Hatch {
             RegionMatrix2D regionMatrix2D = new RegionMatrix2D(new RegionMatrix2D(m_Center, m_MajorAxis, m_MinorAxis));
             regionMatrix2D.invert();
             // This aliases the caller's point, so transformBy changes the caller's object.
-            RegionPoint2D regionPoint2D = point;
-            regionPoint2D.transformBy(regionMatrix2D);
-            RegionPoint2D regionPoint2D2 = new RegionPoint2D();
+            RegionPoint2D localPoint = point;
+            localPoint.transformBy(regionMatrix2D);
+            RegionPoint2D refPoint = new RegionPoint2D();
             if (pointOnCurve == null) {
                 throw new NullReferenceException();
             }
@@ -2110,45 +2110,45 @@ namespace AlbeDor.MathLib.Hatch {
                 if (bUsePointOnCurve) {
                     // The hint point is read before the transform and stays in world space. Later
                     // distance checks compare it with evalPoint, which is also in world space.
-                    regionPoint2D2 = pointOnCurve.point();
+                    refPoint = pointOnCurve.point();
                 }
                 else {
-                    regionPoint2D2 = point;
+                    refPoint = point;
                 }
             }
 
-            RegionVector2D regionVector2D = new RegionVector2D(regionPoint2D.x, regionPoint2D.y);
-            if (CommonTol.isZero(regionVector2D.length(), 1e-06)) {
+            RegionVector2D localVec = new RegionVector2D(localPoint.x, localPoint.y);
+            if (CommonTol.isZero(localVec.length(), 1e-06)) {
                 pointOnCurve.setParameter(0.0);
                 return true;
             }
 
-            double num = Math.Atan2(regionPoint2D.y / m_MinorRadius, regionPoint2D.x / m_MajorRadius);
-            if (num < 0.0) {
-                num += 2.0 * Math.PI;
+            double pointAngle = Math.Atan2(localPoint.y / m_MinorRadius, localPoint.x / m_MajorRadius);
+            if (pointAngle < 0.0) {
+                pointAngle += 2.0 * Math.PI;
             }
 
-            isInBound(ref num);
-            double num2 = 0.0;
+            isInBound(ref pointAngle);
+            double candidate = 0.0;
             double param = 0.0;
-            bool flag = false;
-            bool flag2 = false;
-            double num3;
-            double num4;
+            bool onAxis = false;
+            bool found = false;
+            double distToFirst;
+            double distToSecond;
             // A point on an axis of the ellipse makes the quartic degenerate. The foot is then
             // taken at the nearer axis vertex.
-            if (regionVector2D.isParallelTo(RegionVector2D.kYAxis(), tol)) {
-                if (num >= CommonTol.PIOVER2 && num <= CommonTol.THREEPIOVER2) {
-                    num3 = num - CommonTol.PIOVER2;
-                    num4 = CommonTol.THREEPIOVER2 - num;
+            if (localVec.isParallelTo(RegionVector2D.kYAxis(), tol)) {
+                if (pointAngle >= CommonTol.PIOVER2 && pointAngle <= CommonTol.THREEPIOVER2) {
+                    distToFirst = pointAngle - CommonTol.PIOVER2;
+                    distToSecond = CommonTol.THREEPIOVER2 - pointAngle;
                 }
-                else if (num <= CommonTol.PIOVER2) {
-                    num3 = CommonTol.PIOVER2 - num;
-                    num4 = CommonTol.PIOVER2 + num;
+                else if (pointAngle <= CommonTol.PIOVER2) {
+                    distToFirst = CommonTol.PIOVER2 - pointAngle;
+                    distToSecond = CommonTol.PIOVER2 + pointAngle;
                 }
                 else {
-                    num3 = 2.0 * Math.PI - num + CommonTol.PIOVER2;
-                    num4 = num - CommonTol.THREEPIOVER2;
+                    distToFirst = 2.0 * Math.PI - pointAngle + CommonTol.PIOVER2;
+                    distToSecond = pointAngle - CommonTol.THREEPIOVER2;
                 }
 
                 if (pointOnCurve.curve() == null) {
@@ -2156,53 +2156,53 @@ namespace AlbeDor.MathLib.Hatch {
                 }
 
                 if (pointOnCurve.curve().type() == RegionEntity.Type.kEllipArc) {
-                    double num5 = CommonTol.PIOVER2;
-                    double param2 = CommonTol.THREEPIOVER2;
-                    if (isInBound(ref num5) && isInBound(ref param2)) {
-                        if (regionPoint2D2.distanceTo(evalPoint(num5)) < regionPoint2D2.distanceTo(evalPoint(param2))) {
-                            param = num5;
+                    double firstVertex = CommonTol.PIOVER2;
+                    double secondVertex = CommonTol.THREEPIOVER2;
+                    if (isInBound(ref firstVertex) && isInBound(ref secondVertex)) {
+                        if (refPoint.distanceTo(evalPoint(firstVertex)) < refPoint.distanceTo(evalPoint(secondVertex))) {
+                            param = firstVertex;
                         }
                         else {
-                            param = param2;
+                            param = secondVertex;
                         }
                     }
-                    else if (isInBound(ref num5) && !isInBound(ref param2)) {
-                        param = num5;
+                    else if (isInBound(ref firstVertex) && !isInBound(ref secondVertex)) {
+                        param = firstVertex;
                     }
-                    else if (!isInBound(ref num5) && isInBound(ref param2)) {
-                        param = param2;
+                    else if (!isInBound(ref firstVertex) && isInBound(ref secondVertex)) {
+                        param = secondVertex;
                     }
 
-                    flag2 = true;
+                    found = true;
                 }
                 else {
-                    if (num3 < num4) {
-                        num2 = CommonTol.PIOVER2;
-                        if (isInBound(ref num2)) {
-                            param = num2;
+                    if (distToFirst < distToSecond) {
+                        candidate = CommonTol.PIOVER2;
+                        if (isInBound(ref candidate)) {
+                            param = candidate;
                         }
                     }
                     else {
-                        num2 = CommonTol.THREEPIOVER2;
-                        if (isInBound(ref num2)) {
-                            param = num2;
+                        candidate = CommonTol.THREEPIOVER2;
+                        if (isInBound(ref candidate)) {
+                            param = candidate;
                         }
                     }
 
-                    flag2 = true;
+                    found = true;
                 }
 
-                flag = true;
+                onAxis = true;
             }
 
-            if (regionVector2D.isParallelTo(RegionVector2D.kXAxis(), tol)) {
-                if (num < Math.PI + tol.equalReal()) {
-                    num3 = num;
-                    num4 = Math.PI - num;
+            if (localVec.isParallelTo(RegionVector2D.kXAxis(), tol)) {
+                if (pointAngle < Math.PI + tol.equalReal()) {
+                    distToFirst = pointAngle;
+                    distToSecond = Math.PI - pointAngle;
                 }
                 else {
-                    num3 = 2.0 * Math.PI - num;
-                    num4 = num - Math.PI;
+                    distToFirst = 2.0 * Math.PI - pointAngle;
+                    distToSecond = pointAngle - Math.PI;
                 }
 
                 if (pointOnCurve.curve() == null) {
@@ -2210,88 +2210,88 @@ namespace AlbeDor.MathLib.Hatch {
                 }
 
                 if (pointOnCurve.curve().type() == RegionEntity.Type.kEllipArc) {
-                    double num6 = 0.0;
-                    double num7 = Math.PI;
-                    if (isInBound(ref num6) && isInBound(ref num7)) {
-                        if (regionPoint2D2.distanceTo(evalPoint(num6)) < regionPoint2D2.distanceTo(evalPoint(num7))) {
-                            param = num6;
+                    double firstVertex = 0.0;
+                    double secondVertex = Math.PI;
+                    if (isInBound(ref firstVertex) && isInBound(ref secondVertex)) {
+                        if (refPoint.distanceTo(evalPoint(firstVertex)) < refPoint.distanceTo(evalPoint(secondVertex))) {
+                            param = firstVertex;
                         }
                         else {
-                            param = num7;
+                            param = secondVertex;
                         }
                     }
-                    else if (isInBound(ref num6) && !isInBound(ref num7)) {
+                    else if (isInBound(ref firstVertex) && !isInBound(ref secondVertex)) {
                         param = 0.0;
                     }
-                    else if (!isInBound(ref num6) && isInBound(ref num7)) {
-                        param = num7;
+                    else if (!isInBound(ref firstVertex) && isInBound(ref secondVertex)) {
+                        param = secondVertex;
                     }
 
-                    flag2 = true;
+                    found = true;
                 }
                 else {
-                    if (num3 < num4) {
-                        num2 = 0.0;
-                        if (isInBound(ref num2)) {
-                            param = num2;
+                    if (distToFirst < distToSecond) {
+                        candidate = 0.0;
+                        if (isInBound(ref candidate)) {
+                            param = candidate;
                         }
                     }
                     else {
-                        num2 = Math.PI;
-                        if (isInBound(ref num2)) {
-                            param = num2;
+                        candidate = Math.PI;
+                        if (isInBound(ref candidate)) {
+                            param = candidate;
                         }
                     }
 
-                    flag2 = true;
+                    found = true;
                 }
 
-                flag = true;
+                onAxis = true;
             }
 
-            if (!flag) {
-                double num8 = m_MajorRadius * m_MajorRadius;
-                double num9 = m_MinorRadius * m_MinorRadius;
-                double num10 = num8 - num9;
-                double num11 = num10 * num10;
-                double b = (-2.0) * num8 * regionPoint2D.x * num10;
+            if (!onAxis) {
+                double majorSq = m_MajorRadius * m_MajorRadius;
+                double minorSq = m_MinorRadius * m_MinorRadius;
+                double sqDiff = majorSq - minorSq;
+                double sqDiffSq = sqDiff * sqDiff;
+                double coef3 = (-2.0) * majorSq * localPoint.x * sqDiff;
                 // Quartic in x for the feet of the perpendicular from (px, py), derived from the
                 // normal condition with y eliminated. Only real roots inside [-a, a] that lie on
                 // the ellipse within 3e-4 are kept.
-                double b2 = num8 * (num8 * regionPoint2D.x * regionPoint2D.x + num9 * regionPoint2D.y * regionPoint2D.y - num11);
-                double num12 = 2.0 * num8 * num8 * regionPoint2D.x * num10;
-                RegionPolynomial polynomial = new RegionPolynomial((-1.0) * num8 * num8 * num8 * regionPoint2D.x * regionPoint2D.x,
-                    num12, b2, b, num11);
-                CommonArray<double> commonArray = new CommonArray<double>();
-                if (polynomial.getRoots(ref commonArray)) //Polynomial solving
+                double coef2 = majorSq * (majorSq * localPoint.x * localPoint.x + minorSq * localPoint.y * localPoint.y - sqDiffSq);
+                double coef1 = 2.0 * majorSq * majorSq * localPoint.x * sqDiff;
+                RegionPolynomial polynomial = new RegionPolynomial((-1.0) * majorSq * majorSq * majorSq * localPoint.x * localPoint.x,
+                    coef1, coef2, coef3, sqDiffSq);
+                CommonArray<double> roots = new CommonArray<double>();
+                if (polynomial.getRoots(ref roots)) //Polynomial solving
                 {
-                    CommonArray<double> commonArray2 = new CommonArray<double>();
-                    RegionPoint2D regionPoint2D3 = new RegionPoint2D();
-                    for (int i = 0; i < commonArray.size(); i++) {
-                        regionPoint2D3.x = commonArray[i];
-                        if (regionPoint2D3.x < 0.0 - m_MajorRadius || regionPoint2D3.x > m_MajorRadius) {
+                    CommonArray<double> footParams = new CommonArray<double>();
+                    RegionPoint2D foot = new RegionPoint2D();
+                    for (int i = 0; i < roots.size(); i++) {
+                        foot.x = roots[i];
+                        if (foot.x < 0.0 - m_MajorRadius || foot.x > m_MajorRadius) {
                             continue;
                         }
 
                         // Recovers y from the normal condition, y = -b^2*py*x / ((a^2 - b^2)x -
                         // a^2*px), so each x gives exactly one foot.
-                        regionPoint2D3.y = (0.0 - num9) * regionPoint2D.y * regionPoint2D3.x / (num10 * regionPoint2D3.x - num8 * regionPoint2D.x);
-                        if (!CommonTol.isZero(regionPoint2D3.x * regionPoint2D3.x / num8 + regionPoint2D3.y * regionPoint2D3.y / num9 - 1.0,
+                        foot.y = (0.0 - minorSq) * localPoint.y * foot.x / (sqDiff * foot.x - majorSq * localPoint.x);
+                        if (!CommonTol.isZero(foot.x * foot.x / majorSq + foot.y * foot.y / minorSq - 1.0,
                                 0.0003)) {
                             continue;
                         }
 
-                        num2 = Math.Atan2(regionPoint2D3.y / m_MinorRadius, regionPoint2D3.x / m_MajorRadius);
-                        if (num2 < 0.0) {
-                            num2 += 2.0 * Math.PI;
+                        candidate = Math.Atan2(foot.y / m_MinorRadius, foot.x / m_MajorRadius);
+                        if (candidate < 0.0) {
+                            candidate += 2.0 * Math.PI;
                         }
 
-                        if (isInBound(ref num2)) {
-                            commonArray2.append(num2);
+                        if (isInBound(ref candidate)) {
+                            footParams.append(candidate);
                         }
                     }
 
-                    double num13 = 1E+25;
+                    double best = 1E+25;
                     if (pointOnCurve.curve() == null) {
                         throw new NullReferenceException();
                     }
@@ -2299,21 +2299,21 @@ namespace AlbeDor.MathLib.Hatch {
                     // Without a reference point, the foot whose angle is nearest the point's own
                     // angle is chosen. With one, the foot nearest that reference is chosen.
                     if (pointOnCurve.curve().type() != RegionEntity.Type.kEllipArc) {
-                        for (int j = 0; j < commonArray2.size(); j++) {
-                            if (Math.Abs(commonArray2.at(j) - num) < num13) {
-                                num13 = Math.Abs(commonArray2.at(j) - num);
-                                param = commonArray2.at(j);
-                                flag2 = true;
+                        for (int j = 0; j < footParams.size(); j++) {
+                            if (Math.Abs(footParams.at(j) - pointAngle) < best) {
+                                best = Math.Abs(footParams.at(j) - pointAngle);
+                                param = footParams.at(j);
+                                found = true;
                             }
                         }
                     }
                     else {
-                        for (int k = 0; k < commonArray2.size(); k++) {
-                            double num14 = evalPoint(commonArray2.at(k)).distanceTo(regionPoint2D2);
-                            if (num14 < num13) {
-                                num13 = num14;
-                                param = commonArray2.at(k);
-                                flag2 = true;
+                        for (int k = 0; k < footParams.size(); k++) {
+                            double distance = evalPoint(footParams.at(k)).distanceTo(refPoint);
+                            if (distance < best) {
+                                best = distance;
+                                param = footParams.at(k);
+                                found = true;
                             }
                         }
                     }
@@ -2325,7 +2325,7 @@ namespace AlbeDor.MathLib.Hatch {
                 }
             }
 
-            if (flag2) {
+            if (found) {
                 pointOnCurve.setParameter(param);
                 return true;
             }
