@@ -1557,8 +1557,8 @@ namespace AlbeDor.MathLib.Hatch {
         public bool intersectWith(RegionLinearEnt linearCurve, ref int intNum, ref RegionPoint2D point1,
             ref RegionPoint2D point2, CommonTol tol = null) {
             RegionMatrix2D regionMatrix2D = new RegionMatrix2D(m_Center, m_MajorAxis, m_MinorAxis);
-            RegionMatrix2D regionMatrix2D2 = new RegionMatrix2D(regionMatrix2D);
-            regionMatrix2D2.invert();
+            RegionMatrix2D inverse = new RegionMatrix2D(regionMatrix2D);
+            inverse.invert();
             RegionLinearEnt regionLinearEnt = linearCurve.Copy() as RegionLinearEnt;
             if (regionLinearEnt == null) {
                 throw new InvalidCastException();
@@ -1570,7 +1570,7 @@ namespace AlbeDor.MathLib.Hatch {
 
             // Works in the ellipse frame, where the curve is x^2/a^2 + y^2/b^2 = 1. Every hit
             // found there is mapped back and checked against both the segment and the arc range.
-            regionLinearEnt.transformBy(regionMatrix2D2);
+            regionLinearEnt.transformBy(inverse);
             intNum = 0;
             double majorSq = m_MajorRadius * m_MajorRadius;
             double minorSq = m_MinorRadius * m_MinorRadius;
@@ -1695,13 +1695,13 @@ namespace AlbeDor.MathLib.Hatch {
             // Focal construction: the circle about the outside point through one focus meets the
             // circle of radius 2a about the other focus at two points. Each tangent point lies on
             // the line from that second focus to one of those points.
-            RegionCircArc regionCircArc = new RegionCircArc(remotePoint, remotePoint.distanceTo(nearFocus));
-            RegionCircArc regionCircArc2 = new RegionCircArc(farFocus, 2.0 * a);
+            RegionCircArc pointCircle = new RegionCircArc(remotePoint, remotePoint.distanceTo(nearFocus));
+            RegionCircArc focusCircle = new RegionCircArc(farFocus, 2.0 * a);
             RegionPoint2D point = new RegionPoint2D();
             RegionPoint2D otherPoint = new RegionPoint2D();
             // Exactly two tangent points are expected from an outside point. Any that fail the
             // ellipse test reduce the count, and only a count of two returns true.
-            if (regionCircArc.intersectWith(regionCircArc2, ref tangentNum, ref point, ref otherPoint, tol) && tangentNum == 2) {
+            if (pointCircle.intersectWith(focusCircle, ref tangentNum, ref point, ref otherPoint, tol) && tangentNum == 2) {
                 RegionPoint2D mid = nearFocus + (point - nearFocus) * 0.5;
                 RegionLine regionLine = new RegionLine(mid, remotePoint);
                 if (!regionLine.intersectWith(new RegionLine(farFocus, point), ref point1, tol) || !regionEllipArc.isOn(point1, tol)) {
