@@ -123,36 +123,36 @@ namespace AlbeDor.MathLib.Hatch
 
                 RegionInterval interval2 = new RegionInterval();
                 getNaturalDomain(ref interval2);
-                int num = 0;
-                int num2 = 50;
+                int shiftCount = 0;
+                int maxShifts = 50;
                 // The range is shifted down one period at a time until its lower bound is no
                 // longer above the natural upper bound, less the tolerance. It is then shifted up
                 // until its upper bound is at or above the natural lower bound, plus the
                 // tolerance. More than 50 shifts in either loop throws ArgumentException, which
                 // guards against huge or non-finite input.
-                double num3 = interval2.upperBound() - m_Interval.tolerance();
-                while (regionInterval.lowerBound() > num3)
+                double lowerShiftLimit = interval2.upperBound() - m_Interval.tolerance();
+                while (regionInterval.lowerBound() > lowerShiftLimit)
                 {
                     regionInterval.set(regionInterval.lowerBound() - period, regionInterval.upperBound() - period);
-                    if (num == num2)
+                    if (shiftCount == maxShifts)
                     {
                         throw new ArgumentException();
                     }
 
-                    num++;
+                    shiftCount++;
                 }
 
-                num = 0;
-                double num4 = interval2.lowerBound() + m_Interval.tolerance();
-                while (regionInterval.upperBound() < num4)
+                shiftCount = 0;
+                double upperShiftLimit = interval2.lowerBound() + m_Interval.tolerance();
+                while (regionInterval.upperBound() < upperShiftLimit)
                 {
                     regionInterval.set(regionInterval.lowerBound() + period, regionInterval.upperBound() + period);
-                    if (num == num2)
+                    if (shiftCount == maxShifts)
                     {
                         throw new ArgumentException();
                     }
 
-                    num++;
+                    shiftCount++;
                 }
             }
 
@@ -338,21 +338,21 @@ namespace AlbeDor.MathLib.Hatch
 
             if (isClosed())
             {
-                double num = m_Interval.lowerBound();
-                double num2 = m_Interval.upperBound();
-                RegionPoint2D point2 = evalPoint(num);
+                double startParam = m_Interval.lowerBound();
+                double endParam = m_Interval.upperBound();
+                RegionPoint2D point2 = evalPoint(startParam);
                 // On a closed curve the start and end evaluate to the same point. When the query
                 // point is that seam, the bound chosen is the one nearer the parameter already in
                 // pointOnCurve. This keeps the result on the side the caller was approaching from.
                 if (point.isEqualTo(point2, tol))
                 {
-                    if (Math.Abs(pointOnCurve.parameter() - num) < Math.Abs(pointOnCurve.parameter() - num2))
+                    if (Math.Abs(pointOnCurve.parameter() - startParam) < Math.Abs(pointOnCurve.parameter() - endParam))
                     {
-                        pointOnCurve.setParameter(num);
+                        pointOnCurve.setParameter(startParam);
                     }
                     else
                     {
-                        pointOnCurve.setParameter(num2);
+                        pointOnCurve.setParameter(endParam);
                     }
 
                     return;
@@ -475,17 +475,17 @@ namespace AlbeDor.MathLib.Hatch
         {
             CommonArray<RegionPoint2D> pointArray = new CommonArray<RegionPoint2D>();
             getSamplePoints(fromParam, toParam, tol, ref pointArray);
-            double num = 0.0;
-            int num2 = pointArray.Count();
-            if (num2 > 1)
+            double totalLength = 0.0;
+            int pointCount = pointArray.Count();
+            if (pointCount > 1)
             {
-                for (int i = 1; i < num2; i++)
+                for (int i = 1; i < pointCount; i++)
                 {
-                    num += pointArray.ElementAt(i).distanceTo(pointArray.ElementAt(i - 1));
+                    totalLength += pointArray.ElementAt(i).distanceTo(pointArray.ElementAt(i - 1));
                 }
             }
 
-            return num;
+            return totalLength;
         }
 
         public virtual double length(double tol = 1E-06)
@@ -539,46 +539,46 @@ namespace AlbeDor.MathLib.Hatch
                 return datumParam;
             }
 
-            // num is the index of the segment where the running length reaches zero or goes below
-            // it, or -1 if the samples run out first. num2 keeps the length left before that
-            // segment, and num4 keeps that segment's chord length.
-            int num = -1;
-            double num2 = length;
-            double num3 = length;
-            double num4 = 0.0;
+            // segmentIndex is the index of the segment where the running length reaches zero or goes below
+            // it, or -1 if the samples run out first. lengthOwed keeps the length left before that
+            // segment, and chordLength keeps that segment's chord length.
+            int segmentIndex = -1;
+            double lengthOwed = length;
+            double remainingLength = length;
+            double chordLength = 0.0;
             for (int i = 0; i < pointArray.Count() - 1; i++)
             {
-                num4 = pointArray.ElementAt(i).distanceTo(pointArray.ElementAt(i + 1));
+                chordLength = pointArray.ElementAt(i).distanceTo(pointArray.ElementAt(i + 1));
                 // Zero-length chords are skipped, so a segment that could only give a zero divisor
                 // at the interpolation step is never chosen.
-                if (CommonTol.isZero(num4, tol))
+                if (CommonTol.isZero(chordLength, tol))
                 {
                     continue;
                 }
 
-                num3 -= num4;
-                if (num3 > 0.0)
+                remainingLength -= chordLength;
+                if (remainingLength > 0.0)
                 {
-                    num2 = num3;
+                    lengthOwed = remainingLength;
                     continue;
                 }
 
-                num = i;
+                segmentIndex = i;
                 break;
             }
 
-            if (num != -1)
+            if (segmentIndex != -1)
             {
-                if (CommonTol.isZero(num4, tol))
+                if (CommonTol.isZero(chordLength, tol))
                 {
                     throw new DivideByZeroException();
                 }
 
-                // Linear interpolation inside segment num: num2 is the length still owed when that
-                // segment starts, so num2 / num4 is the fraction of the segment covered. For
-                // example, length 5 over segments of 3 and 4 leaves num2 = 2, and the result is
-                // two sevenths of the way from paramArray[num] to paramArray[num + 1].
-                return paramArray.ElementAt(num) + num2 * (paramArray.ElementAt(num + 1) - paramArray.ElementAt(num)) / num4;
+                // Linear interpolation inside segment segmentIndex: lengthOwed is the length still owed when that
+                // segment starts, so lengthOwed / chordLength is the fraction of the segment covered. For
+                // example, length 5 over segments of 3 and 4 leaves lengthOwed = 2, and the result is
+                // two sevenths of the way from paramArray[segmentIndex] to paramArray[segmentIndex + 1].
+                return paramArray.ElementAt(segmentIndex) + lengthOwed * (paramArray.ElementAt(segmentIndex + 1) - paramArray.ElementAt(segmentIndex)) / chordLength;
             }
 
             // The requested length reaches past the end of the interval, so the result is clamped
@@ -621,8 +621,8 @@ namespace AlbeDor.MathLib.Hatch
             // enclosed area. For example, the unit square (0,0),(1,0),(1,1),(0,1) gives z = 1 + 1
             // = 2, so the area is 1.
             RegionVector3D regionVector3D3 = regionPoint3D2 - regionPoint3D;
-            int num = pointArray.Count() - 1;
-            for (int i = 1; i < num; i++)
+            int lastIndex = pointArray.Count() - 1;
+            for (int i = 1; i < lastIndex; i++)
             {
                 regionVector3D = new RegionPoint3D(pointArray.ElementAt(i + 1).x, pointArray.ElementAt(i + 1).y, 0.0) - regionPoint3D;
                 regionVector3D2 += regionVector3D3.crossProduct(regionVector3D);
@@ -657,25 +657,25 @@ namespace AlbeDor.MathLib.Hatch
             // The moment sums start from zero.
             centroid.x = 0.0;
             centroid.y = 0.0;
-            int num = pointArray.Count() - 1;
-            double num2 = 0.0;
-            // Shoelace centroid: each edge contributes its cross term num3 to twice the signed
-            // area num2, and contributes (xi + xi+1)·num3 to the moment sums. Dividing by 3·num2
-            // gives the centroid. For the unit square, num2 = 2 and the moment sums are 6 and 6,
+            int edgeCount = pointArray.Count() - 1;
+            double twiceArea = 0.0;
+            // Shoelace centroid: each edge contributes its cross term crossTerm to twice the signed
+            // area twiceArea, and contributes (xi + xi+1)·crossTerm to the moment sums. Dividing by 3·twiceArea
+            // gives the centroid. For the unit square, twiceArea = 2 and the moment sums are 6 and 6,
             // so the centroid is (0.5, 0.5).
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < edgeCount; i++)
             {
                 RegionPoint2D regionPoint2D = pointArray.ElementAt(i);
                 RegionPoint2D regionPoint2D2 = pointArray.ElementAt(i + 1);
-                double num3 = regionPoint2D.x * regionPoint2D2.y - regionPoint2D.y * regionPoint2D2.x;
-                num2 += num3;
-                centroid.x += (regionPoint2D.x + regionPoint2D2.x) * num3;
-                centroid.y += (regionPoint2D.y + regionPoint2D2.y) * num3;
+                double crossTerm = regionPoint2D.x * regionPoint2D2.y - regionPoint2D.y * regionPoint2D2.x;
+                twiceArea += crossTerm;
+                centroid.x += (regionPoint2D.x + regionPoint2D2.x) * crossTerm;
+                centroid.y += (regionPoint2D.y + regionPoint2D2.y) * crossTerm;
             }
 
-            // num2 is zero for a degenerate or zero-area outline, and the division then gives
+            // twiceArea is zero for a degenerate or zero-area outline, and the division then gives
             // non-finite coordinates.
-            centroid = centroid / (3.0 * num2);
+            centroid = centroid / (3.0 * twiceArea);
             return true;
         }
 
@@ -700,19 +700,19 @@ namespace AlbeDor.MathLib.Hatch
 
             centroid.x = 0.0;
             centroid.y = 0.0;
-            int num = pointArray.Count() - 1;
-            double num2 = 0.0;
-            for (int i = 0; i < num; i++)
+            int edgeCount = pointArray.Count() - 1;
+            double twiceArea = 0.0;
+            for (int i = 0; i < edgeCount; i++)
             {
                 RegionPoint2D regionPoint2D = pointArray.ElementAt(i);
                 RegionPoint2D regionPoint2D2 = pointArray.ElementAt(i + 1);
-                double num3 = regionPoint2D.x * regionPoint2D2.y - regionPoint2D.y * regionPoint2D2.x;
-                num2 += num3;
-                centroid.x += (regionPoint2D.x + regionPoint2D2.x) * num3;
-                centroid.y += (regionPoint2D.y + regionPoint2D2.y) * num3;
+                double crossTerm = regionPoint2D.x * regionPoint2D2.y - regionPoint2D.y * regionPoint2D2.x;
+                twiceArea += crossTerm;
+                centroid.x += (regionPoint2D.x + regionPoint2D2.x) * crossTerm;
+                centroid.y += (regionPoint2D.y + regionPoint2D2.y) * crossTerm;
             }
 
-            centroid = centroid / (3.0 * num2);
+            centroid = centroid / (3.0 * twiceArea);
             return true;
         }
 
@@ -746,46 +746,46 @@ namespace AlbeDor.MathLib.Hatch
                 return;
             }
 
-            bool flag = false;
-            int num = 0;
+            bool converged = false;
+            int iteration = 0;
             // Each phase runs at most 50 iterations.
-            int num2 = 50;
+            int maxIterations = 50;
             RegionPoint2D point;
             RegionPoint2D point2 = new RegionPoint2D();
             RegionVector2D regionVector2D = new RegionVector2D();
             RegionVector2D regionVector2D2 = new RegionVector2D();
             RegionVector2D regionVector2D3 = new RegionVector2D();
-            double num3 = 0.0;
-            double num4 = 0.0;
-            double num5 = 0.0;
-            // num6 holds the smallest squared separation seen so far. It starts at 1E+25 so the
+            double thisStep = 0.0;
+            double otherStep = 0.0;
+            double distSqrd = 0.0;
+            // bestDistSqrd holds the smallest squared separation seen so far. It starts at 1E+25 so the
             // first evaluation always records a pair.
-            double num6 = 1E+25;
-            double num7 = approxPointOnThisCurve.parameter();
-            double num8 = approxPointOnOtherCurve.parameter();
+            double bestDistSqrd = 1E+25;
+            double thisParam = approxPointOnThisCurve.parameter();
+            double otherParam = approxPointOnOtherCurve.parameter();
             CommonArray<RegionVector2D> derivArray = new CommonArray<RegionVector2D>();
             CommonArray<RegionVector2D> derivArray2 = new CommonArray<RegionVector2D>();
-            for (num = 0; num < num2; num++)
+            for (iteration = 0; iteration < maxIterations; iteration++)
             {
-                num7 = pullInDomain(num7, pInterval1);
-                num8 = pOtherCurve.pullInDomain(num8, pInterval2);
-                point = evalPoint(num7, 1, ref derivArray);
+                thisParam = pullInDomain(thisParam, pInterval1);
+                otherParam = pOtherCurve.pullInDomain(otherParam, pInterval2);
+                point = evalPoint(thisParam, 1, ref derivArray);
                 regionVector2D = derivArray.ElementAt(0);
-                point2 = pOtherCurve.evalPoint(num8, 1, ref derivArray2);
+                point2 = pOtherCurve.evalPoint(otherParam, 1, ref derivArray2);
                 regionVector2D2 = derivArray2.ElementAt(0);
                 regionVector2D3 = point - point2;
-                num5 = regionVector2D3.lengthSqrd();
-                if (num5 < num6)
+                distSqrd = regionVector2D3.lengthSqrd();
+                if (distSqrd < bestDistSqrd)
                 {
-                    num6 = num5;
-                    approxPointOnThisCurve.setParameter(num7);
-                    approxPointOnOtherCurve.setParameter(num8);
+                    bestDistSqrd = distSqrd;
+                    approxPointOnThisCurve.setParameter(thisParam);
+                    approxPointOnOtherCurve.setParameter(otherParam);
                 }
 
-                num3 = regionVector2D * regionVector2D;
+                thisStep = regionVector2D * regionVector2D;
                 // A near-zero tangent, as at a cusp or on a degenerate curve, gives no usable
                 // step, so the method throws rather than dividing.
-                if (Math.Abs(num3) < tol.equalReal())
+                if (Math.Abs(thisStep) < tol.equalReal())
                 {
                     throw new DivideByZeroException();
                 }
@@ -794,22 +794,22 @@ namespace AlbeDor.MathLib.Hatch
                 // vector onto the tangent, divided by the squared tangent length. This step moves
                 // each foot point toward where the separation is perpendicular to that curve's
                 // tangent.
-                num3 = (0.0 - regionVector2D3 * regionVector2D) / num3;
-                num4 = regionVector2D2 * regionVector2D2;
-                if (Math.Abs(num4) < tol.equalReal())
+                thisStep = (0.0 - regionVector2D3 * regionVector2D) / thisStep;
+                otherStep = regionVector2D2 * regionVector2D2;
+                if (Math.Abs(otherStep) < tol.equalReal())
                 {
                     throw new DivideByZeroException();
                 }
 
-                num4 = regionVector2D3 * regionVector2D2 / num4;
+                otherStep = regionVector2D3 * regionVector2D2 / otherStep;
                 // Only 0.75 of each step is taken, which damps overshoot in this coarse phase. The
                 // phase ends once both raw steps drop below 0.01, and only then does the Newton
                 // phase run.
-                num7 += 0.75 * num3;
-                num8 += 0.75 * num4;
-                if (Math.Abs(num3) < 0.01 && Math.Abs(num4) < 0.01)
+                thisParam += 0.75 * thisStep;
+                otherParam += 0.75 * otherStep;
+                if (Math.Abs(thisStep) < 0.01 && Math.Abs(otherStep) < 0.01)
                 {
-                    flag = true;
+                    converged = true;
                     break;
                 }
             }
@@ -817,77 +817,77 @@ namespace AlbeDor.MathLib.Hatch
             // If the damped phase does not settle within 50 iterations, the method returns. Both
             // out points then hold the best pair seen so far, which is the pair with the smallest
             // squared distance.
-            if (!flag)
+            if (!converged)
             {
                 return;
             }
 
-            flag = false;
-            double[] array = new double[2];
-            double[,] array2 = new double[2, 2];
+            converged = false;
+            double[] rhs = new double[2];
+            double[,] jacobian = new double[2, 2];
             RegionVector2D regionVector2D4 = new RegionVector2D();
             RegionVector2D regionVector2D5 = new RegionVector2D();
-            for (num = 0; num < num2; num++)
+            for (iteration = 0; iteration < maxIterations; iteration++)
             {
-                num7 = pullInDomain(num7, pInterval1);
-                num8 = pOtherCurve.pullInDomain(num8, pInterval2);
-                point = evalPoint(num7, 2, ref derivArray);
+                thisParam = pullInDomain(thisParam, pInterval1);
+                otherParam = pOtherCurve.pullInDomain(otherParam, pInterval2);
+                point = evalPoint(thisParam, 2, ref derivArray);
                 regionVector2D = derivArray.ElementAt(0);
                 regionVector2D4 = derivArray.ElementAt(1);
-                point2 = pOtherCurve.evalPoint(num8, 2, ref derivArray2);
+                point2 = pOtherCurve.evalPoint(otherParam, 2, ref derivArray2);
                 regionVector2D2 = derivArray2.ElementAt(0);
                 regionVector2D5 = derivArray2.ElementAt(1);
                 regionVector2D3 = point - point2;
-                num5 = regionVector2D3.lengthSqrd();
-                if (num5 < num6)
+                distSqrd = regionVector2D3.lengthSqrd();
+                if (distSqrd < bestDistSqrd)
                 {
-                    num6 = num5;
-                    approxPointOnThisCurve.setParameter(num7);
-                    approxPointOnOtherCurve.setParameter(num8);
+                    bestDistSqrd = distSqrd;
+                    approxPointOnThisCurve.setParameter(thisParam);
+                    approxPointOnOtherCurve.setParameter(otherParam);
                 }
 
                 // Jacobian of the two perpendicularity conditions. Each diagonal term adds the
                 // separation dotted with that curve's second derivative. The right-hand side is
                 // the negated pair of conditions. The 2x2 system is solved by Cramer's rule using
-                // the determinant num9.
-                array2[0, 0] = regionVector2D * regionVector2D + regionVector2D3 * regionVector2D4;
-                array2[1, 0] = regionVector2D * regionVector2D2;
-                array2[0, 1] = 0.0 - array2[1, 0];
-                array2[1, 1] = regionVector2D3 * regionVector2D5 - regionVector2D2 * regionVector2D2;
-                array[0] = 0.0 - (regionVector2D3 * regionVector2D);
-                array[1] = 0.0 - (regionVector2D3 * regionVector2D2);
-                double num9 = array2[0, 0] * array2[1, 1] - array2[1, 0] * array2[0, 1];
+                // its determinant.
+                jacobian[0, 0] = regionVector2D * regionVector2D + regionVector2D3 * regionVector2D4;
+                jacobian[1, 0] = regionVector2D * regionVector2D2;
+                jacobian[0, 1] = 0.0 - jacobian[1, 0];
+                jacobian[1, 1] = regionVector2D3 * regionVector2D5 - regionVector2D2 * regionVector2D2;
+                rhs[0] = 0.0 - (regionVector2D3 * regionVector2D);
+                rhs[1] = 0.0 - (regionVector2D3 * regionVector2D2);
+                double determinant = jacobian[0, 0] * jacobian[1, 1] - jacobian[1, 0] * jacobian[0, 1];
                 // A determinant smaller than the best squared distance so far is treated as
                 // singular. The Newton phase stops there, and the best pair already recorded is
                 // kept.
-                if (Math.Abs(num9) < num6)
+                if (Math.Abs(determinant) < bestDistSqrd)
                 {
-                    if (Math.Abs(num3) >= tol.equalReal())
+                    if (Math.Abs(thisStep) >= tol.equalReal())
                     {
                         // When the parameter sits on an interval bound and the step points
                         // outward, the loop stops instead of pushing past the bound.
-                        if ((num7 == pInterval1.upperBound() && num3 < 0.0) || (num7 == pInterval1.lowerBound() && num3 > 0.0))
+                        if ((thisParam == pInterval1.upperBound() && thisStep < 0.0) || (thisParam == pInterval1.lowerBound() && thisStep > 0.0))
                         {
                             break;
                         }
                     }
-                    else if ((num8 == pInterval1.upperBound() && num4 < 0.0) || (num8 == pInterval1.lowerBound() && num4 > 0.0))
+                    else if ((otherParam == pInterval1.upperBound() && otherStep < 0.0) || (otherParam == pInterval1.lowerBound() && otherStep > 0.0))
                     {
                         break;
                     }
 
-                    flag = true;
+                    converged = true;
                     break;
                 }
 
-                num3 = (array[0] * array2[1, 1] - array[1] * array2[0, 1]) / num9;
-                num4 = (array2[0, 0] * array[1] - array2[1, 0] * array[0]) / num9;
-                num7 += num3;
-                num8 += num4;
+                thisStep = (rhs[0] * jacobian[1, 1] - rhs[1] * jacobian[0, 1]) / determinant;
+                otherStep = (jacobian[0, 0] * rhs[1] - jacobian[1, 0] * rhs[0]) / determinant;
+                thisParam += thisStep;
+                otherParam += otherStep;
                 // Newton converges once both parameter corrections fall below tol.equalReal().
-                if (Math.Abs(num3) < tol.equalReal() && Math.Abs(num4) < tol.equalReal())
+                if (Math.Abs(thisStep) < tol.equalReal() && Math.Abs(otherStep) < tol.equalReal())
                 {
-                    flag = true;
+                    converged = true;
                     break;
                 }
             }
@@ -924,9 +924,9 @@ namespace AlbeDor.MathLib.Hatch
             {
                 // Samples are spaced by the parameter range divided by numSamplePoints - 1.
                 // With one sample, the division is by zero.
-                double num = m_Interval.upperBound() - m_Interval.lowerBound();
-                int num2 = numSamplePoints - 1;
-                double num3 = num / (double)num2;
+                double paramRange = m_Interval.upperBound() - m_Interval.lowerBound();
+                int stepCount = numSamplePoints - 1;
+                double paramStep = paramRange / (double)stepCount;
                 CommonArray<RegionVector2D> derivArray = new CommonArray<RegionVector2D>();
                 pointArray.AddLast(evalPoint(m_Interval.lowerBound(), 2, ref derivArray));
                 if (derivArray.Count() > 0)
@@ -939,10 +939,10 @@ namespace AlbeDor.MathLib.Hatch
                     secondDerivArray.AddLast(derivArray.ElementAt(1));
                 }
 
-                double num4 = m_Interval.lowerBound() + num3;
-                for (int i = 0; i < num2; i++)
+                double param = m_Interval.lowerBound() + paramStep;
+                for (int i = 0; i < stepCount; i++)
                 {
-                    pointArray.AddLast(evalPoint(num4, 2, ref derivArray));
+                    pointArray.AddLast(evalPoint(param, 2, ref derivArray));
                     if (derivArray.Count() > 0)
                     {
                         firstDerivArray.AddLast(derivArray.ElementAt(0));
@@ -953,7 +953,7 @@ namespace AlbeDor.MathLib.Hatch
                         secondDerivArray.AddLast(derivArray.ElementAt(1));
                     }
 
-                    num4 += num3;
+                    param += paramStep;
                 }
             }
         }
@@ -1101,7 +1101,7 @@ namespace AlbeDor.MathLib.Hatch
                 return false;
             }
 
-            bool flag = false;
+            bool overlaps = false;
             RegionInterval interval = new RegionInterval();
             RegionInterval interval2 = new RegionInterval();
             getInterval(ref interval);
@@ -1144,7 +1144,7 @@ namespace AlbeDor.MathLib.Hatch
 
                     if (curveSamplePointsMatchTest(getSubCurve(overlapDomain1.lowerBound(), overlapDomain1.upperBound()), curve, approxEps, tol))
                     {
-                        flag = true;
+                        overlaps = true;
                     }
                 }
             }
@@ -1171,10 +1171,9 @@ namespace AlbeDor.MathLib.Hatch
                     }
 
                     RegionCurve subCurve = curve.getSubCurve(overlapDomain2.lowerBound(), overlapDomain2.upperBound());
-                    bool num = curveSamplePointsMatchTest(this, subCurve, approxEps, tol);
-                    if (num)
+                    if (curveSamplePointsMatchTest(this, subCurve, approxEps, tol))
                     {
-                        flag = true;
+                        overlaps = true;
                     }
                 }
             }
@@ -1188,23 +1187,23 @@ namespace AlbeDor.MathLib.Hatch
                 double param6 = 0.0;
                 double param7 = 0.0;
                 double param8 = 0.0;
-                bool flag2 = curve.isOn(point5, ref param7, tol);
-                bool flag3 = curve.isOn(point6, ref param8, tol);
-                bool flag4 = isOn(point7, ref param5, tol);
-                bool flag5 = isOn(point8, ref param6, tol);
+                bool startOnOther = curve.isOn(point5, ref param7, tol);
+                bool endOnOther = curve.isOn(point6, ref param8, tol);
+                bool otherStartOnThis = isOn(point7, ref param5, tol);
+                bool otherEndOnThis = isOn(point8, ref param6, tol);
                 RegionCurve regionCurve = null;
-                if (flag2 && flag3)
+                if (startOnOther && endOnOther)
                 {
                     overlapDomain1 = interval;
-                    if (flag4 && flag5)
+                    if (otherStartOnThis && otherEndOnThis)
                     {
                         overlapDomain2 = interval2;
                         if (curveSamplePointsMatchTest(this, curve, approxEps, tol))
                         {
-                            flag = true;
+                            overlaps = true;
                         }
                     }
-                    else if (!flag4 && !flag5)
+                    else if (!otherStartOnThis && !otherEndOnThis)
                     {
                         if (param8 < param7)
                         {
@@ -1218,10 +1217,10 @@ namespace AlbeDor.MathLib.Hatch
                         regionCurve = curve.getSubCurve(overlapDomain2.lowerBound(), overlapDomain2.upperBound());
                         if (curveSamplePointsMatchTest(this, regionCurve, approxEps, tol))
                         {
-                            flag = true;
+                            overlaps = true;
                         }
                     }
-                    else if (flag4 && !flag5)
+                    else if (otherStartOnThis && !otherEndOnThis)
                     {
                         if (point7.isEqualTo(point6, tol))
                         {
@@ -1235,7 +1234,7 @@ namespace AlbeDor.MathLib.Hatch
                         regionCurve = curve.getSubCurve(overlapDomain2.lowerBound(), overlapDomain2.upperBound());
                         if (curveSamplePointsMatchTest(this, regionCurve, approxEps, tol))
                         {
-                            flag = true;
+                            overlaps = true;
                         }
                     }
                     else
@@ -1252,13 +1251,13 @@ namespace AlbeDor.MathLib.Hatch
                         regionCurve = curve.getSubCurve(overlapDomain2.lowerBound(), overlapDomain2.upperBound());
                         if (curveSamplePointsMatchTest(this, regionCurve, approxEps, tol))
                         {
-                            flag = true;
+                            overlaps = true;
                         }
                     }
                 }
-                else if (flag2 && !flag3)
+                else if (startOnOther && !endOnOther)
                 {
-                    if (flag4 && flag5)
+                    if (otherStartOnThis && otherEndOnThis)
                     {
                         overlapDomain2 = interval2;
                         if (point7.isEqualTo(point5, tol))
@@ -1273,10 +1272,10 @@ namespace AlbeDor.MathLib.Hatch
                         RegionCurve subCurve2 = getSubCurve(overlapDomain1.lowerBound(), overlapDomain1.upperBound());
                         if (curveSamplePointsMatchTest(subCurve2, curve, approxEps, tol))
                         {
-                            flag = true;
+                            overlaps = true;
                         }
                     }
-                    else if (flag4 && !flag5)
+                    else if (otherStartOnThis && !otherEndOnThis)
                     {
                         overlapDomain1.set(startParam(), param5);
                         overlapDomain2.set(curve.startParam(), param7);
@@ -1284,10 +1283,10 @@ namespace AlbeDor.MathLib.Hatch
                         regionCurve = curve.getSubCurve(overlapDomain2.lowerBound(), overlapDomain2.upperBound());
                         if (curveSamplePointsMatchTest(subCurve3, regionCurve, approxEps, tol))
                         {
-                            flag = true;
+                            overlaps = true;
                         }
                     }
-                    else if (!flag4 && flag5)
+                    else if (!otherStartOnThis && otherEndOnThis)
                     {
                         overlapDomain1.set(startParam(), param6);
                         overlapDomain2.set(param7, curve.endParam());
@@ -1295,17 +1294,17 @@ namespace AlbeDor.MathLib.Hatch
                         regionCurve = curve.getSubCurve(overlapDomain2.lowerBound(), overlapDomain2.upperBound());
                         if (curveSamplePointsMatchTest(subCurve4, regionCurve, approxEps, tol))
                         {
-                            flag = true;
+                            overlaps = true;
                         }
                     }
                     else
                     {
-                        flag = false;
+                        overlaps = false;
                     }
                 }
-                else if (!flag2 && flag3)
+                else if (!startOnOther && endOnOther)
                 {
-                    if (flag4 && flag5)
+                    if (otherStartOnThis && otherEndOnThis)
                     {
                         overlapDomain2 = interval2;
                         if (point8.isEqualTo(point6, tol))
@@ -1320,10 +1319,10 @@ namespace AlbeDor.MathLib.Hatch
                         RegionCurve subCurve5 = getSubCurve(overlapDomain1.lowerBound(), overlapDomain1.upperBound());
                         if (curveSamplePointsMatchTest(subCurve5, curve, approxEps, tol))
                         {
-                            flag = true;
+                            overlaps = true;
                         }
                     }
-                    else if (flag4 && !flag5)
+                    else if (otherStartOnThis && !otherEndOnThis)
                     {
                         overlapDomain1.set(param5, endParam());
                         overlapDomain2.set(curve.startParam(), param8);
@@ -1331,10 +1330,10 @@ namespace AlbeDor.MathLib.Hatch
                         regionCurve = curve.getSubCurve(overlapDomain2.lowerBound(), overlapDomain2.upperBound());
                         if (curveSamplePointsMatchTest(subCurve6, regionCurve, approxEps, tol))
                         {
-                            flag = true;
+                            overlaps = true;
                         }
                     }
-                    else if (!flag4 && flag5)
+                    else if (!otherStartOnThis && otherEndOnThis)
                     {
                         overlapDomain1.set(param6, endParam());
                         overlapDomain2.set(param8, curve.endParam());
@@ -1342,15 +1341,15 @@ namespace AlbeDor.MathLib.Hatch
                         regionCurve = curve.getSubCurve(overlapDomain2.lowerBound(), overlapDomain2.upperBound());
                         if (curveSamplePointsMatchTest(subCurve7, regionCurve, approxEps, tol))
                         {
-                            flag = true;
+                            overlaps = true;
                         }
                     }
                     else
                     {
-                        flag = false;
+                        overlaps = false;
                     }
                 }
-                else if (flag4 && flag5)
+                else if (otherStartOnThis && otherEndOnThis)
                 {
                     overlapDomain2 = interval2;
                     if (param5 < param6)
@@ -1365,12 +1364,12 @@ namespace AlbeDor.MathLib.Hatch
                     RegionCurve subCurve8 = getSubCurve(overlapDomain1.lowerBound(), overlapDomain1.upperBound());
                     if (curveSamplePointsMatchTest(subCurve8, curve, approxEps, tol))
                     {
-                        flag = true;
+                        overlaps = true;
                     }
                 }
             }
 
-            return flag;
+            return overlaps;
         }
 
         public virtual bool isInBound(ref double param, CommonTol tol = null)
@@ -1416,12 +1415,12 @@ namespace AlbeDor.MathLib.Hatch
                 return false;
             }
 
-            double num = interval.lowerBound();
-            double num2 = interval.upperBound();
-            double num3 = param;
+            double lower = interval.lowerBound();
+            double upper = interval.upperBound();
+            double wrapped = param;
             // A parameter outside the interval by more than tol can still count as in bound on a
             // closed or periodic curve. It is wrapped by whole periods first.
-            if (num3 < num - tol.equalReal() || num3 > num2 + tol.equalReal())
+            if (wrapped < lower - tol.equalReal() || wrapped > upper + tol.equalReal())
             {
                 double period = 0.0;
                 if (isClosed(tol))
@@ -1440,47 +1439,47 @@ namespace AlbeDor.MathLib.Hatch
                     // At most 30 period shifts are allowed in each direction before
                     // ArgumentException is thrown. That caps the loop for parameters far away or
                     // non-finite.
-                    int num4 = 30;
-                    int num5 = 0;
-                    while (num3 > num2 + tol.equalReal())
+                    int maxShifts = 30;
+                    int shiftCount = 0;
+                    while (wrapped > upper + tol.equalReal())
                     {
-                        num3 -= period;
-                        num5++;
-                        if (num5 == num4)
+                        wrapped -= period;
+                        shiftCount++;
+                        if (shiftCount == maxShifts)
                         {
                             throw new ArgumentException();
                         }
                     }
 
-                    num5 = 0;
-                    while (num3 < num - tol.equalReal())
+                    shiftCount = 0;
+                    while (wrapped < lower - tol.equalReal())
                     {
-                        num3 += period;
-                        num5++;
-                        if (num5 == num4)
+                        wrapped += period;
+                        shiftCount++;
+                        if (shiftCount == maxShifts)
                         {
                             throw new ArgumentException();
                         }
                     }
 
-                    if (num3 < num - tol.equalReal() || num3 > num2 + tol.equalReal())
+                    if (wrapped < lower - tol.equalReal() || wrapped > upper + tol.equalReal())
                     {
                         return false;
                     }
 
                     // Values within tol of a bound are snapped exactly onto that bound, so callers
                     // get an exact endpoint parameter.
-                    if (num3 < num + tol.equalReal())
+                    if (wrapped < lower + tol.equalReal())
                     {
-                        param = num;
+                        param = lower;
                     }
-                    else if (num3 > num2 - tol.equalReal())
+                    else if (wrapped > upper - tol.equalReal())
                     {
-                        param = num2;
+                        param = upper;
                     }
                     else
                     {
-                        param = num3;
+                        param = wrapped;
                     }
 
                     return true;
@@ -1489,13 +1488,13 @@ namespace AlbeDor.MathLib.Hatch
                 return false;
             }
 
-            if (num3 < num + tol.equalReal())
+            if (wrapped < lower + tol.equalReal())
             {
-                param = num;
+                param = lower;
             }
-            else if (num3 > num2 - tol.equalReal())
+            else if (wrapped > upper - tol.equalReal())
             {
-                param = num2;
+                param = upper;
             }
 
             return true;
