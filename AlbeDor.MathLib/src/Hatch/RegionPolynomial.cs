@@ -160,10 +160,10 @@ namespace AlbeDor.MathLib.Hatch
       {
         if (this.m_pCoefficients == null)
           throw new NullReferenceException();
-        double num = 0.0;
+        double value = 0.0;
         for (int degree = this.getDegree(); degree >= 0; --degree)
-          num = num * x + this.m_pCoefficients[degree];
-        return num;
+          value = value * x + this.m_pCoefficients[degree];
+        return value;
       }
 
       /// <summary>
@@ -173,29 +173,29 @@ namespace AlbeDor.MathLib.Hatch
       public virtual void setDegree(int degree)
       {
         RegionUtil.miniAssert(degree > 0);
-        double[] numArray;
+        double[] newCoefficients;
         if (this.m_pCoefficients == null)
           throw new NullReferenceException();
-        int num1 = degree + 1;
+        int newCount = degree + 1;
         if (degree < this.getDegree())
         {
           for (int degree1 = this.getDegree(); degree1 > degree; --degree1)
             this.m_pCoefficients[degree1] = 0.0;
         }
-        else if (num1 > m_Num)
+        else if (newCount > m_Num)
         {
-          numArray = new double[num1];
+          newCoefficients = new double[newCount];
           degree = this.getDegree();
-          for (int index = 0; index < num1 - 1; ++index)
+          for (int index = 0; index < newCount - 1; ++index)
           {
             if (index <= degree)
-              numArray[index] = this.m_pCoefficients[index];
+              newCoefficients[index] = this.m_pCoefficients[index];
             else
-              numArray[index] = 0.0;
+              newCoefficients[index] = 0.0;
           }
-          this.m_pCoefficients = numArray;
+          this.m_pCoefficients = newCoefficients;
         }
-        this.m_Num = num1;
+        this.m_Num = newCount;
       }
 
       public virtual int getDegree()
@@ -255,7 +255,7 @@ namespace AlbeDor.MathLib.Hatch
       /// </summary>
       public bool getPolynomRealRoots(ref CommonArray<double> roots)
       {
-        double num1 = 1.0;
+        double leading = 1.0;
         int degree = this.getDegree();
         if (degree < 1)
         {
@@ -264,21 +264,21 @@ namespace AlbeDor.MathLib.Hatch
         }
         if (this.m_pCoefficients == null)
           throw new NullReferenceException();
-        int[] numArray1 = new int[degree + 1];
-        double[][] numArray2 = new double[degree + 1][];
-        double[][] numArray3 = new double[degree + 1][];
+        int[] rootCounts = new int[degree + 1];
+        double[][] levelCoefficients = new double[degree + 1][];
+        double[][] levelRoots = new double[degree + 1][];
         for (int index = 1; index <= degree; ++index)
         {
-          numArray2[index] = new double[index];
-          numArray3[index] = new double[index];
+          levelCoefficients[index] = new double[index];
+          levelRoots[index] = new double[index];
         }
         // A leading coefficient within tolerance of zero is not divided out, which avoids dividing
         // by it.
         if (!CommonTol.isZero(this.m_pCoefficients[degree], POLYNOMIAL_ESILON))
-          num1 = this.m_pCoefficients[degree];
+          leading = this.m_pCoefficients[degree];
         for (int index = 0; index < degree; ++index)
-          numArray2[degree][index] = this.m_pCoefficients[index] / num1;
-        int num2 = degree;
+          levelCoefficients[degree][index] = this.m_pCoefficients[index] / leading;
+        int upperLevel = degree;
         // Builds each lower level from the one above: coefficient j of level k is (j+1) * a[j+1] /
         // (k+1). That is the derivative divided by its degree, so it stays monic.
         for (int index1 = degree - 1; index1 > 0; --index1)
@@ -286,19 +286,19 @@ namespace AlbeDor.MathLib.Hatch
           int index2 = index1;
           for (int index3 = index1 - 1; index3 >= 0; --index3)
           {
-            numArray2[index1][index3] = (double) index2 * numArray2[num2][index2] / (double) num2;
+            levelCoefficients[index1][index3] = (double) index2 * levelCoefficients[upperLevel][index2] / (double) upperLevel;
             index2 = index3;
           }
-          num2 = index1;
+          upperLevel = index1;
         }
         // The level-1 polynomial x + a0 has its single root at -a0, which seeds the recursion.
-        numArray1[1] = 1;
-        numArray3[1][0] = -numArray2[1][0];
+        rootCounts[1] = 1;
+        levelRoots[1][0] = -levelCoefficients[1][0];
         for (int level = 2; level <= degree; ++level)
-          stepUp(level, numArray2, numArray3, numArray1);
-        int num3 = numArray1[degree];
-        for (int index = 0; index < num3; ++index)
-          roots.append(numArray3[degree][index]);
+          stepUp(level, levelCoefficients, levelRoots, rootCounts);
+        int rootCount = rootCounts[degree];
+        for (int index = 0; index < rootCount; ++index)
+          roots.append(levelRoots[degree][index]);
         return roots.size() > 0;
       }
 
@@ -375,7 +375,7 @@ namespace AlbeDor.MathLib.Hatch
       /// </summary>
       public static RegionPolynomial operator *(RegionPolynomial self, RegionPolynomial polynomial)
       {
-        double[] numArray = (double[]) null;
+        double[] productCoefficients = (double[]) null;
         if (self.getNumOfCoefficients() == 0 || polynomial.getNumOfCoefficients() == 0)
         {
           int degree1 = self.getDegree();
@@ -383,24 +383,24 @@ namespace AlbeDor.MathLib.Hatch
           int length = (degree1 + 1) * (degree2 + 1);
           if (length != 0)
           {
-            numArray = new double[length];
-            if (numArray != null)
+            productCoefficients = new double[length];
+            if (productCoefficients != null)
             {
               for (int index = 0; index < length; ++index)
-                numArray[index] = 0.0;
+                productCoefficients[index] = 0.0;
               if (self.m_pCoefficients == null || polynomial.m_pCoefficients == null)
                 throw new NullReferenceException();
               for (int index1 = 0; index1 <= degree1; ++index1)
               {
                 for (int index2 = 0; index2 <= degree2; ++index2)
-                  numArray[index1 + index2] += self.m_pCoefficients[index1] * polynomial.m_pCoefficients[index2];
+                  productCoefficients[index1 + index2] += self.m_pCoefficients[index1] * polynomial.m_pCoefficients[index2];
               }
             }
           }
         }
         if (self.m_pCoefficients != null)
           self.m_pCoefficients = (double[]) null;
-        self.m_pCoefficients = numArray;
+        self.m_pCoefficients = productCoefficients;
         return self;
       }
 
@@ -469,18 +469,18 @@ namespace AlbeDor.MathLib.Hatch
           {
             // The discriminant is snapped to zero within tolerance, so a near double root is
             // reported once instead of as two close roots or none.
-            double num1 = coefficient2 * coefficient2 - 4.0 * coefficient1 * coefficient3;
-            if (Math.Abs(num1) < POLYNOMIAL_ESILON)
-              num1 = 0.0;
-            double num2 = coefficient1 * 2.0;
-            if (num1 > 0.0)
+            double discriminant = coefficient2 * coefficient2 - 4.0 * coefficient1 * coefficient3;
+            if (Math.Abs(discriminant) < POLYNOMIAL_ESILON)
+              discriminant = 0.0;
+            double twoA = coefficient1 * 2.0;
+            if (discriminant > 0.0)
             {
-              double num3 = Math.Sqrt(num1);
-              roots.append((-coefficient2 + num3) / num2);
-              roots.append((-coefficient2 - num3) / num2);
+              double sqrtDiscriminant = Math.Sqrt(discriminant);
+              roots.append((-coefficient2 + sqrtDiscriminant) / twoA);
+              roots.append((-coefficient2 - sqrtDiscriminant) / twoA);
             }
-            else if (CommonTol.isZero(num1, POLYNOMIAL_ESILON))
-              roots.append(-coefficient2 / num2);
+            else if (CommonTol.isZero(discriminant, POLYNOMIAL_ESILON))
+              roots.append(-coefficient2 / twoA);
           }
         }
         return roots.size() > 0;
@@ -495,72 +495,72 @@ namespace AlbeDor.MathLib.Hatch
           double y = this.m_pCoefficients[0];
           double y1 = this.m_pCoefficients[1];
           double y2 = this.m_pCoefficients[2];
-          double num1 = this.m_pCoefficients[3];
+          double leading = this.m_pCoefficients[3];
           // A zero constant term means x = 0 is a root. The quadratic factor is solved and 0 is
           // appended unless it is already among those roots.
           if (CommonTol.isZero(y, POLYNOMIAL_ESILON))
           {
-            double num2 = 0.0;
-            if (!new RegionPolynomial(y1, y2, num1).getQuadraticRoots(ref roots))
+            double zeroRoot = 0.0;
+            if (!new RegionPolynomial(y1, y2, leading).getQuadraticRoots(ref roots))
               return false;
-            bool flag = false;
+            bool hasZeroRoot = false;
             for (int index = 0; index < roots.size(); ++index)
             {
               if (CommonTol.isZero(roots[index], POLYNOMIAL_ESILON))
               {
-                flag = true;
+                hasZeroRoot = true;
                 break;
               }
             }
-            if (!flag)
-              roots.append(num2);
+            if (!hasZeroRoot)
+              roots.append(zeroRoot);
           }
           else
           {
             // Normalises to a monic cubic, then substitutes x = t - a2/3 to get the depressed form
             // t^3 + p t + q. For x^3 - 6x^2 + 11x - 6, p = -1, q = 0 and the shift is 2.
-            if (!CommonTol.isZero(num1, POLYNOMIAL_ESILON))
+            if (!CommonTol.isZero(leading, POLYNOMIAL_ESILON))
             {
-              y2 /= num1;
-              y1 /= num1;
-              y /= num1;
+              y2 /= leading;
+              y1 /= leading;
+              y /= leading;
             }
-            double x = (3.0 * y1 - y2 * y2) / 3.0;
-            double num3 = (2.0 * y2 * y2 * y2 - 9.0 * y1 * y2 + 27.0 * y) / 27.0;
-            double num4 = y2 / 3.0;
-            double num5 = (num3 * num3) / 4.0 + x * x * x / 27.0;
-            double num6 = num3 / 2.0;
-            if (Math.Abs(num5) <= POLYNOMIAL_ESILON)
-              num5 = 0.0;
+            double p = (3.0 * y1 - y2 * y2) / 3.0;
+            double q = (2.0 * y2 * y2 * y2 - 9.0 * y1 * y2 + 27.0 * y) / 27.0;
+            double shift = y2 / 3.0;
+            double discriminant = (q * q) / 4.0 + p * p * p / 27.0;
+            double halfQ = q / 2.0;
+            if (Math.Abs(discriminant) <= POLYNOMIAL_ESILON)
+              discriminant = 0.0;
             // A positive discriminant means one real root (Cardano). A negative one means three
             // real roots (trigonometric form). Zero means a repeated root.
-            if (num5 > 0.0)
+            if (discriminant > 0.0)
             {
-              double num7 = Math.Sqrt(num5);
-              double num8 = -num6 + num7;
+              double sqrtDiscriminant = Math.Sqrt(discriminant);
+              double uCubed = -halfQ + sqrtDiscriminant;
               // A signed cube root is taken because Math.Pow returns NaN for a negative base with
               // a fractional exponent.
-              double num9 = num8 >= 0.0 ? Math.Pow(num8, 1.0 / 3.0) : -Math.Pow(-num8, 1.0 / 3.0);
-              double num10 = -num6 - num7;
-              double num11 = num10 >= 0.0 ? Math.Pow(num10, 1.0 / 3.0) : -Math.Pow(-num10, 1.0 / 3.0);
-              roots.append(num9 + num11 - num4);
+              double u = uCubed >= 0.0 ? Math.Pow(uCubed, 1.0 / 3.0) : -Math.Pow(-uCubed, 1.0 / 3.0);
+              double vCubed = -halfQ - sqrtDiscriminant;
+              double v = vCubed >= 0.0 ? Math.Pow(vCubed, 1.0 / 3.0) : -Math.Pow(-vCubed, 1.0 / 3.0);
+              roots.append(u + v - shift);
             }
-            else if (num5 < 0.0)
+            else if (discriminant < 0.0)
             {
-              double num7 = Math.Sqrt(-x / 3.0);
-              double num12 = Math.Atan2(Math.Sqrt(-num5), -num6) / 3.0;
-              double num13 = Math.Cos(num12);
-              double num14 = Math.Sin(num12);
-              double num15 = Math.Sqrt(3.0);
-              roots.append(2.0 * num7 * num13 - num4);
-              roots.append(-num7 * (num13 + num15 * num14) - num4);
-              roots.append(-num7 * (num13 - num15 * num14) - num4);
+              double sqrtNegPThird = Math.Sqrt(-p / 3.0);
+              double angle = Math.Atan2(Math.Sqrt(-discriminant), -halfQ) / 3.0;
+              double cosAngle = Math.Cos(angle);
+              double sinAngle = Math.Sin(angle);
+              double sqrt3 = Math.Sqrt(3.0);
+              roots.append(2.0 * sqrtNegPThird * cosAngle - shift);
+              roots.append(-sqrtNegPThird * (cosAngle + sqrt3 * sinAngle) - shift);
+              roots.append(-sqrtNegPThird * (cosAngle - sqrt3 * sinAngle) - shift);
             }
             else
             {
-              double num7 = num6 >= 0.0 ? -Math.Pow(num6, 1.0 / 3.0) : Math.Pow(-num6, 1.0 / 3.0);
-              roots.append(2.0 * num7 - num4);
-              roots.append(-num7 - num4);
+              double u = halfQ >= 0.0 ? -Math.Pow(halfQ, 1.0 / 3.0) : Math.Pow(-halfQ, 1.0 / 3.0);
+              roots.append(2.0 * u - shift);
+              roots.append(-u - shift);
             }
           }
         }
@@ -582,20 +582,20 @@ namespace AlbeDor.MathLib.Hatch
           // unless it is already a root.
           if (CommonTol.isZero(y, POLYNOMIAL_ESILON))
           {
-            double num1 = 0.0;
+            double zeroRoot = 0.0;
             if (!new RegionPolynomial(y1, y2, y3, y4).getCubicRoots(ref roots))
               return false;
-            bool flag = false;
+            bool hasZeroRoot = false;
             for (int index = 0; index < roots.size(); ++index)
             {
               if (CommonTol.isZero(roots[index], POLYNOMIAL_ESILON))
               {
-                flag = true;
+                hasZeroRoot = true;
                 break;
               }
             }
-            if (!flag)
-              roots.append(num1);
+            if (!hasZeroRoot)
+              roots.append(zeroRoot);
           }
           else
           {
@@ -606,69 +606,69 @@ namespace AlbeDor.MathLib.Hatch
               y1 /= y4;
               y /= y4;
             }
-            CommonArray<double> roots1 = new CommonArray<double>();
+            CommonArray<double> resolventRoots = new CommonArray<double>();
             // Solves the resolvent cubic and uses only its first root to split the quartic into
             // two quadratics.
-            if (!new RegionPolynomial(-y3 * y3 * y + 4.0 * y2 * y - y1 * y1, y3 * y1 - 4.0 * y, -y2, 1.0).getCubicRoots(ref roots1))
+            if (!new RegionPolynomial(-y3 * y3 * y + 4.0 * y2 * y - y1 * y1, y3 * y1 - 4.0 * y, -y2, 1.0).getCubicRoots(ref resolventRoots))
               return false;
-            double num2 = roots1[0];
-            double num3 = y3 * y3 / 4.0 - y2 + num2;
-            if (Math.Abs(num3) <= POLYNOMIAL_ESILON)
-              num3 = 0.0;
-            if (num3 > 0.0)
+            double resolventRoot = resolventRoots[0];
+            double rSquared = y3 * y3 / 4.0 - y2 + resolventRoot;
+            if (Math.Abs(rSquared) <= POLYNOMIAL_ESILON)
+              rSquared = 0.0;
+            if (rSquared > 0.0)
             {
-              double num4 = Math.Sqrt(num3);
-              double num5 = 3.0 * y3 * y3 / 4.0 - num4 * num4 - 2.0 * y2;
-              double num6 = (4.0 * y3 * y2 - 8.0 * y1 - y3 * y3 * y3) / (4.0 * num4);
-              double num7 = num5 + num6;
-              double num8 = num5 - num6;
+              double r = Math.Sqrt(rSquared);
+              double evenPart = 3.0 * y3 * y3 / 4.0 - r * r - 2.0 * y2;
+              double oddPart = (4.0 * y3 * y2 - 8.0 * y1 - y3 * y3 * y3) / (4.0 * r);
+              double dSquared = evenPart + oddPart;
+              double eSquared = evenPart - oddPart;
               // Values within tolerance are snapped to zero so that a double root is not lost to a
               // tiny negative under the square root.
-              if (Math.Abs(num7) <= POLYNOMIAL_ESILON)
-                num7 = 0.0;
-              if (Math.Abs(num8) <= POLYNOMIAL_ESILON)
-                num8 = 0.0;
-              if (num7 >= 0.0)
+              if (Math.Abs(dSquared) <= POLYNOMIAL_ESILON)
+                dSquared = 0.0;
+              if (Math.Abs(eSquared) <= POLYNOMIAL_ESILON)
+                eSquared = 0.0;
+              if (dSquared >= 0.0)
               {
-                double num9 = Math.Sqrt(num7);
-                roots.append((-y3 / 4.0 + (num4 + num9) / 2.0));
-                roots.append(-y3 / 4.0 + (num4 - num9) / 2.0);
+                double d = Math.Sqrt(dSquared);
+                roots.append((-y3 / 4.0 + (r + d) / 2.0));
+                roots.append(-y3 / 4.0 + (r - d) / 2.0);
               }
-              if (num8 >= 0.0)
+              if (eSquared >= 0.0)
               {
-                double num9 = Math.Sqrt(num8);
-                roots.append(-y3 / 4.0 + (num9 - num4) / 2.0);
-                roots.append(-y3 / 4.0 - (num9 + num4) / 2.0);
+                double e = Math.Sqrt(eSquared);
+                roots.append(-y3 / 4.0 + (e - r) / 2.0);
+                roots.append(-y3 / 4.0 - (e + r) / 2.0);
               }
             }
-            else if (CommonTol.isZero(num3, POLYNOMIAL_ESILON))
+            else if (CommonTol.isZero(rSquared, POLYNOMIAL_ESILON))
             {
-              double l = num2 * num2 - 4.0 * y;
+              double l = resolventRoot * resolventRoot - 4.0 * y;
               if (l >= -1e-9)
               {
                 if (l < 0.0)
                   l = 0.0;
-                double num4 = 2.0 * Math.Sqrt(l);
-                double num5 = 3.0 * y3 * y3 / 4.0 - 2.0 * y2;
-                if (num5 + num4 >= -1e-9)
+                double oddPart = 2.0 * Math.Sqrt(l);
+                double evenPart = 3.0 * y3 * y3 / 4.0 - 2.0 * y2;
+                if (evenPart + oddPart >= -1e-9)
                 {
-                  double num6 = Math.Sqrt(num5 + num4);
-                  if (num6 != 0.0)
+                  double d = Math.Sqrt(evenPart + oddPart);
+                  if (d != 0.0)
                   {
-                    roots.append(-y3 / 4.0 + num6 / 2.0);
-                    roots.append(-y3 / 4.0 - num6 / 2.0);
+                    roots.append(-y3 / 4.0 + d / 2.0);
+                    roots.append(-y3 / 4.0 - d / 2.0);
                   }
                   else
                     roots.append(-y3 / 4.0);
                 }
-                double num7 = num5 - num4;
-                if (num7 >= -1e-9)
+                double eSquared = evenPart - oddPart;
+                if (eSquared >= -1e-9)
                 {
-                  double num6 = Math.Sqrt(num7);
-                  if (num6 != 0.0)
+                  double e = Math.Sqrt(eSquared);
+                  if (e != 0.0)
                   {
-                    roots.append(-y3 / 4.0 + num6 / 2.0);
-                    roots.append(-y3 / 4.0 - num6 / 2.0);
+                    roots.append(-y3 / 4.0 + e / 2.0);
+                    roots.append(-y3 / 4.0 - e / 2.0);
                   }
                   else
                     roots.append(-y3 / 4.0);
@@ -686,10 +686,10 @@ namespace AlbeDor.MathLib.Hatch
       /// </summary>
       private double polinom(int n, double x, double[] k)
       {
-        double num = 1.0;
+        double value = 1.0;
         for (int index = n - 1; index >= 0; --index)
-          num = num * x + k[index];
-        return num;
+          value = value * x + k[index];
+        return value;
       }
 
       /// <summary>
@@ -721,68 +721,68 @@ namespace AlbeDor.MathLib.Hatch
       /// </summary>
       private void stepUp(int level, double[][] A, double[][] B, int[] currentRootsCount)
       {
-        double num1 = 0.0;
+        double maxCoefficient = 0.0;
         for (int index = 0; index < level; ++index)
         {
-          double num2 = Math.Abs(A[level][index]);
-          if (num2 > num1)
-            num1 = num2;
+          double absCoefficient = Math.Abs(A[level][index]);
+          if (absCoefficient > maxCoefficient)
+            maxCoefficient = absCoefficient;
         }
-        double num3 = num1 + 1.0;
+        double bound = maxCoefficient + 1.0;
         currentRootsCount[level] = 0;
         for (int index = 0; index <= currentRootsCount[level - 1]; ++index)
         {
-          int num4;
-          int num5;
+          int minSign;
+          int maxSign;
           double min;
           if (index == 0)
-            min = -num3;
+            min = -bound;
           else
             min = B[level - 1][index - 1];
-          double x1;
-          double x2;
-          double kf;
-          double num6 = this.polinom(level, min, A[level]);
-          if (CommonTol.isZero(num6, POLYNOMIAL_ESILON))
+          double max;
+          double negativeEnd;
+          double positiveEnd;
+          double value = this.polinom(level, min, A[level]);
+          if (CommonTol.isZero(value, POLYNOMIAL_ESILON))
           {
             B[level][currentRootsCount[level]] = min;
             ++currentRootsCount[level];
           }
           else
           {
-            if (num6 > 0.0)
-              num4 = 1;
+            if (value > 0.0)
+              minSign = 1;
             else
-              num4 = -1;
+              minSign = -1;
             if (index == currentRootsCount[level - 1])
-              x1 = num3;
+              max = bound;
             else
-              x1 = B[level - 1][index];
-            num6 = this.polinom(level, x1, A[level]);
-            if (CommonTol.isZero(num6, POLYNOMIAL_ESILON))
+              max = B[level - 1][index];
+            value = this.polinom(level, max, A[level]);
+            if (CommonTol.isZero(value, POLYNOMIAL_ESILON))
             {
-              B[level][currentRootsCount[level]] = x1;
+              B[level][currentRootsCount[level]] = max;
               ++currentRootsCount[level];
             }
             else
             {
-              if (num6 > 0.0)
-                num5 = 1;
+              if (value > 0.0)
+                maxSign = 1;
               else
-                num5 = -1;
-              if (num4 != num5)
+                maxSign = -1;
+              if (minSign != maxSign)
               {
-                if (num4 < 0)
+                if (minSign < 0)
                 {
-                  x2 = min;
-                  kf = x1;
+                  negativeEnd = min;
+                  positiveEnd = max;
                 }
                 else
                 {
-                  x2 = x1;
-                  kf = min;
+                  negativeEnd = max;
+                  positiveEnd = min;
                 }
-                B[level][currentRootsCount[level]] = this.dihot(level, x2, kf, A[level]);
+                B[level][currentRootsCount[level]] = this.dihot(level, negativeEnd, positiveEnd, A[level]);
                 ++currentRootsCount[level];
               }
             }
@@ -796,36 +796,36 @@ namespace AlbeDor.MathLib.Hatch
       /// </summary>
       private bool bisection(ref double root, double min, double max)
       {
-        double num1 = this.evaluate(min);
-        double num2 = this.evaluate(max);
-        if (Math.Abs(num1) <= POLYNOMIAL_ESILON)
+        double minValue = this.evaluate(min);
+        double maxValue = this.evaluate(max);
+        if (Math.Abs(minValue) <= POLYNOMIAL_ESILON)
           root = min;
-        else if (Math.Abs(num2) <= POLYNOMIAL_ESILON)
+        else if (Math.Abs(maxValue) <= POLYNOMIAL_ESILON)
         {
           root = max;
         }
         else
         {
-          if (num1 * num2 <= 0.0)
+          if (minValue * maxValue <= 0.0)
           {
-            double num3 = Math.Log(max - min);
-            double num4 = Math.Log(10.0) * 9.0;
-            double num5 = Math.Ceiling((num3 + num4) / Math.Log(2.0));
-            for (int index = 0; index < num5; ++index)
+            double logWidth = Math.Log(max - min);
+            double logAccuracy = Math.Log(10.0) * 9.0;
+            double iterationCount = Math.Ceiling((logWidth + logAccuracy) / Math.Log(2.0));
+            for (int index = 0; index < iterationCount; ++index)
             {
               root = 0.5 * (min + max);
-              double num6 = this.evaluate(root);
-              if (Math.Abs(num6) <= POLYNOMIAL_ESILON)
+              double value = this.evaluate(root);
+              if (Math.Abs(value) <= POLYNOMIAL_ESILON)
                 break;
-              if (num6 * num1 < 0.0)
+              if (value * minValue < 0.0)
               {
                 max = root;
-                num2 = num6;
+                maxValue = value;
               }
               else
               {
                 min = root;
-                num1 = num6;
+                minValue = value;
               }
             }
           }
