@@ -1716,42 +1716,42 @@ namespace AlbeDor.MathLib.Hatch
                     }
                     else
                     {
-                        int num1 = -1;
-                        int num2 = -1;
+                        int firstMatchIndex = -1;
+                        int lastMatchIndex = -1;
                         RegionPoint2D point2d1 = this.fitPointAt(1);
                         for (int index = 0; index < pOtherPolyline.numFitPoints() - 1; ++index)
                         {
                             if (point2d1.isEqualTo(pOtherPolyline.fitPointAt(index), tol))
                             {
-                                num1 = index;
+                                firstMatchIndex = index;
                                 break;
                             }
                         }
-                        if (num1 > 0)
+                        if (firstMatchIndex > 0)
                         {
-                            int num3 = num1 + 1;
+                            int otherIndex = firstMatchIndex + 1;
                             for (int index = 2; index < this.numFitPoints() - 1; ++index)
                             {
-                                if (num3 == pOtherPolyline.numFitPoints())
+                                if (otherIndex == pOtherPolyline.numFitPoints())
                                 {
                                     if (!pOtherPolyline.isClosed())
                                         return false;
-                                    num3 = 1;
+                                    otherIndex = 1;
                                 }
-                                if (!this.fitPointAt(index).isEqualTo(pOtherPolyline.fitPointAt(num3), tol))
+                                if (!this.fitPointAt(index).isEqualTo(pOtherPolyline.fitPointAt(otherIndex), tol))
                                     return false;
-                                ++num3;
+                                ++otherIndex;
                             }
-                            num2 = num3 - 1;
-                            if (num2 >= pOtherPolyline.numFitPoints() - 1) return false;
-                            RegionLineSeg regionLineSeg = new RegionLineSeg(pOtherPolyline.fitPointAt(num1 - 1), pOtherPolyline.fitPointAt(num1));
+                            lastMatchIndex = otherIndex - 1;
+                            if (lastMatchIndex >= pOtherPolyline.numFitPoints() - 1) return false;
+                            RegionLineSeg regionLineSeg = new RegionLineSeg(pOtherPolyline.fitPointAt(firstMatchIndex - 1), pOtherPolyline.fitPointAt(firstMatchIndex));
                             if (!regionLineSeg.isOn(startPoint, ref actParam, tol))
                             {
                                 return false;
                             }
                             else
                             {
-                                regionLineSeg.set(pOtherPolyline.fitPointAt(num2), pOtherPolyline.fitPointAt(num2 + 1));
+                                regionLineSeg.set(pOtherPolyline.fitPointAt(lastMatchIndex), pOtherPolyline.fitPointAt(lastMatchIndex + 1));
                                 if (!regionLineSeg.isOn(endPoint, ref actParam, tol)) return false;
                             }
                         }
@@ -2451,14 +2451,14 @@ namespace AlbeDor.MathLib.Hatch
             {
                 if (this.m_pTree == null)
                     return false;
-                int num = (int)Math.Floor((double)numOfSegments / 4.0);
-                if (num > 10)
+                int quarterCount = (int)Math.Floor((double)numOfSegments / 4.0);
+                if (quarterCount > 10)
                 {
-                    if (num <= 21)
+                    if (quarterCount <= 21)
                         this.m_pTree.setDepth(2, 3);
-                    else if (num > 21 && num <= 85)
+                    else if (quarterCount > 21 && quarterCount <= 85)
                         this.m_pTree.setDepth(2, 4);
-                    else if (num > 85)
+                    else if (quarterCount > 85)
                         this.m_pTree.setDepth(2, 5);
                     return true;
                 }
