@@ -404,15 +404,15 @@ namespace AlbeDor.MathLib
             List<Curve2d> result = new List<Curve2d>();
             for (int i = 0; i < points.Count; i++)
             {
-                var item = points[i];
+                var point = points[i];
                 int nextI = i + 1;
                 if (i == points.Count - 1)
                 {
                     nextI = 0;
                 }
-                var item1 = points[nextI];
+                var nextPoint = points[nextI];
 
-                result.Add(new Line2d(item.Clone(), item1.Clone()));
+                result.Add(new Line2d(point.Clone(), nextPoint.Clone()));
             }
             return result;
         }
@@ -667,9 +667,9 @@ namespace AlbeDor.MathLib
                         smallestAreaEdges.Add(item.Item1);
                         var allEdges = new List<Tuple<Curve2d, ListEx<Vector2>>>();
                         innerEdges = new List<Tuple<Curve2d, ListEx<Vector2>>>();
-                        foreach (var item2 in newInnerEdges)
+                        foreach (var newInnerEdge in newInnerEdges)
                         {
-                            innerEdges.Add(new Tuple<Curve2d, ListEx<Vector2>>(item2.Item1, item2.Item3));
+                            innerEdges.Add(new Tuple<Curve2d, ListEx<Vector2>>(newInnerEdge.Item1, newInnerEdge.Item3));
                         }
                         allEdges.AddRange(innerEdges);
                         allEdges.AddRange(outerEdges);
@@ -1505,18 +1505,18 @@ namespace AlbeDor.MathLib
 
             for (int i = 0; i < correlatedLines.Count; i++)
             {
-                var item1 = correlatedLines[i].Item1;
+                var edge = correlatedLines[i].Item1;
 
-                var item2 = item1.GetPoints(1, 1).ToListEx();
+                var edgePoints = edge.GetPoints(1, 1).ToListEx();
                 // Connected edges are turned so they leave endP; Reverse works in place, so the
                 // shared curve objects keep the new direction.
-                if (item2.LastOrDefault().DistanceTo(endP) < es && item2.FirstOrDefault().DistanceTo(endP) > es)
+                if (edgePoints.LastOrDefault().DistanceTo(endP) < es && edgePoints.FirstOrDefault().DistanceTo(endP) > es)
                 {
-                    item1.Reverse();
-                    item2.Reverse();
+                    edge.Reverse();
+                    edgePoints.Reverse();
                 }
-                var angle = CalCuAngle(item1, initialEdge, endP, es);
-                output.Add(new Tuple<Curve2d, int, double, ListEx<Vector2>>(item1, angle.Item1, angle.Item2, item2));
+                var angle = CalCuAngle(edge, initialEdge, endP, es);
+                output.Add(new Tuple<Curve2d, int, double, ListEx<Vector2>>(edge, angle.Item1, angle.Item2, edgePoints));
             }
             return output;
         }
@@ -1650,14 +1650,14 @@ namespace AlbeDor.MathLib
                 // already near it.
                 if (lonelyPoints.Where(x => x.DistanceTo(p) < es).Count() > 0 || unLonelyPoints.Where(x => x.DistanceTo(p) < es).Count() > 0)
                 {
-                    List<Vector2> list1 = lonelyPoints.Where(x => x.DistanceTo(p) < es).ToList();
-                    List<Vector2> list2 = unLonelyPoints.Where(x => x.DistanceTo(p) < es).ToList();
-                    if (list1.Count > 0)
+                    List<Vector2> nearLonelyPoints = lonelyPoints.Where(x => x.DistanceTo(p) < es).ToList();
+                    List<Vector2> nearUnLonelyPoints = unLonelyPoints.Where(x => x.DistanceTo(p) < es).ToList();
+                    if (nearLonelyPoints.Count > 0)
                     {
-                        list1.ForEach(x => { lonelyPoints.Remove(x); });
+                        nearLonelyPoints.ForEach(x => { lonelyPoints.Remove(x); });
                     }
 
-                    if (list2.Count <= 0)
+                    if (nearUnLonelyPoints.Count <= 0)
                     {
                         unLonelyPoints.Add(p);
                     }
