@@ -195,7 +195,7 @@ public class Blend3d : Solid3d{
 			List<Tuple<Curve3d,Curve3d>> result=new List<Tuple<Curve3d, Curve3d>>();
 			
 			//存储一次List
-			List<Curve3d> list = new List<Curve3d>();
+			List<Curve3d> candidates = new List<Curve3d>();
 			
 			
 			// Curves are compared by reference throughout. Because the s side is a clone, the
@@ -203,10 +203,10 @@ public class Blend3d : Solid3d{
 			for (int index = 0; index < sDicCur.Count; index++)
 			{
 				//点击下面循环的时候需要重置
-				list.Clear();
+				candidates.Clear();
 				foreach (Curve3d curve3d in mDicCur)
 				{
-					list.Add(curve3d);
+					candidates.Add(curve3d);
 				}
 				
 				Curve3d sDSegement = sDicCur[index].Clone();
@@ -221,16 +221,16 @@ public class Blend3d : Solid3d{
                 //已经被选中，就不能被选中了
                 for (int i = 0; i < listTop1.Count; i++)
                 {
-                    if (list.Contains(listTop1[i]))
+                    if (candidates.Contains(listTop1[i]))
                     {
-                        list.Remove(listTop1[i]);
+                        candidates.Remove(listTop1[i]);
                     }
                 }
 				for (int i = 0; i < listTop2.Count; i++)
 				{
-				    if (list.Contains(listTop2[i]))
+				    if (candidates.Contains(listTop2[i]))
 				    {
-				        list.Remove(listTop2[i]);
+				        candidates.Remove(listTop2[i]);
 				    }
 				}
 				// nextIndex is the number of s curves still to match after this one. A candidate
@@ -240,19 +240,19 @@ public class Blend3d : Solid3d{
 				//不能是这两个里面的，才能进行匹配，
 				//然后进行判断，当前位置后面是否存在大于num的线
 				//如果存在，你也不能匹配
-				list.Remove(nearMatchP);
+				candidates.Remove(nearMatchP);
 				if (!listTop1.Contains(nearMatchP)&&!listTop2.Contains(sDSegement))
 				{
 					// The first match rotates mDicCur so the matched curve sits at index 0. The
 					// later order checks are measured from that curve.
 					if (index == 0)
 					{
-						int num = mDicCur.IndexOf(nearMatchP);
+						int matchIndex = mDicCur.IndexOf(nearMatchP);
                         result.Add(new Tuple<Curve3d, Curve3d>(nearMatchP, sDSegement));
-						// Rotating right by Count - num moves the element at num to the front. For
-						// example, with Count 5 and num 2, three rotations bring index 2 to index
+						// Rotating right by Count - matchIndex moves the element at matchIndex to the front. For
+						// example, with Count 5 and matchIndex 2, three rotations bring index 2 to index
 						// 0.
-						MoveList(mDicCur, (mDicCur.Count - num));
+						MoveList(mDicCur, (mDicCur.Count - matchIndex));
 					}
 					else
 					{
@@ -270,14 +270,14 @@ public class Blend3d : Solid3d{
 							// each after it is tried. The loop ends on a match or when no
 							// candidates remain.
 							int uu = 0;
-							while (list.Count > uu)
+							while (candidates.Count > uu)
 							{
-								Curve3d b = MatchCurve(sDSegement, list);
+								Curve3d b = MatchCurve(sDSegement, candidates);
 								// MatchCurve returns null when every remaining candidate would
 								// form a crossing quad. The counter then grows until it reaches
-								// the list size and ends the loop.
+								// the number of candidates and ends the loop.
 								if (b == null) { uu++; continue; };
-								list.Remove(b);
+								candidates.Remove(b);
 								if (!listTop1.Contains(b) && !listTop2.Contains(sDSegement))
 								{
 									int indexn = mDicCur.IndexOf(b);
@@ -297,13 +297,13 @@ public class Blend3d : Solid3d{
 				else
 				{
 					int o = 0;
-					while (list.Count > o)
+					while (candidates.Count > o)
 					{
-						Curve3d b = MatchCurve(sDSegement, list);
+						Curve3d b = MatchCurve(sDSegement, candidates);
 						if (b == null) { o++; continue; };
 
 						//移除
-						list.Remove(b);
+						candidates.Remove(b);
 
 						if (!listTop1.Contains(b) && !listTop2.Contains(sDSegement))
 						{
@@ -326,10 +326,10 @@ public class Blend3d : Solid3d{
 		}
 		
 		/// <summary>
-		/// True when num is greater than the index in curves of every already matched curve. Curves
-		/// missing from curves give -1 and max starts at 0, so num must be at least 1.
+		/// True when candidateIndex is greater than the index in curves of every already matched curve. Curves
+		/// missing from curves give -1 and max starts at 0, so candidateIndex must be at least 1.
 		/// </summary>
-		public static bool GetMaxIndex(List<Curve3d> matchedCur,List<Curve3d> curves,int num)
+		public static bool GetMaxIndex(List<Curve3d> matchedCur,List<Curve3d> curves,int candidateIndex)
 		{
 			//得到最大的下标
 			int max = 0;
@@ -338,7 +338,7 @@ public class Blend3d : Solid3d{
 				max = Math.Max(max, curves.IndexOf(matchedCur[i]));
 			}
 			//这个曲线的index必须大于max
-			if(num > max)
+			if(candidateIndex > max)
 			{
 				return true;
 			}
@@ -348,12 +348,12 @@ public class Blend3d : Solid3d{
 		}
 		
 		/// <summary>
-		/// Rotates the list right by num places in place. A num equal to Count leaves the order
+		/// Rotates the list right by steps places in place. A steps value equal to Count leaves the order
 		/// unchanged.
 		/// </summary>
-		public static void MoveList(List<Curve3d> list,int num)
+		public static void MoveList(List<Curve3d> list,int steps)
 		{
-			for (int i = 0; i < num; i++) {
+			for (int i = 0; i < steps; i++) {
 				//把末尾的移动到开始
 				Curve3d c = list[list.Count-1];
 				list.RemoveAt(list.Count - 1);
@@ -362,14 +362,14 @@ public class Blend3d : Solid3d{
 		}
 		
 		/// <summary>
-		/// True when the curve is not at index 0 and at least num curves follow it. For example,
-		/// with Count 6 and index 2, three curves follow, so num up to 3 passes. A curve not in the
+		/// True when the curve is not at index 0 and at least minFollowing curves follow it. For example,
+		/// with Count 6 and index 2, three curves follow, so minFollowing up to 3 passes. A curve not in the
 		/// list (index -1) fails.
 		/// </summary>
-		public static bool IsNumberEnough(Curve3d curve, List<Curve3d> curves, int num)
+		public static bool IsNumberEnough(Curve3d curve, List<Curve3d> curves, int minFollowing)
 		{
 			int index = curves.IndexOf(curve);
-			if (index > 0 && (curves.Count - index - 1) >= num)
+			if (index > 0 && (curves.Count - index - 1) >= minFollowing)
 			{
 				return true;
 			}
@@ -524,28 +524,28 @@ public class Blend3d : Solid3d{
 		/// </summary>
 		public static Vector3 GetMatchP(List<Vector3> vectors,Curve3d botKey)
 		{
-			List<Vector3> list1 = new List<Vector3>();
-			List<Vector3> list2 = new List<Vector3>();
+			List<Vector3> kept = new List<Vector3>();
+			List<Vector3> duplicates = new List<Vector3>();
 			for (int i = 0; i < vectors.Count; i++)
 			{
 				for (int j = 0; j < vectors.Count; j++)
 				{
 					if(j!=i && 
 					   vectors[i].Clone().Sub(vectors[j]).DistanceTo(new Vector3())< 0.0000001 && 
-					   !list1.Contains(vectors[i]) && !list2.Contains(vectors[j]) && 
-					   !list1.Contains(vectors[j]) && !list2.Contains(vectors[i])
+					   !kept.Contains(vectors[i]) && !duplicates.Contains(vectors[j]) && 
+					   !kept.Contains(vectors[j]) && !duplicates.Contains(vectors[i])
 					  )
 					{
 						//因为存在重复的点，
 						//[0,0,0]和[0,0,0]
-						list1.Add(vectors[i]);
-						list2.Add(vectors[j]);
+						kept.Add(vectors[i]);
+						duplicates.Add(vectors[j]);
 					}
 				}
 			}
 			List<Vector3> st = Curve3d.GetSE(botKey);
 			// Distance is measured to the infinite 2D line through the endpoints, ignoring Z.
-			List<Vector3> ss = list1.OrderBy(p => new Line2d(st[0].Clone().ToVector2(), st[1].Clone().ToVector2()).DistanceTo(p.ToVector2())).ToList();
+			List<Vector3> ss = kept.OrderBy(p => new Line2d(st[0].Clone().ToVector2(), st[1].Clone().ToVector2()).DistanceTo(p.ToVector2())).ToList();
 			return ss[0];
 		}
 		
@@ -974,7 +974,7 @@ public class Blend3d : Solid3d{
         public static bool IsInterset(List<Vector3> points)
         {
             //首尾相接
-            List<Line2d> list = new List<Line2d>();
+            List<Line2d> edges = new List<Line2d>();
             for (int i = 0; i < points.Count; i++)
             {
                 Vector2 v2 = points[i].Clone().ToVector2();
@@ -987,22 +987,22 @@ public class Blend3d : Solid3d{
                 {
                     v22 = points[i + 1].Clone().ToVector2();
                 }
-                list.Add(new Line2d(v2, v22));
+                edges.Add(new Line2d(v2, v22));
 
             }
-            if (list.Count() > 3)
+            if (edges.Count() > 3)
             {
-                for (int i = 0; i < list.Count; i++)
+                for (int i = 0; i < edges.Count; i++)
                 {
                     int index1 = i;
-                    int index2 = (i + 2) % list.Count;
-                    Ray2d ray2d = new Ray2d(list[index1].Start, list[index1].Dir);
-                    Ray2d ray21 = new Ray2d(list[index2].Start, list[index2].Dir);
+                    int index2 = (i + 2) % edges.Count;
+                    Ray2d ray2d = new Ray2d(edges[index1].Start, edges[index1].Dir);
+                    Ray2d ray21 = new Ray2d(edges[index2].Start, edges[index2].Dir);
                     Vector2 v2 = Intersect2d.RayWithRay(ray2d, ray21);
                     if (v2 != null)
                     {
-                        Box2 box1 = new Box2().SetFromPoints(list[index1].Start, list[index1].End);
-                        Box2 box2 = new Box2().SetFromPoints(list[index2].Start, list[index2].End);
+                        Box2 box1 = new Box2().SetFromPoints(edges[index1].Start, edges[index1].End);
+                        Box2 box2 = new Box2().SetFromPoints(edges[index2].Start, edges[index2].End);
                         // A ray hit counts only when it lies inside the bounding boxes of both
                         // segments.
                         if (box1.ContainsPoint(v2) && box2.ContainsPoint(v2))
