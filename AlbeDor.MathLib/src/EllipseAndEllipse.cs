@@ -85,22 +85,22 @@ class EllipseAndEllipse {
 
       var z1 = new Vector2(qy.X, qy.Y);
       var z2 = new Vector2(qy.X, qy.Y);
-      var list1 = SolveComplexQuadraticEquation(sy, z1.Sub(pyMul2M));
-      var list2 = SolveComplexQuadraticEquation(Mul(sy, -1), z2.Add(pyMul2M));
-      if (Math.Abs(list1[0].Y) < 0.0000001) {
-        res.Add(list1[0].X);
+      var firstQuadraticRoots = SolveComplexQuadraticEquation(sy, z1.Sub(pyMul2M));
+      var secondQuadraticRoots = SolveComplexQuadraticEquation(Mul(sy, -1), z2.Add(pyMul2M));
+      if (Math.Abs(firstQuadraticRoots[0].Y) < 0.0000001) {
+        res.Add(firstQuadraticRoots[0].X);
       }
 
-      if (Math.Abs(list1[1].Y) < 0.0000001) {
-        res.Add(list1[1].X);
+      if (Math.Abs(firstQuadraticRoots[1].Y) < 0.0000001) {
+        res.Add(firstQuadraticRoots[1].X);
       }
 
-      if (Math.Abs(list2[0].Y) < 0.0000001) {
-        res.Add(list2[0].X);
+      if (Math.Abs(secondQuadraticRoots[0].Y) < 0.0000001) {
+        res.Add(secondQuadraticRoots[0].X);
       }
 
-      if (Math.Abs(list2[1].Y) < 0.0000001) {
-        res.Add(list2[1].X);
+      if (Math.Abs(secondQuadraticRoots[1].Y) < 0.0000001) {
+        res.Add(secondQuadraticRoots[1].X);
       }
     }
 
