@@ -79,8 +79,8 @@ namespace AlbeDor.MathLib
 
         private bool GetCurveDirection(List<Curve3d> curves)
         {
-            List<Vector3> list = Curve3d.GetCurvePs(curves);
-            return Curve3d.JudgePolyDirection(list);
+            List<Vector3> curvePoints = Curve3d.GetCurvePs(curves);
+            return Curve3d.JudgePolyDirection(curvePoints);
         }
 
         private Matrix4 GetWorkPlaneMatrix4(Tuple<Vector3, Vector3, Vector3, Vector3> dic)
@@ -215,26 +215,26 @@ namespace AlbeDor.MathLib
                 Vector3 normal = new Vector3();
                 Vector3 normal2 = new Vector3();
                 Vector3 normal05 = new Vector3();
-                foreach (Vector3 item in vector3s)
+                foreach (Vector3 point in vector3s)
                 {
-                    if (curves2[i] is Line3d item2)
+                    if (curves2[i] is Line3d line)
                     {
-                        normal = (Matrix3.RotateInRadian(Math.PI / 2, item2.Start.ToVector2()).MultiplyPoint(item2.End.Clone().ToVector2()) - item2.Start.ToVector2()).Normalize().ToVector3();
-                        normal2 = (item2.Dir.Clone().Negate());
+                        normal = (Matrix3.RotateInRadian(Math.PI / 2, line.Start.ToVector2()).MultiplyPoint(line.End.Clone().ToVector2()) - line.Start.ToVector2()).Normalize().ToVector3();
+                        normal2 = (line.Dir.Clone().Negate());
                     }
-                    if (curves2[i] is Arc3d item3)
+                    if (curves2[i] is Arc3d arc)
                     {
-                        normal = (item3.Center.Clone().Sub(item)).Normalize();
-                        if (item3.IsClockwise)
+                        normal = (arc.Center.Clone().Sub(point)).Normalize();
+                        if (arc.IsClockwise)
                         {
                             normal.Negate();
                         }
-                        normal2 = (Arc3d.ArcTangential(item3.Center, item.Clone().ToVector2(), item3.IsClockwise).ToVector3().Negate());
+                        normal2 = (Arc3d.ArcTangential(arc.Center, point.Clone().ToVector2(), arc.IsClockwise).ToVector3().Negate());
                     }
 
 
                     normal05 = (normal2.Clone().Cross(normal));
-                    pointsAndNormals.Add(new Tuple<Vector3, Vector3, Vector3, Vector3>(item, normal, normal05, normal2));
+                    pointsAndNormals.Add(new Tuple<Vector3, Vector3, Vector3, Vector3>(point, normal, normal05, normal2));
                 }
             }
 
