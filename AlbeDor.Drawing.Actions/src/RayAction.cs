@@ -10,26 +10,18 @@ using AlbeDor.Runtime;
 using ThreeJs4Net;
 namespace AlbeDor.Drawing.Actions
 {
-	// Token: 0x0200056A RID: 1386
 	public class RayAction : Curve2dAction
 	{
-		// Token: 0x0400F986 RID: 63878
 		private string _gripName;
 
-		// Token: 0x0400F988 RID: 63880
 		private Vector2 _position;
 
-		// Token: 0x0400F989 RID: 63881
 		private LcRay _ray;
 
-		// Token: 0x0400F98A RID: 63882
 		public static LcCreateMethod[] CreateMethods;
 
-		// Token: 0x170091A5 RID: 37285
-		// (get) Token: 0x06010C53 RID: 68691 RVA: 0x00495350 File Offset: 0x00493550
 		public Vector2 PrePoint { get; set; }
 
-		// Token: 0x06010C55 RID: 68693 RVA: 0x00495430 File Offset: 0x00493630
 		static RayAction()
 		{
 			// Creation script for the command line: one method, "2P", whose first step takes the
@@ -57,7 +49,6 @@ namespace AlbeDor.Drawing.Actions
 			};
 		}
 
-		// Token: 0x06010C56 RID: 68694 RVA: 0x0049546D File Offset: 0x0049366D
 		internal static void Initilize()
 		{
 			// Registers a shared instance built with the private constructor; it serves
@@ -67,27 +58,16 @@ namespace AlbeDor.Drawing.Actions
 			LcDocument.ElementActions.Add(BuiltinElementType.Ray, ElementActions.Ray);
 		}
 
-		// Token: 0x170091A9 RID: 37289
-		// (get) Token: 0x06010C58 RID: 68696 RVA: 0x004955E4 File Offset: 0x004937E4
-		// (set) Token: 0x06010C59 RID: 68697 RVA: 0x004955EC File Offset: 0x004937EC
 		private Vector2 originPoint { get; set; }
 
-		// Token: 0x170091AA RID: 37290
-		// (get) Token: 0x06010C5A RID: 68698 RVA: 0x004955F5 File Offset: 0x004937F5
-		// (set) Token: 0x06010C5B RID: 68699 RVA: 0x004955FD File Offset: 0x004937FD
 		private Vector2 thruPoint { get; set; }
 
-		// Token: 0x170091AB RID: 37291
-		// (get) Token: 0x06010C5C RID: 68700 RVA: 0x00495606 File Offset: 0x00493806
-		// (set) Token: 0x06010C5D RID: 68701 RVA: 0x0049560E File Offset: 0x0049380E
 		private PointInputer inputer { get; set; }
 
-		// Token: 0x06010C5E RID: 68702 RVA: 0x004948C6 File Offset: 0x00492AC6
 		private RayAction()
 		{
 		}
 
-		// Token: 0x06010C5F RID: 68703 RVA: 0x00495617 File Offset: 0x00493817
 		public RayAction(IDocumentEditor docEditor) : base(docEditor)
 		{
 			// The editor-bound constructor is the one used when the command is started, so the
@@ -95,7 +75,6 @@ namespace AlbeDor.Drawing.Actions
 			docEditor.CommandCenter.WriteInfo("命令：Ray", false);
 		}
 
-		// Token: 0x06010C60 RID: 68704 RVA: 0x004DC18C File Offset: 0x004DA38C
 		public async void ExecCreate(string[] args = null)
 		{
 			await base.StartCreating();
@@ -211,7 +190,6 @@ namespace AlbeDor.Drawing.Actions
 			base.EndCreating();
 		}
 
-		// Token: 0x06010C61 RID: 68705 RVA: 0x000DC367 File Offset: 0x000DA567
 		public override void Cancel()
 		{
 			base.Cancel();
@@ -222,7 +200,6 @@ namespace AlbeDor.Drawing.Actions
 			this.thruPoint = null;
 		}
 
-		// Token: 0x06010C62 RID: 68706 RVA: 0x004DC1C6 File Offset: 0x004DA3C6
 		public void CreateRay()
 		{
 			// Guards against a call after Cancel, which nulls the origin.
@@ -232,7 +209,6 @@ namespace AlbeDor.Drawing.Actions
 			}
 		}
 
-		// Token: 0x06010C63 RID: 68707 RVA: 0x004DC200 File Offset: 0x004DA400
 		public override void CreateElement(LcElement element, Matrix3 matrix)
 		{
 			LcRay entity = element as LcRay;
@@ -245,7 +221,6 @@ namespace AlbeDor.Drawing.Actions
 			base.vportRt.ActiveElementSet.AddRay(ray2d.Origin, ray2d.Direction);
 		}
 
-		// Token: 0x06010C64 RID: 68708 RVA: 0x004DC258 File Offset: 0x004DA458
 		public override void CreateMirrorElement(LcElement element, Matrix3 matrix, double mirrAngel)
 		{
 			LcRay entity = element as LcRay;
@@ -255,7 +230,6 @@ namespace AlbeDor.Drawing.Actions
 			base.vportRt.ActiveElementSet.AddRay(ray2d.Origin, ray2d.Direction);
 		}
 
-		// Token: 0x06010C65 RID: 68709 RVA: 0x004DC2B0 File Offset: 0x004DA4B0
 		public override void CreateElement(LcElement element, Vector2 basePoint, double scaleFactor)
 		{
 			LcRay entity = element as LcRay;
@@ -265,14 +239,12 @@ namespace AlbeDor.Drawing.Actions
 			base.vportRt.ActiveElementSet.AddRay(matrix.MultiplyPoint(entity.StartPoint), matrix.MultiplyPoint(entity.StartPoint + entity.Direction));
 		}
 
-		// Token: 0x06010C66 RID: 68710 RVA: 0x004DC2E4 File Offset: 0x004DA4E4
 		public override void CreateElement(LcElement element, double scaleFactor, Matrix3 matrix3)
 		{
 			LcRay entity = element as LcRay;
 			base.vportRt.ActiveElementSet.AddRay(matrix3.MultiplyPoint(entity.StartPoint), matrix3.MultiplyPoint(entity.StartPoint + entity.Direction));
 		}
 
-		// Token: 0x06010C67 RID: 68711 RVA: 0x004DC31C File Offset: 0x004DA51C
 		public override void CreateElement(LcElement element, Vector2 basePoint, Vector2 scaleVector)
 		{
 			LcRay entity = element as LcRay;
@@ -280,7 +252,6 @@ namespace AlbeDor.Drawing.Actions
 			base.vportRt.ActiveElementSet.AddRay(matrix.MultiplyPoint(entity.StartPoint), matrix.MultiplyPoint(entity.StartPoint + entity.Direction));
 		}
 
-		// Token: 0x06010C69 RID: 68713 RVA: 0x004DC3F0 File Offset: 0x004DA5F0
 		public override ControlGrip[] GetControlGrips(LcElement element)
 		{
 			LcRay line = element as LcRay;
@@ -313,7 +284,6 @@ namespace AlbeDor.Drawing.Actions
 			return controlGrips.ToArray();
 		}
 
-		// Token: 0x06010C6C RID: 68716 RVA: 0x004DC70C File Offset: 0x004DA90C
 		public override List<PropertyObserver> GetPropertyObservers()
 		{
 			return new List<PropertyObserver>
@@ -437,7 +407,6 @@ namespace AlbeDor.Drawing.Actions
 			};
 		}
 
-		// Token: 0x06010C6E RID: 68718 RVA: 0x004DC964 File Offset: 0x004DAB64
 		public override void DrawDragGrip(LcCanvas2d canvas)
 		{
 			// currPt is the drag position last stored by SetDragGrip.
@@ -472,7 +441,6 @@ namespace AlbeDor.Drawing.Actions
 			}
 		}
 
-		// Token: 0x06010C6F RID: 68719 RVA: 0x004DCAE0 File Offset: 0x004DACE0
 		public override void SetDragGrip(LcElement element, ControlGrip grip, Vector2 position, bool isEnd)
 		{
 			LcRay line = element as LcRay;
@@ -510,7 +478,6 @@ namespace AlbeDor.Drawing.Actions
 			}
 		}
 
-		// Token: 0x06010C70 RID: 68720 RVA: 0x004DCB94 File Offset: 0x004DAD94
 		public override void DrawAuxLines(LcCanvas2d canvas)
 		{
 			if (this.originPoint != null)

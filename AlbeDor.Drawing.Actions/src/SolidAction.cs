@@ -7,13 +7,10 @@ using ThreeJs4Net;
 
 namespace AlbeDor.Drawing.Actions
 {
-	// Token: 0x020005D2 RID: 1490
 	public class SolidAction : ElementAction
 	{
-		// Token: 0x04010F21 RID: 69409
 		private static readonly LcCreateMethod[] CreateMethods;
 
-		// Token: 0x06010DC7 RID: 69063 RVA: 0x00496C98 File Offset: 0x00494E98
 		static SolidAction()
 		{
 			// The step texts are prompts for a point-by-point dimension command, not for solids;
@@ -50,24 +47,20 @@ namespace AlbeDor.Drawing.Actions
 			SolidAction.CreateMethods = methods;
 		}
 
-		// Token: 0x06010DC9 RID: 69065 RVA: 0x000F7B6D File Offset: 0x000F5D6D
 		public SolidAction()
 		{
 		}
 
-		// Token: 0x06010DCA RID: 69066 RVA: 0x00496D71 File Offset: 0x00494F71
 		public SolidAction(IDocumentEditor docEditor) : base(docEditor)
 		{
 		}
 
-		// Token: 0x06010DCB RID: 69067 RVA: 0x00496D7A File Offset: 0x00494F7A
 		internal static void Initilize()
 		{
 			ElementActions.Solid = new SolidAction();
 			LcDocument.ElementActions.Add(BuiltinElementType.Solid, ElementActions.Solid);
 		}
 
-		// Token: 0x06010DCC RID: 69068 RVA: 0x00496DB8 File Offset: 0x00494FB8
 		public override void Draw(LcCanvas2d canvas, LcElement element, Matrix3 matrix)
 		{
 			LcSolid solid = element as LcSolid;
