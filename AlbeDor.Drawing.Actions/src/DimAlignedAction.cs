@@ -459,11 +459,11 @@ namespace AlbeDor.Drawing.Actions
                     Setter = (ele,value)=> {
                         // Values that do not parse are ignored without a message. Zero is rejected
                         // along with negatives, so only strictly positive values are stored.
-                        if(double.TryParse(value.ToString(),out double num))
+                        if(double.TryParse(value.ToString(),out double arrowSize))
                         {
-                            if(num > 0)
+                            if(arrowSize > 0)
                             {
-                                (ele as DimAligned).ArrowSize=num;
+                                (ele as DimAligned).ArrowSize=arrowSize;
                             }
                             else
                             {
@@ -597,11 +597,11 @@ namespace AlbeDor.Drawing.Actions
                     CategoryDisplayName = "直线和箭头",
                     Getter = (ele)=>(ele as DimAligned).ExceedingLength_ExtensionLine,
                     Setter = (ele,value)=> {
-                        if(double.TryParse(value.ToString(),out double num))
+                        if(double.TryParse(value.ToString(),out double exceedingLength))
                         {
-                            if(num > 0)
+                            if(exceedingLength > 0)
                             {
-                                (ele as DimAligned).ExceedingLength_ExtensionLine=num;
+                                (ele as DimAligned).ExceedingLength_ExtensionLine=exceedingLength;
                             }
                             else
                             {
@@ -618,11 +618,11 @@ namespace AlbeDor.Drawing.Actions
                     CategoryDisplayName = "直线和箭头",
                     Getter = (ele)=>(ele as DimAligned).OffsetLength_ExtensionLine,
                     Setter = (ele,value)=> {
-                        if(double.TryParse(value.ToString(),out double num))
+                        if(double.TryParse(value.ToString(),out double offsetLength))
                         {
-                            if(num > 0)
+                            if(offsetLength > 0)
                             {
-                                (ele as DimAligned).OffsetLength_ExtensionLine=num;
+                                (ele as DimAligned).OffsetLength_ExtensionLine=offsetLength;
                             }
                             else
                             {

@@ -1008,14 +1008,14 @@ namespace AlbeDor.Drawing.Actions
                 Getter = ele => ((LcDim)ele).ArrowSize,
                 Setter = (ele, value) =>
                 {
-                    double num;
-                    if (double.TryParse(value.ToString(), out num))
+                    double arrowSize;
+                    if (double.TryParse(value.ToString(), out arrowSize))
                     {
                         // Only values above zero are stored. Zero or a negative shows a message,
                         // and text that is not a number is ignored without notice.
-                        if (num > 0)
+                        if (arrowSize > 0)
                         {
-                            ((LcDim)ele).ArrowSize = num;
+                            ((LcDim)ele).ArrowSize = arrowSize;
                         }
                         else
                         {
@@ -1138,14 +1138,14 @@ namespace AlbeDor.Drawing.Actions
                 Getter = ele => ((LcDim)ele).ExceedingLength_ExtensionLine,
                 Setter = (ele,value) =>
                 {
-                    double num;
-                    if (double.TryParse(value.ToString(), out num))
+                    double exceedingLength;
+                    if (double.TryParse(value.ToString(), out exceedingLength))
                     {
                         // Same rule as arrow size: zero is rejected even though the message only
                         // forbids negatives.
-                        if(num > 0)
+                        if(exceedingLength > 0)
                         {
-                            ((LcDim)ele).ExceedingLength_ExtensionLine = num;
+                            ((LcDim)ele).ExceedingLength_ExtensionLine = exceedingLength;
                         }
                         else
                         {
@@ -1162,13 +1162,13 @@ namespace AlbeDor.Drawing.Actions
                 Getter = ele => ((LcDim)ele).OffsetLength_ExtensionLine,
                 Setter = (ele,value) =>
                 {
-                    double num;
-                    if (double.TryParse(value.ToString(), out num))
+                    double offsetLength;
+                    if (double.TryParse(value.ToString(), out offsetLength))
                     {
                         // Same positive-only rule for the offset.
-                        if (num > 0)
+                        if (offsetLength > 0)
                         {
-                            ((LcDim)ele).OffsetLength_ExtensionLine = num;
+                            ((LcDim)ele).OffsetLength_ExtensionLine = offsetLength;
                         }
                         else
                         {

@@ -597,12 +597,12 @@ namespace AlbeDor.Drawing.Actions
 
                         // Input that is not a number is ignored with no message. Zero and negative
                         // values show the error and keep the old value.
-                        if(double.TryParse(value.ToString(),out var num))
+                        if(double.TryParse(value.ToString(),out var arrowSize))
                         {
-                            if(num>0)
+                            if(arrowSize>0)
                             {
                                 var dim = ele as DimArc;
-                                 dim.ArrowSize = num;
+                                 dim.ArrowSize = arrowSize;
                                 return;
                             }
                             AppRuntime.UISystem.ShowMessageBox("必须非负", "错误", LcMessageBoxButtons.OK, LcMessageBoxIcon.Error);
@@ -862,12 +862,12 @@ namespace AlbeDor.Drawing.Actions
                     },
                     Setter = (LcElement ele, object value) =>
                     {
-                        if(double.TryParse(value.ToString(),out var num))
+                        if(double.TryParse(value.ToString(),out var exceedingLength))
                         {
-                            if(num>0)
+                            if(exceedingLength>0)
                             {
                                 var dim = ele as DimArc;
-                                 dim.ExceedingLength_ExtensionLine = num;
+                                 dim.ExceedingLength_ExtensionLine = exceedingLength;
                                 return;
                             }
                             AppRuntime.UISystem.ShowMessageBox("必须非负", "错误", LcMessageBoxButtons.OK, LcMessageBoxIcon.Error);
@@ -887,12 +887,12 @@ namespace AlbeDor.Drawing.Actions
                     },
                     Setter = (LcElement ele, object value) =>
                     {
-                        if(double.TryParse(value.ToString(),out var num))
+                        if(double.TryParse(value.ToString(),out var offsetLength))
                         {
-                            if(num>0)
+                            if(offsetLength>0)
                             {
                                 var dim = ele as DimArc;
-                                 dim.OffsetLength_ExtensionLine = num;
+                                 dim.OffsetLength_ExtensionLine = offsetLength;
                                 return;
                             }
                             AppRuntime.UISystem.ShowMessageBox("必须非负", "错误", LcMessageBoxButtons.OK, LcMessageBoxIcon.Error);

@@ -485,9 +485,9 @@ namespace AlbeDor.Drawing.Actions
                    {
                        // Input that does not parse leaves the property unchanged and raises no
                        // error. ViewScale accepts only whole numbers.
-                       if (double.TryParse(value.ToString(), out var num))
+                       if (double.TryParse(value.ToString(), out var cuttingHeight))
                        {
-                           (ele as LcDrawing).CuttingHeight = num;
+                           (ele as LcDrawing).CuttingHeight = cuttingHeight;
                        }
                    }
                },
@@ -500,9 +500,9 @@ namespace AlbeDor.Drawing.Actions
                    Getter = ele => (ele as LcDrawing).ViewScale,
                    Setter = (ele, value) =>
                    {
-                       if (int.TryParse(value.ToString(), out var num))
+                       if (int.TryParse(value.ToString(), out var viewScale))
                        {
-                           (ele as LcDrawing).ViewScale = num;
+                           (ele as LcDrawing).ViewScale = viewScale;
                        }
                    }
                },
@@ -516,13 +516,13 @@ namespace AlbeDor.Drawing.Actions
                    Setter = (ele, value) =>
                    {
                        var lcDrawing = ele as LcDrawing;
-                       if (double.TryParse(value.ToString(), out var num))
+                       if (double.TryParse(value.ToString(), out var bottomProj))
                        {
                            // BottomProj is kept strictly below CuttingHeight. A value at or above
                            // it is dropped without notice, but visibility is still recomputed.
-                           if(num < lcDrawing.CuttingHeight)
+                           if(bottomProj < lcDrawing.CuttingHeight)
                            {
-                               lcDrawing.BottomProj = num;
+                               lcDrawing.BottomProj = bottomProj;
                            }
                        }
                        SetInstanceVisible(lcDrawing.CuttingHeight - lcDrawing.BottomProj, lcDrawing);
@@ -538,13 +538,13 @@ namespace AlbeDor.Drawing.Actions
                    Setter = (ele, value) =>
                    {
                        var lcDrawing = ele as LcDrawing;
-                       if (double.TryParse(value.ToString(), out var num))
+                       if (double.TryParse(value.ToString(), out var topProj))
                        {
                            // TopProj is kept strictly above CuttingHeight. A rejected value leaves
                            // the old one in place, and visibility is recomputed anyway.
-                           if(num > lcDrawing.CuttingHeight)
+                           if(topProj > lcDrawing.CuttingHeight)
                            {
-                               lcDrawing.TopProj = num;
+                               lcDrawing.TopProj = topProj;
                            }
                        }
                        SetInstanceVisible(lcDrawing.CuttingHeight - lcDrawing.BottomProj, lcDrawing);

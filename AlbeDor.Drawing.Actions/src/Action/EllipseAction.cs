@@ -744,9 +744,9 @@ namespace AlbeDor.Drawing.Actions.Action
 
             if (resultStepTS.ValueX == null)
             {
-                if (int.TryParse(resultStepTS.Option, out int num))
+                if (int.TryParse(resultStepTS.Option, out int degrees))
                 {
-                    temstartangle = num;
+                    temstartangle = degrees;
                     temstartangleArg = "A";
                     goto Continue11;
 
@@ -777,9 +777,9 @@ namespace AlbeDor.Drawing.Actions.Action
                     includedangleArg = "I";
                     goto AIA;
                 }
-                else if (int.TryParse(resultStepTE.Option, out int num))
+                else if (int.TryParse(resultStepTE.Option, out int degrees))
                 {
-                    temendangle = num;
+                    temendangle = degrees;
                     temendangleArg = "A";
                     Create();
                     return;
@@ -807,9 +807,9 @@ namespace AlbeDor.Drawing.Actions.Action
 
             if (resultStepIA.ValueX == null)
             {
-                if (int.TryParse(resultStepIA.Option, out int num))
+                if (int.TryParse(resultStepIA.Option, out int degrees))
                 {
-                    includedAngle = num;
+                    includedAngle = degrees;
                     Create();
                     return;
 
