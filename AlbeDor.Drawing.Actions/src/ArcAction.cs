@@ -2186,8 +2186,8 @@ namespace AlbeDor.Drawing.Actions
             double xz = EndAngle * 180f / Math.PI - ss;
             if (xz < 0)
                 xz = xz + 360;
-            Vector2 vector2 = Matrix3.Rotate(xz / 2, center).MultiplyPoint(startPoint);
-            return new Vector2(vector2.X, vector2.Y);
+            Vector2 midPoint = Matrix3.Rotate(xz / 2, center).MultiplyPoint(startPoint);
+            return new Vector2(midPoint.X, midPoint.Y);
         }
 
         /// <summary>

@@ -503,9 +503,9 @@ namespace AlbeDor.Drawing.Actions
             if (_gripName == "FarChordPoint")
             {
                 //旋转尺寸线和尺寸文本
-                double num = position.DistanceTo(dimension.Center) / dimension.FarChordPoint.DistanceTo(dimension.Center);
+                double ratio = position.DistanceTo(dimension.Center) / dimension.FarChordPoint.DistanceTo(dimension.Center);
                 double ang = Vector2.SignedAngleInRadian(dimension.FarChordPoint - dimension.Center, position - dimension.Center);
-                Vector2 ChordPoint = dimension.ChordPoint.Clone().LerpVectors(dimension.Center, dimension.ChordPoint, num).ApplyMatrix3(new Matrix3().MakeRotationAround(dimension.Center, ang));
+                Vector2 ChordPoint = dimension.ChordPoint.Clone().LerpVectors(dimension.Center, dimension.ChordPoint, ratio).ApplyMatrix3(new Matrix3().MakeRotationAround(dimension.Center, ang));
                 Vector2 TextLocation = dimension.TextLocation.Clone().ApplyMatrix3(new Matrix3().MakeRotationAround(dimension.Center, ang));
 
                 DiametricData diaData = new DiametricData();
@@ -580,10 +580,10 @@ namespace AlbeDor.Drawing.Actions
 
                 // This uses the same ratio and rotation as the final FarChordPoint edit, so the
                 // preview matches the committed result.
-                double num = _position.DistanceTo(_dim.Center) / _dim.FarChordPoint.DistanceTo(_dim.Center);
+                double ratio = _position.DistanceTo(_dim.Center) / _dim.FarChordPoint.DistanceTo(_dim.Center);
                 double ang = Vector2.SignedAngleInRadian(_dim.FarChordPoint - _dim.Center, _position - _dim.Center);
 
-                dim.ChordPoint.LerpVectors(dim.Center, dim.ChordPoint, num);
+                dim.ChordPoint.LerpVectors(dim.Center, dim.ChordPoint, ratio);
                 dim.ChordPoint.ApplyMatrix3(new Matrix3().MakeRotationAround(_dim.Center, ang));
                 dim.TextLocation = dim.TextLocation.Clone().ApplyMatrix3(new Matrix3().MakeRotationAround(_dim.Center, ang));
 

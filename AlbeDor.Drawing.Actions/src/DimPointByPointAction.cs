@@ -1030,8 +1030,8 @@ namespace AlbeDor.Drawing.Actions
             var result = new List<ControlGrip>();
             var dLineDir = ele.ELineDir;
             var eLineLenth = ele.ELineLenth;
-            int num = ele.DimPoints.Count - 1;
-            for (int i = 0; i < num; i++)
+            int lastIndex = ele.DimPoints.Count - 1;
+            for (int i = 0; i < lastIndex; i++)
             {
                 ControlGrip grip0 = new ControlGrip
                 {
@@ -1051,8 +1051,8 @@ namespace AlbeDor.Drawing.Actions
             ControlGrip grip1 = new ControlGrip
             {
                 Element = element,
-                Name = "DimPoint_" + num.ToString(),
-                Position = ele.DimPoints[num],
+                Name = "DimPoint_" + lastIndex.ToString(),
+                Position = ele.DimPoints[lastIndex],
             };
             result.Add(grip1);
             ControlGrip grip2 = new ControlGrip
@@ -1067,7 +1067,7 @@ namespace AlbeDor.Drawing.Actions
             {
                 Element = element,
                 Name = "DimLinePoint_End",
-                Position = ele.DimPoints[num] + dLineDir * eLineLenth,
+                Position = ele.DimPoints[lastIndex] + dLineDir * eLineLenth,
             };
             result.Add(grip22);
             return result.ToArray();

@@ -394,8 +394,8 @@ namespace AlbeDor.Drawing.Actions
                 // bubble width (Diameter times DimScale), plus one. Example: Diameter 8, DimScale
                 // 100, distance 1700 gives 1700/800 = 2.125, truncated to 2, so 3 bubbles.
                 // Dragging back onto the text point still gives 1, never 0.
-                var num = (int)(Math.Abs(_position.X - _dim.TextIndexPoint.X) / (_dim.Diameter * _dim.DimScale)) + 1;
-                dim.IndexNum = num;
+                var bubbleCount = (int)(Math.Abs(_position.X - _dim.TextIndexPoint.X) / (_dim.Diameter * _dim.DimScale)) + 1;
+                dim.IndexNum = bubbleCount;
             }
             Draw(canvas, dim, Matrix3.Identity);
         }
@@ -470,8 +470,8 @@ namespace AlbeDor.Drawing.Actions
             {
                 // Same count rule as the drag preview, so the committed count matches what was
                 // shown while dragging. If Diameter or DimScale is zero, the division is by zero.
-                var num = (int)(Math.Abs(position.X - ele.TextIndexPoint.X) / (ele.Diameter * ele.DimScale)) + 1;
-                ele.IndexNum = num;
+                var bubbleCount = (int)(Math.Abs(position.X - ele.TextIndexPoint.X) / (ele.Diameter * ele.DimScale)) + 1;
+                ele.IndexNum = bubbleCount;
             }
         }
         public override void DrawRotate(LcCanvas2d canvas, LcElement element, Matrix3 matrix)

@@ -458,8 +458,8 @@ namespace AlbeDor.Drawing.Actions
 
                     // When the center moves, the chord point is set one old radius from the new
                     // center, toward the text location.
-                    Vector2 vector1 = DimRadialGridPosition + (DimRadial.RadialData.TextLocation - DimRadialGridPosition).Normalize() * dist;
-                    var matrix1 = Matrix3.GetMove(DimRadial.ChordPoint, vector1);
+                    Vector2 newChordPoint = DimRadialGridPosition + (DimRadial.RadialData.TextLocation - DimRadialGridPosition).Normalize() * dist;
+                    var matrix1 = Matrix3.GetMove(DimRadial.ChordPoint, newChordPoint);
                     DimRadial.ChordPoint.ApplyMatrix3(matrix1);
 
 
@@ -470,15 +470,15 @@ namespace AlbeDor.Drawing.Actions
                     double dist2 = DimRadial.Center.DistanceTo(DimRadial.RadialData.TextLocation);
 
                     canvas.DrawLine(Constants.AuxOrangePaint, DimRadial.ChordPoint, DimRadialGridPosition);
-                    Vector2 vector1 = DimRadial.Center + (DimRadialGridPosition - DimRadial.RadialData.Center).Normalize() * dist;
+                    Vector2 newChordPoint = DimRadial.Center + (DimRadialGridPosition - DimRadial.RadialData.Center).Normalize() * dist;
 
-                    var matrix1 = Matrix3.GetMove(DimRadial.ChordPoint, vector1);
+                    var matrix1 = Matrix3.GetMove(DimRadial.ChordPoint, newChordPoint);
                     DimRadial.ChordPoint.ApplyMatrix3(matrix1);
 
                     // The text keeps its distance from the center, swings to the chord direction,
                     // and adds TextOffset scaled by DimScale along TextOffsetDir.
-                    Vector2 vector2 = DimRadial.Center + (DimRadialGridPosition - DimRadial.Center).Normalize() * dist2 + DimRadial.TextOffsetDir * DimRadial.TextOffset * DimRadial.DimScale;
-                    var matrix2 = Matrix3.GetMove(DimRadial.DimText.Location, vector2);
+                    Vector2 newTextLocation = DimRadial.Center + (DimRadialGridPosition - DimRadial.Center).Normalize() * dist2 + DimRadial.TextOffsetDir * DimRadial.TextOffset * DimRadial.DimScale;
+                    var matrix2 = Matrix3.GetMove(DimRadial.DimText.Location, newTextLocation);
                     DimRadial.DimText.Location.ApplyMatrix3(matrix2);
 
                 }
@@ -489,9 +489,9 @@ namespace AlbeDor.Drawing.Actions
                     DimRadial.DimText.Location.ApplyMatrix3(matrix);
 
                     double dist = DimRadial.Center.DistanceTo(DimRadial.ChordPoint);
-                    Vector2 vector1 = DimRadial.Center + (DimRadialGridPosition - DimRadial.RadialData.Center).Normalize() * dist;
+                    Vector2 newChordPoint = DimRadial.Center + (DimRadialGridPosition - DimRadial.RadialData.Center).Normalize() * dist;
 
-                    var matrix1 = Matrix3.GetMove(DimRadial.ChordPoint, vector1);
+                    var matrix1 = Matrix3.GetMove(DimRadial.ChordPoint, newChordPoint);
                     DimRadial.ChordPoint.ApplyMatrix3(matrix1);
                 }
                 Draw(canvas, DimRadial, Matrix3.Identity);

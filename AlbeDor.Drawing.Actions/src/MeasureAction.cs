@@ -1161,23 +1161,23 @@ namespace AlbeDor.Drawing.Actions
             else if (element is LcArc)
             {
                 LcArc arc1 = element as LcArc;
-                AlbeDor.MathLib.Hatch.LcObjectWrapper objA = new AlbeDor.MathLib.Hatch.LcObjectWrapper(arc1.Id,
+                AlbeDor.MathLib.Hatch.LcObjectWrapper arcWrapper = new AlbeDor.MathLib.Hatch.LcObjectWrapper(arc1.Id,
                     arc1.GetCurves());
-                list.AddLast(objA);
+                list.AddLast(arcWrapper);
             }
             else if (element is LcEllipse)
             {
                 LcEllipse eleclipse2 = element as LcEllipse;
-                AlbeDor.MathLib.Hatch.LcObjectWrapper obj2 = new AlbeDor.MathLib.Hatch.LcObjectWrapper(eleclipse2.Id,
+                AlbeDor.MathLib.Hatch.LcObjectWrapper ellipseWrapper = new AlbeDor.MathLib.Hatch.LcObjectWrapper(eleclipse2.Id,
                     eleclipse2.GetCurves());
-                list.AddLast(obj2);
+                list.AddLast(ellipseWrapper);
             }
             else if (element is LcLine)
             {
                 LcLine line1 =(element as LcLine);
-                AlbeDor.MathLib.Hatch.LcObjectWrapper objb = new AlbeDor.MathLib.Hatch.LcObjectWrapper(line1.Id,
+                AlbeDor.MathLib.Hatch.LcObjectWrapper lineWrapper = new AlbeDor.MathLib.Hatch.LcObjectWrapper(line1.Id,
                     line1.GetCurves());
-                list.AddLast(objb);
+                list.AddLast(lineWrapper);
             }
             else if (element is LcPolyLine)
             {
@@ -1186,9 +1186,9 @@ namespace AlbeDor.Drawing.Actions
                 // through GetCurves.
                 if (pltemple.IsClosed)
                 {
-                    AlbeDor.MathLib.Hatch.LcObjectWrapper objc = new AlbeDor.MathLib.Hatch.LcObjectWrapper(pltemple.Id,
+                    AlbeDor.MathLib.Hatch.LcObjectWrapper polylineWrapper = new AlbeDor.MathLib.Hatch.LcObjectWrapper(pltemple.Id,
                         pltemple.GetCurves());
-                    list.AddLast(objc);
+                    list.AddLast(polylineWrapper);
                 }
                 else
                 {
@@ -1219,15 +1219,15 @@ namespace AlbeDor.Drawing.Actions
                                 curtempcurve.Add((Arc2d)curve2dtemp);
                             }
                         }
-                        AlbeDor.MathLib.Hatch.LcObjectWrapper obj0 = new AlbeDor.MathLib.Hatch.LcObjectWrapper(pltemple.Id,
+                        AlbeDor.MathLib.Hatch.LcObjectWrapper segmentsWrapper = new AlbeDor.MathLib.Hatch.LcObjectWrapper(pltemple.Id,
                             curtempcurve.ToArray());
-                        list.AddLast(obj0);
+                        list.AddLast(segmentsWrapper);
                         return;
                     }
 
-                    AlbeDor.MathLib.Hatch.LcObjectWrapper obj1 = new AlbeDor.MathLib.Hatch.LcObjectWrapper(pltemple.Id,
+                    AlbeDor.MathLib.Hatch.LcObjectWrapper polylineWrapper = new AlbeDor.MathLib.Hatch.LcObjectWrapper(pltemple.Id,
                         pltemple.GetCurves());
-                    list.AddLast(obj1);
+                    list.AddLast(polylineWrapper);
                 }
             }
             else if (element is LcBlockRef)

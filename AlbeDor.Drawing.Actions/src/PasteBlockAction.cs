@@ -68,13 +68,13 @@ namespace AlbeDor.Drawing.Actions
         /// origin, and the reference is moved by the picked point. For example, a pick at (100, 50)
         /// shifts every element by (100, 50).
         /// </summary>
-        private void PasteBlock(Vector2 vector2)
+        private void PasteBlock(Vector2 pickedPoint)
         {
             var activeViewport = vportRt;
             LcBlock block = this.docRt.Document.CreateObject<LcBlock>();
             // A fresh GUID gives each pasted block a unique name.
             block.Name = System.Guid.NewGuid().ToString();
-            var basePoint = vector2.Clone();
+            var basePoint = pickedPoint.Clone();
             foreach (var ele in this.docRt.Action.PastingElements)
             {
                 block.InsertElement(ele);

@@ -397,7 +397,7 @@ namespace AlbeDor.Drawing.Actions
         /// </summary>
         private bool RefEditElement(LcElement ele)
         {
-            var flag = false;
+            var entered = false;
 
 			if (ele is LcContainerRef containerRef)
 			{
@@ -412,13 +412,13 @@ namespace AlbeDor.Drawing.Actions
 					if (Math.Abs(sx) != Math.Abs(sy))
 					{
 						this.commandCtrl.WriteInfo("无法 REFEDIT 非统一比例缩放的块.");
-						return flag;
+						return entered;
 					}
 					// The status is set before entering so that RefClose and RefSet recognise the
 					// edit.
 					editObj.EditStatus = ViewportEditStatus.RefEditing;
 					EnterEdit(editObj);
-					flag = true;
+					entered = true;
 				}
 			}
 			else if (ele is IComponentInstance iComInst)
@@ -430,14 +430,14 @@ namespace AlbeDor.Drawing.Actions
 				{
 					// Component instances enter without setting an edit status here.
 					EnterEdit(editObj);
-					flag = true;
+					entered = true;
 				}
 			}
             else
             {
 				commandCtrl.WriteInfo("只能点选容器或组件实例进行在位编辑.");
 			}
-            return flag;
+            return entered;
 		}
 	}
 }

@@ -1899,18 +1899,18 @@ namespace AlbeDor.Drawing.Actions.Action
                         // The segment index comes from the digits in the grip name, so "Line12Mid"
                         // gives 12. This depends on the names built in GetPolyLineGrips, which are
                         // the curve type, then the index, then Start, Mid or End.
-                        var num = int.Parse(Regex.Replace(gripList[i].Name, "[^0-9]+", ""));
+                        var segmentIndex = int.Parse(Regex.Replace(gripList[i].Name, "[^0-9]+", ""));
                         if (gripList[i].Name.StartsWith("Line"))
                         {
                             if (gripList[i].Name.EndsWith("Start"))
                             {
-                                var empoint = (dragCurves[num] as Line2d).End.Clone();
-                                dragCurves[num] = new Line2d(locatePT, empoint);
+                                var empoint = (dragCurves[segmentIndex] as Line2d).End.Clone();
+                                dragCurves[segmentIndex] = new Line2d(locatePT, empoint);
                             }
                             else if (gripList[i].Name.EndsWith("End"))
                             {
-                                var empoint = (dragCurves[num] as Line2d).Start.Clone();
-                                dragCurves[num] = new Line2d(empoint, locatePT);
+                                var empoint = (dragCurves[segmentIndex] as Line2d).Start.Clone();
+                                dragCurves[segmentIndex] = new Line2d(empoint, locatePT);
                             }
                             else
                             {
@@ -1922,7 +1922,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 // moves, so the polyline stays connected. For the first segment,
                                 // the previous neighbour is the last segment, and that wrap-around
                                 // only happens when the polyline is closed.
-                                if (num == 0)
+                                if (segmentIndex == 0)
                                 {
                                     if (isClosed)
                                     {
@@ -1933,27 +1933,27 @@ namespace AlbeDor.Drawing.Actions.Action
                                         }
                                         else
                                         {
-                                            dragCurves[minNum] = CreateArc(dragCurves, num, minNum, vector);
+                                            dragCurves[minNum] = CreateArc(dragCurves, segmentIndex, minNum, vector);
                                         }
                                     }
                                     // A single-segment polyline has no next neighbour, so index 1
                                     // must not be read.
                                     if (dragCurves.Count != 1)
                                     {
-                                        var maxNum = num + 1;
+                                        var maxNum = segmentIndex + 1;
                                         if (dragCurves[maxNum].Type == Curve2dType.Line2d)
                                         {
                                             MoveLineEnds(ref dragCurves, maxNum, vector, true, false);
                                         }
                                         else
                                         {
-                                            dragCurves[maxNum] = CreateArc(dragCurves, num, maxNum, vector);
+                                            dragCurves[maxNum] = CreateArc(dragCurves, segmentIndex, maxNum, vector);
                                         }
                                     }
                                 }
                                 else
                                 {
-                                    var minNum = num - 1;
+                                    var minNum = segmentIndex - 1;
 
                                     if (dragCurves[minNum].Type == Curve2dType.Line2d)
                                     {
@@ -1961,19 +1961,19 @@ namespace AlbeDor.Drawing.Actions.Action
                                     }
                                     else
                                     {
-                                        dragCurves[minNum] = CreateArc(dragCurves, num, minNum, vector);
+                                        dragCurves[minNum] = CreateArc(dragCurves, segmentIndex, minNum, vector);
                                     }
                                     // maxNum stays -1 for the last segment of an open polyline,
                                     // which has no next neighbour. A closed polyline wraps around
                                     // to segment 0.
                                     var maxNum = -1;
-                                    if (isClosed && num == dragCurves.Count - 1)
+                                    if (isClosed && segmentIndex == dragCurves.Count - 1)
                                     {
                                         maxNum = 0;
                                     }
-                                    else if (num != dragCurves.Count - 1)
+                                    else if (segmentIndex != dragCurves.Count - 1)
                                     {
-                                        maxNum = num + 1;
+                                        maxNum = segmentIndex + 1;
                                     }
 
                                     if (maxNum >= 0)
@@ -1984,14 +1984,14 @@ namespace AlbeDor.Drawing.Actions.Action
                                         }
                                         else
                                         {
-                                            dragCurves[maxNum] = CreateArc(dragCurves, num, maxNum, vector);
+                                            dragCurves[maxNum] = CreateArc(dragCurves, segmentIndex, maxNum, vector);
                                         }
                                     }
                                 }
                                 // The dragged segment is moved last. Its neighbours were adjusted
                                 // from its old shared points, and moving both ends by the same
                                 // vector keeps its length and direction.
-                                MoveLineEnds(ref dragCurves, num, vector, true, true);
+                                MoveLineEnds(ref dragCurves, segmentIndex, vector, true, true);
                             }
                         }
                         else
@@ -1999,19 +1999,19 @@ namespace AlbeDor.Drawing.Actions.Action
                             Arc2d arc = new Arc2d();
                             if (gripList[i].Name.EndsWith("Start"))
                             {
-                                mid = (dragCurves[num] as Arc2d).GetMidPoint((dragCurves[num] as Arc2d).IsClockwise);
-                                arc = Arc2d.CreateARC(locatePT, mid, LcPolyLine.GetEnd(dragCurves[num]));
+                                mid = (dragCurves[segmentIndex] as Arc2d).GetMidPoint((dragCurves[segmentIndex] as Arc2d).IsClockwise);
+                                arc = Arc2d.CreateARC(locatePT, mid, LcPolyLine.GetEnd(dragCurves[segmentIndex]));
                             }
                             else if (gripList[i].Name.EndsWith("End"))
                             {
-                                mid = (dragCurves[num] as Arc2d).GetMidPoint((dragCurves[num] as Arc2d).IsClockwise);
-                                arc = Arc2d.CreateARC(LcPolyLine.GetStart(dragCurves[num]), mid, locatePT);
+                                mid = (dragCurves[segmentIndex] as Arc2d).GetMidPoint((dragCurves[segmentIndex] as Arc2d).IsClockwise);
+                                arc = Arc2d.CreateARC(LcPolyLine.GetStart(dragCurves[segmentIndex]), mid, locatePT);
                             }
                             else
                             {
-                                arc = Arc2d.CreateARC(LcPolyLine.GetStart(dragCurves[num]), locatePT, LcPolyLine.GetEnd(dragCurves[num]));
+                                arc = Arc2d.CreateARC(LcPolyLine.GetStart(dragCurves[segmentIndex]), locatePT, LcPolyLine.GetEnd(dragCurves[segmentIndex]));
                             }
-                            dragCurves[num] = arc;
+                            dragCurves[segmentIndex] = arc;
                         }
                     }
                 }
@@ -2099,8 +2099,8 @@ namespace AlbeDor.Drawing.Actions.Action
             }
             if (_gripName.StartsWith("Center"))
             {
-                var vector1 = dragposition - originalPoint;
-                return Curve2d.TranslateCurves(polyCurves, vector1);
+                var moveVector = dragposition - originalPoint;
+                return Curve2d.TranslateCurves(polyCurves, moveVector);
             }
             else
             {

@@ -380,38 +380,38 @@ namespace AlbeDor.Drawing.Actions.Action
                             else
                             {
                                 //同上处理，但不是closed时是线也需要多一条线，但再最后一条时不需要
-                                int num = 0;
+                                int nextIndex = 0;
                                 // For the last segment of a closed polyline the next neighbour
                                 // wraps to segment 0.
                                 if (isClosed && curveNum == polyCurves.Count - 1)
                                 {
-                                    num = 0;
+                                    nextIndex = 0;
                                 }
                                 else
                                 {
-                                    num = curveNum + 1;
+                                    nextIndex = curveNum + 1;
                                 }
 
-                                if (polyCurves[num].Type == Curve2dType.Line2d)
+                                if (polyCurves[nextIndex].Type == Curve2dType.Line2d)
                                 {
                                     Line2d nextLine = new Line2d();
-                                    nextLine.Start = LcPolyLine.GetStart(polyCurves[num]) + offset;
-                                    nextLine.End = LcPolyLine.GetEnd(polyCurves[num]);
+                                    nextLine.Start = LcPolyLine.GetStart(polyCurves[nextIndex]) + offset;
+                                    nextLine.End = LcPolyLine.GetEnd(polyCurves[nextIndex]);
                                     curves.Add(nextLine);
                                 }
                                 else
                                 {
-                                    spoint = (polyCurves[num] as Arc2d).GetMidPoint(false);
+                                    spoint = (polyCurves[nextIndex] as Arc2d).GetMidPoint(false);
                                     Arc2d arc = new Arc2d();
-                                    if (LcPolyLine.GetStart(polyCurves[num]) == LcPolyLine.GetEnd(polyCurves[curveNum]))
+                                    if (LcPolyLine.GetStart(polyCurves[nextIndex]) == LcPolyLine.GetEnd(polyCurves[curveNum]))
                                     {
-                                        other = (LcPolyLine.GetStart(polyCurves[num]) + offset);
-                                        arc = Arc2d.CreateARC(other, spoint, LcPolyLine.GetEnd(polyCurves[num]));
+                                        other = (LcPolyLine.GetStart(polyCurves[nextIndex]) + offset);
+                                        arc = Arc2d.CreateARC(other, spoint, LcPolyLine.GetEnd(polyCurves[nextIndex]));
                                     }
                                     else
                                     {
-                                        other = LcPolyLine.GetEnd(polyCurves[num]) + offset;
-                                        arc = Arc2d.CreateARC(LcPolyLine.GetStart(polyCurves[num]), spoint, other);
+                                        other = LcPolyLine.GetEnd(polyCurves[nextIndex]) + offset;
+                                        arc = Arc2d.CreateARC(LcPolyLine.GetStart(polyCurves[nextIndex]), spoint, other);
                                     }
                                     curves.Add(arc);
                                 }
@@ -684,8 +684,8 @@ namespace AlbeDor.Drawing.Actions.Action
                             double val = Convert.ToDouble(value);
                             // Widths are stored per segment, and the current vertex selects which
                             // segment's (start, end) pair is changed.
-                            int num = ploy.GetCurveIndex();
-                            ploy.LineWidths.SetLcItem(num, (val,width.Item2));
+                            int curveIndex = ploy.GetCurveIndex();
+                            ploy.LineWidths.SetLcItem(curveIndex, (val,width.Item2));
                             //修改了起始宽度则表示读取的是精确线宽，设置全局线宽无效了。故清除全局线宽LineWeight；
                             ploy.LineWeight = " ";
                             
@@ -710,8 +710,8 @@ namespace AlbeDor.Drawing.Actions.Action
                             (double,double) width  = ploy.GetCurrentLineWidth();
                             value = string.Format("{0:N4}", value as string);
                             double val = Convert.ToDouble(value);
-                            int num = ploy.GetCurveIndex();
-                            ploy.LineWidths.SetLcItem(num, (width.Item1,val));
+                            int curveIndex = ploy.GetCurveIndex();
+                            ploy.LineWidths.SetLcItem(curveIndex, (width.Item1,val));
                             //修改了终止宽度则表示读取的是精确线宽，设置全局线宽无效了。故清除全局线宽LineWeight；
                             ploy.LineWeight = " ";
                         }

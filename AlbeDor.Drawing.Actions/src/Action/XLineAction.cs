@@ -1104,14 +1104,14 @@ namespace AlbeDor.Drawing.Actions.Action
             else if (this._methodName == "H")
             {
                 var mousePoint = inputer?.InputP;
-                Vector2 vector3 = new Vector2(mousePoint.X + 100, mousePoint.Y);
-                xLine = new XLine2d(mousePoint, (mousePoint - vector3).Normalize());
+                Vector2 pointOnLine = new Vector2(mousePoint.X + 100, mousePoint.Y);
+                xLine = new XLine2d(mousePoint, (mousePoint - pointOnLine).Normalize());
             }
             else if (this._methodName == "V")
             {
                 var mousePoint = inputer.InputP;
-                Vector2 vector3 = new Vector2(mousePoint.X, mousePoint.Y + 100);
-                xLine = new XLine2d(mousePoint, (mousePoint - vector3).Normalize());
+                Vector2 pointOnLine = new Vector2(mousePoint.X, mousePoint.Y + 100);
+                xLine = new XLine2d(mousePoint, (mousePoint - pointOnLine).Normalize());
             }
             else if (this._methodName == "A")
             {
@@ -1122,8 +1122,8 @@ namespace AlbeDor.Drawing.Actions.Action
                     var mousePoint = inputer.InputP;
                     double yy = mousePoint.Y - slope * mousePoint.X;
                     double xX = mousePoint.X + 100;
-                    Vector2 vector31 = new Vector2(xX, slope * xX + yy);
-                    xLine = new XLine2d(mousePoint, (vector31 - mousePoint).Normalize());
+                    Vector2 pointOnLine = new Vector2(xX, slope * xX + yy);
+                    xLine = new XLine2d(mousePoint, (pointOnLine - mousePoint).Normalize());
                 }
                 else
                 {
@@ -1132,8 +1132,8 @@ namespace AlbeDor.Drawing.Actions.Action
                     var mousePoint = inputer.InputP;
                     double yy = mousePoint.Y - slope * mousePoint.X;
                     double xX = mousePoint.X + 100;
-                    Vector2 vector31 = new Vector2(xX, slope * xX + yy);
-                    xLine = new XLine2d(mousePoint, (vector31 - mousePoint).Normalize());
+                    Vector2 pointOnLine = new Vector2(xX, slope * xX + yy);
+                    xLine = new XLine2d(mousePoint, (pointOnLine - mousePoint).Normalize());
                 }
             }
             else if (this._methodName == "R")
@@ -1143,8 +1143,8 @@ namespace AlbeDor.Drawing.Actions.Action
                     var mousePoint = inputer.InputP;
                     double yy = mousePoint.Y - slope * mousePoint.X;
                     double xX = mousePoint.X + 100;
-                    Vector2 vector31 = new Vector2(xX, slope * xX + yy);
-                    xLine = new XLine2d(mousePoint, (vector31 - mousePoint).Normalize());
+                    Vector2 pointOnLine = new Vector2(xX, slope * xX + yy);
+                    xLine = new XLine2d(mousePoint, (pointOnLine - mousePoint).Normalize());
                 }
                 else
                 {
@@ -1153,8 +1153,8 @@ namespace AlbeDor.Drawing.Actions.Action
                     var mousePoint = inputer.InputP;
                     double yy = mousePoint.Y - slope * mousePoint.X;
                     double xX = mousePoint.X + 100;
-                    Vector2 vector31 = new Vector2(xX, slope * xX + yy);
-                    xLine = new XLine2d(mousePoint, (vector31 - mousePoint).Normalize());
+                    Vector2 pointOnLine = new Vector2(xX, slope * xX + yy);
+                    xLine = new XLine2d(mousePoint, (pointOnLine - mousePoint).Normalize());
                 }
             }
             else if (_methodName == "B")
@@ -1174,8 +1174,8 @@ namespace AlbeDor.Drawing.Actions.Action
                     slope = Math.Tan(angle * Math.PI / 180);
                     b = originPoint.Y - slope * originPoint.X;
                     double xX = mousePoint.X + 100;
-                    Vector2 vector31 = new Vector2(xX, slope * xX + b);
-                    xLine = new XLine2d(this.originPoint, (vector31 - this.originPoint).Normalize());
+                    Vector2 pointOnLine = new Vector2(xX, slope * xX + b);
+                    xLine = new XLine2d(this.originPoint, (pointOnLine - this.originPoint).Normalize());
                 }
             }
             else if (_methodName == "T")
@@ -1185,8 +1185,8 @@ namespace AlbeDor.Drawing.Actions.Action
                     var mousePoint = inputer.InputP;
                     double yy = mousePoint.Y - slope * mousePoint.X;
                     double xX = mousePoint.X + 100;
-                    Vector2 vector31 = new Vector2(xX, slope * xX + yy);
-                    xLine = new XLine2d(mousePoint, (vector31 - mousePoint).Normalize());
+                    Vector2 pointOnLine = new Vector2(xX, slope * xX + yy);
+                    xLine = new XLine2d(mousePoint, (pointOnLine - mousePoint).Normalize());
                 }
             }
             if (xLine != null)
