@@ -174,8 +174,8 @@ namespace AlbeDor.Drawing
             scale = zoom / cameraZoom;
             deltaZoom = scale - 1;
 
-            Vector2 vector2 = mouseLoc.Clone().DivideScalar(cameraZoom).MultiplyScalar(deltaZoom);
-            camera.position.Add(new Vector3(vector2, 0));
+            Vector2 cameraShift = mouseLoc.Clone().DivideScalar(cameraZoom).MultiplyScalar(deltaZoom);
+            camera.position.Add(new Vector3(cameraShift, 0));
             camera.updateMatrixWorld(false);
 
             camera.zoom = zoom;
@@ -212,8 +212,8 @@ namespace AlbeDor.Drawing
 
             // Moving the camera by offset/zoom * (1-1/ratio) keeps the drawing point under the
             // cursor fixed. This uses the old zoom, so it must run before camera.zoom is assigned.
-            Vector2 vector2 = mouseLoc.Clone().DivideScalar(camera.zoom).MultiplyScalar(deltaZoom);
-            camera.position.Add(new Vector3(vector2, 0));
+            Vector2 cameraShift = mouseLoc.Clone().DivideScalar(camera.zoom).MultiplyScalar(deltaZoom);
+            camera.position.Add(new Vector3(cameraShift, 0));
 
             camera.zoom = zoom;
             camera.updateProjectionMatrix();

@@ -124,9 +124,9 @@ namespace AlbeDor.Drawing
 
         public Vector2 ConvertScrToDraw(Vector2 point, Vector2 target = null)
         {
-            var vector2 = ConvertScrToNDC(point);
+            var ndcPoint = ConvertScrToNDC(point);
             var raycaster = new Raycaster();
-            raycaster.setFromCamera(vector2, camera);
+            raycaster.setFromCamera(ndcPoint, camera);
             var ray = raycaster.ray;
             var pos = ray.IntersectPlane(plane);
             // A ray parallel to or pointing away from the plane misses it; the reversed ray is

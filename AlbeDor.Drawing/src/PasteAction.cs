@@ -73,10 +73,10 @@ namespace AlbeDor.Drawing
             }
         }
 
-        private void Paste(Vector2 vector2)
+        private void Paste(Vector2 pickedPoint)
         {
             var vportRt = this.vportRt;
-            var basePt = vector2.Clone();
+            var basePt = pickedPoint.Clone();
             BatchProcessElesManager.OnBatchProcessBefore(docRt.Action.PastingElements, docRt.Document,
                     BatchType.Paste);
 
