@@ -570,10 +570,10 @@ namespace AlbeDor.Core
                     if (dict == null || dict.Count == 0) return;
 
                     T info = new T();
-                    if (info is LcObject obj1)
+                    if (info is LcObject lcObject)
                     {
-                        obj1.Document = doc;
-                        obj1.DirtyType = DirtyType.Add;
+                        lcObject.Document = doc;
+                        lcObject.DirtyType = DirtyType.Add;
                     }
 
                     info.FromDictionary(dict);

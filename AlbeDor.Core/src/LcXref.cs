@@ -229,11 +229,11 @@ namespace AlbeDor.Core
         /// </summary>
         public int ReferenceCited(string name)
         {
-            int num = 0;
+            int count = 0;
 
             if (name == Name)
             {
-                num++;
+                count++;
             }
 
             foreach (var ele in Elements)
@@ -245,13 +245,13 @@ namespace AlbeDor.Core
                     {
                         if (name == xref.Name)
                         {
-                            num += xref.ReferenceCited(name);
+                            count += xref.ReferenceCited(name);
                         }
                     }
                 }
             }
 
-            return num;
+            return count;
         }
         
 

@@ -77,10 +77,10 @@ namespace AlbeDor.Core
 			if (!(obj is ParamArray)) { return false; }
 			if (!GetType().Equals(obj.GetType())) { return false; }
 
-			var obj2 = obj as ParamArray;
+			var other = obj as ParamArray;
 			//基点不一致
-			if(!ParamVector.EQ(BasePoint, obj2.BasePoint)) { return false; }
-			return Equals(obj2);
+			if(!ParamVector.EQ(BasePoint, other.BasePoint)) { return false; }
+			return Equals(other);
 		}
 
 		private Type classType;

@@ -32,7 +32,7 @@ namespace AlbeDor.Core.Elements
         /// </summary>
         public void Translate(Vector2 vec)
         {
-            DimPointLists = DimPointLists.Select(vector2 => vector2.Add(vec)).ToList();
+            DimPointLists = DimPointLists.Select(point => point.Add(vec)).ToList();
             DimLinePoint.Add(vec);
         }
 

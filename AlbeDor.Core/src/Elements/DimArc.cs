@@ -139,8 +139,8 @@ namespace AlbeDor.Core.Elements
             {
                 // Rotation is measured relative to the current text location, so it changes
                 // whenever the text moves.
-                Vector2 vector2 = DimText.Location - CenterPoint;
-                Vector2 normal = new Vector2(-vector2.Y, vector2.X);
+                Vector2 radial = DimText.Location - CenterPoint;
+                Vector2 normal = new Vector2(-radial.Y, radial.X);
                 // Takes the tangent at the text, which is the radial vector turned 90 degrees, and
                 // adds 180. Example: text directly right of the center gives radial (1,0), normal
                 // (0,1), 90 + 180 = 270.

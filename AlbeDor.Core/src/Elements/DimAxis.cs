@@ -1518,18 +1518,18 @@ namespace AlbeDor.Core.Elements
 
                 // The offsets are reassigned and the bubbles reset only when an entry actually
                 // changed, which avoids needless property-change events during a drag.
-                var flag = true;
+                var unchanged = true;
 
                 for (var i = 0; i < axisNumOffset1.Count; i++)
                 {
                     if (!axisNumOffset1[i].Equals(AxisNumOffset1[i]))
                     {
-                        flag = false;
+                        unchanged = false;
                         break;
                     }
                 }
 
-                if (!flag)
+                if (!unchanged)
                 {
                     AxisNumOffset1 = axisNumOffset1;
                     ResetIndexLocation();
@@ -1564,18 +1564,18 @@ namespace AlbeDor.Core.Elements
                     axisNumOffset2[index] = "左";
                 }
 
-                var flag = true;
+                var unchanged = true;
 
                 for (var i = 0; i < axisNumOffset2.Count; i++)
                 {
                     if (!axisNumOffset2[i].Equals(AxisNumOffset2[i]))
                     {
-                        flag = false;
+                        unchanged = false;
                         break;
                     }
                 }
 
-                if (!flag)
+                if (!unchanged)
                 {
                     AxisNumOffset2 = axisNumOffset2;
                     ResetIndexLocation();

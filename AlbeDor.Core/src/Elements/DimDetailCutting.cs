@@ -530,8 +530,8 @@ namespace AlbeDor.Core.Elements
                 // square and not wholly inside this element's box. A square selection, or one
                 // inside the element box, only hits the ticks and the end stubs.
                 var complexBBox = testPoly.BoundingBox;
-                var vector2 = complexBBox.RightTop - complexBBox.LeftBottom;
-                if (vector2.X != vector2.Y && !bbox.ContainsBox(complexBBox))
+                var boxSize = complexBBox.RightTop - complexBBox.LeftBottom;
+                if (boxSize.X != boxSize.Y && !bbox.ContainsBox(complexBBox))
                 {
                     if (Intersect2d.IsPolygonWithLine(testPoly.Points, this.SectStart, this.SectEnd))
                     {

@@ -50,7 +50,7 @@ namespace AlbeDor.Core.Elements
         {
             // Builds a new list of moved points; DimPoints is reassigned rather than edited in
             // place.
-            DimPoints = DimPoints.Select(delegate (Vector2 vector2) { return vector2.Add(vec); }).ToList();
+            DimPoints = DimPoints.Select(delegate (Vector2 point) { return point.Add(vec); }).ToList();
             LeaderLinePoint = LeaderLinePoint + vec;
             TextBaseLinePoint = TextBaseLinePoint + vec;
         }

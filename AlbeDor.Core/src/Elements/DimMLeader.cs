@@ -33,7 +33,7 @@ namespace AlbeDor.Core.Elements
         {
             // Translate builds a new list; DimPoints shared with other holders keep the old
             // positions.
-            DimPoints = DimPoints.Select(vector2 => vector2.Add(vec)).ToList();
+            DimPoints = DimPoints.Select(point => point.Add(vec)).ToList();
             LeaderLinePoint += vec;
             TextBaseLinePoint += vec;
         }

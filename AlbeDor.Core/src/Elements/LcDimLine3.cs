@@ -90,14 +90,14 @@ namespace AlbeDor.Core.Elements
             for (int i = 0; i < length; i++)
             {
                 var reference = references[i];
-                Vector2 vector2 = new();
+                Vector2 anchor = new();
                 if (i == 0)
                 {
-                    vector2 = start.Clone();
+                    anchor = start.Clone();
                 }
                 else if(i == 1)
                 {
-                    vector2 = end.Clone();
+                    anchor = end.Clone();
                 }
                 if (reference.Type == Dim3RefType.SolidPlane)
                 {
@@ -117,7 +117,7 @@ namespace AlbeDor.Core.Elements
                             for (int j = 0; j < vecList.Count; j++)
                             {
                                 Vector3 vec = plane.ProjectPoint(vecList[j]);
-                                double length1 = Vector2.Distance(vector2, vec.ToVector2());
+                                double length1 = Vector2.Distance(anchor, vec.ToVector2());
                                 vec2s.Add(new(vec,length1));
                             }
                         }
@@ -139,14 +139,14 @@ namespace AlbeDor.Core.Elements
                         Line2d line2d = new(start1, end1);
                         // A PointLocation of 0 keeps the anchor itself; otherwise the nearer
                         // endpoint of the projected line is used.
-                        int ptLeft = line2d.PointLocation(vector2);
+                        int ptLeft = line2d.PointLocation(anchor);
                         if (ptLeft == 0)
                         {
-                            vec = vector2;
+                            vec = anchor;
                         }
                         else
                         {
-                            vec = start1.DistanceTo(vector2) > end1.DistanceTo(vector2) ? end1 : start1;
+                            vec = start1.DistanceTo(anchor) > end1.DistanceTo(anchor) ? end1 : start1;
                         }
                     }
                     // ②LcArc3d类型捕捉到距离标注
@@ -182,14 +182,14 @@ namespace AlbeDor.Core.Elements
             for (int i = 0; i < length; i++)
             {
                 var reference = references[i];
-                Vector2 vector2 = new();
+                Vector2 anchor = new();
                 if (i == 0)
                 {
-                    vector2 = start.Clone();
+                    anchor = start.Clone();
                 }
                 else if (i == 1)
                 {
-                    vector2 = end.Clone();
+                    anchor = end.Clone();
                 }
                 if (reference.EleRefType == ElementReferenceType.REFERENCE_TYPE_SURFACE)
                 {
@@ -203,7 +203,7 @@ namespace AlbeDor.Core.Elements
                             Vector3 vec = vecList[j];
                             vec.ApplyMatrix4((reference.Ele as IElement3d).Transform3d.Matrix);
                             Vector3 vec1 = plane.ProjectPoint(vec);
-                            double length1 = Vector2.Distance(vector2, vec1.ToVector2());
+                            double length1 = Vector2.Distance(anchor, vec1.ToVector2());
                             vec2s.Add(new(vec1, length1));
                         }
                     }

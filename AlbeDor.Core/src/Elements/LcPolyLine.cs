@@ -74,20 +74,20 @@ namespace AlbeDor.Core.Elements
 
         public Vector2 GetCurrentPoint()
         {
-            Vector2 vector2 = null;
+            Vector2 point = null;
             int index =  GetCurveIndex();
             // The last vertex has no segment of its own, so it is read as the end point of the
             // final segment; for example with 3 segments and CurrentIndex 4, it is the last point
             // of segment 2.
             if (CurrentIndex== Curve2ds.Count + 1)
             {
-                vector2 = Curve2ds[index].GetPoints().Last();
+                point = Curve2ds[index].GetPoints().Last();
             }
             else
             {
-                vector2 = Curve2ds[index].GetPoints().First();
+                point = Curve2ds[index].GetPoints().First();
             }
-            return vector2;
+            return point;
         }
 
         /// <summary>
@@ -155,20 +155,20 @@ namespace AlbeDor.Core.Elements
         public void SetCurrentCurvePos(Vector2 pos)
         {
 
-            void RefreshStart(int index, Vector2 vector2)
+            void RefreshStart(int index, Vector2 point)
             {
                 // The segment is cloned and then put back through SetLcItem, so the list sees a
                 // replacement and raises its change handling, instead of being changed in place.
                 var cur2d = Curve2ds[index].Clone();
-                GetStart(cur2d).Copy(vector2);
+                GetStart(cur2d).Copy(point);
                 Curve2ds.SetLcItem(index, cur2d);
             }
 
 
-            void RefreshEnd(int index, Vector2 vector2)
+            void RefreshEnd(int index, Vector2 point)
             {
                 var cur2d = Curve2ds[index].Clone();
-                GetEnd(cur2d).Copy(vector2);
+                GetEnd(cur2d).Copy(point);
                 Curve2ds.SetLcItem(index, cur2d);
             }
             if (CurrentIndex == 1)

@@ -715,12 +715,12 @@ namespace AlbeDor.Core.Elements
             {
                 // Each entry is read as row_col_spanRow_spanCol. For example, "1_2_2_3" merges
                 // rows 1–2 and columns 2–4.
-                var str1 = str.Split('_');
+                var parts = str.Split('_');
 
-                var row = int.Parse(str1[0]);
-                var column = int.Parse(str1[1]);
-                var rowspan = int.Parse(str1[2]);
-                var colspan = int.Parse(str1[3]);
+                var row = int.Parse(parts[0]);
+                var column = int.Parse(parts[1]);
+                var rowspan = int.Parse(parts[2]);
+                var colspan = int.Parse(parts[3]);
                 MergeCell(row, column, row + rowspan - 1, column + colspan - 1);
             }
             // Sizes are restored last, after text and merges. Each SetRowHeight and SetColWidth

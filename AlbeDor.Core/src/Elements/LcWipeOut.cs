@@ -112,10 +112,10 @@ namespace AlbeDor.Core.Elements
             List<Vector2> vector2s = new List<Vector2>();
             foreach (Vector2 item in polygon2d.Points)
             {
-                Vector2 vector2 = item.Clone();
-                vector2.X += dx;
-                vector2.Y += dy;
-                vector2s.Add(vector2);
+                Vector2 moved = item.Clone();
+                moved.X += dx;
+                moved.Y += dy;
+                vector2s.Add(moved);
             }
             newPolygon.Points = vector2s.ToArray();
             Set(BorderStyle.On, true, newPolygon);
