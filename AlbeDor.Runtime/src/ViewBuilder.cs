@@ -1552,23 +1552,23 @@ public static bool IsSameArc(List<string> plStrArr1, List<string> plStrArr2)
                     // Elevations are divided by 1000 and shown with three decimals, so 3000 gives
                     // "3.000" and -450 gives "-0.450". Exactly zero is shown as "±0.000".
                     var valueStr = lvValue == 0 ? "±0.000" : lvValue.ToString("0.000");
-                    var text1 = new LcText() { TextString = valueStr };
-                    text1.Location = new Vector2(textX, yti + 10);
-                    text1.Height = 3.5;
-                    text1.Color = "White";
-                    text1.TextStyleName = "Standard";
-                    text1.AlignmentMode = Core.Enums.Alignment.WestBc;
-                    text1.DimScale = viewDef.ViewScale;
-                    res.Push(text1);
-                    var text2 = new LcText() { TextString = lvlName          };
+                    var valueText = new LcText() { TextString = valueStr };
+                    valueText.Location = new Vector2(textX, yti + 10);
+                    valueText.Height = 3.5;
+                    valueText.Color = "White";
+                    valueText.TextStyleName = "Standard";
+                    valueText.AlignmentMode = Core.Enums.Alignment.WestBc;
+                    valueText.DimScale = viewDef.ViewScale;
+                    res.Push(valueText);
+                    var nameText = new LcText() { TextString = lvlName          };
                     // The name sits one scaled text height above the value.
-                    text2.Location = new Vector2(textX, yti + 10 + text1.Height * text1.DimScale);
-                    text2.Height = 3.5;
-                    text2.Color = "White";
-                    text2.TextStyleName = "Standard";
-                    text2.AlignmentMode = Core.Enums.Alignment.WestBc;
-                    text2.DimScale = viewDef.ViewScale;
-                    res.Push(text2);
+                    nameText.Location = new Vector2(textX, yti + 10 + valueText.Height * valueText.DimScale);
+                    nameText.Height = 3.5;
+                    nameText.Color = "White";
+                    nameText.TextStyleName = "Standard";
+                    nameText.AlignmentMode = Core.Enums.Alignment.WestBc;
+                    nameText.DimScale = viewDef.ViewScale;
+                    res.Push(nameText);
 
                     if(isMirr)
                     {
@@ -1581,10 +1581,10 @@ public static bool IsSameArc(List<string> plStrArr1, List<string> plStrArr2)
                         nosenp.Mirror(center, mirrYVec);
                         // Mirroring across the vertical line through the box center maps x to
                         // 2·center.x − x, and the texts flip alignment to stay outside the symbol.
-                        text1.Location = new Vector2(2 * boxMid.X - textX, yti +10);
-                        text1.AlignmentMode = Core.Enums.Alignment.EastBc;
-                        text2.Location = new Vector2(2 * boxMid.X - textX, yti + 10 + text1.Height * text1.DimScale);
-                        text2.AlignmentMode = Core.Enums.Alignment.EastBc;
+                        valueText.Location = new Vector2(2 * boxMid.X - textX, yti +10);
+                        valueText.AlignmentMode = Core.Enums.Alignment.EastBc;
+                        nameText.Location = new Vector2(2 * boxMid.X - textX, yti + 10 + valueText.Height * valueText.DimScale);
+                        nameText.AlignmentMode = Core.Enums.Alignment.EastBc;
                     }
 
                     if(isoutdoor)
@@ -1597,10 +1597,10 @@ public static bool IsSameArc(List<string> plStrArr1, List<string> plStrArr2)
                         lTop.Mirror(center, mirrYVec);
                         noseptr.Mirror(center, mirrYVec);
                         nosenp.Mirror(center, mirrYVec);
-                        text1.Location = new Vector2(text1.Location.X, 2 * elevation - (yt + 10));
-                        text1.AlignmentMode = Core.Enums.Alignment.EastBc;
-                        text2.Location = new Vector2(text2.Location.X, 2 * elevation - (yt + 10 + text1.Height * scale * 100));
-                        text2.AlignmentMode = Core.Enums.Alignment.EastBc;
+                        valueText.Location = new Vector2(valueText.Location.X, 2 * elevation - (yt + 10));
+                        valueText.AlignmentMode = Core.Enums.Alignment.EastBc;
+                        nameText.Location = new Vector2(nameText.Location.X, 2 * elevation - (yt + 10 + valueText.Height * scale * 100));
+                        nameText.AlignmentMode = Core.Enums.Alignment.EastBc;
                     }
                 }
             }
