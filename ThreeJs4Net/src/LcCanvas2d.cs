@@ -562,8 +562,8 @@ namespace ThreeJs4Net
                 // edges; FlushShape later treats it as a thin line.
                 if (lw.Item1 == lw.Item2 && lw.Item1 ==0)
                 {
-                    outVectorPoints.AddRange(segPoints.Select(vector3 => vector3.Clone()));
-                    inVectorPoints.AddRange(segPoints.Select(vector3 => vector3.Clone()));
+                    outVectorPoints.AddRange(segPoints.Select(point => point.Clone()));
+                    inVectorPoints.AddRange(segPoints.Select(point => point.Clone()));
                 }
                 else if (curve.Type == Curve2dType.Line)
                 {

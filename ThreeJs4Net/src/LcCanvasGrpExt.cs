@@ -428,8 +428,8 @@ namespace ThreeJs4Net
                 //连续直线变化
                 if ((lineWidth.Start == lineWidth.End && lineWidth.Start == 0))
                 {
-                    offsetPoints.AddRange(points.Select(vector3 => vector3.Clone()));
-                    offsetPoints2.AddRange(points.Select(vector3 => vector3.Clone()));
+                    offsetPoints.AddRange(points.Select(point => point.Clone()));
+                    offsetPoints2.AddRange(points.Select(point => point.Clone()));
                 }
                 else if (curve.Type == Curve2dType.Line)
                 {
@@ -526,14 +526,14 @@ namespace ThreeJs4Net
 
                     for (int j = 0; j < points.Length; j++)
                     {
-                        var vector3 = points[j];
+                        var point = points[j];
 
                         // Width is interpolated linearly along the arc samples. Example: Start 2,
                         // End 6, 5 points give widths 2, 3, 4, 5, 6.
                         var mid = j / (double)(points.Length - 1);
                         var offset = lineWidth.Start + wl * mid;
                         var tangent = arc.GetTangentAt(mid);
-                        var (ps, ps1) = GeoUtil.WideningByTangent(vector3, tangent, offset);
+                        var (ps, ps1) = GeoUtil.WideningByTangent(point, tangent, offset);
 
                         offsetPoints.Add(ps);
                         offsetPoints2.Add(ps1);

@@ -26,21 +26,21 @@ namespace ThreeJs4Net
 
         public void CalcVertexCount()
         {
-            int num = 0;
+            int vertexCount = 0;
             foreach (var item in Datas)
             {
-                num += item.GetVertexCount();
+                vertexCount += item.GetVertexCount();
             }
-            VertexCount = num;
+            VertexCount = vertexCount;
         }
         public void CalcIndexCount()
         {
-            int num = 0;
+            int indexCount = 0;
             foreach (var item in Datas)
             {
-                num += item.GetIndexCount();
+                indexCount += item.GetIndexCount();
             }
-            IndexCount = num;
+            IndexCount = indexCount;
         }
     }
 }

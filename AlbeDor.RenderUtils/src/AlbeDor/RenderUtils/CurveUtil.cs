@@ -70,12 +70,12 @@ namespace AlbeDor.RenderUtils
             }
         }
 
-        public static Vector2 AdjustOrigin(double deltaX, double deltaY, Vector2 vector2)
+        public static Vector2 AdjustOrigin(double deltaX, double deltaY, Vector2 point)
         {
             return new Vector2()
             {
-                X = vector2.X + deltaX,
-                Y = vector2.Y + deltaY
+                X = point.X + deltaX,
+                Y = point.Y + deltaY
             };
         }
 
