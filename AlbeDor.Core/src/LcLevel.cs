@@ -548,11 +548,11 @@ namespace AlbeDor.Core
         {
             WaitForUnlock(() =>
             {
-                var item0 = Items[index];
+                var oldItem = Items[index];
                 base.SetItem(index, item);
-                if (Host is LcLevel lcLevel && Contains(item0) == false)
+                if (Host is LcLevel lcLevel && Contains(oldItem) == false)
                 {
-                    lcLevel.DrawingTransform.Remove(item0.Id);
+                    lcLevel.DrawingTransform.Remove(oldItem.Id);
                 }
             });
         }

@@ -593,8 +593,8 @@ namespace AlbeDor.Core.DriveEngine
                 if (node == null) continue;
 
                 // 防止二次读距递归：被改的报告参数同时又是下游报告参数时，停止深入
-                if (node.Data != null && node.Data.TryGetValue("IsReporting", out var flag)
-                    && string.Equals(flag, bool.TrueString, StringComparison.OrdinalIgnoreCase))
+                if (node.Data != null && node.Data.TryGetValue("IsReporting", out var isReportingText)
+                    && string.Equals(isReportingText, bool.TrueString, StringComparison.OrdinalIgnoreCase))
                 {
                     result.Diagnostics.Add($"[Warning] Phase 2.5: Downstream formula parameter " +
                                           $"'{node.Name}' is itself a reporting parameter; secondary " +

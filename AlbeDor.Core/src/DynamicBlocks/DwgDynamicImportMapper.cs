@@ -277,54 +277,54 @@ namespace AlbeDor.Core.DynamicBlocks
           blockParameter.DefaultValue = flag ? 1.0 : 0.0;
           return blockParameter;
         case string str:
-          bool result1;
-          if (bool.TryParse(str, out result1))
+          bool strBool;
+          if (bool.TryParse(str, out strBool))
           {
             blockParameter.Kind = LcDynamicParameterKind.Flip;
-            blockParameter.DefaultValue = result1 ? 1.0 : 0.0;
+            blockParameter.DefaultValue = strBool ? 1.0 : 0.0;
             return blockParameter;
           }
-          double result2;
+          double strNumber;
           // Invariant culture, so "1.5" parses the same on every machine locale.
-          if (double.TryParse(str, NumberStyles.Any, CultureInfo.InvariantCulture, out result2))
+          if (double.TryParse(str, NumberStyles.Any, CultureInfo.InvariantCulture, out strNumber))
           {
             blockParameter.Kind = LcDynamicParameterKind.Linear;
-            blockParameter.DefaultValue = result2;
+            blockParameter.DefaultValue = strNumber;
             return blockParameter;
           }
           blockParameter.Kind = LcDynamicParameterKind.Visibility;
           blockParameter.DefaultString = str;
           return blockParameter;
-        case double num:
+        case double number:
           blockParameter.Kind = LcDynamicParameterKind.Linear;
-          blockParameter.DefaultValue = num;
+          blockParameter.DefaultValue = number;
           return blockParameter;
-        case float num:
+        case float number:
           blockParameter.Kind = LcDynamicParameterKind.Linear;
-          blockParameter.DefaultValue = num;
+          blockParameter.DefaultValue = number;
           return blockParameter;
-        case int num:
+        case int number:
           blockParameter.Kind = LcDynamicParameterKind.Linear;
-          blockParameter.DefaultValue = num;
+          blockParameter.DefaultValue = number;
           return blockParameter;
-        case long num:
+        case long number:
           blockParameter.Kind = LcDynamicParameterKind.Linear;
-          blockParameter.DefaultValue = num;
+          blockParameter.DefaultValue = number;
           return blockParameter;
         default:
           string text = rawValue.ToString();
-          bool result3;
-          if (bool.TryParse(text, out result3))
+          bool textBool;
+          if (bool.TryParse(text, out textBool))
           {
             blockParameter.Kind = LcDynamicParameterKind.Flip;
-            blockParameter.DefaultValue = result3 ? 1.0 : 0.0;
+            blockParameter.DefaultValue = textBool ? 1.0 : 0.0;
             return blockParameter;
           }
-          double result4;
-          if (double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out result4))
+          double textNumber;
+          if (double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out textNumber))
           {
             blockParameter.Kind = LcDynamicParameterKind.Linear;
-            blockParameter.DefaultValue = result4;
+            blockParameter.DefaultValue = textNumber;
             return blockParameter;
           }
           blockParameter.Kind = LcDynamicParameterKind.Visibility;
@@ -409,9 +409,9 @@ namespace AlbeDor.Core.DynamicBlocks
     {
       if (raw is bool flag)
         return flag ? 1.0 : 0.0;
-      bool result1;
-      if (raw != null && bool.TryParse(raw.ToString(), out result1))
-        return result1 ? 1.0 : 0.0;
+      bool parsedBool;
+      if (raw != null && bool.TryParse(raw.ToString(), out parsedBool))
+        return parsedBool ? 1.0 : 0.0;
       double d;
       return DwgDynamicImportMapper.TryToDouble(raw, out d) ? (Math.Abs(d) > 1E-09 ? 1.0 : 0.0) : 0.0;
     }
@@ -426,17 +426,17 @@ namespace AlbeDor.Core.DynamicBlocks
         return false;
       switch (raw)
       {
-        case double num:
-          d = num;
+        case double number:
+          d = number;
           return true;
-        case float num:
-          d = num;
+        case float number:
+          d = number;
           return true;
-        case int num:
-          d = num;
+        case int number:
+          d = number;
           return true;
-        case long num:
-          d = num;
+        case long number:
+          d = number;
           return true;
         default:
           return double.TryParse(raw.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out d);
