@@ -635,17 +635,17 @@ namespace AlbeDor.Drawing.Actions
                                         if (line.Start.Similarity(line2.End, 1) && line.Dir.Similarity(line2.Dir.Negate(), 0.001))
                                         {
                                             line.End = line2.Start.Clone();
-                                            var list2 = nextPolyLine.Curve2ds.Take(i + 1).Select(n => n.Clone()).ToList();
-                                            list2.Reverse();
-                                            list2.ForEach(n => n.Reverse());
-                                            list.AddRange(list2);
+                                            var prefix = nextPolyLine.Curve2ds.Take(i + 1).Select(n => n.Clone()).ToList();
+                                            prefix.Reverse();
+                                            prefix.ForEach(n => n.Reverse());
+                                            list.AddRange(prefix);
                                             break;
                                         }
                                         else if (line.End.Similarity(line2.End, 1) && line.Dir.Similarity(line2.Dir, 0.001))
                                         {
                                             line.Start = line2.Start.Clone();
-                                            var list2 = nextPolyLine.Curve2ds.Skip(i - 1).Select(n => n.Clone()).ToList();
-                                            list.AddRange(list2);
+                                            var suffix = nextPolyLine.Curve2ds.Skip(i - 1).Select(n => n.Clone()).ToList();
+                                            list.AddRange(suffix);
                                             break;
                                         }
                                     }
@@ -708,17 +708,17 @@ namespace AlbeDor.Drawing.Actions
                                     if (curLine.Start.Similarity(line2.End, 1) && curLine.Dir.Similarity(line2.Dir.Negate(), 0.001))
                                     {
                                         curLine.End = line2.Start.Clone();
-                                        var list2 = nextPolyLine2.Curve2ds.Take(i + 1).Select(n => n.Clone()).ToList();
-                                        list2.Reverse();
-                                        list2.ForEach(n => n.Reverse());
-                                        list.AddRange(list2);
+                                        var prefix = nextPolyLine2.Curve2ds.Take(i + 1).Select(n => n.Clone()).ToList();
+                                        prefix.Reverse();
+                                        prefix.ForEach(n => n.Reverse());
+                                        list.AddRange(prefix);
                                         break;
                                     }
                                     else if (curLine.End.Similarity(line2.End, 1) && curLine.Dir.Similarity(line2.Dir, 0.001))
                                     {
                                         curLine.Start = line2.Start.Clone();
-                                        var list2 = nextPolyLine2.Curve2ds.Skip(i - 1).Select(n => n.Clone()).ToList();
-                                        list.AddRange(list2);
+                                        var suffix = nextPolyLine2.Curve2ds.Skip(i - 1).Select(n => n.Clone()).ToList();
+                                        list.AddRange(suffix);
                                         break;
                                     }
                                 }
@@ -955,17 +955,17 @@ namespace AlbeDor.Drawing.Actions
                 if (line.Start.Similarity(line2.End, 1) && line.Dir.Similarity(line2.Dir.Negate(), 0.001))
                 {
                     line.End = line2.Start.Clone();
-                    var list2 = polyline1.Curve2ds.Take(i + 1).Select(n => n.Clone()).ToList();
-                    list2.Reverse();
-                    list2.ForEach(n => n.Reverse());
-                    curves.AddRange(list2);
+                    var prefix = polyline1.Curve2ds.Take(i + 1).Select(n => n.Clone()).ToList();
+                    prefix.Reverse();
+                    prefix.ForEach(n => n.Reverse());
+                    curves.AddRange(prefix);
                     break;
                 }
                 else if (line.End.Similarity(line2.End, 1) && line.Dir.Similarity(line2.Dir, 0.001))
                 {
                     line.Start = line2.Start.Clone();
-                    var list2 = polyline1.Curve2ds.Skip(i - 1).Select(n => n.Clone()).ToList();
-                    curves.AddRange(list2);
+                    var suffix = polyline1.Curve2ds.Skip(i - 1).Select(n => n.Clone()).ToList();
+                    curves.AddRange(suffix);
                     break;
                 }
             }

@@ -798,34 +798,34 @@ namespace AlbeDor.Drawing.Actions
                 // 1.
                 for (int settings = 0; settings < origin_settings.Count(); settings += 2)
                 {
-                    var value1 = origin_settings[settings];
-                    var value2 = 0.0f;
+                    var dash = origin_settings[settings];
+                    var gap = 0.0f;
                     if (settings + 1 == origin_settings.Count())
                     {
-                        value2 = value1;
+                        gap = dash;
                     }
                     else
                     {
-                        value2 = origin_settings[settings + 1] > 0.0f ? origin_settings[settings + 1] : -origin_settings[settings + 1];
+                        gap = origin_settings[settings + 1] > 0.0f ? origin_settings[settings + 1] : -origin_settings[settings + 1];
                     }
                     // GDI+ scales a DashPattern by the pen width, so dividing by the width first
                     // keeps the printed dash length independent of line weight. With a width of 2
                     // dots, a wcs_scale of 3 and a dash of 4, the result is 4 / 2 * 3 = 6.
-                    value1 = value1 / pen.Width;
-                    value2 = value2 / pen.Width;
+                    dash = dash / pen.Width;
+                    gap = gap / pen.Width;
                     // Zero or negative entries are raised to 0.1, because zero-length dashes or
                     // gaps are not accepted by a GDI+ dash pattern. A zero-length dot from the
                     // line type becomes a short dash.
-                    if (value1 <= 1e-6)
+                    if (dash <= 1e-6)
                     {
-                        value1 = 0.1f;
+                        dash = 0.1f;
                     }
-                    if (value2 <= 1e-6)
+                    if (gap <= 1e-6)
                     {
-                        value2 = 0.1f;
+                        gap = 0.1f;
                     }
-                    page_dash_setting.Add(value1 * (float)this.wcs_scale);
-                    page_dash_setting.Add(value2 * (float)this.wcs_scale);
+                    page_dash_setting.Add(dash * (float)this.wcs_scale);
+                    page_dash_setting.Add(gap * (float)this.wcs_scale);
                 }
                 pen.DashPattern = page_dash_setting.ToArray();
             }
