@@ -413,7 +413,7 @@ namespace AlbeDor.MathLib
                 coordPlane = new WorkPlane(splitLines[0][1].Clone(), dir, dotPlane.Normal.Clone().Cross(dir), dotPlane.Normal);
             }
             
-            var lines = splitLines.Select(l => new Line2d((Vector2)new Vector23D(coordPlane.PointFromWorld(l[0], null)), (Vector2)new Vector23D(coordPlane.PointFromWorld(l[1], null)))).ToListEx();
+            var lines = splitLines.Select(l => new Line2d(new Vector23D(coordPlane.PointFromWorld(l[0], null)), new Vector23D(coordPlane.PointFromWorld(l[1], null)))).ToListEx();
             var minLen = double.MaxValue;
             // Drops 2D segments shorter than minLineLen (0.001) in place, so i only advances when
             // nothing is removed; minLen ends as the shortest surviving segment.

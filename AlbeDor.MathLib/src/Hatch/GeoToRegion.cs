@@ -173,7 +173,7 @@ namespace AlbeDor.MathLib.Hatch
                     {
                         // Closes the loop explicitly by repeating the first point, unless the last
                         // point already matches it.
-                        if(!vectorArray[0].isEqualTo(vectorArray[vectorArray.size() - 1], (CommonTol)null))
+                        if(!vectorArray[0].isEqualTo(vectorArray[vectorArray.size() - 1], null))
                         {
                             vectorArray.append(vectorArray[0]);
                         }

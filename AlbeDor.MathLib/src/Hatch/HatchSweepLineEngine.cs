@@ -17,7 +17,7 @@ namespace AlbeDor.MathLib.Hatch
             // left as they are.
             if (keyValuePair.Value.complex && keyValuePair.Value.segs.Count<KeyValuePair<int, HatchQueueItemType>>() > 10)
             {
-              QueueItemRemovalMap itemRemovalMap = new QueueItemRemovalMap((IComparer<HatchDoublePair>) new HatchDoublePairComparer(tol));
+              QueueItemRemovalMap itemRemovalMap = new QueueItemRemovalMap(new HatchDoublePairComparer(tol));
               foreach (KeyValuePair<int, HatchQueueItemType> seg1 in keyValuePair.Value.segs)
               {
                 if (seg1.Value == HatchQueueItemType.HatchQueueItemType_Begin)
@@ -403,7 +403,7 @@ namespace AlbeDor.MathLib.Hatch
             ref CommonArray<HatchSimpleSegment> seg,
             CommonTol tol)
         {
-            HatchQueueMap eventQueue = new HatchQueueMap((IComparer<HatchDoublePair>) new HatchDoublePairComparer(tol.equalPoint()));
+            HatchQueueMap eventQueue = new HatchQueueMap(new HatchDoublePairComparer(tol.equalPoint()));
             HatchSweepLineEngine.initEventQueue(ref eventQueue, seg);
             HatchSweepLineEngine.removeCoincidentSegments(ref eventQueue, seg, tol.equalPoint());
             HatchSweepLineEngine.fixVerticalSegments(ref eventQueue, seg, tol.equalPoint());
@@ -622,7 +622,7 @@ namespace AlbeDor.MathLib.Hatch
                     HatchSegmentIntersection sPair = localIntersections[index];
                     HatchDoublePair key1 = new HatchDoublePair(sPair.intersection.X, sPair.intersection.Y);
                     bool alreadyQueued = eventQueue.ContainsKey(key1);
-                    HatchQueueItem pItem = (HatchQueueItem) null;
+                    HatchQueueItem pItem = null;
                     if (!alreadyQueued)
                     {
                         HatchQueueItem hatchQueueItem = new HatchQueueItem(HatchQueueItemType.HatchQueueItemType_Intersection, sPair.lowerSegment, sPair.higherSegment);

@@ -39,7 +39,7 @@ namespace AlbeDor.MathLib.Hatch
                 m_bBoundedBelow = ci.isBoundedBelow();
                 m_pGeometry = GeoToRegion.curve(curve);
                 // Throws when the curve cannot be converted to region geometry.
-                if (m_pGeometry as RegionEntity == null)
+                if (m_pGeometry == null)
                 {
                     throw new InvalidCastException();
                 }
@@ -110,7 +110,7 @@ namespace AlbeDor.MathLib.Hatch
                 }
 
                 RegionCurve curveGeo = GeoToRegion.curve(curve);
-                if (curveGeo as RegionEntity == null)
+                if (curveGeo == null)
                 {
                     throw new InvalidCastException();
                 }
@@ -163,7 +163,7 @@ namespace AlbeDor.MathLib.Hatch
                     m_pRevGeometry == null)
                 {
                     m_pRevGeometry = (m_pGeometry.Copy()) as RegionCurve;
-                    if (m_pRevGeometry as RegionEntity == null)
+                    if (m_pRevGeometry == null)
                     {
                         throw new InvalidCastException();
                     }

@@ -235,7 +235,7 @@ namespace AlbeDor.MathLib.Hatch
             {
                 if (s_pRegionBuilder == null)
                     s_pRegionBuilder = new RegionBuilder(null);
-                return (RegionBuilder.s_pRegionBuilder) as IRegionBuilder;
+                return RegionBuilder.s_pRegionBuilder;
             }
             catch
             {

@@ -61,7 +61,7 @@ namespace AlbeDor.MathLib.Hatch
 
         public override RegionEntity Copy()
         {
-            return (RegionEntity)(new RegionLineSeg(this));
+            return new RegionLineSeg(this);
         }
 
         public override void CopyFrom(RegionEntity pEntity)

@@ -58,7 +58,7 @@ namespace AlbeDor.MathLib.Hatch
         public override void CopyFrom(RegionEntity pEntity)
         {
             RegionPolylineCurveInt pSource = pEntity as RegionPolylineCurveInt;
-            if (((RegionEntity)pSource) == null)
+            if (pSource == null)
                 throw new System.NullReferenceException();
 
             SelfCopyOperator(pSource);

@@ -27,7 +27,7 @@ namespace AlbeDor.MathLib.Hatch
             this.m_pCoefficients[index] = 0.0;
         }
         else
-          this.m_pCoefficients = (double[]) null;
+          this.m_pCoefficients = null;
       }
 
       /// <summary>
@@ -115,7 +115,7 @@ namespace AlbeDor.MathLib.Hatch
         if (numOfCoefficients == this.getNumOfCoefficients())
           return;
         if (this.m_pCoefficients != null)
-          this.m_pCoefficients = (double[]) null;
+          this.m_pCoefficients = null;
         if (numOfCoefficients == 0)
           return;
         if (polynomial.m_pCoefficients == null)
@@ -375,7 +375,7 @@ namespace AlbeDor.MathLib.Hatch
       /// </summary>
       public static RegionPolynomial operator *(RegionPolynomial self, RegionPolynomial polynomial)
       {
-        double[] productCoefficients = (double[]) null;
+        double[] productCoefficients = null;
         if (self.getNumOfCoefficients() == 0 || polynomial.getNumOfCoefficients() == 0)
         {
           int degree1 = self.getDegree();
@@ -399,7 +399,7 @@ namespace AlbeDor.MathLib.Hatch
           }
         }
         if (self.m_pCoefficients != null)
-          self.m_pCoefficients = (double[]) null;
+          self.m_pCoefficients = null;
         self.m_pCoefficients = productCoefficients;
         return self;
       }

@@ -38,11 +38,11 @@ namespace AlbeDor.MathLib.Hatch
         if ((object) source == (object) this)
           return;
         base.SelfCopyOperator((RegionPointEnt) source);
-        if (!(source.m_pPoint != (RegionPoint2D) null))
+        if (!(source.m_pPoint != null))
         {
-          if (!(this.m_pPoint != (RegionPoint2D) null))
+          if (!(this.m_pPoint != null))
             return;
-          this.m_pPoint = (RegionPoint2D) null;
+          this.m_pPoint = null;
         }
         else
           this.set(source.m_pPoint);
@@ -66,13 +66,13 @@ namespace AlbeDor.MathLib.Hatch
 
       public override RegionEntity Copy()
       {
-        return (RegionEntity) new RegionPosition(this);
+        return new RegionPosition(this);
       }
 
       public override void CopyFrom(RegionEntity pEntity)
       {
         RegionPosition regionPosition = pEntity as RegionPosition;
-        if ((RegionEntity) regionPosition == (RegionEntity) null)
+        if (regionPosition == null)
           throw new InvalidCastException();
         this.SelfCopyOperator(regionPosition);
       }
@@ -88,16 +88,16 @@ namespace AlbeDor.MathLib.Hatch
         if (!entity.isKindOf(RegionEntity.Type.kPosition))
           return false;
         RegionPosition regionPosition = entity as RegionPosition;
-        if (!((RegionEntity) regionPosition != (RegionEntity) null))
+        if (!(regionPosition != null))
           return false;
-        if (this.m_pPoint != (RegionPoint2D) null)
+        if (this.m_pPoint != null)
           return this.m_pPoint.isEqualTo(regionPosition.point2d(), tol);
-        return this.m_pPoint != (RegionPoint2D) null && regionPosition.m_pPoint != (RegionPoint2D) null;
+        return this.m_pPoint != null && regionPosition.m_pPoint != null;
       }
 
       public override void transformBy(RegionMatrix2D matrix)
       {
-        if (!(this.m_pPoint != (RegionPoint2D) null))
+        if (!(this.m_pPoint != null))
           return;
         this.m_pPoint.transformBy(matrix);
       }
@@ -106,7 +106,7 @@ namespace AlbeDor.MathLib.Hatch
       {
         if (tol == null)
           tol = CommonTol.GlobalTol();
-        return this.m_pPoint != (RegionPoint2D) null && this.m_pPoint.isEqualTo(point, tol);
+        return this.m_pPoint != null && this.m_pPoint.isEqualTo(point, tol);
       }
 
       public override bool isComplexEntity()
@@ -116,12 +116,12 @@ namespace AlbeDor.MathLib.Hatch
 
       public override bool isValid(CommonTol tol = null)
       {
-        return this.m_pPoint != (RegionPoint2D) null;
+        return this.m_pPoint != null;
       }
 
       public void set(RegionPoint2D point)
       {
-        if (this.m_pPoint != (RegionPoint2D) null)
+        if (this.m_pPoint != null)
           this.m_pPoint.SelfCopyOperator(point);
         else
           this.m_pPoint = new RegionPoint2D(point);
@@ -129,7 +129,7 @@ namespace AlbeDor.MathLib.Hatch
 
       public void set(double x, double y)
       {
-        if (this.m_pPoint != (RegionPoint2D) null)
+        if (this.m_pPoint != null)
           this.m_pPoint.set(x, y);
         else
           this.m_pPoint = new RegionPoint2D(x, y);
@@ -140,7 +140,7 @@ namespace AlbeDor.MathLib.Hatch
       /// </summary>
       protected override RegionPoint2D getPoint()
       {
-        if (!(this.m_pPoint != (RegionPoint2D) null))
+        if (!(this.m_pPoint != null))
           return new RegionPoint2D();
         return this.m_pPoint;
       }

@@ -131,7 +131,7 @@ namespace AlbeDor.MathLib.Hatch
         int minDepth = 2,
         int maxDepth = 30)
       {
-        return (RegionQuadTree) new RegionQuadtreeImpl(range, minDepth, maxDepth);
+        return new RegionQuadtreeImpl(range, minDepth, maxDepth);
       }
     }
 }
