@@ -238,7 +238,7 @@ namespace ThreeJs4Net
             }
             else
             {
-                DrawShapes(paint, pointTransform, (points, (ListEx<Vector2[]>)null));
+                DrawShapes(paint, pointTransform, (points, null));
             }
         }
       

@@ -20,7 +20,7 @@ namespace ThreeJs4Net
                 this.geometry = new LineSegmentsGeometry();
 
             if (material == null || material.Length == 0) 
-                this.materials = new ListEx<Material> { new LineMaterial { color = new Color((object)(MathEx.Random() * 0xffffff), -1, -1, 1) } };
+                this.materials = new ListEx<Material> { new LineMaterial { color = new Color(MathEx.Random() * 0xffffff, -1, -1, 1) } };
 
         }
 
