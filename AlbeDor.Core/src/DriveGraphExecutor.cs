@@ -3129,7 +3129,7 @@ namespace AlbeDor.Core
                 write.Line.LineElement.Start = write.Start.Clone();
                 write.Line.LineElement.End = write.End.Clone();
                 // Curve3d is rebuilt from the updated line so that it matches the new endpoints.
-                write.Line.LineElement.Curve3d = ((Curve3d)write.Line.LineElement.Line).Clone();
+                write.Line.LineElement.Curve3d = write.Line.LineElement.Line.Clone();
                 RefreshPresentationDimensions(write.Line.LineElement);
                 TraceDriveGraph("Sketch ModelLine applied: graph=" + template?.GraphId
                     + ", sketchHost=" + context.SketchHostKey

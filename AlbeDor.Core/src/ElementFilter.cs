@@ -19,7 +19,7 @@ namespace AlbeDor.Core
         {
             // Frames are collected first so every element is tested against all of them in one
             // pass.
-            var drawings = ((IEnumerable<LcElement>)elements).Where(e => e is LcDrawing).ToArray();
+            var drawings = elements.Where(e => e is LcDrawing).ToArray();
             var eleByDrawing = new Dictionary<LcDrawing, List<LcElement>>();
             var eleNotDrawing = new List<LcElement>();
             foreach (LcElement element in elements)

@@ -2,7 +2,6 @@ using AlbeDor.Core.Elements;
 using AlbeDor.MathLib;
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Text.Json;
 
 namespace AlbeDor.Core
@@ -280,7 +279,7 @@ namespace AlbeDor.Core
             }
 
             foreach (LcElement invalidElement in invalidElements) {
-                ((Collection<LcElement>)elements).Remove(invalidElement);
+                elements.Remove(invalidElement);
             }
             // Keeps loadedElements consistent with the collection after pruning.
             loadedElements.RemoveAll(item => invalidElements.Contains(item.element));

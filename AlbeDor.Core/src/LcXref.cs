@@ -53,7 +53,7 @@ namespace AlbeDor.Core
             {
                 // Routed through SetProps so the change raises before/after notifications instead
                 // of assigning the field directly.
-                this.SetProps((PN_Status, (object)value));
+                this.SetProps((PN_Status, value));
             }
         }
         public bool IsRelativePath { get; set; }

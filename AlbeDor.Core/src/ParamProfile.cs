@@ -76,7 +76,7 @@ namespace AlbeDor.Core
 
         public bool EQ(ParamProfile other)
         {
-            var param = other as ParamProfile;
+            var param = other;
          // A null OuterLoop equals only another null OuterLoop.
          var result = ParamVector.EQ(BasePoint, param.BasePoint) &&
                 Equals(OuterLoop, param.OuterLoop);

@@ -33,7 +33,7 @@ namespace AlbeDor.Core.Elements
         /// </summary>
         public Circle2d Circle => base.Curve as Circle2d;
 
-        public double Length => (Circle as Curve2d).Length;
+        public double Length => Circle.Length;
 
         #endregion
 

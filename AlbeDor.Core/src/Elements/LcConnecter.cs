@@ -302,7 +302,7 @@ namespace AlbeDor.Core.Elements
             // The axis-aligned box is turned into a rectangle polygon so the same polygon-polygon
             // test as other elements can be used. Min and Max are cloned so the rectangle does not
             // share them with the box.
-            var thisPoly = ((Curve2d)new AlbeDor.MathLib.Rect2d(box.Min.Clone(), box.Max.Clone())).GetPoints();
+            var thisPoly = new AlbeDor.MathLib.Rect2d(box.Min.Clone(), box.Max.Clone()).GetPoints();
             return AlbeDor.MathLib.Intersect2d.IsPolygonWithPolygon(testPoly.Points, thisPoly);
         }
         public override bool IncludedByBox(Polygon2d testPoly, List<RefChildElement> includedChildren = null)
@@ -313,7 +313,7 @@ namespace AlbeDor.Core.Elements
 
             // Inclusion is tested on the same rectangle, so a connecter counts as selected only
             // when its whole box lies inside testPoly.
-            var thisPoly = ((Curve2d)new AlbeDor.MathLib.Rect2d(box.Min.Clone(), box.Max.Clone())).GetPoints();
+            var thisPoly = new AlbeDor.MathLib.Rect2d(box.Min.Clone(), box.Max.Clone()).GetPoints();
             return Polygon2d.ContainPolygon(testPoly.Points, thisPoly);
         }
         #endregion

@@ -76,11 +76,11 @@ namespace AlbeDor.Core.Elements {
 
             // Samples a fresh Ellipse3d built from the current values into 32 points, then shifts
             // each point by Center.
-            var pns = ((AlbeDor.MathLib.Curve3d)new Ellipse3d() {
+            var pns = new Ellipse3d() {
                 Center = this.Ellipse.Center, RadiusX = this.RadiusX, RadiusY = this.RadiusY, 
                 StartAngle = this.StartAngle, EndAngle = this.EndAngle, IsClockwise=this.IsClockwise,
                 Rotation = this.Rotation, Normal = normal
-            }).GetPoints(32);
+            }.GetPoints(32);
             // Each point is offset by Center after sampling, so the points are expected to come
             // back relative to the center.
             foreach(var p in pns) {

@@ -631,7 +631,7 @@ namespace AlbeDor.Core.Elements
                 // The element is already in this group here, so its own after event has bubbled
                 // up to this group; only when it fires no events is the group told directly.
                 if (!spChangeEvent)
-                    OnObjectChangedAfter((object)e, args);
+                    OnObjectChangedAfter(e, args);
                 Document?.OnObjectChangedAfter(args);
             }
             return true;
@@ -682,7 +682,7 @@ namespace AlbeDor.Core.Elements
 
             if (changeEvent)
             {
-                OnObjectChangedAfter((object)e, args);
+                OnObjectChangedAfter(e, args);
                 Document?.OnObjectChangedAfter(args);
             }
             // Removing the main child clears the main id to 0.

@@ -8,12 +8,12 @@ namespace AlbeDor.Core.Elements {
     public class LcLine3d : LcCurve3d {
 
         public Vector3 Start {
-            get { return ((AlbeDor.MathLib.Curve3d)this.Line).Start; }
-            set { ((AlbeDor.MathLib.Curve3d)this.Line).Start = value; }
+            get { return this.Line.Start; }
+            set { this.Line.Start = value; }
         }
         public Vector3 End {
-            get { return ((AlbeDor.MathLib.Curve3d)this.Line).End; }
-            set { ((AlbeDor.MathLib.Curve3d)this.Line).End = value; }
+            get { return this.Line.End; }
+            set { this.Line.End = value; }
         }
 
         /// <summary>

@@ -95,7 +95,7 @@ namespace AlbeDor.Core.Elements
         }
         public override Box2 GetBoundingBox()
         {
-            return new Box2((Vector2)null, (Vector2)null).SetFromPoints(Points);
+            return new Box2(null, null).SetFromPoints(Points);
         }
         public override bool IntersectWithBox(Polygon2d testPoly, List<RefChildElement> intersectChildren = null)
         {
