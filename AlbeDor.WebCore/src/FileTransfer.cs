@@ -456,7 +456,7 @@ namespace AlbeDor.WebCore
 
                 CallResult result = null;
 
-                FileStore info = (statResult.Data as JToken).ToObject<FileStore>();
+                FileStore info = statResult.Data.ToObject<FileStore>();
                 if (UseFileSvr)
                 {
                     // The file server receives the resume count as lastSize together with the file
