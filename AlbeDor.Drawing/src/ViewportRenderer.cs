@@ -95,7 +95,7 @@ namespace AlbeDor.Drawing
                 };
                 fillPaint = new LcPaint()
                 {
-                    Color = new Color((object)16777215, -1, -1),
+                    Color = new Color(16777215, -1, -1),
                     IsStroke = true,
                     IsScrDashLine = true,
                 };
@@ -109,7 +109,7 @@ namespace AlbeDor.Drawing
                 };
                 fillPaint = new LcPaint()
                 {
-                    Color = new Color((object)16777215, -1, -1),
+                    Color = new Color(16777215, -1, -1),
                     IsStroke = true,
                 };
             }
