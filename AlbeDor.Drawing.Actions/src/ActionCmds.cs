@@ -1916,7 +1916,7 @@ namespace AlbeDor.Drawing.Actions
                         string catName = bl.Definition.CategoryName;
                         if (selCates.Contains(catName))
                         {
-                            selEles.Add(ele as LcElement);
+                            selEles.Add(ele);
                         }
                     }
                 }
@@ -1962,7 +1962,7 @@ namespace AlbeDor.Drawing.Actions
                         string catName = bl.Definition.CategoryName;
                         if (selCates.Contains(catName))
                         {
-                            selEles.Add(ele as LcElement);
+                            selEles.Add(ele);
                         }
                     }
                 }
@@ -2044,7 +2044,7 @@ namespace AlbeDor.Drawing.Actions
                             lt = temDoc.LineTypes.FirstOrDefault((l) => l.Name == layer.LineTypeName);
                             if (lt != null)
                             {
-                                lt = lt.Clone() as LcLineType;
+                                lt = lt.Clone();
                                 doc.LineTypes.AddLineType(lt);
                             }
                             else

@@ -81,7 +81,7 @@ namespace AlbeDor.Drawing.Actions
                                         frame.LcBuilding = building;
                                     }
 
-                                    sViewProxy.ViewScale = (frame as LcDrawing).ViewScale;
+                                    sViewProxy.ViewScale = frame.ViewScale;
                                 }
                             }
 

@@ -117,7 +117,7 @@ namespace AlbeDor.Drawing.Actions
             // follow the block when it is drawn at a drag preview offset.
             foreach (var att in (element as LcBlockRef).AttributeCollection)
             {
-                var atd = (att as LcAttributeRef).RtAction as ElementAction;
+                var atd = att.RtAction as ElementAction;
                 atd.SetViewport(vportRt);
                 atd.Draw(canvas, att, matrix);
             }

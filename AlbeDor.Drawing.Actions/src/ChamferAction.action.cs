@@ -996,9 +996,9 @@ namespace AlbeDor.Drawing.Actions
             // itself. It is reversed when needed so that it starts at the tangent point on the
             // given line.
             if (arc.Startp.Similarity(line.Start, 1))
-                curves.Add(arc.Clone() as Curve2d);
+                curves.Add(arc.Clone());
             else
-                curves.Add((arc.Clone() as Curve2d).Reverse());
+                curves.Add(arc.Clone().Reverse());
         }
     }
 }

@@ -633,7 +633,7 @@ namespace AlbeDor.Drawing.Actions
                         curMethod = SetCurMethod(CreateMethods, 4);
                         _methodName = curMethod.Name;
                         var CTss1 = SetCurStep(curMethod, 0);
-                        ((ElementInputerOnce)elementInputerOnce).InputSystem.DynamicInput.SetInputUnState();
+                        elementInputerOnce.InputSystem.DynamicInput.SetInputUnState();
                         InputResult result2 = await elementInputerOnce.Execute(CTss1.Options);
                         if (elementInputerOnce.isCancelled)
                         {
@@ -664,7 +664,7 @@ namespace AlbeDor.Drawing.Actions
                         {
                             var CTss2 = SetCurStep(curMethod, 1);
                             elementInputerOnce = new ElementInputerOnce(docEditor);
-                            ((ElementInputerOnce)elementInputerOnce).InputSystem.DynamicInput.SetInputUnState();
+                            elementInputerOnce.InputSystem.DynamicInput.SetInputUnState();
                             InputResult result4 = await elementInputerOnce.Execute(CTss2.Options);
                             if (elementInputerOnce.isCancelled)
                             {
@@ -708,7 +708,7 @@ namespace AlbeDor.Drawing.Actions
                         while (true)
                         {
                             var CTss3 = SetCurStep(curMethod, 2);
-                            ((PointInputer)inputer).InputSystem.DynamicInput.SetInputCoordinate();
+                            inputer.InputSystem.DynamicInput.SetInputCoordinate();
                             result5 = await inputer.Execute(CTss3.Options, false);
                             if (inputer.isCancelled)
                             {
@@ -752,7 +752,7 @@ namespace AlbeDor.Drawing.Actions
                         while (true)
                         {
                             var CTss4 = SetCurStep(curMethod, 3);
-                            ((PointInputer)inputer).InputSystem.DynamicInput.SetInputCoordinate();
+                            inputer.InputSystem.DynamicInput.SetInputCoordinate();
                             InputResult result6 = await inputer.Execute(CTss4.Options, false);
                             if (inputer.isCancelled)
                             {
@@ -800,7 +800,7 @@ namespace AlbeDor.Drawing.Actions
                         do
                         {
                             var CTss7 = SetCurStep(curMethod, 4);
-                            ((PointInputer)inputer).InputSystem.DynamicInput.SetInputCoordinate();
+                            inputer.InputSystem.DynamicInput.SetInputCoordinate();
                             result8 = await inputer.Execute(CTss7.Options, false);
                             if (inputer.isCancelled)
                             {
@@ -824,7 +824,7 @@ namespace AlbeDor.Drawing.Actions
                             curMethod = SetCurMethod(CreateMethods, 5);
                             _methodName = curMethod.Name;
                             var CTTTss5 = SetCurStep(curMethod, 0);
-                            ((ElementInputerOnce)elementInputerOnce).InputSystem.DynamicInput.SetInputUnState();
+                            elementInputerOnce.InputSystem.DynamicInput.SetInputUnState();
                             InputResult result9 = await elementInputerOnce.Execute(CTTTss5.Options);
                             if (elementInputerOnce.isCancelled)
                             {
@@ -883,7 +883,7 @@ namespace AlbeDor.Drawing.Actions
                         {
                             var CTTTss6 = SetCurStep(curMethod, 1);
                             elementInputerOnce = new ElementInputerOnce(docEditor);
-                            ((ElementInputerOnce)elementInputerOnce).InputSystem.DynamicInput.SetInputUnState();
+                            elementInputerOnce.InputSystem.DynamicInput.SetInputUnState();
                             InputResult result10 = await elementInputerOnce.Execute(CTTTss6.Options);
                             if (elementInputerOnce.isCancelled)
                             {
@@ -915,7 +915,7 @@ namespace AlbeDor.Drawing.Actions
                         {
                             var CTTTss7 = SetCurStep(curMethod, 2);
                             elementInputerOnce = new ElementInputerOnce(docEditor);
-                            ((ElementInputerOnce)elementInputerOnce).InputSystem.DynamicInput.SetInputUnState();
+                            elementInputerOnce.InputSystem.DynamicInput.SetInputUnState();
                             InputResult result11 = await elementInputerOnce.Execute(CTTTss7.Options);
                             if (elementInputerOnce.isCancelled)
                             {

@@ -51,7 +51,7 @@ namespace AlbeDor.Drawing.Actions
                 if (!txtInputer.isCancelled)
                 {
                     if (str.ValueX == null) continue;
-                    var err = (string)str.ValueX;
+                    var err = str.ValueX;
                     var df = new DetailViewFrame();
                     // The frame takes the drawn PolyLine itself, and the temporary polyline
                     // element is removed afterwards on both paths.

@@ -373,7 +373,7 @@ namespace AlbeDor.Drawing.Actions
                 };
                 // The preview text is the preview arc's own length to two decimals. It grows with
                 // the cursor radius, not with the picked arc.
-                canvas.DrawText(textp, ((Curve2d)arc).Length.ToString("0.00"), new Matrix3(), out var bboxs);
+                canvas.DrawText(textp, arc.Length.ToString("0.00"), new Matrix3(), out var bboxs);
 
             }
 

@@ -353,7 +353,7 @@ namespace AlbeDor.Drawing.Actions
 
 
                 Polyline2d arrow1 = ArrowHatchType("实心闭合", TempDimPointList[0], angle, 141, 40);
-                LcPaint drawPen1 = new LcPaint() { Color = new Color((int?)null, -1, -1, 1).Set(uint.MaxValue), IsStroke = false };
+                LcPaint drawPen1 = new LcPaint() { Color = new Color(null, -1, -1, 1).Set(uint.MaxValue), IsStroke = false };
                 canvas.DrawCurve(drawPen1, arrow1, Matrix3.Identity);
                 var textref = new List<Box3>();
 

@@ -514,7 +514,7 @@ namespace AlbeDor.Drawing.Actions
                 diaData.TextLocation = TextLocation;
                 // This branch writes through SetProps while the other grips assign DiametricData
                 // directly.
-                element.SetProps((DimDiametric.PN_DimData, (object)diaData));
+                element.SetProps((DimDiametric.PN_DimData, diaData));
             }
             if (_gripName == "TextLocation")
             {

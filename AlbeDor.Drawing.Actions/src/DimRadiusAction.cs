@@ -140,7 +140,7 @@ namespace AlbeDor.Drawing.Actions
                             // 10 is the on-curve tolerance. A polyline with no arc segment near
                             // the pick leaves both DimArc2d and DimCircle2d null, and the loop
                             // asks for an object again.
-                            if (curve.Type == Curve2dType.Arc2d && (curve as Curve2d).IsPointOn((Vector2)input.Extent, 10))
+                            if (curve.Type == Curve2dType.Arc2d && curve.IsPointOn((Vector2)input.Extent, 10))
                             {
                                 DimArc2d = (Arc2d)curve;
                                 break;
@@ -321,12 +321,12 @@ namespace AlbeDor.Drawing.Actions
                 {
                     if (p.DistanceTo(DimArc2d.Startp) < p.DistanceTo(DimArc2d.Endp))
                     {
-                        canvas.DrawCurve(auxTextPen, (Curve2d)Arc2d.CreatePCE(startp, DimArc2d.Center, DimArc2d.Startp), new Matrix3());
+                        canvas.DrawCurve(auxTextPen, Arc2d.CreatePCE(startp, DimArc2d.Center, DimArc2d.Startp), new Matrix3());
                     }
                     else
                     {
 
-                        canvas.DrawCurve(auxTextPen, (Curve2d)Arc2d.CreatePCE(DimArc2d.Endp, DimArc2d.Center, startp), new Matrix3());
+                        canvas.DrawCurve(auxTextPen, Arc2d.CreatePCE(DimArc2d.Endp, DimArc2d.Center, startp), new Matrix3());
                     }
                 }
             }

@@ -355,7 +355,7 @@ namespace AlbeDor.Drawing.Actions
                         List<LcElement> tmpfirstselectedElements = new List<LcElement>();
                         if (result0.ValueX == null)
                         {
-                            firstselectedElements.AddRange((IEnumerable<LcElement>)totalSelectedElements);
+                            firstselectedElements.AddRange(totalSelectedElements);
                         }
                         foreach (var item in elementAndPoints)
                         {
@@ -892,7 +892,7 @@ namespace AlbeDor.Drawing.Actions
                                             foreach (ModelNode nd in nds)
                                             {
                                                 nd.DirtyType = DirtyType.Change;
-                                                ((IElement3d)nd.Component).ResetCache();
+                                                nd.Component.ResetCache();
                                             }
                                         });
                                     }
@@ -1002,7 +1002,7 @@ namespace AlbeDor.Drawing.Actions
                         {
                             if (result0.ValueX == null)
                             {
-                                firstselectedElements.AddRange((IEnumerable<LcElement>)totalSelectedElements);
+                                firstselectedElements.AddRange(totalSelectedElements);
                             }
                             foreach (var item in elementAndPoints)
                             {

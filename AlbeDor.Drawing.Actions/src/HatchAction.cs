@@ -728,7 +728,7 @@ namespace AlbeDor.Drawing.Actions
                 Name = NameHatchCenter,
                 Index = 0,
                 IndexHatch = 0,
-                Position = ((LcElement)hatch).GetBoundingBox().Center
+                Position = hatch.GetBoundingBox().Center
             };
             TempGripList.Add(grip);
             TempHatchCenter = grip.Position;
@@ -750,9 +750,9 @@ namespace AlbeDor.Drawing.Actions
             if(element.Parent is LcGroup)
             {
                 LcElement ancient = (LcHatch)element;
-                ((LcElement)ancient).IsSelected = true;
-                ((LcElement)ancient).IsSelectChange = true;
-                ((LcObject)ancient).DirtyType = DirtyType.Change;
+                ancient.IsSelected = true;
+                ancient.IsSelectChange = true;
+                ancient.DirtyType = DirtyType.Change;
             }   
             return TempGripList.ToArray();
         }
@@ -1118,7 +1118,7 @@ namespace AlbeDor.Drawing.Actions
                 if (redraw)
                 {
                     hatch.BoundaryLoops = newLoop;
-                    ((LcElement)hatch).ResetBoundingBox();
+                    hatch.ResetBoundingBox();
                 }
                 this.docRt.Action.ClearSelects();
                 this.docRt.RefreshDrawingEditors();

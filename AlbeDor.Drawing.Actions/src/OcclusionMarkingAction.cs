@@ -59,7 +59,7 @@ namespace AlbeDor.Drawing.Actions
                     // Both markings are initialized against the block's document before the exit
                     // marking is replaced by the one AddOcclusionMark returns.
                     exitMarking.Initilize(blockRef.Document);
-                    (blockRef.Block as ElementSpace).OcclusionMarkings.Add(marking);
+                    blockRef.Block.OcclusionMarkings.Add(marking);
                     //这个是块出图的时候的遮罩
                     exitMarking = (parent as RefEditingObject).AddOcclusionMark(marking);
                 }

@@ -1316,7 +1316,7 @@ namespace AlbeDor.Drawing.Actions
             double dy = Math.Abs(dim.End.Y - dim.Start.Y);
 
             ThreeJs4Net.LcTextPaint textPaint = new ThreeJs4Net.LcTextPaint();
-            textPaint.Color = new AlbeDor.MathLib.Color((object)0xFFFFFF, -1d, -1d, 1.0);
+            textPaint.Color = new AlbeDor.MathLib.Color(0xFFFFFF, -1d, -1d, 1.0);
             textPaint.FontName = "仿宋";
             textPaint.FontName2 = "仿宋";
             textPaint.Size = 3;
@@ -1420,7 +1420,7 @@ namespace AlbeDor.Drawing.Actions
             var doc_draw = this.docRt.Document;
 
             ThreeJs4Net.LcPaint textPaint = new ThreeJs4Net.LcPaint();
-            textPaint.Color = new AlbeDor.MathLib.Color((object)0xFFFFFF, -1d, -1d, 1.0);
+            textPaint.Color = new AlbeDor.MathLib.Color(0xFFFFFF, -1d, -1d, 1.0);
             textPaint.IsStroke = false;
             textPaint.IsScrDashLine = false;
 
@@ -1434,7 +1434,7 @@ namespace AlbeDor.Drawing.Actions
             var text = TextAction.GetPaint(dim.DimText);
 
             ThreeJs4Net.LcTextPaint textPaint1 = new ThreeJs4Net.LcTextPaint();
-            textPaint1.Color = new AlbeDor.MathLib.Color((object)0xFFFFFF, -1d, -1d, 1.0);
+            textPaint1.Color = new AlbeDor.MathLib.Color(0xFFFFFF, -1d, -1d, 1.0);
             textPaint1.FontName = "仿宋";
             textPaint1.FontName2 = "仿宋";
             textPaint1.Size = 10;
@@ -1467,7 +1467,7 @@ namespace AlbeDor.Drawing.Actions
 
 
             ThreeJs4Net.LcPaint textPaint = new ThreeJs4Net.LcPaint();
-            textPaint.Color = new AlbeDor.MathLib.Color((object)0xFFFFFF, -1d, -1d, 1.0);
+            textPaint.Color = new AlbeDor.MathLib.Color(0xFFFFFF, -1d, -1d, 1.0);
             textPaint.IsStroke = false;
             textPaint.IsScrDashLine = false;
 
@@ -1477,7 +1477,7 @@ namespace AlbeDor.Drawing.Actions
             baselinePaint.IsScrDashLine = false;
 
             ThreeJs4Net.LcTextPaint textPaint1 = new ThreeJs4Net.LcTextPaint();
-            textPaint1.Color = new AlbeDor.MathLib.Color((object)0xFFFFFF, -1d, -1d, 1.0);
+            textPaint1.Color = new AlbeDor.MathLib.Color(0xFFFFFF, -1d, -1d, 1.0);
             textPaint1.FontName = "仿宋";
             textPaint1.FontName2 = "仿宋";
             textPaint1.Size = 10;
@@ -1543,12 +1543,12 @@ namespace AlbeDor.Drawing.Actions
 
         public static ThreeJs4Net.LcTextPaint GetPaint(LcText txtEle)
         {
-            var tableNames = ((LcObject)txtEle).Document;
+            var tableNames = txtEle.Document;
             var styleSet = tableNames.TextStyles;
             var textStyle = styleSet.GetTextStyleByName(txtEle.TextStyleName);
         
             ThreeJs4Net.LcTextPaint textPaint = new ThreeJs4Net.LcTextPaint();
-            textPaint.Color = new AlbeDor.MathLib.Color((object)0xFFFFFF, -1d, -1d, 1.0);
+            textPaint.Color = new AlbeDor.MathLib.Color(0xFFFFFF, -1d, -1d, 1.0);
             textPaint.FontName = textStyle.FontFileName;
             textPaint.FontName2 = textStyle.BigFontFileName;
             textPaint.Size = txtEle.Height;

@@ -78,7 +78,7 @@ namespace AlbeDor.Drawing.Actions
 		public async void ExecCreate(string[] args = null)
 		{
 			await base.StartCreating();
-			this.inputer = new PointInputer(this.docEditor, (Func<SnapSettings, bool>)null);
+			this.inputer = new PointInputer(this.docEditor, null);
 			LcCreateMethod curMethod = RayAction.CreateMethods[0];
 			InputResult inputResult = null;
 			bool hasOrigin = false;
@@ -87,7 +87,7 @@ namespace AlbeDor.Drawing.Actions
 			while (true)
 			{
 				LcCreateStep curStep = curMethod.Steps[0];
-				((Inputer)this.inputer).InputSystem.DynamicInput.SetInputCoordinate();
+				this.inputer.InputSystem.DynamicInput.SetInputCoordinate();
 				inputResult = await this.inputer.Execute(curStep.Options, false);
 				if (this.inputer.isCancelled)
 				{
@@ -124,7 +124,7 @@ namespace AlbeDor.Drawing.Actions
 				while (true)
 				{
 					LcCreateStep curStep = curMethod.Steps[1];
-					((Inputer)this.inputer).InputSystem.DynamicInput.SetInputEditLengthAngle();
+					this.inputer.InputSystem.DynamicInput.SetInputEditLengthAngle();
 					InputResult inputResult2 = await this.inputer.Execute(curStep.Options, false);
 					if (this.inputer.isCancelled)
 					{

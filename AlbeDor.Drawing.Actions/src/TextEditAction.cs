@@ -140,7 +140,7 @@ namespace AlbeDor.Drawing.Actions
             Vector2 pt = CurMTextEle.Location.Clone().Add(new Vector2(CurMTextEle.BoxWidth / 2, 0));
             var _pt = this.vportRt.ConvertWcsToSrc(pt);
             win.SetStartPosition((int)_pt.X, (int)_pt.Y + 5);
-            AppRuntime.UISystem.ShowWindow(win as IWindow);
+            AppRuntime.UISystem.ShowWindow(win);
             this._mText = CurMTextEle.MtextChars;
             // The element's own rendering is turned off while editing, because DrawEditingTemp1
             // draws it together with the caret. It is switched back on at the end label.

@@ -2473,7 +2473,7 @@ namespace AlbeDor.Drawing.Actions
                 {
                     // As in OffSetFinalExecute, the direction vector comes from the mouse position
                     // normalized from the origin.
-                    Vector2 dotDirectionAciton = (mp.Clone() as Vector2).Normalize() * offsetMLengthCount1;
+                    Vector2 dotDirectionAciton = mp.Clone().Normalize() * offsetMLengthCount1;
                     var moffsetPolylines = OffsetApi.makeOffsetPolylineSet((((LcPolyLine)prevElement).Curve) as Polyline2d, mp, dotDirectionAciton);
                     if (moffsetPolylines.Count>0)
                     {

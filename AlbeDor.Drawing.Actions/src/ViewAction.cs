@@ -608,7 +608,7 @@ namespace AlbeDor.Drawing.Actions
                     // The view is located only when exactly one reference in model space points to
                     // this mark. Zero or several matches show a warning instead.
                     if (Vie.Count() == 1)
-                        vportRt.ResetZoom((Vie.FirstOrDefault() as LcViewRef).BoundingBox.Clone().ExpandByScalar(10 / vportRt.Viewport.Scale));
+                        vportRt.ResetZoom(Vie.FirstOrDefault().BoundingBox.Clone().ExpandByScalar(10 / vportRt.Viewport.Scale));
                     else
                     {
                         AppRuntime.UISystem.ShowMessageBox("找不到视图或存在多个视图", "视图 - 无法定位", LcMessageBoxButtons.OK, LcMessageBoxIcon.Warning);
@@ -621,7 +621,7 @@ namespace AlbeDor.Drawing.Actions
                     {
                         var Vie = list.Where(r => r.Block is LcSectionViewDef detailView && detailView.DimSection == sec);
                         if (Vie.Count() == 1)
-                            vportRt.ResetZoom((Vie.FirstOrDefault() as LcViewRef).BoundingBox.Clone().ExpandByScalar(10 / vportRt.Viewport.Scale));
+                            vportRt.ResetZoom(Vie.FirstOrDefault().BoundingBox.Clone().ExpandByScalar(10 / vportRt.Viewport.Scale));
                         else
                             AppRuntime.UISystem.ShowMessageBox("找不到视图或存在多个视图", "视图 - 无法定位", LcMessageBoxButtons.OK, LcMessageBoxIcon.Warning);
                     }

@@ -472,7 +472,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 grips.Add(gripYEndPoint);
                 grips.Add(gripEndPoint);
                 //选中绘制夹点处理的阵列
-                if ((element as LcElement).Parent is LcGroup)
+                if (element.Parent is LcGroup)
                 {
                     var arrayRectEle = (LcArrayRect)element;
                     arrayRectEle.IsSelected = true;
@@ -521,7 +521,7 @@ namespace AlbeDor.Drawing.Actions.Action
                 grips.Add(gripPolarEndPoint);
                 grips.Add(gripEndPoint);
                 //选中绘制夹点处理的阵列
-                if ((element as LcElement).Parent is LcGroup)
+                if (element.Parent is LcGroup)
                 {
                     var arrayPolarEle = (LcArrayPolar)element;
                     arrayPolarEle.IsSelected = true;

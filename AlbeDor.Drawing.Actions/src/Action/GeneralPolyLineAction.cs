@@ -1749,7 +1749,7 @@ namespace AlbeDor.Drawing.Actions.Action
 
             // A polyline inside a group is flagged as selected and dirty in memory, so that it
             // redraws highlighted while its grips are shown.
-            if (((LcObject)element).Parent is LcGroup)
+            if (element.Parent is LcGroup)
             {
                 LcPolyLine polyLine = (LcPolyLine)element;
                 polyLine.IsSelected = true;
@@ -1786,7 +1786,7 @@ namespace AlbeDor.Drawing.Actions.Action
                     Arc2d arc = curve as Arc2d;
                     if (arc != null)
                     {
-                        midp = (arc as Arc2d).GetMidPoint((arc as Arc2d).IsClockwise);
+                        midp = arc.GetMidPoint(arc.IsClockwise);
                         curveName = "Arc";
                     }
                 }

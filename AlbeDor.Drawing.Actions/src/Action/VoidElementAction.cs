@@ -67,9 +67,9 @@ namespace AlbeDor.Drawing.Actions.Action
                 var emb = new EmbedAssociation();
                 emb.Host = hostEle;
                 emb.Embed = voidEle;
-                ((LcObject)(hostEle as LcElement)).OnPropertyChangedBefore("EmbedAssociations", hostEle.EmbedAssociations, hostEle.EmbedAssociations);
+                (hostEle as LcElement).OnPropertyChangedBefore("EmbedAssociations", hostEle.EmbedAssociations, hostEle.EmbedAssociations);
                 emb.Associat();
-                ((LcObject)(hostEle as LcElement)).OnPropertyChangedAfter("EmbedAssociations", hostEle.EmbedAssociations, hostEle.EmbedAssociations);
+                (hostEle as LcElement).OnPropertyChangedAfter("EmbedAssociations", hostEle.EmbedAssociations, hostEle.EmbedAssociations);
                 vportRt.ActiveElementSet.InsertElement(voidEle);
             }
 
@@ -131,9 +131,9 @@ namespace AlbeDor.Drawing.Actions.Action
                 var emb = new EmbedAssociation();
                 emb.Host = hostEle;
                 emb.Embed = voidEle;
-                ((LcObject)(hostEle as LcElement)).OnPropertyChangedBefore("EmbedAssociations", hostEle.EmbedAssociations, hostEle.EmbedAssociations);
+                (hostEle as LcElement).OnPropertyChangedBefore("EmbedAssociations", hostEle.EmbedAssociations, hostEle.EmbedAssociations);
                 emb.Associat();
-                ((LcObject)(hostEle as LcElement)).OnPropertyChangedAfter("EmbedAssociations", hostEle.EmbedAssociations, hostEle.EmbedAssociations);
+                (hostEle as LcElement).OnPropertyChangedAfter("EmbedAssociations", hostEle.EmbedAssociations, hostEle.EmbedAssociations);
                 vportRt.ActiveElementSet.InsertElement(voidEle);
             }
 

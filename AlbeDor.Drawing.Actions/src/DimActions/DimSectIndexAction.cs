@@ -528,7 +528,7 @@ namespace AlbeDor.Drawing.Actions.DimActions
             var dim = element as DimSectIndex;
             var drawPen = GetDrawPen(dim);
             // drawPen2 is set up as a fill-only pen.
-            var drawPen2 = drawPen.Clone() as LcPaint;
+            var drawPen2 = drawPen.Clone();
             drawPen2.IsStroke = false;
             canvas.DrawLine(drawPen,
                 dim.IndexPoint, dim.TurnPoint, matrix);
@@ -578,7 +578,7 @@ namespace AlbeDor.Drawing.Actions.DimActions
         {
             var dim = element as DimSectIndex;
             var drawPen = GetDrawPen(dim);
-            var drawPen2 = drawPen.Clone() as LcPaint;
+            var drawPen2 = drawPen.Clone();
             drawPen2.IsStroke = false;
             canvas.DrawLine(drawPen,
                 dim.IndexPoint, dim.TurnPoint, matrix);

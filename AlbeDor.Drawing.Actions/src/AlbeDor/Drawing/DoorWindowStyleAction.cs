@@ -24,7 +24,7 @@ namespace AlbeDor.Drawing
             // Keys are rounded to 4 decimals so instances whose width, height or bottom differ
             // only by floating-point noise merge into one view, while a different definition name
             // or style still splits them.
-            var cloneGrps = cloneLst.GroupBy(x => new { ((IWindowDoorStyle)x).StyleDefinition.Name, ((IWindowDoorStyle)x).Style, Width = Math.Round(x.Width, 4), Height = Math.Round(((IWindowDoorStyle)x).Height, 4), StyleBottom = Math.Round(((IWindowDoorStyle)x).StyleBottom, 4) }).ToList();
+            var cloneGrps = cloneLst.GroupBy(x => new { x.StyleDefinition.Name, x.Style, Width = Math.Round(x.Width, 4), Height = Math.Round(((IWindowDoorStyle)x).Height, 4), StyleBottom = Math.Round(((IWindowDoorStyle)x).StyleBottom, 4) }).ToList();
             // 2. 创建对象
             // 需要返回所有对象以及其样式定义，方便初始化
             var defs = new List<(LcDoorWindowDef, IWindowDoorStyle)>();
@@ -32,13 +32,13 @@ namespace AlbeDor.Drawing
             {
                 if (group.Count() > 0)
                 {
-                    var def1 = CreateDef((IWindowDoorStyle)group.FirstOrDefault());
+                    var def1 = CreateDef(group.FirstOrDefault());
                     // The merged definition keeps the StyleId of every instance in the group, not
                     // only the one whose shapes were drawn.
-                    var ids = group.Select(x => ((IWindowDoorStyle)x).StyleId).ToList();
+                    var ids = group.Select(x => x.StyleId).ToList();
                     def1.InstanceId = new List<long>();
                     def1.InstanceId.AddRange(ids);
-                    defs.Add((def1, (IWindowDoorStyle)group.FirstOrDefault()));
+                    defs.Add((def1, group.FirstOrDefault()));
                 }
             }
             // Styles that are not IStyleEdit are never merged; each gets its own view.
