@@ -2048,8 +2048,8 @@ namespace AlbeDor.MathLib.Hatch {
             }
 
             double angle = RegionUtil.icrbArcCos(d) * 2.0;
-            if (angle > 0.7853981633974483) {
-                return 0.7853981633974483;
+            if (angle > CommonTol.OdaPI4) {
+                return CommonTol.OdaPI4;
             }
 
             return angle;
