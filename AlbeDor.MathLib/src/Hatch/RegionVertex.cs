@@ -641,14 +641,14 @@ namespace AlbeDor.MathLib.Hatch
                     CommonArray<RegionCovertex> pCovertexArr = new CommonArray<RegionCovertex>();
                     RegionCovertex pCovertex = m_pCovertex;
                     RegionCovertex pStartCovertex = m_pCovertex;
-                    int num = 0;
+                    int loopCount = 0;
                     do
                     {
                         RegionExtents ext = pCovertex.path().extents();
                         if (!bTestContainment && range.isDisjoint(ext) || bTestContainment && !range.contains(ext))
                             pCovertexArr.append(pCovertex);
                         pCovertex = pCovertex.next();
-                        if (num++ >= CommonTol.g_MaxNumOfPathsOnVertex + 10)
+                        if (loopCount++ >= CommonTol.g_MaxNumOfPathsOnVertex + 10)
                             throw new InvalidOperationException();
                     }
                     while (pCovertex != pStartCovertex);
@@ -717,14 +717,14 @@ namespace AlbeDor.MathLib.Hatch
                             CommonArray<RegionCovertex> pCovertexArr = new CommonArray<RegionCovertex>();
                             RegionCovertex pCovertex1 = m_pCovertex;
                             RegionCovertex pCovertex2 = m_pCovertex;
-                            int num = 0;
+                            int loopCount = 0;
                             do
                             {
                                 RegionPath pPath1 = pCovertex1.path();
                                 if (ext.contains(pPath1.getExtents(true), pTol.equalPoint()) && pPath.classifyPoint(pPath1.getInteriorPoint(), pTol) == RegionPath.PosClass.kInPath)
                                     pCovertexArr.append(pCovertex1);
                                 pCovertex1 = pCovertex1.next();
-                                if (num++ >= CommonTol.g_MaxNumOfPathsOnVertex + 10)
+                                if (loopCount++ >= CommonTol.g_MaxNumOfPathsOnVertex + 10)
                                     throw new InvalidOperationException();
                             }
                             while (pCovertex1 != pCovertex2);
@@ -806,13 +806,13 @@ namespace AlbeDor.MathLib.Hatch
             if (m_pCovertex != null)
             {
                 RegionCovertex pCovertex1 = m_pCovertex;
-                int num = 0;
+                int loopCount = 0;
                 while (pCovertex1.isEndCovertex())
                 {
                     if (pCovertex1.next() == m_pCovertex)
                         break;
                     pCovertex1 = pCovertex1.next();
-                    if (++num >= CommonTol.g_MaxNumOfPathsOnVertex + 10)
+                    if (++loopCount >= CommonTol.g_MaxNumOfPathsOnVertex + 10)
                         throw new InvalidOperationException();
                 }
                 if (!pCovertex1.isStartCovertex())
@@ -953,7 +953,7 @@ namespace AlbeDor.MathLib.Hatch
                         if (pCovertex.path() == null)
                         {
                             RegionCovertex pCovertex1 = m_pCovertex;
-                            int num = 0;
+                            int loopCount = 0;
                             do
                             {
                                 if (!pCovertex1.isEndCovertex())
@@ -963,7 +963,7 @@ namespace AlbeDor.MathLib.Hatch
                                     break;
                                 }
                                 pCovertex1 = pCovertex1.next();
-                                if (num++ >= CommonTol.g_MaxNumOfPathsOnVertex + 10)
+                                if (loopCount++ >= CommonTol.g_MaxNumOfPathsOnVertex + 10)
                                     throw new InvalidOperationException();
                             }
                             while (pCovertex1 != m_pCovertex);
@@ -1053,18 +1053,18 @@ namespace AlbeDor.MathLib.Hatch
         /// </summary>
         public bool findPaths(RegionVertex pVertex, ref LinkedList<RegionPath> paths)
         {
-            bool flag = false;
+            bool found = false;
             RegionPath pPath = null;
             for (LinkedListNode<RegionPath> pathNode1 = this.m_PathList.First; pathNode1 != null; pathNode1 = pathNode1.Next)
             {
                 pPath = pathNode1.Value;
                 if (pPath.startVertex() == this && pPath.endVertex() == pVertex)
                 {
-                    flag = true;
+                    found = true;
                     if (paths != null)
                         paths.AddLast(pPath);
                     else
-                        return flag;
+                        return found;
                 }
             }
             for (LinkedListNode<RegionPath> pathNode2 = pVertex.m_PathList.First; pathNode2 != null; pathNode2 = pathNode2.Next)
@@ -1072,14 +1072,14 @@ namespace AlbeDor.MathLib.Hatch
                 pPath = pathNode2.Value;
                 if (pPath.endVertex() == pVertex && pPath.startVertex() == this)
                 {
-                    flag = true;
+                    found = true;
                     if (paths != null)
                         paths.AddLast(pPath);
                     else
-                        return flag;
+                        return found;
                 }
             }
-            return flag;
+            return found;
         }
 
         /// <summary>
@@ -1631,10 +1631,10 @@ namespace AlbeDor.MathLib.Hatch
                 // Counts the covertices currently in the ring. The count bounds the insertion walk
                 // and enables the two-element special case.
                 int loopCount = 0;
-                int num = 0;
+                int covertexCount = 0;
                 do
                 {
-                    ++num;
+                    ++covertexCount;
                     pCovertex = pCovertex.next();
                     if (loopCount++ >= CommonTol.g_MaxNumOfPathsOnVertex + 10)
                         throw new InvalidOperationException();
@@ -1643,10 +1643,10 @@ namespace AlbeDor.MathLib.Hatch
                 loopCount = 0;
                 while (true)
                 {
-                    // The bound allows one pass over all num covertices plus one extra step. If no
+                    // The bound allows one pass over all covertices plus one extra step. If no
                     // slot for the new angle is found in that many steps, the ring is treated as
                     // inconsistent and an exception is thrown instead of looping forever.
-                    if (loopCount > num + 1)
+                    if (loopCount > covertexCount + 1)
                         throw new InvalidOperationException();
                     double nextAngle = pNextCovertex.angle(normalPlane);
                     // Angles are measured in the local frame of m_pCovertex, so m_pCovertex itself
@@ -1668,7 +1668,7 @@ namespace AlbeDor.MathLib.Hatch
                     // Special case for exactly two covertices with equal angles. The two existing
                     // entries are ordered by classify, and the new covertex goes on the side that
                     // result selects.
-                    if (num == 2 && CommonTol.EqualDouble(currentAngle, nextAngle, eps))
+                    if (covertexCount == 2 && CommonTol.EqualDouble(currentAngle, nextAngle, eps))
                     {
                         RegionCovertex.PositionClass pClass;
 
