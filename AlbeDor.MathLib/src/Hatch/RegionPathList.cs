@@ -212,20 +212,20 @@ namespace AlbeDor.MathLib.Hatch
                 // Capacity is divided by four and floored. For example, 100 gives 25, which falls
                 // in the (21, 85] band and sets depth (2, 4). A capacity of 43 or less gives 10 or
                 // less and keeps the default depth.
-                int num = (int)Math.Floor((double)estimatedCapacity / 4);
-                if (num <= 10)
+                int quarterCapacity = (int)Math.Floor((double)estimatedCapacity / 4);
+                if (quarterCapacity <= 10)
                 {
                     return;
                 }
-                else if (num is > 10 and <= 21)
+                else if (quarterCapacity is > 10 and <= 21)
                 {
                     m_pIndex.setDepth(2, 3);
                 }
-                else if (num is > 21 and <= 85)
+                else if (quarterCapacity is > 21 and <= 85)
                 {
                     m_pIndex.setDepth(2, 4);
                 }
-                else if (num > 85)
+                else if (quarterCapacity > 85)
                 {
                     m_pIndex.setDepth(2, 5);
                 }
@@ -1965,9 +1965,9 @@ namespace AlbeDor.MathLib.Hatch
         /// </summary>
         public int computeIntersections(CommonTol? tol = null)
         {
-            int num = 0;
+            int intersectionCount = 0;
 
-            if (size() == 0) { return num; }
+            if (size() == 0) { return intersectionCount; }
 
             // When tol is null, the global tolerance is used for both the pair filter and the
             // intersection count.
@@ -1984,11 +1984,11 @@ namespace AlbeDor.MathLib.Hatch
                 {
                     p = node.Value;
 
-                    num += (p.path1().computeIntersections(p.path2(), tol));
+                    intersectionCount += (p.path1().computeIntersections(p.path2(), tol));
                 }
             }
 
-            return num;
+            return intersectionCount;
         }
 
         /// <summary>
@@ -1997,19 +1997,19 @@ namespace AlbeDor.MathLib.Hatch
         /// <param name="tol"></param>
         public int computeSelfIntersections(CommonTol? tol = null)
         {
-            int num = 0;
+            int intersectionCount = 0;
 
             if (size() == 0)
             {
-                return num;
+                return intersectionCount;
             }
 
             for (var node = First; node != null; node = node.Next)
             {
-                num += node.Value.computeSelfIntersections(tol);
+                intersectionCount += node.Value.computeSelfIntersections(tol);
             }
 
-            return num;
+            return intersectionCount;
         }
 
         /// <summary>
@@ -2017,14 +2017,14 @@ namespace AlbeDor.MathLib.Hatch
         /// </summary>
         public int refineIntersections(double tol = 0.0)
         {
-            int num = 0;
+            int intersectionCount = 0;
 
             for (var node = First; node != null; node = node.Next)
             {
-                num += node.Value.refineIntersections(tol);
+                intersectionCount += node.Value.refineIntersections(tol);
             }
 
-            return num;
+            return intersectionCount;
         }
 
         /// <summary>
@@ -2105,7 +2105,7 @@ namespace AlbeDor.MathLib.Hatch
                                             // The count taken before adding lets the code tell
                                             // whether any trimmer overlapping this piece was newly
                                             // recorded.
-                                            int num = replacement_paths.Count();
+                                            int replacementCountBefore = replacement_paths.Count();
 
                                             for (var newNode = overlap_paths.First; newNode != null; newNode = newNode.Next)
                                             {
@@ -2117,7 +2117,7 @@ namespace AlbeDor.MathLib.Hatch
                                                 }
                                             }
 
-                                            if (num < replacement_paths.Count())
+                                            if (replacementCountBefore < replacement_paths.Count())
                                             {
                                                 /**
                                                  * A trimmer overlaps this path
@@ -2256,7 +2256,7 @@ namespace AlbeDor.MathLib.Hatch
                                                   */
                                         else
                                         {
-                                            int num = replacement_paths.Count();
+                                            int replacementCountBefore = replacement_paths.Count();
 
                                             for (var newNode = overlap_paths.First; newNode != null; newNode = newNode.Next)
                                             {
@@ -2268,7 +2268,7 @@ namespace AlbeDor.MathLib.Hatch
                                                 }
                                             }
 
-                                            if (num < replacement_paths.Count())
+                                            if (replacementCountBefore < replacement_paths.Count())
                                             {
                                                 /**
                                                  * A trimmer overlaps this path
