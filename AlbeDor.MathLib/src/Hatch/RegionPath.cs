@@ -3895,9 +3895,9 @@ namespace AlbeDor.MathLib.Hatch
                 CommonArray<RegionPoint2D> thisPoints = new CommonArray<RegionPoint2D>();
                 if (bClosed)
                 {
-                    int num = size1;
+                    int sampleCount = size1;
                     int index2 = -1;
-                    for (int k = 0; k < num; k++)
+                    for (int k = 0; k < sampleCount; k++)
                     {
                         if (pts1[0].isEqualTo(pts2[k], tol))
                         {
@@ -3917,12 +3917,12 @@ namespace AlbeDor.MathLib.Hatch
                     if (index2 > 0)
                     {
                         int index;
-                        for (int k = 1; k < num; k++)
+                        for (int k = 1; k < sampleCount; k++)
                         {
                             index = k + index2;
-                            if (index >= num)
+                            if (index >= sampleCount)
                             {
-                                index = index - num;
+                                index = index - sampleCount;
                             }
                             thisPoints.append(pts2[index]);
                         }
