@@ -1113,12 +1113,12 @@ namespace AlbeDor.MathLib.Hatch
             if (CommonTol.isZero(radius, 1e-9))      //当半径为0的时候，按照相交处理
             {
                 RegionCurveCurveInt cuveCurve = new RegionCurveCurveInt(curve1, curve2);
-                var num = cuveCurve.numIntPoints();
-                if (num > 0)
+                var intPointCount = cuveCurve.numIntPoints();
+                if (intPointCount > 0)
                 {
                     RegionPoint2D idealPoint = new RegionPoint2D();
                     double lineBtw = 1e25;
-                    for (int i = 0; i < num; i++)
+                    for (int i = 0; i < intPointCount; i++)
                     {
                         double param11 = 0, param21 = 0;
                         cuveCurve.getIntParams(i, ref param11, ref param21);
@@ -1416,19 +1416,19 @@ namespace AlbeDor.MathLib.Hatch
         {
             RegionVector2D vecDif = point - m_Center;
             vecDif.normalize();
-            RegionVector3D vector0 = new RegionVector3D(vecDif);
-            RegionVector3D vector1 = new RegionVector3D(m_RefDir);
+            RegionVector3D pointDir = new RegionVector3D(vecDif);
+            RegionVector3D refDir = new RegionVector3D(m_RefDir);
             double ang;
             // angleTo is measured about -Z for clockwise arcs, so the result grows in the
             // direction the arc runs. The result is pulled into the current interval where a 2π
             // shift allows it.
             if (m_bIsClockWise)
             {
-                ang = vector1.angleTo(vector0, -RegionVector3D.kZAxis());
+                ang = refDir.angleTo(pointDir, -RegionVector3D.kZAxis());
             }
             else
             {
-                ang = vector1.angleTo(vector0, RegionVector3D.kZAxis());
+                ang = refDir.angleTo(pointDir, RegionVector3D.kZAxis());
             }
             return pullInDomain(ang);
 
@@ -1559,11 +1559,11 @@ namespace AlbeDor.MathLib.Hatch
             {
                 RegionVector2D difVec = point - m_Center;
                 difVec.normalize();
-                RegionVector3D vector0 = new RegionVector3D(difVec);
-                RegionVector3D vector1 = new RegionVector3D(m_RefDir);
+                RegionVector3D pointDir = new RegionVector3D(difVec);
+                RegionVector3D refDir = new RegionVector3D(m_RefDir);
                 // Unlike paramOf, the angle is taken about +Z and mirrored for clockwise arcs,
                 // which gives the same direction convention.
-                param = vector1.angleTo(vector0, RegionVector3D.kZAxis());
+                param = refDir.angleTo(pointDir, RegionVector3D.kZAxis());
                 if (m_bIsClockWise)
                 {
                     param = 2 * RegionUtil.kPI - param;
@@ -2360,9 +2360,9 @@ namespace AlbeDor.MathLib.Hatch
                 return dMaxStepAngle;
             }
         }
-        private static void getArcPoints(RegionPoint2D center, RegionVector2D refVec, RegionVector2D perpVec, double startParam, double paramDetla, int num, ref CommonArray<RegionPoint2D> pointArray)
+        private static void getArcPoints(RegionPoint2D center, RegionVector2D refVec, RegionVector2D perpVec, double startParam, double paramDetla, int numPoints, ref CommonArray<RegionPoint2D> pointArray)
         {
-            pointArray.reserve(num);
+            pointArray.reserve(numPoints);
             double newstartParam = startParam;
             double cosAngle = Math.Cos(paramDetla);
             double sinAngle = Math.Sin(paramDetla);
@@ -2371,7 +2371,7 @@ namespace AlbeDor.MathLib.Hatch
             double s0 = Math.Sin(newstartParam);
 
             int i = 0;
-            while ((num--) > 0)
+            while ((numPoints--) > 0)
             {
                 RegionPoint2D newPoint = center + (refVec * c0) + (perpVec * s0);
                 if (i != 0 || (i == 0 && (pointArray.size() == 0 || !newPoint.isEqualTo(pointArray.Last()))))
@@ -2386,10 +2386,10 @@ namespace AlbeDor.MathLib.Hatch
                 i++;
             }
         }
-        private static void getArcPoints(RegionPoint2D center, RegionVector2D refVec, RegionVector2D perpVec, double startParam, double paramDetla, int num, ref CommonArray<RegionPoint2D> pointArray, ref CommonArray<double> paramArray)
+        private static void getArcPoints(RegionPoint2D center, RegionVector2D refVec, RegionVector2D perpVec, double startParam, double paramDetla, int numPoints, ref CommonArray<RegionPoint2D> pointArray, ref CommonArray<double> paramArray)
         {
-            pointArray.reserve(num);
-            paramArray.reserve(num);
+            pointArray.reserve(numPoints);
+            paramArray.reserve(numPoints);
 
             double xparam = startParam;
             double cosAngle = Math.Cos(paramDetla);
@@ -2399,7 +2399,7 @@ namespace AlbeDor.MathLib.Hatch
             double s0 = Math.Sin(xparam);
 
             int i = 0;
-            while ((num--) > 0)
+            while ((numPoints--) > 0)
             {
                 RegionPoint2D newPoint = center + refVec * c0 + perpVec * s0;
                 if (i != 0 || (i == 0 && (pointArray.size() == 0 || !newPoint.isEqualTo(pointArray.Last()))))
@@ -2415,27 +2415,27 @@ namespace AlbeDor.MathLib.Hatch
                 i++;
             }
         }
-        private static void getArcPoints(RegionPoint2D center, RegionVector2D refVec, RegionVector2D perpVec, int iThread, int numThreads, double startParam, double paramDetla, int num, ref CommonArray<RegionPoint2D> pointArray, ref CommonArray<double> paramArray)
+        private static void getArcPoints(RegionPoint2D center, RegionVector2D refVec, RegionVector2D perpVec, int iThread, int numThreads, double startParam, double paramDetla, int numPoints, ref CommonArray<RegionPoint2D> pointArray, ref CommonArray<double> paramArray)
         {
-            // The points are split into chunks of ceil(num / numThreads). For example, num 10 over
+            // The points are split into chunks of ceil(numPoints / numThreads). For example, 10 points over
             // 3 threads starts at indices 0, 4 and 8.
-            int realSize = (int)Math.Ceiling((double)num / numThreads);
+            int realSize = (int)Math.Ceiling((double)numPoints / numThreads);
             int newStartIndex = iThread * realSize;
-            if (iThread == numThreads - 1 && realSize * numThreads < num)
+            if (iThread == numThreads - 1 && realSize * numThreads < numPoints)
             {
-                realSize = num - newStartIndex;
+                realSize = numPoints - newStartIndex;
             }
             double newParam = newStartIndex * paramDetla;
             getArcPoints(center, refVec, perpVec, newParam, paramDetla, realSize, ref pointArray, ref paramArray);
 
         }
-        private static void getArcPoints(RegionPoint2D center, RegionVector2D refVec, RegionVector2D perpVec, int iThread, int numThreads, double startParam, double paramDetla, int num, ref CommonArray<RegionPoint2D> pointArray)
+        private static void getArcPoints(RegionPoint2D center, RegionVector2D refVec, RegionVector2D perpVec, int iThread, int numThreads, double startParam, double paramDetla, int numPoints, ref CommonArray<RegionPoint2D> pointArray)
         {
-            int realSize = (int)Math.Ceiling((double)num / numThreads);
+            int realSize = (int)Math.Ceiling((double)numPoints / numThreads);
             int newStartIndex = iThread * realSize;
-            if (iThread == numThreads - 1 && realSize * numThreads < num)
+            if (iThread == numThreads - 1 && realSize * numThreads < numPoints)
             {
-                realSize = num - newStartIndex;
+                realSize = numPoints - newStartIndex;
             }
             double newParam = newStartIndex * paramDetla;
             getArcPoints(center, refVec, perpVec, newParam, paramDetla, realSize, ref pointArray);
