@@ -122,12 +122,12 @@ namespace AlbeDor.MathLib.Hatch
 
                 if (ivl.contains(d12))
                 {
-                    RegionPoint2D point1 = m_Point + d12 * m_Dir;
+                    RegionPoint2D hitPoint = m_Point + d12 * m_Dir;
                     // The other curve's parameter is taken as a signed distance from its origin,
                     // which matches its parameter only for a unit direction. The sign is negative
                     // when the hit lies behind the other curve's origin.
-                    double d21 = point1.distanceTo(pOtherCurveImpl.m_Point);
-                    if (!CommonTol.isZero(d21, tol.equalPoint()) && !(point1 - pOtherCurveImpl.m_Point).isCodirectionalTo(pOtherCurveImpl.m_Dir))
+                    double d21 = hitPoint.distanceTo(pOtherCurveImpl.m_Point);
+                    if (!CommonTol.isZero(d21, tol.equalPoint()) && !(hitPoint - pOtherCurveImpl.m_Point).isCodirectionalTo(pOtherCurveImpl.m_Dir))
                         d21 = -d21;
                     ivl.@set(pOtherCurveImpl.m_Interval.lowerBound(), pOtherCurveImpl.m_Interval.upperBound());
                     if (ivl.contains(d21))
@@ -208,8 +208,8 @@ namespace AlbeDor.MathLib.Hatch
                 // th is the parameter of the foot of the perpendicular from the center. The
                 // division makes this correct even for a non-unit direction.
                 double th = (m_Dir.x * (pCircArcImpl.center().x - m_Point.x) + m_Dir.y * (pCircArcImpl.center().y - m_Point.y)) / (m_Dir.x * m_Dir.x + m_Dir.y * m_Dir.y);
-                RegionPoint2D point1 = m_Point + m_Dir * th;
-                double d = point1.distanceTo(pCircArcImpl.center());
+                RegionPoint2D footPoint = m_Point + m_Dir * th;
+                double d = footPoint.distanceTo(pCircArcImpl.center());
                 if (d > pCircArcImpl.radius() && !CommonTol.EqualDouble(d, pCircArcImpl.radius(), tol.equalReal()))
                 {
                     return false;
@@ -219,8 +219,8 @@ namespace AlbeDor.MathLib.Hatch
                 // yields at most one hit.
                 if (CommonTol.EqualDouble(d, pCircArcImpl.radius(), tol.equalReal()))
                 {
-                    thisParam = paramOf(point1);
-                    otherParam = pCircArcImpl.paramOf(point1);
+                    thisParam = paramOf(footPoint);
+                    otherParam = pCircArcImpl.paramOf(footPoint);
 
                     if (isInBound(ref thisParam, tol) && pCircArcImpl.isInBound(ref otherParam, tol))
                     {
@@ -233,18 +233,18 @@ namespace AlbeDor.MathLib.Hatch
                     // Half-chord length by Pythagoras. For example, with r = 5 and d = 3 it is 4,
                     // giving hits at th ± 4 along the direction.
                     double sth = System.Math.Sqrt(pCircArcImpl.radius() * pCircArcImpl.radius() - d * d);
-                    RegionPoint2D point2 = point1 + (m_Dir) * sth;
-                    thisParam = paramOf(point2);
-                    otherParam = pCircArcImpl.paramOf(point2);
+                    RegionPoint2D hitPoint = footPoint + (m_Dir) * sth;
+                    thisParam = paramOf(hitPoint);
+                    otherParam = pCircArcImpl.paramOf(hitPoint);
 
                     if (isInBound(ref thisParam, tol) && pCircArcImpl.isInBound(ref otherParam, tol))
                     {
                         onThisCurve.append(thisParam);
                         onOtherCurve.append(otherParam);
                     }
-                    point2 = point1 - m_Dir * (sth);
-                    thisParam = paramOf(point2);
-                    otherParam = pCircArcImpl.paramOf(point2);
+                    hitPoint = footPoint - m_Dir * (sth);
+                    thisParam = paramOf(hitPoint);
+                    otherParam = pCircArcImpl.paramOf(hitPoint);
 
                     if (isInBound(ref thisParam, tol) && pCircArcImpl.isInBound(ref otherParam, tol))
                     {
@@ -308,9 +308,9 @@ namespace AlbeDor.MathLib.Hatch
                 double th = root;
                 if (isInBound(ref th, tol))
                 {
-                    RegionPoint2D point1 = pLine.evalPoint(th);
-                    point1.transformBy(capCoordSys);
-                    double d = pEllipArc.paramOf(point1, tol);
+                    RegionPoint2D hitPoint = pLine.evalPoint(th);
+                    hitPoint.transformBy(capCoordSys);
+                    double d = pEllipArc.paramOf(hitPoint, tol);
 
                     if (pEllipArc.isInBound(ref d, tol))
                     {
