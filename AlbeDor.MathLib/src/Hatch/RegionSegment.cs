@@ -1825,13 +1825,13 @@ internal class RegionSegment : IRegionBuilder.Segment, RegionObject
         }
     }
 
-    public void getSamplePoints(int num, ref CommonArray<RegionPoint2D> pointArray)
+    public void getSamplePoints(int numSamplePoints, ref CommonArray<RegionPoint2D> pointArray)
     {
         CommonArray<RegionVector2D>? tangent = null;
-        getSamplePoints(num, ref pointArray, ref tangent);
+        getSamplePoints(numSamplePoints, ref pointArray, ref tangent);
     }
 
-    public void getSamplePoints(int num, ref CommonArray<RegionPoint2D> pointArray, ref CommonArray<RegionVector2D>? tangentArray)
+    public void getSamplePoints(int numSamplePoints, ref CommonArray<RegionPoint2D> pointArray, ref CommonArray<RegionVector2D>? tangentArray)
     {
         RegionCurve? pCurve = geometry();
         if (pCurve != null)
@@ -1844,12 +1844,12 @@ internal class RegionSegment : IRegionBuilder.Segment, RegionObject
                 {
                     CommonArray<RegionVector2D> tangents = new CommonArray<RegionVector2D>();
                     CommonArray<RegionVector2D> samples = new CommonArray<RegionVector2D>();
-                    subCurve.getSamplePoints(num, ref points, ref tangents, ref samples);
+                    subCurve.getSamplePoints(numSamplePoints, ref points, ref tangents, ref samples);
                     tangentArray.append(tangents);
                 }
                 else
                 {
-                    subCurve.getSamplePoints(num, ref points);
+                    subCurve.getSamplePoints(numSamplePoints, ref points);
                 }
                 pointArray.append(points);
             }
