@@ -195,14 +195,14 @@ namespace AlbeDor.MathLib
         /// <summary>
         /// 生成随机数
         /// </summary>
-        /// <param name="num"></param>
+        /// <param name="count"></param>
         /// <param name="rst"></param>
-        private void generaterand(int num, List<Point> rst)
+        private void generaterand(int count, List<Point> rst)
         {
 
             rst.Clear();
             Random r = new Random();
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < count; i++)
             {
                 // Points fall in [0,10) on x and y with z 0. A new Random per call is seeded from
                 // the clock, so runs differ.
@@ -490,36 +490,36 @@ namespace AlbeDor.MathLib
             /// <param name="other"></param>
             /// <returns></returns>
             public bool EqualTriangle(Triangle other) {
-                bool flag = false;
+                bool equal = false;
                 // The six branches cover every pairing of the three edges. Edges compare by
                 // uniqueIndex in either direction, so vertex order does not matter.
                 if (BaseLine.EqualLine(other.BaseLine) && Edge1.EqualLine(other.Edge1) && Edge2.EqualLine(other.Edge2))
                 {
-                    flag = true;
+                    equal = true;
                 }
                 else if(BaseLine.EqualLine(other.BaseLine) && Edge1.EqualLine(other.Edge2) && Edge2.EqualLine(other.Edge1)){
-                    flag = true;
+                    equal = true;
                 }
                 else if (BaseLine.EqualLine(other.Edge1) && Edge1.EqualLine(other.Edge2) && Edge2.EqualLine(other.BaseLine)) {
-                    flag = true;
+                    equal = true;
                 }
                 else if (BaseLine.EqualLine(other.Edge1) && Edge1.EqualLine(other.BaseLine) && Edge2.EqualLine(other.Edge2))
                 {
-                    flag = true;
+                    equal = true;
                 }
                 else if (BaseLine.EqualLine(other.Edge2) && Edge1.EqualLine(other.Edge1) && Edge2.EqualLine(other.BaseLine))
                 {
-                    flag = true;
+                    equal = true;
                 }
                 else if (BaseLine.EqualLine(other.Edge2) && Edge1.EqualLine(other.BaseLine) && Edge2.EqualLine(other.Edge1))
                 {
-                    flag = true;
+                    equal = true;
                 }
                 else
                 {
-                    flag = false;
+                    equal = false;
                 }
-                return flag;
+                return equal;
             }
         }
 
@@ -645,17 +645,17 @@ namespace AlbeDor.MathLib
         /// <param name="triangle_list"></param>
         /// <param name="triangle"></param>
         private void AddTriangle(List<Triangle> triangle_list, Triangle triangle) {
-            bool flag = false;
+            bool alreadyAdded = false;
             foreach (Triangle item in triangle_list)
             {
                 if (item.EqualTriangle(triangle))
                 {
-                    flag=true;
+                    alreadyAdded=true;
                     break;
                 }
             }
             //添加
-            if (flag == false)
+            if (alreadyAdded == false)
             {
                 // Duplicate triangles are skipped. The check scans the whole list on every add.
                 triangle_list.Add(triangle);
@@ -704,12 +704,12 @@ namespace AlbeDor.MathLib
                 }
             }
         }
-        private void generaterand(int num, List<Point> rst)
+        private void generaterand(int count, List<Point> rst)
         {
 
             rst.Clear();
             Random r = new Random();
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < count; i++)
             {
                 rst.Add(new Point(r.NextDouble() * 10, r.NextDouble() * 10, 0, i));
             }
