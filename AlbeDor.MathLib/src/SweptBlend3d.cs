@@ -308,23 +308,23 @@ namespace AlbeDor.MathLib
 
                     for (int m = 0; m < points2.Count - 1; m++)
                     {
-                        Vector3 vector3 = points2[m].Clone();
-                        Vector3 vector32 = points2[m + 1].Clone();
+                        Vector3 bottomStart = points2[m].Clone();
+                        Vector3 bottomEnd = points2[m + 1].Clone();
 
-                        Vector3 vector35 = points21[m].Clone();
-                        Vector3 vector36 = points21[m + 1].Clone();
+                        Vector3 topStart = points21[m].Clone();
+                        Vector3 topEnd = points21[m + 1].Clone();
 
 
                         // The bottom profile is blended linearly toward the top profile along the
                         // path. Example: with 5 samples, step i moves each point (top - bottom) *
                         // i / 4 of the way, so i = 4 reaches the top profile.
-                        Vector3 subVector = (vector35 - vector3) / (double)(pointsAndNormals.Count - 1);
-                        Vector3 subVectorEnd = (vector36 - vector32) / (double)(pointsAndNormals.Count - 1);
+                        Vector3 subVector = (topStart - bottomStart) / (double)(pointsAndNormals.Count - 1);
+                        Vector3 subVectorEnd = (topEnd - bottomEnd) / (double)(pointsAndNormals.Count - 1);
 
-                        Vector3 newStart = vector3 + subVector * i;
-                        Vector3 newEnd = vector32 + subVectorEnd * i;
-                        Vector3 newStart1 = vector3 + subVector * (i + 1);
-                        Vector3 newEnd1 = vector32 + subVectorEnd * (i + 1);
+                        Vector3 newStart = bottomStart + subVector * i;
+                        Vector3 newEnd = bottomEnd + subVectorEnd * i;
+                        Vector3 newStart1 = bottomStart + subVector * (i + 1);
+                        Vector3 newEnd1 = bottomEnd + subVectorEnd * (i + 1);
 
                         newStart.ApplyMatrix4(matrix4);
                         newEnd.ApplyMatrix4(matrix4);
@@ -381,25 +381,25 @@ namespace AlbeDor.MathLib
             List<Curve3d> curveList = new List<Curve3d>();
             for (int i = 0; i < points1.Count - 1; i++)
             {
-                Vector3 vector3 = points1[i].Clone();
-                Vector3 vector32 = points1[i + 1].Clone();
+                Vector3 lineStart = points1[i].Clone();
+                Vector3 lineEnd = points1[i + 1].Clone();
 
-                vector3.ApplyMatrix4(matrix4Start);
-                vector32.ApplyMatrix4(matrix4Start);
+                lineStart.ApplyMatrix4(matrix4Start);
+                lineEnd.ApplyMatrix4(matrix4Start);
 
-                curveList.Add(new Line3d(vector3, vector32));
+                curveList.Add(new Line3d(lineStart, lineEnd));
             }
 
             List<Curve3d> curveList1 = new List<Curve3d>();
             for (int i = 0; i < points11.Count - 1; i++)
             {
-                Vector3 vector3 = points11[i].Clone();
-                Vector3 vector32 = points11[i + 1].Clone();
+                Vector3 lineStart = points11[i].Clone();
+                Vector3 lineEnd = points11[i + 1].Clone();
 
-                vector3.ApplyMatrix4(matrix4End);
-                vector32.ApplyMatrix4(matrix4End);
+                lineStart.ApplyMatrix4(matrix4End);
+                lineEnd.ApplyMatrix4(matrix4End);
 
-                curveList1.Add(new Line3d(vector3, vector32));
+                curveList1.Add(new Line3d(lineStart, lineEnd));
             }
 
 
