@@ -319,14 +319,14 @@ namespace AlbeDor.MathLib.Hatch
             }
 
             double closestPointTo = 0.0;
-            RegionPoint2D regionPoint2D = evalPoint(getClosestPointTo(curve, ref closestPointTo, tol));
-            RegionPoint2D regionPoint2D3 = curve.evalPoint(closestPointTo);
+            RegionPoint2D thisPoint = evalPoint(getClosestPointTo(curve, ref closestPointTo, tol));
+            RegionPoint2D otherPoint = curve.evalPoint(closestPointTo);
             if (pointOnOtherCurve != null)
             {
-                pointOnOtherCurve.x = regionPoint2D3.x;
-                pointOnOtherCurve.y = regionPoint2D3.y;
+                pointOnOtherCurve.x = otherPoint.x;
+                pointOnOtherCurve.y = otherPoint.y;
             }
-            return regionPoint2D;
+            return thisPoint;
         }
 
         public virtual void getClosestPointTo(RegionPoint2D point, ref RegionPointOnCurve pointOnCurve, CommonTol tol = null)
@@ -340,11 +340,11 @@ namespace AlbeDor.MathLib.Hatch
             {
                 double startParam = m_Interval.lowerBound();
                 double endParam = m_Interval.upperBound();
-                RegionPoint2D point2 = evalPoint(startParam);
+                RegionPoint2D startPoint = evalPoint(startParam);
                 // On a closed curve the start and end evaluate to the same point. When the query
                 // point is that seam, the bound chosen is the one nearer the parameter already in
                 // pointOnCurve. This keeps the result on the side the caller was approaching from.
-                if (point.isEqualTo(point2, tol))
+                if (point.isEqualTo(startPoint, tol))
                 {
                     if (Math.Abs(pointOnCurve.parameter() - startParam) < Math.Abs(pointOnCurve.parameter() - endParam))
                     {
@@ -665,12 +665,12 @@ namespace AlbeDor.MathLib.Hatch
             // so the centroid is (0.5, 0.5).
             for (int i = 0; i < edgeCount; i++)
             {
-                RegionPoint2D regionPoint2D = pointArray.ElementAt(i);
-                RegionPoint2D regionPoint2D2 = pointArray.ElementAt(i + 1);
-                double crossTerm = regionPoint2D.x * regionPoint2D2.y - regionPoint2D.y * regionPoint2D2.x;
+                RegionPoint2D vertex = pointArray.ElementAt(i);
+                RegionPoint2D nextVertex = pointArray.ElementAt(i + 1);
+                double crossTerm = vertex.x * nextVertex.y - vertex.y * nextVertex.x;
                 twiceArea += crossTerm;
-                centroid.x += (regionPoint2D.x + regionPoint2D2.x) * crossTerm;
-                centroid.y += (regionPoint2D.y + regionPoint2D2.y) * crossTerm;
+                centroid.x += (vertex.x + nextVertex.x) * crossTerm;
+                centroid.y += (vertex.y + nextVertex.y) * crossTerm;
             }
 
             // twiceArea is zero for a degenerate or zero-area outline, and the division then gives
@@ -704,12 +704,12 @@ namespace AlbeDor.MathLib.Hatch
             double twiceArea = 0.0;
             for (int i = 0; i < edgeCount; i++)
             {
-                RegionPoint2D regionPoint2D = pointArray.ElementAt(i);
-                RegionPoint2D regionPoint2D2 = pointArray.ElementAt(i + 1);
-                double crossTerm = regionPoint2D.x * regionPoint2D2.y - regionPoint2D.y * regionPoint2D2.x;
+                RegionPoint2D vertex = pointArray.ElementAt(i);
+                RegionPoint2D nextVertex = pointArray.ElementAt(i + 1);
+                double crossTerm = vertex.x * nextVertex.y - vertex.y * nextVertex.x;
                 twiceArea += crossTerm;
-                centroid.x += (regionPoint2D.x + regionPoint2D2.x) * crossTerm;
-                centroid.y += (regionPoint2D.y + regionPoint2D2.y) * crossTerm;
+                centroid.x += (vertex.x + nextVertex.x) * crossTerm;
+                centroid.y += (vertex.y + nextVertex.y) * crossTerm;
             }
 
             centroid = centroid / (3.0 * twiceArea);
@@ -750,11 +750,11 @@ namespace AlbeDor.MathLib.Hatch
             int iteration = 0;
             // Each phase runs at most 50 iterations.
             int maxIterations = 50;
-            RegionPoint2D point;
-            RegionPoint2D point2 = new RegionPoint2D();
-            RegionVector2D regionVector2D = new RegionVector2D();
-            RegionVector2D regionVector2D2 = new RegionVector2D();
-            RegionVector2D regionVector2D3 = new RegionVector2D();
+            RegionPoint2D thisPoint;
+            RegionPoint2D otherPoint = new RegionPoint2D();
+            RegionVector2D thisTangent = new RegionVector2D();
+            RegionVector2D otherTangent = new RegionVector2D();
+            RegionVector2D separation = new RegionVector2D();
             double thisStep = 0.0;
             double otherStep = 0.0;
             double distSqrd = 0.0;
@@ -769,12 +769,12 @@ namespace AlbeDor.MathLib.Hatch
             {
                 thisParam = pullInDomain(thisParam, pInterval1);
                 otherParam = pOtherCurve.pullInDomain(otherParam, pInterval2);
-                point = evalPoint(thisParam, 1, ref derivArray);
-                regionVector2D = derivArray.ElementAt(0);
-                point2 = pOtherCurve.evalPoint(otherParam, 1, ref derivArray2);
-                regionVector2D2 = derivArray2.ElementAt(0);
-                regionVector2D3 = point - point2;
-                distSqrd = regionVector2D3.lengthSqrd();
+                thisPoint = evalPoint(thisParam, 1, ref derivArray);
+                thisTangent = derivArray.ElementAt(0);
+                otherPoint = pOtherCurve.evalPoint(otherParam, 1, ref derivArray2);
+                otherTangent = derivArray2.ElementAt(0);
+                separation = thisPoint - otherPoint;
+                distSqrd = separation.lengthSqrd();
                 if (distSqrd < bestDistSqrd)
                 {
                     bestDistSqrd = distSqrd;
@@ -782,7 +782,7 @@ namespace AlbeDor.MathLib.Hatch
                     approxPointOnOtherCurve.setParameter(otherParam);
                 }
 
-                thisStep = regionVector2D * regionVector2D;
+                thisStep = thisTangent * thisTangent;
                 // A near-zero tangent, as at a cusp or on a degenerate curve, gives no usable
                 // step, so the method throws rather than dividing.
                 if (Math.Abs(thisStep) < tol.equalReal())
@@ -794,14 +794,14 @@ namespace AlbeDor.MathLib.Hatch
                 // vector onto the tangent, divided by the squared tangent length. This step moves
                 // each foot point toward where the separation is perpendicular to that curve's
                 // tangent.
-                thisStep = (0.0 - regionVector2D3 * regionVector2D) / thisStep;
-                otherStep = regionVector2D2 * regionVector2D2;
+                thisStep = (0.0 - separation * thisTangent) / thisStep;
+                otherStep = otherTangent * otherTangent;
                 if (Math.Abs(otherStep) < tol.equalReal())
                 {
                     throw new DivideByZeroException();
                 }
 
-                otherStep = regionVector2D3 * regionVector2D2 / otherStep;
+                otherStep = separation * otherTangent / otherStep;
                 // Only 0.75 of each step is taken, which damps overshoot in this coarse phase. The
                 // phase ends once both raw steps drop below 0.01, and only then does the Newton
                 // phase run.
@@ -825,20 +825,20 @@ namespace AlbeDor.MathLib.Hatch
             converged = false;
             double[] rhs = new double[2];
             double[,] jacobian = new double[2, 2];
-            RegionVector2D regionVector2D4 = new RegionVector2D();
-            RegionVector2D regionVector2D5 = new RegionVector2D();
+            RegionVector2D thisSecondDeriv = new RegionVector2D();
+            RegionVector2D otherSecondDeriv = new RegionVector2D();
             for (iteration = 0; iteration < maxIterations; iteration++)
             {
                 thisParam = pullInDomain(thisParam, pInterval1);
                 otherParam = pOtherCurve.pullInDomain(otherParam, pInterval2);
-                point = evalPoint(thisParam, 2, ref derivArray);
-                regionVector2D = derivArray.ElementAt(0);
-                regionVector2D4 = derivArray.ElementAt(1);
-                point2 = pOtherCurve.evalPoint(otherParam, 2, ref derivArray2);
-                regionVector2D2 = derivArray2.ElementAt(0);
-                regionVector2D5 = derivArray2.ElementAt(1);
-                regionVector2D3 = point - point2;
-                distSqrd = regionVector2D3.lengthSqrd();
+                thisPoint = evalPoint(thisParam, 2, ref derivArray);
+                thisTangent = derivArray.ElementAt(0);
+                thisSecondDeriv = derivArray.ElementAt(1);
+                otherPoint = pOtherCurve.evalPoint(otherParam, 2, ref derivArray2);
+                otherTangent = derivArray2.ElementAt(0);
+                otherSecondDeriv = derivArray2.ElementAt(1);
+                separation = thisPoint - otherPoint;
+                distSqrd = separation.lengthSqrd();
                 if (distSqrd < bestDistSqrd)
                 {
                     bestDistSqrd = distSqrd;
@@ -850,12 +850,12 @@ namespace AlbeDor.MathLib.Hatch
                 // separation dotted with that curve's second derivative. The right-hand side is
                 // the negated pair of conditions. The 2x2 system is solved by Cramer's rule using
                 // its determinant.
-                jacobian[0, 0] = regionVector2D * regionVector2D + regionVector2D3 * regionVector2D4;
-                jacobian[1, 0] = regionVector2D * regionVector2D2;
+                jacobian[0, 0] = thisTangent * thisTangent + separation * thisSecondDeriv;
+                jacobian[1, 0] = thisTangent * otherTangent;
                 jacobian[0, 1] = 0.0 - jacobian[1, 0];
-                jacobian[1, 1] = regionVector2D3 * regionVector2D5 - regionVector2D2 * regionVector2D2;
-                rhs[0] = 0.0 - (regionVector2D3 * regionVector2D);
-                rhs[1] = 0.0 - (regionVector2D3 * regionVector2D2);
+                jacobian[1, 1] = separation * otherSecondDeriv - otherTangent * otherTangent;
+                rhs[0] = 0.0 - (separation * thisTangent);
+                rhs[1] = 0.0 - (separation * otherTangent);
                 double determinant = jacobian[0, 0] * jacobian[1, 1] - jacobian[1, 0] * jacobian[0, 1];
                 // A determinant smaller than the best squared distance so far is treated as
                 // singular. The Newton phase stops there, and the best pair already recorded is
@@ -1009,13 +1009,13 @@ namespace AlbeDor.MathLib.Hatch
             // counts as a full overlap.
             if (!isClosed())
             {
-                RegionPoint2D regionPoint2D = evalPoint(m_Interval.lowerBound());
-                RegionPoint2D regionPoint2D2 = evalPoint(m_Interval.upperBound());
-                RegionPoint2D regionPoint2D3 = curve.evalPoint(curve.m_Interval.lowerBound());
-                RegionPoint2D regionPoint2D4 = curve.evalPoint(curve.m_Interval.upperBound());
-                if (!regionPoint2D.isEqualTo(regionPoint2D3, tol) || !regionPoint2D2.isEqualTo(regionPoint2D4, tol))
+                RegionPoint2D thisStart = evalPoint(m_Interval.lowerBound());
+                RegionPoint2D thisEnd = evalPoint(m_Interval.upperBound());
+                RegionPoint2D otherStart = curve.evalPoint(curve.m_Interval.lowerBound());
+                RegionPoint2D otherEnd = curve.evalPoint(curve.m_Interval.upperBound());
+                if (!thisStart.isEqualTo(otherStart, tol) || !thisEnd.isEqualTo(otherEnd, tol))
                 {
-                    if (!regionPoint2D.isEqualTo(regionPoint2D4, tol) || !regionPoint2D2.isEqualTo(regionPoint2D3, tol))
+                    if (!thisStart.isEqualTo(otherEnd, tol) || !thisEnd.isEqualTo(otherStart, tol))
                     {
                         return false;
                     }
@@ -1122,11 +1122,11 @@ namespace AlbeDor.MathLib.Hatch
             // in for overlapDomain1.
             if (isClosed() && !curve.isClosed())
             {
-                RegionPoint2D point = curve.evalPoint(interval2.lowerBound());
-                RegionPoint2D point2 = curve.evalPoint(interval2.upperBound());
+                RegionPoint2D otherStart = curve.evalPoint(interval2.lowerBound());
+                RegionPoint2D otherEnd = curve.evalPoint(interval2.upperBound());
                 double param = 0.0;
                 double param2 = 0.0;
-                if (isOn(point, ref param, tol) && isOn(point2, ref param2, tol))
+                if (isOn(otherStart, ref param, tol) && isOn(otherEnd, ref param2, tol))
                 {
                     overlapDomain2 = interval2;
                     CommonArray<RegionVector2D> derivArray = new CommonArray<RegionVector2D>();
@@ -1150,11 +1150,11 @@ namespace AlbeDor.MathLib.Hatch
             }
             else if (!isClosed() && curve.isClosed())
             {
-                RegionPoint2D point3 = evalPoint(startParam());
-                RegionPoint2D point4 = evalPoint(endParam());
+                RegionPoint2D thisStart = evalPoint(startParam());
+                RegionPoint2D thisEnd = evalPoint(endParam());
                 double param3 = 0.0;
                 double param4 = 0.0;
-                if (curve.isOn(point3, ref param3, tol) && curve.isOn(point4, ref param4, tol))
+                if (curve.isOn(thisStart, ref param3, tol) && curve.isOn(thisEnd, ref param4, tol))
                 {
                     overlapDomain1 = interval;
                     CommonArray<RegionVector2D> derivArray3 = new CommonArray<RegionVector2D>();
@@ -1179,18 +1179,18 @@ namespace AlbeDor.MathLib.Hatch
             }
             else if (!isClosed() && !curve.isClosed())
             {
-                RegionPoint2D point5 = evalPoint(interval.lowerBound());
-                RegionPoint2D point6 = evalPoint(interval.upperBound());
-                RegionPoint2D point7 = curve.evalPoint(interval2.lowerBound());
-                RegionPoint2D point8 = curve.evalPoint(interval2.upperBound());
+                RegionPoint2D thisStart = evalPoint(interval.lowerBound());
+                RegionPoint2D thisEnd = evalPoint(interval.upperBound());
+                RegionPoint2D otherStart = curve.evalPoint(interval2.lowerBound());
+                RegionPoint2D otherEnd = curve.evalPoint(interval2.upperBound());
                 double param5 = 0.0;
                 double param6 = 0.0;
                 double param7 = 0.0;
                 double param8 = 0.0;
-                bool startOnOther = curve.isOn(point5, ref param7, tol);
-                bool endOnOther = curve.isOn(point6, ref param8, tol);
-                bool otherStartOnThis = isOn(point7, ref param5, tol);
-                bool otherEndOnThis = isOn(point8, ref param6, tol);
+                bool startOnOther = curve.isOn(thisStart, ref param7, tol);
+                bool endOnOther = curve.isOn(thisEnd, ref param8, tol);
+                bool otherStartOnThis = isOn(otherStart, ref param5, tol);
+                bool otherEndOnThis = isOn(otherEnd, ref param6, tol);
                 RegionCurve regionCurve = null;
                 if (startOnOther && endOnOther)
                 {
@@ -1222,7 +1222,7 @@ namespace AlbeDor.MathLib.Hatch
                     }
                     else if (otherStartOnThis && !otherEndOnThis)
                     {
-                        if (point7.isEqualTo(point6, tol))
+                        if (otherStart.isEqualTo(thisEnd, tol))
                         {
                             overlapDomain2.set(curve.startParam(), param7);
                         }
@@ -1239,7 +1239,7 @@ namespace AlbeDor.MathLib.Hatch
                     }
                     else
                     {
-                        if (point8.isEqualTo(point6, tol))
+                        if (otherEnd.isEqualTo(thisEnd, tol))
                         {
                             overlapDomain2.set(param7, curve.endParam());
                         }
@@ -1260,7 +1260,7 @@ namespace AlbeDor.MathLib.Hatch
                     if (otherStartOnThis && otherEndOnThis)
                     {
                         overlapDomain2 = interval2;
-                        if (point7.isEqualTo(point5, tol))
+                        if (otherStart.isEqualTo(thisStart, tol))
                         {
                             overlapDomain1.set(startParam(), param6);
                         }
@@ -1307,7 +1307,7 @@ namespace AlbeDor.MathLib.Hatch
                     if (otherStartOnThis && otherEndOnThis)
                     {
                         overlapDomain2 = interval2;
-                        if (point8.isEqualTo(point6, tol))
+                        if (otherEnd.isEqualTo(thisEnd, tol))
                         {
                             overlapDomain1.set(param5, endParam());
                         }
