@@ -196,7 +196,7 @@ namespace AlbeDor.MathLib.Hatch
         {
             if (lineStatus.empty())
                 return false;
-            bool flag = false;
+            bool moved = false;
             SweepLineStatus.SweepLineStatusIter iter = lineStatus.begin();
             SweepLineStatus.SweepLineStatusIter x = iter;
             iter = iter.next();
@@ -209,7 +209,7 @@ namespace AlbeDor.MathLib.Hatch
                     SweepLineStatus.SweepLineStatusIter i = iter;
                     iter = iter.next();
                     lineStatus.erase(i);
-                    flag = true;
+                    moved = true;
                 }
                 else
                     iter = (x = iter).next();
@@ -223,7 +223,7 @@ namespace AlbeDor.MathLib.Hatch
                 for (it1 = it1.next(); it1 != sweepLineStatus.end(); it1 = it1.next())
                     _in = lineStatus.insert(_in, it1.value());
             }
-            return flag;
+            return moved;
         }
 
         /// <summary>
@@ -297,7 +297,7 @@ namespace AlbeDor.MathLib.Hatch
             ref SweepLineStatus.SweepLineStatusIter beforeEvent,
             ref SweepLineStatus.SweepLineStatusIter afterEvent)
         {
-            bool flag = true;
+            bool foundNeighbours = true;
             beforeEvent = afterEvent = iters2Erase[0];
             for (int index = 1; index < iters2Erase.size(); ++index)
             {
@@ -314,11 +314,11 @@ namespace AlbeDor.MathLib.Hatch
                 if (beforeEvent != lineStatus.begin())
                     HatchSweepLineEngine.positionIteratorToEqualBegin(ref beforeEvent, lineStatus);
                 else
-                    flag = false;
+                    foundNeighbours = false;
             }
             else
-                flag = false;
-            while (iters2Erase.Contains(beforeEvent) && flag)
+                foundNeighbours = false;
+            while (iters2Erase.Contains(beforeEvent) && foundNeighbours)
             {
                 if (!(beforeEvent == lineStatus.begin()))
                 {
@@ -326,22 +326,22 @@ namespace AlbeDor.MathLib.Hatch
                     if (beforeEvent != lineStatus.begin())
                         HatchSweepLineEngine.positionIteratorToEqualBegin(ref beforeEvent, lineStatus);
                     else
-                        flag = false;
+                        foundNeighbours = false;
                 }
                 else
-                    flag = false;
+                    foundNeighbours = false;
             }
             do
             {
                 if (afterEvent == lineStatus.end())
                 {
-                    flag = false;
+                    foundNeighbours = false;
                     break;
                 }
                 afterEvent = afterEvent.next();
                 if (afterEvent == lineStatus.end())
                 {
-                    flag = false;
+                    foundNeighbours = false;
                     break;
                 }
                 HatchSweepLineEngine.positionIteratorToEqualEnd(ref afterEvent, lineStatus);
@@ -350,8 +350,8 @@ namespace AlbeDor.MathLib.Hatch
             // A neighbour at begin is treated like no lower neighbour at all, so the first item is
             // never used as beforeEvent.
             if (beforeEvent == lineStatus.begin() || afterEvent == lineStatus.end())
-                flag = false;
-            return flag;
+                foundNeighbours = false;
+            return foundNeighbours;
         }
 
         /// <summary>
