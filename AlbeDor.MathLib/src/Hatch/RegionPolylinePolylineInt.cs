@@ -250,10 +250,10 @@ namespace AlbeDor.MathLib.Hatch
                                     for (int jj = 0; jj != segmentArray2.Count; jj++)
                                     {
                                         pPolySegment2 = segmentArray2.ElementAt(jj);
-                                        int num = pPolySegment1.intersectWith(pPolySegment2, ref point1, ref point2, 
+                                        int intersectionCount = pPolySegment1.intersectWith(pPolySegment2, ref point1, ref point2, 
                                                                               this.m_Tolerance);
                                         // 如果pPolySegment1与pPolySegment2有交点
-                                        if (num > 0)
+                                        if (intersectionCount > 0)
                                         {
                                             // Both parameters come from point1, the point returned
                                             // by the segment test. A crossing is kept only when it
@@ -274,7 +274,7 @@ namespace AlbeDor.MathLib.Hatch
                                             }
                                             // 如果返回2，表示两条mlsegment存在有限的重合部分，那么可以返回重合部分的起点为交点，以保证
                                             // 后续计算的正确
-                                            if (num == 2)
+                                            if (intersectionCount == 2)
                                             {
                                                 param1 = pPolySegment1.polyline().paramOf(point2, pPolySegment1.segmentIndex());
                                                 if (interval1.contains(param1))
