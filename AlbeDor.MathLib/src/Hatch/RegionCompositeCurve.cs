@@ -1114,7 +1114,7 @@ namespace AlbeDor.MathLib.Hatch
                                 dbParam1Begin = 0.0, dbParam1End = 0.0;
                             foreach (var it in segToOverlap)
                             {
-                                int num = 0;
+                                int otherIndex = 0;
                                 RegionCurve c1 = it.Value;
                                 if (c1 == null)
                                 {
@@ -1130,8 +1130,8 @@ namespace AlbeDor.MathLib.Hatch
                                     // Once a run has started, only pieces of the other chain whose
                                     // position in the loop is past the last matched index are
                                     // tried, so the run keeps moving forward.
-                                    num = it2.Key;
-                                    if ((begin2 == -1 || num > end2))
+                                    otherIndex = it2.Key;
+                                    if ((begin2 == -1 || otherIndex > end2))
                                     {
                                         if (c1.isOverlapWith(c2, ref overlapDomain1, ref overlapDomain2, tol))
                                         {
@@ -2382,11 +2382,11 @@ namespace AlbeDor.MathLib.Hatch
             */
 
             RegionInterval localUsage = new RegionInterval();
-            int num = m_CurveList.Count();
+            int curveCount = m_CurveList.Count();
             bool noLargerThanStart = false;
             // The index wraps modulo the count, so on a closed chain the walk can cross the seam
             // to an end piece that has a lower index.
-            for (int i = sParamSegI; i != eParamSegI; i = (i + 1) % num)
+            for (int i = sParamSegI; i != eParamSegI; i = (i + 1) % curveCount)
             {
                 RegionCurve curve = m_CurveList.ElementAt(i) as RegionCurve;
                 if (curve == null)
@@ -3215,11 +3215,11 @@ namespace AlbeDor.MathLib.Hatch
         {
             if (isClosed() || curve.isClosed()) { return false; }
 
-            RegionPoint2D point1 = new RegionPoint2D(),
-                          point2 = new RegionPoint2D();
-            hasEndPoint(ref point2);
-            curve.hasStartPoint(ref point1);
-            if (!point2.isEqualTo(point1)) 
+            RegionPoint2D otherStart = new RegionPoint2D(),
+                          thisEnd = new RegionPoint2D();
+            hasEndPoint(ref thisEnd);
+            curve.hasStartPoint(ref otherStart);
+            if (!thisEnd.isEqualTo(otherStart)) 
             {
                 return false; 
             }
