@@ -1434,7 +1434,7 @@ namespace AlbeDor.MathLib.Hatch
 
         public double visualGapTol() { return (m_VisualGapTol); }
 
-        public void setNumOfVertices(int num) { m_NumOfVertices = num; }
+        public void setNumOfVertices(int numOfVertices) { m_NumOfVertices = numOfVertices; }
 
         public int numOfVertices() { return (m_NumOfVertices); }
 
@@ -4919,25 +4919,25 @@ namespace AlbeDor.MathLib.Hatch
                             {
                                 var lineSeg = new RegionLineSeg(currVertex.point(), otherVertex.point());
                                 var tempTol = new CommonTol(1.0e-8, 1.0e-3, 1.0e-3);
-                                var vector1 = new RegionVector2D();
-                                var vector2 = new RegionVector2D();
-                                currVertex.firstPath().getStartDerivatives(ref vector1);
+                                var currStartDir = new RegionVector2D();
+                                var otherStartDir = new RegionVector2D();
+                                currVertex.firstPath().getStartDerivatives(ref currStartDir);
 
                                 // Skips a bridge that would run along either end's own direction
                                 // (tolerance 1e-3), because such a bridge only doubles back on an
                                 // existing path.
-                                if (lineSeg.direction().isCodirectionalTo(vector1, tempTol))
+                                if (lineSeg.direction().isCodirectionalTo(currStartDir, tempTol))
                                 {
                                     cur = cur.Next;
                                     continue;
                                 }
                                 else
                                 {
-                                    otherVertex.firstPath().getStartDerivatives(ref vector2);
-                                    if (lineSeg.direction().isCodirectionalTo(-vector2, tempTol)
+                                    otherVertex.firstPath().getStartDerivatives(ref otherStartDir);
+                                    if (lineSeg.direction().isCodirectionalTo(-otherStartDir, tempTol)
                                         || currVertex.firstPath().endVertex() == otherVertex.firstPath().endVertex()
-                                        && (vector1.angleTo(lineSeg.direction()) < 1.0e-3
-                                           || lineSeg.direction().angleTo(-vector2) < 1.0e-3))
+                                        && (currStartDir.angleTo(lineSeg.direction()) < 1.0e-3
+                                           || lineSeg.direction().angleTo(-otherStartDir) < 1.0e-3))
                                     {
                                         cur = cur.Next;
                                         continue;
