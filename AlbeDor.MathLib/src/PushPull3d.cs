@@ -93,9 +93,9 @@ namespace AlbeDor.MathLib
                 // face's edge, the faces are left untouched.
                 if (IsAllowedPushPull(workSurfaceNormal, surfaces, workSurface))
                 {
-                    // flag stays true unless the moved face ends up lying wholly on a parallel
-                    // face. In that case the work surface is removed instead of being moved.
-                    bool flag = true;
+                    // moveWorkSurface stays true unless the moved face ends up lying wholly on a
+                    // parallel face. In that case the work surface is removed instead of being moved.
+                    bool moveWorkSurface = true;
                     //获取相接面与相接线
                     var neighbouringSurfaces = GetNeighbouringSurfaces(surfaces, workSurface);
                     int oEdgeCount = 0;
@@ -329,7 +329,7 @@ namespace AlbeDor.MathLib
                                             if (i == block_newWsProfile_1.Count - 1)
                                             {
                                                 innerFace = item;
-                                                flag = false;
+                                                moveWorkSurface = false;
                                             }
                                         }
 
@@ -430,7 +430,7 @@ namespace AlbeDor.MathLib
                         }
                         // When the face was not absorbed, its loops are moved by length along the
                         // normal.
-                        if (flag)
+                        if (moveWorkSurface)
                         {
                             AdjustWorkSurfaceProfile(ref workSurfaceNormal);
                         }
@@ -1040,28 +1040,28 @@ namespace AlbeDor.MathLib
         /// </summary>
         internal static bool AdjustCurPoint(Curve3d curve, Vector3 oriSP, Vector3 oriEP, Vector3 newSp, Vector3 newEp)
         {
-            bool flag = false;
+            bool moved = false;
             if (curve.GetStartPoint().Equals(oriSP))
             {
                 curve.Start = newSp;
-                flag = true;
+                moved = true;
             }
             if (curve.GetStartPoint().Equals(oriEP))
             {
                 curve.Start = newEp;
-                flag = true;
+                moved = true;
             }
             if (curve.GetEndPoint().Equals(oriEP))
             {
                 curve.End = newEp;
-                flag = true;
+                moved = true;
             }
             if (curve.GetEndPoint().Equals(oriSP))
             {
                 curve.End = newSp;
-                flag = true;
+                moved = true;
             }
-            return flag;
+            return moved;
         }
 
         internal static void RemoveSameCurve(List<Curve3d> newCurves, Vector3 workSurfaceNormal, Curve3d cur)
