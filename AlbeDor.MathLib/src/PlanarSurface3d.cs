@@ -248,14 +248,14 @@ namespace AlbeDor.MathLib
 
         public override bool Equals(object obj)
         {
-            bool flag = true;
+            bool isEqual = true;
             PlanarSurface3d surface = obj as PlanarSurface3d;
             if (surface == null) return false;
 
-            flag &= surface.Plane.Equals(this.Plane);
+            isEqual &= surface.Plane.Equals(this.Plane);
             // Compares with ==, which may be reference equality for Vector3 unless that operator
             // is overloaded.
-            flag &= surface.Normal == this.Normal;
+            isEqual &= surface.Normal == this.Normal;
             if (this.Profiles.Count != surface.Profiles.Count)
             {
                 return false;
@@ -263,9 +263,9 @@ namespace AlbeDor.MathLib
 
             for (int i = 0; i < this.Profiles.Count; i++)
             {
-                flag &= this.Profiles[i].Equals(surface.Profiles[i]);
+                isEqual &= this.Profiles[i].Equals(surface.Profiles[i]);
             }
-            return flag;
+            return isEqual;
         }
 
         /// <summary>

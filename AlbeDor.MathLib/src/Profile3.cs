@@ -64,7 +64,7 @@ namespace AlbeDor.MathLib
 
         public override bool Equals(object obj)
         {
-            bool flag = true;
+            bool isEqual = true;
             Profile3 profile = obj as Profile3;
             if (profile == null) return false;
 
@@ -82,20 +82,20 @@ namespace AlbeDor.MathLib
 
             for (int i = 0; i < this.OuterLoop.Count(); i++)
             {
-                flag &= this.OuterLoop[i].Equals(profile.OuterLoop[i]);
+                isEqual &= this.OuterLoop[i].Equals(profile.OuterLoop[i]);
             }
 
             for (int i = 0; i < this.InnerLoops.Count; i++)
             {
                 // Returns at once if the curve counts differ; otherwise mismatches build up in
-                // flag.
+                // isEqual.
                 if (this.InnerLoops[i].Count != profile.InnerLoops[i].Count) return false;
                 for (int j = 0; j < this.InnerLoops[i].Count(); j++)
                 {
-                    flag &= this.InnerLoops[i][j].Equals(profile.InnerLoops[i][j]);
+                    isEqual &= this.InnerLoops[i][j].Equals(profile.InnerLoops[i][j]);
                 }
             }
-            return flag;
+            return isEqual;
         }
 
         /// <summary>
