@@ -16,14 +16,14 @@ namespace AlbeDor.MathLib
         /// <returns></returns>
         public new bool ContainsKey(TKey key)
         {
-            if(key is Vector2 vector1)
+            if(key is Vector2 keyVector)
             {
                 // 遍历字典的键，检查是否有键与给定的 Vector2 在误差范围内相等
                 foreach (var existingKey in this.Keys)
                 {
                     // Two keys within Epsilon of the query both match; the first one enumerated
                     // wins.
-                    if (existingKey is Vector2 vector2 && vector2.Equals(vector1, Epsilon))
+                    if (existingKey is Vector2 existingVector && existingVector.Equals(keyVector, Epsilon))
                         return true;
                 }
                 return false;
@@ -39,13 +39,13 @@ namespace AlbeDor.MathLib
         /// <returns></returns>
         public TKey GetContainsKey(TKey key)
 		{
-            if (key is Vector2 vector1)
+            if (key is Vector2 keyVector)
             {
                 // 遍历字典的键，检查是否有键与给定的 Vector2 在误差范围内相等
                 foreach (var existingKey in this.Keys)
                 {
-                    if (existingKey is Vector2 vector2)
-                        if (vector2.Equals(vector1, Epsilon))
+                    if (existingKey is Vector2 existingVector)
+                        if (existingVector.Equals(keyVector, Epsilon))
                             return existingKey;
                 }
                 // Returns default when nothing matches and for any key that is not a Vector2, even

@@ -147,17 +147,17 @@ namespace AlbeDor.MathLib.Hatch
             if (tol == null) tol = CommonTol.GlobalTol();
             // Skip the leading control points that coincide with the first one. If all of them
             // coincide, the curve is not treated as linear.
-            int index = 0, num = numControlPoints();
+            int index = 0, controlPointCount = numControlPoints();
             RegionPoint2D startPoint = controlPointAt(index);
-            while (index < num && startPoint.isEqualTo(controlPointAt(index), tol)) ++index;
-            if (index >= num) return false;
+            while (index < controlPointCount && startPoint.isEqualTo(controlPointAt(index), tol)) ++index;
+            if (index >= controlPointCount) return false;
             else
             {
                 controlPointAt(index);
                 // The line runs through the first point and the first distinct point, and index
                 // moves past that point.
                 line.set(startPoint, controlPointAt(index++));
-                for (int i = index; i < num; ++i)
+                for (int i = index; i < controlPointCount; ++i)
                 {
                     RegionLine realLine = line;
                     RegionUtil.CastCheck(realLine);
