@@ -296,9 +296,9 @@ namespace AlbeDor.MathLib.Hatch
             double pointOnThis = 0.0;
             double pointOnOtherCurve = 0.0;
             RegionCurvePairComputing.getClosestPointTo(this, curve, ref pointOnThis, ref pointOnOtherCurve, tol);
-            RegionPoint2D regionPoint2D = evalPoint(pointOnThis);
-            RegionPoint2D regionPoint2D2 = curve.evalPoint(pointOnOtherCurve);
-            return regionPoint2D.distanceTo(regionPoint2D2);
+            RegionPoint2D thisPoint = evalPoint(pointOnThis);
+            RegionPoint2D otherPoint = curve.evalPoint(pointOnOtherCurve);
+            return thisPoint.distanceTo(otherPoint);
         }
 
         public virtual RegionPoint2D closestPointTo(RegionPoint2D point, CommonTol tol = null)
@@ -612,26 +612,26 @@ namespace AlbeDor.MathLib.Hatch
                 pointArray.AddLast(pointArray.ElementAt(0));
             }
 
-            RegionPoint3D regionPoint3D = new RegionPoint3D(pointArray.ElementAt(0).x, pointArray.ElementAt(0).y, 0.0);
-            RegionPoint3D regionPoint3D2 = new RegionPoint3D(pointArray.ElementAt(1).x, pointArray.ElementAt(1).y, 0.0);
-            RegionVector3D regionVector3D = new RegionVector3D();
-            RegionVector3D regionVector3D2 = new RegionVector3D();
+            RegionPoint3D firstPoint = new RegionPoint3D(pointArray.ElementAt(0).x, pointArray.ElementAt(0).y, 0.0);
+            RegionPoint3D secondPoint = new RegionPoint3D(pointArray.ElementAt(1).x, pointArray.ElementAt(1).y, 0.0);
+            RegionVector3D edge = new RegionVector3D();
+            RegionVector3D crossSum = new RegionVector3D();
             // Fan triangulation from the first sample: the cross products of successive edge
             // vectors from point 0 are summed. Half the length of the summed vector is the
             // enclosed area. For example, the unit square (0,0),(1,0),(1,1),(0,1) gives z = 1 + 1
             // = 2, so the area is 1.
-            RegionVector3D regionVector3D3 = regionPoint3D2 - regionPoint3D;
+            RegionVector3D prevEdge = secondPoint - firstPoint;
             int lastIndex = pointArray.Count() - 1;
             for (int i = 1; i < lastIndex; i++)
             {
-                regionVector3D = new RegionPoint3D(pointArray.ElementAt(i + 1).x, pointArray.ElementAt(i + 1).y, 0.0) - regionPoint3D;
-                regionVector3D2 += regionVector3D3.crossProduct(regionVector3D);
-                regionVector3D3 = regionVector3D;
+                edge = new RegionPoint3D(pointArray.ElementAt(i + 1).x, pointArray.ElementAt(i + 1).y, 0.0) - firstPoint;
+                crossSum += prevEdge.crossProduct(edge);
+                prevEdge = edge;
             }
 
             // The length of the summed vector is taken, so the area is never negative, whatever
             // the winding direction.
-            value = regionVector3D2.length() / 2.0;
+            value = crossSum.length() / 2.0;
             return true;
         }
 
@@ -1092,11 +1092,11 @@ namespace AlbeDor.MathLib.Hatch
                 tol = CommonTol.GlobalTol();
             }
 
-            RegionBoundBlock regionBoundBlock = orthoBoundBlock();
-            RegionBoundBlock regionBoundBlock2 = curve.orthoBoundBlock();
+            RegionBoundBlock thisBox = orthoBoundBlock();
+            RegionBoundBlock otherBox = curve.orthoBoundBlock();
             // Disjoint bounding boxes, or any interval unbounded on either side, mean no overlap
             // can be found.
-            if (regionBoundBlock.isDisjoint(regionBoundBlock2, tol))
+            if (thisBox.isDisjoint(otherBox, tol))
             {
                 return false;
             }
