@@ -469,15 +469,15 @@ namespace AlbeDor.MathLib.Hatch
 			//否则，检查是否存在区域轮廓路径的终点相互交叉
 			//在某个距离添加一个邻域点
 
-			RegionPoint2D regionPoint2D = pCovertex.m_pPath.endVertex().point();
+			RegionPoint2D otherEnd = pCovertex.m_pPath.endVertex().point();
 
-			RegionPoint2D regionPoint2D2 = m_pPath.endVertex().point();
+			RegionPoint2D thisEnd = m_pPath.endVertex().point();
 
-			RegionPoint2D regionPoint2D3 = pCovertex.vertex().point();
+			RegionPoint2D vertexPoint = pCovertex.vertex().point();
 
-			double val = regionPoint2D3.distanceTo(regionPoint2D);
+			double val = vertexPoint.distanceTo(otherEnd);
 
-			double val2 = regionPoint2D3.distanceTo(regionPoint2D2);
+			double val2 = vertexPoint.distanceTo(thisEnd);
 
 			// Search radius is 95% of the nearer end distance, so the circle stays inside both
 			// paths, capped at 3.0; e.g. ends 2 and 5 away give 1.9, ends 10 and 8 give 3.0.
@@ -495,13 +495,13 @@ namespace AlbeDor.MathLib.Hatch
 			//如果这两个邻域点存在，就用邻域点作为射线 
 			if (findNeighthoodPathPoints(pCovertex.m_pPath, m_pPath, searchRadius, ref searchRange, ref searchRange2))
 			{
-				RegionVector3D regionVector3D = new RegionVector3D(searchRange.x - regionPoint2D3.x, searchRange.y - regionPoint2D3.y, 0.0);
+				RegionVector3D otherRay = new RegionVector3D(searchRange.x - vertexPoint.x, searchRange.y - vertexPoint.y, 0.0);
 
-				RegionVector3D regionVector3D2 = new RegionVector3D(searchRange2.x - regionPoint2D3.x, searchRange2.y - regionPoint2D3.y, 0.0);
+				RegionVector3D thisRay = new RegionVector3D(searchRange2.x - vertexPoint.x, searchRange2.y - vertexPoint.y, 0.0);
 
 				// Z of the cross product of the two rays from the vertex: positive means the other
 				// path's point turns counter-clockwise to this path's point, read as in front.
-				Double turnZ = regionVector3D.crossProduct(regionVector3D2).dotProduct(RegionVector3D.kZAxis());
+				Double turnZ = otherRay.crossProduct(thisRay).dotProduct(RegionVector3D.kZAxis());
 
 				if (turnZ > 0.0)
 				{
@@ -542,9 +542,9 @@ namespace AlbeDor.MathLib.Hatch
 
 				// Centre of curvature = point + (-d1.y, d1.x)·|d1|²/(d1×d2); e.g. d1=(1,0),
 				// d2=(0,2) gives an offset of (0, 0.5), radius 0.5.
-				RegionPoint2D regionPoint2D4 = new RegionPoint2D(point.x - pCovertex.firstDerivative().y * num2 / num, point.y + pCovertex.firstDerivative().x * num2 / num);
+				RegionPoint2D otherCentre = new RegionPoint2D(point.x - pCovertex.firstDerivative().y * num2 / num, point.y + pCovertex.firstDerivative().x * num2 / num);
 
-				if (firstDerivative().y * (regionPoint2D4.x - point.x) - firstDerivative().x * (regionPoint2D4.y - point.y) < 0.0)
+				if (firstDerivative().y * (otherCentre.x - point.x) - firstDerivative().x * (otherCentre.y - point.y) < 0.0)
 				{
 					return PositionClass.kBehind;
 				}
@@ -562,11 +562,11 @@ namespace AlbeDor.MathLib.Hatch
 					throw new DivideByZeroException();
 				}
 
-				RegionPoint2D regionPoint2D5 = new RegionPoint2D(point.x - firstDerivative().y * num2 / num, point.y + firstDerivative().x * num2 / num);
+				RegionPoint2D centre = new RegionPoint2D(point.x - firstDerivative().y * num2 / num, point.y + firstDerivative().x * num2 / num);
 
-				RegionVector2D regionVector2D = new RegionVector2D(regionPoint2D5.x - point.x, regionPoint2D5.y - point.y);
+				RegionVector2D toCentre = new RegionVector2D(centre.x - point.x, centre.y - point.y);
 
-				if (firstDerivative().x * regionVector2D.y - firstDerivative().y * regionVector2D.x > 0.0)
+				if (firstDerivative().x * toCentre.y - firstDerivative().y * toCentre.x > 0.0)
 				{
 					return PositionClass.kInfront;
 				}
@@ -586,11 +586,11 @@ namespace AlbeDor.MathLib.Hatch
 					throw new DivideByZeroException();
 				}
 
-				RegionPoint2D regionPoint2D6 = new RegionPoint2D(point.x - firstDerivative().y * num2 / num, point.y + firstDerivative().x * num2 / num);
+				RegionPoint2D centre = new RegionPoint2D(point.x - firstDerivative().y * num2 / num, point.y + firstDerivative().x * num2 / num);
 
-				RegionVector2D regionVector2D2 = new RegionVector2D(regionPoint2D6.x - point.x, regionPoint2D6.y - point.y);
+				RegionVector2D toCentre = new RegionVector2D(centre.x - point.x, centre.y - point.y);
 
-				double val3 = firstDerivative().y * regionVector2D2.x - firstDerivative().x * regionVector2D2.y;
+				double val3 = firstDerivative().y * toCentre.x - firstDerivative().x * toCentre.y;
 
 				num2 = pCovertex.firstDerivative().lengthSqrd();
 
@@ -601,9 +601,9 @@ namespace AlbeDor.MathLib.Hatch
 					throw new DivideByZeroException();
 				}
 
-				RegionPoint2D regionPoint2D7 = new RegionPoint2D(point.x - pCovertex.firstDerivative().y * num2 / num, point.y + pCovertex.firstDerivative().x * num2 / num);
+				RegionPoint2D otherCentre = new RegionPoint2D(point.x - pCovertex.firstDerivative().y * num2 / num, point.y + pCovertex.firstDerivative().x * num2 / num);
 
-				Double otherSide = pCovertex.firstDerivative().y * (regionPoint2D7.x - point.x) - pCovertex.firstDerivative().x * (regionPoint2D7.y - point.y);
+				Double otherSide = pCovertex.firstDerivative().y * (otherCentre.x - point.x) - pCovertex.firstDerivative().x * (otherCentre.y - point.y);
 
 				if (val3 * otherSide > 0.0)
 				{
@@ -625,62 +625,62 @@ namespace AlbeDor.MathLib.Hatch
 
 			//对于接合点的一般情况，我们假设两个路径被充分重叠
 			//那么，立即在它们之后的两点之间的夹角是最大的
-			RegionVector2D regionVector2D3 = new RegionVector2D();
+			RegionVector2D thisDeriv = new RegionVector2D();
 
-			RegionVector2D regionVector2D4 = new RegionVector2D();
+			RegionVector2D otherDeriv = new RegionVector2D();
 
-			RegionPath regionPath = m_pPath;
+			RegionPath thisPath = m_pPath;
 
-			RegionPath regionPath2 = pCovertex.m_pPath;
+			RegionPath otherPath = pCovertex.m_pPath;
 
-			if (regionPath != null && regionPath2 != null)
+			if (thisPath != null && otherPath != null)
 			{
 				//判断路径是否存在完全重叠 
-				if (regionPath.isFullOverlapWith(regionPath2))
+				if (thisPath.isFullOverlapWith(otherPath))
 				{
-					RegionSegment regionSegment = regionPath.secondSegment();
+					RegionSegment thisSegment = thisPath.secondSegment();
 
-					RegionSegment regionSegment2 = regionPath2.secondSegment();
+					RegionSegment otherSegment = otherPath.secondSegment();
 
-					if (regionSegment != null && regionSegment2 != null)
+					if (thisSegment != null && otherSegment != null)
 					{
-						regionSegment.evalPoint(regionSegment.start() + detla, ref regionVector2D3);
+						thisSegment.evalPoint(thisSegment.start() + detla, ref thisDeriv);
 
-						regionSegment2.evalPoint(regionSegment2.start() + detla, ref regionVector2D4);
+						otherSegment.evalPoint(otherSegment.start() + detla, ref otherDeriv);
 
 						// The cached derivative, angle and curvature of both covertices are
 						// overwritten with the sampled ones, so later angle() and curvature()
 						// calls return these values.
-						if (!regionVector2D3.isCodirectionalTo(regionVector2D4))
+						if (!thisDeriv.isCodirectionalTo(otherDeriv))
 						{
 							// m_FirstDeriv holds the untransformed vector; the angle is taken
 							// after applying tr. The same vector object is then transformed, so
 							// this relies on it not being shared.
-							m_FirstDeriv = regionVector2D3;
+							m_FirstDeriv = thisDeriv;
 
 							if (tr != null)
 							{
-								regionVector2D3.transformBy(tr);
+								thisDeriv.transformBy(tr);
 							}
 
-							m_Angle = regionVector2D3.angle();
+							m_Angle = thisDeriv.angle();
 
-							RegionPointOnCurve regionPointOnCurve = new RegionPointOnCurve(regionSegment.geometry(), regionSegment.start() + 1e-06);
+							RegionPointOnCurve thisPointOnCurve = new RegionPointOnCurve(thisSegment.geometry(), thisSegment.start() + 1e-06);
 
-							regionPointOnCurve.curvature(ref m_Curvature);
+							thisPointOnCurve.curvature(ref m_Curvature);
 
-							pCovertex.m_FirstDeriv = regionVector2D4;
+							pCovertex.m_FirstDeriv = otherDeriv;
 
 							if (tr != null)
 							{
-								regionVector2D4.transformBy(tr);
+								otherDeriv.transformBy(tr);
 							}
 
-							pCovertex.m_Angle = regionVector2D4.angle();
+							pCovertex.m_Angle = otherDeriv.angle();
 
-							RegionPointOnCurve regionPointOnCurve2 = new RegionPointOnCurve(regionSegment2.geometry(), regionSegment2.start() + 1e-06);
+							RegionPointOnCurve otherPointOnCurve = new RegionPointOnCurve(otherSegment.geometry(), otherSegment.start() + 1e-06);
 
-							regionPointOnCurve2.curvature(ref pCovertex.m_Curvature);
+							otherPointOnCurve.curvature(ref pCovertex.m_Curvature);
 						}
 
 						if (pCovertex.m_Angle < m_Angle - tol)
@@ -697,30 +697,30 @@ namespace AlbeDor.MathLib.Hatch
 				else
 				{
 					//否则，试图寻找可以用来测量角度的分割点 
-					RegionPoint2D regionPoint2D8 = new RegionPoint2D();
+					RegionPoint2D separationPoint = new RegionPoint2D();
 
 					// Non-overlapping paths: directions measured at the point where the paths
 					// first part give the order; if none is found the result falls back to
 					// coincident.
-					if (regionPath.findSeparationPoint(regionPath2, tol, ref regionPoint2D8, ref regionVector2D3, ref regionVector2D4))
+					if (thisPath.findSeparationPoint(otherPath, tol, ref separationPoint, ref thisDeriv, ref otherDeriv))
 					{
-						m_FirstDeriv = regionVector2D3;
+						m_FirstDeriv = thisDeriv;
 
 						if (tr != null)
 						{
-							regionVector2D3.transformBy(tr);
+							thisDeriv.transformBy(tr);
 						}
 
-						m_Angle = regionVector2D3.angle();
+						m_Angle = thisDeriv.angle();
 
-						pCovertex.m_FirstDeriv = regionVector2D4;
+						pCovertex.m_FirstDeriv = otherDeriv;
 
 						if (tr != null)
 						{
-							regionVector2D4.transformBy(tr);
+							otherDeriv.transformBy(tr);
 						}
 
-						pCovertex.m_Angle = regionVector2D4.angle();
+						pCovertex.m_Angle = otherDeriv.angle();
 
 						if (pCovertex.m_Angle < m_Angle - tol)
 						{
@@ -835,7 +835,7 @@ namespace AlbeDor.MathLib.Hatch
 			//取样精度
 			double sampleTol = 1e-05;
 
-			RegionPoint2D regionPoint2D = pShorterPath.startVertex().point();
+			RegionPoint2D vertexPoint = pShorterPath.startVertex().point();
 
 			CommonArray<RegionPoint2D> commonArray = new CommonArray<RegionPoint2D>();
 
@@ -843,9 +843,9 @@ namespace AlbeDor.MathLib.Hatch
 
 			RegionPoint2D regionPoint2D2 = new RegionPoint2D();
 
-			RegionPoint2D regionPoint2D3 = new RegionPoint2D();
+			RegionPoint2D midPoint = new RegionPoint2D();
 
-			RegionPoint2D regionPoint2D4 = new RegionPoint2D();
+			RegionPoint2D longerPoint = new RegionPoint2D();
 
 			Double distance = 0.0;
 
@@ -865,19 +865,19 @@ namespace AlbeDor.MathLib.Hatch
 				{
 					pShorterPath.getEndPoints(ref point, ref regionPoint2D2);
 
-					regionPoint2D3 = RegionPoint2D.middlePoint(point, regionPoint2D2);
+					midPoint = RegionPoint2D.middlePoint(point, regionPoint2D2);
 
-					regionPoint2D4 = pLongerPath.closestPointTo(regionPoint2D3, ref distance);
+					longerPoint = pLongerPath.closestPointTo(midPoint, ref distance);
 
 					//计算长路径上的与短路径部分顶点距离
 					if (distance > tol)
 					{
-						RegionVector3D regionVector = new RegionVector3D(regionPoint2D3.x - regionPoint2D.x, regionPoint2D3.y - regionPoint2D.y, 0.0);
+						RegionVector3D shorterRay = new RegionVector3D(midPoint.x - vertexPoint.x, midPoint.y - vertexPoint.y, 0.0);
 
-						RegionVector3D regionVector2 = new RegionVector3D(regionPoint2D4.x - regionPoint2D.x, regionPoint2D4.y - regionPoint2D.y, 0.0);
+						RegionVector3D longerRay = new RegionVector3D(longerPoint.x - vertexPoint.x, longerPoint.y - vertexPoint.y, 0.0);
 
 						//叉乘算出两个向量的夹角
-						Double turnZ = regionVector.crossProduct(regionVector2).dotProduct(RegionVector3D.kZAxis());
+						Double turnZ = shorterRay.crossProduct(longerRay).dotProduct(RegionVector3D.kZAxis());
 
 						//计算长向量在时钟 12 的哪个方向，落后还是领先
 						if (turnZ > 0.0)
@@ -895,7 +895,7 @@ namespace AlbeDor.MathLib.Hatch
 						break;
 					}
 					//如果计算长路径部分的顶点
-					point = regionPoint2D;
+					point = vertexPoint;
 
 					j++;
 				}
@@ -911,16 +911,16 @@ namespace AlbeDor.MathLib.Hatch
 				{
 					RegionPoint2D edgePoint = commonArray[midIndex];
 					//长边上与边中点最近的点 
-					regionPoint2D4 = pLongerPath.closestPointTo(edgePoint, ref distance);
+					longerPoint = pLongerPath.closestPointTo(edgePoint, ref distance);
 
 					//如果存在，就同上方判断
 					if (!CommonTol.isZero(distance, tol))
 					{
-						RegionVector3D regionVector2 = new RegionVector3D(edgePoint.x - regionPoint2D.x, edgePoint.y - regionPoint2D.y, 0.0);
+						RegionVector3D shorterRay = new RegionVector3D(edgePoint.x - vertexPoint.x, edgePoint.y - vertexPoint.y, 0.0);
 
-						RegionVector3D regionVector4 = new RegionVector3D(regionPoint2D4.x - regionPoint2D.x, regionPoint2D4.y - regionPoint2D.y, 0.0);
+						RegionVector3D longerRay = new RegionVector3D(longerPoint.x - vertexPoint.x, longerPoint.y - vertexPoint.y, 0.0);
 
-						Double turnZ = regionVector2.crossProduct(regionVector4).dotProduct(RegionVector3D.kZAxis());
+						Double turnZ = shorterRay.crossProduct(longerRay).dotProduct(RegionVector3D.kZAxis());
 
 						if (turnZ > 0.0)
 						{
@@ -940,15 +940,15 @@ namespace AlbeDor.MathLib.Hatch
 						regionPoint2D2 = commonArray[k];
 
 						//长边上与边中点最近的点 
-						regionPoint2D4 = pLongerPath.closestPointTo(regionPoint2D2, ref distance);
+						longerPoint = pLongerPath.closestPointTo(regionPoint2D2, ref distance);
 
 						if (distance > tol)
 						{
-							RegionVector3D regionVector3 = new RegionVector3D(regionPoint2D2.x - regionPoint2D.x, regionPoint2D2.y - regionPoint2D.y, 0.0);
+							RegionVector3D shorterRay = new RegionVector3D(regionPoint2D2.x - vertexPoint.x, regionPoint2D2.y - vertexPoint.y, 0.0);
 
-							RegionVector3D regionVector4 = new RegionVector3D(regionPoint2D4.x - regionPoint2D.x, regionPoint2D4.y - regionPoint2D.y, 0.0);
+							RegionVector3D longerRay = new RegionVector3D(longerPoint.x - vertexPoint.x, longerPoint.y - vertexPoint.y, 0.0);
 
-							Double turnZ = regionVector3.crossProduct(regionVector4).dotProduct(RegionVector3D.kZAxis());
+							Double turnZ = shorterRay.crossProduct(longerRay).dotProduct(RegionVector3D.kZAxis());
 
 							if (turnZ > 0.0)
 							{
