@@ -509,10 +509,7 @@ namespace AlbeDor.MathLib.Hatch
                                         {
                                             RegionVertex pGapVertex = null;
                                             RegionPath pSplittedPath = null;
-                                            // The out-parameters are passed by value, so
-                                            // pSplittedPath and pGapVertex are still null
-                                            // afterwards.
-                                            if (pPath.split(gapPointOnPath, pSplittedPath, pGapVertex, null))
+                                            if (pPath.split(gapPointOnPath, ref pSplittedPath, ref pGapVertex, null))
                                             {
                                                 if (gapAtStart)
                                                 {
@@ -2345,7 +2342,7 @@ namespace AlbeDor.MathLib.Hatch
                                     {
                                         RegionPath pSplitPath = null;
                                         RegionVertex pSplittedVertex = null;
-                                        if (pNotVertexPath.split(pNearestPoint, pSplitPath, pSplittedVertex, null))
+                                        if (pNotVertexPath.split(pNearestPoint, ref pSplitPath, ref pSplittedVertex, null))
                                         {
                                             m_pVertices.push_back(pSplittedVertex);
                                             pThirdVertex = pSplittedVertex;
@@ -5148,7 +5145,7 @@ namespace AlbeDor.MathLib.Hatch
                                         }
                                         if (pClosedPath.startVertex() != null && pClosedPath.endVertex() != null)
                                         {
-                                            if (!pClosedPath.split(closestIntersection, pBridge, pEndVertex2, m_Tolerance ))
+                                            if (!pClosedPath.split(closestIntersection, ref pBridge, ref pEndVertex2, m_Tolerance ))
                                             {
                                                 continue;
                                             }
@@ -5194,7 +5191,7 @@ namespace AlbeDor.MathLib.Hatch
                                         }
                                     }
                                 }
-                                else if (pClosedPath.split(pCurrentVertex, pBridge, m_Tolerance))
+                                else if (pClosedPath.split(pCurrentVertex, ref pBridge, m_Tolerance))
                                 {
                                     if (pBridge != null)
                                     {
@@ -5279,13 +5276,13 @@ namespace AlbeDor.MathLib.Hatch
                                             continue;
                                         }
 
-                                        if (pathToSplit.split(ipointOnPath, pTempPath, pCurrentVertex2, null))
+                                        if (pathToSplit.split(ipointOnPath, ref pTempPath, ref pCurrentVertex2, null))
                                         {
                                             m_PathList.push_back(pTempPath);
                                         }
                                     }
 
-                                    if (pClosedPath.split(iPoint, pTempPath, pOtherVertex2, null))
+                                    if (pClosedPath.split(iPoint, ref pTempPath, ref pOtherVertex2, null))
                                     {
                                         m_PathList.push_back(pTempPath);
                                         pTempPath = createBridge(pCurrentVertex2, pOtherVertex2);

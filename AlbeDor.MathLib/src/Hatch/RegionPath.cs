@@ -1108,7 +1108,7 @@ namespace AlbeDor.MathLib.Hatch
         /// this path piece by piece. If the partner cannot be split, the changes are rolled back
         /// and false is returned.
         /// </summary>
-        public bool split(RegionPoint2D point, RegionPath pNewPath, RegionVertex pNewVertex, CommonTol tol = null)
+        public bool split(RegionPoint2D point, ref RegionPath pNewPath, ref RegionVertex pNewVertex, CommonTol tol = null)
         {
 
             pNewVertex = null;
@@ -1230,7 +1230,7 @@ namespace AlbeDor.MathLib.Hatch
             return false;
         }
 
-        public bool split(RegionVertex pVertex, RegionPath pNewPath, CommonTol tol = null)
+        public bool split(RegionVertex pVertex, ref RegionPath pNewPath, CommonTol tol = null)
         {
 
             // Splitting at a vertex this path already ends on is refused, because it would leave
