@@ -179,7 +179,7 @@ namespace AlbeDor.MathLib
             else
                 uAxis = new Vector3(-n.Y, n.X, 0).Normalize();
 
-            vAxis = n.Cross(uAxis);
+            vAxis = n.Clone().Cross(uAxis);
 
             // 投影到平面坐标系
             Vector3 origin = plane.CoplanarPoint(new Vector3());

@@ -186,7 +186,7 @@ namespace AlbeDor.MathLib
             double dot = rotatedAxis.Dot(uBlue);
             // Signed angle from the plane's U axis to the projected major axis, measured about the
             // plane normal.
-            double cross = rotatedAxis.Dot(plane.Normal.Cross(uBlue));
+            double cross = rotatedAxis.Dot(plane.Normal.Clone().Cross(uBlue));
             double angle = Math.Atan2(cross, dot); // 返回[-π,π]弧度
 
             // 创建2D椭圆对象
@@ -273,7 +273,7 @@ namespace AlbeDor.MathLib
             else
                 uAxis = new Vector3(-n.Y, n.X, 0).Normalize();
 
-            vAxis = n.Cross(uAxis);
+            vAxis = n.Clone().Cross(uAxis);
 
             // 投影到平面坐标系
             Vector3 origin = plane.CoplanarPoint(new Vector3());

@@ -387,7 +387,7 @@ namespace AlbeDor.MathLib.Brep
                 u = new Vector3(-normal.Y, normal.X, 0).Normalize();
             }
 
-            v = normal.Cross(u);
+            v = normal.Clone().Cross(u);
             var origin = plane.CoplanarPoint(new Vector3());
             double x = point.Clone().Sub(origin).Dot(u);
             double y = point.Clone().Sub(origin).Dot(v);
