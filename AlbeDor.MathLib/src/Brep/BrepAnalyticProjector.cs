@@ -127,13 +127,15 @@ namespace AlbeDor.MathLib.Brep
 
                 var curveLoop = new List<Curve2d>();
                 var currentEdge = edge;
+                var vertex = edge.StartVertex;
 
-                // The walk only ever moves forward from each edge's EndVertex; an edge stored in
-                // the opposite direction ends the chain, so one real loop can come out as several
-                // pieces.
+                // The walk moves on from the vertex it has reached; an edge entered at its
+                // EndVertex is stored in the opposite direction, so its curve is reversed and the
+                // walk leaves it from its StartVertex.
                 while (currentEdge != null && !usedEdges.Contains(currentEdge))
                 {
                     usedEdges.Add(currentEdge);
+                    bool reversed = currentEdge.StartVertex != vertex;
 
                     // 投影当前边
                     var projectedCurve = ProjectEdgeToPlane(currentEdge, plane, direction);
@@ -141,11 +143,12 @@ namespace AlbeDor.MathLib.Brep
                     // leaves a gap in the loop.
                     if (projectedCurve != null)
                     {
-                        curveLoop.Add(projectedCurve);
+                        curveLoop.Add(reversed ? projectedCurve.Reverse() : projectedCurve);
                     }
 
                     // 找到下一条边
-                    currentEdge = FindNextEdge(currentEdge, vertexToEdgesMap, usedEdges, edgeSet);
+                    vertex = reversed ? currentEdge.StartVertex : currentEdge.EndVertex;
+                    currentEdge = FindNextEdge(vertex, vertexToEdgesMap, usedEdges, edgeSet);
                 }
 
                 if (curveLoop.Count > 0)
@@ -188,15 +191,13 @@ namespace AlbeDor.MathLib.Brep
         /// 找到下一条边
         /// </summary>
         private BrepEdge FindNextEdge(
-            BrepEdge currentEdge,
+            BrepVertex vertex,
             Dictionary<BrepVertex, List<BrepEdge>> vertexToEdges,
             HashSet<BrepEdge> usedEdges,
             HashSet<BrepEdge> remainingEdges)
         {
-            // Only the end vertex is followed, and the first unused candidate found wins; where
-            // more than two boundary edges meet, the chosen branch depends on the order edges were
-            // inserted.
-            var vertex = currentEdge.EndVertex;
+            // The first unused candidate at the vertex the walk has reached wins; where more than
+            // two boundary edges meet, the chosen branch depends on the order edges were inserted.
             if (vertex == null || !vertexToEdges.ContainsKey(vertex))
                 return null;
 
