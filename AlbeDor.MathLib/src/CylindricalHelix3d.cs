@@ -111,7 +111,7 @@ namespace AlbeDor.MathLib
                 localX = new Vector3(-localZ.Y, localZ.X, 0).Normalize();
             }
 
-            Vector3 localY = localZ.Cross(localX);
+            Vector3 localY = localZ.Clone().Cross(localX);
 
             for (int i = 0; i <= div; i++)
             {
