@@ -117,9 +117,9 @@ namespace AlbeDor.MathLib
             {
                 // Clockwise turns run the angle negatively about localZ.
                 double angle = i * angleStep * (IsClockwise ? -1 : 1);
-                // Pitch is spread over the whole sampled range, so total rise equals Pitch
-                // whatever TotalAngle is; e.g. div=100, i=50 gives Pitch/2.
-                double height = (i * Pitch) / div;
+                // The rise is Pitch per full turn, so two turns rise 2*Pitch; e.g. one turn,
+                // div=100, i=50 gives Pitch/2.
+                double height = (i * angleStep * Pitch) / (2 * Math.PI);
 
                 Vector3 point = Center
                     .Clone()

@@ -16,5 +16,16 @@ namespace AlbeDor.MathLib.Tests
             Assert.Equal(1, Math.Sqrt(quarter.X * quarter.X + quarter.Y * quarter.Y), 9);
             Assert.Equal(0.25, quarter.Z, 9);
         }
+
+        [Fact]
+        public void GetPoints_TwoTurns_RiseOnePitchPerTurn()
+        {
+            var helix = new CylindricalHelix3d { TotalAngle = 4 * Math.PI, Pitch = 3 };
+
+            var points = helix.GetPoints(8);
+
+            Assert.Equal(3, points[4].Z, 9);
+            Assert.Equal(6, points[8].Z, 9);
+        }
     }
 }
