@@ -33,16 +33,17 @@ namespace AlbeDor.MathLib.Hatch
             public Curve(Curve2d curve, bool bNormalized)
             {
                 m_bNormalized = bNormalized;
-                // The bounds flags are read from a fresh interval, not from the given curve.
-                var ci = new CurveInterval(1e-12);
-                m_bBoundedAbove = ci.isBoundedAbove();
-                m_bBoundedBelow = ci.isBoundedBelow();
                 m_pGeometry = GeoToRegion.curve(curve);
                 // Throws when the curve cannot be converted to region geometry.
                 if (m_pGeometry == null)
                 {
                     throw new InvalidCastException();
                 }
+                // The bounds flags are read from the given curve's own interval.
+                var ci = new RegionInterval();
+                m_pGeometry.getInterval(ref ci);
+                m_bBoundedAbove = ci.isBoundedAbove();
+                m_bBoundedBelow = ci.isBoundedBelow();
                 m_Extents = (Box2)m_pGeometry.getOrthoExtents();
             }
 
