@@ -134,8 +134,8 @@ namespace AlbeDor.MathLib.Hatch
         }
 
         /// <summary>
-        /// Copies the pair, base state, same-geometry flag and validity, but not m_Intersections or
-        /// m_bSwitchOrder.
+        /// Copies the pair, base state, same-geometry flag, validity, m_bSwitchOrder and the computed
+        /// m_Intersections, so a valid copy answers as its source does.
         /// </summary>
         public RegionCurveCurveIntImpl CopyOperator(RegionCurveCurveIntImpl source)
         {
@@ -143,6 +143,8 @@ namespace AlbeDor.MathLib.Hatch
             base.CopyOperator(source);
             m_bSameGeometry = source.m_bSameGeometry;
             m_bIsValid = source.m_bIsValid;
+            m_bSwitchOrder = source.m_bSwitchOrder;
+            m_Intersections.SelfCopyOperator(new CommonArray<RegionXPoint>(source.m_Intersections));
             return this;
         }
 
@@ -152,6 +154,8 @@ namespace AlbeDor.MathLib.Hatch
             base.CopyOperator(source);
             m_bSameGeometry = source.m_bSameGeometry;
             m_bIsValid = source.m_bIsValid;
+            m_bSwitchOrder = source.m_bSwitchOrder;
+            m_Intersections.SelfCopyOperator(new CommonArray<RegionXPoint>(source.m_Intersections));
         }
 
         /// <summary>
