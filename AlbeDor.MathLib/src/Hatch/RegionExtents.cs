@@ -522,8 +522,8 @@ internal class RegionExtents
 
     public bool isSwelledExtents()
     {
-        // Returns true when the stored swell size is zero within 1e-10.
-        return CommonTol.isZero(m_SwellSize, 1e-10);
+        // Returns true when the stored swell size is not zero within 1e-10.
+        return !CommonTol.isZero(m_SwellSize, 1e-10);
     }
 
     public static bool operator ==(RegionExtents lhs, RegionExtents rhs)
