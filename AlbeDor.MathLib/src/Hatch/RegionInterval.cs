@@ -203,9 +203,9 @@ public class RegionInterval
                 return 2;
             }
 
-            // Partial overlap: when this lies below other, the piece kept is built from other's
+            // Partial overlap: when this lies above other, the piece kept is built from other's
             // upper bound.
-            if (this < otherInterval)
+            if (otherInterval.lowerBound() < m_LowerBound)
             {
                 leftInterval.set(otherInterval.upperBound(), m_UpperBound);
             }
