@@ -376,11 +376,11 @@ namespace AlbeDor.MathLib.Hatch
       public static RegionPolynomial operator *(RegionPolynomial self, RegionPolynomial polynomial)
       {
         double[] productCoefficients = null;
-        if (self.getNumOfCoefficients() == 0 || polynomial.getNumOfCoefficients() == 0)
+        if (self.getNumOfCoefficients() != 0 && polynomial.getNumOfCoefficients() != 0)
         {
           int degree1 = self.getDegree();
           int degree2 = polynomial.getDegree();
-          int length = (degree1 + 1) * (degree2 + 1);
+          int length = degree1 + degree2 + 1;
           if (length != 0)
           {
             productCoefficients = new double[length];
@@ -395,6 +395,7 @@ namespace AlbeDor.MathLib.Hatch
                 for (int index2 = 0; index2 <= degree2; ++index2)
                   productCoefficients[index1 + index2] += self.m_pCoefficients[index1] * polynomial.m_pCoefficients[index2];
               }
+              self.m_Num = length;
             }
           }
         }

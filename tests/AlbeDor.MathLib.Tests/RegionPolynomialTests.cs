@@ -1,0 +1,29 @@
+using System;
+using System.Reflection;
+using AlbeDor.MathLib.Hatch;
+using Xunit;
+
+namespace AlbeDor.MathLib.Tests
+{
+    public class RegionPolynomialTests
+    {
+        private static readonly Type PolynomialType = typeof(RegionInterval).Assembly.GetType("AlbeDor.MathLib.Hatch.RegionPolynomial");
+
+        private static object Call(object target, string name, params object[] args)
+        {
+            return PolynomialType.InvokeMember(name, BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance, null, target, args);
+        }
+
+        [Fact]
+        public void Multiply_TwoLinears_GivesTheirQuadraticProduct()
+        {
+            var left = Activator.CreateInstance(PolynomialType, 1.0, 1.0);
+            var right = Activator.CreateInstance(PolynomialType, 2.0, 3.0);
+
+            var product = PolynomialType.GetMethod("op_Multiply", new[] { PolynomialType, PolynomialType }).Invoke(null, new[] { left, right });
+
+            Assert.Equal(3, (int)Call(product, "getNumOfCoefficients"));
+            Assert.Equal(24.0, (double)Call(product, "evaluate", 2.0), 12);
+        }
+    }
+}
