@@ -498,10 +498,9 @@ namespace AlbeDor.MathLib.Hatch
                 tol = CommonTol.GlobalTol();
             }
             double len = this.length();
-            // Unlike normal(), this returns early only when the length equals the real tolerance
-            // within 1e-10; a length of exactly zero that differs from that tolerance reaches
-            // SelfDiv and produces NaN components.
-            if (CommonTol.EqualDouble(len, tol.equalReal(), 1E-10))
+            // As in normal(), vectors no longer than the vector tolerance are left unchanged, so a
+            // near-zero vector never yields NaN or infinite components.
+            if (len <= tol.equalVector())
             {
                 return this;
             }
