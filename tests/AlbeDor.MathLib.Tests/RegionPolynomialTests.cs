@@ -25,5 +25,17 @@ namespace AlbeDor.MathLib.Tests
             Assert.Equal(3, (int)Call(product, "getNumOfCoefficients"));
             Assert.Equal(24.0, (double)Call(product, "evaluate", 2.0), 12);
         }
+
+        [Fact]
+        public void Copy_OfAQuadratic_KeepsItsCoefficients()
+        {
+            var source = Activator.CreateInstance(PolynomialType, 1.0, 2.0, 3.0);
+
+            var copy = Activator.CreateInstance(PolynomialType, source);
+            var assigned = Call(Activator.CreateInstance(PolynomialType, 0.0, 0.0, 0.0), "CopyOperator", source);
+
+            Assert.Equal(17.0, (double)Call(copy, "evaluate", 2.0), 12);
+            Assert.Equal(17.0, (double)Call(assigned, "evaluate", 2.0), 12);
+        }
     }
 }

@@ -106,16 +106,16 @@ namespace AlbeDor.MathLib.Hatch
       }
 
       /// <summary>
-      /// Returns early when both sides already have the same coefficient count, so in that case no
-      /// values are copied.
+      /// Returns early when copying onto itself; otherwise the count and the values are copied.
       /// </summary>
       public void SelfCopyOperator(RegionPolynomial polynomial)
       {
         int numOfCoefficients = polynomial.getNumOfCoefficients();
-        if (numOfCoefficients == this.getNumOfCoefficients())
+        if (ReferenceEquals(polynomial, this))
           return;
         if (this.m_pCoefficients != null)
           this.m_pCoefficients = null;
+        this.m_Num = numOfCoefficients;
         if (numOfCoefficients == 0)
           return;
         if (polynomial.m_pCoefficients == null)
