@@ -37,5 +37,15 @@ namespace AlbeDor.MathLib.Tests
             Assert.Equal(17.0, (double)Call(copy, "evaluate", 2.0), 12);
             Assert.Equal(17.0, (double)Call(assigned, "evaluate", 2.0), 12);
         }
+
+        [Fact]
+        public void Construct_FromACoefficientList_KeepsThem()
+        {
+            var coefficients = new CommonArray<double>(new[] { 1.0, 2.0, 3.0 });
+
+            var polynomial = PolynomialType.GetConstructor(new[] { typeof(CommonArray<double>).MakeByRefType() }).Invoke(new object[] { coefficients });
+
+            Assert.Equal(17.0, (double)Call(polynomial, "evaluate", 2.0), 12);
+        }
     }
 }

@@ -85,11 +85,11 @@ namespace AlbeDor.MathLib.Hatch
       }
 
       /// <summary>
-      /// The count is read before anything assigns it, so it is still zero here and this
-      /// constructor leaves the coefficient array null.
+      /// Takes the count from the list; an empty list leaves the coefficient array null.
       /// </summary>
       public RegionPolynomial(ref CommonArray<double> coefficients)
       {
+        this.m_Num = coefficients.size();
         if (this.m_Num != 0)
         {
           m_pCoefficients = new double[m_Num];
