@@ -47,5 +47,16 @@ namespace AlbeDor.MathLib.Tests
 
             Assert.Equal(17.0, (double)Call(polynomial, "evaluate", 2.0), 12);
         }
+
+        [Fact]
+        public void GetRoots_OfALinear_GivesItsRoot()
+        {
+            var args = new object[] { new CommonArray<double>() };
+
+            var found = (bool)Call(Activator.CreateInstance(PolynomialType, -2.0, 1.0), "getRoots", args);
+
+            Assert.True(found);
+            Assert.Equal(new[] { 2.0 }, (CommonArray<double>)args[0]);
+        }
     }
 }

@@ -448,7 +448,10 @@ namespace AlbeDor.MathLib.Hatch
         if (this.m_pCoefficients == null)
           throw new NullReferenceException();
         if (Math.Abs(this.m_pCoefficients[1]) > POLYNOMIAL_ESILON)
-          root = this.m_pCoefficients[0] / this.m_pCoefficients[1];
+        {
+          root = -this.m_pCoefficients[0] / this.m_pCoefficients[1];
+          return true;
+        }
         return false;
       }
 
@@ -464,7 +467,7 @@ namespace AlbeDor.MathLib.Hatch
           if (CommonTol.isZero(coefficient1, POLYNOMIAL_ESILON))
           {
             if (!CommonTol.isZero(coefficient2, POLYNOMIAL_ESILON))
-              roots.append(coefficient3 / coefficient2);
+              roots.append(-coefficient3 / coefficient2);
           }
           else
           {
