@@ -462,13 +462,14 @@ namespace AlbeDor.MathLib
             Vector3 normal = (p1 - arcCenter).Cross(p2 - arcCenter).Normalize();
 
 
-            double startRad = d1.AngleTo(new Vector3(d1.X, d1.Y, 0));
-            double endRad = d2.AngleTo(new Vector3(d2.X, d2.Y, 0));
+            double startRad = 0;
+            double endRad = (p1 - arcCenter).AngleTo(p2 - arcCenter);
             // line1.Start and line2.End are shared by reference with the new lines.
             curves.Add(new Line3d(line1.Start, p1));
             curves.Add(new Arc3d(arcCenter, offset, startRad, endRad, false)
             {
                 Normal = normal,
+                XAxis = (p1 - arcCenter).Normalize(),
             });
             curves.Add(new Line3d(p2, line2.End));
 
