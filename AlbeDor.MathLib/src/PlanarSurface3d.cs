@@ -375,7 +375,7 @@ namespace AlbeDor.MathLib
             var lineDirection = this.Plane.Normal.Clone().Cross(otherPlane.Normal).Normalize();
 
             // 找到交线上的一个点
-            var linePoint = FindPointOnIntersectionLine();
+            var linePoint = FindPointOnIntersectionLine(otherPlane);
             if (linePoint != null)
             {
                 return new Line3d(linePoint, linePoint.Clone().Add(lineDirection));
@@ -384,18 +384,19 @@ namespace AlbeDor.MathLib
             return null;
         }
 
-        private Vector3 FindPointOnIntersectionLine()
+        private Vector3 FindPointOnIntersectionLine(Plane otherPlane)
         {
             if (Profiles.Count > 0 && Profiles[0].OuterLoop.Count > 0)
             {
                 // Searches just 10 samples of the first outer curve for a point exactly on this
-                // plane (within 1e-8).
+                // plane (within 1e-8), then slides it within this plane onto the other plane.
                 var points = Profiles[0].OuterLoop[0].GetPoints(10);
                 foreach (var point in points)
                 {
                     if (Math.Abs(point.Dot(Plane.Normal) + Plane.Constant) < 1e-8)
                     {
-                        return point;
+                        var toOther = otherPlane.Normal.Clone().ProjectOnPlane(Plane.Normal);
+                        return point.Clone().AddScaledVector(toOther, -otherPlane.DistanceToPoint(point) / otherPlane.Normal.Dot(toOther));
                     }
                 }
             }
