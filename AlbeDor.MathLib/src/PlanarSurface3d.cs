@@ -409,7 +409,10 @@ namespace AlbeDor.MathLib
 
             if (curve is Line3d line3d)
             {
-                if (Line3d.LineLineIntersection(out var intersectionPoint, line3d.Start, line3d.Dir, line.Start, line.Dir))
+                // The line runs without end: the plane through it, upright on this surface, meets the
+                // edge where the line does.
+                var intersectionPoint = new Plane().SetFromNormalAndCoplanarPoint(line.Dir.Cross(Plane.Normal), line.Start).IntersectLine(line3d);
+                if (intersectionPoint != null)
                 {
                     intersections.Add(intersectionPoint);
                 }
@@ -421,7 +424,7 @@ namespace AlbeDor.MathLib
                 {
                     // Arc hits are sample points within 1e-8 of the line, so hits that fall
                     // between the 50 samples are missed.
-                    if (line.ClosestPointToPoint(point, true, new Vector3()).DistanceTo(point) < 1e-8)
+                    if (line.ClosestPointToPoint(point, false, new Vector3()).DistanceTo(point) < 1e-8)
                     {
                         intersections.Add(point);
                     }

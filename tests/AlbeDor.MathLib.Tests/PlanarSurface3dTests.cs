@@ -20,5 +20,14 @@ namespace AlbeDor.MathLib.Tests
             Assert.True(line.Start.DistanceTo(new Vector3(0.5, 0, 0)) < 1e-6, line.Start.ToString());
             Assert.True(line.End.DistanceTo(new Vector3(0.5, 1, 0)) < 1e-6, line.End.ToString());
         }
+
+        [Fact]
+        public void IntersectPlane_TenUnitSquareCutAtHalfX_ReachesBothFarEdges()
+        {
+            var line = Assert.IsType<Line3d>(Assert.Single(Square(10).IntersectPlane(new Plane(new Vector3(1, 0, 0), -5))));
+
+            Assert.True(line.Start.DistanceTo(new Vector3(5, 0, 0)) < 1e-6, line.Start.ToString());
+            Assert.True(line.End.DistanceTo(new Vector3(5, 10, 0)) < 1e-6, line.End.ToString());
+        }
     }
 }
