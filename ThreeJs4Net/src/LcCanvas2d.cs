@@ -1320,6 +1320,7 @@ namespace ThreeJs4Net
                             }
                             else
                             {
+                                var srcList = rr.RenderList;
                                 rr = new StreamRenderItemRange();
                                 rr.RenderList = new LightLinkedList<StreamRenderItem>();
                                 rr.RenderObj = rloi;
@@ -1387,9 +1388,9 @@ namespace ThreeJs4Net
                                     }
                                     else
                                     {
-                                        // With nothing to recolour, this takes the new range's own
-                                        // empty list; the original items are not copied into it.
-                                        lastList = rr.RenderList;
+                                        // With nothing to recolour, the original items are linked
+                                        // in as they are; they are not copied.
+                                        lastList = srcList;
                                     }
                                 }
 

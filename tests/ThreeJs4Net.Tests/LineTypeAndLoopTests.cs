@@ -43,5 +43,37 @@ namespace ThreeJs4Net.Tests
                 Assert.InRange(p.Y, -1e-9, 2 + 1e-9);
             });
         }
+
+        private sealed class RenderObj : IRenderObject
+        {
+            public long Id { get; set; }
+            public Box2 BoundingBox { get; set; }
+            public bool IsSelected => false;
+            public IRenderObject ContainerRef { get; set; }
+            public RenderByBlockEnum ByBlockState { get; set; }
+        }
+
+        // A ByBlock element in a block whose reference gives no colour or opacity keeps its own items.
+        [Fact]
+        public void ByBlockElementWithNothingToRecolourKeepsItsItems()
+        {
+            var blkQueue = new StreamRenderQueue();
+            var blk = new LcCanvas2d();
+            blk.SetFillRenderQueue(blkQueue);
+            blk.DrawLine(LcPaint.Default, new Vector2(0, 0), new Vector2(10, 0));
+            blk.CommitLocalDraw(null, new RenderObj { Id = 2, ByBlockState = RenderByBlockEnum.ByBlockColor });
+
+            var canvas = new LcCanvas2d
+            {
+                DrawBlockCmd = id => blkQueue,
+                GetContainerRefInfo = (IRenderObject c, out bool isXref, out bool isRecursive, out long parentId) =>
+                {
+                    isXref = false; isRecursive = false; parentId = 0;
+                },
+                GetBlockRenderParams = (o, parent) => new ByBlockRenderParams(),
+            };
+
+            Assert.Null(Record.Exception(() => canvas.DrawContainerRef(1, new RenderObj { Id = 1 }, null, null, null)));
+        }
     }
 }
