@@ -749,7 +749,7 @@ namespace ThreeJs4Net
                 // Geometries without attributes add nothing to the sizes.
                 if (geo.attributes.Count == 0) continue;
                 totalPositions += geo.attributes["position"].array.Length;
-                totalIndices += geo.index.intArray.Length;
+                totalIndices += geo.index?.intArray.Length ?? 0;
             }
 
             // 初始化新的属性和索引
@@ -765,9 +765,9 @@ namespace ThreeJs4Net
             var mergedPositionsArray = mergedGeometry.attributes["position"].array;
             var mergedIndicesArray = mergedGeometry.index.intArray;
 
-            // This second pass has no skip for geometries without a position attribute.
             foreach (var geo in edgeGeos)
             {
+                if (geo.attributes.Count == 0) continue;
                 var positionsArray = geo.attributes["position"].array;
                 var indicesArray = new int[0];
                 // Indices are shifted by the number of vertices already copied; for example, after

@@ -44,6 +44,18 @@ namespace ThreeJs4Net.Tests
             });
         }
 
+        [Fact]
+        public void MergingAnEdgeGeometryWithoutIndexKeepsItsPositions()
+        {
+            var geo = new BufferGeometry();
+            geo.setAttribute("position", new Float32BufferAttribute(new double[] { 0, 0, 0, 1, 0, 0 }, 3));
+
+            var merged = GmEdge.merge(new[] { geo });
+
+            Assert.Equal(new double[] { 0, 0, 0, 1, 0, 0 }, merged.attributes["position"].array);
+            Assert.Null(merged.index);
+        }
+
         private sealed class RenderObj : IRenderObject
         {
             public long Id { get; set; }
