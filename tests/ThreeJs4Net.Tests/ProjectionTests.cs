@@ -1,4 +1,7 @@
+using System;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using AlbeDor.MathLib;
 using ThreeJs4Net;
 using ThreeJs4Net.projection;
@@ -75,6 +78,21 @@ namespace ThreeJs4Net.Tests
             var visible = result.VisibleEdges.MeshToSegments[lower];
             Assert.Equal(8, visible.Sum(e => new Vector2(e[3] - e[0], e[5] - e[2]).Length()), 6);
             Assert.Empty(result.HiddenEdges.MeshToSegments[lower]);
+        }
+
+        // The collector is internal, so it is reached by reflection; a 0 ms slice ends after every step.
+        [Fact]
+        public void CollectorAsyncHonoursCancellationBetweenSlices()
+        {
+            var meshes = Enumerable.Range(0, 20).Select(i => (Object3D)Square(i, i + 1, 0, up: true)).ToArray();
+            var edges = new EdgeGenerator().GetEdges(meshes);
+            var type = typeof(ProjectionGenerator).Assembly.GetType("ThreeJs4Net.projection.ProjectedEdgeCollector");
+            var collector = Activator.CreateInstance(type, new object[] { meshes });
+            type.GetProperty("IterationTime").SetValue(collector, 0.0);
+
+            var task = (Task<ProjectionResult>)type.GetMethod("AddEdgesAsync").Invoke(collector, new object[] { edges, null, new CancellationToken(true) });
+
+            Assert.IsAssignableFrom<OperationCanceledException>(Record.Exception(() => task.GetAwaiter().GetResult()));
         }
     }
 }

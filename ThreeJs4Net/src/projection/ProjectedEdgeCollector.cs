@@ -56,9 +56,8 @@ namespace ThreeJs4Net.projection
             var currIterationTime = IterationTime;
             try
             {
-                // Chunking is turned off here too, so each yielded item is one pass, and a
-                // cancellation check and a 1 ms delay happen between items.
-                IterationTime = double.PositiveInfinity;
+                // The generator keeps its time slice, so it yields when a slice runs out, and a
+                // cancellation check and a 1 ms delay happen between slices.
                 var enumerable = AddEdgesGenerator(edges, onProgress);
 
                 foreach (var _ in enumerable)
