@@ -58,6 +58,15 @@ namespace ThreeJs4Net.Tests
             Assert.Equal(3, box.Height, 6);
         }
 
+        [Fact]
+        public void GeneratorEndsWithTheProjection()
+        {
+            var result = new ProjectionGenerator().GenerateGenerator(Box(4, 2, 3)).Last() as ProjectionResult;
+
+            Assert.NotNull(result);
+            Assert.True(result.VisibleEdges.GetLineGeometry().attributes.position.count >= 8);
+        }
+
         /// <summary>A flat square at height y over x, z in lo..hi, facing up or down.</summary>
         private static Mesh Square(double lo, double hi, double y, bool up)
         {

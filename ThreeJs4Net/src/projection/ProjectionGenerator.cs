@@ -310,8 +310,8 @@ public class ProjectionGenerator
 
     /// <summary>
     /// Lazy form of the pipeline. Nothing runs, and no progress is reported, until the caller
-    /// starts enumerating; each null yielded marks one slice of work. The result is not returned
-    /// here, so this form is only for step-by-step driving.
+    /// starts enumerating; each null yielded marks one slice of work, and the last item yielded
+    /// is the result.
     /// </summary>
     private IEnumerable<object> GenerateGeneratorCore(object sceneInput, Object3D[] collectorRoots, Action<double, string> onProgress = null)
     {
@@ -350,6 +350,7 @@ public class ProjectionGenerator
         onProgress?.Invoke(0, "Clipping edges");
         foreach (var _ in collector.AddEdgesGenerator(edges, (prog, tot) => onProgress?.Invoke((double)prog / tot, "Clipping edges")))
             yield return null;
+        yield return collector.Result;
     }
 
     /// <summary>
