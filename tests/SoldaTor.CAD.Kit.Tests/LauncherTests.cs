@@ -1,8 +1,11 @@
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using SoldaTor.CAD.AecEntity.Utils;
+using SoldaTor.CAD.Kit.JigItems;
 using SoldaTor.CAD.Kit.ViewModels;
 using SoldaTor.CAD.Main.OperateWizard;
 using SoldaTor.Infrastructure.CadInterop;
@@ -110,6 +113,31 @@ public class KitHostTests
         });
 
         Assert.Equal("2", number);
+    }
+
+    [Fact]
+    public void Edge_jig_cancelled_before_the_cursor_moves_cancels()
+    {
+        SamplerStatus? status = null;
+        Host.Run("*CANCEL*\n", before: runner =>
+        {
+            using var polyline = new Polyline();
+            polyline.AddVertexAt(0, new Point2d(0, 0), 0, 0, 0);
+            polyline.AddVertexAt(1, new Point2d(100, 0), 0, 0, 0);
+            using var jig = new EdgeJigProbe(polyline);
+            // The stand-in's Drag ends on the answer's own status, so the sampler is asked directly.
+            var prompts = (JigPrompts)Activator.CreateInstance(typeof(JigPrompts), BindingFlags.Instance | BindingFlags.NonPublic,
+                null, new object[] { runner.Document.Editor }, null);
+            status = jig.Sample(prompts);
+        });
+
+        Assert.Equal(SamplerStatus.Cancel, status);
+    }
+
+    sealed class EdgeJigProbe : HighlightPolylineEdgesJig
+    {
+        public EdgeJigProbe(Polyline polyline) : base(polyline, []) { }
+        public SamplerStatus Sample(JigPrompts prompts) => Sampler(prompts);
     }
 
     [Fact]

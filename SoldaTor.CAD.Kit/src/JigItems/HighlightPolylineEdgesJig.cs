@@ -79,11 +79,12 @@ public class HighlightPolylineEdgesJig : JigBase, IDisposable
 
 
         var promptResult = prompts.AcquirePoint(options);
-        // Value is read before the status check. The unchanged-cursor test runs for every status.
+        // Value is read before the status check. The unchanged-cursor test runs only for a point,
+        // so a cancel or a keyword reaches the status check below even without a cursor move.
         var curPoint = promptResult.Value;
 
         // 微小的鼠标移动检测
-        if (curPoint.IsEqualTo(MousePointWcsLast, _tolerance))
+        if (promptResult.Status == PromptStatus.OK && curPoint.IsEqualTo(MousePointWcsLast, _tolerance))
         {
             // Until the selected edges have been drawn once, an unchanged cursor still returns OK.
             // This forces a redraw so they appear without moving the mouse.
