@@ -97,10 +97,10 @@ namespace Alrato.UI.CAD.Layers
             get => _isOff;
             set
             {
-                // SetField reports only a real change, so the cascade and the callback run only
-                // when the value flips. A child that already holds the value is skipped along with
-                // its whole subtree, even if its own children differ.
-                if (SetField(ref _isOff, value))
+                // SetField reports only a real change. A group cascades and calls back even when it
+                // already holds the value, since a layer under it may have been switched on its own
+                // since; a leaf that already holds the value is skipped.
+                if (SetField(ref _isOff, value) || IsGroup)
                 {
                     // IsVisible has no field of its own, so its change and the derived icon,
                     // tooltip and brush must be raised here by hand.
@@ -140,7 +140,7 @@ namespace Alrato.UI.CAD.Layers
             get => _isFrozen;
             set
             {
-                if (SetField(ref _isFrozen, value))
+                if (SetField(ref _isFrozen, value) || IsGroup)
                 {
                     OnPropertyChanged(nameof(FrozenIcon));
                     OnPropertyChanged(nameof(FrozenToolTip));
@@ -166,7 +166,7 @@ namespace Alrato.UI.CAD.Layers
             get => _isLocked;
             set
             {
-                if (SetField(ref _isLocked, value))
+                if (SetField(ref _isLocked, value) || IsGroup)
                 {
                     OnPropertyChanged(nameof(LockedIcon));
                     OnPropertyChanged(nameof(LockedToolTip));
@@ -248,7 +248,7 @@ namespace Alrato.UI.CAD.Layers
             get => _isPlottable;
             set
             {
-                if (SetField(ref _isPlottable, value))
+                if (SetField(ref _isPlottable, value) || IsGroup)
                 {
                     // No icon or brush depends on this flag, so only the property itself is raised
                     // before cascading.
