@@ -59,6 +59,13 @@ internal static class HatchPatternDrawing {
                 double overlap = Math.Min(2 * 0.05f, -dashes[next] / 2);
                 dashes[index] = overlap;
                 dashes[next] += overlap;
+                // A gap wrapped round to the first entry is shortened at the start of the list,
+                // which would draw every entry earlier by the overlap; the line starts that much
+                // further along instead, so the dot keeps its place.
+                if (next < index) {
+                    line.BasePoint_X += overlap * Math.Cos(line.LineAngle);
+                    line.BasePoint_Y += overlap * Math.Sin(line.LineAngle);
+                }
             }
             line.Dashes = dashes.Where((_, index) => !removed.Contains(index)).ToList();
         }

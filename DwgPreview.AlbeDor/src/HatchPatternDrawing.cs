@@ -64,6 +64,14 @@ internal static class HatchPatternDrawing
                     var dotLength = Math.Min(DotExtension, -dashes[clusterPeriod] / 2.0);
                     dashes[index] = dotLength;
                     dashes[clusterPeriod] += dotLength;
+                    // A gap wrapped round to the first entry is shortened at the start of the list,
+                    // which would draw every entry earlier by the dot length; the line starts that
+                    // much further along instead, so the dot keeps its place.
+                    if (clusterPeriod < index)
+                    {
+                        patternLine.BasePoint_X += dotLength * Math.Cos(patternLine.LineAngle);
+                        patternLine.BasePoint_Y += dotLength * Math.Sin(patternLine.LineAngle);
+                    }
                 }
                 // Zeros merged into a cluster, and dots followed by dashes, are removed so that
                 // each cluster yields one widened dot.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using AlbeDor.Core.Elements;
@@ -7,7 +8,7 @@ using Xunit;
 
 namespace DwgPreview.AlbeDor.Tests;
 
-/// <summary>Drawings read through the ACadSharp adapter: curves on a plane facing downward, and a block that inserts itself.</summary>
+/// <summary>Drawings read through the ACadSharp adapter: curves on a plane facing downward, a block that inserts itself, and a dotted hatch.</summary>
 public sealed class PlaneAndBlockTests : IDisposable
 {
     private readonly string folder = Path.Combine(Path.GetTempPath(), "DwgPreviewPlaneTests_" + Guid.NewGuid().ToString("N"));
@@ -67,5 +68,22 @@ public sealed class PlaneAndBlockTests : IDisposable
         var insert = audit.Elements.OfType<LcBlockRef>().Single();
         Assert.Empty(insert.Block.Elements.OfType<LcBlockRef>());
         Assert.Contains(audit.Sources.Single().PreviewIssues, issue => issue.Contains("循环嵌套"));
+    });
+
+    [Fact]
+    public void A_hatch_dot_at_the_end_of_its_dashes_is_shown_as_a_point() => Sta.Run(() =>
+    {
+        // Rows one apart of gap 0.5, dash 1, gap 0.3 and a dot, whose following gap is the first entry.
+        var hatch = Read("", "0\nHATCH\n5\n50\n8\n0\n10\n0\n20\n0\n30\n0\n210\n0\n220\n0\n230\n1\n2\nDOTS\n70\n0\n71\n0\n" +
+            "91\n1\n92\n2\n72\n0\n73\n1\n93\n4\n10\n0.2\n20\n0.5\n10\n10.2\n20\n0.5\n10\n10.2\n20\n9.5\n10\n0.2\n20\n9.5\n97\n0\n" +
+            "75\n0\n76\n1\n52\n0\n41\n1\n77\n0\n78\n1\n53\n0\n43\n0\n44\n0\n45\n0\n46\n1\n79\n4\n49\n-0.5\n49\n1\n49\n-0.3\n49\n0\n98\n0\n")
+            .Elements.OfType<LcHatch>().Single();
+        var curves = new List<Curve2d>();
+
+        HatchPatternDrawing.WithEvaluationPattern(hatch, () => curves.AddRange(hatch.HatchCurves));
+        var shown = HatchPatternDrawing.DisplayCurves(hatch.Pattern, curves).ToList();
+
+        Assert.Contains(shown, curve => curve is Point2d);
+        Assert.DoesNotContain(shown, curve => curve is Line2d line && line.Length < 0.2);
     });
 }
