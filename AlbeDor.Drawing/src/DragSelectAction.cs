@@ -109,12 +109,12 @@ namespace AlbeDor.Drawing
                 dragOffset.X = pointTo.X - from.X;
                 dragOffset.Y = pointTo.Y - from.Y;
 
+                docRt.Action.SetSelectsToDragging(false);
                 // A press and release at the same point leaves the elements unmoved and uncopied.
                 if (dragOffset.X != 0 || dragOffset.Y != 0)
                 {
                     vportRt.CursorAddon = CursorAddonType.None;
 
-                    docRt.Action.SetSelectsToDragging(false);
                     vportRt.ClearElementGrips();
                     if (isControlPressed) // 拖动复制
                     {

@@ -50,6 +50,21 @@ public sealed partial class CommandTests
     });
 
     [Fact]
+    public void A_second_click_on_a_selected_line_leaves_it_not_dragging() => Sta.Run(() =>
+    {
+        Open();
+        var at = editor.ActiveViewportRt.ConvertScrToWcs(new Vector2(400, 300));
+        var line = Line(at.X - 100, at.Y, at.X + 100, at.Y);
+        // The click that selects the line, then a press and release in the same place on it,
+        // which starts and ends a drag of the selection without moving it.
+        foreach (var type in new[] { "Down", "Up", "Down", "Up" })
+            WindowMouse(type, new MouseEventRuntime { X = 400, Y = 300, Button = LcMouseButtons.Left, Clicks = 1 });
+
+        Assert.Equal(new LcElement[] { line }, editor.DocRt.Action.SelectedElements);
+        Assert.False(line.IsDragging());
+    });
+
+    [Fact]
     public void Component_outline_edit_refuses_a_circle_or_a_closed_polyline_in_its_chain() => Sta.Run(() =>
     {
         Open();
