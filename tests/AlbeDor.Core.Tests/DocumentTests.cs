@@ -40,6 +40,22 @@ namespace AlbeDor.Core.Tests
         }
 
         [Fact]
+        public void Chain_dimension_turned_after_a_label_reset_puts_a_reset_label_back_beside_its_turned_line()
+        {
+            var doc = NewDrawing();
+            var dim = doc.CreateObject<DimPointByPoint>(new List<Vector2> { new Vector2(0, 0), new Vector2(1000, 0) }, new Vector2(0, 500), doc);
+            dim.ResetTextsLocation();
+            dim.Rotate(new Vector2(0, 0), Math.PI / 3);
+            var turned = dim.DimTexts[0].Location.Clone();
+
+            dim.UpdateDimTextLocation(0, new Vector2(0, 0));
+            dim.ResetTextsLocation();
+
+            Assert.Equal(turned.X, dim.DimTexts[0].Location.X, 6);
+            Assert.Equal(turned.Y, dim.DimTexts[0].Location.Y, 6);
+        }
+
+        [Fact]
         public void Drawing_saved_as_ldwg_loads_back_with_its_elements()
         {
             var doc = NewDrawing();

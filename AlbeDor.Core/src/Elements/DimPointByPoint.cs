@@ -101,13 +101,10 @@ namespace AlbeDor.Core.Elements
         Vector2 TextDir { 
             get
             {
-                // Vector2 is compared to null here, so the direction is computed once and then
-                // cached. It is not recomputed when points or the line move later, so
-                // ResetTextLocation and ResetTextsLocation use the direction from the first read.
-                if (this.textDir == null)
-                {
-                    this.textDir = GetTextDir();
-                }
+                // The direction is computed again on each read, so ResetTextLocation and
+                // ResetTextsLocation follow the points and the line as they are now, for example
+                // after the dimension is turned.
+                this.textDir = GetTextDir();
                 return this.textDir;
             }
         }
