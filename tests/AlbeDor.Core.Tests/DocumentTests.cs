@@ -56,6 +56,25 @@ namespace AlbeDor.Core.Tests
         }
 
         [Fact]
+        public void Aligned_3d_dimension_set_longer_moves_its_start_element_back_when_that_element_drives_less()
+        {
+            var doc = NewDrawing();
+            var endSolid = doc.CreateObject<LcSolid3d>();
+            var startSolid = doc.CreateObject<LcSolid3d>();
+            endSolid.Transform3d = new Transform3d(position: new Vector3(1000, 0, 0));
+            startSolid.Transform3d = new Transform3d();
+            var dim = doc.CreateObject<LcAlignmentDimension3>();
+            dim.Curve = new Line3d(new Vector3(0, 0, 0), new Vector3(1000, 0, 0));
+            dim.ReferenceArray = new LcList<LcReference> { new LcReference { Ele = startSolid }, new LcReference { Ele = endSolid } };
+
+            dim.ExcuteLabelChange(1200);
+
+            Assert.Equal(-200, startSolid.Transform3d.Position.X, 6);
+            Assert.Equal(1000, endSolid.Transform3d.Position.X, 6);
+            Assert.Equal(-200, ((Line3d)dim.Curve).Start.X, 6);
+        }
+
+        [Fact]
         public void Drawing_saved_as_ldwg_loads_back_with_its_elements()
         {
             var doc = NewDrawing();

@@ -57,7 +57,10 @@ namespace AlbeDor.Core.Elements
                 {
                     //对于单值标注，移动构件B来达到对齐，然后更新标注的参数化值
                     //移动构件B
-                    eleB.Transform3d = eleB.Transform3d.Clone().Translate(offsetVec.X, offsetVec.Y, offsetVec.Z);
+                    // B on the start side moves against the dimension direction, as the line's
+                    // start does below.
+                    var moveVec = exchange ? offsetVec : -offsetVec;
+                    eleB.Transform3d = eleB.Transform3d.Clone().Translate(moveVec.X, moveVec.Y, moveVec.Z);
                 }
                 else
                 {

@@ -42,7 +42,10 @@ namespace AlbeDor.Core.Elements
                 // moving one of its faces.
                 if (ele3d1 != ele3d2)// 标注的点位不是一个物体
                 {
-                    ele3d2.Transform3d = ele3d2.Transform3d.Clone().Translate(offsetVec.X, offsetVec.Y, offsetVec.Z);
+                    // The second element on the start side moves against the dimension direction,
+                    // as the line's start does below.
+                    var moveVec = isReverse ? offsetVec : -offsetVec;
+                    ele3d2.Transform3d = ele3d2.Transform3d.Clone().Translate(moveVec.X, moveVec.Y, moveVec.Z);
                 }
                 else // 标注的点是一个物体的两个面上的点
                 {
