@@ -75,6 +75,27 @@ namespace AlbeDor.Core.Tests
         }
 
         [Fact]
+        public void Chained_3d_dimension_set_longer_keeps_the_work_plane_it_starts_from_in_place()
+        {
+            var doc = NewDrawing();
+            var firstWall = doc.CreateObject<LcSolid3d>();
+            var secondWall = doc.CreateObject<LcSolid3d>();
+            var plane = doc.CreateObject<LcWorkPlane3d>();
+            firstWall.Transform3d = new Transform3d(position: new Vector3(500, 0, 0));
+            secondWall.Transform3d = new Transform3d(position: new Vector3(1000, 0, 0));
+            var dim = doc.CreateObject<LcAlignmentDimension3>();
+            dim.Curve = new Line3d(new Vector3(0, 0, 0), new Vector3(1000, 0, 0));
+            dim.ReferenceArray = new LcList<LcReference> { new LcReference { Ele = plane }, new LcReference { Ele = firstWall }, new LcReference { Ele = secondWall } };
+            dim.Segments = new LcList<LcDimensionSegement> { new LcDimensionSegement { Value = 500 }, new LcDimensionSegement { Value = 500 } };
+
+            dim.ExcuteLabelChange(600);
+
+            Assert.Equal(0, plane.Transform3d.Position.X, 6);
+            Assert.Equal(600, firstWall.Transform3d.Position.X, 6);
+            Assert.Equal(1200, secondWall.Transform3d.Position.X, 6);
+        }
+
+        [Fact]
         public void Drawing_saved_as_ldwg_loads_back_with_its_elements()
         {
             var doc = NewDrawing();

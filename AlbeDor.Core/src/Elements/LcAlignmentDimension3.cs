@@ -91,7 +91,7 @@ namespace AlbeDor.Core.Elements
             LcReference[] references;
             // The segment walk starts from the higher-priority end. When the last reference has
             // the priority, the walk is reversed and the direction is flipped.
-            if (LcReference.CompareDriverpriority(ReferenceArray[0], ReferenceArray.Last()) < 0)
+            if (LcReference.CompareDriverpriority(ReferenceArray[0], ReferenceArray.Last()) > 0)
             {
                 segments = Segments.ToArray();
                 references = ReferenceArray.ToArray();

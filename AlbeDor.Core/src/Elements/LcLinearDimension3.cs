@@ -72,7 +72,7 @@ namespace AlbeDor.Core.Elements
                 LcReference[] refArray = null;
                 // Segments are walked starting from the driving end. The direction is flipped when
                 // walking in reverse.
-                if (LcReference.CompareDriverpriority(ReferenceArray[0], ReferenceArray.Last()) < 0)
+                if (LcReference.CompareDriverpriority(ReferenceArray[0], ReferenceArray.Last()) > 0)
                 {
                     segs = Segments.ToArray();
                     refArray = ReferenceArray.ToArray();
