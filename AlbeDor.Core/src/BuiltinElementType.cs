@@ -912,18 +912,12 @@ namespace AlbeDor.Core
             DispalyName = "三维角度标注",
             ClassType = typeof(LcDimArcLength3)
         };
-        /// <summary>
-        /// This entry shares both Name "LcLinearArray3" and ClassType LcLinearArray3 with
-        /// LinearArray3, and both are in All. A search of All by Name or by class returns whichever
-        /// comes first in the list, and LinearArray3 comes first. Only the Guid singles out this
-        /// entry.
-        /// </summary>
         public static ElementType DimLineArrayObject3 = new ElementType()
         {
             Guid = GuidExt.ToLcGuid(Guid.ParseExact("{03BD1667-B333-4956-8778-EBACE9E93CD6}", "B")),
-            Name = "LcLinearArray3",
+            Name = "LcDimLineArray3",
             DispalyName = "三维线性连续标注",
-            ClassType = typeof(LcLinearArray3)
+            ClassType = typeof(LcDimLineArray3)
         };
         /// <summary>
         /// This entry and LcAuxiliaryLine3 share Name "LcXLine3d" and class LcXLine3d. Neither is

@@ -947,5 +947,22 @@ namespace AlbeDor.Core.Tests
                 Directory.Delete(lib, true);
             }
         }
+
+        [Fact]
+        public void Linear_continuous_3d_dimension_saved_in_a_drawing_loads_back_as_that_dimension()
+        {
+            var doc = NewDrawing();
+            var dim = doc.CreateObject<LcDimLineArray3>();
+            dim.Curve = new Line3d(new Vector3(0, 0, 0), new Vector3(100, 0, 0));
+            dim.Distance = 300;
+            doc.ModelSpace.InsertElement(dim);
+            var path = Path.Combine(folder, "dims3.ldwg");
+            Assert.True(SaveManager.Save(doc, path));
+
+            var loaded = LoadManager.Load(path, false, false);
+
+            var loadedDim = Assert.Single(loaded.ModelSpace.Elements.OfType<LcDimLineArray3>());
+            Assert.Equal(300, loadedDim.Distance, 6);
+        }
     }
 }
