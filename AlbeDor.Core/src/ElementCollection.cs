@@ -289,9 +289,10 @@ namespace AlbeDor.Core
             foreach (var id in ids)
             {
                 // The ids arrive as doubles and are truncated to long. An unknown id yields null,
-                // and that null is added to the new collection.
+                // which is left out of the new collection.
                 var key = (long)id;
-                temp_list.Add(this[key]);
+                if (this[key] is LcElement element)
+                    temp_list.Add(element);
             }
 
             return temp_list;

@@ -964,5 +964,16 @@ namespace AlbeDor.Core.Tests
             var loadedDim = Assert.Single(loaded.ModelSpace.Elements.OfType<LcDimLineArray3>());
             Assert.Equal(300, loadedDim.Distance, 6);
         }
+
+        [Fact]
+        public void Elements_picked_by_id_leave_out_an_id_not_in_the_collection()
+        {
+            var line = new LcLine(0, 0, 1, 1) { Id = 5 };
+            var elements = new ElementCollection { line };
+
+            var picked = elements.GetElementCollectionById(new double[] { 5, 6 });
+
+            Assert.Same(line, Assert.Single(picked));
+        }
     }
 }
