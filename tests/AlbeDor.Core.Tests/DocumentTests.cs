@@ -975,5 +975,24 @@ namespace AlbeDor.Core.Tests
 
             Assert.Same(line, Assert.Single(picked));
         }
+
+        [Fact]
+        public void Table_with_a_merge_over_a_taller_row_loads_back_with_the_merged_text_in_the_middle()
+        {
+            var doc = NewDrawing();
+            var table = new LcTable(new Vector2(), "Doors", 3, 3, 10, 20);
+            table.SetRowHeight(1, 15);
+            table.MergeCell(0, 0, 1, 0);
+            table.Cells[0, 0].SetString("D1");
+            doc.ModelSpace.InsertElement(table);
+            var path = Path.Combine(folder, "table.ldwg");
+            Assert.True(SaveManager.Save(doc, path));
+
+            var loaded = LoadManager.Load(path, false, false);
+
+            var merged = Assert.IsType<LcMergedCell>(loaded.ModelSpace.Elements.OfType<LcTable>().Single().Cells[0, 0]);
+            Assert.Equal(25, merged.Height, 6);
+            Assert.Equal(-12.5, merged.Text.Location.Y, 6);
+        }
     }
 }

@@ -711,6 +711,17 @@ namespace AlbeDor.Core.Elements
                 var content = str_[2];
                 Cells[row, column].SetString(content);
             }
+            // Sizes are restored after text and before merges, so each merge is sized and its text
+            // placed on the real rows and columns. Each SetRowHeight and SetColWidth call shifts
+            // the later rows or columns and any cells in them.
+            for (int i = 0; i < rowHeights.Count; i++)
+            {
+                SetRowHeight(i, rowHeights[i]);
+            }
+            for (int i = 0; i < colsWidths.Count; i++)
+            {
+                SetColWidth(i, colsWidths[i]);
+            }
             foreach (var str in mergedObjects)
             {
                 // Each entry is read as row_col_spanRow_spanCol. For example, "1_2_2_3" merges
@@ -722,16 +733,6 @@ namespace AlbeDor.Core.Elements
                 var rowspan = int.Parse(parts[2]);
                 var colspan = int.Parse(parts[3]);
                 MergeCell(row, column, row + rowspan - 1, column + colspan - 1);
-            }
-            // Sizes are restored last, after text and merges. Each SetRowHeight and SetColWidth
-            // call shifts the later rows or columns and any cells in them.
-            for (int i = 0; i < rowHeights.Count; i++)
-            {
-                SetRowHeight(i, rowHeights[i]);
-            }
-            for (int i = 0; i < colsWidths.Count; i++)
-            {
-                SetColWidth(i, colsWidths[i]);
             }
         }
 
