@@ -74,12 +74,12 @@ namespace ThreeJs4Net
 
         public static Material GetMaterial(this LcPaint pen, System.Drawing.Bitmap bmp)
         {
-            // The bitmap is cloned so later changes to, or disposal of, the caller's bitmap do not
-            // reach the cached texture.
-            bmp = (System.Drawing.Bitmap)bmp.Clone();
             string penCode = pen.HashCodeStr + bmp.GetHashCode();
             return shapeWithImgMats.GetOrAdd(penCode.GetHashCode(), a =>
             {
+                // The bitmap is cloned so later changes to, or disposal of, the caller's bitmap do
+                // not reach the cached texture.
+                bmp = (System.Drawing.Bitmap)bmp.Clone();
                 Color color = pen.Color.Clone();
                 var map = new Texture(null, 300, 1001, 1001, 1006, 1008, 1023, 1009, 1, 3000);
                 var img = new Image().loadBitMap(bmp, null);

@@ -87,5 +87,15 @@ namespace ThreeJs4Net.Tests
 
             Assert.Null(Record.Exception(() => canvas.DrawContainerRef(1, new RenderObj { Id = 1 }, null, null, null)));
         }
+
+        [Fact]
+        public void SamePenAndBitmapGetTheCachedMaterial()
+        {
+            var paint = new LcPaint { Color = new Color(0xFFFFFF) };
+            using (var bmp = new System.Drawing.Bitmap(2, 2))
+            {
+                Assert.Same(paint.GetMaterial(bmp), paint.GetMaterial(bmp));
+            }
+        }
     }
 }
