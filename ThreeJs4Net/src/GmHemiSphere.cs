@@ -91,10 +91,9 @@ namespace ThreeJs4Net
             attribute.addSmoothScope();
             Vector3 zPole = new Vector3();
             Vector3 xPole = new Vector3();
-            // This flips the Y of the stored dir field itself, so calling generate() again flips
-            // it back and gives the opposite orientation.
-            dir.Y = -dir.Y;
-            Vector3 z = dir.Normalize().Clone();
+            // The Y of dir is flipped on a copy, so the stored dir field keeps its value and every
+            // call gives the same orientation.
+            Vector3 z = new Vector3(dir.X, -dir.Y, dir.Z).Normalize();
             Vector3 angleHeading = new Vector3(0, 0, 1);
             Vector3 x = z.Clone().Cross(angleHeading).Normalize();
             // If dir is parallel to +Z the cross product is zero, so the X axis falls back to

@@ -97,5 +97,16 @@ namespace ThreeJs4Net.Tests
                 Assert.Same(paint.GetMaterial(bmp), paint.GetMaterial(bmp));
             }
         }
+
+        [Fact]
+        public void HemisphereGeneratedTwiceKeepsItsDirection()
+        {
+            var gm = new GeometryMaker().newGeometry();
+            var dome = new GmHemiSphere(gm, "h", 0, 0, 0, 0, 1, 0, 1);
+
+            var first = dome.generate().position.ToArray();
+
+            Assert.Equal(first, dome.generate().position.ToArray());
+        }
     }
 }
