@@ -119,8 +119,8 @@ namespace ThreeJs4Net
         }
 
         /// <summary>
-        /// The transform object is shared with the copy, not duplicated, so a later offset on
-        /// either loop also moves the other.
+        /// The copy gets its own transform with the same matrix, so a later offset on either loop
+        /// leaves the other in place.
         /// </summary>
         public virtual void copyTo(GmLoop newLoop)
         {
@@ -129,7 +129,7 @@ namespace ThreeJs4Net
             newLoop.needCalArgs = this.needCalArgs;
             if (this.transform != null)
             {
-                newLoop.transform = transform;
+                newLoop.transform = new GmTransform().addTransform(transform);
             }
         }
 

@@ -108,5 +108,16 @@ namespace ThreeJs4Net.Tests
 
             Assert.Equal(first, dome.generate().position.ToArray());
         }
+
+        [Fact]
+        public void OffsettingACloneLeavesTheOriginalLoop()
+        {
+            var rect = new GmRect(null, "r", 0, 0, 4, 2, false);
+            rect.offset(1, 0);
+
+            rect.clone().offset(5, 0);
+
+            Assert.Equal(1, rect.toPoints()[0].X, 9);
+        }
     }
 }
