@@ -952,12 +952,12 @@ namespace ThreeJs4Net
             var vs = matrix.Elements;
 
             vs[0] = arr[0];
-            vs[1] = arr[1];
+            vs[1] = arr[3];
             vs[2] = 0;
-            vs[3] = arr[2];
-            vs[4] = arr[3];
+            vs[3] = arr[1];
+            vs[4] = arr[4];
             vs[5] = 0;
-            vs[6] = arr[4];
+            vs[6] = arr[2];
             vs[7] = arr[5];
             vs[8] = 1;
             return matrix;

@@ -119,5 +119,15 @@ namespace ThreeJs4Net.Tests
 
             Assert.Equal(1, rect.toPoints()[0].X, 9);
         }
+
+        [Fact]
+        public void PackedMatrixUnpacksToTheSameMatrix()
+        {
+            var matrix = new Matrix3().Set(1, 2, 3, 4, 5, 6, 0, 0, 1);
+
+            var unpacked = LcCanvas2d.PackMatrix3ToArr(LcCanvas2d.PackMatrix3ToArr(matrix));
+
+            Assert.Equal(matrix.Elements, unpacked.Elements);
+        }
     }
 }
