@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using AlbeDor.MathLib;
 using ThreeJs4Net;
+using ThreeJs4Net.bvh;
 using ThreeJs4Net.projection;
 using Xunit;
 
@@ -102,6 +103,19 @@ namespace ThreeJs4Net.Tests
             var task = (Task<ProjectionResult>)type.GetMethod("AddEdgesAsync").Invoke(collector, new object[] { edges, null, new CancellationToken(true) });
 
             Assert.IsAssignableFrom<OperationCanceledException>(Record.Exception(() => task.GetAwaiter().GetResult()));
+        }
+
+        [Fact]
+        public void TrimUsesThePlaneOfAMovedTriangle()
+        {
+            var tri = new ExtendedTriangle(new Vector3(0, 0, 0), new Vector3(0, 0, 1), new Vector3(1, 0, 0));
+            tri.Update();
+            foreach (var p in tri.Points) p.Y = 1;
+            tri.NeedsUpdate = true;
+            var below = new Line3d();
+
+            Assert.True(ProjectionUtils.TrimToBeneathTriPlane(tri, new Line3d(new Vector3(0.2, -1, 0.2), new Vector3(0.2, 2, 0.2)), below));
+            Assert.Equal(1, below.End.Y, 9);
         }
     }
 }

@@ -213,13 +213,10 @@ namespace ThreeJs4Net.projection
         public static bool TrimToBeneathTriPlane(ExtendedTriangle tri, Line3d line, Line3d lineTarget)
         {
             var ctx = GetContext();
+            if (tri.NeedsUpdate) tri.Update();
             var plane = ctx.TempPlane.Copy(tri.Plane);
             var lineDirection = ctx.LineDirection;
             var planeHit = ctx.PlaneHit;
-
-            // The plane is copied before this update, so a stale triangle yields a stale plane
-            // here.
-            if (tri.NeedsUpdate) tri.Update();
 
             // Flip the plane so its normal points up; negative distances then always mean below.
             if (plane.Normal.Dot(UP_VECTOR) < 0)
