@@ -392,4 +392,17 @@ public sealed partial class CommandTests : IDisposable
         Press("", 27);
         Assert.False(editor.CommandCenter.InAction);
     });
+
+    [Fact]
+    public void Break_at_one_point_on_a_circle_warns_and_leaves_the_circle() => Sta.Run(() =>
+    {
+        Open();
+        var circle = document.ModelSpace.AddCircle(new Vector2(0, 0), 1000);
+        Run("BREAK", "1000,0", "@");
+
+        Assert.Contains("圆弧不能是 360 度", bar.GetAllInfos());
+        Assert.Equal(new LcElement[] { circle }, Elements);
+        Assert.Equal(1000.0, circle.Radius);
+        Assert.False(editor.CommandCenter.InAction);
+    });
 }

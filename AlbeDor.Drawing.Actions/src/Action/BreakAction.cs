@@ -202,13 +202,15 @@ namespace AlbeDor.Drawing.Actions.Action
                                     goto LineTwo;
                                 }
                                 // "@" reuses the first point as the second, which breaks at one
-                                // point. A circle cannot be opened that way, so endpoint keeps its
-                                // previous value.
+                                // point. A circle cannot be opened that way, so the command ends
+                                // without breaking it.
                                 if (result1.Option == "@")
                                 {
                                     if (lcElement is LcCircle)
                                     {
                                         commandCenter.WriteInfo("圆弧不能是 360 度");
+                                        Cancel();
+                                        return;
                                     }
                                     else
                                     {
