@@ -3508,7 +3508,7 @@ namespace AlbeDor.Drawing.Actions
                      if(endAngle<0)
                          endAngle=endAngle+360;
                      endAngle=endAngle*(Math.PI/180);
-                    return Math.Pow((ele as LcArc).Radius,2)/2*((ele as LcArc).Radius-Math.Sin((ele as LcArc).Radius));
+                    return Math.Pow((ele as LcArc).Radius,2)/2*(endAngle-Math.Sin(endAngle));
                     } },
                  new PropertyObserver(){Name="NormalX",DisplayName="法向 X 坐标",Getter=ele => 0},
                    new PropertyObserver(){Name="NormalY",DisplayName="法向 Y 坐标",Getter=ele => 0},

@@ -405,4 +405,15 @@ public sealed partial class CommandTests : IDisposable
         Assert.Equal(1000.0, circle.Radius);
         Assert.False(editor.CommandCenter.InAction);
     });
+
+    [Fact]
+    public void Arc_area_in_the_properties_is_the_area_between_the_arc_and_its_chord() => Sta.Run(() =>
+    {
+        Open();
+        var arc = document.ModelSpace.AddArc(new Vector2(0, 0), 10, 0, Math.PI, new Vector2(10, 0), new Vector2(-10, 0), new Vector2(0, 10));
+
+        // A half circle of radius 10: half of the circle's area.
+        var area = (double)new ArcAction(editor).GetPropertyObservers().Single(o => o.Name == "Area").Getter(arc);
+        Assert.Equal(Math.Round(50 * Math.PI, 6), Math.Round(area, 6));
+    });
 }
