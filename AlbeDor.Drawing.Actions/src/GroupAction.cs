@@ -469,6 +469,7 @@ namespace AlbeDor.Drawing.Actions
                             doc.ModelSpace.RemoveElement(@group.Elements[i]);
                             @group.Elements[i].DirtyType = DirtyType.Change;
                         }
+                        doc.ModelSpace.RemoveElement(ele);
                         @group.DirtyType = DirtyType.Change;
                         // The Id goes into eleIds right before InsertElement, keeping the two
                         // lists the same length. GetControlGrips depends on that.

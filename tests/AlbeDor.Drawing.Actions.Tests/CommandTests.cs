@@ -416,4 +416,21 @@ public sealed partial class CommandTests : IDisposable
         var area = (double)new ArcAction(editor).GetPropertyObservers().Single(o => o.Name == "Area").Getter(arc);
         Assert.Equal(Math.Round(50 * Math.PI, 6), Math.Round(area, 6));
     });
+
+    [Fact]
+    public void Group_of_a_selection_holding_a_group_takes_that_group_out_of_model_space() => Sta.Run(() =>
+    {
+        Open();
+        var first = Line(0, 0, 1000, 0);
+        var second = Line(0, 1000, 1000, 1000);
+        RunOn(first, "GROUP");
+        var inner = Elements.OfType<LcGroup>().Single();
+        editor.DocRt.Action.SelectElements(editor, new List<LcElement> { inner, second });
+        Run("GROUP");
+
+        var outer = Elements.OfType<LcGroup>().Single();
+        Assert.Equal(new LcElement[] { outer }, Elements);
+        Assert.Equal(new LcElement[] { inner, second }, outer.Elements);
+        Assert.False(editor.CommandCenter.InAction);
+    });
 }
