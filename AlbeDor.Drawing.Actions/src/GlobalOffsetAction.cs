@@ -157,14 +157,6 @@ namespace AlbeDor.Drawing.Actions
 
         public new void EndAction()
         {
-            // The element picked during the command is put back into the selection set before
-            // teardown, so it stays selected after the command ends.
-            if (selectedElement != null)
-            {
-                selectedElement.IsSelected = true;
-                selectedElement.IsSelectChange = false;
-                this.docRt.Action.SelectedElements.Add(selectedElement);
-            }
             // Removing the transform drawer first stops the viewport from calling DrawTrans while
             // the command's state is being cleared.
             vportRt.SetTransformDrawer(null);
@@ -182,6 +174,14 @@ namespace AlbeDor.Drawing.Actions
             this.docRt.Action.SetSelectsToDragging(false);
             vportRt.ClearElementGrips();
             this.docRt.Action.ClearSelects();
+            // The element picked during the command is put back into the selection set after
+            // teardown has cleared it, so it stays selected after the command ends.
+            if (selectedElement != null)
+            {
+                selectedElement.IsSelected = true;
+                selectedElement.IsSelectChange = false;
+                this.docRt.Action.SelectedElements.Add(selectedElement);
+            }
         }
 
         public void DrawCache(LcCanvas2d canvas)

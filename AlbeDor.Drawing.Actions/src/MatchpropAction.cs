@@ -259,13 +259,6 @@ namespace AlbeDor.Drawing.Actions
 
         public void EndAction()
         {
-            // The source stays selected after the command ends so the user can see it.
-            if (selectedElement != null)
-            {
-                selectedElement.IsSelected = true;
-                selectedElement.IsSelectChange = false;
-                this.docRt.Action.SelectedElements.Add(selectedElement);
-            }
             var vportRt = this.vportRt;
             this.vportRt.SetTransformDrawer(null);
             vportRt.ClearStatus();
@@ -278,8 +271,14 @@ namespace AlbeDor.Drawing.Actions
             base.Cancel();
             this.docRt.Action.SetSelectsToDragging(false);
             vportRt.ClearElementGrips();
-            // This clears the selection again, including the source that was just added above.
             this.docRt.Action.ClearSelects();
+            // The source stays selected after the command ends so the user can see it.
+            if (selectedElement != null)
+            {
+                selectedElement.IsSelected = true;
+                selectedElement.IsSelectChange = false;
+                this.docRt.Action.SelectedElements.Add(selectedElement);
+            }
         }
 
         #region IDrawer

@@ -433,4 +433,17 @@ public sealed partial class CommandTests : IDisposable
         Assert.Equal(new LcElement[] { inner, second }, outer.Elements);
         Assert.False(editor.CommandCenter.InAction);
     });
+
+    [Fact]
+    public void Matchprop_ended_keeps_the_source_picked_during_it_selected() => Sta.Run(() =>
+    {
+        Open();
+        var source = Line(0, 0, 1000, 0);
+        Run("MATCHPROP", "500,0");
+        Press("", 27);
+
+        Assert.False(editor.CommandCenter.InAction);
+        Assert.True(source.IsSelected);
+        Assert.Equal(new LcElement[] { source }, editor.DocRt.Action.SelectedElements);
+    });
 }
