@@ -245,8 +245,8 @@ namespace AlbeDor.Drawing.Actions
             List<LcElement> _Group = new List<LcElement>();
             _Group = GetGroupSelects();
             // Loops until a group is picked or named. Editing happens only when exactly one group
-            // is chosen; more than one ends the command without changes. A null input result also
-            // ends it.
+            // is chosen; more than one ends the command without changes. A null or cancelled input
+            // result also ends it.
             while (true)
             {
                 //添加选择状态
@@ -257,7 +257,7 @@ namespace AlbeDor.Drawing.Actions
                     ElementInputerOnce = new ElementInputerOnce(docEditor);
                     ElementInputerOnce.InputSystem.DynamicInput.SetInputUnState();
                     var result = await ElementInputerOnce.Execute(step.Options);
-                    if (result is null)
+                    if (result is null || result.IsCancelled)
                     {
                         break;
                     }

@@ -446,4 +446,14 @@ public sealed partial class CommandTests : IDisposable
         Assert.True(source.IsSelected);
         Assert.Equal(new LcElement[] { source }, editor.DocRt.Action.SelectedElements);
     });
+
+    [Fact]
+    public void Groupedit_cancelled_at_the_group_prompt_ends_the_command() => Sta.Run(() =>
+    {
+        Open();
+        Run("GROUPEDIT");
+        Press("", 27);
+
+        Assert.False(editor.CommandCenter.InAction);
+    });
 }
