@@ -183,7 +183,7 @@ namespace AlbeDor.Drawing.Actions
             //开始状态
             await StartCreating();
             //选择对象解组
-            if (!UngroupSelects(docRt.Action.SelectedElements))
+            if (!UngroupSelects(GetGroupSelects()))
             {
                 var createMethod = CreateMethods[(int)GroupActionName.Ungroup];
                 while (true)
@@ -217,10 +217,9 @@ namespace AlbeDor.Drawing.Actions
                             break;
                         }
                     }
-                    if (result.ValueX != null)
+                    if (result.ValueX is LcGroup)
                     {
-                        // The picked element is cast with as, so anything that is not an LcGroup
-                        // adds null to the selection.
+                        // Only a picked group is taken; anything else asks again.
                         docRt.Action.SelectedElements.Add(result.ValueX as LcGroup);
                         if (UngroupSelects(docRt.Action.SelectedElements))
                         {
@@ -261,7 +260,7 @@ namespace AlbeDor.Drawing.Actions
                     {
                         break;
                     }
-                    else if (result.ValueX != null)
+                    else if (result.ValueX is LcGroup)
                     {
                         LcGroup _group = new LcGroup();
                         _group = (LcGroup)result.ValueX;

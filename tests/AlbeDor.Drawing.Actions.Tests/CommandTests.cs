@@ -456,4 +456,18 @@ public sealed partial class CommandTests : IDisposable
 
         Assert.False(editor.CommandCenter.InAction);
     });
+
+    [Fact]
+    public void Ungroup_and_groupedit_ask_again_for_a_group_when_given_another_element() => Sta.Run(() =>
+    {
+        Open();
+        var line = Line(0, 0, 1000, 0);
+        RunOn(line, "UNGROUP", "500,0");
+        Press("", 27);
+        Run("GROUPEDIT", "500,0");
+        Press("", 27);
+
+        Assert.Equal(new LcElement[] { line }, Elements);
+        Assert.False(editor.CommandCenter.InAction);
+    });
 }
