@@ -493,14 +493,14 @@ namespace AlbeDor.Drawing.Actions
 
         public override void CreateElement(LcElement element, Matrix3 matrix)
         {
-            var entity = (element as LcText).Clone();
+            var entity = (element as LcHatch).Clone();
             entity.ApplyMatrix(matrix);
             vportRt.ActiveElementSet.InsertElement(entity);
         }
 
         public override void CreateElement(LcElement element, Vector2 basePoint, double scaleFactor)
         {
-            var entity = (element as LcText).Clone() as LcText;
+            var entity = (element as LcHatch).Clone() as LcHatch;
             var matrix = Matrix3.GetScale(scaleFactor, basePoint);
             entity.ApplyMatrix(matrix);
             vportRt.ActiveElementSet.InsertElement(entity);
@@ -509,7 +509,7 @@ namespace AlbeDor.Drawing.Actions
 
         public override void CreateElement(LcElement element, Vector2 basePoint, Vector2 scaleVector)
         {
-            var entity = (element as LcText).Clone() as LcText;
+            var entity = (element as LcHatch).Clone() as LcHatch;
             var matrix = Matrix3.GetScale(scaleVector, basePoint, element.BoundingBox);
             entity.ApplyMatrix(matrix);
             vportRt.ActiveElementSet.InsertElement(entity);

@@ -409,4 +409,18 @@ public sealed partial class CommandTests
         // The first view hangs from the base point, the second starts 100 below its bottom.
         Assert.Equal(new[] { "0,-1000", "0,-4100" }, placed.Select(p => p.position.X + "," + p.position.Y));
     });
+
+    [Fact]
+    public void Rotated_copy_of_a_hatch_is_a_hatch_turned_about_the_base_point() => Sta.Run(() =>
+    {
+        Open();
+        var hatch = document.CreateObject<LcHatch>();
+        hatch.BoundaryLoops.appendLoop(new System.Collections.Generic.List<Curve2d> { new Line2d(new Vector2(0, 0), new Vector2(1000, 0)), new Line2d(new Vector2(1000, 0), new Vector2(1000, 500)), new Line2d(new Vector2(1000, 500), new Vector2(0, 0)) }, 1);
+        document.ModelSpace.InsertElement(hatch);
+        // The shared hatch action gets its viewport as the view's draw of the hatch gives it.
+        ((ElementAction)hatch.RtAction).SetViewport(editor.ActiveViewportRt);
+        RunOn(hatch, "ROTATE", "0,0", "C", "90");
+
+        Assert.Equal(new[] { "0,0,1000,500", "-500,0,0,1000" }, Elements.OfType<LcHatch>().Select(Box));
+    });
 }
