@@ -423,4 +423,21 @@ public sealed partial class CommandTests
 
         Assert.Equal(new[] { "0,0,1000,500", "-500,0,0,1000" }, Elements.OfType<LcHatch>().Select(Box));
     });
+
+    [Fact]
+    public void Layer_isolation_cancelled_at_its_prompt_leaves_the_earlier_isolation_to_be_undone() => Sta.Run(() =>
+    {
+        Open();
+        var other = document.CreateObject<LcLayer>();
+        other.Name = "Other";
+        document.Layers.Add(other);
+        RunOn(Line(0, 0, 1000, 0), "LAYISO");
+        Assert.True(other.IsLocked);
+        Run("LAYISO");
+        Press("", 27);
+        Run("LAYUNISO");
+
+        Assert.False(other.IsLocked);
+        Assert.False(editor.CommandCenter.InAction);
+    });
 }

@@ -300,18 +300,18 @@ namespace AlbeDor.Drawing.Actions.Layer
 
 
         /// <summary>
-        /// Returns true only when there was at least one element to isolate. It clears isoLayers
-        /// first, so a second isolation drops the record of the first.
+        /// Returns true only when there was at least one element to isolate. Only then is isoLayers
+        /// cleared, so a second isolation drops the record of the first.
         /// </summary>
         private bool IsoSelects(List<LcElement> elements)
         {
             var doc = this.docRt.Document;
 
             var selectedLayers = new List<LcLayer>();
-            isoLayers.Clear();
             int countLayers = 0;
             if (elements.Count > 0)
             {
+                isoLayers.Clear();
                 foreach (LcElement item in elements)
                 {
                     LcLayer layer = item.GetLayerValue();
