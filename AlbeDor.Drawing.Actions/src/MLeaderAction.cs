@@ -129,6 +129,7 @@ namespace AlbeDor.Drawing.Actions
                     docRt.Action.SelectedElements.Add(newEnt);
 
                     commandCtrl.EnabledControl(true);
+                    textEditAction = new TextEditAction(docEditor);
                     textEditAction.ExecMTextEdit(null);
                     return;
                 }

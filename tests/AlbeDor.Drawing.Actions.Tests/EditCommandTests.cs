@@ -440,4 +440,22 @@ public sealed partial class CommandTests
         Assert.False(other.IsLocked);
         Assert.False(editor.CommandCenter.InAction);
     });
+
+    [Fact]
+    public void Multileader_adds_the_leader_and_starts_the_text_editor_on_its_text() => Sta.Run(() =>
+    {
+        Open();
+        // Drawn in a block's space, as in the block editor: in model space a leader is also a 3D
+        // element, which only the editor application's 3D actions (not here) can draw.
+        var note = document.CreateObject<LcBlock>();
+        note.Name = "Note";
+        document.Blocks.Add(note);
+        editor.ActiveViewportRt.ActiveElementSet = note;
+        // The text editor stops where its window would open.
+        Assert.IsType<NullReferenceException>(Record.Exception(() => Run("MLEADER", "0,0", "1000,1000")).GetBaseException());
+
+        Assert.Contains("命令：TextEdit", bar.GetAllInfos());
+        var leader = note.Elements.OfType<LcMLeader>().Single();
+        Assert.Equal((0.0, 0.0), (leader.ToleranceLocation.X, leader.ToleranceLocation.Y));
+    });
 }
