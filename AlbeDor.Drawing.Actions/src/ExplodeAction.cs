@@ -128,6 +128,7 @@ namespace AlbeDor.Drawing.Actions
                 // and the user is told.
                 if (explode != null && explode.Count() > 0)
                 {
+                    bool failed = false;
                     foreach (var element in explode)
                     {
                         try
@@ -138,12 +139,14 @@ namespace AlbeDor.Drawing.Actions
                         {
                             // A failing part is reported and skipped, so the remaining parts are
                             // still added.
+                            failed = true;
                             AppRuntime.UISystem.ShowWarningToast("元素炸开报错", $"{element.Id}_{element.Type.Name}_{ex.Message}", 3000);
                         }
                     }
-                    // The original is removed even when some parts failed to insert, so those
-                    // parts are lost rather than left beside the original.
-                    vportRt.ActiveElementSet.RemoveElement(ele);
+                    // The original is removed only when every part was inserted; when some part
+                    // failed it is left beside the parts that were added, so nothing is lost.
+                    if (!failed)
+                        vportRt.ActiveElementSet.RemoveElement(ele);
                 }
                 else
                 {
