@@ -457,7 +457,8 @@ namespace AlbeDor.Drawing.Actions
                 {
                     BoundaryLoops = resultLoop;
                 }
-                return BoundaryLoops.numLoops() != 0;
+                // A point with no boundary around it fails even when an earlier pick left loops.
+                return result != 0 && BoundaryLoops.numLoops() != 0;
             }
             return false;
         }
