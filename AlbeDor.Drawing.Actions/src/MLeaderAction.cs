@@ -78,11 +78,11 @@ namespace AlbeDor.Drawing.Actions
                 if (result != null)
                 {
                     // A picked point replaces EndPoint; an option keyword with no point keeps
-                    // going with the previous EndPoint value, while no point and no option ends
-                    // creation.
+                    // going with the previous EndPoint value, while no point and no option, or no
+                    // earlier EndPoint, ends creation.
                     if (result.ValueX != null)
                         EndPoint = (Vector2)result.ValueX;
-                    else if (result.Option == null)
+                    else if (result.Option == null || EndPoint == null)
                     {
                         this.EndCreating();
                         return;

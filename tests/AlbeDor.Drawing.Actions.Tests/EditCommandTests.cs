@@ -458,4 +458,14 @@ public sealed partial class CommandTests
         var leader = note.Elements.OfType<LcMLeader>().Single();
         Assert.Equal((0.0, 0.0), (leader.ToleranceLocation.X, leader.ToleranceLocation.Y));
     });
+
+    [Fact]
+    public void Multileader_answered_with_a_keyword_at_the_first_landing_point_ends_without_a_leader() => Sta.Run(() =>
+    {
+        Open();
+        Run("MLEADER", "0,0", "X");
+
+        Assert.Empty(Elements);
+        Assert.False(editor.CommandCenter.InAction);
+    });
 }
