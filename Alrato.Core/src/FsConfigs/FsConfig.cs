@@ -9,6 +9,7 @@ namespace Alrato.Core.FsConfigs
     /// 配置基类
     /// </summary>
     [JsonDerivedType(typeof(FsMutiNodesParameterConfig), "MutiNodesParameter")]
+    [JsonDerivedType(typeof(FsMultiNodesParameterConfig), "MultiNodesParameter")]
     [JsonDerivedType(typeof(FsPanelLayoutConfig), "FsPanelLayoutConfig")]
     [JsonDerivedType(typeof(FsInnerPanelConfig), "FsInnerPanelConfig")]
     [JsonDerivedType(typeof(FsJieDianLineRuleMappingConfig), "JieDianLineRuleMapping")]
