@@ -13,6 +13,7 @@ namespace Alrato.Core.FsConfigs
     [JsonDerivedType(typeof(FsPanelLayoutConfig), "FsPanelLayoutConfig")]
     [JsonDerivedType(typeof(FsInnerPanelConfig), "FsInnerPanelConfig")]
     [JsonDerivedType(typeof(FsJieDianLineRuleMappingConfig), "JieDianLineRuleMapping")]
+    [JsonDerivedType(typeof(FsRegionConfig), "RegionInfo")]
     [Obfuscation(Feature = "renaming", Exclude = true)]
     public abstract class FsConfig
     {

@@ -9,10 +9,6 @@ namespace Alrato.Core.FsConfigs
     public sealed class FsRegionConfig : FsConfig
     {
         public string SystemName { get; set; }
-        /// <summary>
-        /// RegionInfo has no JsonDerivedType entry on FsConfig, so Clone cannot round-trip this
-        /// type.
-        /// </summary>
         public override FsConfigType Type => FsConfigType.RegionInfo;
         public List<FsParameter> Data { get; set; } = new();
 
