@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using AlbeDor.Core.Elements;
 using AlbeDor.MathLib;
+using AlbeDor.RenderUtils;
 using Xunit;
 
 namespace DwgPreview.AlbeDor.Tests;
@@ -86,4 +87,17 @@ public sealed class PlaneAndBlockTests : IDisposable
         Assert.Contains(shown, curve => curve is Point2d);
         Assert.DoesNotContain(shown, curve => curve is Line2d line && line.Length < 0.2);
     });
+
+    [Fact]
+    public void An_open_outline_is_offset_from_its_own_points()
+    {
+        // Up from the origin and right: thickness 1 puts the start one to the right and the
+        // corner at (1, 9), and leaves the given points where they were.
+        var points = new ListEx<Vector2> { new Vector2(0, 0), new Vector2(0, 10), new Vector2(10, 10) };
+
+        var ring = ShapeUtil.ComputeRingPoints(points, 1, false);
+
+        Assert.Equal("1,0 1,9", string.Join(" ", ring.Take(2).Select(p => Math.Round(p.X, 6) + "," + Math.Round(p.Y, 6))));
+        Assert.Equal((0d, 0d), (points[0].X, points[0].Y));
+    }
 }

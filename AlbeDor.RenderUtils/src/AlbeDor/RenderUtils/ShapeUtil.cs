@@ -152,8 +152,7 @@ namespace AlbeDor.RenderUtils
                 // sideways by thickness, perpendicular to the first edge.
                 Vector2 v01 = shapePoints[1].Clone().Sub(shapePoints[0]).Normalize();
                 Vector2 v_01 = v01.RotateAround(new Vector2(), -Math.PI / 2);
-                // Add changes shapePoints[0] in place, so the first source point moves as well.
-                Vector2 s_0 = shapePoints[0].Add(v_01.Clone().MultiplyScalar(thickNess));
+                Vector2 s_0 = shapePoints[0].Clone().Add(v_01.Clone().MultiplyScalar(thickNess));
 
                 newShapePoints.Push(s_0);
 
@@ -187,7 +186,7 @@ namespace AlbeDor.RenderUtils
 
                 v01.RotateAround(new Vector2(), -Math.PI / 2);
 
-                Vector2 s_0_2 = shapePoints[0].Add(v_01.Clone().MultiplyScalar(thickNess));
+                Vector2 s_0_2 = shapePoints[0].Clone().Add(v_01.Clone().MultiplyScalar(thickNess));
                 newShapePoints.Push(s_0_2);
             }
 
