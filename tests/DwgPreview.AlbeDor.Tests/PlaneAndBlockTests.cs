@@ -100,4 +100,14 @@ public sealed class PlaneAndBlockTests : IDisposable
         Assert.Equal("1,0 1,9", string.Join(" ", ring.Take(2).Select(p => Math.Round(p.X, 6) + "," + Math.Round(p.Y, 6))));
         Assert.Equal((0d, 0d), (points[0].X, points[0].Y));
     }
+
+    [Fact]
+    public void A_straight_run_in_an_open_outline_gives_no_corner()
+    {
+        var points = new ListEx<Vector2> { new Vector2(0, 0), new Vector2(0, 5), new Vector2(0, 10), new Vector2(10, 10) };
+
+        var ring = ShapeUtil.ComputeRingPoints(points, 1, false);
+
+        Assert.Equal("1,0 1,9", string.Join(" ", ring.Take(2).Select(p => Math.Round(p.X, 6) + "," + Math.Round(p.Y, 6))));
+    }
 }

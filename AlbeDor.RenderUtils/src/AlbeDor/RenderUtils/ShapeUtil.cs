@@ -172,9 +172,12 @@ namespace AlbeDor.RenderUtils
                     v0.Normalize();
                     v1.Normalize();
 
-                    // Unlike the closed form there is no collinear guard here, so straight runs
-                    // divide by a value near zero.
+                    // As in the closed form, a straight run gives no usable corner point and
+                    // would divide by almost zero, so that vertex produces no ring point.
                     double aSqrt2 = Math.Sqrt(Math.Pow(v0.Cross(v1), 2));
+                    if (aSqrt2 < 0.0001)
+                        continue;
+
                     v2.AddVectors(v0.SetLength(thickNess / aSqrt2), v1.SetLength(thickNess / aSqrt2));
 
                     v1.Negate();
