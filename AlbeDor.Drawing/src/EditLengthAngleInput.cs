@@ -113,8 +113,9 @@ namespace AlbeDor.Drawing
             bool isLenLocked = dynamicInput.InputTextBoxs[0].GetIsLocked();
             bool isAngLocked = dynamicInput.InputTextBoxs[1].GetIsLocked();
 
-            // A locked length keeps the direction and moves the point to that distance.
-            if (isLenLocked)
+            // A locked length keeps the direction and moves the point to that distance. A snapped
+            // point wins over locked values, so locks are applied only when no snap was taken.
+            if (isLenLocked && !isSnapped)
             {
                 if (double.TryParse(strLen, out double len))
                 {
@@ -126,7 +127,7 @@ namespace AlbeDor.Drawing
 
             // A locked angle keeps the distance; the sign of Y follows which side of the previous
             // point the current point is on, so the angle acts on the magnitude of the sine only.
-            if (isAngLocked)
+            if (isAngLocked && !isSnapped)
             {
                 if (double.TryParse(strAngle, out double ang))
                 {

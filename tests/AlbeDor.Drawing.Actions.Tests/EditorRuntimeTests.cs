@@ -96,4 +96,21 @@ public sealed partial class CommandTests
         Assert.Equal("-1,6 1,6 0,0", Head(new Vector2(0, 0), new Vector2(0, -100), false));
         Assert.Equal("-1,6 1,6 0,0", Head(new Vector2(0, 0), new Vector2(0, 100), true));
     }
+
+    [Fact]
+    public void A_snapped_point_wins_over_a_locked_angle_in_the_ray_input() => Sta.Run(() =>
+    {
+        Open();
+        var snap = new Vector2(30, 40);
+        editor.ActiveViewportRt.SnapRt = new SnapRuntime(editor.ActiveViewportRt) { Current = new SnapResult { SnapPoint = snap, HasSnaped = true } };
+        var input = editor.InputSystem.DynamicInput;
+        input.SetInputEditLengthAngle();
+        input.InputTextBoxs = new IInputTextBox[] { new AlbeDorEditorHost.InputBox(), new AlbeDorEditorHost.InputBox() };
+        input.InputTextBoxs[1].SetText("0");
+        input.InputTextBoxs[1].SetIsLocked(true);
+
+        var point = input.PostProcessInputP(new Vector2(1, 1));
+
+        Assert.Equal((30d, 40d, 30d, 40d), (point.X, point.Y, snap.X, snap.Y));
+    });
 }
