@@ -146,7 +146,7 @@ namespace AlbeDor.Drawing
             Vector2 prept = dynamicInput.PrePoint == null ? new Vector2() : dynamicInput.PrePoint;
 
             string txt = dynamicInput.InputTextBoxs[0].GetText().TrimEnd('°');
-            if (dynamicInput.InputTextBoxs[0].GetIsLocked() && double.TryParse(txt, out double angle2))
+            if (dynamicInput.InputTextBoxs[0].GetIsLocked() && !isSnapped && double.TryParse(txt, out double angle2))
             {
                 double dis = Vector2.Distance(prept, dynamicInput.CurrentInputP);
                 // A locked angle keeps the cursor's distance and side of the base point. Only the

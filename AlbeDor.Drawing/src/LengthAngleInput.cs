@@ -190,14 +190,14 @@ namespace AlbeDor.Drawing
             var dynamicInputangle = dynamicInput.InputTextBoxs[1].GetText().TrimEnd('°');
             var length_isLocked = dynamicInput.InputTextBoxs[0].GetIsLocked();
             var angle_isLocked = dynamicInput.InputTextBoxs[1].GetIsLocked();
-            if (length_isLocked && Double.TryParse(dynamicInputLength, out var length))
+            if (length_isLocked && !isSnapped && Double.TryParse(dynamicInputLength, out var length))
             {
                 //设置最终点的位置
                 var dir = (dynamicInput.CurrentInputP - start).Normalize();
                 var tmpEnd = start + dir * length;
                 dynamicInput.CurrentInputP = tmpEnd;
             }
-            if (angle_isLocked && Double.TryParse(dynamicInputangle, out var deg))
+            if (angle_isLocked && !isSnapped && Double.TryParse(dynamicInputangle, out var deg))
             {
                 var length_1 = Vector2.Distance(start, dynamicInput.CurrentInputP);
                 // A sine of any sign is forced to the side the cursor is on, so with a locked

@@ -74,7 +74,7 @@ namespace AlbeDor.Drawing
             var angle = Vector2.GetAngle(new Vector2(start.X + 1, start.Y) - start, end - start) * 180 / Math.PI;
             var dynamicInputLength = dynamicInput.InputTextBoxs[0].GetText();
             var isLocked = dynamicInput.InputTextBoxs[0].GetIsLocked();
-            if (isLocked &&Double.TryParse(dynamicInputLength, out var length))
+            if (isLocked && !isSnapped &&Double.TryParse(dynamicInputLength, out var length))
             {
                 //设置最终点的位置
                 var dir = (dynamicInput.CurrentInputP - start).Normalize();

@@ -135,13 +135,13 @@ namespace AlbeDor.Drawing
             var height_isLocked = dynamicInput.InputTextBoxs[1].GetIsLocked();
             // A locked width fixes X and keeps the cursor's Y offset; a locked height then fixes Y
             // over that result.
-            if (width_isLocked && Double.TryParse(dynamicInputWidth, out var width))
+            if (width_isLocked && !isSnapped && Double.TryParse(dynamicInputWidth, out var width))
             {
                 var length = width;
                 var Height = dynamicInput.CurrentInputP.Y - start.Y;
                 dynamicInput.CurrentInputP = new Vector2(start.X + length, start.Y +Height);
             }
-            if (height_isLocked && Double.TryParse(dynamicInputHeight, out var height))
+            if (height_isLocked && !isSnapped && Double.TryParse(dynamicInputHeight, out var height))
             {
                 var Width = dynamicInput.CurrentInputP.X - start.X;
                 var length = height;
