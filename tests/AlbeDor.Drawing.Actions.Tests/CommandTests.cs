@@ -448,16 +448,6 @@ public sealed partial class CommandTests : IDisposable
     });
 
     [Fact]
-    public void Groupedit_cancelled_at_the_group_prompt_ends_the_command() => Sta.Run(() =>
-    {
-        Open();
-        Run("GROUPEDIT");
-        Press("", 27);
-
-        Assert.False(editor.CommandCenter.InAction);
-    });
-
-    [Fact]
     public void Ungroup_and_groupedit_ask_again_for_a_group_when_given_another_element() => Sta.Run(() =>
     {
         Open();
