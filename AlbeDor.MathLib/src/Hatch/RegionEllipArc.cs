@@ -1013,7 +1013,7 @@ namespace AlbeDor.MathLib.Hatch {
         }
 
         public override bool isEqualTo(RegionEntity entity, CommonTol tol = null) {
-            if (this == entity) {
+            if ((object)entity == this) {
                 return true;
             }
 
