@@ -278,5 +278,20 @@ namespace AlbeDor.MathLib.Tests
 
             Assert.Equal(new IBoundingBox[] { edge }, tree.Search(new Box2(new Vector2(1023000, 1023000), new Vector2(1024000, 1024000))));
         }
+
+        [Fact]
+        public void Clip_EllipticArcAcrossASquare_KeepsThePartInside()
+        {
+            // The upper half of an ellipse about (100, 0), 10 by 5, crosses the square's sides
+            // x = 95 and x = 105 at y = 4.33.
+            var arc = new Ellipse2d(100, 0, 10, 5, 0, Math.PI, false, 0);
+            var square = new Polyline2d { Curve2ds = Square(95, -2, 10), IsClosed = true };
+
+            var piece = Assert.Single(arc.ApplyClipregion(new ClipRegion(square)));
+
+            var points = piece.GetPoints(4);
+            Assert.Equal((105, 4.330127), (Math.Round(points.First().X, 6), Math.Round(points.First().Y, 6)));
+            Assert.Equal((95, 4.330127), (Math.Round(points.Last().X, 6), Math.Round(points.Last().Y, 6)));
+        }
     }
 }

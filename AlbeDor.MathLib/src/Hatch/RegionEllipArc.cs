@@ -2094,8 +2094,7 @@ namespace AlbeDor.MathLib.Hatch {
 
             RegionMatrix2D regionMatrix2D = new RegionMatrix2D(new RegionMatrix2D(m_Center, m_MajorAxis, m_MinorAxis));
             regionMatrix2D.invert();
-            // This aliases the caller's point, so transformBy changes the caller's object.
-            RegionPoint2D localPoint = point;
+            RegionPoint2D localPoint = new RegionPoint2D(point);
             localPoint.transformBy(regionMatrix2D);
             RegionPoint2D refPoint = new RegionPoint2D();
             if (pointOnCurve == null) {
