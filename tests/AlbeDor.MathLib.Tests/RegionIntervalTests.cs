@@ -17,5 +17,16 @@ namespace AlbeDor.MathLib.Tests
             Assert.Equal(10, left.lowerBound());
             Assert.Equal(15, left.upperBound());
         }
+
+        [Fact]
+        public void Set_BoundedBelowOnly_ContainsEverythingAboveTheBound()
+        {
+            var interval = new RegionInterval(0, 1);
+
+            interval.set(true, 5);
+
+            Assert.True(interval.contains(100));
+            Assert.False(interval.contains(4));
+        }
     }
 }

@@ -3148,7 +3148,7 @@ namespace AlbeDor.MathLib.Hatch
             m_GrowingLengthList.Clear();
             // Resets the interval to start at 0 before the loop grows its upper bound by each
             // piece's length. An empty chain ends up with a zero-length interval.
-            m_Interval.set(true, 0);
+            m_Interval.set(0, 0);
             double dbGrowingLen = 0.0;
             double dbLength = 0.0;
             RegionCurve c = null;

@@ -27,9 +27,6 @@ public class RegionInterval
         m_UpperBound = upper;
     }
 
-    /// <summary>
-    /// With bBoundedBelow false, only the upper bound is set and the lower keeps its default of 0.
-    /// </summary>
     public RegionInterval(bool bBoundedBelow, double bound, double tol = 1e-9)
     {
         m_Tolerance = tol;
@@ -136,17 +133,21 @@ public class RegionInterval
     }
 
     /// <summary>
-    /// Always overwrites the upper bound, even when bBoundedBelow is true. In that case both bounds
-    /// become the same value.
+    /// Makes a half-bounded interval: bounded below by bound and unbounded above when bBoundedBelow
+    /// is true, else bounded above by bound and unbounded below.
     /// </summary>
     public void set(bool bBoundedBelow, double bound)
     {
         if (bBoundedBelow)
         {
             m_LowerBound = bound;
+            m_UpperBound = 1e25;
         }
-
-        m_UpperBound = bound;
+        else
+        {
+            m_LowerBound = -1e25;
+            m_UpperBound = bound;
+        }
     }
 
     public void set()
