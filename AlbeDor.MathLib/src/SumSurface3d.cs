@@ -293,9 +293,9 @@ namespace AlbeDor.MathLib
             {
                 _curveB.RotateRoundAxis(origin, axis, angle);
             }
-            // Origin is rotated in place, which also changes any Vector3 passed into the
-            // constructor or the setter.
-            _origin.RotateRoundAxis(origin, axis, angle);
+            // Origin is rotated on a copy, as in Translate, so a Vector3 passed into the
+            // constructor or the setter is left as it was.
+            _origin = _origin.Clone().RotateRoundAxis(origin, axis, angle);
             UpdateProfiles();
         }
 

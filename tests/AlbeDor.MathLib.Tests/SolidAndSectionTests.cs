@@ -147,5 +147,17 @@ namespace AlbeDor.MathLib.Tests
             foreach (var u in new[] { 1.2, 2.0, 3.0, 3.8 })
                 Assert.True((u < 2.5 ? left : right).PointAt(u, 0.5).DistanceTo(surface.PointAt(u, 0.5)) < 1e-9);
         }
+
+        [Fact]
+        public void SumSurface3d_Rotated_LeavesAnotherSurfaceOnTheSameOriginWhereItWas()
+        {
+            var origin = new Vector3(0, 0, 0);
+            var first = new SumSurface3d(new Line3d(new Vector3(0, 0, 0), new Vector3(1, 0, 0)), new Line3d(new Vector3(0, 0, 0), new Vector3(0, 1, 0)), origin);
+            var second = new SumSurface3d(new Line3d(new Vector3(0, 0, 0), new Vector3(1, 0, 0)), new Line3d(new Vector3(0, 0, 0), new Vector3(0, 1, 0)), origin);
+
+            first.RotateRoundAxis(new Vector3(5, 5, 0), new Vector3(0, 0, 1), Math.PI / 2);
+
+            Assert.True(second.PointAt(0, 0).DistanceTo(new Vector3(0, 0, 0)) < 1e-9);
+        }
     }
 }
