@@ -1,5 +1,8 @@
+using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using AlbeDor.MathLib;
 using AlbeDor.MathLib.Hatch;
 using Xunit;
@@ -8,6 +11,23 @@ namespace AlbeDor.MathLib.Tests
 {
     public class RegionBuilderTests
     {
+        private static readonly Assembly MathLib = typeof(RegionInterval).Assembly;
+
+        private static object New(string type, params object[] args)
+        {
+            return Activator.CreateInstance(MathLib.GetType("AlbeDor.MathLib.Hatch." + type), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, args, null);
+        }
+
+        private static object Call(object target, string name, params object[] args)
+        {
+            return target.GetType().InvokeMember(name, BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, target, args);
+        }
+
+        private static object Point(double x, double y)
+        {
+            return New("RegionPoint2D", x, y);
+        }
+
         [Fact]
         public void PickPoint_OpenPolylineEndingBesideItsFirstEdge_IsClosedAcrossTheGap()
         {
@@ -31,6 +51,27 @@ namespace AlbeDor.MathLib.Tests
             }
 
             Assert.Equal(1, loops.numLoops());
+        }
+
+        [Fact]
+        public void PolyVertexTree_TwoSegmentsMeetingInsideTheRange_ShareOneVertexAtTheCommonEnd()
+        {
+            var pointType = MathLib.GetType("AlbeDor.MathLib.Hatch.RegionPoint2D");
+            var points = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(pointType));
+            points.Add(Point(0, 0));
+            points.Add(Point(10, 0));
+            points.Add(Point(10, 10));
+            var polyline = New("RegionPolyline", Activator.CreateInstance(typeof(CommonArray<>).MakeGenericType(pointType), points));
+            var segments = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(MathLib.GetType("AlbeDor.MathLib.Hatch.RegionPolySegment")));
+            segments.Add(New("RegionPolySegment", polyline, 0));
+            segments.Add(New("RegionPolySegment", polyline, 1));
+
+            var tree = New("RegionPolyVertexTree", segments, New("RegionExtents", new Box2(new Vector2(-20, -20), new Vector2(20, 20))));
+            var vertex = Call(tree, "getData", Point(10, 0));
+
+            Assert.NotNull(vertex);
+            Assert.NotNull(Call(vertex, "findSegment", Point(0, 0)));
+            Assert.NotNull(Call(vertex, "findSegment", Point(10, 10)));
         }
     }
 }

@@ -65,6 +65,7 @@ namespace AlbeDor.MathLib.Hatch
                             else
                             {
                                 vertexData = new RegionPolyVertexData(pt, new RegionPolyVertex(tempSeg, RegionPolyVertex.Type.kStartVertex));
+                                m_pVertexTree.insertData(vertexData);
                                 m_VertexArray.append(vertexData);
                             }
                         }
@@ -78,6 +79,7 @@ namespace AlbeDor.MathLib.Hatch
                             else
                             {
                                 vertexData = new RegionPolyVertexData(pt, new RegionPolyVertex(tempSeg, RegionPolyVertex.Type.kEndVertex));
+                                m_pVertexTree.insertData(vertexData);
                                 m_VertexArray.append(vertexData);
                             }
                         }
