@@ -73,5 +73,24 @@ namespace AlbeDor.MathLib.Tests
             Assert.NotNull(Call(vertex, "findSegment", Point(0, 0)));
             Assert.NotNull(Call(vertex, "findSegment", Point(10, 10)));
         }
+
+        [Fact]
+        public void VertexIndex_ClosestVertexInACellWhoseCenterIsFarther_IsStillTheOneFound()
+        {
+            var builder = MathLib.GetType("AlbeDor.MathLib.Hatch.RegionBuilder").GetMethod("createObjectEnt").Invoke(null, null);
+            try
+            {
+                var index = New("RegionVertexIndex", New("RegionExtents", new Box2(new Vector2(0, 0), new Vector2(100, 100))), New("CommonTol"), null);
+                var near = New("RegionVertex", Point(49, 1));
+                Call(index, "insert", near);
+                Call(index, "insert", New("RegionVertex", Point(99, 99)));
+
+                Assert.Same(near, Call(index, "getClosestVertex", Point(52, 52)));
+            }
+            finally
+            {
+                Call(builder, "DeleteThis");
+            }
+        }
     }
 }

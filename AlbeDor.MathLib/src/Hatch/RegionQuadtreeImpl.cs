@@ -450,35 +450,28 @@ namespace AlbeDor.MathLib.Hatch
             /// <returns>数据</returns>
             public AppData getClosestData(RegionPoint2D point, ref double? maxSerachRadius)
             {
-                // This is a greedy descent. At each level, only the child whose center is closest
-                // is followed, so the returned item may not be the true nearest, and a childless
-                // branch chosen that way can yield null. The radius argument is neither read nor
-                // written here.
+                // Every child whose cell, widened by the best distance so far, still reaches the
+                // point is searched, so the nearest item is found whichever cell it lies in. Only
+                // items closer than the radius are taken (any item when it is null), and the
+                // radius is set to the distance of the item found.
                 var pResult = default(AppData);
-                // This is a large sentinel distance, so any real distance replaces it.
-                double fDist = 1e25;
-                int index = -1;
+                // With no radius this is a large sentinel distance, so any real distance replaces it.
+                double fDist = maxSerachRadius ?? 1e25;
                 var dist = 0.0;
                 for (int i = 0; i < 4; ++i)
                 {
-                    if (m_Childern[i] != null)
+                    if (m_Childern[i] != null && m_Childern[i].m_Extents.contains(point, fDist))
                     {
-                        dist = point.distanceTo(m_Childern[i].center());
-                        if (dist < fDist)
+                        double? searchRadius = fDist;
+                        var pData = m_Childern[i].getClosestData(point, ref searchRadius);
+                        if (pData != null)
                         {
-                            fDist = dist;
-                            index = i;
+                            fDist = searchRadius.Value;
+                            pResult = pData;
                         }
                     }
                 }
-                if (index != -1)
-                {
-                    // The caller's radius is not passed down. Each recursive call gets a fresh
-                    // null.
-                    double? searchRadius = null;
-                    pResult = m_Childern[index].getClosestData(point, ref searchRadius);
-                }
-                else if (m_DataList.Count() != 0)
+                if (m_DataList.Count() != 0)
                 {
                     for (int i = 0; i < m_DataList.Count(); i++)
                     {
@@ -492,6 +485,10 @@ namespace AlbeDor.MathLib.Hatch
                             pResult = pData;
                         }
                     }
+                }
+                if (pResult != null)
+                {
+                    maxSerachRadius = fDist;
                 }
                 return pResult;
             }
@@ -823,7 +820,7 @@ namespace AlbeDor.MathLib.Hatch
             {
                 return null;
             }
-            // The radius is passed through, but the node search neither uses it nor updates it.
+            // The node search takes only items within the radius and sets it to the distance found.
             return m_pTree.getClosestData(location, ref radius); ;
         }
 
