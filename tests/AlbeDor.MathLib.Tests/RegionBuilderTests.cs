@@ -92,5 +92,35 @@ namespace AlbeDor.MathLib.Tests
                 Call(builder, "DeleteThis");
             }
         }
+
+        [Fact]
+        public void SplitPath_AtAPointThePartnerCannotBeCutAt_KeepsTheWholePath()
+        {
+            // The path runs right 20, up 5 and back to end 0.0005 above the middle of its first
+            // edge: within the 0.001 split tolerance of (10, 0), so its partner, which starts
+            // there, cannot be cut at that point.
+            var builder = MathLib.GetType("AlbeDor.MathLib.Hatch.RegionBuilder").GetMethod("createObjectEnt").Invoke(null, null);
+            try
+            {
+                var curveType = MathLib.GetType("AlbeDor.MathLib.Hatch.IRegionBuilder+Curve");
+                var forward = Enum.ToObject(curveType.GetNestedType("Dir"), 0);
+                var p = new[] { new Vector2(0, 0), new Vector2(20, 0), new Vector2(20, 5), new Vector2(10, 0.0005) };
+                var path = New("RegionPath", New("RegionSegment", Activator.CreateInstance(curveType, new Line2d(p[0], p[1]), false), null, forward), null);
+                for (int i = 1; i < 3; i++)
+                    Call(path, "addSegment", New("RegionSegment", Activator.CreateInstance(curveType, new Line2d(p[i], p[i + 1]), false), null, forward));
+                Call(New("RegionVertex", Point(0, 0)), "attachPath", path, New("RegionVertex", Point(10, 0.0005)));
+                Call(path, "createPartner", new object[] { null });
+                var length = (double)Call(path, "length");
+
+                var split = (bool)Call(path, "split", Point(10, 0), null, null, New("CommonTol", 1e-9, 1e-3, 1e-6));
+
+                Assert.False(split);
+                Assert.Equal(length, (double)Call(path, "length"), 9);
+            }
+            finally
+            {
+                Call(builder, "DeleteThis");
+            }
+        }
     }
 }

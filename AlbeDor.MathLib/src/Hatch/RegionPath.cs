@@ -1112,6 +1112,7 @@ namespace AlbeDor.MathLib.Hatch
         {
 
             pNewVertex = null;
+            bool bWasClosed = m_bClosed;
 
             pNewPath = splitAt(point, tol);
 
@@ -1142,11 +1143,19 @@ namespace AlbeDor.MathLib.Hatch
                 {
                     RegionPath pNewPath2 = m_pPartner.splitAt(point, tol);
 
-                    // The partner could not be cut at the same point. The earlier end vertex,
-                    // links and vertex attachment are restored so that both paths match again.
+                    // The partner could not be cut at the same point. The segments moved into the
+                    // new piece (the cut one joined up again), the closed flag, the earlier end
+                    // vertex, links and vertex attachment are restored so that both paths match
+                    // again.
                     if (pNewPath2 == null)
                     {
                         //undo
+                        foreach (var pSeg in pNewPath)
+                        {
+                            if (pSeg != pNewPath.First.Value || !Last.Value.merge(pSeg))
+                                AddLast(pSeg);
+                        }
+                        m_bClosed = bWasClosed;
                         setEndVertex(pNewPath.endVertex());
                         pNewPath.setEndVertex(null);
 
