@@ -1250,6 +1250,7 @@ namespace AlbeDor.MathLib.Hatch
                 return false;
             }
 
+            bool bWasClosed = m_bClosed;
             pNewPath = splitAt(pVertex.point(), tol);
 
             if (pNewPath != null)
@@ -1278,9 +1279,20 @@ namespace AlbeDor.MathLib.Hatch
                     if (pNewPath2 == null)
                     {
                         //undo
+                        foreach (var pSeg in pNewPath)
+                        {
+                            if (pSeg != pNewPath.First.Value || !Last.Value.merge(pSeg))
+                                AddLast(pSeg);
+                        }
+                        m_bClosed = bWasClosed;
                         setEndVertex(pNewPath.endVertex());
+                        pNewPath.setEndVertex(null);
 
                         setNext(pNewPath.next());
+                        if (m_pNext != null)
+                        {
+                            m_pNext.setPrevious(this);
+                        }
                         pNewPath.setPrevious(this);
 
                         pVertex.releasePath(pNewPath);
