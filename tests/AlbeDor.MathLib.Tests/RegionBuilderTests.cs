@@ -122,5 +122,26 @@ namespace AlbeDor.MathLib.Tests
                 Call(builder, "DeleteThis");
             }
         }
+
+        [Fact]
+        public void PickPoint_SquareWithATriangleAgainstItsBottomEdge_GoesRoundTheSquareOnce()
+        {
+            // The triangle's sides meet the bottom edge at x = 3 and x = 7, so the loop round the
+            // square takes the bottom edge in three pieces of the same line.
+            var p = new[] { new Vector2(0, 0), new Vector2(10, 0), new Vector2(10, 10), new Vector2(0, 10) };
+            var sources = new LinkedList<LcObjectWrapper>();
+            for (int i = 0; i < 4; i++)
+                sources.AddLast(new LcObjectWrapper(i, new Curve2d[] { new Line2d(p[i].Clone(), p[(i + 1) % 4].Clone()) }));
+            sources.AddLast(new LcObjectWrapper(4, new Curve2d[] { new Line2d(new Vector2(3, 0), new Vector2(5, -5)) }));
+            sources.AddLast(new LcObjectWrapper(5, new Curve2d[] { new Line2d(new Vector2(7, 0), new Vector2(5, -5)) }));
+            var loops = new BoundaryLoops();
+
+            HatchToolsApi.computeHatchBoundaryFromPoint(sources, new Box2(new Vector2(-100, -100), new Vector2(100, 100)),
+                new Point2d { XY = new Vector2(5, 5) }, ref loops, true, 0);
+
+            Assert.Equal(1, loops.numLoops());
+            loops.getLoopAt(0, out var loop);
+            Assert.Equal(40, loop.SelectMany(c => c is Polyline2d pl ? pl.Curve2ds : new List<Curve2d> { c }).Sum(c => c.Length), 6);
+        }
     }
 }

@@ -1537,7 +1537,7 @@ namespace AlbeDor.MathLib.Hatch
 
         /// <summary>
         /// Appends a segment and widens the extents. While the path has no end vertex, the previous
-        /// segment may first try merge with the new one.
+        /// segment may first try merge with the new one; when it takes it in, nothing is appended.
         /// </summary>
         public void addSegment(RegionSegment pSegment)
         {
@@ -1568,6 +1568,9 @@ namespace AlbeDor.MathLib.Hatch
                     if (m_pEndVertex == null && pLastSeg.merge(pSegment))
                     {
                         pLastSeg.updateExtents(false);
+                        // The last segment now runs on over the new one, which is not added itself.
+                        m_Extents.unitedWith(pSegment.extents());
+                        pSegment = null;
                     }
                 }
                 else
