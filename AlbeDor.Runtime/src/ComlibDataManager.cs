@@ -3168,7 +3168,11 @@ namespace AlbeDor.Runtime
             {
                 return UserTypeMarketComponents;
             }
-            return UserTypeSystemComponents;
+            if (string.Equals(libName, GetSystemCatalogName(), StringComparison.OrdinalIgnoreCase))
+            {
+                return UserTypeSystemComponents;
+            }
+            return string.Empty;
         }
 
         private static string GetRemoteInstallRootName(RemoteComponentItemInfo remoteItem)

@@ -273,5 +273,29 @@ namespace AlbeDor.Runtime.Tests
             Assert.True(items.IsSelected("c"));
             Assert.False(items.IsSelected("b"));
         }
+
+        [Fact]
+        public void A_self_built_search_leaves_out_the_system_components_of_a_local_library()
+        {
+            string runtimeDir = Path.GetDirectoryName(typeof(ComlibDataManager).Assembly.Location);
+            string libName = "TestLib_" + Guid.NewGuid().ToString("N");
+            string lib = Path.Combine(runtimeDir, ComponentDefinitionManager.ComLibRootName, libName);
+            var major = ComponentDefinitionManager.MajorCodeDic.First();
+            string subCategory = Path.Combine(lib, major.Value, "Door", "SingleDoor");
+            Directory.CreateDirectory(subCategory);
+            File.WriteAllText(Path.Combine(subCategory, "door.lcpt"),
+                "{\"Uuid\":\"door-58\",\"Major\":\"" + major.Key + "\",\"Name\":\"Door\",\"Category\":\"Door.SingleDoor\"}");
+            try
+            {
+                var manager = new ComlibDataManager();
+
+                Assert.Equal("door-58", manager.GetComInfo("系统." + libName).Single().LcComDefDataInfo.Uuid);
+                Assert.Empty(manager.GetComInfo("自建." + libName));
+            }
+            finally
+            {
+                Directory.Delete(lib, true);
+            }
+        }
     }
 }
