@@ -1562,6 +1562,7 @@ namespace AlbeDor.Runtime
                 }
 
                 List<Com_Category> sysComEles = IsRemoteInstallLibrary(libraryUserType)
+                    && !string.Equals(libraryUserType, UserTypeSystemComponents, StringComparison.OrdinalIgnoreCase)
                     ? localDbInfo.SysCom_Eles
                     : localDbInfo.SysCom_Eles.Where(c => comTypes.Contains((Com_Cate_Type_Enum)c.Com_Cate_Type)).ToList();
 

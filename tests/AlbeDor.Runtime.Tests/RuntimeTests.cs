@@ -275,26 +275,33 @@ namespace AlbeDor.Runtime.Tests
         }
 
         [Fact]
-        public void A_self_built_search_leaves_out_the_system_components_of_a_local_library()
+        public void A_self_built_search_leaves_out_system_components_of_the_system_and_a_local_library()
         {
             string runtimeDir = Path.GetDirectoryName(typeof(ComlibDataManager).Assembly.Location);
             string libName = "TestLib_" + Guid.NewGuid().ToString("N");
             string lib = Path.Combine(runtimeDir, ComponentDefinitionManager.ComLibRootName, libName);
             var major = ComponentDefinitionManager.MajorCodeDic.First();
-            string subCategory = Path.Combine(lib, major.Value, "Door", "SingleDoor");
-            Directory.CreateDirectory(subCategory);
-            File.WriteAllText(Path.Combine(subCategory, "door.lcpt"),
-                "{\"Uuid\":\"door-58\",\"Major\":\"" + major.Key + "\",\"Name\":\"Door\",\"Category\":\"Door.SingleDoor\"}");
+            string category = "Door_" + Guid.NewGuid().ToString("N");
+            string systemCategory = Path.Combine(runtimeDir, ComponentDefinitionManager.ComLibRootName, "系统构件", major.Value, category);
+            foreach (var (dir, uuid) in new[] { (Path.Combine(lib, major.Value, category), "door-58"), (systemCategory, "door-58-sys") })
+            {
+                Directory.CreateDirectory(Path.Combine(dir, "SingleDoor"));
+                File.WriteAllText(Path.Combine(dir, "SingleDoor", "door.lcpt"),
+                    "{\"Uuid\":\"" + uuid + "\",\"Major\":\"" + major.Key + "\",\"Name\":\"Door\",\"Category\":\"" + category + ".SingleDoor\"}");
+            }
             try
             {
                 var manager = new ComlibDataManager();
 
                 Assert.Equal("door-58", manager.GetComInfo("系统." + libName).Single().LcComDefDataInfo.Uuid);
+                Assert.Contains(manager.GetComInfo("所有系统构件库"), m => m.LcComDefDataInfo?.Uuid == "door-58-sys");
                 Assert.Empty(manager.GetComInfo("自建." + libName));
+                Assert.DoesNotContain(manager.GetComInfo("所有自建构件库"), m => m.LcComDefDataInfo?.Uuid == "door-58-sys");
             }
             finally
             {
                 Directory.Delete(lib, true);
+                Directory.Delete(systemCategory, true);
             }
         }
     }
