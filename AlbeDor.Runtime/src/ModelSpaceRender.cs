@@ -154,6 +154,7 @@ namespace AlbeDor.Runtime
                         if (area.DirtyType == DirtyType.Delete)
                         {
                             WriteRemoveChange(area.RenderObj as Group);
+                            continue;
                         }
                         if (area.DirtyType == DirtyType.Add)
                         {

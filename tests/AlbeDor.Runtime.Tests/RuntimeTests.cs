@@ -304,5 +304,21 @@ namespace AlbeDor.Runtime.Tests
                 Directory.Delete(systemCategory, true);
             }
         }
+
+        [Fact]
+        public void A_model_area_marked_erased_leaves_the_scene_and_stays_erased_after_the_update()
+        {
+            var rt = DocumentManager.New();
+            rt.Document3dManager.TriggerForceUpdate();
+            var area = rt.ModelSpace3d.Areas.Single();
+            var areaGroup = area.RenderObj as ThreeJs4Net.Object3D;
+            Assert.Contains(areaGroup, rt.Scene3d.children);
+
+            area.MarkErase();
+            rt.Document3dManager.TriggerForceUpdate();
+
+            Assert.True(area.Erased);
+            Assert.DoesNotContain(areaGroup, rt.Scene3d.children);
+        }
     }
 }
