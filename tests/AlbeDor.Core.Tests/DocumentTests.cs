@@ -994,5 +994,21 @@ namespace AlbeDor.Core.Tests
             Assert.Equal(25, merged.Height, 6);
             Assert.Equal(-12.5, merged.Text.Location.Y, 6);
         }
+
+        [Fact]
+        public void Chain_dimension_gap_with_a_typed_and_moved_label_split_in_two_labels_each_half()
+        {
+            var doc = NewDrawing();
+            var dim = doc.CreateObject<DimPointByPoint>(new List<Vector2> { new Vector2(0, 0), new Vector2(1000, 0) }, new Vector2(0, 500), doc);
+            dim.ResetTextsLocation();
+            dim.UpdateDimTextString(0, "Gap");
+            dim.UpdateDimTextLocation(0, new Vector2(2000, 2000));
+
+            dim.AverageInterval(0, 2);
+
+            Assert.Equal(new[] { "500", "500" }, dim.DimTexts.Select(t => t.TextString));
+            Assert.Equal(250, dim.DimTexts[0].Location.X, 6);
+            Assert.Equal(750, dim.DimTexts[1].Location.X, 6);
+        }
     }
 }

@@ -1019,11 +1019,11 @@ namespace AlbeDor.Core.Elements
         /// </summary>
         public void AverageInterval(int index,int count)
         {
-            if(this.IsDefaultTextStrings[index])
+            if(!this.IsDefaultTextStrings[index])
             {
                 ResetTextString(index);
             }
-            if(this.IsDefaultTexts[index])
+            if(!this.IsDefaultTexts[index])
             {
                 ResetTextLocation(index);
             }
