@@ -1010,5 +1010,23 @@ namespace AlbeDor.Core.Tests
             Assert.Equal(250, dim.DimTexts[0].Location.X, 6);
             Assert.Equal(750, dim.DimTexts[1].Location.X, 6);
         }
+
+        [Fact]
+        public void Dimension_style_saved_in_a_drawing_loads_back_with_its_prefix_suffix_and_rounding()
+        {
+            var doc = NewDrawing();
+            var style = doc.DimStyles["ISO-25"];
+            style.Prefix = "L=";
+            style.Suffix = "mm";
+            style.Round = 5;
+            var path = Path.Combine(folder, "dimstyle.ldwg");
+            Assert.True(SaveManager.Save(doc, path));
+
+            var loaded = LoadManager.Load(path, false, false).DimStyles["ISO-25"];
+
+            Assert.Equal("L=", loaded.Prefix);
+            Assert.Equal("mm", loaded.Suffix);
+            Assert.Equal(5, loaded.Round, 6);
+        }
     }
 }

@@ -224,6 +224,9 @@ namespace AlbeDor.Core.Elements
             dict.Add("TextDirection", (int)this.TextDirection);
             dict.Add("TextOffset", this.TextOffset);
             dict.Add("TextMove",(int)this.TextMove);
+            dict.Add("Round", this.Round);
+            dict.Add("Prefix", this.Prefix);
+            dict.Add("Suffix", this.Suffix);
 
             dict.Add("DimScale", this.DimScale);
             dict.Add("Precision", this.Precision);
@@ -233,8 +236,8 @@ namespace AlbeDor.Core.Elements
         }
         /// <summary>
         /// Reads keys one by one with no presence check. Missing keys take whatever the Get helpers
-        /// return, which can replace the property defaults. TextMove, Round, Prefix, Suffix,
-        /// Separator and LineFactor are not read back.
+        /// return, which can replace the property defaults. TextMove, Separator and LineFactor are
+        /// not read back.
         /// </summary>
         public override void FromDictionary(Dictionary<string, PropertyObject> props)
         {
@@ -287,6 +290,9 @@ namespace AlbeDor.Core.Elements
             this.TextHorizontal= (DimHorizontal)props.GetInt("TextHorizontal");
             this.TextDirection= (DimTextDirection)props.GetInt("TextDirection");
             this.TextOffset=props.GetDouble("TextOffset");
+            this.Round=props.GetDouble("Round");
+            this.Prefix=props.GetString("Prefix");
+            this.Suffix=props.GetString("Suffix");
             this.DimScale=props.GetDouble("DimScale");
             this.Precision= props.GetString("Precision");
 
