@@ -1012,13 +1012,14 @@ namespace AlbeDor.Core.Tests
         }
 
         [Fact]
-        public void Dimension_style_saved_in_a_drawing_loads_back_with_its_prefix_suffix_and_rounding()
+        public void Dimension_style_saved_in_a_drawing_loads_back_with_its_prefix_suffix_rounding_and_separator()
         {
             var doc = NewDrawing();
             var style = doc.DimStyles["ISO-25"];
             style.Prefix = "L=";
             style.Suffix = "mm";
             style.Round = 5;
+            style.Separator = '.';
             var path = Path.Combine(folder, "dimstyle.ldwg");
             Assert.True(SaveManager.Save(doc, path));
 
@@ -1027,6 +1028,7 @@ namespace AlbeDor.Core.Tests
             Assert.Equal("L=", loaded.Prefix);
             Assert.Equal("mm", loaded.Suffix);
             Assert.Equal(5, loaded.Round, 6);
+            Assert.Equal('.', loaded.Separator);
         }
     }
 }

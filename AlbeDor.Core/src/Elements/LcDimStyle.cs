@@ -86,8 +86,8 @@ namespace AlbeDor.Core.Elements
         /// </summary>
         public string Precision { get; set; } = "0.00";
         /// <summary>
-        /// Written to the dictionary as its char code, so ',' is saved as 44; FromDictionary never
-        /// reads it back, so a loaded style keeps the ',' default.
+        /// Written to the dictionary as its char code, so ',' is saved as 44, and read back from
+        /// that code.
         /// </summary>
         public char Separator { get; set; } = ',';
         #endregion
@@ -163,7 +163,7 @@ namespace AlbeDor.Core.Elements
             return this;
         }
         /// <summary>
-        /// A public field, not a property. It is saved by ToDictionary and copied, but not loaded.
+        /// A public field, not a property. It is saved by ToDictionary, loaded and copied.
         /// </summary>
         public double LineFactor = 1.0;
         /// <summary>
@@ -236,8 +236,7 @@ namespace AlbeDor.Core.Elements
         }
         /// <summary>
         /// Reads keys one by one with no presence check. Missing keys take whatever the Get helpers
-        /// return, which can replace the property defaults. TextMove, Separator and LineFactor are
-        /// not read back.
+        /// return, which can replace the property defaults.
         /// </summary>
         public override void FromDictionary(Dictionary<string, PropertyObject> props)
         {
@@ -290,11 +289,14 @@ namespace AlbeDor.Core.Elements
             this.TextHorizontal= (DimHorizontal)props.GetInt("TextHorizontal");
             this.TextDirection= (DimTextDirection)props.GetInt("TextDirection");
             this.TextOffset=props.GetDouble("TextOffset");
+            this.TextMove=(DimTextMoveType)props.GetInt("TextMove");
             this.Round=props.GetDouble("Round");
             this.Prefix=props.GetString("Prefix");
             this.Suffix=props.GetString("Suffix");
             this.DimScale=props.GetDouble("DimScale");
             this.Precision= props.GetString("Precision");
+            this.Separator=(char)props.GetInt("Separator");
+            this.LineFactor=props.GetDouble("LineFactor");
 
 
 
