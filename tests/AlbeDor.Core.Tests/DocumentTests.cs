@@ -1030,5 +1030,25 @@ namespace AlbeDor.Core.Tests
             Assert.Equal(5, loaded.Round, 6);
             Assert.Equal('.', loaded.Separator);
         }
+
+        [Fact]
+        public void Linear_3d_size_saved_in_a_drawing_loads_back_with_its_placement()
+        {
+            var doc = NewDrawing();
+            var size = doc.CreateObject<LcLinearSize3d>();
+            size.Start = new Vector3(0, 0, 0);
+            size.End = new Vector3(100, 0, 0);
+            size.TextPos = new Vector3(50, 10, 0);
+            size.Text = "100";
+            size.Transform3d = new Transform3d(position: new Vector3(0, 0, 300));
+            doc.ModelSpace.InsertElement(size);
+            var path = Path.Combine(folder, "size3d.ldwg");
+            Assert.True(SaveManager.Save(doc, path));
+
+            var loaded = Assert.Single(LoadManager.Load(path, false, false).ModelSpace.Elements.OfType<LcLinearSize3d>());
+
+            Assert.NotNull(loaded.Transform3d);
+            Assert.Equal(300, loaded.Transform3d.Position.Z, 6);
+        }
     }
 }

@@ -144,7 +144,7 @@ namespace AlbeDor.Core.Elements {
 
         /// <summary>
         /// Dictionary.Add throws if base.ToDictionary already added any of these keys. Transform3d
-        /// is read back by FromDictionary but is not written here.
+        /// is written only when set.
         /// </summary>
         public override Dictionary<string, PropertyObject> ToDictionary(Dictionary<string, PropertyObject> dict = null) {
             dict = base.ToDictionary(dict);
@@ -152,6 +152,8 @@ namespace AlbeDor.Core.Elements {
             dict.Add("End", this.End);
             dict.Add("Text", this.Text);
             dict.Add("TextPos", this.TextPos);
+            if (this.Transform3d != null)
+                dict.Add("Transform3d", this.Transform3d);
             return dict;
         }
 
