@@ -1032,7 +1032,7 @@ namespace AlbeDor.Core.Tests
         }
 
         [Fact]
-        public void Linear_3d_size_saved_in_a_drawing_loads_back_with_its_placement()
+        public void Linear_3d_size_and_measuring_line_saved_in_a_drawing_load_back_with_their_placement()
         {
             var doc = NewDrawing();
             var size = doc.CreateObject<LcLinearSize3d>();
@@ -1042,13 +1042,22 @@ namespace AlbeDor.Core.Tests
             size.Text = "100";
             size.Transform3d = new Transform3d(position: new Vector3(0, 0, 300));
             doc.ModelSpace.InsertElement(size);
+            var line = doc.CreateObject<LcMeasuringLine3d>();
+            line.Start = new Vector3(0, 0, 0);
+            line.End = new Vector3(0, 100, 0);
+            line.Transform3d = new Transform3d(position: new Vector3(0, 0, 200));
+            doc.ModelSpace.InsertElement(line);
             var path = Path.Combine(folder, "size3d.ldwg");
             Assert.True(SaveManager.Save(doc, path));
 
-            var loaded = Assert.Single(LoadManager.Load(path, false, false).ModelSpace.Elements.OfType<LcLinearSize3d>());
+            var loaded = LoadManager.Load(path, false, false);
 
-            Assert.NotNull(loaded.Transform3d);
-            Assert.Equal(300, loaded.Transform3d.Position.Z, 6);
+            var loadedSize = Assert.Single(loaded.ModelSpace.Elements.OfType<LcLinearSize3d>());
+            Assert.NotNull(loadedSize.Transform3d);
+            Assert.Equal(300, loadedSize.Transform3d.Position.Z, 6);
+            var loadedLine = Assert.Single(loaded.ModelSpace.Elements.OfType<LcMeasuringLine3d>());
+            Assert.NotNull(loadedLine.Transform3d);
+            Assert.Equal(200, loadedLine.Transform3d.Position.Z, 6);
         }
     }
 }

@@ -110,13 +110,14 @@ namespace AlbeDor.Core.Elements {
         }
 
         /// <summary>
-        /// Transform3d is loaded by FromDictionary but never saved here, so it does not survive a
-        /// save and reload.
+        /// Transform3d is written only when set.
         /// </summary>
         public override Dictionary<string, PropertyObject> ToDictionary(Dictionary<string, PropertyObject> dict = null) {
             dict = base.ToDictionary(dict);
             dict.Add("Start", this.Start);
             dict.Add("End", this.End);
+            if (this.Transform3d != null)
+                dict.Add("Transform3d", this.Transform3d);
             return dict;
         }
 
