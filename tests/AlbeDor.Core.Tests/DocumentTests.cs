@@ -1059,5 +1059,31 @@ namespace AlbeDor.Core.Tests
             Assert.NotNull(loadedLine.Transform3d);
             Assert.Equal(200, loadedLine.Transform3d.Position.Z, 6);
         }
+
+        [Fact]
+        public void Door_window_table_loaded_from_a_drawing_takes_a_new_code_row()
+        {
+            var doc = NewDrawing();
+            var building = doc.CreateObject<LcBuilding>();
+            building.Name = "A";
+            doc.Buildings.Add(building);
+            var codes = new DoorWindowCodeCollection
+            {
+                new DoorWindowCode { Code = "M1", Type = "Door", Width = 900, Height = 2100, AllStats = new Dictionary<string, int> { { "1F", 2 } } },
+            };
+            var levels = new List<List<string>> { new List<string> { "1F" } };
+            doc.ModelSpace.InsertElement(new LcDoorWindowTable(new Vector2(), building, codes, levels, doc));
+            var path = Path.Combine(folder, "doors.ldwg");
+            Assert.True(SaveManager.Save(doc, path));
+            var table = LoadManager.Load(path, false, false).ModelSpace.Elements.OfType<LcDoorWindowTable>().Single();
+
+            var window = new DoorWindowCode { Code = "C1", Type = "Window", Width = 1500, Height = 1200, AllStats = new Dictionary<string, int> { { "1F", 4 } } };
+            table.InsertCode(2, new DoorWindowCodeCollection { window }, false);
+
+            Assert.Equal(new[] { "M1", "C1" }, table.DoorWindowCodes.Select(c => c.Code));
+            Assert.Equal(2, table.DoorWindowCodes["M1"].AllStats["1F"]);
+            Assert.Equal("4", table.Cells[3, 3].GetString());
+            Assert.Equal("4", table.Cells[3, 4].GetString());
+        }
     }
 }

@@ -336,8 +336,11 @@ namespace AlbeDor.Core.Elements
         public override Dictionary<string, PropertyObject> ToDictionary(Dictionary<string, PropertyObject> dict = null)
         {
             dict = base.ToDictionary(dict);
-            // Only the building id is stored; Building must be non-null when saving.
+            // The building is stored by its id; Building must be non-null when saving. Each code is
+            // stored as its JSON text.
             dict.Add(nameof(Building), Building.Id);
+            dict.Add(nameof(DoorWindowCodes), DoorWindowCodes);
+            dict.Add(nameof(MergedLevels), MergedLevels);
             return dict;
         }
         public override void FromDictionary(Dictionary<string, PropertyObject> props)
@@ -347,6 +350,8 @@ namespace AlbeDor.Core.Elements
             // Resolves the saved id against the document's buildings; if none matches, Building
             // stays null and generation returns early.
             Building = Document.Buildings.FirstOrDefault(b => b.Id == buildId);
+            DoorWindowCodes = props.GetObjects<DoorWindowCodeCollection, DoorWindowCode>(nameof(DoorWindowCodes), (PropertyObject p) => System.Text.Json.JsonSerializer.Deserialize<DoorWindowCode>(p.ToString()));
+            MergedLevels = props.GetList(nameof(MergedLevels), p => (p.Value as List<PropertyObject>).Select(n => n.ToString()).ToList());
         }
 
 
