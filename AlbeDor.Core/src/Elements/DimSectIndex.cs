@@ -677,6 +677,14 @@ namespace AlbeDor.Core.Elements
                             this.ResetBoundingBox();
                         }
                         return true;
+                    case PN_DimScale:
+                        {
+                            this.OnPropertyChangedBefore("DimScale", this.DimScale, propVal);
+                            int oldValue = this.DimScale;
+                            this.dimScale = (int)propVal;
+                            this.OnPropertyChangedAfter("DimScale", oldValue, this.DimScale);
+                        }
+                        return true;
                     case PN_LeftDim:
                         {
                             this.OnPropertyChangedBefore("LeftDim", this.LeftDim, propVal);
