@@ -949,6 +949,21 @@ namespace AlbeDor.Core.Tests
         }
 
         [Fact]
+        public void Round_ended_line_copied_keeps_its_own_segments()
+        {
+            var doc = NewDrawing();
+            var line = doc.CreateObject<LcRoLine>();
+            line.Segments = new List<LcRoLine.RolineSegment> { new LcRoLine.RolineSegment { Start = new Vector2(0, 0), End = new Vector2(10, 0), Second = new Vector2(5, 2) } };
+
+            var copy = (LcRoLine)line.Clone();
+            copy.Segments.Add(new LcRoLine.RolineSegment { Start = new Vector2(10, 0), End = new Vector2(20, 0), Second = new Vector2(15, 2) });
+            copy.Segments[0].End.X = 8;
+
+            Assert.Single(line.Segments);
+            Assert.Equal(10, line.Segments[0].End.X, 6);
+        }
+
+        [Fact]
         public void Linear_continuous_3d_dimension_saved_in_a_drawing_loads_back_as_that_dimension()
         {
             var doc = NewDrawing();

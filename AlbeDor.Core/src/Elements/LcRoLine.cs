@@ -35,9 +35,9 @@ namespace AlbeDor.Core.Elements
         {
             base.Copy(src);
             var source = (LcRoLine)src;
-            // The list is shared with the source rather than copied, so changing the segments of
-            // one element changes the other.
-            Segments = source.Segments;
+            // The segments and their points are copied, so changing the segments of one element
+            // leaves the other as it is.
+            Segments = source.Segments?.Select(s => new RolineSegment { Start = s.Start?.Clone(), End = s.End?.Clone(), Second = s.Second?.Clone() }).ToList();
         }
 
         public override Box2 GetBoundingBox()
