@@ -964,6 +964,28 @@ namespace AlbeDor.Core.Tests
         }
 
         [Fact]
+        public void Vertical_opening_written_and_read_back_stays_vertical()
+        {
+            var doc = NewDrawing();
+            var opening = new LcVoidElement(new LcVoidElementDef());
+            opening.Initilize(doc);
+            var outline = new Polyline2d();
+            outline.Curve2ds.Add(new Line2d(new Vector2(0, 0), new Vector2(100, 0)));
+            outline.Curve2ds.Add(new Line2d(new Vector2(100, 0), new Vector2(100, 50)));
+            outline.Curve2ds.Add(new Line2d(new Vector2(100, 50), new Vector2(0, 0)));
+            opening.Outloop = outline;
+            opening.WorkPlane = new WorkPlane();
+            opening.VoidType = VoidTypeEnum.Vertical;
+            opening.Height = 300;
+
+            var read = new LcVoidElement(new LcVoidElementDef());
+            read.FromDictionary(opening.ToDictionary());
+
+            Assert.Equal(VoidTypeEnum.Vertical, read.VoidType);
+            Assert.Equal(300, read.Height, 6);
+        }
+
+        [Fact]
         public void Linear_continuous_3d_dimension_saved_in_a_drawing_loads_back_as_that_dimension()
         {
             var doc = NewDrawing();

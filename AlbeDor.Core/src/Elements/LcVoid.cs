@@ -255,8 +255,7 @@ namespace AlbeDor.Core.Elements
         }
 
         /// <summary>
-        /// VoidType is written as its enum name. FromDictionary does not read it back, so a loaded
-        /// element keeps its default of Horizontal.
+        /// VoidType is written as its enum name and FromDictionary parses it back by that name.
         /// </summary>
         public override Dictionary<string, PropertyObject> ToDictionary(Dictionary<string, PropertyObject> dict = null)
         {
@@ -281,6 +280,7 @@ namespace AlbeDor.Core.Elements
             this.Transform3d = props.GetTransform3(nameof(Transform3d));
             this.Outloop = props.GetCurve2d<Polyline2d>(nameof(Outloop));
             this.WorkPlane = props.GetWorkPlane(nameof(WorkPlane));
+            this.VoidType = props.GetValue<VoidTypeEnum>(nameof(VoidType));
             this.Height = props.GetDouble(nameof(Height));
             this.Bottom = props.GetDouble(nameof(Bottom));
         }
