@@ -986,6 +986,16 @@ namespace AlbeDor.Core.Tests
         }
 
         [Fact]
+        public void Built_in_work_plane_cloned_keeps_its_name()
+        {
+            var plane = LcWorkPlane3d.GetXZBasePLane();
+
+            var copy = (LcWorkPlane3d)plane.Clone();
+
+            Assert.Equal(LcWorkPlane3d.BASE_WP_NAME_XZ, copy.Name);
+        }
+
+        [Fact]
         public void Linear_continuous_3d_dimension_saved_in_a_drawing_loads_back_as_that_dimension()
         {
             var doc = NewDrawing();

@@ -332,6 +332,7 @@ namespace AlbeDor.Core.Elements
         {
             base.Copy(src);
             var lv = src as LcWorkPlane3d;
+            Name = lv.Name;
             // Setting WorkPlane through the property also runs UpdateTransform, so the transform
             // matches the copied plane.
             WorkPlane = lv.WorkPlane.Clone();
