@@ -68,9 +68,12 @@ namespace AlbeDor.Core
 
         public void SetDashLengthAt(int index, double value)
         {
-            // Changes only DrawCommands. Length and the cached Descriptors keep their old values,
-            // so ToString still prints the old pattern.
+            // Length and the cached Descriptors follow the new value, so PatternLength and
+            // ToString give the new pattern.
             Definition.DrawCommands[index] = value;
+            Definition.Length = Definition.DrawCommands.Sum(d => Math.Abs(d));
+            if (Definition.Descriptors != null)
+                Definition.Descriptors[index] = LcLineTypeCommonDefinition.ToTrimmedString(value);
         }
 
         #region 序列化

@@ -996,6 +996,17 @@ namespace AlbeDor.Core.Tests
         }
 
         [Fact]
+        public void Line_type_given_a_new_dash_length_reports_and_saves_the_new_pattern()
+        {
+            var lineType = new LcLineType(new LcLineTypeCommonDefinition("CENTER2", "____ _ ____", 0, new[] { .5, -.25 }));
+
+            lineType.SetDashLengthAt(0, 1);
+
+            Assert.Equal(1.25, lineType.PatternLength, 6);
+            Assert.Contains("A,1.0,-.25", lineType.ToDictionary().GetString("Definition"));
+        }
+
+        [Fact]
         public void Linear_continuous_3d_dimension_saved_in_a_drawing_loads_back_as_that_dimension()
         {
             var doc = NewDrawing();
