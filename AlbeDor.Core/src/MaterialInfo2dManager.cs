@@ -154,9 +154,9 @@ namespace AlbeDor.Core
             var matId = MaterialInfo2Ds.FirstOrDefault(x => x.MaterialName == name)?.Uuid;
             if (string.IsNullOrEmpty(matId)) 
             {
-                // An unknown name returns the first material's Uuid, not a hatch name, and null
-                // when no materials are loaded.
-                return MaterialInfo2Ds.FirstOrDefault()?.Uuid;
+                // An unknown name falls back to the first material's hatch at this scale, and
+                // gives null when no materials are loaded.
+                matId = MaterialInfo2Ds.FirstOrDefault()?.Uuid;
             }
             var material = MaterialInfo2Ds.FirstOrDefault(x => x.Uuid == matId && x.ScaleHatchInfos.Select(a => a.Scale).ToList().Contains("1:" + hatchScale));
             return material?.ScaleHatchInfos?.FirstOrDefault(x => x.Scale == "1:" + hatchScale)?.Hatch;

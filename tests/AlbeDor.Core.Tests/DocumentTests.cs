@@ -1007,6 +1007,24 @@ namespace AlbeDor.Core.Tests
         }
 
         [Fact]
+        public void Hatch_style_asked_for_a_material_name_not_listed_is_a_hatch_style_name()
+        {
+            var saved = MaterialInfo2dManager.MaterialInfo2Ds;
+            MaterialInfo2dManager.MaterialInfo2Ds = new List<MaterialInfo2d>
+            {
+                new MaterialInfo2d { Uuid = "mat-1", MaterialName = "Concrete", ScaleHatchInfos = new List<ScaleHatchInfo> { new ScaleHatchInfo("1:100", "AR-CONC", "Hatch") } },
+            };
+            try
+            {
+                Assert.Equal("AR-CONC", MaterialInfo2dManager.GetHatchStyleByName("Glass", 100));
+            }
+            finally
+            {
+                MaterialInfo2dManager.MaterialInfo2Ds = saved;
+            }
+        }
+
+        [Fact]
         public void Linear_continuous_3d_dimension_saved_in_a_drawing_loads_back_as_that_dimension()
         {
             var doc = NewDrawing();
