@@ -62,7 +62,7 @@ namespace AlbeDor.Core
 
 			if (!PolarNumber.Equals(o.PolarNumber)
 			   || !PolarUnitAngle.Equals(o.PolarUnitAngle)
-			   || !CenterPoint.Equals(o.CenterPoint)
+			   || !ParamVector.EQ(CenterPoint, o.CenterPoint)
 			   )
 			{
 				return false;
@@ -78,9 +78,8 @@ namespace AlbeDor.Core
 
 			PolarNumber = o.PolarNumber;
 			PolarUnitAngle = o.PolarUnitAngle;
-			// The centre vector instance is shared with the source, while the base Copy clones the
-			// base point.
-			CenterPoint = o.CenterPoint;
+			// The centre vector is cloned, as the base Copy clones the base point.
+			CenterPoint = o.CenterPoint?.Clone();
 
 			return this;
 		}

@@ -1025,6 +1025,20 @@ namespace AlbeDor.Core.Tests
         }
 
         [Fact]
+        public void Polar_array_parameters_copied_and_given_a_new_centre_leave_the_original_centre_until_set()
+        {
+            var provider = new ArrayParameterProvider(new LcArrayPolar());
+            var copy = (ArrayParameterProvider)provider.Clone();
+            var centre = System.ComponentModel.TypeDescriptor.GetProperties(copy.ParamArray)["CenterPoint"];
+
+            ((ParamVector)centre.GetValue(copy.ParamArray)).X = "500";
+
+            Assert.Null(((ParamVector)centre.GetValue(provider.ParamArray)).X);
+            Assert.False(provider.Set(copy));
+            Assert.Equal("500", ((ParamVector)centre.GetValue(provider.ParamArray)).X);
+        }
+
+        [Fact]
         public void Linear_continuous_3d_dimension_saved_in_a_drawing_loads_back_as_that_dimension()
         {
             var doc = NewDrawing();
