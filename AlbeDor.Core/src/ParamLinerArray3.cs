@@ -59,7 +59,7 @@ namespace AlbeDor.Core
 
 			if (!Count.Equals(o.Count)
 			   || !Spacing.Equals(o.Spacing)
-			   || !Direction.Equals(o.Direction)
+			   || !ParamVector.EQ(Direction, o.Direction)
 			   )
 			{
 				return false;
@@ -75,7 +75,7 @@ namespace AlbeDor.Core
 
 			Count = o.Count;
 			Spacing = o.Spacing;
-			Direction = o.Direction;
+			Direction = o.Direction?.Clone();
 
 			return this;
 		}
