@@ -33,8 +33,8 @@ namespace AlbeDor.Core
 
 			// The count is truncated by the cast, so 5.8 gives 5.
 			var number = (int)executor.EvaluateDouble(polarArray.PolarNumber, PolarNumber, "数量", errors);
-			// The angle is also cast to int, so its fractional part is dropped: 22.5 becomes 22.
-			var unitAngle = (int)executor.EvaluateDouble(polarArray.PolarUnitAngle, PolarUnitAngle, "夹角", errors);
+			// The angle keeps its fractional part, so 22.5 stays 22.5.
+			var unitAngle = executor.EvaluateDouble(polarArray.PolarUnitAngle, PolarUnitAngle, "夹角", errors);
 			// The centre is evaluated as a 2D point; its Z expression plays no part here.
 			var center = executor.ExecuteVector2(polarArray.CenterPoint, CenterPoint, "中心点", errors);
 

@@ -1039,6 +1039,28 @@ namespace AlbeDor.Core.Tests
         }
 
         [Fact]
+        public void Polar_array_with_a_fractional_angle_keeps_it_when_its_parameters_run()
+        {
+            var doc = NewDrawing();
+            var block = new LcBlock();
+            block.Elements.Add(new LcLine(0, 0, 10, 0));
+            block.BasePoint = Vector2.Zero;
+            var array = doc.CreateObject<LcArrayPolar>();
+            array.BaseLcBlock = block;
+            array.BasePoint = new Vector2(100, 0);
+            array.PolarNumber = 16;
+            array.PolarUnitAngle = 22.5;
+            array.CenterPoint = new Vector2(0, 0);
+            array.ResAllElements();
+            doc.ModelSpace.InsertElement(array);
+            array.ParameterProvider = new ArrayParameterProvider(array);
+
+            array.ExcuteParam(new ParamExecutor());
+
+            Assert.Equal(22.5, array.PolarUnitAngle, 6);
+        }
+
+        [Fact]
         public void Linear_continuous_3d_dimension_saved_in_a_drawing_loads_back_as_that_dimension()
         {
             var doc = NewDrawing();
