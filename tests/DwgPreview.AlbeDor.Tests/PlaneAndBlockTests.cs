@@ -110,4 +110,16 @@ public sealed class PlaneAndBlockTests : IDisposable
 
         Assert.Equal("1,0 1,9", string.Join(" ", ring.Take(2).Select(p => Math.Round(p.X, 6) + "," + Math.Round(p.Y, 6))));
     }
+
+    [Fact]
+    public void An_open_outline_ends_its_ring_beside_its_last_point()
+    {
+        // Up from the origin and right to (10, 10): thickness 1 ends the ring one below the last
+        // point, on the same side as the start and the corner.
+        var points = new ListEx<Vector2> { new Vector2(0, 0), new Vector2(0, 10), new Vector2(10, 10) };
+
+        var ring = ShapeUtil.ComputeRingPoints(points, 1, false);
+
+        Assert.Equal("1,0 1,9 10,9", string.Join(" ", ring.Select(p => Math.Round(p.X, 6) + "," + Math.Round(p.Y, 6))));
+    }
 }

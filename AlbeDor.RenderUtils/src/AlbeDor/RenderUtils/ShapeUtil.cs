@@ -187,9 +187,10 @@ namespace AlbeDor.RenderUtils
                     newShapePoints.Push(v2);
                 }
 
-                v01.RotateAround(new Vector2(), -Math.PI / 2);
+                v01 = shapePoints[p_length - 1].Clone().Sub(shapePoints[p_length - 2]).Normalize();
+                v_01 = v01.RotateAround(new Vector2(), -Math.PI / 2);
 
-                Vector2 s_0_2 = shapePoints[0].Clone().Add(v_01.Clone().MultiplyScalar(thickNess));
+                Vector2 s_0_2 = shapePoints[p_length - 1].Clone().Add(v_01.Clone().MultiplyScalar(thickNess));
                 newShapePoints.Push(s_0_2);
             }
 
