@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using AlbeDor.Core;
+using AlbeDor.Core.Component;
 using AlbeDor.Core.Elements;
 using AlbeDor.MathLib;
 using AlbeDor.RenderUtils;
@@ -121,5 +123,26 @@ public sealed class PlaneAndBlockTests : IDisposable
         var ring = ShapeUtil.ComputeRingPoints(points, 1, false);
 
         Assert.Equal("1,0 1,9 10,9", string.Join(" ", ring.Select(p => Math.Round(p.X, 6) + "," + Math.Round(p.Y, 6))));
+    }
+
+    [Fact]
+    public void A_component_puts_the_base_point_of_its_embedded_model_at_its_insertion_point()
+    {
+        // The embedded model's base point is at (5, 0, 0), where its triangle starts; the
+        // instance is inserted at (100, 0, 0), so the triangle starts there and the instance
+        // stays where it was.
+        var definition = new GeneralComponentDefinition { Name = "Plate" };
+        var model = LcDocument.Create();
+        definition.Solid3dProviders.Add(new Solid3dProviderSource { Name = "3D", SourceType = GeometrySouceType.EmbedDoc, EmbedDoc = model });
+        model.ModelSpace.InsertElement(new LcBasePoint3d { Transform3d = new Transform3d(null, new Vector3(5, 0, 0)) });
+        var triangle = new GeometryData { Verteics = new double[] { 5, 0, 0, 6, 0, 0, 5, 1, 0 }, Indics = new[] { 0, 1, 2 }, Groups = new GeometryGroup[0] };
+        var edges = new GeometryData { Verteics = new double[] { 5, 0, 0, 6, 0, 0 }, Indics = new[] { 0, 1 } };
+        model.ModelSpace.InsertElement(new LcSolid3d { Solid3d = new Solid3d { Geometry = triangle, Edge = edges } });
+        var instance = new GeneralComponentInstance(definition) { Transform3d = new Transform3d(null, new Vector3(100, 0, 0)) };
+
+        var geometry = ((ThreeJs4Net.Mesh)ComponentCreator.CreateComponentInstanceRenderInfo(instance, new Stack<LcObject>(), new ModelOptions())[0]).geometry;
+        geometry.computeBoundingBox();
+
+        Assert.Equal((100d, 100d), (geometry.boundingBox.Min.X, instance.Transform3d.Position.X));
     }
 }

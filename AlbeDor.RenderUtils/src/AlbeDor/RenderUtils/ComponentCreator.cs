@@ -98,11 +98,11 @@ namespace AlbeDor.RenderUtils
                 ParamExecutor.ApplyComponentInstanceParameters(solidProvider.EmbedDoc, comIns.Definition, comIns.Properties, comIns.Document);
 
                 var cins = comIns;
-                Transform3d ct = comIns.Transform3d;
+                Transform3d ct = comIns.Transform3d.Clone();
 
                 var bp = solidProvider.EmbedDoc.ModelSpace.Elements.FirstOrDefault(e => e is LcBasePoint3d) as LcBasePoint3d;
                 if (bp != null)
-                    ct.Premultiply(bp.Transform3d.Clone().Identity());
+                    ct.Multiply(new Transform3d() { Matrix = bp.Transform3d.Matrix.Clone().Invert() });
 
                 // Keyed by definition. The first instance of a definition is built in full and
                 // remembered with its traversal transform. Later instances of the same definition
