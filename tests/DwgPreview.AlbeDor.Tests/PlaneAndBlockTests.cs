@@ -145,4 +145,19 @@ public sealed class PlaneAndBlockTests : IDisposable
 
         Assert.Equal((100d, 100d), (geometry.boundingBox.Min.X, instance.Transform3d.Position.X));
     }
+
+    [Fact]
+    public void A_placed_solid_with_a_stored_mesh_is_drawn_in_the_same_place_each_time()
+    {
+        // A triangle and its edge from x = 0, stored with the solid and placed 10 along x: every
+        // drawing starts both at x = 10 and leaves the stored points at x = 0.
+        var triangle = new GeometryData { Verteics = new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, Indics = new[] { 0, 1, 2 }, Groups = new GeometryGroup[0] };
+        var edges = new GeometryData { Verteics = new double[] { 0, 0, 0, 1, 0, 0 }, Indics = new[] { 0, 1 } };
+        var solid = new LcSolid3d { Solid3d = new Solid3d { Geometry = triangle, Edge = edges }, Transform3d = new Transform3d(null, new Vector3(10, 0, 0)) };
+
+        var starts = Enumerable.Range(0, 2).SelectMany(_ => ComponentCreator.CreateElementRenderInfo(solid, new Stack<LcObject>(), new ModelOptions())
+            .Select(o => ((ThreeJs4Net.GeometryObject)o).geometry).Select(g => { g.computeBoundingBox(); return g.boundingBox.Min.X; })).ToList();
+
+        Assert.Equal("10 10 10 10, stored at 0 0", string.Join(" ", starts) + ", stored at " + triangle.Verteics[0] + " " + edges.Verteics[0]);
+    }
 }

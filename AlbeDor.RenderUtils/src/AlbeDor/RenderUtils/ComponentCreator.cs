@@ -252,8 +252,8 @@ namespace AlbeDor.RenderUtils
                 solid.Solid3d.CreateMesh(options.LOD);
                 GeometryData geoData = solid.Solid3d.Geometry;
                 BufferGeometry scene = new BufferGeometry();
-                scene.setAttribute("position", new BufferAttribute(geoData.Verteics, 3, false));
-                scene.setIndex(new BufferAttribute(geoData.Indics, 1, false));
+                scene.setAttribute("position", new BufferAttribute(geoData.Verteics.ToArray(), 3, false));
+                scene.setIndex(new BufferAttribute(geoData.Indics.ToArray(), 1, false));
                 // UVs are attached only when the counts match, at 2 floats per vertex against 3.
                 // For example, 12 position floats means 4 vertices, which need 8 UV floats.
                 if (geoData.Uvs != null && geoData.Uvs.Length / 2 == geoData.Verteics.Length / 3)
@@ -264,7 +264,7 @@ namespace AlbeDor.RenderUtils
                 // length as the positions.
                 if (geoData.Normals != null && geoData.Normals.Length == geoData.Verteics.Length)
                 {
-                    scene.setAttribute("normal", new BufferAttribute(geoData.Normals, 3, false));
+                    scene.setAttribute("normal", new BufferAttribute(geoData.Normals.ToArray(), 3, false));
                 }
                 scene.groups.AddRange(geoData.Groups);
 
@@ -315,7 +315,7 @@ namespace AlbeDor.RenderUtils
                 // A missing edge throws here and is caught below, so the whole solid is dropped.
                 var lData = solid.Solid3d.Edge;
                 BufferGeometry lScene = new BufferGeometry();
-                lScene.setAttribute("position", new BufferAttribute(lData.Verteics, 3, false));
+                lScene.setAttribute("position", new BufferAttribute(lData.Verteics.ToArray(), 3, false));
                 lScene.setIndex(new BufferAttribute(lData.Indics, 1, false));
                 if (solid.Transform3d != null)
                 {
