@@ -460,4 +460,20 @@ public sealed partial class CommandTests : IDisposable
         Assert.Equal(new LcElement[] { line }, Elements);
         Assert.False(editor.CommandCenter.InAction);
     });
+
+    [Fact]
+    public void Break_undo_at_the_fence_prompt_ends_the_command() => Sta.Run(() =>
+    {
+        Open();
+        Line(0, 0, 1000, 0);
+        Run("BREAK", "F", "500,-500", "U");
+        Assert.False(editor.CommandCenter.InAction);
+        Assert.Equal("", bar.GetPrompt());
+
+        // The next command takes its answers alone: no window prompt of BREAK is left waiting.
+        Run("LINE", "0,1000", "1000,1000", "E");
+        Assert.DoesNotContain("窗口说明无效。", bar.GetAllInfos());
+        Assert.Equal(new[] { "0,0,1000,0", "0,1000,1000,1000" }, Elements.Select(Box));
+        Assert.False(editor.CommandCenter.InAction);
+    });
 }

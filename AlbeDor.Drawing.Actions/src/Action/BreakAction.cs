@@ -322,7 +322,7 @@ namespace AlbeDor.Drawing.Actions.Action
                         if (result5.Option.ToUpper() == "U")
                         {
                             Cancel();
-                            break;
+                            return;
                         }
                         else if (result5.Option == " " || result5.Option == "")
                         {
