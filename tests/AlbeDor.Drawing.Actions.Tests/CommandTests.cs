@@ -475,5 +475,10 @@ public sealed partial class CommandTests : IDisposable
         Assert.DoesNotContain("窗口说明无效。", bar.GetAllInfos());
         Assert.Equal(new[] { "0,0,1000,0", "0,1000,1000,1000" }, Elements.Select(Box));
         Assert.False(editor.CommandCenter.InAction);
+
+        // BREAKATPOINT's fence ends the same way, and asks for no fence point again.
+        Run("BREAKATPOINT", "F", "500,-500", "U");
+        Assert.False(editor.CommandCenter.InAction);
+        Assert.Equal("", bar.GetPrompt());
     });
 }

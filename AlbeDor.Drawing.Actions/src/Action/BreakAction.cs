@@ -574,11 +574,11 @@ namespace AlbeDor.Drawing.Actions.Action
                         }
                         else
                         {
-                            // "U" cancels and restarts the fence from its first point.
+                            // "U" cancels the command.
                             if (result3.Option.ToUpper() == "U")
                             {
                                 Cancel();
-                                goto LineTwo;
+                                return;
                             }
                             else if (result3.Option == " " || result3.Option == "")
                             {
