@@ -161,8 +161,8 @@ namespace AlbeDor.Drawing.Actions.Action
                             return;
                         }
 
-                        // ValueX is uppercased without a null check, unlike the other prompts.
-                        if (secondPointResult2.ValueX.ToUpper() == "L")
+                        // A null reply matches neither L nor W and repeats the prompt.
+                        if (secondPointResult2.ValueX?.ToUpper() == "L")
                         {
                         RectangLengthValue:
                             LcCreateStep lcCreateStep3 = method.Steps[10];
@@ -193,7 +193,7 @@ namespace AlbeDor.Drawing.Actions.Action
                                 goto RectangLengthValue;
                             }
                         }
-                        else if (secondPointResult2.ValueX.ToUpper() == "W")
+                        else if (secondPointResult2.ValueX?.ToUpper() == "W")
                         {
                         RectangWidth:
                             LcCreateStep lcCreateStep4 = method.Steps[11];
