@@ -531,7 +531,9 @@ namespace AlbeDor.Drawing.Actions
                 var step0 = SetCurStep(curMethod, 0);
                 PointInputer.InputSystem.DynamicInput.SetInputEditLengthAngle();
                 var iptRtn0 = await PointInputer.Execute(step0.Options);
-                if (iptRtn0.IsCancelled)
+                // Enter pressed in the drawing comes back cancelled, with PressKey set, and takes
+                // the default below.
+                if (iptRtn0.IsCancelled && PointInputer.PressKey != "Enter")
                 {
                     Cancel();
                     return;
@@ -556,6 +558,8 @@ namespace AlbeDor.Drawing.Actions
                     // to step 2.
                     inputRef = false;
                 }
+                // Enter or an empty reply takes the prompt's default, exit, and keeps the edits.
+                else if (string.IsNullOrWhiteSpace(iptRtn0.Option)) break;
                 else if (iptRtn0.Option != null && iptRtn0.Option != "R")
                 {
                     commandCtrl.WriteInfo("需要点或选项关键字");

@@ -366,6 +366,20 @@ public sealed partial class CommandTests : IDisposable
     });
 
     [Fact]
+    public void Point_by_point_edit_answered_with_enter_at_its_first_prompt_ends() => Sta.Run(() =>
+    {
+        Open();
+        // A cancel at the next-point prompt creates the dimension.
+        Run("DIMPOINTBYPOINT", "0,0", "1000,0", "500,300");
+        Press("", 27);
+        var dimension = Elements.OfType<DimPointByPoint>().Single();
+        RunOn(dimension, "DIMPOINTBYPOINTEDIT", "");
+
+        Assert.False(editor.CommandCenter.InAction);
+        Assert.Equal((true, "0,0 1000,0"), (dimension.Visible, string.Join(" ", dimension.DimPoints.Select(p => p.X + "," + p.Y))));
+    });
+
+    [Fact]
     public void Rotated_and_scaled_copies_of_a_ray_keep_it_pointing_from_its_moved_start() => Sta.Run(() =>
     {
         Open();
