@@ -344,7 +344,7 @@ namespace AlbeDor.Drawing.Actions
                         {
                             // An empty option ends input the same way Enter does. Any other
                             // keyword only prints a hint and asks again.
-                            if (iptRtn3.Option == "") break;
+                            if (iptRtn3.Option.Trim() == "") break;
                             commandCtrl.WriteInfo("需要点或选项关键字");
                         }
                     }

@@ -366,6 +366,16 @@ public sealed partial class CommandTests : IDisposable
     });
 
     [Fact]
+    public void Point_by_point_dimension_answered_with_enter_at_the_next_point_is_added() => Sta.Run(() =>
+    {
+        Open();
+        Run("DIMPOINTBYPOINT", "0,0", "1000,0", "500,300", "");
+
+        Assert.False(editor.CommandCenter.InAction);
+        Assert.Equal("0,0 1000,0", string.Join(" ", Elements.OfType<DimPointByPoint>().Single().DimPoints.Select(p => p.X + "," + p.Y)));
+    });
+
+    [Fact]
     public void Point_by_point_edit_answered_with_enter_at_its_first_prompt_ends() => Sta.Run(() =>
     {
         Open();
