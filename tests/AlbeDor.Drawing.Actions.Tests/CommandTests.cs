@@ -311,6 +311,20 @@ public sealed partial class CommandTests : IDisposable
     });
 
     [Fact]
+    public void Stretched_arc_moves_the_end_in_its_window_and_keeps_its_height() => Sta.Run(() =>
+    {
+        Open();
+        // A half circle from (1000,0) through (0,1000) to (-1000,0), its start in the window.
+        var arc = new Arc2d(0, Math.PI, new Vector2(0, 0), 1000, false);
+        var window = new Box2(new Vector2(900, -100), new Vector2(1100, 100));
+        var stretched = new Action.StretchAction(editor).StretchArc(arc, new Vector2(1000, 0), window);
+
+        // Through (2000,0), (500,1000) and (-1000,0).
+        Assert.Equal((2000.0, 0.0, -1000.0, 0.0, 500.0, -625.0, 1625.0), (Math.Round(stretched.Startp.X, 6), Math.Round(stretched.Startp.Y, 6),
+            Math.Round(stretched.Endp.X, 6), Math.Round(stretched.Endp.Y, 6), Math.Round(stretched.Center.X, 6), Math.Round(stretched.Center.Y, 6), Math.Round(stretched.Radius, 6)));
+    });
+
+    [Fact]
     public void Unknown_command_and_cancelled_input_leave_the_drawing_as_it_was() => Sta.Run(() =>
     {
         Open();

@@ -342,7 +342,11 @@ namespace AlbeDor.Drawing.Actions.Action
 
         public bool NeedUpdateCache { get; set; }
 
-        public Arc2d StretchArc(Curve2d element, Vector2 moveVector)
+        /// <summary>
+        /// Stretches the arc against the window it was selected with, as the elements' own
+        /// Stretch and DrawStretch take theirs.
+        /// </summary>
+        public Arc2d StretchArc(Curve2d element, Vector2 moveVector, Box2 box)
         {
             Arc2d arc = element as Arc2d;
             Vector2 sp = new Vector2();
