@@ -384,8 +384,8 @@ namespace AlbeDor.Drawing.Actions
         public static string CommandName = "";
         /// <summary>
         /// Converts every picked element into boundary candidates and asks HatchToolsApi for loops.
-        /// A zero result keeps the previous BoundaryLoops, so the check below can succeed with
-        /// loops from an earlier pick.
+        /// A zero result keeps the previous BoundaryLoops but fails, so loops from an earlier pick
+        /// are not taken as found.
         /// </summary>
         bool SelectBoundaryFromEntityUsingHatchTools(List<LcElement> cnadidates)
         {
@@ -405,8 +405,8 @@ namespace AlbeDor.Drawing.Actions
                 {
                     BoundaryLoops = resultLoop;
                 }
-
-                return BoundaryLoops.numLoops() != 0;
+                // Elements with no boundary among them fail even when an earlier pick left loops.
+                return result != 0 && BoundaryLoops.numLoops() != 0;
             }
             return false;
         }
