@@ -382,8 +382,14 @@ namespace AlbeDor.Drawing.Actions
             var createMethod = CreateMethods[(int)GroupActionName.Edit];
             //选择编辑对象选择
             List<LcElement> _Group = new List<LcElement>();
-            // Uses the first selected group. If no group is selected, FirstOrDefault gives null.
+            // Uses the first selected group. With no group selected there is none to add to, so
+            // the command ends.
             _Group = GetGroupSelects();
+            if (_Group.Count == 0)
+            {
+                Cancel();
+                return;
+            }
             //添加选择状态
             docRt.Action.SelectElements(docEditor, _Group);
 
@@ -415,6 +421,12 @@ namespace AlbeDor.Drawing.Actions
             //选择编辑对象选择
             List<LcElement> _Group = new List<LcElement>();
             _Group = GetGroupSelects();
+            // With no group selected there is none to remove from, so the command ends.
+            if (_Group.Count == 0)
+            {
+                Cancel();
+                return;
+            }
             //添加选择状态
             docRt.Action.SelectElements(docEditor, _Group);
 

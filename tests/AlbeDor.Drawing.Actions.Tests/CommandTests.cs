@@ -500,6 +500,22 @@ public sealed partial class CommandTests : IDisposable
     });
 
     [Fact]
+    public void Addgroup_and_removegroup_with_no_group_selected_end_and_leave_the_drawing_as_it_was() => Sta.Run(() =>
+    {
+        Open();
+        var at = editor.ActiveViewportRt.ConvertScrToWcs(new Vector2(400, 300));
+        var line = Line(at.X - 100, at.Y, at.X + 100, at.Y);
+        // The line is then picked at the center of the window, where the command would ask for it.
+        Run("ADDGROUP");
+        Click(400, 300);
+        Run("REMOVEGROUP");
+        Click(400, 300);
+
+        Assert.Equal(new LcElement[] { line }, Elements);
+        Assert.False(editor.CommandCenter.InAction);
+    });
+
+    [Fact]
     public void Break_undo_at_the_fence_prompt_ends_the_command() => Sta.Run(() =>
     {
         Open();
