@@ -516,8 +516,14 @@ namespace AlbeDor.Drawing.Actions
             }
             else
             {
-                // With a selection already present, only the first selected element is used.
+                // With a selection already present, only the first selected element is used, and
+                // it must be a DimPointByPoint, as a picked one must.
                 var temp = docRt.Action.SelectedElements[0] as DimPointByPoint;
+                if (temp == null)
+                {
+                    Cancel();
+                    return;
+                }
                 RefPoint = temp.DimPoints.Last() + temp.ELineDir * temp.ELineLenth;
                 docRt.Document.SnapPrePoint = RefPoint;
                 DimPointByPoint = temp.Clone() as DimPointByPoint;

@@ -404,6 +404,17 @@ public sealed partial class CommandTests : IDisposable
     });
 
     [Fact]
+    public void Point_by_point_edit_on_a_selected_line_ends_and_leaves_the_line() => Sta.Run(() =>
+    {
+        Open();
+        var line = Line(0, 0, 1000, 0);
+        RunOn(line, "DIMPOINTBYPOINTEDIT");
+
+        Assert.False(editor.CommandCenter.InAction);
+        Assert.Equal(new LcElement[] { line }, Elements);
+    });
+
+    [Fact]
     public void Rotated_and_scaled_copies_of_a_ray_keep_it_pointing_from_its_moved_start() => Sta.Run(() =>
     {
         Open();
