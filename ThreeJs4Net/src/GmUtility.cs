@@ -419,10 +419,11 @@ namespace ThreeJs4Net
             {
                 if (bg.attributes.Count == 0)
                     continue;
-                // Each input counted here needs position, normal and an index, with normals as
-                // long as positions.
+                // Each input counted here needs position and normal, with normals as long as
+                // positions; an index is optional.
                 vertices_len += bg.attributes["position"].array.Length;
-                index_len += bg.index.intArray.Length;
+                if (bg.index != null)
+                    index_len += bg.index.intArray.Length;
                 normal_len += bg.attributes["normal"].array.Length;
             }
             geo.setAttribute("position", new Float32BufferAttribute(vertices_len, 3, false), false);

@@ -56,6 +56,19 @@ namespace ThreeJs4Net.Tests
             Assert.Null(merged.index);
         }
 
+        [Fact]
+        public void MergingAGeometryWithoutIndexKeepsItsPositions()
+        {
+            var geo = new BufferGeometry();
+            geo.setAttribute("position", new Float32BufferAttribute(new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, 3));
+            geo.setAttribute("normal", new Float32BufferAttribute(new double[] { 0, 0, 1, 0, 0, 1, 0, 0, 1 }, 3));
+
+            var merged = GmUtility.mergeGeometry(geo);
+
+            Assert.Equal(new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, merged.attributes["position"].array);
+            Assert.Null(merged.index);
+        }
+
         private sealed class RenderObj : IRenderObject
         {
             public long Id { get; set; }
