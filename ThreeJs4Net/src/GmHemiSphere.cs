@@ -50,10 +50,10 @@ namespace ThreeJs4Net
             ListEx<Vector3> centers = new ListEx<Vector3>();
             foreach (double angle in args)
             {
-                // Profile points lie on a half circle in the XY plane; each one's Y value becomes
-                // the radius of a ring around the X axis.
-                double px = radius * Math.Cos(angle) + this.center.X;
-                double y = radius * Math.Sin(angle) + this.center.Y;
+                // Profile points lie on a half circle about the origin in the XY plane; each one's
+                // Y value becomes the radius of a ring around the X axis.
+                double px = radius * Math.Cos(angle);
+                double y = radius * Math.Sin(angle);
                 centers.Add(new Vector3(px, y, 0));
             }
             ListEx<ListEx<Vector3>> points = new ListEx<ListEx<Vector3>>();
@@ -109,8 +109,10 @@ namespace ThreeJs4Net
                 zPole = z.Clone().Cross(xPole);
             }
             Matrix4 affineTransform = new Matrix4();
-            // The local Z axis is mapped onto dir, which points the dome's axis along it.
+            // The local Z axis is mapped onto dir, which points the dome's axis along it, and the
+            // origin is moved to center.
             affineTransform.MakeBasis(xPole, zPole, z);
+            affineTransform.SetPosition(center);
             attribute.applyMatrix(affineTransform);
             return attribute;
         }

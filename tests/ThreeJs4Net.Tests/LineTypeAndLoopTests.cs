@@ -123,6 +123,18 @@ namespace ThreeJs4Net.Tests
         }
 
         [Fact]
+        public void HemisphereAwayFromTheOriginStaysOnItsSphere()
+        {
+            var gm = new GeometryMaker().newGeometry();
+            var dome = new GmHemiSphere(gm, "h", 0, 5, 3, 0, 0, 1, 2);
+
+            var position = dome.generate().position;
+
+            for (int i = 0; i < position.Count; i += 3)
+                Assert.Equal(2, new Vector3(position[i], position[i + 1] - 5, position[i + 2] - 3).Length(), 6);
+        }
+
+        [Fact]
         public void OffsettingACloneLeavesTheOriginalLoop()
         {
             var rect = new GmRect(null, "r", 0, 0, 4, 2, false);
