@@ -644,7 +644,7 @@ namespace ThreeJs4Net
                     ListEx<Vector3> dotpts = pathpts[i];
                     map.Add(i, new ListEx<Vector3>());
                     Vector3 sp = dotpts[dotpts.Count - 1];
-                    var dir = next.dirs[next.dirs.Count - 1].Clone().Negate();
+                    var dir = curdir.Clone();
                     ray.Direction.Copy(dir);
                     // 平行情况
                     bool isparll = Math.Abs(dir.Dot(intPlane.Normal)) < 0.001;
@@ -697,9 +697,9 @@ namespace ThreeJs4Net
                     }
                     else
                     {
-                        // The hit is inserted before the last sample, not after it, so the
-                        // original end sample stays last.
-                        dotpts.Insert(dotpts.Count -1, newsp);
+                        // The end sample can be pushed onto the plane along the arc's end
+                        // tangent, which means the arc is extended: the hit is put after it.
+                        dotpts.Add(newsp);
                         map[i] = dotpts;
                     }
                 }

@@ -134,6 +134,27 @@ namespace ThreeJs4Net.Tests
                 Assert.Equal(2, new Vector3(position[i], position[i + 1] - 5, position[i + 2] - 3).Length(), 6);
         }
 
+        // A square section swept along a quarter arc of radius 1000 that ends heading +Z, then along
+        // a line turning to +X: the joint is mitred, so no wall is pulled in to the path's corner
+        // point (1000, 0, 0).
+        [Fact]
+        public void LoftOfAnArcTurningIntoALineKeepsItsWallsOffTheCorner()
+        {
+            var gm = new GeometryMaker().newGeometry();
+            var path = new GmPath();
+            path.curves = new ListEx<GmCurve>
+            {
+                new GmArc3(new Vector3(0, 0, 0), new Vector3(0, 0, -1000), new Vector3(1000, 0, 0), 1000, System.Math.PI / 2, 0, true),
+                new GmLine(new Vector3(1000, 0, 0), new Vector3(3000, 0, 0)),
+            };
+            var loft = new GmLoft3(gm, "l", new GmRect(null, "r", -50, -50, 50, 50, false), path);
+
+            var position = loft.generate().position;
+
+            for (int i = 0; i < position.Count; i += 3)
+                Assert.True(new Vector2(position[i] - 1000, position[i + 2]).Length() >= 50 - 1e-6);
+        }
+
         [Fact]
         public void OffsettingACloneLeavesTheOriginalLoop()
         {
