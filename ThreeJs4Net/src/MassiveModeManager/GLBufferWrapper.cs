@@ -239,6 +239,7 @@ namespace ThreeJs4Net.MassiveModeManager
 
         public void Dispose()
         {
+            GL.DeleteBuffer(GLAttribute.buffer);
         }
     }        
 }
