@@ -54,6 +54,34 @@ namespace AlbeDor.MathLib.Tests
         }
 
         [Fact]
+        public void PickPoint_SameSquarePickedFourTimesOnOneBuilder_GivesTheRegionEachTime()
+        {
+            var builderType = MathLib.GetType("AlbeDor.MathLib.Hatch.RegionBuilder");
+            var builder = builderType.GetMethod("createObjectEnt").Invoke(null, null);
+            try
+            {
+                var curveType = MathLib.GetType("AlbeDor.MathLib.Hatch.IRegionBuilder+Curve");
+                var listType = MathLib.GetType("AlbeDor.MathLib.Hatch.IRegionBuilder+CurvePtrList");
+                var outer = Enum.ToObject(MathLib.GetType("AlbeDor.MathLib.Hatch.IRegionBuilder+IslandDetection"), 1);
+                var p = new[] { new Vector2(0, 0), new Vector2(1000, 0), new Vector2(1000, 1000), new Vector2(0, 1000) };
+                for (int pick = 0; pick < 4; pick++)
+                {
+                    var curves = Activator.CreateInstance(listType);
+                    for (int i = 0; i < 4; i++)
+                        Call(curves, "AddLast", Activator.CreateInstance(curveType, new Line2d(p[i].Clone(), p[(i + 1) % 4].Clone()), false));
+
+                    Call(builder, "computeRegions", curves, new Point2d { XY = new Vector2(500, 500) }, outer, new Box2(new Vector2(-2000, -2000), new Vector2(2000, 2000)), null);
+
+                    Assert.Equal(1, (int)Call(builder, "numOfOuterRegions"));
+                }
+            }
+            finally
+            {
+                Call(builder, "DeleteThis");
+            }
+        }
+
+        [Fact]
         public void PolyVertexTree_TwoSegmentsMeetingInsideTheRange_ShareOneVertexAtTheCommonEnd()
         {
             var pointType = MathLib.GetType("AlbeDor.MathLib.Hatch.RegionPoint2D");

@@ -299,6 +299,7 @@ namespace AlbeDor.MathLib.Hatch
             }
 
             this.m_eErrorCode = IRegionBuilder.ErrorCode.eOk;
+            var tempTolerance = new CommonTol(m_Tolerance);
 
             try
             {
@@ -579,10 +580,9 @@ namespace AlbeDor.MathLib.Hatch
                     else //if (numOfCurves >= 2)
                     {
                         // From here on, m_Tolerance is scaled to the coordinate range.
-                        // tempTolerance keeps the old value, but nothing shown restores it.
+                        // tempTolerance keeps the old value, which is restored on the way out.
                         var regionTol = realisticTolerance();
 
-                        var tempTolerance = new CommonTol(m_Tolerance);
                         var regionRefineTol = new CommonTol(m_Tolerance.equalReal(), visualGapTol(), visualGapTol());
                         m_Tolerance = new CommonTol(regionTol);
 
@@ -973,6 +973,10 @@ namespace AlbeDor.MathLib.Hatch
             catch
             {
                 return (m_eErrorCode);
+            }
+            finally
+            {
+                m_Tolerance = tempTolerance;
             }
         }
 
