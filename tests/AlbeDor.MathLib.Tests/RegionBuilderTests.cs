@@ -82,6 +82,28 @@ namespace AlbeDor.MathLib.Tests
         }
 
         [Fact]
+        public void PickPoint_WhenTheComputationThrows_DoesNotReportSuccess()
+        {
+            // A null curve list throws inside the computation, on its first use.
+            var builderType = MathLib.GetType("AlbeDor.MathLib.Hatch.RegionBuilder");
+            var builder = builderType.GetMethod("createObjectEnt").Invoke(null, null);
+            try
+            {
+                var listType = MathLib.GetType("AlbeDor.MathLib.Hatch.IRegionBuilder+CurvePtrList");
+                var outer = Enum.ToObject(MathLib.GetType("AlbeDor.MathLib.Hatch.IRegionBuilder+IslandDetection"), 1);
+                var compute = builderType.GetMethod("computeRegions", new[] { listType, typeof(Point2d), outer.GetType(), typeof(Box2), typeof(Matrix3) });
+
+                var code = compute.Invoke(builder, new object[] { null, new Point2d { XY = new Vector2(5, 5) }, outer, null, null });
+
+                Assert.NotEqual("eOk", code.ToString());
+            }
+            finally
+            {
+                Call(builder, "DeleteThis");
+            }
+        }
+
+        [Fact]
         public void PolyVertexTree_TwoSegmentsMeetingInsideTheRange_ShareOneVertexAtTheCommonEnd()
         {
             var pointType = MathLib.GetType("AlbeDor.MathLib.Hatch.RegionPoint2D");

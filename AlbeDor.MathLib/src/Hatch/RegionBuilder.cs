@@ -972,6 +972,7 @@ namespace AlbeDor.MathLib.Hatch
             }
             catch
             {
+                setErrorCode(IRegionBuilder.ErrorCode.eUnknownError);
                 return (m_eErrorCode);
             }
             finally
