@@ -26,5 +26,26 @@ namespace AlbeDor.MathLib.Tests
             Assert.Equal(1, (int)Call(intersector, "numIntPoints"));
             Assert.Equal(1, (int)Call(Call(intersector, "Copy"), "numIntPoints"));
         }
+
+        [Fact]
+        public void OverlapDirection_AsTheFirstQueryOnLinesRunningOppositeWays_IsFalse()
+        {
+            // Overlapping lines are intersected inside a region builder, which is made here.
+            var builderType = MathLib.GetType("AlbeDor.MathLib.Hatch.RegionBuilder");
+            var builder = builderType.GetMethod("createObjectEnt").Invoke(null, null);
+            try
+            {
+                var segmentType = MathLib.GetType("AlbeDor.MathLib.Hatch.RegionLineSeg");
+                var first = Activator.CreateInstance(segmentType, new Line2d(new Vector2(0, 0), new Vector2(10, 0)));
+                var second = Activator.CreateInstance(segmentType, new Line2d(new Vector2(8, 0), new Vector2(2, 0)));
+                var intersector = Activator.CreateInstance(ImplType, first, second, null);
+
+                Assert.False((bool)Call(intersector, "overlapDirection"));
+            }
+            finally
+            {
+                builderType.GetMethod("DeleteThis").Invoke(builder, null);
+            }
+        }
     }
 }

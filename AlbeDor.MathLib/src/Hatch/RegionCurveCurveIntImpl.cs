@@ -1384,6 +1384,10 @@ namespace AlbeDor.MathLib.Hatch
             {
                 return false;
             }
+            if (!m_bIsValid)
+            {
+                compute();
+            }
             RegionXPoints points = new RegionXPoints();
             if (getOverlapPoints(ref points) == 0)
             {
