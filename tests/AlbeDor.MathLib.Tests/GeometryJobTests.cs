@@ -293,5 +293,33 @@ namespace AlbeDor.MathLib.Tests
             Assert.Equal((105, 4.330127), (Math.Round(points.First().X, 6), Math.Round(points.First().Y, 6)));
             Assert.Equal((95, 4.330127), (Math.Round(points.Last().X, 6), Math.Round(points.Last().Y, 6)));
         }
+
+        private static Type HatchType(string name)
+        {
+            return typeof(RegionInterval).Assembly.GetType("AlbeDor.MathLib.Hatch." + name);
+        }
+
+        private static object Call(object target, string name)
+        {
+            return target.GetType().GetMethod(name, Type.EmptyTypes).Invoke(target, null);
+        }
+
+        private static object[] ApproxEllipseWithArcs(int count)
+        {
+            var ellipse = Activator.CreateInstance(HatchType("RegionEllipArc"), Activator.CreateInstance(HatchType("RegionPoint2D"), 0.0, 0.0),
+                Activator.CreateInstance(HatchType("RegionVector2D"), 1.0, 0.0), Activator.CreateInstance(HatchType("RegionVector2D"), 0.0, 1.0), 2.0, 1.0);
+            var args = new object[] { count, Activator.CreateInstance(typeof(CommonArray<>).MakeGenericType(HatchType("RegionCircArc"))) };
+            Assert.True((bool)HatchType("RegionEllipArc").GetMethod("approxWithArcs").Invoke(ellipse, args));
+            return ((System.Collections.IEnumerable)args[1]).Cast<object>().ToArray();
+        }
+
+        [Fact]
+        public void ApproxWithArcs_OfAnEllipse_RepeatsTheFirstQuartersRadiiInEachQuarter()
+        {
+            var radii = ApproxEllipseWithArcs(12).Select(a => Math.Round((double)Call(a, "radius"), 6)).ToArray();
+
+            var quarter = radii.Take(3);
+            Assert.Equal(quarter.Concat(quarter.Reverse()).Concat(quarter).Concat(quarter.Reverse()), radii);
+        }
     }
 }

@@ -1525,9 +1525,8 @@ namespace AlbeDor.MathLib.Hatch {
                     regionVector2D = arcs[l].endPoint().mirror(symLine) - arcCenter;
                     int targetIndex = 2 * (numOfArcs / 4) - l - 1;
                     regionCircArc.set(arcCenter, arcs[l].radius(), 0.0, arcs[l].endAng() - arcs[l].startAng(), regionVector2D);
-                    // Stores the same regionCircArc object in every slot. Each later set() also
-                    // changes the arcs already stored.
-                    arcs[targetIndex] = regionCircArc;
+                    // Stores a copy, so that each later set() leaves the arcs already stored alone.
+                    arcs[targetIndex] = new RegionCircArc(regionCircArc);
                 }
 
                 symLine.set(center(), m_MajorAxis);
@@ -1536,7 +1535,7 @@ namespace AlbeDor.MathLib.Hatch {
                     regionVector2D = arcs[m].endPoint().mirror(symLine) - arcCenter;
                     int targetIndex = 2 * (numOfArcs / 2) - m - 1;
                     regionCircArc.set(arcCenter, arcs[m].radius(), 0.0, arcs[m].endAng() - arcs[m].startAng(), regionVector2D);
-                    arcs[targetIndex] = regionCircArc;
+                    arcs[targetIndex] = new RegionCircArc(regionCircArc);
                 }
             }
 
