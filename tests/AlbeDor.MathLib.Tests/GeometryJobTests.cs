@@ -321,5 +321,15 @@ namespace AlbeDor.MathLib.Tests
             var quarter = radii.Take(3);
             Assert.Equal(quarter.Concat(quarter.Reverse()).Concat(quarter).Concat(quarter.Reverse()), radii);
         }
+
+        [Fact]
+        public void ApproxWithArcs_OfAnEllipse_ChainsEachArcToTheNext()
+        {
+            var arcs = ApproxEllipseWithArcs(12);
+
+            (double, double) Xy(object point) => (Math.Round((double)point.GetType().GetProperty("x").GetValue(point), 6), Math.Round((double)point.GetType().GetProperty("y").GetValue(point), 6));
+            for (int i = 0; i < arcs.Length; i++)
+                Assert.Equal(Xy(Call(arcs[i], "endPoint")), Xy(Call(arcs[(i + 1) % arcs.Length], "startPoint")));
+        }
     }
 }

@@ -1521,7 +1521,7 @@ namespace AlbeDor.MathLib.Hatch {
                 // then mirrors the half across the major axis. The target index reverses the order
                 // so the arcs stay in sequence.
                 for (int l = numOfArcs / 4 - 1; l >= 0; l--) {
-                    arcCenter = arcs[l].center().mirror(symLine);
+                    arcCenter = new RegionPoint2D(arcs[l].center()).mirror(symLine);
                     regionVector2D = arcs[l].endPoint().mirror(symLine) - arcCenter;
                     int targetIndex = 2 * (numOfArcs / 4) - l - 1;
                     regionCircArc.set(arcCenter, arcs[l].radius(), 0.0, arcs[l].endAng() - arcs[l].startAng(), regionVector2D);
@@ -1531,7 +1531,7 @@ namespace AlbeDor.MathLib.Hatch {
 
                 symLine.set(center(), m_MajorAxis);
                 for (int m = numOfArcs / 2 - 1; m >= 0; m--) {
-                    arcCenter = arcs[m].center().mirror(symLine);
+                    arcCenter = new RegionPoint2D(arcs[m].center()).mirror(symLine);
                     regionVector2D = arcs[m].endPoint().mirror(symLine) - arcCenter;
                     int targetIndex = 2 * (numOfArcs / 2) - m - 1;
                     regionCircArc.set(arcCenter, arcs[m].radius(), 0.0, arcs[m].endAng() - arcs[m].startAng(), regionVector2D);
