@@ -331,5 +331,14 @@ namespace AlbeDor.MathLib.Tests
             for (int i = 0; i < arcs.Length; i++)
                 Assert.Equal(Xy(Call(arcs[i], "endPoint")), Xy(Call(arcs[(i + 1) % arcs.Length], "startPoint")));
         }
+
+        [Fact]
+        public void IsUniScaledOrtho_QuarterTurnWithUnequalScales_IsFalse()
+        {
+            var matrix = Activator.CreateInstance(HatchType("RegionMatrix2D"), Activator.CreateInstance(HatchType("RegionPoint2D"), 0.0, 0.0),
+                Activator.CreateInstance(HatchType("RegionVector2D"), 0.0, 2.0), Activator.CreateInstance(HatchType("RegionVector2D"), -3.0, 0.0));
+
+            Assert.False((bool)HatchType("RegionMatrix2D").GetMethod("isUniScaledOrtho").Invoke(matrix, new object[] { null }));
+        }
     }
 }

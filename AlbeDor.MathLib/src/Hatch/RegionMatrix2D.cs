@@ -323,20 +323,20 @@ namespace AlbeDor.MathLib.Hatch
         }
 
         /**
-         * 此矩阵是不是一个不带旋转的均匀缩放矩阵
+         * 此矩阵是不是一个均匀缩放矩阵(两轴垂直且等长，可带旋转)
          */
 
         public bool isUniScaledOrtho(CommonTol tol = null)
         {
             if (tol == null)
                 tol = CommonTol.GlobalTol();
-            // Exact comparison of absolute diagonal values; the tolerance is used only by
-            // isScaledOrtho.
-            return isScaledOrtho(tol) && Math.Abs(m_a00) == Math.Abs(m_a11);
+            // Exact comparison of the squared axis lengths, so a turned frame passes only when both
+            // axes scale alike; the tolerance is used only by isScaledOrtho.
+            return isScaledOrtho(tol) && m_a00 * m_a00 + m_a10 * m_a10 == m_a01 * m_a01 + m_a11 * m_a11;
         }
 
         /**
-         * 此矩阵是不是一个不带旋转的非均匀缩放矩阵(此时垂直平分就是SCale)
+         * 此矩阵是不是一个缩放矩阵(两轴垂直，可带旋转，此时两轴的长度就是SCale)
          */
 
         public bool isScaledOrtho(CommonTol tol = null)
