@@ -322,14 +322,33 @@ namespace AlbeDor.MathLib.Tests
             Assert.Equal(quarter.Concat(quarter.Reverse()).Concat(quarter).Concat(quarter.Reverse()), radii);
         }
 
+        private static (double, double) Xy(object point)
+        {
+            return (Math.Round((double)point.GetType().GetProperty("x").GetValue(point), 6), Math.Round((double)point.GetType().GetProperty("y").GetValue(point), 6));
+        }
+
         [Fact]
         public void ApproxWithArcs_OfAnEllipse_ChainsEachArcToTheNext()
         {
             var arcs = ApproxEllipseWithArcs(12);
 
-            (double, double) Xy(object point) => (Math.Round((double)point.GetType().GetProperty("x").GetValue(point), 6), Math.Round((double)point.GetType().GetProperty("y").GetValue(point), 6));
             for (int i = 0; i < arcs.Length; i++)
                 Assert.Equal(Xy(Call(arcs[i], "endPoint")), Xy(Call(arcs[(i + 1) % arcs.Length], "startPoint")));
+        }
+
+        [Fact]
+        public void EllipticArcTransform_ScaleMakingTheMinorAxisTheLonger_KeepsTheEnds()
+        {
+            // The quarter from (2, 0) to (0, 1), stretched three times along y, runs to (0, 3).
+            var arc = Activator.CreateInstance(HatchType("RegionEllipArc"), Activator.CreateInstance(HatchType("RegionPoint2D"), 0.0, 0.0),
+                Activator.CreateInstance(HatchType("RegionVector2D"), 1.0, 0.0), Activator.CreateInstance(HatchType("RegionVector2D"), 0.0, 1.0), 2.0, 1.0, 0.0, Math.PI / 2);
+            var stretch = Activator.CreateInstance(HatchType("RegionMatrix2D"));
+            HatchType("RegionMatrix2D").GetMethod("SetAt").Invoke(stretch, new object[] { 1, 1, 3.0 });
+
+            HatchType("RegionEllipArc").GetMethod("transformBy").Invoke(arc, new[] { stretch });
+
+            Assert.Equal((2, 0), Xy(Call(arc, "startPoint")));
+            Assert.Equal((0, 3), Xy(Call(arc, "endPoint")));
         }
 
         [Fact]

@@ -486,11 +486,12 @@ namespace AlbeDor.MathLib.Hatch {
                 RegionUtil.SWAP(ref m_MajorAxis, ref m_MinorAxis);
                 RegionUtil.SWAP(ref m_MajorRadius, ref m_MinorRadius);
                 m_MinorAxis = -1.0 * m_MinorAxis;
-                // Moves the lower bound back by a turn and then forward again if it turns
-                // negative. Only the lower bound moves.
-                m_Interval.setLower(m_Interval.lowerBound() - 2.0 * Math.PI);
+                // The new major axis is the old minor one, a quarter turn on, so every point's
+                // parameter moves back by pi/2. Both bounds move, and forward again by a turn if
+                // the start turns negative.
+                m_Interval.set(m_Interval.lowerBound() - CommonTol.OdaPI2, m_Interval.upperBound() - CommonTol.OdaPI2);
                 if (m_Interval.lowerBound() < 0.0) {
-                    m_Interval.setLower(m_Interval.lowerBound() + 2.0 * (Math.PI));
+                    m_Interval.set(m_Interval.lowerBound() + 2.0 * Math.PI, m_Interval.upperBound() + 2.0 * Math.PI);
                 }
             }
 
