@@ -351,6 +351,31 @@ namespace AlbeDor.MathLib.Tests
             Assert.Equal((0, 3), Xy(Call(arc, "endPoint")));
         }
 
+        private static object TurnedEllipticArc()
+        {
+            var half = Math.Sqrt(0.5);
+            return Activator.CreateInstance(HatchType("RegionEllipArc"), Activator.CreateInstance(HatchType("RegionPoint2D"), 0.0, 0.0),
+                Activator.CreateInstance(HatchType("RegionVector2D"), half, half), Activator.CreateInstance(HatchType("RegionVector2D"), -half, half), 2.0, 1.0, 0.3, 1.2);
+        }
+
+        private static object Stretch(double xScale)
+        {
+            var stretch = Activator.CreateInstance(HatchType("RegionMatrix2D"));
+            HatchType("RegionMatrix2D").GetMethod("SetAt").Invoke(stretch, new object[] { 0, 0, xScale });
+            return stretch;
+        }
+
+        [Fact]
+        public void EllipticArcTransform_StretchOfATurnedEllipse_LeavesItsAxesPerpendicular()
+        {
+            var arc = TurnedEllipticArc();
+
+            HatchType("RegionEllipArc").GetMethod("transformBy").Invoke(arc, new[] { Stretch(2) });
+
+            var major = Call(arc, "majorAxis");
+            Assert.Equal(0, (double)major.GetType().GetMethod("dotProduct").Invoke(major, new[] { Call(arc, "minorAxis") }), 9);
+        }
+
         [Fact]
         public void IsUniScaledOrtho_QuarterTurnWithUnequalScales_IsFalse()
         {

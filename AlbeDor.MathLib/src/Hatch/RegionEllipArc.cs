@@ -1996,9 +1996,9 @@ namespace AlbeDor.MathLib.Hatch {
                 RegionVector2D scaledMinor = m_MinorRadius * m_MinorAxis;
                 double num2 = m_MajorRadius * m_MajorRadius - m_MinorRadius * m_MinorRadius;
                 // Rotating the skewed conjugate axes by s with tan 2s = 2(A·B)/(|A|^2 - |B|^2)
-                // makes them orthogonal. This is the standard conjugate-diameter formula, valid
-                // when both stored axes are unit length.
-                shiftAngle = Math.Atan2(2.0 * num, num2) / 2.0;
+                // makes them orthogonal. This is the standard conjugate-diameter formula, with A
+                // and B the scaled axes.
+                shiftAngle = Math.Atan2(2.0 * scaledMajor.dotProduct(scaledMinor), num2) / 2.0;
                 if (shiftAngle < 0.0) {
                     shiftAngle += 2.0 * Math.PI;
                 }
