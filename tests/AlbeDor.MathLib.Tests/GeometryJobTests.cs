@@ -377,6 +377,22 @@ namespace AlbeDor.MathLib.Tests
         }
 
         [Fact]
+        public void EllipticArcTransform_MirroringStretchOfATurnedEllipse_KeepsItsEnds()
+        {
+            var arc = TurnedEllipticArc();
+            var mirror = Stretch(-2);
+            var start = Call(arc, "startPoint");
+            var end = Call(arc, "endPoint");
+            HatchType("RegionPoint2D").GetMethod("transformBy").Invoke(start, new[] { mirror });
+            HatchType("RegionPoint2D").GetMethod("transformBy").Invoke(end, new[] { mirror });
+
+            HatchType("RegionEllipArc").GetMethod("transformBy").Invoke(arc, new[] { mirror });
+
+            Assert.Equal(Xy(start), Xy(Call(arc, "startPoint")));
+            Assert.Equal(Xy(end), Xy(Call(arc, "endPoint")));
+        }
+
+        [Fact]
         public void IsUniScaledOrtho_QuarterTurnWithUnequalScales_IsFalse()
         {
             var matrix = Activator.CreateInstance(HatchType("RegionMatrix2D"), Activator.CreateInstance(HatchType("RegionPoint2D"), 0.0, 0.0),

@@ -2013,7 +2013,7 @@ namespace AlbeDor.MathLib.Hatch {
                 m_MajorRadius = newMajor.length();
                 m_MinorRadius = newMinor.length();
                 m_MajorAxis = newMajor.normal();
-                m_MinorAxis = newMinor.normal();
+                m_MinorAxis = m_MajorAxis.perpVector();
                 if (mirrored) {
                     m_MinorAxis = -m_MinorAxis;
                 }
