@@ -393,6 +393,18 @@ namespace AlbeDor.MathLib.Tests
         }
 
         [Fact]
+        public void EllipticArcParamAtLength_TenAlongA200By100Ellipse_EndsTenAlong()
+        {
+            var ellipse = Activator.CreateInstance(HatchType("RegionEllipArc"), Activator.CreateInstance(HatchType("RegionPoint2D"), 0.0, 0.0),
+                Activator.CreateInstance(HatchType("RegionVector2D"), 1.0, 0.0), Activator.CreateInstance(HatchType("RegionVector2D"), 0.0, 1.0), 200.0, 100.0);
+
+            var param = (double)HatchType("RegionEllipArc").GetMethod("paramAtLength").Invoke(ellipse, new object[] { 1.0, 10.0, true, 1e-6 });
+
+            var length = (double)HatchType("RegionEllipArc").GetMethod("length", new[] { typeof(double), typeof(double), typeof(double) }).Invoke(ellipse, new object[] { 1.0, param, 1e-6 });
+            Assert.Equal(10, length, 2);
+        }
+
+        [Fact]
         public void IsUniScaledOrtho_QuarterTurnWithUnequalScales_IsFalse()
         {
             var matrix = Activator.CreateInstance(HatchType("RegionMatrix2D"), Activator.CreateInstance(HatchType("RegionPoint2D"), 0.0, 0.0),

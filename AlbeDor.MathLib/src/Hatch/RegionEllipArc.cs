@@ -1235,8 +1235,8 @@ namespace AlbeDor.MathLib.Hatch {
             }
 
             // Walks along the curve in fixed angular steps until the requested distance is used
-            // up. The final correction adds the leftover distance, in length units, to the
-            // parameter, so it is only approximate.
+            // up. The final correction steps back over the overshoot, turned into parameter by the
+            // last step's ratio of angle to chord, so it is only approximate.
             double step = maxArcStepAngle(tol);
             double chord;
             double remaining = length;
@@ -1251,7 +1251,7 @@ namespace AlbeDor.MathLib.Hatch {
                     remaining -= chord;
                 } while (remaining > 0.0);
                 if (remaining < 0.0) {
-                    param -= remaining;
+                    param += remaining * step / chord;
                 }
             }
             else {
@@ -1263,7 +1263,7 @@ namespace AlbeDor.MathLib.Hatch {
                     remaining -= chord;
                 } while (remaining > 0.0);
                 if (remaining < 0.0) {
-                    param += remaining;
+                    param -= remaining * step / chord;
                 }
             }
 
