@@ -75,8 +75,9 @@ namespace AlbeDor.MathLib
 		}
 		public double GetThetaLength() {
 			// The sweep runs from start to end in the arc's own direction, normalized by
-			// NormalizeAngle.
-			return (IsClockwise ? StartAngle - EndAngle : EndAngle - StartAngle).NormalizeAngle();
+			// NormalizeAngle; ends a whole turn apart, as in a circle from 0 to 2π, sweep 2π, not 0.
+			var sweep = (IsClockwise ? StartAngle - EndAngle : EndAngle - StartAngle).NormalizeAngle();
+			return sweep == 0 && StartAngle != EndAngle ? Math.PI * 2 : sweep;
 		}
 		public override bool IsPointOn(Vector3 point, double epsilon = 0.001)
         {

@@ -77,5 +77,14 @@ namespace AlbeDor.MathLib.Tests
             var back = new Euler().SetFromQuaternion(q, Euler.RotationOrders.XYZ);
             Assert.Equal(Math.PI / 2, back.Z, 12);
         }
+
+        [Fact]
+        public void Arc3d_FullTurn_PointsGoRoundTheCircle()
+        {
+            var corners = new Arc3d(new Vector3(0, 0, 0), 10, 0, 2 * Math.PI).GetPoints(4);
+
+            Assert.True(corners[1].DistanceTo(new Vector3(0, 10, 0)) < 1e-9);
+            Assert.True(corners[2].DistanceTo(new Vector3(-10, 0, 0)) < 1e-9);
+        }
     }
 }
