@@ -413,11 +413,12 @@ namespace AlbeDor.MathLib
 
 		public override Vector3 GetPointAt(double u, Vector3 optioinTarget = null)
 		{
-			// For a clockwise arc the interpolated angle is mirrored as 2π minus the angle.
+			// A clockwise arc turns back from StartAngle by the direction-aware sweep, as GetPoints
+			// does.
 			var angle = StartAngle + u * (EndAngle - StartAngle);
 			//不建议有调用者拿到方向
 			if (IsClockwise) {
-				angle = Math.PI * 2 - angle;
+				angle = StartAngle - u * GetThetaLength();
 			}
 
 			var vect = optioinTarget ?? new Vector3();
@@ -454,20 +455,21 @@ namespace AlbeDor.MathLib
 
 		private double ParameterAtAngle(double angle, bool clampToCurve)
 		{
-			var sweep = EndAngle - StartAngle;
+			// A clockwise arc runs from StartAngle by the negated direction-aware sweep, as in
+			// GetPointAt.
+			var sweep = IsClockwise ? -GetThetaLength() : EndAngle - StartAngle;
 			// With a sweep of 1e-12 or less, every angle maps to parameter 0.
 			if (Math.Abs(sweep) <= 1e-12) {
 				return 0.0;
 			}
 
-			var parameterAngle = IsClockwise ? Math.PI * 2.0 - angle : angle;
 			var bestParameter = 0.0;
 			var bestAngleDistance = double.MaxValue;
 
 			// Wraps of -2 to +2 turns are tried and the one with the least clamp distance wins,
 			// for example angle 0.1 on an arc from 6.0 to 6.5 matches at 0.1 + 2π.
 			for (int wrapIndex = -2; wrapIndex <= 2; wrapIndex++) {
-				double currentTerm = (parameterAngle + wrapIndex * Math.PI * 2.0 - StartAngle) / sweep;
+				double currentTerm = (angle + wrapIndex * Math.PI * 2.0 - StartAngle) / sweep;
 				var clampedParameter = clampToCurve ? MathEx.Clamp(currentTerm, 0.0, 1.0) : currentTerm;
 				var angleDistance = Math.Abs(currentTerm - clampedParameter) * Math.Abs(sweep);
 				if (angleDistance < bestAngleDistance) {
@@ -484,12 +486,11 @@ namespace AlbeDor.MathLib
 			var angle = StartAngle + u * (EndAngle - StartAngle);
 			//不建议有调用者拿到方向
 			if (IsClockwise) {
-				angle = Math.PI * 2 - angle;
+				angle = StartAngle - u * GetThetaLength();
 			}
 
 			Vector3 stan = new Vector3(-Math.Sin(angle), Math.Cos(angle), 0);
-			// Both the angle mirroring and the sign flip apply to clockwise arcs, so the tangent
-			// direction follows the mirrored angle.
+			// A clockwise arc runs against the counterclockwise tangent, as in GetStartTangent.
 			if (IsClockwise) {
 				stan.Negate();
 			}

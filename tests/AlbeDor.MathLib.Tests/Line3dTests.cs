@@ -16,5 +16,17 @@ namespace AlbeDor.MathLib.Tests
             Assert.True(arc.GetStartPoint().DistanceTo(new Vector3(8, 0, 0)) < 1e-9);
             Assert.True(arc.GetEndPoint().DistanceTo(new Vector3(10, 2, 0)) < 1e-9);
         }
+
+        [Fact]
+        public void Arc3d_ClockwiseFromHalfPiToZero_StartsAtItsStartAngle()
+        {
+            var arc = new Arc3d(new Vector3(0, 0, 0), 2, Math.PI / 2, 0, true);
+
+            Assert.True(arc.GetPointAt(0).DistanceTo(new Vector3(0, 2, 0)) < 1e-9);
+            Assert.True(arc.GetPointAt(0.5).DistanceTo(new Vector3(Math.Sqrt(2), Math.Sqrt(2), 0)) < 1e-9);
+            Assert.True(arc.GetTangentAt(0).DistanceTo(new Vector3(1, 0, 0)) < 1e-9);
+            Assert.True(arc.TryGetClosestParameter(new Vector3(0, 2, 0), out var parameter));
+            Assert.Equal(0, parameter, 9);
+        }
     }
 }
