@@ -245,7 +245,7 @@ namespace AlbeDor.MathLib
             return solid;
         }
 
-        public Solid3d ApplyMatrix(Matrix4 matrix)
+        public virtual Solid3d ApplyMatrix(Matrix4 matrix)
         {
             this.Geometry?.ApplyMatrix(matrix);
             this.Edge?.ApplyMatrix(matrix);
@@ -253,7 +253,7 @@ namespace AlbeDor.MathLib
             return this;
         }
 
-        public Solid3d ApplyTransform(Transform3d trans)
+        public virtual Solid3d ApplyTransform(Transform3d trans)
         {
             this.Geometry?.ApplyTransform(trans);
             this.Edge?.ApplyTransform(trans);

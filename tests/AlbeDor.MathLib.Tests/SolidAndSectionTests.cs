@@ -58,6 +58,18 @@ namespace AlbeDor.MathLib.Tests
         }
 
         [Fact]
+        public void BrepSolid3d_MovedThroughASolid3dReference_MovesItsBrep()
+        {
+            Solid3d solid = BrepSolidFactory.CreateBox(new Vector3(0, 0, 0), new Vector3(1, 1, 1));
+
+            solid.ApplyMatrix(new Matrix4().MakeTranslation(10, 0, 0));
+            solid.ApplyTransform(new Transform3d(null, new Vector3(0, 5, 0)));
+
+            var box = ((BrepSolid3d)solid).Brep.GetBoundingBox();
+            Assert.True(box.Min.DistanceTo(new Vector3(10, 5, 0)) < 1e-9);
+        }
+
+        [Fact]
         public void Clipping_HolesWithIslands_StayWithTheirOuterAndKeepTheirPrecision()
         {
             foreach (var clipper in new[] { ClipperWrapperBase.GetClipperWrapperD(FillRule.EvenOdd), ClipperWrapperBase.GetClipperWrapper64(FillRule.EvenOdd) })

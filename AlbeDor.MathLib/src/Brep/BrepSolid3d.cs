@@ -248,7 +248,7 @@ namespace AlbeDor.MathLib.Brep
         /// <summary>
         /// 重写ApplyMatrix，确保几何数据与Brep数据同步变换
         /// </summary>
-        public new BrepSolid3d ApplyMatrix(Matrix4 matrix)
+        public override Solid3d ApplyMatrix(Matrix4 matrix)
         {
             // 调用父类方法处理Geometry, Curve, Edge
             base.ApplyMatrix(matrix);
@@ -262,7 +262,7 @@ namespace AlbeDor.MathLib.Brep
         /// <summary>
         /// 重写ApplyTransform，确保几何数据与Brep数据同步变换
         /// </summary>
-        public new BrepSolid3d ApplyTransform(Transform3d trans)
+        public override Solid3d ApplyTransform(Transform3d trans)
         {
             // 调用父类方法处理Geometry, Curve, Edge
             base.ApplyTransform(trans);
