@@ -344,17 +344,17 @@ namespace AlbeDor.MathLib
         }
 
         /// <summary>
-        /// Hides the base method, moving the mesh and the brep together; a call through a Solid3d
-        /// reference moves only the mesh.
+        /// Overrides the base method, moving the mesh and the brep together, also through a
+        /// Solid3d reference.
         /// </summary>
-        public RhinoSolid3d ApplyMatrix(Matrix4 matrix)
+        public override Solid3d ApplyMatrix(Matrix4 matrix)
         {
             base.ApplyMatrix(matrix);
             this.Brep?.ApplyMatrix4(matrix);
             return this;
         }
 
-        public RhinoSolid3d ApplyTransform(Transform3d trans)
+        public override Solid3d ApplyTransform(Transform3d trans)
         {
             base.ApplyTransform(trans);
             // Without a matrix the mesh moves and the brep stays where it was.
