@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using AlbeDor.MathLib;
 using AlbeDor.MathLib.Brep;
 using Xunit;
@@ -55,6 +56,17 @@ namespace AlbeDor.MathLib.Tests
             var breps = new[] { box, cylinder }.Select(s => Solid3dToBrepConverter.ConvertFromTopoFaceModel(new TopoFaceModel { Surfaces = s })).ToList();
 
             Assert.Equal(new[] { (12, true), (6, true) }, breps.Select(b => (b.Edges.Count, b.IsSolid)));
+        }
+
+        [Fact]
+        public void BrepOcclusion_PointInsideALargeFace_IsOnItsSurface()
+        {
+            var face = Face(new Vector3(0, 0, 0), new Vector3(10, 0, 0), new Vector3(10, 10, 0), new Vector3(0, 10, 0));
+            var distanceToSurface = typeof(BrepOcclusion).GetMethod("DistanceToSurface", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            var distances = new[] { new Vector3(5, 5, 0), new Vector3(5, 5, 2), new Vector3(15, 5, 0) }.Select(p => (double)distanceToSurface.Invoke(new BrepOcclusion(new Brep.Brep()), new object[] { p, face }));
+
+            Assert.Equal(new[] { 0.0, 2.0, 5.0 }, distances.Select(d => Math.Round(d, 9)));
         }
 
         [Fact]

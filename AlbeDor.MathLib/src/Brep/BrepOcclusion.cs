@@ -199,15 +199,24 @@ namespace AlbeDor.MathLib.Brep
                 return double.MaxValue;
 
             double minDistance = double.MaxValue;
-            // Position is a flat xyz array: three doubles per vertex.
-            for (int i = 0; i < trianglateResult.Position.Length; i += 3)
+            // Position is a flat xyz array: three doubles per vertex. Each triangle, three entries
+            // of Indices (or three vertices in a row when there are none), is measured, so a point
+            // inside a large triangle is on the surface however far it is from every vertex.
+            int[] indices = trianglateResult.Indices ?? Enumerable.Range(0, trianglateResult.Position.Length / 3).ToArray();
+            for (int i = 0; i + 2 < indices.Length; i += 3)
             {
-                Vector3 vertex = new Vector3(
-                    trianglateResult.Position[i],
-                    trianglateResult.Position[i + 1],
-                    trianglateResult.Position[i + 2]
-                );
-                double distance = point.DistanceTo(vertex);
+                Vector3[] corners = Enumerable.Range(0, 3).Select(k => new Vector3(
+                    trianglateResult.Position[indices[i + k] * 3],
+                    trianglateResult.Position[indices[i + k] * 3 + 1],
+                    trianglateResult.Position[indices[i + k] * 3 + 2]
+                )).ToArray();
+                // A point whose foot falls inside the triangle is measured to its plane, any other
+                // to the nearest of its three sides.
+                Plane plane = new Plane().SetFromCoplanarPoints(corners[0], corners[1], corners[2]);
+                Vector3 weights = Triangle.GetBarycoord(plane.ProjectPoint(point), corners[0], corners[1], corners[2], new Vector3());
+                double distance = weights != null && weights.X >= 0 && weights.Y >= 0 && weights.Z >= 0
+                    ? Math.Abs(plane.DistanceToPoint(point))
+                    : Enumerable.Range(0, 3).Min(k => new Line3d(corners[k], corners[(k + 1) % 3]).ClosestPointToPoint(point, true).DistanceTo(point));
                 if (distance < minDistance)
                     minDistance = distance;
             }
