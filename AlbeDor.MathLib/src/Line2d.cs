@@ -351,10 +351,10 @@ namespace AlbeDor.MathLib
         /// <returns></returns>
         public override Curve2d Translate(Vector2 offset)
         {
-            // These calls change the Vector2 objects in place, so any other segment sharing the
-            // same point objects moves with this one.
-            Start.Add(offset);
-            End.Add(offset);
+            // The ends are moved as new point objects, as Arc2d does, so a segment sharing point
+            // objects with this one, such as a neighbouring BreakLineByPoints piece, stays put.
+            Start = Start.Clone().Add(offset);
+            End = End.Clone().Add(offset);
             // Mid is a fresh computed vector on each read, so changing it in place has no lasting
             // effect.
             Mid.Add(offset);
@@ -369,8 +369,8 @@ namespace AlbeDor.MathLib
         /// <returns></returns>
         public override Curve2d RotateAround(Vector2 basePoint, double angle)
         {
-            Start.RotateAround(basePoint, angle);
-            End.RotateAround(basePoint, angle);
+            Start = Start.Clone().RotateAround(basePoint, angle);
+            End = End.Clone().RotateAround(basePoint, angle);
             Mid.RotateAround(basePoint, angle);
 
             return this;
@@ -384,8 +384,8 @@ namespace AlbeDor.MathLib
         /// <returns></returns>
         public override Curve2d Mirror(Vector2 axisStart, Vector2 axisDir)
         {
-            Start.Mirror(axisStart, axisDir);
-            End.Mirror(axisStart, axisDir);
+            Start = Start.Clone().Mirror(axisStart, axisDir);
+            End = End.Clone().Mirror(axisStart, axisDir);
             Mid.Mirror(axisStart, axisDir);
 
             return this;

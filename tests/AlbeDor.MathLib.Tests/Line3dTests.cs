@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using AlbeDor.MathLib;
 using Xunit;
 
@@ -27,6 +29,16 @@ namespace AlbeDor.MathLib.Tests
             Assert.True(arc.GetTangentAt(0).DistanceTo(new Vector3(1, 0, 0)) < 1e-9);
             Assert.True(arc.TryGetClosestParameter(new Vector3(0, 2, 0), out var parameter));
             Assert.Equal(0, parameter, 9);
+        }
+
+        [Fact]
+        public void Line2d_TranslatingEveryBrokenPiece_KeepsThePiecesJoined()
+        {
+            var pieces = new Line2d(new Vector2(0, 0), new Vector2(10, 0)).BreakLineByPoints(new List<Vector2> { new Vector2(5, 0) });
+
+            foreach (var piece in pieces) piece.Translate(new Vector2(0, 1));
+
+            Assert.Equal(new[] { (0.0, 1.0, 5.0, 1.0), (5.0, 1.0, 10.0, 1.0) }, pieces.Cast<Line2d>().Select(l => (l.Start.X, l.Start.Y, l.End.X, l.End.Y)));
         }
     }
 }
