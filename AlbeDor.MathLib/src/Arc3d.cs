@@ -413,9 +413,9 @@ namespace AlbeDor.MathLib
 
 		public override Vector3 GetPointAt(double u, Vector3 optioinTarget = null)
 		{
-			// A clockwise arc turns back from StartAngle by the direction-aware sweep, as GetPoints
-			// does.
-			var angle = StartAngle + u * (EndAngle - StartAngle);
+			// The angle runs from StartAngle by the direction-aware sweep, as GetPoints does, and a
+			// clockwise arc turns back by it.
+			var angle = StartAngle + u * GetThetaLength();
 			//不建议有调用者拿到方向
 			if (IsClockwise) {
 				angle = StartAngle - u * GetThetaLength();
@@ -455,9 +455,9 @@ namespace AlbeDor.MathLib
 
 		private double ParameterAtAngle(double angle, bool clampToCurve)
 		{
-			// A clockwise arc runs from StartAngle by the negated direction-aware sweep, as in
-			// GetPointAt.
-			var sweep = IsClockwise ? -GetThetaLength() : EndAngle - StartAngle;
+			// The arc runs from StartAngle by the direction-aware sweep, negated for a clockwise
+			// arc, as in GetPointAt.
+			var sweep = IsClockwise ? -GetThetaLength() : GetThetaLength();
 			// With a sweep of 1e-12 or less, every angle maps to parameter 0.
 			if (Math.Abs(sweep) <= 1e-12) {
 				return 0.0;
@@ -483,7 +483,7 @@ namespace AlbeDor.MathLib
 
 		public override Vector3 GetTangentAt(double u, Vector3 optioinTarget = null)
 		{
-			var angle = StartAngle + u * (EndAngle - StartAngle);
+			var angle = StartAngle + u * GetThetaLength();
 			//不建议有调用者拿到方向
 			if (IsClockwise) {
 				angle = StartAngle - u * GetThetaLength();

@@ -86,5 +86,15 @@ namespace AlbeDor.MathLib.Tests
             Assert.True(corners[1].DistanceTo(new Vector3(0, 10, 0)) < 1e-9);
             Assert.True(corners[2].DistanceTo(new Vector3(-10, 0, 0)) < 1e-9);
         }
+
+        [Fact]
+        public void Arc3d_CounterclockwiseAcrossZero_MidPointIsOnTheArc()
+        {
+            var arc = new Arc3d(new Vector3(0, 0, 0), 2, 3 * Math.PI / 2, Math.PI / 2);
+
+            Assert.True(arc.GetPointAt(0.5).DistanceTo(new Vector3(2, 0, 0)) < 1e-9);
+            Assert.True(arc.TryGetClosestParameter(new Vector3(2, 0, 0), out var parameter));
+            Assert.Equal(0.5, parameter, 9);
+        }
     }
 }
