@@ -1124,6 +1124,36 @@ namespace AlbeDor.Core.Tests
         }
 
         [Fact]
+        public void Axis_dimension_given_a_new_bubble_radius_after_it_was_drawn_draws_and_is_hit_at_the_new_circles()
+        {
+            var doc = NewDrawing();
+            // As the axis dimension command builds it: two axes, bubbles 4 units round at scale 100, below and above.
+            var dim = doc.CreateObject<DimAxis>(new List<(Vector2, Vector2)> { (new Vector2(0, 0), new Vector2(0, 10000)), (new Vector2(6000, 0), new Vector2(6000, 10000)) },
+                new List<(bool, bool)> { (true, true), (true, true) }, new List<string> { "1", "2" }, new Vector2(0, -10), new Vector2(0, 10010), 4.0);
+            dim.GetCurves();
+            Assert.False(dim.IntersectWithBox(new Box2(-50, -5650, 50, -5550).ToPolygon()));
+
+            dim.Radius = 8;
+
+            Assert.All(dim.GetCurves().OfType<Circle2d>(), c => Assert.Equal(800, c.Radius, 6));
+            Assert.True(dim.IntersectWithBox(new Box2(-50, -5650, 50, -5550).ToPolygon()));
+        }
+
+        [Fact]
+        public void Axis_dimension_in_a_drawing_given_a_new_scale_is_bounded_by_its_moved_bubbles()
+        {
+            var doc = NewDrawing();
+            var dim = doc.CreateObject<DimAxis>(new List<(Vector2, Vector2)> { (new Vector2(0, 0), new Vector2(0, 10000)), (new Vector2(6000, 0), new Vector2(6000, 10000)) },
+                new List<(bool, bool)> { (true, true), (true, true) }, new List<string> { "1", "2" }, new Vector2(0, -10), new Vector2(0, 10010), 4.0);
+            doc.ModelSpace.InsertElement(dim);
+
+            dim.DimScale = 200;
+
+            // The lower bubbles now sit (40 + 4) * 200 below their axes and are 4 * 200 round.
+            Assert.Equal(-8800 - 800, dim.BoundingBox.Min.Y, 6);
+        }
+
+        [Fact]
         public void Dimension_style_saved_in_a_drawing_loads_back_with_its_prefix_suffix_rounding_and_separator()
         {
             var doc = NewDrawing();

@@ -478,6 +478,11 @@ namespace AlbeDor.Core.Elements
                     Indexs2[i].Location = point2 + DimLineDir2 * (LeaderLineLengths2[i] + Radius) * DimScale + DimPointDir * Radius * DimScale;
                 }
             }
+
+            // The bubbles have moved or changed size, so this element's curves and box are built
+            // again from them.
+            curves = null;
+            ResetBoundingBox();
         }
 
         #endregion
@@ -547,8 +552,9 @@ namespace AlbeDor.Core.Elements
         }
 
         /// <summary>
-        /// Cached curve list. Every SetProp case clears it, so geometry is rebuilt only after a
-        /// property change. Changes made directly on child bubbles do not clear it.
+        /// Cached curve list. Every SetProp case and ResetIndexLocation clear it, so geometry is
+        /// rebuilt only after a property change or a bubble reset. Other changes made directly on
+        /// child bubbles do not clear it.
         /// </summary>
         List<Curve2d> curves;
         public override Curve2d[] GetCurves()
