@@ -1124,6 +1124,21 @@ namespace AlbeDor.Core.Tests
         }
 
         [Fact]
+        public void Chain_dimension_point_put_in_a_moved_label_gap_and_in_a_typed_label_gap_measures_only_the_default_texts()
+        {
+            var doc = NewDrawing();
+            var dim = doc.CreateObject<DimPointByPoint>(new List<Vector2> { new Vector2(0, 0), new Vector2(1000, 0), new Vector2(2000, 0) }, new Vector2(0, 500), doc);
+            dim.UpdateDimTextLocation(0, new Vector2(500, 2000));
+            dim.UpdateDimTextString(1, "Gap");
+
+            dim.Create(new Vector2(400, 0));
+            dim.Create(new Vector2(1400, 0));
+
+            Assert.Equal(new[] { "400", "600", "Gap", "600" }, dim.DimTexts.Select(t => t.TextString));
+            Assert.Equal(2000, dim.DimTexts[0].Location.Y, 6);
+        }
+
+        [Fact]
         public void Axis_dimension_given_a_new_bubble_radius_after_it_was_drawn_draws_and_is_hit_at_the_new_circles()
         {
             var doc = NewDrawing();

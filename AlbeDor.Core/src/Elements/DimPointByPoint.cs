@@ -603,11 +603,15 @@ namespace AlbeDor.Core.Elements
                 var second = this.DimPoints[index];
                 newText.Location = this.DimTexts[0].Location + (second + foot) / 2 - dimTextCenter;
                 newText.TextString = Math.Round(second.DistanceTo(foot)).ToString();
-                // Inserting splits gap index-1. Its label is re-measured to the new point only if
-                // its position is still default; a user-placed label is left unchanged.
+                // Inserting splits gap index-1. Its label is moved to the new gap only if its
+                // position is still default, and re-measured only if its text is still default; a
+                // user-placed label or typed text is left unchanged.
                 if (this.IsDefaultTexts[index-1])
                 {
                     newTexts[index-1].Location = this.DimTexts[0].Location + (first + foot) / 2 - dimTextCenter;
+                }
+                if (this.IsDefaultTextStrings[index-1])
+                {
                     newTexts[index-1].TextString = Math.Round(first.DistanceTo(foot)).ToString();
                 }
 
