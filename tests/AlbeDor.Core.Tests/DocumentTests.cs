@@ -269,6 +269,23 @@ namespace AlbeDor.Core.Tests
         }
 
         [Fact]
+        public void Diameter_dimension_with_its_text_outside_the_circle_saved_in_a_drawing_is_still_hit_along_its_diameter()
+        {
+            var doc = NewDrawing();
+            // As DIMDIAMETER builds it for a circle of radius 50 at (50,0) with the text picked at (150,0).
+            var dim = doc.CreateObject<DimDiametric>(new Vector2(100, 0), new Vector2(0, 0), new Vector2(150, 0));
+            dim.DimText = doc.CreateObject<LcText>();
+            dim.LeaderLenth = 50;
+            doc.ModelSpace.AddLcDim(dim);
+            var path = Path.Combine(folder, "diameter.ldwg");
+            Assert.True(SaveManager.Save(doc, path));
+
+            var loaded = LoadManager.Load(path, false, false).ModelSpace.Elements.OfType<DimDiametric>().Single();
+
+            Assert.True(loaded.IntersectWithBox(new Box2(20, -5, 30, 5).ToPolygon()));
+        }
+
+        [Fact]
         public void North_arrow_copied_keeps_its_label_position()
         {
             var doc = NewDrawing();

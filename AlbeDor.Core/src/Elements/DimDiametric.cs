@@ -522,6 +522,7 @@ namespace AlbeDor.Core.Elements
             // centre is left as it was.
             DiametricData.ChordPoint = props.GetVector2("ChordPoint");
             DiametricData.FarChordPoint = props.GetVector2("FarChordPoint");
+            this.LeaderLenth = props.GetDouble("LeaderLenth");
         }
 
         /// <summary>
