@@ -286,6 +286,23 @@ namespace AlbeDor.Core.Tests
         }
 
         [Fact]
+        public void Diameter_dimension_of_an_arc_saved_in_a_drawing_loads_back_with_the_arc_ends()
+        {
+            var doc = NewDrawing();
+            // As DIMDIAMETER builds it for an arc from (100,0) to (0,0) round (50,0).
+            var dim = doc.CreateObject<DimDiametric>(new Vector2(50, 50), new Vector2(50, -50), new Vector2(50, 20));
+            dim.DimText = doc.CreateObject<LcText>();
+            dim.ArcPoints = new List<Vector2> { new Vector2(100, 0), new Vector2(0, 0) };
+            doc.ModelSpace.AddLcDim(dim);
+            var path = Path.Combine(folder, "diameter.ldwg");
+            Assert.True(SaveManager.Save(doc, path));
+
+            var loaded = LoadManager.Load(path, false, false).ModelSpace.Elements.OfType<DimDiametric>().Single();
+
+            Assert.Equal(new[] { (100.0, 0.0), (0.0, 0.0) }, loaded.ArcPoints.Select(p => (p.X, p.Y)));
+        }
+
+        [Fact]
         public void North_arrow_copied_keeps_its_label_position()
         {
             var doc = NewDrawing();

@@ -523,6 +523,7 @@ namespace AlbeDor.Core.Elements
             DiametricData.ChordPoint = props.GetVector2("ChordPoint");
             DiametricData.FarChordPoint = props.GetVector2("FarChordPoint");
             this.LeaderLenth = props.GetDouble("LeaderLenth");
+            this.ArcPoints = props.GetVector2Array<List<Vector2>>("ArcPoints") ?? new List<Vector2>();
         }
 
         /// <summary>
@@ -535,6 +536,7 @@ namespace AlbeDor.Core.Elements
             dict.Add("ChordPoint", this.ChordPoint);
             dict.Add("FarChordPoint", this.FarChordPoint);
             dict.Add("LeaderLenth", this.LeaderLenth);
+            dict.Add("ArcPoints", this.ArcPoints);
             return dict;
         }
 
