@@ -10,6 +10,8 @@ using Alrato.CAD.Kit.Selection.Query.Models;
 using Alrato.CAD.Kit.Text.Alignment.Calculation;
 using Alrato.CAD.Kit.Text.Alignment.Models;
 using Alrato.CAD.Kit.Text.Editing.Calculation;
+using Alrato.CAD.Kit.Text.Fonts.Calculation;
+using Alrato.CAD.Kit.Text.Fonts.Models;
 using Alrato.CAD.Kit.Text.Sequence.Calculation;
 using Alrato.CAD.Kit.Text.Sequence.Models;
 using Xunit;
@@ -156,6 +158,18 @@ namespace Alrato.CAD.Kit.Tests
             Assert.Equal("ROWS", again.Name);
             Assert.Equal(new[] { 2.0, -1.0 }, again.Lines.Single().Dashes);
             Assert.Throws<FormatException>(() => HatchPatParser.Parse("45,0,0,0,3.175\n"));
+        }
+
+        [Fact]
+        public void Shx_shapes_file_with_shape_0_is_a_text_font_and_without_it_a_shape_file()
+        {
+            // The signature, then the first, last and count words and the index: shape 0 (the font
+            // header) and 'A' in txt.shx's layout; shapes 130 and 131 in a symbol file's.
+            static byte[] Header(params int[] words) => System.Text.Encoding.ASCII.GetBytes("AutoCAD-86 shapes 1.0\r\n\x1A")
+                .Concat(words.SelectMany(w => new[] { (byte)(w & 0xFF), (byte)(w >> 8) })).ToArray();
+
+            Assert.Equal(ShxFontKind.TextFont, ShxFontClassifier.Classify(Header(0, 'A', 2, 0, 12, 'A', 20)));
+            Assert.Equal(ShxFontKind.Shape, ShxFontClassifier.Classify(Header(130, 131, 2, 130, 12, 131, 20)));
         }
 
         [Fact]
