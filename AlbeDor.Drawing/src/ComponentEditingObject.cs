@@ -140,7 +140,6 @@ namespace AlbeDor.Drawing
             Vector2 start = vectors.Count == 2 ? vectors[0] : graph.Keys.First();
 
             List<LcElement> result = new List<LcElement>();
-            HashSet<LcElement> used = new HashSet<LcElement>();
 
             // 使用栈保存路径
             Stack<(Vector2, List<LcElement>)> stack = new Stack<(Vector2, List<LcElement>)>();
@@ -160,28 +159,32 @@ namespace AlbeDor.Drawing
                 }
 
                 // 遍历与当前点连接的图形
-                foreach (var element in graph[currentPoint].ToList())
+                // Each element not yet on this path is pushed as its own continuation, last listed
+                // first, so the first listed is tried first and a dead end falls back to the next.
+                foreach (var element in Enumerable.Reverse(graph[currentPoint]))
                 {
-                    if (!used.Contains(element))
+                    if (!currentElements.Contains(element))
                     {
                         Vector2 nextPoint = GetOppositeEndPoint(currentPoint, element);
                         if (nextPoint != null)
                         {
                             List<LcElement> newPath = new List<LcElement>(currentElements) { element };
-                            used.Add(element);
-                            graph[currentPoint].Remove(element);
-                            graph[nextPoint].Remove(element);
-                            // Reverses the element so that its start lies on the shared point,
-                            // which keeps every element running in the direction of travel.
-                            if (!currentPoint.Equals(LcPolyLine.GetStart((element as LcCurve2d).Curve)))
-                            {
-                                Invert(element);
-                            }
                             stack.Push((nextPoint, newPath));
-                            break;  // 找到一个合适的下一个点，继续深度优先搜索
                         }
                     }
                 }
+            }
+            // Only a complete chain is turned: each element is reversed so that its start lies on
+            // the point it shares with the one before, which keeps every element running in the
+            // direction of travel.
+            Vector2 point = start;
+            foreach (var element in result)
+            {
+                if (!point.Equals(LcPolyLine.GetStart((element as LcCurve2d).Curve)))
+                {
+                    Invert(element);
+                }
+                point = GetOppositeEndPoint(point, element);
             }
             return (result.Count == elements.Count, result);
         }

@@ -86,6 +86,24 @@ public sealed partial class CommandTests
     });
 
     [Fact]
+    public void Component_outline_edit_chains_a_tail_and_a_loop_through_their_junction() => Sta.Run(() =>
+    {
+        Open();
+        // The tail to (-1000,0) is listed first at the junction (0,0), where the walk starts, and
+        // ends there; the chain goes round the loop first. Its upright side is drawn downwards.
+        var edit = new ComponentEditingObject(editor.ActiveViewportRt, null);
+        edit.Initilize(document);
+        edit.InsertElement(document.CreateObject<LcLine>(new Vector2(0, 0), new Vector2(-1000, 0)));
+        edit.InsertElement(document.CreateObject<LcLine>(new Vector2(0, 0), new Vector2(1000, 0)));
+        edit.InsertElement(document.CreateObject<LcLine>(new Vector2(1000, 1000), new Vector2(1000, 0)));
+        edit.InsertElement(document.CreateObject<LcLine>(new Vector2(1000, 1000), new Vector2(0, 0)));
+
+        Assert.True(edit.CheckExit(out _));
+        Assert.Equal("0,0>1000,0 1000,0>1000,1000 1000,1000>0,0 0,0>-1000,0",
+            string.Join(" ", edit.Elements.Cast<LcLine>().Select(l => l.Start.X + "," + l.Start.Y + ">" + l.End.X + "," + l.End.Y)));
+    });
+
+    [Fact]
     public void Arrow_heads_on_level_and_upright_axes_point_along_the_axis()
     {
         string Head(Vector2 tip, Vector2 toward, bool reverse) => string.Join(" ",
